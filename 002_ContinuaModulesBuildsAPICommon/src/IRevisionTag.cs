@@ -1,0 +1,11 @@
+namespace Continua.Modules.Builds.API.Common
+{
+    /// <summary>
+    /// Pairs a tag Name with a VCSRevision string; both are settable.
+    /// </summary>
+    public interface IRevisionTag
+    {
+        string Name { get; set; }
+        string VCSRevision { get; set; }
+    }
+}

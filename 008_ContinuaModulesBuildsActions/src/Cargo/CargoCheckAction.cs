@@ -1,0 +1,145 @@
+using System;
+using System.Runtime.Serialization;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.API.Common;
+using Continua.Shared.Utils;
+
+namespace Continua.Modules.Builds.Actions.Cargo
+{
+	/// <summary>
+	/// Runs cargo check. The settings are the same as Cargo Build, but the labels and descriptions
+	/// say check.
+	/// </summary>
+	[DataContract]
+	[PlugIn("Build Runners", "Cargo Check",
+		DefaultInstanceName = "Cargo Check [${Project}]",
+		HelpUrlKey = "CargoCheckActionHelp",
+		HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
+	[PlugInGroupOrder("Packages", 1)]
+	[PlugInGroupOrder("Targets", 2)]
+	[PlugInGroupOrder("Compilation", 3)]
+	[PlugInGroupOrder("Output", 4)]
+	[PlugInGroupOrder("Additional Arguments", 5)]
+	[PlugInGroupOrder("Options", 6)]
+	[PlugInGroupOrder("Environment", 7)]
+	public class CargoCheckAction : CargoCompilationActionBase
+	{
+		/// <summary>
+		/// Hidden when All targets is on, because --all-targets already selects every kind.
+		/// </summary>
+		[DataMember(Order = 51)]
+		[PlugInProperty(
+			"Targets", "Check Targets",
+			Order = 51,
+			Group = "Targets",
+			Type = PlugInPropertyType.EnumArray,
+			Description = "Select specific target types to check. Leave empty for default behaviour. " +
+			              "[--lib, --bins, --examples, --tests, --benches]",
+			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		public override CargoTargetSelection[] Targets { get; set; }
+
+		/// <summary>
+		/// Has a lower order than Targets so it is shown first, because it controls whether the
+		/// fields below are visible.
+		/// </summary>
+		[DataMember(Order = 50)]
+		[PlugInProperty(
+			"Targets", "All targets",
+			Order = 50,
+			Group = "Targets",
+			Type = PlugInPropertyType.Boolean,
+			Default = "False",
+			Description = "Check all targets. [--all-targets]",
+			HoverInformation = "Check all target types: libraries, binaries, examples, test suites, and benchmarks. " +
+			                   "Equivalent to selecting every option in the Targets list.")]
+		public override bool AllTargets { get; set; }
+
+		/// <summary>
+		/// Shown only when Bins is selected and All targets is off.
+		/// </summary>
+		[DataMember(Order = 52)]
+		[PlugInProperty(
+			"Targets", "Bin",
+			Order = 52,
+			Expandable = true,
+			Group = "Targets",
+			Type = PlugInPropertyType.String,
+			Description = "Space-separated binary target names. [--bin]",
+			HoverInformation = "Check only the specified binary targets by name. Each space-separated name is " +
+			                   "passed as a separate <code>--bin</code> argument. Use instead of <strong>Bins</strong> " +
+			                   "(which selects all binaries) when you only need specific ones.")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Bins")]
+		public override string Bin { get; set; }
+
+		/// <summary>
+		/// Shown only when Examples is selected and All targets is off.
+		/// </summary>
+		[DataMember(Order = 53)]
+		[PlugInProperty(
+			"Targets", "Example",
+			Order = 53,
+			Expandable = true,
+			Group = "Targets",
+			Type = PlugInPropertyType.String,
+			Description = "Space-separated example target names. [--example]",
+			HoverInformation = "Check only the specified example targets by name. Each space-separated name is " +
+			                   "passed as a separate <code>--example</code> argument.")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Examples")]
+		public override string Example { get; set; }
+
+		/// <summary>
+		/// Shown only when Tests is selected and All targets is off.
+		/// </summary>
+		[DataMember(Order = 54)]
+		[PlugInProperty(
+			"Targets", "Test",
+			Order = 54,
+			Expandable = true,
+			Group = "Targets",
+			Type = PlugInPropertyType.String,
+			Description = "Space-separated test target names. [--test]",
+			HoverInformation = "Check only the specified test targets (integration test files in the <code>tests/</code> " +
+			                   "directory or test targets declared in Cargo.toml). Each space-separated name is passed " +
+			                   "as a separate <code>--test</code> argument.")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Tests")]
+		public override string Test { get; set; }
+
+		/// <summary>
+		/// Shown only when Benches is selected and All targets is off.
+		/// </summary>
+		[DataMember(Order = 55)]
+		[PlugInProperty(
+			"Targets", "Bench",
+			Order = 55,
+			Expandable = true,
+			Group = "Targets",
+			Type = PlugInPropertyType.String,
+			Description = "Space-separated benchmark target names. [--bench]",
+			HoverInformation = "Check only the specified benchmark targets by name. Each space-separated name is " +
+			                   "passed as a separate <code>--bench</code> argument.")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Benches")]
+		public override string Bench { get; set; }
+
+		/// <summary>
+		/// The toolchain override has to come before the check subcommand, or cargo treats it as a
+		/// stray argument.
+		/// </summary>
+		protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
+		{
+			// Arguments are joined with a single space.
+			var args = new ProcessArguments(" ");
+
+			AddToolchainArgument(args, context);
+			args.Add("check");
+			AddCommonArguments(args, context);
+
+			return args;
+		}
+	}
+}

@@ -1,0 +1,395 @@
+using System.Collections.Generic;
+using System.Linq;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Enums;
+using Continua.Shared.Exceptions;
+using System.Runtime.Serialization;
+using Continua.Modules.Builds.Actions.Deployment.Docker;
+using Continua.Modules.Builds.PropertyCollectors;
+using Continua.Shared.Collections;
+using Continua.Shared.Utils;
+using Continua.Stepping.Common;
+
+namespace Continua.Modules.Builds.Actions.Docker
+{
+    [DataContract]
+    [PlugIn(
+        "Containers",
+        "Docker Build",
+        IsPremium = true,
+        DefaultInstanceName = "Docker Build [${DockerImageName}]",
+        HelpUrlKey = nameof(ActionResources.DockerBuildImageActionHelp),
+        HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
+    [PlugInGroupOrder("Docker Build", 1)]
+    [PlugInGroupOrder("Host", 2)]
+    [PlugInGroupOrder("Settings", 3)]
+    [PlugInGroupOrder("Variables", 4)]
+    [PlugInGroupOrder("Options", 5)]
+    [PlugInGroupOrder("Environment", 6)]
+    public class DockerBuildAction : DockerActionBase
+    {
+        // Settings
+
+        [DataMember(Order = 1)]
+        [PlugInProperty(
+			"Settings",
+			propertyDisplayName: "Working Directory",
+			order: 1,
+			isRequired: false,
+			expandable: true,
+			type: PlugInPropertyType.String,
+			description: "The directory from where Docker commands should be run. Defaults to the location of the Dockerfile or the workspace folder if left empty.",
+			placeHolderText: "$Workspace$")]
+        public override string WorkingDirectory { get; set; }
+
+        [DataMember(Order = 101)]
+        [PlugInProperty(
+            "Settings",
+            "Docker Context",
+            order: 101,
+            expandable: true,
+            type: PlugInPropertyType.String,
+            description: "The path or URL to the set of Docker files to build. Leave blank to use the working directory.")]
+        public string DockerContext { get; set; }
+
+        [DataMember(Order = 102)]
+        [PlugInProperty(
+            "Settings",
+            "Image Name",
+            order: 102,
+            expandable: true,
+            type: PlugInPropertyType.String,
+            validation: PluginValidationType.CustomRegEx,
+            customValidationMessage: " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
+            customValidationRegex: @"^\s*[\w\d\-\.:@/]*\s*$",
+            description: "Name and optional tag for the image This is in the format <i>username/image-name:tag</i> where username and tag is optional. [--tag]",
+            placeHolderText: "your-username/webapp:$Build.Id$")]
+        public string DockerImageName { get; set; }
+
+
+        [DataMember(Order = 103)]
+        [PlugInProperty(
+            "Settings",
+            "Dockerfile Path",
+            order: 103,
+            expandable: true,
+            type: PlugInPropertyType.String,
+            description: "The location of the Dockerfile containing the instructions for building the docker image. The file must reside in the Docker Context. Leave blank to default to a file named DockerFile in the root of the build context. [--file]",
+            placeHolderText: "$Workspace$\\Dockerfile")]
+        public string DockerFile { get; set; }
+
+        [DataMember(Order = 104)]
+        [PlugInProperty(
+            "Settings",
+            "Target Build Stage",
+            order: 104,
+            expandable: true,
+            type: PlugInPropertyType.String,
+            description: "The name of an intermediate build stage to use as a final stage for the resulting image. [--target]")]
+        public string Target { get; set; }
+
+        [DataMember(Order = 105)]
+        [PlugInProperty(
+            "Settings",
+            "Build Time Variables",
+            order: 105,
+            group: "Variables",
+            placeHolderText: "variable_name=variable_value",
+            expandable: true,
+            maxLength: 10240,
+            type: PlugInPropertyType.List,
+			size: 6,
+            description: "Variables that can be accessed like regular environment variables in the RUN instruction of the Dockerfile. Specify one name & value pair per line. [--build-arg]")]
+        public string[] BuildTimeVariables { get; set; }
+
+
+        [DataMember(Order = 106)]
+        [PlugInProperty(
+            "Settings",
+            "Host IP Mappings",
+            order: 106,
+            group: "Variables",
+            placeHolderText: "hostname:ip_address",
+            expandable: true,
+            maxLength: 10240,
+            type: PlugInPropertyType.List,
+			size: 3,
+            description: "Host IP address mappings to add to the containers host file. [--add-host]")]
+        public string[] HostIPMappings { get; set; }
+
+
+        [DataMember(Order = 107)]
+        [PlugInProperty(
+            "Settings",
+            "Labels",
+            order: 107,
+            group: "Variables",
+            placeHolderText: "label_name=label_value",
+            expandable: true,
+            maxLength: 10240,
+            type: PlugInPropertyType.List,
+			size: 6,
+            description: "Metadata to add to your docker image. Specify one name & value pair per line. [--label]")]
+        public string[] Labels { get; set; }
+
+        [DataMember(Order = 108)]
+        [PlugInProperty(
+            "Settings",
+            "Platform",
+            order: 108,
+            group: "Settings",
+            expandable: true,
+            description: "Set platform if server is multi-platform capable. [--platform]")]
+        public string Platform{ get; set; }
+
+        [DataMember(Order = 109)]
+        [PlugInProperty(
+            "Settings",
+            "Isolation Mode",
+            order: 109,
+            group: "Settings",
+            expandable: true,
+            type: PlugInPropertyType.Choice,
+            valueOptionsGetterType: typeof(EnumPlugInPropertyValueOptionsGetter),
+            defaultValue: nameof(DockerIsolationMode.Default),
+            description: "The container's isolation technology: Either Process namespace isolation, or Hyper-V hypervisor partition-based isolation. [--isolation]")]
+        public DockerIsolationMode IsolationMode { get; set; }
+
+        [DataMember(Order = 110)]
+        [PlugInProperty(
+            "Settings",
+            "Force removal of intermediate containers. [--force-rm]",
+            group: "Settings",
+            order: 110,
+            type: PlugInPropertyType.Checkbox)]
+        public bool ForceRemove { get; set; }
+
+        [DataMember(Order = 111)]
+        [PlugInProperty(
+            "Settings",
+            "Remove intermediate containers after successful build. [--rm]",
+            group: "Settings",
+            order: 111,
+            type: PlugInPropertyType.Checkbox)]
+        public bool Remove { get; set; }
+
+        [DataMember(Order = 112)]
+        [PlugInProperty(
+            "Settings",
+            "Skip image verification. [--disable-content-trust]",
+            group: "Settings",
+			order: 112,
+            type: PlugInPropertyType.Checkbox)]
+        public bool DisableContentTrust { get; set; }
+
+        [DataMember(Order = 113)]
+        [PlugInProperty(
+            "Settings",
+            "Force image verification. [--disable-content-trust=false]",
+            group: "Settings",
+			order: 113,
+            type: PlugInPropertyType.Checkbox)]
+        [VisibilityRule(nameof(DisableContentTrust), PlugInRuleOperator.Equals, "False")]
+        public bool ForceContentTrust { get; set; }
+
+        [DataMember(Order = 114)]
+        [PlugInProperty(
+            "Settings",
+            "Compress the build context using gzip. [--compress]",
+            group: "Settings",
+            order: 114,
+            type: PlugInPropertyType.Checkbox)]
+        public bool Compress { get; set; }
+        
+        [DataMember(Order = 115)]
+        [PlugInProperty(
+            "Settings",
+            "Ignore cache when building the image. [--no-cache]",
+            group: "Settings",
+            order: 115,
+            type: PlugInPropertyType.Checkbox)]
+        public bool NoCache { get; set; }
+
+        [DataMember(Order = 116)]
+        [PlugInProperty(
+            "Settings",
+            "Always attempt to pull a newer version of the image. [--pull]",
+            group: "Settings",
+			order: 116,
+            type: PlugInPropertyType.Checkbox)]
+        public bool Pull { get; set; }
+
+        [DataMember(Order = 117)]
+        [PlugInProperty(
+            "Settings",
+            "Write the image ID to the image file. [--iidfile]",
+            group: "Settings",
+			order: 117,
+            type: PlugInPropertyType.Checkbox)]
+        public bool WriteImageIdToFile { get; set; }
+        
+        [DataMember(Order = 118)]
+        [PlugInProperty(
+            "Settings",
+            "Extra Command Line Arguments",
+            group: "Variables",
+            order: 118,
+            expandable: true,
+            isRequired: false,
+            maxLength: 10240)]
+        public string ExtraArgs { get; set; }
+
+		/// <summary>
+		/// Argument order: common arguments, "build", options, then the context path last, since
+		/// the build command takes the context as its final positional argument.
+		/// </summary>
+		protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
+        {
+			var processArguments = new ProcessArguments();
+
+            //----- Add the common args -----//
+
+            AppendCommonArgs(processArguments, context);
+
+            //----- Append the main command -----//
+            processArguments.Add("build");
+
+			//----- Add Build Command Line Parameters -----//
+
+			var dockerFileArg = context.ExpandSafeString(DockerFile, "DockerFile");
+			// The Dockerfile value is resolved against the working directory as a file pattern,
+			// and only the first match is used. With no match the value becomes empty and --file
+			// is left out, so the default file name in the context is used.
+			if (!string.IsNullOrWhiteSpace(dockerFileArg))
+			{
+				var matches = new FileMatcher();
+				var workingDirectory = GetWorkingDirectory(context);
+				var fileMatches = matches.GetMatches(new[] {dockerFileArg}, null, workingDirectory).ToList();
+				dockerFileArg = fileMatches.Count == 0 ? string.Empty : fileMatches[0];
+			}
+			if (!string.IsNullOrWhiteSpace(dockerFileArg))
+				processArguments.AddWithValue("--file", dockerFileArg, QuoteType.ArgumentOnly);
+
+			var dockerImageName = context.ExpandSafeString(DockerImageName, "Docker Image Name");
+			if (!string.IsNullOrWhiteSpace(dockerImageName))
+				processArguments.AddWithValue("--tag", dockerImageName, QuoteType.ArgumentOnly);
+
+			var target = context.ExpandSafeString(Target, "Target");
+			if (!string.IsNullOrWhiteSpace(target))
+				processArguments.AddWithValue("--target", target, QuoteType.ArgumentOnly);
+
+			const string delimiter = "=";
+			// Each "name=value" line turns into two arguments, e.g. "VERSION = 1.2" gives
+			// --build-arg VERSION=1.2 with both sides trimmed. Lines with a blank name are
+			// skipped.
+			var buildTimeVariables = PropertyListParser.PropertyArrayToDictionary(context.ExpandSafeStrings(BuildTimeVariables, "Build Time Variables"));
+			foreach (var buildTimeVariable in buildTimeVariables)
+			{
+				// If an empty entry exists in the array, skip it
+				if (string.IsNullOrWhiteSpace(buildTimeVariable.Key))
+					continue;
+				processArguments.Add("--build-arg");
+				processArguments.AddWithValue(buildTimeVariable.Key.Trim(), buildTimeVariable.Value.Trim(), delimiter, QuoteType.ArgumentOnly);
+			}
+
+			// Host mappings are passed through unchanged, one --add-host per non-blank line, and
+			// quoted only when they contain spaces.
+			var hostMappings = context.ExpandSafeStrings(HostIPMappings, "Host IP Mappings");
+			if (hostMappings.Length != 0)
+			{
+				foreach (var hostIpMapping in hostMappings)
+				{
+					// If an empty entry exists in the array, skip it
+					if (string.IsNullOrWhiteSpace(hostIpMapping))
+						continue;
+					processArguments.AddWithValue("--add-host", hostIpMapping, QuoteType.WhenContainingSpaces);
+				}
+			}
+
+			// Labels are parsed the same way as build variables, giving --label name=value.
+			var labels = PropertyListParser.PropertyArrayToDictionary(context.ExpandSafeStrings(Labels, "Labels"));
+			foreach (var label in labels)
+			{
+				// If an empty entry exists in the array, skip it
+				if (string.IsNullOrWhiteSpace(label.Key))
+					continue;
+				processArguments.Add("--label");
+				processArguments.AddWithValue(label.Key.Trim(), label.Value.Trim(), delimiter, QuoteType.ArgumentOnly);
+			}
+			
+			// Settings
+
+			var platform = context.ExpandSafeString(Platform, "Platform");
+			if (!string.IsNullOrWhiteSpace(platform))
+				processArguments.AddWithValue("--platform", platform, QuoteType.ArgumentOnly);
+
+			// Default adds no flag so the engine picks; other modes pass the lower-cased enum
+			// name, e.g. --isolation hyperv.
+			if (IsolationMode != DockerIsolationMode.Default)
+				processArguments.AddWithValue("--isolation", IsolationMode.TypeSafeGetName().ToLower());
+
+			if (ForceRemove)
+				processArguments.Add("--force-rm");
+			
+			if (Remove)
+				processArguments.Add("--rm");
+			
+			// The two trust options exclude each other. Disabling wins, and forcing gives
+			// --disable-content-trust false only when disabling is off; with both off no flag is
+			// added.
+			if(DisableContentTrust)
+				processArguments.Add("--disable-content-trust");
+			else if(ForceContentTrust)
+				processArguments.AddWithValue("--disable-content-trust", "false");
+			
+			if(Compress)
+				processArguments.Add("--compress");
+			
+			if(NoCache)
+				processArguments.Add("--no-cache");
+
+			if (Pull)
+				processArguments.Add("--pull");
+
+			// --iidfile is added with no path argument.
+			if (WriteImageIdToFile)
+				processArguments.Add("--iidfile");
+			
+			var extraArgs = context.ExpandSafeString(ExtraArgs, "Extra Command Line Arguments");
+			// Extra arguments are added as one entry after the built options and before the
+			// context path, so they can still override earlier flags.
+			if (!string.IsNullOrWhiteSpace(extraArgs))
+				processArguments.Add(extraArgs);
+			
+			//----- Docker context -----//
+			
+			var dockerContext = context.ExpandSafeString(DockerContext, "Docker Context");
+			// A blank context falls back to "." so the build runs relative to the working
+			// directory.
+			if (string.IsNullOrWhiteSpace(dockerContext))
+				dockerContext = ".";
+			processArguments.Add(dockerContext);
+
+			return processArguments;
+        }
+
+		/// <summary>
+		/// Returns the expanded Dockerfile value as entered, not the path resolved through the file
+		/// match in GetCommandLine.
+		/// </summary>
+		protected override string GetDockerFile(IBuildSteppingContext context)
+		{
+			return context.ExpandSafeString(DockerFile, "DockerFile");
+		}
+		
+		public override bool Validate(IExpansionContext context)
+		{
+			//----- Check DockerFile -----//
+			if (!string.IsNullOrWhiteSpace(DockerFile))
+				ExpressionUtils.ValidateExpressionPathField(DockerFile, "Dockerfile Path", false);
+
+			return base.Validate(context);
+		}
+	}
+}

@@ -1,0 +1,27 @@
+using Continua.Modules.Builds.API.Actions;
+using Continua.PlugIns.Logging;
+using Continua.Shared.Utils;
+using Continua.Shared.Utils.Xml;
+using Continua.Stepping.Common;
+
+namespace Continua.Modules.Builds.Actions.UnitTest
+{
+	/// <summary>
+	/// Describes unit test major version
+	/// </summary>
+	public enum NUnitMajorVersion
+	{
+		/// <summary>
+		/// Unknown
+		/// </summary>
+		Unknown,
+		/// <summary>
+		/// NUnit2
+		/// </summary>
+		NUnit2,
+		/// <summary>
+		/// NUnit3
+		/// </summary>
+		NUnit3		
+	}
+}

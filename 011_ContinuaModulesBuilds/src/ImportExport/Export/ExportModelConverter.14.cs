@@ -1,0 +1,6 @@
+namespace Continua.Modules.Builds.ImportExport.Export
+{
+    public partial class ExportModelConverter
+    {
+    }
+}

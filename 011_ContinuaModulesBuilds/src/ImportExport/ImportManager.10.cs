@@ -1,0 +1,6 @@
+namespace Continua.Modules.Builds.ImportExport
+{
+    public partial class ImportManager : IImportManager
+    {
+    }
+}

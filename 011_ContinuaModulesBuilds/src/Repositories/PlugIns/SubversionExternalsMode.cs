@@ -1,0 +1,10 @@
+namespace Continua.Modules.Builds.Repositories.PlugIns {
+    /// <summary>
+    /// What to do with Subversion externals when checking out.
+    /// </summary>
+    public enum SubversionExternalsMode {
+        Ignore,
+        Checkout,
+        DetectAndCheckout
+    }
+}

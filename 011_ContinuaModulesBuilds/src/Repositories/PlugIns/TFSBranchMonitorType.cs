@@ -1,0 +1,11 @@
+namespace Continua.Modules.Builds.Repositories.PlugIns {
+    /// <summary>
+    /// Same choices as BranchMonitorType, plus IgnoreBranches for Team Foundation Server.
+    /// </summary>
+    public enum TFSBranchMonitorType {
+        SingleBranch,
+        AllBranches,
+        ByPattern,
+        IgnoreBranches
+    }
+}

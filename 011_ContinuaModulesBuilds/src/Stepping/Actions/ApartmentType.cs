@@ -1,0 +1,10 @@
+namespace Continua.Modules.Builds.Stepping.Actions {
+    /// <summary>
+    /// Threading apartment to run in; Default leaves the choice to the runtime.
+    /// </summary>
+    public enum ApartmentType {
+        Default,
+        Sta,
+        Mta
+    }
+}

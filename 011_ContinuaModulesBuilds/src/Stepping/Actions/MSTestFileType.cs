@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.Stepping.Actions {
+    /// <summary>
+    /// Whether the MSTest input is a test container or assembly, or a test metadata file.
+    /// </summary>
+    public enum MSTestFileType {
+        TestContainerOrAssembly,
+        TestMetadata
+    }
+}

@@ -1,0 +1,11 @@
+namespace Continua.Modules.Builds.Stepping.Actions {
+    /// <summary>
+    /// NAnt log detail, from least to most.
+    /// </summary>
+    public enum NAntVerbosity {
+        Quiet,
+        Normal,
+        Verbose,
+        Debug
+    }
+}

@@ -1,0 +1,10 @@
+namespace Continua.Modules.Builds.Stepping.Actions {
+    public enum ReportGeneratorVerbosity {
+        /// <summary>
+        /// Verbose is 0, so it is the value an unset field takes.
+        /// </summary>
+        Verbose,
+        Info,
+        Error
+    }
+}

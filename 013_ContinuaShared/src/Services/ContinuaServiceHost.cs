@@ -1,0 +1,27 @@
+using System;
+using System.ServiceModel;
+using Continua.Shared.Application;
+
+namespace Continua.Shared.Services
+{
+    public class ContinuaServiceHost : ServiceHost
+    {
+        private IApplicationContext _applicationContext;
+
+        public ContinuaServiceHost()
+        {
+        }
+
+        public ContinuaServiceHost(IApplicationContext applicationContext, Type serviceType, params Uri[] baseAddresses) :
+            base(serviceType, baseAddresses)
+        {
+            _applicationContext = applicationContext;
+        }
+
+        protected override void OnOpening()
+        {
+            Description.Behaviors.Add(new ContinuaServiceBehavior(_applicationContext));
+            base.OnOpening();
+        }
+    }
+}

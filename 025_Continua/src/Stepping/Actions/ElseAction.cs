@@ -1,0 +1,30 @@
+using System.Linq;
+using System.Runtime.Serialization;
+using Continua.API.PlugIns;
+using Continua.Stepping.Common;
+
+namespace Continua.Stepping.Actions
+{
+    [DataContract]
+    [PlugIn("Flow Control", "Else", DefaultInstanceName = "Else", Order = 1, HelpUrlKey = "ElseActionHelp", HelpUrlResource = "Continua.Stepping.ActionResources")]
+    public class ElseAction : Action, IConditional<ISteppingContext>, IConditionalMarker, IParent
+    {
+        /// <summary>
+        /// Runs only right after a conditional marker that either never ran or ran once and failed.
+        /// </summary>
+        public bool CanContinue(ISteppingContext context)
+        {
+            //Else can only continue IF the previous action was a condition and it failed
+
+            return Previous != null && Previous is IConditionalMarker && (!Previous.History.Any() || (Previous.History.Count() == 1 && Previous.History.First().Result == SteppingActionResult.Failure));
+        }
+
+        [DataMember(Order = 1)]
+        public Action FirstChild { get; set; }
+
+        public bool ControlsExecution
+        {
+            get { return false; }
+        }
+    }
+}

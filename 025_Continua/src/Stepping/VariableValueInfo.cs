@@ -1,0 +1,6 @@
+namespace Continua.Stepping {
+    public class VariableValueInfo {
+        public string Value { get; set; }
+        public bool SkipIfNotDefined { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.Common
+{
+  public enum AgentWorkspaceCleanupStatus
+  {
+    NotCleaned,
+    Cleaned,
+    Errored
+  }
+}

@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.Common
+{
+  public enum BuildExpiryType
+  {
+    Days,
+    Weeks,
+    Months
+  }
+}

@@ -1,0 +1,50 @@
+using System;
+
+namespace Continua.Modules.Builds.Repositories.Exceptions
+{
+	/// <summary>
+	/// SVNErrorCode defaults to -1. The errorCode overloads replace it, and the output overloads
+	/// also set Output.
+	/// </summary>
+	[Serializable]
+	class SubversionValidationException : SubversionException
+	{
+		public SubversionValidationException() : base()
+        {
+            SVNErrorCode = -1;
+        }
+        
+        public SubversionValidationException(string message) : base(message)
+        {
+            SVNErrorCode = -1;
+        }
+
+        public SubversionValidationException(string message, Exception inner) : base(message, inner)
+        {
+            SVNErrorCode = -1;
+        }
+
+        /// <summary>
+        /// Chains through the message-only constructor, which sets -1, and then replaces it with
+        /// errorCode.
+        /// </summary>
+        public SubversionValidationException(string message, int errorCode): this(message)
+        {
+            SVNErrorCode = errorCode;
+        }
+        
+        public SubversionValidationException(string message, Exception inner, int errorCode) : this(message, inner)
+        {
+            SVNErrorCode = errorCode;
+        }
+        
+        public SubversionValidationException(string message, int errorCode, string output) : this(message, errorCode)
+        {
+            Output = output;
+        }
+        public SubversionValidationException(string message, Exception inner, int errorCode, string output) : this(message, inner, errorCode)
+        {
+            Output = output;
+        }
+	}
+}

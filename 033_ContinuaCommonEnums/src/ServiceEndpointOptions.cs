@@ -1,0 +1,23 @@
+namespace Continua.Common.Enums {
+
+    /// <summary>
+    /// Indicates the type of service endpoints to create.
+    /// </summary>
+    public enum ServiceEndpointOptions {
+
+        /// <summary>
+        /// Default endpoint with the WCF XML serializer turned on
+        /// </summary>
+        Default,
+
+        /// <summary>
+        /// Streamed WCF endpoint accepting large messages with the WCF XML serializer turned on
+        /// </summary>
+        Streamed,
+
+        /// <summary>
+        /// Default WCF endpoint using protobuf-net serializer
+        /// </summary>
+        ProtoBuf
+    }
+}

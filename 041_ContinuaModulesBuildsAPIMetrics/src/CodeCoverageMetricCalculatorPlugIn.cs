@@ -1,0 +1,81 @@
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Stepping.Common;
+using Continua.Shared.Metrics;
+using System.Collections.Generic;
+
+namespace Continua.Modules.Builds.API.Metrics
+{
+    /// <summary>
+    /// Totals every OpenCover metric by plain summation, including coverage percentages and
+    /// complexity extremes, so those totals are sums across sources rather than averages or maxima.
+    /// </summary>
+    [PlugIn("Builds", "OpenCover Metrics")]
+    public class CodeCoverageMetricCalculatorPlugIn : MetricCalculatorPlugIn
+    {
+        public override string Category => "OpenCover";
+
+        /// <summary>
+        /// Null because nothing here is weighted; CombineMetrics ignores the counts it is given.
+        /// </summary>
+        public override string ValueCountMetricName => null;
+
+        public override IEnumerable<MetricTotalDTO> Calculate(IEnumerable<Metric> metrics)
+        {
+            var metricTotals = new List<MetricTotalDTO>();
+
+            // Each name here must match an entry in GetMetricTypes, or that metric is reported as
+            // a type but never totalled.
+            AddMetricTotal(metricTotals, metrics, "BranchCoverage");
+            AddMetricTotal(metricTotals, metrics, "MaxCyclomaticComplexity");
+            AddMetricTotal(metricTotals, metrics, "MinCyclomaticComplexity");
+            AddMetricTotal(metricTotals, metrics, "NumberOfMethods");
+            AddMetricTotal(metricTotals, metrics, "NumberOfBranchPoints");
+            AddMetricTotal(metricTotals, metrics, "NumberOfClasses");
+            AddMetricTotal(metricTotals, metrics, "NumberOfSequencePoints");
+            AddMetricTotal(metricTotals, metrics, "SequenceCoverage");
+            AddMetricTotal(metricTotals, metrics, "VisitedBranchPoints");
+            AddMetricTotal(metricTotals, metrics, "VisitedClasses");
+            AddMetricTotal(metricTotals, metrics, "VisitedMethods");
+            AddMetricTotal(metricTotals, metrics, "VisitedSequencePoints");
+
+            return metricTotals;
+        }
+
+        /// <summary>
+        /// Matching on category and name ignores case, so differently cased inputs fold into one
+        /// total.
+        /// </summary>
+        private void AddMetricTotal(List<MetricTotalDTO> metricTotals, IEnumerable<Metric> metrics, string metricName)
+        {
+            metricTotals.Add(new MetricTotalDTO(Category, metricName, CalculateSumOf(metrics, Category, metricName)));
+        }
+
+        public override IEnumerable<MetricTotalDTO> GetMetricTypes()
+        {
+            return new List<MetricTotalDTO>
+            {
+                new MetricTotalDTO(Category, "BranchCoverage", 0.0M),
+                new MetricTotalDTO(Category, "MaxCyclomaticComplexity", 0.0M),
+                new MetricTotalDTO(Category, "MinCyclomaticComplexity", 0.0M),
+                new MetricTotalDTO(Category, "NumberOfMethods", 0.0M),
+                new MetricTotalDTO(Category, "NumberOfBranchPoints", 0.0M),
+                new MetricTotalDTO(Category, "NumberOfClasses", 0.0M),
+                new MetricTotalDTO(Category, "NumberOfSequencePoints", 0.0M),
+                new MetricTotalDTO(Category, "SequenceCoverage", 0.0M),
+                new MetricTotalDTO(Category, "VisitedBranchPoints", 0.0M),
+                new MetricTotalDTO(Category, "VisitedClasses", 0.0M),
+                new MetricTotalDTO(Category, "VisitedMethods", 0.0M),
+                new MetricTotalDTO(Category, "VisitedSequencePoints", 0.0M)
+            };
+        }
+
+        /// <summary>
+        /// Adds regardless of metric name, so combining 80 and 60 percent coverage gives 140.
+        /// </summary>
+        public override decimal CombineMetrics(string metricName, decimal value1, decimal value2, decimal count1, decimal count2)
+        {
+            return value1 + value2;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Continua.Shared.Data
+{
+    public interface IDatabaseMigrator
+    {
+        string WriteTo { get; set; }
+        bool Begin();
+    }
+}

@@ -1,0 +1,697 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Alphaleonis.Win32.Filesystem;
+using Directory = Alphaleonis.Win32.Filesystem.Directory;
+using DirectoryInfo = Alphaleonis.Win32.Filesystem.DirectoryInfo;
+using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
+using File = Alphaleonis.Win32.Filesystem.File;
+using FileInfo = Alphaleonis.Win32.Filesystem.FileInfo;
+using FileSystemInfo = Alphaleonis.Win32.Filesystem.FileSystemInfo;
+using Path = Alphaleonis.Win32.Filesystem.Path;
+
+namespace Continua.Shared.Utils
+{
+    /// <summary>
+    ///     Defines methods to manipulate file paths, names and extensions.
+    /// </summary>
+    public static class PathUtilities
+    {
+        /// <summary>
+        ///     Replaces each character which is invalid in a path with the escape character.
+        /// </summary>
+        public static string Escape(string name, string escapeCharacter = "_")
+        {
+            // With wildcards included by default, '*' and '?' are escaped as well.
+            var invalidPathCharacters = GetInvalidPathChars();
+            string t = string.Empty;
+            foreach (char trimEnd in name)
+            {
+                if (invalidPathCharacters.Contains(trimEnd))
+                {
+                    // A null escape string removes invalid characters instead of replacing them.
+                    t = t + (escapeCharacter ?? string.Empty);
+                }
+                else
+                {
+                    t += trimEnd.ToString();
+                }
+            }
+
+            return t;
+        }
+
+        public static bool TryGetExecutablePathFromEnvironment(string executable, out string path)
+        {
+            path = null;
+            // User PATH entries are searched before machine entries, and the first existing match
+            // wins. The process PATH is not consulted.
+            foreach (EnvironmentVariableTarget target in new[]
+            {
+                EnvironmentVariableTarget.User,
+                EnvironmentVariableTarget.Machine
+            })
+            {
+                var environmentVariable = Environment.GetEnvironmentVariable("PATH", target) ?? string.Empty;
+                foreach (var paths in environmentVariable.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var str = Path.Combine(paths, executable);
+                    var file = Path.Combine(paths, executable);
+                    if (File.Exists(file))
+                    {
+                        path = str;
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        public static string GetExecutablePathFromEnvironment(string executable)
+        {
+            if (!TryGetExecutablePathFromEnvironment(executable, out var path))
+            {
+                throw  new FileNotFoundException(
+                    string.Format(CultureInfo.CurrentCulture, "Could not locate the path to '{0}'.", executable),
+                    executable);
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// A bare executable name with no directory is resolved through PATH and throws if it is
+        /// not found. A path with a directory is combined without checking that the file exists.
+        /// </summary>
+        public static string GetFilePath(string defaultFileName, string executablePath)
+        {
+            Ensure.ArgumentIsNotNullOrEmpty(defaultFileName, "defaultFileName");
+            var executable = Path.GetFileName(executablePath);
+            if (string.IsNullOrEmpty(executable))
+                executable = defaultFileName;
+            var directoryName = Path.GetDirectoryName(executablePath);
+            if (string.IsNullOrEmpty(directoryName))
+            {
+                return GetExecutablePathFromEnvironment(executable);
+            }
+            return Path.Combine(directoryName, executable);
+        }
+
+        /// <summary>
+        /// The format gets an empty string for the first try, then "_0", "_1" and so on. For
+        /// example "log{0}.txt" gives log.txt, then log_0.txt.
+        /// </summary>
+        public static FileStream CreateUniqueFile(string path, string fileNameFormat, out string filePath)
+        {
+            Ensure.ArgumentIsNotNullOrEmpty(path, "path");
+            Ensure.ArgumentIsNotNullOrEmpty(fileNameFormat, "fileNameFormat");
+            filePath = Path.Combine(path,
+                string.Format(CultureInfo.CurrentCulture, fileNameFormat, string.Empty));
+            int num = 0;
+            while (File.Exists(filePath))
+            {
+                filePath = Path.Combine(path,
+                    string.Format(CultureInfo.CurrentCulture, fileNameFormat,
+                        "_" + num.ToString(CultureInfo.CurrentCulture)));
+                ++num;
+            }
+            // CreateNew fails if another process creates the same name between the existence check
+            // and the open.
+            return File.Open(filePath, FileMode.CreateNew, FileAccess.ReadWrite);
+        }
+
+        public static string GetRelativePath(string basePath, string filePath, bool ignoreCase = true)
+        {
+            // The trailing separator stops "C:\a" from matching "C:\ab\file" as a prefix. The
+            // result then has no leading separator.
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                basePath += Path.DirectorySeparatorChar;
+            // Only the base path is normalised to backslashes, so a file path written with forward
+            // slashes will not match it.
+            basePath = basePath.Replace(@"/", @"\");
+            if (!Path.IsPathRooted(basePath))
+                throw new ArgumentException("Base path is not rooted.");
+            if (!Path.IsPathRooted(filePath))
+                throw new ArgumentException("File path is not rooted.");
+            if (!filePath.StartsWith(basePath, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+                throw new ArgumentException("File does not exist under the base path.");
+            return filePath.Substring(basePath.Length);
+        }
+
+        public static bool TryCopyFileAndPreservePath(string sourceFile, string commonPath, string targetPath,
+            bool preserveDirectoryStructure, out string destinationFilePath, bool overwriteExisting = false,
+            bool overwriteReadOnly = false, int maxAttempts = 10)
+        {
+            if (string.IsNullOrWhiteSpace(sourceFile) || string.IsNullOrWhiteSpace(targetPath))
+            {
+                destinationFilePath = null;
+                return false;
+            }
+            string commonPath1 = Path.Combine(commonPath, targetPath);
+            Directory.CreateDirectory(commonPath1);
+            var directoryInfo = new DirectoryInfo(commonPath1);
+            FileInfo fileInfo1 = new FileInfo(sourceFile);
+            if (preserveDirectoryStructure)
+            {
+                // The relative part is taken from commonPath, so when directory structure is
+                // preserved the source must lie under commonPath or an ArgumentException is
+                // thrown.
+                string relativePath = GetRelativePath(commonPath, sourceFile);
+                destinationFilePath = Path.Combine(directoryInfo.FullName, relativePath);
+            }
+            else
+                destinationFilePath = Path.Combine(directoryInfo.FullName, fileInfo1.Name);
+            FileInfo fileInfo2 = new FileInfo(destinationFilePath);
+            if (fileInfo2.Exists)
+            {
+                if (!overwriteExisting)
+                {
+                    return false;
+                }
+
+                if (overwriteReadOnly)
+                    fileInfo2.Attributes &= ~FileAttributes.ReadOnly;
+            }
+            else
+                Directory.CreateDirectory(Path.GetDirectoryName(destinationFilePath));
+            bool flag = false;
+            int currentAttempt = 0;
+            // Retries only IO and access errors, waiting 2, 4, 8 ms and so on (2 to the attempt
+            // number). The final failed attempt rethrows.
+            while (!flag && currentAttempt++ < maxAttempts)
+            {
+                try
+                {
+                    fileInfo1.CopyTo(destinationFilePath, true);
+                    flag = true;
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    if (currentAttempt == maxAttempts)
+                        throw;
+                    flag = false;
+                    Thread.Sleep((int) Math.Pow(2.0, currentAttempt));
+                }
+            }
+            // Returns true only after a successful copy. Returning false means the inputs were
+            // blank or an existing target was not overwritten.
+            return true;
+        }
+
+        public static bool TryRenameFile(string sourceFile, string commonPath, string targetFileName,
+            out string destinationFilePath, bool overwriteExisting = false, bool overwriteReadOnly = false)
+        {
+            if (string.IsNullOrWhiteSpace(sourceFile) || string.IsNullOrWhiteSpace(targetFileName))
+            {
+                destinationFilePath = null;
+                return false;
+            }
+            var directoryInfo = Directory.CreateDirectory(commonPath);
+            FileInfo fileInfo1 = new FileInfo(sourceFile);
+            destinationFilePath = Path.Combine(directoryInfo.FullName, targetFileName);
+            FileInfo fileInfo2 = new FileInfo(destinationFilePath);
+            if (!fileInfo2.Exists || overwriteExisting)
+            {
+                if (fileInfo2.Exists)
+                {
+                    if (overwriteReadOnly)
+                        fileInfo2.Attributes &= ~FileAttributes.ReadOnly;
+                    // Picks the first free backup name among ".bak", ".bak1", ".bak2" and so on,
+                    // so an existing backup is never reused.
+                    FileInfo destinationBackup = new FileInfo(fileInfo2.FullName + ".bak");
+                    int num4 = 1;
+                    while (destinationBackup.Exists)
+                        destinationBackup =
+                            new FileInfo($"{fileInfo2.FullName}.bak{num4++}");
+                    bool flag = false;
+                    DriveInfo driveInfo1 = new DriveInfo(fileInfo2.Directory.Root.FullName);
+                    DriveInfo driveInfo2 = new DriveInfo(fileInfo1.Directory.Root.FullName);
+                    // An atomic Replace is tried only when both ends are on fixed drives.
+                    // Otherwise it falls back to copying a backup, deleting the target and then
+                    // moving.
+                    if (driveInfo2.DriveType == System.IO.DriveType.Fixed && driveInfo1.DriveType == System.IO.DriveType.Fixed)
+                    {
+                        try
+                        {
+                            fileInfo1.Replace(fileInfo2.FullName, destinationBackup.FullName, true);
+                            flag = true;
+                        }
+                        catch (PlatformNotSupportedException)
+                        {
+                            flag = false;
+                        }
+                    }
+                    if (!flag)
+                    {
+                        if (fileInfo2.Exists)
+                        {
+#pragma warning disable CA1031 // Do not catch general exception types
+                            try
+                            {
+                                File.Copy(fileInfo2.FullName, destinationBackup.FullName);
+                            }
+                            catch { }
+#pragma warning restore CA1031 // Do not catch general exception types
+                            Thread.Sleep(1);
+                            fileInfo2.Delete();
+                        }
+                        File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                    }
+                    // The backup exists only to cover the swap and is removed once it succeeds.
+                    // Failures to delete it are ignored.
+                    try
+                    {
+                        destinationBackup.Refresh();
+                        if (destinationBackup.Exists)
+                            destinationBackup.Delete();
+#pragma warning disable CA1031 // Do not catch general exception types
+                    }
+                    catch (Exception) { }
+#pragma warning restore CA1031 // Do not catch general exception types
+                    return true;
+                }
+                File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                return true;
+            }
+            return false;
+        }
+
+        public static bool TryMoveFileAndPreservePath(string sourceFile, string commonPath, string targetPath,
+            bool preserveDirectoryStructure, out string destinationFilePath, bool overwriteExisting = false,
+            bool overwriteReadOnly = false)
+        {
+            if (string.IsNullOrWhiteSpace(sourceFile) || string.IsNullOrWhiteSpace(targetPath))
+            {
+                destinationFilePath = null;
+                return false;
+            }
+            string commonPath1 = Path.Combine(commonPath, targetPath);
+            Directory.CreateDirectory(commonPath1);
+            var directoryInfo = new DirectoryInfo(commonPath1);
+            FileInfo fileInfo1 = new FileInfo(sourceFile);
+            if (preserveDirectoryStructure)
+            {
+                string relativePath = GetRelativePath(commonPath, sourceFile);
+                destinationFilePath = Path.Combine(directoryInfo.FullName, relativePath);
+            }
+            else
+                destinationFilePath = Path.Combine(directoryInfo.FullName, fileInfo1.Name);
+            FileInfo fileInfo2 = new FileInfo(destinationFilePath);
+            // A missing destination directory is created here rather than up front, so nothing is
+            // created when an existing target is not overwritten.
+            if (!fileInfo2.Exists || overwriteExisting)
+            {
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(Path.GetDirectoryName(destinationFilePath));
+                if (!directoryInfo1.Exists)
+                    Directory.CreateDirectory(Path.GetDirectoryName(destinationFilePath));
+                if (fileInfo2.Exists)
+                {
+                    if (overwriteReadOnly)
+                        fileInfo2.Attributes &= ~FileAttributes.ReadOnly;
+                    FileInfo destinationBackup = new FileInfo(fileInfo2.FullName + ".bak");
+                    int num4 = 1;
+                    while (destinationBackup.Exists)
+                        destinationBackup =
+                            new FileInfo($"{fileInfo2.FullName}.bak{num4++}");
+                    bool flag = false;
+                    DriveInfo driveInfo1 = new DriveInfo(fileInfo2.Directory.Root.FullName);
+                    DriveInfo driveInfo2 = new DriveInfo(fileInfo1.Directory.Root.FullName);
+                    if (driveInfo2.DriveType == System.IO.DriveType.Fixed && driveInfo1.DriveType == System.IO.DriveType.Fixed)
+                    {
+                        try
+                        {
+                            fileInfo1.Replace(fileInfo2.FullName, destinationBackup.FullName, true, PathFormat.FullPath);
+                            flag = true;
+                        }
+                        catch (PlatformNotSupportedException)
+                        {
+                            flag = false;
+                        }
+                    }
+                    if (!flag)
+                    {
+                        if (fileInfo2.Exists)
+                        {
+#pragma warning disable CA1031 // Do not catch general exception types
+                            try
+                            {
+                                File.Copy(fileInfo2.FullName, destinationBackup.FullName);
+                            }
+                            catch { }
+#pragma warning restore CA1031 // Do not catch general exception types
+                            Thread.Sleep(1);
+                            fileInfo2.Delete();
+                        }
+                        File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                    }
+                    try
+                    {
+                        destinationBackup.Refresh();
+                        if (destinationBackup.Exists)
+                            destinationBackup.Delete();
+#pragma warning disable CA1031 // Do not catch general exception types
+                    }
+                    catch (Exception) { }
+#pragma warning restore CA1031 // Do not catch general exception types
+                    return true;
+                }
+                File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Walks depth first. Files of a folder are yielded before its subfolders, and folders that
+        /// deny access are skipped silently. Because it is an iterator, the work runs only as the
+        /// result is enumerated.
+        /// </summary>
+        public static IEnumerable<string> EnumerateFilesSafe(string path, string searchPattern = "*")
+        {
+            IEnumerable<string> strings1 = new string[0];
+            try
+            {
+                strings1 =
+                    Directory.EnumerateFiles(path, searchPattern, SearchOption.TopDirectoryOnly);
+            }
+            catch (SecurityException) { }
+            catch (UnauthorizedAccessException) { }
+            IEnumerable<string> strings2;
+            foreach (string str in strings1)
+                yield return str;
+            strings2 = new string[0];
+            try
+            {
+                strings2 = Directory.EnumerateDirectories(path);
+            }
+            catch (SecurityException) { }
+            catch (UnauthorizedAccessException) { }
+            foreach (string path1 in strings2)
+            {
+                // Only the top-level folder listing is guarded. Errors raised while a lazily
+                // returned sequence is iterated are not caught here.
+                foreach (string directoryWildcardSearchAndFilterFileMasks in EnumerateFilesSafe(path1, searchPattern))
+                    yield return directoryWildcardSearchAndFilterFileMasks;
+            }
+        }
+
+        public static IEnumerable<FileSystemInfo> EnumerateFileSystemInfosSafe(string path,
+            string searchPattern = "*")
+        {
+            DirectoryInfo directoryInfo = new DirectoryInfo(path);
+            IEnumerable<FileSystemInfo> fileSystemInfos1 = new FileSystemInfo[0];
+            try
+            {
+                fileSystemInfos1 = directoryInfo.EnumerateFileSystemInfos(
+                    searchPattern, SearchOption.TopDirectoryOnly);
+            }
+            catch (SecurityException) { }
+            catch (UnauthorizedAccessException) { }
+            IEnumerable<DirectoryInfo> directoryInfos;
+            foreach (FileSystemInfo directoryWildcardSearchAndFilterFileMasks in fileSystemInfos1)
+                yield return directoryWildcardSearchAndFilterFileMasks;
+            directoryInfos = new DirectoryInfo[0];
+            try
+            {
+                // Subfolders are filtered by the same pattern at this level only. Deeper levels
+                // always use "*".
+                directoryInfos = directoryInfo.EnumerateDirectories(searchPattern, SearchOption.TopDirectoryOnly);
+            }
+            catch (SecurityException) { }
+            catch (UnauthorizedAccessException) { }
+            foreach (DirectoryInfo directoryInfo1 in directoryInfos)
+            {
+                foreach (FileSystemInfo fileSystemInfo in EnumerateFileSystemInfosSafe(directoryInfo1.FullName, "*"))
+                    yield return fileSystemInfo;
+            }
+        }
+
+        public static string Combine(string basePath, params string[] paths)
+        {
+            string path1 = RemoveInvalidPathChars(basePath);
+            path1 = path1?.Trim()?.Replace("/", @"\");
+            if (paths == null)
+                return path1;
+            // Each part has slashes turned to backslashes and one leading backslash stripped, so
+            // Path.Combine does not treat it as rooted. Parts that end up blank are dropped.
+            return paths.Select((p =>
+            {
+                string path2 = p;
+                path2 = path2.Trim().Replace("/", @"\");
+                if (path2.StartsWith(@"\"))
+                    path2 = path2.Substring(1);
+                path2 = RemoveInvalidPathChars(path2);
+                return path2;
+            })).Where((p => !string.IsNullOrWhiteSpace(p))).Aggregate(path1,
+                (basePath2, nextSubDirTrimmed) =>
+                {
+                    if (string.IsNullOrWhiteSpace(basePath2))
+                        return nextSubDirTrimmed;
+                    else
+                        return Path.Combine(basePath2, nextSubDirTrimmed);
+                });
+        }
+
+        public static string ChangeForwardSlashesToBackSlashes(string path)
+        {
+            if (path == null)
+                return path;
+            string str1 = path.Trim();
+            if (str1.Length < 1)
+                return str1;
+            string str2;
+            // The UNC prefix is kept intact because collapsing doubled backslashes would otherwise
+            // damage it.
+            if (str1.StartsWith(Path.UncPrefix))
+            {
+                string str3 = str1.Substring(Path.UncPrefix.Length);
+                // Each Replace pass collapses pairs, so "\\\\" (four backslashes) becomes "\\"
+                // (two), not one.
+                str2 = Path.UncPrefix + str3.Replace("/", @"\").Replace(@"\\", @"\");
+            }
+            else
+                str2 = str1.Replace("/", @"\").Replace(@"\\", @"\");
+            return str2;
+        }
+
+        public static bool CheckForInvalidFilePathChars(string filePath, bool allowWildCards = false)
+        {
+            if (CheckForInvalidPathChars(filePath, allowWildCards))
+            {
+                return true;
+            }
+            var invalidFileChars = Path.GetInvalidFileNameChars();
+            if (filePath.Length < 1)
+                return false;
+            // The file-name check looks only at the last non-space character. With wildcards
+            // allowed, a trailing '*' or '?' is accepted.
+            char lastChar = filePath.TrimEnd().Last();
+            if (allowWildCards)
+            {
+                if (lastChar == '*' || lastChar == '?')
+                    return false;
+            }
+            return invalidFileChars.Any((c => c == lastChar));
+        }
+
+        public static char[] GetInvalidPathChars(bool includeWildcards = true)
+        {
+            char[] invalidPathChars = Path.GetInvalidPathChars();
+            if (includeWildcards)
+                invalidPathChars = invalidPathChars.Concat(new char[]
+                {
+                    '*',
+                    '?'
+                }).ToArray();
+            return invalidPathChars;
+        }
+
+        public static bool CheckForInvalidPathChars(string path, bool allowWildCards = false)
+        {
+            // The parameter is inverted, so allowing wildcards means they are left out of the
+            // invalid set.
+            return path != null && GetInvalidPathChars(!allowWildCards).Intersect(path).Any();
+        }
+
+        public static string RemoveInvalidPathChars(string path, bool includeWildCards = false)
+        {
+            if (path == null)
+                return path;
+            var invalidPathChars = GetInvalidPathChars(includeWildCards);
+            if (path.Intersect(invalidPathChars).Any())
+            {
+                StringBuilder stringBuilder = new StringBuilder();
+                foreach (char ch in path)
+                {
+                    if (!invalidPathChars.Contains(ch))
+                        stringBuilder.Append(ch);
+                }
+                path = stringBuilder.ToString();
+            }
+            return path;
+        }
+
+        public static string ReplaceInvalidPathChars(string path, char replacementChar = '_', bool includeWildCards = false)
+        {
+            if (path == null)
+                return path;
+            var invalidPathChars = GetInvalidPathChars(includeWildCards);
+            if (path.Intersect(invalidPathChars).Any())
+            {
+                var stringBuilder = new StringBuilder();
+                foreach (char c in path)
+                {
+                    if (invalidPathChars.Contains(c))
+                        stringBuilder.Append(replacementChar);
+                    else
+                        stringBuilder.Append(c);
+                }
+                path = stringBuilder.ToString();
+            }
+            return path;
+        }
+
+        public static bool IsRooted(string str)
+        {
+            return _rootedRegex.IsMatch(str);
+        }
+
+        /// <summary>
+        /// Matches a drive root such as "C:\" or a path beginning with "\\". The character range
+        /// A-z also admits a few punctuation characters.
+        /// </summary>
+        private static readonly Regex _rootedRegex =
+            new Regex(@"^[a-zA-z]\:\\|\\\\", RegexOptions.Compiled);
+
+        public static string GetDirectoryNameWithoutWildcard(string path)
+        {
+            string directoryName = Path.GetDirectoryName(path);
+            if (string.IsNullOrWhiteSpace(directoryName))
+                return string.Empty;
+            if (!ContainsWildcard(directoryName))
+                return directoryName;
+            string[] strArray = directoryName.Split(new[]
+            {
+                Path.DirectorySeparatorChar,
+                Path.AltDirectorySeparatorChar
+            }, StringSplitOptions.RemoveEmptyEntries);
+            // A wildcard in the first segment yields an empty result. Otherwise segments are kept
+            // up to the first one that holds a wildcard. For example "C:\src\*\bin" gives
+            // "C:\src".
+            string str1 = strArray[0];
+            foreach (string str2 in strArray)
+            {
+                // Compares by value, so a later segment with the same text as the first also
+                // restarts the result.
+                bool flag = str2 == str1;
+                if (ContainsWildcard(str2))
+                {
+                    if (!flag)
+                        break;
+                    directoryName = string.Empty;
+                }
+                else
+                    directoryName = flag ? str2 : Path.Combine(directoryName, str2);
+            }
+            return directoryName;
+        }
+
+        public static bool ContainsWildcard(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+                return false;
+            return name.IndexOfAny(new[] {'?', '*'}) > -1;
+        }
+
+        /// <summary>
+        /// Returns the input unchanged when the path cannot be parsed, rather than throwing.
+        /// </summary>
+        public static string GetFileName(string path)
+        {
+            string fileName = path;
+            try
+            {
+                fileName = Path.GetFileName(path);
+            }
+#pragma warning disable CA1031 // Do not catch general exception types
+            catch { }
+#pragma warning restore CA1031 // Do not catch general exception types
+            return fileName;
+        }
+
+        public static string GetDirectoryName(string path)
+        {
+            string directoryName = path;
+            try
+            {
+                directoryName = Path.GetDirectoryName(path);
+            }
+#pragma warning disable CA1031 // Do not catch general exception types
+            catch { }
+#pragma warning restore CA1031 // Do not catch general exception types
+            return directoryName;
+        }
+
+        public static bool TryGetDirectoryName(string path, out string directoryName, out string errorMessage)
+        {
+            errorMessage = null;
+            directoryName = path;
+            try
+            {
+                directoryName = Path.GetDirectoryName(path);
+                return true;
+#pragma warning disable CA1031 // Do not catch general exception types
+            }
+            catch (Exception ex)
+#pragma warning restore CA1031 // Do not catch general exception types
+            {
+                errorMessage = ex.Message;
+                return false;
+            }
+        }
+
+        public static bool IsFile(string path)
+        {
+            // Throws when the path does not exist, since the attributes cannot be read.
+            return !System.IO.File.GetAttributes(path).HasFlag(FileAttributes.Directory);
+        }
+
+        public static bool PathIsSubPathOf(string path, string baseDirPath)
+        {
+            if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(baseDirPath))
+                return false;
+            path = RemoveInvalidPathChars(path);
+            baseDirPath = RemoveInvalidPathChars(baseDirPath);
+            // A bare drive such as "C:" gets a backslash added so that GetFullPath resolves the
+            // drive root, not the current directory on that drive.
+            if (path.EndsWith(":"))
+                path += "\\";
+            string str1 = Path.GetFullPath(path.Replace('/', '\\'));
+            if (!str1.EndsWith("\\"))
+                str1 += "\\";
+            if (baseDirPath.EndsWith(":"))
+                baseDirPath += "\\";
+            string str2 = Path.GetFullPath(baseDirPath.Replace('/', '\\'));
+            if (!str2.EndsWith("\\"))
+                str2 += "\\";
+            // Both paths end in a backslash, so "C:\ab" does not count as inside "C:\a". A path
+            // counts as a sub-path of itself.
+            return str1.StartsWith(str2, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static string AnchorPathToWorkspace(string path, string workspacePath)
+        {
+            path = ChangeForwardSlashesToBackSlashes(path);
+            // Rooted paths are returned as they are. Relative paths are joined to the workspace
+            // with invalid characters removed.
+            if (IsRooted(path)) return path;
+            return Combine(workspacePath, path);
+        }
+    }
+}

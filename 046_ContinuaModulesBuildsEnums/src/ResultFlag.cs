@@ -1,0 +1,31 @@
+namespace Continua.Modules.Builds.Enums
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    // Each member is a distinct power of two, so outcomes combine: Success | Failure is 3. Zero is
+    // no member, and a new member needs the next power, 256.
+    [DataContract]
+    [Flags]
+#pragma warning disable CA1714 // Flags enums should have plural names
+    public enum ResultFlag
+    {
+        [EnumMember]
+        Success = 1,
+        [EnumMember]
+        Failure = 2,
+        [EnumMember]
+        Error = 4,
+        [EnumMember]
+        StopRequested = 8,
+        [EnumMember]
+        StageFailureStopRequestedByAction = 16,
+        [EnumMember]
+        BuildFailureStopRequestedByAction = 32,
+        [EnumMember]
+        StageSuccessStopRequestedByAction = 64,
+        [EnumMember]
+        BuildSuccessStopRequestedByAction = 128,
+    }
+}
+#pragma warning restore CA1714 // Flags enums should have plural names
