@@ -8,7 +8,7 @@ namespace Continua.Shared.Configuration
     /// </summary>
     public class AuthenticationConfigurationElement : ConfigurationElement
     {
-        [ConfigurationProperty("mode", IsRequired = false, DefaultValue = AuthenticationMode.ContinuaPasswordOnly)]
+        [ConfigurationProperty("mode", IsRequired = false, DefaultValue = AuthenticationMode.Forms)]
         public AuthenticationMode Mode => (AuthenticationMode)this["mode"];
 
         [ConfigurationProperty("fqdn", IsRequired = false)]

@@ -54,7 +54,7 @@ namespace Continua.Common.SharedResources
         /// </summary>
         public override String ToString()
         {
-            var operationStr = Enum.GetName(typeof(SharedResourceLockOperation), Operation).DeCamelCase(CaseChangeType.UpperAfter);
+            var operationStr = Enum.GetName(typeof(SharedResourceLockOperation), Operation).DeCamelCase(CaseChangeType.None);
             var lockTypeStr = Enum.GetName(typeof(SharedResourceLockType), LockType).DeCamelCase();
             var numString = NumberRequired > 1 ? $" {NumberRequired}" : String.Empty;
             var locksStr = NumberRequired > 1 ? "locks" : "lock";

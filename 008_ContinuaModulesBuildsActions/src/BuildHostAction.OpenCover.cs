@@ -1,6 +1,7 @@
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Modules.Builds.PropertyCollectors.PlugIns;
 using Continua.Shared.Collections;
 using Continua.Shared.Exceptions;
@@ -143,7 +144,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets what element types to remove information from the output for.
         /// </summary>
         [DataMember(Order = 14)]
-        [PlugInProperty("Settings", "Hide Skipped", Order = 14, Group = "Settings", Type = PlugInPropertyType.EnumStringArray, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Removes information from the output for these types that have been filtered out. [-hideskipped]")]
+        [PlugInProperty("Settings", "Hide Skipped", Order = 14, Group = "Settings", Type = PlugInPropertyType.MultipleSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Removes information from the output for these types that have been filtered out. [-hideskipped]")]
         public OpenCoverSkippedType[] HideSkipped { get; set; }
 
         /// <summary>
@@ -356,7 +357,7 @@ namespace Continua.Modules.Builds.Actions
                                @"%PROGRAMFILES(x86)%\OpenCover",
                                "%PATH%"
                            }
-                       }, PropertyCollectorRunOn.AssignedAgent),
+                       }, PropertyCollectorRunOn.Agent),
                    };
         }
 
@@ -394,12 +395,12 @@ namespace Continua.Modules.Builds.Actions
         }
 
         /// <summary>
-        /// Adds a ReportGenerator action only in the PostProcess timing and only when Generate
+        /// Adds a ReportGenerator action only after the main action and only when Generate
         /// ReportGenerator report is ticked. Any other case returns null, so no extra action runs.
         /// </summary>
-        public Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
+        public Continua.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
-            if (executionTiming != ActionExecutionTiming.PostProcess || !this.GenerateReports)
+            if (executionTiming != ActionExecutionTiming.AfterMainAction || !this.GenerateReports)
             {
                 return null;
             }
@@ -431,10 +432,10 @@ namespace Continua.Modules.Builds.Actions
         private static int GetIntegerMetricAttributeValue(IBuildSteppingContext context, XElement summaryElement, string metricName, string attributeName)
         {
             int value;
-            if (!summaryElement.TryReadAttribute(attributeName, out value, out string error, defaultValue: 0, provider: CultureInfo.InvariantCulture))
+            if (!summaryElement.TryReadAttribute(attributeName, out value, out string error, defaultValue: 0, formatProvider: CultureInfo.InvariantCulture))
             {
                 string errorMessage = "Could not get " + metricName + " metric from Summary element as the " + attributeName + " attribute is " + error + ". Defaulting to 0.";
-                context.SendLogMessage(new Message(MessageStatusType.Partial, errorMessage, true));
+                context.SendLogMessage(new Message(MessageStatusType.Warning, errorMessage, true));
             }
             return value;
         }
@@ -446,10 +447,10 @@ namespace Continua.Modules.Builds.Actions
         private static decimal GetDecimalMetricAttributeValue(IBuildSteppingContext context, XElement summaryElement, string metricName, string attributeName)
         {
             decimal value;
-            if (!summaryElement.TryReadAttribute(attributeName, out value, out string error, defaultValue: 0.0M, provider: CultureInfo.InvariantCulture))
+            if (!summaryElement.TryReadAttribute(attributeName, out value, out string error, defaultValue: 0.0M, formatProvider: CultureInfo.InvariantCulture))
             {
                 string errorMessage = "Could not get " + metricName + " metric from Summary element as the " + attributeName + " attribute is " + error + ". Defaulting to 0.";
-                context.SendLogMessage(new Message(MessageStatusType.Partial, errorMessage, true));
+                context.SendLogMessage(new Message(MessageStatusType.Warning, errorMessage, true));
             }
             return value;
         }
@@ -602,7 +603,7 @@ namespace Continua.Modules.Builds.Actions
 
             if(!string.IsNullOrWhiteSpace(ExecuteTargetDirectory))
             {
-                ExpressionUtils.ValidateExpressionPathField(ExecuteTargetDirectory, "Target Directory", allowEmpty: true);
+                ExpressionUtils.ValidateExpressionPathField(ExecuteTargetDirectory, "Target Directory");
             }
 
             if (PDBSearchDirectories != null)
@@ -611,7 +612,7 @@ namespace Continua.Modules.Builds.Actions
                 {
                     if (!string.IsNullOrWhiteSpace(searchDirectory))
                     {
-                        ExpressionUtils.ValidateExpressionPathField(searchDirectory, "PDB Search Directories", allowEmpty: true);
+                        ExpressionUtils.ValidateExpressionPathField(searchDirectory, "PDB Search Directories");
                     }
                 }
             }

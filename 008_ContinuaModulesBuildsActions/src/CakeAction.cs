@@ -30,27 +30,27 @@ namespace Continua.Modules.Builds.Actions
     public class CakeAction : BuildExecuteAction, IHasAdditionalExecuteActions<IBuildSteppingContext>
     {
         [DataMember(Order = 3)]
-        [PlugInProperty(GroupKey = "Paths", Label = "Cake Script", Order = 3, IsRequired = true, Expandable = true, Description = "The path and file name of your Cake script file.", PlaceHolderText = @"$Source.MyRepository$\src\build.cake", UseFileSpecs = true, FileSpecs = "cake")]
+        [PlugInProperty("Paths", "Cake Script", Order = 3, IsRequired = true, Expandable = true, Description = "The path and file name of your Cake script file.", PlaceHolderText = @"$Source.MyRepository$\src\build.cake", UseFileSpecs = true, FileSpecs = "cake")]
         public String CakeFile { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty(GroupKey = "Paths", Label = "Working Folder", Order = 4, IsRequired = false, Expandable = true, PlaceHolderText = @"$Workspace$\build")]
+        [PlugInProperty("Paths", "Working Folder", Order = 4, IsRequired = false, Expandable = true, PlaceHolderText = @"$Workspace$\build")]
         public String WorkingFolder { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty(GroupKey = "Paths", Label = "Target", Order = 1, Group = "Settings", Description = "A specific target to run. Note that 'target' must be defined as an Argument in the Cake build script. See <a href=\"https://cakebuild.net/docs/writing-builds/running-targets\" target=\"_blank\" >Running Targets</a> for details. [--target]", IsRequired = false, Expandable = true)]
+        [PlugInProperty("Paths", "Target", Order = 1, Group = "Settings", Description = "A specific target to run. Note that 'target' must be defined as an Argument in the Cake build script. See <a href=\"https://cakebuild.net/docs/writing-builds/running-targets\" target=\"_blank\" >Running Targets</a> for details. [--target]", IsRequired = false, Expandable = true)]
         public String Target { get; set; }
 
         [DataMember(Order = 6)]
-        [PlugInProperty(GroupKey = "Options", Label = "Exclusive", Order = 2, Default = "False", Group = "Settings", Description = "Tick to cause RunTarget to execute a single task without any dependencies. [--exclusive]", Type = PlugInPropertyType.Boolean)]
+        [PlugInProperty("Options", "Exclusive", Order = 2, Default = "False", Group = "Settings", Description = "Tick to cause RunTarget to execute a single task without any dependencies. [--exclusive]", Type = PlugInPropertyType.Boolean)]
         public Boolean Exclusive { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty(GroupKey = "Settings", Label = "Dry run", Order = 3, Default = "False", Description = "Performs a dry run. [--dryrun]", Group = "Settings", Type = PlugInPropertyType.Boolean)]
+        [PlugInProperty("Settings", "Dry run", Order = 3, Default = "False", Description = "Performs a dry run. [--dryrun]", Group = "Settings", Type = PlugInPropertyType.Boolean)]
         public Boolean DryRun { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty(GroupKey = "Options", Label = "Verbosity", Order = 4, UseSmallInputBox = true, Default = "Normal", Description = "Specifies the amount of information to display in the build log. [--verbosity]", Type = PlugInPropertyType.COGSelect, Group = "Settings", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Verbosity", Order = 4, UseSmallInputBox = true, Default = "Normal", Description = "Specifies the amount of information to display in the build log. [--verbosity]", Type = PlugInPropertyType.COGSelect, Group = "Settings", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public CakeVerbosity Verbosity { get; set; }
 
         /// <summary>
@@ -80,75 +80,75 @@ namespace Continua.Modules.Builds.Actions
         #region Runtime Group
 
         [DataMember(Order = 9)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Cake Runner", Order = 5, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, Description = "", Default = "GlobalDotNetCoreTool", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Runtime", "Cake Runner", Order = 5, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, Description = "", Default = "GlobalDotNetCoreTool", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public CakeRunner Runner { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Install Cake on agent using NuGet", Order = 7, Type = PlugInPropertyType.Boolean, Default = "False")]
+        [PlugInProperty("Runtime", "Install Cake on agent using NuGet", Order = 7, Type = PlugInPropertyType.Boolean, Default = "False")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public Boolean InstallCake { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Install Cake To", Order = 8, Type = PlugInPropertyType.String, IsRequired = true, Default = @"$Workspace$\CakeInstallation")]
+        [PlugInProperty("Runtime", "Install Cake To", Order = 8, Type = PlugInPropertyType.String, IsRequired = true, Default = @"$Workspace$\CakeInstallation")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
         public string CakeInstallationFolder { get; set; }
 
         [DataMember(Order = 12)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Restore local .Net cake tool", Order = 9, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Restore local .Net cake tool as defined in tool manifest file. Leave unticked to use global .Net cake tool")]
+        [PlugInProperty("Runtime", "Restore local .Net cake tool", Order = 9, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Restore local .Net cake tool as defined in tool manifest file. Leave unticked to use global .Net cake tool")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public Boolean RestoreLocalTool { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Using", Order = 10, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Cake")]
+        [PlugInProperty("Runtime", "Using", Order = 10, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Cake")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "false")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public override String PropertyNamespace { get; set; }
 
         [DataMember(Order = 14)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Using DotNet Version", Order = 11, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NetCore\\.App\\.(Default|2\\.[1-9]|[3-9])")]
+        [PlugInProperty("Runtime", "Using DotNet Version", Order = 11, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NetCore\\.App\\.(Default|2\\.[1-9]|[3-9])")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public String DotNetPropertyNamespace { get; set; }
 
         [DataMember(Order = 15)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Path", Type = PlugInPropertyType.String, Order = 12, DependencyFieldName = nameof(DotNetPropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 12, DependencyFieldName = nameof(DotNetPropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
         [VisibilityRule(nameof(DotNetPropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public String DotNetCustomProperty { get; set; }
 
         [DataMember(Order = 16)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Path", Type = PlugInPropertyType.String, Order = 13, DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 13, DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
         [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "false")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public override String CustomProperty { get; set; }
 
         [DataMember(Order = 17)]
-        [PlugInProperty(GroupKey = "NuGet", Label = "Sources", Order = 1, Validation = PluginValidationType.Optional, Type = PlugInPropertyType.String, Group = "NuGet", Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c")]
+        [PlugInProperty("NuGet", "Sources", Order = 1, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Group = "NuGet", Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public String NuGetSources { get; set; }
 
         [DataMember(Order = 18)]
-        [PlugInProperty(GroupKey = "NuGet", Label = "Install prerelease packages", Order = 2, Validation = PluginValidationType.Optional, Group = "NuGet", Type = PlugInPropertyType.Boolean)]
+        [PlugInProperty("NuGet", "Install prerelease packages", Order = 2, Validation = PluginValidationType.None, Group = "NuGet", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public Boolean NuGetPrerelease { get; set; }
 
         [DataMember(Order = 19)]
-        [PlugInProperty(GroupKey = "NuGet", Label = "Use cache", Order = 3, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.Optional, Type = PlugInPropertyType.Boolean, Default = "True", Group = "NuGet")]
+        [PlugInProperty("NuGet", "Use cache", Order = 3, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = "NuGet")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public Boolean NuGetUseCache { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty(GroupKey = "Collector", Label = "Using NuGet", Order = 4, Group = "NuGet", UseSmallInputBox = true, Type = PlugInPropertyType.COGSelect, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet")]
+        [PlugInProperty("Collector", "Using NuGet", Order = 4, Group = "NuGet", UseSmallInputBox = true, Type = PlugInPropertyType.COGSelect, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
         public String NuGetPropertyNamespace { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty(GroupKey = "Runtime", Label = "Path", Type = PlugInPropertyType.String, Order = 5, DependencyFieldName = nameof(NuGetPropertyNamespace), Group = "NuGet", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of the NuGet executable.")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 5, DependencyFieldName = nameof(NuGetPropertyNamespace), Group = "NuGet", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of the NuGet executable.")]
         [VisibilityRule(nameof(NuGetPropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
         [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
@@ -156,47 +156,47 @@ namespace Continua.Modules.Builds.Actions
         #endregion
 
         [DataMember(Order = 31)]
-        [PlugInProperty(GroupKey = "Settings", Label = "Configuration File", Order = 1, Validation = PluginValidationType.Optional, Type = PlugInPropertyType.String, PlaceHolderText = @"$Workspace$\nuget.config", Expandable = true, Group = ".Net Tool", Description = "The NuGet configuration file (nuget.config) to use for the .Net tool restore operation. [--configfile]")]
+        [PlugInProperty("Settings", "Configuration File", Order = 1, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, PlaceHolderText = @"$Workspace$\nuget.config", Expandable = true, Group = ".Net Tool", Description = "The NuGet configuration file (nuget.config) to use for the .Net tool restore operation. [--configfile]")]
         [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public String DotNetToolConfigurationFile { get; set; }
 
         [DataMember(Order = 32)]
-        [PlugInProperty(GroupKey = ".Net Tool", Label = "Additional Package Sources", Order = 2, Size = 3, Type = PlugInPropertyType.StringArray, Expandable = true, Description = "One or more additional NuGet package sources to use during the .Net tool restore operation. [--add-source]", Group = ".Net Tool")]
+        [PlugInProperty(".Net Tool", "Additional Package Sources", Order = 2, Size = 3, Type = PlugInPropertyType.StringArray, Expandable = true, Description = "One or more additional NuGet package sources to use during the .Net tool restore operation. [--add-source]", Group = ".Net Tool")]
         [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public String[] DotNetToolAdditionalPackageSources { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty(GroupKey = "Settings", Label = "Tool Manifest", Order = 3, PlaceHolderText = @".config\dotnet-tools.json", Validation = PluginValidationType.Optional, Type = PlugInPropertyType.String, Expandable = true, Group = ".Net Tool", Description = "Path to the .Net tool manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]")]
+        [PlugInProperty("Settings", "Tool Manifest", Order = 3, PlaceHolderText = @".config\dotnet-tools.json", Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, Group = ".Net Tool", Description = "Path to the .Net tool manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]")]
         [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public String DotNetToolManifest { get; set; }
 
         [DataMember(Order = 34)]
-        [PlugInProperty(GroupKey = "Flags", Label = "Enable restoring multiple projects in parallel.", Order = 4, Validation = PluginValidationType.Optional, Type = PlugInPropertyType.Boolean, Default = "True", Group = ".Net Tool", Description = "Untick to disable parallel restoring of the .Net tool. [--disable-parallel]")]
+        [PlugInProperty("Flags", "Enable restoring multiple projects in parallel.", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = ".Net Tool", Description = "Untick to disable parallel restoring of the .Net tool. [--disable-parallel]")]
         [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public Boolean DotNetToolEnableParallelProcessing { get => _dotNetToolEnableParallelProcessing ?? true; set => _dotNetToolEnableParallelProcessing = value; }
 
         [DataMember(Order = 35)]
-        [PlugInProperty(GroupKey = "Flags", Label = "Ignore failed sources", Order = 5, Validation = PluginValidationType.Optional, Type = PlugInPropertyType.Boolean, Default = "False", Group = ".Net Tool", Description = "Treat package source failures as warnings when restoring the .Net tool. [--ignore-failed-sources]")]
+        [PlugInProperty("Flags", "Ignore failed sources", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Group = ".Net Tool", Description = "Treat package source failures as warnings when restoring the .Net tool. [--ignore-failed-sources]")]
         [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public Boolean DotNetToolIgnoreFailedSources { get; set; }
 
         [DataMember(Order = 36)]
-        [PlugInProperty(GroupKey = "Flags", Label = "Cache packages and http requests.", Order = 6, Validation = PluginValidationType.Optional, Type = PlugInPropertyType.Boolean, Default = "True", Group = ".Net Tool", Description = "Untick to disable caching when restoring the .Net tool. [--no-cache]")]
+        [PlugInProperty("Flags", "Cache packages and http requests.", Order = 6, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = ".Net Tool", Description = "Untick to disable caching when restoring the .Net tool. [--no-cache]")]
         [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
         [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
         public Boolean DotNetToolUseCache { get => _dotNetToolUseCache ?? true; set => _dotNetToolUseCache = value; }
 
         [DataMember(Order = 40)]
-        [PlugInProperty(GroupKey = "Settings", Label = "Additional Arguments", Order = 1, Size = 12, Type = PlugInPropertyType.StringArray, MaxLength = 10 * 1024, Group = "Additional Arguments", Expandable = true, Description = "Use this to specify additional command line arguments to be passed to the script.", PlaceHolderText = "--showstuff=true")]
+        [PlugInProperty("Settings", "Additional Arguments", Order = 1, Size = 12, Type = PlugInPropertyType.StringArray, MaxLength = 10 * 1024, Group = "Additional Arguments", Expandable = true, Description = "Use this to specify additional command line arguments to be passed to the script.", PlaceHolderText = "--showstuff=true")]
         public String[] AdditionalArguments { get; set; }
 
         [DataMember(Order = 1002)]
-        [PlugInProperty(GroupKey = "Environment", Label = "Generate system environment variables", Type = PlugInPropertyType.Boolean, Default = "True", Order = 1002, Group = "Environment", Description = "Tick this to set new environment variables prefixed with 'ContinuaCI.' for system objects and variables.")]
+        [PlugInProperty("Environment", "Generate system environment variables", Type = PlugInPropertyType.Boolean, Default = "True", Order = 1002, Group = "Environment", Description = "Tick this to set new environment variables prefixed with 'ContinuaCI.' for system objects and variables.")]
         public override Boolean SendSystemEnvironmentVariables { get; set; }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace Continua.Modules.Builds.Actions
                             PropertyName = "Path",
                             SearchPaths = new String[] { "%PATH%"}
                         },
-                        PropertyCollectorRunOn.PrimaryAgent
+                        PropertyCollectorRunOn.Agent
                     )
                 }
             );
@@ -466,7 +466,7 @@ namespace Continua.Modules.Builds.Actions
             ExpressionUtils.ValidateExpressionPathField(CakeFile, "Cake Script");
             if (!String.IsNullOrWhiteSpace(WorkingFolder))
             {
-                ExpressionUtils.ValidateExpressionPathField(WorkingFolder, "Working Folder", validationFolder: true);
+                ExpressionUtils.ValidateExpressionPathField(WorkingFolder, "Working Folder", isDirectory: true);
             }
             if (Runner == CakeRunner.CakeRunnerDotNetFramework)
             {

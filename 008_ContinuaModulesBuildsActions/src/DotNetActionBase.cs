@@ -150,7 +150,7 @@ public class DotNetActionBase : BuildExecuteAction
     {
         // added version ref: https://docs.microsoft.com/en-au/dotnet/core/versions/product-history-info
         // and better details: https://github.com/dotnet/core/blob/main/release-notes/releases-index.json
-        IEnumerable<string> versions = DotNetReleaseVersionReader.GetVersions(DotNetReleaseVersionReader.VersionType.Runtime)
+        IEnumerable<string> versions = DotNetReleaseVersionReader.GetVersions(DotNetReleaseVersionReader.VersionType.runtime)
             .Distinct();
         foreach (string version in versions)
         {
@@ -165,7 +165,7 @@ public class DotNetActionBase : BuildExecuteAction
                 collectorPlugIn, collectorRunOn, null, false);
         }
 
-        IEnumerable<string> sdkVersions = DotNetReleaseVersionReader.GetVersions(DotNetReleaseVersionReader.VersionType.Sdk)
+        IEnumerable<string> sdkVersions = DotNetReleaseVersionReader.GetVersions(DotNetReleaseVersionReader.VersionType.sdk)
             .Distinct();
         foreach (string version in sdkVersions)
         {
@@ -204,7 +204,7 @@ public class DotNetActionBase : BuildExecuteAction
     public virtual string WorkingFolder { get; set; }
 
     [PlugInProperty("Settings", "Additional Arguments", Order = 20,
-        Size = 12, Type = PlugInPropertyType.Array,
+        Size = 12, Type = PlugInPropertyType.Memo,
         MaxLength = 10240, Group = "Additional Arguments", Expandable = true,
         Description = "Use this to specify additional command line arguments and properties. Note that these will placed at the end of the command line and will override any other matching settings.",
         PlaceHolderText = "-filelogger\n-p:property_name=property_value")]
@@ -367,7 +367,7 @@ public class DotNetActionBase : BuildExecuteAction
             if (string.IsNullOrWhiteSpace(propertyValue))
             {
                 // No colon/space, just add the arg
-                args.Add(argumentName, QuoteType.None, secretString: argMaskedValue);
+                args.Add(argumentName, QuoteType.None, maskedValue: argMaskedValue);
             }
             else
             {
@@ -408,7 +408,7 @@ public class DotNetActionBase : BuildExecuteAction
                     // Add standard argument
                     args.AddWithValue(argumentName, propertyValue,
                         splitter, QuoteType.Double,
-                        uiValue: pvMask);
+                        maskedValue: pvMask);
                 }
             }
         }
@@ -439,7 +439,7 @@ public class DotNetActionBase : BuildExecuteAction
                 // no = found
                 if (string.IsNullOrWhiteSpace(lastPropName) || !orderedPropValue.Contains(lastPropName))
                 {
-                    args.AddWithValue(prefixedArgmentName, value, QuoteType.None, uiValue: argumentMaskedValue);
+                    args.AddWithValue(prefixedArgmentName, value, QuoteType.None, maskedValue: argumentMaskedValue);
                     return;
                 }
                 orderedPropValue[lastPropName] = orderedPropValue[lastPropName]?.ToString() + ";" + pSecret;
@@ -586,7 +586,7 @@ public class DotNetActionBase : BuildExecuteAction
 
         // Passed as "-p:a=1;b=2" using a colon splitter. No outer quotes are added because each
         // value was already quoted one by one.
-        args.AddWithValue(prefixedArgmentName, defaultValue, ":", QuoteType.None, uiValue: visibleValue);
+        args.AddWithValue(prefixedArgmentName, defaultValue, ":", QuoteType.None, maskedValue: visibleValue);
     }
 
     /// <summary>
@@ -674,7 +674,7 @@ public class DotNetActionBase : BuildExecuteAction
                 catch (Exception ex)
                 {
                     OpenSDKVersionGroup(context);
-                    context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while reading the file \"{globalJsonFile}\" to update the sdk version: {ex.Message}", secret: true));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while reading the file \"{globalJsonFile}\" to update the sdk version: {ex.Message}"));
                     return false;
                 }
             }
@@ -705,7 +705,7 @@ public class DotNetActionBase : BuildExecuteAction
             catch (Exception ex)
             {
                 OpenSDKVersionGroup(context);
-                context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while parsing and updating the content of the file \"{globalJsonFile}\" with the sdk version: {ex.Message}", secret: true));
+                context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while parsing and updating the content of the file \"{globalJsonFile}\" with the sdk version: {ex.Message}"));
                 return false;
             }
 
@@ -716,15 +716,13 @@ public class DotNetActionBase : BuildExecuteAction
                 try
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Info,
-                        $"Backing up the existing \"global.json\" file before updating the sdk version to \"{sdkVersion}\".",
-                        secret: true));
+                        $"Backing up the existing \"global.json\" file before updating the sdk version to \"{sdkVersion}\"."));
                     Alphaleonis.Win32.Filesystem.File.Copy(globalJsonFile, globalJsonBackupFile, overwrite: true);
                 }
                 catch (Exception ex)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Error,
-                        $"An error occurred while backing up the existing '{globalJsonFile}' file before updating the sdk version: {ex.Message}",
-                        secret: true));
+                        $"An error occurred while backing up the existing '{globalJsonFile}' file before updating the sdk version: {ex.Message}"));
                     return false;
                 }
             }
@@ -732,8 +730,7 @@ public class DotNetActionBase : BuildExecuteAction
             try
             {
                 context.SendLogMessage(new Message(MessageStatusType.Info,
-                    $"Writing the sdk version \"{sdkVersion}\" to the file \"{globalJsonFile}\".",
-                    secret: true));
+                    $"Writing the sdk version \"{sdkVersion}\" to the file \"{globalJsonFile}\"."));
                 Alphaleonis.Win32.Filesystem.File.WriteAllText(globalJsonFile, jsonFileText);
                 // Set only after a successful write, so cleanup never deletes a global.json this
                 // action did not create.
@@ -742,8 +739,7 @@ public class DotNetActionBase : BuildExecuteAction
             catch (Exception ex)
             {
                 context.SendLogMessage(new Message(MessageStatusType.Error,
-                    $"An error occurred while writing the sdk version to the file \"{globalJsonFile}\": {ex.Message}",
-                    secret: true));
+                    $"An error occurred while writing the sdk version to the file \"{globalJsonFile}\": {ex.Message}"));
                 return false;
             }
         }
@@ -799,7 +795,7 @@ public class DotNetActionBase : BuildExecuteAction
                 }
                 catch (Exception ex)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Warning, $"An error occurred while deleting temporary file \"{globalJsonFile}\": {ex.Message}", secret: true));
+                    context.SendLogMessage(new Message(MessageStatusType.Warning, $"An error occurred while deleting temporary file \"{globalJsonFile}\": {ex.Message}"));
                 }
             }
         }
@@ -814,15 +810,14 @@ public class DotNetActionBase : BuildExecuteAction
                 {
                     OpenCleanupGroup(context);
                     context.SendLogMessage(new Message(MessageStatusType.Info,
-                        $"Restoring the original file \"{globalJsonFile}\" from backup.",
-                        secret: true));
+                        $"Restoring the original file \"{globalJsonFile}\" from backup."));
                     Alphaleonis.Win32.Filesystem.File.Copy(globalJsonFileBackup, globalJsonFile, overwrite: true);
                 }
             }
             catch (Exception ex)
             {
                 OpenCleanupGroup(context);
-                context.SendLogMessage(new Message(MessageStatusType.Warning, $"An error occurred while restoring back up of the file \"{globalJsonFile}\" from \"{globalJsonFileBackup}\": {ex.Message}", secret: true));
+                context.SendLogMessage(new Message(MessageStatusType.Warning, $"An error occurred while restoring back up of the file \"{globalJsonFile}\" from \"{globalJsonFileBackup}\": {ex.Message}"));
             }
         }
 
@@ -923,8 +918,8 @@ public class DotNetActionBase : BuildExecuteAction
         // Determine which platform to use
         var prefix = Bitness switch
         {
-            DotNetBitness.x86 => propertyName + "X86",
-            DotNetBitness.x64 => propertyName + "X64",
+            DotNetBitness.X86 => propertyName + "X86",
+            DotNetBitness.X64 => propertyName + "X64",
             _ => propertyName
         };
         return prefix;

@@ -29,16 +29,16 @@ namespace Continua.Modules.Builds.Actions
         /// Project has no DataMember, so it is not written by this contract; the override only
         /// narrows visibility to the two project-targeted add types.
         /// </summary>
-        [PlugInProperty("Settings", "Project Path", Order = 2, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, UseFileSpecs = true, FileSpecs = ".*proj",
+        [PlugInProperty("Settings", "Project Path", Order = 2, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, UseFileSpecs = true, FileSpecs = ".*proj",
             IsRequired = false, Expandable = true, Description = "Path to project file or folder to modify. If a folder is specified, the folder will be searched for a file that has a file extension that ends in `proj`. Defaults to the workspace folder.",
-            PlaceHolderText = "$Workspace$\\project.csproj"), VisibilityRule(nameof(AddType), PlugInRuleOperator.IN, "PackageToProject,ReferenceToProject")]
+            PlaceHolderText = "$Workspace$\\project.csproj"), VisibilityRule(nameof(AddType), PlugInRuleOperator.In, "PackageToProject,ReferenceToProject")]
         public override string Project { get; set; }
         
         /// <summary>
         /// Solution is visible only for ProjectToSolution; when blank, no solution path is passed
         /// and the command runs against the workspace folder.
         /// </summary>
-        [DataMember(Order = 3), PlugInProperty("Settings", "Solution Path", Order = 3, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text,
+        [DataMember(Order = 3), PlugInProperty("Settings", "Solution Path", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text,
             IsRequired = false, UseFileSpecs = true, FileSpecs = "slnx?", Expandable = true, Description = "Path to solution file to modify. If a folder is specified, the folder will be searched for a file that has a file extension `sln` or `slnx`. If there are multiple solution files in the folder, one must be specified. Defaults to the workspace folder.",
             PlaceHolderText = "$Workspace$\\solution.sln"), VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.ProjectToSolution))]
         public string Solution { get; set; }
@@ -47,31 +47,31 @@ namespace Continua.Modules.Builds.Actions
         /// Required only for ProjectToSolution; Validate enforces at least one non-blank entry for
         /// that type alone.
         /// </summary>
-        [DataMember(Order = 4), PlugInProperty("Settings", "Project Paths", Order = 4, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Patterns, 
+        [DataMember(Order = 4), PlugInProperty("Settings", "Project Paths", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Memo, 
             UseFileSpecs = true, FileSpecs = ".*proj", IsRequired = true, Expandable = true, Patternable = true, Description = "Paths to project files to add to solution.",
             PlaceHolderText = "$Workspace$\\project.csproj"), VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.ProjectToSolution))]
         public string[] ProjectPaths { get; set; }
         
-        [DataMember(Order = 5), PlugInProperty("Settings", "Target Framework", Order = 5, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text,
-            IsRequired = false, Description = "Adds references only when targeting a specific framework. [--framework]", Expandable = true), VisibilityRule(nameof(AddType), PlugInRuleOperator.IN, "PackageToProject,ReferenceToProject")]
+        [DataMember(Order = 5), PlugInProperty("Settings", "Target Framework", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text,
+            IsRequired = false, Description = "Adds references only when targeting a specific framework. [--framework]", Expandable = true), VisibilityRule(nameof(AddType), PlugInRuleOperator.In, "PackageToProject,ReferenceToProject")]
         public string Framework { get; set; }
         
-        [DataMember(Order = 6), PlugInProperty("Settings", "Project References", Order = 6, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Patterns, 
+        [DataMember(Order = 6), PlugInProperty("Settings", "Project References", Order = 6, Validation = PluginValidationType.None, Type = PlugInPropertyType.Memo, 
             IsRequired = true, Expandable = true, Description = "One or more project references to add."), 
          VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.ReferenceToProject))]
         public string[] ProjectReferences { get; set; }
         
-        [DataMember(Order = 7), PlugInProperty("Settings", "Package Name", Order = 7, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, 
+        [DataMember(Order = 7), PlugInProperty("Settings", "Package Name", Order = 7, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = true, Expandable = true, Description = "The name of the package reference to add."), 
          VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
         public string PackageName { get; set; }
         
-        [DataMember(Order = 8), PlugInProperty("Settings", "Package Version", Group = "Settings", Order = 8, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, IsRequired = false, 
+        [DataMember(Order = 8), PlugInProperty("Settings", "Package Version", Group = "Settings", Order = 8, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, IsRequired = false, 
             Expandable = true, Description = "The version of the package to add. [--version]", PlaceHolderText = "Release"),
          VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
         public string Version { get; set; }
         
-        [DataMember(Order = 9), PlugInProperty("Settings", "Package Source", Group = "Settings", Order = 9, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, 
+        [DataMember(Order = 9), PlugInProperty("Settings", "Package Source", Group = "Settings", Order = 9, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Description = "The NuGet package source to use during the restore operation. [--source]"),
          VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
         public string PackageSource { get; set; }
@@ -80,12 +80,12 @@ namespace Continua.Modules.Builds.Actions
         /// Sits in the Options group by its first argument but names Group "Settings"; the value is
         /// anchored to the workspace before being passed.
         /// </summary>
-        [DataMember(Order = 10), PlugInProperty("Options", "Package Directory", Group = "Settings", Order = 10, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, 
+        [DataMember(Order = 10), PlugInProperty("Options", "Package Directory", Group = "Settings", Order = 10, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Description = "Directory to restore the package to. [--package-directory]"),
          VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
         public string PackageDirectory { get; set; }
         
-        [DataMember(Order = 11), PlugInProperty("Settings", "Skip restore preview and compatibility check. [--no-restore]", Group = "Settings", Order = 11, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Flag, 
+        [DataMember(Order = 11), PlugInProperty("Settings", "Skip restore preview and compatibility check. [--no-restore]", Group = "Settings", Order = 11, Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, 
             IsRequired = false, Expandable = true),
          VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
         public bool NoRestore { get; set; }
@@ -280,7 +280,7 @@ namespace Continua.Modules.Builds.Actions
                 case DotNetAddType.PackageToProject:
                     if (!String.IsNullOrWhiteSpace(this.PackageDirectory))
                     {
-                        ExpressionUtils.ValidateExpressionPathField(this.PackageDirectory, "Package Directory", directoriesOnly: true);
+                        ExpressionUtils.ValidateExpressionPathField(this.PackageDirectory, "Package Directory", isDirectory: true);
                     }
                     break;
                     
@@ -288,7 +288,7 @@ namespace Continua.Modules.Builds.Actions
                     
                     if (!String.IsNullOrWhiteSpace(this.Solution))
                     {
-                        ExpressionUtils.ValidateExpressionPathField(this.Solution, "Solution Path", directoriesOnly: true);
+                        ExpressionUtils.ValidateExpressionPathField(this.Solution, "Solution Path", isDirectory: true);
                     }
                     
                     // Null, empty, or all-blank arrays all fail, matching the runtime check that

@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.Actions
         /// Hidden for namespaces NetCore.App.1 to 7, matching the major-version gate in
         /// AddCommonArguments.
         /// </summary>
-        [DataMember(Order = 14), PlugInProperty("Settings", "Artifacts Path", Order = 14, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, 
+        [DataMember(Order = 14), PlugInProperty("Settings", "Artifacts Path", Order = 14, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Group = "Settings", Description = @"All build output files will go in subfolders under the specified path, separated by project. [--artifacts-path]"), 
          VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_MATCHES, @"^NetCore\.App\.[1-7]\.")]
         public virtual string ArtifactsPath { get; set; }
@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions
             // output directory
             if (!String.IsNullOrWhiteSpace(this.ArtifactsPath))
             {
-                ExpressionUtils.ValidateExpressionPathField(this.ArtifactsPath, "Artifacts Path", directoriesOnly: true);
+                ExpressionUtils.ValidateExpressionPathField(this.ArtifactsPath, "Artifacts Path", isDirectory: true);
             }
 
             return base.Validate(context);

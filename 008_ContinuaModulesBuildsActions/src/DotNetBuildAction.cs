@@ -24,14 +24,14 @@ namespace Continua.Modules.Builds.Actions
             Expandable = true, Description = "Directory in which to place the built artifacts. [--output]")]
         public string OutputDirectory { get; set; }
         
-        [DataMember(Order = 16), PlugInProperty("Settings", "Version Suffix", Order = 16, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, 
+        [DataMember(Order = 16), PlugInProperty("Settings", "Version Suffix", Order = 16, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Group = "Settings", Description = @"The version suffix for an asterisk (*) in the version field of the project file. The format follows NuGet's version guidelines. [--version-suffix]")]
         public string VersionSuffix { get; set; }
         
         /// <summary>
         /// Hidden for NetCore.App.1 to 5, matching the 6.0+ gate where --source is emitted.
         /// </summary>
-        [DataMember(Order = 17), PlugInProperty("Settings", "Source", Order = 17, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Text, 
+        [DataMember(Order = 17), PlugInProperty("Settings", "Source", Order = 17, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Group = "Settings", Description = @"The URI of the NuGet package source to use during the restore operation. [--source]"), 
          VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_MATCHES, @"^NetCore\.App\.[1-5]\.")]
         public string Source { get; set; }
@@ -40,23 +40,23 @@ namespace Continua.Modules.Builds.Actions
         #region Flags
         
         [DataMember(Order = 31), PlugInProperty("Flags", "No incremental build", Order = 31, Description = "Set this flag to mark the build as unsafe for incremental build. This turns off incremental compilation and forces a clean rebuild of the project dependency graph. [--no-incremental]",
-            Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags")]
+            Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags")]
         public bool NoIncremental { get; set; }
         
         [DataMember(Order = 32), PlugInProperty("Flags", "No dependencies", Order = 32, Description = "Set this flag to ignore project-to-project references and only build the root project. [--no-dependencies]", 
-            Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags")]
+            Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags")]
         public bool NoDependencies { get; set; }
 
-        [DataMember(Order = 33), PlugInProperty("Flags", "Force all dependencies to be resolved. [--force]", Order = 33, Validation = PluginValidationType.PropertyPage, Type = PlugInPropertyType.Flag, 
-            Default = "False", Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_STARTS_WITH, @"NetCore.App.1.")]
+        [DataMember(Order = 33), PlugInProperty("Flags", "Force all dependencies to be resolved. [--force]", Order = 33, Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, 
+            Default = "False", Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotStartWith, @"NetCore.App.1.")]
         public bool Force { get; set; }
         
-        [DataMember(Order = 34), PlugInProperty("Flags", "Self-contained", Description = "Publish the .NET Core runtime with your application. [--self-contained]", Order = 34, Validation = PluginValidationType.PropertyPage, UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration, 
-            ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(TrueFalseDefault.Default), Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_STARTS_WITH, @"NetCore.App.1.")]
+        [DataMember(Order = 34), PlugInProperty("Flags", "Self-contained", Description = "Publish the .NET Core runtime with your application. [--self-contained]", Order = 34, Validation = PluginValidationType.None, UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration, 
+            ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(TrueFalseDefault.Default), Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotStartWith, @"NetCore.App.1.")]
         public TrueFalseDefault SelfContainedOption { get; set; }
 
 
-        [DataMember(Order = 35), PlugInProperty("Flags", "Use current runtime", Order = 35, Description = "Use the current runtime as the target runtime. [--use-current-runtime]", Validation = PluginValidationType.PropertyPage, 
+        [DataMember(Order = 35), PlugInProperty("Flags", "Use current runtime", Order = 35, Description = "Use the current runtime as the target runtime. [--use-current-runtime]", Validation = PluginValidationType.None, 
             Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_MATCHES, @"^NetCore\.App\.[1-5]\.")]
         public bool UseCurrentRuntime { get; set; }
         #endregion
@@ -182,9 +182,9 @@ namespace Continua.Modules.Builds.Actions
             
             AddLoggerArgument(args);
 
-            // Called with applyProjects, which DotNetArtifactActionBase's two-parameter overload
-            // does not take.
-            AddCommonArguments(context, args, applyProjects: true);
+            // The third argument selects DotNetBuildActionBase's overload rather than
+            // DotNetArtifactActionBase's two-parameter one.
+            AddCommonArguments(context, args, includeRuntime: true);
 
             // User-supplied extra arguments go last so they follow every generated option.
             AddAdditionalArguments(context, args);
@@ -197,7 +197,7 @@ namespace Continua.Modules.Builds.Actions
             // output directory
             if (!String.IsNullOrWhiteSpace(this.OutputDirectory))
             {
-                ExpressionUtils.ValidateExpressionPathField(this.OutputDirectory, "Output Directory", directoriesOnly: true);
+                ExpressionUtils.ValidateExpressionPathField(this.OutputDirectory, "Output Directory", isDirectory: true);
             }
 
             return base.Validate(context);

@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Actions
 			Group        = "Options")]
 		[VisibilityRule(
 			"PropertyNamespace",
-			PlugInRuleOperator.MatchRegex,
+			PlugInRuleOperator.MatchesRegEx,
 			@"^NetCore\.App\.[12]\.")]
 		[DataMember(Order = 60)]
 		public virtual bool NoLogo { get; set; }

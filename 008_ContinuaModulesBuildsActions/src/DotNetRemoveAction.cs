@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.Actions
             UseFileSpecs = true,
             FileSpecs = @".*proj",
             PlaceHolderText = "$Workspace$\\project.csproj")]
-        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.IsMatchForRegex, nameof(DotNetRemoveType.PackageFromProject) + "," + nameof(DotNetRemoveType.ReferenceFromProject))]
+        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.MatchesRegEx, nameof(DotNetRemoveType.PackageFromProject) + "," + nameof(DotNetRemoveType.ReferenceFromProject))]
         public override string Project { get; set; }
 
         [DataMember(Order = 3)]
@@ -96,7 +96,7 @@ namespace Continua.Modules.Builds.Actions
             Type = PlugInPropertyType.String,
             IsRequired = false,
             Expandable = true)]
-        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.IsMatchForRegex, nameof(DotNetRemoveType.ReferenceFromProject))]
+        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.MatchesRegEx, nameof(DotNetRemoveType.ReferenceFromProject))]
         public string Framework { get; set; }
 
         [DataMember(Order = 6)]

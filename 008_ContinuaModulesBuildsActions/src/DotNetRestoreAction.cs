@@ -55,12 +55,12 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 10)]
         [PlugInProperty(
-            group: "Settings", 
-            name: "Package Sources",
+            "Settings", 
+            "Package Sources",
             Order = 10,
             IsRequired = false,
             Size = 3,
-            Type = PlugInPropertyType.TextList,
+            Type = PlugInPropertyType.Memo,
             Expandable = true,
             Group = "Settings",
             Description =
@@ -89,11 +89,11 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 11)]
         [PlugInProperty(
-            group: "Settings", 
-            name: "Runtimes",
+            "Settings", 
+            "Runtimes",
             Order = 11,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.TextList,
+            Type = PlugInPropertyType.Memo,
             Size = 3,
             Group = "Settings",
             IsRequired = false,
@@ -103,8 +103,8 @@ namespace Continua.Modules.Builds.Actions
         public string[] Runtimes { get; set; }
 
         [DataMember(Order = 12)]
-        [PlugInProperty(group: "Settings",
-            name: "Packages Directory",
+        [PlugInProperty("Settings",
+            "Packages Directory",
             Order = 12,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.FileTextbox,
@@ -117,8 +117,8 @@ namespace Continua.Modules.Builds.Actions
         public string PackagesDirectory { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty(group: "Flags",
-            name: "Enable restoring multiple projects in parallel.", 
+        [PlugInProperty("Flags",
+            "Enable restoring multiple projects in parallel.", 
             Order = 20,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
@@ -131,8 +131,8 @@ namespace Continua.Modules.Builds.Actions
         public bool ForceEnglishOutput { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty(group: "Flags",
-            name: "Ignore failed sources", 
+        [PlugInProperty("Flags",
+            "Ignore failed sources", 
             Order = 21,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
@@ -142,8 +142,8 @@ namespace Continua.Modules.Builds.Actions
         public bool IgnoreFailedSources { get; set; }
 
         [DataMember(Order = 22)]
-        [PlugInProperty(group: "Flags",
-            name: "Cache packages and http requests.", 
+        [PlugInProperty("Flags",
+            "Cache packages and http requests.", 
             Order = 22,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
@@ -153,8 +153,8 @@ namespace Continua.Modules.Builds.Actions
         public bool UseCache { get; set; }
 
         [DataMember(Order = 23)]
-        [PlugInProperty(group: "Flags",
-            name: "Ignore dependencies.", 
+        [PlugInProperty("Flags",
+            "Ignore dependencies.", 
             Order = 23,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
@@ -164,56 +164,56 @@ namespace Continua.Modules.Builds.Actions
         public bool IgnoreDependencies { get; set; }
 
         [DataMember(Order = 24)]
-        [PlugInProperty(group: "Flags",
-            name: "Force all dependencies to be resolved even if the last restore was successful. [--force]",
+        [PlugInProperty("Flags",
+            "Force all dependencies to be resolved even if the last restore was successful. [--force]",
             Order = 24,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
             Default = "False",
             Group = "Flags")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.DoesNotEqual, "NetCore.App.1.")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "NetCore.App.1.")]
         public bool Force { get; set; }
 
         [DataMember(Order = 25)]
-        [PlugInProperty(group: "Flags",
-            name: "Force restore to reevaluate all dependencies even if a lock file already exists. [--force-evaluate]",
+        [PlugInProperty("Flags",
+            "Force restore to reevaluate all dependencies even if a lock file already exists. [--force-evaluate]",
             Order = 25,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
             Default = "False",
             Group = "Flags",
-            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Always)]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.IsTrue, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
+            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
         public bool ForceEvaluate { get; set; }
 
         [DataMember(Order = 26)]
-        [PlugInProperty(group: "Flags",
-            name: "Lock the project lock file - don't update it. [--locked-mode]",
+        [PlugInProperty("Flags",
+            "Lock the project lock file - don't update it. [--locked-mode]",
             Order = 26,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
             Default = "False",
             Group = "Flags",
-            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Always)]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.IsTrue, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
+            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
         public bool LockedMode { get; set; }
 
         [DataMember(Order = 27)]
-        [PlugInProperty(group: "Flags",
-            name: "Generate a project lock file to be used with the restore. [--use-lock-file]",
+        [PlugInProperty("Flags",
+            "Generate a project lock file to be used with the restore. [--use-lock-file]",
             Order = 27,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
             Default = "False",
             Group = "Flags",
             HoverInformation = "An alternative lock file path can be specified on the Configuration tab",
-            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Always)]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.IsTrue, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
+            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
         public bool UseLockFile { get; set; }
 
         [DataMember(Order = 30)]
-        [PlugInProperty(group: "Settings",
-            name: "Configuration File",
+        [PlugInProperty("Settings",
+            "Configuration File",
             Order = 30,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.FileTextbox,
@@ -225,8 +225,8 @@ namespace Continua.Modules.Builds.Actions
         public string ConfigurationFile { get; set; }
 
         [DataMember(Order = 31)]
-        [PlugInProperty(group: "Settings",
-            name: "Lock File",
+        [PlugInProperty("Settings",
+            "Lock File",
             Order = 31,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.FileTextbox,
@@ -235,34 +235,34 @@ namespace Continua.Modules.Builds.Actions
             Expandable = true,
             Description = "The path to write the project lock file to. Leave empty to use the default path of packages.lock.json in the root folder of each project. [--lock-file-path]",
             PlaceHolderText = "version_1_packages.lock.json",
-            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Always)]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.IsTrue, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
+            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
         [VisibilityRule("UseLockFile", PlugInRuleOperator.IsEqual, "True")]
         public string LockFilePath { get; set; }
 
         
         [DataMember(Order = 28)]
-        [PlugInProperty(group: "Flags",
-            name: "Use current runtime",
+        [PlugInProperty("Flags",
+            "Use current runtime",
             Description = "Use the current runtime as the target runtime. [--use-current-runtime]",
             Order = 28,
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
             Default = "False",
             Group = "Flags")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.IsTrue, @"^NetCore\.App\.[1-5]\.")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[1-5]\.")]
         public bool UseCurrentRuntime { get; set; }
 
         [DataMember(Order = 60)]
-        [PlugInProperty(group: "Options",
-            name: "No logo", 
+        [PlugInProperty("Options",
+            "No logo", 
             Order = 60,
             Description = "Suppress the startup banner and copyright message. [--nologo]",
             Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Checkbox,
             Default = "False",
             Group = "Options")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.IsTrue, @"^NetCore\.App\.[12]\.")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[12]\.")]
         public bool NoLogo { get; set; }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace Continua.Modules.Builds.Actions
             // being resolved against the workspace.
             string projectPath = context.AnchorPathToWorkspace(project.Trim());
             // Strong quoting keeps paths that contain spaces as one argument.
-            arguments.Add(projectPath, QuoteType.Strong);
+            arguments.Add(projectPath, QuoteType.Double);
 
             // Blank rows in the text list are removed before expansion, so they never produce an
             // empty --source. If nothing remains, no --source is passed and the configured sources

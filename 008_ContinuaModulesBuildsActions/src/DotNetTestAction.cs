@@ -342,7 +342,7 @@ namespace Continua.Modules.Builds.Actions
             "[--blame-crash-dump-type]",
           Default = "Full",
           ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
-          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Whenever
+          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
         [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
           @"^NetCore\.App\.[1-3]\.")]
@@ -359,7 +359,7 @@ namespace Continua.Modules.Builds.Actions
           Description = "Collect a crash dump on expected as well as unexpected test host exit. " +
             "[--blame-crash-collect-always]",
           Default = "False" ,
-          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Whenever
+          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
         [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
           @"^NetCore\.App\.[1-3]\.")]
@@ -391,7 +391,7 @@ namespace Continua.Modules.Builds.Actions
             "no dump is collected. [--blame-hang-dump-type]",
           Default = "Full",
           ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
-          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Whenever
+          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
         [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
           @"^NetCore\.App\.[1-3]\.")]
@@ -413,7 +413,7 @@ namespace Continua.Modules.Builds.Actions
           PlaceHolderText = "5m",
           DependencyFieldName = nameof(BlameHang),
           DependencyValue = "True",
-          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Whenever
+          VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
         [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
           @"^NetCore\.App\.[1-3]\.")]
@@ -486,7 +486,7 @@ namespace Continua.Modules.Builds.Actions
           IsRequired = false,
           Group = ActionPropertyGroups.Options,
           UseSmallInputBox = true,
-          Validation = PluginValidationType.PositiveInt,
+          Validation = PluginValidationType.PositiveIntegerOr0,
           Description = "How many seconds to wait for command line to " +
             "write output before timing out. Set to zero to wait until the main timeout.")]
         [ConditionalDefaultRule(nameof(LoggingVerbosity), PlugInRuleOperator.IsEqualTo,
@@ -711,28 +711,28 @@ namespace Continua.Modules.Builds.Actions
             if (!String.IsNullOrWhiteSpace(OutputDirectory))
             {
                 ExpressionUtils.ValidateExpressionPathField(OutputDirectory,
-                    "Output Directory", isFile: false, acceptPatterns: true);
+                    "Output Directory", allowWildcards: true, isDirectory: true);
             }
 
             // Settings File
             if (!String.IsNullOrWhiteSpace(SettingsFile))
             {
                 ExpressionUtils.ValidateExpressionPathField(SettingsFile,
-                    "Settings File", isFile: false, acceptPatterns: false);
+                    "Settings File", isDirectory: true);
             }
 
             // Test Adapter Path
             if (UseInternalLogger == false && !String.IsNullOrWhiteSpace(TestAdapterPath))
             {
                 ExpressionUtils.ValidateExpressionPathField(TestAdapterPath,
-                    "Test Adapter Path", isFile: false, acceptPatterns: false);
+                    "Test Adapter Path", isDirectory: true);
             }
 
             // Test Diagnostics
             if (!String.IsNullOrWhiteSpace(TestDiagnosticsFile))
             {
                 ExpressionUtils.ValidateExpressionPathField(TestDiagnosticsFile,
-                    "Test Diagnostics File", isFile: false, acceptPatterns: false);
+                    "Test Diagnostics File", isDirectory: true);
             }
 
             return base.Validate(context);
@@ -785,7 +785,7 @@ namespace Continua.Modules.Builds.Actions
                 catch (ParsingException ce)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Failure,
-                      ce.Message ?? "", forceSend: true));
+                      ce.Message ?? ""));
                     // A parse failure fails the step before anything is registered with the
                     // server, so partial results from earlier files are discarded.
                     return false;
@@ -793,7 +793,7 @@ namespace Continua.Modules.Builds.Actions
                 catch (SteppingException ex)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Failure,
-                      $"An error occurred while parsing unit test results output.\n{ex.ToDetailedString()}", forceSend: true));
+                      $"An error occurred while parsing unit test results output.\n{ex.ToDetailedString()}"));
                     return false;
                 }
 
@@ -806,13 +806,13 @@ namespace Continua.Modules.Builds.Actions
                 var testCount = parseResult.UnitTests?.Count ?? 0;
 
                 context.SendLogMessage(new Message(MessageStatusType.Success,
-                    $"Registering {testCount} unit tests with server", forceSend: true));
+                    $"Registering {testCount} unit tests with server"));
                 // Tests are registered whether or not the action is then failed, so the server
                 // sees results even for a failing step.
                 context.RegisterUnitTests(parseResult.UnitTests, parseResult.UnitTestTotals);
                 context.AdjustMetricsForShelvedUnitTests(parseResult);
                 context.SendLogMessage(new Message(MessageStatusType.Debug,
-                    $"Finished registering {testCount} unit tests with server", forceSend: true));
+                    $"Finished registering {testCount} unit tests with server"));
 
                 if (!HandleFailOn(context, parseResult, ref exitCode))
                 {
@@ -841,7 +841,7 @@ namespace Continua.Modules.Builds.Actions
                 if (hasErrorExitCode && parseResult.TotalErrors + parseResult.TotalFailures == 0)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Success,
-                        $"Failing action as there an error exit code '{exitCode}' was returned", forceSend: true));
+                        $"Failing action as there an error exit code '{exitCode}' was returned"));
 
                     return false;
                 }
@@ -850,7 +850,7 @@ namespace Continua.Modules.Builds.Actions
                 if (hasFailures)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Success,
-                      "Failing action as there are failures", forceSend: true));
+                      "Failing action as there are failures"));
 
                     return false;
                 }
@@ -858,7 +858,7 @@ namespace Continua.Modules.Builds.Actions
                 if (hasErrors)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Success,
-                      "Failing action as there are errors", forceSend: true));
+                      "Failing action as there are errors"));
 
                     return false;
                 }
@@ -912,7 +912,7 @@ namespace Continua.Modules.Builds.Actions
             if (files.Count < 1)
             {
                 context.SendLogMessage(new Message(MessageStatusType.Failure,
-                $"No test result files were logged by ContinuaCI DotNet Test Logger", forceSend: true));
+                $"No test result files were logged by ContinuaCI DotNet Test Logger"));
             }
 
             return files;

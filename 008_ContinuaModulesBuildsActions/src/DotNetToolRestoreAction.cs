@@ -25,15 +25,15 @@ namespace Continua.Modules.Builds.Actions
         public override string WorkingFolder { get; set; }
 
         [DataMember(Order = 5)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Settings", "Configuration File", Order = 5, Validation = PluginValidationType.Expression, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true, Description = "The NuGet configuration file (nuget.config) to use for the restore operation. [--configfile]", PlaceHolderText = "$Workspace$\\nuget.config")]
+        [PlugInProperty("Settings", "Configuration File", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true, Description = "The NuGet configuration file (nuget.config) to use for the restore operation. [--configfile]", PlaceHolderText = "$Workspace$\\nuget.config")]
         public string ConfigurationFile { get; set; }
 
         [DataMember(Order = 6)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Settings", "Additional Package Sources", Order = 6, Size = 3, Type = PlugInPropertyType.StringSet, Expandable = true, Group = "Settings", Description = "One or more additional NuGet package sources to use during the restore operation. [--add-source]")]
+        [PlugInProperty("Settings", "Additional Package Sources", Order = 6, Size = 3, Type = PlugInPropertyType.Memo, Expandable = true, Group = "Settings", Description = "One or more additional NuGet package sources to use during the restore operation. [--add-source]")]
         public string[] AdditionalPackageSources { get; set; }
 
         [DataMember(Order = 7)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Settings", "Tool Manifest", Order = 7, Validation = PluginValidationType.Expression, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true, Description = "Path to the manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]", PlaceHolderText = ".config\\dotnet-tools.json")]
+        [PlugInProperty("Settings", "Tool Manifest", Order = 7, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true, Description = "Path to the manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]", PlaceHolderText = ".config\\dotnet-tools.json")]
         public string ToolManifest { get; set; }
 
 
@@ -42,16 +42,16 @@ namespace Continua.Modules.Builds.Actions
         /// order alters the serialised layout of this action.
         /// </summary>
         [DataMember(Order = 10)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Flags", "Enable restoring multiple projects in parallel.", Order = 8, Validation = PluginValidationType.Expression, Type = PlugInPropertyType.Boolean, Default = "True", Group = "Flags", Description = "Untick to disable parallel restoring. [--disable-parallel]")]
+        [PlugInProperty("Flags", "Enable restoring multiple projects in parallel.", Order = 8, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = "Flags", Description = "Untick to disable parallel restoring. [--disable-parallel]")]
         public bool EnableParallelProcessing { get; set; }
 
         [DataMember(Order = 11)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Flags", "Ignore failed sources", Order = 11, Validation = PluginValidationType.Expression, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Flags", Description = "Treat package source failures as warnings. [--ignore-failed-sources]")]
+        [PlugInProperty("Flags", "Ignore failed sources", Order = 11, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Flags", Description = "Treat package source failures as warnings. [--ignore-failed-sources]")]
         public bool IgnoreFailedSources { get; set; }
 
 
         [DataMember(Order = 12)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Flags", "Cache packages and http requests.", Order = 12, Validation = PluginValidationType.Expression, Type = PlugInPropertyType.Boolean, Default = "True", Group = "Flags", Description = "Untick to disable caching. [--no-cache]")]
+        [PlugInProperty("Flags", "Cache packages and http requests.", Order = 12, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = "Flags", Description = "Untick to disable caching. [--no-cache]")]
         public bool UseCache { get; set; }
 
         //Base class has this...
@@ -62,7 +62,7 @@ namespace Continua.Modules.Builds.Actions
 
         //Base class has this...
         [DataMember(Order = 99)]
-        [PlugInProperty("Collector", "Using", Order = 99, UseSmallInputBox = true, Default = "NetCore.App.Default", Type = PlugInPropertyType.RuleTagFilter, ValueOptionsGetterType = typeof(VersionedCollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = @"NetCore\.App\.(Default|[3-9])")]
+        [PlugInProperty("Collector", "Using", Order = 99, UseSmallInputBox = true, Default = "NetCore.App.Default", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VersionedCollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = @"NetCore\.App\.(Default|[3-9])")]
         public override string PropertyNamespace
         {
             // This only forwards to the base member. The override exists so this class can attach

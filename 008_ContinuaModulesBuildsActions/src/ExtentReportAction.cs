@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Actions
         /// "Extent Report [${Path}]" shows the active input.
         /// </summary>
         [DataMember(Order = 3)]
-        [PlugInProperty("Paths", "Path", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.ActionIdentifier)]
+        [PlugInProperty("Paths", "Path", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
         [ConditionalValueRule(nameof(ResultType), PlugInRuleOperator.Equal, "File", FieldIfTrue = nameof(ResultsFile), FieldIfFalse = nameof(ResultsDirectory))]
         public string Path { get; set; }
 
@@ -107,12 +107,12 @@ namespace Continua.Modules.Builds.Actions
         public bool AutoReport { get; set; }
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Report", "Name", Group = "Report", Order = 9, Expandable = true, MaxLength = 20, Validation = PluginValidationType.NameField, Description = "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action.")]
+        [PlugInProperty("Report", "Name", Group = "Report", Order = 9, Expandable = true, MaxLength = 20, Validation = PluginValidationType.None, Description = "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action.")]
         [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.Equal, "true")]
         public string ReportName { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Report", "Description", Group = "Report", Order = 10, Type = PlugInPropertyType.OpenTextBox, Expandable = true, Description = "A description for the report shown as the tooltip title on the report selection tab.")]
+        [PlugInProperty("Report", "Description", Group = "Report", Order = 10, Type = PlugInPropertyType.Memo, Expandable = true, Description = "A description for the report shown as the tooltip title on the report selection tab.")]
         [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.Equal, "true")]
         public string[] ReportDescription { get; set; }
 
@@ -144,17 +144,17 @@ namespace Continua.Modules.Builds.Actions
         public string ExtentInstallationFolder { get; set; }
 
         [DataMember(Order = 53)]
-        [PlugInProperty("NuGet", "Sources", Order = 53, Validation = PluginValidationType.String, Type = PlugInPropertyType.String, Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c", Group = "NuGet")]
+        [PlugInProperty("NuGet", "Sources", Order = 53, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c", Group = "NuGet")]
         [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
         public string NuGetSources { get; set; }
 
         [DataMember(Order = 54)]
-        [PlugInProperty("NuGet", "Install prerelease packages", Order = 54, Validation = PluginValidationType.String, Type = PlugInPropertyType.Boolean, Group = "NuGet")]
+        [PlugInProperty("NuGet", "Install prerelease packages", Order = 54, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Group = "NuGet")]
         [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
         public bool NuGetPrerelease { get; set; }
 
         [DataMember(Order = 55)]
-        [PlugInProperty("NuGet", "Use cache", Order = 55, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.String, Type = PlugInPropertyType.Boolean, Default = "True", Group = "NuGet")]
+        [PlugInProperty("NuGet", "Use cache", Order = 55, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = "NuGet")]
         [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
         public bool NuGetUseCache { get; set; }
 
@@ -187,7 +187,7 @@ namespace Continua.Modules.Builds.Actions
                         var resultsFile = context.ExpandStringWithMask(this.ResultsFile, "Results File");
                         if (!string.IsNullOrWhiteSpace(resultsFile.Value))
                         {
-                            processArguments.AddWithValue("-i", resultsFile.Value, QuoteType.Double, false, valueMask: resultsFile.MaskedValue);
+                            processArguments.AddWithValue("-i", resultsFile.Value, QuoteType.Double, false, maskedValue: resultsFile.MaskedValue);
                         }
                     }
                     break;
@@ -197,7 +197,7 @@ namespace Continua.Modules.Builds.Actions
                         var resultsDirectory = context.ExpandStringWithMask(this.ResultsDirectory, "Results Directory");
                         if (!string.IsNullOrWhiteSpace(resultsDirectory.Value))
                         {
-                            processArguments.AddWithValue("-d", resultsDirectory.Value, QuoteType.Double, false, valueMask: resultsDirectory.MaskedValue);
+                            processArguments.AddWithValue("-d", resultsDirectory.Value, QuoteType.Double, false, maskedValue: resultsDirectory.MaskedValue);
                         }
                     }
 
@@ -215,7 +215,7 @@ namespace Continua.Modules.Builds.Actions
                 var outputDirectory = context.ExpandStringWithMask(this.OutputDirectory, "Output Directory");
                 if (!string.IsNullOrWhiteSpace(outputDirectory.Value))
                 {
-                    processArguments.AddWithValue("-o", outputDirectory.Value, QuoteType.Double, false, valueMask: outputDirectory.MaskedValue);
+                    processArguments.AddWithValue("-o", outputDirectory.Value, QuoteType.Double, false, maskedValue: outputDirectory.MaskedValue);
                 }
             }
 
@@ -308,11 +308,11 @@ namespace Continua.Modules.Builds.Actions
             return base.GetAgentRequirements();
         }
 
-        public Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
+        public Continua.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
-            // The NuGet install runs only as the post-timing additional action, and only when
+            // The NuGet install runs only before the main action, and only when
             // installation is enabled. In every other case null means no extra action.
-            if (executionTiming == ActionExecutionTiming.Pre || !InstallExtent)
+            if (executionTiming == ActionExecutionTiming.AfterMainAction || !InstallExtent)
             {
                 return null;
             }

@@ -98,14 +98,14 @@ namespace Continua.Modules.Builds.Actions
                 var fakeFile = context.ExpandStringWithMask(FakeFile, "Fake File");
                 // The masked value goes into logs in place of the expanded one, so secrets inside
                 // the expanded path are hidden.
-                arguments.Add(fakeFile.Value, QuoteType.DoubleQuoteIfMissing, false, SecretType.None, fakeFile.MaskedValue);
+                arguments.Add(fakeFile.Value, QuoteType.Double, false, SecretType.None, fakeFile.MaskedValue);
             }
 
             if (!String.IsNullOrEmpty(this.Target))
             {
                 // Target is used literally without expansion, as its Expandable setting is false,
                 // and is wrapped in quotes unless already quoted.
-                arguments.Add(this.Target, QuoteType.DoubleQuoteIfMissing);
+                arguments.Add(this.Target, QuoteType.Double);
             }
 
             if (!String.IsNullOrEmpty(this.ExtraArgs))

@@ -5,6 +5,7 @@ using System.Net;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Modules.Builds.API.Common;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
@@ -120,7 +121,7 @@ namespace Continua.Modules.Builds.Actions
 			request.Resource = "/repos/" + owner + "/" + repo + "/statuses/" + commit;
 
 			var resultOk = false;
-			context.SendLogMessage(new MessageGroup(MessageGroupType.Header, MessageStatusType.Standard, "Updating status"));
+			context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Standard, "Updating status"));
 			try
 			{
 				context.SendLogMessage(new Message(MessageStatusType.Standard, "Owner : " + owner));
@@ -172,7 +173,7 @@ namespace Continua.Modules.Builds.Actions
 					return false;
 				}
 
-				context.SendLogMessage(new Message(MessageStatusType.Ok, "Status updated OK."));
+				context.SendLogMessage(new Message(MessageStatusType.Success, "Status updated OK."));
 				resultOk = true;
 
 				return true;
@@ -185,7 +186,7 @@ namespace Continua.Modules.Builds.Actions
 			{
 				// The footer is always sent, marked OK only when the post succeeded, so the header
 				// group opened above is always closed.
-				context.SendLogMessage(new MessageGroup(MessageGroupType.Footer, resultOk ? MessageStatusType.Ok : MessageStatusType.Error, string.Empty));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.End, resultOk ? MessageStatusType.Success : MessageStatusType.Error, string.Empty));
 			}
 
 			return false;

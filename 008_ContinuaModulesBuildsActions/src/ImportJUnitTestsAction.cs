@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Settings", "Assembly", Group = "Settings", 
                         Expandable = true, IsRequired = true, 
                         Default ="_",
-                        VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Any
+                        VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Or
                         )]
         [VisibilityRule("AssemblyMappingOption", PlugInRuleOperator.Equal, nameof(JUnitAssemblyMapping.UseSpecificValue))]
         [VisibilityRule("AlternativeAssemblyMappingOption", PlugInRuleOperator.Equal, nameof(JUnitAssemblyMapping.UseSpecificValue))]
@@ -297,7 +297,7 @@ namespace Continua.Modules.Builds.Actions
                 {
                     // Blank entries are skipped, so one valid pattern is enough for validation to
                     // pass.
-                    ExpressionUtils.ValidateExpressionPathField(path, "XML Files", expandToFile: true, allowDirectories: false);
+                    ExpressionUtils.ValidateExpressionPathField(path, "XML Files");
                 }
             }
 

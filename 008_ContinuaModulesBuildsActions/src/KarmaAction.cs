@@ -10,8 +10,6 @@ using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.API.Common;
 using Continua.Modules.Builds.Extensions;
 using Continua.Modules.Builds.PropertyCollectors;
-using Continua.Modules.Builds.PropertyCollectors.AgentExecutables;
-using Continua.Modules.Builds.PropertyCollectors.EnvironmentPaths;
 using Continua.Shared.Constants;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
@@ -38,7 +36,7 @@ namespace Continua.Modules.Builds.Actions {
         
         public KarmaAction() {
             LogOutput = true;
-            ProcessOutputEncodingType = ActionProcessEncoding.OEM;
+            ProcessOutputEncodingType = ActionProcessEncoding.OEMCodePage;
             RequireOutput = true;
         }
 
@@ -96,7 +94,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Port - Port for server to run on.
         /// </summary>
         [DataMember(Order = 15)]
-        [PlugInProperty("Settings", "Port", Group = "Settings", Validation = PluginValidationType.NonNegativeNumeric, Type = PlugInPropertyType.Integer, Default = "0", UseSmallInputBox = true,
+        [PlugInProperty("Settings", "Port", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", UseSmallInputBox = true,
             Description = "Port for server to run on. Enter zero to use the default from the configuration file. [--port]")]
         public int Port { get; set; }
 
@@ -105,7 +103,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Note: If any browser does not get captured within the timeout, Karma will kill it and try to launch it again and, after three attempts to capture it, Karma will give up.   
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty("Settings", "Capture Timeout (ms)", Group = "Settings", Validation = PluginValidationType.NonNegativeNumeric, Type = PlugInPropertyType.Integer, Default = "0", HoverInformation = "If any browser does not get captured within the timeout, Karma will kill it and try to launch it again and, after three attempts to capture it, Karma will give up.", UseSmallInputBox = true,
+        [PlugInProperty("Settings", "Capture Timeout (ms)", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", HoverInformation = "If any browser does not get captured within the timeout, Karma will kill it and try to launch it again and, after three attempts to capture it, Karma will give up.", UseSmallInputBox = true,
             Description = "Maximum boot-up time allowed for a browser to start and connect to Karma in milliseconds. Enter zero to use the default from the configuration file. [--capture-timeout]")]
         public int? Timeout { get; set; }
 
@@ -113,7 +111,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Slow Test Threshold - Test is slower than the given time in milliseconds.
         /// </summary>
         [DataMember(Order = 25)]
-        [PlugInProperty("Settings", "Slow Test Threshold (ms)", Group = "Settings", Validation = PluginValidationType.NonNegativeNumeric, Type = PlugInPropertyType.Integer, Default = "0", UseSmallInputBox = true,
+        [PlugInProperty("Settings", "Slow Test Threshold (ms)", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", UseSmallInputBox = true,
             Description = "Report tests that are slower than the given time in milliseconds. Enter zero to use the default from the configuration file. [--report-slower-than]")]
         public int SlowTestThreshold { get; set; }
 
@@ -145,7 +143,7 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Collector", "Run NPM Using", Group = "Options", UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NPM")]
         [VisibilityRule("InstallKarma", PlugInRuleOperator.Equals, "True")]
-        [VisibilityRule("NPMPackages", PlugInRuleOperator.IsNotEmpty, "")]
+        [VisibilityRule("NPMPackages", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public string NPMPropertyNamespace { get; set; }
         
         /// <summary>
@@ -156,7 +154,7 @@ namespace Continua.Modules.Builds.Actions {
             DependencyValue = "Custom", Description = "Directory and filename of the NPM executable.")]
         [VisibilityRule("NPMPropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
         [VisibilityRule("InstallKarma", PlugInRuleOperator.Equals, "true")]
-        [VisibilityRule("NPMPackages", PlugInRuleOperator.IsNotEmpty, "")]
+        [VisibilityRule("NPMPackages", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public string NPMCustomProperty { get; set; }
         
         /// <summary>
@@ -333,7 +331,7 @@ namespace Continua.Modules.Builds.Actions {
 
             var returnArguments = new ProcessArguments();
             
-            returnArguments.AddWithValue("/c", arguments.ToString(), QuoteType.OnlyIfFound);
+            returnArguments.AddWithValue("/c", arguments.ToString(), QuoteType.AutoDouble);
             
             return returnArguments;
         }

@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.Actions
 			// These values apply to new instances. Node reuse is off by default to avoid nodes
 			// that stay running and keep files locked, and 0 means the system default environment
 			// length is used.
-			Platform = MSBuildBitness.Automatic;
+			Platform = MSBuildBitness.Default;
 			DisableNodeReuse = true;
 			MaxEnvironmentVariableLength = 0;
 		}
@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Actions
 		/// The MSBuild process instances to spawn.
 		/// </summary>
 		[DataMember(Order = 3)]
-		[PlugInProperty("Behaviour", "Max CPU Count", Type = PlugInPropertyType.Numeric, Group = "Settings", Validation = PluginValidationType.NonNegativeIntegerOnly, Default = "0", Description ="The number of MSBuild processes to spawn. Set to 0 for default. [/maxcpucount]")]
+		[PlugInProperty("Behaviour", "Max CPU Count", Type = PlugInPropertyType.Numeric, Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Default = "0", Description ="The number of MSBuild processes to spawn. Set to 0 for default. [/maxcpucount]")]
 		public int? MaxCPUCount { get; set; }
 
 		/// <summary>
@@ -149,7 +149,7 @@ namespace Continua.Modules.Builds.Actions
 		/// Maximum length of environment variables passed to MSBuild
 		/// </summary>
 		[DataMember(Order = 1004)]
-		[PlugInProperty("Environment", "Maximum Environment Variable Length", Description = "Some versions of MSBuild fail with an error if the length of an environment variable is too long. Use this to truncate the value of environment variables passed to the MSBuild process. Leave as 0 to use the default system property.", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Validation = PluginValidationType.NonNegativeIntegerOnly, Default = "0", Order = 1004, Group = "Environment")]
+		[PlugInProperty("Environment", "Maximum Environment Variable Length", Description = "Some versions of MSBuild fail with an error if the length of an environment variable is too long. Use this to truncate the value of environment variables passed to the MSBuild process. Leave as 0 to use the default system property.", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Default = "0", Order = 1004, Group = "Environment")]
 		public override int MaxEnvironmentVariableLength { get; set; }
 
 		/// <summary>
@@ -199,7 +199,7 @@ namespace Continua.Modules.Builds.Actions
 			{
 				case MSBuildBitness.X86: return propertyName + "X86";
 				case MSBuildBitness.X64: return propertyName + "X64";
-				case MSBuildBitness.Automatic:
+				case MSBuildBitness.Default:
 				default: return propertyName;
 			}
 		}
@@ -317,7 +317,7 @@ namespace Continua.Modules.Builds.Actions
 			// makes GetAttributes throw.
 			if (!File.GetAttributes(projectPath).HasFlag(FileAttributes.Directory))
 			{
-				argumentsBuilder.Add(projectPath, quoteType: QuoteType.Quoted);
+				argumentsBuilder.Add(projectPath, quote: QuoteType.Quoted);
 			}
 
 			return argumentsBuilder;
@@ -557,15 +557,15 @@ namespace Continua.Modules.Builds.Actions
 			// because GetAgentRequirements takes the last entry as the default.
 			return new List<PropertyCollectorDefinition>
 			{
-				new PropertyCollectorDefinition(new Guid("178D7717-1D27-47A1-93AC-4CA337C748BA"), "MSBuild.2.0", "Default collector for MSBuild 2.0", new MSBuildPlugIn { Version = MSBuildVersion.Version20 }),
-				new PropertyCollectorDefinition(new Guid("10746BC7-7D1E-4BF1-B6F4-7FE839E628C7"), "MSBuild.3.5", "Default collector for MSBuild 3.5", new MSBuildPlugIn { Version = MSBuildVersion.Version35 }),
-				new PropertyCollectorDefinition(new Guid("858AA672-4236-4E11-AA13-221ABE952785"), "MSBuild.4.0", "Default collector for MSBuild 4.0", new MSBuildPlugIn { Version = MSBuildVersion.Version40 }),
-				new PropertyCollectorDefinition(new Guid("D862DA56-5FE8-45CB-A607-E161D6552296"), "MSBuild.12.0", "Default collector for MSBuild 12.0", new MSBuildPlugIn { Version = MSBuildVersion.Version120 }),
-				new PropertyCollectorDefinition(new Guid("A2C9EAA3-AC42-4366-A13D-28EC2ED2EEDF"), "MSBuild.14.0", "Default collector for MSBuild 14.0", new MSBuildPlugIn { Version = MSBuildVersion.Version140 }),
-				new PropertyCollectorDefinition(new Guid("6C9B40CE-2924-4FCC-980E-2ECBA5015902"), "MSBuild.15.0", "Default collector for MSBuild 15.0", new MSBuildPlugIn { Version = MSBuildVersion.Version150 }),
-				new PropertyCollectorDefinition(new Guid("CB02735B-071E-4410-9319-C7F2BBB56BF6"), "MSBuild.16.0", "Default collector for MSBuild 16.0", new MSBuildPlugIn { Version = MSBuildVersion.Version160 }),
-				new PropertyCollectorDefinition(new Guid("1CDCC6B4-E7A3-439B-BBEE-CE578C928FE7"), "MSBuild.17.0", "Default collector for MSBuild 17.0", new MSBuildPlugIn { Version = MSBuildVersion.Version170 }),
-				new PropertyCollectorDefinition(new Guid("27A6FA23-F64D-409D-9516-395B984AF543"), "MSBuild.18", "Default collector for MSBuild 18", new MSBuildPlugIn { Version = MSBuildVersion.Version180 }),
+				new PropertyCollectorDefinition(new Guid("178D7717-1D27-47A1-93AC-4CA337C748BA"), "MSBuild.2.0", "Default collector for MSBuild 2.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild20 }),
+				new PropertyCollectorDefinition(new Guid("10746BC7-7D1E-4BF1-B6F4-7FE839E628C7"), "MSBuild.3.5", "Default collector for MSBuild 3.5", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild35 }),
+				new PropertyCollectorDefinition(new Guid("858AA672-4236-4E11-AA13-221ABE952785"), "MSBuild.4.0", "Default collector for MSBuild 4.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild40 }),
+				new PropertyCollectorDefinition(new Guid("D862DA56-5FE8-45CB-A607-E161D6552296"), "MSBuild.12.0", "Default collector for MSBuild 12.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild12 }),
+				new PropertyCollectorDefinition(new Guid("A2C9EAA3-AC42-4366-A13D-28EC2ED2EEDF"), "MSBuild.14.0", "Default collector for MSBuild 14.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild14 }),
+				new PropertyCollectorDefinition(new Guid("6C9B40CE-2924-4FCC-980E-2ECBA5015902"), "MSBuild.15.0", "Default collector for MSBuild 15.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild15 }),
+				new PropertyCollectorDefinition(new Guid("CB02735B-071E-4410-9319-C7F2BBB56BF6"), "MSBuild.16.0", "Default collector for MSBuild 16.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild16 }),
+				new PropertyCollectorDefinition(new Guid("1CDCC6B4-E7A3-439B-BBEE-CE578C928FE7"), "MSBuild.17.0", "Default collector for MSBuild 17.0", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild17 }),
+				new PropertyCollectorDefinition(new Guid("27A6FA23-F64D-409D-9516-395B984AF543"), "MSBuild.18", "Default collector for MSBuild 18", new MSBuildPlugIn { Version = MSBuildVersion.MSBuild18 }),
 			};
 		}
 

@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Modules.Builds.Actions.UnitTest;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.PropertyCollectors.PlugIns;
@@ -24,7 +25,7 @@ namespace Continua.Modules.Builds.Actions
     public class MSTestAction : UnitTestAction
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Test", "Type", Type = PlugInPropertyType.Enumerated, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Test", "Type", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public virtual MSTestFileType MSTestFileType
         {
             get;
@@ -41,7 +42,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Test", "Container or Assembly Files", Type = PlugInPropertyType.PatternableListOfStrings, MaxLength = 10240, Description = "List of test assemblies. [/testcontainer]", PlaceHolderText = @"Source\UnitTests\Tests*.dll", Expandable = true, IsRequired = true, Patternable = true)]
+        [PlugInProperty("Test", "Container or Assembly Files", Type = PlugInPropertyType.Memo, MaxLength = 10240, Description = "List of test assemblies. [/testcontainer]", PlaceHolderText = @"Source\UnitTests\Tests*.dll", Expandable = true, IsRequired = true, Patternable = true)]
         [VisibilityRule("MSTestFileType", PlugInRuleOperator.Equals, "TestContainerOrAssembly")]
         public virtual string[] TestAssembliesOrContainers
         {
@@ -93,7 +94,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Test", "File Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.InternalOnly)]
+        [PlugInProperty("Test", "File Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
         [ConditionalValueRule("MSTestFileType", PlugInRuleOperator.Equals, "TestMetadata", FieldIfTrue = "MetadataFile", FieldIfFalse = "TestAssembliesOrContainers", ResultJSFunction = "if (typeof value === 'undefined' || value == null) return ''; return value.split(',')[0];")]
         public virtual string FileName
         {
@@ -149,7 +150,7 @@ namespace Continua.Modules.Builds.Actions
                         foreach (string item in tl)
                         {
                             var ms = context.ExpandStringWithMask(item, "item of Testlists");
-                            cmdLine.AddWithValue(@"/testlist", ms.Value, secretValue: ms.MaskedValue);
+                            cmdLine.AddWithValue(@"/testlist", ms.Value, maskedValue: ms.MaskedValue);
                         }
                     }
 
@@ -167,7 +168,7 @@ namespace Continua.Modules.Builds.Actions
                 foreach (string item in t)
                 {
                     var ms = context.ExpandStringWithMask(item, "item of Tests");
-                    cmdLine.AddWithValue(@"/test", ms.Value, secretValue: ms.MaskedValue);
+                    cmdLine.AddWithValue(@"/test", ms.Value, maskedValue: ms.MaskedValue);
                 }
             }
 
@@ -178,13 +179,13 @@ namespace Continua.Modules.Builds.Actions
             {
                 var ms = context.ExpandStringWithMask(TestCategories, "Test Categories");
                 if (!string.IsNullOrWhiteSpace(ms.Value))
-                    cmdLine.AddWithValue(@"/category", ms.Value, QuoteType.Double, secretValue: ms.MaskedValue);
+                    cmdLine.AddWithValue(@"/category", ms.Value, QuoteType.Double, maskedValue: ms.MaskedValue);
             }
 
             if (!string.IsNullOrEmpty(ConfigurationFile))
             {
                 var ms = context.ExpandStringWithMask(ConfigurationFile, "Configuration File");
-                cmdLine.AddWithValue(@"/runconfig", ms.Value, secretValue: ms.MaskedValue);
+                cmdLine.AddWithValue(@"/runconfig", ms.Value, maskedValue: ms.MaskedValue);
             }
 
             // A workspace-anchored file named from the current UTC file time is the default, so a

@@ -99,7 +99,7 @@ namespace Continua.Modules.Builds.Actions
         public string Globals { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty("Settings", "Timeout (ms)", Group = "Settings", IsRequired = false, Validation = PluginValidationType.NumericInteger, Type = PlugInPropertyType.Number, Default = "2000", Description = "Test case timeout in milliseconds. Enter zero for no timeout. [--timeout | --no-timeout]")]
+        [PlugInProperty("Settings", "Timeout (ms)", Group = "Settings", IsRequired = false, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Number, Default = "2000", Description = "Test case timeout in milliseconds. Enter zero for no timeout. [--timeout | --no-timeout]")]
         public int? Timeout { get; set; }
 
         [DataMember(Order = 22)]
@@ -316,7 +316,7 @@ namespace Continua.Modules.Builds.Actions
                 string filterType = UsePattern ? "--grep" : "--fgrep";
                 foreach (string filter in filters)
                 {
-                    args.AddWithValue(filterType, filter.Trim(), QuoteType.WhenNecessary);
+                    args.AddWithValue(filterType, filter.Trim(), QuoteType.AutoDouble);
                 }
 
                 if (Invert)
@@ -403,7 +403,7 @@ namespace Continua.Modules.Builds.Actions
             // returned by GetExecutablePath, because mocha.cmd is a batch file and must run
             // through the shell rather than be started directly. Nesting the whole list here means
             // the test files and options are printed as one command line.
-            returnValue.AddWithValue("/c", args.ToString(), QuoteType.WhenNecessary);
+            returnValue.AddWithValue("/c", args.ToString(), QuoteType.AutoDouble);
 			return returnValue;
         }
 
@@ -482,7 +482,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         public Continua.Stepping.Common.Action GetFirstAdditionalAction(Continua.Modules.Builds.API.Actions.IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
-            if (executionTiming == ActionExecutionTiming.PostExecute || !this.InstallMocha)
+            if (executionTiming == ActionExecutionTiming.AfterMainAction || !this.InstallMocha)
             {
                 return null;
             }

@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Shared.Exceptions;
 using Continua.Shared.PropertyCollectors;
 using Continua.Shared.PropertyCollectors.PlugIns;
@@ -59,7 +60,7 @@ namespace Continua.Modules.Builds.Actions
 		/// </summary>
 		[DataMember(Order = 3)]
 		[PlugInProperty("Behaviour", "Targets"
-			, Type = PlugInPropertyType.LongText, MaxLength = 10 * 1024
+			, Type = PlugInPropertyType.Memo, MaxLength = 10 * 1024
 			, Group = "NAnt", Expandable = true, Description = "Enter build targets for NAnt to build. Specify one per line.", PlaceHolderText = "compile")]
 		public string[] NantTargets { get; set; }
 
@@ -113,7 +114,7 @@ namespace Continua.Modules.Builds.Actions
 		/// </summary>
 		[DataMember(Order = 9)]
 		[PlugInProperty("Properties", "Properties"
-			, Type = PlugInPropertyType.LongText, MaxLength = 10*1024
+			, Type = PlugInPropertyType.Memo, MaxLength = 10*1024
 			, Group = "Properties", Expandable = true, Size = 12, Description = "Properties to pass into NAnt. Specify one per line in the format name=property. [-D]", PlaceHolderText = "property_name=property_value")]
 		public string[] Properties { get; set; }
 
@@ -207,7 +208,7 @@ namespace Continua.Modules.Builds.Actions
 
 			string anchoredBuildFile = context.AnchorPathToWorkspace(buildFile);
 
-			args.AddWithValue("-buildfile", anchoredBuildFile, quoteType: QuoteType.SurroundWithDoubleQuotesIfContainsSpace);
+			args.AddWithValue("-buildfile", anchoredBuildFile, quote: QuoteType.AutoDouble);
 
 			#region Set target framework
 
@@ -239,11 +240,11 @@ namespace Continua.Modules.Builds.Actions
 
 				if (!string.IsNullOrEmpty(maskedLogPath.Value))
 				{
-					args.AddWithValue("-logfile", maskedLogPath.Value, quoteType: QuoteType.SurroundWithDoubleQuotesIfContainsSpace, maskedValue: maskedLogPath.MaskedValue);
+					args.AddWithValue("-logfile", maskedLogPath.Value, quote: QuoteType.AutoDouble, maskedValue: maskedLogPath.MaskedValue);
 				}
 				else
 				{
-					context.SendLogMessage(new Stepping.Common
+					context.SendLogMessage(new Continua.Stepping.Common
 						.Message(MessageStatusType.Warning
 						, "Cannot log to file. No file specified.", true));
 				}
@@ -309,7 +310,7 @@ namespace Continua.Modules.Builds.Actions
 
 			// Existence checks are turned off, because the path may contain expressions that only
 			// resolve on the agent.
-			ExpressionUtils.ValidateExpressionPathField(this.BuildFile, "Build File", checkIfFileExists: false, checkIfDirectoryExists: false);
+			ExpressionUtils.ValidateExpressionPathField(this.BuildFile, "Build File");
 
 			if (this.LogToFile)
 			{
@@ -317,7 +318,7 @@ namespace Continua.Modules.Builds.Actions
 				// leaves out "-logfile".
 				if (!string.IsNullOrWhiteSpace(this.LogFile))
 				{
-					ExpressionUtils.ValidateExpressionPathField(this.LogFile, "Log File", checkIfFileExists: false, checkIfDirectoryExists: false);
+					ExpressionUtils.ValidateExpressionPathField(this.LogFile, "Log File");
 
 				}
 			}

@@ -213,19 +213,19 @@ namespace Continua.Modules.Builds.Actions
         {
             if (String.IsNullOrWhiteSpace(OutFile))
                 throw new Continua.Shared.Exceptions.ValidationException("Output File is required");
-            ExpressionUtils.ValidateExpressionPathField(OutFile, "Output File", allowEmpty: false, allowDirectories: false);
+            ExpressionUtils.ValidateExpressionPathField(OutFile, "Output File");
             if (!String.IsNullOrWhiteSpace(SettingsFile))
-                ExpressionUtils.ValidateExpressionPathField(SettingsFile, "Settings File", allowEmpty: false, allowDirectories: false);
+                ExpressionUtils.ValidateExpressionPathField(SettingsFile, "Settings File");
 
             // Application and Working Folder are only used for the Application target, so they are
             // only checked for it.
             if (ProfilingTarget == ProfilingTargets.Application)
             {
                 if (!String.IsNullOrWhiteSpace(Application))
-                    ExpressionUtils.ValidateExpressionPathField(Application, "Application To Profile", allowEmpty: false, allowDirectories: false);
+                    ExpressionUtils.ValidateExpressionPathField(Application, "Application To Profile");
 
                 if (!String.IsNullOrWhiteSpace(WorkingFolder))
-                    ExpressionUtils.ValidateExpressionPathField(WorkingFolder, "Working Folder", allowEmpty: false, allowDirectories: true);
+                    ExpressionUtils.ValidateExpressionPathField(WorkingFolder, "Working Folder", isDirectory: true);
             }
 
             return base.Validate(context);

@@ -28,7 +28,7 @@ namespace Continua.Modules.Builds.Actions
         /// Each entry becomes its own leading argument. Wildcards are passed through unchanged for
         /// the tool to expand.
         /// </summary>
-        [PlugInProperty("Reporting", "Coverage Files", MaxLength = 10240, Type = PlugInPropertyType.ExpressionStringArray, IsRequired = true, Expandable = true, Description = "A list of coverage files to use as a basis for your reports. Wildcards are allowed.", PlaceHolderText = @"$Workspace$\Output\ncoverreport.xml")]
+        [PlugInProperty("Reporting", "Coverage Files", MaxLength = 10240, Type = PlugInPropertyType.Memo, IsRequired = true, Expandable = true, Description = "A list of coverage files to use as a basis for your reports. Wildcards are allowed.", PlaceHolderText = @"$Workspace$\Output\ncoverreport.xml")]
         [DataMember(Order = 1)]
         public string[] CoverageFiles { get; set; }
 
@@ -55,7 +55,7 @@ namespace Continua.Modules.Builds.Actions
         /// <summary>
         /// This is always sent as //tu, so the default of 10 is written out explicitly.
         /// </summary>
-        [PlugInProperty("Options", "Top Uncovered To Show", Group = "Settings", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.Positive, Default = "10", IsRequired = true, Description = "By default, only reports the top 10 most uncovered items in the \"Top Uncovered\" reports. Set this value to control how many are shown. [//topuncovered]")]
+        [PlugInProperty("Options", "Top Uncovered To Show", Group = "Settings", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.PositiveInteger, Default = "10", IsRequired = true, Description = "By default, only reports the top 10 most uncovered items in the \"Top Uncovered\" reports. Set this value to control how many are shown. [//topuncovered]")]
         [DataMember(Order = 7)]
         public int TopToReport { get; set; }
 
@@ -258,26 +258,26 @@ namespace Continua.Modules.Builds.Actions
             foreach (var f in CoverageFiles)
             {
                 if (!String.IsNullOrWhiteSpace(f))
-                    ExpressionUtils.ValidateExpressionPathField(f, "Coverage Files", allowEmpty: true, allowDirectories: false);
+                    ExpressionUtils.ValidateExpressionPathField(f, "Coverage Files");
             }
             if (String.IsNullOrWhiteSpace(OutputPath))
                 throw new Continua.Shared.Exceptions.ValidationException("Output Path is required");
             // A full coverage report writes a set of files, so only that type may point at a
             // directory.
             if (ReportType == ReportTypes.FullCoverageReport)
-                ExpressionUtils.ValidateExpressionPathField(OutputPath, "Output Path", allowEmpty: false, allowDirectories: true);
+                ExpressionUtils.ValidateExpressionPathField(OutputPath, "Output Path", isDirectory: true);
             else
-                ExpressionUtils.ValidateExpressionPathField(OutputPath, "Output Path", allowEmpty: false, allowDirectories: false);
+                ExpressionUtils.ValidateExpressionPathField(OutputPath, "Output Path");
 
             if (!String.IsNullOrWhiteSpace(AppendTrend))
-                ExpressionUtils.ValidateExpressionPathField(AppendTrend, "Append Trend to File", allowEmpty: false, allowDirectories: false);
+                ExpressionUtils.ValidateExpressionPathField(AppendTrend, "Append Trend to File");
 
             if (!String.IsNullOrWhiteSpace(LoadTrend))
-                ExpressionUtils.ValidateExpressionPathField(LoadTrend, "Load Trend from File", allowEmpty: false, allowDirectories: false);
+                ExpressionUtils.ValidateExpressionPathField(LoadTrend, "Load Trend from File");
 
             // The XSLT path is checked for a .xslt extension and must not be a directory.
             if (!String.IsNullOrWhiteSpace(XsltFile))
-                ExpressionUtils.ValidateExpressionPathField(XsltFile, "XSLT Override File", extensionsToValidate: ".xslt", allowDirectories: false);
+                ExpressionUtils.ValidateExpressionPathField(XsltFile, "XSLT Override File", ".xslt");
 
             return base.Validate(context);
         }

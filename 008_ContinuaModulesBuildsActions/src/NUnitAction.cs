@@ -81,7 +81,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 2)]
         [PlugInProperty("Project", "Files",
-            Type = PlugInPropertyType.TextArea,
+            Type = PlugInPropertyType.Memo,
             MaxLength = 10 * 1024,
             IsRequired = true,
             Expandable = true,
@@ -327,20 +327,20 @@ namespace Continua.Modules.Builds.Actions
                 // Expanded with a mask so secret variables appear masked in logged command lines,
                 // while the real value is passed to the process.
                 var maskedConfiguration = context.ExpandStringWithMask(this.Configuration, "Project Configuration");
-                args.AddWithValue(configSwitch, maskedConfiguration.Value, QuoteType.Double, maskedValueOption: maskedConfiguration.MaskedValue);
+                args.AddWithValue(configSwitch, maskedConfiguration.Value, QuoteType.Double, maskedValue: maskedConfiguration.MaskedValue);
             }
 
             if (!String.IsNullOrEmpty(this.TestFixture))
             {
                 var maskedTestFixture = context.ExpandStringWithMask(this.TestFixture, "Test Fixture");
-                args.AddWithValue(fixtureSwitch, maskedTestFixture.Value, QuoteType.Double, maskedValueOption: maskedTestFixture.MaskedValue);
+                args.AddWithValue(fixtureSwitch, maskedTestFixture.Value, QuoteType.Double, maskedValue: maskedTestFixture.MaskedValue);
             }
 
             if (!String.IsNullOrEmpty(AdditionalCommandLineOptions))
             {
                 var maskedAdditionalCommandLineOptions = context.ExpandStringWithMask(AdditionalCommandLineOptions, "Additional Command Line Options");
                 // Passed unquoted so that several options in one string stay separate arguments.
-                args.Add(maskedAdditionalCommandLineOptions.Value, QuoteType.None, maskedValueOption: maskedAdditionalCommandLineOptions.MaskedValue);
+                args.Add(maskedAdditionalCommandLineOptions.Value, QuoteType.None, maskedValue: maskedAdditionalCommandLineOptions.MaskedValue);
             }
 
             return args;
@@ -868,7 +868,7 @@ namespace Continua.Modules.Builds.Actions
         public Continua.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
             // We only want to add an additional action if the build is executing, and if the user wants us to install NUnit
-            if (executionTiming == ActionExecutionTiming.AtDesignTime || !this.InstallNUnit)
+            if (executionTiming == ActionExecutionTiming.AfterMainAction || !this.InstallNUnit)
             {
                 return null;
             }

@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Actions
         public NewmanAction()
         {
             LogOutput = true;
-            ProcessOutputEncodingType = ActionProcessEncoding.OEM_United_States;
+            ProcessOutputEncodingType = ActionProcessEncoding.OEMCodePage;
         }
 
         [DataMember(Order = 1)]
@@ -320,7 +320,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 70)]
         [PlugInProperty("Settings", "Reporter", Order = 70, Group = "Reporters", Default = "JUnit",
-            Type = PlugInPropertyType.EnumerationBundle,
+            Type = PlugInPropertyType.MultipleSelection,
             HoverInformation = "The JUnit XML reporter is required to display results on the Unit Tests tabs of the Build page. The output from HTML reporter can optionally be automatically registered as a report. Note that the CLI reporter will be added automatically so that the you can view results in the build log.",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public ReporterType[] Reporters { get; set; }
@@ -381,7 +381,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 77)]
         [PlugInProperty("Reporters", "Custom Reporter", Order = 77, Group = "Reporters", Type = PlugInPropertyType.Text,
             IsRequired = false,
-            Expandable = true, Validation = PluginValidationType.AddRemove,
+            Expandable = true, Validation = PluginValidationType.None,
             Description = "The name of a custom reporter.  [--reporter-*]")]
         public string CustomReporter { get; set; }
 
@@ -425,7 +425,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 90)]
         [PlugInProperty("Report", "Name", Group = "Report", Order = 90,
-            Expandable = true, MaxLength = 20, Validation = PluginValidationType.Spellcheck,
+            Expandable = true, MaxLength = 20, Validation = PluginValidationType.None,
             Description = "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action.")]
         [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.WhenEqual, "true")]
         [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
@@ -458,7 +458,7 @@ namespace Continua.Modules.Builds.Actions
 
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
         {
-            context.SendLogMessage(new Message(MessageStatusType.DebugSuccess,
+            context.SendLogMessage(new Message(MessageStatusType.Debug,
                 $"Automatically register report with server: {AutoReport}"));
 
             var commandArgs = new ProcessArguments();
@@ -478,7 +478,7 @@ namespace Continua.Modules.Builds.Actions
                 var maskedCollectionPath = context.ExpandStringWithMask(CollectionFile, "Collection File");
                 if (!string.IsNullOrWhiteSpace(maskedCollectionPath.Value))
                     commandArgs.Add(maskedCollectionPath.Value, QuoteType.QuoteWhenNecessary, false,
-                        SecretType.Plain, maskedCollectionPath.MaskedValue, false);
+                        SecretType.None, maskedCollectionPath.MaskedValue, false);
             }
 
             workingDirectory = GetWorkingDirectory(context);
@@ -566,7 +566,7 @@ namespace Continua.Modules.Builds.Actions
                     // ReSharper disable once InvertIf
                     if (maskedPathValue != null)
                     {
-                        context.SendLogMessage(new Message(MessageStatusType.DebugSuccess,
+                        context.SendLogMessage(new Message(MessageStatusType.Debug,
                             "HTML report will be exported to : " + maskedPathValue.MaskedValue));
                         // The expanded, unmasked path is kept so OnExecutionComplete can find the
                         // file and register it as a report.
@@ -593,7 +593,7 @@ namespace Continua.Modules.Builds.Actions
                     // ReSharper disable once InvertIf
                     if (maskedPathValue != null)
                     {
-                        context.SendLogMessage(new Message(MessageStatusType.DebugSuccess,
+                        context.SendLogMessage(new Message(MessageStatusType.Debug,
                             "JUnit report will be exported to : " + maskedPathValue.MaskedValue));
                         // Kept for GetUnitTestReportFiles, which passes this file to the JUnit
                         // parser after the run.
@@ -612,7 +612,7 @@ namespace Continua.Modules.Builds.Actions
                         "JSON Reporter Export Path",
                         "--reporter-json-export");
                     if (maskedPathValue != null)
-                        context.SendLogMessage(new Message(MessageStatusType.DebugSuccess,
+                        context.SendLogMessage(new Message(MessageStatusType.Debug,
                             "JSON report will be exported to : " + maskedPathValue.MaskedValue));
                 }
             }
@@ -905,7 +905,7 @@ namespace Continua.Modules.Builds.Actions
             UnitTestParseResult parseResult, int exitCode)
         {
             var resultMessage =
-                new Message(MessageStatusType.DebugSuccess, "Newman results: {0} ", parseResult.ToString());
+                new Message(MessageStatusType.Debug, "Newman results: {0} ", parseResult.ToString());
             context.SendLogMessage(resultMessage);
         }
 
@@ -1143,7 +1143,7 @@ namespace Continua.Modules.Builds.Actions
                 var reportInfo = new ActionReportInfo(context.StageId, reportName,
                     joinedDescriptions, relativePath, htmlFilename, DateTime.UtcNow, false, null, RunOrder);
 
-                context.SendLogMessage(new Message(MessageStatusType.DebugSuccess,
+                context.SendLogMessage(new Message(MessageStatusType.Debug,
                     $"Registering report '{reportName}' with the server. Main filename is '{htmlFilename}'."));
 
                 var reportFiles = new List<ActionReportInfo> {reportInfo};

@@ -99,7 +99,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(PropertyDisplayGroups.Settings, "Command Line Version", Order = 100,
             Type = PlugInPropertyType.PickOne, UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
-            ValueOptionsGetterTagFilter = nameof(NuGetCommandLineVersion._TagWithDisplayName),
+            ValueOptionsGetterTagFilter = "_TagWithDisplayName",
             Default = nameof(NuGetCommandLineVersion.Latest))]
         public NuGetCommandLineVersion NugetVersion { get; set; }
 
@@ -191,7 +191,7 @@ namespace Continua.Modules.Builds.Actions
             return CheckVersionGreaterThanOrEqualTo(comparisonVersionString, () => NugetVersion.GetDescription());
         }
 
-        public override bool Validate(Stepping.Common.IExpansionContext context)
+        public override bool Validate(Continua.Stepping.Common.IExpansionContext context)
         {
             // Only a non-blank path is validated, and the field is optional.
             if (!string.IsNullOrWhiteSpace(ConfigFile))

@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Shared.Extensions;
 using Continua.Stepping.Common;
 
 namespace Continua.Modules.Builds.Actions
@@ -40,9 +41,9 @@ namespace Continua.Modules.Builds.Actions
                 // A null key and the not-copied marker are returned as they are. Any real key is
                 // reported only as the restricted mask, so the plain key is never read back
                 // through this property.
-                if (_apikey == null || _apikey == Variables.Common.VariableConstants.NotCopiedValue)
+                if (_apikey == null || _apikey == Continua.Variables.Common.VariableConstants.NotCopiedValue)
                     return _apikey;
-                return Variables.Common.VariableConstants.RestrictedValueMask;
+                return Continua.Variables.Common.VariableConstants.RestrictedValueMask;
             }
             set
             {
@@ -88,7 +89,7 @@ namespace Continua.Modules.Builds.Actions
             string errorOccurredWhileAction = "decrypting";
             try
             {
-                var decryptedApiKey = Shared.Extensions.StringExtensionsUtils.Decrypt(this.PrivateAPIKey);
+                var decryptedApiKey = Shared.Extensions.StringExtensions.Decrypt(this.PrivateAPIKey);
 
                 errorOccurredWhileAction = "expanding";
                 apiKey = context.ExpandSafeString(decryptedApiKey);
@@ -101,7 +102,7 @@ namespace Continua.Modules.Builds.Actions
             // With no key, -ApiKey is omitted and the key from the config file applies. When it is
             // passed, it is marked as a password for masking.
             if (!string.IsNullOrWhiteSpace(apiKey))
-                args.AddWithValue("-ApiKey", apiKey, isPassword: true);
+                args.AddWithValue("-ApiKey", apiKey, secret: true);
 
             var expandedSourceServer = context.ExpandStringWithMask(SourceServer, "Source Server");
             if (!string.IsNullOrWhiteSpace(expandedSourceServer.Value))
@@ -120,7 +121,7 @@ namespace Continua.Modules.Builds.Actions
         {
             // Masked, not-copied and null values are never encrypted. Writing them back would
             // replace the stored key with a placeholder.
-            if (_apikey != null && _apikey != Variables.Common.VariableConstants.RestrictedValueMask && _apikey != Variables.Common.VariableConstants.NotCopiedValue)
+            if (_apikey != null && _apikey != Continua.Variables.Common.VariableConstants.RestrictedValueMask && _apikey != Continua.Variables.Common.VariableConstants.NotCopiedValue)
                 this.PrivateAPIKey = _apikey.Encrypt();
         }
 
@@ -139,7 +140,7 @@ namespace Continua.Modules.Builds.Actions
             if (propertyName.Equals(nameof(NuGetDeleteAction.APIKey), StringComparison.OrdinalIgnoreCase))
             {
                 // Rejecting the marker keeps the existing encrypted key in place.
-                if (value == Variables.Common.VariableConstants.NotCopiedValue)
+                if (value == Continua.Variables.Common.VariableConstants.NotCopiedValue)
                     return false;
 
                 // Throws if propertyName is null, because Equals is called on it. A null value is

@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Properties;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
 
@@ -48,22 +47,22 @@ namespace Continua.Modules.Builds.Actions
 		public string SolutionDirectory { get; set; }
 
 		[DataMember]
-		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Version", Order = 4, Validation = PluginValidationType.Version, Type = PlugInPropertyType.Text,
+		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Version", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text,
 			Expandable = true, Description = "The version of the package to install. [-Version]", PlaceHolderText = "1.0" )]
 		public string Version { get; set; }
 
         [DataMember]
-        [PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Dependency Version", Order = 2, Group = OrderConstants.PluginPropertyGroup_Settings, Type = PlugInPropertyType.EnumValuePopDown, ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ),
+        [PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Dependency Version", Order = 2, Group = OrderConstants.PluginPropertyGroup_Settings, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ),
             Description = "The version to use for any dependency packages. [-DependencyVersion]",
             HoverInformation = "<dl>\r\n\t\t\t\t<dt>Lowest:</dt>\r\n\t\t\t\t<dd>the lowest version (default)</dd>\r\n\t\t\t\t<dt>HighestPatch:</dt>\r\n\t\t\t\t<dd>the version with the lowest major, lowest minor, highest patch</dd>\r\n\t\t\t\t<dt>HighestMinor:</dt>\r\n\t\t\t\t<dd>the version with the lowest major, highest minor, highest patch</dd>\r\n\t\t\t\t<dt>Highest:</dt>\r\n\t\t\t\t<dd>the highest version</dd>\r\n\t\t\t</dl>",
             Default = nameof( NuGetDependencyVersion.Lowest ) )]
-	    [VisibilityRule( "NugetVersion", PlugInRuleOperator.StringRegexMatch, @"^(?:[1-3](?:\..*)?|4(?:\.[0-3](?:\..*)?)?)$", UseTag = true )]
+	    [VisibilityRule( "NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[1-3](?:\..*)?|4(?:\.[0-3](?:\..*)?)?)$", UseTag = true )]
 		public NuGetDependencyVersion DependencyVersion { get; set; }
 
 		[DataMember]
 		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Framework", Order = 3, Group = OrderConstants.PluginPropertyGroup_Settings, Type = PlugInPropertyType.Text, Description = "Target framework used for selecting dependencies. Defaults to 'Any' if not specified. [-Framework]", Expandable = true,
 			PlaceHolderText = "netcoreapp2.2" )]
-	    [VisibilityRule( "NugetVersion", PlugInRuleOperator.StringRegexMatch, @"^(?:[1-3](?:\..*)?|4(?:\.[0-3](?:\..*)?)?)$", UseTag = true )]
+	    [VisibilityRule( "NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[1-3](?:\..*)?|4(?:\.[0-3](?:\..*)?)?)$", UseTag = true )]
 		public string Framework { get; set; }
 
 		[DataMember]

@@ -125,9 +125,9 @@ namespace Continua.Modules.Builds.Actions
         public bool Symbols { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Symbol Package Format", Order = 6, Type = PlugInPropertyType.StringWithValueOptions, Group = "Settings", UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+        [PlugInProperty("Settings", "Symbol Package Format", Order = 6, Type = PlugInPropertyType.Selection, Group = "Settings", UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Defaults to legacy symbol package format 'symbols.nupkg'. [-SymbolPackageFormat]", Default = "Default")]
-        [VisibilityRule("Symbols", PlugInRuleOperator.EqualsTo, "True")]
+        [VisibilityRule("Symbols", PlugInRuleOperator.EqualTo, "True")]
         [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^[1-4](?:\\..*)?$", UseTag = true)]
         public SymbolPackageFormat SymbolPackageFormat { get; set; }
 
@@ -332,7 +332,7 @@ namespace Continua.Modules.Builds.Actions
                         // used to clear a property.
                         if (string.IsNullOrWhiteSpace(prop) || string.IsNullOrEmpty(valStr))
                         {
-                            context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Error, $"Unable to add property '{maskedVal}'. Invalid format.", true), false);
+                            context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Error, $"Unable to add property '{maskedVal}'. Invalid format.", true), false);
                             continue;
                         }
 
@@ -429,7 +429,7 @@ namespace Continua.Modules.Builds.Actions
         /// Only File and OutputDirectory are required. BasePath and MSBuildPath are path-checked
         /// only when they are set. The base validation runs last, after these checks have passed.
         /// </summary>
-        public override bool Validate(Stepping.Common.IExpansionContext context)
+        public override bool Validate(Continua.Stepping.Common.IExpansionContext context)
         {
             if (string.IsNullOrWhiteSpace(this.File))
                 throw new ValidationException("Project/NuSpec File is required");

@@ -97,11 +97,11 @@ namespace Continua.Modules.Builds.Actions
 
     [DataMember]
     [PlugInProperty("Options", "Timeout (in seconds)", Order = 1,
-        Type = PlugInPropertyType.ExpressionInteger)]
+        Type = PlugInPropertyType.Numeric)]
     public override int TimeoutInSeconds { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Timeout", Order = 1, Validation = PluginValidationType.PositiveIntegerExpandable, Group = "Options", Type = PlugInPropertyType.SingleLineExpandable, UseSmallInputBox = true, Description = "Specifies the timeout for pushing to a server in seconds. Leave blank or zero to default to 300 seconds (5 minutes). [-Timeout]", Default = "0")]
+    [PlugInProperty("Settings", "Timeout", Order = 1, Validation = PluginValidationType.ExpandablePositiveIntegerOr0, Group = "Options", Type = PlugInPropertyType.Text, UseSmallInputBox = true, Description = "Specifies the timeout for pushing to a server in seconds. Leave blank or zero to default to 300 seconds (5 minutes). [-Timeout]", Default = "0")]
     public string Timeout { get; set; }
 
     /// <summary>
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Actions
         // Only the encrypted private field is used here; the APIKey property would yield
         // asterisks. Any failure to decrypt or expand is reported as a stepping error without the
         // inner details, which could include the key.
-        apiKey = context.ExpandSafeString(StringExtensionsUtils.Decrypt(PrivateAPIKey), null);
+        apiKey = context.ExpandSafeString(StringExtensions.Decrypt(PrivateAPIKey), null);
       }
       catch
       {
@@ -146,7 +146,7 @@ namespace Continua.Modules.Builds.Actions
         // The value is trimmed before it is passed and before the local folder check, so stray
         // spaces do not turn into a bad path or URI.
         string sourceServerValue = sourceServer.Value.Trim();
-        arguments.AddWithValue("-Source", sourceServerValue, maskedValue: sourceServer.MaskedValue, quoteType: QuoteType.On);
+        arguments.AddWithValue("-Source", sourceServerValue, maskedValue: sourceServer.MaskedValue, quote: QuoteType.On);
         CreateDirectoryIfSourceIsLocal(context, sourceServerValue);
       }
 
@@ -176,13 +176,13 @@ namespace Continua.Modules.Builds.Actions
         MaskedString symbolServer = context.ExpandStringWithMask(SymbolSource, "Symbol Server");
         if (!string.IsNullOrWhiteSpace(symbolServer.Value))
         {
-          arguments.AddWithValue("-SymbolSource", symbolServer.Value, maskedValue: symbolServer.MaskedValue, quoteType: QuoteType.On);
+          arguments.AddWithValue("-SymbolSource", symbolServer.Value, maskedValue: symbolServer.MaskedValue, quote: QuoteType.On);
         }
 
         string symbolApiKey;
         try
         {
-          symbolApiKey = context.ExpandSafeString(StringExtensionsUtils.Decrypt(PrivateSymbolApiKey), null);
+          symbolApiKey = context.ExpandSafeString(StringExtensions.Decrypt(PrivateSymbolApiKey), null);
         }
         catch
         {
@@ -227,7 +227,7 @@ namespace Continua.Modules.Builds.Actions
       // An existing file at that path cannot become the feed folder, so it only draws a warning.
       if (File.Exists(sourceServer) == true)
       {
-        context.SendLogMessage(new Message(MessageStatusType.Warning, $"Warning: The Source '{sourceServer}' is an existing file.", internalAction: true));
+        context.SendLogMessage(new Message(MessageStatusType.Warning, $"Warning: The Source '{sourceServer}' is an existing file."));
         return;
       }
 
@@ -239,11 +239,11 @@ namespace Continua.Modules.Builds.Actions
       try
       {
         Directory.CreateDirectory(sourceServer);
-        context.SendLogMessage(new Message(MessageStatusType.Completed, $"Created Source folder '{sourceServer}'", internalAction: true));
+        context.SendLogMessage(new Message(MessageStatusType.Success, $"Created Source folder '{sourceServer}'"));
       }
       catch (Exception ex)
       {
-        context.SendLogMessage(new Message(MessageStatusType.Warning, $"Warning: Could not create Source folder '{sourceServer}': {ex.Message}", internalAction: true));
+        context.SendLogMessage(new Message(MessageStatusType.Warning, $"Warning: Could not create Source folder '{sourceServer}': {ex.Message}"));
       }
     }
 

@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Actions
     public bool Recursive { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Project To Project Timeout", Order = 4, Group = "Build", Validation = PluginValidationType.PositiveIntegerExpandable, Type = PlugInPropertyType.SingleLineExpandable, UseSmallInputBox = true, Description = "Specifies the timeout for resolving project-to-project references in seconds. Leave blank or zero to use default.<br/>[-Project2ProjectTimeOut]", Default = "0")]
+    [PlugInProperty("Settings", "Project To Project Timeout", Order = 4, Group = "Build", Validation = PluginValidationType.ExpandablePositiveIntegerOr0, Type = PlugInPropertyType.Text, UseSmallInputBox = true, Description = "Specifies the timeout for resolving project-to-project references in seconds. Leave blank or zero to use default.<br/>[-Project2ProjectTimeOut]", Default = "0")]
     public string Project2ProjectTimeOut { get; set; }
 
     [DataMember]
@@ -132,7 +132,7 @@ namespace Continua.Modules.Builds.Actions
         if (!string.IsNullOrWhiteSpace(solutionDirectory))
         {
           string solutionDirectoryValue = context.AnchorPathToWorkspace(solutionDirectory);
-          arguments.AddWithValue("-SolutionDirectory", solutionDirectoryValue, quoteType: QuoteType.On);
+          arguments.AddWithValue("-SolutionDirectory", solutionDirectoryValue, quote: QuoteType.On);
         }
       }
 
@@ -140,7 +140,7 @@ namespace Continua.Modules.Builds.Actions
       if (!string.IsNullOrWhiteSpace(packagesDirectory))
       {
         string packagesDirectoryValue = context.AnchorPathToWorkspace(packagesDirectory);
-        arguments.AddWithValue("-PackagesDirectory", packagesDirectoryValue, quoteType: QuoteType.On);
+        arguments.AddWithValue("-PackagesDirectory", packagesDirectoryValue, quote: QuoteType.On);
       }
 
       // MSBuild options are only passed from version 3.2 on. MSBuildPath, Recursive and Force also
@@ -150,7 +150,7 @@ namespace Continua.Modules.Builds.Actions
         MaskedString msBuildVersion = context.ExpandStringWithMask(MSBuildVersion, "MSBuild Version");
         if (!string.IsNullOrWhiteSpace(msBuildVersion.Value))
         {
-          arguments.AddWithValue("-MSBuildVersion", msBuildVersion.Value, maskedValue: msBuildVersion.MaskedValue, quoteType: QuoteType.On);
+          arguments.AddWithValue("-MSBuildVersion", msBuildVersion.Value, maskedValue: msBuildVersion.MaskedValue, quote: QuoteType.On);
         }
 
         if (CheckVersionGreaterThanOrEqualTo("4"))
@@ -161,7 +161,7 @@ namespace Continua.Modules.Builds.Actions
             // Surrounding spaces and trailing backslashes are removed from both the real and the
             // masked value, so the quoted path does not end in a backslash that would escape the
             // closing quote.
-            arguments.AddWithValue("-MSBuildPath", msBuildPath.Value.Trim().TrimEnd('\\'), maskedValue: msBuildPath.MaskedValue.Trim().TrimEnd('\\'), quoteType: QuoteType.On);
+            arguments.AddWithValue("-MSBuildPath", msBuildPath.Value.Trim().TrimEnd('\\'), maskedValue: msBuildPath.MaskedValue.Trim().TrimEnd('\\'), quote: QuoteType.On);
           }
 
           if (Recursive)

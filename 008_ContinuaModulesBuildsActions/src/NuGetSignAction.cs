@@ -196,7 +196,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // Marked secret so the password is hidden wherever the command line is shown or
                 // logged.
-                args.AddWithValue("-CertificatePassword", certificatePassword, QuoteType.Arg, isSecret: true);
+                args.AddWithValue("-CertificatePassword", certificatePassword, QuoteType.Arg, secret: true);
             }
 
             // -CertificatePath
@@ -337,7 +337,7 @@ namespace Continua.Modules.Builds.Actions
 
             if (!string.IsNullOrWhiteSpace(this.CertificatePath))
             {
-                ExpressionUtils.ValidateExpressionPathField(this.CertificatePath, "Certificate Path", isDirectorySelection: false);
+                ExpressionUtils.ValidateExpressionPathField(this.CertificatePath, "Certificate Path");
             }
 
             // At least one way to find the certificate is required: a file, a fingerprint or a

@@ -194,7 +194,7 @@ namespace Continua.Modules.Builds.Actions
 
             if (!string.IsNullOrWhiteSpace(this.Assembly))
             {
-                ExpressionUtils.ValidateExpressionPathField(this.Assembly, "Assembly Path", isDirectorySelection: false);
+                ExpressionUtils.ValidateExpressionPathField(this.Assembly, "Assembly Path");
             }
 
             return base.Validate(context);

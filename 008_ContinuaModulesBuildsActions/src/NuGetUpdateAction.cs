@@ -68,12 +68,12 @@ namespace Continua.Modules.Builds.Actions
 
     [DataMember]
     [PlugInProperty("Settings", "MSBuild Version", Order = 1, Group = "Build", Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "15.9", Description = "The version of MSBuild use with this command. Leave blank to default to the MSBuild executable in your path, or otherwise the highest installed version of MSBuild. [-MSBuildVersion]")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegexMatch, "^(?:[12](?:\\..*)?|3(?:\\.[01](?:\\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?:[12](?:\\..*)?|3(?:\\.[01](?:\\..*)?)?)$", UseTag = true)]
     public string MSBuildVersion { get; set; }
 
     [DataMember]
     [PlugInProperty("Settings", "MSBuild Path", Order = 2, Group = "Build", Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "$Agent.MSBuild.16.0.Path$", Description = "The path to the MSBuild executable to use with the command. This takes precedence over the MSBuild Version.<br/>[-MSBuildPath]")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegexMatch, "^[1-3](?:\\..*)?$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^[1-3](?:\\..*)?$", UseTag = true)]
     public string MSBuildPath { get; set; }
 
     [DataMember]
@@ -209,7 +209,7 @@ namespace Continua.Modules.Builds.Actions
     /// File is required and must be a valid path expression. Optional paths are checked only when
     /// they are non-blank. The base validation runs last.
     /// </summary>
-    public override bool Validate(Stepping.Common.IExpansionContext context)
+    public override bool Validate(Continua.Stepping.Common.IExpansionContext context)
     {
       if (string.IsNullOrWhiteSpace(File))
       {

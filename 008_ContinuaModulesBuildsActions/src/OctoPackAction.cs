@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Actions
     public OctoPackageFormat PackageFormat { get; set; }
 
     [DataMember(Order = 3)]
-    [PlugInProperty("Settings", "Version", Order = 3, Validation = PluginValidationType.Version, Type = PlugInPropertyType.String, Expandable = true, Description = "The version of the package. This must be in semantic version format. If left empty, it will default to a timestamp-based version. [--version]", PlaceHolderText = "$Build.Version$")]
+    [PlugInProperty("Settings", "Version", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, Description = "The version of the package. This must be in semantic version format. If left empty, it will default to a timestamp-based version. [--version]", PlaceHolderText = "$Build.Version$")]
     public string Version { get; set; }
 
     [DataMember(Order = 4)]
@@ -241,7 +241,7 @@ namespace Continua.Modules.Builds.Actions
       return context.AnchorPathToWorkspace(context.ExpandSafeString(WorkingFolder, "Working Folder"));
     }
 
-    public override bool Validate(Stepping.Common.IExpansionContext context)
+    public override bool Validate(Continua.Stepping.Common.IExpansionContext context)
     {
       if (!string.IsNullOrWhiteSpace(WorkingFolder))
       {

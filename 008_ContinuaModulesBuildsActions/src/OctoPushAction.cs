@@ -180,12 +180,12 @@ namespace Continua.Modules.Builds.Actions
         public bool DisableDeltaCompression { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Options", "Timeout (in seconds)", Order = 6, Validation = PluginValidationType.Numeric, Type = PlugInPropertyType.Integer, Group = "Options",
+        [PlugInProperty("Options", "Timeout (in seconds)", Order = 6, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Group = "Options",
             Description = "Specifies the timeout for pushing to a server in seconds. If set to zero, it will default to 600 seconds (10 minutes).<br/>[--timeout]", Default = "600", PlaceHolderText = "600")]
         public int PushTimeoutInSeconds { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty("Options", "Timeout (in seconds)", Order = 7, Type = PlugInPropertyType.Timeout)]
+        [PlugInProperty("Options", "Timeout (in seconds)", Order = 7, Type = PlugInPropertyType.Numeric)]
         public override int TimeoutInSeconds { get; set; }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace Continua.Modules.Builds.Actions
 
             // NONE leaves the option out; other levels are passed in lower case, for example a
             // level named DEBUG becomes "debug".
-            if (LogLevel != OctoLogLevel.NONE)
+            if (LogLevel != OctoLogLevel.Default)
             {
                 // Valid only if logging is set
                 cmd.AddWithValue("--logLevel", Enum.GetName(typeof(OctoLogLevel), LogLevel).ToLower());
@@ -513,13 +513,13 @@ namespace Continua.Modules.Builds.Actions
                 {
                     // Package patterns must be relative, while Working Folder may be absolute, so
                     // packages always resolve inside it.
-                    path.ValidateExpressionPathField("Package Files", required: true, allowAbsolute: false);
+                    path.ValidateExpressionPathField("Package Files");
                 }
             }
 
             if (!string.IsNullOrWhiteSpace(WorkingFolder))
             {
-                WorkingFolder.ValidateExpressionPathField("Working Folder", required: false, allowAbsolute: true);
+                WorkingFolder.ValidateExpressionPathField("Working Folder");
             }
 
             // Validate any property expression syntax
@@ -532,7 +532,7 @@ namespace Continua.Modules.Builds.Actions
 
             if (!string.IsNullOrWhiteSpace(ConfigurationFile))
             {
-                this.ConfigurationFile.ValidateExpressionPathField("Configuration File", required: false, allowAbsolute: false);
+                this.ConfigurationFile.ValidateExpressionPathField("Configuration File");
             }
 
 

@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Actions
                 // Each comment line becomes a separate line in the single pin comment.
                 string comment = string.Join(Environment.NewLine, commentArray);
 
-                ServerActionResult result = context.RegisterBuildPin(comment, AppendComment, sanitizeComment: true);
+                ServerActionResult result = context.RegisterBuildPin(comment, AppendComment);
 
                 foreach (Message message in result.Messages)
                 {

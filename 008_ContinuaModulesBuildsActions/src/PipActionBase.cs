@@ -33,9 +33,9 @@ namespace Continua.Modules.Builds.Actions
 		public string Cert { get; set; }
 		[DataMember, PlugInProperty("Settings", "Client Certificate", Group = "Connection", PlaceHolderText = "cert.pem", Order = 4, Expandable = true, Type = PlugInPropertyType.String, Description = "Path to the SSL client certificate. A single file containing the private key and the certificate in PEM format. [--client-cert]")]
 		public string ClientCert { get; set; }
-		[DataMember, PlugInProperty("Settings", "Timeout", Group = "Connection", Default = "0", Order = 5, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.IntegerOrZero, Description = "Set the socket timeout in seconds. Leave zero to default to 15 seconds. [--timeout]")]
+		[DataMember, PlugInProperty("Settings", "Timeout", Group = "Connection", Default = "0", Order = 5, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Set the socket timeout in seconds. Leave zero to default to 15 seconds. [--timeout]")]
 		public string Timeout { get; set; }
-		[DataMember, PlugInProperty("Settings", "Retries", Group = "Connection", Default = "0", Order = 6, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.IntegerOrZero, Description = "Maximum number of retries each connection should attempt. Leave zero to default to 5 times. [--retries]")]
+		[DataMember, PlugInProperty("Settings", "Retries", Group = "Connection", Default = "0", Order = 6, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Maximum number of retries each connection should attempt. Leave zero to default to 5 times. [--retries]")]
 		public string Retries { get; set; }
 
 		// Settings.
@@ -188,25 +188,25 @@ namespace Continua.Modules.Builds.Actions
 			{
 				// Only the proxy is added with the extra true flag, because its value can carry a
 				// user and password and needs masking in the log.
-				commandArgs.AddWithValue("--proxy", proxy.Value, QuoteType.Safe, true, masked: proxy.MaskedValue);
+				commandArgs.AddWithValue("--proxy", proxy.Value, QuoteType.Safe, true, maskedValue: proxy.MaskedValue);
 			}
 			// TrustedHost.
 			var trustedHost = context.ExpandStringWithMask(this.TrustedHost, "Trusted Host");
 			if (!string.IsNullOrWhiteSpace(trustedHost.Value))
 			{
-				commandArgs.AddWithValue("--trusted-host", trustedHost.Value, type: QuoteType.Safe, masked: trustedHost.MaskedValue);
+				commandArgs.AddWithValue("--trusted-host", trustedHost.Value, quote: QuoteType.Safe, maskedValue: trustedHost.MaskedValue);
 			}
 			// Cert.
 			var cert = context.ExpandStringWithMask(this.Cert, nameof(Cert));
 			if (!string.IsNullOrWhiteSpace(cert.Value))
 			{
-				commandArgs.AddWithValue("--cert", cert.Value, type: QuoteType.Safe, masked: cert.MaskedValue);
+				commandArgs.AddWithValue("--cert", cert.Value, quote: QuoteType.Safe, maskedValue: cert.MaskedValue);
 			}
 			// ClientCert.
 			var clientCert = context.ExpandStringWithMask(this.ClientCert, "Client Cert");
 			if (!string.IsNullOrWhiteSpace(clientCert.Value))
 			{
-				commandArgs.AddWithValue("--client-cert", clientCert.Value, type: QuoteType.Safe, masked: clientCert.MaskedValue);
+				commandArgs.AddWithValue("--client-cert", clientCert.Value, quote: QuoteType.Safe, maskedValue: clientCert.MaskedValue);
 			}
 			// Timeout.
 			int timeout;
@@ -261,7 +261,7 @@ namespace Continua.Modules.Builds.Actions
 				if (!string.IsNullOrWhiteSpace(binaries.Value))
 				{
 					// The equals sign keeps the list attached to the option as one token.
-					commandArgs.AddWithValue("--no-binary", binaries.Value.TrimEnd(','), equalsSign: "=", type: QuoteType.Safe, masked: binaries.MaskedValue.TrimEnd(','));
+					commandArgs.AddWithValue("--no-binary", binaries.Value.TrimEnd(','), separator: "=", quote: QuoteType.Safe, maskedValue: binaries.MaskedValue.TrimEnd(','));
 				}
 			}
 			// Only Binaries.
@@ -296,7 +296,7 @@ namespace Continua.Modules.Builds.Actions
 
 				if (!string.IsNullOrWhiteSpace(binaries.Value))
 				{
-					commandArgs.AddWithValue("--only-binary", binaries.Value.TrimEnd(','), equalsSign: "=", type: QuoteType.Safe, masked: binaries.MaskedValue.TrimEnd(','));
+					commandArgs.AddWithValue("--only-binary", binaries.Value.TrimEnd(','), separator: "=", quote: QuoteType.Safe, maskedValue: binaries.MaskedValue.TrimEnd(','));
 				}
 			}
 			// Prefer older binaries.
@@ -308,7 +308,7 @@ namespace Continua.Modules.Builds.Actions
 			var build = context.ExpandStringWithMask(this.Build, nameof(Build));
 			if (!string.IsNullOrWhiteSpace(build.Value))
 			{
-				commandArgs.AddWithValue("-b", build.Value, type: QuoteType.Safe, masked: build.MaskedValue);
+				commandArgs.AddWithValue("-b", build.Value, quote: QuoteType.Safe, maskedValue: build.MaskedValue);
 			}
 			// PEP517.
 			if (this.Pep517Option == PipPep517Option.UsePep517)
@@ -349,7 +349,7 @@ namespace Continua.Modules.Builds.Actions
 					{
 						if (!string.IsNullOrWhiteSpace(indexUrl.Value))
 						{
-							commandArgs.AddWithValue("--find-links", indexUrl.Value, type: QuoteType.Safe, masked: indexUrl.MaskedValue);
+							commandArgs.AddWithValue("--find-links", indexUrl.Value, quote: QuoteType.Safe, maskedValue: indexUrl.MaskedValue);
 						}
 					}
 				}
@@ -359,13 +359,13 @@ namespace Continua.Modules.Builds.Actions
 				var indexUrl = context.ExpandStringWithMask(this.IndexUrl, "Index URL");
 				if (!string.IsNullOrWhiteSpace(indexUrl.Value))
 				{
-					commandArgs.AddWithValue("--index-url", indexUrl.Value, type: QuoteType.Safe, masked: indexUrl.MaskedValue);
+					commandArgs.AddWithValue("--index-url", indexUrl.Value, quote: QuoteType.Safe, maskedValue: indexUrl.MaskedValue);
 				}
 				foreach (var extraIndexUrl in context.ExpandStringsWithMask(this.ExtraIndexUrls, "Extra Index URL"))
 				{
 					if (!string.IsNullOrWhiteSpace(extraIndexUrl.Value))
 					{
-						commandArgs.AddWithValue("--extra-index-url", extraIndexUrl.Value, type: QuoteType.Safe, masked: extraIndexUrl.MaskedValue);
+						commandArgs.AddWithValue("--extra-index-url", extraIndexUrl.Value, quote: QuoteType.Safe, maskedValue: extraIndexUrl.MaskedValue);
 					}
 				}
 			}
@@ -398,7 +398,7 @@ namespace Continua.Modules.Builds.Actions
 			var log = context.ExpandStringWithMask(this.LogFile, "Log File");
 			if (!string.IsNullOrWhiteSpace(log.Value))
 			{
-				commandArgs.AddWithValue("--log", log.Value, type: QuoteType.Safe, masked: log.MaskedValue);
+				commandArgs.AddWithValue("--log", log.Value, quote: QuoteType.Safe, maskedValue: log.MaskedValue);
 			}
 			// Cache.
 			if (this.NoCache)
@@ -410,7 +410,7 @@ namespace Continua.Modules.Builds.Actions
 				var cacheDir = context.ExpandStringWithMask(this.CacheDir, "Cache Directory");
 				if (!string.IsNullOrWhiteSpace(cacheDir.Value))
 				{
-					commandArgs.AddWithValue("--cache-dir", cacheDir.Value, type: QuoteType.Safe, masked: cacheDir.MaskedValue);
+					commandArgs.AddWithValue("--cache-dir", cacheDir.Value, quote: QuoteType.Safe, maskedValue: cacheDir.MaskedValue);
 				}
 			}
 			// Isolated.
@@ -428,14 +428,14 @@ namespace Continua.Modules.Builds.Actions
 					// Entries are trimmed after expansion, so spaces around a line in the
 					// multi-line box do not become part of the path. The masked form is trimmed
 					// the same way, so the two stay aligned.
-					commandArgs.AddWithValue("-r", requirementsFile.Value.Trim(), type: QuoteType.Safe, masked: requirementsFile.MaskedValue.Trim());
+					commandArgs.AddWithValue("-r", requirementsFile.Value.Trim(), quote: QuoteType.Safe, maskedValue: requirementsFile.MaskedValue.Trim());
 				}
 			}
 			foreach (var constraintsFile in context.ExpandStringsWithMask(this.ConstraintsFiles, "Constraints File"))
 			{
 				if (!string.IsNullOrWhiteSpace(constraintsFile.Value))
 				{
-					commandArgs.AddWithValue("-c", constraintsFile.Value.Trim(), type: QuoteType.Safe, masked: constraintsFile.MaskedValue.Trim());
+					commandArgs.AddWithValue("-c", constraintsFile.Value.Trim(), quote: QuoteType.Safe, maskedValue: constraintsFile.MaskedValue.Trim());
 				}
 			}
 		}
@@ -444,7 +444,7 @@ namespace Continua.Modules.Builds.Actions
 		{
 			var collectors = new[]
 			{
-				new PropertyCollectorDefinition(new System.Guid("{9BBEDBAE-1A7E-440A-BCBF-BE7EF95F2F02}"), "Pip.Default", "Default property collector for Pip.",  new PathFinderPlugIn { Executable = "Pip.exe", PropertyName = "Path", SearchPaths = new[] { "%PATH%" }}, PropertyCollectorRunOn.Workspace, null)
+				new PropertyCollectorDefinition(new System.Guid("{9BBEDBAE-1A7E-440A-BCBF-BE7EF95F2F02}"), "Pip.Default", "Default property collector for Pip.",  new PathFinderPlugIn { Executable = "Pip.exe", PropertyName = "Path", SearchPaths = new[] { "%PATH%" }}, PropertyCollectorRunOn.Agent, null)
 			};
 
 			return collectors;

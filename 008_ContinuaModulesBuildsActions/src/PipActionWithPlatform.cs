@@ -22,9 +22,9 @@ namespace Continua.Modules.Builds.Actions
         /// Defaults to the platform of the running system. [--platform]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Platform", order: 1, type: PlugInPropertyType.String, expandable: true,
-			description: "Only use wheels compatible with specified platform (e.g. 'win32', 'linux_i386', 'linux_x86_64'). Defaults to the platform of the running system. [--platform]",
-			placeHolderText: "win32", group: "Python")]
+        [PlugInProperty("Python", "Platform", Order = 1, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Only use wheels compatible with specified platform (e.g. 'win32', 'linux_i386', 'linux_x86_64'). Defaults to the platform of the running system. [--platform]",
+			PlaceHolderText = "win32")]
         public string Platform { get; set; }
 
         /// <summary>
@@ -32,41 +32,41 @@ namespace Continua.Modules.Builds.Actions
         /// Defaults to the current interpreter implementation. Use ‘py’ to force implementation-agnostic wheels. [--implementation]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Implementation", order: 2, type: PlugInPropertyType.String, expandable: true,
-			description: "Only use wheels compatible with specified Python implementation (e.g. ‘pp’, ‘jy’, ‘cp’, or ‘ip’). Defaults to the current interpreter implementation. Use ‘py’ to force implementation-agnostic wheels. [--implementation]",
-			placeHolderText: "pp", group: "Python")]
+        [PlugInProperty("Python", "Implementation", Order = 2, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Only use wheels compatible with specified Python implementation (e.g. ‘pp’, ‘jy’, ‘cp’, or ‘ip’). Defaults to the current interpreter implementation. Use ‘py’ to force implementation-agnostic wheels. [--implementation]",
+			PlaceHolderText = "pp")]
         public string Implementation { get; set; }
 
         /// <summary>
         /// Only use wheels compatible with specified Python interpreter version. If not specified, then the current system interpreter minor version is used. Either a major version (e.g. ‘3’) can be specified to match all minor revs of that major version or a minor version (e.g. ‘34’) can also be specified. [--python-version]
         /// </summary>
 		[DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Python Version", order: 3, type: PlugInPropertyType.String, expandable: true,
-			description: "Only use wheels compatible with specified Python interpreter version. If not specified, then the current system interpreter minor version is used. Either a major version (e.g. ‘3’) can be specified to match all minor revs of that major version or a minor version (e.g. ‘34’) can also be specified. [--python-version]",
-			placeHolderText: "3", group: "Python")]
+        [PlugInProperty("Python", "Python Version", Order = 3, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Only use wheels compatible with specified Python interpreter version. If not specified, then the current system interpreter minor version is used. Either a major version (e.g. ‘3’) can be specified to match all minor revs of that major version or a minor version (e.g. ‘34’) can also be specified. [--python-version]",
+			PlaceHolderText = "3")]
         public string PythonVersion { get; set; }
 
         /// <summary>
         /// Only use wheels compatible with specified Python ABI (e.g. ‘pypy_41’). Defaults to the current interpreter ABI tag. Generally you will need to specify --implementation, --platform and --python-version when using this option. [--abi]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Python ABI", order: 4, type: PlugInPropertyType.String, expandable: true,
-			description: "Only use wheels compatible with specified Python ABI (e.g. ‘pypy_41’). Defaults to the current interpreter ABI tag. Generally you will need to specify --implementation, --platform and --python-version when using this option. [--abi]",
-			placeHolderText: "pypy_41", group: "Python")]
+        [PlugInProperty("Python", "Python ABI", Order = 4, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Only use wheels compatible with specified Python ABI (e.g. ‘pypy_41’). Defaults to the current interpreter ABI tag. Generally you will need to specify --implementation, --platform and --python-version when using this option. [--abi]",
+			PlaceHolderText = "pypy_41")]
         public string Abi { get; set; }
 
         /// <summary>
         /// Require a hash to check against each requirement for repeatable installs. This option is implied when any package in a requirements file has a --hash option. [--require-hashes]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Require a hash to check against each requirement for repeatable installs. This option is implied when any package in a requirements file has a --hash option. [--require-hashes]", order: 6, type: PlugInPropertyType.Boolean, group: "Python")]
+        [PlugInProperty("Python", "Require a hash to check against each requirement for repeatable installs. This option is implied when any package in a requirements file has a --hash option. [--require-hashes]", Order = 6, Type = PlugInPropertyType.Boolean)]
         public bool RequireHashes { get; set; }
 
         /// <summary>
         /// Include pre-release and development versions. By default, pip only finds stable versions. [--pre]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Include pre-release and development versions. By default, pip only finds stable versions. [--pre]", order: 7, type: PlugInPropertyType.Boolean, group: "Python")]
+        [PlugInProperty("Python", "Include pre-release and development versions. By default, pip only finds stable versions. [--pre]", Order = 7, Type = PlugInPropertyType.Boolean)]
         public bool IncludePreRelease { get; set; }
 
         #endregion

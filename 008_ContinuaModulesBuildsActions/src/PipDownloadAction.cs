@@ -15,8 +15,8 @@ namespace Continua.Modules.Builds.Actions
     /// settings groups in the action editor.
     /// </summary>
     [DataContract]
-    [PlugIn(groupName: "Package Managers", displayName: "Pip Download", DefaultInstanceName = "Pip Download [${PipDownloadName}]",
-        HelpUrlKey = "PipDownloadActionHelp", helpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
+    [PlugIn("Package Managers", "Pip Download", DefaultInstanceName = "Pip Download [${PipDownloadName}]",
+        HelpUrlKey = "PipDownloadActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
     [PlugInGroupOrder("Settings", 2)]
     [PlugInGroupOrder("Connection", 3)]
     [PlugInGroupOrder("Python", 4)]
@@ -32,16 +32,16 @@ namespace Continua.Modules.Builds.Actions
         /// The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install.
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Package To Download", order: 2, type: PlugInPropertyType.String, expandable: true, 
-			description: "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install. Leave blank or '.' to search in working folder.", 
-			placeHolderText: "MyPackage")]
+        [PlugInProperty("Settings", "Package To Download", Order = 2, Type = PlugInPropertyType.String, Expandable = true, 
+			Description = "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install. Leave blank or '.' to search in working folder.", 
+			PlaceHolderText = "MyPackage")]
         public string PackageID { get; set; }
 
         /// <summary>
         /// Hidden identifier of the action, taken from the package or the requirements files.
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty(groupName: "Tags", displayName: "Action Name", description: "Hidden control to store action identifier.", type: PlugInPropertyType.Hidden)]
+        [PlugInProperty("Tags", "Action Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
         [ConditionalValueRule("PackageID", PlugInRuleOperator.Equal, "", FieldIfTrue = "RequirementsFiles",
             FieldIfFalse = "PackageID")]
         public string PipDownloadName { get; set; }
@@ -52,9 +52,9 @@ namespace Continua.Modules.Builds.Actions
         /// Download packages into dir. [-d], [--dest], [--destination-dir], [--download-dir] 
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Output Directory", order: 5, type: PlugInPropertyType.String, expandable: true,
-			description: "The directory the packages will be downloaded to. Defaults to the current working directory. [--dest]", 
-			placeHolderText: "MyPackage")]
+        [PlugInProperty("Settings", "Output Directory", Order = 5, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "The directory the packages will be downloaded to. Defaults to the current working directory. [--dest]", 
+			PlaceHolderText = "MyPackage")]
         public string OutputDirectory { get; set; }
 
         #endregion

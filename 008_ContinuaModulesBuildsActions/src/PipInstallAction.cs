@@ -15,8 +15,8 @@ namespace Continua.Modules.Builds.Actions
     /// folder options, and it also forces a package argument of "." when no package is given.
     /// </summary>
     [DataContract]
-    [PlugIn(groupName: "Package Managers", displayName: "Pip Install", DefaultInstanceName = "Pip Install [${PipInstallName}]",
-        HelpUrlKey = "PipInstallActionHelp", helpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
+    [PlugIn("Package Managers", "Pip Install", DefaultInstanceName = "Pip Install [${PipInstallName}]",
+        HelpUrlKey = "PipInstallActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
     [PlugInGroupOrder("Settings", 2)]
     [PlugInGroupOrder("Connection", 3)]
     [PlugInGroupOrder("Python", 4)]
@@ -32,25 +32,25 @@ namespace Continua.Modules.Builds.Actions
         /// The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install.
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Package To Install", order: 2, type: PlugInPropertyType.String, expandable: true, 
-			description: "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install. Leave blank or '.' to search in working folder.", 
-			placeHolderText: "MyPackage")]
+        [PlugInProperty("Settings", "Package To Install", Order = 2, Type = PlugInPropertyType.String, Expandable = true, 
+			Description = "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install. Leave blank or '.' to search in working folder.", 
+			PlaceHolderText = "MyPackage")]
         public string PackageID { get; set; }
 
         /// <summary>
         /// Install a project in editable mode [-e], [--editable]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Install the project in editable mode. [--editable]", order: 2, type: PlugInPropertyType.Boolean)]
+        [PlugInProperty("Settings", "Install the project in editable mode. [--editable]", Order = 2, Type = PlugInPropertyType.Boolean)]
         public bool EditableMode { get; set; }
 
         /// <summary>
         /// Path to the directory where the packages will be installed. This will not replace existing files/folders, unless the Upgrade option is ticked. [-t], [--target]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Target Directory", order: 5, type: PlugInPropertyType.String, expandable: true,
-			description: "Path to the directory where the packages will be installed. This will not replace existing files/folders, unless the Upgrade option is ticked. [--target]", 
-			placeHolderText: "MyPackage")]
+        [PlugInProperty("Settings", "Target Directory", Order = 5, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Path to the directory where the packages will be installed. This will not replace existing files/folders, unless the Upgrade option is ticked. [--target]", 
+			PlaceHolderText = "MyPackage")]
         [VisibilityRule("EditableMode", PlugInRuleOperator.Equal, "false")]
         public string TargetDirectory { get; set; }
 
@@ -58,9 +58,9 @@ namespace Continua.Modules.Builds.Actions
         /// Directory to check out editable projects into. The default is "src" under the current working folder (or virtual environment folder). [--src]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Source Directory", order: 6, type: PlugInPropertyType.String, expandable: true,
-			description: "Directory to check out editable projects into. The default is \"src\" under the current working folder (or virtual environment folder). [--src]", 
-			placeHolderText: "MyPackage")]
+        [PlugInProperty("Settings", "Source Directory", Order = 6, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Directory to check out editable projects into. The default is \"src\" under the current working folder (or virtual environment folder). [--src]", 
+			PlaceHolderText = "MyPackage")]
         [VisibilityRule("EditableMode", PlugInRuleOperator.Equal, "true")]
         public string Src { get; set; }
 
@@ -70,7 +70,7 @@ namespace Continua.Modules.Builds.Actions
         /// Ignore the Requires-Python information. [--ignore-requires-python]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Ignore the Requires-Python information. [--ignore-requires-python]", order: 5, type: PlugInPropertyType.Boolean, group: "Python")]
+        [PlugInProperty("Python", "Ignore the Requires-Python information. [--ignore-requires-python]", Order = 5, Type = PlugInPropertyType.Boolean)]
         public bool IgnoreRequiresPython { get; set; }
 
         #endregion
@@ -82,7 +82,7 @@ namespace Continua.Modules.Builds.Actions
         /// <para>The handling of dependencies depends on the upgrade-strategy used.</para>
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Upgrade all specified packages to newest available version. [--upgrade]", order: 7, type: PlugInPropertyType.Boolean, group: "Settings")]
+        [PlugInProperty("Settings", "Upgrade all specified packages to newest available version. [--upgrade]", Order = 7, Type = PlugInPropertyType.Boolean)]
         public bool Upgrade { get; set; }
 
         /// <summary>
@@ -91,16 +91,16 @@ namespace Continua.Modules.Builds.Actions
         /// <para>Only If Needed - are upgraded only when they do not 'satisfy the requirements of the upgraded package(s). [only-if-needed]</para>
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Upgrade Strategy", order: 8, type: PlugInPropertyType.Enum,
-			description: "Determines how dependency upgrading should be handled. [--upgrade-strategy]",
-			hoverInformation: @"<dl class=""dl-horizontal"">
+        [PlugInProperty("Settings", "Upgrade Strategy", Order = 8, Type = PlugInPropertyType.Enum,
+			Description = "Determines how dependency upgrading should be handled. [--upgrade-strategy]",
+			HoverInformation = @"<dl class=""dl-horizontal"">
 									<dt>Eager</dt>
 									<dd>dependencies are upgraded regardless of whether the currently installed version satisfies the requirements of the upgraded package(s). [eager]</dd>
 									<dt>Only If Needed</dt>
 									<dd>are upgraded only when they do not 'satisfy the requirements of the upgraded package(s). [only-if-needed]</dd>
 								</dl>
-								As of pip version 10.0, the default strategy is 'Only If Needed'", valueOptionsGetterType: typeof(EnumPlugInPropertyValueOptionsGetter),
-            defaultValue: "Default", group: "Settings", UseSmallInputBox = true)]
+								As of pip version 10.0, the default strategy is 'Only If Needed'", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            DefaultValue = "Default", UseSmallInputBox = true)]
         [VisibilityRule("Upgrade", PlugInRuleOperator.Equal, "true")]
         public PipUpgradeStrategy UpgradeStrategy { get; set; }
 
@@ -108,7 +108,7 @@ namespace Continua.Modules.Builds.Actions
         /// Reinstall all packages even if they are already up-to-date. [--force-reinstall]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Reinstall all packages even if they are already up-to-date. [--force-reinstall]", order: 9, type: PlugInPropertyType.Boolean, group: "Settings")]
+        [PlugInProperty("Settings", "Reinstall all packages even if they are already up-to-date. [--force-reinstall]", Order = 9, Type = PlugInPropertyType.Boolean)]
         public bool ForceReinstall { get; set; }
 
         #endregion
@@ -119,18 +119,18 @@ namespace Continua.Modules.Builds.Actions
         /// Install everything relative to this alternate root directory. [--root]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Root", order: 1, type: PlugInPropertyType.String, expandable: true,
-			description: "Install everything relative to this alternate root directory. [--root]", 
-			placeHolderText: "MyPackage", group: "Installation")]
+        [PlugInProperty("Installation", "Root", Order = 1, Type = PlugInPropertyType.String, Expandable = true,
+			Description = "Install everything relative to this alternate root directory. [--root]", 
+			PlaceHolderText = "MyPackage")]
         public string Root { get; set; }
 
         /// <summary>
         /// Installation prefix where lib, bin and other top-level folders are placed. [--prefix]             
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Prefix", order: 2, type: PlugInPropertyType.String, expandable: true, 
-			description: "Installation prefix where lib, bin and other top-level folders are placed. [--prefix]", 
-			placeHolderText: "MyPackage", group: "Installation")]
+        [PlugInProperty("Installation", "Prefix", Order = 2, Type = PlugInPropertyType.String, Expandable = true, 
+			Description = "Installation prefix where lib, bin and other top-level folders are placed. [--prefix]", 
+			PlaceHolderText = "MyPackage")]
         public string Prefix { get; set; }
 
         /// <summary>
@@ -138,15 +138,15 @@ namespace Continua.Modules.Builds.Actions
         /// <para>NOTE: Implies --upgrade-strategy=only-if-needed</para>
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Install to the Python user install directory for your platform. Typically in %APPDATA%\\Python. [--user]", order: 4, type: PlugInPropertyType.Boolean, group: "Installation")]
+        [PlugInProperty("Installation", "Install to the Python user install directory for your platform. Typically in %APPDATA%\\Python. [--user]", Order = 4, Type = PlugInPropertyType.Boolean)]
         public bool User { get; set; }
 
         /// <summary>
         /// Compile Python source files to bytecode [--compile] or not [--no-compile].
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Compilation Option", order: 6, type: PlugInPropertyType.Enum, description: "Select whether or not to compile Python source files to bytecode. [--compile | --no-compile]", 
-            valueOptionsGetterType: typeof(EnumPlugInPropertyValueOptionsGetter), defaultValue: "Default", group: "Installation", UseSmallInputBox = true)]
+        [PlugInProperty("Installation", "Compilation Option", Order = 6, Type = PlugInPropertyType.Enum, Description = "Select whether or not to compile Python source files to bytecode. [--compile | --no-compile]", 
+            ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), DefaultValue = "Default", UseSmallInputBox = true)]
         public PipCompileOption Compile { get; set; }
 
         #endregion
@@ -157,14 +157,14 @@ namespace Continua.Modules.Builds.Actions
         /// Do not warn when installing scripts outside PATH. [--no-warn-script-location]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Options", displayName: "Do not warn when installing scripts outside PATH. [--no-warn-script-location]", order: 6, type: PlugInPropertyType.Boolean, group: "Options")]
+        [PlugInProperty("Options", "Do not warn when installing scripts outside PATH. [--no-warn-script-location]", Order = 6, Type = PlugInPropertyType.Boolean)]
         public bool NoWarnScriptLocation { get; set; }
 
         /// <summary>
         /// Do not warn about broken dependencies. [--no-warn-conflicts]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Options", displayName: "Do not warn about broken dependencies. [--no-warn-conflicts]", order: 7, type: PlugInPropertyType.Boolean, group: "Options")]
+        [PlugInProperty("Options", "Do not warn about broken dependencies. [--no-warn-conflicts]", Order = 7, Type = PlugInPropertyType.Boolean)]
         public bool NoWarnConflicts { get; set; }
 
         #endregion
@@ -175,9 +175,9 @@ namespace Continua.Modules.Builds.Actions
         /// Extra arguments to be supplied to the setup.py install command. [--install-option]
         /// </summary>
         [DataMember]
-        [PlugInProperty(groupName: "Settings", displayName: "Install Options", order: 2, type: PlugInPropertyType.StringArray, expandable: true,
-			description: "Extra arguments to be supplied to the setup.py install command. One per line. [--install-option]",
-			placeHolderText: "--install-scripts=/usr/local/bin", group: "Extra Arguments")]
+        [PlugInProperty("Extra Arguments", "Install Options", Order = 2, Type = PlugInPropertyType.StringArray, Expandable = true,
+			Description = "Extra arguments to be supplied to the setup.py install command. One per line. [--install-option]",
+			PlaceHolderText = "--install-scripts=/usr/local/bin")]
         public string[] InstallOption { get; set; }
 
         #endregion
@@ -186,7 +186,7 @@ namespace Continua.Modules.Builds.Actions
         /// Hidden identifier of the action, taken from the package or the requirements files.
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty(groupName: "Tags", displayName: "Action Name", description: "Hidden control to store action identifier.", type: PlugInPropertyType.Hidden)]
+        [PlugInProperty("Tags", "Action Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
         [ConditionalValueRule("PackageID", PlugInRuleOperator.Equal, "", FieldIfTrue = "RequirementsFiles",
             FieldIfFalse = "PackageID")]
         public string PipInstallName { get; set; }
@@ -213,7 +213,7 @@ namespace Continua.Modules.Builds.Actions
                     // Each non-blank line is written as one --install-option=value argument,
                     // quoted only when needed. For example, two lines produce two separate
                     // --install-option arguments.
-                    args.AddWithValue("--install-option", resolvedPath.Value, "=", QuoteType.DoubleIfNeeded, false, SecretType.None, resolvedPath.MaskedValue);
+                    args.AddWithValue("--install-option", resolvedPath.Value, "=", QuoteType.AutoDouble, false, SecretType.None, resolvedPath.MaskedValue);
                 }
             }
 

@@ -130,7 +130,7 @@ public class PipWheelAction : PipActionBase
             // A blank expansion leaves out "--src" entirely, so pip picks its own default folder
             // rather than getting an empty value.
             if (!string.IsNullOrWhiteSpace(wheelsFolder.Value))
-                args.AddWithValue("--src", wheelsFolder.Value, QuoteType.QuoteValueWithSpace, unmaskedValue: wheelsFolder.MaskedValue);
+                args.AddWithValue("--src", wheelsFolder.Value, QuoteType.QuoteValueWithSpace, maskedValue: wheelsFolder.MaskedValue);
 
             // The package argument added below must directly follow "-e", so "-e" goes last in
             // this branch, after "--src". "--src" then comes before "-e".
@@ -141,7 +141,7 @@ public class PipWheelAction : PipActionBase
             var wheelsFolder = context.ExpandStringWithMask(WheelDir, "Output Directory");
             // A blank output folder leaves out "-w", so the wheel goes to the working folder.
             if (!string.IsNullOrWhiteSpace(wheelsFolder.Value))
-                args.AddWithValue("-w", wheelsFolder.Value, QuoteType.QuoteValueWithSpace, unmaskedValue: wheelsFolder.MaskedValue);
+                args.AddWithValue("-w", wheelsFolder.Value, QuoteType.QuoteValueWithSpace, maskedValue: wheelsFolder.MaskedValue);
         }
 
         // Check if Package is defined
@@ -149,7 +149,7 @@ public class PipWheelAction : PipActionBase
         // A blank or whitespace-only expansion counts as no package, matching the "Leave blank or
         // '.'" rule in the property description.
         if (!string.IsNullOrWhiteSpace(packageName.Value))
-            args.Add(packageName.Value, QuoteType.QuoteValueWithSpace, unmaskedValue: packageName.Value);
+            args.Add(packageName.Value, QuoteType.QuoteValueWithSpace, maskedValue: packageName.Value);
         else if (EditableMode || RequirementsFiles == null) 
             args.Add(".");
         else

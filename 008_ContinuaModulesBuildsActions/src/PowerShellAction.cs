@@ -3,6 +3,7 @@ namespace Continua.Modules.Builds.Actions
     using Alphaleonis.Win32.Filesystem;
     using Continua.API.PlugIns;
     using Continua.Modules.Builds.API.Actions;
+    using Continua.Modules.Builds.Stepping.Actions;
     using Continua.Shared.Exceptions;
     using Continua.Shared.PropertyCollectors;
     using Continua.Shared.PropertyCollectors.PlugIns;
@@ -223,7 +224,7 @@ namespace Continua.Modules.Builds.Actions
 <li>Otherwise if any groups are captured other than the full match group, then the value of first group will be stored to the variable. E.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (\d+); Warn: (\d+)', the variable with be set to value '6'.<br /></li>
 <li>Finally if no groups are captured other than the full match group, then the full match will be stored to the variable.<br />
 e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+); Warn: (?:\d+)', the variable with be set to value 'Err: 6; Warn: 14'.</li></ul>",
-            Type = PlugInPropertyType.EnumOptionValue | PlugInPropertyType.StringOptionValue,
+            Type = PlugInPropertyType.NameValuePairSelection,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "Select a variable",
             PlaceHolderText = "Enter a regular expression to match script output",
@@ -338,7 +339,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Options",
             "Timeout (in seconds)",
             Group = "Options",
-            Validation = PluginValidationType.Timeout,
+            Validation = PluginValidationType.PositiveIntegerOr0,
             UseSmallInputBox = true,
             Default = "0",
             Order = 101,

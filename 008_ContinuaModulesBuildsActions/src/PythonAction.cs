@@ -59,8 +59,8 @@ namespace Continua.Modules.Builds.Actions {
         private const string pre3_4VersionPattern = @"^(?:[2](?:\..*)?|3(?:\.[0-3](?:\..*)?)?)$";                       //match 3.0...3.3 or simply 2.* or 3
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Working Folder",
+        [PlugInProperty("Settings",
+            "Working Folder",
             Order = 1,
             Type = PlugInPropertyType.String,
             Expandable = true,
@@ -71,8 +71,8 @@ namespace Continua.Modules.Builds.Actions {
         #endregion
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "What To Run",
+        [PlugInProperty("Settings",
+            "What To Run",
             Order = 1,
             Type = PlugInPropertyType.Enum,
             Default = "Script",
@@ -81,8 +81,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonRunType RunType { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Script",
+        [PlugInProperty("Settings",
+            "Script",
             Order = 2,
             Type = PlugInPropertyType.String,
             Group = "Script",
@@ -94,8 +94,8 @@ namespace Continua.Modules.Builds.Actions {
         public string Script { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Module",
+        [PlugInProperty("Settings",
+            "Module",
             Order = 3,
             Type = PlugInPropertyType.String,
             Group = "Module",
@@ -107,8 +107,8 @@ namespace Continua.Modules.Builds.Actions {
         public string Module { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Commands",
+        [PlugInProperty("Settings",
+            "Commands",
             Order = 4,
             Group = "Commands",
             Size = 12,
@@ -121,8 +121,8 @@ namespace Continua.Modules.Builds.Actions {
         public string[] Commands { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Arguments",
+        [PlugInProperty("Settings",
+            "Arguments",
             Order = 5,
             Size = 3,
             Type = PlugInPropertyType.Text,
@@ -134,8 +134,8 @@ namespace Continua.Modules.Builds.Actions {
         public string[] CommandArguments { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Arguments",
+        [PlugInProperty("Settings",
+            "Arguments",
             Order = 5,
             Size = 8,
             Type = PlugInPropertyType.Text,
@@ -147,8 +147,8 @@ namespace Continua.Modules.Builds.Actions {
         public string[] ModuleArguments { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Arguments",
+        [PlugInProperty("Settings",
+            "Arguments",
             Order = 5,
             Size = 8,
             Type = PlugInPropertyType.Text,
@@ -160,8 +160,8 @@ namespace Continua.Modules.Builds.Actions {
         public string[] ScriptArguments { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Command Line Version",
+        [PlugInProperty("Settings",
+            "Command Line Version",
             Order = 6,
             Type = PlugInPropertyType.Enum,
             Default = "Latest",
@@ -171,16 +171,16 @@ namespace Continua.Modules.Builds.Actions {
         public PythonCommandLineVersion PythonVersion { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Use command line executable in virtual environment scripts folder if it exists.",
+        [PlugInProperty("Settings",
+            "Use command line executable in virtual environment scripts folder if it exists.",
             Order = 7,
             Default = "True",
             Type = PlugInPropertyType.Boolean)]
         public bool UseExecutableInVirtualEnvironment { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Run Python in isolated mode. [-I]",
+        [PlugInProperty("Options",
+            "Run Python in isolated mode. [-I]",
             Order = 1,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
@@ -188,8 +188,8 @@ namespace Continua.Modules.Builds.Actions {
         public bool IsolatedMode { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Ignore all PYTHON* environment variables. [-E]",
+        [PlugInProperty("Options",
+            "Ignore all PYTHON* environment variables. [-E]",
             Order = 2,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
@@ -198,8 +198,8 @@ namespace Continua.Modules.Builds.Actions {
         public bool IgnoreEnvironmentVariables { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Don’t add the user site-packages directory to sys.path. [-s]",
+        [PlugInProperty("Options",
+            "Don’t add the user site-packages directory to sys.path. [-s]",
             Order = 5,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
@@ -210,11 +210,11 @@ namespace Continua.Modules.Builds.Actions {
 
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Validation of Hash-Based .pyc Files",
+        [PlugInProperty("Settings",
+            "Validation of Hash-Based .pyc Files",
             Order = 4,
             Type = PlugInPropertyType.Enum,
-            Default = "Blank",
+            Default = "Nothing",
             Expandable = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Group = "Settings")]
@@ -222,8 +222,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonCheckHashBasedPycsOption CheckHashBasedPycsOption { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Code Optimisation",
+        [PlugInProperty("Settings",
+            "Code Optimisation",
             Order = 5,
             Type = PlugInPropertyType.Enum,
             Default = "Nothing",
@@ -233,8 +233,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonRemoveCodeOption RemoveCode { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Division Control Semantics",
+        [PlugInProperty("Settings",
+            "Division Control Semantics",
             Order = 6,
             Type = PlugInPropertyType.Enum,
             Default = "Default",
@@ -245,8 +245,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonDivisionControl DivisionControl { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Don’t try to write .pyc files on the import of source modules. [-B]",
+        [PlugInProperty("Settings",
+            "Don’t try to write .pyc files on the import of source modules. [-B]",
             Order = 7,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
@@ -254,8 +254,8 @@ namespace Continua.Modules.Builds.Actions {
         public bool PythonNoWriteByteCode { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Turn on hash randomisation. [-R]",
+        [PlugInProperty("Settings",
+            "Turn on hash randomisation. [-R]",
             Order = 8,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings",
@@ -265,16 +265,16 @@ namespace Continua.Modules.Builds.Actions {
         public bool HashRandomisation { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Disable the import of the module site and the site-dependent manipulations of sys.path that it entails. [-S]",
+        [PlugInProperty("Settings",
+            "Disable the import of the module site and the site-dependent manipulations of sys.path that it entails. [-S]",
             Order = 9,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
         public bool DisableImportSiteModule { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Force the stdout and stderr streams to be unbuffered.",
+        [PlugInProperty("Settings",
+            "Force the stdout and stderr streams to be unbuffered.",
             Order = 10,
             Description = "Note that this option has no effect on the stdin stream. [-u]",
             Type = PlugInPropertyType.Boolean,
@@ -282,8 +282,8 @@ namespace Continua.Modules.Builds.Actions {
         public bool ForceStreamsUnbuffered { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Skip the first line of the source.",
+        [PlugInProperty("Settings",
+            "Skip the first line of the source.",
             Order = 11,
             Description = "This allows use of non-Unix forms of \'#!cmd\' and is intended as a DOS specific hack only. [-x]",
             HoverInformation = "Note that, with this option ticked, line numbers in error messages will be off by one.",
@@ -292,8 +292,8 @@ namespace Continua.Modules.Builds.Actions {
         public bool SkipFirstLineOfSource { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Settings",
-            name: "Implementation Specific Options",
+        [PlugInProperty("Settings",
+            "Implementation Specific Options",
             Order = 12,
             Size = 3,
             Type = PlugInPropertyType.Text,
@@ -305,8 +305,8 @@ namespace Continua.Modules.Builds.Actions {
         public string[] ImplementationSpecificOptions { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Verbosity",
+        [PlugInProperty("Options",
+            "Verbosity",
             Order = 1,
             Type = PlugInPropertyType.Enum,
             UseSmallInputBox = true,
@@ -317,8 +317,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonVerbosity Verbosity { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Byte / Literals Comparison",
+        [PlugInProperty("Options",
+            "Byte / Literals Comparison",
             Order = 1,
             Type = PlugInPropertyType.Enum,
             UseSmallInputBox = true,
@@ -330,8 +330,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonComparingBytesOption ComparingBytesOption { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Indentation Issues",
+        [PlugInProperty("Options",
+            "Indentation Issues",
             Order = 1,
             Type = PlugInPropertyType.Enum,
             UseSmallInputBox = true,
@@ -343,8 +343,8 @@ namespace Continua.Modules.Builds.Actions {
         public PythonIndentationOption IndentationOption { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty(group: "Options",
-            name: "Warning Control",
+        [PlugInProperty("Options",
+            "Warning Control",
             Order = 2,
             Group = "Options",
             Type = PlugInPropertyType.Text,
@@ -367,8 +367,8 @@ namespace Continua.Modules.Builds.Actions {
         public string[] WarningOptions { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: "Options",
-            name: "Warn about Python 3.x possible incompatibilities",
+        [PlugInProperty("Options",
+            "Warn about Python 3.x possible incompatibilities",
             Order = 3,
             Type = PlugInPropertyType.Boolean,
             Group = "Options",
@@ -383,10 +383,10 @@ namespace Continua.Modules.Builds.Actions {
         /// Commands, Module or Script value depending on RunType.
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty(group: "Tags",
-            name: "Action Name",
+        [PlugInProperty("Tags",
+            "Action Name",
             Description = "Hidden control to store action identifier.",
-            Type = PlugInPropertyType.HiddenString)]
+            Type = PlugInPropertyType.Hidden)]
         [ConditionalValueRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Commands), FieldIfTrue = nameof(Commands), FieldIfFalse = nameof(Script))]
         [ConditionalValueRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Module), FieldIfTrue = nameof(Module))]
         public string PythonName { get; set; }
@@ -408,7 +408,7 @@ namespace Continua.Modules.Builds.Actions {
                     foreach (MaskedString optionToProcess in implementationSpecificOptions) {
                         // Blank lines are skipped so that no empty -X switch is emitted.
                         if (!string.IsNullOrWhiteSpace(optionToProcess.Value)) {
-                            commandLine.AddWithValue("-X", optionToProcess.Value, QuoteType.DoubleQuotesIfEmpty, maskedValue: optionToProcess.MaskedValue);
+                            commandLine.AddWithValue("-X", optionToProcess.Value, QuoteType.AutoDouble, maskedValue: optionToProcess.MaskedValue);
                         }
                     }
                 }
@@ -503,7 +503,7 @@ namespace Continua.Modules.Builds.Actions {
                     // Blank lines are skipped. Each remaining line becomes its own -W switch, in
                     // order, because Python applies the last matching warning filter.
                     if (!string.IsNullOrWhiteSpace(optionToProcess.Value)) {
-                        commandLine.AddWithValue("-W", optionToProcess.Value, QuoteType.DoubleQuotesIfEmpty, maskedValue: optionToProcess.MaskedValue);
+                        commandLine.AddWithValue("-W", optionToProcess.Value, QuoteType.AutoDouble, maskedValue: optionToProcess.MaskedValue);
                     }
                 }
             }
@@ -558,7 +558,7 @@ namespace Continua.Modules.Builds.Actions {
                     // A blank module adds neither -m nor the module arguments, so stray arguments
                     // are never passed to the interpreter itself.
                     if (!string.IsNullOrWhiteSpace(expandedModule.Value)) {
-                        commandLine.AddWithValue("-m", expandedModule.Value, QuoteType.DoubleQuotesIfEmpty, maskedValue: expandedModule.MaskedValue);
+                        commandLine.AddWithValue("-m", expandedModule.Value, QuoteType.AutoDouble, maskedValue: expandedModule.MaskedValue);
                         var expandedModuleArguments = context.ExpandStringsWithMask(this.ModuleArguments, "Arguments");
                         if (expandedModuleArguments != null) {
                             foreach (var argToProcess in expandedModuleArguments) {
@@ -577,7 +577,7 @@ namespace Continua.Modules.Builds.Actions {
                     // A blank script adds neither the path nor its arguments. Validate rejects a
                     // blank script earlier, but expansion can still produce an empty value.
                     if (!string.IsNullOrWhiteSpace(scriptToProcess.Value)) {
-                        commandLine.Add(scriptToProcess.Value, QuoteType.DoubleQuotesIfEmpty, maskedValue: scriptToProcess.MaskedValue);
+                        commandLine.Add(scriptToProcess.Value, QuoteType.AutoDouble, maskedValue: scriptToProcess.MaskedValue);
                         var expandedScriptArguments = context.ExpandStringsWithMask(this.ScriptArguments, "Arguments");
                         if (expandedScriptArguments != null) {
                             foreach (var argToProcess in expandedScriptArguments) {
@@ -620,7 +620,7 @@ namespace Continua.Modules.Builds.Actions {
                             commandsPlaceholder.MaskedValue = "exec('" + commandsPlaceholder.MaskedValue.Substring(0, commandsPlaceholder.MaskedValue.Length - 2).Replace("\"", "\\\"").Replace("\'", "\\\'") + "')";//Backslash escape DoubleQuotes and Quotes inside commands
                             // Only reached when at least one command line was kept. If every line
                             // is blank, no -c and no command arguments are emitted.
-                            commandLine.AddWithValue("-c", commandsPlaceholder.Value, QuoteType.SingleQuotesIfEmpty, maskedValue: commandsPlaceholder.MaskedValue);
+                            commandLine.AddWithValue("-c", commandsPlaceholder.Value, QuoteType.AutoDouble, maskedValue: commandsPlaceholder.MaskedValue);
                             var expandedCommandArguments = context.ExpandStringsWithMask(this.CommandArguments, "Arguments");
                             if (expandedCommandArguments != null) {
                                 foreach (var argToProcess in expandedCommandArguments) {

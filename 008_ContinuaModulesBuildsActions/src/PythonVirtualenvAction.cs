@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Actions
         private string _targetDirectory;
 
         [DataMember(Order = 1)]
-        public Stepping.Common.Action FirstChild { get; set; }
+        public Continua.Stepping.Common.Action FirstChild { get; set; }
 
         /// <summary>
         /// Children are not run by this action itself; it only supplies activation variables to
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Actions
             PlaceHolderText = "directory1\ndirectory2",
             Expandable = true,
             Size = 3,
-            Type = PlugInPropertyType.MultipleLine)]
+            Type = PlugInPropertyType.Memo)]
         public string[] ExtraSearchDirectories { get; set; }
 
         [DataMember]
@@ -114,19 +114,19 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Use an alternate source to PyPI to install VirtualEnv",
-            type: PlugInPropertyType.Bool,
-            order: 1)]
+            "Pip",
+            "Use an alternate source to PyPI to install VirtualEnv",
+            Type = PlugInPropertyType.Bool,
+            Order = 1)]
         [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
         public bool PipUseAlternateSource { get; set; }
 
         [DataMember(Order = 2)]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Package Source",
-            type: PlugInPropertyType.String,
-            order: 2,
+            "Pip",
+            "Package Source",
+            Type = PlugInPropertyType.String,
+            Order = 2,
             Description = "VirtualEnv package source to use for the install.",
             PlaceHolderText = "git+https://git.repo/virtualenv.git#egg=virtualenv",
             Expandable = true,
@@ -137,19 +137,19 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Install project in editable mode",
-            type: PlugInPropertyType.Bool,
-            order: 3)]
+            "Pip",
+            "Install project in editable mode",
+            Type = PlugInPropertyType.Bool,
+            Order = 3)]
         [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
         public bool PipEditableMode { get; set; }
 
         [DataMember(Order = 4)]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Source Directory",
-            type: PlugInPropertyType.String,
-            order: 4,
+            "Pip",
+            "Source Directory",
+            Type = PlugInPropertyType.String,
+            Order = 4,
             Description = "Directory to check out editable projects into. The default is \"$Workspace$\\src\".",
             PlaceHolderText = "$Workspace$\\MyProject",
             Expandable = true)]
@@ -159,28 +159,28 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 5)]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Install pre-release or development package version",
-            type: PlugInPropertyType.Bool,
-            order: 5)]
+            "Pip",
+            "Install pre-release or development package version",
+            Type = PlugInPropertyType.Bool,
+            Order = 5)]
         [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
         public bool PipPreRelease { get; set; }
 
         [DataMember(Order = 6)]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Disable cache",
-            type: PlugInPropertyType.Bool,
-            order: 6)]
+            "Pip",
+            "Disable cache",
+            Type = PlugInPropertyType.Bool,
+            Order = 6)]
         [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
         public bool PipDisableCache { get; set; }
 
         [DataMember(Order = 7)]
         [PlugInProperty(
-            group: "Pip",
-            displayName: "Pip Verbosity",
-            type: PlugInPropertyType.ComboBox,
-            order: 7,
+            "Pip",
+            "Pip Verbosity",
+            Type = PlugInPropertyType.ComboBox,
+            Order = 7,
             Description = "Specifies the amount of information to display in the build log.",
             Default = nameof(PipVerbosity.Normal),
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -219,43 +219,43 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Do not install pip in the new virtual environment. [--no-pip]",
-            type: PlugInPropertyType.Bool,
-            order: 1)]
+            "Settings",
+            "Do not install pip in the new virtual environment. [--no-pip]",
+            Type = PlugInPropertyType.Bool,
+            Order = 1)]
         public bool NoPip { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Do not install wheel in the new virtual environment. [--no-wheel]",
-            type: PlugInPropertyType.Bool,
-            order: 2)]
+            "Settings",
+            "Do not install wheel in the new virtual environment. [--no-wheel]",
+            Type = PlugInPropertyType.Bool,
+            Order = 2)]
         public bool NoWheel { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Do not install setuptools in the new virtual environment. [--no-setuptools]",
-            type: PlugInPropertyType.Bool,
-            order: 3)]
+            "Settings",
+            "Do not install setuptools in the new virtual environment. [--no-setuptools]",
+            Type = PlugInPropertyType.Bool,
+            Order = 3)]
         public bool NoSetuptools { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Unzip setuptools when installing it. [--unzip-setuptools]",
-            type: PlugInPropertyType.Bool,
-            order: 4)]
+            "Settings",
+            "Unzip setuptools when installing it. [--unzip-setuptools]",
+            Type = PlugInPropertyType.Bool,
+            Order = 4)]
         [VisibilityRule(nameof(NoSetuptools), PlugInRuleOperator.Equal, "false")]
         public bool UnzipSetuptools { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Preinstalled PyPI Packages",
-            type: PlugInPropertyType.ComboBox,
-            order: 5,
+            "Settings",
+            "Preinstalled PyPI Packages",
+            Type = PlugInPropertyType.ComboBox,
+            Order = 5,
             UseSmallInputBox = true,
             Default = nameof(PythonVirtualenvDownloadOption.Default),
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -264,34 +264,34 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Clear out the non-root install and start from scratch. [--clear]",
-            type: PlugInPropertyType.Bool,
-            order: 6)]
+            "Settings",
+            "Clear out the non-root install and start from scratch. [--clear]",
+            Type = PlugInPropertyType.Bool,
+            Order = 6)]
         public bool Clear { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Give the virtual environment access to the global site-packages. [--system-site-packages]",
-            type: PlugInPropertyType.Bool,
-            order: 7)]
+            "Settings",
+            "Give the virtual environment access to the global site-packages. [--system-site-packages]",
+            Type = PlugInPropertyType.Bool,
+            Order = 7)]
         public bool SystemSitePackages { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Settings",
-            displayName: "Always copy files rather than symlinking. [--always-copy]",
-            type: PlugInPropertyType.Bool,
-            order: 8)]
+            "Settings",
+            "Always copy files rather than symlinking. [--always-copy]",
+            Type = PlugInPropertyType.Bool,
+            Order = 8)]
         public bool AlwaysCopy { get; set; }
 
         [DataMember]
         [PlugInProperty(
-            group: "Options",
-            displayName: "Verbosity",
-            type: PlugInPropertyType.ComboBox,
-            order: 1,
+            "Options",
+            "Verbosity",
+            Type = PlugInPropertyType.ComboBox,
+            Order = 1,
             UseSmallInputBox = true,
             Description = "Specifies the amount of information to display in the build log. [--quiet | --verbose]",
             Default = nameof(PythonVirtualenvVerbosity.Normal),
@@ -303,10 +303,10 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember]
         [PlugInProperty(
-            group: "Options",
-            displayName: "Remove virtual environment upon completion.",
-            type: PlugInPropertyType.Bool,
-            order: 2,
+            "Options",
+            "Remove virtual environment upon completion.",
+            Type = PlugInPropertyType.Bool,
+            Order = 2,
             Default = "True")]
         public bool RemoveVirtualEnvDir { get; set; }
 
@@ -409,11 +409,11 @@ namespace Continua.Modules.Builds.Actions
             return args;
         }
 
-        public Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
+        public Continua.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
-            // The pip install is queued only for the timing that is not BeforeAndAfterActionStart
+            // The pip install is queued only before the main action
             // and only when InstallVirtualEnv is set; otherwise no additional action exists.
-            if (executionTiming == ActionExecutionTiming.BeforeAndAfterActionStart || !InstallVirtualEnv)
+            if (executionTiming == ActionExecutionTiming.AfterMainAction || !InstallVirtualEnv)
             {
                 return null;
             }

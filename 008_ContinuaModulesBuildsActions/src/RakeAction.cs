@@ -2,6 +2,7 @@ using System;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Shared.Exceptions;
+using Continua.Shared.Extensions;
 using Continua.Shared.PropertyCollectors;
 using System.Collections.Generic;
 using Continua.Shared.Utils;
@@ -239,7 +240,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // The rakefile is passed unexpanded, unlike the other fields, and is quoted where
                 // needed so a path with spaces stays one argument.
-                builder.AddWithValue("--rakefile ", RakeFile, QuoteType.AlwaysOptional);
+                builder.AddWithValue("--rakefile ", RakeFile, QuoteType.AutoDouble);
             }
             
 

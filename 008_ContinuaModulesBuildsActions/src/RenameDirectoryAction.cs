@@ -522,7 +522,7 @@ namespace Continua.Modules.Builds.Actions
                 throw new ValidationException("New Name is required");
             }
 
-            ExpressionUtils.ValidateExpressionPathField(DirectoryName, "Source Directory", directoryExpansion:true);
+            ExpressionUtils.ValidateExpressionPathField(DirectoryName, "Source Directory", isDirectory: true);
 
             // Leading and trailing slashes are ignored here, so "\name\" passes but "a\b" does
             // not: the new name must be a single path segment.
@@ -532,7 +532,7 @@ namespace Continua.Modules.Builds.Actions
                 throw new ValidationException("New Name cannot include subfolders");
             }
 
-            ExpressionUtils.ValidateExpressionPathField(NewName, "New Name", directoryExpansion: true);
+            ExpressionUtils.ValidateExpressionPathField(NewName, "New Name", isDirectory: true);
 
             return base.Validate(context);
         }

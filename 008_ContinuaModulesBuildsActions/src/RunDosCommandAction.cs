@@ -85,7 +85,7 @@ namespace Continua.Modules.Builds.Actions
         /// NotSupportedException when the result is interpreted.
         /// </summary>
         [DataMember(Order = 6)]
-        [PlugInProperty("Behaviour", "Exit Code Must Be", Type = PlugInPropertyType.ListOfValues, UseSmallInputBox = true, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Equal")]
+        [PlugInProperty("Behaviour", "Exit Code Must Be", Type = PlugInPropertyType.Selection, UseSmallInputBox = true, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Equal")]
         [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.Equals, "true")]
         [VisibilityRule("CheckExitCode", PlugInRuleOperator.Equals, "true")]
         public ExitCodeEqualityOperator ExitCodeOperator { get; set; }
@@ -121,7 +121,7 @@ namespace Continua.Modules.Builds.Actions
         /// base action.
         /// </summary>
         [DataMember(Order = 15)]
-        [PlugInProperty("Options", "Timeout (in seconds)", Default = "0", IsRequired = false, Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.Whitelist | PluginValidationType.AllowEmpty, Description = "How long to wait for the command or batch file to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).")]
+        [PlugInProperty("Options", "Timeout (in seconds)", Default = "0", IsRequired = false, Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "How long to wait for the command or batch file to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).")]
         public override int TimeoutInSeconds { get; set; }
 
         [DataMember(Order = 16)]
@@ -137,7 +137,7 @@ namespace Continua.Modules.Builds.Actions
         /// fails the action.
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty("Variables", "Exit Code Variable", Type = PlugInPropertyType.ListOfValues, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Order = 20, Group = "Variables", Description = "Select the name of the build variable to set with the exit code from this command. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Variables", "Exit Code Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Order = 20, Group = "Variables", Description = "Select the name of the build variable to set with the exit code from this command. Expression variables which cannot be modified are not listed.")]
         public string ExitCodeVariable { get; set; }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Continua.Modules.Builds.Actions
         /// ends.
         /// </summary>
         [DataMember(Order = 21)]
-        [PlugInProperty("Variables", "Output Variables", Group = "Variables", Order = 21, Description = "Select a variable and enter a regular expression. If the regular expression matches the output text from command, the variable with be set to the matched value.", HoverInformation = "The regular expression will be matched against each line of the program output. If any match is found, then the variable will be set to the value of the first match found. If capturing groups are used in the regular expression, then this will affect the value as follows:<br /><br />\r\n<ul><li>If the regular expression defines a named group called 'ci', then the value of the 'ci' named group will be stored to the variable. E.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (\\d+); Warn: (?&lt;ci&gt;\\d+)', the variable with be set to value '14'.<br /></li>\r\n<li>Otherwise if any groups are captured other than the full match group, then the value of first group will be stored to the variable. E.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (\\d+); Warn: (\\d+)', the variable with be set to value '6'.<br /></li>\r\n<li>Finally if no groups are captured other than the full match group, then the full match will be stored to the variable.<br />\r\ne.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\\d+); Warn: (?:\\d+)', the variable with be set to value 'Err: 6; Warn: 14'.</li></ul>", Type = PlugInPropertyType.Dictionary, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a variable", PlaceHolderText = "Enter a regular expression to match command output", Size = 3, IsRequired = false)]
+        [PlugInProperty("Variables", "Output Variables", Group = "Variables", Order = 21, Description = "Select a variable and enter a regular expression. If the regular expression matches the output text from command, the variable with be set to the matched value.", HoverInformation = "The regular expression will be matched against each line of the program output. If any match is found, then the variable will be set to the value of the first match found. If capturing groups are used in the regular expression, then this will affect the value as follows:<br /><br />\r\n<ul><li>If the regular expression defines a named group called 'ci', then the value of the 'ci' named group will be stored to the variable. E.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (\\d+); Warn: (?&lt;ci&gt;\\d+)', the variable with be set to value '14'.<br /></li>\r\n<li>Otherwise if any groups are captured other than the full match group, then the value of first group will be stored to the variable. E.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (\\d+); Warn: (\\d+)', the variable with be set to value '6'.<br /></li>\r\n<li>Finally if no groups are captured other than the full match group, then the full match will be stored to the variable.<br />\r\ne.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\\d+); Warn: (?:\\d+)', the variable with be set to value 'Err: 6; Warn: 14'.</li></ul>", Type = PlugInPropertyType.NameValuePairSelection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a variable", PlaceHolderText = "Enter a regular expression to match command output", Size = 3, IsRequired = false)]
         public override string OutputVariables { get; set; }
 
         [DataMember(Order = 22)]
@@ -209,7 +209,7 @@ namespace Continua.Modules.Builds.Actions
                 commandStr.EndsWith($".{ext}\"", StringComparison.OrdinalIgnoreCase));
 
             // avoid wrapping in quotes if there are no invalid path chars
-            var pathChars = PathUtilities.GetInvalidPathChars(allowColon: true);
+            var pathChars = PathUtilities.GetInvalidPathChars();
             // All three tests use the raw command, before expansion, so a path built from
             // variables never counts as a file to run. The existence check happens at run time,
             // against the agent's file system.
@@ -218,7 +218,7 @@ namespace Continua.Modules.Builds.Actions
             var value = command.Value;
             // The | operator does not short-circuit, but both sides are plain booleans, so that
             // makes no difference here.
-            var ttype = (!value.StartsWith("\"") || !value.EndsWith("\"")) | useCommandStr ? QuoteType.Escape : QuoteType.None;
+            var ttype = (!value.StartsWith("\"") || !value.EndsWith("\"")) | useCommandStr ? QuoteType.Double : QuoteType.None;
             // Contrary to other build actions, don't add the path here, as we need to pad with space _after_ the /c
             // argument and _before_ the path.
             arguments.AddWithValue("/c", value, " ", ttype, maskedValue: command.MaskedValue);
@@ -311,19 +311,19 @@ namespace Continua.Modules.Builds.Actions
                             isSuccess = exitCode != this.ExpectedExitCode;
                             break;
 
-                        case ExitCodeEqualityOperator.Less:
+                        case ExitCodeEqualityOperator.LessThan:
                             isSuccess = exitCode < this.ExpectedExitCode;
                             break;
 
-                        case ExitCodeEqualityOperator.LessOrEqual:
+                        case ExitCodeEqualityOperator.LessThanOrEqual:
                             isSuccess = exitCode <= this.ExpectedExitCode;
                             break;
 
-                        case ExitCodeEqualityOperator.Greater:
+                        case ExitCodeEqualityOperator.GreaterThan:
                             isSuccess = exitCode > this.ExpectedExitCode;
                             break;
 
-                        case ExitCodeEqualityOperator.GreaterOrEqual:
+                        case ExitCodeEqualityOperator.GreaterThanOrEqual:
                             isSuccess = exitCode >= this.ExpectedExitCode;
                             break;
 
@@ -392,7 +392,7 @@ namespace Continua.Modules.Builds.Actions
         {
             if (!string.IsNullOrWhiteSpace(this.WorkingDirectory))
             {
-                ExpressionUtils.ValidateExpressionPathField(this.WorkingDirectory, "Working Directory", validateExist: false, checkForHostName: true);
+                ExpressionUtils.ValidateExpressionPathField(this.WorkingDirectory, "Working Directory");
             }
 
             if(this.GenerateContextXml)

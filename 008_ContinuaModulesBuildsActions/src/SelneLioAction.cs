@@ -80,8 +80,8 @@ namespace Continua.Modules.Builds.Actions
         private SelneLioNewerFeatures? _newerFeatures;
 
         [DataMember]
-        [PlugInProperty(Order = 1, IsRequired = true, Expandable = true, Title = "Project File",
-            Category = "Project",
+        [PlugInProperty(
+            "Project", "Project File", Order = 1, IsRequired = true, Expandable = true,
             Description =
                 "The path and file name of the SelneLio project file. It's highly recommended that your SelneLio project file is stored in a repository that is connected to this configuration.",
             PlaceHolderText = @"$Source.MyRepository$\build\fb_script.fbz8", UseFileSpecs = true,
@@ -89,28 +89,28 @@ namespace Continua.Modules.Builds.Actions
         public string ProjectFile { get; set; }
 
         [DataMember]
-        [PlugInProperty(Order = 2, Type = PlugInPropertyType.Boolean, Default = "False", Category = "Project",
-            Title = "Validate SelneLio project before running. [-validate]")]
+        [PlugInProperty("Project",
+            "Validate SelneLio project before running. [-validate]", Order = 2, Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool ValidateProject { get; set; }
 
         [DataMember]
-        [PlugInProperty(Order = 3, Category = "Project", Expandable = true, PlaceHolderText = "compile;resources;deploy",
-            Title = "Targets",
+        [PlugInProperty("Project",
+            "Targets", Order = 3, Expandable = true, PlaceHolderText = "compile;resources;deploy",
             Description = "A list of targets to run from the SelneLio project. Leaving this blank will cause the default target to be used. Separate targets by a semicolon. [-targets]")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
         public string Targets { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Variables", Order = 1, Type = PlugInPropertyType.Boolean, Category = "Variables",
-            Title = "Automatically apply Continua CI variable values to matching SelneLio variables.",
+        [PlugInProperty("Variables",
+            "Automatically apply Continua CI variable values to matching SelneLio variables.", Group = "Variables", Order = 1, Type = PlugInPropertyType.Boolean,
             Description = "Note that any variables specified below will override values that are set automatically.",
             Default = "False")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
         public bool AutoApplyContinuaVariables { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Variables", Order = 2, Type = PlugInPropertyType.Boolean, Category = "Variables",
-            Title = "Save sensitive variable values to context XML file for use by SelneLio.",
+        [PlugInProperty("Variables",
+            "Save sensitive variable values to context XML file for use by SelneLio.", Group = "Variables", Order = 2, Type = PlugInPropertyType.Boolean,
             HoverInformation =
                 "This action writes all variables to an XML file which is read by SelneLio and then deleted. By default the values for variables marked as sensitive are masked with asterisks. If this option is ticked then all variable values are stored as plain text.",
             Default = "False")]
@@ -118,26 +118,26 @@ namespace Continua.Modules.Builds.Actions
         public override bool? UnmaskSecureContinuaContextVariables { get; set; }
 
         [DataMember]
-        [PlugInProperty(Type = PlugInPropertyType.MASKED_ARRAY, MaxLength = 10240, Group = "Variables", Order = 3,
-            Expandable = true, Size = 8, Category = "Variables", Title = "Variables",
+        [PlugInProperty("Variables", "Variables", Type = PlugInPropertyType.Memo, MaxLength = 10240, Group = "Variables", Order = 3,
+            Expandable = true, Size = 8,
             Description =
             "A list of variable values to pass to the SelneLio command line. [-variables]", PlaceHolderText = @"variable_name=variable_value")]
         public string[] Variables { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Export Log", Order = 1, IsRequired = false, Expandable = true, Category = "Project", Title = "Log Export File",
+        [PlugInProperty("Project", "Log Export File", Group = "Export Log", Order = 1, IsRequired = false, Expandable = true,
             PlaceHolderText = @"$Workspace$\Logs\log.html",
             Description =
                 "Path to a file for exporting the SelneLio log to at the end of the build. The format of the log file will be determined by the file extension. Valid file extensions are .xml, .html or .txt. [-exportlog]")]
         public string ExportLogFile { get; set; }
 
         [DataMember]
-        [PlugInProperty(Type = PlugInPropertyType.EnumList, Group = "Export Log", Order = 2,
+        [PlugInProperty(
+            "Project",
+            "HTML Style", Type = PlugInPropertyType.EnumList, Group = "Export Log", Order = 2,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Tree",
             UseSmallInputBox = true, IsRequired = false, Description =
                 "The style of the exported HTML log file. [-htmlstyle]",
-            Category = "Project",
-            Title = "HTML Style",
             HoverInformation =
                 "Note that styles only apply if the log file has an .html (or .htm) extension.")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
@@ -145,11 +145,11 @@ namespace Continua.Modules.Builds.Actions
         public SelneLioExportLogStyle ExportLogStyle { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Export Log", Order = 3, UseFileSpecs = true, FileSpecs = "xslt|xsl",
+        [PlugInProperty(
+            "Project",
+            "HTML Custom Stylesheet", Group = "Export Log", Order = 3, UseFileSpecs = true, FileSpecs = "xslt|xsl",
             IsRequired = true, Expandable = true, Description =
-                "The path to an XSLT stylesheet to use to build the exported HTML log file. [-stylesheet]",
-            Category = "Project",
-            Title = "HTML Custom Stylesheet", HoverInformation = "Note that custom stylesheets are only used if the log file has an .html (or .htm) extension.",
+                "The path to an XSLT stylesheet to use to build the exported HTML log file. [-stylesheet]", HoverInformation = "Note that custom stylesheets are only used if the log file has an .html (or .htm) extension.",
             PlaceHolderText = @"$Workspace$\LogStylesheet.xsl")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
         [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
@@ -157,61 +157,61 @@ namespace Continua.Modules.Builds.Actions
         public string CustomExportLogPath { get; set; }
 
         [DataMember]
-        [PlugInProperty(Type = PlugInPropertyType.EnumList, Group = "Export Log", Order = 4,
+        [PlugInProperty(
+            "Project",
+            "HTML Theme", Type = PlugInPropertyType.EnumList, Group = "Export Log", Order = 4,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Light",
             UseSmallInputBox = true, Description =
-                "The theme to use for the exported HTML log file. [-htmltheme]",
-            Category = "Project",
-            Title = "HTML Theme", HoverInformation = "Note that theme only apply if the log file has an .html (or .htm) extension, but they do not apply to the flat HTML style.")]
+                "The theme to use for the exported HTML log file. [-htmltheme]", HoverInformation = "Note that theme only apply if the log file has an .html (or .htm) extension, but they do not apply to the flat HTML style.")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
         [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
         [VisibilityRule("ExportLogStyle", PlugInRuleOperator.NotEquals, "Flat")]
         public SelneLioExportLogTheme ExportLogTheme { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Export Log", Order = 5, Default = "True", Type = PlugInPropertyType.Boolean,
-            Title = "Automatically register exported log file as a report with the server",
-            Category = "Settings")]
+        [PlugInProperty(
+            "Settings",
+            "Automatically register exported log file as a report with the server", Group = "Export Log", Order = 5, Default = "True", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
         public bool AutoReport { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Report", Order = 6, Expandable = true, MaxLength = 20,
-            Validation = PluginValidationType.FieldList, Category = "Report", Title = "Name", Description =
+        [PlugInProperty("Report", "Name", Group = "Report", Order = 6, Expandable = true, MaxLength = 20,
+            Validation = PluginValidationType.None, Description =
             "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action")]
         [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
         public string ReportName { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Report", Order = 7, Expandable = true, Type = PlugInPropertyType.MultiLineString,
-            Category = "Report",
-            Title = "Description",
+        [PlugInProperty(
+            "Report",
+            "Description", Group = "Report", Order = 7, Expandable = true, Type = PlugInPropertyType.MultiLineString,
             Description = "A description for the report shown as the tooltip title on the report selection tab.")]
         [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
         public string[] ReportDescription { get; set; }
 
         [DataMember(Order = 15)]
-        [PlugInProperty(Group = "Report", Order = 8, Type = PlugInPropertyType.Integer, UseSmallInputBox = true,
+        [PlugInProperty(
+            "Report",
+            "Run Order", Group = "Report", Order = 8, Type = PlugInPropertyType.Integer, UseSmallInputBox = true,
             Default = "0",
-            Category = "Report",
-            Title = "Run Order",
             Description =
                 "The order in which the reports are displayed. Reports with higher run order numbers appear to the right of those with lower numbers. If run order numbers are equal then reports are ordered by report creation time.")]
         [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
         public int RunOrder { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Options", Order = 1, IsRequired = false, UseSmallInputBox = true,
-            Validation = PluginValidationType.Integer, Default = "0", Category = "Options", Title = "Timeout (in seconds)", Description =
+        [PlugInProperty("Options", "Timeout (in seconds)", Group = "Options", Order = 1, IsRequired = false, UseSmallInputBox = true,
+            Validation = PluginValidationType.PositiveIntegerOr0, Default = "0", Description =
                 "How long to wait for the SelneLio project to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).")]
         public override int TimeoutInSeconds { get; set; }
 
         [DataMember]
-        [PlugInProperty(Group = "Options", Order = 2, UseSmallInputBox = true,
+        [PlugInProperty(
+                "Options",
+                "Log File Location", Group = "Options", Order = 2, UseSmallInputBox = true,
                 Type = PlugInPropertyType.EnumList, Default = nameof(SelneLioLogFileLocation.Default),
-                ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
-                Category = "Options",
-                Title = "Log File Location", Description = "By default, the log file is stored in a temporary folder unless the agent property 'SelneLio.Options.UseTempLog' is set to 'False'. Set to 'Working folder' if you want to keep a copy of the log file.",
+                ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "By default, the log file is stored in a temporary folder unless the agent property 'SelneLio.Options.UseTempLog' is set to 'False'. Set to 'Working folder' if you want to keep a copy of the log file.",
                 HoverInformation = "Note: The log file is a single user database. It is recommended that you only set the log file location to the working folder, if the project file is within the build workspace. Otherwise, if a project file in a shared location is open by another user or process, the log file will be locked and the action will fail.")]
         public SelneLioLogFileLocation LogFilelocation { get; set; }
 
@@ -340,7 +340,7 @@ namespace Continua.Modules.Builds.Actions
                                 "The option 'Automatically apply Continua CI variable values to matching SelneLio variables' is not supported by this version/build of SelneLio."));
                         }
 
-                        context.GenerateContextFile(contextFilePath);
+                        ContextXmlFileWriter.GenerateContextFile(context, contextFilePath);
 
                         break;
                     case SelneLioContextFile.ContextFileV2:
@@ -433,7 +433,7 @@ namespace Continua.Modules.Builds.Actions
                     args.Add("/B");
                     if (ValidateProject) args.Add("/C");
                     if (!string.IsNullOrWhiteSpace(expandedVariables.Value))
-                        args.AddWithValue("/v", expandedVariables.Value.Trim(), secretMaskedValue: expandedVariables.MaskedValue);
+                        args.AddWithValue("/v", expandedVariables.Value.Trim(), maskedValue: expandedVariables.MaskedValue);
                     if (!string.IsNullOrWhiteSpace(_expandedLogFile))
                     {
                         args.AddWithValue("/ex", _expandedLogFile, QuoteType.DoubleQuote);
@@ -455,7 +455,7 @@ namespace Continua.Modules.Builds.Actions
                     args.Add("-nb");
                     if (ValidateProject) args.Add("-vp");
                     if (!string.IsNullOrWhiteSpace(expandedVariables.Value))
-                        args.AddWithValue("-v", expandedVariables.Value.Trim(), secretMaskedValue: expandedVariables.MaskedValue);
+                        args.AddWithValue("-v", expandedVariables.Value.Trim(), maskedValue: expandedVariables.MaskedValue);
                     if (!string.IsNullOrWhiteSpace(expandedTargets))
                         args.AddWithValue("-t", expandedTargets.Trim(), QuoteType.DoubleQuote);
                     if (!string.IsNullOrWhiteSpace(_expandedLogFile))
@@ -880,13 +880,13 @@ namespace Continua.Modules.Builds.Actions
                     "SelneLio.7",
                     "Default property collector for SelneLio 7.",
                     new SelneLioPlugIn { Version = 7 },
-                    PropertyCollectorRunOn.Workspace,
+                    PropertyCollectorRunOn.Agent,
                     null),
                 new PropertyCollectorDefinition(new Guid("{CC2DA1C7-5C7D-43A1-904D-379AA82839EE}"),
                     "SelneLio.8",
                     "Default property collector for SelneLio 8.",
                     new SelneLioPlugIn { Version = 8 },
-                    PropertyCollectorRunOn.Workspace,
+                    PropertyCollectorRunOn.Agent,
                     null)
             };
         }

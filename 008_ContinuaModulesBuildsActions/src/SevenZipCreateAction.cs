@@ -36,11 +36,11 @@ namespace Continua.Modules.Builds.Actions
 	    private List<string> _matchingFilePaths = new List<string>();
 			
         [DataMember(Order = 1)]
-        [PlugInProperty("Files", "Archive File", Type = PlugInPropertyType.File, IsRequired = true, Expandable = true, Order = 1, Description = "Where the archive should be created, including file name.", PlaceHolderText =@"$Workspace$\Output\myZippedFiles.7z")]
+        [PlugInProperty("Files", "Archive File", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Order = 1, Description = "Where the archive should be created, including file name.", PlaceHolderText =@"$Workspace$\Output\myZippedFiles.7z")]
         public string ArchiveFile { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "Root Directory", Type = PlugInPropertyType.File, Order = 2, IsRequired = true, Expandable = true, Description = "Directory to archive (includes subfolders).", PlaceHolderText =@"$Source.MyRepository$\src\directoryToZip")]
+        [PlugInProperty("Files", "Root Directory", Type = PlugInPropertyType.Text, Order = 2, IsRequired = true, Expandable = true, Description = "Directory to archive (includes subfolders).", PlaceHolderText =@"$Source.MyRepository$\src\directoryToZip")]
         public string RootDirectory { get; set; }
 
         [DataMember(Order = 3)]
@@ -152,9 +152,9 @@ namespace Continua.Modules.Builds.Actions
 				return true;
 
 			var filesToExclude = _matchingFilePaths.ToDictionary(x => x, x => string.Empty);
-			context.SendLogMessage(new MessageGroup(MessageGroupType.Beginning, MessageStatusType.Info, "List of files matching patterns"), false);
+			context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Info, "List of files matching patterns"), false);
 			PatternMatchedFilesLogger.LogFiles(_expandedFilePatterns, _fileMatcher, context, filesToExclude, null, "Added");
-			context.SendLogMessage(new MessageGroup(MessageGroupType.Finishing, MessageStatusType.Info, String.Empty), false);
+			context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Info, String.Empty), false);
 
 			_fileMatcher.Dispose();
 			_fileMatcher = null;
@@ -266,7 +266,7 @@ namespace Continua.Modules.Builds.Actions
 			{
 				var pw = PrivatePassword.Decrypt();
 				if (!string.IsNullOrEmpty(pw))
-					list.AddWithValue("-p", pw, QuoteType.Optional, true);
+					list.AddWithValue("-p", pw, QuoteType.AutoDouble, true);
 			}
 			
 			// For 7z, the level comes from SZCompressionLevel, which allows None=0. Zip uses
@@ -283,7 +283,7 @@ namespace Continua.Modules.Builds.Actions
 			else if (Type != ArchiveType.Tar)
 				list.AddWithValue("-mx", ((int)CompressionLevel).ToString());
 			
-			list.Add(expandedArchiveFile, QuoteType.Optional);
+			list.Add(expandedArchiveFile, QuoteType.AutoDouble);
 
 			// A new temp file is created on every run. OnInterpretResult deletes it unless
 			// SkipTemporaryListFileDeletion is set, so with that option on, a file is left behind

@@ -80,7 +80,7 @@ namespace Continua.Modules.Builds.Actions
             args.Add("--no-color");
 
             // With UseDefault, --encoding is left out and the tool chooses its own encoding.
-            if (ProcessOutputEncodingType != ActionProcessEncoding.UseDefault)
+            if (ProcessOutputEncodingType != ActionProcessEncoding.Default)
             {
                 string encodingName;
                 switch (ProcessOutputEncodingType)

@@ -305,7 +305,7 @@ namespace Continua.Modules.Builds.Actions
                     {
                         // The real key goes into the arguments, while maskedApiKey.MaskedValue is
                         // what appears wherever the command line is displayed.
-                        arguments.AddWithValue("--api-key", maskedApiKey.Value.Trim(), QuoteType.Whenever, false, SecretType.None, maskedApiKey.MaskedValue);
+                        arguments.AddWithValue("--api-key", maskedApiKey.Value.Trim(), QuoteType.Double, false, SecretType.None, maskedApiKey.MaskedValue);
                     }
                     break;
 

@@ -2,7 +2,6 @@ using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.Enums;
-using Continua.Modules.Builds.PropertyCollectors.SignotaurTool;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
@@ -98,7 +97,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The value of the API key passed via --api-key.
     /// </summary>
     [DataMember(Order = 13)]
-    [PlugInProperty("API Key", "Value", Group = "Server", Type = PlugInPropertyType.MaskedString, Expandable = true, IsRequired = true, Order = 13, Description = "The value of the API key for authentication with the Signotaur server. [--api-key]", PlaceHolderText = "BgXAFGh6spOEGoE7mbT_woyE65Ili8jQfNERv1Qt9eFH0S71p=")]
+    [PlugInProperty("API Key", "Value", Group = "Server", Type = PlugInPropertyType.Password, Expandable = true, IsRequired = true, Order = 13, Description = "The value of the API key for authentication with the Signotaur server. [--api-key]", PlaceHolderText = "BgXAFGh6spOEGoE7mbT_woyE65Ili8jQfNERv1Qt9eFH0S71p=")]
     [VisibilityRule("ApiKeySelection", PlugInRuleOperator.Equal, "Value")]
     public string ApiKey { get => (_apiKey is null || _apiKey.Equals("_ʘʘ_(Not Copied)_ʘʘ_")) ? _apiKey : "**********"; set => _apiKey = value; }
 
@@ -654,7 +653,7 @@ public class SignotaurSignAction : SignotaurBaseAction
                 {
                     // The real key goes on the command line, and the masked form is what gets
                     // displayed in logs.
-                    arguments.AddWithValue("--api-key", apiKey.Value.Trim(), QuoteType.Auto, false, SecretType.NotSecret, apiKey.MaskedValue);
+                    arguments.AddWithValue("--api-key", apiKey.Value.Trim(), QuoteType.Auto, false, SecretType.None, apiKey.MaskedValue);
                 }
                 break;
             case ApiKeySource.File:

@@ -16,7 +16,7 @@ namespace Continua.Modules.Builds.Actions
     /// </summary>
     [DataContract]
     [PlugIn("Signing", "Signotaur Timestamp", DefaultInstanceName = "Signotaur Timestamp [${FilePatterns}]",
-        HelpUrlResource = "Continua.Modules.Builds.Actions." + nameof(ActionResources), HelpUrlKey = nameof(ActionResources.SignotaurTimestampActionHelp))]
+        HelpUrlResource = "Continua.Modules.Builds.Actions." + nameof(ActionResources), HelpUrlKey = nameof(ActionResources.SignotaurTimeStampActionHelp))]
     [PlugInGroupOrder("Servers", 1)]
     [PlugInGroupOrder("Settings", 2)]
     [PlugInGroupOrder("Options", 3)]

@@ -8,7 +8,7 @@ using Continua.Stepping.Common;
 namespace Continua.Modules.Builds.Actions
 {
     [DataContract]
-    [PlugIn(Category.FlowControl, Name.Stop,
+    [PlugIn("Flow Control", "Stop",
         DefaultInstanceName = "Stop [${TargetAndResult}]", Order = 6,
         HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources", HelpUrlKey = "StopActionHelp")]
     public class StopAction : BuildAction
@@ -46,9 +46,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty(
-            group: Group.Behaviour,
-            name: "Stop",
+        [PlugInProperty("Behaviour", "Stop",
             Description = "Note that stopping stage as success or failure will allow the stage gate to be evaluated. If the gate conditions are met, any subsequent stages will run.",
             Type = PlugInPropertyType.Enumeration,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -59,13 +57,11 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 3)] public bool? Result { get; set; }
 
-        [PlugInProperty(group: Group.Options, Name.IgnoreWarnings, Type = PlugInPropertyType.Boolean, Default = "False")]
+        [PlugInProperty("Options", "Ignore warnings", Type = PlugInPropertyType.Boolean, Default = "False")]
         public override bool IgnoreWarnings { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty(
-            group: Group.Options,
-            name: "Treat failure as error",
+        [PlugInProperty("Options", "Treat failure as error",
             Description = "If the action is within a Try block, then this option will result in the execution of the actions in a following Catch block before stopping.",
             Type = PlugInPropertyType.Boolean,
             Default = "False")]
@@ -85,7 +81,7 @@ namespace Continua.Modules.Builds.Actions
         {
             var targetAndResult = TargetAndResult.ToString().DeCamelCase();
 
-            context.SendLogMessage(new Message(MessageStatusType.Information, $"{Name.Stop}: {targetAndResult}"));
+            context.SendLogMessage(new Message(MessageStatusType.Information, $"Stop: {targetAndResult}"));
             // Only the two stage choices stop the stage; BuildAsSuccess and BuildAsFailure both
             // stop the whole build.
             var target = TargetAndResult == StopActionTargetAndResult.StageAsSuccess ||

@@ -9,30 +9,30 @@ namespace Continua.Modules.Builds.Actions
     using Continua.Modules.Builds.Properties;
 
     [DataContract]
-    [PlugIn("Miscellaneous", Name.TagBuild,
+    [PlugIn("Miscellaneous", "Tag Build",
         DefaultInstanceName = "Tag Build [${Tags}]",
         HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources", HelpUrlKey = "TagBuildActionHelp")]
     public class TagBuildAction : BuildAction
     {
         [DataMember(Order = 1)]
-        [PlugInProperty(group: Group.Tags, name: "Tags", Order = 1, Type = PlugInPropertyType.String,
+        [PlugInProperty("Tags", "Tags", Order = 1, Type = PlugInPropertyType.String,
             MaxLength = 10240, Expandable = true, IsRequired = true, PlaceHolderText = "",
             Description = "Enter tags separated by a space. New lines are not required between tags.")]
         public string[] Tags { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty(group: Group.Behaviour, name: "Append to tags", Order = 2, Type = PlugInPropertyType.Boolean,
+        [PlugInProperty("Behaviour", "Append to tags", Order = 2, Type = PlugInPropertyType.Boolean,
             Description = "Deselect to overwrite.", Default = "True")]
         public bool AppendTags { get; set; }
 
         [DataMember]
-        [PlugInProperty(group: Group.Options, name: "Treat failure as warning", Order = 3,
+        [PlugInProperty("Options", "Treat failure as warning", Order = 3,
             Type = PlugInPropertyType.Boolean,
             Description = "Tick to continue build on failure marking the action with a warning status.",
             Default = "False")]
         public virtual bool TreatFailureAsWarning { get; set; }
 
-        [PlugInProperty(group: Group.Options, name: Name.IgnoreWarnings, Order = 4, Type = PlugInPropertyType.Boolean,
+        [PlugInProperty("Options", "Ignore warnings", Order = 4, Type = PlugInPropertyType.Boolean,
             Default = "False")]
         public override bool IgnoreWarnings { get; set; }
 
@@ -83,7 +83,7 @@ namespace Continua.Modules.Builds.Actions
                 {
                     // Chooses the singular or plural label from the count of split tags; for
                     // example one tag logs "Tag: x".
-                    var tagString = expandedTags.Length == 1 ? Name.Tag : Name.Tags;
+                    var tagString = expandedTags.Length == 1 ? "Tag" : "Tags";
 
                     context.SendLogMessage(new Message(MessageStatusType.Information, $"{tagString}: {string.Join(" ", expandedTags)}"));
 

@@ -13,11 +13,11 @@ using Continua.Shared;
 namespace Continua.Modules.Builds.Actions
 {
     [DataContract]
-    [PlugIn(SubCategory.FileOperations, Name.TransformConfigurationFile,
+    [PlugIn("File Operations", "Transform Configuration File",
         DefaultInstanceName = "Transform Configuration File [${SourceFile}]",
         HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources",
         HelpUrlKey = "TransformConfigurationFileActionHelp")]
-    [PlugInGroupOrder(Group.Options, 1)]
+    [PlugInGroupOrder("Options", 1)]
     public class TransformConfigFileAction : ExecuteAction
     {
         /// <summary>
@@ -32,9 +32,7 @@ namespace Continua.Modules.Builds.Actions
         }
         
         [DataMember(Order = 1)]
-        [PlugInProperty(
-            group: Group.Files,
-            name: "Source File",
+        [PlugInProperty("Files", "Source File",
             Type = PlugInPropertyType.FilePath,
             Description = "The configuration file that will be transformed.",
             PlaceHolderText = "$Source.Repo$\\configToTransform.config",
@@ -45,9 +43,7 @@ namespace Continua.Modules.Builds.Actions
         public string SourceFile { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty(
-            group: Group.Files,
-            name: "Transform File",
+        [PlugInProperty("Files", "Transform File",
             Type = PlugInPropertyType.FilePath,
             Description = "The file which contains the configuration transformation instructions.",
             PlaceHolderText = "$Source.Repo$\\transformInstructions.config",
@@ -58,9 +54,7 @@ namespace Continua.Modules.Builds.Actions
         public string TransformFile { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty(
-            group: Group.Files,
-            name: "Destination File",
+        [PlugInProperty("Files", "Destination File",
             Type = PlugInPropertyType.FilePath,
             Description = "The configuration once it has been transformed.",
             PlaceHolderText = "$Workspace$\\Output\\transformedConfig.config",
@@ -69,18 +63,16 @@ namespace Continua.Modules.Builds.Actions
         public string DestinationFile { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty(group: Group.Files, name: "Verbose logging", Group = Group.Options, Type = PlugInPropertyType.Boolean)]
+        [PlugInProperty("Files", "Verbose logging", Group = "Options", Type = PlugInPropertyType.Boolean)]
         public bool Verbose { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty(
-            group: Group.Options,
-            name: "Timeout (in seconds)",
+        [PlugInProperty("Options", "Timeout (in seconds)",
             Description = "How long to wait for the transform to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).",
             Default = "0",
             IsRequired = false,
-            Group = Group.Options,
-            Validation = PluginValidationType.UInt32,
+            Group = "Options",
+            Validation = PluginValidationType.PositiveIntegerOr0,
             UseSmallInputBox = true)]
         public override int TimeoutInSeconds { get; set; }
 
@@ -90,7 +82,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         protected override string GetWorkingDirectory(IBuildSteppingContext context)
         {
-            string expandedSourceFile = context.ExpandSafeString(SourceFile, Name.SourceFile);
+            string expandedSourceFile = context.ExpandSafeString(SourceFile, "Source File");
             string anchoredSourceFile = context.AnchorPathToWorkspace(expandedSourceFile);
             
             string directory = string.Empty;
@@ -113,7 +105,7 @@ namespace Continua.Modules.Builds.Actions
 
         protected override string GetExecutablePath(IBuildSteppingContext context)
         {
-            return PathUtilities.Combine(Shared.Constants.ApplicationDirectoryPath, "Continua.Transforms.exe");
+            return PathUtilities.Combine(Continua.Shared.Constants.Constants.ApplicationDirectoryPath, "Continua.Transforms.exe");
         }
 
         /// <summary>
@@ -124,13 +116,13 @@ namespace Continua.Modules.Builds.Actions
         {
             // Each path is expanded and then anchored to the workspace, so relative entries
             // resolve against the workspace instead of the agent's current directory.
-            string expandedSourceFile = context.ExpandSafeString(SourceFile, Name.SourceFile);
+            string expandedSourceFile = context.ExpandSafeString(SourceFile, "Source File");
             string anchoredSourceFile = context.AnchorPathToWorkspace(expandedSourceFile);
 
-            string expandedTransformFile = context.ExpandSafeString(TransformFile, Name.TransformFile);
+            string expandedTransformFile = context.ExpandSafeString(TransformFile, "Transform File");
             string anchoredTransformFile = context.AnchorPathToWorkspace(expandedTransformFile);
 
-            string expandedDestinationFile = context.ExpandSafeString(DestinationFile, Name.DestinationFile);
+            string expandedDestinationFile = context.ExpandSafeString(DestinationFile, "Destination File");
             string anchoredDestinationFile = context.AnchorPathToWorkspace(expandedDestinationFile);
 
             var args = new ProcessArguments();
@@ -154,9 +146,9 @@ namespace Continua.Modules.Builds.Actions
             if (string.IsNullOrWhiteSpace(DestinationFile))
                 throw new ValidationException("Destination File is required");
 
-            ExpressionUtils.ValidateExpressionPathField(SourceFile, Name.SourceFile, false, false);
-            ExpressionUtils.ValidateExpressionPathField(TransformFile, Name.TransformFile, false, false);
-            ExpressionUtils.ValidateExpressionPathField(DestinationFile, Name.DestinationFile, false, false);
+            ExpressionUtils.ValidateExpressionPathField(SourceFile, "Source File", false, false);
+            ExpressionUtils.ValidateExpressionPathField(TransformFile, "Transform File", false, false);
+            ExpressionUtils.ValidateExpressionPathField(DestinationFile, "Destination File", false, false);
 
             // Base validation runs last, so any additional checks it applies still run once these
             // fields pass.

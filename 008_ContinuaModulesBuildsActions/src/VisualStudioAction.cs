@@ -115,7 +115,7 @@ namespace Continua.Modules.Builds.Actions
             var expandedSolutionPath = context.ExpandSafeString(this.SolutionFile, "Solution File");
             string anchoredSolutionPath = context.AnchorPathToWorkspace(expandedSolutionPath);
             // Solution path goes first and is quoted only when it has whitespace or needs quoting.
-            cmdLine.Add(anchoredSolutionPath, QuoteType.QuoteWhenWhitespaceOrRequired, false, SecretType.None, null, false);
+            cmdLine.Add(anchoredSolutionPath, QuoteType.AutoDouble, false, SecretType.None, null, false);
 
             // Exactly one switch among /build, /clean, /deploy and /rebuild is passed; an unknown
             // enum value falls back to /build.
@@ -152,7 +152,7 @@ namespace Continua.Modules.Builds.Actions
             var confArgDisplay = string.IsNullOrWhiteSpace(expConfiguration.Value) ? "Release" : expConfiguration.MaskedValue;
             // The configuration follows the action switch as a positional argument; moving it
             // changes how the command line is read.
-            cmdLine.Add(confArg, QuoteType.QuoteWhenWhitespaceOrRequired, false, SecretType.None, confArgDisplay, false);
+            cmdLine.Add(confArg, QuoteType.AutoDouble, false, SecretType.None, confArgDisplay, false);
 
             // Add safe mode parameter
             if (this.SafeMode)

@@ -11,7 +11,7 @@ namespace Continua.Modules.Builds.Actions
 
     [PlugIn("File Operations", "Web.Config Transform", DefaultInstanceName = "Web.Config Transform [${SourceFile}]", HelpUrlKey = "WebConfigTransformActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
     [DataContract]
-    public class WebConfigTransformAction : ExecuteAction<IBuildSteppingContext>
+    public class WebConfigTransformAction : ExecuteAction
     {
         /// <summary>
         /// Each DataMember Order fixes the member's place when the step is serialized. Keep the
@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.Actions
         protected override string GetExecutablePath(IBuildSteppingContext context)
         {
             // The transform tool ships in the application directory, not in the workspace.
-            return PathUtilities.Combine(Continua.Shared.Constants.ApplicationDirectoryPath, "Continua.Transforms.exe");
+            return PathUtilities.Combine(Continua.Shared.Constants.Constants.ApplicationDirectoryPath, "Continua.Transforms.exe");
         }
 
         /// <summary>

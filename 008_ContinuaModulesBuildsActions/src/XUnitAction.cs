@@ -13,7 +13,6 @@ using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Metrics;
 using Continua.Shared.PropertyCollectors;
-using Continua.Shared.PropertyCollectors.DataCaptures;
 using Continua.Shared.PropertyCollectors.PlugIns;
 using Continua.Shared.Utils;
 using Continua.Stepping;
@@ -107,17 +106,17 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 21)]
         [PlugInProperty("Filters", "Include Methods", Order = 21, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass.MyTestMethod", Description = "Only run any of the given test methods. One per line. Each method can be fully specified or use a wildcard. i.e. 'MyNamespace.MyClass.MyTestMethod' or '*.MyTestMethod'. [-method]", Group = "Include"),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19")]
         public string[] Methods { get; set; }
 
         [DataMember(Order = 22)]
         [PlugInProperty("Filters", "Include Classes", Order = 22, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass", Description = "Only run any of the given test classes. One class per line. Each class should be fully specified. i.e. 'MyNamespace.MyClass. [-class]", Group = "Include"),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19")]
         public string[] Classes { get; set; }
 
         [DataMember(Order = 23)]
         [PlugInProperty("Filters", "Include Namespaces", Order = 23, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MySubNamespace", Description = "Only run any of the given test namespaces. One per line. i.e. 'MyNamespace.MySubNamespace. [-namespace]", Group = "Include"),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")]
         public string[] Namespaces { get; set; }
 
         [DataMember(Order = 30)]
@@ -126,44 +125,44 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 31)]
         [PlugInProperty("Filters", "Exclude Methods", Order = 31, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass.MyTestMethod", Description = "Do not run any of the given test method. One per line. Each method can be fully specified or use a wildcard. i.e. 'MyNamespace.MyClass.MyTestMethod' or '*.MyTestMethod'. [-nomethod]", Group = "Exclude"),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20,Version21,Version22,Version23,Version231")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22,Version23,Version231")]
         public string[] ExcludeMethods { get; set; }
 
         [DataMember(Order = 32)]
         [PlugInProperty("Filters", "Exclude Classes", Order = 32, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass", Description = "Do not run any of the given test classes. One class per line. Each class should be fully specified i.e. 'MyNamespace.MyClass'. [-noclass]", Group = "Exclude"),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20,Version21,Version22,Version23,Version231")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22,Version23,Version231")]
         public string[] ExcludeClasses { get; set; }
 
         [DataMember(Order = 33)]
         [PlugInProperty("Filters", "Exclude Namespaces", Order = 33, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MySubNamespace", Description = "Do not run any of the given test namespaces. One per line. 'MyNamespace.MySubNamespace'. [-nonamespace]", Group = "Exclude"),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20,Version21,Version22,Version23,Version231")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22,Version23,Version231")]
         public string[] ExcludeNamespaces { get; set; }
         #endregion
 
         #region Options
         [DataMember(Order = 40)]
         [PlugInProperty("Options", "Convert skipped tests into failures. [-failskips]", Order = 40, Group = "Options", Type = PlugInPropertyType.CheckBox),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")]
         public bool FailSkips { get; set; }
 
         [DataMember(Order = 41)]
         [PlugInProperty("Options", "Stop on first test failure. [-stoponfail]", Order = 41, Group = "Options", Type = PlugInPropertyType.CheckBox),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20,Version21,Version22")]
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22")]
         public bool StopOnFail { get; set; }
 
         [DataMember(Order = 42)]
         [PlugInProperty("Options", "Level of Parallelism", Order = 42, Default = "Default", Group = "Options", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
-        , VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19")]
+        , VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19")]
         public XUnitParallelismOption LevelOfParallelism { get; set; }
 
         [DataMember(Order = 43)]
         [PlugInProperty("Options", "Logging Level", Order = 43, Default = "Normal", Group = "Options", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
-        , VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20")]
+        , VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")]
         public XUnitLoggingLevel LoggingLevel { get; set; }
 
         [DataMember(Order = 44)]
         [PlugInProperty("Options", "Enable diagnostic messages for all test assemblies. [-diagnostics]", Order = 44, Group = "Options", Type = PlugInPropertyType.CheckBox),
-         VisibilityRule("Version", PlugInRuleOperator.GreaterThanOrEqualTo, "Version19,Version20")
+         VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")
        , VisibilityRule("LoggingLevel", PlugInRuleOperator.NotEqualTo, "Quiet")]
         public bool Diagnostics { get; set; }
 
@@ -302,7 +301,7 @@ namespace Continua.Modules.Builds.Actions
                 // while the command line is being built.
                 if (logWarning)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Warning, $"Results file name {reportFilenameMask.MaskedValue} was not given the xml extension. Renaming to {newFilename}", logToServer: true));
+                    context.SendLogMessage(new Message(MessageStatusType.Warning, $"Results file name {reportFilenameMask.MaskedValue} was not given the xml extension. Renaming to {newFilename}"));
                 }
 
                 reportFilename = newFilename;
@@ -347,7 +346,7 @@ namespace Continua.Modules.Builds.Actions
                 }
                 catch (Exception ex)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while checking the Results File name '{outFile}'. Message: {ex.Message}", logToServer: true));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while checking the Results File name '{outFile}'. Message: {ex.Message}"));
                 }
             }
 
@@ -382,7 +381,7 @@ namespace Continua.Modules.Builds.Actions
             // Match files. Case insensitive
             IEnumerable<String> files;
             // Matching ignores case, and the glob cache is limited to 1000 entries.
-            using (var fileMatcher = new FileMatcher(caseSensitive: false, globCacheLimit: 1000))
+            using (var fileMatcher = new FileMatcher())
             {
                 files = fileMatcher.GetMatches(filesToMatch, null, string.Empty);
             }
@@ -395,7 +394,7 @@ namespace Continua.Modules.Builds.Actions
             // test.
             if (_testFiles.Count < 1)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Error, "No testable files were found matching the Assembly File Patterns: " + patterns.ToCommaDelimitedEnglishSentance(), logToServer: true));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "No testable files were found matching the Assembly File Patterns: " + patterns.ToCommaDelimitedEnglishSentance()));
             }
 
             return _testFiles;
@@ -774,9 +773,9 @@ namespace Continua.Modules.Builds.Actions
 
         public Continua.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
-            // The install runs as a separate NuGet action at every timing except Execute, and only
+            // The install runs as a separate NuGet action before the main action, and only
             // when installation is enabled.
-            if (executionTiming != ActionExecutionTiming.Execute && InstallXUnit)
+            if (executionTiming != ActionExecutionTiming.AfterMainAction && InstallXUnit)
             {
                 var xUnitVersion = GetNuGetXUnitVersionString();
                 var packageId = GetNuGetXUnitPackageString();
@@ -893,7 +892,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 if (!string.IsNullOrWhiteSpace(filename))
                 {
-                    ExpressionUtils.ValidateExpressionPathField(filename, "Assembly File Patterns", pattern: true);
+                    ExpressionUtils.ValidateExpressionPathField(filename, "Assembly File Patterns", allowWildcards: true);
                 }
             }
 
@@ -904,7 +903,7 @@ namespace Continua.Modules.Builds.Actions
                     throw new ValidationException("Install XUnit To is required");
                 }
 
-                ExpressionUtils.ValidateExpressionPathField(XUnitInstallationFolder, "Install XUnit To", allowNamended: true);
+                ExpressionUtils.ValidateExpressionPathField(XUnitInstallationFolder, "Install XUnit To");
 
                 if (NuGetPropertyNamespace == "Custom")
                 {
@@ -913,7 +912,7 @@ namespace Continua.Modules.Builds.Actions
                         throw new ValidationException("Path is required");
                     }
 
-                    ExpressionUtils.ValidateExpressionPathField(NuGetCustomProperty, "Path", pattern: false);
+                    ExpressionUtils.ValidateExpressionPathField(NuGetCustomProperty, "Path");
                 }
             }
 

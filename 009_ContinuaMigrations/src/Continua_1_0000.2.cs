@@ -111,7 +111,8 @@ namespace Continua.Migrations
             Create.Table("core_project").WithGuidPrimaryKeyColumn().WithNameColumn().WithDescriptionColumn().WithArchivedColumn()
                 .WithColumn("variablenamespaceid").AsGuid().NotNullable().ForeignKey()
                 .WithColumn("slug").AsString(256).NotNullable()
-                .WithColumn("namelower").AsString(128).NotNullable();
+                .WithColumn("namelower").AsString(128).NotNullable()
+                .WithColumn("namesortcode").AsString(256).Nullable();
             // Each project requires its own variable namespace row to exist before the project is
             // inserted.
             Create.ForeignKey(TableNames.ForeignKeyNamer("core_project", "core_variablenamespace")).FromTable("core_project").ForeignColumn("variablenamespaceid").ToTable("core_variablenamespace").PrimaryColumn("id");
@@ -145,6 +146,7 @@ namespace Continua.Migrations
            
             Create.Table("core_notificationtemplate").WithGuidPrimaryKeyColumn()
                 .WithColumn("notificationtype").AsString(256).NotNullable()
+                .WithColumn("pluginname").AsString(128).Nullable()
                 .WithColumn("templateformat").AsInt32().NotNullable().WithDefaultValue(0)
                 .WithColumn("templatecontent").AsString(10240);
 
@@ -287,6 +289,39 @@ namespace Continua.Migrations
                 .AsInt32()
                 .NotNullable()
                 .WithDefaultValue(1);
+        }
+
+        /// <summary>
+        /// Drops the tables of Core_Up in the reverse order, each after the tables that point at
+        /// it.
+        /// </summary>
+        private void Core_Down()
+        {
+            this.Delete.Table("core_event");
+            this.Delete.Table("core_serverproperty");
+            this.Delete.Table("core_propertycollector");
+            this.Delete.Table("core_licence");
+            this.Delete.Table("core_activity");
+            this.Delete.Table("core_privatemessage");
+            this.Delete.Table("core_notificationtemplate");
+            this.Delete.Table(TableNames.SubscriptionNotificationType);
+            this.Delete.Table("core_subscription");
+            this.Delete.Table("core_publisher");
+            this.Delete.Table("core_project");
+            this.Delete.Table("core_variable");
+            this.Delete.Table("core_variablenamespace");
+            this.Delete.Table("core_userproperty");
+            this.Delete.Table(TableNames.AccessControlListEntryRole);
+            this.Delete.Table(TableNames.AccessControlListEntryPermission);
+            this.Delete.Table("core_accesscontrollistentry");
+            this.Delete.Table("core_accesscontrollist");
+            this.Delete.Table(TableNames.SecurityEntityGroup);
+            this.Delete.Table(TableNames.RoleRole);
+            this.Delete.Table(TableNames.RolePermission);
+            this.Delete.Table("core_role");
+            this.Delete.Table("core_group");
+            this.Delete.Table("core_user");
+            this.Delete.Table("core_securityentity");
         }
     }
 }

@@ -252,10 +252,504 @@ namespace Continua.Migrations
                                                             "builds_configuration",
                                                             "builds_buildtag",
                                                             "builds_buildsummaryhistory_view");
+
+            /// <summary>
+            /// The views below are replaced by later versions before anything reads them, so
+            /// they list only the plain columns of their tables.
+            /// </summary>
+            public static string MetricsBuildDurationView = string.Format(@"create view {0} as
+										select	b.id, b.finished, b.timeonqueue, b.buildsuccess, b.version, v.configurationid
+										from	{1} as b inner join
+												{2} as v on b.configurationversionid = v.id
+										where	b.finished is not null",
+                "builds_metrics_buildduration_view",
+                "builds_build",
+                "builds_configurationversion");
+
+            public static string MetricsCrossTabUnitTestsView = string.Format(@"create view {0} as
+										select	v.configurationid, bm.buildid, b.finished, b.version, bm.name, bm.value
+										from	{1} as bm inner join
+												{2} as b on bm.buildid = b.id inner join
+												{3} as v on b.configurationversionid = v.id
+										where	b.finished is not null",
+                "builds_metrics_crosstab_unittests",
+                "builds_buildmetric",
+                "builds_build",
+                "builds_configurationversion");
+
+            public static string ChangesetView = string.Format(@"create view {0} as
+										select	cs.id, cs.revision, cs.branch, cs.username, cs.created, cs.comment, cs.repositoryid, cs.userid
+										from	{1} as cs",
+                BuildConstants.Database.ViewNames.ChangesetView,
+                "builds_changeset");
+
+            public static string BuildChangesetView = string.Format(@"create view {0} as
+										select	bc.id, bc.buildid, bc.triggering, bc.tobuild, cs.id as changesetid, cs.revision, cs.branch, cs.username, cs.created, cs.comment, cs.repositoryid
+										from	{1} as bc inner join
+												{2} as cs on bc.changesetid = cs.id",
+                BuildConstants.Database.ViewNames.BuildChangesetView,
+                "builds_buildchangeset",
+                "builds_changeset");
+
+            public static string ViewableConfigurationsView = string.Format(@"create view {0} as
+										select	config.id, config.name as configurationname, config.projectid, config.enabled, config.latestconfigurationversionid
+										from	{1} as config",
+                BuildConstants.Database.ViewNames.ViewableConfigurationsView,
+                "builds_configuration");
                 }
 
         private partial class SqlServer_Views
         {
+        }
+
+        /// <summary>
+        /// Creates the builds tables and views as the later migrations find them: the columns
+        /// that they alter, rename or drop are here, the ones that they add are not. Tables are
+        /// created before the tables that point at them.
+        /// </summary>
+        private void Build_Up()
+        {
+            this.Create.Table("builds_configurationstatistics").WithGuidPrimaryKeyColumn()
+                .WithColumn("total").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("completed").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("success").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("failure").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("failstreak").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("start").AsDateTime().Nullable();
+
+            this.Create.Table("builds_configuration").WithGuidPrimaryKeyColumn().WithNameColumn().WithDescriptionColumn().WithArchivedColumn()
+                .WithColumn("namelower").AsString(128).NotNullable()
+                .WithColumn("namesortcode").AsString(256).Nullable()
+                .WithColumn("versionformat").AsString(128).NotNullable()
+                .WithColumn("nextbuildnumber").AsInt32().NotNullable().WithDefaultValue(1)
+                .WithColumn("enabled").AsBoolean().NotNullable().WithDefaultValue(true)
+                .WithColumn("enablerequeuebuildbutton").AsBoolean().NotNullable().WithDefaultValue(true)
+                .WithColumn("statisticsid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("projectid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("variablenamespaceid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("latestconfigurationversionid").AsGuid().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configuration", "builds_configurationstatistics")).FromTable("builds_configuration").ForeignColumn("statisticsid").ToTable("builds_configurationstatistics").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configuration", "core_project")).FromTable("builds_configuration").ForeignColumn("projectid").ToTable("core_project").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configuration", "core_variablenamespace")).FromTable("builds_configuration").ForeignColumn("variablenamespaceid").ToTable("core_variablenamespace").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_configuration").OnColumn("projectid").Ascending();
+
+            this.Create.Table("builds_configurationversion").WithGuidPrimaryKeyColumn()
+                .WithColumn("version").AsInt32().NotNullable()
+                .WithColumn("sourcecheckoutlocation").AsString(1024).Nullable()
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configurationversion", "builds_configuration")).FromTable("builds_configurationversion").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            // Configuration and configuration version point at each other, so this key follows
+            // the second table.
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configuration", "builds_configurationversion")).FromTable("builds_configuration").ForeignColumn("latestconfigurationversionid").ToTable("builds_configurationversion").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_configurationversion").OnColumn("configurationid").Ascending();
+
+            this.Create.Table("builds_stagedefinition").WithGuidPrimaryKeyColumn().WithNameColumn().WithDescriptionColumn()
+                .WithColumn("automaticallypromote").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("artifactrules").AsString(10240).NotNullable()
+                .WithColumn("workspacerules").AsString(10240).NotNullable()
+                .WithColumn("workspacerepositoryrules").AsString(10240).NotNullable()
+                .WithColumn("stageorder").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("actions").AsString(10240).Nullable()
+                .WithColumn("logworkspacefiles").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("logrepositoryfiles").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("logartifactfiles").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("registerartifactsforresults").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("requireslicense").AsBoolean().NotNullable().WithDefaultValue(true)
+                .WithColumn("agentpriorityexpression").AsString(1024).Nullable()
+                .WithColumn("reversepriorityorder").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("priorityoverridescapacity").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("projectid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("configurationversionid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stagedefinition", "core_project")).FromTable("builds_stagedefinition").ForeignColumn("projectid").ToTable("core_project").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stagedefinition", "builds_configurationversion")).FromTable("builds_stagedefinition").ForeignColumn("configurationversionid").ToTable("builds_configurationversion").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_stagedefinition").OnColumn("configurationversionid").Ascending();
+
+            this.Create.Table("builds_stagedefinitionversionrequirement")
+                .WithColumn("leftvalue").AsString(1024).NotNullable()
+                .WithColumn("operator").AsString(256).NotNullable()
+                .WithColumn("rightvalue").AsString(1024).Nullable()
+                .WithColumn("stagedefinitionid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stagedefinitionversionrequirement", "builds_stagedefinition")).FromTable("builds_stagedefinitionversionrequirement").ForeignColumn("stagedefinitionid").ToTable("builds_stagedefinition").PrimaryColumn("id");
+            this.Create.Table("builds_stagedefinitionversiongatecondition")
+                .WithColumn("leftvalue").AsString(10240).NotNullable()
+                .WithColumn("operator").AsString(256).NotNullable()
+                .WithColumn("rightvalue").AsString(10240).Nullable()
+                .WithColumn("stagedefinitionid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stagedefinitionversiongatecondition", "builds_stagedefinition")).FromTable("builds_stagedefinitionversiongatecondition").ForeignColumn("stagedefinitionid").ToTable("builds_stagedefinition").PrimaryColumn("id");
+
+            this.Create.Table("builds_configurationcondition").WithGuidPrimaryKeyColumn()
+                .WithColumn("behaviour").AsInt32().NotNullable()
+                .WithColumn("appliedto").AsInt32().NotNullable()
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configurationcondition", "builds_configuration")).FromTable("builds_configurationcondition").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.Table("builds_configurationconditionexpression")
+                .WithColumn("leftvalue").AsString(10240).NotNullable()
+                .WithColumn("operator").AsString(256).NotNullable()
+                .WithColumn("rightvalue").AsString(10240).Nullable()
+                .WithColumn("configurationconditionid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_configurationconditionexpression", "builds_configurationcondition")).FromTable("builds_configurationconditionexpression").ForeignColumn("configurationconditionid").ToTable("builds_configurationcondition").PrimaryColumn("id");
+
+            this.Create.Table("builds_variableprompt").WithGuidPrimaryKeyColumn()
+                .WithColumn("variablename").AsString(128).NotNullable()
+                .WithColumn("prompttype").AsInt32().NotNullable()
+                .WithColumn("valueoptions").AsString(10240).Nullable()
+                .WithColumn("readonly").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_variableprompt", "builds_configuration")).FromTable("builds_variableprompt").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.Table("builds_variablepromptvalidationexpression").WithGuidPrimaryKeyColumn()
+                .WithColumn("message").AsString(1024).NotNullable()
+                .WithColumn("expression").AsString(1024).NotNullable()
+                .WithColumn("operator").AsInt32().NotNullable()
+                .WithColumn("variablepromptid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_variablepromptvalidationexpression", "builds_variableprompt")).FromTable("builds_variablepromptvalidationexpression").ForeignColumn("variablepromptid").ToTable("builds_variableprompt").PrimaryColumn("id");
+
+            this.Create.Table("builds_issueconnector").WithGuidPrimaryKeyColumn().WithArchivedColumn()
+                .WithColumn("name").AsString(256).NotNullable().Unique()
+                .WithColumn("serverurl").AsString(1024).Nullable()
+                .WithColumn("regex").AsString(1024).Nullable();
+
+            this.Create.Table("builds_repositorydata")
+                .WithColumn("id").AsInt32().NotNullable().PrimaryKey().Identity().WithPlugInColumn()
+                .WithColumn("latestcachedupdate").AsDateTime().Nullable()
+                .WithColumn("lastchecked").AsDateTime().Nullable()
+                .WithColumn("lastchangesetdatetime").AsDateTime().Nullable()
+                .WithColumn("lastchangesetid").AsInt32().NotNullable().WithDefaultValue(0);
+            this.Create.Table("builds_repository").WithGuidPrimaryKeyColumn().WithArchivedColumn()
+                .WithColumn("shortid").AsString(8).NotNullable()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("description").AsString(1024).Nullable()
+                .WithColumn("pollingtype").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("interval").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("configurationid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("projectid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("issueconnectorid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("repodataid").AsInt32().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_repository", "builds_configuration")).FromTable("builds_repository").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_repository", "core_project")).FromTable("builds_repository").ForeignColumn("projectid").ToTable("core_project").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_repository", "builds_issueconnector")).FromTable("builds_repository").ForeignColumn("issueconnectorid").ToTable("builds_issueconnector").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_repository", "builds_repositorydata")).FromTable("builds_repository").ForeignColumn("repodataid").ToTable("builds_repositorydata").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_repository").OnColumn("projectid").Ascending();
+
+            this.Create.Table("builds_repositoryusermap").WithGuidPrimaryKeyColumn()
+                .WithColumn("username").AsString(256).NotNullable()
+                .WithColumn("repositorytype").AsString(256).NotNullable()
+                .WithColumn("userid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("repositoryid").AsGuid().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_repositoryusermap", "core_user")).FromTable("builds_repositoryusermap").ForeignColumn("userid").ToTable("core_user").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_repositoryusermap", "builds_repository")).FromTable("builds_repositoryusermap").ForeignColumn("repositoryid").ToTable("builds_repository").PrimaryColumn("id");
+
+            this.Create.Table(BuildConstants.Database.TableNames.RepositoryBranch)
+                .WithColumn("id").AsInt32().NotNullable().PrimaryKey()
+                .WithColumn("path").AsString(1024).NotNullable()
+                .WithColumn("displayname").AsString(1024).Nullable()
+                .WithColumn("isdeletedorclosed").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("isactive").AsBoolean().NotNullable().WithDefaultValue(true)
+                .WithColumn("lastbuilddate").AsDateTime().Nullable()
+                .WithColumn("lastcommitdate").AsDateTime().NotNullable()
+                .WithColumn("repositoryid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer(BuildConstants.Database.TableNames.RepositoryBranch, "builds_repository")).FromTable(BuildConstants.Database.TableNames.RepositoryBranch).ForeignColumn("repositoryid").ToTable("builds_repository").PrimaryColumn("id");
+
+            this.Create.Table(BuildConstants.Database.TableNames.ConfigurationRepository)
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("repositoryid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer(BuildConstants.Database.TableNames.ConfigurationRepository, "builds_configuration")).FromTable(BuildConstants.Database.TableNames.ConfigurationRepository).ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer(BuildConstants.Database.TableNames.ConfigurationRepository, "builds_repository")).FromTable(BuildConstants.Database.TableNames.ConfigurationRepository).ForeignColumn("repositoryid").ToTable("builds_repository").PrimaryColumn("id");
+            this.Create.Table(BuildConstants.Database.TableNames.ConfigurationVersionRepository)
+                .WithColumn("configurationversionid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("repositoryid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer(BuildConstants.Database.TableNames.ConfigurationVersionRepository, "builds_configurationversion")).FromTable(BuildConstants.Database.TableNames.ConfigurationVersionRepository).ForeignColumn("configurationversionid").ToTable("builds_configurationversion").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer(BuildConstants.Database.TableNames.ConfigurationVersionRepository, "builds_repository")).FromTable(BuildConstants.Database.TableNames.ConfigurationVersionRepository).ForeignColumn("repositoryid").ToTable("builds_repository").PrimaryColumn("id");
+
+            this.Create.Table("builds_triggerdata")
+                .WithColumn("id").AsInt32().NotNullable().PrimaryKey().Identity().WithPlugInColumn()
+                .WithColumn("lasttriggered").AsDateTime().Nullable();
+            this.Create.Table("builds_trigger").WithGuidPrimaryKeyColumn().WithArchivedColumn()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("description").AsString(256).Nullable()
+                .WithColumn("priority").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("enabled").AsBoolean().NotNullable().WithDefaultValue(true)
+                .WithColumn("changesetassociation").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("dataid").AsInt32().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_trigger", "builds_configuration")).FromTable("builds_trigger").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_trigger", "builds_triggerdata")).FromTable("builds_trigger").ForeignColumn("dataid").ToTable("builds_triggerdata").PrimaryColumn("id");
+            this.Create.Table("builds_triggervariable").WithGuidPrimaryKeyColumn()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("value").AsString(10240).Nullable()
+                .WithColumn("triggerid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_triggervariable", "builds_trigger")).FromTable("builds_triggervariable").ForeignColumn("triggerid").ToTable("builds_trigger").PrimaryColumn("id");
+
+            this.Create.Table("builds_workspace").WithGuidPrimaryKeyColumn()
+                .WithColumn("relativepath").AsString(1024).NotNullable();
+
+            this.Create.Table("builds_agentauthorization").WithGuidPrimaryKeyColumn()
+                .WithColumn("date").AsDateTime().NotNullable()
+                .WithColumn("userid").AsGuid().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_agentauthorization", "core_user")).FromTable("builds_agentauthorization").ForeignColumn("userid").ToTable("core_user").PrimaryColumn("id");
+            this.Create.Table("builds_agent").WithGuidPrimaryKeyColumn()
+                .WithColumn("address").AsString(128).NotNullable()
+                .WithColumn("hostname").AsString(256).NotNullable().Unique()
+                .WithColumn("port").AsInt32().NotNullable()
+                .WithColumn("version").AsString(128).NotNullable()
+                .WithColumn("lastactive").AsDateTime().NotNullable()
+                .WithColumn("maxconcurrentstages").AsInt32().NotNullable().WithDefaultValue(1)
+                .WithColumn("agentauthorizationid").AsGuid().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_agent", "builds_agentauthorization")).FromTable("builds_agent").ForeignColumn("agentauthorizationid").ToTable("builds_agentauthorization").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_agent").OnColumn("lastactive").Ascending();
+            this.Create.Table("builds_agentfault").WithGuidPrimaryKeyColumn()
+                .WithColumn("message").AsString(10240).NotNullable()
+                .WithColumn("importance").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("agentid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_agentfault", "builds_agent")).FromTable("builds_agentfault").ForeignColumn("agentid").ToTable("builds_agent").PrimaryColumn("id");
+            this.Create.Table("builds_agentcachedrepository").WithGuidPrimaryKeyColumn()
+                .WithColumn("repositoryid").AsGuid().NotNullable()
+                .WithColumn("sourcecheckoutlocation").AsString(1024).Nullable()
+                .WithColumn("agentid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_agentcachedrepository", "builds_agent")).FromTable("builds_agentcachedrepository").ForeignColumn("agentid").ToTable("builds_agent").PrimaryColumn("id");
+            this.Create.Table("builds_agentproperty").WithGuidPrimaryKeyColumn()
+                .WithColumn("agentid").AsGuid().NotNullable()
+                .WithColumn("namespace").AsString(128).NotNullable()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("value").AsString(10240).NotNullable()
+                .WithColumn("elementtype").AsInt32().NotNullable()
+                .WithColumn("isusersupplied").AsBoolean().NotNullable().WithDefaultValue(false);
+            this.Create.Table("builds_agentcondition")
+                .WithColumn("leftvalue").AsString(10240).NotNullable()
+                .WithColumn("operator").AsString(256).NotNullable()
+                .WithColumn("rightvalue").AsString(10240).Nullable()
+                .WithColumn("agentid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_agentcondition", "builds_agent")).FromTable("builds_agentcondition").ForeignColumn("agentid").ToTable("builds_agent").PrimaryColumn("id");
+
+            this.Create.Table("builds_buildstatus").WithGuidPrimaryKeyColumn()
+                .WithColumn("state").AsInt32().NotNullable()
+                .WithColumn("date").AsDateTime().NotNullable()
+                .WithColumn("message").AsString(1024).Nullable()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey();
+            // Version 22 replaces the id generator of this table by core_nh_hilo.
+            this.Create.Table("builds_build")
+                .WithColumn("id").AsInt32().NotNullable().PrimaryKey().Identity()
+                .WithColumn("buildnumber").AsInt32().NotNullable()
+                .WithColumn("version").AsString(128).NotNullable()
+                .WithColumn("started").AsDateTime().Nullable()
+                .WithColumn("finished").AsDateTime().Nullable()
+                .WithColumn("queued").AsDateTime().Nullable()
+                .WithColumn("pinned").AsDateTime().Nullable()
+                .WithColumn("pincomment").AsString(256).Nullable()
+                .WithColumn("priority").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("summarystate").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("buildsuccess").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("onlynotifytriggeringusers").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("quietperiodlength").AsInt32().Nullable()
+                .WithColumn("quietperiodexpiry").AsDateTime().Nullable()
+                .WithColumn("timeonqueue").AsInt64().NotNullable().WithDefaultValue(0)
+                .WithColumn("isfeaturebranchbuild").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("usesdefaultbranch").AsBoolean().NotNullable().WithDefaultValue(true)
+                .WithColumn("cleanedup").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("hasnewchanges").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("startedfromipaddress").AsString(128).Nullable()
+                .WithColumn("statusid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("configurationversionid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("workspaceid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("userid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("pinuserid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("triggerid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("variablenamespaceid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "builds_buildstatus")).FromTable("builds_build").ForeignColumn("statusid").ToTable("builds_buildstatus").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildstatus", "builds_build")).FromTable("builds_buildstatus").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "builds_configurationversion")).FromTable("builds_build").ForeignColumn("configurationversionid").ToTable("builds_configurationversion").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "builds_configuration")).FromTable("builds_build").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "builds_workspace")).FromTable("builds_build").ForeignColumn("workspaceid").ToTable("builds_workspace").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "core_user")).FromTable("builds_build").ForeignColumn("userid").ToTable("core_user").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "core_user_pin")).FromTable("builds_build").ForeignColumn("pinuserid").ToTable("core_user").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "builds_trigger")).FromTable("builds_build").ForeignColumn("triggerid").ToTable("builds_trigger").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_build", "core_variablenamespace")).FromTable("builds_build").ForeignColumn("variablenamespaceid").ToTable("core_variablenamespace").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_build").OnColumn("summarystate").Ascending().OnColumn("id").Ascending().OnColumn("finished").Ascending().OnColumn("configurationversionid").Ascending();
+            this.Create.Index().OnTable("builds_build").OnColumn("configurationversionid").Ascending().OnColumn("summarystate").Ascending().OnColumn("id").Ascending().OnColumn("finished").Ascending();
+            this.Create.Index().OnTable("builds_build").OnColumn("summarystate").Ascending().OnColumn("id").Ascending().OnColumn("finished").Ascending().OnColumn("configurationid").Ascending();
+            this.Create.Index().OnTable("builds_build").OnColumn("started").Ascending();
+            this.Create.Index().OnTable("builds_build").OnColumn("finished").Ascending();
+
+            this.Create.Table("builds_stage").WithGuidPrimaryKeyColumn()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("state").AsInt32().NotNullable()
+                .WithColumn("started").AsDateTime().Nullable()
+                .WithColumn("finished").AsDateTime().Nullable()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey()
+                .WithColumn("stagedefinitionid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("nextstageid").AsGuid().Nullable()
+                .WithColumn("previousstageid").AsGuid().Nullable()
+                .WithColumn("reservedagent").AsGuid().Nullable();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stage", "builds_build")).FromTable("builds_stage").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stage", "builds_stagedefinition")).FromTable("builds_stage").ForeignColumn("stagedefinitionid").ToTable("builds_stagedefinition").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_stage").OnColumn("stagedefinitionid").Ascending().OnColumn("state").Ascending().OnColumn("buildid").Ascending();
+            this.Create.Table("builds_stagemetric")
+                .WithColumn("category").AsString(128).NotNullable()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("value").AsDecimal(19, 5).NotNullable()
+                .WithColumn("type").AsInt32().NotNullable()
+                .WithColumn("stageid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_stagemetric", "builds_stage")).FromTable("builds_stagemetric").ForeignColumn("stageid").ToTable("builds_stage").PrimaryColumn("id");
+            this.Create.Table("builds_buildmetric")
+                .WithColumn("category").AsString(128).NotNullable()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("value").AsDecimal(19, 5).NotNullable()
+                .WithColumn("type").AsInt32().NotNullable()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildmetric", "builds_build")).FromTable("builds_buildmetric").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_buildmetric").OnColumn("buildid").Ascending().OnColumn("category").Ascending().OnColumn("name").Ascending();
+            this.Create.Table("builds_buildcomments")
+                .WithColumn("hash").AsString(128).NotNullable()
+                .WithColumn("postdate").AsDateTime().NotNullable()
+                .WithColumn("message").AsString(1024).NotNullable()
+                .WithColumn("userid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildcomments", "core_user")).FromTable("builds_buildcomments").ForeignColumn("userid").ToTable("core_user").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildcomments", "builds_build")).FromTable("builds_buildcomments").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.Table("builds_buildtag").WithGuidPrimaryKeyColumn()
+                .WithColumn("name").AsString(128).NotNullable()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey()
+                .WithColumn("configurationid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildtag", "builds_build")).FromTable("builds_buildtag").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildtag", "builds_configuration")).FromTable("builds_buildtag").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+            this.Create.Table("builds_artifact").WithGuidPrimaryKeyColumn()
+                .WithColumn("filename").AsString(256).NotNullable()
+                .WithColumn("relativepath").AsString(1024).NotNullable()
+                .WithColumn("filesize").AsInt64().NotNullable()
+                .WithColumn("hash").AsString(256).NotNullable()
+                .WithColumn("deleted").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("synced").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("created").AsDateTime().NotNullable()
+                .WithColumn("metadata").AsString(10240).NotNullable()
+                .WithColumn("viewertype").AsString(128).NotNullable()
+                .WithColumn("buildid").AsInt32().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_artifact", "builds_build")).FromTable("builds_artifact").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+
+            this.Create.Table("builds_changeset").WithGuidPrimaryKeyColumn()
+                .WithColumn("revision").AsString(256).NotNullable()
+                .WithColumn("branch").AsString(1024).Nullable()
+                .WithColumn("username").AsString(256).Nullable()
+                .WithColumn("created").AsDateTime().NotNullable()
+                .WithColumn("comment").AsString(10240).Nullable()
+                .WithColumn("errormessage").AsString(10240).Nullable()
+                .WithColumn("cacherevision").AsString(256).Nullable()
+                .WithColumn("parents").AsString(1024).Nullable()
+                .WithColumn("branchid").AsInt32().NotNullable().ForeignKey()
+                .WithColumn("userid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("repositoryid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("issueconnectorid").AsGuid().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_changeset", BuildConstants.Database.TableNames.RepositoryBranch)).FromTable("builds_changeset").ForeignColumn("branchid").ToTable(BuildConstants.Database.TableNames.RepositoryBranch).PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_changeset", "core_user")).FromTable("builds_changeset").ForeignColumn("userid").ToTable("core_user").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_changeset", "builds_repository")).FromTable("builds_changeset").ForeignColumn("repositoryid").ToTable("builds_repository").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_changeset", "builds_issueconnector")).FromTable("builds_changeset").ForeignColumn("issueconnectorid").ToTable("builds_issueconnector").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_changeset").OnColumn("created").Ascending();
+            this.Create.Index().OnTable("builds_changeset").OnColumn("repositoryid").Ascending();
+            this.Create.Index().OnTable("builds_changeset").OnColumn("issueconnectorid").Ascending();
+            this.Create.Index().OnTable("builds_changeset").OnColumn("username").Ascending();
+            this.Create.Table("builds_changesetfile").WithGuidPrimaryKeyColumn()
+                .WithColumn("name").AsString(256).Nullable()
+                .WithColumn("repositorypath").AsString(1024).Nullable()
+                .WithColumn("relativepath").AsString(1024).Nullable()
+                .WithColumn("date").AsDateTime().Nullable()
+                .WithColumn("version").AsString(256).Nullable()
+                .WithColumn("action").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("actionname").AsString(256).Nullable()
+                .WithColumn("username").AsString(256).Nullable()
+                .WithColumn("changesetid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_changesetfile", "builds_changeset")).FromTable("builds_changesetfile").ForeignColumn("changesetid").ToTable("builds_changeset").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_changesetfile").OnColumn("changesetid").Ascending();
+            this.Create.Index().OnTable("builds_changesetfile").OnColumn("relativepath").Ascending();
+            this.Create.Table(BuildConstants.Database.TableNames.ChangesetIssue)
+                .WithColumn("name").AsString(256).NotNullable()
+                .WithColumn("params").AsString(256).Nullable()
+                .WithColumn("changesetid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer(BuildConstants.Database.TableNames.ChangesetIssue, "builds_changeset")).FromTable(BuildConstants.Database.TableNames.ChangesetIssue).ForeignColumn("changesetid").ToTable("builds_changeset").PrimaryColumn("id");
+            this.Create.Table("builds_buildchangeset").WithGuidPrimaryKeyColumn()
+                .WithColumn("triggering").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("tobuild").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("buildid").AsInt32().Nullable().ForeignKey()
+                .WithColumn("changesetid").AsGuid().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildchangeset", "builds_build")).FromTable("builds_buildchangeset").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildchangeset", "builds_changeset")).FromTable("builds_buildchangeset").ForeignColumn("changesetid").ToTable("builds_changeset").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_buildchangeset").OnColumn("buildid").Ascending();
+            this.Create.Index().OnTable("builds_buildchangeset").OnColumn("changesetid").Ascending();
+            this.Create.Table("builds_buildrepository").WithGuidPrimaryKeyColumn()
+                .WithColumn("cacherevision").AsString(256).Nullable()
+                .WithColumn("branch").AsString(256).Nullable()
+                .WithColumn("repositoryid").AsGuid().NotNullable().ForeignKey()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildrepository", "builds_repository")).FromTable("builds_buildrepository").ForeignColumn("repositoryid").ToTable("builds_repository").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_buildrepository", "builds_build")).FromTable("builds_buildrepository").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+
+            this.Create.Table("builds_unittest").WithGuidPrimaryKeyColumn()
+                .WithColumn("buildid").AsInt32().NotNullable().ForeignKey()
+                .WithColumn("configurationid").AsGuid().NotNullable()
+                .WithColumn("stageid").AsGuid().NotNullable()
+                .WithColumn("assemblyname").AsString(1024).NotNullable()
+                .WithColumn("namespace").AsString(1024).NotNullable()
+                .WithColumn("fixture").AsString(1024).NotNullable()
+                .WithColumn("name").AsString(1024).NotNullable()
+                .WithColumn("messages").AsString(10240).NotNullable()
+                .WithColumn("stacktrace").AsString(10240).NotNullable()
+                .WithColumn("result").AsString(128).NotNullable()
+                .WithColumn("success").AsBoolean().NotNullable()
+                .WithColumn("executed").AsBoolean().NotNullable()
+                .WithColumn("testtime").AsDecimal(19, 5).NotNullable()
+                .WithColumn("changed").AsBoolean().NotNullable()
+                .WithColumn("isnew").AsBoolean().NotNullable()
+                .WithColumn("shelved").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("firstfailedbuildid").AsInt32().Nullable()
+                .WithColumn("firstfailedbuildversion").AsString(128).Nullable()
+                .WithColumn("hash").AsString(128).Nullable();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_unittest", "builds_build")).FromTable("builds_unittest").ForeignColumn("buildid").ToTable("builds_build").PrimaryColumn("id");
+            this.Create.Index().OnTable("builds_unittest").OnColumn("buildid").Ascending();
+            this.Create.Index().OnTable("builds_unittest").OnColumn("hash").Ascending();
+            this.Create.Table("builds_unittestshelve").WithGuidPrimaryKeyColumn()
+                .WithColumn("assemblyname").AsString(256).Nullable()
+                .WithColumn("namespace").AsString(256).Nullable()
+                .WithColumn("fixture").AsString(256).Nullable()
+                .WithColumn("testname").AsString(256).Nullable()
+                .WithColumn("testhash").AsInt32().Nullable()
+                .WithColumn("shelvedon").AsDateTime().NotNullable()
+                .WithColumn("comment").AsString(10240).Nullable()
+                .WithColumn("shelvedfor").AsInt32().NotNullable()
+                .WithColumn("shelvedby").AsGuid().Nullable().ForeignKey()
+                .WithColumn("projectid").AsGuid().Nullable().ForeignKey()
+                .WithColumn("configurationid").AsGuid().Nullable().ForeignKey();
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_unittestshelve", "core_user")).FromTable("builds_unittestshelve").ForeignColumn("shelvedby").ToTable("core_user").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_unittestshelve", "core_project")).FromTable("builds_unittestshelve").ForeignColumn("projectid").ToTable("core_project").PrimaryColumn("id");
+            this.Create.ForeignKey(TableNames.ForeignKeyNamer("builds_unittestshelve", "builds_configuration")).FromTable("builds_unittestshelve").ForeignColumn("configurationid").ToTable("builds_configuration").PrimaryColumn("id");
+
+            this.Create.Table("builds_expirationpolicy").WithGuidPrimaryKeyColumn()
+                .WithColumn("lastexecuted").AsDateTime().Nullable()
+                .WithColumn("hourtoexecute").AsInt32().Nullable()
+                .WithColumn("projectid").AsGuid().Nullable()
+                .WithColumn("configurationid").AsGuid().Nullable()
+                .WithColumn("expirycount").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("expirytype").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("maximumbuilds").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("minimumbuilds").AsInt32().NotNullable().WithDefaultValue(0)
+                .WithColumn("options").AsInt32().NotNullable().WithDefaultValue(0);
+
+            this.IfDatabase("postgres").Execute.Sql(PostgreSQL_Views.BuildSummaryView);
+            this.IfDatabase("sqlserver").Execute.Sql(SqlServer_Views.BuildSummaryView);
+            this.Execute.Sql(Views.BuildHistorySummaryView);
+            this.Execute.Sql(Views.BuildTilesView);
+            this.Execute.Sql(Views.DetailsView);
+            this.Execute.Sql(Views.ListView);
+            this.IfDatabase("postgres").Execute.Sql(PostgreSQL_Views.OverviewView);
+            this.IfDatabase("sqlserver").Execute.Sql(SqlServer_Views.OverviewView);
+            this.IfDatabase("postgres").Execute.Sql(PostgreSQL_Views.StagesView);
+            this.IfDatabase("sqlserver").Execute.Sql(SqlServer_Views.StagesView);
+            this.Execute.Sql(Views.MetricsBuildDurationView);
+            this.Execute.Sql(Views.MetricsCrossTabUnitTestsView);
+            this.IfDatabase("postgres").Execute.Sql(PostgreSQL_Views.UnitTestFixtureSummaryViewPG);
+            this.IfDatabase("sqlserver").Execute.Sql(SqlServer_Views.UnitTestFixtureSummaryViewSS);
+            this.Execute.Sql(Views.UnitTestNamespaceSummaryView);
+            this.Execute.Sql(Views.UnitTestAssemblySummaryView);
+            this.Execute.Sql(Views.ChangesetView);
+            this.Execute.Sql(Views.BuildChangesetView);
+            this.Execute.Sql(Views.ViewableConfigurationsView);
         }
 
         /// <summary>

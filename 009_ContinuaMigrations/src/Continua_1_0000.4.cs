@@ -1,4 +1,3 @@
-using Continua.Migrations.Configuration;
 using Continua.Shared.Constants;
 using Continua.Shared.Logging;
 using FluentMigrator;
@@ -6,7 +5,6 @@ using FluentMigrator.Runner;
 using FluentMigrator.Runner.Processors;
 using System;
 using System.Data.SqlClient;
-using Continua.Migrations.UpdateToNewGuid;
 using Continua.Core.Entities;
 using Continua.Shared.Extensions;
 using Continua.Modules.Builds.Enums;
@@ -14,7 +12,6 @@ using Continua.Modules.Builds.Common;
 
 namespace Continua.Migrations
 {
-	[Migration(0)]
     public partial class Continua_1_0000 : Migration
     {
 	    private partial class SqlServer_Views

@@ -10,8 +10,8 @@ namespace Continua.Migrations
     {
         public override void Up()
         {
-	   // Deletes rows whose Name equals this value; if none exist, nothing changes.
-	   Delete.FromTable(TableNames.PropertyCollector).Row(new {Name = "Vault.Default" });
+	   // Deletes rows whose namespace equals this value; if none exist, nothing changes.
+	   Delete.FromTable(TableNames.PropertyCollector).Row(new {@namespace = "Vault.Default" });
         }
 
         public override void Down()

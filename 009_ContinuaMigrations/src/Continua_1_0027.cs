@@ -1,7 +1,7 @@
 using System;
 using FluentMigrator;
 using Continua.Shared.Constants;
-using Builds = Continua.Modules.Builds.Common;
+using Builds = Continua.Modules.Builds.Common.BuildConstants.Database;
 using Enums = Continua.Modules.Builds.Enums;
 namespace Continua.Migrations
 {

@@ -1,7 +1,8 @@
 using FluentMigrator;
-using Builds = Continua.Modules.Builds.Common;
+using Builds = Continua.Modules.Builds.Common.BuildConstants.Database;
 
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 
 namespace Continua.Migrations

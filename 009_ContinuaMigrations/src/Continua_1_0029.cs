@@ -1,5 +1,5 @@
 using FluentMigrator;
-using Builds = Continua.Modules.Builds.Common;
+using Builds = Continua.Modules.Builds.Common.BuildConstants.Database;
 using Continua.Shared.Constants;
 
 namespace Continua.Migrations

@@ -1,5 +1,5 @@
 using FluentMigrator;
-using Builds = Continua.Modules.Builds.Common;
+using Builds = Continua.Modules.Builds.Common.BuildConstants.Database;
 using Enums = Continua.Modules.Builds.Enums;
 
 namespace Continua.Migrations

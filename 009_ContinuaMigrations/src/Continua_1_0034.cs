@@ -1,6 +1,6 @@
 using FluentMigrator;
 using Continua.Shared.Constants;
-using Builds = Continua.Modules.Builds.Common;
+using Builds = Continua.Modules.Builds.Common.BuildConstants.Database;
 using Enums = Continua.Modules.Builds.Enums;
 namespace Continua.Migrations
 {

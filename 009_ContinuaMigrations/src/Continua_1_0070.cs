@@ -1,6 +1,7 @@
 using FluentMigrator;
 using Continua.Modules.Builds.Common;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 namespace Continua.Migrations
 {

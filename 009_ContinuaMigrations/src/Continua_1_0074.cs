@@ -44,11 +44,11 @@ public class Continua_1_0074 : Migration
                 .Set(
                     new
                     {
-                        IsSystemDefined = systemEntityPermission.IsSystemDefined,
-                        IsEditable = systemEntityPermission.IsEditable,
-                        IsDeletable = systemEntityPermission.IsDeletable
+                        issystemdefined = systemEntityPermission.IsSystemDefined,
+                        iseditable = systemEntityPermission.IsEditable,
+                        isdeletable = systemEntityPermission.IsDeletable
                     })
-                .Where(new { Id = systemEntityPermission.Id });
+                .Where(new { id = systemEntityPermission.Id });
         }
     }
 

@@ -1,4 +1,3 @@
-using Continua.Migrations.BuiltIn;
 using Continua.Shared.Constants.Database;
 using FluentMigrator;
 

@@ -1,6 +1,7 @@
 using System;
 using FluentMigrator;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 namespace Continua.Migrations
 {

@@ -1,4 +1,5 @@
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using FluentMigrator;
 using System;
 

@@ -1,5 +1,6 @@
 using FluentMigrator;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 namespace Continua.Migrations
 {

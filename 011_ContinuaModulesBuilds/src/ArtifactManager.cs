@@ -192,7 +192,7 @@ namespace Continua.Modules.Builds
 			//Log rule
 			if (logFiles)
 			{
-                logWriter.OnMessage(new MessageGroup(MessageGroupType.Isolated, MessageStatusType.View, rule.Line));
+                logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.View, rule.Line));
 			}
 
 			bool error = false;
@@ -262,7 +262,7 @@ namespace Continua.Modules.Builds
 							
 							string filterLog = string.IsNullOrWhiteSpace(archiveFilter) ? "**" : archiveFilter;
 
-							logWriter.OnMessage(new MessageGroup(MessageGroupType.Isolated, MessageStatusType.View, "Extracting files matching pattern '" + filterLog + "' from archive '" + artifactLogPath + "'."));
+							logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.View, "Extracting files matching pattern '" + filterLog + "' from archive '" + artifactLogPath + "'."));
 						}
 						#endregion
 
@@ -290,7 +290,7 @@ namespace Continua.Modules.Builds
 						{
 							if (logFiles)
 							{
-								logWriter.OnMessage(new MessageGroup(MessageGroupType.EndCollapsed));
+								logWriter.OnMessage(new MessageGroup(MessageGroupType.End));
 							}
 						}
 					}
@@ -306,7 +306,7 @@ namespace Continua.Modules.Builds
 				// so the rule ends with two collapse markers.
 				if (logFiles)
 				{
-					logWriter.OnMessage(new MessageGroup(MessageGroupType.EndCollapsed));
+					logWriter.OnMessage(new MessageGroup(MessageGroupType.End));
 				}
 			}
 			catch (Exception e)
@@ -321,7 +321,7 @@ namespace Continua.Modules.Builds
 			{
 				if (logFiles)
 				{
-					logWriter.OnMessage(new MessageGroup(MessageGroupType.EndCollapsed));
+					logWriter.OnMessage(new MessageGroup(MessageGroupType.End));
 				}
 			}
 		}
@@ -362,7 +362,7 @@ namespace Continua.Modules.Builds
 
                         if (logFiles)
                         {
-                            logWriter.OnMessage(new MessageGroup(MessageGroupType.Isolated, MessageStatusType.View, rule.Line));
+                            logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.View, rule.Line));
                         }
 
                         IList<string> artifacts = fileMatcher.GetMatches(new List<string> { artifactPattern }, null, stage.Build.Workspace.LocalLocation);
@@ -422,7 +422,7 @@ namespace Continua.Modules.Builds
 
                         if (logFiles)
                         {
-                            logWriter.OnMessage(new MessageGroup(MessageGroupType.EndCollapsed));
+                            logWriter.OnMessage(new MessageGroup(MessageGroupType.End));
                         }
                     }
                 }

@@ -10,11 +10,11 @@ namespace Continua.Modules.Builds
     {
         /// <summary>
         /// Protected so instances come only from derived types or the persistence layer; State
-        /// starts Unknown until loaded.
+        /// starts BuildInitialising until loaded.
         /// </summary>
         protected BuildCleanupInfo()
         {
-            this.State = BuildState.Unknown;
+            this.State = BuildState.BuildInitialising;
         }
 
         public int Id { get; set; }

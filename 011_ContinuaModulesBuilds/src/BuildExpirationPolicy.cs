@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds
             {
                 ExpiryCount = 90,
                 ExpiryType = BuildExpiryType.ByDays,
-                Options = BuildExpirationOptions.ApplySourcePurging | BuildExpirationOptions.ApplyFileSetPurging,
+                Options = BuildExpirationOptions.Artifacts | BuildExpirationOptions.Logs,
                 MaximumBuilds = 100,
                 MinimumBuilds = 10,
                 LastExecuted = SqlDateTime.MinValue.Value

@@ -235,7 +235,7 @@ namespace Continua.Modules.Builds
             string unmaskedValue = resolvedVariable.Value;
             // A value is masked if the variable asks for it or if it is SecureText. Value always
             // keeps the raw text, and only MaskedValue is shown in the message below.
-            string maskedValue = resolvedVariable.MaskValue || resolvedVariable.ElementType == ElementType.SecureText
+            string maskedValue = resolvedVariable.MaskValue || resolvedVariable.ElementType == ElementType.Password
                 ? "**********"
                 : resolvedVariable.Value;
             var returnValue = new MaskedString(unmaskedValue, maskedValue);

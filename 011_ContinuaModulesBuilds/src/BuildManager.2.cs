@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds
 
             if (successfulBuildsOnly)
             {
-                query = query.Where(b => b.BuildSuccess && b.SummaryState == BuildSummaryState.Completed);
+                query = query.Where(b => b.BuildSuccess && b.SummaryState == BuildSummaryState.Finished);
             }
 
             // Ordering by start time before Skip/Take keeps pages stable between calls.
@@ -227,7 +227,7 @@ namespace Continua.Modules.Builds
             // paused state and returned, and no state-changed message is published for it.
             if (!MeetsLicenseRequirement(configuration))
             {
-                UpdateStatus(newBuild, BuildState.PausedNoMatchingLicenseFeature, "Build has actions that require a license but no license was found.");
+                UpdateStatus(newBuild, BuildState.BuildError, "Build has actions that require a license but no license was found.");
 
                 return newBuild;
             }
@@ -280,7 +280,7 @@ namespace Continua.Modules.Builds
             _session.Database.Refresh(build);
             var buildId = build.Id;
 
-            if (build.State != BuildState.None)
+            if (build.State != BuildState.BuildInitialising)
             {
                 return false;
             }
@@ -402,7 +402,7 @@ namespace Continua.Modules.Builds
                             //Repo is in error state. Dont start the build.
                             string message = $"Trigger '{trigger.Name}' on Configuration '{configuration.Name}' failed to start build because the non-triggering Repository '{repo.Name}' was re-checked but is still in an error state.";
                             _log.Error("Build Manager", "{0} for build {1}", message, buildId);
-                            UpdateStatus(build, BuildState.PausedNoMatchingLicenseFeature, message);
+                            UpdateStatus(build, BuildState.BuildError, message);
                             DecrementBuildNumber(build);
                             ReleaseSharedResourceAndVariableLocks(buildId);
                             return false;

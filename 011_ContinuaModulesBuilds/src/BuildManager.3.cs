@@ -239,7 +239,7 @@ namespace Continua.Modules.Builds
                     {
                         var message = "Trigger '" + trigger.Name + "' on configuration '" + configurationName + "' failed to start build no default branch has been specified for repository '" + branchPathLocator + "'.";
                         _log.Error("Build Manager", "{0} for build {1}", message, buildId);
-                        UpdateStatus(build, BuildState.Failed, message);
+                        UpdateStatus(build, BuildState.BuildFailed, message);
                         return false;
                     }
 
@@ -282,7 +282,7 @@ namespace Continua.Modules.Builds
                     {
                         var message = "Trigger '" + trigger.Name + "' on configuration '" + configurationName + "' failed to start build because the " + branchPathLocatorSource + " branch '" + branchPathLocator + "' for repository '" + configurationRepositoryName + "' was not found.";
                         _log.Error("Build Manager", "{0} for build {1}", message, buildId);
-                        UpdateStatus(build, BuildState.Failed, message);
+                        UpdateStatus(build, BuildState.BuildFailed, message);
                         return false;
                     }
 
@@ -594,7 +594,7 @@ namespace Continua.Modules.Builds
             if (!MeetsLicenseRequirement(configuration))
             {
                 // The status is set on the source build, not on newBuild.
-                UpdateStatus(build, BuildState.Failed, "Build has actions that require a license but no license was found.");
+                UpdateStatus(build, BuildState.BuildFailed, "Build has actions that require a license but no license was found.");
                 return build;
             }
 
@@ -614,7 +614,7 @@ namespace Continua.Modules.Builds
             _taskFactory.StartNew(() =>
             {
                 _log.Debug("Build Manager", "Initialising build {0}", newBuild.Id);
-                const BuildChangesetAssociationOptions associationOptions = BuildChangesetAssociationOptions.None;
+                const BuildChangesetAssociationOptions associationOptions = BuildChangesetAssociationOptions.Latest;
                 InitialiseUsersBuildRepositories(associationOptions, newBuild.Id, false, skipQueueConditions);
 
             }).ContinueWith(OnInitialiseBuildTaskComplete, TaskContinuationOptions.ExecuteSynchronously);

@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds
             //see if we actually have all the licenses we need for the given build.
             if (!MeetsLicenseRequirement(configuration))
             {
-                UpdateStatus(build, BuildState.FailedToStart, "Build has actions that require a license but no license was found.");
+                UpdateStatus(build, BuildState.BuildError, "Build has actions that require a license but no license was found.");
                 return build;
             }
 
@@ -442,10 +442,10 @@ namespace Continua.Modules.Builds
                 sw.Restart();
                 switch (associationOptions)
                 {
-                    case BuildChangesetAssociationOptions.AssociateChangesetsSinceLastSuccessfulBuild:
+                    case BuildChangesetAssociationOptions.AllSinceLastSuccessfulBuild:
                         AssociateAllSinceLastSuccessfulBuild(build, enabledBuildRepositories);
                         break;
-                    case BuildChangesetAssociationOptions.AssociateLatestChangesets:
+                    case BuildChangesetAssociationOptions.Latest:
                         // Repositories that already have a changeset on the build keep it; only
                         // the rest get their latest changeset.
                         var repoIdsWithChangesets = build.Changesets.Select(c => c.Changeset.Repository.Id).ToArray();
@@ -491,7 +491,7 @@ namespace Continua.Modules.Builds
                 // have ended.
                 build.QuietPeriodExpiry = null;
 
-                UpdateStatus(build, BuildState.FailedToStart, msg);
+                UpdateStatus(build, BuildState.BuildError, msg);
                 throw new ContinuaException(msg);
             }
         }
@@ -560,7 +560,7 @@ namespace Continua.Modules.Builds
 
             // Runs for a finished build, or when the previous state was Completed or Stopped even
             // if the current state is not finished.
-            if (!build.State.IsFinished() && previousState != BuildState.Completed && previousState != BuildState.Stopped)
+            if (!build.State.IsFinished() && previousState != BuildState.BuildCompleted && previousState != BuildState.BuildStoppedByUser)
                 return false; // don't run triggers
 
             var config = build.Configuration;
@@ -678,14 +678,14 @@ namespace Continua.Modules.Builds
 
             // A build with no triggering source is treated as started by a user when choosing
             // which shared resource conditions apply.
-            var build_applyTo = build.StartedByTrigger == null ? ConfigurationConditionAppliedTo.Users : ConfigurationConditionAppliedTo.Triggers;
+            var build_applyTo = build.StartedByTrigger == null ? ConfigurationConditionAppliedTo.User : ConfigurationConditionAppliedTo.Triggers;
 
             // Only enabled shared resource conditions that apply to all builds or to this build's
             // start type give locks.
             return configuration.Conditions
                                 .Where(c => c.Enabled 
-                                            && c.Type == ConfigurationQueueConditionType.SharedResource 
-                                            && (c.AppliedTo == ConfigurationConditionAppliedTo.All || c.AppliedTo == build_applyTo))
+                                            && c.Type == ConfigurationQueueConditionType.SharedResourceLock 
+                                            && (c.AppliedTo == ConfigurationConditionAppliedTo.Any || c.AppliedTo == build_applyTo))
                                 .SelectMany(c => c.SharedResourceLocks)
                                 .ToList();
         }

@@ -132,13 +132,13 @@ namespace Continua.Modules.Builds
             // A build with no starting trigger is treated as manual. Conditions set to Anytime
             // apply in both cases.
             var appliedTo = build.StartedByTrigger == null
-                ? ConfigurationConditionAppliedTo.Manual
-                : ConfigurationConditionAppliedTo.AfterTrigger;
+                ? ConfigurationConditionAppliedTo.User
+                : ConfigurationConditionAppliedTo.Triggers;
             
             var queueConditions = configuration.Conditions.Where(c => c.Enabled 
-                                                                      && c.Type == ConfigurationQueueConditionType.Queue 
-                                                                      && c.Behaviour == ConfigurationConditionBehaviour.Negative
-                                                                      && (c.AppliedTo == ConfigurationConditionAppliedTo.Anytime || c.AppliedTo == appliedTo));
+                                                                      && c.Type == ConfigurationQueueConditionType.Expression 
+                                                                      && c.Behaviour == ConfigurationConditionBehaviour.Queue
+                                                                      && (c.AppliedTo == ConfigurationConditionAppliedTo.Any || c.AppliedTo == appliedTo));
             
             if (queueConditions.Any())
             {
@@ -175,7 +175,7 @@ namespace Continua.Modules.Builds
                 {
                     switch (condition.ExpressionLogic)
                     {
-                        case ConditionExpressionLogic.AndOperator:
+                        case ConditionExpressionLogic.And:
                             conditionResult = true;
                             foreach (var expression in condition.Expressions)
                             {
@@ -192,7 +192,7 @@ namespace Continua.Modules.Builds
                             }
 
                             break;
-                        case ConditionExpressionLogic.OrOperator:
+                        case ConditionExpressionLogic.Or:
                             conditionResult = false;
                             foreach (var expression in condition.Expressions)
                             {
@@ -255,14 +255,14 @@ namespace Continua.Modules.Builds
             }
 
             var appliedTo = build.StartedByTrigger == null
-                ? ConfigurationConditionAppliedTo.Manual
-                : ConfigurationConditionAppliedTo.AfterTrigger;
+                ? ConfigurationConditionAppliedTo.User
+                : ConfigurationConditionAppliedTo.Triggers;
             
             // Discard conditions are the enabled Positive ones of any type. Queue conditions are
             // the enabled Negative ones with the Queue type.
             var discardConditions = configuration.Conditions.Where(x => x.Enabled 
-                                                                        && x.Behaviour == ConfigurationConditionBehaviour.Positive 
-                                                                        && (x.AppliedTo == ConfigurationConditionAppliedTo.Anytime || x.AppliedTo == appliedTo));
+                                                                        && x.Behaviour == ConfigurationConditionBehaviour.Discard 
+                                                                        && (x.AppliedTo == ConfigurationConditionAppliedTo.Any || x.AppliedTo == appliedTo));
             
             var discardBuildQueue = false;
             if (discardConditions.Any())
@@ -289,7 +289,7 @@ namespace Continua.Modules.Builds
                 {
                     switch (condition.ExpressionLogic)
                     {
-                        case ConditionExpressionLogic.AndOperator:
+                        case ConditionExpressionLogic.And:
                             conditionResult = true;
                             foreach (var expression in condition.Expressions)
                             {
@@ -308,7 +308,7 @@ namespace Continua.Modules.Builds
                             }
 
                             break;
-                        case ConditionExpressionLogic.OrOperator:
+                        case ConditionExpressionLogic.Or:
                             conditionResult = false;
                             foreach (var expression in condition.Expressions)
                             {

@@ -107,14 +107,14 @@ namespace Continua.Modules.Builds
                         build.StatusMessage = message;
 
                         //if this is the first time this build is stopped, update finished details
-                        if (prevState == BuildState.Stopping || prevState == BuildState.Terminating)
+                        if (prevState == BuildState.BuildStopping || prevState == BuildState.BuildStopping)
                         {
-                            if (newState == BuildState.Terminated)
+                            if (newState == BuildState.BuildStoppedByUser)
                             {
                                 //mark all the stages that are still stopping as stopped
-                                foreach (Stage stage in build.Stages.Where(s => s.State == BuildState.Stopping))
+                                foreach (Stage stage in build.Stages.Where(s => s.State == BuildState.BuildStopping))
                                 {
-                                    UpdateStageStatus(stage, BuildState.Stopped, false);
+                                    UpdateStageStatus(stage, BuildState.StageStopped, false);
                                 }
 
                                 //if there are stages have they have finished but don't have the ended date set, use the last stage that finsished
@@ -260,9 +260,9 @@ namespace Continua.Modules.Builds
                         }
                     }
 
-                    // Error, warning and tail log messages are attached only when the summary
-                    // state is neither Crashed nor Failed.
-                    if (!build.SummaryState.In(BuildSummaryState.Crashed, BuildSummaryState.Failed))
+                    // Error, warning and tail log messages are attached only when the build is
+                    // not discarded.
+                    if (!build.SummaryState.In(BuildSummaryState.Discarded))
                     {
                         buildDTO.ErrorAndWarningLogMessages = GetAllErrorAndWarningMessages(build.Id);
                         buildDTO.TailLogMessages = GetLastXMessages(build.Id, 50);
@@ -699,14 +699,14 @@ namespace Continua.Modules.Builds
 
             // The stage is set to Staged before the build, so the build's Staged update sees a
             // queued stage.
-            UpdateStageStatus(newStage, BuildState.Staged, false);
+            UpdateStageStatus(newStage, BuildState.StageRequeued, false);
 
             Build build = newStage.Build;
             // The build is reopened: its finish time is cleared so it is treated as running again.
             build.Finished = null;
             build.LastContinued = DateTime.UtcNow;
 
-            UpdateStatus(build, BuildState.Staged, $"Requeuing stage '{stage.Name}' of build '{build.Version}'");
+            UpdateStatus(build, BuildState.StageRequeued, $"Requeuing stage '{stage.Name}' of build '{build.Version}'");
             
             // Compares the chosen definition's version with the latest version only to pick the
             // wording of the result message.
@@ -742,7 +742,7 @@ namespace Continua.Modules.Builds
 
             while (currentStage != null)
             {
-                if (currentStage.State == BuildState.Stopped)
+                if (currentStage.State == BuildState.StageStopped)
                 {
                     currentStage = currentStage.Previous;
                     continue;

@@ -193,11 +193,11 @@ namespace Continua.Modules.Builds
             // definition that ended Finished, Completed or Failed.
             var successfulBuildIds = _session.Database.Query<Build>()
                 .Where(x => (x.Configuration.Id == configurationId))
-                .Where(x => (x.SummaryState == SummaryState.Finished))
-                .Where(x => (x.State != BuildState.Superceded))
-                .Where(x => (x.State != BuildState.Superceding))
+                .Where(x => (x.SummaryState == BuildSummaryState.Finished))
+                .Where(x => (x.State != BuildState.BuildDiscarded))
+                .Where(x => (x.State != BuildState.BuildDiscarded))
                 .Where(x => (x.Id != buildId))
-                .Where(x => (x.Stages.Count(y => ((y.StageDefinition.Id == stageDefinitionId) && (y.State == StageState.Finished || y.State == StageState.Completed || y.State == StageState.Failed))) == 1))
+                .Where(x => (x.Stages.Count(y => ((y.StageDefinition.Id == stageDefinitionId) && (y.State == BuildState.StageCompleted || y.State == BuildState.StageFailed))) == 1))
                 .OrderByDescending(x => x.Finished)
                 .Select(b => b.Id)
                 .ToList();

@@ -156,7 +156,7 @@ namespace Continua.Modules.Builds
             // get most recent builds made for the same stage
             var allStages = _session.Database.Query<Stage>(true)
                  .Where(s => s.Build.Configuration.Id == configurationVersionId)
-                .Where(s => s.State == BuildState.Successful)
+                .Where(s => s.State == BuildState.StageCompleted)
                 .Where(s => s.Build.RepoBranchHashCode == buildRepoHashCode);
 
             var stageEditId = stage.StageDefinition.StageEditId;
@@ -227,6 +227,20 @@ namespace Continua.Modules.Builds
 
         #region Build State
 
+        public void UpdateStageStatus(Stage stage, BuildState newState, bool updateBuildCache)
+        {
+            _log.Debug("Build Manager", "Updating state of stage '{0}' of build {1} from {2} to {3}", stage.Name, stage.Build?.Id, stage.State, newState);
+            stage.State = newState;
+            if (updateBuildCache && stage.Build != null)
+            {
+                SaveAndRefreshBuildCache(stage.Build);
+            }
+            else
+            {
+                _session.Database.SaveChanges();
+            }
+        }
+
         public void SetBuildStageStopStatus(Build build, bool updateBuildCache)
         {
             foreach (var stage in build.Stages)
@@ -235,11 +249,11 @@ namespace Continua.Modules.Builds
                 // are only marked as stopping so that their executors can wind down.
                 if (stage.State.IsQueued())
                 {
-                    UpdateStageStatus(stage, BuildState.Stopped, updateBuildCache);
+                    UpdateStageStatus(stage, BuildState.StageStopped, updateBuildCache);
                 }
                 if (stage.State.IsRunning())
                 {
-                    UpdateStageStatus(stage, BuildState.Stopping, updateBuildCache);
+                    UpdateStageStatus(stage, BuildState.BuildStopping, updateBuildCache);
                 }
             }
         }
@@ -340,10 +354,10 @@ namespace Continua.Modules.Builds
                 // Builds that succeeded, are still in progress, or were already discarded or
                 // restarted keep their number.
                 if (build == null || 
-                    build.SummaryState == BuildSummaryState.Succeeded ||
-                    build.SummaryState == BuildSummaryState.Began ||
-                    build.State == BuildState.Discarded ||
-                    build.State == BuildState.Restarted)
+                    (build.SummaryState == BuildSummaryState.Finished && build.BuildSuccess) ||
+                    build.SummaryState == BuildSummaryState.Running ||
+                    build.State == BuildState.BuildDiscarded ||
+                    build.State == BuildState.StageRequeued)
                     return;
 
                 buildId = build.Id;

@@ -114,13 +114,13 @@ namespace Continua.Modules.Builds {
             stage.Id = Guid.NewGuid();
             stage.StageDefinition.Id = Guid.NewGuid();
             stage.Started = DateTime.UtcNow;
-            stage.State = BuildState.Initializing;
+            stage.State = BuildState.StageInitialising;
             buildLogWriter.OnStageBegin(stage);
 
             var action = new LogAction(new SurrogateAction("Triggers", $"Build Completed Trigger: {trigger.Name}"));
             buildLogWriter.OnActionBegin(action);
             buildLogWriter.OnExecutionBegin(action, execution);
-            SteppingActionResult actionResult = SteppingActionResult.None;
+            SteppingActionResult actionResult = SteppingActionResult.Unknown;
 
             CancellationTokenSource tokenSource = null;
             bool isCancelled = false;
@@ -146,7 +146,7 @@ namespace Continua.Modules.Builds {
                         // A cancelled or failed copy stops before any locks are transferred. The
                         // finally block still closes the log stage and, on failure, sets
                         // InitializationFailed.
-                        if (isCancelled || actionResult == SteppingActionResult.Failed) {
+                        if (isCancelled || actionResult == SteppingActionResult.Failure) {
                             return false;
                         }
 
@@ -157,7 +157,7 @@ namespace Continua.Modules.Builds {
                         // Exceptions from CopyArtefacts itself end up here. Errors on single files
                         // are caught inside it and only mark the result Failed.
                         buildLogWriter.OnMessage(new Message(MessageStatusType.Error, "An error occurred while to copying artifact files: " + e.Message));
-                        actionResult = SteppingActionResult.Failed;
+                        actionResult = SteppingActionResult.Failure;
                         failureMessage = "An error occurred: " + e.Message;
                         return false;
                     }
@@ -205,23 +205,23 @@ namespace Continua.Modules.Builds {
                             if (failIfLocksNotAvailable) {
                                 // Failed to acquire configuration locks
                                 buildLogWriter.OnMessage(new Message(MessageStatusType.Error, message));
-                                UpdateStatus(build, BuildState.InitializationFailed, message);
-                                actionResult = SteppingActionResult.Failed;
+                                UpdateStatus(build, BuildState.BuildError, message);
+                                actionResult = SteppingActionResult.Failure;
                                 return false;
                             }
 
                             buildLogWriter.OnMessage(new Message(MessageStatusType.Warning, message));
                             // A Failed result from the copy step is never downgraded to a warning.
-                            if (actionResult != SteppingActionResult.Failed) {
-                                actionResult = SteppingActionResult.CompletedWithWarnings;
+                            if (actionResult != SteppingActionResult.Failure) {
+                                actionResult = SteppingActionResult.Warning;
                             }
                         }
                         else {
                             buildLogWriter.OnMessage(new Message(MessageStatusType.Info, message));
                             // A warning or a failure left by the copy step is kept. Only None
                             // becomes Completed.
-                            if (actionResult == SteppingActionResult.None) {
-                                actionResult = SteppingActionResult.Completed;
+                            if (actionResult == SteppingActionResult.Unknown) {
+                                actionResult = SteppingActionResult.Success;
                             }
                         }
 
@@ -233,14 +233,14 @@ namespace Continua.Modules.Builds {
                     catch (Exception exception) {
                         failureMessage = "An error occurred: " + exception.Message;
                         buildLogWriter.OnMessage(new Message(MessageStatusType.Error, "An error occurred while transferring shared resource locks: " + exception.Message));
-                        actionResult = SteppingActionResult.Failed;
+                        actionResult = SteppingActionResult.Failure;
                     }
                 }
 
                 // This covers the case where only copying was enabled and it finished with a None
                 // result.
-                if (actionResult == SteppingActionResult.None) {
-                    actionResult = SteppingActionResult.Completed;
+                if (actionResult == SteppingActionResult.Unknown) {
+                    actionResult = SteppingActionResult.Success;
                 }
             }
             finally {
@@ -259,13 +259,13 @@ namespace Continua.Modules.Builds {
                 buildLogWriter.OnExecutionComplete(action, execution);
                 buildLogWriter.OnActionComplete(action);
                 if (stage != null) {
-                    // The order of precedence is Failed, then Unstable for warnings, then
-                    // Cancelled, then Initialized.
-                    BuildState buildState = actionResult == SteppingActionResult.Failed ? BuildState.Failed : actionResult == SteppingActionResult.CompletedWithWarnings ? BuildState.Unstable : isCancelled ? BuildState.Cancelled : BuildState.Initialized;
+                    // The order of precedence is Failed, then completed with warnings, then
+                    // stopped, then completed.
+                    BuildState buildState = actionResult == SteppingActionResult.Failure ? BuildState.StageFailed : actionResult == SteppingActionResult.Warning ? BuildState.StageCompleted : isCancelled ? BuildState.StageStopped : BuildState.StageCompleted;
                     buildLogWriter.OnStageComplete(buildState);
                 }
 
-                if (actionResult == SteppingActionResult.Failed) {
+                if (actionResult == SteppingActionResult.Failure) {
                     // A lock-related message is chosen whenever the copy step was passed, even if
                     // the failure happened during copying. Copy failures return before the flag is
                     // set, so they report as artifact failures.
@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds {
                         message += " Reason: " + failureMessage;
                     }
 
-                    UpdateStatus(build, BuildState.InitializationFailed, message);
+                    UpdateStatus(build, BuildState.BuildError, message);
                 }
             }
 
@@ -289,7 +289,7 @@ namespace Continua.Modules.Builds {
         /// </summary>
         private (SteppingActionResult result, int copiedArtefacts, bool cancelled) CopyArtefacts(Build build, Build triggeringBuild, BuildCompletedTriggerPlugIn buildCompletedTriggerPlugIn,
             bool logCopiedFiles, string destinationWorkspaceFolder, BuildLogWriter buildLogWriter, CancellationTokenSource tokenSource) {
-            SteppingActionResult result = SteppingActionResult.None;
+            SteppingActionResult result = SteppingActionResult.Unknown;
             int copiedArtefacts = 0;
             bool cancelled = false;
             string destination = buildCompletedTriggerPlugIn.DestinationFolder;
@@ -302,7 +302,7 @@ namespace Continua.Modules.Builds {
                 if (!engine.TryExpand(destination, out var expanded, out var message) || expanded == null) {
                     buildLogWriter.OnMessage(new Message(MessageStatusType.Error,
                         "An error occurred while expanding artifact destination folder '" + destination + "': " + message + ". Failing build!"));
-                    result = SteppingActionResult.Failed;
+                    result = SteppingActionResult.Failure;
                     return (result, copiedArtefacts, cancelled);
                 }
 
@@ -315,7 +315,7 @@ namespace Continua.Modules.Builds {
                     var anchored = destination == destinationFolder ? string.Empty : $" expanded to '{destinationFolder}'";
                     buildLogWriter.OnMessage(new Message(MessageStatusType.Error,
                         $"The artifact destination folder '{destination}'{anchored} is invalid as it must be located within the workspace folder {destinationWorkspaceFolder}. Use a relative path or start with $Workspace$."));
-                    result = SteppingActionResult.Failed;
+                    result = SteppingActionResult.Failure;
                     return (result, copiedArtefacts, cancelled);
                 }
             }
@@ -333,7 +333,7 @@ namespace Continua.Modules.Builds {
                     if (!engine.TryExpand(filePattern, out var expanded, out var message) || expanded == null) {
                         buildLogWriter.OnMessage(new Message(MessageStatusType.Warning,
                             "An error occurred while expanding artifact file pattern '" + filePattern + "': " + message + ". Ignoring pattern!"));
-                        result = SteppingActionResult.CompletedWithWarnings;
+                        result = SteppingActionResult.Warning;
                         continue;
                     }
 
@@ -351,12 +351,12 @@ namespace Continua.Modules.Builds {
 
             // With no matches, the result is Completed, even if a pattern warning was set earlier.
             if (filesToCopy == null || filesToCopy.Count < 1) {
-                result = SteppingActionResult.Completed;
+                result = SteppingActionResult.Success;
                 return (result, copiedArtefacts, cancelled);
             }
 
             if (tokenSource.IsCancellationRequested) {
-                result = SteppingActionResult.Cancelled;
+                result = SteppingActionResult.Skipped;
                 cancelled = true;
                 return (result, copiedArtefacts, cancelled);
             }
@@ -392,14 +392,14 @@ namespace Continua.Modules.Builds {
                     // Cancellation is checked after each file, so a file that is already copied
                     // stays in the destination.
                     if (tokenSource.IsCancellationRequested) {
-                        result = SteppingActionResult.Cancelled;
+                        result = SteppingActionResult.Skipped;
                         cancelled = true;
                         return (result, copiedArtefacts, cancelled);
                     }
                 }
                 catch (Exception exception) {
                     buildLogWriter.OnMessage(new Message(MessageStatusType.Error, $"Failed to copy artifact file '{file}'. {exception.Message}"));
-                    result = SteppingActionResult.Failed;
+                    result = SteppingActionResult.Failure;
                 }
             }
 
@@ -439,9 +439,9 @@ namespace Continua.Modules.Builds {
                     }
                 }
 
-                // Variables of unknown type are never expanded. They are returned only if they
+                // Without an engine variables are not expanded. They are returned only if they
                 // belong to the configuration's own namespace.
-                if (dto.ElementType == ElementType.Unknown || engine == null) {
+                if (engine == null) {
                     if (variable.Namespace.Name == configuration.VariableNamespace.Name) {
                         result.Add(dto);
                     }
@@ -537,10 +537,6 @@ namespace Continua.Modules.Builds {
             }
 
             foreach (var variable in variables) {
-                if (variable.ElementType == ElementType.Unknown) {
-                    continue;
-                }
-
                 var prompt = configuration.VariablePrompts.FirstOrDefault(x => x.Variable.Id == variable.Id);
                 if (prompt == null || !prompt.ExpandExpressionsInOptions) {
                     continue;

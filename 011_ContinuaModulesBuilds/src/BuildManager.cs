@@ -243,9 +243,9 @@ namespace Continua.Modules.Builds
             // the rows once, because the loop changes these entities and the list is reused for
             // the statistics below.
             var result = _session.Database.Query<Build>(true)
-                                  .Where(b => b.SummaryState == BuildSummaryState.Active || b.State == BuildState.Queued ||
-                                              b.State == BuildState.Starting || b.State == BuildState.WaitingForVcsCheckout ||
-                                              b.State == BuildState.Uploading).OrderBy(x => x.Configuration.Id).ToList();
+                                  .Where(b => b.SummaryState == BuildSummaryState.Running || b.State == BuildState.BuildQueued ||
+                                              b.State == BuildState.BuildStarting || b.State == BuildState.BuildStarted ||
+                                              b.State == BuildState.StageExecuting).OrderBy(x => x.Configuration.Id).ToList();
 
             var configurationsToUpload = new Dictionary<Guid, Configuration>();
 
@@ -260,16 +260,16 @@ namespace Continua.Modules.Builds
                 var stages =
                     build.Stages.Where(
                         x =>
-                        x.State == BuildState.Running || x.State == BuildState.Initializing ||
-                        x.State == BuildState.WaitingForDependencies || x.State == BuildState.WaitingForVcsCheckout ||
-                        x.State == BuildState.WaitingForSnapshotDependencies || x.State == BuildState.WaitingForSharedResource);
+                        x.State == BuildState.StageExecuting || x.State == BuildState.StageInitialising ||
+                        x.State == BuildState.StageAwaitingAgent || x.State == BuildState.StageReady ||
+                        x.State == BuildState.StageAwaitingLicence || x.State == BuildState.BuildAwaitingSharedResources);
                 // Only stages in a running or waiting state are cancelled; finished stages keep
                 // their state. They are cancelled before the build itself is marked Stopped.
                 foreach (Stage stage in stages)
                 {
-                    UpdateStageStatus(stage, BuildState.Cancelled, false);
+                    UpdateStageStatus(stage, BuildState.StageStopped, false);
                 }
-                UpdateStatus(build, BuildState.Stopped, "The server was shut down while the build was running");
+                UpdateStatus(build, BuildState.BuildStoppedByUser, "The server was shut down while the build was running");
                 // Keyed by configuration id, so each configuration gets one statistics update even
                 // when several of its builds were stopped.
                 if (!configurationsToUpload.ContainsKey(build.Configuration.Id))
@@ -302,7 +302,7 @@ namespace Continua.Modules.Builds
             // branch with no tag or revision set. Branch names compare ignoring case, and a null
             // branch on both sides counts as equal.
             return build.Changesets.Any(bca => bca.Changeset != null && bca.Changeset.Repository != null && bca.Changeset.Repository.Id == changeset.RepositoryId && string.Equals(bca.Changeset.Branch?.Path, changeset.Branch, StringComparison.OrdinalIgnoreCase)) ||
-                   (build.State == BuildState.Queued && build.BuildRepositories.Any(br => br.Repository != null && br.Branch != null && string.IsNullOrWhiteSpace(br.TagName) && string.IsNullOrWhiteSpace(br.Revision) && br.Repository.Id == changeset.RepositoryId && string.Equals(br.Branch, changeset.Branch, StringComparison.OrdinalIgnoreCase)));
+                   (build.State == BuildState.BuildQueued && build.BuildRepositories.Any(br => br.Repository != null && br.Branch != null && string.IsNullOrWhiteSpace(br.TagName) && string.IsNullOrWhiteSpace(br.Revision) && br.Repository.Id == changeset.RepositoryId && string.Equals(br.Branch, changeset.Branch, StringComparison.OrdinalIgnoreCase)));
         }
 
         /// <summary>
@@ -369,29 +369,29 @@ namespace Continua.Modules.Builds
         {
             if (fetchType == BuildFetchType.All)
                 return query;
-            // The flags combine. For example Successful | Failed looks for summary states
-            // Successful and Failed. A fetch type with none of these flags leaves the list empty,
+            // The flags combine. For example Successful | Failed looks for the Finished summary
+            // state. A fetch type with none of these flags leaves the list empty,
             // so the query returns no builds.
             var statesToFind = new List<BuildSummaryState>();
 
-            if (fetchType.HasFlag(BuildFetchType.Successful))
+            if (fetchType.HasFlag(BuildFetchType.Completed))
             {
-                statesToFind.Add(BuildSummaryState.Successful);
+                statesToFind.Add(BuildSummaryState.Finished);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Failed))
+            if (fetchType.HasFlag(BuildFetchType.Completed))
             {
-                statesToFind.Add(BuildSummaryState.Failed);
+                statesToFind.Add(BuildSummaryState.Finished);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Errored))
+            if (fetchType.HasFlag(BuildFetchType.Completed))
             {
-                statesToFind.Add(BuildSummaryState.Errored);
+                statesToFind.Add(BuildSummaryState.Finished);
             }
 
             if (fetchType.HasFlag(BuildFetchType.Active))
             {
-                statesToFind.Add(BuildSummaryState.Active);
+                statesToFind.Add(BuildSummaryState.Running);
             }
 
             if (fetchType.HasFlag(BuildFetchType.Queued))
@@ -559,24 +559,24 @@ namespace Continua.Modules.Builds
         {
             var statesToFind = new List<BuildSummaryState>();
 
-            if (fetchType.HasFlag(BuildFetchType.Successful))
+            if (fetchType.HasFlag(BuildFetchType.Completed))
             {
-                statesToFind.Add(BuildSummaryState.Successful);
+                statesToFind.Add(BuildSummaryState.Finished);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Failed))
+            if (fetchType.HasFlag(BuildFetchType.Completed))
             {
-                statesToFind.Add(BuildSummaryState.Failed);
+                statesToFind.Add(BuildSummaryState.Finished);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Errored))
+            if (fetchType.HasFlag(BuildFetchType.Completed))
             {
-                statesToFind.Add(BuildSummaryState.Errored);
+                statesToFind.Add(BuildSummaryState.Finished);
             }
 
             if (fetchType.HasFlag(BuildFetchType.Active))
             {
-                statesToFind.Add(BuildSummaryState.Active);
+                statesToFind.Add(BuildSummaryState.Running);
             }
 
             if (fetchType.HasFlag(BuildFetchType.Queued))

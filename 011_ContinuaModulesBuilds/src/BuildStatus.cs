@@ -116,11 +116,11 @@ namespace Continua.Modules.Builds
 			// A new terminal state has to be added here, or builds in that state will never count
 			// as finished.
 			return query.Where(x =>
-				x.State == Common.BuildState.Cancelled ||
-				x.State == Common.BuildState.Failed ||
-				x.State == Common.BuildState.Incomplete ||
-				x.State == Common.BuildState.Success ||
-				x.State == Common.BuildState.Warning);
+				x.State == Common.BuildState.BuildStoppedByUser ||
+				x.State == Common.BuildState.BuildFailed ||
+				x.State == Common.BuildState.BuildError ||
+				x.State == Common.BuildState.BuildCompleted ||
+				x.State == Common.BuildState.StagePendingPromotion);
 		}
 
 		/// <summary>
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds
 			// Warning counts as successful along with Success. This list has to stay a subset of
 			// the finished states above.
 			return query.Where(x =>
-				x.State == Common.BuildState.Success || x.State == Common.BuildState.Warning);
+				x.State == Common.BuildState.BuildCompleted || x.State == Common.BuildState.StagePendingPromotion);
 		}
 	}
 }

@@ -48,7 +48,7 @@ public interface IConfigurationManager
 		Guid configurationVersionId,
 		String type = null);
 
-	IList<Configurations.ViewableConfig> GetAllViewableConfigs();
+	IList<Continua.Modules.Configurations.ViewableConfig> GetAllViewableConfigs();
 	Boolean MatchingConfigurationExists(Configuration configuration);
 
 	Configuration Create(
@@ -84,7 +84,7 @@ public interface IConfigurationManager
 		Shared::Paging paging);
 
 	IEnumerable<Configuration> GetConfigurations(
-		Boolean enforcePermissions,
+		Boolean enforcePermissions = true,
 		Boolean includeArchived = false);
 
 	IEnumerable<RepoScopeDTO> GetRelatedRepositories(
@@ -97,7 +97,7 @@ public interface IConfigurationManager
 
 	IEnumerable<Configuration> GetConfigurationsByIds(
 		IEnumerable<Guid> configIds,
-		Boolean checkPermissions);
+		Boolean checkPermissions = true);
 
 	IEnumerable<Configuration> GetConfigurationsInList(
 		List<Guid> configurationIds);
@@ -105,7 +105,7 @@ public interface IConfigurationManager
 	IEnumerable<Configuration> GetConfigurationsForRepo(
 		Repositories.Repository repository);
 
-	IEnumerable<Configurations.ViewableConfig> GetConfigurationsLite(
+	IEnumerable<Continua.Modules.Configurations.ViewableConfig> GetConfigurationsLite(
 		Guid? projectId,
 		Boolean includeArchived = false,
 		Boolean checkPermissions = true);
@@ -126,12 +126,12 @@ public interface IConfigurationManager
 	Configuration GetConfigurationByName(
 		Core.Entities.Project project,
 		String name,
-		Boolean checkPermissions);
+		Boolean checkPermissions = true);
 
 	Configuration GetConfigurationByName(
 		Guid projectId,
 		String name,
-		Boolean checkPermissions);
+		Boolean checkPermissions = true);
 
 	/// <summary>
 	/// With the defaults, the lookup checks permissions as the caller asks and throws when the
@@ -139,8 +139,9 @@ public interface IConfigurationManager
 	/// </summary>
 	Configuration GetConfigurationById(
 		Guid configurationId,
-		Boolean checkPermissions,
-		Boolean throwIfMissing = true);
+		Boolean checkPermissions = true,
+		Boolean throwIfMissing = true,
+		Boolean includeProjectData = true);
 
 	/// <summary>
 	/// Unless the caller overrides them, the defaults treat the save as a new configuration, leave
@@ -148,8 +149,8 @@ public interface IConfigurationManager
 	/// </summary>
 	void SaveConfiguration(Configuration configuration,
 			Boolean updateAgentCompatibilityCache = false,
-			ChangeType? changeType = ChangeType.New,
-			EnableChangeType enabledChanged = EnableChangeType.Update,
+			ChangeType? changeType = ChangeType.Created,
+			EnableChangeType enabledChanged = EnableChangeType.None,
 			Boolean checkPermissions = true,
 			Boolean nameChanged = false);
 
@@ -173,7 +174,7 @@ public interface IConfigurationManager
 		List<Triggers::TriggerVariable> overrideVariables,
 		Configuration config);
 
-	Trigger GetTrigger(Guid triggerId, Boolean checkPermissions);
+	Trigger GetTrigger(Guid triggerId, Boolean checkPermissions = true);
 
 	BuildEventHandlerEntities::BuildEventHandler CreateBuildEventHandler(
 		ConfigurationVersion configVersion,
@@ -221,7 +222,7 @@ public interface IConfigurationManager
 		Configuration configuration, String name);
 
 	void DeleteConfiguration(
-		Configuration configuration, Boolean enforcePermissions);
+		Configuration configuration, Boolean enforcePermissions = true);
 	/// <summary>
 	/// Overloads accept a single build with its final state, a configuration with a list of builds,
 	/// or a configuration id with a statistics id.
@@ -235,7 +236,7 @@ public interface IConfigurationManager
 
 	IList<ConfigurationVersion> GetConfigurationVersionsThatDoNotHaveBuilds(Configuration config);
 
-	Shared::IPageableEnumeration<Configurations.ViewableConfig> GetViewableConfigs(
+	Shared::IPageableEnumeration<Continua.Modules.Configurations.ViewableConfig> GetViewableConfigs(
 		Guid? projectId,
 		Shared::Paging paging,
 		int timeoutInMillisecs = -1);
@@ -243,13 +244,13 @@ public interface IConfigurationManager
 	/// <summary>
 	/// Same as the paged overload above, and also returns hiddenCount through an out parameter.
 	/// </summary>
-	Shared::IPageableEnumeration<Configurations.ViewableConfig> GetViewableConfigs(
+	Shared::IPageableEnumeration<Continua.Modules.Configurations.ViewableConfig> GetViewableConfigs(
 		Guid? projectId,
 		Shared::Paging paging,
 		out Int32 hiddenCount,
 		int timeoutInMillisecs = -1);
 
-	IEnumerable<Configurations.ViewableConfig> GetViewableConfigs(
+	IEnumerable<Continua.Modules.Configurations.ViewableConfig> GetViewableConfigs(
 		Guid? projectId,
 		int timeoutInMillisecs = -1);
 

@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds
 			Name = stageDefinition.Name;
 			// Every stage created from a definition begins in NotStarted, whatever the state of
 			// the build.
-			State = BuildState.NotStarted;
+			State = BuildState.StageNotRun;
 		}
 
 		/// <summary>

@@ -66,11 +66,13 @@ namespace Continua.Modules.Builds
             AutomaticallyPromote = true;
             Enabled = true;
             RequeueEnabled = StageRequeueEnabledEnum.Never;
-            SkipConditionsLogic = ConditionExpressionLogic.Any;
-            PromoteConditionsLogic = ConditionExpressionLogic.Any;
-            GateConditionsLogic = ConditionExpressionLogic.Any;
-            // Artifacts are registered for every result except Undefined and Timeout.
-            RegisterArtifactsForResults = ResultFlag.All & ~ResultFlag.Undefined & ~ResultFlag.Timeout;
+            SkipConditionsLogic = ConditionExpressionLogic.Or;
+            PromoteConditionsLogic = ConditionExpressionLogic.Or;
+            GateConditionsLogic = ConditionExpressionLogic.Or;
+            // Artifacts are registered for every result.
+            RegisterArtifactsForResults = ResultFlag.Success | ResultFlag.Failure | ResultFlag.Error | ResultFlag.StopRequested |
+                ResultFlag.StageFailureStopRequestedByAction | ResultFlag.BuildFailureStopRequestedByAction |
+                ResultFlag.StageSuccessStopRequestedByAction | ResultFlag.BuildSuccessStopRequestedByAction;
         }
 
         /// <summary>

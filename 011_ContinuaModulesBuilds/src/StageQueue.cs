@@ -171,8 +171,8 @@ namespace Continua.Modules.Builds
                         _log.Warning("Stage Queue", "Error getting randomise agent order property. Leaving as previously set (default is false). Details: {0}", ex.ToDetailedString());
                     }
 
-                    buildManager.UpdateStatus(build, BuildState.Queued, true, "Adding stage '{0}' to stage queue. There are currently {1} stages on the queue.", name, queueCount);
-                    _log.Debug("Stage Queue", "Adding stage {0} with status '{1}' for build number '{2}' of configuration '{3}' to queue", name, BuildState.Queued, build.BuildNumber, build.Configuration == null ? "(null)" : build.Configuration.Name);
+                    buildManager.UpdateStatus(build, BuildState.StageAwaitingAgent, true, "Adding stage '{0}' to stage queue. There are currently {1} stages on the queue.", name, queueCount);
+                    _log.Debug("Stage Queue", "Adding stage {0} with status '{1}' for build number '{2}' of configuration '{3}' to queue", name, BuildState.StageAwaitingAgent, build.BuildNumber, build.Configuration == null ? "(null)" : build.Configuration.Name);
                     lock (_queueLock)
                     {
                         // Second check under the lock; only this one guarantees the stage is never
@@ -204,7 +204,7 @@ namespace Continua.Modules.Builds
 
                     if (buildManager != null && build != null)
                     {
-                        buildManager.UpdateStatus(build, BuildState.Error, ex.ToString());
+                        buildManager.UpdateStatus(build, BuildState.BuildError, ex.ToString());
                         buildManager.ReleaseSharedResourceAndVariableLocks(build.Id);
                     }
 
@@ -328,7 +328,7 @@ namespace Continua.Modules.Builds
                         // error state is kept.
                         if (!build.State.IsError())
                         {
-                            buildManager.UpdateStatus(build, BuildState.Cancelling, true, "Build cancelled by user");
+                            buildManager.UpdateStatus(build, BuildState.BuildStopping, true, "Build cancelled by user");
                         }
                     }
                 }
@@ -601,7 +601,7 @@ namespace Continua.Modules.Builds
                             if (!serverSharedResourceExpandLabelResult.Success)
                             {
                                 stageQueueInfo.ErrorMessage = serverSharedResourceExpandLabelResult.ErrorMessage;
-                                UpdateBuildStatus(build.Id, BuildState.Failed, $"#HTML:{serverSharedResourceExpandLabelResult.ErrorMessage}");
+                                UpdateBuildStatus(build.Id, BuildState.BuildFailed, $"#HTML:{serverSharedResourceExpandLabelResult.ErrorMessage}");
                                 StopBuild(buildId);
                                 return false;
                             }
@@ -622,7 +622,7 @@ namespace Continua.Modules.Builds
                                 {
                                     string errorMsg = "Stage cannot acquire a shared resource lock as all available locks have already been acquired by the current build:\r\n" + sharedLockResult.Message;
                                     stageQueueInfo.ErrorMessage = errorMsg;
-                                    UpdateBuildStatus(build.Id, BuildState.Failed, $"#HTML:{errorMsg}");
+                                    UpdateBuildStatus(build.Id, BuildState.BuildFailed, $"#HTML:{errorMsg}");
                                     StopBuild(buildId);
                                     return false;
                                 }
@@ -635,7 +635,7 @@ namespace Continua.Modules.Builds
                                 if (message != stageQueueInfo.ErrorMessage)
                                 {
                                     stageQueueInfo.ErrorMessage = message;
-                                    UpdateBuildStatus(build.Id, BuildState.Queued, $"#HTML:{message}");
+                                    UpdateBuildStatus(build.Id, BuildState.StageAwaitingAgent, $"#HTML:{message}");
                                 }
                                 return false;
                             }
@@ -710,7 +710,7 @@ namespace Continua.Modules.Builds
                         // checked once.
                         if (ItemsHigherInQueueNeedChecking(orderedQueuedStages, stageId, agentSelectionDate))
                         {
-                            UpdateBuildStatus(buildId, BuildState.Queued, "Suitable agent conditions met, checking {0} stages which are higher in stage queue.", position);
+                            UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, "Suitable agent conditions met, checking {0} stages which are higher in stage queue.", position);
                             _log.Debug("Stage Queue", "Queued stage {0} for build number {1} is waiting for a stage higher in the queue to check its configuration conditions", name, buildNumber);
                             // The stage keeps its AgentSelectionDate but gives up its locks; while
                             // it waits, other stages are tried in priority order and
@@ -736,7 +736,7 @@ namespace Continua.Modules.Builds
                         string agentName = serverSelectedAgent == null ? "agent" : $"agent '{serverSelectedAgent.Hostname}'";
                         // The pre-increment turns the zero-based index into a one-based queue
                         // position, and the log line below shows the same number.
-                        UpdateBuildStatus(buildId, BuildState.Queued, "Reserving {0} for stage '{1}' which is at position {2} in the stage queue.", agentName, name, ++position);
+                        UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, "Reserving {0} for stage '{1}' which is at position {2} in the stage queue.", agentName, name, ++position);
                         _log.Debug("Stage Queue", "Reserving {0} for stage '{1}' for build number {2} for configuration '{3}' - position in queue is {4}", agentName, name, buildNumber, configurationName, position);
 
                         // ReserveAgent may return a different agent from the one passed in, or
@@ -780,14 +780,14 @@ namespace Continua.Modules.Builds
                         {
                             if (!string.IsNullOrEmpty(serverLockMessage))
                             {
-                                UpdateBuildStatus(build.Id, BuildState.Queued, $"#HTML:{serverLockMessage}");
+                                UpdateBuildStatus(build.Id, BuildState.StageAwaitingAgent, $"#HTML:{serverLockMessage}");
                             }
 
                             // errMessages is the list returned by ReserveAgent above, which is
                             // non-null on this path.
                             if(errMessages.Any())
                             {
-                                UpdateBuildStatus(buildId, BuildState.Queued, $"#HTML:{errMessages.First()}");
+                                UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, $"#HTML:{errMessages.First()}");
                             }
 
                             serverRegisteredAgent = serverAgentManager.GetRegisteredAgentById(serverSelectedAgent.Id, true);
@@ -795,7 +795,7 @@ namespace Continua.Modules.Builds
                             if (serverRegisteredAgent == null)
                             {
                                 _log.Debug("Stage Queue", "Agent selected for stage '{0}' for build number {1} for configuration '{2}' has been deleted.", name, buildNumber, configurationName);
-                                UpdateBuildStatus(buildId, BuildState.Queued, "#HTML:Selected agent '{0}' has been deleted. Waiting for another agent...", serverSelectedAgent.Hostname);
+                                UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, "#HTML:Selected agent '{0}' has been deleted. Waiting for another agent...", serverSelectedAgent.Hostname);
                                 cannotContinueAllocatingAgent = true;
                             }
                             else
@@ -806,7 +806,7 @@ namespace Continua.Modules.Builds
                                 {
                                     _log.Debug("Stage Queue", $"Unable to communicate with agent '{serverSelectedAgent.HostAndPort}' selected for stage '{name}', build number {buildNumber}, configuration '{configurationName}'. {description}");
 
-                                    UpdateBuildStatus(buildId, BuildState.Queued, $"#HTML:Unable to communicate with selected agent '{serverSelectedAgent.Hostname}'. {description} Waiting for another agent...");
+                                    UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, $"#HTML:Unable to communicate with selected agent '{serverSelectedAgent.Hostname}'. {description} Waiting for another agent...");
                                     cannotContinueAllocatingAgent = true;
                                 }
                             }
@@ -853,7 +853,7 @@ namespace Continua.Modules.Builds
                         }
 
                         _log.Error("Stage Queue", "Error selecting agent and licence : {0}", ex.ToDetailedString());
-                        UpdateBuildStatus(buildId, BuildState.Error, "Error selecting agent and licence for stage '{0}': {1}", name, ex.Message);
+                        UpdateBuildStatus(buildId, BuildState.BuildError, "Error selecting agent and licence for stage '{0}': {1}", name, ex.Message);
                         lock (_queueLock)
                         {
                             _queuedStages.Remove(stageQueueInfo);
@@ -967,7 +967,7 @@ namespace Continua.Modules.Builds
                         // The first letter is added by each caller, lower case for the status text
                         // and upper case for the log line.
                         var message = $"oncurrent build limit reached, with {executingBuildCount} running builds (licensed for up to {buildLicenceCount} concurrent builds).";
-                        UpdateBuildStatus(buildId, BuildState.Waiting, $"Build delayed as c{message}");
+                        UpdateBuildStatus(buildId, BuildState.StageAwaitingLicence, $"Build delayed as c{message}");
                         _log.Warning("License", $"C{message}");
                         waitingForBuildLicense = true;
                     }
@@ -1033,8 +1033,8 @@ namespace Continua.Modules.Builds
                 // controller reads them from the database.
                 stage.ReservedAgent = serverRegisteredAgent;
 
-                buildManager.UpdateStageStatus(stage, BuildState.Agent, false);
-                buildManager.UpdateStatus(build, BuildState.Agent, "Agent '{0}' reserved and license allocated for stage '{1}'", serverRegisteredAgent.Hostname, name);
+                buildManager.UpdateStageStatus(stage, BuildState.StageReady, false);
+                buildManager.UpdateStatus(build, BuildState.StageReady, "Agent '{0}' reserved and license allocated for stage '{1}'", serverRegisteredAgent.Hostname, name);
                 _log.Debug("Stage Queue", "Saving changes");
                 session.Database.SaveChanges();
 
@@ -1075,7 +1075,7 @@ namespace Continua.Modules.Builds
                 _log.Error("Stage Queue", "Error while starting stage : {0}", ex.ToDetailedString());
                 if (build != null)
                 {
-                    buildManager.UpdateStatus(build, BuildState.Error, "Error selecting agent and licence : {0}", ex.Message);
+                    buildManager.UpdateStatus(build, BuildState.BuildError, "Error selecting agent and licence : {0}", ex.Message);
                 }
                 lock (_queueLock)
                 {
@@ -1132,7 +1132,7 @@ namespace Continua.Modules.Builds
             }
 
             stageQueueInfo.ErrorMessage = message;
-            UpdateBuildStatus(buildId, BuildState.Queued, $"#HTML:{message}");
+            UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, $"#HTML:{message}");
         }
 
         private static void ResetAgentSelectionTimes(QueueInfo[] orderedQueuedStages)

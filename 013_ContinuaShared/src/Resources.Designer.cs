@@ -1,4 +1,4 @@
-namespace Continua.Shared
+namespace Continua.Shared.Resources
 {
 	using System;
 	
@@ -52,7 +52,7 @@ namespace Continua.Shared
 		}
 		
 		/// <summary>
-		///   Looks up a localized string similar to Argument '{0}' with value '{1}' and Type '{2}' is not valid for {3}..
+		///   Looks up a localized string similar to Argument '{0}' with Type '{1}' is not valid for {2}..
 		/// </summary>
 		internal static string Exception_ArgumentIsNotOfType {
 			get {
@@ -111,6 +111,16 @@ namespace Continua.Shared
 		internal static string IoC_Type_Not_Registered {
 			get {
 				return ResourceManager.GetString("IoC_Type_Not_Registered", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized resource of type System.Byte[].
+		/// </summary>
+		internal static byte[] Server {
+			get {
+				object obj = ResourceManager.GetObject("Server", resourceCulture);
+				return ((byte[])(obj));
 			}
 		}
 	}

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace Ixdarel.Common.Services.Faults
+namespace Continua.Common.Services.Faults
 {
     /// <summary>
     /// All service communication faults derive from this base class.
@@ -9,20 +9,20 @@ namespace Ixdarel.Common.Services.Faults
     /// the concrete classes that derive from this.
     /// </summary>
     [DataContract]
-    public class IxdarelFault
+    public class ContinuaFault
     {
         /// <summary>
         /// Derived types are [DataContract] too, and each one needs this base to be a data contract
         /// as well, so keep the attribute here.
         /// </summary>
-        public IxdarelFault() { }
+        public ContinuaFault() { }
     }
 
     /// <summary>
     /// The 'DatabaseFault' occurs when there is a problem involving the Ixdarel database.
     /// </summary>
     [DataContract]
-    public class DatabaseFault : IxdarelFault
+    public class DatabaseFault : ContinuaFault
     {
         public DatabaseFault() { }
     }
@@ -31,7 +31,7 @@ namespace Ixdarel.Common.Services.Faults
     /// This fault describes a problem that occurred with an ExchangeMailbox address or a set of configuration settings used to send mail.
     /// </summary>
     [DataContract]
-    public class EmailFault : IxdarelFault
+    public class EmailFault : ContinuaFault
     {
         public EmailFault() { }
     }
@@ -40,7 +40,7 @@ namespace Ixdarel.Common.Services.Faults
     /// This fault deals with all faults that will occur while parsing and evaluating the expressions on the server.
     /// </summary>
     [DataContract]
-    public class ExpressionFault : IxdarelFault
+    public class ExpressionFault : ContinuaFault
     {
         public ExpressionFault() { }
     }
@@ -51,7 +51,7 @@ namespace Ixdarel.Common.Services.Faults
     /// to parse some value would raise this fault.
     /// </summary>
     [DataContract]
-    public class ImportFault : IxdarelFault
+    public class ImportFault : ContinuaFault
     {
         public ImportFault() { }
     }
@@ -62,7 +62,7 @@ namespace Ixdarel.Common.Services.Faults
     /// create a new one with a config.
     /// </summary>
     [DataContract]
-    public class InvalidContextFault : IxdarelFault
+    public class InvalidContextFault : ContinuaFault
     {
         public InvalidContextFault() { }
     }
@@ -71,7 +71,7 @@ namespace Ixdarel.Common.Services.Faults
     /// This describes a problem that occurred with the LDAP server or proxy configuration settings.
     /// </summary>
     [DataContract]
-    public class LdapFault : IxdarelFault
+    public class LdapFault : ContinuaFault
     {
         public LdapFault()
         {
@@ -99,7 +99,7 @@ namespace Ixdarel.Common.Services.Faults
     /// the export parameters didn't have a Destination.
     /// </summary>
     [DataContract]
-    public class MissingArgumentFault : IxdarelFault
+    public class MissingArgumentFault : ContinuaFault
     {
         public MissingArgumentFault() { }
     }
@@ -109,7 +109,7 @@ namespace Ixdarel.Common.Services.Faults
     /// that a specific set of configuration options have been provided, but they have not.  NOTE: SET ON SERVER, BUT DON'T PROXY THROUGH THE CLIENT!
     /// </summary>
     [DataContract]
-    public class NotConfiguredFault : IxdarelFault
+    public class NotConfiguredFault : ContinuaFault
     {
         public NotConfiguredFault() { }
     }
@@ -120,7 +120,7 @@ namespace Ixdarel.Common.Services.Faults
     /// find the resource they tried to use in the url.
     /// </summary>
     [DataContract]
-    public class ResourceMissingFault : IxdarelFault
+    public class ResourceMissingFault : ContinuaFault
     {
         public ResourceMissingFault() { }
     }
@@ -132,7 +132,7 @@ namespace Ixdarel.Common.Services.Faults
     /// throws this fault.
     /// </summary>
     [DataContract]
-    public class SecurityFault : IxdarelFault
+    public class SecurityFault : ContinuaFault
     {
         public SecurityFault()
         {
@@ -157,21 +157,21 @@ namespace Ixdarel.Common.Services.Faults
 
     /// <summary>
     /// The 'ServerErrorFault' occurs when some block of code running in the service has thrown an exception
-    /// that does not have some other 'standard' IxdarelFault type that we can wrap that exception in.
+    /// that does not have some other 'standard' ContinuaFault type that we can wrap that exception in.
     /// </summary>
     [DataContract]
-    public class ServerErrorFault : IxdarelFault
+    public class ServerErrorFault : ContinuaFault
     {
         public ServerErrorFault() { }
     }
 
-    public class SessionTimeoutFault : IxdarelFault
+    public class SessionTimeoutFault : ContinuaFault
     {
         public SessionTimeoutFault() { }
     }
 
     [DataContract]
-    public class ToolMissingFault : IxdarelFault
+    public class ToolMissingFault : ContinuaFault
     {
         public ToolMissingFault() { }
     }
@@ -181,7 +181,7 @@ namespace Ixdarel.Common.Services.Faults
     /// knows about it so they get a real error out of it.
     /// </summary>
     [DataContract]
-    public class UnexpectedExceptionFault : IxdarelFault
+    public class UnexpectedExceptionFault : ContinuaFault
     {
         /// <summary>
         /// This is the only constructor. The DataContractSerializer does not run constructors when
@@ -223,7 +223,7 @@ namespace Ixdarel.Common.Services.Faults
     }
 
     [DataContract]
-    public class ValidationFault : IxdarelFault
+    public class ValidationFault : ContinuaFault
     {
         public ValidationFault() { }
 

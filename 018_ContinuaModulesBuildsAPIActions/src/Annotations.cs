@@ -3,17 +3,6 @@ using System.ComponentModel;
 
 namespace Continua.Modules.Builds.API.Actions;
 
-/// <summary>
-/// Has only an empty public constructor and no members, so creating one has no effect beyond the
-/// instance itself.
-/// </summary>
-public class VersionedCollectorPropertyValueOptionsGetter
-{
-    public VersionedCollectorPropertyValueOptionsGetter()
-    {
-    }
-}
-
 public enum ActionProcessEncoding
 {
     Default,
@@ -43,7 +32,24 @@ public enum BuildStepUnitTestResult
     /// nothing for this result.
     /// </summary>
     [Description("")]
-    NotRunWithDescription
+    NotRunWithDescription,
+
+    // Other names callers give these results; each carries the Description of the result it is
+    // set to, so ToDescription gives the same text whichever name a value is shown under.
+    [Description("Success")]
+    TestPassedWithNoDiagnosticOutput = Success,
+    [Description("Inconclusive")]
+    TestInconclusive = Inconclusive,
+    [Description("Inconclusive")]
+    Ignored = Inconclusive,
+    [Description("Failure")]
+    Failed = Failure,
+    [Description("Failure")]
+    Fail = Failure,
+    [Description("Failure")]
+    TestFailure = Failure,
+    [Description("")]
+    NotRun = NotRunWithDescription
 }
 
 /// <summary>

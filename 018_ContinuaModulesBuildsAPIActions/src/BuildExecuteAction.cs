@@ -45,14 +45,14 @@ namespace Continua.Modules.Builds.API.Actions
         /// Gets or sets the custom property used for custom property collectors.
         /// </summary>
         [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 100, Expandable = true, DependencyFieldName = "PropertyNamespace", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule(fieldName: "PropertyNamespace", ruleOperator: PlugInRuleOperator.Equals, value: "Custom")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
         [DataMember(Order = 2)]
         public virtual string CustomProperty { get; set; }
 
         /// <summary>
         /// Gets or sets the timeout in seconds.
         /// </summary>
-        [PlugInProperty("Options", "Timeout (in seconds)", Default = "0", Order = 101, IsRequired = false, Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.Integer, Description = "How long to wait for the action to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).")]
+        [PlugInProperty("Options", "Timeout (in seconds)", Default = "0", Order = 101, IsRequired = false, Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "How long to wait for the action to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).")]
         [DataMember(Order = 3)]
         public override int TimeoutInSeconds { get; set; }
 
@@ -91,7 +91,7 @@ namespace Continua.Modules.Builds.API.Actions
         /// Note that if this is disabled, any sensitive variables will be visible to users of the new system environment variables.
         /// </summary>
         [PlugInProperty("Environment", "Mask sensitive variable values in system environment variables", Type = PlugInPropertyType.Boolean, Default = "True", Order = 1003, Group = "Environment")]
-        [VisibilityRule(fieldName: "SendSystemEnvironmentVariables", ruleOperator: PlugInRuleOperator.Equals, value: "True")]
+        [VisibilityRule("SendSystemEnvironmentVariables", PlugInRuleOperator.Equals, "True")]
         [DataMember(Order = 1003)]
         public override bool MaskSensitiveValuesInSystemEnvironmentVariables { get; set; }
 

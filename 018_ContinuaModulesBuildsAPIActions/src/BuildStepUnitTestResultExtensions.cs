@@ -12,9 +12,4 @@ namespace Continua.Modules.Builds.API.Actions
             return attributes.Length > 0 ? attributes[0].Description : value.ToString();
         }
     }
-
-    public class CollectorPropertyValueOptionsGetter
-    {
-
-    }
 }

@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.API.Actions
 
             var message = $"Invalid characters have been removed from value of {parentNodeName} before writing to the context XML file. The new value is: {displayValue}";
 
-            _context.SendLogMessage(new Message(MessageStatusType.Warning, message, catalog: true), false);
+            _context.SendLogMessage(new Message(MessageStatusType.Warning, message), false);
         }
 
         // Here are our variants for element string writes, where the string might contains invalid characters        

@@ -249,7 +249,7 @@ namespace Continua.Modules.Builds.API.Actions
 			string preferred = "ContinuaCI.";
 			var variables = new Dictionary<string, string>();
 			var key = preferred + "Version";
-			variables[key] = ProductVersion.ToString();
+			variables[key] = Continua.Shared.Constants.Constants.ProductVersion.ToString();
 
 			if (defaultOnly)
 			{
@@ -1092,11 +1092,11 @@ namespace Continua.Modules.Builds.API.Actions
 			if (warnings.Count > 0)
 			{
 				context.SendLogMessage(
-					new MessageGroup(MessageGroupType.Begin, MessageStatusType.LatestMessages, "Latest warnings"),
+					new MessageGroup(MessageGroupType.Begin, MessageStatusType.DisplayInformation, "Latest warnings"),
 					false);
 				foreach (string s in warnings)
 				{
-					context.SendLogMessage(new Message(MessageStatusType.LatestWarning, s), false);
+					context.SendLogMessage(new Message(MessageStatusType.DisplayWarning, s), false);
 				}
 
 				context.SendLogMessage(new MessageGroup(MessageGroupType.End), false);
@@ -1109,11 +1109,11 @@ namespace Continua.Modules.Builds.API.Actions
 			if (errors.Count > 0)
 			{
 				context.SendLogMessage(
-					new MessageGroup(MessageGroupType.Begin, MessageStatusType.LatestMessages, "Latest errors"),
+					new MessageGroup(MessageGroupType.Begin, MessageStatusType.DisplayInformation, "Latest errors"),
 					false);
 				foreach (string s in errors)
 				{
-					context.SendLogMessage(new Message(MessageStatusType.LatestError, s), false);
+					context.SendLogMessage(new Message(MessageStatusType.DisplayError, s), false);
 				}
 
 				context.SendLogMessage(new MessageGroup(MessageGroupType.End), false);

@@ -77,16 +77,4 @@ namespace Continua.Modules.Builds.API.Actions
         }
         #endregion
     }
-
-
-    /// <summary>
-    /// How a metric's decimal Value should be read and shown.
-    /// </summary>
-    public enum MetricType
-    {
-        Decimal,
-        Integer,
-        Percentage,
-        Time
-    }
 }

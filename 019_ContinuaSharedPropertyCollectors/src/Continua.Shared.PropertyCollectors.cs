@@ -28,7 +28,7 @@ public class PropertyCollectorDefinition
     private string _plugInString;
     private string _originalPlugInString;
     public PropertyCollectorDefinition(Guid id, string @namespace, string description, PropertyCollectorPlugIn plugIn,
-        PropertyCollectorRunOn runon, PropertyCollectorPlugIn originalPlugIn = null, bool replaceExisting = false)
+        PropertyCollectorRunOn runon = PropertyCollectorRunOn.Agent, PropertyCollectorPlugIn originalPlugIn = null, bool replaceExisting = false)
     {
         Id = id;
         Namespace = @namespace;

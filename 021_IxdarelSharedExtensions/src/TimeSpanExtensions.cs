@@ -1,7 +1,7 @@
 using System;
-using static Ixdarel.Shared.Extensions.StringExtensions;
+using static Continua.Shared.Extensions.StringExtensions;
 
-namespace Ixdarel.Shared.Extensions
+namespace Continua.Shared.Extensions
 {
 	/// <summary>
 	/// Turns elapsed times into short readable text; every format reads only the TimeSpan

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Linq;
 
-namespace Ixdarel.Shared.Extensions
+namespace Continua.Shared.Extensions
 {
     public static class XMLExtensions
     {

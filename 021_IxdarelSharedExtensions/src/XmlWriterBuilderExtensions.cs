@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace Ixdarel.Shared.Extensions
+namespace Continua.Shared.Extensions
 {
     public static class XmlWriterBuilderExtensions
     {

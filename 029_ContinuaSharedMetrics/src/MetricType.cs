@@ -8,6 +8,11 @@ namespace Continua.Shared.Metrics
 		Decimal,
 		Integer,
 		Percentage,
-		Time
+		Time,
+
+		/// <summary>
+		/// A count, such as of tests run: a whole number.
+		/// </summary>
+		Count = Integer
 	}
 }

@@ -311,11 +311,11 @@ namespace Continua.Modules.Builds.Repositories
             switch (name)
             {
                 case "add":
-                    return RepositoryAction.Add;
+                    return RepositoryAction.Added;
                 case "keep":
-                    return RepositoryAction.Update;
+                    return RepositoryAction.Modified;
                 case "defunct":
-                    return RepositoryAction.Delete;
+                    return RepositoryAction.Deleted;
             }
             // Any type other than add, keep or defunct maps to Unknown instead of failing.
             return RepositoryAction.Unknown;

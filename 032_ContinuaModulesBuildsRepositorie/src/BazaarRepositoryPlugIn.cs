@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds.Repositories
 
 			ProcessArguments arguments = new ProcessArguments();
 			arguments.Add("log");
-			arguments.Add(cache.Folder, QuoteType.DoubleIfRequired, isSecurityArgument: Password != null);
+			arguments.Add(cache.Folder, QuoteType.AutoDouble, isSecurityArgument: Password != null);
 			arguments.Add("-v");
 			arguments.Add("-q");
 			arguments.Add("--xml");
@@ -429,24 +429,24 @@ namespace Continua.Modules.Builds.Repositories
 				switch (rawAction)
 				{
 					case "added":
-						action = RepositoryAction.Add;
+						action = RepositoryAction.Added;
 						break;
 					case "modified":
-						action = RepositoryAction.Edit;
+						action = RepositoryAction.Modified;
 						break;
 					case "removed":
-						action = RepositoryAction.Delete;
+						action = RepositoryAction.Deleted;
 						break;
 					// Unrecognised change kinds are not rejected. They are recorded as
-					// RepositoryAction.None.
+					// RepositoryAction.Unknown.
 					default:
-						action = RepositoryAction.None;
+						action = RepositoryAction.Unknown;
 						break;
 				}
 			}
 			else
 			{
-				action = RepositoryAction.None;
+				action = RepositoryAction.Unknown;
 			}
 
 			return action;

@@ -49,11 +49,11 @@ namespace Continua.Modules.Builds.Repositories
                 var args = new ProcessArguments();
                 // The URL is registered as a password secret when a password is set, so
                 // credentials embedded by BuildRepoURL are masked in logged arguments.
-                args.AddWithValue("ls-remote", repoUrl, QuoteType.Double, Password != null, SecretType.Password);
+                args.AddWithValue("ls-remote", repoUrl, QuoteType.Double, Password != null, SecretType.UrlPassword);
                 bool specificBranchSearch = false;
-                // The branch filter applies only when monitoring the default branch and a branch
+                // The branch filter applies only when monitoring a single branch and a branch
                 // name is given; otherwise any reachable remote passes.
-                if (BranchMonitorType == BranchMonitorType.DefaultBranch && !string.IsNullOrEmpty(Branch))
+                if (BranchMonitorType == BranchMonitorType.SingleBranch && !string.IsNullOrEmpty(Branch))
                 {
                     // if we have a branch then search specifically for the branch and match your result
                     args.AddWithValue("-b", Branch, QuoteType.Double, false);
@@ -420,7 +420,7 @@ namespace Continua.Modules.Builds.Repositories
             args.Add("submodule." + path + ".url");
             // The URL carries credentials, so it is passed unquoted and marked as a password
             // secret to keep it out of logs.
-            args.Add(uriWithCredentials, QuoteType.None, true, SecretType.Password);
+            args.Add(uriWithCredentials, QuoteType.None, true, SecretType.UrlPassword);
             try
             {
                 Log.Write.Debug("Git", "UpdateSubmoduleUrl -> RunGitProcess with arguments '{0}' and working directory '{1}'", args, workingFolder);

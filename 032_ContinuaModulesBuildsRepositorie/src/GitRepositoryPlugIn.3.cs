@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Repositories
 
                     // Stage one takes only the default branch head, so a first poll of a large
                     // repository returns quickly.
-                    context.LastChangeSetID = (long)GitInitialChangesetLoadStatus.GotChangesetForDefaultBranchOnly;
+                    context.LastChangeSetID = (int)GitInitialChangesetLoadStatus.GotChangesetForDefaultBranchOnly;
                     break;
                 case GitInitialChangesetLoadStatus.GotChangesetForDefaultBranchOnly:
                     context.SetCurrentOperation("Getting latest changesets for each branch");
@@ -91,8 +91,8 @@ namespace Continua.Modules.Builds.Repositories
                     {
                         changesets = LibGit2SharpHelper.GetLatestChangesetForEachBranch(this, context, folder);
 
-                        context.LastChangeSetID = loadOldChangesets ? (long)GitInitialChangesetLoadStatus.GotChangesetsForAllBranches :
-                            (long)GitInitialChangesetLoadStatus.NormalLoad;
+                        context.LastChangeSetID = loadOldChangesets ? (int)GitInitialChangesetLoadStatus.GotChangesetsForAllBranches :
+                            (int)GitInitialChangesetLoadStatus.NormalLoad;
                     }
                     else
                     {
@@ -109,10 +109,10 @@ namespace Continua.Modules.Builds.Repositories
                         changesets = GetLatestChangesetForEachBranch(context, folder, gitBranchType);
 
                         if (gitBranchType == GitBranchType.All)
-                            context.LastChangeSetID =(long)GitInitialChangesetLoadStatus.GotChangesetsForMainBranches;
+                            context.LastChangeSetID =(int)GitInitialChangesetLoadStatus.GotChangesetsForMainBranches;
                         else
-                            context.LastChangeSetID = loadOldChangesets ? (long)GitInitialChangesetLoadStatus.GotChangesetsForAllBranches :
-                                (long)GitInitialChangesetLoadStatus.NormalLoad;
+                            context.LastChangeSetID = loadOldChangesets ? (int)GitInitialChangesetLoadStatus.GotChangesetsForAllBranches :
+                                (int)GitInitialChangesetLoadStatus.NormalLoad;
                     }
 
                     // Changesets found during the initial load only record each branch head and
@@ -132,8 +132,8 @@ namespace Continua.Modules.Builds.Repositories
                     foreach (var item in changesets)
                         item.TriggerBuild = false;
 
-                    context.LastChangeSetID = loadOldChangesets ? (long)GitInitialChangesetLoadStatus.GotChangesetsForAllBranches :
-                        (long)GitInitialChangesetLoadStatus.NormalLoad;
+                    context.LastChangeSetID = loadOldChangesets ? (int)GitInitialChangesetLoadStatus.GotChangesetsForAllBranches :
+                        (int)GitInitialChangesetLoadStatus.NormalLoad;
                     break;
 
                 case GitInitialChangesetLoadStatus.GotChangesetsForAllBranches:
@@ -170,7 +170,7 @@ namespace Continua.Modules.Builds.Repositories
 
                     // This stage always finishes the initial load, even when old tags are not
                     // loaded.
-                    context.LastChangeSetID = (long)GitInitialChangesetLoadStatus.NormalLoad;
+                    context.LastChangeSetID = (int)GitInitialChangesetLoadStatus.NormalLoad;
                     break;
 
                 default:
@@ -284,7 +284,7 @@ namespace Continua.Modules.Builds.Repositories
 
                 // Only when the state is Uninitialized and nothing was fetched do we stop early;
                 // in any other state an empty list still falls through and yields no changesets.
-                if (context.LastChangeSetID == (long)GitInitialChangesetLoadStatus.Uninitialized && brashes.IsNullOrEmpty() ||
+                if (context.LastChangeSetID == (int)GitInitialChangesetLoadStatus.Uninitialized && brashes.IsNullOrEmpty() ||
                     CheckForCancellation(context, true))
                 {
                     Log.Write.Debug("Git", "FetchNewChangesets -> Returning 0 changesets for working directory '{0}'", workingDirectory);
@@ -376,7 +376,7 @@ namespace Continua.Modules.Builds.Repositories
                         // A tag whose target commit has not been seen for that branch also needs
                         // the commit itself, so a single-commit range ("hash^!") is logged for it;
                         // those commits do not trigger builds.
-                        if (newChangeset.TagChangeInfo != null && newChangeset.TagChangeInfo.ChangeType != ChangesetTagChangeType.DeletedTag &&
+                        if (newChangeset.TagChangeInfo != null && newChangeset.TagChangeInfo.ChangeType != ChangesetTagChangeType.Delete &&
                             !string.IsNullOrWhiteSpace(newChangeset.TagChangeInfo.ReferenceHash) && !changesetsByHash.ContainsKey(
                             newChangeset.TagChangeInfo.ReferenceHash + ":" + newChangeset.TagChangeInfo.ReferenceBranchPath))
                         {
@@ -534,7 +534,7 @@ namespace Continua.Modules.Builds.Repositories
 
         private string GetDefaultOrCurrentBranch(IRepositoryExecutionContext context, string workingDirectory)
         {
-            var branch = BranchMonitorType == BranchMonitorType.CurrentBranch ? Branch : DefaultBranch;
+            var branch = BranchMonitorType == BranchMonitorType.SingleBranch ? Branch : DefaultBranch;
 
             var remoteBranch = "origin/" + branch;
 

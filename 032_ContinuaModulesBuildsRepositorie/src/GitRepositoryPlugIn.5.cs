@@ -107,7 +107,7 @@ namespace Continua.Modules.Builds.Repositories
             string repoURL = BuildRepoURL(context, updateWorkingDirectoryGitUserProperties: false);
             // The URL is added as a secret argument only when a password is set, so a URL with
             // embedded credentials is not written out in plain text.
-            arguments.Add(repoURL, QuoteType.AlwaysQuote, Password != null, SecretType.GitCredentials);
+            arguments.Add(repoURL, QuoteType.AlwaysQuote, Password != null, SecretType.UrlPassword);
 
             //Specify which tags to pull from the repository
             arguments.Add("+refs/tags/*:refs/tags/*");
@@ -139,7 +139,7 @@ namespace Continua.Modules.Builds.Repositories
                     Log.Write.Debug("Git", "FetchTagChanges (dry run) -> RunGitProcess with arguments '{0}' and working directory '{1}'", dryRunArguments, workingDirectory);
                     // The dry-run output is discarded. If the run is cancelled after it, nothing
                     // has been fetched yet.
-                    RunGitProcess(context, dryRunArguments, workingDirectory, useResponseFile: true, noOutputTimeoutInSeconds: -1, noOutputTimeoutOverride: NoOutputTimeoutInSeconds);
+                    RunGitProcess(context, dryRunArguments, workingDirectory, no_output_timeout_sec: NoOutputTimeoutInSeconds);
 
                     //A dry-run is done as there is no way to detect whether to call checkout to update all open branches
                     //as a "Previously Known As" message (-->) is written to output if local branches were renamed,
@@ -152,7 +152,7 @@ namespace Continua.Modules.Builds.Repositories
                     }
 
                     Log.Write.Debug("Git", "FetchTagChanges -> RunGitProcess with arguments '{0}' and working directory '{1}'", arguments, workingDirectory);
-                    lastTagChangesFetchOutput = RunGitProcess(context, arguments, workingDirectory, useResponseFile: true, noOutputTimeoutInSeconds: -1, noOutputTimeoutOverride: NoOutputTimeoutInSeconds);
+                    lastTagChangesFetchOutput = RunGitProcess(context, arguments, workingDirectory, no_output_timeout_sec: NoOutputTimeoutInSeconds);
                 }
 
                 // A fetch that only prints "Fetching origin" has no ref updates to parse. With
@@ -216,7 +216,7 @@ namespace Continua.Modules.Builds.Repositories
 
                     if (hash == _DeletedTagLabel || hash == _DeletedTagLabel2)
                     {
-                        info = context.TagInfoFactory.CreateTagInfo(branch, DateTime.UtcNow, "Deleted tag '" + branch + "'", ChangesetTagChangeType.Deleted);
+                        info = context.TagInfoFactory.CreateTagInfo(branch, DateTime.UtcNow, "Deleted tag '" + branch + "'", ChangesetTagChangeType.Delete);
                         // A deleted tag no longer points at a commit, so it is credited to the
                         // branch of the previous entry, or to no branch when there has been none
                         // yet.
@@ -236,7 +236,7 @@ namespace Continua.Modules.Builds.Repositories
                         branch = GetBranchForTagOrCommit(context, workingDirectory, previousBrashBranch, tagName);
 
                         info.ChangeType = (hash == _UpdatedTagLabel || hash == _UpdatedTagLabel2 || hash == _UpdatedTagLabel3) ?
-                            ChangesetTagChangeType.Modified : ChangesetTagChangeType.New;
+                            ChangesetTagChangeType.Update : ChangesetTagChangeType.Insert;
                         if (string.IsNullOrEmpty(info.Message))
                         {
                             // The default message says "lightweight" when the tag info has no hash
@@ -356,7 +356,7 @@ namespace Continua.Modules.Builds.Repositories
             if (GetAuthenticationMode(null) == GitAuthenticationMode.EmbedUsernameAndPasswordInUrl)
             {
                 string repoURL = BuildRepoURL(context, updateWorkingDirectoryGitUserProperties: false);
-                arguments.Add(repoURL, QuoteType.AlwaysQuote, Password != null, SecretType.GitCredentials);
+                arguments.Add(repoURL, QuoteType.AlwaysQuote, Password != null, SecretType.UrlPassword);
                 arguments.Add("+refs/heads/*:refs/remotes/origin/*");
             }
             else
@@ -384,7 +384,7 @@ namespace Continua.Modules.Builds.Repositories
                     dryRunArguments.Add("--dry-run");
 
                     Log.Write.Debug("Git", "Fetch (dry run) -> RunGitProcess with arguments '{0}' and working directory '{1}'", dryRunArguments, workingDirectory);
-                    RunGitProcess(context, dryRunArguments, workingDirectory, useResponseFile: true, noOutputTimeoutInSeconds: -1, noOutputTimeoutOverride: NoOutputTimeoutInSeconds);
+                    RunGitProcess(context, dryRunArguments, workingDirectory, no_output_timeout_sec: NoOutputTimeoutInSeconds);
 
                     //A dry-run is done as there is no way to detect whether to call checkout to update all open branches
                     //as a "Previously Known As" message (-->) is written to output if local branches were renamed,
@@ -392,7 +392,7 @@ namespace Continua.Modules.Builds.Repositories
                     //so that the fetch is as fast as possible and the current ref is not checked out.
 
                     Log.Write.Debug("Git", "Fetch -> RunGitProcess with arguments '{0}' and working directory '{1}'", arguments, workingDirectory);
-                    lastFetchOutput = RunGitProcess(context, arguments, workingDirectory, useResponseFile: true, noOutputTimeoutInSeconds: -1, noOutputTimeoutOverride: NoOutputTimeoutInSeconds);
+                    lastFetchOutput = RunGitProcess(context, arguments, workingDirectory, no_output_timeout_sec: NoOutputTimeoutInSeconds);
                 }
 
                 if (string.IsNullOrWhiteSpace(lastFetchOutput) || lastFetchOutput == "Fetching origin\n" || ignoreOutput)
@@ -684,7 +684,7 @@ namespace Continua.Modules.Builds.Repositories
             Log.Write.Debug("Git", "GetHashForBranch -> RunGitProcess with arguments '{0}' and working directory '{1}'", arguments, workingDirectory);
             try
             {
-                var result = RunGitProcess(context, arguments, workingDirectory, useResponseFile: true);
+                var result = RunGitProcess(context, arguments, workingDirectory);
                 // Adding "^!" turns the short hash into a range that selects only that single
                 // commit.
                 result = result.Trim() + "^!";

@@ -200,7 +200,7 @@ namespace Continua.Modules.Builds.Repositories
 				return null;
 			}
 			context.SetCurrentOperation("Creating new database changeset for tag change");
-			ChangesetTagChangeType changeType = updateExisting ? ChangesetTagChangeType.Modified : ChangesetTagChangeType.Created;
+			ChangesetTagChangeType changeType = updateExisting ? ChangesetTagChangeType.Update : ChangesetTagChangeType.Insert;
 			ITagInfo tag;
 			try
 			{
@@ -263,7 +263,7 @@ namespace Continua.Modules.Builds.Repositories
 				return null;
 			}
 			context.SetCurrentOperation("Creating new database changeset for tag change");
-			ITagInfo tag = context.TagInfoFactory.CreateTagInfo(tagName, ChangesetTagChangeType.Deleted);
+			ITagInfo tag = context.TagInfoFactory.CreateTagInfo(tagName, ChangesetTagChangeType.Delete);
 			tag.Message = comment;
 			tag.Modified = DateTime.UtcNow;
 			tag.TaggerName = username;
@@ -331,7 +331,7 @@ namespace Continua.Modules.Builds.Repositories
 			var url = BuildRepoURL(context, true);
 			// The URL is passed as a secret whenever any password is set, so it can be masked in
 			// logs.
-			processArguments.Add(url, QuoteType.None, Password != null || PushPassword != null, SecretType.URL);
+			processArguments.Add(url, QuoteType.None, Password != null || PushPassword != null, SecretType.UrlPassword);
 	        try
 	        {
 		        RemoveAnyLockFiles(cache.Folder);

@@ -188,7 +188,7 @@ namespace Continua.Modules.Builds.Repositories {
 		}
 
 		[PlugInProperty (
-			group: "Remote",
+			category: "Remote",
 			name: "Repository URL",
 			Order = 800,
 			IsRequired = true,
@@ -223,7 +223,7 @@ namespace Continua.Modules.Builds.Repositories {
 		}
 
 		[PlugInProperty (
-			group: "Remote",
+			category: "Remote",
 			name: "Authentication Method",
 			Description = "Choose the mode for authenticating with Git server",
 			Default = "BuiltInCredentialHelper",
@@ -277,7 +277,7 @@ namespace Continua.Modules.Builds.Repositories {
 		}
 
 		[PlugInProperty (
-			group: "Remote",
+			category: "Remote",
 			name: "Proxy",
 			Default = "NoProxy",
 			Type = PlugInPropertyType.Select,
@@ -293,7 +293,7 @@ namespace Continua.Modules.Builds.Repositories {
 		/// infer the mode when none is stored.
 		/// </summary>
 		[PlugInProperty (
-			group: "Remote",
+			category: "Remote",
 			name: "Username",
 			Group = "Credentials",
 			IsUserNameField = true,
@@ -310,7 +310,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Remote",
+			category: "Remote",
 			name: "Password",
 			Group = "Credentials",
 			HasAssociatedUserNameField = true,
@@ -338,7 +338,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "References",
+			category: "References",
 			name: "Fetch other remote refs",
 			Description = "Fetch other refs from remote.",
 			Type = PlugInPropertyType.Boolean,
@@ -349,7 +349,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "References",
+			category: "References",
 			name: "Other Refs",
 			Description = "Refspec for other remote references to fetch.",
 			Type = PlugInPropertyType.MultiLineString,
@@ -376,7 +376,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Options",
+			category: "Options",
 			name: "Use author name",
 			Description = "Use the author name instead of committer name as changeset user.",
 			Group = "Options",
@@ -387,7 +387,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Options",
+			category: "Options",
 			name: "Blobless clone",
 			Description = "Set to true to hold off fetching blobs during initialisation until they are needed at checkout. The default is set by the server property Server.Git.UseBloblessClone.",
 			HoverInformation = "If the repository contains a lot of large files, then selecting this option will speed up the initial clone. If, however, it contains a lot of branches, pull requests and tags, it will take much longer to get the read the initial list of changesets.",
@@ -405,7 +405,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Branches",
+			category: "Branches",
 			name: "Branch Name",
 			Description = "The name of the branch to monitor.",
 			Group = "Branches",
@@ -420,7 +420,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Branches",
+			category: "Branches",
 			name: "Default Branch",
 			Description = "Branch to use when not performing a feature branch build.",
 			Group = "Branches",
@@ -433,7 +433,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Tags",
+			category: "Tags",
 			name: "Tag Changes",
 			Description = "Choose the mode for dealing with tag changes. You can either ignore tag completely, detect and show tags next to changesets, or additionally create a new changeset for the tag change. This new changeset can be used to trigger a build.",
 			Group = "Tags",
@@ -446,7 +446,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Tags",
+			category: "Tags",
 			name: "Load any older changesets which have been tagged",
 			Group = "Tags",
 			HoverInformation = "Normally only the latest changeset on each branch is loaded into the database when the repository is initialised. When this option is ticked earlier changesets which are the source of a tag are also loaded during initialisation. All tags are then available to be selected when starting a build.",
@@ -462,7 +462,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Tags",
+			category: "Tags",
 			name: "Push Repository URL",
 			Description = "The URL for pushing tag changes to the remote Git repository. This is optional - Repository URL will be used if this is not provided.",
 			Group = "Tags",
@@ -472,7 +472,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Tags",
+			category: "Tags",
 			name: "Push Username",
 			Description = "The username for pushing tag changes to the remote Git repository. This is optional - Username will be used if this is not provided.",
 			Group = "Tags",
@@ -484,7 +484,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Tags",
+			category: "Tags",
 			name: "Push Password",
 			Description = "The password for pushing tag changes to the remote Git repository. This is optional - Password will be used if this is not provided.",
 			Group = "Tags",
@@ -497,7 +497,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "SSL",
+			category: "SSL",
 			name: "Allow insecure certificates",
 			Description = "Allow insecure (such as self-signed) SSL certificates.",
 			Group = "Options",
@@ -509,7 +509,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Post-Checkout Script",
 			Description = "The path to a Bash shell script file to execute in the repository working folder directly after each changeset is checked out. Relative paths are rooted in the repository cache working folder.",
 			Group = "Scripts",
@@ -522,7 +522,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Run as Git hook",
 			Description = "Tick to copy the script file to the Git hooks folder to be triggered by the Git post-checkout event.",
 			HoverInformation = "A script running as a Git post-checkout hook has access to the arguments passed in by Git, including refs of previous and new HEAD and flag indicating checkout type. Note however that the working folder may contain untracked files, which are cleaned up after checkout. Leave this cleared to run the script directly after untracked files are cleaned up.",
@@ -536,7 +536,7 @@ namespace Continua.Modules.Builds.Repositories {
 		public bool RunAsGitHook { get; set; }
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Post Checkout Output Paths",
 			Description = "Specify the path(s) of your script output files to ensure that any new files created by the script are added to the repository cache.",
 			Group = "Scripts",
@@ -552,7 +552,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Run shell login files",
 			Group = "Scripts",
 			Default = "True",
@@ -567,7 +567,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Restricted shell",
 			Group = "Scripts",
 			Default = "False",
@@ -582,7 +582,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Use POSIX standard",
 			Group = "Scripts",
 			Default = "False",
@@ -597,7 +597,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Scripts",
+			category: "Scripts",
 			name: "Script Arguments",
 			Description = "Arguments to pass to the post-checkout script.",
 			Group = "Scripts",
@@ -612,7 +612,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Proxy",
+			category: "Proxy",
 			name: "Hostname",
 			Group = "Proxy",
 			Type = PlugInPropertyType.SingleLineString,
@@ -630,7 +630,7 @@ namespace Continua.Modules.Builds.Repositories {
 		/// visible when ProxyType is not NoProxy, but they are stored either way.
 		/// </summary>
 		[PlugInProperty (
-			group: "Proxy",
+			category: "Proxy",
 			name: "Port",
 			Group = "Proxy",
 			Type = PlugInPropertyType.Integer,
@@ -644,7 +644,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Proxy",
+			category: "Proxy",
 			name: "Username",
 			Group = "Proxy",
 			Type = PlugInPropertyType.SingleLineString,
@@ -659,7 +659,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Proxy",
+			category: "Proxy",
 			name: "Password",
 			Group = "Proxy",
 			Type = PlugInPropertyType.Password,
@@ -674,7 +674,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Changeset Details",
+			category: "Changeset Details",
 			name: "Write changeset details to file",
 			Description = "Tick to write changeset details to the file \"_CI_ChangesetDetails.xml\" after checking out each changeset.",
 			HoverInformation = "Note that this happens on checkout - so the \"Checkout files to workspace\" option must be ticked before the changeset details file is generated.",
@@ -686,7 +686,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Changeset Details",
+			category: "Changeset Details",
 			name: "Include list of changed files in changeset details file",
 			Group = "Options",
 			Type = PlugInPropertyType.Boolean,
@@ -698,7 +698,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Branches",
+			category: "Branches",
 			name: "Manual Branch Selection Filter",
 			Description = "Branches matching the specified regular expression will be hidwideden from the Queue Options dialog. Leave blank to show all branches.", 
 			Group = "Branch Options",
@@ -711,7 +711,7 @@ namespace Continua.Modules.Builds.Repositories {
 
 
 		[PlugInProperty (
-			group: "Options",
+			category: "Options",
 			name: "Authentication Prompt Timeout (in seconds)",
 			Description = "How long to wait for Git command methods which require authentication (e.g. clone, fetch, push) to respond with output before timing out.",
 			HoverInformation = "Depending on the authentication method, the Git command line may prompt for a username or password. This cannot be detected, therefore we need to timeout if there is no output from the command line after a specified time period. Increase this value if you see timeout errors with correct authentication settings. Minimum value is 5 seconds.",

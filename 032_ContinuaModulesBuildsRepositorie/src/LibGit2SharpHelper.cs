@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.Repositories
         {
             var changesets = new List<IChangeset>();
 
-            using (var repository = new Repository(workingDirectory))
+            using (var repository = new LibGit2Sharp.Repository(workingDirectory))
             {
                 Log.Write.Debug(nameof(LibGit2SharpHelper), nameof(GetLatestChangesetForEachBranch) + " -> Getting latest changeset for default branch for working folder '{0}'", workingDirectory);
 
@@ -65,7 +65,7 @@ namespace Continua.Modules.Builds.Repositories
         {
             var changesets = new Dictionary<string, IChangeset>();
 
-            using (var repository = new Repository(workingDirectory))
+            using (var repository = new LibGit2Sharp.Repository(workingDirectory))
             {
                 Log.Write.Debug(nameof(LibGit2SharpHelper), nameof(GetChangesetForEachTag) + " -> Getting latest changeset for default branch for working folder '{0}'", workingDirectory);
 
@@ -147,7 +147,7 @@ namespace Continua.Modules.Builds.Repositories
             }
         }
 
-        private static IChangeset GetChangesetForCommit(IRepositoryExecutionContext context, string workingDirectory, Repository repository, IChangesetFactory changesetFactory, Commit commit, string branchName, bool useAuthorName)
+        private static IChangeset GetChangesetForCommit(IRepositoryExecutionContext context, string workingDirectory, LibGit2Sharp.Repository repository, IChangesetFactory changesetFactory, Commit commit, string branchName, bool useAuthorName)
         {
             var repositoryBranch = context.BranchFactory.Create(branchName);
             // Parent SHAs are joined with a single quote character, e.g. "a1b2...'c3d4..." for a
@@ -175,14 +175,14 @@ namespace Continua.Modules.Builds.Repositories
                 {
                     var c = change.Status;
                     var repositoryAction = c == ChangeKind.Added
-                        ? RepositoryAction.Add
+                        ? RepositoryAction.Added
                         : (c == ChangeKind.Deleted
-                            ? RepositoryAction.Delete
+                            ? RepositoryAction.Deleted
                             : (c == ChangeKind.Modified
-                                ? RepositoryAction.Edit
-                                : RepositoryAction.None));
+                                ? RepositoryAction.Modified
+                                : RepositoryAction.Unknown));
                     // The change type is the first letter of the ChangeKind name, e.g. Renamed
-                    // gives "R" while its action maps to None.
+                    // gives "R" while its action maps to Unknown.
                     var changeType = c.ToString().Substring(0, 1).ToUpperInvariant();
 
                     var fullPath = change.Path;
@@ -208,7 +208,7 @@ namespace Continua.Modules.Builds.Repositories
             var stopwatch = Stopwatch.StartNew();
             var commitOrdering = new Dictionary<string, int>();
 
-            using (var repository = new Repository(workingFolder))
+            using (var repository = new LibGit2Sharp.Repository(workingFolder))
             {
                 Log.Write.Debug(nameof(LibGit2SharpHelper), nameof(GetCommitOrdering) + " -> Getting commit ordering for working folder '{0}'", workingFolder);
 

@@ -667,14 +667,14 @@ namespace Continua.Modules.Builds.Repositories
 						// "removed" and "deleted" mean deletion and "updated" means update. Every
 						// other matched verb (added, inserted, moved) starts as Created, and may
 						// be promoted to Updated by the checks below.
-						var tagChangeType = actionString == "removed" || actionString == "deleted" ? ChangesetTagChangeType.Deleted : actionString == "updated" ? ChangesetTagChangeType.Updated : ChangesetTagChangeType.Created;
+						var tagChangeType = actionString == "removed" || actionString == "deleted" ? ChangesetTagChangeType.Delete : actionString == "updated" ? ChangesetTagChangeType.Update : ChangesetTagChangeType.Insert;
 						var referenceHash = matches.Groups["hash"].Value;
 
 						// A "(from changeset H)" suffix means the tag already pointed somewhere
 						// else, so the change is an update whatever verb was used.
 						if(!string.IsNullOrWhiteSpace(matches.Groups["fromhash"]?.Value))
 						{
-							tagChangeType = ChangesetTagChangeType.Updated;
+							tagChangeType = ChangesetTagChangeType.Update;
 						}
 
 						// A tag name captured as "v1.0, 12" is really the tag "v1.0" with a
@@ -688,7 +688,7 @@ namespace Continua.Modules.Builds.Repositories
 							if(int.TryParse(tagName.SafeSubstring(revision + 2), out actualRevision))
 							{
 								tagName = tagName.SafeSubstring(0, revision).Trim();
-								tagChangeType = ChangesetTagChangeType.Updated;
+								tagChangeType = ChangesetTagChangeType.Update;
 							}
 						}
 
@@ -704,7 +704,7 @@ namespace Continua.Modules.Builds.Repositories
 					else
 					{
 						//we don't know anything about the tag, so just use the information we have about the changeset / repository commit.
-						var tagInfo = context.TagInfoFactory.CreateTagInfo(string.Empty, timeStamp, message, ChangesetTagChangeType.Updated);
+						var tagInfo = context.TagInfoFactory.CreateTagInfo(string.Empty, timeStamp, message, ChangesetTagChangeType.Update);
 						tagInfo.Hash = vcsRevision;
 						tagInfo.TaggerName = committer;
 
@@ -741,13 +741,13 @@ namespace Continua.Modules.Builds.Repositories
 			switch (rawAction)
 			{
 					case "A":
-					action = RepositoryAction.Add;
+					action = RepositoryAction.Added;
 					break;
 					case "M":
-					action = RepositoryAction.Modify;
+					action = RepositoryAction.Modified;
 					break;
 					case "R":
-					action = RepositoryAction.Delete;
+					action = RepositoryAction.Deleted;
 					break;
 					default:
 					action = RepositoryAction.Unknown;

@@ -706,7 +706,7 @@ namespace Continua.Modules.Builds.Repositories
                 message = xmlReader.ReadString();
             }
 
-            var tagInfo = _tagInfoFactory.CreateTagInfo(name, ChangesetTagChangeType.Added);
+            var tagInfo = _tagInfoFactory.CreateTagInfo(name, ChangesetTagChangeType.Insert);
             tagInfo.Hash = revision;
             tagInfo.ReferenceHash = copyFromRevision;
             tagInfo.ReferenceBranchPath = copyFromPath;

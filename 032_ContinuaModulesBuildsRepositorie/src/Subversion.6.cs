@@ -196,7 +196,7 @@ namespace Continua.Modules.Builds.Repositories
                 {
                     // Each comment gets a suffix such as " (Added tag 'v1.0')". The result is cut
                     // back with Snip to at most 10240 characters.
-                    cs.Comment = $"{cs.Comment} ({(cs.TagChangeInfo.ChangeType == ChangesetTagChangeType.Removed ? "Removed" : "Added")} tag '{cs.TagChangeInfo.Name}')".Snip(10240, -1, "… <snip> … ");
+                    cs.Comment = $"{cs.Comment} ({(cs.TagChangeInfo.ChangeType == ChangesetTagChangeType.Delete ? "Removed" : "Added")} tag '{cs.TagChangeInfo.Name}')".Snip(10240, -1, "… <snip> … ");
                 }
             }
             // This runs after every changeset has its reference branch, so each reference hash can
@@ -249,12 +249,12 @@ namespace Continua.Modules.Builds.Repositories
             var referenceBranchPath = (copyFromPath == null) ? string.Empty : copyFromPath.InnerText; //This will be the full path to the copied path and will include the branch path.
             // The action is expected in lower case, as the caller lowers it. Every action other
             // than "a" or "d" maps to Update.
-            var changeType = action == "a" ? ChangesetTagChangeType.Add : (action == "d" ? ChangesetTagChangeType.Removed : ChangesetTagChangeType.Update);
+            var changeType = action == "a" ? ChangesetTagChangeType.Insert : (action == "d" ? ChangesetTagChangeType.Delete : ChangesetTagChangeType.Update);
 
             var refBranchPath = CheckTagReferenceBranchPath(referenceBranchPath);
             // Added or updated tags must come from a path matching the branch pattern. Removed
             // tags are kept even without a copy source, because deletions never carry one.
-            if (string.IsNullOrEmpty(refBranchPath) && changeType != ChangesetTagChangeType.Removed)
+            if (string.IsNullOrEmpty(refBranchPath) && changeType != ChangesetTagChangeType.Delete)
             {
                 Log.Write.Debug("SVN", "AddTagInfoFromPath -> Ignore tag changeset at path '{0}' as copyfrom-path '{1}' does not match the branch pattern.", path, referenceBranchPath);
                 return null;
@@ -264,7 +264,7 @@ namespace Continua.Modules.Builds.Repositories
 
             // Only added tags record where they were copied from. Removed tags rely on the
             // caller's later reconciliation.
-            if (changeType == ChangesetTagChangeType.Add)
+            if (changeType == ChangesetTagChangeType.Insert)
             {
                 tagInfo.ReferenceHash = referenceReference;
                 tagInfo.ReferenceBranchPath = refBranchPath;

@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Repositories
 			var urlToExportFrom = repositoryBaseUrl.RemoveTrailingPathDelimiter("/") + branchFolder;
 
 			var externals = new List<SubversionExternal>();
-			if (_externals != SubversionExternalsMode.Off)
+			if (_externals != SubversionExternalsMode.Ignore)
 			{
 				foreach (var kvp in changeset.ChangesetState)
 				{
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Repositories
 
             // With externals off, the list above is empty anyway, so there is nothing more to
             // fetch.
-            if(_externals == SubversionExternalsMode.Off || changeset.ChangesetState.Count == 0)
+            if(_externals == SubversionExternalsMode.Ignore || changeset.ChangesetState.Count == 0)
             {
                 Log.Write.Debug("SVN", "UpdateToChangeset -> Returning. Externals mode is {0}.", _externals);
                 LogUpdateToChangesetEndTime(startedUpdating);
@@ -448,7 +448,7 @@ namespace Continua.Modules.Builds.Repositories
 			List<string> repositoryBranches = null;
 			IEnumerable<IChangeset> result = new List<IChangeset>();
 			highestRev = -1;
-            bool mustCheckExternals = _externals != SubversionExternalsMode.Off;
+            bool mustCheckExternals = _externals != SubversionExternalsMode.Ignore;
             if (CheckForCancellation())
             {
                 return Array.Empty<IChangeset>();

@@ -511,7 +511,7 @@ namespace Continua.Modules.Builds.Repositories {
             var list = new List<SubversionExternal>();
 
             // An empty repository id gives "-" in place of a repository link in the warning text.
-            var repoLink = repositoryId.IsEmpty() ? "-" : Link.Tag(LinkTypes.Repository, repositoryId, repositoryName);
+            var repoLink = repositoryId.IsEmpty() ? "-" : Link.Tag(2002, repositoryId, repositoryName);
             // Splitting on both "\n" and "\r" with empty entries removed handles LF, CR and CRLF
             // line endings alike; blank lines never reach ParseLine.
             foreach (var extInfo in externalPropertyText.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries)) {

@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Repositories
         public override BranchMonitorType BranchMonitorType
         {
             get {
-                // IgnoreBranches has no counterpart in the base enum and is reported as All. The
+                // IgnoreBranches has no counterpart in the base enum and is reported as AllBranches. The
                 // setter never produces IgnoreBranches, so writing back the value it read turns
                 // IgnoreBranches into AllBranches.
                 switch (TFSBranchMonitorType)
@@ -132,19 +132,19 @@ namespace Continua.Modules.Builds.Repositories
                     case TFSBranchMonitorType.ByPattern:
                         return BranchMonitorType.ByPattern;
                     case TFSBranchMonitorType.SingleBranch:
-                        return BranchMonitorType.Single;
+                        return BranchMonitorType.SingleBranch;
                     default:
-                        return BranchMonitorType.All;
+                        return BranchMonitorType.AllBranches;
                 }
             }
             // Values not listed leave TFSBranchMonitorType unchanged.
             set { 
                 switch (value)
                 {
-                    case BranchMonitorType.Single:
+                    case BranchMonitorType.SingleBranch:
                         TFSBranchMonitorType = TFSBranchMonitorType.SingleBranch;
                         break;
-                    case BranchMonitorType.All:
+                    case BranchMonitorType.AllBranches:
                         TFSBranchMonitorType = TFSBranchMonitorType.AllBranches;
                         break;
                     case BranchMonitorType.ByPattern:
@@ -773,7 +773,7 @@ namespace Continua.Modules.Builds.Repositories
                                 changeset.AddFile(changesetFile);
 
                                 // If we're dealing with a deletion of the entire branch then flag the changeset
-                                if (filePath == changeBranch && repositoryAction == RepositoryAction.Delete)
+                                if (filePath == changeBranch && repositoryAction == RepositoryAction.Deleted)
                                 {
                                     changeset.IsBranchDeletion = true;
                                 }
@@ -874,13 +874,13 @@ namespace Continua.Modules.Builds.Repositories
             switch (actionName)
             {
                 case "Add":
-                    return RepositoryAction.Add;
+                    return RepositoryAction.Added;
                 case "Edit":
-                    return RepositoryAction.Edit;
+                    return RepositoryAction.Modified;
                 case "Delete":
-                    return RepositoryAction.Delete;
+                    return RepositoryAction.Deleted;
                 case "Rename":
-                    return RepositoryAction.Move;
+                    return RepositoryAction.Moved;
                 default:
                     return RepositoryAction.Unknown;
             }

@@ -18,6 +18,11 @@ namespace Continua.Common.Enums {
         /// <summary>
         /// Default WCF endpoint using protobuf-net serializer
         /// </summary>
-        ProtoBuf
+        ProtoBuf,
+
+        /// <summary>
+        /// The endpoints' standard behaviour: access to the repository but not to the settings
+        /// </summary>
+        AllowAccessToRepositoryButNotToSettings
     }
 }

@@ -57,7 +57,7 @@ namespace Continua.Shared.Expressions
         {
             // The operator is rendered from its enum name, e.g. 'x' followed by the de-camel-cased
             // name and then 'y'.
-            var symbol = Enum.GetName(typeof (Operator), Operator).DeCamelCase(CaseChangeType.FirstWordOnly, false, null);
+            var symbol = Enum.GetName(typeof (Operator), Operator).DeCamelCase(CaseChangeType.SentenceCase, false, null);
             return "'" + Left + "' " + symbol + " '" + Right + "'";
         }
 

@@ -47,6 +47,39 @@ namespace Continua.Shared.Descriptors
 		bool IsValueType();
 	}
 
+	public interface IObjectDescriptor : IDescriptor
+	{
+	}
+
+	public interface ITextDescriptor : IDescriptor
+	{
+	}
+
+	public interface INumericDescriptor : IDescriptor
+	{
+	}
+
+	/// <summary>
+	/// A value read from its parent without arguments.
+	/// </summary>
+	public interface IPropertyValueDescriptor : IReturnValueDescriptor
+	{
+	}
+
+	/// <summary>
+	/// A member called with arguments; FullPath shows it with "()".
+	/// </summary>
+	public interface IFunctionDescriptor : IReturnValueDescriptor
+	{
+	}
+
+	public interface IMemberDescription
+	{
+		string Name { get; }
+		MemberTypes Type { get; }
+		string SuggestionText { get; }
+	}
+
 	public interface IHierarchicalDescriptor : IDynamicDescriptor
 	{
 		Boolean DesignTime { get; set; }

@@ -95,16 +95,16 @@ namespace Continua.Shared.Descriptors
                     return parentVal.ToHumanizedSummary() ?? string.Empty;
 
                 case "fullabbreviatedtext":
-                    return parentVal.ToHumanizedSummary(TimeFormat.FullAbbreviatedText);
+                    return parentVal.ToHumanizedSummary(TimeFormat.FullTimeAbbreviated);
 
                 case "shortabbreviatedtext":
-                    return parentVal.ToHumanizedSummary(TimeFormat.ShortAbbreviatedText);
+                    return parentVal.ToHumanizedSummary(TimeFormat.ShortAbbreviated);
 
                 case "shorttext":
-                    return parentVal.ToHumanizedSummary(TimeFormat.ShortText);
+                    return parentVal.ToHumanizedSummary(TimeFormat.ShortColon);
 
                 case "shorttextpadded":
-                    return parentVal.ToHumanizedSummary(TimeFormat.ShortTextPadded);
+                    return parentVal.ToHumanizedSummary(TimeFormat.ShortColonPadded);
 
                 default:
                     throw new QueryException($"Property '{propertyName}' not recognised on '{parent.FullPath}'");

@@ -140,7 +140,7 @@ namespace Continua.Shared.Data
 			//If the OldState IsNull then that means this "update" is actually the setting of the Id. This only happens after an entity is created
 			if (@event.OldState == null)
 			{
-				PublishNHibernateEntityChangeMessage(entity, ChangeType.Changed, noOldState: true);
+				PublishNHibernateEntityChangeMessage(entity, ChangeType.Updated, noOldState: true);
 				//do nothing more, as the "work" has already been done
 				return;
 			}
@@ -282,7 +282,7 @@ namespace Continua.Shared.Data
 				//We don't want to trigger a LogicData/ LogicPolicyData changed message when a disconnect happens.
 				return;
 			}
-			PublishNHibernateEntityChangeMessage(entity, ChangeType.Changed);
+			PublishNHibernateEntityChangeMessage(entity, ChangeType.Updated);
 		}
 
 
@@ -339,7 +339,7 @@ namespace Continua.Shared.Data
 				isTypeChange = entity.IsTypeChange(changedProperties);
 			}
 
-			PublishNHibernateEntityChangeMessage(entity, ChangeType.Changed, isTypeChange: isTypeChange);
+			PublishNHibernateEntityChangeMessage(entity, ChangeType.Updated, isTypeChange: isTypeChange);
 		}
 
 		public Task OnPostDeleteAsync(PostDeleteEvent @event, CancellationToken cancellationToken)

@@ -18,6 +18,20 @@ namespace Continua.Shared.Messaging
     }
 
     /// <summary>
+    /// Marks a class as a message that the broker can publish.
+    /// </summary>
+    public interface IMessage
+    {
+    }
+
+    /// <summary>
+    /// Marks a class as a receiver of messages; IConsumerOf&lt;T&gt; and IBaseConsumer say which.
+    /// </summary>
+    public interface IConsumer
+    {
+    }
+
+    /// <summary>
     /// Designates a class as having customized message handling (for example, a web page).
     /// </summary>
     public interface IBaseConsumer : IConsumer

@@ -401,7 +401,7 @@ namespace Continua.Shared.Utils
 
                 if (lockingProcesses.Count > 0)
                 {
-                    errMsg += $"Locked processes: {lockingProcesses.ToCommaDelimitedList(IEnumerableExtensions.Quotes.DoubleQuote, true)}";
+                    errMsg += $"Locked processes: {lockingProcesses.ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true)}";
                 }
             }
 

@@ -16,7 +16,7 @@ namespace Continua.Shared.Utils
         /// Replaces $ and % characters with their escaped equivalent.  % becomes %%, and $ becomes $$
         /// </summary>
         /// <param name="text">The text.</param>
-        public static string EscapeExpressionChars(string text)
+        public static string EscapeExpressionChars(this string text)
         {
             // Null text throws. '$' and '%' do not overlap, so the order of the two replacements
             // does not matter: "5%$" becomes "5%%$$".
@@ -41,7 +41,7 @@ namespace Continua.Shared.Utils
         /// <param name="fieldName">The field name.</param>
         /// <param name="allowWildcards">Set to true to allow wild cards in the path</param>
         /// <param name="isDirectory">Set to true if we are validating a directory, not a file.</param>
-        public static void ValidateExpressionPathField(string input, string fieldName, bool allowWildcards = false, bool isDirectory = false)
+        public static void ValidateExpressionPathField(this string input, string fieldName, bool allowWildcards = false, bool isDirectory = false)
         {
             // An empty extension list means no extension check is made.
             ValidateExpressionPathField(input, fieldName, new string[0], allowWildcards, isDirectory);
@@ -54,7 +54,7 @@ namespace Continua.Shared.Utils
         /// <param name="fieldName">Name of the field.</param>
         /// <param name="extension">The required file extension.</param>
         /// <param name="allowWildcards">if set to <c>true</c>, allows wildcards.</param>
-        public static void ValidateExpressionPathField(string input, string fieldName, string extension, bool allowWildcards = false)
+        public static void ValidateExpressionPathField(this string input, string fieldName, string extension, bool allowWildcards = false)
         {
             // A null or empty extension ends up accepting any file name, because
             // ValidateExtensions skips it and throws nothing.
@@ -68,7 +68,7 @@ namespace Continua.Shared.Utils
         /// <param name="fieldName">Name of the field.</param>
         /// <param name="extensions">The required file extensions.</param>
         /// <param name="allowWildcards">if set to <c>true</c>, allows wildcards.</param>
-        public static void ValidateExpressionPathField(string input, string fieldName, string[] extensions, bool allowWildcards = false)
+        public static void ValidateExpressionPathField(this string input, string fieldName, string[] extensions, bool allowWildcards = false)
         {
             ValidateExpressionPathField(input, fieldName, extensions, allowWildcards, false);
         }
@@ -258,7 +258,7 @@ namespace Continua.Shared.Utils
         /// <param name="uriKind">Kind of the URI.</param>
         /// <exception cref="Continua.Shared.Exceptions.ValidationException"></exception>
         /// <exception cref="Continua.Shared.Exceptions.ValidationException"></exception>
-        public static void ValidateExpressionUrlField(string input, string fieldName, UriKind uriKind = UriKind.Absolute)
+        public static void ValidateExpressionUrlField(this string input, string fieldName, UriKind uriKind = UriKind.Absolute)
         {
             // Bail out if there is no input.
             if (string.IsNullOrWhiteSpace(input))

@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Drawing.Imaging;
 using Continua.Shared.Configuration;
-using Continua.Shared.Enums;
 using Continua.Shared.Extensions;
 using System.IO.Compression;
 using System.Security.AccessControl;

@@ -89,8 +89,8 @@ namespace Continua.Shared.Utils
         public Mercurial(CancellationTokenSource cancellationTokenSource = null, int codePage = 1252, bool useUTF8 = false)
         {
             _cancellationTokenSource = cancellationTokenSource;
-            this.ExecutablePath = Path.Combine(Constants.ApplicationDirectoryPath, "hg", "hg.exe");
-            this.CaCertPath = Path.Combine(Constants.ApplicationDirectoryPath, "hg", "hgrc.d", "cacert.pem");
+            this.ExecutablePath = Path.Combine(Constants.Constants.ApplicationDirectoryPath, "hg", "hg.exe");
+            this.CaCertPath = Path.Combine(Constants.Constants.ApplicationDirectoryPath, "hg", "hgrc.d", "cacert.pem");
             this.CodePage = codePage;
             this.UseUTF8 = useUTF8;
         }
@@ -164,7 +164,7 @@ namespace Continua.Shared.Utils
                 timeoutInSecs = TimeoutSeconds;
             }
 
-            int exitCode = ProcessRunner.RunProcess(ExecutablePath, args, terminationHandle, _ioHandlers, out output, workingFolder, timeoutSecs: timeoutInSecs.Value, encoding: encoding, environmentVariables: environmentVariables, logIOToDebug: true);
+            int exitCode = ProcessRunner.RunProcess(ExecutablePath, args, terminationHandle, _ioHandlers, out output, workingFolder, timeoutInSeconds: timeoutInSecs.Value, encoding: encoding, specifiedEnvironmentVars: environmentVariables, log: Log.Write);
 
             Log.Write.Debug(nameof(Mercurial), "Exit code is {0} and output is '{1}' after running program '{2}' with arguments '{3}'.", exitCode, output, ExecutablePath, args.ToString());
 
@@ -683,7 +683,7 @@ namespace Continua.Shared.Utils
             }
             hgArgs = AddSSHArgs(hgArgs);
             // The URL may contain a password, so it is marked as secret and hidden in logs.
-            hgArgs.Add(repository, QuoteType.Double, hideInfo: true, secretType:SecretType.UrlPassword);
+            hgArgs.Add(repository, QuoteType.Double, secret: true, secretType:SecretType.UrlPassword);
             // This either throws or returns true, so a false result is never produced.
             Run(hgArgs, null);
             return true;
@@ -913,7 +913,7 @@ namespace Continua.Shared.Utils
             // working folder. Without one, hg runs inside the repository folder.
             if (!string.IsNullOrWhiteSpace(SSHCommand))
             {
-                hgArgs.Add(repository, QuoteType.Double, hideInfo: true, secretType: SecretType.UrlPassword);
+                hgArgs.Add(repository, QuoteType.Double, secret: true, secretType: SecretType.UrlPassword);
                 hgArgs = AddSSHArgs(hgArgs);
             }
             

@@ -36,13 +36,13 @@ namespace Continua.Shared.Utils
         /// <summary>
         /// Executes an action within a cross-process mutex. Use for void operations.
         /// </summary>
-        public static void WithMutex(string mutexName, Action action, IStoppable context = null, TimeSpan? timeout = null)
+        public static void WithMutex(this string mutexName, Action action, IStoppable context = null, TimeSpan? timeout = null)
             => WithMutexCore(mutexName, () => { action(); return true; }, context, timeout ?? TimeSpan.FromSeconds(30));
 
         /// <summary>
         /// Executes a function within a cross-process mutex. Use for operations that return a value.
         /// </summary>
-        public static T WithMutex<T>(string mutexName, Func<T> func, IStoppable context = null, TimeSpan? timeout = null)
+        public static T WithMutex<T>(this string mutexName, Func<T> func, IStoppable context = null, TimeSpan? timeout = null)
             => WithMutexCore(mutexName, func, context, timeout ?? TimeSpan.FromSeconds(30));
 
         private static T WithMutexCore<T>(string mutexName, Func<T> func, IStoppable context, TimeSpan totalTimeout)

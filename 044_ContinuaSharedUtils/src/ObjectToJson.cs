@@ -7,7 +7,7 @@ namespace Continua.Shared.Utils
 {
 	public static class ObjectToJson
     {
-        public static string ToJson(object obj)
+        public static string ToJson(this object obj)
         {
             //convert to json and string
             var settings = new JsonSerializer
@@ -32,7 +32,7 @@ namespace Continua.Shared.Utils
         /// <typeparam name="T">object to return</typeparam>
         /// <param name="json">json string to use</param>
         /// <returns> T object</returns>
-        public static T FromJson<T>(string json)
+        public static T FromJson<T>(this string json)
         {
 			if (string.IsNullOrEmpty(json))
 			{
@@ -59,7 +59,7 @@ namespace Continua.Shared.Utils
         /// </summary>
         /// <param name="filePath">file path to file</param>
         /// <typeparam name="T">type of object to return from def path</typeparam>
-        public static T FromFile<T>(string filePath)
+        public static T FromFile<T>(this string filePath)
         {
             if (!Alphaleonis.Win32.Filesystem.File.Exists(filePath))
             {

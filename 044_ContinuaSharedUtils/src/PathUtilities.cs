@@ -144,7 +144,7 @@ namespace Continua.Shared.Utils
             return filePath.Substring(basePath.Length);
         }
 
-        public static bool TryCopyFileAndPreservePath(string sourceFile, string commonPath, string targetPath,
+        public static bool TryCopyFileAndPreservePath(this string sourceFile, string commonPath, string targetPath,
             bool preserveDirectoryStructure, out string destinationFilePath, bool overwriteExisting = false,
             bool overwriteReadOnly = false, int maxAttempts = 10)
         {
@@ -372,7 +372,7 @@ namespace Continua.Shared.Utils
         /// deny access are skipped silently. Because it is an iterator, the work runs only as the
         /// result is enumerated.
         /// </summary>
-        public static IEnumerable<string> EnumerateFilesSafe(string path, string searchPattern = "*")
+        public static IEnumerable<string> EnumerateFilesSafe(this string path, string searchPattern = "*")
         {
             IEnumerable<string> strings1 = new string[0];
             try
@@ -432,7 +432,7 @@ namespace Continua.Shared.Utils
             }
         }
 
-        public static string Combine(string basePath, params string[] paths)
+        public static string Combine(this string basePath, params string[] paths)
         {
             string path1 = RemoveInvalidPathChars(basePath);
             path1 = path1?.Trim()?.Replace("/", @"\");
@@ -569,7 +569,7 @@ namespace Continua.Shared.Utils
         private static readonly Regex _rootedRegex =
             new Regex(@"^[a-zA-z]\:\\|\\\\", RegexOptions.Compiled);
 
-        public static string GetDirectoryNameWithoutWildcard(string path)
+        public static string GetDirectoryNameWithoutWildcard(this string path)
         {
             string directoryName = Path.GetDirectoryName(path);
             if (string.IsNullOrWhiteSpace(directoryName))
@@ -612,7 +612,7 @@ namespace Continua.Shared.Utils
         /// <summary>
         /// Returns the input unchanged when the path cannot be parsed, rather than throwing.
         /// </summary>
-        public static string GetFileName(string path)
+        public static string GetFileName(this string path)
         {
             string fileName = path;
             try
@@ -625,7 +625,7 @@ namespace Continua.Shared.Utils
             return fileName;
         }
 
-        public static string GetDirectoryName(string path)
+        public static string GetDirectoryName(this string path)
         {
             string directoryName = path;
             try
@@ -638,7 +638,7 @@ namespace Continua.Shared.Utils
             return directoryName;
         }
 
-        public static bool TryGetDirectoryName(string path, out string directoryName, out string errorMessage)
+        public static bool TryGetDirectoryName(this string path, out string directoryName, out string errorMessage)
         {
             errorMessage = null;
             directoryName = path;
@@ -662,7 +662,7 @@ namespace Continua.Shared.Utils
             return !System.IO.File.GetAttributes(path).HasFlag(FileAttributes.Directory);
         }
 
-        public static bool PathIsSubPathOf(string path, string baseDirPath)
+        public static bool PathIsSubPathOf(this string path, string baseDirPath)
         {
             if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(baseDirPath))
                 return false;
@@ -685,7 +685,7 @@ namespace Continua.Shared.Utils
             return str1.StartsWith(str2, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static string AnchorPathToWorkspace(string path, string workspacePath)
+        public static string AnchorPathToWorkspace(this string path, string workspacePath)
         {
             path = ChangeForwardSlashesToBackSlashes(path);
             // Rooted paths are returned as they are. Relative paths are joined to the workspace

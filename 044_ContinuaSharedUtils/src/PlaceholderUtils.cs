@@ -4,7 +4,7 @@ namespace Continua.Shared.Utils
 {
     public static class PlaceholderUtils
     {
-        public static string GetDateTimePlaceHolder(DateTime dt, string formatString)
+        public static string GetDateTimePlaceHolder(this DateTime dt, string formatString)
         {
             string d = dt.ToString(formatString);
             // Wraps the formatted time as "<(T)value>". Formatting uses the current culture.

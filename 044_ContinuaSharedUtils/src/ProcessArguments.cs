@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -11,7 +12,7 @@ namespace Continua.Shared.Utils
 	/// Value is the real command line passed to the tool, while ToString gives the masked form for
 	/// logging.
 	/// </summary>
-	public sealed class ProcessArguments
+	public sealed class ProcessArguments : IEnumerable
 	{
 		private readonly List<Argument> _arguments;
 
@@ -30,6 +31,16 @@ namespace Continua.Shared.Utils
 		public void Add(string value, QuoteType quote = QuoteType.None, bool secret = false, SecretType secretType = SecretType.Full, string maskedValue = null, bool prepend = false)
 		{
 			AddWithValue(null, value, Separator, quote, secret, secretType, maskedValue, prepend);
+		}
+
+		public void Add(string name, string value)
+		{
+			AddWithValue(name, value);
+		}
+
+		public void Add(string value, bool secret)
+		{
+			AddWithValue(null, value, Separator, QuoteType.None, secret);
 		}
 
 		public void AddWithValue(string name, string value, QuoteType quote = QuoteType.None, bool secret = false, SecretType secretType = SecretType.Full, string maskedValue = null, bool prepend = false)
@@ -187,6 +198,15 @@ namespace Continua.Shared.Utils
 		public bool CheckForAnyMatch(Func<string, bool> checkFunction)
 		{
 			return _arguments.Any(a => checkFunction(a.Value));
+		}
+
+		/// <summary>
+		/// The real argument values, in order; lets callers build the list with a collection
+		/// initializer.
+		/// </summary>
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return _arguments.Select(a => a.Value).GetEnumerator();
 		}
 	}
 }

@@ -17,7 +17,6 @@ using Environment = System.Environment;
 using File = Alphaleonis.Win32.Filesystem.File;
 using Path = Alphaleonis.Win32.Filesystem.Path;
 using Thread = System.Threading.Thread;
-using Timer = System.Timers.Timer;
 
 namespace Continua.Shared.Utils
 {
@@ -157,7 +156,7 @@ namespace Continua.Shared.Utils
                                                   object stdinLock,
                                                   ILogger log,
                                                   CancellationTokenSource cancellationTokenSource,
-                                                  Timer cancellationTimer,
+                                                  System.Timers.Timer cancellationTimer,
                                                   OutputActivity activity,
                                                   bool isErrorStream = false,
                                                   bool requireOutput = true,
@@ -418,7 +417,7 @@ namespace Continua.Shared.Utils
             log.Information(category, messageFormat, args);
         }
 
-        public static void ResetTimer(Timer timer)
+        public static void ResetTimer(System.Timers.Timer timer)
         {
             if (timer == null) return;
             timer.Stop();
@@ -541,7 +540,7 @@ namespace Continua.Shared.Utils
                     return -1;
                 }
 
-                Timer processOutputCancelTimer = null;
+                System.Timers.Timer processOutputCancelTimer = null;
                 var processKilled = false;
                 try
                 {
@@ -552,7 +551,7 @@ namespace Continua.Shared.Utils
                     var outputActivity = new OutputActivity();
                     if (actualNoOutputTimeout > 0)
                     {
-                        processOutputCancelTimer = new Timer(actualNoOutputTimeout);
+                        processOutputCancelTimer = new System.Timers.Timer(actualNoOutputTimeout);
                         processOutputCancelTimer.Elapsed += (sender, eventArgs) =>
                         {
                             // Expiry is ignored while a handler runs. A handler can only finish by

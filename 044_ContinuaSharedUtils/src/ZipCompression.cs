@@ -196,7 +196,7 @@ namespace Continua.Shared.Utils
 
                             if (!preservePaths)
                             {
-                                filename.SplitOnLastMatch("/", out filename);
+                                filename = filename.GetRestAfterLast("/");
                             }
                             else if (!string.IsNullOrWhiteSpace(relativeBasePath))
                             {

@@ -80,7 +80,7 @@ namespace Continua.Shared.Variables
             {
                 try
                 {
-                    if (ElementType == ElementType.Secure || MaskValue)
+                    if (ElementType == ElementType.Password || MaskValue)
                     {
                         if (_value.TryDecrypt(out var value, out _))
                             return value;
@@ -105,7 +105,7 @@ namespace Continua.Shared.Variables
                     return;
                 }
 
-                if (ElementType == ElementType.Secure || MaskValue)
+                if (ElementType == ElementType.Password || MaskValue)
                 {
                     _value = value.Encrypt();
                     return;
@@ -158,7 +158,7 @@ namespace Continua.Shared.Variables
                     var date = DateTime.UtcNow;
                     return date.ToString("HH:mm:ss'Z'");
                 }
-                case ElementType.Secure:
+                case ElementType.Password:
                 {
                     // A Secure variable keeps null when given null, and only an empty string
                     // becomes empty.

@@ -389,7 +389,7 @@ namespace Continua.Shared.Variables
                         continue;
 
                     // Duplicate check uses the full value while the truncated value is stored.
-                    if (variable.ElementType == ElementType.Secure || variable.MaskValue)
+                    if (variable.ElementType == ElementType.Password || variable.MaskValue)
                     {
                         if(!string.IsNullOrWhiteSpace(variable.Value) && !values.Contains(variable.Value))
                             values.Add(variable.Value.Truncate(maxLength, "…"));

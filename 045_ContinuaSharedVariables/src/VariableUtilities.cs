@@ -148,7 +148,7 @@ namespace Continua.Shared.Variables
             foreach (var variable in variableNamespaceDto.Variables)
             {
                 // Encrypt the value if masked.
-                if (variable.MaskValue || variable.ElementType == ElementType.Secure)
+                if (variable.MaskValue || variable.ElementType == ElementType.Password)
                     variable.Value = variable.Value.Encrypt();
             }
 
@@ -164,7 +164,7 @@ namespace Continua.Shared.Variables
             foreach (var variable in variableNamespaceDto.Variables)
             {
                 // Decrypt the value
-                if (variable.MaskValue || variable.ElementType == ElementType.Secure)
+                if (variable.MaskValue || variable.ElementType == ElementType.Password)
                 {
                     try
                     {
@@ -288,7 +288,7 @@ namespace Continua.Shared.Variables
             var variablesFilePath = PathUtilities.Combine(workspacePath, _variablesRelativeFilePath);
             var initialVariablesFilePath = PathUtilities.Combine(workspacePath, _initialStageVariablesRelativeFilePath);
 
-            return FileUtilities.CopyFile(variablesFilePath, initialVariablesFilePath, overwrite: true);
+            return FileUtilities.CopyFile(variablesFilePath, initialVariablesFilePath, overwriteExisting: true);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace Continua.Shared.Variables
             var variablesFilePath = PathUtilities.Combine(workspacePath, _variablesRelativeFilePath);
             var initialVariablesFilePath = PathUtilities.Combine(workspacePath, _initialStageVariablesRelativeFilePath);
 
-            return FileUtilities.CopyFile(initialVariablesFilePath, variablesFilePath, overwrite: true);
+            return FileUtilities.CopyFile(initialVariablesFilePath, variablesFilePath, overwriteExisting: true);
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-namespace Ixdarel
+namespace Continua
 {
     /// <summary>
     /// Receives a parsed option's key and value.

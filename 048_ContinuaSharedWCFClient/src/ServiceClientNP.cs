@@ -14,13 +14,13 @@ namespace Continua.Shared.WCF.Client
     internal class ServiceClientNP<TServiceContract> : ServiceClient<TServiceContract>, IDisposable where TServiceContract : class
     {
         public ServiceClientNP(IIdentity identity, string hostNameOrIPAddress) :
-            base(identity, hostNameOrIPAddress, 0)
+            base(null, identity, hostNameOrIPAddress, 0)
         {
         }
 
         protected override IClientChannel Initialise()
         {
-            var binding = BindingFactory.CreateNetNamedPipeBinding();
+            var binding = BindingFactory.CreateNetNamedPipeBinding(TransferMode.Buffered);
             var remoteAddress = new EndpointAddress(string.Format(
                 CultureInfo.InvariantCulture, 
                 "net.pipe://localhost/ContinuaCI/{0}", 

@@ -8,6 +8,7 @@ namespace Continua.Stepping.Common
     public enum ActionExecutionTiming
     {
         BeforeMainAction,
-        AfterMainAction
+        AfterMainAction,
+        After = AfterMainAction
     }
 }

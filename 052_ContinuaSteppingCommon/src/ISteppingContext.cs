@@ -54,9 +54,9 @@ namespace Continua.Stepping.Common
                                                                 string maskedValue = null,
                                                                 bool appendOrIncrement = false,
                                                                 string regExPattern = null,
+                                                                bool regExIgnoreCase = false,
                                                                 bool regExFirstMatchOnly = false,
                                                                 bool skipIfNotDefined = false,
-                                                                bool regExIgnoreCase = false,
                                                                 bool verbose = false);
 
         /// <summary>

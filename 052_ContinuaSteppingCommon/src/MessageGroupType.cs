@@ -8,6 +8,9 @@ namespace Continua.Stepping.Common
     public enum MessageGroupType
     {
         Begin,
-        End
+        End,
+        Start = Begin,
+        Open = Begin,
+        Close = End
     }
 }

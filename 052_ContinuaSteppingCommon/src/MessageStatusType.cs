@@ -28,6 +28,21 @@ namespace Continua.Stepping.Common
         [EnumMember]
         DisplayError,
         [EnumMember]
-        Snip
+        Snip,
+
+        // Other names callers use for the same statuses.
+        Info = Information,
+        Normal = Information,
+        Standard = Information,
+        Suppressed = Information,
+        Progress = Information,
+        View = Information,
+        ImportantInformation = DisplayInformation,
+        Failure = Error,
+        Failed = Error,
+        Fail = Error,
+        Critical = Error,
+        Warn = Warning,
+        Successful = Success
     }
 }

@@ -4,7 +4,7 @@ using System;
 namespace Continua.Stepping.Common
 {
     /// <summary>
-    /// Named metric value; the shorter constructors use id -1 and, when no type is given, Additive.
+    /// Named metric value; the shorter constructors use id -1 and, when no type is given, Decimal.
     /// </summary>
     public class Metric
     {
@@ -13,7 +13,7 @@ namespace Continua.Stepping.Common
         }
 
         public Metric(string category, string name, decimal value)
-            : this(-1, category, name, value, MetricType.Additive)
+            : this(-1, category, name, value, MetricType.Decimal)
         { }
 
         public Metric(string category, string name, decimal value, MetricType type)

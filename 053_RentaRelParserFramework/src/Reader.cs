@@ -7,7 +7,7 @@ namespace RentaRel.ParserFramework
     /// Forward and backward character cursor with a stack of saved positions, so callers can look
     /// ahead and backtrack.
     /// </summary>
-    public class Reader
+    public class Reader : ITextReader
     {
         private String theString;
         private Stack<StackItem> _stack;

@@ -53,8 +53,7 @@ namespace Alphaleonis.Win32.Filesystem
         public static void WriteAllLines(string path, IEnumerable<string> contents) => IO.File.WriteAllLines(path, contents);
         public static void WriteAllBytes(string path, byte[] bytes) => IO.File.WriteAllBytes(path, bytes);
         public static void AppendAllText(string path, string contents) => IO.File.AppendAllText(path, contents);
-        public static FileAttributes GetAttributes(string path) => (FileAttributes)IO.File.GetAttributes(path);
-        public static void SetAttributes(string path, FileAttributes fileAttributes) => IO.File.SetAttributes(path, (IO.FileAttributes)fileAttributes);
+        public static IO.FileAttributes GetAttributes(string path) => IO.File.GetAttributes(path);
         public static void SetAttributes(string path, IO.FileAttributes fileAttributes) => IO.File.SetAttributes(path, fileAttributes);
         public static DateTime GetLastWriteTime(string path) => IO.File.GetLastWriteTime(path);
         public static DateTime GetLastWriteTimeUtc(string path) => IO.File.GetLastWriteTimeUtc(path);

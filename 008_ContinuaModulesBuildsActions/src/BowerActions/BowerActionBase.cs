@@ -25,7 +25,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
         {
             LogStandardOutput = true;
             VerboseLogging = false;
-            ProcessOutputEncodingType = ActionProcessEncoding.DefaultUTF8;
+            ProcessOutputEncodingType = ActionProcessEncoding.UTF8;
         }
 
         [DataMember(Order = 30)]
@@ -48,7 +48,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
         public bool VerboseLogging { get; set; }
 
         [DataMember]
-        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.ProcessEncodingType, Default = "UTF8",
+        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Selection, Default = "UTF8",
             UseSmallInputBox = true, Group = "Environment", HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public override ActionProcessEncoding ProcessOutputEncodingType { get; set; }

@@ -29,7 +29,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
         public string TargetDirectory { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Paths", "Endpoints", Description = "List of packages endpoints - one per line. e.g. &lt;package&gt;, &lt;package&gt;#&lt;version&gt;, &lt;name&gt;=&lt;package&gt;#&lt;version&gt; where &lt;package&gt; is a package URL, physical location or registry name, &lt;version&gt; is a valid range, commit, branch, etc., &lt;name&gt; is the name it should have locally. See bower documentation for further information.", PlaceHolderText = "packagename", Expandable = true, MaxLength = 10240, Size = 4, Type = PlugInPropertyType.MultipartMultiplePath)]
+        [PlugInProperty("Paths", "Endpoints", Description = "List of packages endpoints - one per line. e.g. &lt;package&gt;, &lt;package&gt;#&lt;version&gt;, &lt;name&gt;=&lt;package&gt;#&lt;version&gt; where &lt;package&gt; is a package URL, physical location or registry name, &lt;version&gt; is a valid range, commit, branch, etc., &lt;name&gt; is the name it should have locally. See bower documentation for further information.", PlaceHolderText = "packagename", Expandable = true, MaxLength = 10240, Size = 4, Type = PlugInPropertyType.Memo)]
         public string[] Endpoints { get; set; }
 
         [DataMember(Order = 7)]
@@ -121,7 +121,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
             }
 
             // Path replacers are rejected here while environment variables are allowed.
-            ExpressionUtils.ValidateExpressionPathField(TargetDirectory, "Target Directory", allowReplacers: false, allowEnvironmentVariables: true);
+            ExpressionUtils.ValidateExpressionPathField(TargetDirectory, "Target Directory");
 
             return base.Validate(context);
         }

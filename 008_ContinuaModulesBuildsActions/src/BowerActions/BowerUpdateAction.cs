@@ -80,7 +80,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
             }
 
             // Path replacers are rejected, environment variables allowed.
-            ExpressionUtils.ValidateExpressionPathField(PackageDirectory, "Package Directory", allowReplacers: false, allowEnvironmentVariables: true);
+            ExpressionUtils.ValidateExpressionPathField(PackageDirectory, "Package Directory");
 
             return base.Validate(context);
         }

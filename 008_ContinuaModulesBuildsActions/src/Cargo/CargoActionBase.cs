@@ -250,7 +250,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 				foreach (var name in names)
 				{
 					if (!string.IsNullOrWhiteSpace(name))
-						args.AddWithValue("--package", name.Trim(), QuoteType.Analyse);
+						args.AddWithValue("--package", name.Trim(), QuoteType.AutoDouble);
 				}
 			}
 		}
@@ -268,7 +268,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 				// The manifest path is anchored to the workspace, so relative paths are resolved
 				// there and not in the working directory.
 				string anchored = context.AnchorPathToWorkspace(manifestPath.Trim());
-				args.AddWithValue("--manifest-path", anchored, QuoteType.Analyse);
+				args.AddWithValue("--manifest-path", anchored, QuoteType.AutoDouble);
 			}
 
 			// --verbose

@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
         [PlugInProperty(
             "Targets", "Clippy Targets", Order = 51,
             Group = "Targets",
-            Type = PlugInPropertyType.MultiCheck,
+            Type = PlugInPropertyType.MultipleSelection,
             Description = "Select specific target types to lint. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
@@ -171,7 +171,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
         [PlugInProperty(
             "Runtime", "Clippy Using", Order = 101,
             UseSmallInputBox = true,
-            Type = PlugInPropertyType.Lookup,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "Cargo.Clippy")]
         public string ClippyPropertyNamespace { get; set; }
@@ -253,7 +253,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
                     throw new ValidationException("Clippy Path is required");
 
                 ExpressionUtils.ValidateExpressionPathField(
-                    ClippyCustomProperty, "Clippy Path", allowNullOrEmpty: false);
+                    ClippyCustomProperty, "Clippy Path");
             }
 
             return base.Validate(context);
@@ -368,20 +368,20 @@ namespace Continua.Modules.Builds.Actions.Cargo
                     context.SendLogMessage(
                         new Message(MessageStatusType.Failed,
                             $"Cargo clippy failed with exit code {exitCode}."),
-                        includeContinua: false);
+                        processImmediately: false);
                     return false;
                 }
 
                 context.SendLogMessage(
                     new Message(MessageStatusType.Warning,
                         $"Cargo clippy returned exit code {exitCode} but FailOnWarnings is disabled, continuing."),
-                    includeContinua: false);
+                    processImmediately: false);
                 return true;
             }
 
             context.SendLogMessage(
-                new Message(MessageStatusType.OK, "Cargo clippy passed."),
-                includeContinua: false);
+                new Message(MessageStatusType.Success, "Cargo clippy passed."),
+                processImmediately: false);
             return true;
         }
 

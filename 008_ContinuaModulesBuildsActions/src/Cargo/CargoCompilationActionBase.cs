@@ -105,7 +105,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		/// selection.
 		/// </summary>
 		[DataMember(Order = 51)]
-		[PlugInProperty("Targets", "Targets", Order = 51, Group = "Targets", Type = PlugInPropertyType.MultiChoiceList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+		[PlugInProperty("Targets", "Targets", Order = 51, Group = "Targets", Type = PlugInPropertyType.MultipleSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Description = "Select specific target types. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]", HoverInformation = "<strong>Lib</strong> — the library (<code>--lib</code>)<br/><strong>Bins</strong> — all executables (<code>--bins</code>)<br/><strong>Examples</strong> — all example programs (<code>--examples</code>)<br/><strong>Tests</strong> — all test suites (<code>--tests</code>)<br/><strong>Benches</strong> — all benchmarks (<code>--benches</code>)<br/><br/>Leave empty to use Cargo's default selection.")]
 		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
 		public virtual CargoTargetSelection[] Targets { get; set; }
@@ -193,7 +193,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		// ==================================================================
 
 		[DataMember(Order = 70)]
-		[PlugInProperty("Options", "Jobs", Order = 70, UseSmallInputBox = true, Validation = PluginValidationType.Integer, Type = PlugInPropertyType.Integer, Default = "0", Group = "Options",
+		[PlugInProperty("Options", "Jobs", Order = 70, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", Group = "Options",
 			Description = "Number of parallel jobs. Set to 0 to use the Cargo default (number of logical CPUs). [--jobs]", HoverInformation = "Controls how many compiler processes run simultaneously.")]
 		public string Jobs { get; set; }
 

@@ -107,7 +107,7 @@ public class CargoFmtAction : CargoActionBase
                 PropertyName = "Path",
                 SearchPaths = new[] { @"%CARGO_HOME%\bin", @"%USERPROFILE%\.cargo\bin", "%PATH%" }
             },
-            run_on: PropertyCollectorRunOn.Agent));
+            runon: PropertyCollectorRunOn.Agent));
 
         return definitions;
     }
@@ -215,7 +215,7 @@ public class CargoFmtAction : CargoActionBase
         }
         else
         {
-            context.SendLogMessage(new Message(MessageStatusType.Good, "Cargo fmt passed."));
+            context.SendLogMessage(new Message(MessageStatusType.Success, "Cargo fmt passed."));
         }
 
         return true;

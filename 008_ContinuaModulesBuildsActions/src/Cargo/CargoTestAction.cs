@@ -58,7 +58,7 @@ public class CargoTestAction : CargoCompilationActionBase
     /// </summary>
     [DataMember(Order = 51)]
     [PlugInProperty("Targets", "Test Targets", Order = 51, Group = "Targets",
-        Type = PlugInPropertyType.MultiSelectEnumeration, Description = "Select specific target types to test. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]",
+        Type = PlugInPropertyType.MultipleSelection, Description = "Select specific target types to test. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]",
         HoverInformation = "<strong>Lib</strong> — library unit tests<br/><strong>Bins</strong> — binary unit tests<br/><strong>Examples</strong> — example targets (compiled, not run unless named)<br/><strong>Tests</strong> — integration tests in the <code>tests/</code> directory<br/><strong>Benches</strong> — benchmark targets<br/><br/>Leave empty for default behaviour (lib + bins + tests).", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
     [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
     [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
@@ -137,7 +137,7 @@ public class CargoTestAction : CargoCompilationActionBase
     [DataMember(Order = 80)]
     [PlugInProperty("Options", "Test Threads", Order = 80, Group = "Options",
         Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Default = "0", Expandable = true,
-        Validation = PluginValidationType.Integer,
+        Validation = PluginValidationType.PositiveIntegerOr0,
         Description = "Number of threads for running tests in parallel. Set to 0 to use the cargo default (number of logical CPUs). [-- --test-threads]",
         HoverInformation = "Controls how many tests run concurrently within each test suite. This is independent of the Jobs setting, which controls <em>build</em> parallelism. Set to 1 to run tests sequentially — useful when tests share state or files.")]
     public string? TestThreads { get; set; }
@@ -212,7 +212,7 @@ public class CargoTestAction : CargoCompilationActionBase
         string? testName = context.ExpandSafeString(TestName, "Test Name");
         // SmartQuotes quotes the filter when needed, so a name with spaces stays one argument.
         if (!String.IsNullOrWhiteSpace(testName))
-            arguments.Add(testName!.Trim(), QuoteType.SmartQuotes);
+            arguments.Add(testName!.Trim(), QuoteType.AutoDouble);
 
         // Test runner arguments (after --)
         string? testThreads = context.ExpandSafeString(TestThreads, "Test Threads");
@@ -295,7 +295,7 @@ public class CargoTestAction : CargoCompilationActionBase
             context.RegisterUnitTests(results.UnitTests, results.UnitTestTotals);
             // Shelved-test metrics are adjusted after registration.
             context.AdjustMetricsForShelvedUnitTests(results);
-            context.SendLogMessage(new Message(MessageStatusType.Good,
+            context.SendLogMessage(new Message(MessageStatusType.Success,
                 $"Finished registering {registeredCount} unit tests with server"));
         }
 
@@ -315,7 +315,7 @@ public class CargoTestAction : CargoCompilationActionBase
         }
         else
         {
-            context.SendLogMessage(new Message(MessageStatusType.Good, "Cargo tests passed."));
+            context.SendLogMessage(new Message(MessageStatusType.Success, "Cargo tests passed."));
         }
 
         return true;

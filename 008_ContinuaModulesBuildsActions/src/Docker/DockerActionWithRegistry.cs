@@ -26,12 +26,12 @@ namespace Continua.Modules.Builds.Actions.Docker
 		[DataMember(Order = 20)]
 		[PlugInProperty(
 			"Registry",
-			propertyDisplayName: "Registry Server",
-			order: 20,
-			group: "Registry",
-			expandable: true, type: PlugInPropertyType.String,
-			description: "The URL or server name to the registry to upload the image to. Leave blank to use Docker Hub.",
-			placeHolderText: "https://index.docker.io/v1/")]
+			"Registry Server",
+			"Registry",
+			Order = 20,
+			Expandable = true, Type = PlugInPropertyType.String,
+			Description = "The URL or server name to the registry to upload the image to. Leave blank to use Docker Hub.",
+			PlaceHolderText = "https://index.docker.io/v1/")]
 		public string RegistryServer { get; set; }
 
 		/// <summary>
@@ -40,27 +40,27 @@ namespace Continua.Modules.Builds.Actions.Docker
 		[DataMember(Order = 21)]
 		[PlugInProperty(
 			"Registry",
-			propertyDisplayName: "Username",
-			order: 21,
-			group: "Registry",
-			expandable: true, type: PlugInPropertyType.String,
-			isUserNameField: true,
-			description: "Username for the registry account.",
-			placeHolderText: "timmy")]
+			"Username",
+			"Registry",
+			Order = 21,
+			Expandable = true, Type = PlugInPropertyType.String,
+			IsUserNameField = true,
+			Description = "Username for the registry account.",
+			PlaceHolderText = "timmy")]
 		public string RegistryUsername { get; set; }
 
 		/// <summary>
 		/// The Docker registry password to use.
 		/// </summary>
 		[DataMember(Order = 22)]
-		[PlugInProperty("Registry",
-			propertyDisplayName: "Password",
-			order: 22,
-			group: "Registry",
-			expandable: true, type: PlugInPropertyType.Password,
-			hasAssociatedUserNameField: true,
-			description: "Password for the registry account.",
-			placeHolderText: "******")]
+		[PlugInProperty(
+			"Registry",
+			"Password", "Registry",
+			Order = 22,
+			Expandable = true, Type = PlugInPropertyType.Password,
+			HasAssociatedUserNameField = true,
+			Description = "Password for the registry account.",
+			PlaceHolderText = "******")]
 		public string RegistryPassword
 		{
 			// The getter never returns the real password: null and the not-copied marker pass

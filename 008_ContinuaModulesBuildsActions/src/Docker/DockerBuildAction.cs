@@ -34,37 +34,37 @@ namespace Continua.Modules.Builds.Actions.Docker
         [DataMember(Order = 1)]
         [PlugInProperty(
 			"Settings",
-			propertyDisplayName: "Working Directory",
-			order: 1,
-			isRequired: false,
-			expandable: true,
-			type: PlugInPropertyType.String,
-			description: "The directory from where Docker commands should be run. Defaults to the location of the Dockerfile or the workspace folder if left empty.",
-			placeHolderText: "$Workspace$")]
+			"Working Directory",
+			Order = 1,
+			IsRequired = false,
+			Expandable = true,
+			Type = PlugInPropertyType.String,
+			Description = "The directory from where Docker commands should be run. Defaults to the location of the Dockerfile or the workspace folder if left empty.",
+			PlaceHolderText = "$Workspace$")]
         public override string WorkingDirectory { get; set; }
 
         [DataMember(Order = 101)]
         [PlugInProperty(
             "Settings",
             "Docker Context",
-            order: 101,
-            expandable: true,
-            type: PlugInPropertyType.String,
-            description: "The path or URL to the set of Docker files to build. Leave blank to use the working directory.")]
+            Order = 101,
+            Expandable = true,
+            Type = PlugInPropertyType.String,
+            Description = "The path or URL to the set of Docker files to build. Leave blank to use the working directory.")]
         public string DockerContext { get; set; }
 
         [DataMember(Order = 102)]
         [PlugInProperty(
             "Settings",
             "Image Name",
-            order: 102,
-            expandable: true,
-            type: PlugInPropertyType.String,
-            validation: PluginValidationType.CustomRegEx,
-            customValidationMessage: " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
-            customValidationRegex: @"^\s*[\w\d\-\.:@/]*\s*$",
-            description: "Name and optional tag for the image This is in the format <i>username/image-name:tag</i> where username and tag is optional. [--tag]",
-            placeHolderText: "your-username/webapp:$Build.Id$")]
+            Order = 102,
+            Expandable = true,
+            Type = PlugInPropertyType.String,
+            Validation = PluginValidationType.None,
+            CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
+            CustomValidationRegex = @"^\s*[\w\d\-\.:@/]*\s*$",
+            Description = "Name and optional tag for the image This is in the format <i>username/image-name:tag</i> where username and tag is optional. [--tag]",
+            PlaceHolderText = "your-username/webapp:$Build.Id$")]
         public string DockerImageName { get; set; }
 
 
@@ -72,172 +72,172 @@ namespace Continua.Modules.Builds.Actions.Docker
         [PlugInProperty(
             "Settings",
             "Dockerfile Path",
-            order: 103,
-            expandable: true,
-            type: PlugInPropertyType.String,
-            description: "The location of the Dockerfile containing the instructions for building the docker image. The file must reside in the Docker Context. Leave blank to default to a file named DockerFile in the root of the build context. [--file]",
-            placeHolderText: "$Workspace$\\Dockerfile")]
+            Order = 103,
+            Expandable = true,
+            Type = PlugInPropertyType.String,
+            Description = "The location of the Dockerfile containing the instructions for building the docker image. The file must reside in the Docker Context. Leave blank to default to a file named DockerFile in the root of the build context. [--file]",
+            PlaceHolderText = "$Workspace$\\Dockerfile")]
         public string DockerFile { get; set; }
 
         [DataMember(Order = 104)]
         [PlugInProperty(
             "Settings",
             "Target Build Stage",
-            order: 104,
-            expandable: true,
-            type: PlugInPropertyType.String,
-            description: "The name of an intermediate build stage to use as a final stage for the resulting image. [--target]")]
+            Order = 104,
+            Expandable = true,
+            Type = PlugInPropertyType.String,
+            Description = "The name of an intermediate build stage to use as a final stage for the resulting image. [--target]")]
         public string Target { get; set; }
 
         [DataMember(Order = 105)]
         [PlugInProperty(
+            "Variables",
             "Settings",
             "Build Time Variables",
-            order: 105,
-            group: "Variables",
-            placeHolderText: "variable_name=variable_value",
-            expandable: true,
-            maxLength: 10240,
-            type: PlugInPropertyType.List,
-			size: 6,
-            description: "Variables that can be accessed like regular environment variables in the RUN instruction of the Dockerfile. Specify one name & value pair per line. [--build-arg]")]
+            Order = 105,
+            PlaceHolderText = "variable_name=variable_value",
+            Expandable = true,
+            MaxLength = 10240,
+            Type = PlugInPropertyType.List,
+			Size = 6,
+            Description = "Variables that can be accessed like regular environment variables in the RUN instruction of the Dockerfile. Specify one name & value pair per line. [--build-arg]")]
         public string[] BuildTimeVariables { get; set; }
 
 
         [DataMember(Order = 106)]
         [PlugInProperty(
+            "Variables",
             "Settings",
             "Host IP Mappings",
-            order: 106,
-            group: "Variables",
-            placeHolderText: "hostname:ip_address",
-            expandable: true,
-            maxLength: 10240,
-            type: PlugInPropertyType.List,
-			size: 3,
-            description: "Host IP address mappings to add to the containers host file. [--add-host]")]
+            Order = 106,
+            PlaceHolderText = "hostname:ip_address",
+            Expandable = true,
+            MaxLength = 10240,
+            Type = PlugInPropertyType.List,
+			Size = 3,
+            Description = "Host IP address mappings to add to the containers host file. [--add-host]")]
         public string[] HostIPMappings { get; set; }
 
 
         [DataMember(Order = 107)]
         [PlugInProperty(
+            "Variables",
             "Settings",
             "Labels",
-            order: 107,
-            group: "Variables",
-            placeHolderText: "label_name=label_value",
-            expandable: true,
-            maxLength: 10240,
-            type: PlugInPropertyType.List,
-			size: 6,
-            description: "Metadata to add to your docker image. Specify one name & value pair per line. [--label]")]
+            Order = 107,
+            PlaceHolderText = "label_name=label_value",
+            Expandable = true,
+            MaxLength = 10240,
+            Type = PlugInPropertyType.List,
+			Size = 6,
+            Description = "Metadata to add to your docker image. Specify one name & value pair per line. [--label]")]
         public string[] Labels { get; set; }
 
         [DataMember(Order = 108)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Platform",
-            order: 108,
-            group: "Settings",
-            expandable: true,
-            description: "Set platform if server is multi-platform capable. [--platform]")]
+            Order = 108,
+            Expandable = true,
+            Description = "Set platform if server is multi-platform capable. [--platform]")]
         public string Platform{ get; set; }
 
         [DataMember(Order = 109)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Isolation Mode",
-            order: 109,
-            group: "Settings",
-            expandable: true,
-            type: PlugInPropertyType.Choice,
-            valueOptionsGetterType: typeof(EnumPlugInPropertyValueOptionsGetter),
-            defaultValue: nameof(DockerIsolationMode.Default),
-            description: "The container's isolation technology: Either Process namespace isolation, or Hyper-V hypervisor partition-based isolation. [--isolation]")]
+            Order = 109,
+            Expandable = true,
+            Type = PlugInPropertyType.Choice,
+            ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            DefaultValue = nameof(DockerIsolationMode.Default),
+            Description = "The container's isolation technology: Either Process namespace isolation, or Hyper-V hypervisor partition-based isolation. [--isolation]")]
         public DockerIsolationMode IsolationMode { get; set; }
 
         [DataMember(Order = 110)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Force removal of intermediate containers. [--force-rm]",
-            group: "Settings",
-            order: 110,
-            type: PlugInPropertyType.Checkbox)]
+            Order = 110,
+            Type = PlugInPropertyType.Checkbox)]
         public bool ForceRemove { get; set; }
 
         [DataMember(Order = 111)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Remove intermediate containers after successful build. [--rm]",
-            group: "Settings",
-            order: 111,
-            type: PlugInPropertyType.Checkbox)]
+            Order = 111,
+            Type = PlugInPropertyType.Checkbox)]
         public bool Remove { get; set; }
 
         [DataMember(Order = 112)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Skip image verification. [--disable-content-trust]",
-            group: "Settings",
-			order: 112,
-            type: PlugInPropertyType.Checkbox)]
+			Order = 112,
+            Type = PlugInPropertyType.Checkbox)]
         public bool DisableContentTrust { get; set; }
 
         [DataMember(Order = 113)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Force image verification. [--disable-content-trust=false]",
-            group: "Settings",
-			order: 113,
-            type: PlugInPropertyType.Checkbox)]
+			Order = 113,
+            Type = PlugInPropertyType.Checkbox)]
         [VisibilityRule(nameof(DisableContentTrust), PlugInRuleOperator.Equals, "False")]
         public bool ForceContentTrust { get; set; }
 
         [DataMember(Order = 114)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Compress the build context using gzip. [--compress]",
-            group: "Settings",
-            order: 114,
-            type: PlugInPropertyType.Checkbox)]
+            Order = 114,
+            Type = PlugInPropertyType.Checkbox)]
         public bool Compress { get; set; }
         
         [DataMember(Order = 115)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Ignore cache when building the image. [--no-cache]",
-            group: "Settings",
-            order: 115,
-            type: PlugInPropertyType.Checkbox)]
+            Order = 115,
+            Type = PlugInPropertyType.Checkbox)]
         public bool NoCache { get; set; }
 
         [DataMember(Order = 116)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Always attempt to pull a newer version of the image. [--pull]",
-            group: "Settings",
-			order: 116,
-            type: PlugInPropertyType.Checkbox)]
+			Order = 116,
+            Type = PlugInPropertyType.Checkbox)]
         public bool Pull { get; set; }
 
         [DataMember(Order = 117)]
         [PlugInProperty(
             "Settings",
+            "Settings",
             "Write the image ID to the image file. [--iidfile]",
-            group: "Settings",
-			order: 117,
-            type: PlugInPropertyType.Checkbox)]
+			Order = 117,
+            Type = PlugInPropertyType.Checkbox)]
         public bool WriteImageIdToFile { get; set; }
         
         [DataMember(Order = 118)]
         [PlugInProperty(
+            "Variables",
             "Settings",
             "Extra Command Line Arguments",
-            group: "Variables",
-            order: 118,
-            expandable: true,
-            isRequired: false,
-            maxLength: 10240)]
+            Order = 118,
+            Expandable = true,
+            IsRequired = false,
+            MaxLength = 10240)]
         public string ExtraArgs { get; set; }
 
 		/// <summary>
@@ -303,7 +303,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 					// If an empty entry exists in the array, skip it
 					if (string.IsNullOrWhiteSpace(hostIpMapping))
 						continue;
-					processArguments.AddWithValue("--add-host", hostIpMapping, QuoteType.WhenContainingSpaces);
+					processArguments.AddWithValue("--add-host", hostIpMapping, QuoteType.AutoDouble);
 				}
 			}
 

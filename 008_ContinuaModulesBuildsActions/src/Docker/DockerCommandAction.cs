@@ -29,10 +29,10 @@ namespace Continua.Modules.Builds.Actions.Docker
 		[PlugInProperty(
             "Settings",
 			"Command Line",
-            isRequired: true,
-			expandable: true, type: PlugInPropertyType.String,
-			maxLength: 10240,
-			description: "Docker command line and arguments.")]
+            IsRequired = true,
+			Expandable = true, Type = PlugInPropertyType.String,
+			MaxLength = 10240,
+			Description = "Docker command line and arguments.")]
 		public string CommandLine { get; set; }
 
 		/// <summary>

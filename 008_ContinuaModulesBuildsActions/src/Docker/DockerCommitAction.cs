@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Actions.Docker
         public string ContainerId { get; set; }
         [DataMember(Order = 102)]
         [PlugInProperty(NameofStrings.Settings, "Target Image", Order = 102, Expandable = true,
-            Validation = PluginValidationType.Custom,
+            Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = "^\\s*[\\w\\d\\-\\.:@/]*\\s*$",
             Type = PlugInPropertyType.String,
@@ -35,18 +35,18 @@ namespace Continua.Modules.Builds.Actions.Docker
         public string TargetImageName { get; set; }
         [DataMember(Order = 103)]
         [PlugInProperty(NameofStrings.Settings, "Author", Order = 103, Group = NameofStrings.Settings, Expandable = true, 
-            Validation = PluginValidationType.Custom,
+            Validation = PluginValidationType.None,
             Type = PlugInPropertyType.String,
             PlaceHolderText = "$Build.StartedBy.FullName$ $Build.StartedBy.EmailAddress")]
         public string Author { get; set; }
         [DataMember(Order = 104)]
         [PlugInProperty(NameofStrings.Settings, "Commit Message", Order = 104, Expandable = true,
-            Validation = PluginValidationType.Custom,
+            Validation = PluginValidationType.None,
             Type = PlugInPropertyType.String)]
         public string Message { get; set; }
         [DataMember(Order = 105)]
         [PlugInProperty(NameofStrings.Settings, "Change", Order = 105, Group = NameofStrings.Settings, Expandable = true,
-            Validation = PluginValidationType.Custom,
+            Validation = PluginValidationType.None,
             Type = PlugInPropertyType.String,
             Description = "Dockerfile instruction to apply to the created image [--change]. Supported instructions are: CMD|ENTRYPOINT|ENV|EXPOSE|LABEL|ONBUILD|USER|VOLUME|WORKDIR",
             PlaceHolderText = "ENV BuildWithContinuaCI true")]

@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Actions.Docker
         public bool WarnOnlyIfVariableIfNotSet { get; set; }
         [DataMember(Order = 109)]
         [PlugInProperty(NameofStrings.Settings, "Include the total size of the files if the type is a container. [--size]", Order = 109, Group = NameofStrings.Options, Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("ObjectType", PlugInRuleOperator.ContainedIn, pipeList: "Any,Container")]
+        [VisibilityRule("ObjectType", PlugInRuleOperator.In, "Any,Container")]
         public bool IncludeFileSizeTotals { get; set; }
 
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)

@@ -20,7 +20,7 @@ namespace Continua.Modules.Builds.Actions.Docker
     {
         [DataMember(Order = 101)]
         [PlugInProperty(NameofStrings.Settings, "Image or Repository Name", Order = 101, IsRequired = true, Expandable = true,
-            Validation = PluginValidationType.Custom,
+            Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = "^\\s*[\\w\\d\\-\\.:@/]*\\s*$",
             Type = PlugInPropertyType.String,

@@ -19,7 +19,7 @@ namespace Continua.Modules.Builds.Actions.Docker
     {
         [DataMember(Order = 101)]
         [PlugInProperty(NameofStrings.Settings, "Image Name", Order = 101, IsRequired = true, Expandable = true,
-            Validation = PluginValidationType.Custom,
+            Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = "^\\s*[\\w\\d\\-\\.:@/]*\\s*$",
             Type = PlugInPropertyType.String,

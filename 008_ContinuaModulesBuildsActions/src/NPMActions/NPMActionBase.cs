@@ -28,11 +28,11 @@ namespace Continua.Modules.Builds.Actions.NPMActions
 
         [DataMember(Order = 41)]
         [PlugInProperty("Options", "Verbose logging [--verbose]", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
-        [VisibilityRule("LogStandardOutput", PlugInRuleOperator.IsTrue, "true")]
+        [VisibilityRule("LogStandardOutput", PlugInRuleOperator.EqualTo, "true")]
         public bool VerboseLogging { get; set; }
 
         [DataMember(Order = 50)]
-        [PlugInProperty("Configuration", "Configuration File Content", Group = "Configuration", Description = "Enter text to write to the NPM configuration file (.npmrc).", Type = PlugInPropertyType.TextMultiline, Size = 12, Expandable = true, PlaceHolderText = "registry=https://registry.npmjs.org/ \n@myco:registry=http://reg.example.com", Default = "")]
+        [PlugInProperty("Configuration", "Configuration File Content", Group = "Configuration", Description = "Enter text to write to the NPM configuration file (.npmrc).", Type = PlugInPropertyType.Memo, Size = 12, Expandable = true, PlaceHolderText = "registry=https://registry.npmjs.org/ \n@myco:registry=http://reg.example.com", Default = "")]
         public string[] NpmrcFileContents { get; set; }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
                         PropertyName = "Path",
                         SearchPaths = new[] { "%APPDATA%\\npm", "%PROGRAMFILES%\\nodejs", "%PROGRAMFILES(x86)%\\nodejs", "%PATH%" }
                     }, 
-                    runOn: PropertyCollectorRunOn.Server
+                    runon: PropertyCollectorRunOn.Server
                 )
             };
         }
@@ -87,7 +87,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
         {
             LogStandardOutput = true;
             VerboseLogging = false;
-            ProcessOutputEncodingType = ActionProcessEncoding.OEM;
+            ProcessOutputEncodingType = ActionProcessEncoding.OEMCodePage;
         }
 
         protected override bool OnBeforeExecute(IBuildSteppingContext context)

@@ -2,12 +2,10 @@ using System.IO;
 using NuGet.Versioning;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.PropertyCollectors;
-using Continua.PlugIns.Development;
 using Continua.Shared.Exceptions;
 using Continua.Shared.PropertyCollectors;
 using Continua.Shared.Utils;
 using Continua.Stepping;
-using Continua.Variables.Common.Constants;
 
 namespace Continua.Modules.Builds.Actions.NPMActions
 {

@@ -1,9 +1,7 @@
 using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.PropertyCollectors;
-using Continua.PlugIns.Development;
 using Continua.Shared.PropertyCollectors;
 using Continua.Stepping;
-using Continua.Variables.Common.Constants;
 
 namespace Continua.Modules.Builds.Actions.NPMActions
 {

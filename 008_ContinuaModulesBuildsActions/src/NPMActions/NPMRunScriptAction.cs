@@ -111,7 +111,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
 
             // run-script [command]
             var path = this.GetCommandPath(context);
-            npmArgs.Add(path, QuoteType.Required);
+            npmArgs.Add(path, QuoteType.AutoDouble);
             npmArgs.Add("run-script", QuoteType.Never);
 
             // A command that is blank after expansion is left out, so npm runs "run-script" with
@@ -140,7 +140,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
             // A shell is passed only when one is given. With no shell, npm uses its default.
             if (!string.IsNullOrWhiteSpace(expandedScriptShell))
             {
-                npmArgs.AddWithValue("--script-shell", expandedScriptShell, QuoteType.Required);
+                npmArgs.AddWithValue("--script-shell", expandedScriptShell, QuoteType.AutoDouble);
             }
 
             // using the standard appendages

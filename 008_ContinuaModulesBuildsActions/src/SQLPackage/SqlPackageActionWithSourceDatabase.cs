@@ -82,7 +82,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public bool SourceTrustServerCertificate { get; set; }
 
         [DataMember(Order = 35)]
-        [PlugInProperty("Source", "Connection Timeout", Order = 35, Group = "Source", Expandable = true, Default = "", Validation = PluginValidationType.Integer, Type = PlugInPropertyType.Text, Description = "The timeout for establishing a connection to the database in seconds. Leave blank to use the default of 15 seconds. [/SourceTimeout]")]
+        [PlugInProperty("Source", "Connection Timeout", Order = 35, Group = "Source", Expandable = true, Default = "", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Text, Description = "The timeout for establishing a connection to the database in seconds. Leave blank to use the default of 15 seconds. [/SourceTimeout]")]
         [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
         public string SourceTimeout { get; set; }
 

@@ -86,7 +86,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public bool TargetTrustServerCertificate { get; set; }
 
         [DataMember(Order = 52)]
-        [PlugInProperty("Target", "Connection Timeout", Order = 52, Group = "Target", Expandable = true, Default = "", Validation = PluginValidationType.Integer, Type = PlugInPropertyType.Text, Description = "The timeout for establishing a connection to the database in seconds. Left blank to use the default of 15 seconds. [/TargetTimeout]")]
+        [PlugInProperty("Target", "Connection Timeout", Order = 52, Group = "Target", Expandable = true, Default = "", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Text, Description = "The timeout for establishing a connection to the database in seconds. Left blank to use the default of 15 seconds. [/TargetTimeout]")]
         [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
         public string TargetTimeout { get; set; }
 

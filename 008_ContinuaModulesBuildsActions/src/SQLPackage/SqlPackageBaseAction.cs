@@ -14,7 +14,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
     /// Shared base for the SQL package steps: option properties, /P property handling, argument
     /// quoting and discovery of installed tool versions on agents.
     /// </summary>
-    public abstract class SqlPackageBaseAction : BuildExecuteAction, Stepping.Common.IRequireable
+    public abstract class SqlPackageBaseAction : BuildExecuteAction, Continua.Stepping.Common.IRequireable
     {
         #region Properties 
 
@@ -25,12 +25,12 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public SqlPackageVerbosity Verbosity { get; set; }
 
         [DataMember(Order = 12)]
-        [PlugInProperty("Options", "Command Timeout", Order = 12, Group = "Options", Default = "", Expandable = true, Validation = PluginValidationType.NumericOrExpression,
+        [PlugInProperty("Options", "Command Timeout", Order = 12, Group = "Options", Default = "", Expandable = true, Validation = PluginValidationType.ExpandablePositiveIntegerOr0,
             Type = PlugInPropertyType.String, Description = "The command timeout in seconds when executing queries against SQL Server. Leave blank to use the default of 30 seconds. [/p:CommandTimeout]")]
         public string CommandTimout { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Options", "Max Parallelism", Order = 13, Group = "Options", Default = "8", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.Numeric,
+        [PlugInProperty("Options", "Max Parallelism", Order = 13, Group = "Options", Default = "8", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0,
             MaxLength = 3, Description = "Degree of parallelism for concurrent operations running against a database. [/MaxParallelism]")]
         public int MaxParallelism { get; set; }
 
@@ -101,7 +101,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
                         // shows only the masked text.
                         if (string.IsNullOrWhiteSpace(name) || string.IsNullOrEmpty(content))
                         {
-                            context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Warning, $"Unable to add property '{maskedLine}'. Invalid format.", true));
+                            context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Warning, $"Unable to add property '{maskedLine}'. Invalid format.", true));
                             continue;
                         }
 
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
                             if (string.IsNullOrWhiteSpace(content) || !int.TryParse(content, out var timeoutValue) || timeoutValue <= 0)
                             {
-                                context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Warning, $"Unable to add property '{maskedLine}'. Invalid property value.", true));
+                                context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Warning, $"Unable to add property '{maskedLine}'. Invalid property value.", true));
                                 continue;
                             }
                         }
@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
                 // empty, non-numeric or non-positive value is skipped with a warning.
                 if (string.IsNullOrWhiteSpace(maskedTimeout.Value) || !int.TryParse(maskedTimeout.Value, out var timeoutValue) || timeoutValue <= 0)
                 {
-                    context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Warning, $"Unable to add property '{maskedValue}'. Invalid property value.", true));
+                    context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Warning, $"Unable to add property '{maskedValue}'. Invalid property value.", true));
                     return;
                 }
 
@@ -262,7 +262,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         #region IRequireable Implementation
 
-        public override bool Validate(Stepping.Common.IExpansionContext context)
+        public override bool Validate(Continua.Stepping.Common.IExpansionContext context)
         {
             // Expressions can only be checked after expansion, so only a literal timeout is
             // required here to be a positive integer.

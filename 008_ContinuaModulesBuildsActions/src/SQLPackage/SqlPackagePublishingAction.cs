@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public string PublishProfile { get; set; }
 
         [DataMember(Order = 60)]
-        [PlugInProperty("Variables", "Variables", Order = 60, Group = "Variables", Size = 12, Type = PlugInPropertyType.LongString, MaxLength = 10240, Expandable = true,
+        [PlugInProperty("Variables", "Variables", Order = 60, Group = "Variables", Size = 12, Type = PlugInPropertyType.Memo, MaxLength = 10240, Expandable = true,
             Description = "Specify one variable per line. [/Variables]",
             PlaceHolderText = "variable_name=variable_value")]
         public string[] Variables { get; set; }
@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
                         var unmaskedVariable = $@"{value}={QuotePropertyOrVariable(varValue)}"; // e.g. /v:Variable1="Value1";
                         // The real value goes to the process while the masked form is what gets
                         // displayed, so the two strings must stay in the same name=value shape.
-                        args.AddWithValue("/V", unmaskedVariable, QuoteType.None, masked: false, SecretType.None, maskedVariable, false);
+                        args.AddWithValue("/V", unmaskedVariable, QuoteType.None, secret: false, SecretType.None, maskedVariable, false);
                     }
                     else
                     {

@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions.SSH
 <li>Otherwise if any groups are captured other than the full match group, then the value of first group will be stored to the variable. E.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (\d+); Warn: (\d+)', the variable with be set to value '6'.<br /></li>
 <li>Finally if no groups are captured other than the full match group, then the full match will be stored to the variable.<br />
 e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+); Warn: (?:\d+)', the variable with be set to value 'Err: 6; Warn: 14'.</li></ul>",
-            Type = PlugInPropertyType.Dictionary, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a variable", PlaceHolderText = "Enter a regular expression to match SSH session output", Size = 3, IsRequired = false)]
+            Type = PlugInPropertyType.NameValuePairSelection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "Select a variable", PlaceHolderText = "Enter a regular expression to match SSH session output", Size = 3, IsRequired = false)]
         public override string OutputVariables { get; set; }
 
         [DataMember(Order = 22)]
@@ -144,7 +144,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
         public bool ContinueRunningNextOnFailure { get; set; }
 
         [DataMember(Order = 35)]
-        [PlugInProperty("SSH Run Script", "Script Timeout (in ms)", Order = 35, Group = "Options", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.NonZeroInteger, Default = "20000", IsRequired = false, Expandable = true)]
+        [PlugInProperty("SSH Run Script", "Script Timeout (in ms)", Order = 35, Group = "Options", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Default = "20000", IsRequired = false, Expandable = true)]
         public int ScriptTimeoutInMilliseconds { get; set; }
         
         public override bool Execute(IBuildSteppingContext context)

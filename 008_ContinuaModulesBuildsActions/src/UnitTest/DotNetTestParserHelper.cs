@@ -214,7 +214,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             {
                 context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount),
                 context.CreateMetricTotal("UnitTests", "CaseCount", caseCount),
-                context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Rate),
+                context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Time),
                 context.CreateMetricTotal("UnitTests", "Passed", passedCount),
                 context.CreateMetricTotal("UnitTests", "Failed", failed),
                 context.CreateMetricTotal("UnitTests", "Error", error),

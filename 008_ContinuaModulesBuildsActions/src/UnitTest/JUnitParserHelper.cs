@@ -321,7 +321,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     else
                     {
                         passed = true;
-                        tr = BuildStepUnitTestResult.Passed;
+                        tr = BuildStepUnitTestResult.Success;
                     }
 
                     unitTests.Add(context.CreateUnitTest(assemblyName, fixtureName, classname,

@@ -34,18 +34,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             // cases and 1 fixture.
             var metricTotals = new List<IMetricTotalInfo>
             {
-                context.CreateMetricTotal("UnitTests", "FixtureCount", (decimal)testCounts.FixtureCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "CaseCount", (decimal)testCounts.CaseCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "TotalTime", testCounts.TotalTime, MetricType.Average),
-                context.CreateMetricTotal("UnitTests", "Passed", (decimal)testCounts.PassedCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Failed", (decimal)testCounts.FailedCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Error", (decimal)testCounts.ErrorCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "NotRun", (decimal)testCounts.NotRunCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Inconclusive", (decimal)testCounts.InconclusiveCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Ignored", (decimal)testCounts.IgnoredCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Skipped", (decimal)testCounts.SkippedCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Invalid", (decimal)testCounts.InvalidCount, MetricType.Summation),
-                context.CreateMetricTotal("UnitTests", "Shelved", (decimal)0, MetricType.Summation)
+                context.CreateMetricTotal("UnitTests", "FixtureCount", (decimal)testCounts.FixtureCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "CaseCount", (decimal)testCounts.CaseCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "TotalTime", testCounts.TotalTime, MetricType.Time),
+                context.CreateMetricTotal("UnitTests", "Passed", (decimal)testCounts.PassedCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Failed", (decimal)testCounts.FailedCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Error", (decimal)testCounts.ErrorCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "NotRun", (decimal)testCounts.NotRunCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Inconclusive", (decimal)testCounts.InconclusiveCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Ignored", (decimal)testCounts.IgnoredCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Skipped", (decimal)testCounts.SkippedCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Invalid", (decimal)testCounts.InvalidCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Shelved", (decimal)0, MetricType.Integer)
             };
 
             // The Shelved metric above is always 0; the shelved count from UnitTestHelper goes

@@ -205,7 +205,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     }
 
                     var failed = testCaseElement.Element("failure") != null;
-                    var testResult = failed ? BuildStepUnitTestResult.Failed : BuildStepUnitTestResult.Passed;
+                    var testResult = failed ? BuildStepUnitTestResult.Failed : BuildStepUnitTestResult.Success;
 
                     var message = failed ? testCaseElement.Element("failure").Value : string.Empty;
                     var stackTrace = string.Empty;

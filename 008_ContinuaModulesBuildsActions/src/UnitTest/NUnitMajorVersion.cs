@@ -1,7 +1,5 @@
 using Continua.Modules.Builds.API.Actions;
-using Continua.PlugIns.Logging;
 using Continua.Shared.Utils;
-using Continua.Shared.Utils.Xml;
 using Continua.Stepping.Common;
 
 namespace Continua.Modules.Builds.Actions.UnitTest

@@ -212,7 +212,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                             buildStepUnitTestResult = BuildStepUnitTestResult.TestFailure;
                             break;
                         case "Error":
-                            buildStepUnitTestResult = BuildStepUnitTestResult.TestError;
+                            buildStepUnitTestResult = BuildStepUnitTestResult.Error;
                             break;
                         case "Inconclusive":
                             buildStepUnitTestResult = BuildStepUnitTestResult.TestInconclusive;
@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                 }
                 else
                 {
-                    buildStepUnitTestResult = BuildStepUnitTestResult.TestPassed;
+                    buildStepUnitTestResult = BuildStepUnitTestResult.Success;
                 }
             }
             else
@@ -322,7 +322,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             switch (result.ToLower())
             {
                 case "passed":
-                    buildStepUnitTestResult = BuildStepUnitTestResult.TestPassed;
+                    buildStepUnitTestResult = BuildStepUnitTestResult.Success;
                     success = true;
                     break;
                 case "failed":
@@ -334,7 +334,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                         if (testCase.HasAttribute("label")
                             && testCase.ReadAttribute("label", string.Empty).ToLower().In("error", "invalid"))
                         {
-                            buildStepUnitTestResult = BuildStepUnitTestResult.TestError;
+                            buildStepUnitTestResult = BuildStepUnitTestResult.Error;
                         }
 
                         XElement failure = testCase.Element("failure");

@@ -21,7 +21,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                 case TrxResultOutcome.PassedButRunAborted:
                 case TrxResultOutcome.Warning:
                 case TrxResultOutcome.Completed:
-                    return BuildStepUnitTestResult.Pass;
+                    return BuildStepUnitTestResult.Success;
 
                 case TrxResultOutcome.Failed:
                     return BuildStepUnitTestResult.Fail;

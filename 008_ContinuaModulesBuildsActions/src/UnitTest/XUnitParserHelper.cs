@@ -136,7 +136,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             {
                 context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Count),
                 context.CreateMetricTotal("UnitTests", "CaseCount", testCount, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Duration),
+                context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Time),
                 context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Count),
                 context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Count),
                 context.CreateMetricTotal("UnitTests", "Error", 0, MetricType.Count),
@@ -276,7 +276,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                 {
                     context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Count),
                     context.CreateMetricTotal("UnitTests", "CaseCount", testCount, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Duration),
+                    context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Time),
                     context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Count),
                     context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Count),
                     context.CreateMetricTotal("UnitTests", "Error", errors, MetricType.Count),
@@ -375,7 +375,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
                     case "Pass":
                     case "Success":
-                        unitTestResult = BuildStepUnitTestResult.Pass;
+                        unitTestResult = BuildStepUnitTestResult.Success;
                         testExecuted = true;
                         break;
                 }

@@ -49,7 +49,10 @@ namespace Continua.Common.Expressions {
         /// Password
         /// </summary>
         [EnumMember]
-		Password = 6
+		Password = 6,
+
+		// Other names callers use for the same types.
+		String = Text
 	}
 
 }

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Reflection;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 
 namespace Continua.Common.Stepping {
 	/// <summary>

@@ -1,5 +1,5 @@
 using System;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using System.Runtime.Serialization;
 
 namespace Continua.Common.Stepping {

@@ -40,23 +40,23 @@ namespace Continua.Modules.Builds.Agents
             
             if (agent.PropertiesCollected) status |= AgentStatus.PropertiesCollected;
             
-            if (agent.FaultsCount > 0) status |= AgentStatus.HasFaults;
+            if (agent.FaultsCount > 0) status |= AgentStatus.Faulted;
             
             if (Version.TryParse(StripVersionSuffix(agent.Version) ?? "0.0.0.0", out Version ver))
             {
                 var minAgentVersion = new Version("1.9.2.1703");
-                if (ver < minAgentVersion) status |= AgentStatus.IncorrectVersion;
+                if (ver < minAgentVersion) status |= AgentStatus.Incompatible;
 
                 //Check for future agent - upgrade server if required.
-                if (ver > Constants.ProductVersion) status |= AgentStatus.IncorrectVersion;
+                if (ver > Constants.ProductVersion) status |= AgentStatus.Incompatible;
 
                 //Check for outdated agent - upgrade agent if required.
-                if (ver < Constants.ProductVersion) status |= AgentStatus.UpdateRequired;
+                if (ver < Constants.ProductVersion) status |= AgentStatus.VersionDifferent;
             }
             
             // Connection failure is flagged only when neither UNC nor SSH is available.
             if (!agent.UNCAvailable && !agent.SSHAvailable)
-                status |= AgentStatus.AgentConnectionFail;
+                status |= AgentStatus.NoAccessToServer;
 
             if (agent.Licensed)
                 status |= AgentStatus.Licensed;

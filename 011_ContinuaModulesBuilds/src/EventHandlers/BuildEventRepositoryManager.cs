@@ -198,7 +198,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // so Earliest and Latest pick a stable changeset.
                 var orderedBuildChangesets = buildChangesets.Where(bc => bc.ToBuild && bc.Changeset.Repository == repository).OrderBy(bc => bc.Changeset.OrderNumber).ThenBy(bc => bc.Changeset.Created);
                 // Any value other than Earliest picks the last changeset in the order.
-                var selectedBuildChangeset = changesetToTag == TaggingChangesetType.Earliest
+                var selectedBuildChangeset = changesetToTag == TaggingChangesetType.FirstChangesetAssociatedWithBuild
                     ? orderedBuildChangesets.FirstOrDefault()
                     : orderedBuildChangesets.LastOrDefault();
                 if (selectedBuildChangeset == null)
@@ -362,7 +362,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 throw new ResourceNotFoundException("Build was not found", "BuildId", buildId);
             }
 
-            if (commitType == ReleaseCommitType.CurrentBranch)
+            if (commitType == ReleaseCommitType.BranchAssociatedWithBuild)
             {
                 // The first build repository with a matching id is used. Entries with no
                 // repository are skipped.
@@ -398,8 +398,8 @@ namespace Continua.Modules.Builds.EventHandlers
                 return buildRepository.Branch;
             }
 
-            if (commitType == ReleaseCommitType.EarliestChangeset ||
-                commitType == ReleaseCommitType.LatestChangeset)
+            if (commitType == ReleaseCommitType.FirstChangesetAssociatedWithBuild ||
+                commitType == ReleaseCommitType.LastChangesetAssociatedWithBuild)
             {
                 var changesets = build.Changesets
                     .Where(bc => bc.Changeset.Repository.Id == repositoryId).OrderByLatest();
@@ -417,7 +417,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
                 // Earliest takes the first item and Latest the last item of the OrderByLatest
                 // sequence.
-                var changeset = commitType == ReleaseCommitType.EarliestChangeset ? changesets.FirstOrDefault() : changesets.LastOrDefault();
+                var changeset = commitType == ReleaseCommitType.FirstChangesetAssociatedWithBuild ? changesets.FirstOrDefault() : changesets.LastOrDefault();
                 result = Result.Success;
                 // The revision can be null even when Result is Success.
                 return changeset?.Changeset?.VCSRevision;

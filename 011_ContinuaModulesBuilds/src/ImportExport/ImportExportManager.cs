@@ -131,13 +131,13 @@ namespace Continua.Modules.Builds.ImportExport
             // match, and keeps the default create permission.
             switch (projectDetailsFromImportFile.ProjectImportSelection)
             {
-                case Modules.Builds.Common.Enums.ProjectImportOption.IntoExistingMatching:
+                case Modules.Builds.Common.Enums.ProjectImportOption.ImportToExisting:
                     if (!_projectManager.TryGetProjectById(projectDetailsFromImportFile.MatchingProjectId, out destinationProject, true))
                     {
                         destinationProject = null;
                     }
                     break;
-                case Modules.Builds.Common.Enums.ProjectImportOption.IntoSpecifiedExisting:
+                case Modules.Builds.Common.Enums.ProjectImportOption.ImportToAnotherProject:
                     destinationProject = _projectManager.GetProjectBySlug(projectDetailsFromImportFile.ExistingProjectSlug, true);
                     break;
             }
@@ -242,12 +242,12 @@ namespace Continua.Modules.Builds.ImportExport
             if (repositoryMatchingName.Configuration != null)
             {
                 importedRepositoryDetails.ParentName = repositoryMatchingName.Configuration.Name;
-                importedRepositoryDetails.ExistingScope = ScopeType.AllConfigurations;
+                importedRepositoryDetails.ExistingScope = ScopeType.Configuration;
             }
             else if (repositoryMatchingName.Project != null)
             {
                 importedRepositoryDetails.ParentName = repositoryMatchingName.Project.Name;
-                importedRepositoryDetails.ExistingScope = ScopeType.AllProjects;
+                importedRepositoryDetails.ExistingScope = ScopeType.Project;
             }
             else
             {
@@ -293,10 +293,10 @@ namespace Continua.Modules.Builds.ImportExport
             Project destinationProject = null;
             switch (projectDetailsFromImportFile.ProjectImportSelection)
             {
-                case Modules.Builds.Common.Enums.ProjectImportOption.IntoExistingMatching:
+                case Modules.Builds.Common.Enums.ProjectImportOption.ImportToExisting:
                     destinationProject = _projectManager.GetProjectById(projectDetailsFromImportFile.MatchingProjectId, false);
                     break;
-                case Modules.Builds.Common.Enums.ProjectImportOption.IntoSpecifiedExisting:
+                case Modules.Builds.Common.Enums.ProjectImportOption.ImportToAnotherProject:
                     destinationProject = _projectManager.GetProjectBySlug(projectDetailsFromImportFile.ExistingProjectSlug, true);
                     break;
             }
@@ -348,7 +348,7 @@ namespace Continua.Modules.Builds.ImportExport
             {
                 var importedRepositoryNodeDetails = new ImportEntitySelectionDTO()
                 {
-                    ImportScope = ScopeType.AllProjects,
+                    ImportScope = ScopeType.Project,
                     ImportId = repositoryNode.ImportId,
                     Name = repositoryNode.Name,
                 };
@@ -392,7 +392,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                     var importedRepositoryNodeDetails = new ImportEntitySelectionDTO()
                     {
-                        ImportScope = ScopeType.AllConfigurations,
+                        ImportScope = ScopeType.Configuration,
                         ImportId = repositoryNode.ImportId,
                         Name = repositoryNode.Name,
                         ParentName = configNode.Name,
@@ -516,10 +516,10 @@ namespace Continua.Modules.Builds.ImportExport
             Project destinationProject = null;
             switch (projectDetailsFromImportFile.ProjectImportSelection)
             {
-                case Modules.Builds.Common.Enums.ProjectImportOption.IntoExistingMatching:
+                case Modules.Builds.Common.Enums.ProjectImportOption.ImportToExisting:
                     destinationProject = _projectManager.GetProjectById(projectDetailsFromImportFile.MatchingProjectId, false);
                     break;
-                case Modules.Builds.Common.Enums.ProjectImportOption.IntoSpecifiedExisting:
+                case Modules.Builds.Common.Enums.ProjectImportOption.ImportToAnotherProject:
                     destinationProject = _projectManager.GetProjectBySlug(projectDetailsFromImportFile.ExistingProjectSlug, true);
                     break;
             }
@@ -567,7 +567,7 @@ namespace Continua.Modules.Builds.ImportExport
             {
                 var importedVariableNodeDetails = new ImportEntitySelectionDTO()
                 {
-                    ImportScope = ScopeType.AllProjects,
+                    ImportScope = ScopeType.Project,
                     ImportId = variableNode.ImportId,
                     Name = variableNode.Name,
                     ParentName = importedDocument.Project.Name
@@ -581,7 +581,7 @@ namespace Continua.Modules.Builds.ImportExport
                 {
                     if (ValidateAndSetMatchingVariableDetails(importedVariableNodeDetails, destinationProject.Variables, variableNode, out matchingVariable))
                     {
-                        importedVariableNodeDetails.ExistingScope = ScopeType.AllProjects;
+                        importedVariableNodeDetails.ExistingScope = ScopeType.Project;
                     }
                 }
                 else if (ValidateAndSetMatchingVariableDetails(importedVariableNodeDetails, applicationNamespace, variableNode, out matchingVariable))
@@ -623,7 +623,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                     var importedVariableNodeDetails = new ImportEntitySelectionDTO()
                     {
-                        ImportScope = ScopeType.AllConfigurations,
+                        ImportScope = ScopeType.Configuration,
                         ImportId = variableNode.ImportId,
                         Name = variableNode.Name,
                         ParentName = configNode.Name,
@@ -640,14 +640,14 @@ namespace Continua.Modules.Builds.ImportExport
                     {
                         if (ValidateAndSetMatchingVariableDetails(importedVariableNodeDetails, matchingConfig.VariableNamespace, variableNode, out matchingVariable))
                         {
-                            importedVariableNodeDetails.ExistingScope = ScopeType.AllConfigurations;
+                            importedVariableNodeDetails.ExistingScope = ScopeType.Configuration;
                         }
                     }
                     else if(destinationProject?.Variables != null)
                     {
                         if (ValidateAndSetMatchingVariableDetails(importedVariableNodeDetails, destinationProject.Variables, variableNode, out matchingVariable))
                         {
-                            importedVariableNodeDetails.ExistingScope = ScopeType.AllProjects;
+                            importedVariableNodeDetails.ExistingScope = ScopeType.Project;
                         }
                     }
                     else if (ValidateAndSetMatchingVariableDetails(importedVariableNodeDetails, applicationNamespace, variableNode, out matchingVariable))
@@ -743,7 +743,7 @@ namespace Continua.Modules.Builds.ImportExport
             {
                 var importedSharedResourceNodeDetails = new ImportEntitySelectionDTO()
                 {
-                    ImportScope = sharedResourceNode.ForAgent ? ScopeType.AgentMetaData : ScopeType.ServerMetaData,
+                    ImportScope = sharedResourceNode.ForAgent ? ScopeType.Agent : ScopeType.Server,
                     ImportId = sharedResourceNode.ImportId,
                     Name = sharedResourceNode.Name,
                     ParentName = sharedResourceNode.Namespace

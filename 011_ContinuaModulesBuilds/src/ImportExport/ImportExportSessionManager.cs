@@ -96,13 +96,13 @@ namespace Continua.Modules.Builds.ImportExport
     {
       try
       {
-        AddStatusMessage(userId, ImportStatus.Start, "Starting import");
+        AddStatusMessage(userId, ImportStatus.Importing, "Starting import");
         ImportedDocument document = GetImportedDocument(userId);
         // The upload may have expired (older than two hours) or never been stored. The user is
         // told to upload it again instead of getting an exception.
         if (document == null)
         {
-          AddStatusMessage(userId, ImportStatus.Error, "Your session timed out. Please import the document again");
+          AddStatusMessage(userId, ImportStatus.Errored, "Your session timed out. Please import the document again");
           return;
         }
 
@@ -116,7 +116,7 @@ namespace Continua.Modules.Builds.ImportExport
       catch (Exception ex)
       {
         string message = "A unexpected error occurred while importing a document: " + ex.ToDetailedString();
-        AddStatusMessage(userId, ImportStatus.Error, message);
+        AddStatusMessage(userId, ImportStatus.Errored, message);
         _log.Error("Import Session Manager", message);
       }
     }
@@ -142,7 +142,7 @@ namespace Continua.Modules.Builds.ImportExport
     {
       try
       {
-        AddStatusMessage(userId, ExportStatus.Start, "Starting export&hellip;");
+        AddStatusMessage(userId, ExportStatus.Exporting, "Starting export&hellip;");
         using (var session = _sessionFactory.CreateSessionAsSystem())
         {
           string content = session.Resolve<IExportManager>(false).GetExportContent(userId, selections);
@@ -164,7 +164,7 @@ namespace Continua.Modules.Builds.ImportExport
       catch (Exception ex)
       {
         string message = "A unexpected error occurred while importing a document: " + ex.ToDetailedString();
-        AddStatusMessage(userId, ExportStatus.Error, message);
+        AddStatusMessage(userId, ExportStatus.Errored, message);
         // Both an Error and a Failed message are added, so pollers see the detail and then a
         // terminal state.
         AddStatusMessage(userId, ExportStatus.Failed, "Export failed!");

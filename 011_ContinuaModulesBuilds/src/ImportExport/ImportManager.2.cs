@@ -177,7 +177,7 @@ namespace Continua.Modules.Builds.ImportExport
                     if (project.OverwriteProjectName && (project.NewProjectName != null) && (importedProject.Name != project.NewProjectName))
                     {
                         importedProject.Name = project.NewProjectName;
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Renaming project to: '" + importedProject.Name + "'");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Renaming project to: '" + importedProject.Name + "'");
                         _itemsImported = true;
                     }
 
@@ -202,11 +202,11 @@ namespace Continua.Modules.Builds.ImportExport
                     }
 
                     //Now that the security has imported we can import the project details
-                    if (project.OverwriteProjectDetails || (project.ProjectImportSelection == ProjectImportOption.Update))
+                    if (project.OverwriteProjectDetails || (project.ProjectImportSelection == ProjectImportOption.ImportToExisting))
                     {
                         if ((importedDocument.Project != null) && importedDocument.Project.DetailsIncluded)
                         {
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Importing project details");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing project details");
 
                             importedProject.Description = importedDocument.Project.Description;
                             importedProject.DecrementBuildNumberOnDiscard = importedDocument.Project.DecrementBuildNumberOnDiscard;
@@ -254,7 +254,7 @@ namespace Continua.Modules.Builds.ImportExport
                     importedItems.ProjectDetails = importedProjectDetails;
                 }
 
-                if (_validationErrorsOccurred && (_actionOnValidationError == ActionOnImportValidationError.Cancel))
+                if (_validationErrorsOccurred && (_actionOnValidationError == ActionOnImportValidationError.SkipContinueAndFail))
                 {
                     //Revert everything
                     _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, "Rolling back transaction");
@@ -276,7 +276,7 @@ namespace Continua.Modules.Builds.ImportExport
                         //Now everything is done, set all the permissions
                         var clearedPermissions = SetPermissions(importedItems);
 
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Committing changes...");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Committing changes...");
                         // Permissions are set before this save so that access rights and imported
                         // entities are committed together in one transaction.
                         _session.Database.SaveChanges();
@@ -286,16 +286,16 @@ namespace Continua.Modules.Builds.ImportExport
 
                         try
                         {
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Import committed!");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Import committed!");
 
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Sending change messages to clear caches and initialise any new repositories...");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Sending change messages to clear caches and initialise any new repositories...");
                             SendMessagesAndInitialiseRepositories(importedItems);
 
                             // The permissions cache is cleared only if at least one access entry
                             // was written.
                             if (clearedPermissions)
                             {
-                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Clearing the permissions cache...");
+                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Clearing the permissions cache...");
                                 _aclManager.ClearPermissionsCache();
                             }
                         }
@@ -303,24 +303,24 @@ namespace Continua.Modules.Builds.ImportExport
                         {
                             if (ex is ImportException)
                             {
-                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, ex.Message);
+                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, ex.Message);
                             }
                             else
                             {
-                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, "An unexpected error occurred: " + ex.ToDetailedString());
+                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, "An unexpected error occurred: " + ex.ToDetailedString());
                             }
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, "An error occurred while sending change messages to clear caches and initialise any new repositories.");
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, "The import has already completed and is committed.");
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, "It is recommended that you restart Continua CI Server service to clear the caches.");
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, "Please report this to error to RentaRel.");
-                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Success, "Import complete");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, "An error occurred while sending change messages to clear caches and initialise any new repositories.");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, "The import has already completed and is committed.");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, "It is recommended that you restart Continua CI Server service to clear the caches.");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, "Please report this to error to RentaRel.");
+                            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Complete, "Import complete");
 
                             // Returns empty results even though the import was committed, so
                             // callers cannot rely on the result to tell whether data changed.
                             return new ImportedItems();
                         }
                     }
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Success, "Import complete");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Complete, "Import complete");
                 }
                 return importedItems;
             }
@@ -330,11 +330,11 @@ namespace Continua.Modules.Builds.ImportExport
                 // reported with full detail.
                 if (ex is ImportException)
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, ex.Message);
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, ex.Message);
                 }
                 else
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, "An unexpected error occurred: " + ex.ToDetailedString());
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, "An unexpected error occurred: " + ex.ToDetailedString());
                 }
                 // The transaction may already be gone, for example after a failed save, so
                 // rollback is attempted only while one is open.
@@ -416,7 +416,7 @@ namespace Continua.Modules.Builds.ImportExport
             if (projectDetails == null)
                 return;
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Recording project update/creation activity...");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Recording project update/creation activity...");
 
             var project = projectDetails.Project;
 
@@ -439,7 +439,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                 if (configurationDetails.Created)
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Recording creation of configuration '" + configuration.Name + "' and sending change message...");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Recording creation of configuration '" + configuration.Name + "' and sending change message...");
                     _activityStreamManager.Record(configuration, project, project, "Create", "Configuration '{0}' has been created in the '{1}' project.", Link.Tag(Continua.Common.ActivityStream.EntityType.Configuration, configuration.Id, configuration.Name), Link.Tag(Continua.Common.ActivityStream.EntityType.Project, project.Id, project.Name));
 
                     _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, project.Id, ChangeType.Created, Continua.Shared.Messaging.EnableChangeType.None));
@@ -447,14 +447,14 @@ namespace Continua.Modules.Builds.ImportExport
                 else
                 {
                     //Updated
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Sending change message for configuration '" + configuration.Name + "'...");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Sending change message for configuration '" + configuration.Name + "'...");
                     // An updated configuration passes on whether its enabled state changed.
                     // Created ones always pass None.
                     _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, configuration.Project.Id, ChangeType.Updated, configurationDetails.EnabledChanged));
                 }
             }
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Sending message to update agent compatibility cache...");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Sending message to update agent compatibility cache...");
 
             //Always send this, it's harmless and not worth sending extra messages if config hasn't changed
             _messaging.Publish(new ProjectNameOrVariablesUpdatedMessage(project.Id));
@@ -468,23 +468,23 @@ namespace Continua.Modules.Builds.ImportExport
 
                 if (importedRepositoryDetails.Created)
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Sending creation message for repository '" + repository.Name + "'...");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Sending creation message for repository '" + repository.Name + "'...");
                     _messaging.Publish(new EntityChangedMessage<Repository>(repository.Id, ChangeType.Created));
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Triggering initialisation for new repository '" + repository.Name + "'...");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Triggering initialisation for new repository '" + repository.Name + "'...");
                     // New repositories are initialised after their creation message is published.
                     // Existing repositories are reset only when flagged.
                     _repositoryManager.InitialiseRepository(repository.Id);
                 }
                 else
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Sending updated message for repository '" + repository.Name + "'...");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Sending updated message for repository '" + repository.Name + "'...");
                     _messaging.Publish(new EntityChangedMessage<Repository>(repository.Id, ChangeType.Updated));
 
                     if (importedRepositoryDetails.RequiresReset)
                     {
                         _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, "Repository with imported name '" + repository.Name + "' requires a reset.");
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Triggering reset for repository '" + repository.Name + "'...");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Triggering reset for repository '" + repository.Name + "'...");
                         _repositoryManager.Reset(repository);
                     }
                 }
@@ -570,7 +570,7 @@ namespace Continua.Modules.Builds.ImportExport
                     return false;
                 }
 
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Creating or updating permission assignment for " + importedSecurityEntry.Type + " with name '" + importedSecurityEntry.Name + "' on " + securableType + " with name '" + securableName + "'.");
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Creating or updating permission assignment for " + importedSecurityEntry.Type + " with name '" + importedSecurityEntry.Name + "' on " + securableType + " with name '" + securableName + "'.");
 
                 // Assignments whose type does not parse become null entries instead of raising an
                 // error.

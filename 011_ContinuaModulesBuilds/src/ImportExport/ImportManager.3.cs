@@ -82,18 +82,18 @@ namespace Continua.Modules.Builds.ImportExport
             bool createdNewProject = false;
             switch (projectDetails.ProjectImportSelection)
             {
-                case ProjectImportOption.UseExistingProjectById:
+                case ProjectImportOption.ImportToExisting:
                     //See if Project still exists
                     if (!_projectManager.TryGetProjectById(projectDetails.MatchingProjectId, out project))
                         throw new ImportException($"Existing project with id {projectDetails.MatchingProjectId} no longer exists.");
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Importing into existing project: '{project.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Importing into existing project: '{project.Name}'");
                     _authorizationManager.EnsureHasAllPermissions(project, "Projects.Edit");
                     break;
-                case ProjectImportOption.UseExistingProjectBySlug:
+                case ProjectImportOption.ImportToAnotherProject:
                     //See if Project still exists
                     if (!_projectManager.TryGetProjectBySlug(projectDetails.ExistingProjectSlug, out project))
                         throw new ImportException($"Existing project with slug {projectDetails.ExistingProjectSlug} no longer exists.");
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Importing into existing project: '{project.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Importing into existing project: '{project.Name}'");
                     _authorizationManager.EnsureHasAllPermissions(project, "Projects.Edit");
                     break;
                 // Any option other than the two existing-project choices creates a new project,
@@ -117,7 +117,7 @@ namespace Continua.Modules.Builds.ImportExport
                     ValidateOrThrow(project, $"Cannot import new project '{project.Name}' as it has invalid fields");
 
                     _session.Database.Insert(project);
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Importing a new project: '{projectDetails.NewProjectName}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Importing a new project: '{projectDetails.NewProjectName}'");
                     createdNewProject = true;
                     break;
             }
@@ -144,7 +144,7 @@ namespace Continua.Modules.Builds.ImportExport
                 validationMsg = "The following fields failed validation: " + ex.Message;
             }
 
-            if (_actionOnValidationError == ActionOnImportValidationError.ThrowExceptionOnInvalidEntity)
+            if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                 throw new ImportException($"{message}. '{validationMsg}'");
             else
             {
@@ -177,7 +177,7 @@ namespace Continua.Modules.Builds.ImportExport
                     ? "One field failed validation. " + GetValidationMessage(results.First())
                     : $"{results.Count} fields failed validation. {string.Join("; ", results.Select(x => GetValidationMessage(x)))}";
 
-                if (_actionOnValidationError == ActionOnImportValidationError.ThrowExceptionOnInvalidEntity)
+                if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                     throw new ImportException($"{message}: '{validationMsg}'");
                 else
                 {
@@ -296,7 +296,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                 if (trigger == null)
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Adding new trigger '{importedTrigger.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Adding new trigger '{importedTrigger.Name}'");
 
                     // None found so lets build from scratch
                     TriggerPlugIn plugIn = null;
@@ -330,7 +330,7 @@ namespace Continua.Modules.Builds.ImportExport
                 else
                 {
                     // Found a match based on name so update
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Overwriting existing trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Overwriting existing trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'");
 
                     try
                     {
@@ -464,7 +464,7 @@ namespace Continua.Modules.Builds.ImportExport
                             string failureMessage = $"Cannot import condition for trigger '{trigger.Name}' for configuration '{configuration.Name}' as it has invalid fields";
                             string expressionOperatorMessage = $"Expression operator '{importedExpression.Operator}' is not valid";
 
-                            if (_actionOnValidationError == ActionOnImportValidationError.ThrowExceptionOnInvalidEntity)
+                            if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                                 throw new ImportException($"{failureMessage}: {expressionOperatorMessage}");
                             else
                                 _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, $"{failureMessage}: {expressionOperatorMessage}");
@@ -479,11 +479,11 @@ namespace Continua.Modules.Builds.ImportExport
                         trigger.TriggerConditions.Add(exp);
                     }
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Imported trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Imported trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'");
                     _itemsImported = true;
                 }
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Finished importing triggers for configuration '{configuration.Name}'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Finished importing triggers for configuration '{configuration.Name}'");
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Continua.Modules.Builds.ImportExport
                 return configurationImportDetailsList;
             }
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Importing configurations");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing configurations");
             // ToDictionary throws if the document holds two configurations with the same ImportId.
             var importedConfigurationDictionary = importedDocument.Project.Configurations.ToDictionary(c => c.ImportId, c => c);
             Dictionary<string, Repository> allConfigurationRepositories = null;
@@ -82,7 +82,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                 var configFinalName = configurationSelection.NewName ?? configurationSelection.Name;
                 var configMessage = configurationSelection.NewName == null || configurationSelection.NewName == configurationSelection.Name ? "Importing configuration '" + configFinalName + "'" : "Importing configuration with imported name '" + configurationSelection.Name + "' and new name '" + configurationSelection.NewName + "'";
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, configMessage);
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, configMessage);
                 var importedConfigurationDetails = new ImportedConfigurationDetails();
                 importedConfigurationDetails.ImportId = configurationSelection.ImportId;
 
@@ -259,7 +259,7 @@ namespace Continua.Modules.Builds.ImportExport
                     configurationRepositoryNameAndIdMap,
                     configurationStageNameAndIdMap);
 
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Imported configuration '" + configFinalName + "'");
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Imported configuration '" + configFinalName + "'");
                 _itemsImported = true;
                 importedConfigurationDetails.Configuration = existingConfiguration;
 
@@ -277,7 +277,7 @@ namespace Continua.Modules.Builds.ImportExport
                 }
             }
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Importing configuration triggers");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing configuration triggers");
             // Loaded only after every selected configuration has been created or renamed, so a
             // trigger can point at a configuration imported later in the same document. Keys have
             // the form "projectSlug::name", and a configuration with no project gets the key
@@ -300,7 +300,7 @@ namespace Continua.Modules.Builds.ImportExport
                         configurationRepositoryNameAndIdMap, existingConfigurationNameAndIdMap, projectSlug);
                 }
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Finished importing configurations");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing configurations");
             return configurationImportDetailsList;
         }
 
@@ -310,10 +310,10 @@ namespace Continua.Modules.Builds.ImportExport
         /// </summary>
         private void UpdateExistingConfigurationDetails(ImportedConfiguration configurationToImport, Configuration existingConfiguration, string newName, bool overwriteExistingName)
         {
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Overwriting existing configuration '" + existingConfiguration.Name + "' with imported configuration '" + newName + "'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Overwriting existing configuration '" + existingConfiguration.Name + "' with imported configuration '" + newName + "'");
             if (overwriteExistingName)
             {
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Overwriting name of existing configuration '" + existingConfiguration.Name + "' with imported configuration name '" + newName + "'");
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Overwriting name of existing configuration '" + existingConfiguration.Name + "' with imported configuration name '" + newName + "'");
                 existingConfiguration.Name = newName;
             }
 
@@ -331,7 +331,7 @@ namespace Continua.Modules.Builds.ImportExport
             existingConfiguration.DecrementBuildNumberOnDiscard = configurationToImport.DecrementBuildNumberOnDiscard;
             existingConfiguration.DailyBuildNumberResetNumber = configurationToImport.DailyBuildNumberResetNumber;
 
-            var changesetAssociationOption = BuildChangesetAssociationOptions.LatestChangeset;
+            var changesetAssociationOption = BuildChangesetAssociationOptions.Latest;
             // An unparsable or null value falls back to LatestChangeset with a warning, instead of
             // failing the whole configuration.
             var isDefaultChangesetOptionParsable = Enum.TryParse(configurationToImport.DefaultChangesetAssociation, out changesetAssociationOption);
@@ -340,7 +340,7 @@ namespace Continua.Modules.Builds.ImportExport
                 _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning,
                     "Default changeset association '" + configurationToImport.DefaultChangesetAssociation + "' for configuration " + configurationToImport.Name +
                     " is invalid. Setting default changeset association to 'Latest'");
-                changesetAssociationOption = BuildChangesetAssociationOptions.LatestChangeset;
+                changesetAssociationOption = BuildChangesetAssociationOptions.Latest;
             }
             existingConfiguration.DefaultChangesetAssociation = changesetAssociationOption;
 
@@ -356,7 +356,7 @@ namespace Continua.Modules.Builds.ImportExport
         /// </summary>
         private ImportedRepository GetMatchingImportedRepository(ImportedDocument importedDocument, ScopeType minimumScope, Guid ImportedRepositoryId)
         {
-            if (minimumScope == ScopeType.Unknown || minimumScope > ScopeType.Configuration)
+            if (minimumScope == ScopeType.None || minimumScope > ScopeType.Configuration)
             {
                 // Does not support those Scopes
                 return null;
@@ -477,7 +477,7 @@ namespace Continua.Modules.Builds.ImportExport
                     repositoryBranch = _repositoryManager.GetRepositoryBranch(matchingRepository.Id, importedConfigurationDefaultBranch.DefaultBranch);
                     if (repositoryBranch == null)
                     {
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Creating repository branch '" + importedConfigurationDefaultBranch.DefaultBranch + "' for repository '" + importedConfigurationDefaultBranch.RepositoryName + "'");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Creating repository branch '" + importedConfigurationDefaultBranch.DefaultBranch + "' for repository '" + importedConfigurationDefaultBranch.RepositoryName + "'");
                         repositoryBranch = _repositoryManager.CreateRepositoryBranch(matchingRepository.Id, importedConfigurationDefaultBranch.DefaultBranch);
                     }
                 }
@@ -486,14 +486,14 @@ namespace Continua.Modules.Builds.ImportExport
                 ConfigurationRepositoryDefaultBranch currentDefaultBranch;
                 if (!currentDefaultBranchesByRepository.TryGetValue(matchingRepository.Id, out currentDefaultBranch))
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Adding new default repository branch '" + defaultBranchDescription + "' for repository '"
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Adding new default repository branch '" + defaultBranchDescription + "' for repository '"
                                                                                                + importedConfigurationDefaultBranch.RepositoryName + "' and configuration '" + configuration.Name + "'");
                     currentDefaultBranch = new ConfigurationRepositoryDefaultBranch(configuration.Id, matchingRepository.Id, repositoryBranch, importedConfigurationDefaultBranch.AutoMatchBranchesToTriggeringBranch, importedConfigurationDefaultBranch.DefaultBranchExpression);
                     isNew = true;
                 }
                 else
                 {
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Overwriting default repository branch for repository '" + importedConfigurationDefaultBranch.RepositoryName + "' and configuration '" + configuration.Name + "'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Overwriting default repository branch for repository '" + importedConfigurationDefaultBranch.RepositoryName + "' and configuration '" + configuration.Name + "'");
                     currentDefaultBranch.DefaultBranch = repositoryBranch;
                     currentDefaultBranch.DefaultBranchExpression = importedConfigurationDefaultBranch.DefaultBranchExpression;
                     currentDefaultBranch.AutoMatchBranchesToTriggeringBranch = importedConfigurationDefaultBranch.AutoMatchBranchesToTriggeringBranch;
@@ -515,14 +515,14 @@ namespace Continua.Modules.Builds.ImportExport
                     configuration.DefaultRepositoryBranches.Add(currentDefaultBranch);
                 }
 
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Imported default repository branch '" + defaultBranchDescription + "' for repository '" 
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Imported default repository branch '" + defaultBranchDescription + "' for repository '" 
                                                                                            + importedConfigurationDefaultBranch.RepositoryName + "' and configuration '" 
                                                                                            + configuration.Name + "'");
                 _itemsImported = true;
                 
 
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Finished importing default repository branches for configuration '" + configuration.Name + "'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing default repository branches for configuration '" + configuration.Name + "'");
         }
         #endregion
     }

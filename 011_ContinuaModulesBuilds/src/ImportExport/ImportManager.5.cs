@@ -43,18 +43,18 @@ namespace Continua.Modules.Builds.ImportExport
 				// A condition that fails any enum parse below is skipped or stops the whole
 				// import, depending on _actionOnValidationError. Either way it is never inserted.
 				string errorMessagePrefix = $"Cannot import configuration condition for configuration '{configuration.Name}' as it has invalid fields";
-				_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Importing configuration condition for configuration '{configuration.Name}'");
+				_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Importing configuration condition for configuration '{configuration.Name}'");
 
 				if (!Enum.TryParse(importedConfigurationCondition.AppliedTo, out Continua.Modules.Builds.Common.ConfigurationConditionAppliedTo appliedToValue))
 				{
 					string validationError = $"'Applied to' value '{importedConfigurationCondition.AppliedTo}' is not valid";
 
-					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 					{
 						throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 					continue;
 				}
 
@@ -62,12 +62,12 @@ namespace Continua.Modules.Builds.ImportExport
 				{
 					string validationError = $"Behaviour value '{importedConfigurationCondition.Behaviour}' is not valid";
 
-					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 					{
 						throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 					continue;
 				}
 
@@ -75,12 +75,12 @@ namespace Continua.Modules.Builds.ImportExport
 				{
 					string validationError = $"Expression logic value '{importedConfigurationCondition.ExpressionLogic}' is not valid";
 
-					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 					{
 						throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 					continue;
 				}
 
@@ -88,12 +88,12 @@ namespace Continua.Modules.Builds.ImportExport
 				{
 					string validationError = $"Condition type '{importedConfigurationCondition.Type}' is not valid";
 
-					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 					{
 						throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 					continue;
 				}
 
@@ -130,13 +130,13 @@ namespace Continua.Modules.Builds.ImportExport
 
 					if (ValidateOrThrowOrWarn(configurationCondition, errorMessagePrefix))
 					{
-						_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Imported configuration condition for configuration '{configuration.Name}'");
+						_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Imported configuration condition for configuration '{configuration.Name}'");
 						_itemsImported = true;
 					}
 				}
 			}
 
-			_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Finished importing configuration conditions for configuration '{configuration.Name}'");
+			_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Finished importing configuration conditions for configuration '{configuration.Name}'");
 		}
 
 		void ImportConfigurationSharedResourceLocks(ConfigurationCondition configurationCondition, System.Collections.Generic.IList<Continua.Modules.Builds.ImportExport.Import.ImportedSharedResourceLock>? importedSharedResourceLocks, string configurationName)
@@ -145,7 +145,7 @@ namespace Continua.Modules.Builds.ImportExport
 				return;
 
 			// Only shared resources stored in the database are candidates for matching.
-			System.Collections.Generic.IEnumerable<Continua.SharedResources.SharedResource> sharedResources = _sharedResourceManager.GetSharedResources(Continua.Common.Enums.SharedResourceLocation.Database);
+			System.Collections.Generic.IEnumerable<Continua.SharedResources.SharedResource> sharedResources = _sharedResourceManager.GetSharedResources(Continua.Common.Enums.SharedResourceLocation.All);
 
 			// The following is to cache the dictionaries used to find shared resources/items should they be necessary
 			System.Collections.Generic.Dictionary<System.Guid, Continua.SharedResources.SharedResource>? sharedResourceMapById = null;
@@ -266,12 +266,12 @@ namespace Continua.Modules.Builds.ImportExport
 				{
 					string validationError = $"Operation '{importedSharedResourceLock.Operation}' is not valid";
 
-					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 					{
 						throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 					continue;
 				}
 
@@ -279,12 +279,12 @@ namespace Continua.Modules.Builds.ImportExport
 				{
 					string validationError = $"Lock type '{importedSharedResourceLock.LockType}' is not valid";
 
-					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+					if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 					{
 						throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 					continue;
 				}
 
@@ -322,7 +322,7 @@ namespace Continua.Modules.Builds.ImportExport
 
 				if (buildReportDefinition is null)
 				{
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Adding new build report definition '{importedBuildReportDefinition.Name}' for configuration '{configuration.Name}'");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Adding new build report definition '{importedBuildReportDefinition.Name}' for configuration '{configuration.Name}'");
 					// New definitions are created as not archived; the false argument is passed
 					// into the archived position used by the filter above.
 					buildReportDefinition = new BuildReportDefinition(configuration, importedBuildReportDefinition.Name, importedBuildReportDefinition.Description, importedBuildReportDefinition.Filename, importedBuildReportDefinition.Enabled, false, importedBuildReportDefinition.RunOrder, importedBuildReportDefinition.IncludeFiles) {
@@ -332,7 +332,7 @@ namespace Continua.Modules.Builds.ImportExport
 				}
 				else
 				{
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Overwriting build report definition '{importedBuildReportDefinition.Name}' for configuration '{configuration.Name}'");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Overwriting build report definition '{importedBuildReportDefinition.Name}' for configuration '{configuration.Name}'");
 					buildReportDefinition.Description = importedBuildReportDefinition.Description;
 					buildReportDefinition.Enabled = importedBuildReportDefinition.Enabled;
 					buildReportDefinition.Filename = importedBuildReportDefinition.Filename;
@@ -354,12 +354,12 @@ namespace Continua.Modules.Builds.ImportExport
 						configuration.BuildReportDefinitions.Add(buildReportDefinition);
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Imported build report definition '{importedBuildReportDefinition.Name}' for configuration '{configuration.Name}'");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Imported build report definition '{importedBuildReportDefinition.Name}' for configuration '{configuration.Name}'");
 					_itemsImported = true;
 				}
 			}
 
-			_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Finished importing build report definitions for configuration '{configuration.Name}'");
+			_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Finished importing build report definitions for configuration '{configuration.Name}'");
 		}
 
 		/// <summary>
@@ -442,7 +442,7 @@ namespace Continua.Modules.Builds.ImportExport
 			if (!existingItemsByLinkKey.TryGetValue(importedPropertyValue, out System.Guid itemId))
 			{
 				itemId = System.Guid.Empty;
-				_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"Cannot find a matching {typeName} with the name {importedPropertyValue} for property {newPropertyName} of {currentItemDescription}");
+				_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"Cannot find a matching {typeName} with the name {importedPropertyValue} for property {newPropertyName} of {currentItemDescription}");
 			}
 
 			// Add throws if the Id property is already present in the imported properties, so a
@@ -487,7 +487,7 @@ namespace Continua.Modules.Builds.ImportExport
 
 			foreach (Continua.Modules.Builds.ImportExport.Import.ImportedBuildEventHandler importedBuildEventHandler in importedBuildEventHandlers)
 			{
-				_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Importing build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'");
+				_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Importing build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'");
 
 				if (importedBuildEventHandler.PlugIn is null || string.IsNullOrWhiteSpace(importedBuildEventHandler.PlugIn.Name) || importedBuildEventHandler.PlugIn.Properties is null)
 				{
@@ -542,13 +542,13 @@ namespace Continua.Modules.Builds.ImportExport
 
 				if (!existingBuildEventHandlersByName.TryGetValue(importedBuildEventHandler.Name!, out Continua.Modules.Builds.EventHandlers.Entities.BuildEventHandler? buildEventHandler))
 				{
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Adding new build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Adding new build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'");
 					buildEventHandler = new Continua.Modules.Builds.EventHandlers.Entities.BuildEventHandler(configurationVersion, importedBuildEventHandler.Name!, buildEventHandlerPlugin);
 					addingBuildEventHandler = true;
 				}
 				else
 				{
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Overwriting existing build event handler '{buildEventHandler.Name}' for configuration '{configurationName}'");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Overwriting existing build event handler '{buildEventHandler.Name}' for configuration '{configurationName}'");
 					buildEventHandler.PlugIn = buildEventHandlerPlugin;
 				}
 
@@ -565,12 +565,12 @@ namespace Continua.Modules.Builds.ImportExport
 						string errorMessagePrefix = $"Cannot import condition for build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}' as it has invalid fields";
 						string validationError = $"Expression operator '{importedBuildEventCondition.Operator}' is not valid";
 
-						if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.StopImport)
+						if (_actionOnValidationError == Continua.Modules.Builds.Common.Enums.ActionOnImportValidationError.Abort)
 						{
 							throw new Continua.Shared.Exceptions.ImportException($"{errorMessagePrefix}: {validationError}");
 						}
 
-						_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Error, $"{errorMessagePrefix}: {validationError}");
+						_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Errored, $"{errorMessagePrefix}: {validationError}");
 						continue;
 					}
 
@@ -588,12 +588,12 @@ namespace Continua.Modules.Builds.ImportExport
 						configurationVersion.BuildEventHandlers.Add(buildEventHandler);
 					}
 
-					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Imported build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'");
+					_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Imported build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'");
 					_itemsImported = true;
 				}
 			}
 
-			_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Info, $"Finished importing build event handlers for configuration '{configurationName}'");
+			_importExportSessionManager.AddStatusMessage(_userId, Continua.Modules.Builds.Enums.ImportStatus.Importing, $"Finished importing build event handlers for configuration '{configurationName}'");
 		}
 	}
 }

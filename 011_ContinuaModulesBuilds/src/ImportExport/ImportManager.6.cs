@@ -48,7 +48,7 @@ namespace Continua.Modules.Builds.ImportExport
             // Now import each stage
             foreach (ImportedStageDefinition importedStageDefinition in importedStageDefinitions)
             {
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Importing stage '" + importedStageDefinition.Name + "' for configuration '" + configurationName + "'");
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing stage '" + importedStageDefinition.Name + "' for configuration '" + configurationName + "'");
                 var stageDefinition = new StageDefinition(project, configurationVersion, importedStageDefinition.Name, importedStageDefinition.StageOrder, null);
                 stageDefinition.Description = importedStageDefinition.Description;
                 stageDefinition.Enabled = importedStageDefinition.Enabled;
@@ -170,10 +170,10 @@ namespace Continua.Modules.Builds.ImportExport
                 this.ImportStageSharedResourceLocks(stageDefinition, importedStageDefinition.SharedResourceLocks, configurationName);
 
                 configurationVersion.Stages.Add(stageDefinition);
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Imported stage '" + importedStageDefinition.Name + "' for configuration '" + configurationName + "'");
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Imported stage '" + importedStageDefinition.Name + "' for configuration '" + configurationName + "'");
                 this._itemsImported = true;
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Normal, "Finished importing stages for configuration '" + configurationName + "'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing stages for configuration '" + configurationName + "'");
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Continua.Modules.Builds.ImportExport
             if (!Enum.TryParse(conditionExpressionLogicValue, out conditionExpressionLogic))
             {
                 string message = conditionExpressionLogicFieldName + " '" + conditionExpressionLogicValue + "' is not valid";
-                if (this._actionOnValidationError == ActionOnImportValidationError.Error)
+                if (this._actionOnValidationError == ActionOnImportValidationError.Abort)
                 {
                     throw new ImportException(invalidFieldsMessage + ": " + message);
                 }
@@ -209,7 +209,7 @@ namespace Continua.Modules.Builds.ImportExport
             if (!Enum.TryParse(resultValue, out result))
             {
                 string message = resultFieldName + " '" + resultValue + "' is not valid";
-                if (this._actionOnValidationError == ActionOnImportValidationError.Error)
+                if (this._actionOnValidationError == ActionOnImportValidationError.Abort)
                 {
                     throw new ImportException(invalidFieldsMessage + ": " + message);
                 }
@@ -233,12 +233,12 @@ namespace Continua.Modules.Builds.ImportExport
         {
             if (importedSharedResourceLocks == null || !importedSharedResourceLocks.Any())
                 return;
-            IEnumerable<SharedResources.SharedResource> sharedResources = this._sharedResourceManager.GetSharedResources(SharedResourceLocation.Project);
+            IEnumerable<SharedResources.SharedResource> sharedResources = this._sharedResourceManager.GetSharedResources(SharedResourceLocation.All);
             Dictionary<string, SharedResources.SharedResource> sharedResourceByKey = null;
             IEnumerable<SharedResources.SharedResourceItem> sharedResourceItems = sharedResources.SelectMany(sr => sr.Items);
             Dictionary<Guid, SharedResources.SharedResourceItem> sharedResourceItemsById = null;
 
-            this._importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Normal, "Importing shared resource locks for stage '" + stageDefinition.Name + "' of configuration '" + configurationName + "'");
+            this._importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Importing, "Importing shared resource locks for stage '" + stageDefinition.Name + "' of configuration '" + configurationName + "'");
 
             foreach (ImportedSharedResourceLock importedSharedLock in importedSharedResourceLocks)
             {
@@ -301,7 +301,7 @@ namespace Continua.Modules.Builds.ImportExport
                 if (!Enum.TryParse(importedSharedLock.Operation, out operation))
                 {
                     string invalidOperationMessage = "Shared resource lock operation '" + importedSharedLock.Operation + "' is not valid";
-                    if (this._actionOnValidationError == ActionOnImportValidationError.Error)
+                    if (this._actionOnValidationError == ActionOnImportValidationError.Abort)
                     {
                         throw new ImportException(invalidFieldsMessage + ": " + invalidOperationMessage);
                     }
@@ -316,7 +316,7 @@ namespace Continua.Modules.Builds.ImportExport
                 if (!Enum.TryParse(importedSharedLock.LockType, out lockType))
                 {
                     string invalidLockTypeMessage = "Shared resource lock type '" + importedSharedLock.LockType + "' is not valid";
-                    if (this._actionOnValidationError == ActionOnImportValidationError.Error)
+                    if (this._actionOnValidationError == ActionOnImportValidationError.Abort)
                     {
                         throw new ImportException(invalidFieldsMessage + ": " + invalidLockTypeMessage);
                     }
@@ -328,7 +328,7 @@ namespace Continua.Modules.Builds.ImportExport
                 }
 
                 //currently unsupported commands
-                lockType = SharedResourceLockType.Normal;
+                lockType = SharedResourceLockType.Read;
 
                 var stageSharedResourceLock = new Modules.Builds.SharedResourceLocks.StageSharedResourceLock(stageDefinition, 
                     sharedResourceItem: sharedResourceItem, 
@@ -346,11 +346,11 @@ namespace Continua.Modules.Builds.ImportExport
                 _session.Database.Insert(stageSharedResourceLock);
 
                 stageDefinition.SharedResourceLocks.Add(stageSharedResourceLock);
-                _importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Normal, "Imported shared resource lock for stage '" + stageDefinition.Name + "' of configuration '" + configurationName + "'");
+                _importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Importing, "Imported shared resource lock for stage '" + stageDefinition.Name + "' of configuration '" + configurationName + "'");
                 this._itemsImported = true;
             }
 
-            _importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Normal, "Finished importing shared resource locks for stage '" + stageDefinition.Name + "' of configuration '" + configurationName + "'");
+            _importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Importing, "Finished importing shared resource locks for stage '" + stageDefinition.Name + "' of configuration '" + configurationName + "'");
         }
 
         /// <summary>
@@ -374,7 +374,7 @@ namespace Continua.Modules.Builds.ImportExport
                 if (!Enum.TryParse(importedExpression.Operator, out importedOperator))
                 {
                     string message = "Expression operator '" + importedExpression.Operator + "' is not valid";
-                    if (this._actionOnValidationError == ActionOnImportValidationError.Error)
+                    if (this._actionOnValidationError == ActionOnImportValidationError.Abort)
                     {
                         throw new ImportException(invalidFieldsMessage + ": " + message);
                     }
@@ -553,7 +553,7 @@ namespace Continua.Modules.Builds.ImportExport
         /// </summary>
         private Configuration CreateNewConfiguration(Project project, ImportedConfiguration configurationToImport, string newName)
         {
-            _importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Normal, "Adding new configuration '" + newName + "'");
+            _importExportSessionManager.AddStatusMessage(this._userId, ImportStatus.Importing, "Adding new configuration '" + newName + "'");
             Configuration configuration = new Configuration(project, newName, configurationToImport.Description, configurationToImport.VersionFormat);
             if (!ValidateOrThrowOrWarn(configuration, "Cannot import configuration '" + newName + "' as it has invalid fields"))
                 return null;

@@ -29,7 +29,7 @@ namespace Continua.Modules.Builds.ImportExport
             var scopeToImport = (configuration != null) ? ScopeType.Configuration :
                 (project != null) ? ScopeType.Project : ScopeType.Global;
             var ownerInfo = (configuration == null) ? string.Empty : " for '" + configuration.Name + "'";
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info,
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing,
                 $"Importing '{scopeToImport}' repositories{ownerInfo}");
             Dictionary<Guid, ImportedRepository> globalRepos = null;
             Dictionary<Guid, ImportedRepository> projectRepos = null;
@@ -39,7 +39,7 @@ namespace Continua.Modules.Builds.ImportExport
             {
                 // A selection with no target scope is assigned the scope of this call. It is
                 // therefore claimed by whichever call sees it first.
-                if (repositorySelection.NewScope == ScopeType.Unknown)
+                if (repositorySelection.NewScope == ScopeType.None)
                 {
                     repositorySelection.NewScope = scopeToImport;
                 }
@@ -113,7 +113,7 @@ namespace Continua.Modules.Builds.ImportExport
                 {
                     msg = $"Importing {scopeToImport} repository with imported name '{repositorySelection.Name}' and new name '{repositorySelection.NewName}'{ownerInfo}";
                 }
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, msg);
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, msg);
                 var importRepoDetails = new ImportedDetails.ImportedRepositoryDetails();
                 if (allReposDic == null)
                 {
@@ -180,7 +180,7 @@ namespace Continua.Modules.Builds.ImportExport
                             // configuration keeps its link to it.
                             if (configuration == null || existingOwnerId != configuration.Id)
                             {
-                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warn, "Existing repository " +
+                                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, "Existing repository " +
                                                                       newRepository.Name +
                                                                       " is owned by another configuration named '" +
                                                                       newRepository.Configuration.Name + "' changing to project scope.");
@@ -198,11 +198,11 @@ namespace Continua.Modules.Builds.ImportExport
                 }
                 importRepoDetails.Repository = newRepository;
                 importedRepositoryDetails.Add(importRepoDetails);
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info,
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing,
                     $"Imported {scopeToImport} repository '{repositorySelection.Name}'{ownerInfo}");
                 _itemsImported = true;
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info,
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing,
                 $"Finished importing {scopeToImport} repositories{ownerInfo}");
             return importedRepositoryDetails;
         }
@@ -211,7 +211,7 @@ namespace Continua.Modules.Builds.ImportExport
             ImportedRepository repositoryToImport, string newName, ScopeType newScope,
             Repository existingRepository, out bool requiresReset)
         {
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info,
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing,
                 $"Overwriting existing repository '{existingRepository.Name}' with imported repository '{newName}' with new {newScope} scope.");
             var existingRepositoryPlugin = existingRepository.PlugIn;
             var pluginManager = new API.PlugIns.PlugInManager<API.PlugIns.IPlugIn>();
@@ -369,12 +369,12 @@ namespace Continua.Modules.Builds.ImportExport
                     if (!Enum.TryParse(disableTimeToImport.DisabledDays, out disabledDaysEnum))
                     {
                         var disDaysMessage = $"Disabled days '{disableTimeToImport.DisabledDays}' is not valid";
-                        if (_actionOnValidationError == ActionOnImportValidationError.Fail)
+                        if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                         {
                             throw new ImportException(
                                 $"{baseExceptionMessage}: {disDaysMessage}");
                         }
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warn, $"{baseExceptionMessage}: {disDaysMessage}");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, $"{baseExceptionMessage}: {disDaysMessage}");
                         continue;
                     }
                     
@@ -451,12 +451,12 @@ namespace Continua.Modules.Builds.ImportExport
             catch (ValidationException ex)
             {
                 string msg = "Cannot import user mapping for repository '" + repositoryToImport.Name + "' as it has invalid fields. " + ex.Message;
-                if (_actionOnValidationError == ActionOnImportValidationError.Fail)
+                if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                 {
                     throw new ImportException(msg);
                 }
                 _validationErrorsOccurred = true;
-                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warn, msg);
+                _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, msg);
             }
             return true;
         }

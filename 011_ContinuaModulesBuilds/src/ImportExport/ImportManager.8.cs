@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.ImportExport
         /// </summary>
         private Repository CreateNewRepository(ImportedRepository repositoryToImport, string newName, ScopeType newScope, IEnumerable<Repository> allRepositories)
         {
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Processing,  $"Adding new {newScope} repository '{newName}'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing,  $"Adding new {newScope} repository '{newName}'");
 
             if (string.IsNullOrWhiteSpace(newName))
             {
@@ -140,12 +140,12 @@ namespace Continua.Modules.Builds.ImportExport
                     {
                         var disabledDaysValidationMessage = $"Disabled days '{disabledTimeToImport.DisabledDays}' is not valid";
 
-                        if (_actionOnValidationError == ActionOnImportValidationError.Stop)
+                        if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                         {
                             throw new ImportException($"{initialMessage}: {disabledDaysValidationMessage}");
                         }
 
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, $"{initialMessage}: {disabledDaysValidationMessage}");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, $"{initialMessage}: {disabledDaysValidationMessage}");
                         continue;
                     }
 
@@ -234,7 +234,7 @@ namespace Continua.Modules.Builds.ImportExport
         {
             var result = new List<ImportedIssueConnectorDetails>();
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Processing, "Importing issue connectors");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing issue connectors");
 
             // ToDictionary throws if two connectors in the document share an ImportId. That
             // exception is not caught here.
@@ -263,7 +263,7 @@ namespace Continua.Modules.Builds.ImportExport
                         ? $"Importing issue connector '{newName}'"
                         : $"Importing issue connector with imported name '{issueConnectorSelection.Name}' and new name '{issueConnectorSelection.NewName}'";
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Processing, importMessage);
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, importMessage);
 
                     // Find existing issue connector if one exists
                     IssueConnector issueConnector = null;
@@ -310,7 +310,7 @@ namespace Continua.Modules.Builds.ImportExport
                         importMessage = $"Overwriting existing issue connector '{issueConnector.Name}' with imported issue connector '{issueConnectorSelection.Name}'";
                     }
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Processing, importMessage);
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, importMessage);
 
                     issueConnector.RegEx = issueConnectorToImport.RegEx;
                     issueConnector.ServerUrl = issueConnectorToImport.ServerUrl;
@@ -330,7 +330,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                     result.Add(issueConnectorDetails);
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Processing, $"Imported issue connector '{issueConnector.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Imported issue connector '{issueConnector.Name}'");
 
                     _itemsImported = true;
                 }
@@ -343,7 +343,7 @@ namespace Continua.Modules.Builds.ImportExport
                     _validationErrorsOccurred = true;
 
                     var errorMessage = $"An error occurred while importing issue connector '{issueConnectorSelection.Name}': {ex.Message}";
-                    if (_actionOnValidationError == ActionOnImportValidationError.Stop)
+                    if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                     {
                         throw new ImportException(errorMessage);
                     }
@@ -351,7 +351,7 @@ namespace Continua.Modules.Builds.ImportExport
                 }
             }
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Processing, "Finished importing issue connectors");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing issue connectors");
 
             return result;
         }
@@ -404,7 +404,7 @@ namespace Continua.Modules.Builds.ImportExport
                 // given. The static overload can also be called without them, and then it fails
                 // silently.
                 if (importExportSessionManager != null && userId.HasValue)
-                    importExportSessionManager.AddStatusMessage(userId.Value, ImportStatus.Error, $"Failed to decrypt {description} using supplied encryption key and vector. Skipping value.{errorDetails}");
+                    importExportSessionManager.AddStatusMessage(userId.Value, ImportStatus.Errored, $"Failed to decrypt {description} using supplied encryption key and vector. Skipping value.{errorDetails}");
 
                 return null;
             }
@@ -415,7 +415,7 @@ namespace Continua.Modules.Builds.ImportExport
             string decryptErrorDetails = string.IsNullOrWhiteSpace(decryptError) ? string.Empty : $" Error: {decryptError}";
 
             if (importExportSessionManager != null && userId.HasValue)
-                importExportSessionManager.AddStatusMessage(userId.Value, ImportStatus.Error, $"Failed to decrypt {description} with the current server encryption key and vector. Skipping value.{decryptErrorDetails}");
+                importExportSessionManager.AddStatusMessage(userId.Value, ImportStatus.Errored, $"Failed to decrypt {description} with the current server encryption key and vector. Skipping value.{decryptErrorDetails}");
 
             return null;
         }

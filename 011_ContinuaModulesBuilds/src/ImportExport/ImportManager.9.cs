@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.ImportExport
         private void ImportVariables(Import.ImportedDocument importedDocument, VariableNamespace @namespace, IEnumerable<ImportEntitySelectionDTO> variableSelections, Import.ImportedConfiguration importedConfiguration = null, Configuration configuration = null)
         {
             string forConfigurationLog = configuration == null ? string.Empty : " for " + configuration.Name;
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, "Importing variables for namespace '" + @namespace.Name + "'" + forConfigurationLog);
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing variables for namespace '" + @namespace.Name + "'" + forConfigurationLog);
 
             Dictionary<Guid, Import.ImportedVariable> importedVariablesByImportId = null;
             Dictionary<Guid, Import.ImportedVariable> importedProjectVariablesByImportId = null;
@@ -103,7 +103,7 @@ namespace Continua.Modules.Builds.ImportExport
                             continue;
                         }
 
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, "Importing " + @namespace.Name + " variable '" + variableSelection.Name + "'" + forConfigurationLog);
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing " + @namespace.Name + " variable '" + variableSelection.Name + "'" + forConfigurationLog);
 
                         // Determine whether we're importing a new variable or overwriting an existing one
                         Variable variable = null;
@@ -157,7 +157,7 @@ namespace Continua.Modules.Builds.ImportExport
                             }
                         }
                         _itemsImported = true;
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, logMessage);
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, logMessage);
 
                         // The rename has already been applied in the overwrite branch above. This
                         // also sets the name on a new variable, where it already equals
@@ -191,7 +191,7 @@ namespace Continua.Modules.Builds.ImportExport
                         if (_encryptionDetails != null && _encryptionDetails.Encrypted)
                         {
                             // Decrypt the value
-                            if (variable.MaskValue || variable.ElementType == ElementType.Secret)
+                            if (variable.MaskValue || variable.ElementType == ElementType.Password)
                             {
                                 // The element type and mask flag must already be set from the
                                 // import at this point, since they decide whether decryption
@@ -216,7 +216,7 @@ namespace Continua.Modules.Builds.ImportExport
                             _session.Database.Insert(variable);
                         }
 
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, "Imported " + @namespace.Name + " variable '" + variableSelection.Name + "'" + forConfigurationLog);
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Imported " + @namespace.Name + " variable '" + variableSelection.Name + "'" + forConfigurationLog);
                         _itemsImported = true;
 
                         // Check if we're importing the variable prompt
@@ -243,14 +243,14 @@ namespace Continua.Modules.Builds.ImportExport
                         // Unexpected errors count as validation errors. They cancel the import
                         // only under CancelImport; otherwise the error is logged and the loop
                         // moves on.
-                        if (_actionOnValidationError == ActionOnImportValidationError.CancelImport)
+                        if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                             throw new ImportException(message);
 
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, message + ". Skipping this variable.");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, message + ". Skipping this variable.");
                     }
                 }
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, "Finished importing " + @namespace.Name + " variables");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing " + @namespace.Name + " variables");
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace Continua.Modules.Builds.ImportExport
         /// </summary>
         private void ImportVariablePrompt(Import.ImportedVariablePrompt variablePromptToImport, Variable variable, Configuration configuration, Dictionary<Guid, VariablePrompt> configurationVariablePromptsByVariableId)
         {
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, "Importing variable prompt for variable '" + variable.Name + "'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing variable prompt for variable '" + variable.Name + "'");
 
             VariablePrompt variablePrompt;
             string logMessage;
@@ -277,7 +277,7 @@ namespace Continua.Modules.Builds.ImportExport
             {
                 logMessage = $"Overwriting existing variable prompt with type '{variablePrompt.PromptType}' with imported variable prompt with type '{variablePromptToImport.PromptType}'";
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, logMessage);
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, logMessage);
 
             PlugInPropertyType promptType;
             // An unknown prompt type falls back to Text with a warning and does not reject the
@@ -308,7 +308,7 @@ namespace Continua.Modules.Builds.ImportExport
                 if (!Enum.TryParse(importedValidationExpression.Operator, out op))
                 {
                     string innerMessage = "Expression operator '" + importedValidationExpression.Operator + "' is not valid";
-                    if (_actionOnValidationError == ActionOnImportValidationError.CancelImport)
+                    if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                         throw new ImportException(expressionErrorMessage + ": " + innerMessage);
 
                     _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, expressionErrorMessage + ": " + innerMessage);
@@ -328,7 +328,7 @@ namespace Continua.Modules.Builds.ImportExport
                 if (!validationExpression.Expression.IsValidRegex())
                 {
                     string innerMessage = "Expression '" + importedValidationExpression.Expression + "' is not a valid regular expression";
-                    if (_actionOnValidationError == ActionOnImportValidationError.CancelImport)
+                    if (_actionOnValidationError == ActionOnImportValidationError.Abort)
                         throw new ImportException(expressionErrorMessage + ": " + innerMessage);
 
                     _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, expressionErrorMessage + ": " + innerMessage);
@@ -353,7 +353,7 @@ namespace Continua.Modules.Builds.ImportExport
                 _session.Database.Insert(variablePrompt);
             }
 
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Info, "Finished importing variable prompt for variable '" + variable.Name + "'");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing variable prompt for variable '" + variable.Name + "'");
         }
 
         private static Regex _encryptedValueRegex = new Regex(@"_ʘʘ_(.*)_ʘʘ_", RegexOptions.Compiled);

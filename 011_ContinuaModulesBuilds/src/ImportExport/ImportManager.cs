@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.ImportExport
         {
             List<ImportedSharedResourceDetails> importedSharedResources = new List<ImportedSharedResourceDetails>();
             
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Importing shared resources.");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Importing shared resources.");
 
             // Duplicate ImportIds in the document make ToDictionary throw here, outside the
             // per-resource try, so the whole call fails rather than skipping one resource.
@@ -150,7 +150,7 @@ namespace Continua.Modules.Builds.ImportExport
                         continue;
                     }
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Importing shared resource '{sharedResourceSelection.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Importing shared resource '{sharedResourceSelection.Name}'");
 
                     ImportedSharedResourceDetails importedSharedResourceDetails = new ImportedSharedResourceDetails();
 
@@ -250,7 +250,7 @@ namespace Continua.Modules.Builds.ImportExport
                             statusMessage = "Overwriting shared resource '" + sharedResource.FullName + "' with imported variable '" + sharedResourceSelection.Name + "'";
                         }
                     }
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, statusMessage);
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, statusMessage);
 
                     importedSharedResourceDetails.SharedResource = sharedResource;
 
@@ -272,7 +272,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                     // Agent quota types need at least one agent quota per item, because quotas are
                     // imported per agent.
-                    if (sharedResourceToImport.ForAgent && (sharedResourceType == SharedResourceType.Agent_Quota_Labelled || sharedResourceType == SharedResourceType.Agent_Quota))
+                    if (sharedResourceToImport.ForAgent && (sharedResourceType == SharedResourceType.QuotaList || sharedResourceType == SharedResourceType.Quota))
                     {
                         // Any stops at the first item without quotas, so only that label is
                         // reported. The check runs before the resource is inserted, which means a
@@ -281,7 +281,7 @@ namespace Continua.Modules.Builds.ImportExport
                         {
                             if (item.Quotas == null || !item.Quotas.Any())
                             {
-                                string quotaMessage = sharedResourceType == SharedResourceType.Agent_Quota_Labelled
+                                string quotaMessage = sharedResourceType == SharedResourceType.QuotaList
                                     ? "Cannot import quota list agent shared resource '" + sharedResourceSelection.Name + "' as label '" + item.Label + "' has no agent quotas"
                                     : "Cannot import quota agent shared resource '" + sharedResourceSelection.Name + "' as it has no agent quota";
                                 ThrowOrWarn(quotaMessage, "shared resource");
@@ -314,9 +314,9 @@ namespace Continua.Modules.Builds.ImportExport
                     // Register the key->id mapping
                     _sharedResourceImportKeyMap[sharedResourceToImport.Key] = sharedResource.Id;
 
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Importing labels and quotas for shared resource '{sharedResourceSelection.Name}'.");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Importing labels and quotas for shared resource '{sharedResourceSelection.Name}'.");
                     ImportSharedResourceItemsAndQuotas(allRegisteredAgents, sharedResourceSelection, sharedResourceToImport, sharedResource, sharedResourceType);
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Imported shared resource '{sharedResourceSelection.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Imported shared resource '{sharedResourceSelection.Name}'");
                     // This is set only after the resource and its items are processed without a
                     // skip.
                     _itemsImported = true;
@@ -337,11 +337,11 @@ namespace Continua.Modules.Builds.ImportExport
                     }
                     else
                     {
-                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Error, $"{message}. Skipping this shared resource.");
+                        _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Errored, $"{message}. Skipping this shared resource.");
                     }
                 }
             }
-            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, "Finished importing shared resources");
+            _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Finished importing shared resources");
             return importedSharedResources;
         }
 
@@ -403,7 +403,7 @@ namespace Continua.Modules.Builds.ImportExport
                         // The quota depends on the type. Unlimited_Quota stores int.MaxValue
                         // (2147483647) and Finite_Quota stores 1, whatever the document says. Only
                         // the other types take the imported per-agent value.
-                        sharedResourceItemQuota.Quota = sharedResourceType == SharedResourceType.Unlimited_Quota ? int.MaxValue : sharedResourceType == SharedResourceType.Finite_Quota ? 1 : itemQuotaNode.Quota;
+                        sharedResourceItemQuota.Quota = sharedResourceType == SharedResourceType.Infinite ? int.MaxValue : sharedResourceType == SharedResourceType.Single ? 1 : itemQuotaNode.Quota;
                         sharedResourceItemQuota.AgentHostName = itemQuotaNode.AgentHostName;
                         sharedResourceItemQuota.AgentPort = itemQuotaNode.AgentPort;
                     }
@@ -412,12 +412,12 @@ namespace Continua.Modules.Builds.ImportExport
                 {
                     // This uses the same type-to-quota rule as the per-agent branch: int.MaxValue
                     // for Unlimited_Quota, 1 for Finite_Quota, otherwise the imported value.
-                    sharedResourceItem.Quota = sharedResourceType == SharedResourceType.Unlimited_Quota ? int.MaxValue : sharedResourceType == SharedResourceType.Finite_Quota ? 1 : importedSharedResourceItem.Quota;
+                    sharedResourceItem.Quota = sharedResourceType == SharedResourceType.Infinite ? int.MaxValue : sharedResourceType == SharedResourceType.Single ? 1 : importedSharedResourceItem.Quota;
                 }
 
                 // Only labelled agent quotas keep the imported label; every other type is stored
                 // under "default".
-                sharedResourceItem.Label = (sharedResourceType == SharedResourceType.Agent_Quota_Labelled) ? importedSharedResourceItem.Label : "default";
+                sharedResourceItem.Label = (sharedResourceType == SharedResourceType.QuotaList) ? importedSharedResourceItem.Label : "default";
                 var validationMessage = "Cannot import the shared resource item with label '" + importedSharedResourceItem.Label + "' for shared resource '" + sharedResourceSelection.Name + "' as it has invalid fields.";
                 // A new item is inserted and attached only when it validates, and the per-item
                 // success message and _itemsImported follow the same rule.
@@ -428,7 +428,7 @@ namespace Continua.Modules.Builds.ImportExport
                         _session.Database.Insert(sharedResourceItem);
                         sharedResource.Items.Add(sharedResourceItem);
                     }
-                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Information, $"Imported shared resource item with label '{importedSharedResourceItem.Label}' for shared resource '{sharedResourceSelection.Name}'");
+                    _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Imported shared resource item with label '{importedSharedResourceItem.Label}' for shared resource '{sharedResourceSelection.Name}'");
                     _itemsImported = true;
                 }
             }

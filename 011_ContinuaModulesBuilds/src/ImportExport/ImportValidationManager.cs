@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.ImportExport
             // failure rather than collecting messages.
             switch (projectDetails.ProjectImportSelection)
             {
-                case ProjectImportOption.Import:
+                case ProjectImportOption.ImportToExisting:
                     // A rename only clashes when the new name belongs to a project other than the
                     // matched one. Comparing Id or Slug lets a project keep its own name, or be
                     // renamed back to a name it already has, without being reported.
@@ -74,10 +74,10 @@ namespace Continua.Modules.Builds.ImportExport
                     break;
 
                 /* FindExisting is not an option as a project must be created before you can specify an overwrite which would set ProjectImportOption to Import */
-                case ProjectImportOption.FindExisting:
+                case ProjectImportOption.NotSet:
                     break;
 
-                case ProjectImportOption.Create:
+                case ProjectImportOption.ImportToNew:
                     // TryGetProjectIdBySlug fills a ref argument, so the variable must be
                     // initialised before the call.
                     Guid existingProjectId = Guid.Empty;
@@ -95,7 +95,7 @@ namespace Continua.Modules.Builds.ImportExport
 
                     break;
 
-                case ProjectImportOption.AddToExisting:
+                case ProjectImportOption.ImportToAnotherProject:
                     if (projectDetails.OverwriteProjectName)
                     {
                         // Here the clash is judged by slug alone. A project holding the new name
@@ -157,14 +157,14 @@ namespace Continua.Modules.Builds.ImportExport
                         // projectDetails is dereferenced before its null check, so a null
                         // projectDetails throws here instead of producing this message. The same
                         // holds for every later use in this method.
-                        if (projectDetails.ProjectImportSelection == ProjectImportOption.Import && (projectDetails == null || projectDetails.MatchingProjectId == Guid.Empty))
+                        if (projectDetails.ProjectImportSelection == ProjectImportOption.ImportToExisting && (projectDetails == null || projectDetails.MatchingProjectId == Guid.Empty))
                         {
                             isValid = false;
                             sb.AppendLine($"Cannot overwrite existing configuration with name '{configuration.Name}' as no project details have been provided.");
                             continue;
                         }
 
-                        if (projectDetails.ProjectImportSelection == ProjectImportOption.AddToExisting && (projectDetails == null || string.IsNullOrWhiteSpace(projectDetails.ExistingProjectSlug)))
+                        if (projectDetails.ProjectImportSelection == ProjectImportOption.ImportToAnotherProject && (projectDetails == null || string.IsNullOrWhiteSpace(projectDetails.ExistingProjectSlug)))
                         {
                             isValid = false;
                             sb.AppendLine($"Cannot overwrite existing configuration with name '{configuration.Name}' as no project details have been provided.");
@@ -180,7 +180,7 @@ namespace Continua.Modules.Builds.ImportExport
                         // The rename message is chosen only for a genuine rename of an overwritten
                         // configuration into a project that already exists. Every other clash is
                         // reported as a plain create clash.
-                        if (projectDetails.ProjectImportSelection != ProjectImportOption.Create
+                        if (projectDetails.ProjectImportSelection != ProjectImportOption.ImportToNew
                             && configuration.OverwriteExisting
                             && configuration.OverwriteExistingName
                             && !string.IsNullOrWhiteSpace(configuration.NewName)
@@ -199,7 +199,7 @@ namespace Continua.Modules.Builds.ImportExport
                     {
                         // A project that is about to be created has no configurations yet, so only
                         // clashes within the import itself are checked.
-                        if (projectDetails.ProjectImportSelection == ProjectImportOption.Create)
+                        if (projectDetails.ProjectImportSelection == ProjectImportOption.ImportToNew)
                         {
                             uniqueConfigurationNames.Add(lcName);
                         }
@@ -209,7 +209,7 @@ namespace Continua.Modules.Builds.ImportExport
                             // target project is looked up by slug, and the configuration is
                             // rejected if that project is missing.
                             Guid projectId = projectDetails.MatchingProjectId;
-                            if (projectDetails.ProjectImportSelection == ProjectImportOption.AddToExisting)
+                            if (projectDetails.ProjectImportSelection == ProjectImportOption.ImportToAnotherProject)
                             {
                                 if (!_projectManager.TryGetProjectBySlug(projectDetails.ExistingProjectSlug, out var proj))
                                 {
@@ -425,14 +425,14 @@ namespace Continua.Modules.Builds.ImportExport
             // skipped.
             switch (projectDetails.ProjectImportSelection)
             {
-                case ProjectImportOption.Import:
+                case ProjectImportOption.ImportToExisting:
                     if (!_projectManager.TryGetProjectById(projectDetails.MatchingProjectId, out targetProject))
                     {
                         return (IsValid: false, ErrorMessage: $"Cannot import variables as project with id {projectDetails.MatchingProjectId} to import to has not been found.");
                     }
 
                     break;
-                case ProjectImportOption.AddToExisting:
+                case ProjectImportOption.ImportToAnotherProject:
                     if (!_projectManager.TryGetProjectBySlug(projectDetails.ExistingProjectSlug, out targetProject))
                     {
                         return (IsValid: false, ErrorMessage: $"Cannot import variables as project with slug '{projectDetails.ExistingProjectSlug}' to import to has not been found.");
@@ -658,7 +658,7 @@ namespace Continua.Modules.Builds.ImportExport
                     }
 
                     // If the import scope has not been parsed for the entity (i.e. Unknown scope), use the import scope
-                    var location = sharedResource.NewScope == ScopeType.App || sharedResource.NewScope == ScopeType.Config
+                    var location = sharedResource.NewScope == ScopeType.Global || sharedResource.NewScope == ScopeType.Configuration
                                    ? sharedResource.NewScope
                                    : sharedResource.ImportScope;
 
@@ -697,7 +697,7 @@ namespace Continua.Modules.Builds.ImportExport
                         // Global.
                         if (!Enum.TryParse<SharedResourceLocation>(location.ToString(), out var resourceLocation))
                         {
-                            resourceLocation = SharedResourceLocation.Global;
+                            resourceLocation = SharedResourceLocation.Server;
                         }
 
                         // A rename must not land on any existing resource. An overwrite without a

@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.Logging
                 foreach (var unfinishedStage in unfinishedStages)
                 {
                     var stage = new Stage(null, new StageDefinition()) {Id = unfinishedStage.Id, StageDefinition = {Id = unfinishedStage.DefinitionId}, Started = unfinishedStage.Started, Finished = DateTime.UtcNow};
-                    writer.EndStage(stage, BuildState.Aborted);
+                    writer.EndStage(stage, BuildState.StageStopped);
                 }
             }
             catch (LoggingException loggingException)
@@ -453,7 +453,7 @@ namespace Continua.Modules.Builds.Logging
         /// a placeholder action and execution are opened and then closed in the finally block, so
         /// every message has a place to go.
         /// </summary>
-        public void OnMessage(Message message, bool beforeExecution = false, MessageLocationType location = MessageLocationType.After, bool processImmediately = false)
+        public void OnMessage(Message message, bool beforeExecution = false, MessageLocationType location = MessageLocationType.Stage, bool processImmediately = false)
         {
             LogAction leaf = null;
             Execution endOfExecution = null;
@@ -512,7 +512,7 @@ namespace Continua.Modules.Builds.Logging
                 {
                     // The placeholder execution ends with a result matching the message type:
                     // Error gives Failed and Warning gives Warning.
-                    SteppingActionResult result = message.MessageType == MessageStatusType.Error ? SteppingActionResult.Failed : message.MessageType == MessageStatusType.Warning ? SteppingActionResult.Warning : SteppingActionResult.Successful;
+                    SteppingActionResult result = message.MessageType == MessageStatusType.Error ? SteppingActionResult.Failure : message.MessageType == MessageStatusType.Warning ? SteppingActionResult.Warning : SteppingActionResult.Success;
                     endOfExecution.End(result);
                     OnExecutionComplete(_executingActions.Peek(), endOfExecution);
                 }

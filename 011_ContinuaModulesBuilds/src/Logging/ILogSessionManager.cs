@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Logging
         /// <summary>
         /// The status defaults to Complete.
         /// </summary>
-        void CompleteLogExport(string folder, LogFileStatus newStatus = LogFileStatus.Complete);
+        void CompleteLogExport(string folder, LogFileStatus newStatus = LogFileStatus.Exists);
         void PurgeOnTimeout();
     }
 }

@@ -102,7 +102,7 @@ namespace Continua.Modules.Builds.Logging
 			Write(timestamp, message.Text);
 
 			if (message is MessageGroup)
-				_indent = ((MessageGroup)message).GroupType == MessageGroupType.Open ? _indent + 1 : _indent - 1;
+				_indent = ((MessageGroup)message).GroupType == MessageGroupType.Begin ? _indent + 1 : _indent - 1;
 		}
 
 		#region IDisposable Implementation

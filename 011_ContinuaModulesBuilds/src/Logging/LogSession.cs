@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Logging {
                             messages.Add(new MessageGroup(id, messageParentId, MessageGroupType.Action, (MessageStatusType)messageType, value, timestamp));
                         }
                         else if (type == 2) {
-                            messages.Add(new MessageGroup(id, messageParentId, MessageGroupType.Error, (MessageStatusType)messageType, value, timestamp));
+                            messages.Add(new MessageGroup(id, messageParentId, MessageGroupType.End, (MessageStatusType)messageType, value, timestamp));
                         }
                     }
 

@@ -423,7 +423,7 @@ namespace Continua.Modules.Builds.Logging
 
 		public LogFileStatus GetLogExportStatus(string folder)
 		{
-			return !_logExportStatus.TryGetValue(folder, out var result) ? LogFileStatus.NotGenerated : result;
+			return !_logExportStatus.TryGetValue(folder, out var result) ? LogFileStatus.Unknown : result;
 		}
 
 		public bool StartLogExport(string folder)
@@ -509,7 +509,7 @@ namespace Continua.Modules.Builds.Logging
 		{
 			fileLengthInBytes = 0;
 			if (string.IsNullOrWhiteSpace(workspaceFolder))
-				return LogFileStatus.NotPresent;
+				return LogFileStatus.Missing;
 
 			var logFilePath = GetFilePath<TextLogWriterSession>(workspaceFolder);
 			if (!File.Exists(logFilePath))
@@ -530,7 +530,7 @@ namespace Continua.Modules.Builds.Logging
 			}
 
 			if (!File.Exists(logFilePath))
-				return LogFileStatus.NotPresent;
+				return LogFileStatus.Missing;
 
 			// An Exists status is cleared to NotGenerated here, because this point is reached only
 			// when no text log file was found.
@@ -538,7 +538,7 @@ namespace Continua.Modules.Builds.Logging
 			if (status == LogFileStatus.Exists)
 			{
 				CompleteLogExport(workspaceFolder, LogFileStatus.Exists);
-				status = LogFileStatus.NotGenerated;
+				status = LogFileStatus.Unknown;
 			}
 
 			return status;

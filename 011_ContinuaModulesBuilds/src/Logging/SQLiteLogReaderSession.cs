@@ -605,9 +605,9 @@ namespace Continua.Modules.Builds.Logging
                         if (type == (int)MessageType.Simple)
                             messages.Add(new Message(id, parent, (MessageStatusType)messageType, value, timeStamp, depth));
                         else if (type == (int)MessageType.Informational)
-                            messages.Add(new MessageGroup(id, parent, MessageGroupType.Informational, (MessageStatusType)messageType, value, timeStamp, depth));
+                            messages.Add(new MessageGroup(id, parent, MessageGroupType.Begin, (MessageStatusType)messageType, value, timeStamp, depth));
                         else if (type == (int)MessageType.Error)
-                            messages.Add(new MessageGroup(id, parent, MessageGroupType.Error, (MessageStatusType)messageType, value, timeStamp, depth));
+                            messages.Add(new MessageGroup(id, parent, MessageGroupType.End, (MessageStatusType)messageType, value, timeStamp, depth));
                     }
 
                     return messages;
@@ -662,9 +662,9 @@ namespace Continua.Modules.Builds.Logging
                         if (type == (int)MessageType.Simple)
                             messages.Add(new Message(id, parent, (MessageStatusType)messageType, value, timeStamp, depth));
                         else if (type == (int)MessageType.Informational)
-                            messages.Add(new MessageGroup(id, parent, MessageGroupType.Informational, (MessageStatusType)messageType, value, timeStamp, depth));
+                            messages.Add(new MessageGroup(id, parent, MessageGroupType.Begin, (MessageStatusType)messageType, value, timeStamp, depth));
                         else if (type == (int)MessageType.Error)
-                            messages.Add(new MessageGroup(id, parent, MessageGroupType.Error, (MessageStatusType)messageType, value, timeStamp, depth));
+                            messages.Add(new MessageGroup(id, parent, MessageGroupType.End, (MessageStatusType)messageType, value, timeStamp, depth));
                     }
 
                     // Puts the tail back into ascending Id order.
@@ -724,7 +724,7 @@ namespace Continua.Modules.Builds.Logging
 
                 if (group != null)
                 {
-                    if (group.GroupType == MessageGroupType.Informational)
+                    if (group.GroupType == MessageGroupType.Begin)
                         this.WalkMessages(stage, action, execution, group, visitor);
                 }
 

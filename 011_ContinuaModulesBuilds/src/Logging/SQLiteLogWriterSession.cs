@@ -637,7 +637,7 @@ VALUES ($executionId, $parentId, $type, $messageType, $value, $timestamp, $depth
                                 var group = message as MessageGroup;
                                 if (group != null)
                                 {
-                                    if (group.GroupType == MessageGroupType.Start)
+                                    if (group.GroupType == MessageGroupType.Begin)
                                     {
                                         // The row type is 0 for a plain message, 1 for a group
                                         // start and 2 for a group end.

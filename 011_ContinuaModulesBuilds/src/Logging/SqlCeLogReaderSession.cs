@@ -342,9 +342,9 @@ namespace Continua.Modules.Builds.Logging
 						if (type == 0)
 							messages.Add(new Message(id, pId, (MessageStatusType)messageType, value, timeStamp));
 						else if (type == 1)
-							messages.Add(new MessageGroup(id, pId, MessageGroupType.Group, (MessageStatusType)messageType, value, timeStamp));
+							messages.Add(new MessageGroup(id, pId, MessageGroupType.Begin, (MessageStatusType)messageType, value, timeStamp));
 						else if (type == 2)
-							messages.Add(new MessageGroup(id, pId, MessageGroupType.Expression, (MessageStatusType)messageType, value, timeStamp));
+							messages.Add(new MessageGroup(id, pId, MessageGroupType.End, (MessageStatusType)messageType, value, timeStamp));
 					}
 					return messages;
 				}
@@ -388,7 +388,7 @@ namespace Continua.Modules.Builds.Logging
 				visitor.OnMessage(stage, action, execution, message);
 				// Only Group messages are walked into. Expression groups are reported to the
 				// visitor without their children.
-				if (message is MessageGroup && ((MessageGroup)message).GroupType == MessageGroupType.Group)
+				if (message is MessageGroup && ((MessageGroup)message).GroupType == MessageGroupType.Begin)
 				{
 					WalkMessages(stage, action, execution, (MessageGroup)message, visitor);
 				}

@@ -229,7 +229,7 @@ namespace Continua.Modules.Builds.Logging
             var group = message as MessageGroup;
             // Stored type code: 0 is a plain message, 1 is an array group, and 2 is any other
             // group type.
-            int type = group == null ? 0 : group.GroupType == MessageGroupType.Array ? 1 : 2;
+            int type = group == null ? 0 : group.GroupType == MessageGroupType.Begin ? 1 : 2;
 
             int id = Insert("Message", true,
                 new Tuple<string, object>("ExecutionId", execution.Id),

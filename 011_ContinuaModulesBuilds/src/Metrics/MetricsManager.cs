@@ -34,7 +34,7 @@ namespace Continua.Modules.Builds.Metrics
             var startDate = endDate;            
             switch (options.Period)
             {
-                case ConfigMetricsPeriod.ToDay:
+                case ConfigMetricsPeriod.Today:
                     // Start and end date based on today
                     startDate = new DateTime(endDate.Year, endDate.Month, endDate.Day, 0, 0, 0, 0, DateTimeKind.Utc);
                     // ToDay ends at 23:59:59.999 of the local day, so the window includes hours
@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.Metrics
                     break;
                 // AddMonths clamps to the month's length, so going one month back from the 31st
                 // lands on the last day of a shorter month.
-                case ConfigMetricsPeriod.LastThreeMonths:
+                case ConfigMetricsPeriod.LastQuarter:
                     // Start date based on last three months
                     startDate = endDate.AddMonths(-3);
                     break;
@@ -60,9 +60,9 @@ namespace Continua.Modules.Builds.Metrics
                     // Start date based on last year
                     startDate = endDate.AddYears(-1);
                     break;
-                case ConfigMetricsPeriod.Complete:
+                case ConfigMetricsPeriod.All:
                     //start date based on sql min date
-                    startDate = Shared.Constants.MinSqlDateTimeUtc;
+                    startDate = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                     break;
             }
 
@@ -81,7 +81,7 @@ namespace Continua.Modules.Builds.Metrics
             var startDate = endDate;
             switch (options.Period)
             {
-                case ConfigMetricsPeriod.ToDay:
+                case ConfigMetricsPeriod.Today:
                     // Start and end date based on today
                     startDate = new DateTime(endDate.Year, endDate.Month, endDate.Day, 0, 0, 0, 0, DateTimeKind.Utc);
                     endDate = new DateTime(endDate.Year, endDate.Month, endDate.Day, 23, 59, 59, 999, DateTimeKind.Utc);
@@ -94,7 +94,7 @@ namespace Continua.Modules.Builds.Metrics
                     // Start date based on last month
                     startDate = endDate.AddMonths(-1);
                     break;
-                case ConfigMetricsPeriod.LastThreeMonths:
+                case ConfigMetricsPeriod.LastQuarter:
                     // Start date based on last three months
                     startDate = endDate.AddMonths(-3);
                     break;
@@ -102,9 +102,9 @@ namespace Continua.Modules.Builds.Metrics
                     // Start date based on last year
                     startDate = endDate.AddYears(-1);
                     break;
-                case ConfigMetricsPeriod.Complete:
+                case ConfigMetricsPeriod.All:
                     //start date based on sql min date
-                    startDate = Shared.Constants.MinSqlDateTimeUtc;
+                    startDate = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                     break;
             }
             var dal = new BuildData(_databaseFactory, _log);
@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds.Metrics
             var startDate = endDate;
             switch (options.Period)
             {
-                case ConfigMetricsPeriod.ToDay:
+                case ConfigMetricsPeriod.Today:
                     // Start and end date based on today
                     startDate = new DateTime(endDate.Year, endDate.Month, endDate.Day, 0, 0, 0, 0, DateTimeKind.Utc);
                     endDate = new DateTime(endDate.Year, endDate.Month, endDate.Day, 23, 59, 59, 999, DateTimeKind.Utc);
@@ -135,7 +135,7 @@ namespace Continua.Modules.Builds.Metrics
                     // Start date based on last month
                     startDate = endDate.AddMonths(-1);
                     break;
-                case ConfigMetricsPeriod.LastThreeMonths:
+                case ConfigMetricsPeriod.LastQuarter:
                     // Start date based on last three months
                     startDate = endDate.AddMonths(-3);
                     break;
@@ -143,9 +143,9 @@ namespace Continua.Modules.Builds.Metrics
                     // Start date based on last year
                     startDate = endDate.AddYears(-1);
                     break;
-                case ConfigMetricsPeriod.Complete:
+                case ConfigMetricsPeriod.All:
                     //start date based on sql min date
-                    startDate = Shared.Constants.MinSqlDateTimeUtc;
+                    startDate = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                     break;
             }
             var dal = new BuildData(_databaseFactory, _log);

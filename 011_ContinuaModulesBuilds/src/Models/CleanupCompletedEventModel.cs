@@ -5,6 +5,7 @@ using Continua.API.Notifications;
 using Continua.Core.Serializer;
 using Continua.DTO;
 using Continua.Shared.Extensions;
+using Continua.Common.PrivateMessages;
 
 namespace Continua.Modules.Builds.Models
 {
@@ -116,7 +117,7 @@ namespace Continua.Modules.Builds.Models
             }
             else
             {
-                MessageType = PrivateMessageType.Information;
+                MessageType = PrivateMessageType.Info;
             }
         }
 

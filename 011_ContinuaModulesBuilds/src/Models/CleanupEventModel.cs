@@ -4,6 +4,7 @@ using System.ComponentModel;
 
 using Continua.API.Notifications;
 using Continua.NotificationHandler.Models;
+using Continua.Common.PrivateMessages;
 
 namespace Continua.Modules.Builds.Models
 {

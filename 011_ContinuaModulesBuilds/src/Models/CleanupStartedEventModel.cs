@@ -3,6 +3,7 @@ using System.ComponentModel;
 using Continua.API.Notifications;
 using Continua.Core.Serializer;
 using Continua.DTO;
+using Continua.Common.PrivateMessages;
 
 namespace Continua.Modules.Builds.Models
 {
@@ -30,7 +31,7 @@ namespace Continua.Modules.Builds.Models
         public CleanupStartedEventModel(CleanupStartedMessage message) : base(message)
         {
             // A start is always Information, since the outcome is not yet known.
-            MessageType = PrivateMessageType.Information;
+            MessageType = PrivateMessageType.Info;
         }
 
         /// <smcontentdesigner include="Cleanup Events">NotificationSubjectDescription</smcontentdesigner>

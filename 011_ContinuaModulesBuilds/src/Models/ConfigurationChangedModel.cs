@@ -8,6 +8,7 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.NotificationHandler.Models;
 using Continua.Core.Serializer;
 using Continua.DTO;
+using Continua.Common.PrivateMessages;
 
 namespace Continua.Modules.Builds.Models
 {
@@ -123,7 +124,7 @@ namespace Continua.Modules.Builds.Models
                 ConfigurationUrlById = $"{hostUrl}/{Project.Slug}/ci/configurations/view/{Uri.EscapeUriString(configuration.Id.ToString("N").ToLower())}";
             }
 
-            MessageType = PrivateMessageType.Information;
+            MessageType = PrivateMessageType.Info;
         }
 
         /// <summary>

@@ -572,7 +572,7 @@ namespace Continua.Modules.Builds.Repositories
                 // single-branch interface.
                 if (PlugIn is BranchAwareVersionControlPlugIn branchAgentPlugIn && !branchAgentPlugIn.IgnoreBranches)
                 {
-                    if (branchAgentPlugIn.BranchMonitorType != BranchMonitorType.Single)
+                    if (branchAgentPlugIn.BranchMonitorType != BranchMonitorType.SingleBranch)
                     {
                         return branchAgentPlugIn.DefaultBranch;
                     }

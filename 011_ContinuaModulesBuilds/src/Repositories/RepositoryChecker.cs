@@ -57,8 +57,8 @@ namespace Continua.Modules.Builds.Repositories
             Repository = repository;
             // LastFinished starts at the minimum UTC SQL date and LastReset at the minimum local
             // one, matching the clocks their setters use later (UtcNow and Now).
-            _lastFinished = Continua.Shared.Constants.MinSqlDateTimeUtc;
-            _lastReset = Continua.Shared.Constants.MinSqlDateTimeLocal;
+            _lastFinished = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
+            _lastReset = Continua.Shared.Constants.Constants.MinSqlDateTimeLocal;
             // The list is copied, so later edits to repository.DisabledTimes do not reach this
             // checker.
             DisabledTimes = new List<RepositoryDisabledTime>( repository.DisabledTimes );
@@ -647,7 +647,7 @@ namespace Continua.Modules.Builds.Repositories
                 _log.Debug(_logCategory, "No new changesets for repository '{0}' - exiting persist changes method. LastChangeSetID is '{1}'", _repositoryName, repository.RepoData.LastChangeSetID);
                 // Errored, resetting and uninitialising repositories are left as they are. Only
                 // the other states are marked finished and set to Initialised.
-                if (state == RepositoryState.Errored || state == RepositoryState.ErroredInitialising || state == RepositoryState.Resetting || state == RepositoryState.Uninitialising
+                if (state == RepositoryState.Errored || state == RepositoryState.ErroredInitialising || state == RepositoryState.Resetting || state == RepositoryState.Uninitialised
                        || state == RepositoryState.WaitingToReset)
                     return;
 

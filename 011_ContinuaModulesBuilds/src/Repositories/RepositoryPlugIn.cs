@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Continua.Modules.Builds.Common;
-using Continua.Modules.Builds.Repositories.Caching;
-using Continua.Modules.Builds.Repositories.Changesets;
-using Continua.Properties;
-using Continua.Shared.Extensibility.PlugIn;
+using System.Xml.Linq;
+using Continua.Modules.Builds.API.Common;
+using Continua.Shared.Extensions;
+using Continua.Shared.PropertyCollectors;
+using Continua.API.PlugIns;
 
-namespace Continua.Modules.Builds.Repositories {
+namespace Continua.Modules.Builds.API.Repositories {
 	#region Using
 
 	#endregion
@@ -28,17 +28,56 @@ namespace Continua.Modules.Builds.Repositories {
 
 		public abstract string GetRepoTypeName();
 
-		public abstract IEnumerable<Changeset> GetNewChangesets(IRepositoryExecutionContext context, RepositoryCache cache, IChangesetFactory factory);
+		public abstract IEnumerable<IChangeset> GetNewChangesets(IRepositoryExecutionContext context, IRepositoryCache cache);
 
-		public abstract bool InitialiseRepository(IRepositoryExecutionContext context, RepositoryCache cache);
+		public abstract bool InitialiseRepository(IRepositoryExecutionContext context, IRepositoryCache cache);
 
-		public abstract bool UpdateToChangeset(IRepositoryExecutionContext context, RepositoryCache cache, Changeset changeset);
+		public abstract bool UpdateToChangeset(IRepositoryExecutionContext context, IRepositoryCache cache, IChangeset changeset);
 
 		public abstract string GetRepoUrl();
 
-		public virtual bool IsValidWorkingCopy(IRepositoryExecutionContext context, RepositoryCache cache) {
+		public virtual bool IsValidWorkingCopy(IRepositoryExecutionContext context, IRepositoryCache cache) {
 			return true;
 		}
+
+		/// <summary>
+		/// True while the repository has not finished its first full load, so it is checked again.
+		/// </summary>
+		public virtual bool PartiallyInitialised(IRepositoryExecutionContext context) {
+			return false;
+		}
+
+		#region Changeset details and timestamps
+
+		public virtual bool ChangesetDetailsFileRequired { get; set; }
+
+		public virtual bool IncludeFileListInChangesetDetailsFile { get; set; }
+
+		public virtual bool PreserveFileTimestamps { get; set; }
+
+		/// <summary>
+		/// The last write times of the files under rootDirectory keyed by relative path; null when
+		/// the plug-in keeps none.
+		/// </summary>
+		public virtual Dictionary<string, DateTime> GetFileLastWriteTimeDictionary(IRepositoryExecutionContext context, string rootDirectory) {
+			return null;
+		}
+
+		/// <summary>
+		/// Extra details of a changeset written to the changeset details file; null when there
+		/// are none.
+		/// </summary>
+		public virtual XDocument GetSpecificChangesetDetails(IRepositoryExecutionContext context, IChangeset changeset, string cacheFolder) {
+			return null;
+		}
+
+		/// <summary>
+		/// Removes what scripts run during checkout left in the cache folder.
+		/// </summary>
+		public virtual void CleanScriptOutputs(IRepositoryExecutionContext context, string cacheFolder) {
+		}
+
+		#endregion
 
 		public virtual bool SupportsDelayedCacheCommit => true;
 
@@ -67,17 +106,50 @@ namespace Continua.Modules.Builds.Repositories {
 
 		#region Get & Set Properties
 
-		public virtual bool SetPropertyValue(string propertyName, string value) {
+		public virtual bool SetProtectedPropertyValue(string propertyName, string value) {
 			return false;
 		}
 
-		public virtual bool GetPropertyValue(string propertyName, out string value) {
+		public virtual bool GetEncryptedPropertyValue(string propertyName, out string value) {
 			value = null;
 			return false;
 		}
 
-		public virtual IEnumerable<PropertyCollector> GetDefaultCollectors() {
-			return new PropertyCollector[0];
+		public bool GetProtectedPropertyValue(string propertyName, out string value) {
+			if (GetEncryptedPropertyValue(propertyName, out string encryptedValue)) {
+				// A stored secret is never shown; any value reads back as a mask.
+				value = string.IsNullOrEmpty(encryptedValue) ? string.Empty : "**********";
+				return true;
+			}
+			value = null;
+			return false;
+		}
+
+		public bool GetDecryptedPropertyValue(string propertyName, out string value) {
+			if (GetEncryptedPropertyValue(propertyName, out string encryptedValue)) {
+				value = string.IsNullOrEmpty(encryptedValue) || !encryptedValue.TryDecrypt(out string decryptedValue, out string _) ? encryptedValue : decryptedValue;
+				return true;
+			}
+			value = null;
+			return false;
+		}
+
+		/// <summary>
+		/// Escapes expression characters in the stored credentials; true when a field changed.
+		/// </summary>
+		public virtual bool EscapeExpressionsInCredentialsFields() {
+			return false;
+		}
+
+		/// <summary>
+		/// Encrypts again any password field stored decrypted; true when a field changed.
+		/// </summary>
+		public virtual bool ReEncryptDecryptedRepositoryPasswordFields() {
+			return false;
+		}
+
+		public virtual IEnumerable<PropertyCollectorDefinition> GetDefaultCollectors() {
+			return new PropertyCollectorDefinition[0];
 		}
 
 		#endregion

@@ -356,7 +356,7 @@ namespace Continua.Modules.Builds.Repositories
         {
             if (_repository.IsErrored)
                 return false;
-            if (GetState() is RepositoryState.Uninitialised or RepositoryState.Changed)
+            if (GetState() is RepositoryState.Uninitialised or RepositoryState.GettingChangesets)
                 Initialise();
             return !_repository.IsErrored;
         }

@@ -439,7 +439,7 @@ namespace Continua.Modules.Builds.Services
                     // Abandoned is recorded here, but the continuation still runs afterwards and,
                     // since the task did not fault, records Ready over it.
                     if(!result)
-                        _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.Abandoned);
+                        _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.GenerationTimedOut);
                 },
                 workspaceFolder,
                 TaskCreationOptions.LongRunning).
@@ -458,12 +458,12 @@ namespace Continua.Modules.Builds.Services
             // fixed text instead of dereferencing it.
             if(task.IsFaulted || task.Exception != null)
             {
-                _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.Failed);
+                _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.GenerationErrored);
                 _log.Warning("Log Service", "Unexpected error while generating log file in folder {0}. Message: {1}", workspaceFolder, task.Exception?.Message ?? "Task is faulted.");
                 return;
             }
 
-            _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.Ready);
+            _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.Exists);
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace Continua.Modules.Builds.Services
         /// </param>
         /// <returns>
         ///     Returns the name of the <see cref="LogFileStatus"/> when the generation was not started
-        ///     (<see cref="LogFileStatus.Working"/>, <see cref="LogFileStatus.Failed"/> or <see cref="LogFileStatus.Abandoned"/>);
+        ///     (<see cref="LogFileStatus.Generating"/>, <see cref="LogFileStatus.GenerationErrored"/> or <see cref="LogFileStatus.GenerationTimedOut"/>);
         ///     otherwise an empty string, indicating the log file generation has been set off.
         /// </returns>
         public string GenerateLogFile(int buildId, bool regenerateIfErrored = false)
@@ -492,19 +492,19 @@ namespace Continua.Modules.Builds.Services
 
                 // Has the request to generate the log file already happened?
                 var logExportStatus = _logSessionManager.GetLogExportStatus(workspaceFolder);
-                if(logExportStatus == LogFileStatus.ResourceMissing)
+                if(logExportStatus == LogFileStatus.DatabaseMissing)
                     throw new ResourceNotFoundException("The log file database is missing");
 
                 // Working means an export is already running. Failed and Abandoned are reported
                 // back instead of being restarted unless the caller asks for regeneration; a Ready
                 // export is always regenerated.
-                if(logExportStatus == LogFileStatus.Working ||
-                   (!regenerateIfErrored && (logExportStatus == LogFileStatus.Failed || logExportStatus == LogFileStatus.Abandoned)))
+                if(logExportStatus == LogFileStatus.Generating ||
+                   (!regenerateIfErrored && (logExportStatus == LogFileStatus.GenerationErrored || logExportStatus == LogFileStatus.GenerationTimedOut)))
                     return logExportStatus.ToString();
 
                 // Request the start
                 if(!_logSessionManager.StartLogExport(workspaceFolder))
-                    return LogFileStatus.Working.ToString();
+                    return LogFileStatus.Generating.ToString();
 
                 // Start the long-running process
                 StartGeneratingLogFile(workspaceFolder);

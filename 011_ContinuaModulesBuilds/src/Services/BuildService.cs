@@ -29,6 +29,7 @@ using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using Continua.Shared.Variables;
+using Continua.Shared;
 
 namespace Continua.Modules.Builds.Services
 {
@@ -299,7 +300,7 @@ namespace Continua.Modules.Builds.Services
 
 				_authorizationManager.EnsureHasAllPermissions(build.Configuration, "Builds.Stop");
 
-				if (build.State == BuildState.PromotionAwaiting)
+				if (build.State == BuildState.StagePendingPromotion)
 				{
 					_buildController.StopBuild(buildId, StoppedBy.StagePromotionCancellation, false, "Build completed by user '{0}' - promotion cancelled", _session.Principal.UserName ?? "Unknown");
 				}
@@ -336,12 +337,12 @@ namespace Continua.Modules.Builds.Services
 				{
 					case StopAllBuildsActions.StopAll:
 						buildsToStop = _buildManager.GetBuildsForConfigurationBySummaryState(configuration, queuedQueuingRunningBuildStates);
-						buildsToStop = buildsToStop.Concat(_buildManager.GetBuildsForConfigurationByStates(configuration, BuildState.PromotionAwaiting)).DistinctCI(x => x.Id);
+						buildsToStop = buildsToStop.Concat(_buildManager.GetBuildsForConfigurationByStates(configuration, BuildState.StagePendingPromotion)).DistinctCI(x => x.Id);
 						break;
-					case StopAllBuildsActions.StopPromotionAwaiting:
-						buildsToStop = _buildManager.GetBuildsForConfigurationByStates(configuration, BuildState.PromotionAwaiting);
+					case StopAllBuildsActions.StopOnlyPendingPromotion:
+						buildsToStop = _buildManager.GetBuildsForConfigurationByStates(configuration, BuildState.StagePendingPromotion);
 						break;
-					case StopAllBuildsActions.StopQueuedQueuingAndRunning:
+					case StopAllBuildsActions.StopOnlyRunning:
 						buildsToStop = _buildManager.GetBuildsForConfigurationBySummaryState(configuration, queuedQueuingRunningBuildStates);
 						break;
 				}
@@ -352,7 +353,7 @@ namespace Continua.Modules.Builds.Services
 					_log.Debug("ConfigurationService.StopAllBuildsForConfiguration", "Stopping build '{0}' as part of stopping all builds for this configuration", build.Id);
 					try
 					{
-						_buildController.StopBuild(build.Id, build.State == BuildState.PromotionAwaiting ? StoppedBy.StagePromotionCancellation : StoppedBy.User, false, "Build stopped by User:'{0}' after stopping all builds for this configuration.", _session.Principal.UserName ?? "Unknown");
+						_buildController.StopBuild(build.Id, build.State == BuildState.StagePendingPromotion ? StoppedBy.StagePromotionCancellation : StoppedBy.User, false, "Build stopped by User:'{0}' after stopping all builds for this configuration.", _session.Principal.UserName ?? "Unknown");
 						stoppedCount++;
 					}
 					catch (Exception e)
@@ -384,7 +385,7 @@ namespace Continua.Modules.Builds.Services
 
 				_authorizationManager.EnsureHasAllPermissions(stage.Build.Configuration, "Builds.PromoteStage");
 
-				if (stage.State == BuildState.PromotionAwaiting)
+				if (stage.State == BuildState.StagePendingPromotion)
 				{
 					// Reset the finish time so that when the stage continues,
 					// the status message will be correct
@@ -396,8 +397,8 @@ namespace Continua.Modules.Builds.Services
 					_buildManager.ValidateVariables(stage.Build.Id, variables);
 
 					// move to queue for current stage
-					_buildManager.UpdateStageStatus(stage, BuildState.Queueing, false);
-					_buildManager.UpdateStatus(stage.Build, BuildState.Queueing, "Queuing stage '{0}' after promotion", stage.Name);
+					_buildManager.UpdateStageStatus(stage, BuildState.StageQueuedAfterPromotion, false);
+					_buildManager.UpdateStatus(stage.Build, BuildState.StageQueuedAfterPromotion, "Queuing stage '{0}' after promotion", stage.Name);
 					_buildQueue.QueueBuild(stage.Build.Id, variables);
 				}
 
@@ -475,7 +476,7 @@ namespace Continua.Modules.Builds.Services
 					throw new ValidationException("Build must have finished running before it can be deleted");
 
 				// update the build state after validation
-				_buildManager.UpdateStatus(build, BuildState.PendingDelete, $"Build discarded by user '{userName}' and awaiting deletion");
+				_buildManager.UpdateStatus(build, BuildState.BuildDiscarded, $"Build discarded by user '{userName}' and awaiting deletion");
 
 				bool versionCounterWasDecreased = false;
 				if (decrementVersionCounter)

@@ -30,6 +30,7 @@ using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Variables;
 using Continua.Variables.Common.DataTransferObjects;
+using Continua.Common.Enums;
 
 namespace Continua.Modules.Builds.Services
 {
@@ -1050,9 +1051,9 @@ namespace Continua.Modules.Builds.Services
             result.ConfigurationVersion = build.ConfigurationVersion?.Version ?? 0;
             // CleanedUp is a flag set, so several of these can be true at once.
             result.ArtifactsCleaned = build.CleanedUp.HasFlag(CleanupFlags.Artifacts);
-            result.ReportsCleaned = build.CleanedUp.HasFlag(CleanupFlags.ReportFiles);
-            result.LogsCleaned = build.CleanedUp.HasFlag(CleanupFlags.LogFiles);
-            result.OtherFilesCleaned = build.CleanedUp.HasFlag(CleanupFlags.OtherWorkspaceFiles);
+            result.ReportsCleaned = build.CleanedUp.HasFlag(CleanupFlags.Reports);
+            result.LogsCleaned = build.CleanedUp.HasFlag(CleanupFlags.Logs);
+            result.OtherFilesCleaned = build.CleanedUp.HasFlag(CleanupFlags.OtherFiles);
             result.ConfigurationId = build.Configuration?.Id;
             result.WorkspaceChangesMessage = stage.WorkspaceChangesMessage;
             return result;
@@ -1101,7 +1102,7 @@ namespace Continua.Modules.Builds.Services
                     dto.UnitTests = tests.MapTo<UnitTestDTO>();
                 }
 
-                if (fetchType.HasFlag(Common.BuildSummaryFetchType.LatestFiveComments))
+                if (fetchType.HasFlag(Common.BuildSummaryFetchType.Comments))
                 {
                     // Takes the six newest comments by PostDate, then reverses them so they are
                     // returned oldest first.
@@ -1115,7 +1116,7 @@ namespace Continua.Modules.Builds.Services
                     dto.Comments = build.Comments.OrderByDescending(x => x.PostDate).Reverse().Map<Comment, CommentDTO>();
                 }
 
-                if (fetchType.HasFlag(Common.BuildSummaryFetchType.Status))
+                if (fetchType.HasFlag(Common.BuildSummaryFetchType.StatusHistory))
                 {
                     dto.StatusHistory = _buildManager.GetBuildStatusHistory(build).Map<BuildStatus, BuildStatusDTO>();
                 }
@@ -1185,7 +1186,7 @@ namespace Continua.Modules.Builds.Services
                         var variables = vars.GetAllVariables(true, false, true).ToList();
                         dto.VariableCount = variables.Count;
 
-                        if (fetchType.HasFlag(Common.BuildSummaryFetchType.BuildVariables))
+                        if (fetchType.HasFlag(Common.BuildSummaryFetchType.Variables))
                         {
                             var mappedVars = variables.Map<Shared.Variables.Variable, VariableDTO>();
                             // A natural comparer is used so names with numbers sort numerically,
@@ -1203,7 +1204,7 @@ namespace Continua.Modules.Builds.Services
                     // includes missing ones too.
                     dto.ReportCount = reports.Count(r => r.Exists);
 
-                    if (fetchType.HasFlag(Common.BuildSummaryFetchType.Reports))
+                    if (fetchType.HasFlag(Common.BuildSummaryFetchType.ReportPaths))
                     {
                         dto.Reports = reports;
                     }
@@ -1212,7 +1213,7 @@ namespace Continua.Modules.Builds.Services
                 // Compatibility is checked only for running builds. Every other state reports a
                 // compatible agent.
                 dto.HasCompatibleAgent = true;
-                if (build.State == BuildState.Running)
+                if (build.State == BuildState.StageExecuting)
                 {
                     var compatibility = _agentCompatibilityCache.GetCompatibilityListForConfiguration(build.Configuration.Id);
                     dto.HasCompatibleAgent = compatibility.Any(x => x.Compatibility != Common.Agents.AgentCompatibility.Incompatible);
@@ -1263,7 +1264,7 @@ namespace Continua.Modules.Builds.Services
             globalSummary.Configuration = Mapping<Configuration, ConfigurationSummaryDTO>.Map(config, UpdatePermissions);
             globalSummary.Configuration.Project.Permissions = UpdatePermissions(config.Project);
 
-            if (fetchType.HasFlag(Common.SummaryFetchType.Summary))
+            if (fetchType.HasFlag(Common.SummaryFetchType.WithSummaryBuilds))
             {
                 var cachedConfig = _buidUIDataCache.GetConfig(config.Id);
 
@@ -1276,7 +1277,7 @@ namespace Continua.Modules.Builds.Services
                 globalSummary.Configuration.Statistics = GetConfigurationStats(config);
             }
 
-            if (fetchType.HasFlag(Common.SummaryFetchType.Paged))
+            if (fetchType.HasFlag(Common.SummaryFetchType.WithHistoryBuilds))
             {
                 var summaryHistories = _buildSummaryManager.GetHistorySummaryBuildsForConfiguration(globalSummary.Configuration.Id, paging, true);
                 globalSummary.HistoryBuilds = summaryHistories.MapTo<Common.Services.DataTransferObjects.BuildDTO>();
@@ -1288,7 +1289,7 @@ namespace Continua.Modules.Builds.Services
                 }
             }
 
-            if (fetchType.HasFlag(Common.SummaryFetchType.BuildTags))
+            if (fetchType.HasFlag(Common.SummaryFetchType.WithHistoryBuildTags))
             {
                 Dictionary<int, List<BuildTag>> tagsPerBuild = null;
 
@@ -1579,8 +1580,8 @@ namespace Continua.Modules.Builds.Services
                         }
 
                         project.LastBuildStatus = CCTrayLastBuildStatus.Unknown;
-                        project.LastBuildTime = Shared.Constants.MinSqlDateTimeUtc;
-                        project.NextBuildTime = Shared.Constants.MinSqlDateTimeUtc;
+                        project.LastBuildTime = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
+                        project.NextBuildTime = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                         project.LastBuildLabel = string.Empty;
 
                         if (build != null)
@@ -1603,8 +1604,8 @@ namespace Continua.Modules.Builds.Services
 
                             // A build that has not finished reports the minimum SQL date rather
                             // than null, as do configurations with no last build.
-                            project.LastBuildTime = build.Finished ?? Shared.Constants.MinSqlDateTimeUtc;
-                            project.NextBuildTime = Shared.Constants.MinSqlDateTimeUtc;
+                            project.LastBuildTime = build.Finished ?? Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
+                            project.NextBuildTime = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                             project.LastBuildLabel = build.Version;
                         }
 

@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.Services
                 _session.Database.SaveChanges();
 
                 // Send the configuration changed message
-                _messaging.Publish(new ConfigurationChangedMessage { ConfigurationId = configuration.Id, ProjectId = configuration.Project.Id });
+                _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, configuration.Project.Id, ChangeType.Created));
 
                 // Map the saved configuration
                 var dto = Mapping<Configuration, ConfigurationDTO>.Map(configuration, UpdatePermissions);
@@ -144,7 +144,7 @@ namespace Continua.Modules.Builds.Services
                 _session.Database.SaveChanges();
 
                 // Send the configuration changed message
-                _messaging.Publish(new ConfigurationChangedMessage { ConfigurationId = configuration.Id, ProjectId = configuration.Project.Id });
+                _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, configuration.Project.Id, ChangeType.Created));
 
                 // Update agent compatibility
                 _configurationManager.UpdateConfigurationAgentCompatibility(configuration.Id);
@@ -530,7 +530,7 @@ namespace Continua.Modules.Builds.Services
                             // Mask all sensitive variables (secure variables and encrypted expressions)
                             if (configDTO.Variables != null)
                             {
-                                var sensitiveVariables = configDTO.Variables.Where(v => v.MaskValue || v.ElementType == ElementType.Encrypted)
+                                var sensitiveVariables = configDTO.Variables.Where(v => v.MaskValue || v.ElementType == ElementType.Password)
                                     .ToList();
                                 foreach (var v in sensitiveVariables)
                                 {
@@ -1074,7 +1074,7 @@ namespace Continua.Modules.Builds.Services
 
             configuration.Enabled = enabled;
 
-            _configurationManager.SaveConfiguration(configuration, true, ChangeType.Modify, enableType);
+            _configurationManager.SaveConfiguration(configuration, true, ChangeType.Updated, enableType);
         }
 
         public ConfigurationDTO SaveConfiguration(ConfigurationDTO configurationDTO)
@@ -1093,7 +1093,7 @@ namespace Continua.Modules.Builds.Services
                 try
                 {
                     // Save the configuration
-                    _configurationManager.SaveConfiguration(configuration, true, ChangeType.Modify, enableType);
+                    _configurationManager.SaveConfiguration(configuration, true, ChangeType.Updated, enableType);
                 }
                 catch
                 {
@@ -1129,7 +1129,7 @@ namespace Continua.Modules.Builds.Services
                 try
                 {
                     // Save the configuration
-                    _configurationManager.SaveConfiguration(configuration, true, ChangeType.Modify, enableType, true, nameChanged);
+                    _configurationManager.SaveConfiguration(configuration, true, ChangeType.Updated, enableType, true, nameChanged);
                 }
                 catch
                 {
@@ -1592,13 +1592,7 @@ namespace Continua.Modules.Builds.Services
                 
                 _authorizationManager.EnsureHasAllPermissions(configuration, "Configurations.Edit");
 
-                // We can only have one max per configuration for QuickStart
-                if (conditionDTO.Behaviour == ConfigurationConditionBehaviour.QuickStart)
-                {
-                    conditionDTO.Type = ConfigurationQueueConditionType.QueueBuild; // QuickStart
-                }
-
-                if (conditionDTO.Type == ConfigurationQueueConditionType.Locks)
+                if (conditionDTO.Type == ConfigurationQueueConditionType.SharedResourceLock)
                 {
                     // Clear all expressions if this is a shared resource lock
                     conditionDTO.Expressions.Clear();
@@ -1662,7 +1656,7 @@ namespace Continua.Modules.Builds.Services
                     SharedResource sharedResource = null;
                     string expression = null;
 
-                    if (sharedResourceLockDTO.Operation == SharedResourceLockOperation.Expression)
+                    if (sharedResourceLockDTO.Operation == SharedResourceLockOperation.AcquireExpression)
                     {
                         sharedResource = _serverSharedResourceManager.GetSharedResource(sharedResourceLockDTO.SharedResourceId);
                         if (sharedResource == null)
@@ -1731,7 +1725,7 @@ namespace Continua.Modules.Builds.Services
                 _session.Database.SaveChanges();
 
                 // Send the configuration changed message
-                _messaging.Publish(new ConfigurationChangedMessage { ConfigurationId = configuration.Id, ProjectId = configuration.Project.Id, ChangeType = ChangeType.Modify });
+                _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, configuration.Project.Id, ChangeType.Updated));
 
                 conditionDTO = Mapping<ConfigurationCondition, ConfigurationConditionDTO>.Map(condition);
 
@@ -1766,7 +1760,7 @@ namespace Continua.Modules.Builds.Services
                 _session.Database.SaveChanges();
 
                 // Send the configuration changed message
-                _messaging.Publish(new ConfigurationChangedMessage { ConfigurationId = configuration.Id, ProjectId = configuration.Project.Id, ChangeType = ChangeType.Modify });
+                _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, configuration.Project.Id, ChangeType.Updated));
 
                 return conditionDTO;
             }
@@ -1857,44 +1851,44 @@ namespace Continua.Modules.Builds.Services
 
                 // Get root descriptor for suggestion type
                 IDescriptor rootDescriptor = null;
-                bool serverContext = suggestionsFor != QuerySuggestionFor.BuildCondition;
+                bool serverContext = suggestionsFor != QuerySuggestionFor.ConfigurationConditions;
                 bool supportAgents = true;
 
                 switch (suggestionsFor)
                 {
-                    case QuerySuggestionFor.ServerAgentAddons:
-                    case QuerySuggestionFor.ManualAgentAddons:
+                    case QuerySuggestionFor.Agents:
+                    case QuerySuggestionFor.AgentRequirements:
                         rootDescriptor = RootDescriptorFactory.ForAgentRequirements_DesignTime(repositories, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager, sharedResources);
                         break;
                     case QuerySuggestionFor.StageGate:
-                    case QuerySuggestionFor.StageSkip:
-                    case QuerySuggestionFor.StagePromote:
+                    case QuerySuggestionFor.SkipConditions:
+                    case QuerySuggestionFor.PromoteConditions:
                         rootDescriptor = RootDescriptorFactory.ForStageGate_DesignTime();
                         break;
                     case QuerySuggestionFor.VersionFormat:
                         rootDescriptor = RootDescriptorFactory.ForVersionFormat_DesignTime(repositories);
                         break;
-                    case QuerySuggestionFor.ActivationQuery:
-                    case QuerySuggestionFor.NotificationQuery:
-                    case QuerySuggestionFor.Changesets:
+                    case QuerySuggestionFor.Actions:
+                    case QuerySuggestionFor.BuildEventHandlers:
+                    case QuerySuggestionFor.Variables:
                         supportAgents = false;
                         rootDescriptor = RootDescriptorFactory.ForBuild_DesignTime(repositories, sharedResources, supportAgents, serverContext, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager);
                         break;
-                    case QuerySuggestionFor.Build:
-                    case QuerySuggestionFor.BuildCondition:
-                    case QuerySuggestionFor.NotificationCondition:
-                    case QuerySuggestionFor.NotificationGroupConditions:
-                        var copyModeIsRevisions = suggestionsFor == QuerySuggestionFor.NotificationGroupConditions;
+                    case QuerySuggestionFor.ExpressionVariables:
+                    case QuerySuggestionFor.ConfigurationConditions:
+                    case QuerySuggestionFor.TriggerVariables:
+                    case QuerySuggestionFor.ServerShareResourceLockLabel:
+                        var copyModeIsRevisions = suggestionsFor == QuerySuggestionFor.ServerShareResourceLockLabel;
                         rootDescriptor = RootDescriptorFactory.ForBuild_DesignTime(repositories, supportAgents, serverContext, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager, copyModeIsRevisions);
                         break;
-                    case QuerySuggestionFor.TriggerCondition:
+                    case QuerySuggestionFor.Triggers:
                         rootDescriptor = RootDescriptorFactory.ForConfiguration_DesignTime();
                         break;
-                    case QuerySuggestionFor.Report:
+                    case QuerySuggestionFor.Reports:
                         rootDescriptor = RootDescriptorFactory.ForReport_DesignTime();
                         break;
-                    case QuerySuggestionFor.Trigger:
-                    case QuerySuggestionFor.RegularExpression:
+                    case QuerySuggestionFor.WorkspaceRules:
+                    case QuerySuggestionFor.ConfigurationDefaultRepositoryBranch:
                         rootDescriptor = new RootDescriptor(0, string.Empty, string.Empty, false);
                         break;
                 }
@@ -1965,7 +1959,7 @@ namespace Continua.Modules.Builds.Services
                 _session.Database.SaveChanges();
 
                 // Send the configuration changed message
-                _messaging.Publish(new ConfigurationChangedMessage { ConfigurationId = configuration.Id, ProjectId = configuration.Project.Id, ChangeType = ChangeType.Modify });
+                _messaging.Publish(new ConfigurationChangedMessage(configuration.Id, configuration.Project.Id, ChangeType.Updated));
 
                 // Map the saved configuration
                 var dto = Mapping<Configuration, ConfigurationDTO>.Map(configuration, UpdatePermissions);
@@ -2413,7 +2407,7 @@ namespace Continua.Modules.Builds.Services
                 SharedResource sharedResource = null;
                 string expression = null;
 
-                if (sharedResourceLockDTO.Operation == SharedResourceLockOperation.Expression)
+                if (sharedResourceLockDTO.Operation == SharedResourceLockOperation.AcquireExpression)
                 {
                     sharedResource = _serverSharedResourceManager.GetSharedResource(sharedResourceLockDTO.SharedResourceId);
                     if (sharedResource == null)
@@ -2869,7 +2863,7 @@ namespace Continua.Modules.Builds.Services
                 }
             
                 //Queue all jobs 
-                int deletionsQueued = _buildManager.GetBuildCountForConfigurationBySummaryState(config.Id, new [] {BuildSummaryState.Pending, BuildSummaryState.Retained}, !includePinnedBuilds);
+                int deletionsQueued = _buildManager.GetBuildCountForConfigurationBySummaryState(config.Id, new [] {BuildSummaryState.Discarded}, !includePinnedBuilds);
 
                 //Do we need to do any expiration logic
                 if (deletionsQueued < 1)

@@ -177,7 +177,7 @@ namespace Continua.Modules.Builds.Services
         public (VariableReferenceReplacementStatus status, string message) GetVariableReferenceReplacementStatus(Guid? projectId, Guid? configurationId)
         {
             string message = default;
-            var status = VariableReferenceReplacementStatus.Unknown;
+            var status = VariableReferenceReplacementStatus.Idle;
 
             try
             {
@@ -191,7 +191,7 @@ namespace Continua.Modules.Builds.Services
                     // time are read only for entries that have left the queue.
                     if (details.InQueue)
                     {
-                        status = VariableReferenceReplacementStatus.InQueue;
+                        status = VariableReferenceReplacementStatus.Waiting;
                         message += " is waiting on the queue for completion of another";
 
                         if (string.IsNullOrWhiteSpace(details.QueueDetails))
@@ -227,7 +227,7 @@ namespace Continua.Modules.Builds.Services
                         }
                         else
                         {
-                            status = VariableReferenceReplacementStatus.RunningNow;
+                            status = VariableReferenceReplacementStatus.Running;
                             var pluralisedReferenceString = "reference".Pluralise(details.NumberOfReferencesReplaced);
                             // The verb is always "have been", so a count of 1 reads "1 variable
                             // reference have been renamed so far".
@@ -261,7 +261,7 @@ namespace Continua.Modules.Builds.Services
                         // show the error.
                         if (details.Completed.HasValue && !string.IsNullOrWhiteSpace(details.ErrorMessage))
                         {
-                            status = VariableReferenceReplacementStatus.Failed;
+                            status = VariableReferenceReplacementStatus.Errored;
                             message += " An error occurred when during the renaming process: " + details.ErrorMessage;
                         }
 
@@ -305,7 +305,7 @@ namespace Continua.Modules.Builds.Services
                     _log.Error("Variables Service", errorMessage);
                 }
 
-                status = VariableReferenceReplacementStatus.Failed;
+                status = VariableReferenceReplacementStatus.Errored;
                 message = "An error occurred when during the replacement process: " + ex.Message;
                 return (status, message);
             }

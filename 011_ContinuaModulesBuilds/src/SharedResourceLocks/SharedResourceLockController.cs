@@ -307,7 +307,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			// MatchingReadLock with null matching items falls back to the single
 			// SharedResourceItem. The first item's SharedResource is taken to stand for all of
 			// them.
-			if (sharedResourceLock.Operation == SharedResourceLockOperation.MatchingReadLock &&
+			if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireSpecific &&
 			    sharedResourceLock.MatchingSharedResourceItems != null)
 			{
 				sharedResourceItems = sharedResourceLock.MatchingSharedResourceItems;
@@ -327,9 +327,9 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			}
 			var result = new AcquireLockResult();
 
-			if (sharedResource.Type == SharedResourceType.LabelledReadWritePool)
+			if (sharedResource.Type == SharedResourceType.QuotaList)
 			{
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.WriteLock)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAll)
 				{
 					AcquireLockResult bestResult = null; // retain attempted shared resource item for failure message
 					// Items are tried in ascending quota order. Without
@@ -358,7 +358,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 					// if never found available resource, return original result (the attempted resource)
 					return bestResult ?? result;
 				}
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.ReadLock)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAny)
 				{
 					// Starts true and is cleared as soon as any item refuses for a reason other
 					// than the current build, so it ends true only if every refusal was caused by
@@ -466,7 +466,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 				acquiredLockDetails = currentLocks.Where(l => l.ReadLockCount > 0);
 			}
 
-			if (sharedResourceLock.LockType == SharedResourceLockType.WriteLock)
+			if (sharedResourceLock.LockType == SharedResourceLockType.Write)
 			{
 				// check if already any read locks for item
 				if (readLocksAcquired > 0)
@@ -502,7 +502,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 
 			// Patch libraries ignore the quota. The only limit is keeping the summed read count
 			// within int range.
-			if (sharedResource.Type == SharedResourceType.PatchLibrary)
+			if (sharedResource.Type == SharedResourceType.Infinite)
 			{
 				if (readLocksAcquired > 0 && readLockValueRequired > int.MaxValue - readLocksAcquired)
 				{
@@ -631,7 +631,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 		{
 			// Supplies the leading "s" of "shared resource", with a label prefix for labelled
 			// pools.
-			return (sharedResource.Type == SharedResourceType.LabelledReadWritePool
+			return (sharedResource.Type == SharedResourceType.QuotaList
 				       ? ($"'{sharedResourceItemLabel}' label of s")
 				       : "s") +
 			       $"hared resource '{sharedResource.FullName}'";
@@ -641,7 +641,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			Guid? agentId, SharedResourceLock sharedResourceLock, SharedResourceItem selectedSharedResourceItem)
 		{
 			IList<SharedResourceItem> sharedResourceItems;
-			if (sharedResourceLock.Operation == SharedResourceLockOperation.MatchingReadLock &&
+			if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireSpecific &&
 			    sharedResourceLock.MatchingSharedResourceItems != null)
 			{
 				sharedResourceItems = sharedResourceLock.MatchingSharedResourceItems;
@@ -662,11 +662,11 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 
 			var result = new List<string>();
 			string itemResult;
-			if (sharedResource.Type == SharedResourceType.LabelledReadWritePool)
+			if (sharedResource.Type == SharedResourceType.QuotaList)
 			{
 				// A write lock on a labelled pool is placed on every label, matching the check,
 				// which required every label to be free.
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.WriteLock)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAll)
 				{
 					foreach (var item in sharedResource.Items)
 					{
@@ -676,7 +676,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 					}
 					return result;
 				}
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.ReadLock)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAny)
 				{
 					var resourceItemsByAvailableReadLocks =
 						GroupSharedResourceItemsByAvailableReadLocks(sharedResource, agentId, out var maxAvailableLocks);
@@ -833,7 +833,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 				lockCounts.Add(existingLockDetails);
 			}
 
-			if (sharedResourceLock.LockType == SharedResourceLockType.WriteLock)
+			if (sharedResourceLock.LockType == SharedResourceLockType.Write)
 			{
 				existingLockDetails.WriteLock = true;
 			}
@@ -844,7 +844,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 				existingLockDetails.ReadLockCount += sharedResourceLock.NumberRequired;
 			}
 
-			result = (sharedResourceLock.LockType == SharedResourceLockType.WriteLock ||
+			result = (sharedResourceLock.LockType == SharedResourceLockType.Write ||
 			          sharedResourceLock.NumberRequired == 1
 				? $"a {sharedResourceLock.LockType.ToString().ToLower()} lock"
 				: $"{sharedResourceLock.NumberRequired} {sharedResourceLock.LockType.ToString().ToLower()} locks")
@@ -939,10 +939,10 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 							sharedResourceLock = new ConfigurationSharedResourceLock()
 							{
 								HoldWhileWaitingPromotion = shelvedSharedResourceLockDetails.HoldWhileWaitingPromotion,
-								LockType = shelvedSharedResourceLockDetails.WriteLock? SharedResourceLockType.WriteLock 
-									: SharedResourceLockType.ReadLock,
+								LockType = shelvedSharedResourceLockDetails.WriteLock? SharedResourceLockType.Write 
+									: SharedResourceLockType.Read,
 								NumberRequired = shelvedSharedResourceLockDetails.WriteLock ? 1 : shelvedSharedResourceLockDetails.ReadLockCount,
-								Operation = SharedResourceLockOperation.DefaultLock,
+								Operation = SharedResourceLockOperation.Acquire,
 								SharedResourceItem = currentSharedResourceItem
 							};
 						}
@@ -951,9 +951,9 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 							sharedResourceLock = fromBuildSharedResourceLock.Copy();
 							sharedResourceLock.NumberRequired = shelvedSharedResourceLockDetails.WriteLock? 1 
 								: shelvedSharedResourceLockDetails.ReadLockCount;
-							sharedResourceLock.LockType = shelvedSharedResourceLockDetails.WriteLock? SharedResourceLockType.WriteLock
-								: SharedResourceLockType.ReadLock;
-							sharedResourceLock.Operation = SharedResourceLockOperation.DefaultLock;
+							sharedResourceLock.LockType = shelvedSharedResourceLockDetails.WriteLock? SharedResourceLockType.Write
+								: SharedResourceLockType.Read;
+							sharedResourceLock.Operation = SharedResourceLockOperation.Acquire;
 							sharedResourceLock.SharedResourceItem = currentSharedResourceItem;
 						}
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Continua.Properties;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Utils;
 using Continua.Stepping.Actions;
 
@@ -25,7 +25,7 @@ namespace Continua.Modules.Builds.Stepping
 
         [DataMember(Order = 2)]
         [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, DependencyFieldName = "PropertyNamespace", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule("PropertyNamespace", Continua.Shared.Extensibility.PlugIn.PlugInRuleOperator.EqualTo, CustomNamespace)]
+        [VisibilityRule("PropertyNamespace", Continua.API.PlugIns.PlugInRuleOperator.EqualTo, CustomNamespace)]
         public virtual string CustomProperty { get; set; }
 
         public virtual string PropertyCollectorPattern

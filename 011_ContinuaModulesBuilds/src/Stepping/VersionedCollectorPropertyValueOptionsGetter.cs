@@ -9,7 +9,7 @@ using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using NuGet.Versioning;
 
-namespace Continua.Modules.Builds.Stepping
+namespace Continua.Modules.Builds.API.Actions
 {
     /// <summary>
     /// Lists the distinct property collector namespaces that match the action's

@@ -81,7 +81,7 @@ namespace Continua.Modules.Builds.Triggers
 			{
 				if(PlugIn == null)
 				{
-					return BuildChangesetAssociationOptions.None;
+					return BuildChangesetAssociationOptions.Latest;
 				}
 
 				return PlugIn.ChangesetAssociation;

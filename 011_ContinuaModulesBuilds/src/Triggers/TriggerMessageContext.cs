@@ -204,7 +204,7 @@ namespace Continua.Modules.Builds.Triggers
             var configurationManager = _session.Resolve<IConfigurationManager>();
             // Only Enabled is changed in memory. The whole configuration is then saved through the
             // configuration manager so the change is persisted.
-            configurationManager.SaveConfiguration(_trigger.Configuration, false, ChangeType.Normal, EnableChangeType.OnlyChangeConfiguration, true, false);
+            configurationManager.SaveConfiguration(_trigger.Configuration, false, ChangeType.Updated, EnableChangeType.None, true, false);
         }
 
 
@@ -233,7 +233,7 @@ namespace Continua.Modules.Builds.Triggers
                 // when it is null, so the result can still be null.
                 return branchAwareVersionPlugIn.BranchMonitorType switch
                 {
-                    API.Repositories.BranchMonitorType.Single => branchAwareVersionPlugIn.Branch ?? branchAwareVersionPlugIn.DefaultBranch,
+                    API.Repositories.BranchMonitorType.SingleBranch => branchAwareVersionPlugIn.Branch ?? branchAwareVersionPlugIn.DefaultBranch,
                     _ => branchAwareVersionPlugIn.DefaultBranch ?? branchAwareVersionPlugIn.Branch
                 };
             }

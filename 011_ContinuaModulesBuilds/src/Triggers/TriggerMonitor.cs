@@ -357,7 +357,7 @@ namespace Continua.Modules.Builds.Triggers
                             _newTriggerIds.Add(message.Id);
                         break;
 
-                    case ChangeType.Purged:
+                    case ChangeType.Deleted:
                     case ChangeType.Deleted:
                         if (!_deletedTriggerIds.Contains(message.Id))
                             _deletedTriggerIds.Add(message.Id);
@@ -386,7 +386,7 @@ namespace Continua.Modules.Builds.Triggers
 
                     // Triggers of a disabled configuration are treated as deleted, using the ids
                     // currently held in memory.
-                    case EnableChangeType.Disable:
+                    case EnableChangeType.Disabled:
                         var ids = _syncTriggers.Where(t => t.ConfigurationId == message.Id).Select(x => x.Id).ToList();
                         this._deletedTriggerIds.AddRange(ids);
 
@@ -398,7 +398,7 @@ namespace Continua.Modules.Builds.Triggers
 
                     // An enabled configuration has its triggers reloaded from the database on the
                     // next pass.
-                    case EnableChangeType.Enable:
+                    case EnableChangeType.Enabled:
                         if (!_reloadForConfigs.Contains(message.Id))
                             _reloadForConfigs.Add(message.Id);
 

@@ -93,7 +93,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             {
                 // the full version is a String
                 var type = name.EndsWith(VersionPostfix) && name != VersionPostfix
-                               ? ElementType.Integer
+                               ? ElementType.Numeric
                                : ElementType.String;
                 retVal.Add(new PropertyInfo(name, type));
             }
@@ -118,7 +118,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                     for (int i = 0; i < upper; i++)
                     {
                         retVal.Add(new PropertyInfo(@namespace, names[i].ToPascalCase(true) + VersionPostfix, versionVals[i],
-                                                    ElementType.Integer, false));
+                                                    ElementType.Numeric, false));
                     }
                     // always return a version element too
                     var fullVersion = string.Join(@".", versionVals);

@@ -89,7 +89,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             retVal.Add(new PropertyInfo(@namespace, "Drive", diskSpace?.DriveName ?? "Unknown",
                                         ElementType.String, true));
             retVal.Add(new PropertyInfo(@namespace, "AvailableDiskSpaceInBytes", (diskSpace?.FreeBytesAvailable ?? 0).ToString(),
-                                        ElementType.Integer, true));
+                                        ElementType.Numeric, true));
             retVal.Add(new PropertyInfo(@namespace, "AvailableDiskSpaceInUnits", diskSpace?.AvailableFreeSpaceUnitSize ?? "Unknown",
                                         ElementType.String, true));
             retVal.Add(new PropertyInfo(@namespace, "AvailableDiskSpaceAsPercentage", diskSpace?.AvailableFreeSpacePercent ?? "Unknown",

@@ -154,10 +154,10 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
 
             // version string and number
             retVal.Add(new PropertyInfo(@namespace, "VersionString", envOS.VersionString, ElementType.String, true));
-            retVal.Add(new PropertyInfo(@namespace, "MajorVersion", envOS.Version.Major.ToString(), ElementType.Integer, true));
-            retVal.Add(new PropertyInfo(@namespace, "MinorVersion", envOS.Version.Minor.ToString(), ElementType.Integer, true));
-            retVal.Add(new PropertyInfo(@namespace, "BuildVersion", envOS.Version.Build.ToString(), ElementType.Integer, true));
-            retVal.Add(new PropertyInfo(@namespace, "RevisionVersion", envOS.Version.Revision.ToString(), ElementType.Integer, true));
+            retVal.Add(new PropertyInfo(@namespace, "MajorVersion", envOS.Version.Major.ToString(), ElementType.Numeric, true));
+            retVal.Add(new PropertyInfo(@namespace, "MinorVersion", envOS.Version.Minor.ToString(), ElementType.Numeric, true));
+            retVal.Add(new PropertyInfo(@namespace, "BuildVersion", envOS.Version.Build.ToString(), ElementType.Numeric, true));
+            retVal.Add(new PropertyInfo(@namespace, "RevisionVersion", envOS.Version.Revision.ToString(), ElementType.Numeric, true));
 
             // calculated architecture, not from version or not available from version
             var arch = EnvironmentVariableUtilities.GetLatestEnvironmentVariableValue("PROCESSOR_ARCHITECTURE");

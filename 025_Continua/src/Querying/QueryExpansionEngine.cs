@@ -8,7 +8,6 @@ using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
-using Continua.Stepping.Common.Interfaces;
 using Continua.Stepping.Variables;
 using Continua.Stepping.Variables.Descriptors;
 using RentaRel.ParserFramework;
@@ -183,7 +182,7 @@ namespace Continua.Querying
                 var descriptorList = GetDescriptorsIn(text, out errorMessage).ToList();
                 // CoerceToSame merges the pieces into one descriptor. An empty list (text with no
                 // nodes) falls back to the original text.
-                desc = descriptorList.Count > 0 ? descriptorList.CoerceToSame() : new TextDescriptor(text);
+                desc = descriptorList.Count > 0 ? Descriptor.CoerceToSame(descriptorList) : new TextDescriptor(text);
             }
             catch (Exception e)
             {
@@ -236,7 +235,7 @@ namespace Continua.Querying
                 suggestions.AddRange(_root.GetMemberNames().Select(x =>
                 {
                     var hasMembers = MemberHasMembers(_root, x, out var isValueType, out var description);
-                    return new Suggestion(hasMembers && !isValueType ? SuggestionType.Object : SuggestionType.Field, x, hasMembers, "", description);
+                    return new Suggestion(hasMembers && !isValueType ? SuggestionType.Object : SuggestionType.Value, x, hasMembers, "", description);
                 }));
                 return suggestions;
             }
@@ -303,7 +302,7 @@ namespace Continua.Querying
                 // after the prefix marks a folder, and only the segment up to it is suggested. For
                 // example, partial "src\" and path "src\lib\x.cs" give folder "lib".
                 var sepIndex = path.IndexOf("\\", partialPathLength);
-                var type = SuggestionType.Path;
+                var type = SuggestionType.Fill;
                 var value = string.Empty;
                 if (sepIndex == -1)
                 {
@@ -311,7 +310,7 @@ namespace Continua.Querying
                 }
                 else
                 {
-                    type = SuggestionType.Folder;
+                    type = SuggestionType.Directory;
                     value = path.Substring(partialPathLength, sepIndex - partialPathLength);
                 }
                 
@@ -482,7 +481,7 @@ namespace Continua.Querying
                 suggestions.AddRange(_root.GetMemberNames().Select(x =>
                 {
                     var hasMembers = MemberHasMembers(_root, x, out var isValueType, out var description);
-                    return new Suggestion(hasMembers && !isValueType ? SuggestionType.Object : SuggestionType.Field, x, hasMembers, "", description);
+                    return new Suggestion(hasMembers && !isValueType ? SuggestionType.Object : SuggestionType.Value, x, hasMembers, "", description);
                 }));
                 return suggestions;
             }
@@ -535,7 +534,7 @@ namespace Continua.Querying
 
             foreach (var memberName in returnDesc.GetMemberNames())
             {
-                SuggestionType memberType = SuggestionType.Field;
+                SuggestionType memberType = SuggestionType.Value;
                 bool hasMembers = false;
                 bool valType = false;
                 string extraText = string.Empty;
@@ -573,7 +572,7 @@ namespace Continua.Querying
                              HandlePropertyValueDescriptor(pvd, out memberType, out extraText, out description);
                             break;
                         default:
-                            memberType = hasMembers && !valType ? SuggestionType.Object : SuggestionType.Field;
+                            memberType = hasMembers && !valType ? SuggestionType.Object : SuggestionType.Value;
                             break;
                     }
 
@@ -587,13 +586,12 @@ namespace Continua.Querying
             Dictionary<SuggestionType, int> orderMap = new Dictionary<SuggestionType, int>()
             {
                 { SuggestionType.Object, 0 },
-                { SuggestionType.NativeFunction, 1 },
                 { SuggestionType.Function, 2 },
-                { SuggestionType.Field, 3 },
+                { SuggestionType.Value, 3 },
                 { SuggestionType.Namespace, 4 },
                 { SuggestionType.Variable, 5 },
-                { SuggestionType.Folder, 6 },
-                { SuggestionType.Path, 7 },
+                { SuggestionType.Directory, 6 },
+                { SuggestionType.Fill, 7 },
             };
 
             var natComp = new NaturalComparer();
@@ -604,7 +602,7 @@ namespace Continua.Querying
         private void HandleFunctionDescriptor(IFunctionDescriptor functionDescriptor, out SuggestionType memberType, out string extraText, out string description, out bool hasParameters)
         {
             description = functionDescriptor.Description;
-            memberType = SuggestionType.NativeFunction;
+            memberType = SuggestionType.Function;
 
 
             // build extraText
@@ -638,7 +636,7 @@ namespace Continua.Querying
             // fields.
             if (propertyValueDescriptor.IsValueType() || !propertyValueDescriptor.HasMembers())
             {
-                memberType = SuggestionType.Field;
+                memberType = SuggestionType.Value;
             }
             else
             {

@@ -30,8 +30,8 @@ namespace Continua.Stepping
       TypeRegistry<Action>.Register<ForEachDirectoryAction>();
       TypeRegistry<Action>.Register<ExitLoopAction>();
 
-      // Only these ten actions get a redirect for their full type name; the variable lock, load
-      // variable, loop and exit actions registered above have none here.
+      // Each action registered above gets a redirect for its full type name, so stored stages
+      // load back as the real action rather than the placeholder.
       ActionSerializer.Redirect<PlaceholderAction>("Continua", "Continua.Stepping.Actions.PlaceholderAction");
       ActionSerializer.Redirect<TryAction>("Continua", "Continua.Stepping.Actions.TryAction");
       ActionSerializer.Redirect<CatchAction>("Continua", "Continua.Stepping.Actions.CatchAction");
@@ -42,6 +42,13 @@ namespace Continua.Stepping
       ActionSerializer.Redirect<IfAction>("Continua", "Continua.Stepping.Actions.IfAction");
       ActionSerializer.Redirect<WhileAction>("Continua", "Continua.Stepping.Actions.WhileAction");
       ActionSerializer.Redirect<SetVariableAction>("Continua", "Continua.Stepping.Actions.SetVariableAction");
+      ActionSerializer.Redirect<LoadVariableAction>("Continua", "Continua.Stepping.Actions.LoadVariableAction");
+      ActionSerializer.Redirect<AcquireVariableLockAction>("Continua", "Continua.Stepping.Actions.AcquireVariableLockAction");
+      ActionSerializer.Redirect<ReleaseVariableLockAction>("Continua", "Continua.Stepping.Actions.ReleaseVariableLockAction");
+      ActionSerializer.Redirect<ForEachAction>("Continua", "Continua.Stepping.Actions.ForEachAction");
+      ActionSerializer.Redirect<ForEachFileAction>("Continua", "Continua.Stepping.Actions.ForEachFileAction");
+      ActionSerializer.Redirect<ForEachDirectoryAction>("Continua", "Continua.Stepping.Actions.ForEachDirectoryAction");
+      ActionSerializer.Redirect<ExitLoopAction>("Continua", "Continua.Stepping.Actions.ExitLoopAction");
     }
   }
 }

@@ -134,9 +134,9 @@ namespace Continua.Stepping
 				List<VariableInfo> variables = new List<VariableInfo>();
 				if (_variableNamespace != null)
 				{
-					// Azure Key Vault entries are always masked, whatever their own MaskValue flag
+					// Password variables are always masked, whatever their own MaskValue flag
 					// says. The list is rebuilt on every get, so editing it changes no variable.
-					variables.AddRange(_variableNamespace.GetAllVariables().Select(v => new VariableInfo(v.Name, v.Value, v.MaskValue || v.ElementType == ElementType.AzureKeyVault, v.ElementType == ElementType.Array)));
+					variables.AddRange(_variableNamespace.GetAllVariables().Select(v => new VariableInfo(v.Name, v.Value, v.MaskValue || v.ElementType == ElementType.Password, v.ElementType == ElementType.Expression)));
 				}
 				return variables;
 			}
@@ -388,9 +388,9 @@ namespace Continua.Stepping
 			Expression expression = null;
 			try
 			{
-				// ignoreParents limits variable lookup to this namespace, so the condition can't
-				// see values from outer namespaces.
-				INamespaceDescriptor variablesDescriptor = NamespaceDescriptor.NewFromNamespace(_variableNamespace, ignoreParents: true);
+				// forServerEvaluation leaves expression variables out of the lookup, as the other
+				// expansion engines on the agent do.
+				INamespaceDescriptor variablesDescriptor = NamespaceDescriptor.NewFromNamespace(_variableNamespace, forServerEvaluation: true);
 				expression = new Expression(left, @operator, right, caseSensitive);
 
 				var expressionEvaluator = new ExpressionEvaluator(new QueryExpansionEngine(variablesDescriptor, _rootDescriptor, null, false, true));
@@ -400,8 +400,8 @@ namespace Continua.Stepping
 			{
 				// If the constructor threw, the expression is still null, so a readable form is
 				// built from the raw operands and operator name.
-				string expressionMessage = expression == null ? $"'{left}' {Enum.GetName(typeof(Operator), @operator).DeCamelCase(CaseChangeType.Lower)} '{right}'" : expression.ToString();
-				SendLogMessage(new Message(MessageStatusType.Danger, $"An exception occurred while testing the expression '{expressionMessage}'. Error message: {exception.Message}"), false);
+				string expressionMessage = expression == null ? $"'{left}' {Enum.GetName(typeof(Operator), @operator).DeCamelCase(CaseChangeType.LowerCase)} '{right}'" : expression.ToString();
+				SendLogMessage(new Message(MessageStatusType.Error, $"An exception occurred while testing the expression '{expressionMessage}'. Error message: {exception.Message}"), false);
 				// A failed evaluation counts as the condition not being met, not as an exception
 				// for the caller.
 				return false;
@@ -433,7 +433,7 @@ namespace Continua.Stepping
 			{
 				 // An explicit error flag overrides both the warning flag and the configured
 				 // patterns.
-				 statusType = MessageStatusType.Danger;
+				 statusType = MessageStatusType.Error;
 			}
 			else if (isWarning)
 			{
@@ -466,14 +466,14 @@ namespace Continua.Stepping
 				{
 					if (messagePattern.IsMatch(messageText, actionTypeName))
 					{
-						statusType = MessageStatusType.Danger;
+						statusType = MessageStatusType.Error;
 						break;
 					}
 				}
 
 				// An exclude pattern only demotes a message that an include pattern already
 				// matched; on its own it does nothing.
-				if (statusType == MessageStatusType.Danger)
+				if (statusType == MessageStatusType.Error)
 				{
 					foreach (var messagePattern in _errorMessagePatterns.Where(p => p.Exclude))
 					{
@@ -487,7 +487,7 @@ namespace Continua.Stepping
 
 				// An error match wins, so the same message is never also tested against the
 				// warning patterns.
-				if (statusType == MessageStatusType.Danger)
+				if (statusType == MessageStatusType.Error)
 					return statusType;
 			}
 

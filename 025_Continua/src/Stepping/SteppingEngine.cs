@@ -128,7 +128,7 @@ namespace Continua.Stepping
 
                 if (hasAdditionalExecutionActions != null)
                 {
-                    Action preExecuteAction = hasAdditionalExecutionActions.GetFirstAdditionalAction(_context, ActionExecutionTiming.Before);
+                    Action preExecuteAction = hasAdditionalExecutionActions.GetFirstAdditionalAction(_context, ActionExecutionTiming.BeforeMainAction);
                     if (preExecuteAction != null)
                     {
                         _log.Debug("Stepping Engine", "Running pre-execute action '{0} ({1})'.", preExecuteAction.Name, preExecuteAction.GetType().Name);
@@ -231,8 +231,8 @@ namespace Continua.Stepping
                     catch (SteppingException e)
                     {
                         moveNext = false;
-                        _buildLog.OnMessage(new Message(MessageStatusType.Danger, "Action has failed due to an error."));
-                        _buildLog.OnMessage(new Message(MessageStatusType.Danger, e.Message));
+                        _buildLog.OnMessage(new Message(MessageStatusType.Error, "Action has failed due to an error."));
+                        _buildLog.OnMessage(new Message(MessageStatusType.Error, e.Message));
                         lastResult = false;
                         _fatality = true;
                     }
@@ -264,8 +264,8 @@ namespace Continua.Stepping
                         }
                         catch (Exception exception) when (exception is SteppingException || exception is ValidationException)
                         {
-                            _buildLog.OnMessage(new Message(MessageStatusType.Danger, "Action has failed due to an error."));
-                            _buildLog.OnMessage(new Message(MessageStatusType.Danger, exception.Message));
+                            _buildLog.OnMessage(new Message(MessageStatusType.Error, "Action has failed due to an error."));
+                            _buildLog.OnMessage(new Message(MessageStatusType.Error, exception.Message));
                             lastResult = false;
                             _fatality = true;
                         }
@@ -343,7 +343,7 @@ namespace Continua.Stepping
 
                     // firstIteration is still true only if nothing executed this pass, giving
                     // Skipped instead of Successful or Failed.
-                    actionResult = firstIteration == false ? (lastResult ? SteppingActionResult.Successful : SteppingActionResult.Failed) : SteppingActionResult.Skipped;
+                    actionResult = firstIteration == false ? (lastResult ? SteppingActionResult.Success : SteppingActionResult.Failure) : SteppingActionResult.Skipped;
 
                     // Cancelling the context is noticed only here, after an iteration finishes,
                     // not while an action is executing.
@@ -377,8 +377,8 @@ namespace Continua.Stepping
                     }
                     catch (SteppingException e)
                     {
-                        _buildLog.OnMessage(new Message(MessageStatusType.Danger, "Failed to iterate action due to an error."));
-                        _buildLog.OnMessage(new Message(MessageStatusType.Danger, $"{e.Message}"));
+                        _buildLog.OnMessage(new Message(MessageStatusType.Error, "Failed to iterate action due to an error."));
+                        _buildLog.OnMessage(new Message(MessageStatusType.Error, $"{e.Message}"));
                         lastResult = false;
                         _fatality = true;
                     }
@@ -395,9 +395,9 @@ namespace Continua.Stepping
 
                             // Warnings only upgrade a success; Failed and Skipped results keep
                             // their state.
-                            if (actionResult == SteppingActionResult.Successful)
+                            if (actionResult == SteppingActionResult.Success)
                             {
-                                actionResult = SteppingActionResult.WarningState;
+                                actionResult = SteppingActionResult.Warning;
                             }
                         }
                     }

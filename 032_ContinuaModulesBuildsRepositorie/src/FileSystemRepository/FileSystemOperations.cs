@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
           }
           else
           {
-            errors.Add(new FileSystemErrorDetails(FileSystemErrorType.Error, destinationFilePath, ex.Message, newFile ? FileSystemAction.CopyingNewFile : FileSystemAction.CopyingUpdateFile));
+            errors.Add(new FileSystemErrorDetails(FileSystemErrorType.Error, destinationFilePath, ex.Message, newFile ? FileSystemAction.CopyingNewFile : FileSystemAction.CopyingUpdatedFile));
           }
         }
       }

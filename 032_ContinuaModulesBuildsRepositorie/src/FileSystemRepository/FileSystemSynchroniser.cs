@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
             }
             else
             {
-                AddChangesetFiles(source, destination, folderDifferences.UpdatedFiles, RepositoryAction.Edit, changesetFactory, changeset, changesetFiles);
+                AddChangesetFiles(source, destination, folderDifferences.UpdatedFiles, RepositoryAction.Modified, changesetFactory, changeset, changesetFiles);
             }
 
             if (checkoutFiles)
@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
             }
             else
             {
-                AddChangesetFiles(source, destination, folderDifferences.NewFiles, RepositoryAction.Add, changesetFactory, changeset, changesetFiles);
+                AddChangesetFiles(source, destination, folderDifferences.NewFiles, RepositoryAction.Added, changesetFactory, changeset, changesetFiles);
             }
 
             // loop through each item in the changed files.  If no live file matches, then delete changed files.  Note are comparing the relative path
@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
             }
             else
             {
-                AddChangesetFiles(source, destination, folderDifferences.DeletedFiles, RepositoryAction.Delete, changesetFactory, changeset, changesetFiles);
+                AddChangesetFiles(source, destination, folderDifferences.DeletedFiles, RepositoryAction.Deleted, changesetFactory, changeset, changesetFiles);
             }
 
             // loop through changed folders, if not in live folder, delete from changed folder.
@@ -120,7 +120,7 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
             foreach (var folder in deletedFolders.OrderByDescending(x => x.Count(c => c == '\\')))
             {
                 if (string.IsNullOrWhiteSpace(folder)) continue;
-                FileSystemOperations.DeleteDirectory(PathUtilities.Combine(destination.FullName, folder), errors, maxRetries: 3);
+                FileSystemOperations.DeleteDirectory(PathUtilities.Combine(destination.FullName, folder), errors, maxAttempts: 3);
             }
         }
 
@@ -141,9 +141,9 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
                     deletedFilePathOfFileBeingProcessed = PathUtilities.Combine(destination.FullName, deletedFilePath);
                     // A file is recorded as deleted only when the delete succeeds. Failures are
                     // expected to be added to errors by DeleteFile.
-                    if (FileSystemOperations.DeleteFile(deletedFilePathOfFileBeingProcessed, errors, maxRetries: 3))
+                    if (FileSystemOperations.DeleteFile(deletedFilePathOfFileBeingProcessed, errors, maxAttempts: 3))
                     {
-                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, deletedFilePath, RepositoryAction.Delete, DateTime.UtcNow);
+                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, deletedFilePath, RepositoryAction.Deleted, DateTime.UtcNow);
                     }
                 }
                 catch (Exception exception)
@@ -171,14 +171,14 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
                     // changeset entry or error.
                     if (!File.Exists(livePath)) return;
 
-                    // overWrite is true here, so a new file that already exists in the cache is
+                    // newFile is true here, so a new file that already exists in the cache is
                     // replaced.
-                    if (FileSystemOperations.CopyFile(livePath, targetFilePathOfFileBeingProcessed, overWrite: true, errors: errors, maxRetries: 3))
+                    if (FileSystemOperations.CopyFile(livePath, targetFilePathOfFileBeingProcessed, newFile: true, errors: errors, maxAttempts: 3))
                     {
                         var fileInfo = new FileInfo(livePath);
                         // New files are stamped with the live file's creation time, not the time
                         // of the copy.
-                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, newFilePath, RepositoryAction.Add, fileInfo.CreationTimeUtc);
+                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, newFilePath, RepositoryAction.Added, fileInfo.CreationTimeUtc);
                     }
                 }
                 catch (Exception exception)
@@ -201,10 +201,10 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
 
                 try
                 {
-                    if (action == RepositoryAction.Delete)
+                    if (action == RepositoryAction.Deleted)
                     {
                         // the file was deleted so we mark it as deleted by using the destination path
-                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, RepositoryAction.Delete, DateTime.UtcNow);
+                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, RepositoryAction.Deleted, DateTime.UtcNow);
                         continue;
                     }
 
@@ -214,21 +214,21 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
                     if (!File.Exists(livePath))
                     {
                         // the file was deleted so we mark it as deleted by using the destination path
-                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, RepositoryAction.Delete, DateTime.UtcNow);
+                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, RepositoryAction.Deleted, DateTime.UtcNow);
                         continue;
                     }
 
                     var fileInfo = new FileInfo(livePath);
                     // Add uses the creation time and Edit uses the last write time of the live
                     // file.
-                    var updateTime = action == RepositoryAction.Add ? fileInfo.CreationTimeUtc : fileInfo.LastWriteTimeUtc;
+                    var updateTime = action == RepositoryAction.Added ? fileInfo.CreationTimeUtc : fileInfo.LastWriteTimeUtc;
                     AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, action, updateTime);
                 }
                 catch (Exception exception)
                 {
                     Log.Write.Debug("File System Repository", $"An error occurred when getting details of {file} for file system repository: {exception.Message}. Recording file deletion.");
                     // the file was deleted so we mark it as deleted by using the destination path
-                    AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, RepositoryAction.Delete, DateTime.UtcNow);
+                    AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, file, RepositoryAction.Deleted, DateTime.UtcNow);
                 }
             }
         }
@@ -253,22 +253,22 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
                     if (!File.Exists(livePath))
                     {
                         isDeletingFileOperation = true;
-                        if (FileSystemOperations.DeleteFile(targetFilePathOfFileBeingProcessed, errors, maxRetries: 3))
+                        if (FileSystemOperations.DeleteFile(targetFilePathOfFileBeingProcessed, errors, maxAttempts: 3))
                         {
-                            AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, updatedFilePath, RepositoryAction.Delete, DateTime.UtcNow);
+                            AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, updatedFilePath, RepositoryAction.Deleted, DateTime.UtcNow);
                         }
                         return;
                     }
 
-                    // This call passes overWrite: false, unlike the new-file copy.
-                    if (FileSystemOperations.CopyFile(livePath, targetFilePathOfFileBeingProcessed, overWrite: false, errors: errors, maxRetries: 3))
+                    // This call passes newFile: false, unlike the new-file copy.
+                    if (FileSystemOperations.CopyFile(livePath, targetFilePathOfFileBeingProcessed, newFile: false, errors: errors, maxAttempts: 3))
                     {
                         var liveFileInfo = new FileInfo(livePath);
                         var destinationFileInfo = new FileInfo(targetFilePathOfFileBeingProcessed);
                         // Takes the later of the live and cache write times. For example, ticks of
                         // 100 and 150 give 150, as UTC.
                         var lastUpdatedTime = new DateTime(Math.Max(liveFileInfo.LastWriteTimeUtc.Ticks, destinationFileInfo.LastWriteTimeUtc.Ticks), DateTimeKind.Utc);
-                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, updatedFilePath, RepositoryAction.Edit, lastUpdatedTime);
+                        AddChangesetFile(changesetFactory, changeset, changesetFiles, destination.FullName, updatedFilePath, RepositoryAction.Modified, lastUpdatedTime);
                     }
                 }
                 catch (Exception exception)
@@ -284,7 +284,7 @@ namespace Continua.Modules.Builds.Repositories.FileSystemRepository
             foreach (var folder in newFolders.OrderBy(x => x.Count(c => c == '\\')))
             {
                 if (string.IsNullOrWhiteSpace(folder)) continue;
-                FileSystemOperations.CreateDirectory(PathUtilities.Combine(destination.FullName, folder), errors, maxRetries: 3);
+                FileSystemOperations.CreateDirectory(PathUtilities.Combine(destination.FullName, folder), errors, maxAttempts: 3);
             }
         }
 

@@ -8,6 +8,9 @@ using System.Reflection;
 
 namespace Continua.Shared.Data.Hibernate
 {
+    // Continua.ISession would hide the NHibernate type here.
+    using ISession = NHibernate.ISession;
+
    public static class IQueryableExtensions
    {
       /// <summary>

@@ -16,6 +16,10 @@ using NHibernate.Proxy;
 
 namespace Continua.Shared.Data.Hibernate
 {
+    // Continua.ISession and Continua.ISessionFactory would hide the NHibernate types here.
+    using ISession = NHibernate.ISession;
+    using ISessionFactory = NHibernate.ISessionFactory;
+
     /// <summary>
     /// Wraps one NHibernate session that is kept inside a transaction: the constructor opens one,
     /// commit and rollback start a new one, and data calls reopen one when it is missing.
@@ -538,7 +542,7 @@ namespace Continua.Shared.Data.Hibernate
             {
                 var entityImplementor = Session.GetSessionImplementation();
                 var entityEntries = entityImplementor.PersistenceContext.EntityEntries.Values;
-                foreach (var entityEntry in entityEntries)
+                foreach (EntityEntry entityEntry in entityEntries)
                 {
                     var previousState = entityEntry.LoadedState;
                     var entity = entityImplementor.PersistenceContext.GetEntity(entityEntry.EntityKey);

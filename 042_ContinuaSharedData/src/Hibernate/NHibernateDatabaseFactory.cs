@@ -13,10 +13,14 @@ using NHibernate.Event;
 using System.Data;
 using System.Data.Common;
 using System.Text;
-using Continua.Shared.Data.PostgreSQL;
 
 namespace Continua.Shared.Data.Hibernate
 {
+    // Continua.ISessionFactory and the Continua.Shared.Configuration namespace would hide the
+    // NHibernate types here.
+    using ISessionFactory = NHibernate.ISessionFactory;
+    using Configuration = NHibernate.Cfg.Configuration;
+
     /// <summary>
     /// The session factory, configuration, mapping list and expanded connection string are static
     /// and shared by all instances, so only the first InitialiseDatabase builds anything. _dbType
@@ -207,7 +211,7 @@ namespace Continua.Shared.Data.Hibernate
             }
             if (_configuration.Properties.TryGetValue("connection.connection_string", out connectionString))
             {
-                connectionString = Environment.ExpandEnvironmentVariables(connectionString);
+                connectionString = System.Environment.ExpandEnvironmentVariables(connectionString);
                 connectionString = ApplyConnectionResiliency(connectionString);
                 _expandedConnectionString = connectionString;
                 return true;

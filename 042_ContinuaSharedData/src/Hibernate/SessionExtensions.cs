@@ -6,6 +6,9 @@ using System;
 
 namespace Continua.Shared.Data.Hibernate
 {
+    // Continua.ISession would hide the NHibernate type here.
+    using ISession = NHibernate.ISession;
+
     /// <summary>
     /// Checks for changes against the state NHibernate recorded at load, without flushing.
     /// </summary>

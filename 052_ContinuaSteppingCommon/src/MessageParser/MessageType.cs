@@ -97,7 +97,7 @@ namespace Continua.Stepping.Common.MessageParser
                     return MessageStatusType.Fatal;
                 default:
                     // An unknown status throws instead of falling back to a default.
-                    throw new ArgumentOutOfRangeException(nameof(raw), (object)("Could not translate the character '" + key + "' into a valid message type."));
+                    throw new ArgumentOutOfRangeException(nameof(raw), "Could not translate the character '" + key + "' into a valid message type.");
             }
         }
 

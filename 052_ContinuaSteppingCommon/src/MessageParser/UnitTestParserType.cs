@@ -12,6 +12,10 @@ namespace Continua.Stepping.Common.MessageParser
         JUnit,
         MSTest,
         NUnit,
-        XUnit
+        XUnit,
+        /// <summary>
+        /// A parser type that cannot be imported through a service message.
+        /// </summary>
+        Vsts2015TrxFile
     }
 }

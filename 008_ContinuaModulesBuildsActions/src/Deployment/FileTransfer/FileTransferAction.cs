@@ -80,7 +80,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         [DataMember(Order = 3)]
         [PlugInProperty("Settings", "Port", Order = 3, Type = PlugInPropertyType.Numeric, IsRequired = true, Expandable = true, UseSmallInputBox = true, Default = "21")]
-        [ConditionalDefaultRule("Protocol", PlugInRuleOperator.EqualsIgnoreCase, new[] { nameof(TransportProtocol.FTP), nameof(TransportProtocol.FTPSImplicit), nameof(TransportProtocol.FTPSExplicit), nameof(TransportProtocol.SFTP) },
+        [ConditionalDefaultRule("Protocol", PlugInRuleOperator.EqualTo, new[] { nameof(TransportProtocol.FTP), nameof(TransportProtocol.FTPSImplicit), nameof(TransportProtocol.FTPSExplicit), nameof(TransportProtocol.SFTP) },
             new[] { "21", "990", "21", "22" })]
         public int Port { get; set; }
 
@@ -141,27 +141,27 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         [DataMember(Order = 20)]
         [PlugInProperty("Proxy", "Proxy Type", Order = 20, Group = "Proxy", Type = PlugInPropertyType.DropDown, Default = nameof(FileTransferProxyType.HttpConnect), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualsIgnoreCase, "True")]
+        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public FileTransferProxyType ProxyType { get; set; }
 
         [DataMember(Order = 21)]
         [PlugInProperty("Proxy", "Hostname", Order = 21, Group = "Proxy", Type = PlugInPropertyType.Text, Default = "")]
-        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualsIgnoreCase, "True")]
+        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public string ProxyHostName { get; set; }
 
         [DataMember(Order = 22)]
         [PlugInProperty("Proxy", "Port", Order = 22, Group = "Proxy", Type = PlugInPropertyType.Numeric, Expandable = true, Default = "21")]
-        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualsIgnoreCase, "True")]
+        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public int ProxyPort { get; set; }
 
         [DataMember(Order = 23)]
         [PlugInProperty("Proxy", "Username", Order = 23, Group = "Proxy", Type = PlugInPropertyType.Text, IsUserNameField = true, Default = "")]
-        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualsIgnoreCase, "True")]
+        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public string ProxyUserName { get; set; }
 
         [DataMember(Order = 24)]
         [PlugInProperty("Proxy", "Password", Order = 24, Group = "Proxy", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, Expandable = true)]
-        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualsIgnoreCase, "True")]
+        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public string ProxyPassword
         {
             get {
@@ -180,14 +180,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         [DataMember(Order = 26)]
         [PlugInProperty("Proxy", "Proxy Authentication Method", Order = 26, Group = "Proxy", Type = PlugInPropertyType.DropDown, Default = nameof(ProxyAuthentication.Basic), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualsIgnoreCase, "True")]
+        [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public ProxyAuthentication ProxyAuthenticationMethod { get; set; }
         #endregion
 
         #region TLS/SSL
 
         [DataMember(Order = 30)]
-        [PlugInProperty("TLS/SSL", "Secure Modes Allowed", Order = 30, Group = "TLS/SSL", Default = "TLS11,TLS12,TLS13", Type = PlugInPropertyType.MultipleCheckList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("TLS/SSL", "Secure Modes Allowed", Order = 30, Group = "TLS/SSL", Default = "TLS11,TLS12,TLS13", Type = PlugInPropertyType.MultipleSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
         public TlsSsl[] TlsSslAllowed { get; set; }
 
@@ -198,7 +198,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         [DataMember(Order = 32)]
         [PlugInProperty("TLS/SSL", "Thumbprint (SHA1 hash)", Order = 32, Group = "TLS/SSL", Type = PlugInPropertyType.Text, Default = "")]
-        [VisibilityRule("CertificateValidation", PlugInRuleOperator.EqualsIgnoreCase, nameof(CertificateVerifyingMode.LocallyStoredThumbprint))]
+        [VisibilityRule("CertificateValidation", PlugInRuleOperator.EqualTo, nameof(CertificateVerifyingMode.LocallyStoredThumbprint))]
         [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
         public string CertificateThumbprint { get; set; }
 
@@ -217,25 +217,25 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         [DataMember(Order = 40)]
         [PlugInProperty("SSH", "Key Validation", Order = 40, Group = "SSH", Type = PlugInPropertyType.DropDown, Default = nameof(KeyVerifyingMode.LocalyStoredFingerprint), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.EqualsIgnoreCase, nameof(TransportProtocol.SFTP))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
         public KeyVerifyingMode KeyVerifying { get; set; }
 
         [DataMember(Order = 41)]
         [PlugInProperty("SSH", "Key Algorithm", Order = 41, Group = "SSH", Type = PlugInPropertyType.DropDown, Default = nameof(KeyAlgorithmMode.Rsa), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.EqualsIgnoreCase, nameof(TransportProtocol.SFTP))]
-        [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualsIgnoreCase, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
+        [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualTo, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
         public KeyAlgorithmMode KeyAlgorithm { get; set; }
 
         [DataMember(Order = 42)]
         [PlugInProperty("SSH", "Hash Algorithm", Order = 42, Group = "SSH", Type = PlugInPropertyType.DropDown, Default = nameof(SFTPSignatureHashAlgorithm.MD5), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.EqualsIgnoreCase, nameof(TransportProtocol.SFTP))]
-        [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualsIgnoreCase, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
+        [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualTo, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
         public SFTPSignatureHashAlgorithm HashAlgorithm { get; set; }
 
         [DataMember(Order = 43)]
         [PlugInProperty("SSH", "Hash Value", Order = 43, Group = "SSH", Type = PlugInPropertyType.Text, Default = "")]
-        [VisibilityRule("Protocol", PlugInRuleOperator.EqualsIgnoreCase, nameof(TransportProtocol.SFTP))]
-        [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualsIgnoreCase, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
+        [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualTo, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
         public string FingerprintHash { get; set; }
 
         #endregion

@@ -1,10 +1,6 @@
 using System;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.API.Actions.UnitTests;
-using Continua.PlugIns.Logging;
-using Continua.Shared.Utils.Xml;
 using Continua.Stepping;
-using Continua.Stepping.Common.Results;
 
 namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 {

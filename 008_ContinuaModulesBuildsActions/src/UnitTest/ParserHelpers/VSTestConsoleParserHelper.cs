@@ -117,18 +117,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 
 			var summaryMetrics = new List<IMetricTotalInfo>
 			{
-				context.CreateMetricTotal("UnitTests", "FixtureCount", trxResultSummary.FixtureCount, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "CaseCount", trxResultSummary.Total, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "TotalTime", trxResultSummary.TotalTime, MetricType.TimeTotal),
-				context.CreateMetricTotal("UnitTests", "Passed", trxResultSummary.Passed, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Failed", trxResultSummary.Failed, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Error", trxResultSummary.Errors, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "NotRun", trxResultSummary.NotRun, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Inconclusive", trxResultSummary.Inconclusive, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Ignored", trxResultSummary.Ignored, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Skipped", trxResultSummary.Skipped, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Invalid", trxResultSummary.Invalid, MetricType.Value),
-				context.CreateMetricTotal("UnitTests", "Shelved", 0m, MetricType.Value)
+				context.CreateMetricTotal("UnitTests", "FixtureCount", trxResultSummary.FixtureCount, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "CaseCount", trxResultSummary.Total, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "TotalTime", trxResultSummary.TotalTime, MetricType.Time),
+				context.CreateMetricTotal("UnitTests", "Passed", trxResultSummary.Passed, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Failed", trxResultSummary.Failed, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Error", trxResultSummary.Errors, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "NotRun", trxResultSummary.NotRun, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Inconclusive", trxResultSummary.Inconclusive, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Ignored", trxResultSummary.Ignored, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Skipped", trxResultSummary.Skipped, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Invalid", trxResultSummary.Invalid, MetricType.Integer),
+				context.CreateMetricTotal("UnitTests", "Shelved", 0m, MetricType.Integer)
 			};
 
 			var shelved = UnitTestHelper.GetShelvedTestCount(context, units);

@@ -2,8 +2,9 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.Serialization;
+using Continua.DTO;
 
-namespace Continua.Common.Services.DataTransferObjects
+namespace Continua.Plugins.DTO
 {
     /// <summary>
     /// Represents a lightweight copy of a PlugIn

@@ -1,8 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Runtime.Serialization;
+using Continua.DTO;
 
-namespace Continua.Common.Services.DataTransferObjects
+namespace Continua.Plugins.DTO
 {
     /// <summary>
     /// Name/value setting of a plug-in; both strings are copied as they are, with no validation.

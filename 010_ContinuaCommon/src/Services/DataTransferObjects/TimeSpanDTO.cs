@@ -35,11 +35,11 @@ namespace Continua.Common.Services.DataTransferObjects
             TotalMinutes = timeSpan.TotalMinutes;
             TotalHours = timeSpan.TotalHours;
 
-            LongText = timeSpan.ToHumanizedSummary(TimeFormat.Long);
-            FullAbbreviatedText = timeSpan.ToHumanizedSummary(TimeFormat.FullAbbreviated);
+            LongText = timeSpan.ToHumanizedSummary(TimeFormat.Default);
+            FullAbbreviatedText = timeSpan.ToHumanizedSummary(TimeFormat.FullTimeAbbreviated);
             ShortAbbreviatedText = timeSpan.ToHumanizedSummary(TimeFormat.ShortAbbreviated);
-            ShortText = timeSpan.ToHumanizedSummary(TimeFormat.Short);
-            ShortTextPadded = timeSpan.ToHumanizedSummary(TimeFormat.ShortPadded);
+            ShortText = timeSpan.ToHumanizedSummary(TimeFormat.ShortColon);
+            ShortTextPadded = timeSpan.ToHumanizedSummary(TimeFormat.ShortColonPadded);
             // Text always matches LongText when built from a TimeSpan.
             Text = LongText;
         }

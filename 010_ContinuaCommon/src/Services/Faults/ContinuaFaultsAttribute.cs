@@ -54,8 +54,6 @@ namespace Continua.Common.Services.Faults
                 needsLoading = _continuaFaultDescriptions.Count == 0;
             }
 
-            // If the fault assembly is not loaded yet, the list stays empty and the next call
-            // tries again.
             if(needsLoading)
                 LoadContinuaCommonFaults();
 
@@ -72,9 +70,8 @@ namespace Continua.Common.Services.Faults
         #endregion
 
         private void LoadContinuaCommonFaults() {
-            // Only looks at assemblies already loaded in the AppDomain; it never loads one by
-            // name.
-            Assembly faultAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Continua.Common.Faults");
+            // The faults are built into the same assembly as ContinuaFault.
+            Assembly faultAssembly = typeof(ContinuaFault).Assembly;
             if(faultAssembly == null)
                 return;
 

@@ -403,7 +403,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 		{
 			// Added configurations cannot be in the cache yet, so only changes and removals need
 			// to evict; the entry is reloaded on its next read.
-			if (message.Change == ChangeType.Added) return;	// no point adding if inital add, as won't have been cached.
+			if (message.Change == ChangeType.Created) return;	// no point adding if inital add, as won't have been cached.
 
 			_configCacheLockList.WithLock(message.Id, (id) =>
 			{
@@ -413,7 +413,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 
 		public void Consume(NHibernateEntityChangedMessage<Configuration> message)
 		{
-			if (message.Change == ChangeType.Added) return; // no point adding if inital add, as won't have been cached.
+			if (message.Change == ChangeType.Created) return; // no point adding if inital add, as won't have been cached.
 
 			_configCacheLockList.WithLock(message.Id, (id) =>
 			{

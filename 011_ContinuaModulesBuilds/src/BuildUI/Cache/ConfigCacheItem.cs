@@ -158,7 +158,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 
                 // Failed or stopped runs are stored as negative milliseconds so the chart can tell
                 // them apart. For example, a 90-second failed build is stored as -90000.
-                if (build.SummaryState == BuildSummaryState.Completed && build.BuildState.IsFailureOrStopped())
+                if (build.SummaryState == BuildSummaryState.Finished && build.BuildState.IsFailureOrStopped())
                 {
                     timeInMilli = timeInMilli*-1;
                 }
@@ -193,10 +193,10 @@ namespace Continua.Modules.Builds.BuildUI.Cache
             {
                 // Resumed builds are skipped here, so they never become LastBuild through the
                 // initialising branch.
-                lastBuild = InitialisingBuilds.Where(x => x.SummaryState == BuildSummaryState.Initialising && x.BuildState != BuildState.Resumed).OrderByDescending(x => x.Created).FirstOrDefault();
+                lastBuild = InitialisingBuilds.Where(x => x.SummaryState == BuildSummaryState.Initial && x.BuildState != BuildState.StageRequeued).OrderByDescending(x => x.Created).FirstOrDefault();
             }
 
-            var lastFinishedBuild = CompletedBuilds.Where(x => x.SummaryState == BuildSummaryState.Completed).OrderByDescending(x => x.Finished).FirstOrDefault();
+            var lastFinishedBuild = CompletedBuilds.Where(x => x.SummaryState == BuildSummaryState.Finished).OrderByDescending(x => x.Finished).FirstOrDefault();
             // A null result leaves the earlier LastFinishedBuild in place. The completed group is
             // trimmed to 10, so the last finished build could otherwise disappear from view.
             if (lastFinishedBuild != null)
@@ -224,7 +224,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 
             switch (build.SummaryState)
             {
-                case BuildSummaryState.Initialising:
+                case BuildSummaryState.Initial:
                     InitialisingBuilds.Insert(0, build);
                     break;
                 case BuildSummaryState.Queued:
@@ -233,8 +233,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
                 case BuildSummaryState.Running:
                     RunningBuilds.Insert(0, build);
                     break;
-                case BuildSummaryState.Completed:
-                case BuildSummaryState.Completing:
+                case BuildSummaryState.Finished:
                     
                     CompletedBuilds.Insert(0, build);
                     // Keeps only the 10 most recently finished builds. An unfinished, completing
@@ -242,21 +241,21 @@ namespace Continua.Modules.Builds.BuildUI.Cache
                     CompletedBuilds = CompletedBuilds.OrderByDescending(x => x.Finished).Take(10).ToList();
                     switch (build.BuildState)
                     {
-                        case BuildState.PendingPromotion:
+                        case BuildState.StagePendingPromotion:
                             // Add the item to the front of our list
                             PendingPromotionBuilds.Insert(0, build);
                             break;
-                        case BuildState.Succeeded:
+                        case BuildState.BuildCompleted:
                             SuccessfulBuilds.Insert(0, build);
                             SuccessfulBuilds = SuccessfulBuilds.OrderByDescending(x => x.Finished).Take(10).ToList();
                             break;
-                        case BuildState.Failed:
-                        case BuildState.Crashed:
+                        case BuildState.BuildFailed:
+                        case BuildState.BuildError:
                             FailedBuilds.Insert(0, build);
                             FailedBuilds = FailedBuilds.OrderByDescending(x => x.Finished).Take(10).ToList();
                             break;
-                        case BuildState.Stopping:
-                        case BuildState.Stopped:
+                        case BuildState.BuildStopping:
+                        case BuildState.BuildStoppedByUser:
                             StoppedBuilds.Insert(0, build);
                             StoppedBuilds = StoppedBuilds.OrderByDescending(x => x.Finished).Take(10).ToList();
                             break;
@@ -322,20 +321,20 @@ namespace Continua.Modules.Builds.BuildUI.Cache
         /// </summary>
         public void UpdateBuilds(IList<BuildSummary> builds)
         {
-            InitialisingBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Initialising).OrderByDescending(x => x.BuildNumber).ToList();
+            InitialisingBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Initial).OrderByDescending(x => x.BuildNumber).ToList();
             QueuedBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Queued).OrderByDescending(x => x.BuildNumber).ToList();
             RunningBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Running).OrderByDescending(x => x.Started).ToList();
-            var completed = builds.Where(x => x.SummaryState == BuildSummaryState.Completed || x.SummaryState == BuildSummaryState.Completing);
+            var completed = builds.Where(x => x.SummaryState == BuildSummaryState.Finished);
             CompletedBuilds = completed.OrderByDescending(x => x.Finished).Take(10).ToList();
 
-            PendingPromotionBuilds = completed.Where(x => x.BuildState == BuildState.PendingPromotion).OrderByDescending(x => x.Finished).ToList();
-            LastFinishedBuild = builds.Where(x => x.SummaryState == BuildSummaryState.Completed).OrderByDescending(x => x.Finished).FirstOrDefault();
+            PendingPromotionBuilds = completed.Where(x => x.BuildState == BuildState.StagePendingPromotion).OrderByDescending(x => x.Finished).ToList();
+            LastFinishedBuild = builds.Where(x => x.SummaryState == BuildSummaryState.Finished).OrderByDescending(x => x.Finished).FirstOrDefault();
 
-            SuccessfulBuilds = completed.Where(x => x.BuildState == BuildState.Succeeded).OrderByDescending(x => x.Finished).Take(10).ToList();
-            FailedBuilds = completed.Where(x => x.BuildState == BuildState.Failed || x.BuildState == BuildState.Crashed).OrderByDescending(x => x.Finished).Take(10).ToList();
+            SuccessfulBuilds = completed.Where(x => x.BuildState == BuildState.BuildCompleted).OrderByDescending(x => x.Finished).Take(10).ToList();
+            FailedBuilds = completed.Where(x => x.BuildState == BuildState.BuildFailed || x.BuildState == BuildState.BuildError).OrderByDescending(x => x.Finished).Take(10).ToList();
             // Only Stopped is matched here, whereas UpdateBuild also files Stopping builds into
             // this group.
-            StoppedBuilds = completed.Where(x => x.BuildState == BuildState.Stopped).OrderByDescending(x => x.Finished).Take(10).ToList();
+            StoppedBuilds = completed.Where(x => x.BuildState == BuildState.BuildStoppedByUser).OrderByDescending(x => x.Finished).Take(10).ToList();
 
             UpdateLastBuild();
             UpdateStatistics();

@@ -38,14 +38,14 @@ namespace Continua.Modules.Builds.Data.Dapper
         private readonly Dictionary<string, string> _allowedFilterPrefixes =
             new Dictionary<string, string>
                 {
-                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.None)}:", string.Empty },
-                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.ChangesetId)}:", "repositorychangeid" },
-                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.BranchPath)}:", "branchdisplayname" },
+                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.Default)}:", string.Empty },
+                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.Id)}:", "repositorychangeid" },
+                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.Branch)}:", "branchdisplayname" },
                     { "comment:", "comment" },
-                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.ChangesetDescription)}:", "comment" },
-                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.UserName)}:", "repositoryusername" },
+                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.Message)}:", "comment" },
+                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.User)}:", "repositoryusername" },
                     { "repo:", "repositoryname" },
-                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.RepositoryName)}:", "repositoryname" }
+                    { $"{ChangesetFilters.GetKey(ChangesetFilterType.Repository)}:", "repositoryname" }
                 };
 
         public ChangesetData(IDatabaseFactory factory, ILogger log)

@@ -26,8 +26,8 @@ namespace Continua.Modules.Builds.Data.Dapper
             var stats = new RepositoryStatsDTO(repositoryId);
 
             //Change statements based on database type
-            var postgresTopString = this.DbType != DatabaseType.PostgreSql ? $"TOP 1 " : string.Empty;
-            var postgresLimitString = this.DbType == DatabaseType.PostgreSql ? "LIMIT 1" : string.Empty;
+            var postgresTopString = this.DbType != DatabaseType.PostgreSQL ? $"TOP 1 " : string.Empty;
+            var postgresLimitString = this.DbType == DatabaseType.PostgreSQL ? "LIMIT 1" : string.Empty;
 
             var sql = $@"SELECT CAST(COUNT(*) AS int)
 								FROM builds_changeset

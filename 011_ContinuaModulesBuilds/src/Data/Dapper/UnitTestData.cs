@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 						{
 							// Only PostgreSQL gets IF EXISTS and CASCADE. On SQL Server a missing
 							// view throws, and the whole drop is rolled back.
-							string dropViewSql = DatabaseFactory.DbType == DatabaseType.PostgreSql ? "DROP VIEW IF EXISTS builds_unittestassemblysummary_view CASCADE" : "DROP VIEW builds_unittestassemblysummary_view";
+							string dropViewSql = DatabaseFactory.DbType == DatabaseType.PostgreSQL ? "DROP VIEW IF EXISTS builds_unittestassemblysummary_view CASCADE" : "DROP VIEW builds_unittestassemblysummary_view";
 							connection.Execute(dropViewSql, transaction: tran);
 						}
 						catch (Exception ex)
@@ -71,7 +71,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 
 						try
 						{
-							string dropViewSql = DatabaseFactory.DbType == DatabaseType.PostgreSql ? "DROP VIEW IF EXISTS builds_unittestnamespacesummary_view CASCADE" : "DROP VIEW builds_unittestnamespacesummary_view";
+							string dropViewSql = DatabaseFactory.DbType == DatabaseType.PostgreSQL ? "DROP VIEW IF EXISTS builds_unittestnamespacesummary_view CASCADE" : "DROP VIEW builds_unittestnamespacesummary_view";
 							connection.Execute(dropViewSql, transaction: tran);
 						}
 						catch (Exception ex)
@@ -83,7 +83,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 
 						try
 						{
-							string dropViewSql = DatabaseFactory.DbType == DatabaseType.PostgreSql ? "DROP VIEW IF EXISTS builds_unittestfixturesummary_view CASCADE" : "DROP VIEW builds_unittestfixturesummary_view";
+							string dropViewSql = DatabaseFactory.DbType == DatabaseType.PostgreSQL ? "DROP VIEW IF EXISTS builds_unittestfixturesummary_view CASCADE" : "DROP VIEW builds_unittestfixturesummary_view";
 							connection.Execute(dropViewSql, transaction: tran);
 						}
 						catch (Exception ex)
@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 						{
 							// The table is dropped last because the views are built on it and must
 							// go first where CASCADE is not used.
-							string dropTable = DatabaseFactory.DbType == DatabaseType.PostgreSql ? "DROP TABLE IF EXISTS builds_unittest CASCADE" : "DROP TABLE builds_unittest";
+							string dropTable = DatabaseFactory.DbType == DatabaseType.PostgreSQL ? "DROP TABLE IF EXISTS builds_unittest CASCADE" : "DROP TABLE builds_unittest";
 							connection.Execute(dropTable, transaction: tran);
 						}
 						catch (Exception ex)
@@ -146,7 +146,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 
 						// A single row is enough to show the table still holds data, so at most
 						// one row is read.
-						sql = (DatabaseFactory.DbType == DatabaseType.PostgreSql) ? "SELECT id FROM builds_unittest limit 1" : "SELECT TOP 1 id FROM builds_unittest";
+						sql = (DatabaseFactory.DbType == DatabaseType.PostgreSQL) ? "SELECT id FROM builds_unittest limit 1" : "SELECT TOP 1 id FROM builds_unittest";
 						if (connection.Query(sql, null, null, true, commandTimeout).Any())
 						{
 							return true;
@@ -297,7 +297,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 				{
 					// PostgreSQL has no DELETE with LIMIT, so the rows are picked by ctid from a
 					// limited subquery instead.
-					string sql = DatabaseFactory.DbType == DatabaseType.PostgreSql
+					string sql = DatabaseFactory.DbType == DatabaseType.PostgreSQL
 						? $@"DELETE FROM {tableReference} WHERE ctid = ANY(ARRAY(SELECT T.ctid FROM {tableReference} T INNER JOIN {"builds_unittestv2"} UT ON T.UnitTestId = UT.Id WHERE UT.stageId = @stageId AND UT.buildId  = @buildId LIMIT {batchSize}))"
 						: $"DELETE TOP ({batchSize}) {tableReference} FROM {tableReference} T INNER JOIN {"builds_unittestv2"} UT ON T.UnitTestId = UT.Id WHERE UT.stageId = @stageId AND UT.buildId  = @buildId";
 
@@ -342,7 +342,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 				Stopwatch sw = Stopwatch.StartNew();
 				try
 				{
-					string sql = DatabaseFactory.DbType == DatabaseType.PostgreSql
+					string sql = DatabaseFactory.DbType == DatabaseType.PostgreSQL
 						? $"DELETE FROM {tableReference} WHERE ctid = ANY(ARRAY(SELECT ctid FROM {tableReference} WHERE stageId = @stageId AND buildId = @buildId LIMIT {batchSize}))"
 						: $"DELETE TOP ({batchSize}) FROM {tableReference} WHERE stageId = @stageId AND buildId = @buildId ";
 

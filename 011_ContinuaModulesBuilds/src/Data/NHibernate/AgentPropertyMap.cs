@@ -1,6 +1,7 @@
 using Continua.Modules.Builds.Agents;
 using Continua.Modules.Builds.AgentTypes;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 using FluentNHibernate.Mapping;
 

@@ -1,5 +1,6 @@
 using Continua.Modules.Builds.EventHandlers.Entities;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using FluentNHibernate.Mapping;
 
 namespace Continua.Modules.Builds.Data.NHibernate

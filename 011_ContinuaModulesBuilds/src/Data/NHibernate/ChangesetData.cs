@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Continua.Modules.Builds.Data.NHibernate
 {
-	public class ChangesetData : Shared.Data.NHibernate.NHibernateData
+	public class ChangesetData : NHibernateData
 	{
 		#region Constructors/Destructors
 

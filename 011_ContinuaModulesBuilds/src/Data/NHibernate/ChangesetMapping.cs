@@ -4,6 +4,7 @@ using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Repositories;
 using Continua.Modules.Builds.Repositories.Changesets;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using System;
 
 namespace Continua.Modules.Builds.Data.NHibernate

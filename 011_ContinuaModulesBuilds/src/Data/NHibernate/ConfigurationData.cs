@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Continua.Modules.Builds.Data.NHibernate
 {
-	public class ConfigurationData : Shared.Data.NHibernate.NHibernateData
+	public class ConfigurationData : NHibernateData
 	{
 		#region Fields
 

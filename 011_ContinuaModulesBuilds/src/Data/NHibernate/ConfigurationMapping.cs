@@ -1,5 +1,6 @@
 using Continua.Core.Entities;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using Continua.Shared.Variables;
 using FluentNHibernate.Mapping;
 using Continua.Modules.Builds.Common;

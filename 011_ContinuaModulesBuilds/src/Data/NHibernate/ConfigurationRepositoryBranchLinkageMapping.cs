@@ -2,6 +2,7 @@
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Repositories.Branches;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 namespace Continua.Modules.Builds.Data.NHibernate
 {

@@ -1,4 +1,5 @@
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using FluentNHibernate.Mapping;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Repositories.Branches;

@@ -1,5 +1,6 @@
 using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using Continua.SharedResources;
 using FluentNHibernate.Mapping;
 

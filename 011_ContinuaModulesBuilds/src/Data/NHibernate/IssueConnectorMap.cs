@@ -1,5 +1,6 @@
 using FluentNHibernate.Mapping;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using Continua.Modules.Builds.Issues;
 using Continua.Shared.Data.Hibernate;
 

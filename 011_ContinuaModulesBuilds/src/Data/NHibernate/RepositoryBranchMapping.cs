@@ -3,6 +3,7 @@ using FluentNHibernate.Mapping;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Repositories.Branches;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 namespace Continua.Modules.Builds.Data.NHibernate
 {

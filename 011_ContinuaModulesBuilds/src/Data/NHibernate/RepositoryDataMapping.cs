@@ -2,6 +2,7 @@
 using FluentNHibernate.Mapping;
 using Continua.Modules.Builds.Repositories;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 
 namespace Continua.Modules.Builds.Data.NHibernate
 {

@@ -1,5 +1,6 @@
 using Continua.Modules.Builds.Repositories;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using FluentNHibernate.Mapping;
 using NHibernate.Type;
 

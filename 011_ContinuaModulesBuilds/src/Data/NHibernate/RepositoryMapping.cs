@@ -2,6 +2,7 @@ using Continua.Core.Entities;
 using Continua.Modules.Builds.Issues;
 using Continua.Modules.Builds.Repositories;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using Continua.Shared.Data.Hibernate;
 using FluentNHibernate.Mapping;
 

@@ -1,6 +1,7 @@
 using Continua.Core.Entities;
 using Continua.Modules.Builds.Repositories;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using FluentNHibernate.Mapping;
 
 namespace Continua.Modules.Builds.Data.NHibernate

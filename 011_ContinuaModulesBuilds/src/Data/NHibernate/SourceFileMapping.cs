@@ -1,6 +1,7 @@
 using Continua.Modules.Builds.Repositories;
 using Continua.Modules.Builds.Repositories.Changesets;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using FluentNHibernate.Mapping;
 using NHibernate.Type;
 

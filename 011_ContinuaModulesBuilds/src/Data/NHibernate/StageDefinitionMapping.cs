@@ -1,6 +1,7 @@
 using Continua.Core.Entities;
 using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Shared.Constants;
+using Database = Continua.Shared.Constants.Database;
 using Continua.Shared.Expressions;
 using FluentNHibernate.Mapping;
 

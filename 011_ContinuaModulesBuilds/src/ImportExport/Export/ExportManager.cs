@@ -107,18 +107,18 @@ namespace Continua.Modules.Builds.ImportExport.Export
 
             if (selections == null || selections.ProjectId == Guid.Empty)
             {
-                _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Failure, "No selections provided!");
+                _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Failed, "No selections provided!");
                 return resultText;
             }
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting project permissions&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting project permissions&hellip;");
             IEnumerable<AccessControlListEntry> projectAclEntries = Enumerable.Empty<AccessControlListEntry>();
             if (selections.IncludeProjectPermissions)
             {
                 projectAclEntries = _aclManager.GetAclForSecurableById(selections.ProjectId).Entries;
             }
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting repositories&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting repositories&hellip;");
             var repositories = Enumerable.Empty<Repository>();
             // The Any() calls assume the Ids lists are non-null.
             if (selections.RepositoryIds.Any())
@@ -126,7 +126,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
                 repositories = _repositoryManager.GetRepositoriesInList(selections.RepositoryIds, false);
             }
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting shared resources&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting shared resources&hellip;");
             var sharedResources = Enumerable.Empty<SharedResource>();
             if (selections.SharedResourceIds.Any())
             {
@@ -143,7 +143,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
             Dictionary<Guid, string> allConfigIds = null;
             if (selections.ConfigurationIds.Any())
             {
-                _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting configurations&hellip;");
+                _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting configurations&hellip;");
                 // All configurations are loaded, not just the selected ones, because the converter
                 // needs every id mapped to "projectSlug::name" to resolve references to other
                 // configurations.
@@ -164,7 +164,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
 
                 if (selections.IncludeConfigurationPermissions)
                 {
-                    _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting configuration permissions&hellip;");
+                    _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting configuration permissions&hellip;");
                     foreach (var config in selectedConfigs)
                     {
                         AccessControlList acl = _aclManager.GetAclForSecurableById(config.Id);
@@ -179,18 +179,18 @@ namespace Continua.Modules.Builds.ImportExport.Export
             }
 
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting project&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting project&hellip;");
             if (configProject == null)
             {
                 configProject = _projectManager.GetProjectById(selections.ProjectId);
             }
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Getting application variables namespace&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Getting application variables namespace&hellip;");
             var applicationVariableContainer = _variableNamespaceManager.GetApplicationNamespace();
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Creating export model&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Creating export model&hellip;");
             Action<string> statusMessageAction = (message) => _importExportSessionManager.AddStatusMessage(userId,
-                ExportStatus.InProgress, message + "&hellip;");
+                ExportStatus.Exporting, message + "&hellip;");
             // Sensitive variables are included only in encrypted form, and only when asked.
             var modelConverter = new ExportModelConverter(selections.IncludeEncryptedSensitiveVariables, selections.OmitDefaults);
 
@@ -198,7 +198,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
                 selectedConfigs, repositories, sharedResources, selections.VariableIds, projectAclEntries, configPermissions, allConfigIds,
                 statusMessageAction);
 
-            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Serialising export model&hellip;");
+            _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Serialising export model&hellip;");
             var serializerBuilder = new SerializerBuilder()
                 .DisableAliases();
             if (selections.ExportFormat == ExportFormat.Json)
@@ -218,7 +218,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
             {
                 try
                 {
-                    _importExportSessionManager.AddStatusMessage(userId, ExportStatus.InProgress, "Formatting json&hellip;");
+                    _importExportSessionManager.AddStatusMessage(userId, ExportStatus.Exporting, "Formatting json&hellip;");
                     // Reformatting is only cosmetic: if parsing fails, the unformatted JSON is
                     // still returned and a warning is posted.
                     resultText = JObject.Parse(resultText).ToString();

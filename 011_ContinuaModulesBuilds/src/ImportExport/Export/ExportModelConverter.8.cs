@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
 
             // A masked value gets the same handling as an encrypted string, so it is never written
             // as plain text.
-            if (variable.ElementType == ElementType.EncryptedString
+            if (variable.ElementType == ElementType.Password
                 || variable.MaskValue)
             {
                 if (!_includeEncryptedSensitiveVariables)

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Continua.Common.Stepping;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 
 namespace Continua.Modules.Builds.Metrics.PlugIns
 {

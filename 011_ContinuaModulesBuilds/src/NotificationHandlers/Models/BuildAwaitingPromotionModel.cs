@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.NotificationHandlers.Models
         {
             // Picks the lowest ordered stage still awaiting promotion; stays null when the build
             // or its stages are null or none await promotion.
-            StageAwaitingPromotion = build?.Stages?.Where(s => s.State == BuildState.AwaitingPromotion).OrderBy(s => s.Order).FirstOrDefault();
+            StageAwaitingPromotion = build?.Stages?.Where(s => s.State == BuildState.StagePendingPromotion).OrderBy(s => s.Order).FirstOrDefault();
         }
 
         public override string Name => Resources.Build_Awaiting_Promotion;

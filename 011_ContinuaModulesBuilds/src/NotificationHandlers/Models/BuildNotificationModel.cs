@@ -12,6 +12,7 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.NotificationHandler.Models;
 using Continua.Shared.Extensions;
 using Continua.Variables.Common.DataTransferObjects;
+using Continua.Common.PrivateMessages;
 
 namespace Continua.Modules.Builds.NotificationHandlers.Models
 {
@@ -105,7 +106,7 @@ namespace Continua.Modules.Builds.NotificationHandlers.Models
             // creation time.
             BuiltChangesets = Changesets.Where(cs => cs.Built).GroupBy(x => x.RepositoryId, (key, g) => g.OrderBy(c => c.OrderNumber).ThenBy(c => c.Created).LastOrDefault()).ToList();
 
-            MessageType = PrivateMessageType.Private; // Setting to private as default
+            MessageType = PrivateMessageType.Info; // Setting to info as default
             Duration = new BuildDurationDTO(build);
             Stages = build.Stages ?? new List<StageDTO>();
             Variables = variables ?? new List<VariableDTO>();

@@ -3,6 +3,7 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Info;
 using Continua.Variables.Common.DataTransferObjects;
 using System.Collections.Generic;
+using Continua.Common.PrivateMessages;
 
 namespace Continua.Modules.Builds.NotificationHandlers.Models
 {

@@ -59,9 +59,9 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             foreach (Changeset changeset in changesets)
             {
                 var tagInfo = changeset.TagChangeInfo;
-                if (changeset.IsTagChange && tagInfo != null && changeset.TagInformationType != TagInfoType.NotPopulated)
+                if (changeset.IsTagChange && tagInfo != null && changeset.TagInformationType != TagInfoType.Estimated)
                 {
-                     if(tagInfo.ChangeType == ChangesetTagChangeType.Deleted || tagInfo.ChangeType == ChangesetTagChangeType.Moved)
+                     if(tagInfo.ChangeType == ChangesetTagChangeType.Delete || tagInfo.ChangeType == ChangesetTagChangeType.Update)
                      {
                          // a tag is being deleted/moved - remove any existing tag with the same name anywhere in matching repository
                          var lcTagName = tagInfo.Name.ToLower();
@@ -81,7 +81,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                                  // A moved tag keeps the old tag's Modified time. It also keeps
                                  // the old message and tagger when the incoming change has none,
                                  // so the re-created tag carries them over.
-                                 if (tagInfo.ChangeType == ChangesetTagChangeType.Moved)
+                                 if (tagInfo.ChangeType == ChangesetTagChangeType.Update)
                                  {
                                      tagInfo.Modified = match.Modified;
 
@@ -100,7 +100,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                      }
                      // This is not an else branch. A Moved change runs both blocks: delete first,
                      // then re-add on the new target.
-                     if(tagInfo.ChangeType == ChangesetTagChangeType.New || tagInfo.ChangeType == ChangesetTagChangeType.Moved)
+                     if(tagInfo.ChangeType == ChangesetTagChangeType.Insert || tagInfo.ChangeType == ChangesetTagChangeType.Update)
                      {
                          //A Tag was added or moved, Find and tag the appropriate Changeset
                          var matchesQuery = _session.Database.Query<Changeset>()
@@ -293,7 +293,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             using (var session = sessionFactory.OpenStatelessSession())
             {
                 // The batch size is left at its default for PostgreSQL.
-                if (_session.Database.DatabaseType != DatabaseType.PostgreSql)
+                if (_session.Database.DatabaseType != DatabaseType.PostgreSQL)
                 {
                     session.SetBatchSize(_changesetInsertBatchSize);
                 }
@@ -320,7 +320,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                             foreach (var f in changeset.Files)
                             {
                                 var name = f.Name ?? string.Empty;
-                                if (_session.Database.DatabaseType != DatabaseType.PostgreSql)
+                                if (_session.Database.DatabaseType != DatabaseType.PostgreSQL)
                                 {
                                     // On databases other than PostgreSQL, a name over 850
                                     // characters is cut to fit 850 with a trailing ellipsis. Files
@@ -384,7 +384,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                 {
                     _log.Debug("Changeset Manager", $"Inserting batch of {countToBatch} changeset files into database.");
                     IDatabaseSpecificData data;
-                    if (_session.Database.DatabaseType != DatabaseType.PostgreSql)
+                    if (_session.Database.DatabaseType != DatabaseType.PostgreSQL)
                         data = new SqlServerData(_databaseFactory, _log);
                     else
                         data = new PostgreSqlData(_databaseFactory, _log);
@@ -1387,9 +1387,9 @@ namespace Continua.Modules.Builds.Repositories.Changesets
         private ChangesetTag CreateOrUpdateChangesetTag(IEnumerable<Changeset> tagChangesets, Changeset changesetToTag, string tagName, ChangesetTag existingChangesetTag = null)
         {
             int commitCount;
-            ChangesetTagChangeType tagChangeType = existingChangesetTag == null ? ChangesetTagChangeType.New : ChangesetTagChangeType.Moved;
-            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.NotPopulated 
-                            || c.TagInformationType==TagInfoType.GitLabMergeRequest
+            ChangesetTagChangeType tagChangeType = existingChangesetTag == null ? ChangesetTagChangeType.Insert : ChangesetTagChangeType.Update;
+            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.Estimated 
+                            || c.TagInformationType==TagInfoType.Estimated
                             || c.TagChangeInfo == null
                             || c.TagChangeInfo?.ChangeType == tagChangeType);
             var orderedChangesets =
@@ -1433,14 +1433,14 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                         foreach (var info in orderedChangesets)
                         {
                             var comment = message.ToLower();
-                            if(tagChangeType == ChangesetTagChangeType.New && comment.Contains("added") || 
-                                tagChangeType == ChangesetTagChangeType.Moved && comment.Contains("updated") ||
-                                tagChangeType == ChangesetTagChangeType.Moved && comment.Contains("moved"))
+                            if(tagChangeType == ChangesetTagChangeType.Insert && comment.Contains("added") || 
+                                tagChangeType == ChangesetTagChangeType.Update && comment.Contains("updated") ||
+                                tagChangeType == ChangesetTagChangeType.Update && comment.Contains("moved"))
                             {
                                 commitCount = 2;
                                 message = info.Comment;
-                            }else if(tagChangeType == ChangesetTagChangeType.New && comment.Contains("new") && commitCount < 2 ||
-                                    tagChangeType == ChangesetTagChangeType.Moved && comment.Contains("changed") && commitCount < 2)
+                            }else if(tagChangeType == ChangesetTagChangeType.Insert && comment.Contains("new") && commitCount < 2 ||
+                                    tagChangeType == ChangesetTagChangeType.Update && comment.Contains("changed") && commitCount < 2)
                             {
                                 commitCount = 1;
                                 message = info.Comment;
@@ -1497,8 +1497,8 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             {
                 case TriggerFileChangeAction.Added:     return RepositoryAction.Added;
                 case TriggerFileChangeAction.Modified:  return RepositoryAction.Modified;
-                case TriggerFileChangeAction.Removed:   return RepositoryAction.Removed;
-                case TriggerFileChangeAction.Replaced:  return RepositoryAction.Replaced;
+                case TriggerFileChangeAction.Deleted:   return RepositoryAction.Deleted;
+                case TriggerFileChangeAction.Moved:  return RepositoryAction.Moved;
                 case TriggerFileChangeAction.Unknown: default: return RepositoryAction.Unknown;
             }
         }

@@ -244,10 +244,10 @@ namespace Continua.Modules.Builds.Repositories.Changesets
 					// A tag-change changeset is flagged BadData when its tag is missing from the
 					// current tag list, unless it is a deletion. For example, a changeset creating
 					// "v1" is flagged when tags holds only "v2".
-					var badTags = changesets.Where(c => c.IsTagChange && c.TagChangeInfo != null && c.TagChangeInfo.ChangeType != ChangesetTagChangeType.TagDeleted && !tags.Exists((t) => t.Name.Equals(c.TagChangeInfo.Name, tagComparison)));
+					var badTags = changesets.Where(c => c.IsTagChange && c.TagChangeInfo != null && c.TagChangeInfo.ChangeType != ChangesetTagChangeType.Delete && !tags.Exists((t) => t.Name.Equals(c.TagChangeInfo.Name, tagComparison)));
 					foreach (var t in badTags)
 					{
-						t.TagInformationType = TagInfoType.BadData;
+						t.TagInformationType = TagInfoType.Incorrect;
 					}
 				}
 

@@ -29,7 +29,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             Message = message;
             ReferenceHash = referenceHash;
             // Tags built from full tagger details are always treated as additions.
-            ChangeType = ChangesetTagChangeType.Add;
+            ChangeType = ChangesetTagChangeType.Insert;
             ReferenceBranchPath = string.Empty;
         }
 
@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             TaggerEmail = string.Empty;
             // Uses the minimum SQL date as the "no timestamp" value, since DateTime.MinValue is
             // outside the SQL datetime range.
-            Modified = Shared.Constants.MinSqlDateTimeUtc;
+            Modified = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
             Message = string.Empty;
             ReferenceHash = string.Empty;
             ChangeType = changeType;

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
 
-namespace Continua.Modules.Builds.Repositories.Exceptions
+namespace Continua.Modules.Builds.API.Repositories
 {
     /// <summary>
     /// Exception that is raised when the execution of a repository plugin fails.

@@ -9,7 +9,7 @@ using Continua.Properties;
 using Continua.Properties.PlugIns;
 using Continua.Shared;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using System;

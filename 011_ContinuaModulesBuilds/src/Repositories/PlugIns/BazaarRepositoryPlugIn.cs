@@ -9,7 +9,7 @@ using Continua.Properties;
 using Continua.Properties.PlugIns;
 using Continua.Shared;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using System;
@@ -264,7 +264,7 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
       Pull(context, cache); //ensures bzr never fails this
       ProcessArguments arguments = new ProcessArguments();
       arguments.Add("log");
-      arguments.Add(cache.Folder, QuoteType.SingleIfNeeded, Password != null);
+      arguments.Add(cache.Folder, QuoteType.AutoSingle, Password != null);
       //output changed files
       arguments.Add("-v");
       arguments.Add("-q");

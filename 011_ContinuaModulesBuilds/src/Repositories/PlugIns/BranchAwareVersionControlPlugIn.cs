@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Common;
+using Continua.Modules.Builds.Info;
 using Continua.Shared.Extensions;
 
-namespace Continua.Modules.Builds.Repositories.PlugIns {
+namespace Continua.Modules.Builds.API.Repositories {
 	#region Using
 
 	#endregion
@@ -31,6 +33,14 @@ namespace Continua.Modules.Builds.Repositories.PlugIns {
 		[PlugInProperty("Branches", "Branches to Monitor", Group = "Branches", Order = 800, Type = PlugInPropertyType.Enum, Default = "AllBranches", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public virtual BranchMonitorType BranchMonitorType { get; set; } = BranchMonitorType.AllBranches;
 
+		public virtual bool CaseSensitiveBranchMatching { get; set; }
+
+		public virtual bool HideInactiveBranches { get; set; }
+
+		public virtual int MaximumBranchAgeInDays { get; set; }
+
+		public virtual string ManualBranchFilter { get; set; }
+
 		#endregion
 
 		public virtual string DefaultBranchDisplayName => DefaultBranch;
@@ -50,25 +60,68 @@ namespace Continua.Modules.Builds.Repositories.PlugIns {
 			get { return false; }
 		}
 
+		/// <summary>
+		/// When true, deleting a branch makes a changeset, so open branches are read only when
+		/// there are new changesets.
+		/// </summary>
+		public virtual bool ChangsetIsCreatedOnBranchDeletion {
+			get { return true; }
+		}
+
+		/// <summary>
+		/// The open branches keyed by path, or null when they have not changed since the last
+		/// check.
+		/// </summary>
+		public virtual Dictionary<string, OpenBranchInfo> GetOpenBranchesIfChanged(IRepositoryExecutionContext context, string cacheFolder) {
+			return null;
+		}
+
 		#endregion
 
 		#region Filtering
-		protected virtual IEnumerable<Changesets.Changeset> FilterChangesets(
-				IEnumerable<Changesets.Changeset> changesets) {
+		protected virtual IEnumerable<IChangeset> FilterChangesetsByBranchMonitorType(
+				IEnumerable<IChangeset> changesets) {
 			// A null or empty input is returned as is, not replaced by an empty list.
 			if (changesets.IsNullOrEmpty() || IgnoreBranches) {
 				// Nothing to do
 				return changesets;
 			}
 
-			var matchedChangesets = new List<Changesets.Changeset>();
+			var matchedChangesets = new List<IChangeset>();
 
+			// If we want ot monitor all branches, then we just return changesets
+			if (BranchMonitorType == BranchMonitorType.AllBranches)
+				return changesets;
+
+			// A ByPattern monitor with a null BranchPattern would fail here, because Regex rejects
+			// null.
+			var branchPatternRegex = GetBranchMonitorRegex();
+
+			foreach (var changeset in changesets) {
+				var changesetMatched = CheckForBranchMatch(branchPatternRegex, changeset, DefaultBranch);
+				if (changesetMatched) {
+					matchedChangesets.Add(changeset);
+				}
+			}
+
+			return matchedChangesets;
+		}
+
+		/// <summary>
+		/// Whether a branch name is one the monitor type watches; every name matches when all
+		/// branches are monitored.
+		/// </summary>
+		protected virtual bool IsMatchingBranchByBranchMonitorType(string branchName) {
+			if (BranchMonitorType == BranchMonitorType.AllBranches)
+				return true;
+			return GetBranchMonitorRegex().IsMatch(branchName)
+				|| string.Equals(DefaultBranch, branchName, StringComparison.InvariantCultureIgnoreCase);
+		}
+
+		private Regex GetBranchMonitorRegex() {
 			var headRegexBuilder = string.Empty;
 
 			switch (BranchMonitorType) {
-				// If we want ot monitor all branches, then we just return changesets
-				case BranchMonitorType.AllBranches:
-					return changesets;
 				// If we are monitoring my pattern, then set the headRegexBuilder to pattern
 				case BranchMonitorType.ByPattern:
 					headRegexBuilder = BranchPattern;
@@ -81,24 +134,13 @@ namespace Continua.Modules.Builds.Repositories.PlugIns {
 					break;
 			}
 
-			// A ByPattern monitor with a null BranchPattern would fail here, because Regex rejects
-			// null.
-			var branchPatternRegex = new Regex(headRegexBuilder, RegexOptions.IgnoreCase);
-
-			foreach (var changeset in changesets) {
-				var changesetMatched = CheckForBranchMatch(branchPatternRegex, changeset);
-				if (changesetMatched) {
-					matchedChangesets.Add(changeset);
-				}
-			}
-
-			return matchedChangesets;
+			return new Regex(headRegexBuilder, CaseSensitiveBranchMatching ? RegexOptions.None : RegexOptions.IgnoreCase);
 		}
 
-		protected virtual bool CheckForBranchMatch(Regex branchPatternRegex, Changesets.Changeset changeset) {
-			var branch = changeset.Branch;
+		protected virtual bool CheckForBranchMatch(Regex branchPatternRegex, IChangeset changeset, string defaultBranch) {
+			var branch = changeset.Branch?.Path;
 			return branchPatternRegex.IsMatch(branch)
-						 || string.Equals(DefaultBranch, branch, StringComparison.InvariantCultureIgnoreCase);
+						 || string.Equals(defaultBranch, branch, StringComparison.InvariantCultureIgnoreCase);
 		}
 
 		#endregion

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Repositories.PlugIns {
+namespace Continua.Modules.Builds.API.Repositories {
     /// <summary>
     /// How many branches of a repository are watched for new changesets.
     /// </summary>

@@ -14,7 +14,7 @@ using Continua.Properties;
 using Continua.Properties.PlugIns;
 using Continua.Shared;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
@@ -162,8 +162,8 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
     {
       ProcessArguments args = new ProcessArguments(":");
 
-      args.Add(DirectoryPath, QuoteType.SmartQuote);
-      args.Add(workingDirectory, QuoteType.SmartQuote);
+      args.Add(DirectoryPath, QuoteType.AutoDouble);
+      args.Add(workingDirectory, QuoteType.AutoDouble);
       // /mir also deletes cache files that are missing from the source, and these show up as
       // "*EXTRA File" rows that become deletions.
       args.Add("/mir"); //Mirror if /e (Copies subdirectories. Note that this option includes empty directories.) And /purge (Deletes destination files and directories that no longer exist in the source.) is on

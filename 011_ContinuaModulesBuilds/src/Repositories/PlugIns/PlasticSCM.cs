@@ -227,7 +227,7 @@ namespace Continua.Modules.Builds.Repositories.PlugIns {
 			ProcessArguments args = new ProcessArguments();
 			args.Add("stb", false);
 			// Branch and repository are joined as "branch@repo" and passed as one quoted argument.
-			args.Add(string.Format("{0}@{1}", branch, RepositoryName), QuoteType.Append, false);
+			args.Add(string.Format("{0}@{1}", branch, RepositoryName), QuoteType.Double, false);
 			RunProcess(args, workingFolder);
 		}
 

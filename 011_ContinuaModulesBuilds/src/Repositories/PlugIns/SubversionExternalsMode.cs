@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Repositories.PlugIns {
+namespace Continua.Modules.Builds.Repositories {
     /// <summary>
     /// What to do with Subversion externals when checking out.
     /// </summary>

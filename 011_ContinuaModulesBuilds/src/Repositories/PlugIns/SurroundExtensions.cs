@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using Continua.Modules.Builds.Common;
 
-namespace Continua.Modules.Builds.Repositories.PlugIns
+namespace Continua.Modules.Builds.Repositories
 {
     public static class SurroundExtensions
     {
@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
                 case "AddToBranch":
                 case "AddFromBranch":
                 case "Undelete":
-                    return RepositoryAction.Add;
+                    return RepositoryAction.Added;
 
                 case "Check in":
                 case "PromoteFromBranchWithMerge":
@@ -38,10 +38,10 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
                 case "Restore":
                 case "RollbackFile":
                 case "RollbackPromote":
-                    return RepositoryAction.Modify;
+                    return RepositoryAction.Modified;
 
                 case "Delete":
-                    return RepositoryAction.Delete;
+                    return RepositoryAction.Deleted;
             }
 
             return default(RepositoryAction);

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Repositories.PlugIns {
+namespace Continua.Modules.Builds.Repositories {
     /// <summary>
     /// Same choices as BranchMonitorType, plus IgnoreBranches for Team Foundation Server.
     /// </summary>

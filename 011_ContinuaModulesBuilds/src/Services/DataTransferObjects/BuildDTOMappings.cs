@@ -578,9 +578,9 @@ namespace Continua.Modules.Builds.Services.DataTransferObjects
                 dto.Enabled = b.Enabled;
                 dto.RunOrder = b.RunOrder;
                 // A report definition without a creation time is given
-                // Continua.Shared.Constants.MinSqlDateTimeUtc. These definitions then sort first
+                // Continua.Shared.Constants.Constants.MinSqlDateTimeUtc. These definitions then sort first
                 // when ordered by Created.
-                dto.Created = b.Created ?? Continua.Shared.Constants.MinSqlDateTimeUtc;
+                dto.Created = b.Created ?? Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                 dto.IncludeFiles = b.IncludeFiles;
             });
 
@@ -726,10 +726,10 @@ namespace Continua.Modules.Builds.Services.DataTransferObjects
                                                                  dto.Configuration = Mapping<Configuration, EntityDTO>.Map(r.Configuration);
                                                                  dto.IsErrored = r.IsErrored;
                                                                  // A missing cache time is reported as
-                                                                 // Continua.Shared.Constants.MinSqlDateTimeUtc, not
+                                                                 // Continua.Shared.Constants.Constants.MinSqlDateTimeUtc, not
                                                                  // null. RepoData itself is dereferenced here, so it
                                                                  // must not be null at this point.
-                                                                 dto.LatestCachedUpdate = r.RepoData.LatestCachedUpdate ?? Continua.Shared.Constants.MinSqlDateTimeUtc;
+                                                                 dto.LatestCachedUpdate = r.RepoData.LatestCachedUpdate ?? Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
                                                                  dto.ChangesetExcludePatterns = r.ChangesetExcludePatterns;
                                                                  dto.PathExcludePatterns = r.PathExcludePatterns;
                                                                  dto.PathIncludePatterns = r.PathIncludePatterns;

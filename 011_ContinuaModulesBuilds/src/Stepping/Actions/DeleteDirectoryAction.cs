@@ -9,7 +9,7 @@ using Continua.Shared.Services;
 using Continua.Shared.Utils;
 using Continua.Stepping;
 using System.Runtime.Serialization;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 
 
 

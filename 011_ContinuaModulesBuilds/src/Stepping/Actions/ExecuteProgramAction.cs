@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 using Continua.Common.Stepping;
 using Continua.Extensibility.PlugIn;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Logging;
 using Continua.Stepping.Actions;
 

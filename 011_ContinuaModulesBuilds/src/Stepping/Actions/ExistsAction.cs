@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using System.Security;
 
 using Continua.Common.Stepping;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 
 namespace Continua.Modules.Builds.Stepping.Actions

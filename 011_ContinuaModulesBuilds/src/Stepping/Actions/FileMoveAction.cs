@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.IO;
 using Continua.Shared.Utils;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Common;
 
 namespace Continua.Modules.Builds.Stepping.Actions

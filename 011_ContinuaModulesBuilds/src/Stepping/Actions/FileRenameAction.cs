@@ -1,4 +1,4 @@
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 using System;
 using System.IO;

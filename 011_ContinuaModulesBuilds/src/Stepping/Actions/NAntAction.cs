@@ -7,7 +7,7 @@ using Continua.Common.Stepping;
 using Continua.Extensibility.PlugIn;
 using Continua.Properties;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Logging;
 using Continua.Startup.Agent;
 using Continua.Stepping;

@@ -1,7 +1,7 @@
 using Continua.Common;
 using Continua.Common.Stepping;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Properties.PlugIns;
 using System.Runtime.Serialization;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using Continua.Common;
 using System.IO;
 using Continua.Properties.PlugIns;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
 using Continua.Properties;
 using Continua.Shared.Services.Tools;

@@ -7,7 +7,7 @@ using Continua.Properties;
 using Continua.Properties.PlugIns;
 using Continua.Properties.PropertyCollectors;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Utils;
 using System.IO;
 

@@ -2,7 +2,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using Continua.Common.Stepping;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 using System;
 using Continua.Properties.PlugIns;

@@ -7,7 +7,7 @@ using Continua.Common;
 using Continua.Properties;
 using Continua.Properties.Extensions;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 using Continua.Workflow;
 using Continua.Xml;

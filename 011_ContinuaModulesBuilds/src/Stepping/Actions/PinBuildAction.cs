@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Continua.Common.Stepping;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 using Continua.Shared.Extensions;
 

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using Continua.Properties;
 using Continua.Properties.PlugIns;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 
 namespace Continua.Modules.Builds.Stepping.Actions

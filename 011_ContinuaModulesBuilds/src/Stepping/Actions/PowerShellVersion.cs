@@ -3,12 +3,18 @@ using System.ComponentModel;
 namespace Continua.Modules.Builds.Stepping.Actions {
     public enum PowerShellVersion {
         /// <summary>
-        /// Default is 0; each other member's value is one less than its version number.
+        /// Default and One to FivePointOne are Windows PowerShell, run with -Version unless
+        /// Default; Six, Seven and CoreDefault are PowerShell Core.
         /// </summary>
         [Description("Default")] Default,
         [Description("1.0")] One,
         [Description("2.0")] Two,
         [Description("3.0")] Three,
-        [Description("4.0")] Four
+        [Description("4.0")] Four,
+        [Description("5.0")] Five,
+        [Description("5.1")] FivePointOne,
+        [Description("Core 6")] Six,
+        [Description("Core 7")] Seven,
+        [Description("Core Default")] CoreDefault
     }
 }

@@ -5,7 +5,7 @@ using Continua.Modules.Builds.Actions;
 using Continua.Modules.Builds.BuildWorking;
 using Continua.Modules.Builds.Resources;
 using Continua.Modules.Builds.UnitTests.ParserHelpers;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Step;
 using Continua.Shared.Utils;
 using Continua.Shared.Extensions;

@@ -8,7 +8,7 @@ using Continua.Designtime;
 using Continua.Properties;
 using Continua.Properties.PlugIns;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Utils;
 
 namespace Continua.Modules.Builds.Stepping.Actions

@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using Continua.Properties;
 using Continua.Shared.Extensions;
 using Continua.Stepping;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Items;
 using Continua.Modules.Builds.Constants;
 using Continua.Properties.Extensions;

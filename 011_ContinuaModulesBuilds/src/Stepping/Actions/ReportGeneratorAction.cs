@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using System.Runtime.Serialization;
 using System.IO;
 using Continua.Common;

@@ -1,6 +1,6 @@
 namespace Continua.Modules.Builds.Stepping.Actions {
     /// <summary>
-    /// Each format comes in a full and a summary variant.
+    /// ReportGenerator -reporttypes; the member name is the report type passed.
     /// </summary>
     public enum ReportGeneratorReportType {
         Html,
@@ -8,6 +8,30 @@ namespace Continua.Modules.Builds.Stepping.Actions {
         Xml,
         XmlSummary,
         Latex,
-        LatexSummary
+        LatexSummary,
+        HtmlChart,
+        TextSummary,
+        MarkdownSummary,
+        MarkdownSummaryGithub,
+        MarkdownDeltaSummary,
+        MarkdownDeltaSummaryGithub,
+        MarkdownAssembliesSummary,
+        Clover,
+        Cobertura,
+        Lcov,
+        SonarQube
+    }
+
+    /// <summary>
+    /// The HTML flavour passed for the Html report type.
+    /// </summary>
+    public enum ReportGeneratorHtmlReportTypes {
+        Html,
+        HtmlInline,
+        HtmlInline_AzurePipelines,
+        HtmlInline_AzurePipelines_Dark,
+        HtmlInline_AzurePipelines_Light,
+        Html_Light,
+        Html_BlueRed
     }
 }

@@ -10,7 +10,7 @@ using Continua.Modules.Builds.Common.Data.Models;
 using Continua.Properties;
 using Continua.Shared;
 using Continua.Shared.Extensibility;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Properties.PlugIns;
 using Continua.Stepping;
 using QuoteType = Continua.Shared.QuoteType;

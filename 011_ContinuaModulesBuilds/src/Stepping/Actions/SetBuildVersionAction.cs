@@ -12,7 +12,7 @@ using Continua.Shared;
 using Continua.Shared.Extensions;
 using Continua.Shared.Services;
 using Continua.Stepping;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping.Annotations;
 
 

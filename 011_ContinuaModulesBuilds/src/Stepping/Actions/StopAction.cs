@@ -4,7 +4,7 @@ using Continua.Modules.Builds.BuildWorking;
 using Continua.Modules.Builds.Resources;
 using Continua.Common.Stepping;
 using Continua.Resources;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Stepping;
 using Continua.Stepping.Actions;
 

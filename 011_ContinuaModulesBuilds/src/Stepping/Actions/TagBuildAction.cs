@@ -8,7 +8,7 @@ using Continua.IO;
 using Continua.Properties.PlugIns;
 using Continua.Shared.Services;
 using Continua.Stepping;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 
 
 

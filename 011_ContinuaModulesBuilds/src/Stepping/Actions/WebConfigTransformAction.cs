@@ -4,7 +4,7 @@ using Continua.Common.Stepping;
 using Continua.Modules.Builds.Resources;
 using Continua.Resources;
 using Continua.Shared;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Utils;
 using Continua.Stepping;
 using Continua.Stepping.Actions;

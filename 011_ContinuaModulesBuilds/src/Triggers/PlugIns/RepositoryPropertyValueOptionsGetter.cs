@@ -4,7 +4,7 @@ using Continua.Projects;
 using Continua.Modules.Builds.Repositories.PlugIns;
 using Continua.Modules.Builds.Repositories;
 using Continua.Modules.Builds.Triggers.PlugIns;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
 
 namespace Continua.Modules.Builds.Triggers.PlugIns

@@ -607,10 +607,10 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 
 			Log.Write.Debug("Trigger", $"Checking if changeset with revision '{changeset.RepositoryChangeId}' and comment '{changeset.Comment}' for trigger {shortDescription} is an accepted tag change type.");
 			// Each tag change type is rejected only when its own checkbox is off. A type other
-			// than Added, Deleted or Moved passes through.
-			if ((!TriggerOnNewTags && (changeset.TagChangeType == ChangesetTagChangeType.Added))
-				|| (!TriggerOnTagDeletions && (changeset.TagChangeType == ChangesetTagChangeType.Deleted))
-				|| (!TriggerOnTagMovements && (changeset.TagChangeType == ChangesetTagChangeType.Moved)))
+			// than Insert, Delete or Update passes through.
+			if ((!TriggerOnNewTags && (changeset.TagChangeType == ChangesetTagChangeType.Insert))
+				|| (!TriggerOnTagDeletions && (changeset.TagChangeType == ChangesetTagChangeType.Delete))
+				|| (!TriggerOnTagMovements && (changeset.TagChangeType == ChangesetTagChangeType.Update)))
 			{
 				return false;
 			}

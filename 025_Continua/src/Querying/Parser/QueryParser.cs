@@ -18,7 +18,7 @@ namespace Continua.Querying.Parser {
 		/// Gets or sets the resolver used during query parsing. This resolver is used for validating the namespaces, variables and values during parsing.
 		/// </summary>
 		/// <value>The resolver.</value>
-		public IResolver<QueryASTNodeType> Resolver { get; set; }
+		public Continua.Stepping.Querying.IResolver<QueryASTNodeType> Resolver { get; set; }
 
 		/// <summary>
 		/// Creates a Query Lexer reference.

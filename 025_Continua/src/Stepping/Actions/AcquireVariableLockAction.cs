@@ -7,6 +7,7 @@ using Continua.Modules.Builds.API.Actions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Variables;
 using Continua.Stepping.Common;
+using Action = Continua.Stepping.Common.Action;
 using Continua.Stepping.Variables;
 
 namespace Continua.Stepping.Actions
@@ -32,7 +33,7 @@ namespace Continua.Stepping.Actions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Variable", Type = PlugInPropertyType.SingleSelect, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), Order = 10, IsRequired = true, UseSmallInputBox = true, Description = "Select the name of the server variable to lock for writing. Write lock will be automatically released at the end of the build regardless of build result")]
+        [PlugInProperty("Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), Order = 10, IsRequired = true, UseSmallInputBox = true, Description = "Select the name of the server variable to lock for writing. Write lock will be automatically released at the end of the build regardless of build result")]
         public string Variable { get; set; }
         
         [DataMember(Order = 2)]
@@ -44,7 +45,7 @@ namespace Continua.Stepping.Actions
 
         public TimeSpan Timeout { get; set; }
         [DataMember(Order = 4)]
-        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order=17, Type = PlugInPropertyType.Number, Default="3", Group = "Options", UseSmallInputBox = true, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.", Validation = PluginValidationType.PositiveNumber)]
+        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order=17, Type = PlugInPropertyType.Number, Default="3", Group = "Options", UseSmallInputBox = true, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.", Validation = PluginValidationType.PositiveInteger)]
         public int LockRetryDelay { get
             {
                 // Covers the unset case and values stored without going through the setter, such

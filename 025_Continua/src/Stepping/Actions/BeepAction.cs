@@ -9,11 +9,11 @@ namespace Continua.Stepping.Actions
     public class BeepAction : Action, IExecutable<ISteppingContext>
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Behaviour", Default = "800", Type = PlugInPropertyType.Number, Validation = PluginValidationType.NonZeroNumber)]
+        [PlugInProperty("Behaviour", Default = "800", Type = PlugInPropertyType.Number, Validation = PluginValidationType.PositiveInteger)]
         public int Hertz { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Behaviour", Default = "2", Type = PlugInPropertyType.Number, Validation = PluginValidationType.NonZeroNumber)]
+        [PlugInProperty("Behaviour", Default = "2", Type = PlugInPropertyType.Number, Validation = PluginValidationType.PositiveInteger)]
         public int Seconds { get; set; }
         /// <summary>
         /// Blocks the step thread for the whole tone; Seconds is converted to milliseconds, so 2

@@ -9,7 +9,7 @@ namespace Continua.Stepping.Actions
     public class DelayAction : Action, IExecutable<ISteppingContext>
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Behavior", Default = "60", IsRequired = true, Type = PlugInPropertyType.Number, Validation = PluginValidationType.NonZeroNumber)]
+        [PlugInProperty("Behavior", Default = "60", IsRequired = true, Type = PlugInPropertyType.Number, Validation = PluginValidationType.PositiveInteger)]
         public int Seconds { get; set; }
         /// <summary>
         /// Waits on the stop handle rather than sleeping, so a Stop request ends the delay early.

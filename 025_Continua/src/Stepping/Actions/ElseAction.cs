@@ -10,13 +10,14 @@ namespace Continua.Stepping.Actions
     public class ElseAction : Action, IConditional<ISteppingContext>, IConditionalMarker, IParent
     {
         /// <summary>
-        /// Runs only right after a conditional marker that either never ran or ran once and failed.
+        /// Runs only right after a conditional marker that either never ran or ran once with a false
+        /// condition (which the engine records as Skipped).
         /// </summary>
         public bool CanContinue(ISteppingContext context)
         {
-            //Else can only continue IF the previous action was a condition and it failed
+            //Else can only continue IF the previous action was a condition and it was false
 
-            return Previous != null && Previous is IConditionalMarker && (!Previous.History.Any() || (Previous.History.Count() == 1 && Previous.History.First().Result == SteppingActionResult.Failure));
+            return Previous != null && Previous is IConditionalMarker && (!Previous.History.Any() || (Previous.History.Count() == 1 && Previous.History.First().Result == SteppingActionResult.Skipped));
         }
 
         [DataMember(Order = 1)]

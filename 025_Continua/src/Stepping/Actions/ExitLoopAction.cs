@@ -26,7 +26,7 @@ namespace Continua.Stepping.Actions
         public string Left { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.SingleSelect, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Conditional", PlugInRuleOperator.Equals, "True")]
         public Operator Operator { get; set; }
         

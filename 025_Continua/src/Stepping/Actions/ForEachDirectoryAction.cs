@@ -151,7 +151,7 @@ namespace Continua.Stepping.Actions
         {
             try
             {
-                if (LogIterationText == DirectoryLogTextOption.None)
+                if (LogIterationText == DirectoryLogTextOption.Nothing)
                     return null;
 
                 GetArrayOfItems(context);

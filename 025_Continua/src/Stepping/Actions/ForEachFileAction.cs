@@ -21,7 +21,7 @@ namespace Continua.Stepping.Actions
     [PlugIn("Flow Control", "For Each File", Order = 2, DefaultInstanceName = "For Each File ['${RootDirectory}', '${FilePatterns}']", HelpUrlKey = "ForEachFileActionHelp", HelpUrlResource = "Continua.Stepping.ActionResources", Keywords = "foreach,iterate")]
     [PlugInGroupOrder("Options", 1)]
     [DataContract]
-    public class ForEachFileAction : Action, IIterable<IBuildSteppingContext>
+    public class ForEachFileAction : Action, IIterable<IBuildSteppingContext>, IParent
     {
         /// <summary>
         /// Built lazily on first use after Initialise and then reused, so every iteration indexes
@@ -175,8 +175,8 @@ namespace Continua.Stepping.Actions
         {
             try
             {
-                // None disables per-iteration log text without triggering a file scan.
-                if (LogIterationText == LogTextOption.None)
+                // Nothing disables per-iteration log text without triggering a file scan.
+                if (LogIterationText == LogTextOption.Nothing)
                 {
                     return null;
                 }
@@ -246,7 +246,7 @@ namespace Continua.Stepping.Actions
 
                 var expandedFilePatterns = context.ExpandSafeStrings(FilePatterns, "File Patterns");
 
-                var matches = fileMatcher.GetMatches(expandedFilePatterns, rootDirectory: rootDirectory).ToList();
+                var matches = fileMatcher.GetMatches(expandedFilePatterns, rootPath: rootDirectory).ToList();
 
                 foreach (var match in matches)
                 {

@@ -10,7 +10,7 @@ namespace Continua.Stepping.Actions
     /// </summary>
     [PlugIn("Flow Control", "If", Order = 0, DefaultInstanceName = "If ['${Left}' ${Operator} '${Right}']", HelpUrlKey = "IfActionHelp", HelpUrlResource = "Continua.Stepping.ActionResources")]
     [DataContract]
-    public class IfAction : Action, IConditional<ISteppingContext>
+    public class IfAction : Action, IConditional<ISteppingContext>, IParent
     {
         public IfAction()
         {

@@ -58,7 +58,7 @@ namespace Continua.Stepping.Actions
         public TimeSpan Timeout { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 17, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.Integer, Type = PlugInPropertyType.Integer, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.")]
+        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 17, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Type = PlugInPropertyType.Integer, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.")]
         [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.Equal, "True")]
         public int LockRetryDelay
         {
@@ -126,7 +126,7 @@ namespace Continua.Stepping.Actions
                         // the deadline and the sleep may run past it.
                         if (DateTime.Now > timeOut)
                         {
-                            var timeoutStr = Timeout.ToHumanizedSummary(TimeFormat.ThreePart);
+                            var timeoutStr = Timeout.ToHumanizedSummary(TimeFormat.Default);
                             var timeOutMessage = "Unable to lock server variable " + Variable + " because it is already locked for writing. Lock timeout of " + timeoutStr + " has expired at " + timeOutStr;
                             context.SendLogMessage(new Message(MessageStatusType.Error, timeOutMessage));
                             return false;

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Stepping.Common;
+using Action = Continua.Stepping.Common.Action;
 using Continua.Shared.Variables;
 using Continua.Stepping.Variables;
 using Continua.Modules.Builds.API.Actions;

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Stepping.Common;
+using Action = Continua.Stepping.Common.Action;
 using Continua.Variables.Common;
 using Continua.Stepping.Variables;
 using Continua.Shared.Extensions;
@@ -207,7 +208,7 @@ namespace Continua.Stepping.Actions
 		/// The number of seconds to wait before retrying an operation. Must be greater than 1.
 		/// </summary>
 		[DataMember(Order = 16)]
-		[PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 24, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.SixtySecondGreaterThanZero, Type = PlugInPropertyType.Integer,
+		[PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 24, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Type = PlugInPropertyType.Integer,
 			Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.")]
 		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEquals, nameof(SetVariableScope.BuildVariable))]
 		public int LockRetryDelay
@@ -259,7 +260,7 @@ namespace Continua.Stepping.Actions
 				bool success;
 
 				var operation = Operation;
-				bool incrementValue = operation == SetVariableOperation.Increment;
+				bool incrementValue = operation == SetVariableOperation.AppendOrIncrement;
 
 				var regexIgnoreCase = RegExIgnoreCase;
 				var regexFirst = RegExFirstMatchOnly;
@@ -378,7 +379,7 @@ namespace Continua.Stepping.Actions
 					}
 
 					//If only setting the server variable then we are done
-					if (variableScope == SetVariableScope.ServerNamespaceVariable)
+					if (variableScope == SetVariableScope.ServerVariable)
 					{
 						return true;
 					}
@@ -476,7 +477,7 @@ namespace Continua.Stepping.Actions
 
 			bool useServerVariable = VariableScope != SetVariableScope.BuildVariable;
 
-			var (isValid, err) = context.ValidateSetVariableValues(Variable, val, useServerVariable, Operation == SetVariableOperation.Increment, pattern);
+			var (isValid, err) = context.ValidateSetVariableValues(Variable, val, useServerVariable, Operation == SetVariableOperation.AppendOrIncrement, pattern);
 			if (!isValid)
 			{
 				throw new ValidationException(err);

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Stepping.Common;
+using Action = Continua.Stepping.Common.Action;
 
 namespace Continua.Stepping.Actions
 {

@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Common.Expressions;
 using Continua.Stepping.Common;
+using Action = Continua.Stepping.Common.Action;
 
 namespace Continua.Stepping.Actions
 {
@@ -11,7 +12,7 @@ namespace Continua.Stepping.Actions
 	/// </summary>
 	[DataContract]
 	[PlugIn("Flow Control", "While", Order = 2, DefaultInstanceName = "While ['${Left}' ${Operator} '${Right}']", HelpUrlKey = "WhileActionHelp", HelpUrlResource = "Continua.Stepping.ActionResources", Keywords = "iterate")]
-	public class WhileAction : Action, IIterable<ISteppingContext>
+	public class WhileAction : Action, IIterable<ISteppingContext>, IParent
 	{
 		#region Constructors
 

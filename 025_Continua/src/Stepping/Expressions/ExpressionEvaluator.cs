@@ -65,7 +65,7 @@ namespace Continua.Stepping.Expressions
                 : StringComparison.OrdinalIgnoreCase;
 
             if (expression.Operator == Operator.In || expression.Operator == Operator.NotIn ||
-                expression.Operator == Operator.ContainsAny || expression.Operator == Operator.DoesNotContainAny)
+                expression.Operator == Operator.ContainsAnyOf || expression.Operator == Operator.DoesNotContainAnyOf)
             {
                 return EvaluateIn(expression, descriptor, caseSensitivity);
             }
@@ -116,7 +116,7 @@ namespace Continua.Stepping.Expressions
 
             switch (expression.Operator)
             {
-                case Operator.EqualTo:
+                case Operator.Equals:
                 {
                     bool evaluated = useStringComparison && !useSemanticVersionComparison
                         ? expandedLeftString.EqualTo(expandedRightString, stringComparison)
@@ -130,7 +130,7 @@ namespace Continua.Stepping.Expressions
 
                     return EvaluationResult.Create(evaluated, resultString, expandedValuesString);
                 }
-                case Operator.NotEqualTo:
+                case Operator.DoesNotEqual:
                 {
                     bool evaluated = useStringComparison && !useSemanticVersionComparison
                         ? !expandedLeftString.EqualTo(expandedRightString, stringComparison)
@@ -158,7 +158,7 @@ namespace Continua.Stepping.Expressions
 
                     return EvaluationResult.Create(evaluated, resultString, expandedValuesString);
                 }
-                case Operator.GreaterThanEqualTo:
+                case Operator.GreaterThanOrEqual:
                 {
                     // The GreaterThan call on this side has no StringComparison argument, so only
                     // the equality part follows the case setting.
@@ -189,7 +189,7 @@ namespace Continua.Stepping.Expressions
 
                     return EvaluationResult.Create(evaluated, resultString, expandedValuesString);
                 }
-                case Operator.LessThanEqualTo:
+                case Operator.LessThanOrEqual:
                 {
                     // The LessThan call on this side has no StringComparison argument, so only the
                     // equality part follows the case setting.
@@ -423,8 +423,8 @@ namespace Continua.Stepping.Expressions
                                 ? expandedLeftString.EqualTo(expandedRightString, stringComparison)
                                 : expandedLeft.EqualTo(rightSide);
                             break;
-                        case Operator.ContainsAny:
-                        case Operator.DoesNotContainAny:
+                        case Operator.ContainsAnyOf:
+                        case Operator.DoesNotContainAnyOf:
                             evaluated = useStringComparison
                                 ? expandedLeftString.Contains(expandedRightString, stringComparison)
                                 : expandedLeft.Contains(rightSide);
@@ -455,11 +455,11 @@ namespace Continua.Stepping.Expressions
                     break;
                 // No reverse text is set here, so a false ContainsAny result shows an empty
                 // operator in the expanded-values message.
-                case Operator.ContainsAny:
+                case Operator.ContainsAnyOf:
                     evaluated = valueIsListed;
                     operatorString = "contains any value in";
                     break;
-                case Operator.DoesNotContainAny:
+                case Operator.DoesNotContainAnyOf:
                     evaluated = !valueIsListed;
                     operatorString = "does not contain any of the values in";
                     reverseOperatorString = $"contains the value '{valueFound}' in";

@@ -72,11 +72,11 @@ namespace Continua.Stepping.Variables
 
         private IDescriptor GetValue(Variable variable)
         {
-            // Masking runs before type handling, so a masked or Querying variable always returns
+            // Masking runs before type handling, so a masked or Password variable always returns
             // asterisks in this mode, whatever its type.
             if (_returnMaskedStrings)
             {
-                if (variable.MaskValue || variable.ElementType == ElementType.Querying)
+                if (variable.MaskValue || variable.ElementType == ElementType.Password)
                 {
                     return new TextDescriptor("**********");
                 }
@@ -84,10 +84,10 @@ namespace Continua.Stepping.Variables
 
             switch (variable.ElementType)
             {
-                case ElementType.Var:
+                case ElementType.Expression:
                     // always expand expressions to be consistent with old code base
                     return _queryExpansionEngine.Expand(variable.Value);
-                case ElementType.Number:
+                case ElementType.Numeric:
                     if (decimal.TryParse(variable.Value, out var number))
                     {
                         return new NumericDescriptor(number);
@@ -116,7 +116,7 @@ namespace Continua.Stepping.Variables
                     throw new VariableTypeException($"The value \"{variable.Value}\" is not a valid time.");
             }
 
-            // Reached only by types without a case above; Var and the date and number types have
+            // Reached only by types without a case above; Expression and the date and number types have
             // already returned or thrown.
             if (!_onlyExpandExpressionVariables)
             {

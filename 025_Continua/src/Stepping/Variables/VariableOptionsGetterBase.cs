@@ -27,12 +27,12 @@ namespace Continua.Stepping.Variables
         {
             var variables = _variableNamespace.GetAllVariables();
             var natComparer = new NaturalComparer();
-            // if tag filter is "Secure" we only want to select variables that mask their value or are of the Query Element Type, which masks it by default
+            // if tag filter is "Secure" we only want to select variables that mask their value or are of the Password Element Type, which masks it by default
             bool isSecureOnly = string.Equals(tagFilter?.Trim(), "Secure", StringComparison.OrdinalIgnoreCase);
-            // Filter out elements of Var type as this is not a valid type for build actions
+            // Filter out elements of Expression type as this is not a valid type for build actions
             var conformingElements = variables.AsEnumerable()
-                .Where(v => v.ElementType != ElementType.Var)
-                .Where(v => !isSecureOnly || (v.ElementType == ElementType.Querying || v.MaskValue));
+                .Where(v => v.ElementType != ElementType.Expression)
+                .Where(v => !isSecureOnly || (v.ElementType == ElementType.Password || v.MaskValue));
             // Natural ordering puts "Var2" before "Var10".
             var x = conformingElements
                 .OrderBy(v => v.Name, natComparer)

@@ -108,14 +108,14 @@ namespace Continua.Stepping.Variables
                 return true;
             }
 
-            if (variable.ElementType == ElementType.Var)
+            if (variable.ElementType == ElementType.Expression)
             {
                 SendLogMessage(new Message(MessageStatusType.Error, "Variable '" + name + "' is an expression variable and cannot be set to a new value", true), logBuildMessages);
                 return false;
             }
 
-            // Masked and Querying variables never show their new value in messages.
-            if (variable.MaskValue || variable.ElementType == ElementType.Querying)
+            // Masked and Password variables never show their new value in messages.
+            if (variable.MaskValue || variable.ElementType == ElementType.Password)
             {
                 maskedValue = "**********";
             }
@@ -142,7 +142,7 @@ namespace Continua.Stepping.Variables
             {
                 switch (variable.ElementType)
                 {
-                    case ElementType.Number:
+                    case ElementType.Numeric:
                         decimal updateValueNumber, oldValueNumber;
                         // Both the increment and the current value must parse; e.g. current "5"
                         // and update "2.5" store "7.5".
@@ -190,7 +190,7 @@ namespace Continua.Stepping.Variables
 
             switch (variable.ElementType)
             {
-                case ElementType.Number:
+                case ElementType.Numeric:
                     decimal updateValueDecimal;
                     if (!decimal.TryParse(updateValue, out updateValueDecimal))
                     {
@@ -249,7 +249,7 @@ namespace Continua.Stepping.Variables
                     return UpdateDateTimeVariables(variable, updateValue, maskedValue, regExPattern, regExIgnoreCase, regExFirstMatchOnly, variable.ElementType, updatedVariableDescription, targetNamespace, logBuildMessages, out variableValue);
 
                 default:
-                    if (variable.MaskValue || variable.ElementType == ElementType.Querying)
+                    if (variable.MaskValue || variable.ElementType == ElementType.Password)
                     {
                         maskedValue = "**********";
                     }
@@ -303,7 +303,7 @@ namespace Continua.Stepping.Variables
                 return false;
             }
 
-            if (variable.ElementType == ElementType.Var)
+            if (variable.ElementType == ElementType.Expression)
             {
                 Messages.Add(new Message(MessageStatusType.Error, "Variable '" + name + "' is an expression variable and cannot be set to a new value", true));
                 return false;
@@ -335,7 +335,7 @@ namespace Continua.Stepping.Variables
             {
                 switch (variable.ElementType)
                 {
-                    case ElementType.Number:
+                    case ElementType.Numeric:
                         decimal updateValueNumber;
                         if (!expression && !decimal.TryParse(updateValue, out updateValueNumber))
                         {
@@ -371,7 +371,7 @@ namespace Continua.Stepping.Variables
 
             switch (variable.ElementType)
             {
-                case ElementType.Number:
+                case ElementType.Numeric:
                     decimal updateValueDecimal;
                     if (!decimal.TryParse(updateValue, out updateValueDecimal))
                     {
@@ -513,7 +513,7 @@ namespace Continua.Stepping.Variables
             // so ErrorMessages stays empty.
             if (Log != null && logBuildMessages)
             {
-                Log.OnMessage(message, false, MessageLocationType.Server);
+                Log.OnMessage(message, false, MessageLocationType.Stage);
             }
             else
             {

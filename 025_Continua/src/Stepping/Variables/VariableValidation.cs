@@ -86,7 +86,7 @@ namespace Continua.Stepping.Variables
 
             // Expression variables take their value from an expression, so they are rejected
             // before any append, increment or set.
-            if (variable.ElementType == ElementType.ExpressionValue)
+            if (variable.ElementType == ElementType.Expression)
             {
                 SendLogMessage(new Message(MessageStatusType.Error, "Variable '%{0}%' is an expression variable and cannot be set to a new value", name), logBuildMessages);
                 return false;
@@ -101,7 +101,7 @@ namespace Continua.Stepping.Variables
             {
                 switch (variable.ElementType)
                 {
-                    case ElementType.Value:
+                    case ElementType.Numeric:
                         //Parse the variable value as a number
 
                         if (decimal.TryParse(value, out decimal increaseBy) && decimal.TryParse(variable.Value, out decimal currentValue))
@@ -125,9 +125,9 @@ namespace Continua.Stepping.Variables
                         return false;
                     // Date and time variables cannot be incremented or appended to; they can only
                     // be replaced through the plain set path.
-                    case ElementType.DateValue:
-                    case ElementType.TimeValue:
-                    case ElementType.DateTimeValue:
+                    case ElementType.Date:
+                    case ElementType.Time:
+                    case ElementType.DateTime:
                         SendLogMessage(new Message(MessageStatusType.Error, "Variable '%{0}%' is a '{1}' variable and '{1}' variables cannot be incremented.", name, variable.ElementType.ToString()), logBuildMessages);
                         return false;
                     // Any other type, including text, is appended as raw text with no validation.
@@ -147,7 +147,7 @@ namespace Continua.Stepping.Variables
             else switch (variable.ElementType)
             {
                 //Set the variable value
-                case ElementType.Value:
+                case ElementType.Numeric:
                     // The value is re-emitted from the parsed decimal, so for example " 007 " is
                     // stored as "7".
                     if (decimal.TryParse(value, out decimal newValue))
@@ -160,9 +160,9 @@ namespace Continua.Stepping.Variables
                     }
                     SendLogMessage(new Message(MessageStatusType.Error, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid Number.", name, maskedValue), logBuildMessages);
                     return false;
-                case ElementType.DateValue:
-                case ElementType.TimeValue:
-                case ElementType.DateTimeValue:
+                case ElementType.Date:
+                case ElementType.Time:
+                case ElementType.DateTime:
                     return UpdateDateTimeVariables(value, maskedValue, name, variable.ElementType, logBuildMessages);
                 default:
                     // Overrides the earlier "masked" text with asterisks for plain text variables.
@@ -178,12 +178,12 @@ namespace Continua.Stepping.Variables
         private bool UpdateDateTimeVariables(string newValue, string maskedValue, string variableName, ElementType type, bool logBuildMessages)
         {
             //Attempt to convert the specified value to a date/time value
-            string dateTimeFormat = type == ElementType.TimeValue ? "HH:mm:ss'Z'" :
-                                    type == ElementType.DateValue ? "yyyy-MM-dd'Z'" :
+            string dateTimeFormat = type == ElementType.Time ? "HH:mm:ss'Z'" :
+                                    type == ElementType.Date ? "yyyy-MM-dd'Z'" :
                                     "yyyy-MM-dd'T'HH:mm:ss'Z'";
 
             // Parsing is culture- and format-lenient, but the stored text is always one fixed UTC
-            // format for the variable's type, e.g. a DateTimeValue is stored as
+            // format for the variable's type, e.g. a DateTime is stored as
             // "yyyy-MM-ddTHH:mm:ssZ".
             if (DateTime.TryParse(newValue, out DateTime newDateTime))
             {
@@ -209,7 +209,7 @@ namespace Continua.Stepping.Variables
             // success never clears an earlier failure text.
             if (Log != null && logBuildMessages)
             {
-                Log.OnMessage(message, false, MessageLocationType.Variable, false);
+                Log.OnMessage(message, false, MessageLocationType.Stage, false);
             }
             else if (message.MessageType != MessageStatusType.Success)
             {

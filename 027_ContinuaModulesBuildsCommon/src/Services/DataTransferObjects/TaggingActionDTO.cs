@@ -17,8 +17,8 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         {
             // Defaults
             StageEvent = StageEventType.AfterStageEnds;
-            ChangesetToTag = TaggingChangesetType.All;
-            Action = TaggingActionType.Tag;
+            ChangesetToTag = TaggingChangesetType.LastChangesetAssociatedWithBuild;
+            Action = TaggingActionType.CreateNewTag;
             Condition = BuildEventStatusType.Any;
             Enabled = false;
         }

@@ -1,14 +1,15 @@
 using Autofac;
-using Ixdarel.Shared.Application;
-using Ixdarel.Shared.Configuration;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.Logging;
+using Continua.Shared.Application;
+using Continua.Shared.Configuration;
+using Continua.Shared.Exceptions;
+using Continua.Shared.Extensions;
+using Continua.Shared.Logging;
+using Mono.Options;
 using System;
 using System.IO;
 using System.Linq;
 
-namespace Ixdarel.Service.Common
+namespace Continua.Service.Common
 {
 	/// <summary>
 	/// Base for services that pick a run mode from the command line; the container and loggers are
@@ -123,6 +124,36 @@ namespace Ixdarel.Service.Common
 			}
 		}
 
+		/// <summary>
+		/// Builds the container (logger and startup types), lets the derived service add to it,
+		/// then sets up and starts the application it registered.
+		/// </summary>
+		protected override void OnStart(string[] args)
+		{
+			ValidateAssemblyBindings();
+
+			var builder = new ContainerBuilder();
+			builder.RegisterInstance(Log.Write).As<ILogger>();
+			RegisterStartupTypes(builder);
+			builder.Update(_container);
+
+			if (!OnInitialise(_container))
+			{
+				return;
+			}
+
+			_application = _container.Resolve<IApplication>();
+			AppDomain.CurrentDomain.UnhandledException += _application.OnUnhandledException;
+
+			LogConfiguring("Application is being set up.");
+			builder = new ContainerBuilder();
+			_application.OnApplicationSetup(builder);
+			builder.Update(_container);
+
+			LogStarting("Application is starting.");
+			_application.OnApplicationStart(_container);
+		}
+
 		protected override void OnStop()
 		{
 			if (_application != null)
@@ -178,13 +209,18 @@ namespace Ixdarel.Service.Common
 
 			try
 			{
-				ParseArgs(ref runmode, args, out p);
+				var unknown = ParseArgs(ref runmode, args, out p).ToList();
+				if (unknown.Count > 0)
+				{
+					throw new OptionException("Unknown option: " + string.Join(" ", unknown), unknown[0]);
+				}
 			}
 			catch (OptionException e)
 			{
 				Console.WriteLine(e.Message);
 				Console.WriteLine();
 				PrintHelp(p);
+				return;
 			}
 
 			if (!ValidateRunMode(runmode))

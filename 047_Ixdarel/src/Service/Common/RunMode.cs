@@ -1,6 +1,6 @@
 using System;
 
-namespace Ixdarel.Service.Common
+namespace Continua.Service.Common
 {
     /// <summary>
     /// The default value, Service, is used when no option changes the mode.

@@ -1,5 +1,5 @@
-using Ixdarel.Shared.Configuration;
-using Ixdarel.Shared.Logging;
+using Continua.Shared.Configuration;
+using Continua.Shared.Logging;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -7,7 +7,7 @@ using System.Configuration.Install;
 using System.Linq;
 using System.ServiceProcess;
 
-namespace Ixdarel.Service.Common
+namespace Continua.Service.Common
 {
 	/// <summary>
 	/// Maps the service's name and account settings onto the installer types used by Install and

@@ -669,4 +669,106 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Enums
 		/// </summary>
 		Custom
 	};
+
+	/// <summary>
+	/// Azure login and logout around the action's commands.
+	/// </summary>
+	public enum AzureAuthenticationAction
+	{
+		Login,
+		Logout
+	}
+
+	/// <summary>
+	/// Storage account --access-tier; Default passes none.
+	/// </summary>
+	public enum AzureAccessTier
+	{
+		Default,
+		Cool,
+		Hot
+	}
+
+	/// <summary>
+	/// Storage account --bypass; AzureServices is the default and is not passed.
+	/// </summary>
+	public enum AzureBypass
+	{
+		AzureServices,
+		Logging,
+		Metrics,
+		None
+	}
+
+	/// <summary>
+	/// Storage account --default-action; Allow is the default and is not passed.
+	/// </summary>
+	public enum AzureDefaultAction
+	{
+		Allow,
+		Deny
+	}
+
+	/// <summary>
+	/// Function app --runtime (member name); Default passes none.
+	/// </summary>
+	public enum AzureFunctionRuntime
+	{
+		Default,
+		dotnet,
+		node,
+		java,
+		python,
+		powershell
+	}
+
+	/// <summary>
+	/// Function app --consumption-plan-location; Custom uses the custom location text and None
+	/// passes none.
+	/// </summary>
+	public enum AzureConsumptionPlanLocation
+	{
+		None,
+		Custom
+	}
+
+	/// <summary>
+	/// Blob --type (member name); Default passes none.
+	/// </summary>
+	public enum AzureBlobType
+	{
+		Default,
+		append,
+		block,
+		page
+	}
+
+	/// <summary>
+	/// Page blob --tier (member name); Default passes none.
+	/// </summary>
+	public enum AzureBlobPricingTier
+	{
+		Default,
+		P4,
+		P6,
+		P10,
+		P15,
+		P20,
+		P30,
+		P40,
+		P50,
+		P60,
+		P70,
+		P80
+	}
+
+	/// <summary>
+	/// Blob --delete-snapshots (member name); None passes none.
+	/// </summary>
+	public enum AzureBlobSnapshotDeleteOption
+	{
+		None,
+		include,
+		only
+	}
 }

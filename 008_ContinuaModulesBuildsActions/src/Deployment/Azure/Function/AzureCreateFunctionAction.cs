@@ -38,13 +38,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         #region Configuration
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Function Name", Order = 10, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
-            Description = "Name for the new function app. [--name]", Validation = PluginValidationType.ValidSettingsName)]
+            Description = "Name for the new function app. [--name]", Validation = PluginValidationType.None)]
         public string FunctionName { get; set; }
 
         [DataMember(Order = 11)]
         [PlugInProperty("Settings", "Resource Group", Order = 11, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
             Description = "Name of the resource group to create the new function app under. [--resource-group]",
-            Validation = PluginValidationType.Regex, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
+            Validation = PluginValidationType.None, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
         public string ResourceGroup { get; set; }
 
@@ -55,13 +55,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         [DataMember(Order = 12)]
         [PlugInProperty("Settings", "Storage Account", Order = 12, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
             Description = "Name of the storage account to create the new function app under. [--storage-account]",
-            Validation = PluginValidationType.Regex, CustomValidationRegex = "^[a-z\\d]+$",
+            Validation = PluginValidationType.None, CustomValidationRegex = "^[a-z\\d]+$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.")]
         public string StorageAccount { get; set; }
 
         [DataMember(Order = 13)]
         [PlugInProperty("Location", "Plan", Order = 13, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true,
-            Description = "Name or ID of app service plan to create the new function app under. [--plan]", Validation = PluginValidationType.Regex,
+            Description = "Name or ID of app service plan to create the new function app under. [--plan]", Validation = PluginValidationType.None,
             CustomValidationRegex = "^[^<>?\\s]*$",
             CustomValidationMessage = " cannot contain space, >, < or ?.")]
         public string Plan { get; set; }
@@ -103,7 +103,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         [DataMember(Order = 19)]
         [PlugInProperty("Platform", "Container Image Name", Order = 19, Type = PlugInPropertyType.String, Group = "Platform", Expandable = true,
             Description = "Linux only. Container image name from Docker Hub, e.g. publisher/image-name:tag.<br/>[--deployment-container-image-name]",
-            Validation = PluginValidationType.ValidSettingsName)]
+            Validation = PluginValidationType.None)]
         public string ContainerImageName { get; set; }
 
         [DataMember(Order = 20)]
@@ -126,32 +126,32 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// </summary>
         [DataMember(Order = 30)]
         [PlugInProperty("Variables", "Location", Group = "Variables", Order = 31, Type = PlugInPropertyType.Enum, Expandable = true,
-            ValueOptionsGetterType = typeof(Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the location of the new function app.")]
+            ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the location of the new function app.")]
         public string LocationVariable { get; set; }
 
         [DataMember(Order = 32)]
         [PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 32, Type = PlugInPropertyType.Enum, Expandable = true,
-            ValueOptionsGetterType = typeof(Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the resource group of the new function app.")]
+            ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the resource group of the new function app.")]
         public string ResourceGroupVariable { get; set; }
 
         [DataMember(Order = 33)]
         [PlugInProperty("Variables", "Host Name", Group = "Variables", Order = 33, Type = PlugInPropertyType.Enum, Expandable = true,
-            ValueOptionsGetterType = typeof(Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the host name of the new function app.")]
+            ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the host name of the new function app.")]
         public string HostNameVariable { get; set; }
 
         [DataMember(Order = 34)]
         [PlugInProperty("Variables", "Function App ID", Group = "Variables", Order = 34, Type = PlugInPropertyType.Enum, Expandable = true,
-            ValueOptionsGetterType = typeof(Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the ID of the new function app.")]
+            ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the ID of the new function app.")]
         public string IdVariable { get; set; }
 
         [DataMember(Order = 35)]
         [PlugInProperty("Variables", "Outgoing IP Addresses", Group = "Variables", Order = 35, Type = PlugInPropertyType.Enum, Expandable = true,
-            ValueOptionsGetterType = typeof(Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the outgoing name of the new function app.")]
+            ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the outgoing name of the new function app.")]
         public string IpAdressesVariable { get; set; }
 
         [DataMember(Order = 36)]
         [PlugInProperty("Variables", "Repository Site Name", Group = "Variables", Order = 36, Type = PlugInPropertyType.Enum, Expandable = true,
-            ValueOptionsGetterType = typeof(Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the repository site name of the new function app.")]
+            ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the repository site name of the new function app.")]
         public string RepositorySiteNameVariable { get; set; }
         #endregion
 
@@ -236,7 +236,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// Requires a Plan or a usable consumption location: a blank Plan with "None", or with
         /// "Custom" and blank custom text, throws instead of returning false.
         /// </summary>
-        public override bool Validate(Stepping.Common.IExpansionContext context)
+        public override bool Validate(Continua.Stepping.Common.IExpansionContext context)
         {
             if(string.IsNullOrWhiteSpace(Plan))
             {
@@ -272,7 +272,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
                 // Start and End messages bracket the extracted values as one "Results" group in
                 // the build log.
-                context.SendLogMessage(new Stepping.Common.MessageGroup(Stepping.Common.MessageGroupType.Start, Stepping.Common.MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new Continua.Stepping.Common.MessageGroup(Continua.Stepping.Common.MessageGroupType.Start, Continua.Stepping.Common.MessageStatusType.Information, "Results"));
 
                 ExtractAndOutputJsonValue(context, jsonObject, "Availability State", "availabilityState");
                 var defaultHostName = ExtractAndOutputJsonValue(context, jsonObject, "Default HostName", "defaultHostName");
@@ -296,7 +296,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
                 ExtractAndOutputJsonValue(context, jsonObject, "Tags", "tags");
                 ExtractAndOutputJsonValue(context, jsonObject, "Type", "type");
 
-                context.SendLogMessage(new Stepping.Common.MessageGroup(Stepping.Common.MessageGroupType.End, Stepping.Common.MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new Continua.Stepping.Common.MessageGroup(Continua.Stepping.Common.MessageGroupType.End, Continua.Stepping.Common.MessageStatusType.Information, "Results"));
 
                 // Variables are set only after the whole log group is written, so a parse error
                 // part way leaves every variable unchanged.
@@ -309,7 +309,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
             }
             catch(JsonReaderException jsonReaderException)
             {
-                context.SendLogMessage(new Stepping.Common.Message(Stepping.Common.MessageStatusType.Failed,
+                context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Failed,
                     "An exception occurred while parsing json in result: " + jsonReaderException.Message, true));
                 return false;
             }
@@ -322,7 +322,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// </summary>
         protected override string HandleProcessOutput(IBuildSteppingContext context, string commandName, string processOutput, bool isErrorStream = false, bool isWarning = false)
         {
-            if(!isErrorStream && !isWarning  && LogLevel == ProcessOutputLogLevel.Normal && commandName == "main")
+            if(!isErrorStream && !isWarning  && LogLevel == AzureLogLevel.Normal && commandName == "main")
             {
                 return null;
             }

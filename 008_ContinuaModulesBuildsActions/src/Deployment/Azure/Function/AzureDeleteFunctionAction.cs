@@ -48,14 +48,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
         [DataMember(Order = 12)]
         [PlugInProperty("Settings", "Function Name", Order = 12, Type = PlugInPropertyType.String, Expandable = true, IsRequired = true,
-            Validation = PluginValidationType.ValidSettingsName, Description = "Name of function app to delete. [--name]")]
+            Validation = PluginValidationType.None, Description = "Name of function app to delete. [--name]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
         public string FunctionName { get; set; }
 
         [DataMember(Order = 13)]
         [PlugInProperty("Settings", "Resource Group", Order = 13, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
             Description = "Name of the resource group the function app is under. [--resource-group]",
-            Validation = PluginValidationType.Regex, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
+            Validation = PluginValidationType.None, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
         public string ResourceGroup { get; set; }

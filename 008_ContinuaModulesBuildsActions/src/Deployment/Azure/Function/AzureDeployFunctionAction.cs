@@ -13,6 +13,7 @@ using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using Continua.Modules.Builds.Actions.Azure;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 
 namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 {
@@ -70,7 +71,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		/// </summary>
 		[DataMember(Order = 13), PlugInProperty("Settings", "Function Name", Order = 13,
 			Type = PlugInPropertyType.String, Expandable=true, IsRequired = true,
-			Validation = PluginValidationType.ValidateToIdentifierRule | PluginValidationType.ExpressionIfNotFullyExpanded,					
+			Validation = PluginValidationType.None,					
 			Description = "Name of the function app to deploy to. [--name]")]
 
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
@@ -83,7 +84,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		/// </summary>
 		[DataMember(Order = 14), PlugInProperty("Settings", "Resource Group", Order = 14,
 			Type = PlugInPropertyType.String,Expandable=true, IsRequired = true,
-			Validation = PluginValidationType.ValidateToAzureResourceGroupRule | PluginValidationType.ExpressionIfNotFullyExpanded,
+			Validation = PluginValidationType.None,
 			CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
 			CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
 			Description = "Name of the resource group the function app is under. [--resource-group]")]
@@ -96,7 +97,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		/// Read only when UseResourceIds is true. Each line becomes one ID.
 		/// </summary>
 		[DataMember(Order = 15), PlugInProperty("Settings", "Resource ID(s)", Order = 15,
-		 Type = PlugInPropertyType.MultilineBranches, Expandable=true, IsRequired = true,
+		 Type = PlugInPropertyType.Memo, Expandable=true, IsRequired = true,
 		 Description = "List of web app resource IDs. One ID per line. [--ids]")]
 
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "True")]
@@ -107,7 +108,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 			PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 16,
 				Group= "Settings",				
 				Type = PlugInPropertyType.Int,
-				Validation = PluginValidationType.ValidateToPositiveNumberRule | PluginValidationType.IsNumberLessThanEqualToTwentyFourHours,
+				Validation = PluginValidationType.PositiveIntegerOr0,
 				Default = "0", 
 				UseSmallInputBox = true, 
 				Description = "The time in seconds to wait for the deployment to complete. Leave zero to wait until complete. [--timeout]")]
@@ -354,7 +355,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 			{
 				// A zero exit code is not enough. If the output holds no JSON object, the step
 				// fails without opening the Results group.
-				JObject output = StringExtensionsUtils.ExtractFirstJsonObject(consoleOutput);
+				JObject output = StringExtensions.ExtractFirstJsonObject(consoleOutput);
 				if (output == null) return false;
 
 				// Output result JSON to log
@@ -401,7 +402,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		protected override string HandleProcessOutput(IBuildSteppingContext context, string commandName, string processOutput, bool isErrorStream = false, bool isWarning = false)
 		{
 			// Do default behaviour if this is NOT standard output, OR we're showing verbose output, OR it's not the main command
-			if (isErrorStream || isWarning || LogLevel != AZLogLevel.normal || commandName != "main")			
+			if (isErrorStream || isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main")			
 				return base.HandleProcessOutput(context, commandName, processOutput, isErrorStream, isWarning);
 			
 

@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         [PlugInProperty("Settings", 
             "Group Name", Order = 10, 
             Expandable = true,
-            Validation = PluginValidationType.Regex,
+            Validation = PluginValidationType.None,
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
             IsRequired = true,
@@ -57,7 +57,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         [PlugInProperty("Settings", 
             "Custom Location", Order = 12, 
             Expandable = true,
-            Validation = PluginValidationType.IdentifierRequired,
+            Validation = PluginValidationType.Required,
             IsRequired = true,
             Type = PlugInPropertyType.String)]
         [VisibilityRule("Location", PlugInRuleOperator.Equal, "Custom")]
@@ -115,7 +115,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
             }
 
             // Add the Location argument, or its associated custom value.
-            if (Location != AzureLocation.None)
+            if (Location != AzureLocation.Default)
             {
                 // Non-custom locations are sent by enum member name, so names must match the
                 // tool's region identifiers.
@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
                 var outputJson = consoleOutput.ExtractFirstJsonObject();
                 if (outputJson == null) return false;
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Heading, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, "Results"));
                 var id               = ExtractAndOutputJsonValue(context, outputJson, "Resource ID", "id");
                 var location         = ExtractAndOutputJsonValue(context, outputJson, "Location", "location");
                 ExtractAndOutputJsonValue(context, outputJson, "Managed By", "managedBy");
@@ -173,7 +173,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
                 ExtractAndOutputJsonValue(context, outputJson, "Version Detected", "version_detected");
                 ExtractAndOutputJsonValue(context, outputJson, "Version Created", "version_to_create");
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Heading, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
                 // Only the id and location are stored; the other fields are logged only.
                 SetVariableValue(context, ResourceIDVariable, id);
                 SetVariableValue(context, LocationVariable, location);
@@ -207,7 +207,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         /// </summary>
         public override bool Validate(IExpansionContext context)
         {
-            if(Location == AzureLocation.None) {
+            if(Location == AzureLocation.Default) {
                 throw new ValidationException("A Location must specified.");
             }
 

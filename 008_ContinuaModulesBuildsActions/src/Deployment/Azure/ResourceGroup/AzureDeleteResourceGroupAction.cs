@@ -35,7 +35,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         /// </summary>
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Group Name", Order = 10, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
-            Description = "Name of resource group to delete. [--name]", Validation = PluginValidationType.Regex, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
+            Description = "Name of resource group to delete. [--name]", Validation = PluginValidationType.None, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
         public string GroupName { get; set; }
 

@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Plan Name", Order = 10, 
             Expandable = true,
             IsRequired = true,
-            Validation = PluginValidationType.IdentifierRequired,
+            Validation = PluginValidationType.Required,
             Type = PlugInPropertyType.String, 
             Description = "Name for the new app service plan. [--name]")]
         public string PlanName { get; set; }
@@ -47,7 +47,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Resource Group", Order = 11, 
             Expandable = true,
             IsRequired = true,
-            Validation = PluginValidationType.Regex,
+            Validation = PluginValidationType.None,
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
             Type = PlugInPropertyType.String, 
@@ -67,7 +67,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Settings", 
             "Custom Location", Order = 13, 
             Group = "Settings",
-            Validation = PluginValidationType.IdentifierRequired,
+            Validation = PluginValidationType.Required,
             Type = PlugInPropertyType.String)]
         [VisibilityRule("Location", PlugInRuleOperator.Equal, "Custom")]
         public string CustomLocation { get; set; }
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             Default = "1",
             Group = "Settings",
             Type = PlugInPropertyType.Integer,
-            Validation = PluginValidationType.NaturalNumber,
+            Validation = PluginValidationType.PositiveInteger,
             Description = "Number of workers to be allocated to plan. [--number-of-workers]")]
         public int NumberOfWorkers { get; set; }
 
@@ -106,7 +106,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Settings", 
             "Custom Pricing Tier", Order = 17, 
             Group = "Settings",
-            Validation = PluginValidationType.IdentifierRequired,
+            Validation = PluginValidationType.Required,
             Expandable = true,
             Type = PlugInPropertyType.String)]
         [VisibilityRule("Sku", PlugInRuleOperator.Equal, "Custom")]
@@ -210,7 +210,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             }
 
             // Add the Location argument, or its associated custom value.
-            if (Location != AzureLocation.None)
+            if (Location != AzureLocation.Default)
             {
                 // Custom takes the user's expanded text; any other member is sent by its enum
                 // name, so enum member names must match the region names the tool accepts.
@@ -235,7 +235,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             }
 
             // Add the Pricing Teir/SKU argument, or its associated custom value.
-            if (Sku != AzurePricingTier.None)
+            if (Sku != AzurePricingTier.Default)
             {
                 // As with location, non-custom tiers are sent by enum member name, so names must
                 // equal the tool's tier codes.
@@ -287,7 +287,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
 
                 // The Start and End group messages bracket the logged values; an exception thrown
                 // between them leaves the group unclosed.
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Heading, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, "Results"));
 
                 ExtractAndOutputJsonValue(context, outputJson, "Geographical Region", "geoRegion");
                 var location    = ExtractAndOutputJsonValue(context, outputJson, "Location", "location");
@@ -305,7 +305,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
                 ExtractAndOutputJsonValue(context, outputJson, "Tags", "tags");
                 ExtractAndOutputJsonValue(context, outputJson, "Type", "type");
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Heading, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
                 // Variables are set only after every field has been logged, so a JSON read error
                 // leaves all of them unchanged.
                 SetVariableValue(context, PlanIdVariable, id);

@@ -35,7 +35,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Settings", 
             "PlanId", Order = 10,
             Description = "Hidden control to store action identifier.",
-            Type = PlugInPropertyType.NoUi)]
+            Type = PlugInPropertyType.Hidden)]
         [ConditionalValueRule("UseResourceIds", PlugInRuleOperator.Equal, "True",
         FieldIfTrue = "ResourceIds", FieldIfFalse = "PlanName")]
         public string PlanId { get; set; }
@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Plan Name", Order = 12, 
             Expandable = true,
             IsRequired = true,
-            Validation = PluginValidationType.IdentifierRequired,
+            Validation = PluginValidationType.Required,
             Type = PlugInPropertyType.String, 
             Description = "Name of app service plan to delete. [--name]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equal, "False")]
@@ -62,7 +62,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Resource Group", Order = 13, 
             Expandable = true,
             IsRequired = true,
-            Validation = PluginValidationType.Regex,
+            Validation = PluginValidationType.None,
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
             Type = PlugInPropertyType.String, 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.Actions.Azure;
+using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
@@ -34,7 +35,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The name for the new storage account.
 		/// </summary>
 		[DataMember(Order = 10)]
-		[PlugInProperty("Settings", "Account Name", Order = 10, Expandable = true, Validation = PluginValidationType.Required | PluginValidationType.Custom,
+		[PlugInProperty("Settings", "Account Name", Order = 10, Expandable = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[a-z\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.",
 			IsRequired = true, Type = PlugInPropertyType.String, Description = "Name for the new storage account. [--name]")]
 		public string AccountName { get; set; }
@@ -43,7 +44,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The resource group to create the new storage account under.
 		/// </summary>
 		[DataMember(Order = 11)]
-		[PlugInProperty("Settings", "Resource Group", Order = 11, Expandable = true, IsRequired = true, Validation = PluginValidationType.Required | PluginValidationType.Custom,
+		[PlugInProperty("Settings", "Resource Group", Order = 11, Expandable = true, IsRequired = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$",
 			Type = PlugInPropertyType.String, Description = "Name of the resource group to create the new storage account under. [--resource-group]")]
 		public string ResourceGroup { get; set; }
@@ -385,7 +386,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 			// In Standard log level, normal stdout from "main" is suppressed because it is the
 			// JSON result, which is logged in a tidier form in OnInterpretResult. Errors,
 			// warnings, verbose levels and other commands still go to the base handler.
-			if(isErrorStream || isWarning || LogLevel != AzureCliLogLevel.Standard || commandName != "main")
+			if(isErrorStream || isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main")
 				return base.HandleProcessOutput(context, commandName, processOutput, isErrorStream, isWarning);
 
 			// Returning null means the line raised no error.

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.Actions.Azure;
+using Continua.Modules.Builds.API.Actions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
@@ -41,7 +42,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The name of the storage account.
 		/// </summary>
 		[DataMember(Order = 12)]
-		[PlugInProperty("Settings", "Account Name", Order = 12, Expandable = true, Validation = PluginValidationType.Required | PluginValidationType.Custom,
+		[PlugInProperty("Settings", "Account Name", Order = 12, Expandable = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[a-z\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.",
 			IsRequired = true, Type = PlugInPropertyType.String, Description = "Name of storage account to delete. [--name]")]
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
@@ -51,7 +52,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The resource group the storage account is under.
 		/// </summary>
 		[DataMember(Order = 13)]
-		[PlugInProperty("Settings", "Resource Group", Order = 13, Expandable = true, IsRequired = true, Validation = PluginValidationType.Required | PluginValidationType.Custom,
+		[PlugInProperty("Settings", "Resource Group", Order = 13, Expandable = true, IsRequired = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$",
 			Type = PlugInPropertyType.String, Description = "Name of the resource group the storage account is under. [--resource-group]")]
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]

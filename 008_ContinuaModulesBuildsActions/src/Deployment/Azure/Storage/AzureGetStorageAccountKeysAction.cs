@@ -1,6 +1,7 @@
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.Actions.Azure;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
@@ -26,11 +27,11 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage {
     #region Plugin Properties
 
     [DataMember(Order = 10)]
-    [PlugInProperty("Settings", "Account Name", Expandable = true, Validation = PluginValidationType.Key, Order = 10, Description = "Name of storage account to query. [--account-name]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[a-z\\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.")]
+    [PlugInProperty("Settings", "Account Name", Expandable = true, Validation = PluginValidationType.None, Order = 10, Description = "Name of storage account to query. [--account-name]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[a-z\\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.")]
     public string AccountName { get; set; }
 
     [DataMember(Order = 11)]
-    [PlugInProperty("Settings", "Resource Group", Expandable = true, Validation = PluginValidationType.Key, Order = 11, Description = "Name of the resource group the storage account is under. [--resource-group]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$", CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
+    [PlugInProperty("Settings", "Resource Group", Expandable = true, Validation = PluginValidationType.None, Order = 11, Description = "Name of the resource group the storage account is under. [--resource-group]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$", CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
     public string ResourceGroup { get; set; }
 
     [DataMember(Order = 12)]
@@ -157,7 +158,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage {
       // At normal log level the raw output of "main" is suppressed, because the keys are written
       // to the log through the parsed results instead. Errors, warnings and other commands still
       // go through.
-      if (!isErrorStream && !isWarning && LogLevel == LogLevelType.Normal && commandName == "main") {
+      if (!isErrorStream && !isWarning && LogLevel == AzureLogLevel.Normal && commandName == "main") {
         // Avoid writing whole output except on error or verbose mode
         return null;
       }

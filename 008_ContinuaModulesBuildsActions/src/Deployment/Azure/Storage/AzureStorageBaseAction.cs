@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage {
     public bool UseConnectionString { get; set; }
 
     [DataMember(Order = 41)]
-    [PlugInProperty("Settings", "Account Name", Expandable = true, Validation = PluginValidationType.Key, Order = 41, Description = "The name of your storage account. [--account-name]", Type = PlugInPropertyType.Text, IsRequired = true, Group = "Storage Account", CustomValidationRegex = "^[a-z\\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.", HoverInformation = "Must be used in conjunction with either storage account key or a SAS token. If neither are present, the command will try to query the storage account key using the authenticated Azure account. If a large number of storage commands are executed the API quota may be hit.")]
+    [PlugInProperty("Settings", "Account Name", Expandable = true, Validation = PluginValidationType.None, Order = 41, Description = "The name of your storage account. [--account-name]", Type = PlugInPropertyType.Text, IsRequired = true, Group = "Storage Account", CustomValidationRegex = "^[a-z\\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.", HoverInformation = "Must be used in conjunction with either storage account key or a SAS token. If neither are present, the command will try to query the storage account key using the authenticated Azure account. If a large number of storage commands are executed the API quota may be hit.")]
     [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
     public string AccountName { get; set; }
 

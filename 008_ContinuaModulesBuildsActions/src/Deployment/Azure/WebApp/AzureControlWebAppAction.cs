@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the web app name.
         /// </summary>
-        [PlugInProperty("Settings", "Web App Name", Order = 13, Validation = PluginValidationType.ExpansionStrings, Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name of the web app to control. [--name]")]
+        [PlugInProperty("Settings", "Web App Name", Order = 13, Validation = PluginValidationType.None, Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name of the web app to control. [--name]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         [DataMember(Order = 13)]
         public string WebAppName { get; set; }
@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the resource group the target web app belongs to.
         /// </summary>
-        [PlugInProperty("Settings", "Resource Group", Order = 14, Expandable = true, Type = PlugInPropertyType.String, IsRequired = true, Validation = PluginValidationType.Custom, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Description = "Name of the resource group the web app is under. [--resource-group]")]
+        [PlugInProperty("Settings", "Resource Group", Order = 14, Expandable = true, Type = PlugInPropertyType.String, IsRequired = true, Validation = PluginValidationType.None, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Description = "Name of the resource group the web app is under. [--resource-group]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         [DataMember(Order = 14)]
         public string ResourceGroup { get; set; }

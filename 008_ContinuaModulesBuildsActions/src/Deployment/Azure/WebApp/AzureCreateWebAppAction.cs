@@ -30,21 +30,21 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the web app name.
         /// </summary>
-        [PlugInProperty("Settings", "Web App Name", Order = 10, Validation = PluginValidationType.ExpansionStrings, Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name for the new web app. [--name]")]
+        [PlugInProperty("Settings", "Web App Name", Order = 10, Validation = PluginValidationType.None, Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name for the new web app. [--name]")]
         [DataMember(Order = 10)]
         public string WebAppName { get; set; }
 
         /// <summary>
         /// Gets or sets the name or ID of app service plan to create the web app under.
         /// </summary>
-        [PlugInProperty("Settings", "Plan", Order = 11, Validation = PluginValidationType.Custom, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.", Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name or ID of app service plan to create the new web app under. [--plan]")]
+        [PlugInProperty("Settings", "Plan", Order = 11, Validation = PluginValidationType.None, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.", Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name or ID of app service plan to create the new web app under. [--plan]")]
         [DataMember(Order = 11)]
         public string Plan { get; set; }
 
         /// <summary>
         /// Gets or sets the resource group to create the new web app under.
         /// </summary>
-        [PlugInProperty("Settings", "Resource Group", Order = 12, Expandable = true, IsRequired = true, Validation = PluginValidationType.Custom, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Type = PlugInPropertyType.String, Description = "Name of the resource group to create the new web app under. [--resource-group]")]
+        [PlugInProperty("Settings", "Resource Group", Order = 12, Expandable = true, IsRequired = true, Validation = PluginValidationType.None, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Type = PlugInPropertyType.String, Description = "Name of the resource group to create the new web app under. [--resource-group]")]
         [DataMember(Order = 12)]
         public string ResourceGroup { get; set; }
 
@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the custom runtime string.
         /// </summary>
-        [PlugInProperty("Settings", "Custom Runtime", Order = 14, Group = "Settings", Validation = PluginValidationType.ExpansionStrings, Expandable = true, Type = PlugInPropertyType.String)]
+        [PlugInProperty("Settings", "Custom Runtime", Order = 14, Group = "Settings", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.String)]
         [VisibilityRule("Runtime", PlugInRuleOperator.EqualTo, "Custom")]
         [DataMember(Order = 14)]
         public string CustomRuntime { get; set; }
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the container image name for the web app.
         /// </summary>
-        [PlugInProperty("Settings", "Container Image Name", Order = 15, Group = "Container", Validation = PluginValidationType.ExpansionStrings, Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. Container image name from Docker Hub, e.g. publisher/image-name:tag.<br/>[--deployment-container-image-name]")]
+        [PlugInProperty("Settings", "Container Image Name", Order = 15, Group = "Container", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. Container image name from Docker Hub, e.g. publisher/image-name:tag.<br/>[--deployment-container-image-name]")]
         [DataMember(Order = 15)]
         public string ContainerImageName { get; set; }
 
@@ -87,7 +87,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the name of the web apps startup file.
         /// </summary>
-        [PlugInProperty("Settings", "Startup File", Order = 18, Group = "Settings", Validation = PluginValidationType.ExpansionPaths, Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. The web apps startup file. [--startup-file]")]
+        [PlugInProperty("Settings", "Startup File", Order = 18, Group = "Settings", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. The web apps startup file. [--startup-file]")]
         [DataMember(Order = 18)]
         public string StartupFile { get; set; }
 
@@ -351,7 +351,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         protected override string HandleProcessOutput(IBuildSteppingContext context, string commandName, string processOutput, bool isErrorStream = false, bool isWarning = false)
         {
             // Check if quiet mode are not standard output
-            if (isErrorStream || isWarning || LogLevel != ProcessLogLevel.Quiet || commandName != "main")
+            if (isErrorStream || isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main")
                 return base.HandleProcessOutput(context, commandName, processOutput, isErrorStream, isWarning);
 
             // Send no output

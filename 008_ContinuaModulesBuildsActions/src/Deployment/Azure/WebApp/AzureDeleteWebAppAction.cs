@@ -39,7 +39,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of the web app to delete
         /// </summary>
         [DataMember(Order = 12), PlugInProperty("Settings", "Web App Name", Order = 12, 
-            Expandable = true, IsRequired = true, Validation = PluginValidationType.Expression,
+            Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Text, Description = "Name of web app to delete. [--name]"),
          VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
         public string WebAppName { get; set; }
@@ -48,7 +48,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of the resource group to where the web app is located
         /// </summary>
         [DataMember(Order = 13), PlugInProperty("Settings", "Resource Group", Order = 13,
-             Expandable = true, IsRequired = true, Validation = PluginValidationType.Azure,
+             Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
              CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$", CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
              Type = PlugInPropertyType.Text, Description = "Name of the resource group the web app is under. [--resource-group]"),
          VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// The name of the slot,  Default to the production slot if not specified
         /// </summary>
-        [DataMember(Order = 15), PlugInProperty("Settings", "Slot", Group = "Settings", Validation = PluginValidationType.Expression, Order = 15, Expandable = true,
+        [DataMember(Order = 15), PlugInProperty("Settings", "Slot", Group = "Settings", Validation = PluginValidationType.None, Order = 15, Expandable = true,
              Type = PlugInPropertyType.Text, Description = "The name of the slot. Leave empty to default to the production slot. [--slot]")]
         public string Slot { get; set; }
 

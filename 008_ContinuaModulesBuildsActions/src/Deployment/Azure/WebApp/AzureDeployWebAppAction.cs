@@ -1,4 +1,5 @@
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.PropertyCollectors;
 using Continua.Shared.Exceptions;
@@ -61,7 +62,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of the web app to deploy to
         /// </summary>
         [DataMember(Order = 13), PlugInProperty("Settings", "Web App Name", Order = 13,
-             Expandable = true, IsRequired = true, Validation = PluginValidationType.Expression,
+             Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Text, Description = "Name of the web app to deploy to. [--name]"),
          VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
         public string WebAppName { get; set; }
@@ -70,7 +71,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of the resource group to where the web app is located
         /// </summary>
         [DataMember(Order = 14), PlugInProperty("Settings", "Resource Group", Order = 14,
-             Expandable = true, IsRequired = true, Validation = PluginValidationType.Azure,
+             Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
              CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$", CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
              Type = PlugInPropertyType.Text, Description = "Name of the resource group the web app is under. [--resource-group]"),
          VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
@@ -88,7 +89,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// The name of the slot,  Default to the production slot if not specified
         /// </summary>
-        [DataMember(Order = 16), PlugInProperty("Settings", "Slot", Group = "Settings", Order = 16, Validation = PluginValidationType.Expression, Expandable = true,
+        [DataMember(Order = 16), PlugInProperty("Settings", "Slot", Group = "Settings", Order = 16, Validation = PluginValidationType.None, Expandable = true,
              Type = PlugInPropertyType.Text, Description = "The name of the slot. Leave empty to default to the production slot. [--slot]")]
         public string Slot { get; set; }
 
@@ -96,7 +97,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Command Timeout
         /// </summary>
         [DataMember(Order = 17), PlugInProperty("Settings", "Command Timeout (in seconds)", Group = "Settings", UseSmallInputBox = true, Default = "0",
-            Order = 17, Validation = PluginValidationType.Integer, Type = PlugInPropertyType.Number, 
+            Order = 17, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Number, 
             Description = "The time in seconds to wait for the deployment to complete. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
 
@@ -309,7 +310,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 if (jsonObject == null)
                     return false;
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.OpenAll, MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 
                 // Every field is logged under one "Results" group. Only id, site_name, url and
                 // log_url are kept for the build variables.
@@ -323,7 +324,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 var deploymentLogUrl = ExtractAndOutputJsonValue(context, jsonObject, "Deployment Log URL", "log_url");
                 ExtractAndOutputJsonValue(context, jsonObject, "Active", "active");
                 ExtractAndOutputJsonValue(context, jsonObject, "Complete", "complete");
-                context.SendLogMessage(new MessageGroup(MessageGroupType.CloseAll, MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
 
                 // The variables are set after the log group closes. Which variables get written
                 // depends on what was selected, and an unselected variable is presumably ignored
@@ -359,7 +360,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
             // withholds the raw JSON from the log, since OnInterpretResult shows the parsed
             // results instead. Error output, warnings and other commands always take the base
             // handling.
-            if (isErrorStream || isWarning || LogLevel != LogLevelType.Detailed || commandName != "main")
+            if (isErrorStream || isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main")
                 return base.HandleProcessOutput(context, commandName, processOutput, isErrorStream, isWarning);
 
             return null;

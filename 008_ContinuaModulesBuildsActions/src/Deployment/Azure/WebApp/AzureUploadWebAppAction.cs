@@ -68,14 +68,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
 
         [DataMember(Order = 15)]
         [PlugInProperty("Settings", "Plan", Group = "Settings", Order = 15, 
-            Validation = PluginValidationType.Expandable | PluginValidationType.IsRequired, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.",
+            Validation = PluginValidationType.Required, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.",
             Expandable = true, Type = PlugInPropertyType.String,
             Description = "Name of an existing or new app service plan to create the new web app under. [--plan]")]
         public String Plan { get; set; }
 
         [DataMember(Order = 16)]
         [PlugInProperty("Settings", "Resource Group", Group = "Settings", Order = 16, Expandable = true,
-            Validation = PluginValidationType.Expandable | PluginValidationType.IsRequired,            
+            Validation = PluginValidationType.Required,            
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
             Type = PlugInPropertyType.String,
@@ -115,8 +115,8 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
 
             // The words "webapp" and "up" are subcommand tokens and must come first, unquoted,
             // before the common and option arguments.
-            commandLine.Add("webapp", category: QuoteType.Never);
-            commandLine.Add("up", category: QuoteType.Never);
+            commandLine.Add("webapp", quote: QuoteType.Never);
+            commandLine.Add("up", quote: QuoteType.Never);
 
             // The shared arguments from the base class go in before the command-specific options.
             AppendCommonArgs(commandLine, context);
@@ -147,7 +147,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 string sku = Sku == AzurePricingTier.Custom ? context.ExpandSafeString(CustomSku, "Custom Pricing Tier") : Enum.GetName(typeof(AzurePricingTier), Sku);
 
                 if (!string.IsNullOrWhiteSpace(sku))
-                    commandLine.AddWithValue("--sku", sku.Trim(), quoteType: QuoteType.Never);
+                    commandLine.AddWithValue("--sku", sku.Trim(), quote: QuoteType.Never);
             }
 
             var resourceGroup = context.ExpandSafeString(ResourceGroup, "Resource Group");
@@ -185,7 +185,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
 
                 // Begin and End must stay paired around the extraction calls so the Results group
                 // closes in the log.
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Verbose, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Debug, "Results"));
                 var applicationUrl = ExtractAndOutputJsonValue(context, jsonResult, "Web App URL", "app_url");
                 var location = ExtractAndOutputJsonValue(context, jsonResult, "Location", "location");
                 var webappName = ExtractAndOutputJsonValue(context, jsonResult, "Web App Name", "name");
@@ -197,7 +197,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 var versionDetected = ExtractAndOutputJsonValue(context, jsonResult, "Version Detected", "version_detected");
                 var versionCreated = ExtractAndOutputJsonValue(context, jsonResult, "Version Created", "version_to_create");
                 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Verbose, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Debug, "Results"));
 
                 // Four of the ten values are stored in build variables; the rest are only logged.
                 // The values are set after the Results group is closed, so the log group holds

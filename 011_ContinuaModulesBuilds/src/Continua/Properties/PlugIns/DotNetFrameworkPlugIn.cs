@@ -8,7 +8,7 @@ using Continua.Properties.PlugIns.Generated;
 using Continua.Querying;
 using Continua.Querying.Descriptors;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Microsoft.Win32;
 
 #endregion Using Directives

@@ -9,7 +9,7 @@ using Continua.Common;
 using Continua.Properties.PlugIns.Generated;
 using Continua.Querying;
 using Continua.Querying.Descriptors;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Microsoft.Win32;
 using Continua.Shared.Exceptions;
 

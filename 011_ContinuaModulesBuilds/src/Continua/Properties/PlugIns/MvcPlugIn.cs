@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using Continua.Common.Expressions;
 using Continua.Properties.PlugIns;
 using Continua.Querying.Descriptors;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Extensions;
 
 namespace Continua.Properties.PlugIns

@@ -1,5 +1,6 @@
 using System;
-using Continua.Shared.Extensibility.PlugIn;
+using System.ComponentModel;
+using Continua.API.PlugIns;
 
 namespace Continua.Properties.PlugIns
 {
@@ -9,9 +10,9 @@ namespace Continua.Properties.PlugIns
         /// <summary>
         /// Each member maps to an exact System.Web.Mvc assembly version in MvcPlugIn.
         /// </summary>
-        MVC10,
-        MVC20,
-        MVC30,
-        MVC40
+        [Description("MVC 1")] MVC10,
+        [Description("MVC 2")] MVC20,
+        [Description("MVC 3")] MVC30,
+        [Description("MVC 4")] MVC40
     }
 }

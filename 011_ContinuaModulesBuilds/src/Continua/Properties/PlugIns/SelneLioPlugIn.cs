@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using Continua.Common.Expressions;
 using Continua.Querying.Descriptors;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.Utils;
 using Microsoft.Win32;
 
@@ -64,7 +64,7 @@ namespace Continua.Properties.PlugIns
                 // reported only when FBCMD.exe is really present there.
                 if (File.Exists(executablePath))
                 {
-                    properties.Add(new PropertyInfo(@namespace, "path", executablePath, ElementType.LiteralString));
+                    properties.Add(new PropertyInfo(@namespace, "path", executablePath, ElementType.Text));
 
                     var versionInfo = FileVersionInfo.GetVersionInfo(executablePath);
 
@@ -76,13 +76,13 @@ namespace Continua.Properties.PlugIns
                         versionInfo.ProductBuildPart.ToString(),
                         versionInfo.ProductPrivatePart.ToString());
 
-                    properties.Add(new PropertyInfo(@namespace, "version", productVersion, ElementType.LiteralString));
+                    properties.Add(new PropertyInfo(@namespace, "version", productVersion, ElementType.Text));
                     // Property names are added in lower case, while GetPropertyNames lists them in
                     // Pascal case.
-                    properties.Add(new PropertyInfo(@namespace, "majorversion", versionInfo.ProductMajorPart.ToString(), ElementType.LiteralString));
-                    properties.Add(new PropertyInfo(@namespace, "minorversion", versionInfo.ProductMinorPart.ToString(), ElementType.LiteralString));
-                    properties.Add(new PropertyInfo(@namespace, "releaseversion", versionInfo.ProductBuildPart.ToString(), ElementType.LiteralString));
-                    properties.Add(new PropertyInfo(@namespace, "buildversion", versionInfo.ProductPrivatePart.ToString(), ElementType.LiteralString));
+                    properties.Add(new PropertyInfo(@namespace, "majorversion", versionInfo.ProductMajorPart.ToString(), ElementType.Text));
+                    properties.Add(new PropertyInfo(@namespace, "minorversion", versionInfo.ProductMinorPart.ToString(), ElementType.Text));
+                    properties.Add(new PropertyInfo(@namespace, "releaseversion", versionInfo.ProductBuildPart.ToString(), ElementType.Text));
+                    properties.Add(new PropertyInfo(@namespace, "buildversion", versionInfo.ProductPrivatePart.ToString(), ElementType.Text));
                 }
             }
 

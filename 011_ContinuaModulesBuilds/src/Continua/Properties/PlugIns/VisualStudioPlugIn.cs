@@ -8,7 +8,7 @@ using Continua.Common.Expressions;
 using Continua.Properties.PlugIns;
 using Continua.Querying.Descriptors;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Microsoft.Win32;
 
 namespace Continua.Properties.PlugIns

@@ -8,7 +8,7 @@ using Continua.Properties.PlugIns;
 using Continua.Querying.Descriptors;
 using Continua.Shared;
 using Continua.Shared.Configuration;
-using Continua.Shared.Extensibility.PlugIn;
+using Continua.API.PlugIns;
 using Continua.Shared.IoC;
 using Continua.Shared.Logging;
 using System.Runtime.Serialization;

@@ -1,8 +1,8 @@
-using Ixdarel.Modules.Builds.Common;
-using Ixdarel.Shared;
+using Continua.Modules.Builds.Common;
+using Continua.Shared;
 using System;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
 	/// <summary>
 	/// Build Cleanup policy

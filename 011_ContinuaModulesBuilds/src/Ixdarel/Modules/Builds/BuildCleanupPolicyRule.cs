@@ -1,7 +1,7 @@
-using Ixdarel.Modules.Builds.Common;
+using Continua.Modules.Builds.Common;
 using System;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
 	/// <summary>
 	/// Cleanup rule for a polcy

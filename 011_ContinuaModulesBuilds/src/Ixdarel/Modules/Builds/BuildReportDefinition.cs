@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Ixdarel.Core.Entities;
-using Ixdarel.Modules.Builds;
+using Continua.Core.Entities;
+using Continua.Modules.Builds;
 using System.ComponentModel.DataAnnotations;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
     /// <summary>
     /// Defines a BuildReportDefinition belonging to a particular <see cref="Configuration"/>.

@@ -1,11 +1,11 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using Ixdarel.Modules.Builds.API.Repositories;
-using Ixdarel.Modules.Builds.Repositories;
-using Ixdarel.Modules.Builds.Repositories.Changesets;
+using Continua.Modules.Builds.API.Repositories;
+using Continua.Modules.Builds.Repositories;
+using Continua.Modules.Builds.Repositories.Changesets;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
     /// <summary>
     /// Defines a Repository to build for a particular <see cref="Build"/>.

@@ -1,8 +1,8 @@
-using Ixdarel.Modules.Builds;
-using Ixdarel.Modules.Builds.Repositories;
-using Ixdarel.Shared.Application;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.Logging;
+using Continua.Modules.Builds;
+using Continua.Modules.Builds.Repositories;
+using Continua.Shared.Application;
+using Continua.Shared.Exceptions;
+using Continua.Shared.Logging;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
     /// <summary>
     /// Responsible for processing batches of status messages.

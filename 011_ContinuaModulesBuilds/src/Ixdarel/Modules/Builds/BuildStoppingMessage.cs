@@ -1,7 +1,7 @@
 using System;
-using Ixdarel.Shared.Messaging;
+using Continua.Shared.Messaging;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
 	/// <summary>
 	/// Message used to inform a builds that it is should stop

@@ -1,19 +1,19 @@
-using Ixdarel.Modules.Builds;
-using Ixdarel.Modules.Builds.BuildUI;
-using Ixdarel.Modules.Builds.Common.Enums;
-using Ixdarel.Modules.Builds.Data.Dapper;
-using Ixdarel.Modules.Builds.Repositories;
-using Ixdarel.Shared;
-using Ixdarel.Shared.Collections;
-using Ixdarel.Shared.Data;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.Logging;
+using Continua.Modules.Builds;
+using Continua.Modules.Builds.BuildUI;
+using Continua.Modules.Builds.Common.Enums;
+using Continua.Modules.Builds.Data.Dapper;
+using Continua.Modules.Builds.Repositories;
+using Continua.Shared;
+using Continua.Shared.Collections;
+using Continua.Shared.Data;
+using Continua.Shared.Exceptions;
+using Continua.Shared.Extensions;
+using Continua.Shared.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
 	/// <summary>
 	/// Manager to retrieve data for the ui from the database.

@@ -1,6 +1,6 @@
-using Ixdarel.Membership;
+using Continua.Membership;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
     /// <summary>
     /// Permissions for running and handling individual builds; the constant values are the keys

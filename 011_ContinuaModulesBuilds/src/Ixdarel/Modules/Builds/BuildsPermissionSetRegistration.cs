@@ -1,8 +1,8 @@
-using Ixdarel.Membership;
-using Ixdarel.Modules.Builds;
-using Ixdarel.Shared.Extensibility;
+using Continua.Membership;
+using Continua.Modules.Builds;
+using Continua.Shared.Extensibility;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
     public static class BuildsPermissionSetRegistration
     {

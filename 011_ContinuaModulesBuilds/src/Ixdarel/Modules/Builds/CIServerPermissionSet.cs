@@ -1,6 +1,6 @@
-using Ixdarel.Membership;
+using Continua.Membership;
 
-namespace Ixdarel.Modules.Builds
+namespace Continua.Modules.Builds
 {
     /// <summary>
     /// Administrative permissions; ManageCIServer also grants agent management and every

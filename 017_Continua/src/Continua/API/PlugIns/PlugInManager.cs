@@ -12,7 +12,7 @@ using Continua.Common.Services.Faults;
 using Continua.Shared.Extensibility;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
-using Constants = Continua.Shared.Constants;
+using Constants = Continua.Shared.Constants.Constants;
 using Log = Continua.Shared.Logging.Log;
 
 namespace Continua.API.PlugIns
@@ -504,7 +504,7 @@ namespace Continua.API.PlugIns
                 {
                     breaks = new string[0];
                 }
-                else if (propertyType == PlugInPropertyType.MultipleSelection && multiSelectArrayFormat == MultiSelectArrayFormat.CommaDelimitedAndQuoted)
+                else if (propertyType == PlugInPropertyType.MultipleSelection && multiSelectArrayFormat == MultiSelectArrayFormat.CommaDelimited)
                 {
                     // Quoted comma format applies only when the property is a multiple selection
                     // and the caller asked for that format. For example, "\"a\",\"b\"" gives two

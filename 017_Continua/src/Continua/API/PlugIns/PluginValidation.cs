@@ -60,7 +60,7 @@ namespace Continua.API.PlugIns
                         List<KeyValuePair<string, string>> actualPropValue = null;
                         try
                         {
-                            actualPropValue = Utils.ObjectToJson.FromJson<List<KeyValuePair<string, string>>>(propValue);
+                            actualPropValue = Shared.Utils.ObjectToJson.FromJson<List<KeyValuePair<string, string>>>(propValue);
                         }
                         catch
                         {

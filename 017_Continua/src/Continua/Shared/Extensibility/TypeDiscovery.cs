@@ -51,7 +51,7 @@ namespace Continua.Shared.Extensibility
     {
       var baseType = typeof(T);
 
-      if (plugInType.IsAssignableFrom(baseType))
+      if (!baseType.IsAssignableFrom(plugInType))
         throw new ArgumentException(string.Format("Plugin types must be descend from {0}", baseType.Name));
 
       if (!plugInType.IsPublic) 

@@ -1,6 +1,6 @@
 using System;
 
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
   /// <summary>
   /// Attribute used to designate a string property of a plug-in class as a configuration property.

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Ixdarel.Shared.Utils;
+using Continua.Shared.Utils;
 
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
   /// <summary>
   /// Describes a configuration property of a plug-in. Contains a <see cref="PropertyName"/>,

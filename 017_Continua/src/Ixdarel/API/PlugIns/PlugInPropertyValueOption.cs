@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
   /// <summary>
   /// A value option (potential valid value) for a configuration property.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
   /// <summary>
   /// Used to generate instances of <see cref="IPlugInPropertyValueOptionsGetter"/>.

@@ -1,4 +1,4 @@
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
     /// <summary>
     /// A class that contains the regular expressions (as well as the error message that should be used along with them) for

@@ -1,6 +1,6 @@
 using System;
 
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
     /// <summary>
     /// The allowed validation types that can be set on Plugin properties

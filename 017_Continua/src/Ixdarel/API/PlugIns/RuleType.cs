@@ -1,6 +1,6 @@
 using System;
 
-namespace Ixdarel.API.PlugIns
+namespace Continua.API.PlugIns
 {
     /// <summary>
     /// An enum containing the types of plugin rules available.

@@ -13,11 +13,11 @@ using Newtonsoft.Json.Linq;
 
 namespace Continua.Shared.Extensions
 {
-    public static class StringExtensions
+    public static partial class StringExtensions
     {
         public static String Hash(this String value)
         {
-            return Hash(value, Constants.HashSalt);
+            return Hash(value, Constants.Constants.HashSalt);
         }
 
         public static String Hash(this String value, String salt)
@@ -77,19 +77,19 @@ namespace Continua.Shared.Extensions
             return value.Split('\n').FirstOrDefault();
         }
 
-        public static String Truncate(this String value, int maxLength = 18)
+        public static String Truncate(this String value, int maxLength = 18, String ellipsis = "…")
         {
             if (String.IsNullOrWhiteSpace(value) || value.Length <= maxLength)
             {
                 return value;
             }
-            return value.Substring(0, maxLength - 1) + "…";
+            return value.Substring(0, maxLength - ellipsis.Length) + ellipsis;
         }
 
         /// <summary>
         /// Snip search results
         /// </summary>
-        public static String Snip(this String value, int maxLength, int snipAtChar = -1, String snipText = "… <snip> … ")
+        public static String Snip(this String value, int maxLength = 2000, int snipAtChar = -1, String snipText = "… <snip> … ")
         {
             //dont go out of bounds
             if (String.IsNullOrWhiteSpace(value))

@@ -42,6 +42,11 @@ namespace Continua.Shared.Logging
 			// settings.
 			Debug(string.Format(CultureInfo.CurrentCulture, format, args));
 		}
+
+		public void Debug(string category, string format, params object[] args)
+		{
+			Debug(string.Format(CultureInfo.CurrentCulture, "[{0}] {1}", category, LoggerBase.Format(format, args)));
+		}
 		public void Information(string category, string message)
 		{
 			// Overloads without an importance default to Medium, which appears at Normal but not
@@ -101,6 +106,16 @@ namespace Continua.Shared.Logging
 			Error(importance, category, string.Format(CultureInfo.CurrentCulture, format, args));
 		}
 		
+		public void Fatal(string category, string message)
+		{
+			Error(Importance.High, category, message);
+		}
+
+		public void Fatal(string category, string format, params object[] args)
+		{
+			Error(Importance.High, category, string.Format(CultureInfo.CurrentCulture, format, args));
+		}
+		
 		/// <summary>
 		/// Filters by the configured Level: Minimal shows only High, Normal shows Medium and High,
 		/// and any other level shows everything including Low.
@@ -124,7 +139,7 @@ namespace Continua.Shared.Logging
 		}
 
 		/// <inheritdoc />
-		public void SetUp(string applicationName)
+		public void SetUp(LoggerSettings settings)
 		{
 			// nothing to do 
 		}

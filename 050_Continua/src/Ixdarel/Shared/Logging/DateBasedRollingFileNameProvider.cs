@@ -1,4 +1,4 @@
-namespace Ixdarel.Shared.Logging {
+namespace Continua.Shared.Logging {
 	public class DateBasedRollingFileNameProvider : IRollingFileNameProvider {
 		private readonly string _fileNameFormat;
 

@@ -1,4 +1,4 @@
-namespace Ixdarel.Shared.Logging {
+namespace Continua.Shared.Logging {
 	/// <summary>
 	/// Older files are found through GetPrevious, so an implementation must build earlier names in
 	/// exactly the same way as GetCurrent.

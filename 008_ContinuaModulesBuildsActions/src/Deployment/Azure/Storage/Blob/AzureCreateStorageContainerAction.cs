@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         /// </summary>
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Container Name", Order = 10, Expandable = true,
-            IsRequired = true, Validation = PluginValidationType.RegularExpression,
+            IsRequired = true, Validation = PluginValidationType.None,
             CustomValidationRegex = @"^[a-z\d\-]+$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces.",
             Type = PlugInPropertyType.String,
@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [DataMember(Order = 14)]
         [PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 14, Group = "Settings", UseSmallInputBox=true,
             Default = "0",
-            Validation = PluginValidationType.PositiveInt,
+            Validation = PluginValidationType.PositiveIntegerOr0,
             Type = PlugInPropertyType.Integer,
             Description = "The time in seconds to wait for the storage container to be created. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
@@ -129,12 +129,12 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
                 if (jsonObject == null)
                     return false;
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Inline, MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 
                 // Logs the output's "created" value under the label "Created".
                 ExtractAndOutputJsonValue(context, jsonObject, "Created", "created");
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Inline | MessageGroupType.Close, MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
             }
             catch (JsonReaderException ex)
             {
@@ -150,7 +150,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             bool isErrorStream = false, bool isWarning = false)
         {
             // blank if not error stream but at normal verbosity, we don't want the verbose output
-            if (!isErrorStream && !isWarning && LogLevel == VerbosityType.normal && commandName == "main")
+            if (!isErrorStream && !isWarning && LogLevel == AzureLogLevel.Normal && commandName == "main")
             {
                 return null;
             }

@@ -156,7 +156,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
 		[DataMember(Order = 23)]
 		[PlugInProperty("Settings", "Lease ID", Order = 22, Expandable = true,
-			Validation = PluginValidationType.CheckBlankOrExpressionField, Group = "Settings",
+			Validation = PluginValidationType.None, Group = "Settings",
 			PlaceHolderText = "d25ea45d-b0fe-44fd-bc25-ae1c59756c30",
 			Type = PlugInPropertyType.String, Description = "ID of a lease on the blob. Required if the blob has an active lease. [--lease-id]"
 		)]
@@ -165,7 +165,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
 		[DataMember(Order = 24)]
 		[PlugInProperty("Settings", "Snapshot Deletion Option", Order = 23,
-			Type = PlugInPropertyType.SelectionList, Group = "Settings",
+			Type = PlugInPropertyType.Selection, Group = "Settings",
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Description = "If the blob to delete has snapshots, you must choose whether you want to include the snapshots when deleting the blob or only delete the snapshots. [--delete-snapshots]"
 		)]
@@ -174,7 +174,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
 		[DataMember(Order = 25)]
 		[PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 24, Group = "Settings",
-			Default = "0", UseSmallInputBox = true, Validation = PluginValidationType.CheckNumericField,
+			Default = "0", UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0,
 			Type = PlugInPropertyType.Integer,
 			Description = "The time in seconds to wait for the blob to be deleted. Leave zero to wait until complete. [--timeout]"
 		)]
@@ -324,9 +324,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
 				// The "deleted" value is logged inside a "Results" group. Start and end must stay
 				// paired so the log grouping stays balanced.
-				context.SendLogMessage(new MessageGroup(MessageGroupType.StartGroup, MessageStatusType.Information, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 				ExtractAndOutputJsonValue(context, json, "Deleted", "deleted");
-				context.SendLogMessage(new MessageGroup(MessageGroupType.EndGroup, MessageStatusType.Information, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
 			}
 			catch (Newtonsoft.Json.JsonReaderException ex)
 			{
@@ -344,7 +344,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			// Errors, warnings, non-normal log levels and other commands are passed through to the
 			// base handler. Only normal-level "main" output is held back so that OnInterpretResult
 			// can parse it.
-			if (isErrorStream | isWarning || LogLevel != LogLevelType.Normal || commandName != "main") // NOSONAR
+			if (isErrorStream | isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main") // NOSONAR
 				return base.HandleProcessOutput(context,commandName, processOutput, isErrorStream, isWarning);
 
 			// ignore passthrough in normal mode and instead parse for destination only in info step

@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 using Continua.Modules.Builds.Actions.Deployment.Azure.Storage;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
@@ -46,7 +47,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		/// </summary>
 		[DataMember(Order = 10)]
 		[PlugInProperty("Settings", "Container Name", Order = 10, Expandable = true,
-			IsRequired = true, Validation = PluginValidationType.CheckLowerCaseAlphaNumDashedField,
+			IsRequired = true, Validation = PluginValidationType.None,
 			CustomValidationRegex = @"^[a-z\d\-]+$",
 			CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces.",
 			Type = PlugInPropertyType.String, Description = "Name of storage container to delete. [--name]"
@@ -120,7 +121,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		[DataMember(Order = 17)]
 		[PlugInProperty("Settings", "Lease ID", 
 			Order = 17, Group = "Settings", Expandable = true,
-			Validation = PluginValidationType.CheckBlankOrExpressionField,
+			Validation = PluginValidationType.None,
 			PlaceHolderText = "d25ea45d-b0fe-44fd-bc25-ae1c59756c30",
 			Type = PlugInPropertyType.String, Description = "If specified, action only succeeds if the container's lease is active and matches this ID. Required if the container has an active lease. [--lease-id]"
 		)]
@@ -131,7 +132,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		[PlugInProperty("Settings", "Command Timeout (in seconds)", 
 			Order = 18, Group = "Settings",
 			UseSmallInputBox = true, Default = "0",
-			Validation = PluginValidationType.CheckNumericField,
+			Validation = PluginValidationType.PositiveIntegerOr0,
 			Type = PlugInPropertyType.Integer,
 			Description = "The time in seconds to wait for the storage container to be deleted. Leave zero to wait until complete. [--timeout]"
 		)]
@@ -220,10 +221,10 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 				// Missing JSON in successful output fails the step.
 				if (json == null) return false;
 
-				context.SendLogMessage(new MessageGroup(MessageGroupType.StartGroup, MessageStatusType.Information, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 				// The "deleted" field is written as "Deleted" inside the Results group.
 				ExtractAndOutputJsonValue(context, json, "Deleted", "deleted");
-				context.SendLogMessage(new MessageGroup(MessageGroupType.EndGroup, MessageStatusType.Information, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
 			}
 			catch (Newtonsoft.Json.JsonReaderException ex)
 			{
@@ -240,7 +241,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		{
 			// Only normal-level stdout from "main" is suppressed, because it is parsed and
 			// summarised in OnInterpretResult. Everything else goes to the base handler.
-			if (isErrorStream | isWarning || LogLevel != LogLevelType.Normal || commandName != "main") // NOSONAR
+			if (isErrorStream | isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main") // NOSONAR
 				return base.HandleProcessOutput(context, commandName, processOutput, isErrorStream, isWarning);
 
 			// ignore passthrough in normal mode and instead parse for destination only in info step

@@ -262,7 +262,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Description = "ID of a lease on the existing blob. Required if the blob has an active lease. [--lease-id]",
             PlaceHolderText = "d25ea45d-b0fe-44fd-bc25-ae1c59756c30",
             Expandable = true,
-            Validation = PluginValidationType.DotNetGuid
+            Validation = PluginValidationType.None
         )]
         public string LeaseId { get; set; }
 
@@ -290,7 +290,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Default = "0",
             Description = "Maximum length in bytes permitted for an append blob. Leave as zero to use the default. [--maxsize-condition]",
             UseSmallInputBox = true,
-            Validation = PluginValidationType.NumberGreaterThanEqualZero
+            Validation = PluginValidationType.PositiveIntegerOr0
         )]
         public int MaxSizeCondition { get; set; }
 
@@ -336,7 +336,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Group = "Settings",
             Description = "One key=value pair per line. [--metadata]",
             Expandable = true,
-            Type = PlugInPropertyType.Array
+            Type = PlugInPropertyType.Memo
         )]
         [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
         [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
@@ -349,7 +349,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Default = "0",
             Description = "The socket timeout in seconds, used by the service to regulate data flow. [--socket-timeout]",
             UseSmallInputBox = true,
-            Validation = PluginValidationType.NumberGreaterThanEqualZero
+            Validation = PluginValidationType.PositiveIntegerOr0
         )]
         public int SocketTimeout { get; set; }
 
@@ -360,7 +360,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Default = "0",
             Description = "The time in seconds to wait for blob(s) to upload. Leave zero to wait until complete. [--timeout]",
             UseSmallInputBox = true,
-            Validation = PluginValidationType.NumberGreaterThanEqualZero
+            Validation = PluginValidationType.PositiveIntegerOr0
         )]
         public int Timeout { get; set; }
 
@@ -439,7 +439,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
                 }
 
                 string sourceFilePath = context.AnchorPathToWorkspace(_sourceFilePath);
-                if (!File.Exists(sourceFilePath))
+                if (!Alphaleonis.Win32.Filesystem.File.Exists(sourceFilePath))
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Error, "The Source File to upload. '" + sourceFilePath + "' was not found"));
                     return false;
@@ -772,7 +772,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         /// </summary>
         protected override string HandleProcessOutput(IBuildSteppingContext context, string commandName, string processOutput, bool isErrorStream = false, bool isWarning = false)
         {
-            if (isErrorStream || isWarning || LogLevel != LogLevelOption.ShowAll || commandName != "main")
+            if (isErrorStream || isWarning || LogLevel != AzureLogLevel.Normal || commandName != "main")
             {
                 return base.HandleProcessOutput(context, commandName, processOutput, isErrorStream, isWarning);
             }

@@ -1,5 +1,6 @@
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
@@ -31,7 +32,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     public string DirectoryName { get; set; }
 
     [DataMember(Order = 11)]
-    [PlugInProperty("Settings", "File Share Name", Expandable = true, Validation = PluginValidationType.Key, Order = 11, Description = "Name of the file share to create the new directory under. [ --share-name]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[a-z\\d][a-z\\d\\-]+[a-z\\d]$", CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.")]
+    [PlugInProperty("Settings", "File Share Name", Expandable = true, Validation = PluginValidationType.None, Order = 11, Description = "Name of the file share to create the new directory under. [ --share-name]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[a-z\\d][a-z\\d\\-]+[a-z\\d]$", CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.")]
     public string FileShareName { get; set; }
 
     [DataMember(Order = 12)]
@@ -45,7 +46,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     public string[] MetaData { get; set; }
 
     [DataMember(Order = 14)]
-    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.IntegerMin, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the directory to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Integer)]
+    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the directory to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Integer)]
     public int Timeout { get; set; }
 
     #endregion Plugin Properties
@@ -173,7 +174,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     protected override string HandleProcessOutput(IBuildSteppingContext context, string commandName, string processOutput, bool isErrorStream = false, bool isWarning = false) {
       // Raw output is hidden at normal log level because the parsed result is logged instead;
       // errors and warnings still appear.
-      if (!isErrorStream && !isWarning && LogLevel == LogLevelType.Normal && commandName == "main") {
+      if (!isErrorStream && !isWarning && LogLevel == AzureLogLevel.Normal && commandName == "main") {
         // Avoid writing whole output except on error or verbose mode
         return null;
       }

@@ -1,5 +1,6 @@
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
@@ -26,7 +27,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     #region Plugin Properties
 
     [DataMember(Order = 10)]
-    [PlugInProperty("Settings", "File Share Name", Expandable = true, Validation = PluginValidationType.Key, Order = 10, Description = "A name for the new file share. [--name]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[a-z\\d][a-z\\d\\-]+[a-z\\d]$", CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.")]
+    [PlugInProperty("Settings", "File Share Name", Expandable = true, Validation = PluginValidationType.None, Order = 10, Description = "A name for the new file share. [--name]", Type = PlugInPropertyType.Text, IsRequired = true, CustomValidationRegex = "^[a-z\\d][a-z\\d\\-]+[a-z\\d]$", CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.")]
     public string FileShareName { get; set; }
 
     [DataMember(Order = 11)]
@@ -40,11 +41,11 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     public string[] MetaData { get; set; }
 
     [DataMember(Order = 13)]
-    [PlugInProperty("Settings", "Quota", Default = "0", Validation = PluginValidationType.IntegerMin, Group = "Settings", UseSmallInputBox = true, Order = 13, Description = "The maximum size of the share in gigabytes. Must be less than or equal to 5TB (5120). Leave as zero to use default.<br/>[--quota]", Type = PlugInPropertyType.Integer)]
+    [PlugInProperty("Settings", "Quota", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 13, Description = "The maximum size of the share in gigabytes. Must be less than or equal to 5TB (5120). Leave as zero to use default.<br/>[--quota]", Type = PlugInPropertyType.Integer)]
     public int Quota { get; set; }
 
     [DataMember(Order = 14)]
-    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.IntegerMin, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the file share to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Integer)]
+    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the file share to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Integer)]
     public int Timeout { get; set; }
 
     #endregion Plugin Properties
@@ -156,7 +157,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     protected override string HandleProcessOutput(IBuildSteppingContext context, string commandName, string processOutput, bool isErrorStream = false, bool isWarning = false) {
       // At normal log level the raw "main" output is replaced by the parsed result; errors,
       // warnings and verbose mode still show it.
-      if (!isErrorStream && !isWarning && LogLevel == LogLevelType.Normal && commandName == "main") {
+      if (!isErrorStream && !isWarning && LogLevel == AzureLogLevel.Normal && commandName == "main") {
         // Avoid writing whole output except on error or verbose mode
         return null;
       }

@@ -56,7 +56,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Order = 11,
             Expandable = true,
             IsRequired = true,
-            Validation = PluginValidationType.Regex,
+            Validation = PluginValidationType.None,
             CustomValidationRegex = @"^[a-z\d][a-z\d\-]+[a-z\d]$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.",
             Type = PlugInPropertyType.String,
@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Default = "0",
             Group = "Settings",
             UseSmallInputBox = true,
-            Validation = PluginValidationType.Integer,
+            Validation = PluginValidationType.PositiveIntegerOr0,
             Type = PlugInPropertyType.Integer,
             Description = "The time in seconds to wait for the directory to be deleted. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }

@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         [DataMember(Order = 13)]
         [PlugInProperty("Settings", "Source File", Order = 13, Expandable = true,
             IsRequired = true,
-            UseFileSpecs = true, FileSpecs = ".*", Validation = PluginValidationType.File,
+            UseFileSpecs = true, FileSpecs = ".*", Validation = PluginValidationType.Path,
             Type = PlugInPropertyType.String,
             Description = "Path to the source file to upload. [--source]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "False")]
@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
 
         [DataMember(Order = 14)]
         [PlugInProperty("Settings", "Source Folder", Order = 14, Expandable = true,
-            IsRequired = true, Validation = PluginValidationType.File,
+            IsRequired = true, Validation = PluginValidationType.Path,
             Type = PlugInPropertyType.String,
             Description = "Path to the source folder to batch upload to Azure. [--source]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "True")]
@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         /// </summary>
         [DataMember(Order = 16)]
         [PlugInProperty("Settings", "File Share Name", Order = 16, Expandable = true,
-            IsRequired = true, Validation = PluginValidationType.RegularExpression,
+            IsRequired = true, Validation = PluginValidationType.None,
             CustomValidationRegex = "^[a-z\\d][a-z\\d\\-]+[a-z\\d]$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.",
             Type = PlugInPropertyType.String,
@@ -161,7 +161,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         /// back to its own default.
         /// </summary>
         [DataMember(Order = 25)]
-        [PlugInProperty("Settings", "Maximum Connections", Default = "1", Order = 25, Group = "Settings", Validation = PluginValidationType.Int,
+        [PlugInProperty("Settings", "Maximum Connections", Default = "1", Order = 25, Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0,
             Type = PlugInPropertyType.Integer, UseSmallInputBox = true,
             Description = "Maximum number of parallel connections. Default is 1. [--max-connections]")]
         public int MaxConnections { get; set; }
@@ -183,7 +183,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         /// </summary>
         [DataMember(Order = 27)]
         [PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 27, Default = "0", Group = "Settings", UseSmallInputBox=true,
-            Validation = PluginValidationType.PositiveInt,
+            Validation = PluginValidationType.PositiveIntegerOr0,
             Type = PlugInPropertyType.Integer,
             Description = "The time in seconds to wait for file to be uploaded. Leave zero to wait until complete. [--timeout]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "False")]
@@ -247,7 +247,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
                     return false;
                 }
                 string sourceFilePath = context.AnchorPathToWorkspace(_sourceFilePath);
-                if (!File.Exists(sourceFilePath))
+                if (!Alphaleonis.Win32.Filesystem.File.Exists(sourceFilePath))
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Error, $"The Source File to upload. '{sourceFilePath}' was not found", true));
                     return false;
@@ -368,20 +368,20 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         {
             if (!string.IsNullOrWhiteSpace(SourceFolder))
             {
-                ExpressionUtils.ValidateExpressionPathField(SourceFolder, "Source Folder", allowExpansion:false, assertExists:true);
+                ExpressionUtils.ValidateExpressionPathField(SourceFolder, "Source Folder");
             }
             if (!string.IsNullOrWhiteSpace(SourceFile))
             {
-                ExpressionUtils.ValidateExpressionPathField(SourceFile, "Source File", allowExpansion:false, assertExists:true);
+                ExpressionUtils.ValidateExpressionPathField(SourceFile, "Source File");
             }
 
             if (!string.IsNullOrWhiteSpace(Path))
             {
-                ExpressionUtils.ValidateExpressionPathField(Path, "Path", allowExpansion: false, assertExists: false);
+                ExpressionUtils.ValidateExpressionPathField(Path, "Path");
             }
             if (!string.IsNullOrWhiteSpace(DestinationPath))
             {
-                ExpressionUtils.ValidateExpressionPathField(DestinationPath, "Destination Path", allowExpansion: false, assertExists: true);
+                ExpressionUtils.ValidateExpressionPathField(DestinationPath, "Destination Path");
             }
             return base.Validate(context);
         }

@@ -5,20 +5,21 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using Alphaleonis.Win32.Filesystem;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Modules.Builds.API.Actions;
-using Ixdarel.Shared.Collections;
-using Ixdarel.Shared.Constants;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.Logging;
-using Ixdarel.Shared.PropertyCollectors;
-using Ixdarel.Shared.PropertyCollectors.PlugIns;
-using Ixdarel.Shared.Utils;
-using Ixdarel.Stepping.Common;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Stepping.Actions;
+using Continua.Shared.Collections;
+using Continua.Shared.Constants;
+using Continua.Shared.Exceptions;
+using Continua.Shared.Extensions;
+using Continua.Shared.Logging;
+using Continua.Shared.PropertyCollectors;
+using Continua.Shared.PropertyCollectors.PlugIns;
+using Continua.Shared.Utils;
+using Continua.Stepping.Common;
 using NuGet.Versioning;
 
-namespace Ixdarel.Modules.Builds.Actions
+namespace Continua.Modules.Builds.Actions
 {
     /// <summary>
     /// Report Generator action. Capable of both (A) installing ReportGenerator and (b) parsing and/or converting coverage reports.
@@ -26,7 +27,7 @@ namespace Ixdarel.Modules.Builds.Actions
     [DataContract]
     [PlugIn("Code Coverage", "ReportGenerator", DefaultInstanceName = "ReportGenerator [${Reports}]",
         HelpUrlKey = "ReportGeneratorActionHelp",
-        HelpUrlResource = "Ixdarel.Modules.Builds.Actions.ActionResources")]
+        HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
     [PlugInGroupOrder("ReportGenerator", 1)]
     [PlugInGroupOrder("Filters", 2)]
     [PlugInGroupOrder("NuGet", 3)]
@@ -266,7 +267,7 @@ namespace Ixdarel.Modules.Builds.Actions
         [PlugInProperty("ReportGenerator", "Report Types",
             Order = 3,
             Group = "ReportGenerator",
-            Type = PlugInPropertyType.EnumFlags,
+            Type = PlugInPropertyType.MultipleSelection,
             IsRequired = true,
             Description = "The output formats and scope. [-reporttypes]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
@@ -378,7 +379,7 @@ namespace Ixdarel.Modules.Builds.Actions
             Order = 11,
             Default = "False",
             Description = "The target directory needs to be in the workspace to register the report with the server.",
-            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Any,
+            VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Or,
             Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("ReportTypes", PlugInRuleOperator.Contains, "Html")]
         [VisibilityRule("ReportTypes", PlugInRuleOperator.Contains, "HtmlSummary")]
@@ -392,7 +393,7 @@ namespace Ixdarel.Modules.Builds.Actions
         [DataMember(Order = 12)]
         [PlugInProperty("Report", "Name", Group = "Report", Order = 12, Expandable = true,
             MaxLength = 20,
-            Validation = PluginValidationType.No_Control_Characters,
+            Validation = PluginValidationType.None,
             Description = "The name of the report - shown on the report selection tab. This defaults to a name derived from the name of the action")]
         [VisibilityRule("AutoReport", PlugInRuleOperator.EqualTo, "true")]
         public string ReportName { get; set; }
@@ -589,7 +590,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PATH%",
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{91f49177-623d-40bb-b163-b129ab149965}"),
@@ -610,7 +611,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PATH%",
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{ba3bd4cd-3feb-49db-b414-05250f01f3f6}"),
@@ -631,7 +632,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PATH%",
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{b420b8fd-1008-4d7d-b142-fd9126762ff4}"),
@@ -651,7 +652,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PROGRAMFILES(x86)%\ReportGenerator\net47",
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{7a0567ae-927c-4103-935a-1d3102de9337}"),
@@ -670,7 +671,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PROGRAMFILES(x86)%\ReportGenerator\netcoreapp3.1"
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{5f8f7b4f-c6c6-47e0-89c4-79eaf3189673}"),
@@ -689,7 +690,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PROGRAMFILES(x86)%\ReportGenerator\net5.0"
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{1f8b26f0-9150-4c0c-85a1-9ceaf56db914}"),
@@ -708,7 +709,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PROGRAMFILES(x86)%\ReportGenerator\net6.0"
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
                 new PropertyCollectorDefinition(
                     new Guid("{637c6be5-2089-4d49-8e44-41a4c796fc37}"),
@@ -727,7 +728,7 @@ namespace Ixdarel.Modules.Builds.Actions
                             @"%PROGRAMFILES(x86)%\ReportGenerator\net7.0"
                         },
                     },
-                    PropertyCollectorRunOn.AgentOrServer
+                    PropertyCollectorRunOn.Agent
                 ),
             };
         }
@@ -783,11 +784,11 @@ namespace Ixdarel.Modules.Builds.Actions
             }
             return base.GetAgentRequirements();
         }
-        public Ixdarel.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
+        public Continua.Stepping.Common.Action GetFirstAdditionalAction(IBuildSteppingContext context, ActionExecutionTiming executionTiming)
         {
             // The install runs only before the main action and only when installation is enabled.
             // In every other case no extra action is added.
-            if (executionTiming == ActionExecutionTiming.Post || !InstallReportGenerator)
+            if (executionTiming == ActionExecutionTiming.AfterMainAction || !InstallReportGenerator)
                 return null;
 
             string version = GetReportGeneratorVersionString(Version);

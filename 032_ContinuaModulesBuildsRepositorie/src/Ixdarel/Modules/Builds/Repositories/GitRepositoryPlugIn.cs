@@ -1,20 +1,21 @@
-namespace Ixdarel.Modules.Builds.Repositories
+namespace Continua.Modules.Builds.Repositories
 {
     #region Using Directives
 
-    using Ixdarel.API.PlugIns;
-    using Ixdarel.Modules.Builds.Enums;
-    using Ixdarel.Modules.Builds.API.Repositories;
-    using Ixdarel.Shared;
-    using Ixdarel.Shared.Collections;
-    using Ixdarel.Shared.Configuration;
-    using Ixdarel.Shared.Constants;
-    using Ixdarel.Shared.Exceptions;
-    using Ixdarel.Shared.Extensions;
-    using Ixdarel.Shared.Logging;
-    using Ixdarel.Shared.PropertyCollectors;
-    using Ixdarel.Shared.PropertyCollectors.Attributes;
-    using Ixdarel.Shared.Utils;
+    using Continua.API.PlugIns;
+    using Continua.Common.Enums;
+    using Continua.Modules.Builds.Enums;
+    using Continua.Modules.Builds.API.Repositories;
+    using Continua.Shared;
+    using Continua.Shared.Collections;
+    using Continua.Shared.Configuration;
+    using Continua.Shared.Constants;
+    using Continua.Shared.Exceptions;
+    using Continua.Shared.Extensions;
+    using Continua.Shared.Logging;
+    using Continua.Shared.PropertyCollectors;
+    using Continua.Shared.PropertyCollectors.Attributes;
+    using Continua.Shared.Utils;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -24,7 +25,7 @@ namespace Ixdarel.Modules.Builds.Repositories
     using System.Threading;
     using System.Xml.Serialization;
 
-    using API = Ixdarel.Modules.Builds.API.Repositories.IRepositoryExecutionContext;
+    using API = Continua.Modules.Builds.API.Repositories.IRepositoryExecutionContext;
     using IO = Alphaleonis.Win32.Filesystem;
 
     #endregion Using Directives
@@ -71,7 +72,7 @@ namespace Ixdarel.Modules.Builds.Repositories
                 var missingPaths = CheckForMissingPaths(context, cacheFolder);
                 if (missingPaths)
                 {
-                    var repoLink = Link.Tag(LinkType.Repository, context.RepositoryId, context.RepositoryName);
+                    var repoLink = Link.Tag(2002, context.RepositoryId, context.RepositoryName);
                     DeleteExistingPostCheckoutHook(cacheFolder, repoLink);
 
                     Log.Write.Debug("Git", "Checkout -> RunGitProcess with arguments '{0}' and working directory '{1}'", arguments, cacheFolder);
@@ -81,7 +82,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             }
             catch (Exception ex)
             {
-                var message = ex is IxdarelException ? ex.Message : ex.ToDetailedString(); ;
+                var message = ex is ContinuaException ? ex.Message : ex.ToDetailedString(); ;
                 Log.Write.Debug("Git", "Checkout -> Caught an exception while checking out changeset '{0}' to working directory '{1}'. Details: {2}",
                         revision, cacheFolder, message);
                 // Message text in several languages is matched case-insensitively so that a
@@ -131,7 +132,7 @@ namespace Ixdarel.Modules.Builds.Repositories
                 }
                 catch (Exception ex)
                 {
-                    var message = ex is IxdarelException ? ex.Message : ex.ToDetailedString(); ;
+                    var message = ex is ContinuaException ? ex.Message : ex.ToDetailedString(); ;
                     Log.Write.Debug("Git", "UpdateToChangeset -> Caught an exception while updating submodules for changeset '{0}' and working directory '{1}'. Details: {2}",
                         revision, cacheFolder, message);
                     if (tries < 2)
@@ -172,7 +173,7 @@ namespace Ixdarel.Modules.Builds.Repositories
 
         private void CopyPostCheckoutScriptToHooksFolder(API context, string cacheFolder, string revision)
         {
-            var repoLink = Link.Tag(LinkType.Repository, context.RepositoryId, context.RepositoryName);
+            var repoLink = Link.Tag(2002, context.RepositoryId, context.RepositoryName);
             // Any old hook is removed before the early returns, so a hook from an earlier
             // configuration never survives once the hook option or the script is turned off.
             var postCheckoutScriptPath = DeleteExistingPostCheckoutHook(cacheFolder, repoLink);
@@ -247,7 +248,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             {
                 return;
             }
-            var repoLink = Link.Tag(LinkType.Repository, context.RepositoryId, context.RepositoryName);
+            var repoLink = Link.Tag(2002, context.RepositoryId, context.RepositoryName);
             var fullPath = ExpandAndValidatePostCheckoutScript(context, cacheFolder, repoLink, revision);
             if (string.IsNullOrWhiteSpace(fullPath))
             {
@@ -283,7 +284,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             }
             catch (Exception ex)
             {
-                var message = ex is IxdarelException ? ex.Message : ex.ToDetailedString();
+                var message = ex is ContinuaException ? ex.Message : ex.ToDetailedString();
                 Log.Write.Warning("Git", "An exception occurred while running post-checkout script '{0}' after updating working directory '{1}' to changeset {2} for repository {3} : {4}",
                     fullPath, cacheFolder, revision, repoLink, message);
 
@@ -296,7 +297,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             var postCheckoutScriptExecutionOption = AppConfig.ExecuteRepositoryServerSideScripts;
             if (postCheckoutScriptExecutionOption == RepositoryServerSideScriptExecutionOption.Never)
             {
-                Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is not configured to allow server-side scripts. Ensure that the Ixdarel.ExecuteRepositoryServerSideScripts appSetting is set to allow script execution.",
+                Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is not configured to allow server-side scripts. Ensure that the Continua.ExecuteRepositoryServerSideScripts appSetting is set to allow script execution.",
                     this.PostCheckoutScript, repoLink);
                 return null;
             }
@@ -315,7 +316,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             var scriptBelongsToRepoCacheFolders = PathUtilities.PathIsSubPathOf(expandedScriptPath, repoCacheFolderParent);
             if (scriptBelongsToRepoCacheFolders && postCheckoutScriptExecutionOption == RepositoryServerSideScriptExecutionOption.NeverInRepositoryCacheFolders)
             {
-                Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is configured to disallow the execution of server-side scripts located in the repository cache folders. Change the Ixdarel.ExecuteRepositoryServerSideScripts appSetting in the server configuration file to allow execution of this script.",
+                Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is configured to disallow the execution of server-side scripts located in the repository cache folders. Change the Continua.ExecuteRepositoryServerSideScripts appSetting in the server configuration file to allow execution of this script.",
                     expandedScriptPath, repoLink);
                 return null;
             }
@@ -327,7 +328,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             // In this mode only scripts inside this repository's own cache folder may run.
             if (!scriptBelongsToCurrentRepoCacheFolder && postCheckoutScriptExecutionOption == RepositoryServerSideScriptExecutionOption.AlwaysExceptRepositoryCacheFolders)
             {
-                Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is configured to disallow the execution of server-side scripts which are not located outside the repository cache folder for this repository. Change the Ixdarel.ExecuteRepositoryServerSideScripts appSetting in the server configuration to allow execution of this script.",
+                Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is configured to disallow the execution of server-side scripts which are not located outside the repository cache folder for this repository. Change the Continua.ExecuteRepositoryServerSideScripts appSetting in the server configuration to allow execution of this script.",
                     expandedScriptPath, repoLink);
                 return null;
             }
@@ -418,7 +419,7 @@ namespace Ixdarel.Modules.Builds.Repositories
                     }
                     else
                     {
-                        arguments.AddWithValue(name, value, QuoteType.AlwaysDouble);
+                        arguments.AddWithValue(name, value, QuoteType.Double);
                     }
                     RemoveAnyLockFiles(workingFolder);
                     RunGitProcess(context, arguments, workingFolder, allowTermination: false, addCredentials: false);
@@ -538,7 +539,7 @@ namespace Ixdarel.Modules.Builds.Repositories
             var key = otherPartsBytes.Take(256).ToArray();
             var iv = otherPartsBytes.Skip(256).Take(16).ToArray();
 
-            var randomString = Ixdarel.Shared.Utils.Random.GetRandomString(8);
+            var randomString = Continua.Shared.Utils.Random.GetRandomString(8);
             var creationDateTimeUtc = DateTime.UtcNow;
             // The date is written year, day, month ("yyyyddMM"), not year, month, day; any reader
             // of this payload must use the same order.

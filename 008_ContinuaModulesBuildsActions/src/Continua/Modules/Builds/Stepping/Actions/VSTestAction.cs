@@ -52,11 +52,11 @@ namespace Continua.Modules.Builds.Stepping.Actions
 		private static Regex _resultsDirectoryRegex = new Regex(@"\<ResultsDirectory\>(?<resultsdir>[^<]*)\</ResultsDirectory\>", RegexOptions.Compiled);
 
 		[DataMember(Order = 1)]
-		[PlugInProperty(ComponentGroup = "VSTest",
-			Name = "Assembly Files",
+		[PlugInProperty("VSTest",
+			"Assembly Files",
 			Group = "VSTest",
 			Order = 1,
-			Type = PlugInPropertyType.Collection,
+			Type = PlugInPropertyType.Memo,
 			Description = "List of test assemblies.",
 			PlaceHolderText = @"Source\UnitTests\Tests*.dll",
 			Expandable = true,
@@ -65,8 +65,8 @@ namespace Continua.Modules.Builds.Stepping.Actions
 		public virtual string[] TestAssemblies { get; set; }
 
 		[DataMember(Order = 2)]
-		[PlugInProperty(ComponentGroup = "VSTest",
-			Name = "Settings File",
+		[PlugInProperty("VSTest",
+			"Settings File",
 			Group = "VSTest",
 			Order = 2,
 			Type = PlugInPropertyType.Text,
@@ -76,8 +76,8 @@ namespace Continua.Modules.Builds.Stepping.Actions
 		public virtual string SettingsFile { get; set; }
 
 		[DataMember(Order = 3)]
-		[PlugInProperty(ComponentGroup = "VSTest",
-			Name = "Tests",
+		[PlugInProperty("VSTest",
+			"Tests",
 			Group = "VSTest",
 			Order = 3,
 			Description = "Limit testing to the specified test names. Comma separated. [/Tests]",
@@ -86,8 +86,8 @@ namespace Continua.Modules.Builds.Stepping.Actions
 		public virtual string Tests { get; set; }
 
 		[DataMember(Order = 4)]
-		[PlugInProperty(ComponentGroup = "VSTest",
-			Name = "Test Case Filters",
+		[PlugInProperty("VSTest",
+			"Test Case Filters",
 			Group = "VSTest",
 			Order = 4,
 			Description = "Run tests that match the given expression. &lt;Expression&gt; is of the format &lt;property&gt;=&lt;value&gt;[|&lt;Expression&gt;]. [/TestCaseFilter]",
@@ -96,18 +96,18 @@ namespace Continua.Modules.Builds.Stepping.Actions
 		public virtual string TestCaseFilters { get; set; }
 
 		[DataMember(Order = 5)]
-		[PlugInProperty(ComponentGroup = "Options",
+		[PlugInProperty("Options",
+			"Use VSIX extensions",
 			Group = "Settings",
-			Name = "Use VSIX extensions",
 			Order = 5,
 			Description = "This makes the vstest.console.exe process use the VSIX extensions installed (if any) in the test run. [/UseVsixExtensions]",
 			Type = PlugInPropertyType.CheckBox)]
 		public virtual bool UseVsixExtensions { get; set; }
 
 		[DataMember(Order = 6)]
-		[PlugInProperty(ComponentGroup = "Options",
+		[PlugInProperty("Options",
+			"In isolation",
 			Group = "Settings",
-			Name = "In isolation",
 			Order = 6,
 			Description = "Run the tests in an isolated process. [/InIsolation]",
 			Type = PlugInPropertyType.CheckBox)]
@@ -117,61 +117,61 @@ namespace Continua.Modules.Builds.Stepping.Actions
 		/// Hidden when the selected runner namespace is 2012 or 2013.
 		/// </summary>
 		[DataMember(Order = 7)]
-		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotContains, ".2012")]
-		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotContains, ".2013")]
-		[PlugInProperty(ComponentGroup = "Options",
+		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.DoesNotContain, ".2012")]
+		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.DoesNotContain, ".2013")]
+		[PlugInProperty("Options",
+			"Parallel",
 			Group = "Settings",
-			Name = "Parallel",
 			Order = 7,
 			Description = "Run the tests in parallel. [/Parallel]",
 			Type = PlugInPropertyType.CheckBox)]
 		public virtual bool Parallel { get; set; }
 
 		[DataMember(Order = 8)]
-		[PlugInProperty(ComponentGroup = "Options",
+		[PlugInProperty("Options",
+			"Enable code coverage",
 			Group = "Settings",
-			Name = "Enable code coverage",
 			Order = 8,
 			Description = "Enables data diagnostic adapter CodeCoverage in the test run. [/EnableCodeCoverage]",
 			Type = PlugInPropertyType.CheckBox)]
 		public virtual bool EnableCodeCoverage { get; set; }
 
 		[DataMember(Order = 9)]
-		[PlugInProperty(ComponentGroup = "Options",
+		[PlugInProperty("Options",
+			".NET Framework",
 			Group = "Settings",
-			Name = ".NET Framework",
 			Order = 9,
 			Description = "Target .NET version to be used for test execution. [/Framework]",
 			Default = "Version45",
-			Type = PlugInPropertyType.LiteralChoice,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public virtual Framework FrameworkVersion { get; set; }
 
 		[DataMember(Order = 10)]
 		[VisibilityRule("FrameworkVersion", PlugInRuleOperator.Equals, "Custom")]
-		[PlugInProperty(ComponentGroup = "Options",
+		[PlugInProperty("Options",
+			"Custom .NET Framework",
 			Group = "Settings",
-			Name = "Custom .NET Framework",
 			Order = 10,
 			Expandable = true,
 			Type = PlugInPropertyType.Text)]
 		public virtual string CustomFrameworkVersion { get; set; }
 
 		[DataMember(Order = 11)]
-		[PlugInProperty(ComponentGroup = "Options",
+		[PlugInProperty("Options",
+			"Platform Architecture",
 			Group = "Settings",
-			Name = "Platform Architecture",
 			Order = 11,
 			Description = "Target platform architecture to be used for test execution. [/Platform]",
 			Default = "X64",
-			Type = PlugInPropertyType.LiteralChoice,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public virtual Platform PlatformVersion { get; set; }
 
 		[DataMember(Order = 12)]
-		[PlugInProperty(ComponentGroup = "VSTest",
+		[PlugInProperty("VSTest",
+			"Test Adapter Path",
 			Group = "Settings",
-			Name = "Test Adapter Path",
 			Order = 12,
 			Description = "Path to custom test adapters to use in the test run. [/TestAdapterPath]",
 			PlaceHolderText = @"Source\packages",
@@ -354,7 +354,7 @@ namespace Continua.Modules.Builds.Stepping.Actions
 					}
 					else
 					{
-						executableArguments.AddWithValue("/TestCaseFilter", expandedTestCaseFilters, QuoteType.SingleWhenRequired);
+						executableArguments.AddWithValue("/TestCaseFilter", expandedTestCaseFilters, QuoteType.AutoSingle);
 					}
 				}
 			}
@@ -369,7 +369,7 @@ namespace Continua.Modules.Builds.Stepping.Actions
 				var adapterPath = context.ExpandSafeString(TestAdapterPath);
 				if (!string.IsNullOrWhiteSpace(adapterPath))
 				{
-					executableArguments.AddWithValue("/TestAdapterPath", adapterPath, QuoteType.SingleWhenRequired);
+					executableArguments.AddWithValue("/TestAdapterPath", adapterPath, QuoteType.AutoSingle);
 				}
 			}
 
@@ -426,43 +426,43 @@ namespace Continua.Modules.Builds.Stepping.Actions
 						   new Guid("{1DD1C380-B39F-430D-9F16-9B3B2D2A79AD}"),
 						   "VSTest.Console.2012",
 						   string.Empty,
-						   new VSTestPlugIn { Version = VSTestVersion.V2012 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2012 }
 						   ),
 					   new PropertyCollectorDefinition(
 						   new Guid("{1DD1C382-B39F-430D-9F16-9B3B2D2A79AD}"),
 						   "VSTest.Console.2013",
 						   string.Empty,
-						   new VSTestPlugIn { Version = VSTestVersion.V2013 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2013 }
 						   ),
 					   new PropertyCollectorDefinition(
 						   new Guid("{1DD1C389-B39F-430D-9F16-9B3B2D2A79AD}"),
 						   "VSTest.Console.2015",
 						   string.Empty,
-						   new VSTestPlugIn { Version = VSTestVersion.V2015 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2015 }
 						   ),
 					   new PropertyCollectorDefinition(
 						   new Guid("{4ACAEC0F-3D4E-4D25-92CD-CF30FDD14377}"),
 						   "VSTest.Console.2017",
 						   string.Empty,
-						   new VSTestPlugIn { Version = VSTestVersion.V2017 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2017 }
 						   ),
 					   new PropertyCollectorDefinition(
 						   new Guid("{8AB831FA-8213-43CC-A170-9588E2B65A88}"),
 						   "VSTest.Console.2019",
 						   "Default property collector for VSTest.Console",
-						   new VSTestPlugIn { Version = VSTestVersion.V2019 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2019 }
 						   ),
 					   new PropertyCollectorDefinition(
 						   new Guid("{F216CF76-3963-4D89-BBD2-2CEA7D61AEC5}"),
 						   "VSTest.Console.2022",
 						   string.Empty,
-						   new VSTestPlugIn { Version = VSTestVersion.V2022 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2022 }
 						   ),
 					   new PropertyCollectorDefinition(
 						   new Guid("{36ED6887-77F1-40CD-8029-C7957563F614}"),
 						   "VSTest.Console.2026",
 						   string.Empty,
-						   new VSTestPlugIn { Version = VSTestVersion.V2026 }
+						   new VSTestPlugIn { Version = VSTestVersion.VS2026 }
 						   )
 				   };
 		}

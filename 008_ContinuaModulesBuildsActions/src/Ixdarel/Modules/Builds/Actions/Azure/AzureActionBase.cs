@@ -1,19 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Modules.Builds.API.Actions;
-using Ixdarel.Modules.Builds.Actions.Deployment.Azure.Enums;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.PropertyCollectors;
-using Ixdarel.Shared.PropertyCollectors.PlugIns;
-using Ixdarel.Shared.Utils;
-using Ixdarel.Stepping.Common;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.Enums;
+using Continua.Shared.Extensions;
+using Continua.Shared.PropertyCollectors;
+using Continua.Shared.PropertyCollectors.PlugIns;
+using Continua.Shared.Utils;
+using Continua.Stepping.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.Serialization;
 
-namespace Ixdarel.Modules.Builds.Actions.Azure
+namespace Continua.Modules.Builds.Actions.Azure
 {
 	/// <summary>
 	///     Required stuff for enabling DataContract serialization/deserialization.
@@ -66,7 +66,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 		public virtual string WorkingFolder { get; set; }
 
 		[DataMember(Order = 4)]
-		[PlugInProperty("Settings", "Authentication Actions", Order = 4, Default = "Login,Logout", Type = PlugInPropertyType.Multiselect, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Choose whether to log in to Azure before running the command and logout after running the command.", PlaceHolderText = "$Workspace$")]
+		[PlugInProperty("Settings", "Authentication Actions", Order = 4, Default = "Login,Logout", Type = PlugInPropertyType.MultipleSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Choose whether to log in to Azure before running the command and logout after running the command.", PlaceHolderText = "$Workspace$")]
 		public virtual AzureAuthenticationAction[] AuthenticationActions { get; set; }
 
 		[DataMember(Order = 50)]
@@ -87,7 +87,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 		private string _password;
 
 		[DataMember(Order = 62)]
-		[PlugInProperty("Credentials", "Password", Order = 62, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.EncryptedString, HasAssociatedUserNameField = true, PlaceHolderText = "******", Description = "User's password [login --password]")]
+		[PlugInProperty("Credentials", "Password", Order = 62, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, PlaceHolderText = "******", Description = "User's password [login --password]")]
 		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.Contains, "Login")]
 		[VisibilityRule("ServicePrinciple", PlugInRuleOperator.EqualTo, "False")]
 		public string Password
@@ -113,7 +113,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 		private string _clientSecretOrPem;
 
 		[DataMember(Order = 65)]
-		[PlugInProperty("Credentials", "Client Secret or Certificate", Order = 65, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.EncryptedString, HasAssociatedUserNameField = true, Description = "Client secret or a pem file with key and public X509 certificate used to create the service principal. [login --password]", PlaceHolderText = "******")]
+		[PlugInProperty("Credentials", "Client Secret or Certificate", Order = 65, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, Description = "Client secret or a pem file with key and public X509 certificate used to create the service principal. [login --password]", PlaceHolderText = "******")]
 		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.Contains, "Login")]
 		[VisibilityRule("ServicePrinciple", PlugInRuleOperator.EqualTo, "True")]
 		public string SPClientSecret
@@ -149,7 +149,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 		public virtual AzureLogLevel LogLevel { get; set; }
 
 		[DataMember(Order = 102)]
-		[PlugInProperty("Options", "No Response Timeout (in seconds)", Default = "0", Order = 102, IsRequired = false, Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.Integer, Description = "How many seconds to wait for the Azure commands to respond with output before timing out. Leave zero to wait until the main timeout.")]
+		[PlugInProperty("Options", "No Response Timeout (in seconds)", Default = "0", Order = 102, IsRequired = false, Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "How many seconds to wait for the Azure commands to respond with output before timing out. Leave zero to wait until the main timeout.")]
 		public override int NoOutputTimeoutInSeconds { get; set; }
 
 		/// <summary>
@@ -236,7 +236,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 				string spNameOrUrl = context.ExpandSafeString(SPNameOrUrl, "Name or URL");
 				if (!string.IsNullOrWhiteSpace(spNameOrUrl))
 				{
-					commandArgs.AddWithValue("--username", spNameOrUrl, quoteType: QuoteType.Always);
+					commandArgs.AddWithValue("--username", spNameOrUrl, quote: QuoteType.Always);
 				}
 
 				// Reads the encrypted private field, not SPClientSecret, whose getter returns only
@@ -246,13 +246,13 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 				{
 					// Passed as a secret so it can be hidden in logged command lines. TryExisting
 					// is used here rather than Always, unlike the other values.
-					commandArgs.AddWithValue("--password", secret, quoteType: QuoteType.TryExisting, isSecret: true);
+					commandArgs.AddWithValue("--password", secret, quote: QuoteType.AutoDouble, secret: true);
 				}
 
 				string tenant = context.ExpandSafeString(Tenant, nameof(Tenant));
 				if (!string.IsNullOrWhiteSpace(tenant))
 				{
-					commandArgs.AddWithValue("--tenant", tenant, quoteType: QuoteType.Always);
+					commandArgs.AddWithValue("--tenant", tenant, quote: QuoteType.Always);
 				}
 
 				if (UseCertSnIssuer)
@@ -265,7 +265,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 				string username = context.ExpandSafeString(Username, nameof(Username));
 				if (!string.IsNullOrWhiteSpace(username))
 				{
-					commandArgs.AddWithValue("--username", username, quoteType: QuoteType.Always);
+					commandArgs.AddWithValue("--username", username, quote: QuoteType.Always);
 				}
 
 				// Same as the service principal branch: the password comes from PrivatePassword,
@@ -273,14 +273,14 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 				string password = context.ExpandSafeString(PrivatePassword.Decrypt(), nameof(Password));
 				if (!string.IsNullOrWhiteSpace(password))
 				{
-					commandArgs.AddWithValue("--password", password, quoteType: QuoteType.Always, isSecret: true);
+					commandArgs.AddWithValue("--password", password, quote: QuoteType.Always, secret: true);
 				}
 			}
 
 			string subscription = context.ExpandSafeString(Subscription, nameof(Subscription));
 			if (!string.IsNullOrWhiteSpace(subscription))
 			{
-				commandArgs.AddWithValue("--subscription", subscription, quoteType: QuoteType.Always);
+				commandArgs.AddWithValue("--subscription", subscription, quote: QuoteType.Always);
 			}
 
 			return commandArgs;
@@ -298,13 +298,13 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 					: context.ExpandSafeString(Username, nameof(Username));
 			if (!string.IsNullOrWhiteSpace(username))
 			{
-				commandArgs.AddWithValue("--username", username, quoteType: QuoteType.Always);
+				commandArgs.AddWithValue("--username", username, quote: QuoteType.Always);
 			}
 
 			string subscription = context.ExpandSafeString(Subscription, nameof(Subscription));
 			if (!string.IsNullOrWhiteSpace(subscription))
 			{
-				commandArgs.AddWithValue("--subscription", subscription, quoteType: QuoteType.Always);
+				commandArgs.AddWithValue("--subscription", subscription, quote: QuoteType.Always);
 			}
 
 			return commandArgs;
@@ -319,7 +319,7 @@ namespace Ixdarel.Modules.Builds.Actions.Azure
 			string subscription = context.ExpandSafeString(Subscription, nameof(Subscription));
 			if (!string.IsNullOrWhiteSpace(subscription))
 			{
-				commandArgs.AddWithValue("--subscription", subscription, quoteType: QuoteType.Always);
+				commandArgs.AddWithValue("--subscription", subscription, quote: QuoteType.Always);
 			}
 
 			if (LogLevel == AzureLogLevel.Verbose)

@@ -2,24 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Ixdarel.API.PlugIns;
-using Ixdarel.Modules.Builds.API.Actions;
-using Ixdarel.Modules.Builds.Enums;
-using Ixdarel.Shared.Exceptions;
-using Ixdarel.Shared.PropertyCollectors;
-using Ixdarel.Shared.PropertyCollectors.PlugIns;
-using Ixdarel.Shared.Utils;
-using Ixdarel.Shared.Extensions;
-using Ixdarel.Shared.Logging;
-using Ixdarel.Stepping.Common;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Enums;
+using Continua.Shared.Exceptions;
+using Continua.Shared.PropertyCollectors;
+using Continua.Shared.PropertyCollectors.PlugIns;
+using Continua.Shared.Utils;
+using Continua.Shared.Extensions;
+using Continua.Shared.Logging;
+using Continua.Stepping.Common;
 
-namespace Ixdarel.Modules.Builds.Actions.Maven
+namespace Continua.Modules.Builds.Actions.Maven
 {
     /// <summary>
     /// The default instance name expands ${ProjectFolder}, so each step shows its folder in its
     /// title.
     /// </summary>
-    [PlugIn("Build Runners", "Maven", DefaultInstanceName = "Maven [${ProjectFolder}]", HelpUrlKey = "MavenActionHelp", HelpUrlResource = "Ixdarel.Modules.Builds.Actions.ActionResources")]
+    [PlugIn("Build Runners", "Maven", DefaultInstanceName = "Maven [${ProjectFolder}]", HelpUrlKey = "MavenActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
     [PlugInGroupOrder("Settings", 1)]
     [PlugInGroupOrder("Paths", 2)]
     [PlugInGroupOrder("Logging and Failure", 3)]
@@ -39,14 +39,14 @@ namespace Ixdarel.Modules.Builds.Actions.Maven
         /// Shown only when Projects has text, since --also-make acts on that list.
         /// </summary>
         [DataMember(Order = 30), PlugInProperty("Options", "Also build projects required by the Projects list. [--also-make]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
-        [VisibilityRule("Projects", PlugInRuleOperator.IsNotEmpty)]
+        [VisibilityRule("Projects", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public bool AlsoMake { get; set; }
 
         /// <summary>
         /// Shown only when Projects has text, for the same reason as AlsoMake.
         /// </summary>
         [DataMember(Order = 40), PlugInProperty("Options", "Also build projects that depend on projects on the Projects list. [--also-make-dependents]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
-        [VisibilityRule("Projects", PlugInRuleOperator.IsNotEmpty)]
+        [VisibilityRule("Projects", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public bool AlsoMakeDependents { get; set; }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Ixdarel.Modules.Builds.Actions.Maven
         /// <summary>
         /// Each entry is one name=value pair. Values are limited to 10240 characters.
         /// </summary>
-        [DataMember(Order = 270), PlugInProperty("Project", "System Properties", Description = "Specify one name & value pair per line. [--define]", PlaceHolderText = @"variable_name=variable_value", Expandable = true, MaxLength = 10240, Size = 8, Type = PlugInPropertyType.MultilineTextList, Group = "System Properties")]
+        [DataMember(Order = 270), PlugInProperty("Project", "System Properties", Description = "Specify one name & value pair per line. [--define]", PlaceHolderText = @"variable_name=variable_value", Expandable = true, MaxLength = 10240, Size = 8, Type = PlugInPropertyType.Memo, Group = "System Properties")]
         public string[] SystemProperties { get; set; }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace Ixdarel.Modules.Builds.Actions.Maven
                         SearchPaths = new[]
                         {"%PROGRAMFILES%\\maven", "%PROGRAMFILES(x86)%\\maven", "%PATH%"}
                     },
-                    PropertyCollectorRunOn.AgentStartup)
+                    PropertyCollectorRunOn.Agent)
             };
         }
 

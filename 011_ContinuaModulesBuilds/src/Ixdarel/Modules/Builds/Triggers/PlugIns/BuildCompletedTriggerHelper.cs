@@ -1,12 +1,12 @@
-using Ixdarel.Modules.Builds.Common;
-using Ixdarel.Modules.Builds.Repositories.Changesets;
-using Ixdarel.Shared.Logging;
-using Ixdarel.Shared.Utils;
+using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Repositories.Changesets;
+using Continua.Shared.Logging;
+using Continua.Shared.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Ixdarel.Modules.Builds.Triggers.PlugIns
+namespace Continua.Modules.Builds.Triggers.PlugIns
 {
     /// <summary>
     /// Static helper shared by every build completed trigger; the triggered-key set is
@@ -64,9 +64,9 @@ namespace Ixdarel.Modules.Builds.Triggers.PlugIns
             // Example: trigger "Deploy" and build 42 give the key "Deploy__Build__42".
             var key = $"{triggerName}__Build__{buildId}";
 
-            var isPendingPromotion = build.State == BuildState.AwaitingPromotion;
-            var isCancellingPromotion = previousState == BuildState.PromotionCancelling;
-            var wasPendingPromotion = previousState == BuildState.AwaitingPromotion;
+            var isPendingPromotion = build.State == BuildState.StagePendingPromotion;
+            var isCancellingPromotion = previousState == BuildState.BuildCancellingPromotion;
+            var wasPendingPromotion = previousState == BuildState.StagePendingPromotion;
 
             bool allowMultipleTriggerEvents = plugIn.AllowMultipleTriggerEvents ?? false;
             bool triggerWhenBuildAwaitsPromotion = plugIn.TriggerWhenBuildAwaitsPromotion;
@@ -74,8 +74,8 @@ namespace Ixdarel.Modules.Builds.Triggers.PlugIns
 
             // If the plugin is triggering once per build, mark the build as triggered once it has been in a pending promotion state
             // or has signed off at least 1 stage
-            if (triggerWhenBuildAwaitsPromotion && !allowMultipleTriggerEvents && (previousState == BuildState.PromotionCancelling ||
-                                                                                previousState == BuildState.AwaitingPromotion ||
+            if (triggerWhenBuildAwaitsPromotion && !allowMultipleTriggerEvents && (previousState == BuildState.BuildCancellingPromotion ||
+                                                                                previousState == BuildState.StagePendingPromotion ||
                                                                                 build.Stages.Any(s => s.PromotedBy != null)))
             {
                 // Marking before the finished check makes the later completion see the key and

@@ -1,16 +1,16 @@
-using Ixdarel.API.PlugIns;
-using Ixdarel.Modules.Builds.API.Triggers;
-using Ixdarel.Modules.Builds.API.Triggers.GetterTypes;
+using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Triggers;
+using Continua.Modules.Builds.API.Triggers.GetterTypes;
 using System;
 
-namespace Ixdarel.Modules.Builds.Triggers.PlugIns
+namespace Continua.Modules.Builds.Triggers.PlugIns
 {
     /// <summary>
     /// Settings are serialized with the trigger, so property names and types must stay stable for
     /// stored triggers to load.
     /// </summary>
     [Serializable]
-    [PlugIn("Other", "Build Completed", HelpUrlKey = "BuildCompletedTriggerHelp", HelpUrlResource = "Ixdarel.Modules.Builds.Resources")]
+    [PlugIn("Other", "Build Completed", HelpUrlKey = "BuildCompletedTriggerHelp", HelpUrlResource = "Continua.Modules.Builds.Resources")]
     [PlugInGroupOrder("Build Completed", 1)]
     [PlugInGroupOrder("Options", 2)]
     [PlugInGroupOrder("Artifacts", 3)]

@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using Continua.Core.EntityInterfaces;
+
+namespace Continua.Core.Entities
+{
+    /// <summary>
+    /// Base of the persisted entities with a Guid identifier and an archived flag.
+    /// </summary>
+    public abstract class Entity<T> : IEntity where T : Entity<T>
+    {
+        public virtual Guid Id { get; set; }
+
+        public virtual bool Archived { get; set; }
+
+        /// <summary>
+        /// Every change is published unless an entity says otherwise.
+        /// </summary>
+        public virtual bool CanSendChangeMessage(Dictionary<string, object> propertyMap)
+        {
+            return true;
+        }
+
+        public virtual bool IsTypeChange(Dictionary<string, object> propertyMap)
+        {
+            return false;
+        }
+    }
+}

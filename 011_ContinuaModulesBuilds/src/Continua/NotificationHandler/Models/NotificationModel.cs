@@ -1,0 +1,9 @@
+namespace Continua.NotificationHandler.Models
+{
+    /// <summary>
+    /// Base of the notification models.
+    /// </summary>
+    public abstract class NotificationModel
+    {
+    }
+}

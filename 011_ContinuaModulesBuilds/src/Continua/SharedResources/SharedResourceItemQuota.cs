@@ -1,0 +1,22 @@
+using System;
+
+namespace Continua.SharedResources
+{
+    /// <summary>
+    /// The quota of an agent-scoped shared resource item on one agent.
+    /// </summary>
+    public class SharedResourceItemQuota
+    {
+        public SharedResourceItemQuota()
+        {
+            Quota = 1;
+        }
+
+        public virtual Guid Id { get; set; }
+        public virtual int Quota { get; set; }
+        public virtual Guid AgentId { get; set; }
+        public virtual string AgentHostName { get; set; }
+        public virtual int AgentPort { get; set; }
+        public virtual SharedResourceItem SharedResourceItem { get; set; }
+    }
+}

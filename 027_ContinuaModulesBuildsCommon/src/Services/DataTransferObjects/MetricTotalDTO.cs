@@ -1,0 +1,24 @@
+using System.Runtime.Serialization;
+using Continua.Shared.Metrics;
+
+namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
+{
+  /// <summary>
+  /// One metric total (category, name, value) of a build or stage.
+  /// </summary>
+  [DataContract]
+  public class MetricTotalDTO
+  {
+    [DataMember(Order = 1)]
+    public string Category { get; set; }
+
+    [DataMember(Order = 2)]
+    public string Name { get; set; }
+
+    [DataMember(Order = 3)]
+    public decimal Value { get; set; }
+
+    [DataMember(Order = 4)]
+    public MetricType Type { get; set; }
+  }
+}

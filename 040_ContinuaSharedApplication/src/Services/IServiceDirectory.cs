@@ -1,0 +1,14 @@
+namespace Continua.Shared.Application.Services
+{
+    /// <summary>
+    /// The WCF services the application hosts for other machines.
+    /// </summary>
+    public interface IServiceDirectory
+    {
+        void RegisterIP<TInterface, TImplementation>();
+
+        (bool InitSuccessful, string ErrorMessage) OpenExternalServices();
+
+        void CloseExternalServices();
+    }
+}
