@@ -846,7 +846,7 @@ public class DotNetActionBase : BuildExecuteAction
             propertyNamespace = defaultCollector.Namespace;
         }
 
-        var path = GetPlatformPropertyString(nameof(DotNetCliPlugIn.Path));
+        var path = GetPlatformPropertyString("Path");
         if (!string.Equals("Custom", propertyNamespace))
         {
             // Add the collector
@@ -877,7 +877,7 @@ public class DotNetActionBase : BuildExecuteAction
         {
             // Ideally this would use the <see cref="DotNetCliPlugIn"/> for the path, but we cannot instantiate here as it requires the version in the constructor
             // Ideally this would use File.Exists("dotnet.exe"), but we cannot use this as we do not know the right path yet. Instead will use the configured agent bitness
-            var path = GetPlatformPropertyString(nameof(DotNetCliPlugIn.Path));
+            var path = GetPlatformPropertyString("Path");
             // Check if this is an old network version, then return the specific path, or go generic instead
             if (_regexPreVersion2OrDefault.IsMatch(PropertyNamespace))
             {

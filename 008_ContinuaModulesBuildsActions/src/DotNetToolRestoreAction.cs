@@ -11,7 +11,7 @@ using Continua.Stepping.Common;
 namespace Continua.Modules.Builds.Actions
 {
     [DataContract]
-    [PlugIn("Package Managers", "DotNet Tool Restore", DefaultInstanceName = "DotNet Tool Restore [${Project}]", HelpUrlKey = "DotNetToolRestoreActionHelp", HelpUrlResource = typeof(ActionResources))]
+    [PlugIn("Package Managers", "DotNet Tool Restore", DefaultInstanceName = "DotNet Tool Restore [${Project}]", HelpUrlKey = "DotNetToolRestoreActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources")]
     [PlugInGroupOrder("Settings", 1)]
     [PlugInGroupOrder("Flags", 2)]
     [PlugInGroupOrder("Options", 3)]

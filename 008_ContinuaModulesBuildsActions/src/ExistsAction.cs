@@ -98,7 +98,7 @@ namespace Continua.Modules.Builds.Actions
                 message = "The file '" + fullFilePath + "' has been checked and found " + (fileExists ? "to" : "not to") + " exist.";
                 context.SendLogMessage(new Message(MessageStatusType.Debug, message, true), false);
             }
-            catch (SecurityException sexp)
+            catch (System.Security.SecurityException sexp)
             {
                 message = "There was a security exception while checking for the existence of the file '" + fullFilePath + "': '" + sexp.Message + "'";
                 context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
@@ -149,7 +149,7 @@ namespace Continua.Modules.Builds.Actions
                 message = "The directory '" + fullDirectoryPath + "' has been checked and found " + (directoryExists ? "to" : "not to") + " exist.";
                 context.SendLogMessage(new Message(MessageStatusType.Debug, message, true), false);
             }
-            catch (SecurityException sexp)
+            catch (System.Security.SecurityException sexp)
             {
                 message = "There was a security exception while checking for the existence of the directory '" + fullDirectoryPath + "': '" + sexp.Message + "'";
                 context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
-using FileAttributes = Alphaleonis.Win32.Filesystem.FileAttributes;
+using FileAttributes = System.IO.FileAttributes;
 using Path = Alphaleonis.Win32.Filesystem.Path;
 
 namespace Continua.Modules.Builds.Actions
@@ -109,7 +109,7 @@ namespace Continua.Modules.Builds.Actions
         /// This returns false if any file sets success to false, and the errors text describes the
         /// last problem found.
         /// </summary>
-        public override (bool success, string errors) Execute(IBuildSteppingContext context, bool verbose, bool quiet)
+        public override (bool, string) Execute(IBuildSteppingContext context, bool verbose, bool quiet)
         {
             if (verbose)
             {

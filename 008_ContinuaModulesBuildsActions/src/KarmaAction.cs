@@ -8,7 +8,6 @@ using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.API.Common;
-using Continua.Modules.Builds.Extensions;
 using Continua.Modules.Builds.PropertyCollectors;
 using Continua.Shared.Constants;
 using Continua.Shared.Exceptions;

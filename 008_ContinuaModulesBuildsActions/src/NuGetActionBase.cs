@@ -188,7 +188,7 @@ namespace Continua.Modules.Builds.Actions
             // Latest counts as newer than any version being compared.
             if (NugetVersion == NuGetCommandLineVersion.Latest)
                 return true;
-            return CheckVersionGreaterThanOrEqualTo(comparisonVersionString, () => NugetVersion.GetDescription());
+            return CheckVersionGreaterThanOrEqualTo(comparisonVersionString, () => EnumUtils.GetDescription(NugetVersion));
         }
 
         public override bool Validate(Continua.Stepping.Common.IExpansionContext context)

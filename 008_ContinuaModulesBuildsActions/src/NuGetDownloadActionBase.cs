@@ -120,7 +120,7 @@ namespace Continua.Modules.Builds.Actions
             // None means the flag is not sent, and the enum's description is lower-cased for the
             // value.
             if (PackageSaveMode != NuGetPackageSaveMode.None)
-                commandArgs.AddWithValue("-PackageSaveMode", PackageSaveMode.GetDescription().ToLower());
+                commandArgs.AddWithValue("-PackageSaveMode", EnumUtils.GetDescription(PackageSaveMode).ToLower());
 
             // Fallback sources are sent only for version 3.2 or later, or Latest. Direct download
             // and parallel options also need version 4, and disabling parallel processing further

@@ -10,7 +10,7 @@ namespace Continua.Modules.Builds.Actions
 {
 	[DataContract]
 	[PlugIn( "Package Managers", "NuGet Install", DefaultInstanceName = "NuGet Install [${PackageID}]", HelpUrlKey = "NuGetInstallActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources" )]
-	[PlugInGroupOrder( DownloadConstants.DownloadGroup, 2 )]
+	[PlugInGroupOrder( "Download", 2 )]
 	[PlugInGroupOrder( OrderConstants.PluginPropertyGroup_Settings, 2 )]
 	[PlugInGroupOrder( OrderConstants.PluginPropertyGroup_Options, 3 )]
 	[PlugInGroupOrder( OrderConstants.PluginPropertyGroup_Environment, 4 )]

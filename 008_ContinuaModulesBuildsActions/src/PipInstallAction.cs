@@ -100,7 +100,7 @@ namespace Continua.Modules.Builds.Actions
 									<dd>are upgraded only when they do not 'satisfy the requirements of the upgraded package(s). [only-if-needed]</dd>
 								</dl>
 								As of pip version 10.0, the default strategy is 'Only If Needed'", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
-            DefaultValue = "Default", UseSmallInputBox = true)]
+            Default = "Default", UseSmallInputBox = true)]
         [VisibilityRule("Upgrade", PlugInRuleOperator.Equal, "true")]
         public PipUpgradeStrategy UpgradeStrategy { get; set; }
 
@@ -146,7 +146,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember]
         [PlugInProperty("Installation", "Compilation Option", Order = 6, Type = PlugInPropertyType.Enum, Description = "Select whether or not to compile Python source files to bytecode. [--compile | --no-compile]", 
-            ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), DefaultValue = "Default", UseSmallInputBox = true)]
+            ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Default", UseSmallInputBox = true)]
         public PipCompileOption Compile { get; set; }
 
         #endregion

@@ -49,7 +49,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Target Directory",
-            1,
+            Order = 1,
             Description = "Path to the directory where the virtual environment is created.",
             PlaceHolderText = "MyVirtualEnv",
             Expandable = true,
@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Extra Search Directories",
-            2,
+            Order = 2,
             Description = "Directories to look in for your own versions of setuptools / pip distributions to use instead of the embedded versions that come with virtualenv. One path per line. [--extra-search-directories]",
             PlaceHolderText = "directory1\ndirectory2",
             Expandable = true,
@@ -73,7 +73,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Python Interpreter",
-            3,
+            Order = 3,
             Expandable = true,
             Description = "The path to the Python interpreter to use. Leave blank to use the interpreter that virtualenv was installed with. [--python]",
             PlaceHolderText = "python3.7",
@@ -84,7 +84,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Installation",
             "Install VirtualEnv on agent using Pip",
-            5,
+            Order = 5,
             Type = PlugInPropertyType.Bool)]
         public bool InstallVirtualEnv { get; set; }
 
@@ -92,7 +92,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Collector",
             "Using",
-            PlugInPropertyType.ComboBox,
+            Type = PlugInPropertyType.ComboBox,
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "Python.VirtualEnv")]

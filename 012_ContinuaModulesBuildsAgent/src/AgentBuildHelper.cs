@@ -306,7 +306,7 @@ namespace Continua.Modules.Builds.Agent
 
             // clean the workspace folder 
 
-            if (!DirectoryHelper.TryCleanFolder(WorkspacePath, out deletionErrorInfo, null, null, true, timeoutMillisecs: 2000))
+            if (!DirectoryHelper.TryCleanFolder(WorkspacePath, out deletionErrorInfo, null, null, true, retryDelayInMilliSeconds: 2000))
             {
                 string errMsg = "The following exceptions occurred: \r\n";
                 errMsg = DirectoryHelper.GetExceptionsMessage(deletionErrorInfo, errMsg);
@@ -379,7 +379,7 @@ namespace Continua.Modules.Builds.Agent
                 WorkspaceRuleDTO rule = new WorkspaceRuleDTO();
                 rule.ServerPattern = @"__mercurial_ci_changesetdata\**";
                 rule.AgentPattern = "__mercurial_ci_changesetdata";
-                rule.Operator = RuleOperator.Copy;
+                rule.Operator = RuleOperator.STAPreserve;
                 uncommitedChangesRules.Add(rule);
 
                 SyncWorkspaceFromServer(source, uncommitedChangesRules, workspaceCtx, false);
@@ -758,7 +758,7 @@ namespace Continua.Modules.Builds.Agent
                                     var exception = errorInfo.exception;
                                     string msg = "Error deleting " + errorInfo.folder + ": " + exception.Message;
                                     if (errorInfo.lockedByProcesses.Count > 0)
-                                        msg += "Locked processes: " + errorInfo.lockedByProcesses.ToCommaDelimitedList(IEnumerableExtensions.Quotes.DoubleQuote, true);
+                                        msg += "Locked processes: " + errorInfo.lockedByProcesses.ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true);
                                     _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> Error: {msg}");
                                     workspaceCtx.LogMessage(MessageStatusType.Failure, msg);
                                 }
@@ -895,7 +895,7 @@ namespace Continua.Modules.Builds.Agent
 
             try
             {
-                DirectoryHelper.DeleteTree(changesetDataFolder, true, timeoutMillisecs: 2000);
+                DirectoryHelper.DeleteTree(changesetDataFolder, true, retryDelayInMilliSeconds: 2000);
             }
             catch(Exception ex)
             {

@@ -75,7 +75,7 @@ namespace Continua.Modules.Builds.Agent
             // The state machine is built with StopRequested and the cancellation token. Only the
             // transitions registered below are allowed. A handler that returns null ends the run
             // without entering a further state.
-            _sm = new StateMachine<AgentBuildRunnerState>(AgentBuildRunnerState.StopRequested, CancellationTokenSource.Token, AgentBuildRunnerState.SyncingWorkspace);
+            _sm = new StateMachine<AgentBuildRunnerState>(AgentBuildRunnerState.StopRequested, CancellationTokenSource.Token, new[] { AgentBuildRunnerState.SyncingWorkspace });
             _sm.SetTransition(new Transition<AgentBuildRunnerState>(AgentBuildRunnerState.Starting, AgentBuildRunnerState.InitialisingWorkspace), OnInitialisingWorkspace);
             _sm.SetTransition(new Transition<AgentBuildRunnerState>(AgentBuildRunnerState.InitialisingWorkspace, AgentBuildRunnerState.Executing), OnExecuting);
             _sm.SetTransition(new Transition<AgentBuildRunnerState>(AgentBuildRunnerState.Executing, AgentBuildRunnerState.SyncingWorkspace), OnSyncingWorkspace);
@@ -161,7 +161,7 @@ namespace Continua.Modules.Builds.Agent
                 }
 
                 _log.Debug("Agent Build Runner", "Workspace initialisation complete. Result: {0}", result);
-                _proxy.CompleteWorkspaceInitialisation(AsyncCallId, result);
+                _proxy.CompleteWorkspaceInitialisation(AsyncCallId, result, null);
 
                 if (_stopRequested)
                 {
@@ -185,7 +185,7 @@ namespace Continua.Modules.Builds.Agent
             catch (ProcessTerminatedException)
             {
                 _log.Debug("Agent Build Runner", "Terminated workspace initialisation");
-                _proxy.CompleteWorkspaceInitialisation(AsyncCallId , Result.Stopped);
+                _proxy.CompleteWorkspaceInitialisation(AsyncCallId , Result.Stopped, null);
 
                 return AgentBuildRunnerState.StopRequested;
             }
@@ -520,7 +520,7 @@ namespace Continua.Modules.Builds.Agent
 
                     WorkspaceRuleDTO replacementRule = new WorkspaceRuleDTO {
                         AgentPattern = rule.ServerPattern,
-                        Operator = RuleOperator.AgentToServerRecursive,
+                        Operator = RuleOperator.ATSCleanThenPreserve,
                         ServerPattern = replacementServerDir,
                         CleanTargetDirectory = true,
                         IsValid = true,
@@ -596,7 +596,7 @@ namespace Continua.Modules.Builds.Agent
                 AgentPattern = serverReportsManifestPath,
                 CleanTargetDirectory = true,
                 IsValid = true,
-                Operator = RuleOperator.AgentToServerRecursive,
+                Operator = RuleOperator.ATSCleanThenPreserve,
                 PreservePaths = true,
                 LogFiles = false,
                 ServerPattern = steppingSessionDir
@@ -627,7 +627,7 @@ namespace Continua.Modules.Builds.Agent
                             AgentPattern = filePatternWithSubdir,
                             CleanTargetDirectory = clean,
                             IsValid = true,
-                            Operator = clean ? RuleOperator.AgentToServerRecursive : RuleOperator.AgentToServerUnionRecursive,
+                            Operator = clean ? RuleOperator.ATSCleanThenPreserve : RuleOperator.ATSPreserve,
                             PreservePaths = true,
                             ServerPattern = syncReportServerDir,
                             DisplayString = $"Copying included files for \"{report.Name}\" report to server matching pattern {filePattern}"
@@ -645,7 +645,7 @@ namespace Continua.Modules.Builds.Agent
                     AgentPattern = mainFilePath,
                     CleanTargetDirectory = clean,
                     IsValid = true,
-                    Operator = clean ? RuleOperator.AgentToServerRecursive : RuleOperator.AgentToServerUnionRecursive,
+                    Operator = clean ? RuleOperator.ATSCleanThenPreserve : RuleOperator.ATSPreserve,
                     PreservePaths = true,
                     ServerPattern = syncReportServerDir,
                     DisplayString = $"Copying main report file for \"{report.Name}\" report to server"
@@ -667,11 +667,11 @@ namespace Continua.Modules.Builds.Agent
 
             _log.Debug("Agent Build Runner", "Syncing workspace");
 
-            AgentWorkspaceSyncContext workspaceCtx = new AgentWorkspaceSyncContext(_proxy, AsyncCallId, WorkspaceSyncDirection.RemoteToServer, CancellationTokenSource);
+            AgentWorkspaceSyncContext workspaceCtx = new AgentWorkspaceSyncContext(_proxy, AsyncCallId, WorkspaceSyncDirection.AgentToServer, CancellationTokenSource);
 
             // Only valid agent-to-server rules are used here. Server-to-agent rules belong to
             // initialisation.
-            var rules = _agentExecutionContext.WorkspaceRules.Where(x => x.IsValid && !x.Operator.IsServerToAgent()).ToList();
+            var rules = _agentExecutionContext.WorkspaceRules.Where(x => x.IsValid && !WorkspaceRuleHelper.IsServerToAgent(x.Operator)).ToList();
             AddWorkspaceRulesForActionReports(workspaceCtx, _agentExecutionContext.Stage.Id, rules);
 
             var logWorkspaceFiles = _agentExecutionContext.LogWorkspaceFiles;
@@ -707,7 +707,7 @@ namespace Continua.Modules.Builds.Agent
                 {
                     // Expand pattern here since the expression are expanded on the agent via the workspace directory descriptors
                     // and the expression string property descriptors.
-                    var expansionEngine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(this._variableNamespace, true), _rootDescriptor, null /*Resolver (Q:)*/, stripVariableSpecifier: false, throwOnUnresolved: true);
+                    var expansionEngine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(this._variableNamespace, true), _rootDescriptor, null /*Resolver (Q:)*/);
                     // The call throws if any variable cannot be resolved. An unresolved variable
                     // therefore fails the sync and moves the stage to Error, rather than copying a
                     // literal pattern.

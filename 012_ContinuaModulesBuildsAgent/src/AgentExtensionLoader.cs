@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Agent
 
             var assemblies = new List<string>();
 
-            var extensionFolder = _basePath + @"\AgentExtensions";
+            var extensionFolder = Path.Combine(_basePath, "AgentExtensions");
             if (Directory.Exists(extensionFolder))
                 assemblies.AddRange(Directory.GetFiles(extensionFolder, "*.dll", System.IO.SearchOption.TopDirectoryOnly));
 

@@ -1,4 +1,6 @@
 using Autofac;
+using Continua.API.PlugIns;
+using Continua.Common.Services;
 using Continua.Modules.Builds.Actions;
 using Continua.Modules.Builds.Agent.FileSync;
 using Continua.Modules.Builds.Agent.Services;
@@ -29,8 +31,9 @@ namespace Continua.Modules.Builds.Agent
             Shared.Expressions.ExpressionDTOMappings.Configure();
 
             ProtoConfigure.ConfigureProtoBuf(100);
-            Stepping.ActionRegistration.Register();
+            Continua.Stepping.ActionRegistration.Register();
             ActionRegistration.Register();
+            new AgentExtensionLoader(new PluginLogger(Shared.Logging.Log.Write), Shared.Constants.Constants.ApplicationDirectoryPath).LoadAddins();
             Shared.PropertyCollectors.PropertyCollectorPlugInRegistration.Register();
             Builds.PropertyCollectors.PropertyCollectorPlugInRegistration.Register();
             AgentTypeRegistryRegister.Register();

@@ -73,7 +73,7 @@ namespace Continua.Modules.Builds.Agent
             var absoluteDestination = PathUtilities.Combine(_buildhelper.WorkspacePath, relativeDestination);
             if (!PathUtilities.PathIsSubPathOf(absoluteDestination, _buildhelper.WorkspacePath))
             {
-                wsCtx.LogMessage(Continua.Stepping.Common.MessageStatusType.Zviolation, string.Format("Agent pattern '{0}' in repository rule contains a relative path which resolves to a path outside the workspace.", relativeDestination));
+                wsCtx.LogMessage(Continua.Stepping.Common.MessageStatusType.Error, string.Format("Agent pattern '{0}' in repository rule contains a relative path which resolves to a path outside the workspace.", relativeDestination));
                 return;
             }
             _log.Debug("AgentRepositoryHelper", "CopySourceToWorkspace >> Exporting - absoluteDestination={0}, CacheRevision={1}", absoluteDestination, _buildRepository.CacheRevision);
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Agent
                 foreach (var file in list)
                 {
                     var destinationPath = Path.Combine(absoluteDestination, file);
-                    wsCtx.LogMessage(Continua.Stepping.Common.MessageStatusType.List, string.Format("{0}", destinationPath));
+                    wsCtx.LogMessage(Continua.Stepping.Common.MessageStatusType.Debug, string.Format("{0}", destinationPath));
                     count++;
                 }
 
@@ -96,7 +96,7 @@ namespace Continua.Modules.Builds.Agent
                 // rule matched nothing.
                 if (count == 0)
                 {
-                    wsCtx.LogMessage(Continua.Stepping.Common.MessageStatusType.Sync, string.Format("0 files"));
+                    wsCtx.LogMessage(Continua.Stepping.Common.MessageStatusType.Information, string.Format("0 files"));
                 }
             }
             else

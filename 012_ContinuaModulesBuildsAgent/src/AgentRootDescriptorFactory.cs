@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Agent
             foreach (var property in properties)
             {
                 var propertyDescriptor = new PropertyDescriptor(property);
-                agentRoot.AddInHierarchy(propertyDescriptor);
+                DynamicDescriptor.AddInHierarchy(agentRoot, propertyDescriptor);
             }
 
             // Stored only after all members and properties are added, so the cache never holds a
@@ -94,7 +94,7 @@ namespace Continua.Modules.Builds.Agent
         public static DynamicDescriptor ForBuild(StageDTO stage, BuildDTO build, ConfigurationDTO config, Continua.Common.Services.DataTransferObjects.ProjectDTO project,
             IEnumerable<BuildRepositoryDTO> repositories, long serverOffset, string workspacePath, string hostUrl = "", string hostName = "")
         {
-            var root = new Shared.Descriptors.RootDescriptor(serverOffset, hostUrl, hostName, readOnly: true);
+            var root = new Shared.Descriptors.RootDescriptor(serverOffset, hostUrl, hostName, agentSide: true);
             var stageDescriptor = new StageDescriptor(stage);
             var buildDescriptor = new BuildDescriptor(build, project.Slug, hostUrl, false);
             var configDescriptor = new ConfigurationDescriptor(config);

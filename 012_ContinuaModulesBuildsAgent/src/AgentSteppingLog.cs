@@ -19,7 +19,7 @@ namespace Continua.Modules.Builds.Agent
     /// This is the version for the server and each agent.  An instance of this
     /// is given to a Stepping to log progess on what it is doing
     /// </remarks>
-    internal class AgentSteppingLog : ISteppingLog
+    internal class AgentSteppingLog : ISteppingLog, IDisposable
     {
         private readonly Guid _executionId;
         private readonly int _buildId;
@@ -49,7 +49,7 @@ namespace Continua.Modules.Builds.Agent
             _metricQueue = new ConcurrentQueue<Metric>();
         }
 
-        public void OnMessage(Message message, bool beforeExecution = false, MessageLocationType location = MessageLocationType.Unspecified, bool processImmediately = false)
+        public void OnMessage(Message message, bool beforeExecution = false, MessageLocationType location = MessageLocationType.Stage, bool processImmediately = false)
         {
             _messageQueue.Enqueue(message);
             // Flush right away when the caller asks for it, when a group is closed, when the batch

@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Agent
             // Failure wins: if complete is false, or the execution already failed, the result is
             // ActionFailed whatever the warning flag says. Otherwise the warning flag picks
             // ActionWarning over ActionSuccess.
-            var result = complete && _execution.Result != SteppingActionResult.ActionFailed ? (warning ? SteppingActionResult.ActionWarning : SteppingActionResult.ActionSuccess) : SteppingActionResult.ActionFailed;
+            var result = complete && _execution.Result != SteppingActionResult.Failure ? (warning ? SteppingActionResult.Warning : SteppingActionResult.Success) : SteppingActionResult.Failure;
             _action.OnExecuted(_execution, result);
 
             LogAction sub = new LogAction(_action);

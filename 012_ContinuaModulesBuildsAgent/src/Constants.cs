@@ -10,7 +10,7 @@ namespace Continua.Modules.Builds.Agent
     /// </summary>
     /// <remarks>When making changes here make sure you check that they also apply to the server
     /// in the Constants.cs for server.</remarks>
-    internal class Constants : Shared.Constants
+    internal class Constants : Shared.Constants.Constants
     {
         #region Registration
 

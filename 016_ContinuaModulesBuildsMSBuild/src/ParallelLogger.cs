@@ -825,7 +825,7 @@ namespace Continua.Modules.Builds.MSBuild
                 var prefix = GetLinePrefix(args.BuildEventContext, args.Timestamp);
                 var targets = startedEvent.TargetNames;
                 var projFile = startedEvent.ProjectFile ?? string.Empty;
-                var tag = args.Succeeded ? MessageTag.ProjectDone : MessageTag.ProjectDoneWithError;
+                var tag = args.Succeeded ? MessageTag.ProjectEnd : MessageTag.ProjectError;
                 var success = args.Succeeded ? string.Empty : " -- FAILED";
                 if (string.IsNullOrEmpty(targets))
                 {
@@ -859,7 +859,7 @@ namespace Continua.Modules.Builds.MSBuild
                 {
                     _lastProjectFullKey = GetFullProjectKey(args.BuildEventContext);
                     var prefix = GetLinePrefix(args.BuildEventContext, args.Timestamp);
-                    var tag = args.Succeeded ? MessageTag.TargetDone : MessageTag.TargetFailed;
+                    var tag = args.Succeeded ? MessageTag.TargetEnd : MessageTag.TargetError;
                     if (IsVerbosityAtLeast(LoggerVerbosity.Diagnostic))
                     {
                         this.WriteProjectMessage(args.BuildEventContext, tag, "{0}{1}: (TargetId:{2})", prefix, args.Message, args.BuildEventContext.TargetId);
@@ -909,7 +909,7 @@ namespace Continua.Modules.Builds.MSBuild
             if (IsVerbosityAtLeast(LoggerVerbosity.Detailed))
             {
                 var prefix = GetLinePrefix(args.BuildEventContext, args.Timestamp);
-                var tag = args.Succeeded ? MessageTag.TaskDone : MessageTag.TaskDoneWithError;
+                var tag = args.Succeeded ? MessageTag.TaskEnd : MessageTag.TaskError;
                 if (IsVerbosityAtLeast(LoggerVerbosity.Diagnostic))
                 {
                     this.WriteProjectMessage(args.BuildEventContext, tag, "{0}{1} (TaskId:{2})", prefix, args.Message, args.BuildEventContext.TaskId);

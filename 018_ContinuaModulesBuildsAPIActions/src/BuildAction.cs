@@ -16,6 +16,11 @@ namespace Continua.Modules.Builds.API.Actions
     /// </summary>
     public class BuildAction : Continua.Stepping.Common.Action, IExecutable<IBuildSteppingContext>
     {
+        /// <summary>
+        /// Stands in for a protected value that was not copied with the action.
+        /// </summary>
+        protected const string ProtectedPropertyPlaceHolder = "_ʘʘ_(Not Copied)_ʘʘ_";
+
         #region Properties
         /// <summary>
         /// Ignore warnings flag. Overrides the Action's default IgnoreWarnings property.

@@ -630,7 +630,7 @@ namespace Continua.Modules.Builds.API.Actions
 									arguments,
 									context.StopWaitHandle,
 									ioHandlers,
-									ref processStandardError,
+									out processStandardError,
 									working,
 									stdin,
 									timeout,

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Continua.Shared.Extensions
@@ -15,6 +16,11 @@ namespace Continua.Shared.Extensions
         public static bool NotIn<T>(this T value, params T[] values)
         {
             return !value.In(values);
+        }
+
+        public static bool IsAnyOf<T>(this T value, IEnumerable<T> values)
+        {
+            return values.Contains(value);
         }
     }
 }

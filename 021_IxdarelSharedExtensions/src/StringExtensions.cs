@@ -620,6 +620,23 @@ namespace Continua.Shared.Extensions
             return path?.Trim(DelimiterChars(delimiter));
         }
 
+        /// <summary>
+        /// Replaces every occurrence of oldValue found with the given comparison; a null newValue
+        /// removes them.
+        /// </summary>
+        public static string Replace(this string value, string oldValue, string newValue, StringComparison comparisonType)
+        {
+            var result = new StringBuilder();
+            var start = 0;
+            int index;
+            while ((index = value.IndexOf(oldValue, start, comparisonType)) >= 0)
+            {
+                result.Append(value, start, index - start).Append(newValue);
+                start = index + oldValue.Length;
+            }
+            return result.Append(value, start, value.Length - start).ToString();
+        }
+
         private static char[] DelimiterChars(string delimiter)
         {
             return string.IsNullOrEmpty(delimiter) ? new[] { '/', '\\' } : delimiter.ToCharArray();

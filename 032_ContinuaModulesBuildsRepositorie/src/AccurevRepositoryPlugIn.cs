@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Repositories
         [PlugInProperty("Server", "Server",
             Description = "Accurev server name must include port",
             PlaceHolderText = "servername:1234",
-            Validation = PluginValidationType.ServerName | PluginValidationType.ServerPort,
+            Validation = PluginValidationType.ServerAndPort,
             IsRequired = true, IsIdentifying = true, Protected = "Changing the Server name will result in creating a new repository in the database. The old repository and any changesets associated with it will be archived.")]
         public string Server { get; set; }
 

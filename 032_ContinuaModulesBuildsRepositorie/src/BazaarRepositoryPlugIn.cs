@@ -99,7 +99,7 @@ namespace Continua.Modules.Builds.Repositories
 			var repoUrl = BuildRepoURL(context);
 			// Validates by running "bzr info" against the remote URL. Any failure is raised as a
 			// ValidationException carrying bzr's own message.
-			arguments.Add(repoUrl.Url, isSecurityArgument: repoUrl.HasPass);
+			arguments.Add(repoUrl.Url, secret: repoUrl.HasPass);
 			bool success;
 			
 			try
@@ -135,7 +135,7 @@ namespace Continua.Modules.Builds.Repositories
 			arguments.Add("checkout");
 			arguments.Add("-q");
 			var repoUrl = BuildRepoURL(context);
-			arguments.Add(repoUrl.Url, isSecurityArgument: repoUrl.HasPass);
+			arguments.Add(repoUrl.Url, secret: repoUrl.HasPass);
 			arguments.Add(workingDirectory, QuoteType.Double);
 
 			try
@@ -242,9 +242,9 @@ namespace Continua.Modules.Builds.Repositories
 			ProcessArguments arguments = new ProcessArguments();
 			arguments.Add("pull");
 			arguments.Add("-q");
-			arguments.AddWithValue("-d", cache.Folder, quoteType: QuoteType.Double);
+			arguments.AddWithValue("-d", cache.Folder, quote: QuoteType.Double);
 			var repoUrl = BuildRepoURL(context);
-			arguments.Add(repoUrl.Url, isSecurityArgument: repoUrl.HasPass);
+			arguments.Add(repoUrl.Url, secret: repoUrl.HasPass);
 
 			try
 			{
@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds.Repositories
 
 			ProcessArguments arguments = new ProcessArguments();
 			arguments.Add("log");
-			arguments.Add(cache.Folder, QuoteType.AutoDouble, isSecurityArgument: Password != null);
+			arguments.Add(cache.Folder, QuoteType.AutoDouble, secret: Password != null);
 			arguments.Add("-v");
 			arguments.Add("-q");
 			arguments.Add("--xml");
@@ -302,7 +302,7 @@ namespace Continua.Modules.Builds.Repositories
 			{
 				// The log is read only after Pull has finished, so it lists the revisions just
 				// pulled into the cache.
-				string output = RunProcess(context, arguments, logOutput: true);
+				string output = RunProcess(context, arguments);
 				changesets = ParseLogXML(context, cache.Folder, output, context.ChangesetFactory);
 			}
 			catch (Exception ex)
@@ -353,7 +353,7 @@ namespace Continua.Modules.Builds.Repositories
 					var revision = string.Empty;
 					var who = string.Empty;
 					var comment = string.Empty;
-					var when = Continua.Shared.Constants.MinSqlDateTimeUtc;
+					var when = Continua.Shared.Constants.Constants.MinSqlDateTimeUtc;
 					var branchName = string.Empty;
 
 					if (node.SelectSingleNode("revno") != null)
@@ -481,12 +481,12 @@ namespace Continua.Modules.Builds.Repositories
 
 				if(!string.IsNullOrWhiteSpace(password))
 				{
-					password = context.ExpandQueryExpression(password, isSecureValue: true);
+					password = context.ExpandQueryExpression(password);
 				}
 
 				if (!string.IsNullOrWhiteSpace(username))
 				{
-					username = context.ExpandQueryExpression(username, isSecureValue: true);
+					username = context.ExpandQueryExpression(username);
 				}
 
 				if (string.IsNullOrWhiteSpace(password))

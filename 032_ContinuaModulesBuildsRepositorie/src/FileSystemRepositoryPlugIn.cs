@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Repositories {
         /// </summary>
         private static readonly ConcurrentDictionary<string, Regex> _patternRegExDictionary = new ConcurrentDictionary<string, Regex>();
 
-        [PlugInProperty("Location", "Path", Description="Directory to monitor for changes.", IsRequired = true, IsIdentifying = true, Validation = PluginValidationType.Directory, Protected = "Changing the Path will result in creating a new repository in the database. The old repository and any changesets associated with it will be archived.")]
+        [PlugInProperty("Location", "Path", Description="Directory to monitor for changes.", IsRequired = true, IsIdentifying = true, Validation = PluginValidationType.Path, Protected = "Changing the Path will result in creating a new repository in the database. The old repository and any changesets associated with it will be archived.")]
         public string DirectoryPath { get; set; }
 
         [PlugInProperty("Options", "Recursive", Description = "Recursively check all subdirectories.", Type = PlugInPropertyType.Boolean)]

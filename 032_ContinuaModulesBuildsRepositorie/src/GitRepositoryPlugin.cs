@@ -720,7 +720,7 @@ namespace Continua.Modules.Builds.Repositories {
 			IsRequired = false,
 			UseSmallInputBox = true,
 			
-			Validation = PluginValidationType.IsNull | PluginValidationType.IsNumber,
+			Validation = PluginValidationType.PositiveIntegerOr0,
 			Order = 902
 		)]
 		public int NoOutputTimeoutInSeconds { get; set; }

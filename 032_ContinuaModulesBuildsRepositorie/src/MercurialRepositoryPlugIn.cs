@@ -529,7 +529,7 @@ namespace Continua.Modules.Builds.Repositories
 						{
 							throw new ValidationException("The SSH Port Number is invalid. It must be greater than zero.");
 						}
-						accepted = SSHThumbprintAcceptor.AcceptServerThumbprint(_sourceUri.Host, SSHPortNumber, MinimumSSHServerRSAKeySize, MinimumSSHServerDFPrimeSize, out error);
+						accepted = Git.SSHThumbprintAcceptor.AcceptServerThumbprint(_sourceUri.Host, SSHPortNumber, out error);
 					}
 					catch (Exception ex)
 					{
@@ -698,7 +698,7 @@ namespace Continua.Modules.Builds.Repositories
 						tagInfo.TaggerName = committer;
 
 						changeset.TagChangeInfo = tagInfo;
-						changeset.TagInformationType = TagInfoType.FromVcs;
+						changeset.TagInformationType = TagInfoType.Correct;
 						
 					}
 					else
@@ -709,7 +709,7 @@ namespace Continua.Modules.Builds.Repositories
 						tagInfo.TaggerName = committer;
 
 						changeset.TagChangeInfo = tagInfo;
-						changeset.TagInformationType = TagInfoType.Unknown;
+						changeset.TagInformationType = TagInfoType.Estimated;
 					}
 
 				}
@@ -1113,7 +1113,7 @@ namespace Continua.Modules.Builds.Repositories
 				var revisionInfo = mercurial.GetTipRevision(cache.Folder);
 				if (string.IsNullOrWhiteSpace(revisionInfo))
 				{
-					var repoLink = Link.Tag(Tags.Repository, context.RepositoryId, context.RepositoryName);
+					var repoLink = Link.Tag(2002, context.RepositoryId, context.RepositoryName);
 					Log.Write.Warning("Repository", "Could not get initial changesets for Mercurial repository " + repoLink + ": No tip revision found");
 					return new IChangeset[0];
 				}
@@ -1122,7 +1122,7 @@ namespace Continua.Modules.Builds.Repositories
 				int rev;
 				if (!int.TryParse(strRev, out rev))
 				{
-					var repoLink = Link.Tag(Tags.Repository, context.RepositoryId, context.RepositoryName);
+					var repoLink = Link.Tag(2002, context.RepositoryId, context.RepositoryName);
 					Log.Write.Warning("Repository", "Could not get initial changesets for Mercurial repository " + repoLink + ": Tip revision can not be determined. Output from hg log command was: " + revisionInfo);
 					return new IChangeset[0];
 				}
@@ -1164,7 +1164,7 @@ namespace Continua.Modules.Builds.Repositories
 					// by this point, though.
 					if (changesets == null || changesets.Count < 1 || !(changesets.FirstOrDefault() is IChangeset changeset))
 					{
-						var repoLink = Link.Tag(Tags.Repository, context.RepositoryId, context.RepositoryName);
+						var repoLink = Link.Tag(2002, context.RepositoryId, context.RepositoryName);
 						Log.Write.Error("Repository", "Could not get initial changesets for Mercurial repository " + repoLink + ": No tip revision found for branch '" + branch + "'");
 						return new IChangeset[0];
 					}

@@ -84,7 +84,7 @@ namespace Continua.Modules.Builds.Repositories {
         [PlugInProperty("Client", "Using a recent Perforce version", Description = "Using Perforce version 2012.1 or a more recent version.", Type = PlugInPropertyType.Boolean, Default = "True")]
         public bool AddIgnoreFile { get; set; }
 
-        [PlugInProperty("Location", "Client Views", Type = PlugInPropertyType.LargeText, Order = 2, MaxLength = 10240, IsRequired = true, Description = "Mappings between files in the depot and files in client workspaces. These must include the word 'workspace' which will be translated as the location of client workspace.",
+        [PlugInProperty("Location", "Client Views", Type = PlugInPropertyType.Memo, Order = 2, MaxLength = 10240, IsRequired = true, Description = "Mappings between files in the depot and files in client workspaces. These must include the word 'workspace' which will be translated as the location of client workspace.",
             PlaceHolderText = "//depot/... //workspace/...", Default = "//depot/... //workspace/...", IsIdentifying = true,
             Protected = "Changing the Client Views will result in creating a new repository in the database. The old repository and any changesets associated with it will be archived.")]
         public string ViewMaps { get; set; }
@@ -92,7 +92,7 @@ namespace Continua.Modules.Builds.Repositories {
         [PlugInProperty("Server", "Username", Group = "Credentials", Order = 3, Expandable = true, IsUserNameField = true, Description = "The username to connect to the Perforce server.")]
         public string UserName { get; set; }
 
-        [PlugInProperty("Server", Group = "Credentials", Order = 4, Expandable = true, HasAssociatedUserNameField = true, Description = "The password to connect to the Perforce server.", Type = PlugInPropertyType.Encryption)]
+        [PlugInProperty("Server", Group = "Credentials", Order = 4, Expandable = true, HasAssociatedUserNameField = true, Description = "The password to connect to the Perforce server.", Type = PlugInPropertyType.Password)]
         public string Password { get; set; }
 
         [PlugInProperty("Server", "Use tickets", Group = "Credentials", Order = 5, Description = "Use ticket based authentication.", Type = PlugInPropertyType.Boolean)]
@@ -125,7 +125,7 @@ namespace Continua.Modules.Builds.Repositories {
         public override bool ChangesetDetailsFileRequired { get; set; }
 
         [PlugInProperty("Changeset Details", "Include list of changed files in changeset details file", Group = "Options", Order = 9, Type = PlugInPropertyType.Boolean, Default = "True")]
-        [VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.IsTrue, "True")]
+        [VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.EqualTo, "True")]
         public override bool IncludeFileListInChangesetDetailsFile { get; set; }
 
         /// <summary>
@@ -549,7 +549,7 @@ namespace Continua.Modules.Builds.Repositories {
             foreach (var map in distinctMaps) {
                 // The part before the last slash is used as the branch path, e.g.
                 // "//depot/main/..." gives "//depot/main".
-                var depot = map.SplitOnLastMatch("/", ref substring);
+                var depot = map.SplitOnLastMatch("/", out substring);
 
                 // Build up params.
                 var args = BaseArguments(context.RepositoryShortId);
@@ -865,12 +865,12 @@ namespace Continua.Modules.Builds.Repositories {
                 if (!string.IsNullOrWhiteSpace(Ticket)) {
 
                     // Use ticket if it is supplied.
-                    args.AddWithValue("-P", Ticket.Trim(), isSensitive: true);
+                    args.AddWithValue("-P", Ticket.Trim(), secret: true);
                 } else {
                     var password = Password.Decrypt();
 
                     if (!string.IsNullOrEmpty(password)) {
-                        args.AddWithValue("-P", password, isSensitive: true);
+                        args.AddWithValue("-P", password, secret: true);
                     }
                 }
             }

@@ -114,7 +114,7 @@ namespace Continua.Modules.Builds.Repositories
                     // Workspace-changing commands pass false so they cannot be stopped partway
                     // through.
                     exitCode = ProcessRunner.RunProcess(_executablePath, args, cancelHandle, null, out output, workingDir,
-                        repositoryTimeout: repositoryTimeout, encoding: encoding);
+                        timeoutInSeconds: repositoryTimeout, encoding: encoding);
                 }
                 catch (Exception ex)
                 {

@@ -139,7 +139,7 @@ namespace Continua.Modules.Builds.Repositories
         /// </summary>
         /// <value>The branch pattern.</value>
         [PlugInProperty("Branches", "Branch Pattern", Description = "Regex describing the branches to monitor.", Order = 801, Default = "/feature-.*", Group = "Branches", Protected = "Changing this setting will cause a repository cache reset.", RequiresReset = true,
-                        IsRequired = true, Validation = PluginValidationType.Pattern)]
+                        IsRequired = true, Validation = PluginValidationType.RegexPattern)]
         [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.Equals, "ByPattern")]
         public override string BranchPattern { get; set; }
 
@@ -176,7 +176,7 @@ namespace Continua.Modules.Builds.Repositories
                 branches = branches.Where(x => !string.IsNullOrEmpty(x)).ToList();
                 // The configured default branch may be entered as "main" or "/main". The slash is
                 // added before comparing, because the listing returns names such as "/main".
-                if (!branches.Contains(DefaultBranch.AddLeadingPathDelimiter("/"), StringComparison.OrdinalIgnoreCase))
+                if (!branches.Contains(DefaultBranch.AddLeadingPathDelimiter("/"), StringComparer.OrdinalIgnoreCase))
                 {
                     throw new ValidationException($"Repository \"{Repository}\" does not have a branch named \"{DefaultBranch}\"");
                 }
@@ -240,7 +240,7 @@ namespace Continua.Modules.Builds.Repositories
                         PropertyName = "Path",
                         SearchPaths = new[] { "%PATH%", "%PROGRAMFILES%\\PlasticSCM4\\client", "%PROGRAMFILES(x86)%\\PlasticSCM4\\client", "%PROGRAMFILES%\\PlasticSCM5\\client", "%PROGRAMFILES(x86)%\\PlasticSCM5\\client" }
                     },
-                    PropertyCollectorRunOn.Windows,
+                    PropertyCollectorRunOn.Server,
                     null,
                     false),
 
@@ -254,7 +254,7 @@ namespace Continua.Modules.Builds.Repositories
                         PropertyName = "Path",
                         SearchPaths = new[] { "%PATH%", "%PROGRAMFILES%\\PlasticSCM4\\client", "%PROGRAMFILES(x86)%\\PlasticSCM4\\client", "%PROGRAMFILES%\\PlasticSCM5\\client", "%PROGRAMFILES(x86)%\\PlasticSCM5\\client" }
                     },
-                    PropertyCollectorRunOn.Linux,
+                    PropertyCollectorRunOn.Agent,
                     null,
                     false)
             };

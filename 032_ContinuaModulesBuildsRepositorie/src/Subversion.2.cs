@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Repositories
 
 			AppendCommonArguments(args,
 				useCredentials: useCredentials,
-				revision: revisionStr);
+				pegRevision: revisionStr);
 
 			if (revProps && revision.HasValue)
 			{
@@ -87,9 +87,7 @@ namespace Continua.Modules.Builds.Repositories
 			try
 			{
 				Log.Write.Debug("SVN", "SVNGetProp -> RunProcess with args {0}", args);
-				// The whitespace parser is asked for here so a Subversion error message split
-				// across lines can still be classified by HandleProcessException.
-				msg = RunProcess(args, workingFolder, useSubversionErrorWhitespaceParser: true);
+				msg = RunProcess(args, workingFolder);
 				Log.Write.Debug("SVN", "SVNGetProp -> output from RunProcess with args {0} is: {1}", args, msg);
 			}
 			catch (ProcessException pe)
@@ -135,7 +133,7 @@ namespace Continua.Modules.Builds.Repositories
             args.Add("ls");
             args.AddWithValue("--depth", "empty");
 
-            AppendCommonArguments(args, useCredentials: true, noWorkingFolder: true);
+            AppendCommonArguments(args, useCredentials: true);
 
             Log.Write.Debug("SVN", "SVNTagFolderExists -> Repository URL is '{0}'", repositoryBaseUrl);
 
@@ -148,7 +146,7 @@ namespace Continua.Modules.Builds.Repositories
             try
             {
                 Log.Write.Debug("SVN", "SVNTagFolderExists -> RunProcess with args {0}", args);
-                var output = RunProcess(args, workingFolder, useSubversionErrorWhitespaceParser: true);
+                var output = RunProcess(args, workingFolder);
 
                 // An empty listing at depth empty means the folder exists; any output is taken to
                 // mean it does not.
@@ -220,8 +218,7 @@ namespace Continua.Modules.Builds.Repositories
 			args.AddWithValue("ContinuaCI:author", username ?? "ContinuaCI", "=", QuoteType.Quote);
 
 			AppendCommonArguments(args,
-                useCredentials: true,
-                noWorkingFolder: true);
+                useCredentials: true);
 
             // "-1" means no specific revision, so the copy is taken from the default revision.
             if (!string.IsNullOrEmpty(changesetRevision) && changesetRevision != "-1")
@@ -303,8 +300,7 @@ namespace Continua.Modules.Builds.Repositories
 			args.AddWithValue("ContinuaCI:author", username ?? "ContinuaCI", "=", QuoteType.Quote);
 
 			AppendCommonArguments(args,
-                useCredentials: true,
-                noWorkingFolder: true);
+                useCredentials: true);
 
             var repositoryBaseUrl = BuildRepoURL();
 
@@ -386,8 +382,8 @@ namespace Continua.Modules.Builds.Repositories
 				repositoryBaseUrl: repositoryBaseUrl,
 				useCredentials: useCredentials,
 				relativeUrl: relativeUrl,
-				repositoryUrlPost: true,
-				revision: revision);
+				addRepositoryUrl: true,
+				pegRevision: revision);
 
 			if (!string.IsNullOrEmpty(revision) && revision != "-1")
 			{
@@ -488,7 +484,7 @@ namespace Continua.Modules.Builds.Repositories
             AppendCommonArguments(args,
                 repositoryBaseUrl: repositoryBaseUrl,
                 useCredentials: useCredentials,
-                repositoryUrlPost: true);
+                addRepositoryUrl: true);
             args.Add("--quiet");
             args.AddWithValue("-r", dateString);
 
@@ -498,7 +494,7 @@ namespace Continua.Modules.Builds.Repositories
             {
                 Log.Write.Debug("SVN", "DoGetRevisionAtDate -> RunProcess with args '{0}'", args);
 
-                var output = RunProcess(args, workingFolder, encoding: Encoding.UTF8, useSubversionErrorWhitespaceParser: true);
+                var output = RunProcess(args, workingFolder, encoding: Encoding.UTF8);
 
                 // With Multiline, ^ matches any line start, so the first "rN " line of the quiet
                 // log gives the revision.
@@ -576,14 +572,14 @@ namespace Continua.Modules.Builds.Repositories
                 repositoryBaseUrl: repositoryBaseUrl,
                 useCredentials: useCredentials,
                 relativeUrl: relativeUrl,
-                repositoryUrlPost: addRepositoryUrl,
-				revision: pegRevision);
+                addRepositoryUrl: addRepositoryUrl,
+				pegRevision: pegRevision);
 
             string output;
 
             try
             {
-                output = RunProcess(args, workingFolder, timeout: repositoryTimeout, encoding: Encoding.UTF8, useSubversionErrorWhitespaceParser: true);
+                output = RunProcess(args, workingFolder, repositoryTimeout: repositoryTimeout, encoding: Encoding.UTF8);
             }
             catch (ProcessException pe)
             {

@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds.Repositories
             highestRevision = -1;
             var args = new ProcessArguments();
             args.Add("log");
-            AppendCommonArguments(args, repositoryBaseUrl, useCredentials, relativeUrl: relativeUrl, useBasicAuth: true, revision: revisionToLogToAsString);
+            AppendCommonArguments(args, repositoryBaseUrl, useCredentials, relativeUrl: relativeUrl, pegRevision: revisionToLogToAsString);
             args.Add("--verbose");
             args.Add("--xml");
             try
@@ -166,7 +166,7 @@ namespace Continua.Modules.Builds.Repositories
             var tagPath = this.FullTagsPath + tag.Name;
             var args = new ProcessArguments();
             args.Add("log");
-            AppendCommonArguments(args, null, useCredentials, relativeUrl: tagPath, useBasicAuth: true);
+            AppendCommonArguments(args, null, useCredentials, relativeUrl: tagPath);
             args.Add("--verbose");
             args.Add("--xml");
             // With --stop-on-copy, the ascending range 0:HEAD and a limit of one, svn returns the
@@ -224,7 +224,7 @@ namespace Continua.Modules.Builds.Repositories
                 {
                     return tag;
                 }
-                var svnEx = this.HandleProcessException(ex);
+                var svnEx = HandleProcessException(ex);
                 if (svnEx is SubversionAuthenticationException)
                 {
                     Log.Write.Debug("SVN", "SVNUpdateTagInfoFromTagLog -> Caught SubversionAuthenticationException");
@@ -272,7 +272,7 @@ namespace Continua.Modules.Builds.Repositories
             {
                 revisionAsString = revision.ToString();
             }
-            AppendCommonArguments(args, null, useCredentials, relativeUrl: relativeUrl, useBasicAuth: true, revision: revisionAsString);
+            AppendCommonArguments(args, null, useCredentials, relativeUrl: relativeUrl, pegRevision: revisionAsString);
             if (recursive)
                 args.Add("-R");
             args.Add("--xml");
@@ -383,7 +383,7 @@ namespace Continua.Modules.Builds.Repositories
                 args.Add("--ignore-externals");
             }
             args.AddWithValue("-r", revision);
-            AppendCommonArguments(args, repositoryBaseUrl, useCredentials, relativeUrl: relativeUrl, useBasicAuth: true);
+            AppendCommonArguments(args, repositoryBaseUrl, useCredentials, relativeUrl: relativeUrl);
             args.Add(workingFolder, QuoteType.Double);
             try
             {
@@ -525,7 +525,7 @@ namespace Continua.Modules.Builds.Repositories
         /// Runs svn cleanup and returns false on failure instead of throwing. A cleanup-required
         /// error is not retried here, since this method is the cleanup.
         /// </summary>
-        private bool SVNCleanup(string workingFolder, bool allowRetry, bool useCredentials, bool retrying)
+        private bool SVNCleanup(string workingFolder, bool allowRetry, bool useCredentials, bool retrying = false)
         {
             // Other operations call this method while repairing a working copy, so it reports its
             // own progress.

@@ -195,8 +195,7 @@ namespace Continua.Modules.Builds.Repositories
     /// <returns><c>true</c> if the upgrade succeeded, <c>false</c> otherwise.</returns>
     private bool SVNUpgrade(string workingFolder, bool useCredentials)
     {
-      // Reported at info severity so the upgrade shows as the current operation while it runs.
-      SetCurrentOperation("Upgrading working copy", (int)LogSeverity.Info);
+      SetCurrentOperation("Upgrading working copy");
 
       Log.Write.Debug("SVN", "SVNUpgrade -> Start");
       Log.Write.Debug("SVN", "SVNUpgrade -> updating working folder {0} {1} supplied credentials. ", workingFolder, useCredentials ? "using" : "without");
@@ -240,7 +239,7 @@ namespace Continua.Modules.Builds.Repositories
         var exception = HandleProcessException(processException);
         // The failure is reported as the current operation, and false is returned so callers fall
         // through to their own error handling instead of retrying.
-        SetCurrentOperation("An error occurred while upgrading working folder '" + workingFolder + "': " + exception.Message, (int)LogSeverity.Info);
+        SetCurrentOperation("An error occurred while upgrading working folder '" + workingFolder + "': " + exception.Message);
         Log.Write.Error("SVN",
                         "An error occurred while upgrading working folder '{0}'. Message: {1}",
                         workingFolder, exception.Message);

@@ -426,7 +426,7 @@ namespace Continua.Modules.Builds.Repositories
             {
                 var cpath = kvpFolders.Key;
                 var branch = CreateBranch(cpath);
-                var changeset = _changesetFactory.Create(branch, user, date, revision.ToString(), comment, changelist: null, copyHash: true);
+                var changeset = _changesetFactory.Create(branch, user, date, revision.ToString(), comment, null);
 
                 if (kvpFolders.Value != null && kvpFolders.Value.Count > 0)
                 {
@@ -487,7 +487,7 @@ namespace Continua.Modules.Builds.Repositories
         {
             var defaultBranch = CreateBranch(_defaultBranch, true);
 
-            var changeset = _changesetFactory.Create(defaultBranch, user, date, revision.ToString(), comment, null, copyHash: true);
+            var changeset = _changesetFactory.Create(defaultBranch, user, date, revision.ToString(), comment, null);
 
             var nodesWithChanges = logentryNode.SelectNodes("paths/path");
 

@@ -456,7 +456,7 @@ namespace Continua.Modules.Builds.Repositories
 
             if (!isTag)
             {
-                if (_branchMonitorType == BranchMonitorType.MonitorSpecifiedFolder && _branchesPath != null)
+                if (_branchMonitorType != BranchMonitorType.SingleBranch && _branchesPath != null)
                 {
                     repositoryBranches = GetBranches(workingFolder, mustCheckExternals);
                 }
@@ -623,7 +623,7 @@ namespace Continua.Modules.Builds.Repositories
             }
 
             List<string> branches = null;
-            if(_branchMonitorType != BranchMonitorType.NotMonitored && RepositoryBranchCache != null)
+            if(_branchMonitorType != BranchMonitorType.SingleBranch && RepositoryBranchCache != null)
             {
                 RepositoryBranchCache.TryGetValue(_repositoryId, out branches);
             }

@@ -122,10 +122,9 @@ namespace Continua.Modules.Builds.Repositories {
                 //use the external repo url
                 externalChangesets =
                     this.RunSVNLog(workingFolder, startRevision, endRevision,
-                                   out var outputLastVCSRevision, logPath: external.ExternalUrl,
-                                   recursive: true, useCredentials: useCredentialsForExternal,
-                                   isDefaultBranch: isDefaultBranch, markChangesetsAsInCache: true,
-                                   useInternalRepositoryBaseUrl: false, externalOutputRepositoryBaseUrl: null).ToList();
+                                   out var outputLastVCSRevision, null, true, repositoryBaseUrl: external.ExternalUrl,
+                                   useCredentials: useCredentialsForExternal,
+                                   isDefaultBranch: isDefaultBranch, isExternal: true).ToList();
                 //check if we should stop
                 if (CheckForCancellation()) {
                     //yes cancellation requested, stop
@@ -238,7 +237,7 @@ namespace Continua.Modules.Builds.Repositories {
             List<SubversionExternal> externals =
                 SubversionExternalStore.GetStoredFolderExternals(this._repositoryContext, repoExternalsFolder,
                                                                  fullExternalsPathEscaped, fullExternalsPathEscaped,
-                                                                 _repositoryName, configureExternals: true);
+                                                                 _repositoryName);
 
             Log.Write.Debug("SVN",
                             "AddExternalsToChangesetState -> Got list of '{0}' stored externals for branch path '{1}' of repository with base url '{2}' and working folder at '{3}'",

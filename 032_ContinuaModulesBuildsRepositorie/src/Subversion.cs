@@ -282,8 +282,8 @@ namespace Continua.Modules.Builds.Repositories
                     terminator = _cancellationTokenSource.Token.WaitHandle;
                 }
 
-                exitCode = ProcessRunner.RunProcess(_executablePath, args, terminator, _ioHandlers, Log.Write, out output, out errorOutput, workingDir, executionTimeout: repositoryTimeout,
-                    encoding: encoding, environmentOverride: cultureOverride, lineIncludeRule: lineIncludeRule);
+                exitCode = ProcessRunner.RunProcess(_executablePath, args, terminator, _ioHandlers, Log.Write, out output, out errorOutput, workingDir, timeoutInSeconds: repositoryTimeout,
+                    encoding: encoding, specifiedEnvironmentVars: cultureOverride, lineIncludeRule: lineIncludeRule);
             }
             catch(Exception ex)
             {
@@ -578,7 +578,7 @@ namespace Continua.Modules.Builds.Repositories
         public bool RunSVNCheckout(string repositoryBaseUrl, string relativeUrl, string workingFolder, string revision,
             bool checkoutExternals, bool useCredentials, bool checkoutFiles)
         {
-            return SVNCheckout(repositoryBaseUrl, relativeUrl, workingFolder, revision, checkoutExternals, useCredentials, checkoutFiles);
+            return SVNCheckout(repositoryBaseUrl, relativeUrl, workingFolder, revision, checkoutExternals, useCredentials, checkoutFiles, allowRetry: true, retrying: false);
         }
 
         public int RunGetRevisionAtDate(string workingFolder, DateTime revisionDatetime, string repositoryBaseUrl = null, bool useCredentials = true)
@@ -593,7 +593,7 @@ namespace Continua.Modules.Builds.Repositories
             out int highestRevision, string relativeUrl, bool allowRetry, string repositoryBaseUrl = null,
             bool useCredentials = true, bool isDefaultBranch = true, bool isExternal = false, bool isTag = false, IList<int> revisions = null)
         {
-            return SVNLog(workingFolder, revisionToLogFrom, revisionToLogTo, revisions, out highestRevision, relativeUrl, allowRetry, repositoryBaseUrl, useCredentials, isDefaultBranch: isDefaultBranch, isExternal: isExternal, isTag: isTag);
+            return SVNLog(workingFolder, revisionToLogFrom, revisionToLogTo, revisions, out highestRevision, relativeUrl, allowRetry, repositoryBaseUrl, useCredentials, retrying: false, isDefaultBranch: isDefaultBranch, isExternal: isExternal, isTag: isTag);
         }
 
         public int RunSVNGetLatestRevision(string workingFolder, string relativeUrl, string repositoryBaseUrl = null, bool useCredentials = true)
@@ -603,7 +603,7 @@ namespace Continua.Modules.Builds.Repositories
 
         public void RunSVNExport(string workingFolder, string revision, string repositoryBaseUrl, string relativeUrl, bool allowRetry, bool useCredentials = true)
         {
-            SVNExport(workingFolder, revision, repositoryBaseUrl, relativeUrl, useCredentials, allowRetry);
+            SVNExport(workingFolder, revision, repositoryBaseUrl, relativeUrl, useCredentials, allowRetry, false);
         }
 
         public void RunSVNCleanup(string workingFolder, bool useCredentials = true)
@@ -613,12 +613,12 @@ namespace Continua.Modules.Builds.Repositories
 
         private bool RunSVNUpdate(string workingFolder, string revision, string repositoryBaseUrl, bool allowRetry, bool useCredentials = true)
         {
-            return SVNUpdate(workingFolder, revision, repositoryBaseUrl, useCredentials, allowRetry);
+            return SVNUpdate(workingFolder, revision, repositoryBaseUrl, allowRetry, useCredentials, false);
         }
 
         private bool RunSVNSwitch(string workingFolder, string revision, string repositoryUrl, bool allowRetry, bool useCredentials = true, bool logGeneralError = true)
         {
-            return SVNSwitch(workingFolder, revision, repositoryUrl, useCredentials, allowRetry, false, true, logGeneralError);
+            return SVNSwitch(workingFolder, revision, repositoryUrl, allowRetry, useCredentials, false, true, logGeneralError);
         }
 
         public bool SVNSetProp(string workingFolder, string propertyName, string propertyValue, bool allowRetry = true, bool useCredentials = true, bool retrying = false)

@@ -59,6 +59,11 @@ namespace Continua.Modules.Builds.Repositories
             get { return String.Empty; }
         }
 
+        public override string PropertyCollectorPattern
+        {
+            get { return String.Empty; }
+        }
+
         #region Properties
         [PlugInProperty("Server", "Project Collection URL", Order = 1, Description = "The URL to connect to the TFS project collection. Ensure that you include the path to the virtual directory and the project collection name. By default, the project collection should be specified as DefaultCollection.", PlaceHolderText = "https://mytfsserver:8080/tfs/collectionname", IsRequired = true, RequiresReset = true, IsIdentifyingUrl = true,
             Protected = "Changing the port or scheme of the Project Collection URL will require a repository cache reset. Other changes will result in creating a new repository in the database - the old repository and any changesets associated with it will be archived.  <span class=\"lockedWarningOption\"><b>Skip creation of new repository:</b> <input type=\"checkbox\" name=\"protection_OverrideIdentityChange\" id=\"protection_OverrideIdentityChange\" value=\"true\"> <span class=\"hint\">Tick this only if the new URL points to the same repository or an identical clone.<span><span>"
@@ -93,12 +98,12 @@ namespace Continua.Modules.Builds.Repositories
             set { _authenticationMethod = value; }
         }
 
-        [PlugInProperty("Server", "Username", Order = 5, Group = "Credentials", Expandable = true, IsUserNameField = true, Description = "The username to connect to the Team Foundation Service. If using Windows authentication, leave this blank to connect using the Continua CI Server service credentials.", VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.ReadFromStoredEntityXml)]
+        [PlugInProperty("Server", "Username", Order = 5, Group = "Credentials", Expandable = true, IsUserNameField = true, Description = "The username to connect to the Team Foundation Service. If using Windows authentication, leave this blank to connect using the Continua CI Server service credentials.", VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
         [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2017")]
         [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.ContainedInList, "WindowsAuthentication,BasicAuthentication")]
         public string UserName { get; set; }
 
-        [PlugInProperty("Server", "Password", Order = 6, Group = "Credentials", Expandable = true, Description = "The password to connect to the Team Foundation Service.", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.ReadFromStoredEntityXml)]
+        [PlugInProperty("Server", "Password", Order = 6, Group = "Credentials", Expandable = true, Description = "The password to connect to the Team Foundation Service.", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
         [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2017")]
         [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.ContainedInList, "WindowsAuthentication,BasicAuthentication")]
         public string Password { get; set; }
@@ -179,7 +184,7 @@ namespace Continua.Modules.Builds.Repositories
             }
         }
 
-        [PlugInProperty("Branches", "Branch Pattern", Description = "Regex describing the branches to monitor.", Default = "feature-.*", Group = "Branches", Order = 801, IsRequired = true, RequiresReset = true, Validation = PluginValidationType.IsValidRegex)]
+        [PlugInProperty("Branches", "Branch Pattern", Description = "Regex describing the branches to monitor.", Default = "feature-.*", Group = "Branches", Order = 801, IsRequired = true, RequiresReset = true, Validation = PluginValidationType.RegexPattern)]
         [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
         [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.Equals, "ByPattern")]
         public override string BranchPattern { get; set; }

@@ -326,7 +326,7 @@ namespace Continua.Modules.Builds.Repositories
                                                                     @"%PROGRAMFILES(x86)%\SourceGear\VaultPro Client", @"%PROGRAMFILES%\SourceGear\Vault Client", 
                                                                     @"%PROGRAMFILES(x86)%\SourceGear\Vault Client"
                                                                 },
-                                                        }, PropertyCollectorRunOn.Local),
+                                                        }, PropertyCollectorRunOn.Server),
                     new PropertyCollectorDefinition(new Guid("{837EE6E4-DCAB-4C62-9331-126322A06797}"),
                                                     "Vault.Default",
                                                     "Default property collector for Vault VCS.",
@@ -357,7 +357,7 @@ namespace Continua.Modules.Builds.Repositories
             arguments.AddWithValue("-username", UserName, QuoteType.Always);
             var password = Password.Decrypt();
             if (!string.IsNullOrWhiteSpace(password))
-                arguments.AddWithValue("-password", password, QuoteType.Always, isSecret: true);
+                arguments.AddWithValue("-password", password, QuoteType.Always, secret: true);
             arguments.AddWithValue("-repository", Repository, QuoteType.Always);
             return arguments;
         }

@@ -53,7 +53,7 @@ namespace Continua.Shared.Descriptors
                     descriptor = new DateTimeDescriptor(System.DateTime.UtcNow, false) { Description = "The current date and time as UTC" };
                     return true;
                 case "installpath":
-                    descriptor = new TextDescriptor(Constants.ApplicationDirectoryPath) { Description = "The installation path of the agent" };
+                    descriptor = new TextDescriptor(Constants.Constants.ApplicationDirectoryPath) { Description = "The installation path of the agent" };
                     return true;
                 case "port":
                     descriptor = new NumericDescriptor(_port) { Description = "The port number used for agent communication" };

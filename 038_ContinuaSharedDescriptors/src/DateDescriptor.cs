@@ -22,7 +22,7 @@ namespace Continua.Shared.Descriptors
         {
             // A null argument becomes the minimum local date, not an unset value, so the
             // descriptor still has a value and compares as empty.
-            _value = new DateTime?((!value.HasValue ? Constants.MinDateTimeLocal : value.Value).Date);
+            _value = new DateTime?((!value.HasValue ? Constants.Constants.MinDateTimeLocal : value.Value).Date);
         }
 
         public DateDescriptor(DateTime value)
@@ -87,7 +87,7 @@ namespace Continua.Shared.Descriptors
             
             // A parent of another type is treated as an empty date instead of raising an error.
             if (!(parent is DateDescriptor parentDate))
-                return Constants.MinDateTimeLocal.Date;
+                return Constants.Constants.MinDateTimeLocal.Date;
             
             var parentValue = parentDate.GetObject();
             if (parentValue == null)
@@ -106,7 +106,7 @@ namespace Continua.Shared.Descriptors
                         // Empty text, which GetValue returns for the minimum date, maps back to
                         // the empty date.
                         if (string.IsNullOrEmpty(parentValue.ToString()))
-                            return Constants.MinDateTimeLocal.Date;
+                            return Constants.Constants.MinDateTimeLocal.Date;
 
                         if (!TryParseValue(parentValue.ToString(), out var parsedDate))
                             throw new QueryException("Parent does not evaluate to the correct type (date) for " +
@@ -300,7 +300,7 @@ namespace Continua.Shared.Descriptors
         /// </summary>
         public static bool TryParseValue(string value, out DateTime result)
         {
-            result = Constants.MinDateTimeLocal;
+            result = Constants.Constants.MinDateTimeLocal;
             if (string.IsNullOrWhiteSpace(value))
                 return false;
 
@@ -406,7 +406,7 @@ namespace Continua.Shared.Descriptors
         /// </summary>
         private DateTime GetComparableDate(DateTime other)
         {
-            return other.Date.IsMinValue() ? Constants.MinDateTimeLocal.Date : other.Date;
+            return other.Date.IsMinValue() ? Constants.Constants.MinDateTimeLocal.Date : other.Date;
         }
         #endregion
     }

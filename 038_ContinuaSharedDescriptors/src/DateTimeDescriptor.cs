@@ -27,7 +27,7 @@ namespace Continua.Shared.Descriptors
         {
             // A null input is stored as the local minimum date rather than null, so GetValue
             // reports it as empty text instead of deferring to the parent.
-            _value = new DateTime?((!value.HasValue ? Constants.MinDateTimeLocal : value.Value));
+            _value = new DateTime?((!value.HasValue ? Constants.Constants.MinDateTimeLocal : value.Value));
             _outputAsLocalTime = true;
         }
 
@@ -356,7 +356,7 @@ namespace Continua.Shared.Descriptors
             var dateTimeDescriptor = parent as DateTimeDescriptor;
             if (dateTimeDescriptor == null)
             {
-                return Constants.MinDateTimeLocal;
+                return Constants.Constants.MinDateTimeLocal;
             }
 
             var obj = dateTimeDescriptor.GetObject();
@@ -382,7 +382,7 @@ namespace Continua.Shared.Descriptors
             // An empty parent value counts as unset rather than as a parse failure.
             if (string.IsNullOrEmpty(obj.ToString()))
             {
-                return Constants.MinDateTimeLocal;
+                return Constants.Constants.MinDateTimeLocal;
             }
 
             DateTime dt;
@@ -429,7 +429,7 @@ namespace Continua.Shared.Descriptors
         /// </summary>
         public static bool TryParseValue(string value, out DateTime result)
         {
-            result = Constants.MinDateTimeLocal;
+            result = Constants.Constants.MinDateTimeLocal;
             if (string.IsNullOrWhiteSpace(value))
             {
                 return false;

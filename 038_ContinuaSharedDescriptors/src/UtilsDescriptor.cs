@@ -140,9 +140,9 @@ namespace Continua.Shared.Descriptors
             if (!TimeDescriptor.TryParseValue(stringValue, out DateTime value))
 				throw new QueryException("The parameter " + stringValue + "' is an invalid Time value for the Utils.GetTime function");
 
-			// Keeps only the time of day and puts it on the date of Constants.MinDateTimeLocal, so
+			// Keeps only the time of day and puts it on the date of Constants.Constants.MinDateTimeLocal, so
 			// times parsed on different days compare equal.
-			return new DateTime(Constants.MinDateTimeLocal.Year, Constants.MinDateTimeLocal.Month, Constants.MinDateTimeLocal.Day, value.Hour, value.Minute, value.Second, value.Millisecond);
+			return new DateTime(Constants.Constants.MinDateTimeLocal.Year, Constants.Constants.MinDateTimeLocal.Month, Constants.Constants.MinDateTimeLocal.Day, value.Hour, value.Minute, value.Second, value.Millisecond);
 		}
 
 		protected object GetTimeSpanFunc(IDescriptor parent, string[] parameters)

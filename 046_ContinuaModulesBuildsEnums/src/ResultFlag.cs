@@ -26,6 +26,8 @@ namespace Continua.Modules.Builds.Enums
         StageSuccessStopRequestedByAction = 64,
         [EnumMember]
         BuildSuccessStopRequestedByAction = 128,
+        [EnumMember]
+        StoreActionReports = 256,
     }
 }
 #pragma warning restore CA1714 // Flags enums should have plural names

@@ -144,7 +144,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 		/// Keys fix the run order: login 1, main 2, logout 3. Logout is added only when login was,
 		/// so an empty username yields just the main command.
 		/// </summary>
-		protected override SortedDictionary<int, (string title, ProcessArguments arguments)> GetCommandLines(IBuildSteppingContext context)
+		protected override SortedDictionary<int, (string, ProcessArguments)> GetCommandLines(IBuildSteppingContext context)
 		{
 			var commandLines = new SortedDictionary<int, (string title, ProcessArguments arguments)>();
 			var loginArguments = GetLoginCommandLine(context);

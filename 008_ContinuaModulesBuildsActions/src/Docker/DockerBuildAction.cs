@@ -152,7 +152,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             Expandable = true,
             Type = PlugInPropertyType.Choice,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
-            DefaultValue = nameof(DockerIsolationMode.Default),
+            Default = nameof(DockerIsolationMode.Default),
             Description = "The container's isolation technology: Either Process namespace isolation, or Hyper-V hypervisor partition-based isolation. [--isolation]")]
         public DockerIsolationMode IsolationMode { get; set; }
 
@@ -327,7 +327,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 			// Default adds no flag so the engine picks; other modes pass the lower-cased enum
 			// name, e.g. --isolation hyperv.
 			if (IsolationMode != DockerIsolationMode.Default)
-				processArguments.AddWithValue("--isolation", IsolationMode.TypeSafeGetName().ToLower());
+				processArguments.AddWithValue("--isolation", EnumUtils.TypeSafeGetName(IsolationMode).ToLower());
 
 			if (ForceRemove)
 				processArguments.Add("--force-rm");

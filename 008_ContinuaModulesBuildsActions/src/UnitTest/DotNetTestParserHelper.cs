@@ -23,6 +23,13 @@ namespace Continua.Modules.Builds.Actions.UnitTest
         #region Overrides
 
         ///<inheritdoc/>
+        public override UnitTestParseResult ParseOutput(IBuildSteppingContext context)
+        {
+            // Results are only read from the logger's report files.
+            throw new ParsingException("dotnet test did not produce a test results file.");
+        }
+
+        ///<inheritdoc/>
         public override UnitTestParseResult ParseReport(IBuildSteppingContext context)
         {
             var file = ReportFile;

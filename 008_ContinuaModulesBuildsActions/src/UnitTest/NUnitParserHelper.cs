@@ -588,6 +588,12 @@ args.Message, args.Exception.LineNumber, args.Exception.LinePosition);
         /// Throws if the file is missing or lacks the expected root element. Returns only an error
         /// count when the report did not load or did not validate.
         /// </summary>
+        public override UnitTestParseResult ParseOutput(IBuildSteppingContext context)
+        {
+            // NUnit results are only read from its XML report file.
+            throw new ParsingException("NUnit did not produce an XML report file.");
+        }
+
         public override UnitTestParseResult ParseReport(IBuildSteppingContext context)
         {
             var filename = ReportFile;
@@ -635,7 +641,7 @@ args.Message, args.Exception.LineNumber, args.Exception.LinePosition);
             };
 
             unitTests.AddRange(testStats.UnitTests);
-            var unitTestShelved = this.UnitTestHelper.GetShelvedTestCount(context, unitTests, null);
+            var unitTestShelved = UnitTestHelper.GetShelvedTestCount(context, unitTests, null);
             // TestTotal is passed both as the case count and as the executed count.
             return new UnitTestParseResult(testStats.TestFixtureCount, testStats.TestTotal, testStats.TestTotal, testStats.TestPassCount,
                 testStats.TestFailCount, testStats.TestErrors, testStats.TestInconclusive, testStats.TestNotRunCount,

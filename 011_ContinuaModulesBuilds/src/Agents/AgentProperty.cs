@@ -8,7 +8,7 @@ namespace Continua.Modules.Builds.Agents
     /// <summary>
     /// Entity class which defines a property of an Agent.
     /// </summary>
-    public class AgentProperty : Properties.Property
+    public class AgentProperty : Continua.Properties.Property
     {
         /// <remarks>
         /// Required by NHibernate.

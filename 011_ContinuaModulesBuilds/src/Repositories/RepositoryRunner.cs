@@ -29,10 +29,10 @@ namespace Continua.Modules.Builds.Repositories
 
         public RepositoryRunner(ILogger logger, IRepositoryExecutionContext context, Repository repository, RepositoryCache cache)
         {
-            _context = context ?? throw new ArgumentNullException("Context is required", nameof (context));
-            _repository = repository ?? throw new ArgumentNullException("Repository is required", nameof (repository));
-            _repositoryCache = cache ?? throw new ArgumentNullException("Repository cache is required", nameof (cache));
-            _log = logger ?? throw new ArgumentNullException("Logger is required", nameof (logger));
+            _context = context ?? throw new ArgumentNullException(nameof (context), "Context is required");
+            _repository = repository ?? throw new ArgumentNullException(nameof (repository), "Repository is required");
+            _repositoryCache = cache ?? throw new ArgumentNullException(nameof (cache), "Repository cache is required");
+            _log = logger ?? throw new ArgumentNullException(nameof (logger), "Logger is required");
         }
 
         private bool CheckForCancellation(bool onlyWhenResetting = false) => onlyWhenResetting ? _context?.ResetCancelTokenSource != null && _context.ResetCancelTokenSource.IsCancellationRequested : _context?.CancelTokenSource != null && _context.CancelTokenSource.IsCancellationRequested;

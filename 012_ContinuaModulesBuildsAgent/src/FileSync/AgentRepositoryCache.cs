@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
         private void SetSSHCommand(string sshId, string sshPassword)
         {
             // An empty or null id clears the command, so Mercurial uses its default transport.
-            _mercurial.SSHCommand = string.IsNullOrEmpty(sshId) ? null : string.Format(SSHCommand, Shared.Constants.ApplicationDirectoryPath + "\\Putty", sshId, sshPassword);
+            _mercurial.SSHCommand = string.IsNullOrEmpty(sshId) ? null : string.Format(SSHCommand, Shared.Constants.Constants.ApplicationDirectoryPath + "\\Putty", sshId, sshPassword);
         }
 
         private bool IsAgentRepositoryCacheACloneOfServerCache(string sourcePath)

@@ -524,7 +524,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
                     continue;
 
                 string remote;
-                if (rule.Operator == RuleOperator.AgentToServerSingleFile || rule.Operator == RuleOperator.AgentToServerSingleFileNoCleaning)
+                if (rule.Operator == RuleOperator.ATSCleanThenFlatten || rule.Operator == RuleOperator.ATSFlatten)
                     remote = Alphaleonis.Win32.Filesystem.Path.Combine(rule.ServerPattern, Alphaleonis.Win32.Filesystem.Path.GetFileName(file));
                 else
                     remote = GetRelativePath(relAgentPath, rule.AgentPattern, rule.ServerPattern);
@@ -580,8 +580,8 @@ namespace Continua.Modules.Builds.Agent.FileSync
         {
             foreach (var rule in rules)
             {
-                if (rule.Operator == RuleOperator.AgentToServerSingleFile ||
-                    rule.Operator == RuleOperator.AgentToServerSingleFileNoCleaning)
+                if (rule.Operator == RuleOperator.ATSCleanThenFlatten ||
+                    rule.Operator == RuleOperator.ATSFlatten)
                 {
                     continue;
                 }
@@ -646,7 +646,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
                     continue;
 
                 string local;
-                if (rule.Operator == RuleOperator.ServerToAgentSingleFile || rule.Operator == RuleOperator.ServerToAgentSingleFileNoCleaning)
+                if (rule.Operator == RuleOperator.STACleanThenFlatten || rule.Operator == RuleOperator.STAFlatten)
                     local = Alphaleonis.Win32.Filesystem.Path.Combine(destinationFolder, rule.AgentPattern, Alphaleonis.Win32.Filesystem.Path.GetFileName(filePath));
                 else
                 {

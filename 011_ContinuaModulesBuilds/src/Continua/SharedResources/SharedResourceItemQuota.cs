@@ -18,5 +18,15 @@ namespace Continua.SharedResources
         public virtual string AgentHostName { get; set; }
         public virtual int AgentPort { get; set; }
         public virtual SharedResourceItem SharedResourceItem { get; set; }
+
+        /// <summary>
+        /// Not stored: the read locks held now on the agent, filled in by the lock controller.
+        /// </summary>
+        public virtual int ReadLocksAcquired { get; set; }
+
+        /// <summary>
+        /// Not stored: whether a write lock is held now on the agent.
+        /// </summary>
+        public virtual bool WriteLockAcquired { get; set; }
     }
 }

@@ -5,7 +5,6 @@ using System.Threading;
 using Continua.Shared.Extensions;
 using SBSimpleSSH;
 using Microsoft.Win32;
-using SBSSHClient;
 using SBSSHCommon;
 using SBSSHKeyStorage;
 using SBUtils;

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Enums;
 
 namespace Continua.Modules.Builds.Repositories
 {

@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The repeat interval.
         /// </value>
-        [PlugInProperty("General", "Frequency", IsRequired = true, Default = "1", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.NumberAboveZero)]
+        [PlugInProperty("General", "Frequency", IsRequired = true, Default = "1", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.PositiveInteger)]
         [VisibilityRule("Repeat", PlugInRuleOperator.Is, "EverySoManyDays")]
         public int RepeatInterval { get; set; }
 

@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The day number.
         /// </value>
-        [PlugInProperty("General", "Day Number", IsRequired = true, Type = PlugInPropertyType.Integer, Description = "The day of the month to trigger the build. If a month does not include the date then it will run on the last day of the month. eg. the 31st of Sept will run on the 30th.", Validation = PluginValidationType.NumberBetweenOneAndThirtyOne)]
+        [PlugInProperty("General", "Day Number", IsRequired = true, Type = PlugInPropertyType.Integer, Description = "The day of the month to trigger the build. If a month does not include the date then it will run on the last day of the month. eg. the 31st of Sept will run on the 30th.", Validation = PluginValidationType.DayOfMonth)]
         [VisibilityRule("Repeat", PlugInRuleOperator.Is, "OnDayNumber")]
         public int DayNumber { get; set; }
 

@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		[VisibilityRule("QuietPeriodUnit", PlugInRuleOperator.Equals, nameof(QuietPeriodUnits.EndTime))]
 		public virtual DateTime QuietPeriodEndTime { get; set; }
 
-		[PlugInProperty("Trigger", "Quiet Interval", Description = "Length of time that a build will wait on the queue accumulating changesets before starting. Set this to 0 if you want one build per changeset.", Default = "5",  Expandable = true, HoverInformation = "Note that the quiet period will be extended by the same length of time every time a new changeset is detected", Type = PlugInPropertyType.TextBox, UseSmallInputBox = true, Validation = PluginValidationType.GreaterThanOrEqualToZero, IsRequired = true)]
+		[PlugInProperty("Trigger", "Quiet Interval", Description = "Length of time that a build will wait on the queue accumulating changesets before starting. Set this to 0 if you want one build per changeset.", Default = "5",  Expandable = true, HoverInformation = "Note that the quiet period will be extended by the same length of time every time a new changeset is detected", Type = PlugInPropertyType.TextBox, UseSmallInputBox = true, Validation = PluginValidationType.ExpandablePositiveIntegerOr0, IsRequired = true)]
 		[VisibilityRule("QuietPeriodUnit", PlugInRuleOperator.NotIn, nameof(QuietPeriodUnits.Default) + "," + nameof(QuietPeriodUnits.EndTime))]
 		public virtual string QuietPeriod { get; set; }
 
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "MultiBranch", UseTag = true)]
 		public virtual TriggerBranchType TriggerBranchType { get; set; }
 
-		[PlugInProperty("Trigger", "Branch Pattern", "Branch", Type = PlugInPropertyType.TextBox, IsRequired = true, PlaceHolderText = "Regular expression", DependencyFieldName = nameof(TriggerBranchType), DependencyValue = nameof(TriggerBranchType.PatternMatchedBranches), Expandable = true, Description = "Regular expression to determine which branches trigger a build. This matches against the full branch path which depends on the repository type as follows:<br /><br /> \r\n\t\t\t\t\t\t\t\t<dl class=\"dl-horizontal\">\r\n\t\t\t\t\t\t\t\t\t<dt>Git and Mercurial:</dt><dd>branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>TFS and Plastic SCM:</dt><dd>/branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Subversion:</dt><dd>/branches/branchfolder/</dd>\r\n\t\t\t\t\t\t\t\t</dl>", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("Trigger", "Branch Pattern", "Branch", Type = PlugInPropertyType.TextBox, IsRequired = true, PlaceHolderText = "Regular expression", DependencyFieldName = nameof(TriggerBranchType), DependencyValue = nameof(TriggerBranchType.PatternMatchedBranches), Expandable = true, Description = "Regular expression to determine which branches trigger a build. This matches against the full branch path which depends on the repository type as follows:<br /><br /> \r\n\t\t\t\t\t\t\t\t<dl class=\"dl-horizontal\">\r\n\t\t\t\t\t\t\t\t\t<dt>Git and Mercurial:</dt><dd>branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>TFS and Plastic SCM:</dt><dd>/branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Subversion:</dt><dd>/branches/branchfolder/</dd>\r\n\t\t\t\t\t\t\t\t</dl>", Validation = PluginValidationType.RegexPattern)]
 		[VisibilityRule(nameof(TriggerBranchType), PlugInRuleOperator.Equals, nameof(TriggerBranchType.PatternMatchedBranches))]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "MultiBranch", UseTag = true)]
 		public virtual string BranchPattern { get; set; }
@@ -85,7 +85,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
 		public virtual TriggerTagType TriggerTagType { get; set; }
 
-		[PlugInProperty("Trigger", "Tag Pattern", "Tags", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Default = @"release-.*", DependencyFieldName = nameof(TriggerTagType), DependencyValue = nameof(TriggerTagType.TagChangesForTagsMatchingPattern), Description = "Regular expression to determine which tags trigger a build.", Expandable = true, Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("Trigger", "Tag Pattern", "Tags", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Default = @"release-.*", DependencyFieldName = nameof(TriggerTagType), DependencyValue = nameof(TriggerTagType.TagChangesForTagsMatchingPattern), Description = "Regular expression to determine which tags trigger a build.", Expandable = true, Validation = PluginValidationType.RegexPattern)]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.Equals, nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual string TagPattern { get; set; }
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 
 		public virtual string FilePattern { get; set; }
 
-		[PlugInProperty("PathFiltering", "Include", "Files", Type = PlugInPropertyType.MultipleValueTextBox, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 3, Description = "Only changesets containing paths which match ANY of these regular expressions will trigger a build.", HoverInformation = "One regular expression per line. Leave blank to include all changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("PathFiltering", "Include", "Files", Type = PlugInPropertyType.MultipleValueTextBox, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 3, Description = "Only changesets containing paths which match ANY of these regular expressions will trigger a build.", HoverInformation = "One regular expression per line. Leave blank to include all changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.Equals, "True")]
 		public string[] FileIncludePatterns
@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 			set => _fileIncludePatterns = value.ToList();
 		}
 
-		[PlugInProperty("PathFiltering", "Exclude", "Files", Type = PlugInPropertyType.MultipleValueTextBox, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 2, Description = "Exclude changesets which contain paths which match ANY of these regular expressions.", HoverInformation = "One regular expression per line. Leave blank to exclude no changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("PathFiltering", "Exclude", "Files", Type = PlugInPropertyType.MultipleValueTextBox, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 2, Description = "Exclude changesets which contain paths which match ANY of these regular expressions.", HoverInformation = "One regular expression per line. Leave blank to exclude no changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		public virtual string[] FileExcludePatterns { get; set; }
 
@@ -171,19 +171,19 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		public virtual bool IgnoreCaseWithFilePattern { get; set; }
 
-		[PlugInProperty("CommentFiltering", "Include", "Comments", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with comments which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all comments", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("CommentFiltering", "Include", "Comments", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with comments which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all comments", Validation = PluginValidationType.RegexPattern)]
 		public virtual string CommentPattern { get; set; }
 
-		[PlugInProperty("CommentFiltering", "Exclude", "Comments", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with comments which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no comments", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("CommentFiltering", "Exclude", "Comments", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with comments which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no comments", Validation = PluginValidationType.RegexPattern)]
 		public virtual string CommentExcludePattern { get; set; }
 
 		[PlugInProperty("CommentFiltering", "Ignore case when matching comment", "Comments", Type = PlugInPropertyType.CheckBox, Default = "False")]
 		public virtual bool IgnoreCaseWithCommentPattern { get; set; }
 
-		[PlugInProperty("UserFiltering", "Include", "Users", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with user name fields which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all usernames", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("UserFiltering", "Include", "Users", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with user name fields which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all usernames", Validation = PluginValidationType.RegexPattern)]
 		public virtual string UserPattern { get; set; }
 
-		[PlugInProperty("UserFiltering", "Exclude", "Users", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with user name fields which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no usernames", Validation = PluginValidationType.RegularExpression)]
+		[PlugInProperty("UserFiltering", "Exclude", "Users", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with user name fields which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no usernames", Validation = PluginValidationType.RegexPattern)]
 		public virtual string UserExcludePattern { get; set; }
 
 		[PlugInProperty("UserFiltering", "Ignore case when matching user name fields", "Users", Type = PlugInPropertyType.CheckBox, Default = "False")]

@@ -6,6 +6,7 @@ using Continua.Common.Expressions;
 using Continua.Modules.Builds.Descriptors;
 using Continua.Querying;
 using Continua.Shared;
+using Continua.Shared.Constants;
 using Continua.Shared.Descriptors;
 using Continua.Shared.Expressions;
 using Continua.Shared.Extensions;

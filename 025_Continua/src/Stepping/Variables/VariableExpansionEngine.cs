@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ElementType = Continua.Common.Expressions.ElementType;
 using Continua.Querying;
 using Continua.Shared;
+using Continua.Shared.Constants;
 using Continua.Shared.Descriptors;
 using Continua.Shared.Variables;
 

@@ -172,7 +172,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
             {
                 // Each run uses a unique archive name under the workspace, so concurrent or
                 // repeated deployments do not overwrite one another's zip.
-                zipPath = context.AnchorPathToWorkspace(string.Format(@".ci_deployment_zips\deployment{0}.zip", ShortGuid.NewGuid()));
+                zipPath = context.AnchorPathToWorkspace(string.Format(@".ci_deployment_zips\deployment{0}.zip", Guid.NewGuid().ToShortString()));
                 try
                 {
                     ZipCompression.CreateArchiveWithFolderContents(anchoredPath, zipPath,

@@ -710,7 +710,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
                 // different key casing ("eTag" or "etag"), so each mode reads its own fields.
                 if (UploadBatch)
                 {
-                    List <JObject > jsonObjects = consoleOutput.ExtractAllJsonObjects();
+                    IList<JObject> jsonObjects = consoleOutput.ExtractAllJsonObjects();
 
                     // Without any JSON results the step fails, even if the exit code was
                     // successful.

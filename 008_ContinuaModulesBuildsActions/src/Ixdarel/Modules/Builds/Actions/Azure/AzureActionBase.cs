@@ -95,7 +95,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 			// Returns null or the protected placeholder unchanged and masks any other value as ten
 			// asterisks, so the plain text never leaves the getter. UpdatePrivateProperties
 			// depends on that mask string to tell an untouched field from a new value.
-			get => _password == null || _password == BuildActionBase.ProtectedPropertyPlaceHolder ? _password : "**********";
+			get => _password == null || _password == BuildAction.ProtectedPropertyPlaceHolder ? _password : "**********";
 
 			set => _password = value;
 		}
@@ -118,7 +118,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 		[VisibilityRule("ServicePrinciple", PlugInRuleOperator.EqualTo, "True")]
 		public string SPClientSecret
 		{
-			get => _clientSecretOrPem == null || _clientSecretOrPem == BuildActionBase.ProtectedPropertyPlaceHolder ? _clientSecretOrPem : "**********";
+			get => _clientSecretOrPem == null || _clientSecretOrPem == BuildAction.ProtectedPropertyPlaceHolder ? _clientSecretOrPem : "**********";
 
 			set => _clientSecretOrPem = value;
 		}
@@ -423,7 +423,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 			{
 				// The placeholder means the value is unchanged; returning false leaves the
 				// encrypted value as it was instead of encrypting the placeholder itself.
-				if (value == BuildActionBase.ProtectedPropertyPlaceHolder)
+				if (value == BuildAction.ProtectedPropertyPlaceHolder)
 				{
 					return false;
 				}
@@ -432,7 +432,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 			}
 			else if (propertyName.Equals(nameof(SPClientSecret), StringComparison.OrdinalIgnoreCase))
 			{
-				if (value == BuildActionBase.ProtectedPropertyPlaceHolder)
+				if (value == BuildAction.ProtectedPropertyPlaceHolder)
 				{
 					return false;
 				}

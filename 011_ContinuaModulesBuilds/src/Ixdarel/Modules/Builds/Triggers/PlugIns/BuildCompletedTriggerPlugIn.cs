@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// Orders triggers started by the same build, which also decides which builds get
         /// transferred locks when there are too few.
         /// </summary>
-        [PlugInProperty("Trigger", "Priority", Description = "Priority relative to other builds triggered by same configuration event", Type = PlugInPropertyType.Number, UseSmallInputBox = true, Default = "0", Validation = PluginValidationType.PositiveNumber, Group = "Options")]
+        [PlugInProperty("Trigger", "Priority", Description = "Priority relative to other builds triggered by same configuration event", Type = PlugInPropertyType.Number, UseSmallInputBox = true, Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Options")]
         public int Priority { get; set; }
 
         [PlugInProperty("Trigger", "Copy artifacts from triggering build", Type = PlugInPropertyType.Boolean, Group = "Options")]
