@@ -97,11 +97,17 @@ namespace Continua.Common.SharedResources
         /// Locks labels matching the given regular expression with the given lock type, until the given number of requested locks is satisfied
         /// </summary>
         AcquireExpression,
+
+        ReadLock,
+        WriteLock,
+        MatchingReadLock,
+        DefaultLock,
     }
 
     public enum SharedResourceLockType
     {
         Read,
-        Write
+        Write,
+        Normal
     }
 }

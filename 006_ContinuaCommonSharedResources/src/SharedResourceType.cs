@@ -22,6 +22,7 @@ namespace Continua.Common.SharedResources
         /// <summary>
         /// A specific number of agents may lock this resource at any one time, only if the agent has been added to the given list of allowed agents
         /// </summary>
-        QuotaList = 4
+        QuotaList = 4,
+        TimeInterval = 5
     }
 }

@@ -4,6 +4,7 @@ namespace Continua.Agent.Service
     using Autofac;
     using Continua.Modules.Builds.Agent;
     using Continua.Service.Common;
+    using Mono.Options;
     using Shared.Application;
     using Shared.Application.Services;
     using Shared.Configuration;
@@ -31,7 +32,7 @@ namespace Continua.Agent.Service
                     { "i|install", "Install as service.", o => mode = RunMode.Install },
                     { "u|uninstall", "Uninstall service.", o => mode = RunMode.Uninstall },
                     { "c|console", "Run in a console window.", o => mode = RunMode.Console },
-                    { "h|help", "Show this message and exit.", o => mode = RunMode.ShowHelp },
+                    { "h|help", "Show this message and exit.", o => mode = RunMode.Help },
                     { "user=", "User to install service under.", o => InstallUser = o },
                     { "password=", "Password for the user specified using th -user option.", o => InstallPassword = o }
                 };
@@ -64,7 +65,7 @@ namespace Continua.Agent.Service
 
             var log = container.Resolve<ILogger>();
             log.Information("Startup", "Starting {0} version {1}. Service: {2}.",
-                new object[] { "Continua", Constants.ProductVersion, Name });
+                new object[] { "Continua", Shared.Constants.Constants.ProductVersion, Name });
 
             builder.RegisterType<AgentModule>();
 

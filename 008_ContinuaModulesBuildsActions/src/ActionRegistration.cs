@@ -1,3 +1,4 @@
+using System;
 using Continua.Shared.Extensibility;
 using Continua.Stepping.Common;
 using Continua.Modules.Builds.Actions.BowerActions;
@@ -15,7 +16,6 @@ using Continua.Modules.Builds.Actions.Maven;
 using Continua.Modules.Builds.Actions.NPMActions;
 using Continua.Modules.Builds.Actions.SQLPackage;
 using Continua.Modules.Builds.Actions.SSH;
-using Continua.Modules.Builds.Stepping.Actions;
 using Action = Continua.Stepping.Common.Action;
 
 namespace Continua.Modules.Builds.Actions
@@ -28,6 +28,8 @@ namespace Continua.Modules.Builds.Actions
     /// </summary>
     public static class ActionRegistration
     {
+        private const string OriginalAssemblyName = "Continua.Modules.Builds.Actions";
+
         public static void Register()
         {
             TypeRegistry<Action>.Register<AzureControlWebAppAction>();
@@ -155,9 +157,19 @@ namespace Continua.Modules.Builds.Actions
             // For backwards compatibility.
             ActionSerializer.Redirect<StopAction>("Continua", "Continua.Stepping.Actions.StopAction");
 
+            // Stages stored by the product name these actions in their own assembly,
+            // Continua.Modules.Builds.Actions; here they are built into another one, so that name is
+            // redirected to the built type.
+            var redirect = typeof(ActionSerializer).GetMethod(nameof(ActionSerializer.Redirect));
             foreach (var actionType in TypeRegistry<Action>.GetTypes())
             {
                 ActionSerializer.RegisterKnownActionType(actionType);
+
+                if (actionType.Namespace != null && actionType.Namespace.StartsWith(OriginalAssemblyName, StringComparison.Ordinal) &&
+                    actionType.Assembly.GetName().Name != OriginalAssemblyName)
+                {
+                    redirect.MakeGenericMethod(actionType).Invoke(null, new object[] { OriginalAssemblyName, actionType.FullName });
+                }
             }
         }
     }

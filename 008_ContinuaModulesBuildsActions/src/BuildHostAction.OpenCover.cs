@@ -1,7 +1,6 @@
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Modules.Builds.PropertyCollectors.PlugIns;
 using Continua.Shared.Collections;
 using Continua.Shared.Exceptions;

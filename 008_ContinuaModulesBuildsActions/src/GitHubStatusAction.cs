@@ -5,7 +5,6 @@ using System.Net;
 using System.Runtime.Serialization;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Modules.Builds.API.Common;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;

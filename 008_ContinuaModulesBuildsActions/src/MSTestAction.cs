@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Modules.Builds.Actions.UnitTest;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.PropertyCollectors.PlugIns;

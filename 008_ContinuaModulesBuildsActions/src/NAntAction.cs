@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Shared.Exceptions;
 using Continua.Shared.PropertyCollectors;
 using Continua.Shared.PropertyCollectors.PlugIns;

@@ -3,7 +3,6 @@ namespace Continua.Modules.Builds.Actions
     using Alphaleonis.Win32.Filesystem;
     using Continua.API.PlugIns;
     using Continua.Modules.Builds.API.Actions;
-    using Continua.Modules.Builds.Stepping.Actions;
     using Continua.Shared.Exceptions;
     using Continua.Shared.PropertyCollectors;
     using Continua.Shared.PropertyCollectors.PlugIns;

@@ -303,9 +303,10 @@ namespace Continua.Migrations
         }
 
         /// <summary>
-        /// Creates the builds tables and views as the later migrations find them: the columns
-        /// that they alter, rename or drop are here, the ones that they add are not. Tables are
-        /// created before the tables that point at them.
+        /// Creates the builds tables and views as the later migrations and the NHibernate
+        /// mappings find them: the columns that later versions alter, rename or drop are here,
+        /// the ones that they add are not. Tables are created before the tables that point at
+        /// them.
         /// </summary>
         private void Build_Up()
         {

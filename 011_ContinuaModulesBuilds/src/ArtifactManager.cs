@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Continua.Extensions;
 using Continua.Shared;
 using Continua.Shared.Data.Dapper;
 using Continua.Shared.Exceptions;

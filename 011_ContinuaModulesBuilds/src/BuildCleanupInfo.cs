@@ -10,11 +10,11 @@ namespace Continua.Modules.Builds
     {
         /// <summary>
         /// Protected so instances come only from derived types or the persistence layer; State
-        /// starts BuildInitialising until loaded.
+        /// starts Unknown until loaded.
         /// </summary>
         protected BuildCleanupInfo()
         {
-            this.State = BuildState.BuildInitialising;
+            this.State = BuildState.Unknown;
         }
 
         public int Id { get; set; }

@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds
             {
                 ExpiryCount = 90,
                 ExpiryType = BuildExpiryType.ByDays,
-                Options = BuildExpirationOptions.Artifacts | BuildExpirationOptions.Logs,
+                Options = BuildExpirationOptions.ApplySourcePurging | BuildExpirationOptions.ApplyFileSetPurging,
                 MaximumBuilds = 100,
                 MinimumBuilds = 10,
                 LastExecuted = SqlDateTime.MinValue.Value

@@ -4,7 +4,6 @@ namespace Continua.Modules.Builds
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
-    using Continua.Extensions;
     using Continua.Modules.Builds.Common;
     using Continua.Modules.Builds.Enums;
     using Continua.Modules.Builds.Repositories;
@@ -227,7 +226,7 @@ namespace Continua.Modules.Builds
             // paused state and returned, and no state-changed message is published for it.
             if (!MeetsLicenseRequirement(configuration))
             {
-                UpdateStatus(newBuild, BuildState.BuildError, "Build has actions that require a license but no license was found.");
+                UpdateStatus(newBuild, BuildState.PausedNoMatchingLicenseFeature, "Build has actions that require a license but no license was found.");
 
                 return newBuild;
             }
@@ -402,7 +401,7 @@ namespace Continua.Modules.Builds
                             //Repo is in error state. Dont start the build.
                             string message = $"Trigger '{trigger.Name}' on Configuration '{configuration.Name}' failed to start build because the non-triggering Repository '{repo.Name}' was re-checked but is still in an error state.";
                             _log.Error("Build Manager", "{0} for build {1}", message, buildId);
-                            UpdateStatus(build, BuildState.BuildError, message);
+                            UpdateStatus(build, BuildState.PausedNoMatchingLicenseFeature, message);
                             DecrementBuildNumber(build);
                             ReleaseSharedResourceAndVariableLocks(buildId);
                             return false;

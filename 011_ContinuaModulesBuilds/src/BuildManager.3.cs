@@ -7,20 +7,13 @@ using Continua.Comments;
 using Continua.Modules.Builds.API.Repositories;
 using Continua.Modules.Builds.BuildUI.Cache;
 using Continua.Modules.Builds.Common;
-using Continua.Modules.Builds.Common.Extensions;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Context.Base;
 using Continua.Modules.Builds.Descriptors;
 using Continua.Modules.Builds.Enums;
-using Continua.Modules.Builds.Enums.Culling;
-using Continua.Modules.Builds.Enums.Metrics;
-using Continua.Modules.Builds.EventHandlers.Messages;
-using Continua.Modules.Builds.Extensions;
 using Continua.Modules.Builds.Info;
 using Continua.Modules.Builds.Repositories;
 using Continua.Modules.Builds.Repositories.Branches;
 using Continua.Modules.Builds.Repositories.Changesets;
-using Continua.Modules.Builds.Repositories.IncomingChanges;
 using Continua.Modules.Builds.Triggers.PlugIns;
 using Continua.Shared;
 using Continua.Shared.Expressions;
@@ -29,17 +22,14 @@ using Continua.Shared.Logging;
 using Continua.Shared.Messaging;
 using Continua.Shared.Descriptors;
 using Dapper;
-using static Continua.Expressions.ExpressionEvaluator;
 using Continua.Variables.Common;
 using Continua.Membership;
 using Continua.Stepping.Common;
-using Continua.Versioning;
 using Newtonsoft.Json;
 using Continua.Core.Entities;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Utils;
 using Continua.Shared.Variables;
-using Continua.Modules.Builds.Repositories.Labels;
 using Continua.Modules.Builds.PropertyCollectors;
 
 namespace Continua.Modules.Builds
@@ -193,7 +183,7 @@ namespace Continua.Modules.Builds
                                 // into this repository's branch through the pattern, and the
                                 // result may be empty. Without a pattern, the triggering path is
                                 // used as it stands.
-                                if (triggeringVersionControl.BranchMonitorType == BranchMonitorType.MatchedBranches && triggeringVersionControl.BranchPattern != null)
+                                if (triggeringVersionControl.BranchMonitorType == BranchMonitorType.ByPattern && triggeringVersionControl.BranchPattern != null)
                                 {
                                     branchPathLocator = repoManager.GetMatchingBranchForPattern(configurationRepository, versionControl, triggeringBranchPath, 
                                         triggeringVersionControl.FullBranchPattern);
@@ -614,7 +604,7 @@ namespace Continua.Modules.Builds
             _taskFactory.StartNew(() =>
             {
                 _log.Debug("Build Manager", "Initialising build {0}", newBuild.Id);
-                const BuildChangesetAssociationOptions associationOptions = BuildChangesetAssociationOptions.Latest;
+                const BuildChangesetAssociationOptions associationOptions = BuildChangesetAssociationOptions.None;
                 InitialiseUsersBuildRepositories(associationOptions, newBuild.Id, false, skipQueueConditions);
 
             }).ContinueWith(OnInitialiseBuildTaskComplete, TaskContinuationOptions.ExecuteSynchronously);

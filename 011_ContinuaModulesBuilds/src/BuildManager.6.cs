@@ -1,9 +1,6 @@
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Common.Enums;
-using Continua.Facilities.Data.Import.Export;
-using Continua.Facilities.Data.Import.Export.Groups;
-using Continua.Facilities.Data.Import.Export.TableMapper;
 using Continua.Modules.Builds.API.Metrics;
 using Continua.Modules.Builds.BuildUI;
 using Continua.Modules.Builds.BuildUI.Cache;
@@ -18,10 +15,8 @@ using Continua.Shared;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Expressions;
 using Continua.Shared.Extensions;
-using Continua.Shared.FluentNHibernate;
 using Continua.Shared.Logging;
 using Continua.Shared.Messaging;
-using Continua.Shared.Processes;
 using Continua.Shared.Utils;
 using Continua.Stepping;
 using Continua.Stepping.Common;
@@ -260,9 +255,9 @@ namespace Continua.Modules.Builds
                         }
                     }
 
-                    // Error, warning and tail log messages are attached only when the build is
-                    // not discarded.
-                    if (!build.SummaryState.In(BuildSummaryState.Discarded))
+                    // Error, warning and tail log messages are attached only when the summary
+                    // state is neither Crashed nor Failed.
+                    if (!build.SummaryState.In(BuildSummaryState.Crashed, BuildSummaryState.Failed))
                     {
                         buildDTO.ErrorAndWarningLogMessages = GetAllErrorAndWarningMessages(build.Id);
                         buildDTO.TailLogMessages = GetLastXMessages(build.Id, 50);

@@ -5,14 +5,11 @@ using System.Linq;
 using System.Text;
 using Continua.Comments;
 using Continua.Common.Enums;
-using Continua.Common.Exceptions;
 using Continua.Common.Services.Faults;
 using Continua.Core.Entities;
-using Continua.DTO.Services.Messages;
 using Continua.Modules.Builds.BuildUI.Cache;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Data.Dapper;
-using Continua.Modules.Builds.Extensions;
 using Continua.Modules.Builds.Info;
 using Continua.Modules.Builds.Repositories;
 using Continua.Modules.Builds.SharedResourceLocks;
@@ -20,8 +17,6 @@ using Continua.Modules.Builds.Triggers;
 using Continua.Modules.Builds.Variables;
 using Continua.Properties;
 using Continua.Querying;
-using Continua.Security;
-using Continua.Security.Common;
 using Continua.Shared;
 using Continua.Shared.Collections;
 using Continua.Shared.Data;
@@ -33,11 +28,9 @@ using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
-using Continua.Stepping.StepExecution;
 using Continua.Stepping.Variables;
 using Continua.Stepping.Variables.Descriptors;
 using Continua.Variables;
-using Continua.Variables.Types;
 using NHibernate.Criterion;
 
 namespace Continua.Modules.Builds
@@ -354,10 +347,10 @@ namespace Continua.Modules.Builds
                 // Builds that succeeded, are still in progress, or were already discarded or
                 // restarted keep their number.
                 if (build == null || 
-                    (build.SummaryState == BuildSummaryState.Finished && build.BuildSuccess) ||
+                    build.SummaryState == BuildSummaryState.Succeeded ||
                     build.SummaryState == BuildSummaryState.Running ||
                     build.State == BuildState.BuildDiscarded ||
-                    build.State == BuildState.StageRequeued)
+                    build.State == BuildState.Restarted)
                     return;
 
                 buildId = build.Id;

@@ -7,56 +7,39 @@ using System.Threading;
 using System.Threading.Tasks;
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
-using Continua.API.PlugIns.Attributes;
-using Continua.API.PlugIns.Descriptors;
 using Continua.Common.Enums;
 using Continua.Common.Expressions;
-using Continua.Common.SharedResources.Locks;
 using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.DTO;
 using Continua.Modules.Builds.API.Metrics;
-using Continua.Modules.Builds.Attributes;
 using Continua.Modules.Builds.BuildUI.Cache;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.DTO;
-using Continua.Modules.Builds.EventHandlers.MessagingEvents;
-using Continua.Modules.Builds.Filtering;
 using Continua.Modules.Builds.Logging;
-using Continua.Modules.Builds.PlugIns.Actions;
 using Continua.Modules.Builds.PropertyCollectors;
 using Continua.Modules.Builds.Querying;
 using Continua.Modules.Builds.Repositories;
-using Continua.Modules.Builds.RunningBuilds;
 using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Modules.Builds.Triggers;
-using Continua.Modules.Builds.Triggers.Common;
 using Continua.Modules.Builds.Triggers.PlugIns;
-using Continua.Modules.Builds.Triggers.PlugIns.Descriptors;
-using Continua.Modules.Builds.Validation;
 using Continua.Querying;
 using Continua.Shared;
 using Continua.Shared.Application;
-using Continua.Shared.Attributes;
-using Continua.Shared.Cache;
 using Continua.Shared.Collections;
 using Continua.Shared.Data;
 using Continua.Shared.Descriptors;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Expressions;
 using Continua.Shared.Extensions;
-using Continua.Shared.HTTP;
 using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using Continua.Shared.Variables;
 using Continua.SharedResources;
 using Continua.Stepping;
 using Continua.Stepping.Common;
-using Continua.Stepping.Descriptors;
-using Continua.Stepping.State;
 using Continua.Stepping.Variables.Descriptors;
 using Continua.Variables.Common.DataTransferObjects;
 
@@ -259,9 +242,9 @@ namespace Continua.Modules.Builds {
                 buildLogWriter.OnExecutionComplete(action, execution);
                 buildLogWriter.OnActionComplete(action);
                 if (stage != null) {
-                    // The order of precedence is Failed, then completed with warnings, then
-                    // stopped, then completed.
-                    BuildState buildState = actionResult == SteppingActionResult.Failure ? BuildState.StageFailed : actionResult == SteppingActionResult.Warning ? BuildState.StageCompleted : isCancelled ? BuildState.StageStopped : BuildState.StageCompleted;
+                    // The order of precedence is Failed, then Unstable for warnings, then
+                    // Cancelled, then Initialized.
+                    BuildState buildState = actionResult == SteppingActionResult.Failure ? BuildState.StageFailed : actionResult == SteppingActionResult.Warning ? BuildState.Unstable : isCancelled ? BuildState.StageStopped : BuildState.Initialized;
                     buildLogWriter.OnStageComplete(buildState);
                 }
 
@@ -356,7 +339,7 @@ namespace Continua.Modules.Builds {
             }
 
             if (tokenSource.IsCancellationRequested) {
-                result = SteppingActionResult.Skipped;
+                result = SteppingActionResult.Cancelled;
                 cancelled = true;
                 return (result, copiedArtefacts, cancelled);
             }
@@ -392,7 +375,7 @@ namespace Continua.Modules.Builds {
                     // Cancellation is checked after each file, so a file that is already copied
                     // stays in the destination.
                     if (tokenSource.IsCancellationRequested) {
-                        result = SteppingActionResult.Skipped;
+                        result = SteppingActionResult.Cancelled;
                         cancelled = true;
                         return (result, copiedArtefacts, cancelled);
                     }
@@ -439,9 +422,9 @@ namespace Continua.Modules.Builds {
                     }
                 }
 
-                // Without an engine variables are not expanded. They are returned only if they
+                // Variables of unknown type are never expanded. They are returned only if they
                 // belong to the configuration's own namespace.
-                if (engine == null) {
+                if (dto.ElementType == ElementType.Unknown || engine == null) {
                     if (variable.Namespace.Name == configuration.VariableNamespace.Name) {
                         result.Add(dto);
                     }
@@ -537,6 +520,10 @@ namespace Continua.Modules.Builds {
             }
 
             foreach (var variable in variables) {
+                if (variable.ElementType == ElementType.Unknown) {
+                    continue;
+                }
+
                 var prompt = configuration.VariablePrompts.FirstOrDefault(x => x.Variable.Id == variable.Id);
                 if (prompt == null || !prompt.ExpandExpressionsInOptions) {
                     continue;

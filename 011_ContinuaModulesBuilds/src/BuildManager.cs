@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Continua.Core.Entities;
-using Continua.Extensions;
 using Continua.Membership;
 using Continua.Modules.Builds.BuildUI.Cache;
 using Continua.Modules.Builds.Common;
@@ -244,8 +243,8 @@ namespace Continua.Modules.Builds
             // the statistics below.
             var result = _session.Database.Query<Build>(true)
                                   .Where(b => b.SummaryState == BuildSummaryState.Running || b.State == BuildState.BuildQueued ||
-                                              b.State == BuildState.BuildStarting || b.State == BuildState.BuildStarted ||
-                                              b.State == BuildState.StageExecuting).OrderBy(x => x.Configuration.Id).ToList();
+                                              b.State == BuildState.BuildStarting || b.State == BuildState.WaitingForVcsCheckout ||
+                                              b.State == BuildState.Uploading).OrderBy(x => x.Configuration.Id).ToList();
 
             var configurationsToUpload = new Dictionary<Guid, Configuration>();
 
@@ -261,8 +260,8 @@ namespace Continua.Modules.Builds
                     build.Stages.Where(
                         x =>
                         x.State == BuildState.StageExecuting || x.State == BuildState.StageInitialising ||
-                        x.State == BuildState.StageAwaitingAgent || x.State == BuildState.StageReady ||
-                        x.State == BuildState.StageAwaitingLicence || x.State == BuildState.BuildAwaitingSharedResources);
+                        x.State == BuildState.WaitingForDependencies || x.State == BuildState.WaitingForVcsCheckout ||
+                        x.State == BuildState.WaitingForSnapshotDependencies || x.State == BuildState.BuildAwaitingSharedResources);
                 // Only stages in a running or waiting state are cancelled; finished stages keep
                 // their state. They are cancelled before the build itself is marked Stopped.
                 foreach (Stage stage in stages)
@@ -369,24 +368,24 @@ namespace Continua.Modules.Builds
         {
             if (fetchType == BuildFetchType.All)
                 return query;
-            // The flags combine. For example Successful | Failed looks for the Finished summary
-            // state. A fetch type with none of these flags leaves the list empty,
+            // The flags combine. For example Successful | Failed looks for summary states
+            // Successful and Failed. A fetch type with none of these flags leaves the list empty,
             // so the query returns no builds.
             var statesToFind = new List<BuildSummaryState>();
 
-            if (fetchType.HasFlag(BuildFetchType.Completed))
+            if (fetchType.HasFlag(BuildFetchType.Successful))
             {
-                statesToFind.Add(BuildSummaryState.Finished);
+                statesToFind.Add(BuildSummaryState.Successful);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Completed))
+            if (fetchType.HasFlag(BuildFetchType.Failed))
             {
-                statesToFind.Add(BuildSummaryState.Finished);
+                statesToFind.Add(BuildSummaryState.Failed);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Completed))
+            if (fetchType.HasFlag(BuildFetchType.Errored))
             {
-                statesToFind.Add(BuildSummaryState.Finished);
+                statesToFind.Add(BuildSummaryState.Errored);
             }
 
             if (fetchType.HasFlag(BuildFetchType.Active))
@@ -559,19 +558,19 @@ namespace Continua.Modules.Builds
         {
             var statesToFind = new List<BuildSummaryState>();
 
-            if (fetchType.HasFlag(BuildFetchType.Completed))
+            if (fetchType.HasFlag(BuildFetchType.Successful))
             {
-                statesToFind.Add(BuildSummaryState.Finished);
+                statesToFind.Add(BuildSummaryState.Successful);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Completed))
+            if (fetchType.HasFlag(BuildFetchType.Failed))
             {
-                statesToFind.Add(BuildSummaryState.Finished);
+                statesToFind.Add(BuildSummaryState.Failed);
             }
 
-            if (fetchType.HasFlag(BuildFetchType.Completed))
+            if (fetchType.HasFlag(BuildFetchType.Errored))
             {
-                statesToFind.Add(BuildSummaryState.Finished);
+                statesToFind.Add(BuildSummaryState.Errored);
             }
 
             if (fetchType.HasFlag(BuildFetchType.Active))

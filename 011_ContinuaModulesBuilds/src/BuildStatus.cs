@@ -118,9 +118,9 @@ namespace Continua.Modules.Builds
 			return query.Where(x =>
 				x.State == Common.BuildState.BuildStoppedByUser ||
 				x.State == Common.BuildState.BuildFailed ||
-				x.State == Common.BuildState.BuildError ||
+				x.State == Common.BuildState.Incomplete ||
 				x.State == Common.BuildState.BuildCompleted ||
-				x.State == Common.BuildState.StagePendingPromotion);
+				x.State == Common.BuildState.Warning);
 		}
 
 		/// <summary>
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds
 			// Warning counts as successful along with Success. This list has to stay a subset of
 			// the finished states above.
 			return query.Where(x =>
-				x.State == Common.BuildState.BuildCompleted || x.State == Common.BuildState.StagePendingPromotion);
+				x.State == Common.BuildState.BuildCompleted || x.State == Common.BuildState.Warning);
 		}
 	}
 }

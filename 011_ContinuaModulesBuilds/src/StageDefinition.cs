@@ -69,10 +69,8 @@ namespace Continua.Modules.Builds
             SkipConditionsLogic = ConditionExpressionLogic.Or;
             PromoteConditionsLogic = ConditionExpressionLogic.Or;
             GateConditionsLogic = ConditionExpressionLogic.Or;
-            // Artifacts are registered for every result.
-            RegisterArtifactsForResults = ResultFlag.Success | ResultFlag.Failure | ResultFlag.Error | ResultFlag.StopRequested |
-                ResultFlag.StageFailureStopRequestedByAction | ResultFlag.BuildFailureStopRequestedByAction |
-                ResultFlag.StageSuccessStopRequestedByAction | ResultFlag.BuildSuccessStopRequestedByAction;
+            // Artifacts are registered for every result except Undefined and Timeout.
+            RegisterArtifactsForResults = ResultFlag.All & ~ResultFlag.Undefined & ~ResultFlag.Timeout;
         }
 
         /// <summary>

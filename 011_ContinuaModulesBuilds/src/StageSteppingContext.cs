@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Continua.Common.Utils;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Stepping;
+using Continua.Modules.Builds.API.Actions;
 using Continua.Querying;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;

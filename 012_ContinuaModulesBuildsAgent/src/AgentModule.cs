@@ -32,8 +32,8 @@ namespace Continua.Modules.Builds.Agent
 
             ProtoConfigure.ConfigureProtoBuf(100);
             Continua.Stepping.ActionRegistration.Register();
-            ActionRegistration.Register();
             new AgentExtensionLoader(new PluginLogger(Shared.Logging.Log.Write), Shared.Constants.Constants.ApplicationDirectoryPath).LoadAddins();
+            ActionRegistration.Register();
             Shared.PropertyCollectors.PropertyCollectorPlugInRegistration.Register();
             Builds.PropertyCollectors.PropertyCollectorPlugInRegistration.Register();
             AgentTypeRegistryRegister.Register();

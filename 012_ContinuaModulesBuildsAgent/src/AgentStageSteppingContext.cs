@@ -14,7 +14,7 @@ using Continua.Shared.Extensions;
 using Continua.Stepping;
 using Continua.Variables;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Stepping;
+using Continua.Modules.Builds.API.Actions;
 
 namespace Continua.Modules.Builds.Agent
 {

@@ -80,7 +80,7 @@ namespace Continua.Modules.Builds.Agent
             // ActionFailed whatever the warning flag says. Otherwise the warning flag picks
             // ActionWarning over ActionSuccess.
             var result = complete && _execution.Result != SteppingActionResult.Failure ? (warning ? SteppingActionResult.Warning : SteppingActionResult.Success) : SteppingActionResult.Failure;
-            _action.OnExecuted(_execution, result);
+            _action.OnExecuted(_execution, result, message => _agentCallbackSvc.OnMessage(_callId, message));
 
             LogAction sub = new LogAction(_action);
             // Call the server to tell it we are complete

@@ -28,7 +28,8 @@ namespace Continua.Shared.Extensions
     {
         None,
         LowerCase,
-        SentenceCase
+        SentenceCase,
+        TitleCase
     }
 
     /// <summary>
@@ -85,6 +86,10 @@ namespace Continua.Shared.Extensions
                 else if (caseChangeType == CaseChangeType.SentenceCase && !isAcronym)
                 {
                     words[i] = i == 0 ? words[i] : words[i].ToLowerInvariant();
+                }
+                else if (caseChangeType == CaseChangeType.TitleCase && words[i].Length > 0)
+                {
+                    words[i] = char.ToUpperInvariant(words[i][0]) + words[i].Substring(1);
                 }
             }
             return string.Join(separator ?? " ", words);
@@ -562,6 +567,18 @@ namespace Continua.Shared.Extensions
         public static string Encrypt(this string value, string key, string vector)
         {
             return string.IsNullOrEmpty(value) ? value : Convert.ToBase64String(SymmetricEncryption.Create(key, vector).Encrypt(value, Encoding.UTF8));
+        }
+
+        /// <summary>
+        /// Encrypts with raw key material and vector, giving base64 text. The cipher takes a 256-bit
+        /// key, so the key material is reduced to one with SHA-256.
+        /// </summary>
+        public static string Encrypt(this string value, byte[] key, byte[] vector)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                return string.IsNullOrEmpty(value) ? value : Convert.ToBase64String(new SymmetricEncryption(sha.ComputeHash(key), vector).Encrypt(value, Encoding.UTF8));
+            }
         }
 
         public static string Decrypt(this string value, string key, string vector)

@@ -12,6 +12,8 @@ namespace Continua.Modules.Builds.Common
     /// <summary>
     /// Equals 7, all three parts removed.
     /// </summary>
-    All=1+2+4
+    All=1+2+4,
+    ApplySourcePurging=8,
+    ApplyFileSetPurging=16
   }
 }

@@ -13,6 +13,9 @@ namespace Continua.Modules.Builds.Common
       Active = 2,
       Completed = 4,
       Discarded = 8,
-      Initialising = 16
+      Initialising = 16,
+      Successful = 32,
+      Failed = 64,
+      Errored = 128
     }
 }

@@ -12,6 +12,17 @@ namespace Continua.Modules.Builds.Common
         Running,
         Finished,
         Discarded,
-        Initial
+        Initial,
+        Successful,
+        Failed,
+        Errored,
+        Crashed,
+        Pending,
+        Retained,
+        Completing,
+        Succeeded,
+        Waiting,
+        Queuing,
+        Paused
     }
 }

@@ -11,6 +11,7 @@ namespace Continua.Modules.Builds.Common {
         /// <summary>
         /// Discard the build request
         /// </summary>
-        Discard
+        Discard,
+        QuickStart
     }
 }

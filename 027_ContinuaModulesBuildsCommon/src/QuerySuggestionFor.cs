@@ -28,6 +28,23 @@ namespace Continua.Modules.Builds.Common
         /// <summary>
         /// Newer targets are appended; keep existing values in place.
         /// </summary>
-        ConfigurationDefaultRepositoryBranch
+        ConfigurationDefaultRepositoryBranch,
+        ServerAgentAddons,
+        ManualAgentAddons,
+        ActivationQuery,
+        NotificationQuery,
+        Changesets,
+        Build,
+        BuildCondition,
+        NotificationCondition,
+        NotificationGroupConditions,
+        Trigger,
+        RegularExpression,
+
+        // Other names callers use for the same targets.
+        StageSkip = SkipConditions,
+        StagePromote = PromoteConditions,
+        Report = Reports,
+        TriggerCondition = Triggers
     }
 }

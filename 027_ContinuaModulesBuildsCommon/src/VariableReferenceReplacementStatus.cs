@@ -12,6 +12,7 @@ namespace Continua.Modules.Builds.Common
         Waiting,
         Running,
         Errored,
-        Completed
+        Completed,
+        Unknown
     }
 }

@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Descriptors
                     {
                         // Plug-ins that cannot be instantiated come back null and are skipped, so
                         // one bad plug-in drops only its own metrics.
-                        var metricsPlugIn = manager.CreateInstance(plugInType, null, MultiSelectArrayFormat.None);
+                        var metricsPlugIn = manager.CreateInstance(plugInType, null, MultiSelectArrayFormat.NewlineDelimited);
                         if (metricsPlugIn != null)
                             metrics.AddRange(metricsPlugIn.GetMetricTypes());
                     }
@@ -171,12 +171,12 @@ namespace Continua.Modules.Builds.Descriptors
             switch (metricType)
             {
                 case MetricType.Integer:
-                case MetricType.Percent:
+                case MetricType.Percentage:
                     descriptor = new PropertyValueDescriptor(this, new NumericDescriptor(), parent => GetPropertyFunc(parent, name, metricType));
                     descriptor.Description = description;
                     break;
 
-                case MetricType.TimeSpan:
+                case MetricType.Time:
                     descriptor = new PropertyValueDescriptor(this, new TimeSpanDescriptor(), parent => GetPropertyFunc(parent, name, metricType));
                     descriptor.Description = description;
                     break;
@@ -225,11 +225,11 @@ namespace Continua.Modules.Builds.Descriptors
                 // Percent is rounded to a whole number like Integer, so 87.6 becomes 88;
                 // Math.Round on a decimal uses banker's rounding, so 2.5 becomes 2.
                 case MetricType.Integer:
-                case MetricType.Percent:
+                case MetricType.Percentage:
                     //Decimal coming from Data Context, so rounding to int for display
                     return (int)Math.Round(val);
 
-                case MetricType.TimeSpan:
+                case MetricType.Time:
                     // The stored value is a number of seconds, so 90 becomes a duration of 1
                     // minute 30 seconds.
                     return TimeSpan.FromSeconds((double)val);

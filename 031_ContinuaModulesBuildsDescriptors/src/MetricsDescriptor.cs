@@ -156,7 +156,7 @@ namespace Continua.Modules.Builds.Descriptors
                 var plugInTypes = manager.GetPlugInTypes();
                 foreach (var plugInType in plugInTypes)
                 {
-                    var metricsPlugIn = manager.CreateInstance(plugInType, null, MultiSelectArrayFormat.None);
+                    var metricsPlugIn = manager.CreateInstance(plugInType, null, MultiSelectArrayFormat.NewlineDelimited);
                     if (metricsPlugIn != null)
                         metrics.AddRange(metricsPlugIn.GetMetricTypes());
                 }

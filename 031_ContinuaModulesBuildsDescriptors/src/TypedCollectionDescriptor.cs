@@ -471,7 +471,7 @@ namespace Continua.Modules.Builds.Descriptors
 					var firstFunc = new FunctionDescriptor(this, ItemDescriptor, FirstFunc, Array.Empty<ParameterDefinition>(), "Gets first item from collection");
 					firstFuncOvDesc.FunctionDescriptors.Add(firstFunc);
 
-					var firstWhereFunc = new FunctionDescriptor(this, ItemDescriptor, FirstFunc, whereParameters, "Gets first matching item from collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.DoubleQuote, true) + ")");
+					var firstWhereFunc = new FunctionDescriptor(this, ItemDescriptor, FirstFunc, whereParameters, "Gets first matching item from collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true) + ")");
 
 					firstFuncOvDesc.FunctionDescriptors.Add(firstWhereFunc);
 
@@ -483,7 +483,7 @@ namespace Continua.Modules.Builds.Descriptors
 					var lastFunc = new FunctionDescriptor(this, ItemDescriptor, LastFunc, Array.Empty<ParameterDefinition>(), "Gets last item from collection");
 					lastFuncOvDesc.FunctionDescriptors.Add(lastFunc);
 
-					var lastWhereFunc = new FunctionDescriptor(this, ItemDescriptor, LastFunc, whereParameters, "Gets last matching item from collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.DoubleQuote, true) + ")");
+					var lastWhereFunc = new FunctionDescriptor(this, ItemDescriptor, LastFunc, whereParameters, "Gets last matching item from collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true) + ")");
 
 					lastFuncOvDesc.FunctionDescriptors.Add(lastWhereFunc);
 
@@ -498,12 +498,12 @@ namespace Continua.Modules.Builds.Descriptors
 				case "where":
 					// The result is described as a collection, so the same members can be chained
 					// on the filtered set.
-					descriptor = new FunctionDescriptor(this, CollectionDescriptor, WhereFunc, whereParameters, "Gets matching items from collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.DoubleQuote, true) + ")");
+					descriptor = new FunctionDescriptor(this, CollectionDescriptor, WhereFunc, whereParameters, "Gets matching items from collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true) + ")");
 					return true;
 				case "any":
 					// Only the Where signature is declared, although AnyFunc also handles no
 					// arguments.
-					descriptor = new FunctionDescriptor(this, new BooleanDescriptor(), AnyFunc, whereParameters, "Returns true if there are any matching items in collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.DoubleQuote, true) + ")");
+					descriptor = new FunctionDescriptor(this, new BooleanDescriptor(), AnyFunc, whereParameters, "Returns true if there are any matching items in collection for given field using given operator (" + Enum.GetNames(typeof(WhereOperators)).ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true) + ")");
 					return true;
 				case "count":
 					descriptor = new PropertyValueDescriptor(this, new NumericDescriptor(), CountFunc, "Gets number of items in collection");

@@ -106,7 +106,7 @@ namespace Continua.Modules.Builds.Repositories
                 try
                 {
                     if (Directory.Exists(workingFolder))
-                        DirectoryHelper.DeleteTree(workingFolder, deleteOnlyContents: false);
+                        DirectoryHelper.DeleteTree(workingFolder);
                 }
                 catch
                 {
@@ -396,7 +396,7 @@ namespace Continua.Modules.Builds.Repositories
                 {
                     // Only the contents are deleted and the folder itself is kept; a failure on
                     // one submodule is logged and the rest are still processed.
-                    DirectoryHelper.DeleteTree(submoduleFolder, deleteOnlyContents: true);
+                    DirectoryHelper.CleanFolder(submoduleFolder);
                 }
                 catch (Exception e)
                 {

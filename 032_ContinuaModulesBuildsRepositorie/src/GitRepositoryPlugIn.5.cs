@@ -104,7 +104,7 @@ namespace Continua.Modules.Builds.Repositories
             arguments.Add("--tags");
             arguments.Add("--prune");
             arguments.Add("--force");
-            string repoURL = BuildRepoURL(context, updateWorkingDirectoryGitUserProperties: false);
+            string repoURL = BuildRepoURL(context, false);
             // The URL is added as a secret argument only when a password is set, so a URL with
             // embedded credentials is not written out in plain text.
             arguments.Add(repoURL, QuoteType.AlwaysQuote, Password != null, SecretType.UrlPassword);
@@ -355,7 +355,7 @@ namespace Continua.Modules.Builds.Repositories
             // remote is fetched with --all.
             if (GetAuthenticationMode(null) == GitAuthenticationMode.EmbedUsernameAndPasswordInUrl)
             {
-                string repoURL = BuildRepoURL(context, updateWorkingDirectoryGitUserProperties: false);
+                string repoURL = BuildRepoURL(context, false);
                 arguments.Add(repoURL, QuoteType.AlwaysQuote, Password != null, SecretType.UrlPassword);
                 arguments.Add("+refs/heads/*:refs/remotes/origin/*");
             }

@@ -21,6 +21,9 @@ namespace Continua.Common.Enums {
         /// <summary>
         /// The resource can be used from any location.
         /// </summary>
-        All = Agent | Server
+        All = Agent | Server,
+
+        Database = 4,
+        Project = 8
     }
 }

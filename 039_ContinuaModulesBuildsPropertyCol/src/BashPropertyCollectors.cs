@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                     PropertyName = "Path",
                     SearchPaths = new string[] {"%PATH%"}
                 },
-                runOn: PropertyCollectorRunOn.BuildClient
+                runon: PropertyCollectorRunOn.Agent
             ));
 
             return collectors;

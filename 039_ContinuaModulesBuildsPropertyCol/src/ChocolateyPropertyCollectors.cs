@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                     PropertyName = "Path",
                     SearchPaths = new string[] { "%PATH%" }
                 },
-                runOn: PropertyCollectorRunOn.BuildClient
+                runon: PropertyCollectorRunOn.Agent
             ));
 
             // Runs on the server and shares the name "Chocolatey.Default" with the agent
@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                     PropertyName = "Path",
                     SearchPaths = new string[] { "%PATH%" }
                 },
-                runOn: PropertyCollectorRunOn.Server
+                runon: PropertyCollectorRunOn.Server
             ));
 
             return collectors;

@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                ValueName = "RootDir",
                PropertyName = "Path"
            },
-           runOn: PropertyCollectorRunOn.BuildClient),
+           runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
            new Guid("{26F18821-540B-49D4-A182-24468FA2F6D2}"),
@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                ValueName = "RootDir",
                PropertyName = "Path"
            },
-           runOn: PropertyCollectorRunOn.BuildClient),
+           runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
            new Guid("{D9A47CBF-A210-43CB-A834-80FBFC9A958D}"),
@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                ValueName = "RootDir",
                PropertyName = "Path"
            },
-           runOn: PropertyCollectorRunOn.BuildClient),
+           runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
            new Guid("{E08CD064-FB09-4182-A776-6591E5422CFF}"),
@@ -72,7 +72,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                ValueName = "RootDir",
                PropertyName = "Path"
            },
-           runOn: PropertyCollectorRunOn.BuildClient),
+           runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
            new Guid("{ED647A99-6BF7-4E66-B07F-B2E8DAE160D8}"),
@@ -85,7 +85,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                ValueName = "RootDir",
                PropertyName = "Path"
            },
-           runOn: PropertyCollectorRunOn.BuildClient),
+           runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{BC255CE0-69A5-42E7-BDFC-9F1B4069F078}"),
@@ -98,7 +98,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{8FBE2D6B-B48D-480B-87DD-842BC481B500}"),
@@ -111,7 +111,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{8D62A37D-5096-4149-AE6A-7CF72BFBCB83}"),
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{34A6D64B-5E1B-4C94-9A94-C3168A83436C}"),
@@ -137,7 +137,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{952E4C77-BA18-4757-A138-815C3B25703C}"),
@@ -150,7 +150,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{00A2D74E-3E9F-4A79-B85D-4A9105254A4F}"),
@@ -163,7 +163,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{13464605-7994-4ABF-A98A-4190C5358EA6}"),
@@ -176,7 +176,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("{57DDFA08-2597-4327-B493-7E80856C12CB}"),
@@ -189,7 +189,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("5A7654F1-01B1-44F0-9DAF-15FEB004F935"),
@@ -202,7 +202,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("35C08067-7AA2-4086-8E16-46BD73674B0C"),
@@ -215,7 +215,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
               new PropertyCollectorDefinition(
             new Guid("FE209816-3022-4053-AF34-C376814FAFDA"),
@@ -228,7 +228,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
             new Guid("E7940D7F-62D0-4D05-9878-840ECEF1B1AA"),
@@ -241,7 +241,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
             new Guid("7FF0099D-03B7-43A8-9F60-E1459822067E"),
@@ -254,7 +254,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient),
+            runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
             new Guid("4F318DE8-FCCD-45F6-9EB4-C2773C083DAF"),
@@ -267,8 +267,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient,
-            enabledByDefault: true),
+            runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
             new Guid("24A64CC3-41DB-4B66-B37A-585BEF5B37A4"),
@@ -281,8 +280,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient,
-            enabledByDefault: true),
+            runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
             new Guid("B79BB2D5-5871-4455-9060-7DA4DF925783"),
@@ -295,8 +293,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient,
-            enabledByDefault: true),
+            runon: PropertyCollectorRunOn.Agent),
 
                new PropertyCollectorDefinition(
             new Guid("C681A418-7B57-417D-9777-1C9F983F5E43"),
@@ -309,8 +306,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
                 ValueName = "RootDir",
                 PropertyName = "Path"
             },
-            runOn: PropertyCollectorRunOn.BuildClient,
-            enabledByDefault: true),
+            runon: PropertyCollectorRunOn.Agent),
            };
         }
 

@@ -12,7 +12,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
     internal static class NodeJsPropertyCollectors
     {
         /// <summary>
-        /// Returns four definitions: the first two use the default run location, the last two set
+        /// Returns four definitions: the first two run on the server, the last two set
         /// runOn to Agent. Each keeps its own fixed Guid, so the ids must stay stable and distinct.
         /// </summary>
         public static IEnumerable<PropertyCollectorDefinition> GetDefaults()
@@ -25,8 +25,9 @@ namespace Continua.Modules.Builds.PropertyCollectors
             // apart.
             list.Add(new PropertyCollectorDefinition(
                 id: new Guid("{60EAF12C-FD36-478A-9FAF-04DBD964EBD5}"),
-                                name: "NodeJS.Default",
+                                @namespace: "NodeJS.Default",
                 description: "Default property collector for NodeJS.",
+                runon: PropertyCollectorRunOn.Server,
                 plugIn: new PathFinderPlugIn()
                 {
                     Executable = "Node.exe",
@@ -43,8 +44,9 @@ namespace Continua.Modules.Builds.PropertyCollectors
             // of "Path".
             list.Add(new PropertyCollectorDefinition(
                 id: new Guid("{D080B95B-99D1-486E-83F2-DBE5D48DF168}"),
-                name: "NodeJS.Default",
+                @namespace: "NodeJS.Default",
                 description: "Default property collector for Node Package Manager.",
+                runon: PropertyCollectorRunOn.Server,
                 plugIn: new PathFinderPlugIn()
                 {
                     Executable = "npm",
@@ -61,9 +63,9 @@ namespace Continua.Modules.Builds.PropertyCollectors
             // entry above.
             list.Add(new PropertyCollectorDefinition(
                 id: new Guid("{9B5EF66F-2272-4839-A34D-B20AD80DA7CC}"),
-                name: "NodeJS.Default",
+                @namespace: "NodeJS.Default",
                 description: "Default property collector for NodeJS.",
-                runOn: PropertyCollectorRunOn.Agent,
+                runon: PropertyCollectorRunOn.Agent,
                 plugIn: new PathFinderPlugIn()
                 {
                     Executable = "Node.exe",
@@ -78,9 +80,9 @@ namespace Continua.Modules.Builds.PropertyCollectors
 
             list.Add(new PropertyCollectorDefinition(
                 id: new Guid("{C106CA43-250F-487E-A5D7-408389002981}"),
-                name: "NodeJS.Default",
+                @namespace: "NodeJS.Default",
                 description: "Default property collector for Node Package Manager.",
-                runOn: PropertyCollectorRunOn.Agent,
+                runon: PropertyCollectorRunOn.Agent,
                 plugIn: new PathFinderPlugIn()
                 {
                     Executable = "npm",

@@ -20,7 +20,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
             // Gem and Rake entries beside Path; Install has an empty value after '='.
             list.Add(new PropertyCollectorDefinition(
                 id: new Guid("{0C2A170C-DDF0-4126-ADE8-3F6B8D515D03}"),
-                name: "JRuby.Runtime.Default",
+                @namespace: "JRuby.Runtime.Default",
                 description: "JRuby Default Property Collector.",
                 plugIn: new PathFinderPlugIn()
                 {
@@ -47,7 +47,7 @@ namespace Continua.Modules.Builds.PropertyCollectors
             // Mirrors the JRuby entry with Ruby.exe, so the two blocks should be changed together.
             list.Add(new PropertyCollectorDefinition(
                 id: new Guid("{08C6F724-0E83-4AFA-A3DE-47A6AB885D2E}"),
-                name: "Ruby.Runtime.Default",
+                @namespace: "Ruby.Runtime.Default",
                 description: "Ruby Default Property Collector.",
                 plugIn: new PathFinderPlugIn()
                 {

@@ -9,6 +9,7 @@ namespace Continua.Shared.Messaging
         Deleted,
         Updated,
         Archived,
+        Purged,
     }
     public enum EnableChangeType
     {

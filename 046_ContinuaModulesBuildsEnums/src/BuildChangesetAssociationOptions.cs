@@ -11,6 +11,8 @@ namespace Continua.Modules.Builds.Enums
         [EnumMember]
         Latest,
         [EnumMember]
-        AllSinceLastSuccessfulBuild
+        AllSinceLastSuccessfulBuild,
+        [EnumMember]
+        None
     }
 }

@@ -9,6 +9,7 @@ namespace Continua.Modules.Builds.Enums
         Added,
         Deleted,
         Modified,
-        Moved
+        Moved,
+        Replaced
     }
 }

@@ -4,7 +4,7 @@ namespace Continua.Modules.Builds.Enums
     using System.Runtime.Serialization;
 
     // Each member is a distinct power of two, so outcomes combine: Success | Failure is 3. Zero is
-    // no member, and a new member needs the next power, 256.
+    // no member, and a new member needs the next power, 16384.
     [DataContract]
     [Flags]
 #pragma warning disable CA1714 // Flags enums should have plural names
@@ -28,6 +28,19 @@ namespace Continua.Modules.Builds.Enums
         BuildSuccessStopRequestedByAction = 128,
         [EnumMember]
         StoreActionReports = 256,
+        [EnumMember]
+        Warning = 512,
+        [EnumMember]
+        TestsPassed = 1024,
+        [EnumMember]
+        TestsFailed = 2048,
+        [EnumMember]
+        Undefined = 4096,
+        [EnumMember]
+        Timeout = 8192,
+        [EnumMember]
+        All = Success | Failure | Error | StopRequested | StageFailureStopRequestedByAction | BuildFailureStopRequestedByAction |
+              StageSuccessStopRequestedByAction | BuildSuccessStopRequestedByAction | Warning | TestsPassed | TestsFailed | Undefined | Timeout,
     }
 }
 #pragma warning restore CA1714 // Flags enums should have plural names

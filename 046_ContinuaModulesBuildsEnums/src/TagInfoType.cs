@@ -7,6 +7,9 @@ namespace Continua.Modules.Builds.Enums
     {
         Estimated = 0,
         Correct = 1,
-        Incorrect = -2
+        Incorrect = -2,
+        None = -1,
+        NotPopulated = None,
+        GitLabMergeRequest = 2
     }
 }

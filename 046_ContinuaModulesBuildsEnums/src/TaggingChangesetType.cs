@@ -11,6 +11,8 @@ namespace Continua.Modules.Builds.Enums
         [EnumMember]
         FirstChangesetAssociatedWithBuild,
         [EnumMember]
-        LastChangesetAssociatedWithBuild
+        LastChangesetAssociatedWithBuild,
+        [EnumMember]
+        All
     }
 }

@@ -9,6 +9,7 @@ namespace Continua.Modules.Builds.Enums
         Deleted,
         Modified,
         Moved,
-        Unknown
+        Unknown,
+        Replaced
     }
 }

@@ -12,11 +12,13 @@ using Continua.Web.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.Mvc;
+using System.Web.Mvc.Html;
 using System.Xml.XPath;
 
 namespace Continua.Web.Builds
@@ -231,7 +233,7 @@ namespace Continua.Web.Builds
                     // filter, so the marker is neither doubled nor filtered as text.
                     if (shortStatusMessage.StartsWith(HtmlStringIdentifier))
                         shortStatusMessage = shortStatusMessage.SafeSubstring(HtmlStringIdentifier.Length);
-                    shortStatusMessage = XssStringExtensions.RemoveHtmlXss(shortStatusMessage, null);
+                    shortStatusMessage = shortStatusMessage.RemoveHtmlXss();
                     shortStatusMessageFirst = shortStatusMessage.FirstLine();
                 }
 
@@ -257,7 +259,7 @@ namespace Continua.Web.Builds
                         string shortActionStatusMessage = DatePickerUtils.FormatStringWithDate(timeZoneOffsetInfo, build.RunningActionMessage);
                         if (shortActionStatusMessage.StartsWith(HtmlStringIdentifier))
                             shortActionStatusMessage = shortActionStatusMessage.SafeSubstring(HtmlStringIdentifier.Length);
-                        shortActionStatusMessage = XssStringExtensions.RemoveHtmlXss(shortActionStatusMessage, null);
+                        shortActionStatusMessage = shortActionStatusMessage.RemoveHtmlXss();
                         string shortActionStatusMessageFirst = shortActionStatusMessage.FirstLine();
 
                         messageBody += "<br />" +
@@ -395,7 +397,7 @@ namespace Continua.Web.Builds
             var comparer = new NaturalComparer();
             // Only variables that have a prompt type and a visible element are prompted. They are
             // ordered by DisplayOrder, then by name in natural order, so "v2" sorts before "v10".
-            var config = variables.Where(v => v.PromptType.HasValue && v.ElementType != ElementType.None).OrderBy(v => v.DisplayOrder).ThenBy(v => v.Name, comparer);
+            var config = variables.Where(v => v.PromptType.HasValue && v.ElementType != Continua.Common.Expressions.ElementType.Unknown).OrderBy(v => v.DisplayOrder).ThenBy(v => v.Name, comparer);
             foreach (ConfigurationVariableDTO v in config)
             {
                 PlugInPropertyDescription property = ConvertVariablePromptToPluginProperty(v);
@@ -406,7 +408,7 @@ namespace Continua.Web.Builds
                 PropertyRenderer renderer = new PropertyRenderer(timeZoneOffsetInfo);
                 // Choice lists are wrapped in a hidden span, so the value is still posted but the
                 // control is not shown directly.
-                if (property.Type == PlugInPropertyType.ChoiceList)
+                if (property.Type == PlugInPropertyType.Selection)
                 {
                     builder.Append("<span class=\"hidden\">");
                     renderer.Render(builder, RenderStyle.Prompt, property, HttpUtility.HtmlAttributeEncode(v.Name), v.Value, property.Default, false, enabled);
@@ -423,7 +425,7 @@ namespace Continua.Web.Builds
 
         private static PlugInPropertyDescription ConvertVariablePromptToPluginProperty(ConfigurationVariableDTO variable)
         {
-            PluginValidationType validationType = (variable.Required ? PluginValidationType.Demanded : PluginValidationType.None);
+            PluginValidationType validationType = (variable.Required ? PluginValidationType.Required : PluginValidationType.None);
             // Required variables become Demanded validation. The variable's value serves as both
             // the default and the current value.
             PlugInPropertyDescription property = new PlugInPropertyDescription(variable.Name, "", variable.Name, variable.Description, variable.Value, variable.PromptType.Value, 0, "", false, null, null, null, 0, validationType, 0);
@@ -460,7 +462,7 @@ namespace Continua.Web.Builds
             var variableType = variable?.PromptType;
             // Check box lists are stored as CSV: each value is quoted and inner quotes are
             // doubled, so a"b and c become "a""b","c".
-            if (variableType == PlugInPropertyType.CheckBoxList)
+            if (variableType == PlugInPropertyType.MultipleSelection)
             {
                 // "Handcrafted CVS/JSON" -- since we don't have a serializer available that we can reference from both 'Sharedplugins.Web' and 'Modules.Pipelines'...
                 variables[variableName] = string.Join(",", values.Select(x => "\"" + x.Replace("\"", "\"\"") + "\""));
@@ -514,12 +516,140 @@ namespace Continua.Web.Builds
             str = str.Replace("href=\"www", "href=\"http://www");
             // The XSS filter runs after the anchors are inserted, so the generated links pass
             // through it as well.
-            return XssStringExtensions.RemoveHtmlXss(str, null);
+            return str.RemoveHtmlXss();
         }
 
         public static string FixSystemUserNameForDisplay(this HtmlHelper helper, string username)
         {
             return RepositoryUserNameUtils.FixSystemUserNameForDisplay(username);
+        }
+
+        /// <summary>
+        /// The server's id of the signed-in user, or Guid.Empty when no user is signed in.
+        /// </summary>
+        public static Guid GetUserId(this IIdentity identity)
+        {
+            return (identity as ContinuaIdentity)?.User?.Id ?? Guid.Empty;
+        }
+
+        public static DateTime ToClientTime(this DateTime utc, TimeZoneOffsetInfo timeZoneOffsetInfo)
+        {
+            return timeZoneOffsetInfo.ToClientTime(utc);
+        }
+
+        public static DateTime? ToClientTime(this DateTime? utc, TimeZoneOffsetInfo timeZoneOffsetInfo)
+        {
+            return utc.HasValue ? timeZoneOffsetInfo.ToClientTime(utc.Value) : (DateTime?)null;
+        }
+
+        /// <summary>
+        /// How long ago (or, for a later time, how long until) a UTC time is, e.g. "5 minutes";
+        /// withPostfix gives "5 minutes ago" or "in 5 minutes".
+        /// </summary>
+        public static string ToHumanizedSummary(this DateTime utc, TimeZoneOffsetInfo timeZoneOffsetInfo, bool withPostfix = false)
+        {
+            var span = DateTime.UtcNow - utc;
+            var text = span.Duration().ToHumanizedSummary();
+            if (!withPostfix)
+            {
+                return text;
+            }
+
+            return span.Ticks >= 0 ? text + " ago" : "in " + text;
+        }
+
+        public static string ToHumanizedSummary(this DateTime? utc, TimeZoneOffsetInfo timeZoneOffsetInfo, bool withPostfix = false)
+        {
+            return utc.HasValue ? utc.Value.ToHumanizedSummary(timeZoneOffsetInfo, withPostfix) : "Never";
+        }
+
+        public static string ToShortTimeString(this DateTime utc, TimeZoneOffsetInfo timeZoneOffsetInfo)
+        {
+            return timeZoneOffsetInfo.ToClientTime(utc).ToShortTimeString();
+        }
+
+        public static string ToShortTimeString(this DateTime? utc, TimeZoneOffsetInfo timeZoneOffsetInfo)
+        {
+            return utc.HasValue ? utc.Value.ToShortTimeString(timeZoneOffsetInfo) : string.Empty;
+        }
+
+        /// <summary>
+        /// Where to go back to: the returnUrl of the query, else the referring page, else the home
+        /// page.
+        /// </summary>
+        public static string ReturnUrl(UrlHelper url)
+        {
+            var request = url.RequestContext.HttpContext.Request;
+            var returnUrl = request.QueryString["returnUrl"];
+            if (!string.IsNullOrEmpty(returnUrl) && url.IsLocalUrl(returnUrl))
+            {
+                return returnUrl;
+            }
+
+            return request.UrlReferrer?.ToString() ?? url.Content("~/");
+        }
+
+        /// <summary>
+        /// The first maxLength characters of the text with "…" added where it is cut; HTML tags
+        /// are kept whole and not counted.
+        /// </summary>
+        public static string TruncateSkippingHtml(this string html, int maxLength)
+        {
+            if (string.IsNullOrEmpty(html))
+            {
+                return html;
+            }
+
+            var result = new StringBuilder();
+            var textLength = 0;
+            for (var i = 0; i < html.Length; i++)
+            {
+                if (html[i] == '<')
+                {
+                    var end = html.IndexOf('>', i);
+                    if (end > i)
+                    {
+                        result.Append(html, i, end - i + 1);
+                        i = end;
+                        continue;
+                    }
+                }
+
+                if (textLength == maxLength)
+                {
+                    return result.Append("…").ToString();
+                }
+
+                result.Append(html[i]);
+                textLength++;
+            }
+
+            return result.ToString();
+        }
+
+        /// <summary>
+        /// About length characters of the text around the first place it holds the search text
+        /// (ignoring case), with "…" where the text goes on; the start of the text where it does
+        /// not hold it.
+        /// </summary>
+        public static string TruncateToText(this string value, string search, int length)
+        {
+            if (value == null || value.Length <= length)
+            {
+                return value;
+            }
+
+            var index = string.IsNullOrEmpty(search) ? -1 : value.IndexOf(search, StringComparison.OrdinalIgnoreCase);
+            var start = index < 0 ? 0 : Math.Max(0, Math.Min(index - (length - search.Length) / 2, value.Length - length));
+            return (start > 0 ? "…" : string.Empty) + value.Substring(start, length) + (start + length < value.Length ? "…" : string.Empty);
+        }
+
+        /// <summary>
+        /// The message for an artifact the web server's account may not read.
+        /// </summary>
+        public static string HandleArtifactSecurityException(Exception e, string fileName, string uncPath)
+        {
+            return string.Format("Access to the artifact '{0}' at '{1}' was denied: {2} The account the web server runs as must be able to read the server's workspace.", fileName, uncPath, e.Message);
         }
     }
 }

@@ -25,6 +25,11 @@ namespace Continua.Stepping.Common
         [StringValue("Finalising Build")]
         BuildEnd = 6,
         [StringValue("Requeuing Build Stage")]
-        RequeuingStage = 7
+        RequeuingStage = 7,
+        After = 8,
+        BuildScopedMessage = 9,
+        UniqueToBuildEventHandler = 10,
+        Remote = 11,
+        Agent = 12
     }
 }

@@ -11,6 +11,7 @@ namespace Continua.Stepping.Common
         Success,
         Failure,
         Skipped,
-        Warning
+        Warning,
+        Cancelled
     }
 }

@@ -7,7 +7,6 @@ using System.Threading;
 using Continua.API.PlugIns;
 using Continua.API.PlugIns.Builds;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.API.Common.Expressions;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared.Logging;
 using Continua.Shared.Exceptions;

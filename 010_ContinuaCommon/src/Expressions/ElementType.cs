@@ -51,8 +51,18 @@ namespace Continua.Common.Expressions {
         [EnumMember]
 		Password = 6,
 
+		[EnumMember]
+		Unknown = 7,
+
+		[EnumMember]
+		Version = 8,
+
+		[EnumMember]
+		Constant = 9,
+
 		// Other names callers use for the same types.
-		String = Text
+		String = Text,
+		Property = Text
 	}
 
 }

@@ -7,6 +7,7 @@ namespace Continua.Common.PrivateMessages
         /// </summary>
         Info,
         Warning,
-        Error
+        Error,
+        Private
     }
 }

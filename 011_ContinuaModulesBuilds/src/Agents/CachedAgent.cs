@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Continua.Config.Elements;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.API.Triggers;
 using Continua.Modules.Builds.Common.Agents;
 using Continua.Shared;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Expressions;
-using Continua.Shared.Expressions.Descriptors;
-using Continua.Variables.Descriptors;
 
 namespace Continua.Modules.Builds.Agents
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Continua.Modules.Builds.Common.Agents;
 using Continua.Modules.Builds.Configurations;
-using Continua.Modules.Builds.Expressions;
 using Continua.Shared.Descriptors;
 using Continua.Shared.Expressions;
 using Continua.Shared.Variables;

@@ -3,12 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.Remoting.Messaging;
 using System.ServiceModel;
-using Continua.Core.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Logging;
 using Continua.Shared.PropertyCollectors.DTO;
-using Continua.Configuration;
 using Continua;
 
 namespace Continua.Modules.Builds.Agents

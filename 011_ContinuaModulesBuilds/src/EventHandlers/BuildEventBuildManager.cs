@@ -406,7 +406,7 @@ namespace Continua.Modules.Builds.EventHandlers
         /// <param name="steppingLog">The stepping log to pass the message through</param>
         public void SendLogMessage(Message message, ISteppingLog steppingLog)
         {
-            steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+            steppingLog.OnMessage(message, false, MessageLocationType.Remote);
         }
 
         /// <summary>
@@ -441,14 +441,14 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
                     var failMessage = new Message(MessageStatusType.Fail, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return false;
                 }
 
                 if (!build.Variables.TryResolve(name, out Variable buildVariable))
                 {
                     var failMessage = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);                    
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);                    
                     return false;
                 }
 
@@ -460,7 +460,7 @@ namespace Continua.Modules.Builds.EventHandlers
             {
                 _log.Error("Build Event Build Manager", "An error occurred while setting the value of build variable '%{0}%': {1} ", name, ex.ToDetailedString());
                 var failMessage = new Message(MessageStatusType.Fail, "An error occurred while setting the value of build variable '%{0}%': {1}. See the event log for further details.", name, ex.Message);
-                steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                 return false;
             }
         }
@@ -478,7 +478,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
                     var failMessage = new Message(MessageStatusType.Fail, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
 
@@ -487,7 +487,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 if (!build.Variables.Parent.TryResolve(name, out Variable configurationVariable))
                 {
                     var failMessage = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
                 return configurationVariable.Value;
@@ -496,7 +496,7 @@ namespace Continua.Modules.Builds.EventHandlers
             {
                 _log.Error("Build Event Build Manager", "An error occurred while retrieving the value of configuration variable '%{0}%': {1} ", name, ex.ToDetailedString());
                 var failMessage = new Message(MessageStatusType.Fail, "An error occurred while retrieving the value of configuration variable '%{0}%': {1}. See the event log for further details.", name, ex.Message);
-                steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                 return null;
             }
         }
@@ -516,14 +516,14 @@ namespace Continua.Modules.Builds.EventHandlers
                     var failMessage = new Message(MessageStatusType.Fail, 
                         "An error occurred while loading the build information for build id {0} from the database: {1}. " +
                         "See the event log for further details.", buildId, ex.Message);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
 
                 if (!build.Variables.TryResolve(name, out Variable buildVariable))
                 {
                     var failMessage = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
 
@@ -534,7 +534,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 _log.Error("Build Event Build Manager", "An error occurred while retrieving the value of build variable '%{0}%': {1} ", name, ex.ToDetailedString());
                 var failMessage = new Message(MessageStatusType.Fail, "An error occurred while retrieving the value of build variable '%{0}%': {1}" +
                                                                           ". See the event log for further details.", name, ex.Message);
-                steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                 return null;
             }
         }
@@ -574,7 +574,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
                     var failMessage = new Message(MessageStatusType.Fail, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
-                    steppingLog.OnMessage(failMessage, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
@@ -585,14 +585,14 @@ namespace Continua.Modules.Builds.EventHandlers
                 if (!variableNamespace.Parent.TryResolve(variableName, out Variable serverVariable))
                 {
                     message = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", variableName);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
                 if (!variableNamespace.TryResolve(variableName, out Variable buildVariable))
                 {
                     message = new Message(MessageStatusType.Fail, "Build variable '%{0}%' was not found.", variableName);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
@@ -604,7 +604,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 if(serverVariable.ElementType == ElementType.Expression)
                 {
                     message = new Message(MessageStatusType.Fail, "{0} variable '%{1}%' is an expression variable and cannot be overwritten with new build variable", serverNamespace, variableName);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
@@ -613,7 +613,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 if (project == null)
                 {
                     message = new Message(MessageStatusType.Fail, $"Project was not found for build with id {buildId} when persisting build variable '{variableName}'", true);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
@@ -624,7 +624,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // exception.
                 var lockResult = _variableController.AcquireLock(variableName, buildId, build.Version, config.Name, project.Name);
                 message = new Message(MessageStatusType.Info, lockResult.Message, true);
-                steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                steppingLog.OnMessage(message, false, MessageLocationType.Remote);
 
                 locked = lockResult.IsLocked;
                 lockedMessage = lockResult.Message;
@@ -655,7 +655,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     if (variableValue == buildVariable.Value)
                     {
                         message = new Message(MessageStatusType.Info, "Build variable '%{0}%' has not changed. Nothing to persist.", variableName);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Success;
                     }
 
@@ -668,7 +668,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     {
                         message = new Message(failIfNotChanged ? MessageStatusType.Error : MessageStatusType.Warning,
                             "{0} variable '%{1}%' has been changed by another build. Not overwriting with new build variable value '{2}'.", serverNamespace, variableName, buildVariable.Value);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Failed;
                     }
 
@@ -697,7 +697,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         message =
                             new Message(MessageStatusType.Info,
                                 "Build variable '%{0}%' value '{1}' has been persisted to the {2} variable overwriting the previous value of '{3}'", variableName, buildVariable.Value, scopeNamespaceName, oldValue);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
 
                         // Persisted is set only after a successful save, so a failed save leaves
                         // the build variable unmarked.
@@ -708,7 +708,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     {
                         _log.Error("Build Event Build Manager", "An error occurred while saving the {0} variable '%{1}%' to the database: {2}. ", scopeNamespaceName, variableName, ex.ToDetailedString());
                         message = new Message(MessageStatusType.Fail, "An error occurred while saving the {0} variable '%{1}%' to the database: {2}. See the event log for further details.", scopeNamespaceName, variableName, ex.Message);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Failure;
                     }
                 }
@@ -721,7 +721,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     if (lockResult.LockAcquired && !lockResult.LockedByCurrentBuild)
                     {
                         message = new Message(MessageStatusType.Info, $"Releasing acquired write lock", true);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         _variableController.ReleaseLock(variableName, buildId);
                     }
                 }
@@ -731,7 +731,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 _log.Error("Build Event Build Manager", "An error occurred while persisting the variable '%{0}%': {1} ", variableName, ex.ToDetailedString());
                 message = new Message(MessageStatusType.Fail, "An error occurred while persisting the variable '%{0}%': {1}" +
                                                                ". See the event log for further details.", variableName, ex.Message);
-                steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                 return Result.Failure;
             }
         }
@@ -763,7 +763,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     message = new Message(MessageStatusType.Fail, 
                         "An error occurred while loading the build information for build id {0} from the database: {1}. " +
                         "See the event log for further details.", buildId, ex.Message);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
@@ -771,14 +771,14 @@ namespace Continua.Modules.Builds.EventHandlers
                 if (!variableNamespace.Parent.TryResolve(name, out Variable serverVariable))
                 {
                     message = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
                 
                 if (!variableNamespace.TryResolve(name, out Variable buildVariable))
                 {
                     message = new Message(MessageStatusType.Fail, "Build variable '%{0}%' was not found.", name);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
                 
@@ -787,7 +787,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 if(serverVariable.ElementType == ElementType.Expression)
                 {
                     message = new Message(MessageStatusType.Fail, "{0} variable '%{1}%' is an expression variable and cannot be loaded with new value '{2}'", configurationnNamespace, name);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
@@ -814,7 +814,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     message = new Message(MessageStatusType.Info, "The value of server variable '%{0}%' has not changed. Nothing to load.", name);
                     if (!updateWorkspaceVariables)
                     {
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Success;
                     }
                 }
@@ -822,7 +822,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     message = new Message(logWarningIfNotChanged ? MessageStatusType.Error : MessageStatusType.Warning, 
                         "Build variable '%{0}%' has been modified previously in during the build process. Not overwriting with new build variable value '{1}'.", name, buildVariable.Value);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failed;
                 }
                 
@@ -841,14 +841,14 @@ namespace Continua.Modules.Builds.EventHandlers
                     }
 
                     message = new Message(MessageStatusType.Info, serverNamespace + " variable '%" + name + "%' value '" + configurationVariableValue + "' has been loaded into the Build variable overwriting the previous value of '" + oldBuildValue + "'", true);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Success;
                 }
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while saving the Build variable '%{0}%' to the database: {1}. ", name, ex.ToDetailedString());
                     message = new Message(MessageStatusType.Fail, "An error occurred while saving the Build variable '%{0}%' to the database: {1}. See the event log for further details.", name, ex.Message);
-                    steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                    steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
             }
@@ -857,7 +857,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 _log.Error("Build Event Build Manager", "An error occurred while loading the variable '%{0}%': {1} ", name, ex.ToDetailedString());
                 message = new Message(MessageStatusType.Fail, "An error occurred while loading the variable '%{0}%': {1}" +
                                                                ". See the event log for further details.", name, ex.Message);
-                steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                 return Result.Failure;
 
             }
@@ -887,7 +887,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         if (!decimal.TryParse(newValue, out var incrementBy) || !decimal.TryParse(buildVariableValue, out var buildVariableNumericalValue))
                         {
                             message = new Message(MessageStatusType.Fail, "Variable '%{0}%' is a numeric variable and it could not be incremented as the new value '{1}' is not numeric.", buildVariableName, newValue);
-                            steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                            steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                             return Result.Failure;
                         }
 
@@ -897,13 +897,13 @@ namespace Continua.Modules.Builds.EventHandlers
                         messageOutputValue = buildVariable.MaskValue ? "**********" : string.Format("now '{0}'", incrementedValue);
 
                         message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been incremented by '{1}' and it's value is {2}.", buildVariableName, incrementBy, messageOutputValue);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     case ElementType.DateTime:
                     case ElementType.Date:
                     case ElementType.Time:
                         message = new Message(MessageStatusType.Fail, "Variable '%{0}%' is a '{1}' variable and '{1}' variables cannot be incremented.", buildVariableName, buildVariable.ElementType.ToString());
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Failure;
                     // For any other element type, increment means appending text. For example, a
                     // value of "abc" with newValue "def" becomes "abcdef".
@@ -913,7 +913,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         buildVariable.Value = newBuildVariableValue;
 
                         message = new Message(MessageStatusType.Info, "Variable '%{0}%' has had '{1}' appended to it and its value is now '{2}'.", buildVariableName, newValue, messageOutputValue);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                 }
             }
@@ -936,7 +936,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         if (!DateTime.TryParse(newValue, out var parsedDateTime))
                         {
                             message = new Message(MessageStatusType.Fail, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid {2}.", buildVariableName, newValue, buildVariable.ElementType);
-                            steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                            steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                             return Result.Failure;
                         }
 
@@ -946,13 +946,13 @@ namespace Continua.Modules.Builds.EventHandlers
 
                         messageOutputValue = buildVariable.MaskValue ? "**********" : newDateTime;
                         message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been set to '{1}' (UTC).", buildVariableName, messageOutputValue);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     case ElementType.Numeric:
                         if (!decimal.TryParse(newValue, out var number))
                         {
                             message = new Message(MessageStatusType.Fail, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid Number.", buildVariableName, newValue);
-                            steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                            steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                             return Result.Failure;
                         }
 
@@ -962,13 +962,13 @@ namespace Continua.Modules.Builds.EventHandlers
 
                         messageOutputValue = buildVariable.MaskValue ? "**********" : number.ToString();
                         message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been set to '{1}'.", buildVariableName, messageOutputValue);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     default:
                         buildVariable.Value = newValue;
                         messageOutputValue = buildVariable.MaskValue ? "**********" : newValue;
                         message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been set to '{1}'.", buildVariableName, messageOutputValue);
-                        steppingLog.OnMessage(message, false, MessageLocationType.ExecutingStage);
+                        steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                 }
             }

@@ -205,13 +205,13 @@ namespace Continua.Modules.Builds.EventHandlers
                     // A separate log stage is opened only for events whose messages do not belong
                     // at build scope. The matching OnStageComplete below runs only when that stage
                     // exists.
-                    if (buildEventType.MessageLocation != MessageLocationType.BuildEnd)
+                    if (buildEventType.MessageLocation != MessageLocationType.BuildScopedMessage)
                     {
                         specialStage = LogSpecialStage(session, buildEventType, logWriter!, buildEventArgs, build, project, configurationVersion, logSessionManager);
                     }
                     logWriter!.OnActionBegin(buildAction);
                     logWriter.OnExecutionBegin(buildAction, buildExecution);
-                    logWriter.OnMessage(new Message(MessageStatusType.Information, "Executing event handlers for '{0}' build event", buildEventType.DisplayName), false, MessageLocationType.BuildEnd, false);
+                    logWriter.OnMessage(new Message(MessageStatusType.Information, "Executing event handlers for '{0}' build event", buildEventType.DisplayName), false, MessageLocationType.BuildScopedMessage, false);
                 }
 
                 try
@@ -248,12 +248,12 @@ namespace Continua.Modules.Builds.EventHandlers
                     {
                         if (overallResult == Result.Succeeded)
                         {
-                            logWriter!.OnMessage(new Message(MessageStatusType.Success, resultMessageString, true), false, MessageLocationType.BuildEnd, false);
+                            logWriter!.OnMessage(new Message(MessageStatusType.Success, resultMessageString, true), false, MessageLocationType.BuildScopedMessage, false);
                             buildExecution.End(SteppingActionResult.Success);
                         }
                         else
                         {
-                            logWriter!.OnMessage(new Message(MessageStatusType.Error, resultMessageString, true), false, MessageLocationType.BuildEnd, false);
+                            logWriter!.OnMessage(new Message(MessageStatusType.Error, resultMessageString, true), false, MessageLocationType.BuildScopedMessage, false);
                             buildExecution.End(SteppingActionResult.Failure);
                         }
                         logWriter.OnExecutionComplete(buildAction, buildExecution);
@@ -370,7 +370,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 if (logBuildMessages)
                 {
                     var condMsgStatus = conditionsMet ? MessageStatusType.Information : MessageStatusType.Warning;
-                    logWriter!.OnMessage(new Message(condMsgStatus, conditionMessage, true), false, MessageLocationType.BuildEnd, false);
+                    logWriter!.OnMessage(new Message(condMsgStatus, conditionMessage, true), false, MessageLocationType.BuildScopedMessage, false);
                 }
                 buildManager.UpdateStatus(buildId, buildAction, conditionMessage);
 
@@ -407,7 +407,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     var executionContext = new BuildEventHandlerExecutionContext(session, this, _variableController, configurationVersionId, buildEventHandlerId, buildId, beheTokenSource.Token, buildAction, logWriter);
                     if (logBuildMessages)
                     {
-                        logWriter!.OnMessage(new Message(MessageStatusType.Information, "Executing {0}", handlerDescription), false, MessageLocationType.BuildEnd, false);
+                        logWriter!.OnMessage(new Message(MessageStatusType.Information, "Executing {0}", handlerDescription), false, MessageLocationType.BuildScopedMessage, false);
                     }
                     buildManager.UpdateStatus(buildId, buildAction, $"Executing {handlerDescription}");
                     currResult = buildEventHandler.Execute(executionContext, buildEventType, buildEventArgs);
@@ -427,7 +427,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 var buildEventTaskInfo = new BuildEventTaskInfo(buildEventHandlerExecutionId, handlerDescription);
                 if (logBuildMessages)
                 {
-                    logWriter!.OnMessage(new Message(MessageStatusType.Information, "Executing {0} in new thread", handlerDescription), false, MessageLocationType.BuildEnd, false);
+                    logWriter!.OnMessage(new Message(MessageStatusType.Information, "Executing {0} in new thread", handlerDescription), false, MessageLocationType.BuildScopedMessage, false);
                 }
                 buildManager.UpdateStatus(buildId, buildAction, $"Executing {handlerDescription}");
 
@@ -471,7 +471,7 @@ namespace Continua.Modules.Builds.EventHandlers
             StageDTO namedStage = null;
             // UniqueToBuildEventHandler always opens a fresh stage. Other locations reuse a stage
             // with the same name already in the log, so repeated events share one stage.
-            if (buildEventType.MessageLocation != MessageLocationType.Stage)
+            if (buildEventType.MessageLocation != MessageLocationType.UniqueToBuildEventHandler)
             {
                 namedStage = GetNamedStage(logSessionManager, buildId, specialStageName, session);
             }

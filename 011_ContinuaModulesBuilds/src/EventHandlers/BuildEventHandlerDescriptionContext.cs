@@ -5,7 +5,6 @@ using Continua.Modules.Builds.EventHandlers.Interfaces;
 using Continua.Shared.Expressions;
 using Continua.Membership;
 using Continua.Shared.Variables;
-using Continua.Modules.Builds.EventHandlers.Descriptors;
 
 namespace Continua.Modules.Builds.EventHandlers
 {

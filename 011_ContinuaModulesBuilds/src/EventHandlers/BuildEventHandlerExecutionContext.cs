@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Continua.ServerCommands;
-using Continua.ServerCommands.Faults;
 using Continua.Shared.Utils;
 using Continua.Membership;
 using Continua.Modules.Builds.API.EventHandlers.Context;
@@ -14,7 +12,6 @@ using Continua.Common.Expressions;
 using Continua.Shared.Variables;
 using Continua.Stepping.Common;
 using Continua.Variables.Common;
-using Continua.Modules.Builds.API.Variables;
 using Continua.Modules.Builds.Variables;
 using Continua.Modules.Builds.API.EventHandlers;
 

@@ -13,8 +13,6 @@ using Continua.Modules.Builds.ImportExport.Import;
 using Continua.Modules.Builds.ImportExport.Import.ImportedDetails;
 using Continua.Modules.Builds.PropertyCollectors;
 using Continua.Modules.Builds.Repositories;
-using Continua.Modules.Builds.Repositories.Metrics;
-using Continua.Modules.Builds.Repositories.Triggers;
 using Continua.Plugins.DTO;
 using Continua.Shared.Collections;
 using Continua.Shared.Exceptions;

@@ -5,24 +5,15 @@ using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.Interfaces;
 using Continua.Modules.Builds.Repositories;
 using Continua.Modules.Builds.Repositories.Branches;
-using Continua.Shared.Application.Interfaces;
 using Continua.Shared.Extensions;
 using Continua.Modules.Builds.ImportExport.Import;
 using Continua.Modules.Builds.ImportExport.Import.ImportedDetails;
-using ConditionType = Continua.Modules.Builds.Enums.ConditionType;
 using ISession = Continua.ISession;
 using Continua.Core.Entities;
 using Continua.Membership;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Messaging;
 using NHibernate.Linq;
-using Comment = Continua.Modules.Builds.ImportExport.Import.Comment;
-using FileChangeInfo = Continua.Modules.Builds.ImportExport.Import.ImportedBuildDetails.FileChangeInfo;
-using Configuration = Continua.Core.Entities.Configuration;
-using FilterOperator = Continua.Modules.Builds.Enums.FilterOperator;
-using StageRetentionConditionType = Continua.Modules.Builds.Enums.StageRetentionConditionType;
-using Continua.Shared.Validation;
-using RuleType = Continua.Modules.Builds.Enums.RuleType;
 using ScopeType = Continua.Modules.Builds.Common.ScopeType;
 
 namespace Continua.Modules.Builds.ImportExport

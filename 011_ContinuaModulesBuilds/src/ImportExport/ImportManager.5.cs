@@ -145,7 +145,7 @@ namespace Continua.Modules.Builds.ImportExport
 				return;
 
 			// Only shared resources stored in the database are candidates for matching.
-			System.Collections.Generic.IEnumerable<Continua.SharedResources.SharedResource> sharedResources = _sharedResourceManager.GetSharedResources(Continua.Common.Enums.SharedResourceLocation.All);
+			System.Collections.Generic.IEnumerable<Continua.SharedResources.SharedResource> sharedResources = _sharedResourceManager.GetSharedResources(Continua.Common.Enums.SharedResourceLocation.Database);
 
 			// The following is to cache the dictionaries used to find shared resources/items should they be necessary
 			System.Collections.Generic.Dictionary<System.Guid, Continua.SharedResources.SharedResource>? sharedResourceMapById = null;

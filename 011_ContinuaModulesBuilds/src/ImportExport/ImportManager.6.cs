@@ -14,25 +14,20 @@ using Continua.Modules.Builds.API.Repositories;
 using Continua.Modules.Builds.API.Triggers;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Enums;
-using Continua.Modules.Builds.Extensions;
 using Continua.Modules.Builds.ImportExport.Import;
 using Continua.Modules.Builds.Interfaces;
 using Continua.Modules.Builds.Common.Enums;
 using Continua.Shared.Exceptions;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.ImportExport.Export;
-using Continua.Modules.Builds.Serialization.Binary;
-using Continua.Modules.Builds.Serialization.Binary.Converters;
 using Continua.Modules.Builds.Variables;
 using Continua.Shared.Application;
 using Continua.Shared.Data;
-using Continua.Shared.Environment;
 using Continua.Shared.Expressions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Messaging;
 using Continua.Shared.Variables;
 using Continua.Shared.Descriptors;
-using Continua.Stepping.Interfaces;
 using Continua.Variables.Common;
 
 namespace Continua.Modules.Builds.ImportExport
@@ -233,7 +228,7 @@ namespace Continua.Modules.Builds.ImportExport
         {
             if (importedSharedResourceLocks == null || !importedSharedResourceLocks.Any())
                 return;
-            IEnumerable<SharedResources.SharedResource> sharedResources = this._sharedResourceManager.GetSharedResources(SharedResourceLocation.All);
+            IEnumerable<SharedResources.SharedResource> sharedResources = this._sharedResourceManager.GetSharedResources(SharedResourceLocation.Project);
             Dictionary<string, SharedResources.SharedResource> sharedResourceByKey = null;
             IEnumerable<SharedResources.SharedResourceItem> sharedResourceItems = sharedResources.SelectMany(sr => sr.Items);
             Dictionary<Guid, SharedResources.SharedResourceItem> sharedResourceItemsById = null;
@@ -328,7 +323,7 @@ namespace Continua.Modules.Builds.ImportExport
                 }
 
                 //currently unsupported commands
-                lockType = SharedResourceLockType.Read;
+                lockType = SharedResourceLockType.Normal;
 
                 var stageSharedResourceLock = new Modules.Builds.SharedResourceLocks.StageSharedResourceLock(stageDefinition, 
                     sharedResourceItem: sharedResourceItem, 

@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.ImportExport
                     break;
 
                 /* FindExisting is not an option as a project must be created before you can specify an overwrite which would set ProjectImportOption to Import */
-                case ProjectImportOption.NotSet:
+                case ProjectImportOption.FindExisting:
                     break;
 
                 case ProjectImportOption.ImportToNew:

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Continua.Modules.Builds.Issues.Data;
 using Continua.Shared;
 
 namespace Continua.Modules.Builds.Issues

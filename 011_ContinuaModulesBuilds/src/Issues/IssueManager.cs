@@ -1,7 +1,5 @@
-using Continua.Extensions;
 using Continua.Membership;
 using Continua.Modules.Builds.Common;
-using Continua.Modules.Builds.Repositories.Repositories;
 using Continua.Shared;
 using Continua.Shared.Constants;
 using Continua.Shared.Exceptions;

@@ -453,7 +453,7 @@ namespace Continua.Modules.Builds.Logging
         /// a placeholder action and execution are opened and then closed in the finally block, so
         /// every message has a place to go.
         /// </summary>
-        public void OnMessage(Message message, bool beforeExecution = false, MessageLocationType location = MessageLocationType.Stage, bool processImmediately = false)
+        public void OnMessage(Message message, bool beforeExecution = false, MessageLocationType location = MessageLocationType.After, bool processImmediately = false)
         {
             LogAction leaf = null;
             Execution endOfExecution = null;

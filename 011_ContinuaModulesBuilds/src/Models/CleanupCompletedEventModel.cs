@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 
 using Continua.API.Notifications;
-using Continua.Core.Serializer;
 using Continua.DTO;
 using Continua.Shared.Extensions;
 using Continua.Common.PrivateMessages;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 
 using Continua.API.Notifications;
-using Continua.Core.Serializer;
 using Continua.DTO;
 using Continua.Common.PrivateMessages;
 

@@ -6,7 +6,6 @@ using Continua.API.Notifications;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.NotificationHandler.Models;
-using Continua.Core.Serializer;
 using Continua.DTO;
 using Continua.Common.PrivateMessages;
 

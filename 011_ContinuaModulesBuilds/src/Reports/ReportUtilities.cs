@@ -4,7 +4,6 @@ using System.Linq;
 using Continua.Core.Entities;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Descriptors;
-using Continua.Modules.Builds.EventContext;
 using Continua.Modules.Builds.Querying;
 using Continua.Querying;
 using Continua.Shared;

@@ -647,7 +647,7 @@ namespace Continua.Modules.Builds.Repositories
                 _log.Debug(_logCategory, "No new changesets for repository '{0}' - exiting persist changes method. LastChangeSetID is '{1}'", _repositoryName, repository.RepoData.LastChangeSetID);
                 // Errored, resetting and uninitialising repositories are left as they are. Only
                 // the other states are marked finished and set to Initialised.
-                if (state == RepositoryState.Errored || state == RepositoryState.ErroredInitialising || state == RepositoryState.Resetting || state == RepositoryState.Uninitialised
+                if (state == RepositoryState.Errored || state == RepositoryState.ErroredInitialising || state == RepositoryState.Resetting || state == RepositoryState.Uninitialising
                        || state == RepositoryState.WaitingToReset)
                     return;
 

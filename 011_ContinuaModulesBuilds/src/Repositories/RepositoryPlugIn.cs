@@ -175,6 +175,22 @@ namespace Continua.Modules.Builds.API.Repositories {
 			return identifying;
 		}
 
+		/// <summary>
+		/// The plug-in properties that need permissions to change.
+		/// </summary>
+		public List<SpecialPluginProperty> GetSpecialPluginProperties() {
+			var special = new List<SpecialPluginProperty>();
+			foreach (var prop in GetPlugInProperties()) {
+				foreach (var attribute in prop.GetCustomAttributes(typeof(PlugInPropertyAttribute), true)) {
+					var permissions = ((PlugInPropertyAttribute)attribute).PermissionsRequired;
+					if (!string.IsNullOrWhiteSpace(permissions)) {
+						special.Add(new SpecialPluginProperty { PropertyInfo = prop, PermissionsRequired = permissions });
+					}
+				}
+			}
+			return special;
+		}
+
 		#endregion
 
 		#region IPlugIn
@@ -222,6 +238,25 @@ namespace Continua.Modules.Builds.API.Repositories {
 			}
 
 			return subDomain;
+		}
+
+		/// <summary>
+		/// The repository URL in the form used to compare repositories and build links.
+		/// </summary>
+		public virtual string GetNormalisedRepoUrl() {
+			return GetRepoUrl();
+		}
+
+		/// <summary>
+		/// The values of the {repo.*} placeholders in issue connector URLs.
+		/// </summary>
+		public Dictionary<string, string> GetPlaceholdersAndValues() {
+			return new Dictionary<string, string> {
+				{ "repo.url", GetNormalisedRepoUrl() },
+				{ "repo.host", GetRepoHost() },
+				{ "repo.subdomain", GetRepoSubDomain() },
+				{ "repo.path", GetRepoPathAndQuery()?.Trim('/') }
+			};
 		}
 
 		public string GetRepoPathAndQuery() {

@@ -1,4 +1,4 @@
-using Continua.Modules.Builds.Repositories.PlugIns;
+using Continua.Modules.Builds.API.Repositories;
 using Continua.Shared.Extensibility;
 
 namespace Continua.Modules.Builds.Repositories
@@ -10,6 +10,7 @@ namespace Continua.Modules.Builds.Repositories
     {
         public static void Register()
         {
+            TypeDiscovery<RepositoryPlugIn>.Register<AccurevRepositoryPlugIn>();
             TypeDiscovery<RepositoryPlugIn>.Register<BazaarRepositoryPlugIn>();
             TypeDiscovery<RepositoryPlugIn>.Register<FileSystemRepositoryPlugIn>();
             TypeDiscovery<RepositoryPlugIn>.Register<GitRepositoryPlugIn>();

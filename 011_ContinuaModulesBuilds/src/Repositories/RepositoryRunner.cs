@@ -356,7 +356,7 @@ namespace Continua.Modules.Builds.Repositories
         {
             if (_repository.IsErrored)
                 return false;
-            if (GetState() is RepositoryState.Uninitialised or RepositoryState.GettingChangesets)
+            if (GetState() is RepositoryState.Uninitialised or RepositoryState.Changed)
                 Initialise();
             return !_repository.IsErrored;
         }

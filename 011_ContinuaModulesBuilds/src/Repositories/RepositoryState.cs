@@ -29,5 +29,9 @@ public enum RepositoryState
     [StringValueAttribute("Updating cache")]
     UpdatingCache,
     [StringValueAttribute("Saving changesets")]
-    SavingChangesets
+    SavingChangesets,
+    [StringValueAttribute("Changed")]
+    Changed,
+    [StringValueAttribute("Uninitialising")]
+    Uninitialising
 }

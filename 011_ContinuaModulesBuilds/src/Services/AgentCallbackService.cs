@@ -125,7 +125,7 @@ namespace Continua.Modules.Builds.Services
                 if (log == null)
                     return;
 
-                log.OnMessage(message, false, MessageLocationType.ExecutingStage, processImmediately);
+                log.OnMessage(message, false, MessageLocationType.Agent, processImmediately);
             }
             catch (Exception ex)
             {
@@ -151,7 +151,7 @@ namespace Continua.Modules.Builds.Services
                 // through stops the remaining items, and the whole batch is reported as one error.
                 foreach (var item in messageList)
                 {
-                    log.OnMessage(item, false, MessageLocationType.ExecutingStage, processImmediately);
+                    log.OnMessage(item, false, MessageLocationType.Agent, processImmediately);
                 }
             }
             catch (Exception ex)

@@ -5,7 +5,6 @@ using Continua.Common.Enums;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.SharedResources;
 using Continua.Core.Entities;
-using Continua.Core.EntityValidation.Exceptions;
 using Continua.Membership;
 using Continua.Modules.Builds.Agents;
 using Continua.Modules.Builds.Common.Agents;

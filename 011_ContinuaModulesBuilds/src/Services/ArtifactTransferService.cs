@@ -1,11 +1,7 @@
 using System;
 using System.IO;
 using Continua.Membership;
-using Continua.Membership.Repositories;
 using Continua.Modules.Builds.Common.Services.Contracts;
-using Continua.Modules.Builds.Repositories.Artifact;
-using Continua.Repositories.Security;
-using Continua.Revisions;
 using Continua.Shared.Logging;
 using File = Alphaleonis.Win32.Filesystem.File;
 using System.Linq;

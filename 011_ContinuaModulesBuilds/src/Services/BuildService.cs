@@ -12,7 +12,6 @@ using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.Membership;
 using Continua.Modules.Builds.API.Repositories;
-using Continua.Modules.Builds.Changesets;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -342,7 +341,7 @@ namespace Continua.Modules.Builds.Services
 					case StopAllBuildsActions.StopOnlyPendingPromotion:
 						buildsToStop = _buildManager.GetBuildsForConfigurationByStates(configuration, BuildState.StagePendingPromotion);
 						break;
-					case StopAllBuildsActions.StopOnlyRunning:
+					case StopAllBuildsActions.StopQueuedQueuingAndRunning:
 						buildsToStop = _buildManager.GetBuildsForConfigurationBySummaryState(configuration, queuedQueuingRunningBuildStates);
 						break;
 				}
@@ -476,7 +475,7 @@ namespace Continua.Modules.Builds.Services
 					throw new ValidationException("Build must have finished running before it can be deleted");
 
 				// update the build state after validation
-				_buildManager.UpdateStatus(build, BuildState.BuildDiscarded, $"Build discarded by user '{userName}' and awaiting deletion");
+				_buildManager.UpdateStatus(build, BuildState.PendingDelete, $"Build discarded by user '{userName}' and awaiting deletion");
 
 				bool versionCounterWasDecreased = false;
 				if (decrementVersionCounter)
@@ -762,7 +761,7 @@ namespace Continua.Modules.Builds.Services
 					var branchAwarePlugIn = repository.PlugIn as BranchAwareVersionControlPlugIn;
 					if (branchAwarePlugIn != null)
 					{
-						if (branchAwarePlugIn.BranchMonitorType == BranchMonitorType.DefaultBranchOnly)
+						if (branchAwarePlugIn.BranchMonitorType == BranchMonitorType.SingleBranch)
 						{
 							repoBranchDropDownState = 1; //Default Branch Only - meaning don't list other branches to be monitored. This also means manual starts only build the default branch.
 						}

@@ -19,7 +19,6 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Logging;
 using Continua.Modules.Builds.Properties;
 using Continua.Modules.Builds.Reports;
-using Continua.Modules.Builds.Resources;
 using Continua.Modules.Builds.Security;
 using Continua.Modules.Builds.UnitTests;
 using Continua.Projects;

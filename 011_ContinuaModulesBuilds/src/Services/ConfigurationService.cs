@@ -5,11 +5,9 @@ using Continua.Core.EntityValidation;
 using Continua.Common.Enums;
 using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;
-using Continua.Common.Faults;
 using Continua.Common.Services.Contracts;
 using Continua.Common.SharedResources;
 using Continua.DTO;
-using Continua.Extensions;
 using Continua.Membership;
 using Continua.Modules.Builds.Agents;
 using Continua.Modules.Builds.API.Repositories;
@@ -181,7 +179,7 @@ namespace Continua.Modules.Builds.Services
             _authorizationManager.EnsureHasAllPermissions(configuration, "Configurations.Delete");
 
             // Only allow deleting of configurations with no queued or running Builds
-            var summaryStates = new[] { BuildSummaryState.Queued, BuildSummaryState.Building, BuildSummaryState.Paused };
+            var summaryStates = new[] { BuildSummaryState.Queued, BuildSummaryState.Running, BuildSummaryState.Paused };
             if (_buildManager.GetBuildCountForConfigurationBySummaryState(configuration.Id, summaryStates) > 0)
             {
                 throw new FaultException("Cannot delete configuration while a build is running or queued. All builds on this configuration must be stopped before it can be deleted.");
@@ -729,7 +727,7 @@ namespace Continua.Modules.Builds.Services
                 if (triggerRepoPlugIn == null || triggerRepoPlugIn.IgnoreBranches || triggerRepoPlugIn.DefaultBranch == triggeringBranchPath) continue;
 
                 var autoMatchBranchPath = triggeringBranchPath;
-                if (triggerRepoPlugIn.BranchMonitorType == BranchMonitorType.SpecificBranches && triggerRepoPlugIn.BranchPattern != null)
+                if (triggerRepoPlugIn.BranchMonitorType == BranchMonitorType.ByPattern && triggerRepoPlugIn.BranchPattern != null)
                 {
                     autoMatchBranchPath = _repositoryManager.GetMatchingBranchForPattern(repository, repoPlugIn,
                         triggeringBranchPath, triggerRepoPlugIn.FullBranchPattern);
@@ -1592,6 +1590,12 @@ namespace Continua.Modules.Builds.Services
                 
                 _authorizationManager.EnsureHasAllPermissions(configuration, "Configurations.Edit");
 
+                // We can only have one max per configuration for QuickStart
+                if (conditionDTO.Behaviour == ConfigurationConditionBehaviour.QuickStart)
+                {
+                    conditionDTO.Type = ConfigurationQueueConditionType.QueueBuild; // QuickStart
+                }
+
                 if (conditionDTO.Type == ConfigurationQueueConditionType.SharedResourceLock)
                 {
                     // Clear all expressions if this is a shared resource lock
@@ -1851,44 +1855,44 @@ namespace Continua.Modules.Builds.Services
 
                 // Get root descriptor for suggestion type
                 IDescriptor rootDescriptor = null;
-                bool serverContext = suggestionsFor != QuerySuggestionFor.ConfigurationConditions;
+                bool serverContext = suggestionsFor != QuerySuggestionFor.BuildCondition;
                 bool supportAgents = true;
 
                 switch (suggestionsFor)
                 {
-                    case QuerySuggestionFor.Agents:
-                    case QuerySuggestionFor.AgentRequirements:
+                    case QuerySuggestionFor.ServerAgentAddons:
+                    case QuerySuggestionFor.ManualAgentAddons:
                         rootDescriptor = RootDescriptorFactory.ForAgentRequirements_DesignTime(repositories, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager, sharedResources);
                         break;
                     case QuerySuggestionFor.StageGate:
-                    case QuerySuggestionFor.SkipConditions:
-                    case QuerySuggestionFor.PromoteConditions:
+                    case QuerySuggestionFor.StageSkip:
+                    case QuerySuggestionFor.StagePromote:
                         rootDescriptor = RootDescriptorFactory.ForStageGate_DesignTime();
                         break;
                     case QuerySuggestionFor.VersionFormat:
                         rootDescriptor = RootDescriptorFactory.ForVersionFormat_DesignTime(repositories);
                         break;
-                    case QuerySuggestionFor.Actions:
-                    case QuerySuggestionFor.BuildEventHandlers:
-                    case QuerySuggestionFor.Variables:
+                    case QuerySuggestionFor.ActivationQuery:
+                    case QuerySuggestionFor.NotificationQuery:
+                    case QuerySuggestionFor.Changesets:
                         supportAgents = false;
                         rootDescriptor = RootDescriptorFactory.ForBuild_DesignTime(repositories, sharedResources, supportAgents, serverContext, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager);
                         break;
-                    case QuerySuggestionFor.ExpressionVariables:
-                    case QuerySuggestionFor.ConfigurationConditions:
-                    case QuerySuggestionFor.TriggerVariables:
-                    case QuerySuggestionFor.ServerShareResourceLockLabel:
-                        var copyModeIsRevisions = suggestionsFor == QuerySuggestionFor.ServerShareResourceLockLabel;
+                    case QuerySuggestionFor.Build:
+                    case QuerySuggestionFor.BuildCondition:
+                    case QuerySuggestionFor.NotificationCondition:
+                    case QuerySuggestionFor.NotificationGroupConditions:
+                        var copyModeIsRevisions = suggestionsFor == QuerySuggestionFor.NotificationGroupConditions;
                         rootDescriptor = RootDescriptorFactory.ForBuild_DesignTime(repositories, supportAgents, serverContext, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager, copyModeIsRevisions);
                         break;
-                    case QuerySuggestionFor.Triggers:
+                    case QuerySuggestionFor.TriggerCondition:
                         rootDescriptor = RootDescriptorFactory.ForConfiguration_DesignTime();
                         break;
-                    case QuerySuggestionFor.Reports:
+                    case QuerySuggestionFor.Report:
                         rootDescriptor = RootDescriptorFactory.ForReport_DesignTime();
                         break;
-                    case QuerySuggestionFor.WorkspaceRules:
-                    case QuerySuggestionFor.ConfigurationDefaultRepositoryBranch:
+                    case QuerySuggestionFor.Trigger:
+                    case QuerySuggestionFor.RegularExpression:
                         rootDescriptor = new RootDescriptor(0, string.Empty, string.Empty, false);
                         break;
                 }
@@ -2863,7 +2867,7 @@ namespace Continua.Modules.Builds.Services
                 }
             
                 //Queue all jobs 
-                int deletionsQueued = _buildManager.GetBuildCountForConfigurationBySummaryState(config.Id, new [] {BuildSummaryState.Discarded}, !includePinnedBuilds);
+                int deletionsQueued = _buildManager.GetBuildCountForConfigurationBySummaryState(config.Id, new [] {BuildSummaryState.Pending, BuildSummaryState.Retained}, !includePinnedBuilds);
 
                 //Do we need to do any expiration logic
                 if (deletionsQueued < 1)

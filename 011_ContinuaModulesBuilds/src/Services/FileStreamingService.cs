@@ -1,4 +1,3 @@
-using Continua.Configuration;
 using Continua.Modules.Builds.Logging;
 using Continua.Modules.Builds;
 using Continua.Modules.Builds.Enums;

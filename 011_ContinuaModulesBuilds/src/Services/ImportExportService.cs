@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Continua.Configuration;
 using Continua.Membership;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;

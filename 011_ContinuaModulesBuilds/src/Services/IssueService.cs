@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Continua.FileTransfer;
 using Continua.Membership;
 using Continua.Modules.Builds.API.Repositories;
 using Continua.Modules.Builds.Common;

@@ -174,7 +174,7 @@ namespace Continua.Modules.Builds.Services
                 SharedResourceDTO sharedResourceDto = GetSharedResourceDto(sharedResource, agentId);
 
                 //For time intervals we need to check if there are any missing items since they're not one of the predefined ones
-                if (sharedResource.Type == SharedResourceType.QuotaList)
+                if (sharedResource.Type == SharedResourceType.TimeInterval)
                 {
                     var currentItems = sharedResourceDto.Items;                    
                         

@@ -177,7 +177,7 @@ namespace Continua.Modules.Builds.Services
         public (VariableReferenceReplacementStatus status, string message) GetVariableReferenceReplacementStatus(Guid? projectId, Guid? configurationId)
         {
             string message = default;
-            var status = VariableReferenceReplacementStatus.Idle;
+            var status = VariableReferenceReplacementStatus.Unknown;
 
             try
             {

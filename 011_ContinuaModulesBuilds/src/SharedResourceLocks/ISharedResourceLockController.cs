@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Shared.Decoders;
 using Continua.SharedResources;
 
 namespace Continua.Modules.Builds.SharedResourceLocks;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.ServiceModel;
 using JetBrains.Annotations;
 using Continua.Shared.Descriptors;
 using Continua.Shared.Utils;

@@ -307,7 +307,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			// MatchingReadLock with null matching items falls back to the single
 			// SharedResourceItem. The first item's SharedResource is taken to stand for all of
 			// them.
-			if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireSpecific &&
+			if (sharedResourceLock.Operation == SharedResourceLockOperation.MatchingReadLock &&
 			    sharedResourceLock.MatchingSharedResourceItems != null)
 			{
 				sharedResourceItems = sharedResourceLock.MatchingSharedResourceItems;
@@ -329,7 +329,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 
 			if (sharedResource.Type == SharedResourceType.QuotaList)
 			{
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAll)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.WriteLock)
 				{
 					AcquireLockResult bestResult = null; // retain attempted shared resource item for failure message
 					// Items are tried in ascending quota order. Without
@@ -358,7 +358,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 					// if never found available resource, return original result (the attempted resource)
 					return bestResult ?? result;
 				}
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAny)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.ReadLock)
 				{
 					// Starts true and is cleared as soon as any item refuses for a reason other
 					// than the current build, so it ends true only if every refusal was caused by
@@ -641,7 +641,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			Guid? agentId, SharedResourceLock sharedResourceLock, SharedResourceItem selectedSharedResourceItem)
 		{
 			IList<SharedResourceItem> sharedResourceItems;
-			if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireSpecific &&
+			if (sharedResourceLock.Operation == SharedResourceLockOperation.MatchingReadLock &&
 			    sharedResourceLock.MatchingSharedResourceItems != null)
 			{
 				sharedResourceItems = sharedResourceLock.MatchingSharedResourceItems;
@@ -666,7 +666,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			{
 				// A write lock on a labelled pool is placed on every label, matching the check,
 				// which required every label to be free.
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAll)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.WriteLock)
 				{
 					foreach (var item in sharedResource.Items)
 					{
@@ -676,7 +676,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 					}
 					return result;
 				}
-				if (sharedResourceLock.Operation == SharedResourceLockOperation.AcquireAny)
+				if (sharedResourceLock.Operation == SharedResourceLockOperation.ReadLock)
 				{
 					var resourceItemsByAvailableReadLocks =
 						GroupSharedResourceItemsByAvailableReadLocks(sharedResource, agentId, out var maxAvailableLocks);
@@ -942,7 +942,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 								LockType = shelvedSharedResourceLockDetails.WriteLock? SharedResourceLockType.Write 
 									: SharedResourceLockType.Read,
 								NumberRequired = shelvedSharedResourceLockDetails.WriteLock ? 1 : shelvedSharedResourceLockDetails.ReadLockCount,
-								Operation = SharedResourceLockOperation.Acquire,
+								Operation = SharedResourceLockOperation.DefaultLock,
 								SharedResourceItem = currentSharedResourceItem
 							};
 						}
@@ -953,7 +953,7 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 								: shelvedSharedResourceLockDetails.ReadLockCount;
 							sharedResourceLock.LockType = shelvedSharedResourceLockDetails.WriteLock? SharedResourceLockType.Write
 								: SharedResourceLockType.Read;
-							sharedResourceLock.Operation = SharedResourceLockOperation.Acquire;
+							sharedResourceLock.Operation = SharedResourceLockOperation.DefaultLock;
 							sharedResourceLock.SharedResourceItem = currentSharedResourceItem;
 						}
 

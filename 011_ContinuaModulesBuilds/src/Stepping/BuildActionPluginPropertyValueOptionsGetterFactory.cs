@@ -5,7 +5,7 @@ using Continua.Properties;
 using Continua.Shared.Variables;
 using Continua.Stepping.Variables;
 
-namespace Continua.Modules.Builds.Stepping
+namespace Continua.Modules.Builds.API.Actions
 {
     /// <summary>
     /// Variable-name getters receive the variable namespace; collector getters receive the property

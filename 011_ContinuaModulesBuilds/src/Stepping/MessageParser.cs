@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Continua.Stepping.Common.MessageParser;
 
-namespace Continua.Modules.Builds.Stepping {
+namespace Continua.Stepping {
     /// <summary>
     /// Reads a service message line, "@@name[type key='value' ...]" or "##name[type ...]", into its
     /// message type with the parameters applied. Keys are matched in lower case. A line in no such

@@ -1,5 +1,5 @@
-using Continua.Common.Faults;
-using Continua.Modules.Builds.Common.Faults;
+using System;
+using Continua.Modules.Builds.API.Triggers;
 using Continua.Properties;
 using Continua.Shared.Exceptions;
 
@@ -8,6 +8,10 @@ namespace Continua.Modules.Builds.Triggers {
 	/// A trigger that can be run against a trigger context; it returns a success flag.
 	/// </summary>
 	public interface IExecutableTriggerPlugin{
-        bool Execute(TriggerExecutionContext context);
+        bool Execute(ITriggerExecutionContext context);
+
+        bool ExecuteAsynchronously { get; }
+
+        DateTime? CorrectedLastTriggeredTime { get; }
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Triggers.Messages;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Messaging;
 

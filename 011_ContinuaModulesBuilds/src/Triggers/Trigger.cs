@@ -81,7 +81,7 @@ namespace Continua.Modules.Builds.Triggers
 			{
 				if(PlugIn == null)
 				{
-					return BuildChangesetAssociationOptions.Latest;
+					return BuildChangesetAssociationOptions.None;
 				}
 
 				return PlugIn.ChangesetAssociation;

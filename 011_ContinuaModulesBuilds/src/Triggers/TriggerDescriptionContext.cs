@@ -1,6 +1,5 @@
 using System;
 using Continua.Modules.Builds.API.Triggers;
-using Continua.Modules.Builds.Common.Entities;
 using Continua.Modules.Builds.Repositories;
 
 namespace Continua.Modules.Builds.Triggers

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using Continua.Common.Enums;
 using Continua.Core.EntityValidation;
 using Continua.Modules.Builds.API.Triggers;
-using Continua.Modules.Builds.Common.Entities;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.Querying;
 using Continua.Modules.Builds.Repositories;

@@ -357,7 +357,7 @@ namespace Continua.Modules.Builds.Triggers
                             _newTriggerIds.Add(message.Id);
                         break;
 
-                    case ChangeType.Deleted:
+                    case ChangeType.Purged:
                     case ChangeType.Deleted:
                         if (!_deletedTriggerIds.Contains(message.Id))
                             _deletedTriggerIds.Add(message.Id);

@@ -32,11 +32,11 @@ namespace Continua.Modules.Builds.Triggers
 
         public override IPlugInPropertyValueOptionsGetter GetInstance(Type valueOptionsGetterType)
         {
-            if (valueOptionsGetterType == typeof(GetterTypes.RepositoryPropertyValueOptionsGetterType))
+            if (valueOptionsGetterType == typeof(API.Triggers.GetterTypes.RepositoryPropertyValueOptionsGetterType))
             {
                 return new RepositoryPropertyValueOptionsGetter(_config);
             }
-            if (valueOptionsGetterType == typeof(GetterTypes.ConfigurationPropertyValueOptionsGetterType))
+            if (valueOptionsGetterType == typeof(API.Triggers.GetterTypes.ConfigurationPropertyValueOptionsGetterType))
             {
                 return new ConfigurationPropertyValueOptionsGetter(_configurationManager);
             }

@@ -1,16 +1,11 @@
 #region Includes
 
 using Continua.Modules.Builds.Triggers.PlugIns;
-using Continua.Shared.Decoders;
-using Continua.Ports.TaskManager.Arguments;
-using Continua.Shared.Database;
-using Continua.Shared.Database.Values;
 using Continua.Shared.Messaging;
 using Continua.Variables;
 using System.ComponentModel.DataAnnotations.Schema;
 using Continua.Core.Entities;
 using Newtonsoft.Json;
-using Continua.Helpers.Serialization.Json;
 using Continua.Common.Enums;
 
 #endregion

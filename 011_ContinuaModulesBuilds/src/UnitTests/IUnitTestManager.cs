@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Continua.Entities;
 using Continua.Modules.Builds.API.Metrics;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
@@ -8,9 +7,7 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using NHibernate.Criterion;
 using Continua.Stepping.Common;
 using Continua.Core.Entities;
-using Continua.Shared.Database.Values;
 using Continua.Variables;
-using Continua.Shared.Database;
 using Continua.Shared;
 
 namespace Continua.Modules.Builds.UnitTests;

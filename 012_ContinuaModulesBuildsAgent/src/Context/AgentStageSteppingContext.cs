@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Agent.Context
             _log = log;
         }
 
-        public void SetCurrentAction(Stepping.Common.Action value)
+        public void SetCurrentAction(Continua.Stepping.Common.Action value)
         {
             _currentAction = value;
         }
@@ -134,7 +134,7 @@ namespace Continua.Modules.Builds.Agent.Context
 
             // These four summary counts are filled in only by the shelving adjustment at the end
             // of a test import. Raw values sent for them are never summed here.
-            var isSummaryTestResultMetric = metric.Category == "UnitTests" && metric.Type == MetricType.DataPoints &&
+            var isSummaryTestResultMetric = metric.Category == "UnitTests" && metric.Type == MetricType.Integer &&
                                             metric.Name.In("Failed", "Error", "Inconclusive", "Shelved");
 
             if (adding)
@@ -509,8 +509,8 @@ namespace Continua.Modules.Builds.Agent.Context
                     // this one are then abandoned.
                     BuildFailedMessage = failedMessage;
                     _log.Error("Agent Stepping", failedMessage);
-                    var message = new Message(MessageStatusType.Failure, failedMessage, true);
-                    SendLogMessage(message, false);
+                    var failedLogMessage = new Message(MessageStatusType.Failure, failedMessage, true);
+                    SendLogMessage(failedLogMessage, false);
                     break;
                 }
             }
@@ -822,7 +822,7 @@ namespace Continua.Modules.Builds.Agent.Context
             //	Find the test result summary metrics and add adjusted values.
             foreach (var metric in metrics)
             {
-                if (metric.Category != "UnitTests" || metric.Type != MetricType.DataPoints)
+                if (metric.Category != "UnitTests" || metric.Type != MetricType.Integer)
                 {
                     continue;
                 }
@@ -1132,8 +1132,8 @@ namespace Continua.Modules.Builds.Agent.Context
                 case MessageParser.UnitTestParserType.JUnit:
                     action = new Actions.ImportJUnitTestsAction
                     {
-                        AssemblyMappingOption = Actions.JUnitAssemblyMapping.JUnitFileName,
-                        AlternativeAssemblyMappingOption = Actions.JUnitAssemblyMapping.Property,
+                        AssemblyMappingOption = Actions.JUnitAssemblyMapping.UseFileName,
+                        AlternativeAssemblyMappingOption = Actions.JUnitAssemblyMapping.UseSpecificValue,
                         SystemOutErrorMatch = "Error:"
                     };
                     break;
@@ -1579,7 +1579,7 @@ namespace Continua.Modules.Builds.Agent.Context
         private readonly IList<int> _shelvedNamespaceHashes;
         private readonly ILogger _log;
         private IList<IRepositoryInfo> _reposWrapper;
-        private Stepping.Common.Action _currentAction;
+        private Continua.Stepping.Common.Action _currentAction;
         private bool _hasWarnings;
 
         #endregion

@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
                 using (SFTPTransport sftp = new SFTPTransport(server, port, "__ci_dummy__", "test", null, false, 6))
                 {
                     //attempt a connection, 200ms should be plenty
-                    FuncResult result = sftp.Connect(0, 200);
+                    FuncResult result = sftp.Connect(1, 200);
                     if (result.Success)
                         return true;
                     Log.Write.Debug("SSH", result.ErrorMessage);

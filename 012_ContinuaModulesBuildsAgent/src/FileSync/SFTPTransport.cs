@@ -6,15 +6,11 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Alphaleonis.Win32.Filesystem;
 using Continua.Shared.Utils;
-using Continua.Modules.Builds.API.Common.Interfaces;
 using Continua.Modules.Builds.Common;
-using Continua.Modules.Builds.Common.RulesEngine;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
-using Continua.Shared.SSH.Configuration;
 using Continua.Modules.Builds.Enums;
-using Continua.Modules.Builds.Messages;
 using Continua.Shared.Logging;
 using Continua.Stepping.Common;
 using Rebex.Net;
@@ -224,7 +220,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
         /// <param name="destination"></param>
         public void CopyFilesFromServerToAgent(IEnumerable<WorkspaceRuleDTO> rules, string destination)
         {
-            Log.Write.Debug(_logCategory, "Copying workspace files from server to agent destination {Destination} using SSH.", destination);
+            Log.Write.Debug(_logCategory, "Copying workspace files from server to agent destination {0} using SSH.", destination);
 
             if (StopRequested) return;
 
@@ -429,7 +425,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
 
                         try
                         {
-                            if (_client.FileExists(remoteDirectory))
+                            if (_client.DirectoryExists(remoteDirectory))
                                 _client.Delete(remoteDirectory, Rebex.IO.TraversalMode.Recursive);
                         }
                         catch (SftpException ex)

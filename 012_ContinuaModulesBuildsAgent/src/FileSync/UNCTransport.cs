@@ -1,11 +1,9 @@
 using Alphaleonis.Win32.Filesystem;
-using Continua.Modules.Builds.Agent.Tasks.Files;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
-using Continua.Shared.Metrics.Profiler;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
 using System;

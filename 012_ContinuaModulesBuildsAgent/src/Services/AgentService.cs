@@ -8,7 +8,6 @@ using Continua.Modules.Builds.API.Actions;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Common.Services.PlugInComs;
 using Continua.Modules.Builds.Descriptors;
 using Continua.Modules.Builds.PropertyCollectors;
 using Continua.Plugins.DTO;
@@ -86,7 +85,7 @@ namespace Continua.Modules.Builds.Agent.Services
         {
             try
             {
-                AgentRepositoryHelper.SyncCache(_log, repositoryShortId, source, _applicationState);
+                AgentRepositoryHelper.SyncCache(_log, repositoryShortId, source, _applicationState, null);
             }
             catch (Exception ex)
             {
@@ -104,7 +103,7 @@ namespace Continua.Modules.Builds.Agent.Services
             {
                 try
                 {
-                    AgentRepositoryHelper.DeleteCache(_log, repositoryShortId, _applicationState);
+                    AgentRepositoryHelper.DeleteCache(_log, repositoryShortId, _applicationState, null);
                 }
                 catch (Exception ex)
                 {
@@ -214,19 +213,19 @@ namespace Continua.Modules.Builds.Agent.Services
         }
 
         /// <summary>
-        /// Complete when the folder is gone; otherwise Error only if a cleanup error was recorded,
-        /// else InProgress. Reading the error also removes it, so a second call after Error reports
-        /// InProgress.
+        /// Cleaned when the folder is gone; otherwise Errored only if a cleanup error was recorded,
+        /// else NotCleaned. Reading the error also removes it, so a second call after Errored reports
+        /// NotCleaned.
         /// </summary>
         public AgentWorkspaceCleanupStatus GetWorkspaceCleanupStatus(int buildId)
         {
             if (!Directory.Exists(Path.Combine(Constants.WorkspaceBasePath, buildId.ToString())))
-                return AgentWorkspaceCleanupStatus.Complete;
+                return AgentWorkspaceCleanupStatus.Cleaned;
 
             if (!_buildController.CheckAndRemoveBuildWorkspaceCleanupError(buildId))
-                return AgentWorkspaceCleanupStatus.InProgress;
+                return AgentWorkspaceCleanupStatus.NotCleaned;
 
-            return AgentWorkspaceCleanupStatus.Error;
+            return AgentWorkspaceCleanupStatus.Errored;
         }
 
         public List<VariableDTO> GetEnvironmentVariables()

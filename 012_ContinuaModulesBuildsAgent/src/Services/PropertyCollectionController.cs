@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Continua.API.PlugIns;
-using Continua.Modules.Builds.Common.Extensions;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Collections;

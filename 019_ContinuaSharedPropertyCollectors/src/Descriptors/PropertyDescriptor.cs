@@ -43,6 +43,8 @@ namespace Continua.Shared.PropertyCollectors.Descriptors
                 switch (property.PropertyType)
                 {
                     case Common.Expressions.ElementType.Text:
+                    // Version values are kept as text rather than parsed.
+                    case Common.Expressions.ElementType.Version:
                         descriptor = new TextDescriptor(property.Value) { Description = description };
                         RegisterMember(name, descriptor, false);
                         return true;

@@ -97,7 +97,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
         {
             return
                 (from name in GetPropertyNames()
-                 let type = name.EndsWith("Version") && name != "Version" ? ElementType.Text : ElementType.Text
+                 let type = name.EndsWith("Version") && name != "Version" ? ElementType.Constant : ElementType.Property
                  select new PropertyInfo(name, type))
                 .ToList();
         }
@@ -181,20 +181,20 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                         mainPath = dir;
                     }
 
-                    result.Add(new PropertyInfo(@namespace, PropertyName, mainPath, ElementType.Text));
+                    result.Add(new PropertyInfo(@namespace, PropertyName, mainPath, ElementType.Property));
                     if (RegisterFolder && !string.IsNullOrEmpty(FolderPropertyName))
-                        result.Add(new PropertyInfo(@namespace, FolderPropertyName, dir, ElementType.Text));
+                        result.Add(new PropertyInfo(@namespace, FolderPropertyName, dir, ElementType.Property));
 
                     if (ExtractVersionInfo)
                     {
                         var propertyNamesForScheme = GetPropertyNamesForScheme();
                         var values = GetVersionFromFile(mainPath);
-                        result.Add(new PropertyInfo(@namespace, "Version", string.Join(".", values), ElementType.Text));
+                        result.Add(new PropertyInfo(@namespace, "Version", string.Join(".", values), ElementType.Property));
                         // A custom scheme with fewer or more names than the four version parts
                         // only assigns as many as both sides have.
                         for (var i = 0; i < Math.Min(propertyNamesForScheme.Length, values.Length); i++)
                         {
-                            result.Add(new PropertyInfo(@namespace, propertyNamesForScheme[i] + "Version", values[i], ElementType.Text));
+                            result.Add(new PropertyInfo(@namespace, propertyNamesForScheme[i] + "Version", values[i], ElementType.Constant));
                         }
                     }
 
@@ -239,7 +239,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                             @namespaceForExtraProp = @namespace;
                         }
 
-                        result.Add(new PropertyInfo(@namespaceForExtraProp, propertyName, mainPath, ElementType.Text));
+                        result.Add(new PropertyInfo(@namespaceForExtraProp, propertyName, mainPath, ElementType.Property));
                     }
 
                     // Stops after the first folder that holds the executable, so earlier search

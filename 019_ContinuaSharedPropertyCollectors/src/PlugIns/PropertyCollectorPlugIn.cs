@@ -41,7 +41,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             var result = new List<PropertyInfo>();
             foreach (var propertyName in GetPropertyNames())
             {
-                result.Add(new PropertyInfo(propertyName, ElementType.Text));
+                result.Add(new PropertyInfo(propertyName, ElementType.Property));
             }
             return result;
         }
@@ -137,7 +137,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                                                propertyName,
                                                string.Empty,
                                                string.Empty,
-                                               ElementType.Text);
+                                               ElementType.Property);
                     list.Add(temp);
                 }
             }
@@ -154,7 +154,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
         public ElementType Type { get; set; }
         public bool ReadOnly { get; set; }
 
-        public PropertyInfo(string @namespace, string name, string value, ElementType type, bool readOnly = false)
+        public PropertyInfo(string @namespace, string name, string value, ElementType type = ElementType.Text, bool readOnly = false)
         {
             Namespace = @namespace;
             Name = name;

@@ -1,4 +1,3 @@
-using Continua.Module.Builds.Common.Agents;
 
 namespace Continua.Modules.Builds.Common.Agents
 {

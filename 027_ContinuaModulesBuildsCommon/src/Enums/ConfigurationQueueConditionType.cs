@@ -12,6 +12,7 @@ namespace Continua.Modules.Builds.Common.Enums
         /// <summary>
         /// Shared lock type.
         /// </summary>
-        SharedResourceLock
+        SharedResourceLock,
+        QueueBuild
     }
 }

@@ -20,6 +20,7 @@ namespace Continua.Modules.Builds.Common.Enums
         /// <summary>
         /// Move the project to another project.
         /// </summary>
-        ImportToAnotherProject
+        ImportToAnotherProject,
+        FindExisting
     }
 }

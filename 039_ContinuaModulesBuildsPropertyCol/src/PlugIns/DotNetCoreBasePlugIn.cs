@@ -1,10 +1,7 @@
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Common.Expressions;
-using Continua.Modules.Builds.Common.PlugIns;
 using Continua.Shared.Descriptors;
-using Continua.Shared.Descriptors.Attributes;
-using Continua.Shared.Descriptors.Validation;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.PropertyCollectors.DTO;
@@ -210,13 +207,13 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
 
                         // Dictionary.Add throws on a duplicate key; each version and bitness pair
                         // is expected only once per scan.
-                        propertyDictonary.Add(BaseNamespace + "." + versionString + "." + bitnessPropertyName, new Shared.PropertyCollectors.PlugIns.PropertyInfo(BaseNamespace + "." + versionString, bitnessPropertyName, updatedBinFolderPath, ElementType.Assignment));
+                        propertyDictonary.Add(BaseNamespace + "." + versionString + "." + bitnessPropertyName, new Shared.PropertyCollectors.PlugIns.PropertyInfo(BaseNamespace + "." + versionString, bitnessPropertyName, updatedBinFolderPath, ElementType.Text));
 
                         // The first bitness found for a version fills "Path"; later ones do not
                         // overwrite it.
                         if (!propertyDictonary.ContainsKey(BaseNamespace + "." + versionString + ".Path"))
                         {
-                            propertyDictonary.Add(BaseNamespace + "." + versionString + ".Path", new Shared.PropertyCollectors.PlugIns.PropertyInfo(BaseNamespace + "." + versionString, "Path", updatedBinFolderPath, ElementType.Assignment));
+                            propertyDictonary.Add(BaseNamespace + "." + versionString + ".Path", new Shared.PropertyCollectors.PlugIns.PropertyInfo(BaseNamespace + "." + versionString, "Path", updatedBinFolderPath, ElementType.Text));
                         }
 
                         AddAdditionalPropertiesForVersion(propertyDictonary, programFilesPath, bitnessPropertyName, versionString, fullFolderPath);
@@ -264,15 +261,15 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
                         var defaultString = "default";
                         Log.Write.Debug($"{nameof(DotNetCoreBasePlugIn)}", $"[{PlugInName}] Found {PackageName} {defaultString} file at path '{updatedDefaultBinFolderPath}'");
 
-                        propertyDictonary.Add(BaseNamespace + ".Default." + bitnessPropertyName, new Shared.PropertyCollectors.PlugIns.PropertyInfo(BaseNamespace + ".Default", bitnessPropertyName, updatedDefaultBinFolderPath, ElementType.Assignment));
+                        propertyDictonary.Add(BaseNamespace + ".Default." + bitnessPropertyName, new Shared.PropertyCollectors.PlugIns.PropertyInfo(BaseNamespace + ".Default", bitnessPropertyName, updatedDefaultBinFolderPath, ElementType.Text));
 
                         if (!propertyDictonary.ContainsKey(BaseNamespace + ".Default.Path"))
                         {
                             propertyDictonary.Add(BaseNamespace + ".Default.Path", new Shared.PropertyCollectors.PlugIns.PropertyInfo(
                                 @namespace: BaseNamespace + ".Default",
-                                propertyName: "Path",
-                                propertyValue: updatedDefaultBinFolderPath,
-                                elementType: ElementType.Assignment));
+                                name: "Path",
+                                value: updatedDefaultBinFolderPath,
+                                type: ElementType.Text));
                         }
 
                         AddAdditionalPropertiesForVersion(propertyDictonary, programFilesPath, bitnessPropertyName, "Default", defaultFolderPath);

@@ -24,7 +24,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         /// <summary>
         /// DataMember order 1 keeps this setting's position fixed when serialized.
         /// </summary>
-        [PlugInProperty("Behaviour", "Framework Version", Default = "DotNet472", Type = PlugInPropertyType.Enumerated_DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Behaviour", "Framework Version", Default = "DotNet472", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [DataMember(Order = 1)]
         public FrameworkVersion FrameworkVersion { get; set; }
 

@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         public MSBuildVersion Version { get; set; }
 
         [PlugInProperty("Path", "Extra Search Paths", Type = PlugInPropertyType.Text, MaxLength = 10240, Order = 100, Description = "Additional (non-default) paths to search for the MSBuild installation", HoverInformation = "One path per line. Note that environment variables e.g. %HOME% can be used and will be expanded.")]
-        [VisibilityRule(nameof(Version), PlugInRuleOperator.EqualsAny, "MSBuild12,MSBuild14,MSBuild15,MSBuild16,MSBuild17")]
+        [VisibilityRule(nameof(Version), PlugInRuleOperator.In, "MSBuild12,MSBuild14,MSBuild15,MSBuild16,MSBuild17")]
         public string[] ExtraSearchPaths { get; set; }
 
         /// <summary>

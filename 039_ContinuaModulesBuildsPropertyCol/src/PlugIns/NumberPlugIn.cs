@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
             var properties = new List<PropertyInfo>();
 
             // Value is null if it was never set.
-            var property = new PropertyInfo(@namespace, "Value", Value, ElementType.Real);
+            var property = new PropertyInfo(@namespace, "Value", Value, ElementType.Numeric);
 
             properties.Add(property);
 

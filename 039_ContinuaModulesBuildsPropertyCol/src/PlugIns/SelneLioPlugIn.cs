@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         private const string RegistryKey_WoW64 = @"HKEY_LOCAL_MACHINE\Software\Wow6432Node\RentaRel\SelneLio\";
         private const string Executable = @"FBCMD.exe";
 
-        [PlugInProperty( "Behaviour", "Version", Type = PlugInPropertyType.PositiveInteger, IsRequired = true )]
+        [PlugInProperty( "Behaviour", "Version", Type = PlugInPropertyType.Numeric, IsRequired = true )]
         public int Version { get; set; }
 
         public override IEnumerable<string> GetPropertyNames()

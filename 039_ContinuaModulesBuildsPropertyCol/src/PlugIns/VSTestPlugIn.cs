@@ -12,7 +12,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
 	{
 		[DataMember(Order = 1)]
 		[PlugInProperty("Options", "Version", Default = "VS2019",
-			Type = PlugInPropertyType.SelectDropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+			Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public VSTestVersion Version { get; set; }
 
 		/// <summary>Gets a value indicating whether [pre VS2008].</summary>

@@ -165,7 +165,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
 
 			Log.Write.Debug("Visual Studio PlugIn", "Installation path for namespace '{0}' is '{1}'", @namespace, path);
 
-			properties.Add(new PropertyInfo(@namespace, "Path", path, ElementType.Property));
+			properties.Add(new PropertyInfo(@namespace, "Path", path, ElementType.Text));
 
 			return properties;
 		}

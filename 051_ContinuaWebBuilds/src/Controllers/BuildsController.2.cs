@@ -7,10 +7,11 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects.Paged;
 using Continua.Plugins.DTO;
 using Continua.Shared;
 using Continua.Shared.Utils;
-using Continua.Web.Builds.Helpers;
+using static Continua.Web.Builds.Helpers;
 using Continua.Web.Builds.Models;
 using Continua.Web.Helpers;
 using Continua.Web.Utils;
+using MimeType = Continua.Web.Builds.Utils.MimeType;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -227,7 +228,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 if (e is DirectoryNotFoundException || e is FileNotFoundException)
                 {
-                    Log.Debug(string.Format("The artifact '{0}' could not be found at the following location: '{1}'. The following error occurred: {2}", artifact.FileName, artifact.UncFullPath, e));
+                    ContinuaController.Log.Debug(string.Format("The artifact '{0}' could not be found at the following location: '{1}'. The following error occurred: {2}", artifact.FileName, artifact.UncFullPath, e));
                     throw new FaultException(string.Format(@"The artifact '{0}' could not be found at the following location: '{1}'.
 						<br /><br />This can occur for the following reasons:
 						<ul><li>The artifact was manually deleted from the server's workspace.</li>
@@ -247,7 +248,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception e)
             {
-                Log.Debug(string.Format("An error occurred loading the artifact '{0}': {1}", artifact.FileName, e));
+                ContinuaController.Log.Debug(string.Format("An error occurred loading the artifact '{0}': {1}", artifact.FileName, e));
                 throw new FaultException(string.Format("An error occurred loading the artifact '{0}'. exception: {1}", artifact.FileName, e));
             }
         }
@@ -308,7 +309,7 @@ namespace Continua.Web.Builds.Controllers
                     }
 
                     ////Artifact viewer type is set to plain text, return the artifact in raw form, browser will open in tab
-                    if (viewerType == ArtifactRuleMessage.ViewerTypes[ArtifactViewerTypes.Txt])
+                    if (viewerType == ArtifactRuleMessage.ViewerTypes[ArtifactViewerTypes.Text])
                     {
                         var cd = new ContentDisposition()
                         {

@@ -88,7 +88,7 @@ namespace Continua.Web.Builds.Controllers
             if (!int.TryParse(id, out buildId))
             {
                 Flash(FlashType.Error, $"Could not queue as the build id ({id}) is invalid.");
-                return Redirect(Continua.Web.Helpers.ReturnUrl(Url));
+                return Redirect(Helpers.ReturnUrl(Url));
             }
 
             try
@@ -133,7 +133,7 @@ namespace Continua.Web.Builds.Controllers
                     canSkipConditions = hasAddedConditions && HasPermissions(configuration, "Builds.SkipConditions");
 
                     configuration.Variables = x.GetVariablesForBuild(configuration, id);
-                    var variables = configuration.Variables.Where(v => v.ShouldExpandValueOptions());
+                    var variables = configuration.Variables.Where(v => v.ShouldExpandOptionList());
                     if (variables.Any())
                     {
                         var prompts = x.GetExpandedVariablePrompts(configuration.Id);
@@ -206,7 +206,7 @@ namespace Continua.Web.Builds.Controllers
                 {
                     configuration = x.GetConfigurationById(configurationIdGuid, false, false, false);
                     configuration.Variables = x.GetVariablesForBuild(configuration, buildId);
-                    var variables = configuration.Variables.Where(v => v.ShouldExpandValueOptions());
+                    var variables = configuration.Variables.Where(v => v.ShouldExpandOptionList());
                     if ( variables.Any() )
                     {
                         var prompts = x.GetExpandedVariablePrompts(configuration.Id);
@@ -274,7 +274,7 @@ namespace Continua.Web.Builds.Controllers
                     latestConfigurationVersion = stageDetails.LatestConfigurationVersion,
                     artifactsCleaned = stageDetails.ArtifactsCleaned,
                     logsCleaned =  stageDetails.LogsCleaned,
-                    othersCleaned =  stageDetails.OtheFilesCleaned
+                    othersCleaned =  stageDetails.OtherFilesCleaned
                 },
                 JsonRequestBehavior.AllowGet);
         }

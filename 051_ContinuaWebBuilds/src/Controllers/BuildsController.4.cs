@@ -10,7 +10,6 @@ using Continua.Web.Builds;
 using Continua.Web.Builds.Models;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Faults;
-using Continua.Web.Builds.DirectoryEntries;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services;
@@ -21,6 +20,11 @@ namespace Continua.Web.Builds.Controllers
 {
     public partial class BuildsController: BuildsModuleController
     {
+        /// <summary>
+        /// The most log messages fetched in one request unless all are asked for.
+        /// </summary>
+        private const int _maxLogMessageBatchSize = 1000;
+
         #region Actions
 
         [HttpPost]
@@ -31,11 +35,11 @@ namespace Continua.Web.Builds.Controllers
                 var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Fast };
                 BuildDTO build = null;
                 With<IBuildUIService>(x => build = x.GetBuildSummaryById(id, fetchOptions));
-                LogFileStatus logFileStatus = LogFileStatus.ExistsWithMessages;
-                LogDatabaseStatus logDatabaseStatus = LogDatabaseStatus.ExistsWithMessages;
+                LogFileStatus logFileStatus = LogFileStatus.Exists;
+                LogDatabaseStatus logDatabaseStatus = LogDatabaseStatus.Exists;
                 With<IBuildLogService>(service =>
                                        {
-                                           logFileStatus = service.CheckLogFile(id);
+                                           logFileStatus = service.CheckLogFile(id).status;
                                            logDatabaseStatus = service.CheckLogDataBase(id);
                                        });
 
@@ -67,11 +71,11 @@ namespace Continua.Web.Builds.Controllers
                 var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.Full };
                 BuildDTO build = null;
                 With<IBuildUIService>(x => build = x.GetBuildSummaryById(id, fetchOptions));
-                LogFileStatus logFileStatus = LogFileStatus.ExistsWithMessages;
-                LogDatabaseStatus logDatabaseStatus = LogDatabaseStatus.ExistsWithMessages;
+                LogFileStatus logFileStatus = LogFileStatus.Exists;
+                LogDatabaseStatus logDatabaseStatus = LogDatabaseStatus.Exists;
                 With<IBuildLogService>(service =>
                 {
-                    logFileStatus = service.CheckLogFile(id);
+                    logFileStatus = service.CheckLogFile(id).status;
                     logDatabaseStatus = service.CheckLogDataBase(id);
                 });
 
@@ -213,6 +217,11 @@ namespace Continua.Web.Builds.Controllers
             };
         }
 
+        private static IEnumerable<Object> ConvertToJson(IEnumerable<Continua.Stepping.Common.Message> steppingMessages)
+        {
+            return steppingMessages.Select(m => ConvertMessageForJson(m));
+        }
+
         private static Object ConvertNewMessageForJson(Continua.Stepping.Common.NewMessage newSteppingMessage)
         {
             return ConvertMessageForJson(newSteppingMessage, newSteppingMessage.ParentRowId, newSteppingMessage.ParentItemId);
@@ -223,10 +232,10 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                LogFileStatus logFileStatus = LogFileStatus.ExistsWithMessages;
+                LogFileStatus logFileStatus = LogFileStatus.Exists;
                 With<IBuildLogService>(service =>
                 {
-                    logFileStatus = service.CheckLogFile(id);
+                    logFileStatus = service.CheckLogFile(id).status;
                 });
                 return Json(logFileStatus, JsonRequestBehavior.AllowGet);
             }
@@ -249,7 +258,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var startTimeUtc = DateTime.UtcNow.ToString("O");
-                LogStageSummary[] stages = null;
+                StageDTO[] stages = null;
                 With<IBuildLogService>(service => stages = service.GetStages(id).ToArray());
                 var result = new
                 {
@@ -279,7 +288,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 IEnumerable<ActionDTO> actions = null;
                 var startTimeUtc = DateTime.UtcNow.ToString("O");
-                With<IBuildLogService>(service => actions = BuildLogService.GetActions(id, stageId, parentId, parentExecutionId));
+                With<IBuildLogService>(service => actions = service.GetActions(id, stageId, parentId, parentExecutionId));
                 var result = new
                 {
                     Actions = actions,
@@ -311,7 +320,7 @@ namespace Continua.Web.Builds.Controllers
 
                                                var hyphens = new String('-', 30);
                                                var invertedParentId = Int64.MaxValue - (parentId ?? 0);
-                                               steppingMessages.Insert(0, new Continua.Stepping.Common.Message(invertedParentId, parentId, Continua.Stepping.Common.MessageStatusType.AdditionalMessages, $"✂ {hyphens} SNIP {hyphens}", null, 0));
+                                               steppingMessages.Insert(0, new Continua.Stepping.Common.Message(invertedParentId, parentId, Continua.Stepping.Common.MessageStatusType.Snip, $"✂ {hyphens} SNIP {hyphens}", null, 0));
                                            }
                                            else
                                            {
@@ -351,16 +360,12 @@ namespace Continua.Web.Builds.Controllers
             {
                 With<IBuildLogService>(service =>
                                        {
-                                           var updates = service.GetUpdates(
-                                               itemsToUpdate.ParentActionRowIds,
-                                               itemsToUpdate.ParentExecutionRowIds,
-                                               itemsToUpdate.ParentActionId,
-                                               itemsToUpdate.ParentMessageId);
+                                           var updates = service.GetUpdates(id, itemsToUpdate, _maxLogMessageBatchSize);
                                            newStages = updates.Stages;
                                            newActions = updates.Actions;
                                            newExecutions = updates.Executions;
                                            newMessages = updates.Messages;
-                                           buildFinished = service.BuildIsFinished(id);
+                                           buildFinished = updates.BuildFinished;
                                        });
 
                 var stages = newStages.Select(ConvertStageForJson);

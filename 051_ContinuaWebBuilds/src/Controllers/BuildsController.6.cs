@@ -13,18 +13,14 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared;
 using Continua.Shared.Constants;
+using Continua.Shared.Extensions;
 using Continua.Shared.PropertyCollectors;
 using Continua.Stepping.Common;
 using Continua.Variables.Common.DataTransferObjects;
 using Continua.Web.Builds.Models;
 using Continua.Web.Helpers;
-using Continua.Web.Helpers.Rendering.PropertyCollectors;
 using Continua.Web.Helpers.Security;
 using Continua.Web.Models;
-using Continua.Web.Modules.MVC.Extensions;
-using Continua.Web.Modules.MVC.Helpers;
-using Continua.Web.Modules.MVC.Helpers.Rendering.LazyLoading;
-using Continua.Web.Plugins;
 using Continua.Web.Security;
 using Newtonsoft.Json;
 
@@ -330,25 +326,6 @@ namespace Continua.Web.Builds.Controllers
         }
 
         /// <summary>
-        /// Delete a build and returns a json result with project name and if the build is the latest build.
-        /// </summary>
-        /// <param name="id">Id of build to be deleted</param>
-        /// <param name="decrementVersionCounter">Whether to reduce the version counter for this build to be reused</param>
-        /// <returns>Json with project name and whether the build that has been deleted was the latest build</returns>
-        public ActionResult DeleteBuild(int id, bool decrementVersionCounter)
-        {
-            (EntityWithProjectDTO, bool) result = default;
-            ExecuteServiceCalls<IConfigurationService>(x => result = x.DeleteBuild(id, decrementVersionCounter));
-            // Item1 holds the project the build belonged to, and Item2 tells whether the deleted
-            // build was the latest one.
-            var project = result.Item1;
-            var wasLatest = result.Item2;
-
-            // The project is sent as its dehydrated named-entity string.
-            return Json(new { ProjectName = project.NamedEntity.ToDehydratedString(), WasLatest = wasLatest }, JsonRequestBehavior.AllowGet);
-        }
-
-        /// <summary>
         /// Stops all of the builds for a configuration
         /// </summary>
         /// <param name="id">ID of the configuration</param>
@@ -381,7 +358,7 @@ namespace Continua.Web.Builds.Controllers
 
             // Form variables are read only when at least one configuration variable is marked
             // Required. Otherwise an empty dictionary is passed on.
-            if (config.Variables.ContainsAny(x => x.Required.GetValueOrDefault()))
+            if (config.Variables.ContainsAny(x => x.Required))
             {
                 variables = ExtractFormVariables(HttpContext.Request);
             }
@@ -438,7 +415,7 @@ namespace Continua.Web.Builds.Controllers
                 configuration.Variables = x.GetVariablesForBuild(configuration, id);
 
                 // expand any eligible variables
-                var expandableVariables = configuration.Variables.Where(v => v.ShouldExpandValueOptions());
+                var expandableVariables = configuration.Variables.Where(v => v.ShouldExpandOptionList());
 
                 if (expandableVariables.Any())
                 {
@@ -474,22 +451,7 @@ namespace Continua.Web.Builds.Controllers
             // written as the JSON literal null, and the content type is application/json.
             var result = JsonConvert.SerializeObject(stageDetails);
 
-            return Content(result, System.Net.Mime.MediaTypeNames.Application.Json);
-        }
-
-        /// <summary>
-        /// Requeues a stage
-        /// </summary>
-        /// <param name="stageId">Id of the build's stage to requeue</param>
-        /// <param name="configurationVersion">Version of the build's configuration</param>
-        /// <returns>The requeued stage</returns>
-        public ActionResult RequeueStage(Guid stageId, int configurationVersion)
-        {
-            (bool IsSuccessful, string ErrorMessage) response = default;
-            ExecuteServiceCalls<IConfigurationService>(x => response = x.RequeueStage(stageId, configurationVersion));
-
-            // The result is not marked AllowGet, so only non-GET requests are served.
-            return Json(new { success = response.IsSuccessful, errorMessage = response.ErrorMessage });
+            return Content(result, "application/json");
         }
 
         /// <summary>
@@ -581,7 +543,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 // The log file and the log database are each checked once. The default enum values
                 // stand until these calls return.
-                logFileStatus = service.CheckLogFile(id);
+                logFileStatus = service.CheckLogFile(id).status;
                 logDatabaseStatus = service.CheckLogDataBase(id);
             });
 
@@ -668,7 +630,7 @@ namespace Continua.Web.Builds.Controllers
                     // The marker is inserted at index 0, so the client sees it above the tail
                     // messages. It carries the same parent as those messages, or null when there
                     // is no parent.
-                    steppingMessages.Insert(0, new Message(messageId, parentId == null ? (long?)null : parentId, MessageStatusType.Information, "✂ " + line + " SNIP " + line, null));
+                    steppingMessages.Insert(0, new Message(messageId, parentId == null ? (long?)null : parentId, MessageStatusType.Information, "✂ " + line + " SNIP " + line, null, 0));
                 }
                 else
                 {
@@ -733,20 +695,6 @@ namespace Continua.Web.Builds.Controllers
         {
             // Acts on the build id and returns an empty response.
             ExecuteServiceCalls<IConfigurationService>(x => x.SkipQueueConditions(id));
-
-            return new EmptyResult();
-        }
-
-        /// <summary>
-        /// Manually end quiet period
-        /// </summary>
-        /// <param name="id">The build id to requeue</param>
-        /// <returns>ActionResult</returns>
-        [ValidateJsonAntiForgeryToken]
-        public ActionResult EndQuietPeriod(int id)
-        {
-            // Acts on the build id and returns an empty response.
-            ExecuteServiceCalls<IConfigurationService>(x => x.EndQuietPeriod(id));
 
             return new EmptyResult();
         }

@@ -9,14 +9,9 @@ using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using Continua.Web.Builds.Models;
-using Continua.Web.Core.Caching;
-using Continua.Web.Core.Mvc;
-using Continua.Web.Core.Filters;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.Services.Contracts;
-using Continua.Web.Core.Mvc.Paging;
 using Continua.Plugins.DTO;
-using Continua.Web.Builds.API;
 using Continua.Common;
 
 namespace Continua.Web.Builds.Controllers

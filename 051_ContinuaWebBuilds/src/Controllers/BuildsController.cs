@@ -12,7 +12,6 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared;
 using Continua.Shared.Exceptions;
-using Continua.Shared.Services;
 using Continua.Shared.Utils;
 using Continua.Variables.Common.DataTransferObjects;
 using Continua.Web.Builds.Models;

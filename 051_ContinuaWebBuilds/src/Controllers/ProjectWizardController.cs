@@ -11,10 +11,8 @@ using Continua.Shared.Exceptions;
 using Continua.Shared.Utils;
 using Continua.Stepping.Common;
 using Continua.Variables.Common.DataTransferObjects;
-using Continua.Web.Attributes;
 using Continua.Web.Builds.Models;
 using Continua.Web.Builds.Utils;
-using Continua.Web.Extensions;
 using Continua.Web.Models;
 using Continua.Web.PlugIn;
 using Newtonsoft.Json;
@@ -309,15 +307,15 @@ namespace Continua.Web.Builds.Controllers
                 Guid? newProjectId = null;
                 Guid? newConfigId = null;
 
-                if (scopeChangeType != ScopeChangeType.ChangeContainer)
+                if (scopeChangeType != ScopeChangeType.Global)
                 {
                     newProjectId = projectId;
                 }
 
                 With<IRepositoryService>(x => repositoryDto = x.UpdateRepositoryScope(id, newProjectId, newConfigId));
 
-                var hasEditPerms = scopeChangeType == ScopeChangeType.ChangeContainer ? HasPermissions("Administration.ManageCIServer") : true;
-                var hasCheckRepositoryPerms = hasEditPerms || (scopeChangeType == ScopeChangeType.ChangeContainer ? HasPermissions("Builds.CheckRepositories") : true);
+                var hasEditPerms = scopeChangeType == ScopeChangeType.Global ? HasPermissions("Administration.ManageCIServer") : true;
+                var hasCheckRepositoryPerms = hasEditPerms || (scopeChangeType == ScopeChangeType.Global ? HasPermissions("Builds.CheckRepositories") : true);
 
                 var repoModel = GenerateRepositoryModel(repositoryDto, hasEditPerms, hasCheckRepositoryPerms);
                 return Json(repoModel);

@@ -8,7 +8,6 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared;
 using Continua.Shared.Extensions;
-using static Continua.Web.Helpers;
 using Continua.Web.Builds.Utils;
 
 namespace Continua.Web.Builds.Controllers
@@ -25,7 +24,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 With<IRepositoryService>(x =>
                 {
-                    changesets = x.GetChangesetsForUserPaged(GetUserId(this.User.Identity), Paging.Default, id);
+                    changesets = x.GetChangesetsForUserPaged(Helpers.GetUserId(this.User.Identity), Paging.Default, id);
                 });
             }
             catch (Exception ex)
@@ -111,7 +110,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 With<IRepositoryService>(x =>
                 {
-                    changesets = x.GetChangesetsForUserPaged(GetUserId(this.User.Identity), new Paging(page, pageSize, sort, filter));
+                    changesets = x.GetChangesetsForUserPaged(Helpers.GetUserId(this.User.Identity), new Paging(page, pageSize, sort, filter));
                 });
             }
             catch (Exception ex)
@@ -149,8 +148,8 @@ namespace Continua.Web.Builds.Controllers
                                ErrorClass = string.IsNullOrEmpty(x.ErrorMessage) ? String.Empty : "error",
                                FileCount = x.FileCount + StringExtensions.Pluralise(" file", x.FileCount, "s"),
                                SupportsListingAllChangesetFiles = x.SupportsListingAllChangesetFiles,
-                               Created = ToClientTime(x.Created, TimeZoneOffsetInfo).ToString(),
-                               CreatedHuman = ToHumanizedSummary(x.Created, TimeZoneOffsetInfo, withPostfix: true),
+                               Created = Helpers.ToClientTime(x.Created, TimeZoneOffsetInfo).ToString(),
+                               CreatedHuman = Helpers.ToHumanizedSummary(x.Created, TimeZoneOffsetInfo, withPostfix: true),
                                IsTagChange = x.IsTagChange,
                                ChangedTagName = x.ChangedTagName,
                                TagChangeType = Enum.GetName(typeof(ChangesetTagChangeType), x.TagChangeType),

@@ -119,7 +119,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 this.RequirePermissions("Administration.ManageCIAgents");
-                var flags = new AgentStatus[] { AgentStatus.Authorised, AgentStatus.Local };
+                var flags = new AgentStatus[] { AgentStatus.Authorized, AgentStatus.Online };
 
                 With<IAgentRegistrationService>(x =>
                 {
@@ -163,7 +163,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 this.RequirePermissions("Administration.ManageCIAgents");
-                var flags = new AgentStatus[] { AgentStatus.Authorised, AgentStatus.Unauthorised };
+                var flags = new AgentStatus[] { AgentStatus.Authorized, AgentStatus.Unauthorized };
 
                 With<IAgentRegistrationService>(x =>
                 {
@@ -546,17 +546,17 @@ namespace Continua.Web.Builds.Controllers
             switch (agentStatus)
             {
                 case "All":
-                    agentStatusFlagsList.Add(AgentStatus.Authorised);
+                    agentStatusFlagsList.Add(AgentStatus.Authorized);
                     agentStatusFlagsList.Add(AgentStatus.Offline);
                     break;
                 case "Online":
-                    agentStatusFlagsList.Add(AgentStatus.Authorised);
+                    agentStatusFlagsList.Add(AgentStatus.Authorized);
                     break;
                 case "Offline":
                     agentStatusFlagsList.Add(AgentStatus.Offline);
                     break;
                 case "Unauthorised":
-                    agentStatusFlagsList.Add(AgentStatus.Unauthorised);
+                    agentStatusFlagsList.Add(AgentStatus.Unauthorized);
                     break;
             }
             return agentStatusFlagsList.ToArray();

@@ -8,7 +8,6 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Extensions;
 using Continua.Web.Builds.Models;
-using Continua.Web.Core.Mvc;
 
 namespace Continua.Web.Builds.Controllers
 {

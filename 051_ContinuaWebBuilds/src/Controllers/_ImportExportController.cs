@@ -7,7 +7,6 @@ using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
 using Continua.Web.Builds.Enums;
 using Continua.Web.Builds.Models;
-using Continua.Web.Mvc.Controllers;
 using Continua.Web.Utils;
 using System;
 using System.Collections.Generic;
@@ -408,7 +407,7 @@ namespace Continua.Web.Builds.Controllers
                 {
                     selections.CompletedSteps.Add(currentStepInt);
                 }
-                if (direction == WizardStepDirection.Previous && selections.CompletedSteps.Contains(currentStepInt))
+                if (direction == WizardStepDirection.Prev && selections.CompletedSteps.Contains(currentStepInt))
                 {
                     selections.CompletedSteps.Remove(currentStepInt);
                 }
@@ -444,7 +443,7 @@ namespace Continua.Web.Builds.Controllers
                         }
 
                         // If we're trying to move forward, but no details could be retrieved, then move again either forwards or backwards
-                        if (direction == WizardStepDirection.None || (direction == WizardStepDirection.Next && currentStep >= ExportWizardStep.Finished) || (direction == WizardStepDirection.Previous && currentStep <= ExportWizardStep.Configurations))
+                        if (direction == WizardStepDirection.None || (direction == WizardStepDirection.Next && currentStep >= ExportWizardStep.Finished) || (direction == WizardStepDirection.Prev && currentStep <= ExportWizardStep.Configurations))
                         {
                             // No more steps to perform
                             break;
@@ -756,7 +755,7 @@ namespace Continua.Web.Builds.Controllers
                 {
                     selections.CompletedSteps.Add(currentStepInt);
                 }
-                if (direction == WizardStepDirection.Previous && selections.CompletedSteps.Contains(currentStepInt))
+                if (direction == WizardStepDirection.Prev && selections.CompletedSteps.Contains(currentStepInt))
                 {
                     selections.CompletedSteps.Remove(currentStepInt);
                 }
@@ -788,7 +787,7 @@ namespace Continua.Web.Builds.Controllers
                         }
 
                         // If we're trying to move forward, but no details could be retrieved, then move again either forwards or backwards
-                        if (direction == WizardStepDirection.None || (direction == WizardStepDirection.Next && currentStep >= ImportWizardStep.Finished) || (direction == WizardStepDirection.Previous && currentStep <= ImportWizardStep.FileAndProjectDetails))
+                        if (direction == WizardStepDirection.None || (direction == WizardStepDirection.Next && currentStep >= ImportWizardStep.Finished) || (direction == WizardStepDirection.Prev && currentStep <= ImportWizardStep.FileAndProjectDetails))
                         {
                             // No more steps to perform
                             break;

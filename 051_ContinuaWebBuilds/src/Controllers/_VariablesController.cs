@@ -7,7 +7,6 @@ using Continua.Common.Services;
 using Continua.Common.Services.Contracts;
 using System.Web.Script.Serialization;
 using Continua.Web.Models;
-using Continua.Security.Common;
 using Continua.Variables.Common.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
@@ -79,7 +78,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, isMenu: false, returnAsJson: true));
+                return Json(HandleAjaxException(ex, false, true));
             }
         }
 
@@ -100,7 +99,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, isMenu: false, returnAsJson: true));
+                return Json(HandleAjaxException(ex, false, true));
             }
         }
 
@@ -118,7 +117,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception JsonExc)
             {
-                return Json(HandleAjaxException(JsonExc, isMenu: false, returnAsJson: true));
+                return Json(HandleAjaxException(JsonExc, false, true));
             }
             // The page receives true only when DeleteVariable completed without throwing; errors
             // come back as the JSON from HandleAjaxException.
@@ -141,7 +140,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(HandleAjaxException(ex, isMenu: false, returnAsJson: true));
+                return Json(HandleAjaxException(ex, false, true));
             }
         }
 

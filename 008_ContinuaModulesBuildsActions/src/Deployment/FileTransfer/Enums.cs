@@ -242,4 +242,23 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 		[Description("SFTP")]
 		SFTP
 	}
+
+	/// <summary>
+	/// What an upload does when the remote file exists; the values are Rebex.IO.ActionOnExistingFiles'.
+	/// </summary>
+	public enum FileTransferActionOnExistingFiles
+	{
+		[Description("Throw an error")]
+		ThrowException,
+		[Description("Overwrite all")]
+		OverwriteAll,
+		[Description("Overwrite older")]
+		OverwriteOlder,
+		[Description("Overwrite if the size differs")]
+		OverwriteDifferentSize,
+		[Description("Resume if possible")]
+		ResumeIfPossible,
+		[Description("Skip all")]
+		SkipAll
+	}
 }

@@ -506,7 +506,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                     var existingFilesAction = (ActionOnExistingFiles)ExistingFilesAction;
 
                     context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; Transferring from source folder '{expandedSourceFolder}' to remote folder '{expandedRemoteFolder}'", true));
-                    context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; When an existing remote file is found: {ExistingFilesAction.GetDescription().ToLower()}", true));
+                    context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; When an existing remote file is found: {EnumUtils.GetDescription(ExistingFilesAction).ToLower()}", true));
 
                     //Kick off the asynchronous file transfer
                     Task.Run(() => client.UploadAsync(localFileSet, expandedRemoteFolder, TransferMethod.Copy, existingFilesAction, null))

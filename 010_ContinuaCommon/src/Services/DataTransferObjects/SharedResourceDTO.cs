@@ -171,7 +171,7 @@ namespace Continua.Common.Services.DataTransferObjects
         /// With an agent given, each item adds that agent's quota. An item with quotas but none for
         /// this agent makes FirstOrDefault return null and throws.
         /// </summary>
-        private int TotalQuota( Guid? agentId = null )
+        public int TotalQuota( Guid? agentId = null )
         {
             var totalQuota = 0;
 

@@ -8,7 +8,7 @@ namespace Continua.Modules.Builds.API.Repositories
     /// The state of one repository check handed to a repository plug-in: the last recorded
     /// changeset, the factories for new changesets, branches and tags, and cancellation.
     /// </summary>
-    public interface IRepositoryExecutionContext : IRepositoryExpansionContext
+    public interface IRepositoryExecutionContext : IRepositoryExpansionContext, IDisposable
     {
         Guid ExecutionId { get; }
         bool IsOnAgent { get; }
@@ -44,6 +44,7 @@ namespace Continua.Modules.Builds.API.Repositories
 
         CancellationTokenSource CancelTokenSource { get; }
         CancellationTokenSource ResetCancelTokenSource { get; }
+        void SetCancellationTokens();
         void RequestTerminate(bool resetting = false);
 
         void SaveRepoData();

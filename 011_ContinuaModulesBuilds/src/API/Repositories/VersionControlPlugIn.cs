@@ -33,11 +33,11 @@ namespace Continua.Modules.Builds.API.Repositories
         public virtual string PropertyNamespace { get; set; }
 
         /// <summary>
-        /// The repository URL in the form used to compare repositories.
+        /// The agent properties the tool needs: the path found by the selected collector.
         /// </summary>
-        public virtual string GetNormalisedRepoUrl()
+        public virtual IEnumerable<string> GetRequirements()
         {
-            return GetRepoUrl();
+            return string.IsNullOrEmpty(PropertyNamespace) ? new string[0] : new[] { PropertyNamespace + ".Path" };
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Common.Services.ServiceContracts;
 using Continua.Shared.Constants;
 
 namespace Continua.Modules.Builds.BuildUI.Cache
@@ -193,7 +192,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
             {
                 // Resumed builds are skipped here, so they never become LastBuild through the
                 // initialising branch.
-                lastBuild = InitialisingBuilds.Where(x => x.SummaryState == BuildSummaryState.Initial && x.BuildState != BuildState.StageRequeued).OrderByDescending(x => x.Created).FirstOrDefault();
+                lastBuild = InitialisingBuilds.Where(x => x.SummaryState == BuildSummaryState.Initial && x.BuildState != BuildState.Resumed).OrderByDescending(x => x.Created).FirstOrDefault();
             }
 
             var lastFinishedBuild = CompletedBuilds.Where(x => x.SummaryState == BuildSummaryState.Finished).OrderByDescending(x => x.Finished).FirstOrDefault();
@@ -234,6 +233,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
                     RunningBuilds.Insert(0, build);
                     break;
                 case BuildSummaryState.Finished:
+                case BuildSummaryState.Completing:
                     
                     CompletedBuilds.Insert(0, build);
                     // Keeps only the 10 most recently finished builds. An unfinished, completing
@@ -324,7 +324,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
             InitialisingBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Initial).OrderByDescending(x => x.BuildNumber).ToList();
             QueuedBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Queued).OrderByDescending(x => x.BuildNumber).ToList();
             RunningBuilds = builds.Where(x => x.SummaryState == BuildSummaryState.Running).OrderByDescending(x => x.Started).ToList();
-            var completed = builds.Where(x => x.SummaryState == BuildSummaryState.Finished);
+            var completed = builds.Where(x => x.SummaryState == BuildSummaryState.Finished || x.SummaryState == BuildSummaryState.Completing);
             CompletedBuilds = completed.OrderByDescending(x => x.Finished).Take(10).ToList();
 
             PendingPromotionBuilds = completed.Where(x => x.BuildState == BuildState.StagePendingPromotion).OrderByDescending(x => x.Finished).ToList();

@@ -1,5 +1,4 @@
 using Continua.Modules.Builds.Agents;
-using Continua.Modules.Builds.AgentTypes;
 using Continua.Shared.Constants;
 using Database = Continua.Shared.Constants.Database;
 

@@ -1,7 +1,5 @@
 using System;
 using Continua.Modules.Builds.Data.NHibernate;
-using Continua.Modules.Builds.UserInterface.Filters;
-using Continua.Modules.Builds.UserInterface.ViewModels;
 using Continua.Shared.Constants.Database;
 using Continua.Shared.Data;
 using Continua.Shared.Exceptions;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Dynamic;
 using System.Linq;
 
-using Continua.Modules.Builds.EventHandlers.IssueConnectors;
 using Continua.Shared.Extensions;
 using Continua.Shared.Messaging;
 using Continua.Shared.Metrics;
@@ -18,9 +17,7 @@ using Continua.Shared.Collections;
 using Continua.StateMachine;
 using Continua.Shared.Expressions;
 using Continua.Stepping;
-using Continua.Stepping.Common.Enums;
 using System.Security.Policy;
-using Continua.API.EventHandlers;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.Repositories;
 

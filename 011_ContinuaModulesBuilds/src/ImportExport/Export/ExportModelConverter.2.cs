@@ -2,7 +2,6 @@ using Continua.API.PlugIns;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
 using Continua.Modules.Builds.SharedResourceLocks;
-using Continua.Modules.Builds.Configuration;
 using Continua.Shared.Extensions;
 using System;
 using System.Collections.Generic;

@@ -1,21 +1,14 @@
 using System.Dynamic;
 using System.Linq;
-using Continua.Configuration;
-using Continua.Modules.Builds.AccessControl;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.EventHandlers;
-using Continua.Modules.Builds.ImportExport.Model;
 using Continua.Modules.Builds.PropertyCollectors;
-using Continua.Modules.Builds.Repositories.NHibernate;
-using Continua.Modules.Builds.Repositories.NHibernate.Repositories;
 using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Modules.Builds.Triggers;
-using Continua.Modules.Builds.Triggers.DTOs;
 using Continua.Shared.Expressions;
 using Continua.Shared.Extensions;
 using Continua.Stepping.Common;
-using VariableDefinition = Continua.Modules.Builds.ImportExport.Model.VariableDefinition;
 
 namespace Continua.Modules.Builds.ImportExport.Export
 {

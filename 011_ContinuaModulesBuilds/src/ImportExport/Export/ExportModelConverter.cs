@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using Continua.API.PlugIns;
 using Continua.Common;
-using Continua.ExportModels;
-using Continua.Modules.Builds.EventHandlers.Common;
-using Continua.Modules.Builds.EventHandlers.Importers.XmImportModelConverters;
 
 #pragma warning disable 1591
 

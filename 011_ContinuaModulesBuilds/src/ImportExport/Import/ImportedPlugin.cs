@@ -3,7 +3,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
 	using System.Collections.Generic;
     using System.Linq;
     using YamlDotNet.RepresentationModel;
-    using Continua.Extensions.YamlDotNetModel;
 
     /// <summary>
     /// Plugin read from a YAML mapping: name, type name and a string-to-string settings dictionary,

@@ -6,7 +6,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
     using System.Linq;
     using YamlDotNet.RepresentationModel;
     using Continua.Core.Entities;
-    using Continua.Extensions.YamlDotNetModel;
 
     /// <summary>
     /// Project read from YAML, including its configurations, security entries, repositories and

@@ -4,7 +4,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
 	using System.Collections.Generic;
     using System.Linq;
     using YamlDotNet.RepresentationModel;
-    using Continua.Extensions.YamlDotNetModel;
     using Modules.Builds.Repositories;
 
     /// <summary>

@@ -2,7 +2,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
 {
     using System.Linq;
     using YamlDotNet.RepresentationModel;
-    using Continua.Extensions.YamlDotNetModel;
 
     /// <summary>
     /// Pairs a repository name with a branch path. Both remain null when the YAML does not supply

@@ -5,7 +5,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
     using YamlDotNet.RepresentationModel;
     using Continua.Common.SharedResources;
     using SharedResources;
-    using Extensions.YamlDotNetModel;
 
     /// <summary>
     /// Shared resource read from YAML, identified by scope, namespace and name, with its items and

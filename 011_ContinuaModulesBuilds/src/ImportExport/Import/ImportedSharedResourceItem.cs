@@ -4,7 +4,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
     using System.Linq;
     using YamlDotNet.RepresentationModel;
     using Continua.SharedResources;
-    using Extensions.YamlDotNetModel;
 
     /// <summary>
     /// One item of a shared resource, with a label, an overall quota and optional per-agent quotas.

@@ -2,7 +2,6 @@ namespace Continua.Modules.Builds.ImportExport.Import
 {
     using System.Linq;
     using YamlDotNet.RepresentationModel;
-    using Continua.Extensions.YamlDotNetModel;
     using SharedResources;
 
     /// <summary>

@@ -1,7 +1,6 @@
 using Continua.Common.Enums;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Enums;
-using Continua.Modules.Builds.StageDefinitions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Continua.Modules.Builds.UserMappings;
 using System;
 using System.Linq;
 using System.Xml.Serialization;

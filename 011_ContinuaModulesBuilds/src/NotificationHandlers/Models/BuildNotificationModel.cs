@@ -106,7 +106,7 @@ namespace Continua.Modules.Builds.NotificationHandlers.Models
             // creation time.
             BuiltChangesets = Changesets.Where(cs => cs.Built).GroupBy(x => x.RepositoryId, (key, g) => g.OrderBy(c => c.OrderNumber).ThenBy(c => c.Created).LastOrDefault()).ToList();
 
-            MessageType = PrivateMessageType.Info; // Setting to info as default
+            MessageType = PrivateMessageType.Private; // Setting to private as default
             Duration = new BuildDurationDTO(build);
             Stages = build.Stages ?? new List<StageDTO>();
             Variables = variables ?? new List<VariableDTO>();

@@ -31,7 +31,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
 			Tags = new List<ChangesetTag>();
 			HasFileCommits = false;
 			IsBranchDeletion = false;
-			TagInformationType = TagInfoType.Estimated;
+			TagInformationType = TagInfoType.None;
 			OrderNumber = 0;
 		}
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Continua.Extensions;
 using Continua.Modules.Builds.API.Repositories;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -59,7 +58,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             foreach (Changeset changeset in changesets)
             {
                 var tagInfo = changeset.TagChangeInfo;
-                if (changeset.IsTagChange && tagInfo != null && changeset.TagInformationType != TagInfoType.Estimated)
+                if (changeset.IsTagChange && tagInfo != null && changeset.TagInformationType != TagInfoType.NotPopulated)
                 {
                      if(tagInfo.ChangeType == ChangesetTagChangeType.Delete || tagInfo.ChangeType == ChangesetTagChangeType.Update)
                      {
@@ -506,7 +505,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             var branchAwarePlugIn = repository.PlugIn as BranchAwareVersionControlPlugIn;
             if (branchAwarePlugIn != null && !branchAwarePlugIn.IgnoreBranches)
             {
-                defaultBranch = branchAwarePlugIn.BranchMonitorType == BranchMonitorType.SpecificBranch
+                defaultBranch = branchAwarePlugIn.BranchMonitorType == BranchMonitorType.SingleBranch
                                     ? branchAwarePlugIn.Branch
                                     : branchAwarePlugIn.DefaultBranch;
             }
@@ -1388,8 +1387,8 @@ namespace Continua.Modules.Builds.Repositories.Changesets
         {
             int commitCount;
             ChangesetTagChangeType tagChangeType = existingChangesetTag == null ? ChangesetTagChangeType.Insert : ChangesetTagChangeType.Update;
-            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.Estimated 
-                            || c.TagInformationType==TagInfoType.Estimated
+            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.NotPopulated 
+                            || c.TagInformationType==TagInfoType.GitLabMergeRequest
                             || c.TagChangeInfo == null
                             || c.TagChangeInfo?.ChangeType == tagChangeType);
             var orderedChangesets =
@@ -1498,7 +1497,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                 case TriggerFileChangeAction.Added:     return RepositoryAction.Added;
                 case TriggerFileChangeAction.Modified:  return RepositoryAction.Modified;
                 case TriggerFileChangeAction.Deleted:   return RepositoryAction.Deleted;
-                case TriggerFileChangeAction.Moved:  return RepositoryAction.Moved;
+                case TriggerFileChangeAction.Replaced:  return RepositoryAction.Replaced;
                 case TriggerFileChangeAction.Unknown: default: return RepositoryAction.Unknown;
             }
         }

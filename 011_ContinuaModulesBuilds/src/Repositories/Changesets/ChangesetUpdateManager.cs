@@ -7,10 +7,8 @@ using System.Diagnostics;
 using Continua;
 using Continua.API.PlugIns;
 using Continua.Core.Entities;
-using Continua.Core.EntityInterfaces.Queryable;
 using Continua.Membership;
 using Continua.Modules.Builds.API.Repositories;
-using Continua.Modules.Builds.BuildProcessing;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.Info;
@@ -18,11 +16,9 @@ using Continua.Modules.Builds.Repositories.Branches;
 using Continua.Properties;
 using Continua.Shared;
 using Continua.Shared.Expressions;
-using Continua.Shared.Extensions.ListExtensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Messaging;
 using Continua.Shared.Utils;
-using Continua.UserPlugIns;
 
 namespace Continua.Modules.Builds.Repositories.Changesets
 {

@@ -4,7 +4,6 @@ using Continua.Modules.Builds.API.Metrics;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Info;
 using Continua.Modules.Builds.UnitTests;
-using Continua.Shared.Collections.Caching;
 using Continua.Shared.Messaging;
 using Continua.Shared;
 

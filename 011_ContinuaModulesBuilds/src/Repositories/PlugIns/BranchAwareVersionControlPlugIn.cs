@@ -45,6 +45,11 @@ namespace Continua.Modules.Builds.API.Repositories {
 
 		public virtual string DefaultBranchDisplayName => DefaultBranch;
 
+		/// <summary>
+		/// The branch pattern in the form other repositories' branches are matched against.
+		/// </summary>
+		public virtual string FullBranchPattern => BranchPattern;
+
 		#region Properties
 
 		protected string WorkingDirectoryBranch {
@@ -111,11 +116,19 @@ namespace Continua.Modules.Builds.API.Repositories {
 		/// Whether a branch name is one the monitor type watches; every name matches when all
 		/// branches are monitored.
 		/// </summary>
-		protected virtual bool IsMatchingBranchByBranchMonitorType(string branchName) {
+		public virtual bool IsMatchingBranchByBranchMonitorType(string branchName) {
 			if (BranchMonitorType == BranchMonitorType.AllBranches)
 				return true;
 			return GetBranchMonitorRegex().IsMatch(branchName)
 				|| string.Equals(DefaultBranch, branchName, StringComparison.InvariantCultureIgnoreCase);
+		}
+
+		/// <summary>
+		/// True when the branch matches ManualBranchFilter, so it is hidden from manual builds.
+		/// </summary>
+		public bool MatchesManualBranchExclusionFilter(string branchName) {
+			return !string.IsNullOrWhiteSpace(ManualBranchFilter) && branchName != null
+				&& Regex.IsMatch(branchName, ManualBranchFilter, CaseSensitiveBranchMatching ? RegexOptions.None : RegexOptions.IgnoreCase);
 		}
 
 		private Regex GetBranchMonitorRegex() {

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// Threading apartment to run in; Default leaves the choice to the runtime.
     /// </summary>

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// Commit status values that can be sent to GitHub.
     /// </summary>

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// Whether the MSTest input is a test container or assembly, or a test metadata file.
     /// </summary>

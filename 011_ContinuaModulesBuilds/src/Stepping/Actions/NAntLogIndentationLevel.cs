@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     public enum NAntLogIndentationLevel {
         /// <summary>
         /// -1 means the default level is used; all other members equal the indentation depth.

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     public enum NAntTargetFramework {
         /// <summary>
         /// Target frameworks offered for NAnt, with display names in Description.

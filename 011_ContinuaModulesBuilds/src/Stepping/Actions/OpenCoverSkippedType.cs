@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// Values start at 1; members after File count up from it, so MissingPdb is 4.
     /// </summary>

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// Values start at 1 and rise with detail, so Off is 1 and All is 8.
     /// </summary>

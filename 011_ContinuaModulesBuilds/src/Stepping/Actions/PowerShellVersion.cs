@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     public enum PowerShellVersion {
         /// <summary>
         /// Default and One to FivePointOne are Windows PowerShell, run with -Version unless

@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// Execution policy for a PowerShell run; Undefined is the zero value.
     /// </summary>

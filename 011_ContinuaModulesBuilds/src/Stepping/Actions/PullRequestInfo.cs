@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions
+namespace Continua.Modules.Builds.Actions
 {
     /// <summary>
     /// Lower-case member names; '@' lets the C# keywords base and ref be used as property names.

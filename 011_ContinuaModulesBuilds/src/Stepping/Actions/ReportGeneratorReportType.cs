@@ -1,4 +1,4 @@
-namespace Continua.Modules.Builds.Stepping.Actions {
+namespace Continua.Modules.Builds.Actions {
     /// <summary>
     /// ReportGenerator -reporttypes; the member name is the report type passed.
     /// </summary>

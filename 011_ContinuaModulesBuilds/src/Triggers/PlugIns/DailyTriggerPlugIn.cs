@@ -164,7 +164,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
                 default:
                     // Other schedules turn the enum name into words, so renaming a DailySchedule
                     // member changes this text.
-                    string schedule = Enum.GetName(typeof(DailySchedule), Repeat).DeCamelCase(CaseChangeType.CapitalizeAllWordsInsertSpaces);
+                    string schedule = Enum.GetName(typeof(DailySchedule), Repeat).DeCamelCase(CaseChangeType.None);
                     return string.Format("Trigger build at <(T){0}> {1}.", time, schedule);
             }
         }

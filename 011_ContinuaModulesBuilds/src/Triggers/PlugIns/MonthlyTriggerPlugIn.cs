@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// The day.
         /// </value>
         [PlugInProperty("General", "Day", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Repeat", PlugInRuleOperator.IsNot, "OnDayNumber")]
+        [VisibilityRule("Repeat", PlugInRuleOperator.NotEqualTo, "OnDayNumber")]
         public DayOfWeek Day { get; set; }
 
         public override bool ExecuteAsynchronously
@@ -165,7 +165,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
                 case MonthlySchedule.OnDayNumber:
                     return string.Format("Trigger build at <(T){0}> on day {1} of the month.", time, DayNumber);
                 default:
-                    string schedule = Enum.GetName(typeof(MonthlySchedule), Repeat).DeCamelCase(CaseChangeType.CapitalizeAllWordsInsertSpaces);
+                    string schedule = Enum.GetName(typeof(MonthlySchedule), Repeat).DeCamelCase(CaseChangeType.None);
                     string day = Enum.GetName(typeof(DayOfWeek), Day);
                     // Built from enum names, so renaming a MonthlySchedule or DayOfWeek member
                     // changes the description.

@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns {
 		
 		[PlugInProperty( "General", "Start Trigger", Order = 3, Description = "When to run first or next trigger.",
 			Type = PlugInPropertyType.Enum, Default = "OnSave", ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ),
-			VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.AllRules )]
+			VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And )]
 		[VisibilityRule( "UpdateTriggerStart", PlugInRuleOperator.Equal, "true" )]
 		[VisibilityRule( "Editing", PlugInRuleOperator.NotEqual, "true" )]
 		public TriggerStartType StartTrigger { get; set; }

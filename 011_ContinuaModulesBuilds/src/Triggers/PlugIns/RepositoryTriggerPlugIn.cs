@@ -72,11 +72,11 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		public virtual string BranchPattern { get; set; }
 
 		[PlugInProperty("Duplicate Commits", "Skip commits previously built for this configuration", Group = "Branch", Type = PlugInPropertyType.CheckBox, Default = "False", HoverInformation = "Commits which have already been built on one branch may appear on a new branch after a merge. This option can be used to prevent this trigger starting a duplicate build for a commit previously built as a result of any trigger or manual build on this configuration.")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, nameof(Repository.Type.Git), UseTag = true)]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "Git", UseTag = true)]
 		public virtual bool SkipDuplicateChangesetsBuiltForThisConfiguration { get; set; }
 
 		[PlugInProperty("Duplicate Commits", "Skip commits previously built by this trigger", Group = "Branch", Type = PlugInPropertyType.CheckBox, Default = "True", HoverInformation = "Commits which have already been built on one branch may appear on a new branch after a merge. This option can be used to prevent this trigger starting more than one build for the same commit.")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, nameof(Repository.Type.Git), UseTag = true)]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "Git", UseTag = true)]
 		[VisibilityRule(nameof(TriggerBranchType), PlugInRuleOperator.NotEquals, nameof(TriggerBranchType.DefaultBranch))]
 		[VisibilityRule(nameof(SkipDuplicateChangesetsBuiltForThisConfiguration), PlugInRuleOperator.Equals, "False")]
 		public virtual bool? SkipDuplicateChangesetsBuiltByThisTrigger { get; set; }
@@ -126,14 +126,14 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		public virtual bool TriggerOnlyOnFileChanges { get; set; }
 
-		[PlugInProperty("Options", "File or Folder\n Change Types", "Files", Type = PlugInPropertyType.MultipleValueList, Default = nameof(TriggerFileChangeAction.Added) + "," + nameof(TriggerFileChangeAction.Deleted) + "," + nameof(TriggerFileChangeAction.Modified) + "," + nameof(TriggerFileChangeAction.Moved) + "," + nameof(TriggerFileChangeAction.Unknown), DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Description = "Only changesets containing file or folder changes of these types will trigger a build.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Options", "File or Folder\n Change Types", "Files", Type = PlugInPropertyType.MultipleSelection, Default = nameof(TriggerFileChangeAction.Added) + "," + nameof(TriggerFileChangeAction.Deleted) + "," + nameof(TriggerFileChangeAction.Modified) + "," + nameof(TriggerFileChangeAction.Moved) + "," + nameof(TriggerFileChangeAction.Unknown), DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Description = "Only changesets containing file or folder changes of these types will trigger a build.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.Equals, "True")]
 		public TriggerFileChangeAction[] TriggerOnlyOnFileChangeTypes { get; set; }
 
 		public virtual string FilePattern { get; set; }
 
-		[PlugInProperty("PathFiltering", "Include", "Files", Type = PlugInPropertyType.MultipleValueTextBox, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 3, Description = "Only changesets containing paths which match ANY of these regular expressions will trigger a build.", HoverInformation = "One regular expression per line. Leave blank to include all changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
+		[PlugInProperty("PathFiltering", "Include", "Files", Type = PlugInPropertyType.Memo, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 3, Description = "Only changesets containing paths which match ANY of these regular expressions will trigger a build.", HoverInformation = "One regular expression per line. Leave blank to include all changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.Equals, "True")]
 		public string[] FileIncludePatterns
@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 			set => _fileIncludePatterns = value.ToList();
 		}
 
-		[PlugInProperty("PathFiltering", "Exclude", "Files", Type = PlugInPropertyType.MultipleValueTextBox, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 2, Description = "Exclude changesets which contain paths which match ANY of these regular expressions.", HoverInformation = "One regular expression per line. Leave blank to exclude no changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
+		[PlugInProperty("PathFiltering", "Exclude", "Files", Type = PlugInPropertyType.Memo, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 2, Description = "Exclude changesets which contain paths which match ANY of these regular expressions.", HoverInformation = "One regular expression per line. Leave blank to exclude no changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
 		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
 		public virtual string[] FileExcludePatterns { get; set; }
 
@@ -189,7 +189,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		[PlugInProperty("UserFiltering", "Ignore case when matching user name fields", "Users", Type = PlugInPropertyType.CheckBox, Default = "False")]
 		public virtual bool IgnoreCaseWithUserPattern { get; set; }
 
-		[PlugInProperty("UserFiltering", "Fields", "Users", Type = PlugInPropertyType.MultipleValueList, Default = nameof(UserTriggerFilteringFields.RepositoryUsername) + "," + nameof(UserTriggerFilteringFields.MappedUserUsername) + "," + nameof(UserTriggerFilteringFields.MappedUserFullName), Description = "Select which fields to apply the filters to.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("UserFiltering", "Fields", "Users", Type = PlugInPropertyType.MultipleSelection, Default = nameof(UserTriggerFilteringFields.RepositoryUsername) + "," + nameof(UserTriggerFilteringFields.MappedUserUsername) + "," + nameof(UserTriggerFilteringFields.MappedUserFullName), Description = "Select which fields to apply the filters to.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public virtual UserTriggerFilteringFields[] UserFields { get; set; }
 
 		[PlugInProperty("UserFiltering", "Only trigger on changesets which are mapped to a Continua CI user", "Users", Type = PlugInPropertyType.CheckBox, Default = "False")]
@@ -575,8 +575,8 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 			Log.Write.Debug("Trigger", $"Checking tag triggering properties of changeset with revision '{changeset.RepositoryChangeId}' and comment '{changeset.Comment}' for trigger {shortDescription}.");
 
 			// "Only trigger on tag changes" is honoured only while tag triggering is enabled. With
-			// DontTagChanges the hidden checkbox has no effect.
-			if (TriggerTagType != TriggerTagType.DontTagChanges
+			// DoNotTriggerOnTagChanges the hidden checkbox has no effect.
+			if (TriggerTagType != TriggerTagType.DoNotTriggerOnTagChanges
 				&& TriggerOnlyOnTagChanges
 				&& !changeset.IsTagChange)
 			{
@@ -600,7 +600,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 			}
 
 			Log.Write.Debug("Trigger", $"Changeset with revision '{changeset.RepositoryChangeId}' and comment '{changeset.Comment}' for trigger {shortDescription} is tag change.");
-			if (TriggerTagType == TriggerTagType.DontTagChanges)
+			if (TriggerTagType == TriggerTagType.DoNotTriggerOnTagChanges)
 			{
 				return false;
 			}

@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// </summary>
         public enum WeekStart { Sunday, Monday }
 
-        [PlugInProperty("General", "Time", Type = PlugInPropertyType.TimeUtc, IsRequired = true, Description = "When to trigger the build.")]
+        [PlugInProperty("General", "Time", Type = PlugInPropertyType.Time, IsRequired = true, Description = "When to trigger the build.")]
         public DateTime Time
         {
             get => _time;
@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         }
         private DateTime _time;
 
-        [PlugInProperty("General", "Day", Type = PlugInPropertyType.DaysOfWeek,
+        [PlugInProperty("General", "Day", Type = PlugInPropertyType.MultipleSelection,
             IsRequired = true,
             Description = "The days of the week to run your build.",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         [PlugInProperty("General", "Frequency", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.PositiveInteger, IsRequired = true, Description = "Run the build every so many weeks.", Default = "1")]
         public int RunEvery { get; set; }
 
-        [PlugInProperty("General", "Week Starts On", Type = PlugInPropertyType.WeekStart,
+        [PlugInProperty("General", "Week Starts On", Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
         )]
         public WeekStart StartsOn { get; set; }

@@ -1,4 +1,4 @@
-using Continua.Modules.Builds.Stepping;
+using Continua.Modules.Builds.API.Actions;
 
 namespace Continua.Modules.Builds.UnitTests.ParserHelpers {
     /// <summary>

@@ -22,10 +22,11 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         string Ping();
 
         /// <summary>
-        /// Reports for one call whether it exists, has failed and why.
+        /// Reports the agent version, whether the agent has collected its properties, and whether
+        /// the call has completed.
         /// </summary>
         [OperationContract]
-        (string errorMessage, bool hasFailed, bool exists) CheckRunningState(Guid callId);
+        (string version, bool agentOnline, bool callCompleted) CheckRunningState(Guid callId);
 
         /// <summary>
         /// Sends collectors in batches; totalCollectors and the hash tell the agent when the set is

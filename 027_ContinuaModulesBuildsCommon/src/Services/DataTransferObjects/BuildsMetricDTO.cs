@@ -1,10 +1,6 @@
 using System.ServiceModel;
-using Continua.Common.DataSession;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Common.Services.Messaging;
 using Continua.Shared;
-using Continua.Shared.Commands;
-using Continua.Shared.Entities;
 
 namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 {

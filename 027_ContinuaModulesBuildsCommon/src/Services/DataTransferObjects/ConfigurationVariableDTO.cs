@@ -99,7 +99,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
                 return false;
             }
 
-            if (ElementType != ElementType.Text)
+            if (ElementType != ElementType.Property)
             {
                 return false;
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.Serialization;
 using Continua.Shared.Metrics;
 
@@ -7,8 +8,20 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
   /// One metric total (category, name, value) of a build or stage.
   /// </summary>
   [DataContract]
-  public class MetricTotalDTO
+  public class MetricTotalDTO : ICloneable
   {
+    public MetricTotalDTO()
+    {
+    }
+
+    public MetricTotalDTO(string category, string name, decimal value, MetricType type = MetricType.Decimal)
+    {
+      Category = category;
+      Name = name;
+      Value = value;
+      Type = type;
+    }
+
     [DataMember(Order = 1)]
     public string Category { get; set; }
 
@@ -20,5 +33,10 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 
     [DataMember(Order = 4)]
     public MetricType Type { get; set; }
+
+    public object Clone()
+    {
+      return MemberwiseClone();
+    }
   }
 }

@@ -2,16 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.ServiceModel;
-using Continua.Common.DataSession;
-using Continua.Common.Entities.DataTransferObjects.Filters;
-using Continua.Common.Messaging;
-using Continua.Common.Preferences.DataTransferObjects;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Common.Services.Messaging;
-using Continua.Entities;
 using Continua.Shared;
-using Continua.Shared.Commands;
-using Continua.Shared.Entities;
 using Continua.Shared.Utils;
 
 

@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
             SkipConditionsLogic = ConditionExpressionLogic.And;
             PromoteConditionsLogic = ConditionExpressionLogic.And;
             GateConditionsLogic = ConditionExpressionLogic.And;
-            RegisterArtifactsForResults = ResultFlag.Success | ResultFlag.StageSuccessStopRequestedByAction | ResultFlag.BuildSuccessStopRequestedByAction;
+            RegisterArtifactsForResults = ResultFlag.Success | ResultFlag.Warning | ResultFlag.TestsPassed | ResultFlag.TestsFailed;
         }
 
         public StageDefinitionDTO(string name, string description, string actions)

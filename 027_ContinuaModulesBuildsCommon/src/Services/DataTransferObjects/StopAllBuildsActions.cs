@@ -18,6 +18,10 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         /// <summary>
         /// Stop only running builds.
         /// </summary>
-        StopOnlyRunning
+        StopOnlyRunning,
+        /// <summary>
+        /// Stop queued, queuing and running builds.
+        /// </summary>
+        StopQueuedQueuingAndRunning
     }
 }

@@ -17,7 +17,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         {
             // Defaults
             StageEvent = StageEventType.AfterStageEnds;
-            ChangesetToTag = TaggingChangesetType.LastChangesetAssociatedWithBuild;
+            ChangesetToTag = TaggingChangesetType.All;
             Action = TaggingActionType.CreateNewTag;
             Condition = BuildEventStatusType.Any;
             Enabled = false;

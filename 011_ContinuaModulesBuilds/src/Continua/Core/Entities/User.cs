@@ -5,7 +5,7 @@ namespace Continua.Core.Entities
     /// <summary>
     /// A user of the server.
     /// </summary>
-    public class User : Entity<User>
+    public class User : SecurityEntity
     {
         /// <summary>
         /// The user that sessions run as when nobody has signed in.

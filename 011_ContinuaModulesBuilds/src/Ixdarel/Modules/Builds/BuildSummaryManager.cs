@@ -137,7 +137,7 @@ namespace Continua.Modules.Builds
 			int[] buildIds = null;
 			if (!String.IsNullOrEmpty(buildFilter))
             {
-                if (buildFilterType == BuildHistoryFilterType.Repository)
+                if (buildFilterType == BuildHistoryFilterType.RepositoryBranch)
 					buildIds = dataFactory.GetBuildIdsForConfigurationRepositoryBranchFilter(configId, buildFilter);
                 else if (buildFilterType == BuildHistoryFilterType.Tag)
 					buildIds = dataFactory.GetBuildIdsForConfigurationTagFilter(configId, buildFilter);

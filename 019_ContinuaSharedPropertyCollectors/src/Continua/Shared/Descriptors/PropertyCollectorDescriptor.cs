@@ -57,6 +57,7 @@ namespace Continua.Shared.Descriptors
                     switch (property.Type)
                     {
                         case Common.Expressions.ElementType.Text:
+                        case Common.Expressions.ElementType.Version:
                             descriptor = new TextDescriptor(property.Value) { Description = $"{property.Type} property {collectorName}" };
                             return true;
                         case Common.Expressions.ElementType.Numeric:

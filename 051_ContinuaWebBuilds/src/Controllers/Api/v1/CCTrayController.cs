@@ -13,8 +13,6 @@ using Continua.WebAPI.Controllers;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared;
-using Continua.Shared.Web;
-using Continua.Shared.Web.Configurations;
 using Continua.Web;
 using Continua.Modules.Builds.Common.Services.Faults;
 

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using Alphaleonis.Win32.Filesystem;
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.Actions;
-using Continua.Modules.Builds.Stepping.Actions;
 using Continua.Shared.Collections;
 using Continua.Shared.Constants;
 using Continua.Shared.Exceptions;

@@ -14,7 +14,6 @@ namespace Continua.Modules.Builds.Repositories
     using Continua.Shared.Extensions;
     using Continua.Shared.Logging;
     using Continua.Shared.PropertyCollectors;
-    using Continua.Shared.PropertyCollectors.Attributes;
     using Continua.Shared.Utils;
     using System;
     using System.Collections.Generic;

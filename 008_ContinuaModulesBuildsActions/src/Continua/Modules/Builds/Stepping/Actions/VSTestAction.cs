@@ -22,7 +22,7 @@ using Continua.Stepping.Common;
 using Directory = Alphaleonis.Win32.Filesystem.Directory;
 using File = Alphaleonis.Win32.Filesystem.File;
 
-namespace Continua.Modules.Builds.Stepping.Actions
+namespace Continua.Modules.Builds.Actions
 {
 	[DataContract]
 	[PlugIn("Testing", "VSTest", "VSTest.Console.exe is an automated unit and coded UI testing command line tool. It has been optimised for performance and is used in place of MSTest.exe in Visual Studio 2012 and above.", DefaultInstanceName = "VSTest.Console [${TestAssemblies}]", HelpUrlKey = "VSTestActionHelp", HelpUrlResource = "Continua.Modules.Builds.Actions.ActionResources", Keywords = "visual studio")]

@@ -17,7 +17,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 
     public class BuildCompletedTriggerPlugIn : TriggerPlugIn
     {
-        [PlugInProperty("Trigger", "Configuration", Type = PlugInPropertyType.Guid, ValueOptionsGetterType = typeof(ConfigurationPropertyValueOptionsGetterType))]
+        [PlugInProperty("Trigger", "Configuration", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(ConfigurationPropertyValueOptionsGetterType))]
         public Guid ConfigurationId { get; set; }
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         [Obsolete("Never used")]
         public bool TriggerOnlyOnSuccess { get; set; }
 
-        [PlugInProperty("Trigger", "Only Trigger When", Type = PlugInPropertyType.Guid, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+        [PlugInProperty("Trigger", "Only Trigger When", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
         public TriggerOn TriggerOn { get; set; }
 
         [PlugInProperty("Trigger", "Trigger when build awaits stage promotion", Type = PlugInPropertyType.Boolean)]
@@ -96,7 +96,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// Internal JSON array of repository id and match mode pairs, read by AutoMatchBranches;
         /// modes are Ignore, Branch or Revision.
         /// </summary>
-        [PlugInProperty("Trigger", "RepoAutoBranchMatches", Type = PlugInPropertyType.Internal)]
+        [PlugInProperty("Trigger", "RepoAutoBranchMatches", Type = PlugInPropertyType.Hidden)]
         public string RepoAutoBranchMatches { get; set; }
 
         /// <summary>

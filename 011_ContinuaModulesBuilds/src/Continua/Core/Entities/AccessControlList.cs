@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Continua.Core.Entities
+{
+    /// <summary>
+    /// The access control entries of one securable (a project or a configuration).
+    /// </summary>
+    public class AccessControlList : Entity<AccessControlList>
+    {
+        public AccessControlList()
+        {
+            Entries = new List<AccessControlListEntry>();
+        }
+
+        public virtual IList<AccessControlListEntry> Entries { get; set; }
+    }
+}

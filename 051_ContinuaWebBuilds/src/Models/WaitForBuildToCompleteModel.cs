@@ -1,0 +1,10 @@
+namespace Continua.Web.Builds.Models
+{
+    /// <summary>
+    /// The progress of a build the page waits on.
+    /// </summary>
+    public class WaitForBuildToCompleteModel
+    {
+        public object BuildProgress { get; set; }
+    }
+}
