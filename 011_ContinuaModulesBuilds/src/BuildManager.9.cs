@@ -529,7 +529,7 @@ namespace Continua.Modules.Builds {
                     continue;
                 }
 
-                if (prompt.PromptType != PlugInPropertyType.RadioOptions && prompt.PromptType != PlugInPropertyType.ListOptions && prompt.PromptType != PlugInPropertyType.MultiSelectOptions) {
+                if (prompt.PromptType != PlugInPropertyType.RadioButtonSelection && prompt.PromptType != PlugInPropertyType.Selection && prompt.PromptType != PlugInPropertyType.MultipleSelection) {
                     continue;
                 }
 

@@ -28,7 +28,7 @@ namespace Continua.Web.Builds
             var changedTags = values.Where(v => v.Key.StartsWith("tkey")).Select(v => (string)v.Value).ToList();
 
             string[] tags;
-            using (var client = ServiceClientFactory<IConfigurationService>.CreateClient(filterContext.HttpContext.User.Identity, "localhost"))
+            using (var client = ServiceClientFactory<IBuildService>.CreateClient(filterContext.HttpContext.User.Identity, "localhost"))
             {
                 tags = client.Proxy.TagBuild(id, NewTags(savedTags, changedTags).ToArray(), false);
             }

@@ -8,7 +8,7 @@ namespace Continua
     /// A unit of work on the server: one database transaction, the services resolved for it and
     /// the user it runs for.
     /// </summary>
-    public interface ISession : IDisposable
+    public interface ISession : IApplicationSessionContext, IDisposable
     {
         IDatabase Database { get; }
 

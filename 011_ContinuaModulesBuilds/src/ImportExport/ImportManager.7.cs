@@ -7,6 +7,7 @@ using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.ImportExport.Import;
+using ImportedDetails = Continua.Modules.Builds.ImportExport.Import.ImportedDetails;
 using Continua.Modules.Builds.Repositories;
 using Continua.Shared.Exceptions;
 using Continua.Modules.Builds.Enums;

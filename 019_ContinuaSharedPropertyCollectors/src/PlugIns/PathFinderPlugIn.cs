@@ -44,7 +44,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
         [Required(AllowEmptyStrings = false)]
         [MustHaveAtLeastOneItem(ErrorMessage = "Must contain at least one Search Path")]
         [PlugInProperty("Path", "Search Paths", IsRequired = true, MaxLength = 10240,
-                        Type = PlugInPropertyType.Multiline, Order = 3,
+                        Type = PlugInPropertyType.Memo, Order = 3,
                         HoverInformation = "One path per line. Note that environment variables e.g. %HOME% can be used and will be expanded.")]
         public string[] SearchPaths { get; set; }
 
@@ -59,14 +59,14 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                         HoverInformation = "Tick to assign version details for the executable to a Version property")]
         public bool ExtractVersionInfo { get; set; }
 
-        [PlugInProperty("Options", "Version type", Type = PlugInPropertyType.EnumValue,
+        [PlugInProperty("Options", "Version type", Type = PlugInPropertyType.Selection,
                         ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
                         Order = 8)]
         [VisibilityRule("ExtractVersionInfo", PlugInRuleOperator.Equal, "true")]
         public VersionType VersionType { get; set; }
 
         [PlugInProperty("Options", "Version scheme",
-                        Type = PlugInPropertyType.EnumValue,
+                        Type = PlugInPropertyType.Selection,
                         ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
                         Order = 9, Description = "The format of the version - denotes the property names used for each part of the version",
                         HoverInformation = "The version will be split is to four parts." +
@@ -82,7 +82,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
         public string CustomSchemeFormat { get; set; }
 
         [PlugInProperty("Options", "Extra File Properties", IsRequired = false, MaxLength = 10240,
-                        Type = PlugInPropertyType.Multiline, Order = 11,
+                        Type = PlugInPropertyType.Memo, Order = 11,
                         Description = "Specify any file paths to add as extra properties. Enter one name value pair per line. e.g. Namespace.PropertyName=<i>relative file path</i>.",
                         HoverInformation = "Note that the relative file path can be a file name or a file path relative to main executable path. " +
                                            "If the file path is omitted then the main executable path will be added to the extra property name.")]

@@ -3,7 +3,6 @@ using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Common.Services.DataTransferObjects.Paged;
 using Continua.Plugins.DTO;
 using Continua.Shared;
 using Continua.Shared.Utils;
@@ -55,7 +54,7 @@ namespace Continua.Web.Builds.Controllers
                 With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
 
                 IEnumerable<IssueDTO> issues = null;
-                With<IConfigurationService>(x => { issues = x.GetIssuesForBuild(id); });
+                With<IBuildService>(x => { issues = x.GetIssuesForBuild(id); });
 
                 var model = new BuildSectionModel(TimeZoneOffsetInfo, build, issues) { ShowStageWarnings = ShowStageWarnings };
                 var result = new { success = true, html = RenderPartialViewToString("Partial/_TabIssues", model) };
@@ -396,7 +395,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var commentDto = new CommentDTO();
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
                     commentDto = x.AddBuildComment(Id, message);
                 });
@@ -416,7 +415,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 CommentDTO commentDto = new CommentDTO();
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
                     commentDto = x.UpdateBuildComment(id, commentId, message);
                 });
@@ -435,7 +434,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var success = false;
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
                     success = x.DeleteBuildComment(Id, hash);
                 });
@@ -452,7 +451,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                With<IConfigurationService>((x => { x.Stop(id); }));
+                With<IBuildService>((x => { x.Stop(id); }));
             }
             catch (Exception e)
             {
@@ -467,7 +466,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 (EntityWithProjectDTO configuration, bool buildDeleted) result = (null, false);
-                With<IConfigurationService>((x => { result = x.DeleteBuild(id, decrementVersionCounter); }));
+                With<IBuildService>((x => { result = x.DeleteBuild(id, decrementVersionCounter); }));
 
                 var parameters = new { projectSlug = result.configuration?.Project?.Slug, configName = result.configuration?.Name };
                 var redirectUrl = Url.Action("view", "configurations", parameters);
@@ -492,7 +491,7 @@ namespace Continua.Web.Builds.Controllers
             int numberOfBuildsStopped = 0;
             try
             {
-                With<IConfigurationService>((x =>
+                With<IBuildService>((x =>
                 {
                     numberOfBuildsStopped = x.StopAllBuildsForConfiguration(id, stopBuildAction, numberOfBuildsToKeep);
                 }));

@@ -5,7 +5,6 @@ using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Common.Services.DataTransferObjects.Summary;
 using Continua.Shared;
 using Continua.Shared.Utils;
 using Continua.Variables.Common.DataTransferObjects;
@@ -69,7 +68,7 @@ namespace Continua.Web.Builds.Controllers
                     model.SkipQueueConditions = false;
                 }
 
-                With<IConfigurationService>(x => build = x.ReQueue(buildId, true, skipQueueConditions, model.IgnoreMissingRepos, model.Priority, model.Comment, variables));
+                With<IBuildService>(x => build = x.ReQueue(buildId, Request.UserHostAddress, true, skipQueueConditions, model.IgnoreMissingRepos, model.Priority, model.Comment, variables));
 
                 SetCurrentConfiguration(build);
             }
@@ -94,7 +93,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var build = new BuildDTO();
-                With<IConfigurationService>(x => build = x.ReQueue(buildId, false, false, false, BuildPriority.Normal, null, null));
+                With<IBuildService>(x => build = x.ReQueue(buildId, Request.UserHostAddress, false, false, false, BuildPriority.Normal, null, null));
 
                 if (buildRedirect)
                 {
@@ -122,17 +121,17 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
                     build = x.GetBuildById(id);
-                    configuration = x.GetConfigurationById(build.Configuration.Id, false, false, false);
+                    With<IConfigurationService>(c => configuration = c.GetConfigurationById(build.Configuration.Id, false, false, false));
 
                     var hasAddedConditions = configuration.Conditions
                         .Any(c => c.Enabled && c.Behaviour == ConfigurationConditionBehaviour.Add
                          && c.Type == Modules.Builds.Common.Enums.ConfigurationQueueConditionType.Branch);
                     canSkipConditions = hasAddedConditions && HasPermissions(configuration, "Builds.SkipConditions");
 
-                    configuration.Variables = x.GetVariablesForBuild(configuration, id);
+                    configuration.Variables = x.GetVariablesForBuild(id, configuration);
                     var variables = configuration.Variables.Where(v => v.ShouldExpandOptionList());
                     if (variables.Any())
                     {
@@ -202,10 +201,10 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
-                    configuration = x.GetConfigurationById(configurationIdGuid, false, false, false);
-                    configuration.Variables = x.GetVariablesForBuild(configuration, buildId);
+                    With<IConfigurationService>(c => configuration = c.GetConfigurationById(configurationIdGuid, false, false, false));
+                    configuration.Variables = x.GetVariablesForBuild(buildId, configuration);
                     var variables = configuration.Variables.Where(v => v.ShouldExpandOptionList());
                     if ( variables.Any() )
                     {
@@ -285,9 +284,9 @@ namespace Continua.Web.Builds.Controllers
             (bool success, string message) response = default;
             try
             {
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
-                   response = x.RequeueStage(stageId, configurationVersion);
+                   response = x.RequeueStage(stageId, configurationVersion, null);
                 });
             }
             catch (Exception e)
@@ -330,7 +329,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<IConfigurationService>(x => build = x.PromoteStage(stageId, variables));
+                With<IBuildService>(x => build = x.PromoteStage(stageId, variables));
                 SetCurrentConfiguration(build);
             }
             catch (Exception e)

@@ -408,7 +408,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                With<IConfigurationService>(x => x.EndQuietPeriod(id));
+                With<IBuildService>(x => x.EndQuietPeriod(id));
 
                 return Json(true);
             }
@@ -423,7 +423,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                With<IConfigurationService>(x => x.SkipQueueConditions(id));
+                With<IBuildService>(x => x.SkipQueueConditions(id));
                 return Json(true);
             }
             catch (Exception ex)

@@ -10,7 +10,6 @@ using System.Web.Script.Serialization;
 using Continua.Web;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
-using Continua.Modules.Builds.Common.Extensions;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -20,7 +19,6 @@ using Continua.Shared.Constants;
 using Continua.Shared.Extensions;
 using Continua.Shared.Utils;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Common.Services.Utils;
 using System.CodeDom.Compiler;
 using Continua.Plugins.DTO;
 
@@ -87,7 +85,7 @@ namespace Continua.Web.Builds.Controllers
                     // Splitting on spaces and on either half of \r\n, and dropping empty entries,
                     // turns "a  b\r\nc" into the three tags a, b and c.
                     var tags = tagString.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-                    With<IConfigurationService>(x => savedTags = x.TagBuild(id, tags));
+                    With<IBuildService>(x => savedTags = x.TagBuild(id, tags, true));
                 }
 
                 // NaturalComparer orders tags that contain numbers by numeric value. With null
@@ -128,7 +126,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<IConfigurationService>(x =>
+                With<IBuildService>(x =>
                 {
                     x.PinBuild(id, comment);
                     // The build is read again inside the same call, after pinning, so the reply
@@ -152,7 +150,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 // The comment parameter is accepted but not passed to the service.
-                With<IConfigurationService>(x => x.UnpinBuild(id));
+                With<IBuildService>(x => x.UnpinBuild(id));
                 return Json(new { id });
             }
             catch (Exception e)
@@ -167,7 +165,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var shelve = new ShelveUnitTestDTO(id, assembly, @namespace, fixture, scope, shelveFor, comment, buildId);
-                With<IConfigurationService>(x => x.ShelveUnitTest(shelve));
+                With<IUnitTestService>(x => x.ShelveUnitTest(shelve));
 
                 // The reply is a URL for the client to go to, which keeps the current testType.
                 return Json(Url.Action("unittests", new { buildId, testType }));
@@ -185,7 +183,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 string scope = null;
                 // The shelve scope result is sent to the client as its string name.
-                With<IConfigurationService>(x => scope = x.UnitTestShelvedFor(id, assembly, @namespace, fixture, buildId).ToString());
+                With<IUnitTestService>(x => scope = x.UnitTestShelvedFor(id, assembly, @namespace, fixture, buildId).ToString());
                 return Json(scope);
             }
             catch (Exception e)
@@ -202,7 +200,7 @@ namespace Continua.Web.Builds.Controllers
                 var url = Url.Action("unittests", new { buildId, testType });
                 var hasMoreShelvedTests = false;
 
-                With<IConfigurationService>(x => hasMoreShelvedTests = x.UnShelveUnitTest(id, assembly, @namespace, fixture, buildId));
+                With<IUnitTestService>(x => hasMoreShelvedTests = x.UnShelveUnitTest(id, assembly, @namespace, fixture, buildId));
 
                 // The redirect back to the default list happens only when the caller was on the
                 // "Shelved" view and no shelved tests remain. Any other view keeps its testType.
@@ -227,7 +225,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 UnitTestShelveDTO shelveInfo = null;
 
-                With<IConfigurationService>(x => shelveInfo = x.GetShelveInfo(id, assembly, @namespace, fixture, buildId));
+                With<IUnitTestService>(x => shelveInfo = x.GetShelveInfo(id, assembly, @namespace, fixture, buildId));
 
                 // When no shelve info is found, every field is returned as an empty string, so the
                 // client always gets the same six keys.
@@ -270,7 +268,7 @@ namespace Continua.Web.Builds.Controllers
 
                 if (id != null)
                 {
-                    With<IConfigurationService>(x => message = x.GetErrorMessageForUnitTest((Guid)id));
+                    With<IUnitTestService>(x => message = x.GetErrorMessageForUnitTest((Guid)id));
                 }
 
                 string messageString = string.Empty;

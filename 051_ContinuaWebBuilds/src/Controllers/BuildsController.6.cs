@@ -103,7 +103,7 @@ namespace Continua.Web.Builds.Controllers
             ExecuteServiceCalls<IBuildUIService>(x => build = x.GetBuildSummaryById(id, fetchOptions));
             // Issues are fetched by build id in a separate service call, independent of the
             // summary.
-            ExecuteServiceCalls<IConfigurationService>(x => issues = x.GetIssuesForBuild(id));
+            ExecuteServiceCalls<IBuildService>(x => issues = x.GetIssuesForBuild(id));
 
             return View(new BuildModel
             {
@@ -274,7 +274,7 @@ namespace Continua.Web.Builds.Controllers
         public string AddBuildComment(int Id, string message)
         {
             CommentDTO commentDto = null;
-            ExecuteServiceCalls<IConfigurationService>(x => commentDto = x.AddBuildComment(Id, message));
+            ExecuteServiceCalls<IBuildService>(x => commentDto = x.AddBuildComment(Id, message));
 
             // Returns the service's comment date formatted with the server's current culture.
             return commentDto.CommentDate.ToString();
@@ -290,7 +290,7 @@ namespace Continua.Web.Builds.Controllers
         public string UpdateBuildComment(int id, string commentId, string message)
         {
             CommentDTO commentDto = null;
-            ExecuteServiceCalls<IConfigurationService>(x => commentDto = x.UpdateBuildComment(id, commentId, message));
+            ExecuteServiceCalls<IBuildService>(x => commentDto = x.UpdateBuildComment(id, commentId, message));
             // Returns the service's comment date formatted with the server's current culture.
             return commentDto.CommentDate.ToString();
         }
@@ -305,7 +305,7 @@ namespace Continua.Web.Builds.Controllers
         {
             var success = false;
             // Stays false unless the service call assigns its result.
-            ExecuteServiceCalls<IConfigurationService>(x => success = x.DeleteBuildComment(Id, hash));
+            ExecuteServiceCalls<IBuildService>(x => success = x.DeleteBuildComment(Id, hash));
 
             return success;
         }
@@ -320,7 +320,7 @@ namespace Continua.Web.Builds.Controllers
         public ActionResult Stop(int id, string authorizer)
         {
             // The authorizer argument is not passed on. Only the build id reaches the service.
-            ExecuteServiceCalls<IConfigurationService>(x => x.Stop(id));
+            ExecuteServiceCalls<IBuildService>(x => x.Stop(id));
 
             return new EmptyResult();
         }
@@ -337,7 +337,7 @@ namespace Continua.Web.Builds.Controllers
             var numberOfBuildsStopped = 0;
             // The number returned is the count the service reports as stopped.
             // numberOfBuildsToKeep is passed through to it.
-            ExecuteServiceCalls<IConfigurationService>(x => numberOfBuildsStopped = x.StopAllBuildsForConfiguration(id, stopBuildAction, numberOfBuildsToKeep));
+            ExecuteServiceCalls<IBuildService>(x => numberOfBuildsStopped = x.StopAllBuildsForConfiguration(id, stopBuildAction, numberOfBuildsToKeep));
 
             return Json(numberOfBuildsStopped, JsonRequestBehavior.AllowGet);
         }
@@ -365,7 +365,7 @@ namespace Continua.Web.Builds.Controllers
 
             BuildDTO build = null;
             // The second argument is true here. RequeueBuild calls the same method with false.
-            ExecuteServiceCalls<IConfigurationService>(x => build = x.ReQueue(buildId, true, skipQueueConditions, model.IgnoreMissingRepos, model.Priority, model.Comment, variables));
+            ExecuteServiceCalls<IBuildService>(x => build = x.ReQueue(buildId, Request.UserHostAddress, true, skipQueueConditions, model.IgnoreMissingRepos, model.Priority, model.Comment, variables));
 
             // The result is not marked AllowGet, so ASP.NET MVC rejects a GET request to this
             // action.
@@ -383,7 +383,7 @@ namespace Continua.Web.Builds.Controllers
             // The second argument is false, and the method is called with Normal priority, no
             // comment and no variables. Only the build's progress is sent back to populate the
             // dialog.
-            ExecuteServiceCalls<IConfigurationService>(x => build = x.ReQueue(buildId, false, false, false, BuildPriority.Normal, null, null));
+            ExecuteServiceCalls<IBuildService>(x => build = x.ReQueue(buildId, Request.UserHostAddress, false, false, false, BuildPriority.Normal, null, null));
 
             return Json(new WaitForBuildToCompleteModel { BuildProgress = build.Progress }, JsonRequestBehavior.AllowGet);
         }
@@ -399,12 +399,12 @@ namespace Continua.Web.Builds.Controllers
             ConfigurationDTO configuration = null;
             var canSkipConditions = false;
 
-            ExecuteServiceCalls<IConfigurationService>(x =>
+            ExecuteServiceCalls<IBuildService>(x =>
             {
                 build = x.GetBuildById(id);
                 // The configuration is looked up from the build just loaded, so the build must be
                 // fetched first.
-                configuration = x.GetConfigurationById(build.Configuration.Id, false, false, false);
+                ExecuteServiceCalls<IConfigurationService>(c => configuration = c.GetConfigurationById(build.Configuration.Id, false, false, false));
                 // Skipping is offered only when an enabled condition of type SkipConditions has
                 // Alert behaviour, and the user also holds the Build_SkipConditions permission.
                 var hasSkipConditionsAlertType = configuration.Conditions.Any(c => c.Enabled && c.Behaviour == ConfigurationConditionBehaviour.Alert && c.Type == ConfigurationQueueConditionType.SkipConditions);
@@ -412,7 +412,7 @@ namespace Continua.Web.Builds.Controllers
 
                 // The configuration's variables are replaced with the variables for this build
                 // before any expansion, so the prompts show that build's values.
-                configuration.Variables = x.GetVariablesForBuild(configuration, id);
+                configuration.Variables = x.GetVariablesForBuild(id, configuration);
 
                 // expand any eligible variables
                 var expandableVariables = configuration.Variables.Where(v => v.ShouldExpandOptionList());
@@ -472,7 +472,7 @@ namespace Continua.Web.Builds.Controllers
             var variables = ExtractFormVariables(Request);
 
             BuildDTO build = null;
-            ExecuteServiceCalls<IConfigurationService>(x => build = x.PromoteStage(stageId, variables));
+            ExecuteServiceCalls<IBuildService>(x => build = x.PromoteStage(stageId, variables));
 
             // The client is redirected to the Build page of the build returned by the promotion.
             return Json(new { redirectUrl = Url.Action("Build", new { id = build.Id }) });
@@ -694,7 +694,7 @@ namespace Continua.Web.Builds.Controllers
         public ActionResult SkipConditions(int id)
         {
             // Acts on the build id and returns an empty response.
-            ExecuteServiceCalls<IConfigurationService>(x => x.SkipQueueConditions(id));
+            ExecuteServiceCalls<IBuildService>(x => x.SkipQueueConditions(id));
 
             return new EmptyResult();
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Continua.Modules.Builds.Common;
-using Continua.Modules.Builds.Common.Exceptions;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Extensions;
@@ -25,7 +24,7 @@ namespace Continua.Web.Builds.Controllers
             string[] savedTags = null;
             try
             {
-                this.With<IConfigurationService>(x => { savedTags = x.TagBuild(id, tags, false); });
+                this.With<IBuildService>(x => { savedTags = x.TagBuild(id, tags, false); });
                 return Json(savedTags);
             }
             catch (Exception e)
@@ -56,7 +55,7 @@ namespace Continua.Web.Builds.Controllers
             BuildDTO build = null;
             try
             {
-                this.With<IConfigurationService>(x =>
+                this.With<IBuildService>(x =>
                 {
                     x.PinBuild(id, comment);
                     build = x.GetBuildById(id);
@@ -74,7 +73,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                this.With<IConfigurationService>(x => x.UnpinBuild(id));
+                this.With<IBuildService>(x => x.UnpinBuild(id));
                 return Json(true);
             }
             catch (Exception e)
@@ -89,7 +88,7 @@ namespace Continua.Web.Builds.Controllers
             BuildDTO build = null;
             try
             {
-                this.With<IConfigurationService>(x =>
+                this.With<IBuildService>(x =>
                 {
                     x.PinBuild(id, comment);
                     build = x.GetBuildById(id);
@@ -108,7 +107,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                this.With<IConfigurationService>(x => x.ShelveUnitTest(shelve));
+                this.With<IUnitTestService>(x => x.ShelveUnitTest(shelve));
                 return Json(true);
             }
             catch (Exception e)
@@ -123,7 +122,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var result = string.Empty;
-                this.With<IConfigurationService>(x => { result = x.UnitTestShelvedFor(id, assembly, @namespace, fixture, buildId).ToString(); });
+                this.With<IUnitTestService>(x => { result = x.UnitTestShelvedFor(id, assembly, @namespace, fixture, buildId).ToString(); });
                 return Json(new { shelvedFor = result }, JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)
@@ -138,7 +137,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 var hasMoreShelvedTests = false;
-                this.With<IConfigurationService>(x =>
+                this.With<IUnitTestService>(x =>
                 {
                     hasMoreShelvedTests = x.UnShelveUnitTest(id, assembly, @namespace, fixture, buildId);
                 });
@@ -156,7 +155,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 UnitTestShelveDTO result = null;
-                this.With<IConfigurationService>(x => { result = x.GetShelveInfo(id, assembly, @namespace, fixture, buildId); });
+                this.With<IUnitTestService>(x => { result = x.GetShelveInfo(id, assembly, @namespace, fixture, buildId); });
                 return Json(result, JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)
@@ -171,7 +170,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 UnitTestMessageDTO result = null;
-                this.With<IConfigurationService>(x => { result = x.GetErrorMessageForUnitTest(id.Value); });
+                this.With<IUnitTestService>(x => { result = x.GetErrorMessageForUnitTest(id.Value); });
                 return Json(result, JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)

@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.Mvc;
 using Continua.Common;
 using Continua.Common.Expressions;
-using Continua.Common.Faults;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
@@ -18,8 +17,6 @@ using Continua.Web.Builds.Models;
 
 namespace Continua.Web.Builds.Controllers
 {
-    using Continua.Stepping.Common.Process;
-
     public partial class BuildsController : BuildsModuleController
     {
         #region HttpGet [BuildSection]
@@ -52,7 +49,7 @@ namespace Continua.Web.Builds.Controllers
                     build = x.GetBuildSummaryById(id, fetchOptions);
                 });
 
-                this.With<IConfigurationService>(x => {
+                this.With<IBuildService>(x => {
                     issues = x.GetIssuesForBuild(id);
                 });
 

@@ -34,7 +34,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<ICoreService>(x => projects = x.GetProjectsPaged().ToList());
+                With<IProjectService>(x => projects = x.GetProjectsPaged(Paging.Default).ToList());
             }
             catch (Exception e)
             {
@@ -127,8 +127,8 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                if (projectDTO.Id == Guid.Empty) With<ICoreService>(x => project = x.AddProject(projectDTO));
-                else With<IConfigurationService>(x => project = x.UpdateProjectAndConfigurations(projectDTO));
+                if (projectDTO.Id == Guid.Empty) With<IProjectService>(x => project = x.AddProject(projectDTO));
+                else With<IProjectService>(x => project = x.UpdateProjectAndConfigurations(projectDTO));
             }
             catch (Exception e)
             {
@@ -437,9 +437,9 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<ICoreService>(x =>
+                With<IProjectService>(p => projectDTO = p.GetProjectBySlug(slug));
+                With<IVariablesService>(x =>
                 {
-                    projectDTO = x.GetProjectBySlug(slug);
                     var varNamespace = new NamedEntityDTO(projectDTO.VariableNamespaceId, "Project");
 
                     applicationVariables = x.GetApplicationVariables(varNamespace);
@@ -516,7 +516,7 @@ namespace Continua.Web.Builds.Controllers
 
                     try
                     {
-                        With<ICoreService>(s => projects = s.GetAllNotArchivedProjectsAsEntities().ToList());
+                        With<IProjectService>(s => projects = s.GetAllNotArchivedProjectsAsSecurableEntities().ToList<EntityDTO>());
                     }
                     catch (Exception e)
                     {
@@ -578,7 +578,7 @@ namespace Continua.Web.Builds.Controllers
                     return Json(orderedRepos);
                 }
 
-                With<IConfigurationService>(x => newProject = x.CloneProject(id.Value, newProjectName, repositoryCloneActions, clonePermissions));
+                With<IProjectService>(x => newProject = x.CloneProject(id.Value, newProjectName, repositoryCloneActions, clonePermissions));
 
                 PrincipleCache.Default.Clear();
             }

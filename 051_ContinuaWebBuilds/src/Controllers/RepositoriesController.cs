@@ -80,7 +80,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 With<IConfigurationService>(x =>
                 {
-                    builds = x.GetConfigurationBuildsForChangeset(configurationId, id, Paging.None, fetchSuccessfulBuilds: true, fetchUnsuccessfulBuilds: true).ToList();
+                    builds = x.GetConfigurationBuildsForChangeset(configurationId, id, Paging.None, successfulBuildsOnly: false).ToList();
                 });
             }
             catch (Exception ex)

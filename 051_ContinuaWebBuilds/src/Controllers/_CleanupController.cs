@@ -3,7 +3,6 @@ using System.Linq;
 using System.Web.Mvc;
 using Continua.Common.Services.Contracts;
 using Continua.Common.Services.DataTransferObjects;
-using Continua.Modules.Builds.Common.Exceptions;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Extensions;
@@ -54,7 +53,7 @@ namespace Continua.Web.Builds.Controllers
                 }
                 else
                 {
-                    With<IBuildExpirationPolicyService>(x => x.RunPolicy());
+                    With<IBuildExpirationPolicyService>(x => x.RunPolicy(null, null));
                 }
 
                 return Json(true);
@@ -165,7 +164,7 @@ namespace Continua.Web.Builds.Controllers
             else if (!projectId.IsNullOrEmpty())
             {
                 ProjectDTO project = null;
-                With<ICoreService>(x =>
+                With<IProjectService>(x =>
                 {
                     project = x.GetProjectById(projectId.Value);
                 });

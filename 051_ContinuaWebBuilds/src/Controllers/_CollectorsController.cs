@@ -199,7 +199,7 @@ namespace Continua.Web.Builds.Controllers
                 With<ICoreService>(x =>
                 {
                     serverProperties = x.GetServerProperties(collect);
-                    ViewBag.ConfigProperties = x.GetServerAppConfigProperties();
+                    ViewBag.ConfigProperties = x.GetServerAppConfigProperties(out _);
                     if (collect)
                     {
                         // The notice is raised only after GetServerProperties returned, so a

@@ -282,7 +282,7 @@ namespace Continua.Web.Builds.Controllers
             if (!projectId.IsNullOrEmpty())
             {
                 // Project lookups go through ICoreService. A missing project leaves project null.
-                With<ICoreService>(s => { project = s.GetProjectById(projectId.Value); });
+                With<IProjectService>(s => { project = s.GetProjectById(projectId.Value); });
             }
             // With no project slug, it goes back to the referring page. This assumes the request
             // carries a Referer header; UrlReferrer is null otherwise.
@@ -380,7 +380,7 @@ namespace Continua.Web.Builds.Controllers
 
                     // Retrieve the project details so we can record the name
                     ProjectDTO project = null;
-                    With<ICoreService>(s => { project = s.GetProjectById(selections.ProjectId); });
+                    With<IProjectService>(s => { project = s.GetProjectById(selections.ProjectId); });
                     selections.ProjectName = project?.Name;
 
                     // No more changes
@@ -484,7 +484,7 @@ namespace Continua.Web.Builds.Controllers
                     IList<ProjectDTO> projects = null;
 
                     // Retrieve a list of all configurations in all projects, i.e. the Projects.Edit or Configurations.Edit permissions in any project will enable the retrieval
-                    With<IConfigurationService>(s =>
+                    With<IProjectService>(s =>
                     {
                         // This list drives the project picker. It includes projects where the user
                         // can edit only some configurations, not just whole projects.
@@ -552,7 +552,7 @@ namespace Continua.Web.Builds.Controllers
                         model.Repositories = repositories.OrderBy(c => c.Name, new NaturalComparer()).ToList();
                         // Project-level items may be exported only with Projects.Edit on the
                         // source project. The view uses this flag.
-                        With<ICoreService>(s => { model.CanExportProjectItems = s.DoesProjectHavePermissions(selections.ProjectId, "Projects.Edit"); });
+                        With<IProjectService>(s => { model.CanExportProjectItems = s.DoesProjectHavePermissions(selections.ProjectId, "Projects.Edit"); });
 
                         resultsReturned = true;
                     }
@@ -571,7 +571,7 @@ namespace Continua.Web.Builds.Controllers
                     if (variables != null && variables.Count > 0)
                     {
                         model.Variables = variables.OrderBy(c => c.Name, new NaturalComparer()).ToList();
-                        With<ICoreService>(s => { model.CanExportProjectItems = s.DoesProjectHavePermissions(selections.ProjectId, "Projects.Edit"); });
+                        With<IProjectService>(s => { model.CanExportProjectItems = s.DoesProjectHavePermissions(selections.ProjectId, "Projects.Edit"); });
 
                         resultsReturned = true;
                     }
@@ -604,7 +604,7 @@ namespace Continua.Web.Builds.Controllers
                     {
                         // Retrieve the project details so we can record the name
                         ProjectDTO project = null;
-                        With<ICoreService>(s => { project = s.GetProjectById(selections.ProjectId); });
+                        With<IProjectService>(s => { project = s.GetProjectById(selections.ProjectId); });
                         selections.ProjectName = project?.Name;
 
                         // File name such as "ContinuaCI Export of etc 2017-01-01"
@@ -1148,7 +1148,7 @@ namespace Continua.Web.Builds.Controllers
                 paging.Filter = query;
 
                 // Get the projects
-                With<ICoreService>(x => { matchingProjects = x.GetProjectsPaged(paging, "Projects.Edit"); });
+                With<IProjectService>(x => { matchingProjects = x.GetProjectsPaged(paging, "Projects.Edit"); });
 
                 var results = new
                 {
@@ -1171,7 +1171,7 @@ namespace Continua.Web.Builds.Controllers
             ProjectDTO project = null;
             try
             {
-                With<ICoreService>(x => { project = x.GetProjectBySlug(slug, false, null); });
+                With<IProjectService>(x => { project = x.GetProjectBySlug(slug, false, null); });
                 // This is expected to throw when Projects.Edit is missing; the catch then returns
                 // the error as JSON.
                 RequirePermissions(project, "Projects.Edit");

@@ -26,11 +26,7 @@ using Continua.Shared.Utils;
 using Continua.Shared.WCF.Client;
 using Continua.Common.SharedResources;
 using Continua.Web.PlugIn;
-using Continua.Modules.Builds.Common.Client;
-using Continua.Modules.Builds.Common.DTO.Serialization;
-using Continua.Modules.Builds.Common.SharedResources;
 using Continua.Stepping.Common;
-using Continua.Variables.Common.Helpers;
 
 #endregion
 
@@ -911,7 +907,7 @@ namespace Continua.Web.Builds.Controllers
             IEnumerable<Suggestion> suggestions = new Suggestion[ 0 ];
             try
             {
-                With<IRepositoryService>( x => suggestions = x.GetQuerySuggestions( current ) );
+                With<IRepositoryService>( x => suggestions = x.GetQuerySuggestions( null, null, null, current ) );
             }
             catch ( Exception )
             {

@@ -86,7 +86,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                With<ISharedResourceService>(x => sharedResource = x.SaveSharedResource(sharedResource));
+                With<ISharedResourceService>(x => sharedResource = x.SaveSharedResource(sharedResource, null));
             }
             catch (Exception e)
             {
@@ -127,7 +127,7 @@ namespace Continua.Web.Builds.Controllers
             SharedResourceDTO sharedResource = new SharedResourceDTO();
             try
             {
-                With<ISharedResourceService>(x => sharedResource = x.GetSharedResource(id));
+                With<ISharedResourceService>(x => sharedResource = x.GetSharedResource(id, null));
             }
             catch (Exception e)
             {
@@ -144,7 +144,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<ISharedResourceService>(x => x.DeleteSharedResource(Id));
+                With<ISharedResourceService>(x => x.DeleteSharedResource(Id, null));
                 // True is returned only when the delete call completes without throwing.
                 return Json(true);
             }

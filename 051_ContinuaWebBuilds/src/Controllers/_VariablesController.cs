@@ -12,7 +12,6 @@ using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common;
 using Continua.Common.SharedResources;
-using Continua.Modules.Builds.Common.DataTransferObjects;
 using Continua.Stepping.Common;
 
 namespace Continua.Web.Builds.Controllers
@@ -34,7 +33,7 @@ namespace Continua.Web.Builds.Controllers
             IEnumerable<VariableDTO> environmentVariables = Enumerable.Empty<VariableDTO>();
             try
             {
-                With<ICoreService>(x =>
+                With<IVariablesService>(x =>
                 {
                     applicationVariables = x.GetApplicationVariables(null);
                     environmentVariables = x.GetEnvironmentVariables(null);
@@ -67,7 +66,7 @@ namespace Continua.Web.Builds.Controllers
                 // returns without running it.
                 actualModel = new VariableModel(TimeZoneOffsetInfo);
                
-                With<ICoreService>(x =>
+                With<IVariablesService>(x =>
                 {
                     // Only the application-variable lookup is used here, so an environment
                     // variable id goes through the same call.
@@ -89,7 +88,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<ICoreService>(x =>
+                With<IVariablesService>(x =>
                 {
                     // The service result replaces the posted DTO, so the JSON reflects what the
                     // service stored, including any Id it assigned.
@@ -110,7 +109,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<ICoreService>(x =>
+                With<IVariablesService>(x =>
                 {
                     x.DeleteVariable(id);
                 });
@@ -131,7 +130,7 @@ namespace Continua.Web.Builds.Controllers
 
             try
             {
-                With<ICoreService>(x =>
+                With<IVariablesService>(x =>
                 {
                     variable = x.UpdateVariable(variable);
                 });

@@ -16,6 +16,10 @@ namespace Continua.Membership
         /// </summary>
         AccessControlList GetAclForSecurableById(Guid securableId);
 
+        void CopyAclEntries(Guid fromSecurableId, Guid toSecurableId);
+
+        void ClearPermissionsCache();
+
         void CreateOrUpdateACLEntry(SecurityEntity securityEntity, ISecurable securable, IEnumerable<PermissionAssignment> permissions, IEnumerable<Role> roles, bool replaceExisting, bool saveChanges);
     }
 }
