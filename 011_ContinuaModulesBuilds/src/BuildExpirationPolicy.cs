@@ -1,3 +1,4 @@
+using Continua.Core.Entities;
 using System;
 using System.Data.SqlTypes;
 using Continua.Modules.Builds.Common;
@@ -15,7 +16,7 @@ namespace Continua.Modules.Builds
         /// </summary>
         public BuildExpirationPolicy()
         {
-            ExpiryType = BuildExpiryType.ByDays;
+            ExpiryType = BuildExpiryType.Days;
             ExpiryCount = 0;
             MinimumBuilds = 0;
             MaximumBuilds = 0;
@@ -57,7 +58,7 @@ namespace Continua.Modules.Builds
             return new BuildExpirationPolicy
             {
                 ExpiryCount = 90,
-                ExpiryType = BuildExpiryType.ByDays,
+                ExpiryType = BuildExpiryType.Days,
                 Options = BuildExpirationOptions.ApplySourcePurging | BuildExpirationOptions.ApplyFileSetPurging,
                 MaximumBuilds = 100,
                 MinimumBuilds = 10,

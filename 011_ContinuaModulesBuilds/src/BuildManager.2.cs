@@ -1,5 +1,6 @@
 namespace Continua.Modules.Builds
 {
+    using Continua.Modules.Builds.Repositories.Changesets;
     using System;
     using System.Collections.Generic;
     using System.Linq;

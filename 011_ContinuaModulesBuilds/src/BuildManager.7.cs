@@ -3,6 +3,7 @@ namespace Continua.Modules.Builds
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Continua.Modules.Builds.Common;
     using Continua.Modules.Builds.Common.Services.DataTransferObjects;
     using Continua.Shared.Data;
     using Continua.Shared.Extensions;
@@ -127,7 +128,7 @@ namespace Continua.Modules.Builds
             // to a single row.
             return _session.Database.Query<Build>()
                 .Where(b => b.Configuration.Id == configId)
-                .Where(b => b.SummaryState == SummaryState.Finished)
+                .Where(b => b.SummaryState == BuildSummaryState.Finished)
                 .OrderByDescending(b => b.Finished)
                 .Take(1)
                 .FirstOrDefault();
@@ -358,7 +359,7 @@ namespace Continua.Modules.Builds
             get {
                 // This is counted in the database on every read, so it is not cached.
                 return _session.Database.Query<Build>()
-                .Where(x => x.SummaryState == SummaryState.Running)
+                .Where(x => x.SummaryState == BuildSummaryState.Running)
                 .Count();
             }
         }

@@ -516,7 +516,7 @@ namespace Continua.Modules.Builds
 
             int quietPeriodInSeconds;
             // With the server setting, the trigger's own value is ignored even if it parsed.
-            if (quietPeriodUnit == QuietPeriodUnits.UseServerSetting)
+            if (quietPeriodUnit == QuietPeriodUnits.Default)
             {
                 var quietPeriodSetting = _serverPropertyManager.GetPropertyValue("Server.RepositoryTrigger.QuietPeriodInSeconds", "Default");
                 if (!int.TryParse(quietPeriodSetting, out quietPeriodInSeconds))

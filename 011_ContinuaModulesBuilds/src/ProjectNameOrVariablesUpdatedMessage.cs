@@ -9,11 +9,11 @@ namespace Continua.Modules.Builds
     /// </summary>
     public class ProjectNameOrVariablesUpdatedMessage : IMessage
     {
-        public ProjectNameOrVariablesUpdatedMessage(Guid projectId)
+        public ProjectNameOrVariablesUpdatedMessage(Guid? projectId)
         {
             this.ProjectId = projectId;
         }
 
-        public Guid ProjectId { get; private set; }
+        public Guid? ProjectId { get; private set; }
     }
 }

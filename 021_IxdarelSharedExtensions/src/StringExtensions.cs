@@ -21,7 +21,9 @@ namespace Continua.Shared.Extensions
         ShortColon,
         ShortColonPadded,
         FullTimeAbbreviated,
-        FullTime
+        FullTime,
+        Milliseconds,
+        FullHumanized
     }
 
     public enum CaseChangeType

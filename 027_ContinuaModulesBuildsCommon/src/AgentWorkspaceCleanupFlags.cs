@@ -17,6 +17,7 @@ namespace Continua.Modules.Builds.Common
     /// <summary>
     /// Sum of the distinct bits, 31, so every outcome is included.
     /// </summary>
-    Always = Success+Failure+Error+Stopped+WaitingPromotion
+    Always = Success+Failure+Error+Stopped+WaitingPromotion,
+    Windows = 32
   }
 }

@@ -10,6 +10,8 @@ namespace Continua.Common.Enums {
         /// </summary>
         All,
 
+        Latest = 1,
+
         /// <summary>
         /// Gets only successful builds.
         /// </summary>

@@ -431,7 +431,7 @@ namespace Continua.Web.Builds
             PlugInPropertyDescription property = new PlugInPropertyDescription(variable.Name, "", variable.Name, variable.Description, variable.Value, variable.PromptType.Value, 0, "", false, null, null, null, 0, validationType, 0);
             if (variable.ValueOptions != null)
             {
-                property.ValueOptions = variable.ValueOptions.Select(x => new PlugInPropertyValueOption(x, x)).ToArray();
+                property.ValueOptions = variable.ValueOptions.Select(x => new PlugInPropertyValueOption(x.Value, x.Key)).ToArray();
             }
             return property;
         }

@@ -43,6 +43,8 @@ namespace Continua.Stepping.Common
         Fail = Error,
         Critical = Error,
         Warn = Warning,
-        Successful = Success
+        Successful = Success,
+        Verbose = Debug,
+        Notification = Information
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Continua.Core.EntityInterfaces;
 using Continua.Membership;
 
 namespace Continua.Modules.Builds.BuildUI
@@ -55,6 +56,11 @@ namespace Continua.Modules.Builds.BuildUI
         {
             // Always Configuration, whatever the Enabled state.
             return SecurableType.Configuration;
+        }
+
+        public virtual string GetSecurableName()
+        {
+            return ConfigurationName;
         }
     }
 }

@@ -875,7 +875,7 @@ namespace Continua.Modules.Builds.EventHandlers
             string messageOutputValue;
             var buildVariableName = buildVariable.Name;
             
-            if (variableUpdateOperation == SetVariableOperation.Increment)
+            if (variableUpdateOperation == SetVariableOperation.AppendOrIncrement)
             {
                 switch (buildVariable.ElementType)
                 {

@@ -152,7 +152,7 @@ namespace Continua.Modules.Builds.ImportExport
 
           // A missing ExportFormat falls back to the enum default. Anything other than JSON gets
           // ".yaml".
-          string extension = selections.ExportFormat.GetValueOrDefault() == ExportFormat.JSON ? ".json" : ".yaml";
+          string extension = selections.ExportFormat.GetValueOrDefault() == ExportFormat.Json ? ".json" : ".yaml";
           // A null FileName throws here. The content is already stored, but the user gets Error
           // and Failed messages.
           string filename = selections.FileName.EndsWith(extension, StringComparison.InvariantCultureIgnoreCase)

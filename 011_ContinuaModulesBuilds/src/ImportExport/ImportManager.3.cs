@@ -1,4 +1,5 @@
 using Continua.Core;
+using EntityValidation = Continua.Core.EntityValidation;
 using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.Shared.Extensions;

@@ -565,7 +565,7 @@ namespace Continua.Modules.Builds.Repositories
             var isInDowntimeDay = false;
             switch (disabledTimeRange.DisabledDays)
             {
-                case RepositoryDisabledDays.All:
+                case RepositoryDisabledDays.Everyday:
                     isInDowntimeDay = true;
                     break;
 

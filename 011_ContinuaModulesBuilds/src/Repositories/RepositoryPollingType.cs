@@ -7,6 +7,7 @@ namespace Continua.Modules.Builds.Repositories
     {
         Auto,
         Once,
-        Manual
+        Manual,
+        Interval
     }
 }

@@ -6,6 +6,7 @@ using Continua.Shared.Exceptions;
 using System;
 using System.Linq;
 using Continua.Core.EntityValidation;
+using Validation = Continua.Core.EntityValidation.Validation;
 using Continua.Core.Entities;
 using Continua.Projects;
 using Continua.Shared.Extensions;

@@ -539,7 +539,7 @@ namespace Continua.Modules.Builds.Services
                 // The current database path is checked before the legacy one, so a workspace
                 // holding both reports Current.
                 if(File.Exists(_logSessionManager.GetFilePath<SQLiteLogReaderSession>(workspaceFolder)))
-                    return LogDatabaseStatus.Current;
+                    return LogDatabaseStatus.Exists;
                 
                 if (File.Exists(_logSessionManager.GetLegacyFilePath<SQLiteLogReaderSession>(workspaceFolder)))
                     return LogDatabaseStatus.Legacy;

@@ -1,3 +1,4 @@
+using Continua.Modules.Builds.Common.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

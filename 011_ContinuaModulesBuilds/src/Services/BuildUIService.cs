@@ -1575,7 +1575,7 @@ namespace Continua.Modules.Builds.Services
                         }
                         else if (queuedBuilds.Count > 0)
                         {
-                            project.Activity = CCTrayActivity.Pending;
+                            project.Activity = CCTrayActivity.Queued;
                         }
 
                         project.LastBuildStatus = CCTrayLastBuildStatus.Unknown;
@@ -1590,7 +1590,7 @@ namespace Continua.Modules.Builds.Services
                             // label are still set.
                             if (build.BuildState.IsError())
                             {
-                                project.LastBuildStatus = CCTrayLastBuildStatus.Error;
+                                project.LastBuildStatus = CCTrayLastBuildStatus.Exception;
                             }
                             else if (build.BuildState.IsFailureOrStopped())
                             {

@@ -2,6 +2,7 @@ using Autofac;
 using Continua.Core.EntityInterfaces;
 using Continua.Core.Entities;
 using Continua.Core.EntityValidation;
+using Validation = Continua.Core.EntityValidation.Validation;
 using Continua.Common.Enums;
 using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;

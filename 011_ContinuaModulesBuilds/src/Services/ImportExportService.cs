@@ -471,7 +471,7 @@ namespace Continua.Modules.Builds.Services
             var defaultFormat = _serverPropertyManager.GetPropertyValue<string>("Export", "DefaultFormat");
             // Parsing ignores case, so "json" and "JSON" both match. A missing, empty or unknown
             // value falls back to JSON.
-            return Enum.TryParse<ExportFormat>(defaultFormat, true, out var value) ? value : ExportFormat.JSON;
+            return Enum.TryParse<ExportFormat>(defaultFormat, true, out var value) ? value : ExportFormat.Json;
         }
     }
 }

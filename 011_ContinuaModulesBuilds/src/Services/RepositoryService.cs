@@ -1933,7 +1933,7 @@ internal class RepositoryService : ServiceBase, IRepositoryService, IDiagnosable
         try
         {
             IEnumerable<RepositoryDTO> repositoryDTOs = GetRepositories(
-                new() { Type = RepositoryFetchOptions.FetchType.All }
+                new() { Type = RepositoryFetchOptions.FetchType.Any }
             );
             IEnumerable<RepositoryUserMapDTO> repositoryUserMapDTOs = GetRepositoryUserMaps();
 

@@ -546,7 +546,7 @@ namespace Continua.Modules.Builds.Variables
 
                 var allProjects = projectManager.GetProjectList(true);
 
-                var variablesFetchOptions = new RepositoryFetchOptions() { Type = RepositoryFetchOptions.FetchType.ApplicationLevel };
+                var variablesFetchOptions = new RepositoryFetchOptions() { Type = RepositoryFetchOptions.FetchType.Global };
                 var globalRepositories = repositoryManager.GetRepositories(variablesFetchOptions);
                 
                 var appVariableReferencePath = new List<string>

@@ -42,6 +42,7 @@ namespace Continua.Modules.Builds.Common.Services
       Global = 1,
       Project = 2,
       Configuration = 3,
+      Stage = 4,
     }
   }
 }

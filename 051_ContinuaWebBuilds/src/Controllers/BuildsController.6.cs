@@ -277,7 +277,7 @@ namespace Continua.Web.Builds.Controllers
             ExecuteServiceCalls<IBuildService>(x => commentDto = x.AddBuildComment(Id, message));
 
             // Returns the service's comment date formatted with the server's current culture.
-            return commentDto.CommentDate.ToString();
+            return commentDto.PostDate.ToString();
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Continua.Web.Builds.Controllers
             CommentDTO commentDto = null;
             ExecuteServiceCalls<IBuildService>(x => commentDto = x.UpdateBuildComment(id, commentId, message));
             // Returns the service's comment date formatted with the server's current culture.
-            return commentDto.CommentDate.ToString();
+            return commentDto.PostDate.ToString();
         }
 
         /// <summary>

@@ -163,7 +163,7 @@ namespace Continua.Web.Builds.Controllers
                 With<IRepositoryService>(x =>
                 {
                     fetchOptions.ProjectId = projectDTO.Id;
-                    fetchOptions.Type = RepositoryFetchOptions.FetchType.CurrentToConfigAndProject;
+                    fetchOptions.Type = RepositoryFetchOptions.FetchType.Configuration;
                     repos = x.GetRepositories(fetchOptions, true).ToList();
                     ViewBag.PlugIns = x.GetPlugIns();
                 });
@@ -569,7 +569,7 @@ namespace Continua.Web.Builds.Controllers
                 if (string.IsNullOrEmpty(newProjectName))
                 {
                     IEnumerable<RepositoryDTO> repos = null;
-                    var fetchType = new RepositoryFetchOptions { Type = RepositoryFetchOptions.FetchType.ProjectOnly, ProjectId = id.Value };
+                    var fetchType = new RepositoryFetchOptions { Type = RepositoryFetchOptions.FetchType.Project, ProjectId = id.Value };
                     With<IRepositoryService>(x => repos = x.GetRepositories(fetchType, false));
 
                     var nc = new NaturalComparer();

@@ -116,7 +116,7 @@ namespace Continua.Web.Builds.Controllers
                         // uploaded file. Without them, the user is forced back to the first step
                         // and completed steps are cleared. CompletedSteps may be null here, hence
                         // the null-conditional call.
-                        if (importDetails.Selections.ProjectDetails == null || importDetails.Selections.ProjectDetails.ProjectImportSelection == ProjectImportOption.NoProjectDetails)
+                        if (importDetails.Selections.ProjectDetails == null || importDetails.Selections.ProjectDetails.ProjectImportSelection == ProjectImportOption.NotSet)
                         {
                             currentStep = ImportWizardStep.FileAndProjectDetails;
                             importDetails.Selections.CompletedSteps?.Clear();
@@ -842,7 +842,7 @@ namespace Continua.Web.Builds.Controllers
                 if (currentStep != ImportWizardStep.FileAndProjectDetails)
                 {
                     // If project details were not imported then there's no point in proceeding
-                    if (projectChanges == null || projectChanges.ProjectImportSelection == ProjectImportOption.NoProjectDetails)
+                    if (projectChanges == null || projectChanges.ProjectImportSelection == ProjectImportOption.NotSet)
                     {
                         currentStep = ImportWizardStep.FileAndProjectDetails;
                         selections.CompletedSteps?.Clear();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using SSHServerException = Continua.Modules.Builds.Agents.SSH.SshServerException;
 
 namespace Continua.Modules.Builds.Agents.SSH
 {

@@ -206,10 +206,10 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 			if (thrownException != null) throw thrownException;
 		}
 
-		public Dictionary<Guid, ConfigCacheItem> GetConfigs(IEnumerable<ViewableConfig> viewableConfigs)
+		public Dictionary<Guid, ConfigCacheItem> GetConfigs(IEnumerable<Continua.Modules.Configurations.ViewableConfig> viewableConfigs)
 		{
 			var configCacheItemDict = new Dictionary<Guid, ConfigCacheItem>();
-			var nonCachedViewableConfigs = new List<ViewableConfig>();
+			var nonCachedViewableConfigs = new List<Continua.Modules.Configurations.ViewableConfig>();
 
 			foreach (var vConfig in viewableConfigs)
 			{
@@ -240,7 +240,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 
 		}
 
-		private void GetNonCachedConfigs(Dictionary<Guid, ConfigCacheItem> configCacheItemDict, List<ViewableConfig> nonCachedViewableConfigs)
+		private void GetNonCachedConfigs(Dictionary<Guid, ConfigCacheItem> configCacheItemDict, List<Continua.Modules.Configurations.ViewableConfig> nonCachedViewableConfigs)
 		{
 			using (var session = _sessionFactory.CreateSessionAsSystem())
 			{

@@ -24,7 +24,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
             LastHit = DateTime.Now;
             // Starts at the minimum local time so the item reads as never updated until a build
             // update or statistics update stamps it.
-            LastUpdated = DateTimeConstants.MinDateTimeLocal;
+            LastUpdated = Constants.MinDateTimeLocal;
 
             InitialisingBuilds = new List<BuildSummary>();
             QueuedBuilds = new List<BuildSummary>();
@@ -387,7 +387,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
 
         public virtual SecurableType GetSecurableType()
         {
-            return SecurableType.BuildConfiguration;
+            return SecurableType.Configuration;
         }
 
         public virtual string GetSecurableName()

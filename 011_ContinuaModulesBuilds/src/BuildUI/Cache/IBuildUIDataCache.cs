@@ -14,7 +14,7 @@ namespace Continua.Modules.Builds.BuildUI.Cache
         /// <summary>
         /// Returns only the configurations passed in, keyed by id.
         /// </summary>
-        Dictionary<Guid, ConfigCacheItem> GetConfigs(IEnumerable<ViewableConfig> viewableConfigs);
+        Dictionary<Guid, ConfigCacheItem> GetConfigs(IEnumerable<Continua.Modules.Configurations.ViewableConfig> viewableConfigs);
         void RemoveBuild(Guid id, int buildId);
         int NumberOfAvailableAgents();
     }

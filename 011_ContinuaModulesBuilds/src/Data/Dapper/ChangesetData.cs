@@ -16,6 +16,7 @@ using Continua.Shared.Logging;
 using Continua.Shared.Utils;
 using Dapper;
 using static Continua.Modules.Builds.Common.BuildConstants.Database;
+using TableViews = Continua.Modules.Builds.Common.BuildConstants.Database.ViewNames;
 namespace Continua.Modules.Builds.Data.Dapper
 {
     public class ChangesetData : DapperData

@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.NotificationHandlers.Models
                 }
                 else if (chgset.Comment != null)
                 {
-                    chgset.CommentHTML = XssStringExtensions.RemoveHtmlXss(chgset.Comment).Replace("\n", "<br />");
+                    chgset.CommentHTML = chgset.Comment.RemoveHtmlXss().Replace("\n", "<br />");
                 }
             }
 

@@ -157,7 +157,7 @@ namespace Continua.Modules.Builds.Services.DataTransferObjects
                 dto.Statistics = Mapping<ConfigurationStatistics, ConfigurationStatisticsDTO>.Map(c.Statistics);
             });
 
-            Mapping<ViewableConfig, ViewableConfigDTO>.Configure((c, dto) =>
+            Mapping<Continua.Modules.Configurations.ViewableConfig, ViewableConfigDTO>.Configure((c, dto) =>
             {
                 dto.Id = c.Id;
                 dto.Name = c.ConfigurationName;

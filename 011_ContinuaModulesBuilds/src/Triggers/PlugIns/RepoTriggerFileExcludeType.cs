@@ -8,5 +8,6 @@ namespace Continua.Modules.Builds.Triggers.PlugIns;
 public enum RepoTriggerFileExcludeType
 {
     AllFileAndFolderPathsMatchExcludePatterns,
-    AnyFileAndFolderPathsMatchExcludePatterns
+    AnyFileAndFolderPathsMatchExcludePatterns,
+    AllFileAndFolderPathsDoNotMatchExcludePatterns
 }

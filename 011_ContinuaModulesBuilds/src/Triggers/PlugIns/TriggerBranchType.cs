@@ -13,5 +13,6 @@ public enum TriggerBranchType
     [Description("Default branch mapped for configuration")]
     DefaultConfigurationMappedBranch,
     [XmlEnum("PatternMatchedBranch")]
-    PatternMatchedBranches
+    PatternMatchedBranches,
+    TriggeringChangesetBranch
 }

@@ -1,3 +1,4 @@
+using Continua.DTO;
 using System;
 using System.Runtime.Serialization;
 using Continua.Common.Services.DataTransferObjects;

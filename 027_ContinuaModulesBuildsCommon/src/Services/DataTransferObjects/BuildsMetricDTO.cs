@@ -1,3 +1,4 @@
+using Continua.DTO;
 using System.ServiceModel;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Shared;

@@ -86,6 +86,12 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public bool ReadOnly { get; set; }
 
         /// <summary>
+        /// The prompt's options as label and value pairs after expansion (IBuildService.GetExpandedVariablePrompts),
+        /// set by the web pages that show the prompt.
+        /// </summary>
+        public IList<KeyValuePair<string, string>> ValueOptions { get; set; }
+
+        /// <summary>
         /// We don't support expand expresisons in List and CheckBox types since the labels and values
         /// can look like expressions, and we would need to make sure the ones that are supposed to be expression (all) will expand
         /// and the other don't. Variables that have been set up for things like checkbox without consideration
@@ -108,10 +114,10 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
             // expand.
             if (PromptType != null)
             {
-                if (PromptType != PlugInPropertyType.TextPrompt
-                    && PromptType != PlugInPropertyType.MultiTextPrompt
-                    && PromptType != PlugInPropertyType.PasswordPrompt
-                    && PromptType != PlugInPropertyType.RadioPrompt)
+                if (PromptType != PlugInPropertyType.Text
+                    && PromptType != PlugInPropertyType.Memo
+                    && PromptType != PlugInPropertyType.Password
+                    && PromptType != PlugInPropertyType.RadioButtonSelection)
                 {
                     return false;
                 }
@@ -133,9 +139,9 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 
             // Comparing a null nullable against an enum value is never equal, so null always falls
             // into this branch.
-            if (PromptType != PlugInPropertyType.MultiTextPrompt
-                    && PromptType != PlugInPropertyType.PasswordPrompt
-                    && PromptType != PlugInPropertyType.RadioPrompt)
+            if (PromptType != PlugInPropertyType.Memo
+                    && PromptType != PlugInPropertyType.Password
+                    && PromptType != PlugInPropertyType.RadioButtonSelection)
             {
                 return false;
             }

@@ -10,5 +10,9 @@ namespace Continua.API.PlugIns
         /// </summary>
         CommaDelimited,
         NewlineDelimited,
+        Json,
+        Standard,
+        Indexed,
+        Delimited,
     }
 }

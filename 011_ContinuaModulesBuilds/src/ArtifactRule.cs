@@ -1,10 +1,11 @@
-namespace Continua.Modules.Builds.Common
+namespace Continua.Modules.Builds
 {
     using System;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using System.Text.RegularExpressions;
+    using Continua.Modules.Builds.Common;
 
     /// <summary>
     /// One line of a stage's artifact rules. "pattern" registers the matching files,
