@@ -67,7 +67,7 @@ namespace Continua.Modules.Builds
         public virtual bool AccumulateChanges { get; set; }
         public virtual bool IsFeatureBranchBuild { get; set; }
         public virtual bool UsesDefaultBranch { get; set; }
-        public virtual bool CleanedUp { get; set; }
+        public virtual CleanupFlags CleanedUp { get; set; }
         public virtual bool Counted { get; set; }
         public virtual bool HasNewChanges { get; set; }
         public virtual string Branches { get; set; }
@@ -99,7 +99,7 @@ namespace Continua.Modules.Builds
         public virtual IList<BuildRepository> BuildRepositories { get; set; }
         public virtual IList<Artifact> Artifacts { get; set; }
 
-        public virtual int? RepoBranchHashCode { get; set; }
+        public virtual string RepoBranchHashCode { get; set; }
 
         /// <summary>
         /// Not stored: the evaluator of the build's conditions, made once per build.

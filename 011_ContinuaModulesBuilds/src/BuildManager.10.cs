@@ -158,7 +158,7 @@ namespace Continua.Modules.Builds
 
             // Set the variable while allowing us to get back a masked value
             var variableSetter = new VariableSetter(build.Variables.Parent);
-            // The variable is set in the Local namespace of the build's parent namespace. Messages
+            // The variable is set in the namespace that defines it, resolved from the build's parent namespace. Messages
             // and any masked result are copied out whether or not the set succeeded.
             bool variableUpdated = variableSetter.SetVariable(variableName,
                 value,
@@ -169,7 +169,7 @@ namespace Continua.Modules.Builds
                 regExIgnoreCase,
                 regExFirstMatchOnly,
                 skipIfNotDefined,
-                VariableSetter.VariableNamespaceToSet.Local,
+                VariableSetter.VariableNamespaceToSet.Resolved,
                 false,
                 false);
 
@@ -279,8 +279,8 @@ namespace Continua.Modules.Builds
 
             // Build two variable expansion engines. The main difference is using the maskedEngine includes directives that
             // mask the output from any secure variables.
-            var maskedEngine = new QueryExpansionEngine(configurationVariableProvider, rootDescriptor, onMissingArgument: null, unmaskedExpansions: false, throwExceptions: true);
-            var unmaskedEngineForMaskedValue = new QueryExpansionEngine(configurationVariableProvider, rootDescriptor, onMissingArgument: null, unmaskedExpansions: true, throwExceptions: true);
+            var maskedEngine = new QueryExpansionEngine(configurationVariableProvider, rootDescriptor, returnMaskedStrings: true);
+            var unmaskedEngineForMaskedValue = new QueryExpansionEngine(configurationVariableProvider, rootDescriptor, returnMaskedStrings: false);
 
             // Expand the variable value and return the value in both a masked and unmasked form
             var unmaskedResults = unmaskedEngineForMaskedValue.Expand(variableValue);

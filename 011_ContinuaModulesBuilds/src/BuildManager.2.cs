@@ -147,14 +147,14 @@ namespace Continua.Modules.Builds
                     var variablesNamespace = NamespaceDescriptor.NewFromNamespace(triggeringBuild.Variables);
                     var descriptor = Querying.RootDescriptorFactory.ForBuild(triggeringBuild, _serverInfo.HostUrl, _serverInfo.HostName);
                     engine = new QueryExpansionEngine(variablesNamespace, descriptor);
-                    narrowedEngine = new QueryExpansionEngine(variablesNamespace, descriptor, narrowSensitiveExpressions: true);
+                    narrowedEngine = new QueryExpansionEngine(variablesNamespace, descriptor, returnMaskedStrings: true);
                 }
                 else
                 {
                     var variablesNamespace = NamespaceDescriptor.NewFromNamespace(configuration.VariableNamespace);
                     var descriptor = new Shared.Descriptors.RootDescriptor(0, _serverInfo.HostUrl, _serverInfo.HostName);
                     engine = new QueryExpansionEngine(variablesNamespace, descriptor);
-                    narrowedEngine = new QueryExpansionEngine(variablesNamespace, descriptor, narrowSensitiveExpressions: true);
+                    narrowedEngine = new QueryExpansionEngine(variablesNamespace, descriptor, returnMaskedStrings: true);
                 }
 
                 foreach (var triggerVariable in trigger.TriggerVariables)
@@ -252,8 +252,7 @@ namespace Continua.Modules.Builds
                 var engine = new QueryExpansionEngine(
                     NamespaceDescriptor.NewFromNamespace(variableNamespace),
                     descriptor,
-                    functionCallProvider: null,
-                    narrowSensitiveExpressions: false);
+                    returnMaskedStrings: false);
 
                 var expanded = engine.Expand(expression).ToString();
 
@@ -513,7 +512,7 @@ namespace Continua.Modules.Builds
                     // The background task opens its own system session because this method's
                     // session is not used off this thread.
                     using var s = _sessionFactory.CreateSessionAsSystem();
-                    (s.Resolve<IBuildController>(isRequired: false)).Initialise(buildId, false);
+                    (s.Resolve<IBuildController>(false)).Initialise(buildId, false);
                 },
                 _log
             )

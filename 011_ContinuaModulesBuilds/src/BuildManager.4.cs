@@ -279,7 +279,7 @@ namespace Continua.Modules.Builds
             var buildController = session.Resolve<IBuildController>(false);
             var repositoryMonitor = session.Resolve<IRepositoryMonitor>(false);
             var log = session.Resolve<ILogger>(false);
-            var build = buildManager.GetBuildById(buildId, autoLoadChangesets: true);
+            var build = buildManager.GetBuildById(buildId);
 
             try
             {

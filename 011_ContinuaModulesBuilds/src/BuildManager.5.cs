@@ -34,7 +34,7 @@ namespace Continua.Modules.Builds
     {
         public EvaluationResult CheckConfigurationSharedResourceLocks(Configuration configuration, Build build)
         {
-            var sharedResourceLockList = GetConfigurationSharedResourceLockList(configuration, build).ToList();
+            var sharedResourceLockList = GetConfigurationSharedResourceLockList(configuration, build).ToList<SharedResourceLock>();
             if (sharedResourceLockList.Count == 0)
             {
                 return new EvaluationResult(true);
@@ -158,9 +158,9 @@ namespace Continua.Modules.Builds
                     //Cache part of the build has the full configuration version (CurrentConfigurationVersion) but the ConfigurationCacheView
                     //doesnt have some details of the configuration - Name and Description so we merge it from the cached view
                     rootDescriptor.RemoveMember("Configuration");
-                    rootDescriptor.RegisterMember("Configuration", new ConfigurationCacheDescriptor(config, configuration.Description), throwOnMissingValue: false);
+                    rootDescriptor.RegisterMember("Configuration", new ConfigurationCacheDescriptor(config, configuration.Description));
                     
-                    var queryEngine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build.Variables, flattenTree: true), rootDescriptor);
+                    var queryEngine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build.Variables), rootDescriptor);
                     build.ExpressionEngine = new ExpressionEvaluator(queryEngine);
                 }
 
@@ -269,7 +269,7 @@ namespace Continua.Modules.Builds
             {
                 discardBuildQueue = true;
                 var rootDescriptor = RootDescriptorFactory.ForBuild(build, _serverInfo.HostUrl, _serverInfo.HostName);
-                var evalEngine = new ExpressionEvaluator(new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build.Variables, flattenTree: true), rootDescriptor));
+                var evalEngine = new ExpressionEvaluator(new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build.Variables), rootDescriptor));
                 
                 var successResults = new List<EvaluationResult>();
                 var failureResults = new List<EvaluationResult>();
@@ -283,7 +283,7 @@ namespace Continua.Modules.Builds
                 }
 
                 rootDescriptor.RemoveMember("Configuration");
-                rootDescriptor.RegisterMember("Configuration", new ConfigurationCacheDescriptor(config, configuration.Description), throwOnMissingValue: false);
+                rootDescriptor.RegisterMember("Configuration", new ConfigurationCacheDescriptor(config, configuration.Description));
                 
                 foreach (var condition in discardConditions)
                 {
@@ -389,11 +389,11 @@ namespace Continua.Modules.Builds
 
         public void UpdateStatus(int buildId, string message)
         {
-            var build = GetBuildById(buildId, buildState: false, quickLoad: true);
+            var build = GetBuildById(buildId, false, true);
             UpdateStatus(build, build.State, message);
         }
 
-        public void UpdateStatus(int buildId, LogAction action, string message, bool completed)
+        public void UpdateStatus(int buildId, LogAction action, string message, bool completed = false)
         {
             var attempts = 0;
             var maxAttempts = 5;
@@ -401,7 +401,7 @@ namespace Continua.Modules.Builds
             {
                 // The build is reloaded on every attempt, so a retry works on freshly loaded state
                 // rather than the object from the attempt that failed.
-                var build = GetBuildById(buildId, buildState: false, quickLoad: true);
+                var build = GetBuildById(buildId, false, true);
                 try
                 {
                     // The running-action fields are changed and saved under the per-build lock, so

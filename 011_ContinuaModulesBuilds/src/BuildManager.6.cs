@@ -661,8 +661,7 @@ namespace Continua.Modules.Builds
 
             foreach (var variable in initialVariableNamespace.Variables)
             {
-                // setIfDirty false is passed to SetValue for every initial variable.
-                stage.Build.Variables.SetValue(variable.Name, variable.Value, setIfDirty: false);
+                stage.Build.Variables.SetValue(variable.Name, variable.Value);
             }
 
             if (variables != null)
@@ -671,7 +670,7 @@ namespace Continua.Modules.Builds
                 // the same name.
                 foreach (var kvp in variables)
                 {
-                    stage.Build.Variables.SetValue(kvp.Key, kvp.Value, setIfDirty: false);
+                    stage.Build.Variables.SetValue(kvp.Key, kvp.Value);
                 }
             }
 

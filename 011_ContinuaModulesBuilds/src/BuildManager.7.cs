@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds
                         }
                         else
                         {
-                            newMetricTotal.HasChanged = true;
+                            currentTotal.HasChanged = true;
                             // Totals add up across calls for the same stage. For example, a stored
                             // value of 40 plus an incoming 15 gives 55.
                             currentTotal.Value += newMetricTotal.Value;

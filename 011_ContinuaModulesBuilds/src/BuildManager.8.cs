@@ -448,7 +448,7 @@ namespace Continua.Modules.Builds
                 // keeps validation free of side effects.
                 if (session.Database.IsDirty())
                 {
-                    session.Database.RollbackTransaction(rethrowExceptions: true);
+                    session.Database.RollbackTransaction();
                 }
 
                 // Every failing variable is collected before throwing, so the caller sees all

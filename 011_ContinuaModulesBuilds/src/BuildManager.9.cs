@@ -87,7 +87,7 @@ namespace Continua.Modules.Builds {
 
             var buildLogWriter = new BuildLogWriter(localWorkspace, _logSessionManager, _log);
             var execution = new Execution(Guid.NewGuid());
-            execution.Begin();
+            execution.Begin(1);
 
             Configuration ourConfiguration = build.Configuration;
             Project ourProject = ourConfiguration.Project;
@@ -362,9 +362,9 @@ namespace Continua.Modules.Builds {
                 }
 
                 try {
-                    // A locked file is retried for up to 10 seconds. A false return skips the file
+                    // A locked file is retried with growing waits. A false return skips the file
                     // without counting it or marking an error.
-                    if (PathUtilities.TryCopyFileAndPreservePath(file, copyFrom, destinationFolder, preservePaths, out string destinationPath, true, retryLock: TimeSpan.FromSeconds(10))) {
+                    if (PathUtilities.TryCopyFileAndPreservePath(file, copyFrom, destinationFolder, preservePaths, out string destinationPath, true)) {
                         copiedArtefacts++;
                         _log.Debug("Build Completed Trigger", $"Copied artifact '{file}' to '{destinationPath}'.");
                         if (logCopiedFiles) {
@@ -395,7 +395,7 @@ namespace Continua.Modules.Builds {
         /// inherited ones whose expansion changed something, are returned.
         /// </summary>
         public IList<ConfigurationVariableDTO> ExpandVariablesForBuildStart(Configuration configuration, bool ignorePromptOptions = false) {
-            IList<Variable> variables = configuration.VariableNamespace.GetAllVariables(localOnly: true);
+            IList<Variable> variables = configuration.VariableNamespace.GetAllVariables(excludeRootNamespace: true);
             var result = new List<ConfigurationVariableDTO>();
             var rootDescriptor = RootDescriptorFactory.ForBuildStartVariables(_buildUIDataCache.GetConfig(configuration.Id), configuration.Project,
                 configuration.Description, _serverInfo.HostUrl, _serverInfo.HostName);
@@ -509,7 +509,7 @@ namespace Continua.Modules.Builds {
         /// ExpandExpressionsInOptions set, keyed by variable name.
         /// </summary>
         public IDictionary<string, List<KeyValuePair<string, string>>> GetExpandedVariablePrompts(Configuration configuration) {
-            IList<Variable> variables = configuration.VariableNamespace.GetAllVariables(localOnly: true);
+            IList<Variable> variables = configuration.VariableNamespace.GetAllVariables(excludeRootNamespace: true);
             var result = new Dictionary<string, List<KeyValuePair<string, string>>>();
 
             QueryExpansionEngine engine = null;

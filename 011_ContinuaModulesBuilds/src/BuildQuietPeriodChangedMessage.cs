@@ -1,4 +1,5 @@
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Messaging;
 
 namespace Continua.Modules.Builds {
@@ -14,5 +15,7 @@ namespace Continua.Modules.Builds {
 
         public int BuildId { get; set; }
         public EntityDTO Configuration { get; set; }
+
+        public BuildDTO Build { get; set; }
     }
 }

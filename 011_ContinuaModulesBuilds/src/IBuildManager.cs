@@ -69,7 +69,7 @@ namespace Continua.Modules.Builds
         void UpdateStatus(Build build, BuildState newState, bool forceStateChange, string message, params object[] args);
         void UpdateStatus(Build build, BuildState newState, string message);
         void UpdateStatus(Build build, BuildState newState, string message, params object[] args);
-        void UpdateStatus(int buildId, LogAction action, string message, bool completed);
+        void UpdateStatus(int buildId, LogAction action, string message, bool completed = false);
         void UpdateStatus(int buildId, string message);
         void ValidateVariables(int buildId, Dictionary<string, string> variables);
     }

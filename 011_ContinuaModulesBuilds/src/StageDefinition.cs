@@ -388,14 +388,14 @@ namespace Continua.Modules.Builds
                     // Next and FirstChild are excluded so each entry holds only that action's own
                     // fields, not the nested subtree.
                     var actionFieldValues = actionLinkedList.ToPropertyDictionary()
-                        .Where(pair => pair.Key != nameof(Action.Next) && pair.Key != nameof(Action.FirstChild))
+                        .Where(pair => pair.Key != nameof(Action.Next) && pair.Key != nameof(IParent.FirstChild))
                         .ToDictionary(pair => pair.Key, pair => pair.Value);
 
                     // Add throws on a duplicate Id, which surfaces as the wrapped exception below.
                     actionPropertyLookup.Add(actionID, actionFieldValues);
                 }
 
-                var firstChild = actionLinkedList[nameof(Action.FirstChild)];
+                var firstChild = actionLinkedList[nameof(IParent.FirstChild)];
                 if (firstChild != null && firstChild.HasValues)
                     GenerateActionPropertyLookup(firstChild, actionPropertyLookup);
 
@@ -495,7 +495,7 @@ namespace Continua.Modules.Builds
                             string decryptedValue = null;
                             // Replaces the client's value with the decrypted previous value, so an
                             // unchanged field keeps its secret.
-                            if (previousAction.GetDecryptedPropertyValue(infoColl.Name, ref decryptedValue))
+                            if (previousAction.GetDecryptedPropertyValue(infoColl.Name, out decryptedValue))
                             {
                                 infoColl.SetValue(currentAction, decryptedValue);
                             }

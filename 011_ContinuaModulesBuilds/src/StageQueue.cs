@@ -801,7 +801,7 @@ namespace Continua.Modules.Builds
                             else
                             {
                                 // if the agent cannot be communicated with
-                                var (canCommunicate, description) = serverAgentController.CanCommunicateWithAgent(serverRegisteredAgent);
+                                var (canCommunicate, description) = serverAgentController.CanCommunicateWithAgent(serverRegisteredAgent, 3);
                                 if (!canCommunicate)
                                 {
                                     _log.Debug("Stage Queue", $"Unable to communicate with agent '{serverSelectedAgent.HostAndPort}' selected for stage '{name}', build number {buildNumber}, configuration '{configurationName}'. {description}");

@@ -156,6 +156,20 @@ namespace Continua.Shared.Extensions
         }
 
         /// <summary>
+        /// Puts the list's items in a random order, in place.
+        /// </summary>
+        public static void Shuffle<T>(this IList<T> list)
+        {
+            for (var i = list.Count - 1; i > 0; i--)
+            {
+                var j = Utils.ConcurrentRandom.Next(i + 1);
+                var item = list[i];
+                list[i] = list[j];
+                list[j] = item;
+            }
+        }
+
+        /// <summary>
         /// A hash of the items' content (their JSON), in order, the same from run to run, so it
         /// can be stored and compared later.
         /// </summary>

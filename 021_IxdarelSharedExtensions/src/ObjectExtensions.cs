@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -21,6 +22,14 @@ namespace Continua.Shared.Extensions
         public static bool IsAnyOf<T>(this T value, IEnumerable<T> values)
         {
             return values.Contains(value);
+        }
+
+        /// <summary>
+        /// The member of enum T with the same name as value.
+        /// </summary>
+        public static T ConvertTo<T>(this Enum value) where T : struct
+        {
+            return (T)Enum.Parse(typeof(T), value.ToString());
         }
     }
 }

@@ -1,3 +1,6 @@
+using System.IO;
+using Continua.Shared.Configuration;
+
 namespace Continua.Modules.Builds.Common
 {
     /// <summary>
@@ -6,6 +9,21 @@ namespace Continua.Modules.Builds.Common
     /// </summary>
     public static class BuildConstants
     {
+        /// <summary>
+        /// The server's builds data folder, under the application data path; repository caches and workspaces live beneath it.
+        /// </summary>
+        public static readonly string LocalDataPath = Path.Combine(Shared.Constants.Constants.ApplicationDataPath, "Server");
+
+        /// <summary>
+        /// The same folder as agents reach it; agents on this machine use the local path itself.
+        /// </summary>
+        public static readonly string DataSharePath = LocalDataPath;
+
+        /// <summary>
+        /// Whether a text copy of each build log is written as the build runs; otherwise it is generated when asked for.
+        /// </summary>
+        public static readonly bool AutogenerateBuildLog = ConfigurationUtilities.GetAppSettingValueOrDefault("Continua.Builds.AutogenerateBuildLog", false);
+
         public static class Database
         {
             public static class TableNames

@@ -10,8 +10,8 @@ namespace Continua.Modules.Builds.Common
     public enum BuildSummaryFetchType
     {
         /// <summary>
-        /// Value 2 is unused, so the flags skip from 1 to 4; All combines every defined flag except
-        /// None.
+        /// Value 2 is unused, so the flags skip from 1 to 4; All combines the flags from Metrics to
+        /// Variables.
         /// </summary>
         None = 0,
         /// <summary>
@@ -42,10 +42,30 @@ namespace Continua.Modules.Builds.Common
         /// Include build variables.
         /// </summary>
         Variables = 128,
+        Summary = 256,
+        Stages = 512,
+        Changesets = 1024,
+        Artifacts = 2048,
+        Timeline = 4096,
+        Details = 8192,
+        FullStages = 16384,
+        Fast = 32768,
+        Full = 65536,
+        ChangeNotes = 131072,
+        AllNonBatched = 262144,
+        StagesNonBatched = 524288,
+        ExecutionsNonBatched = 1048576,
+        ActionsNonBatched = 2097152,
+        MessagesNonBatched = 4194304,
+        CustomBuildProgress = 8388608,
+        UnitTestSummariesAndCount = 16777216,
+        InfoLogs = 33554432,
+        LogImportWarnings = 67108864,
         /// <summary>
         /// Include everything.
         /// </summary>
-        All = Metrics | Comments | StatusHistory | UnitTests | ReportPaths | AllComments | Variables
+        All = Metrics | Comments | StatusHistory | UnitTests | ReportPaths | AllComments | Variables,
+        Reports = ReportPaths
     }
 
 

@@ -23,6 +23,8 @@ namespace Continua.Modules.Builds.Common
         Succeeded,
         Waiting,
         Queuing,
-        Paused
+        Paused,
+        Stopped,
+        Cancelled
     }
 }

@@ -12,6 +12,8 @@ namespace Continua.Modules.Builds.Common {
         /// Discard the build request
         /// </summary>
         Discard,
-        QuickStart
+        QuickStart,
+        Add,
+        Alert
     }
 }

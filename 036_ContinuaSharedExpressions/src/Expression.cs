@@ -20,6 +20,14 @@ namespace Continua.Shared.Expressions
         {
         }
 
+        /// <summary>
+        /// A check that the left value exists, such as an agent requirement "$Agent.MSBuild$".
+        /// </summary>
+        public Expression(string left)
+            : this(left, Operator.Exists, null)
+        {
+        }
+
         public Expression(string left, Operator @operator, string right)
         {
             Left = left;

@@ -144,13 +144,13 @@ namespace Continua.Web.Builds
 
             switch (build.State)
             {
-                case BuildState.Error:
+                case BuildState.BuildError:
                     return "notificationError";
-                case BuildState.Failed:
+                case BuildState.BuildFailed:
                 case BuildState.ExecutionDidNotComplete:
                     return "notificationError";
                 case BuildState.Pending:
-                case BuildState.Starting:
+                case BuildState.BuildStarting:
                 case BuildState.Staging:
                 case BuildState.Scheduled:
                 case BuildState.Finished:
@@ -158,16 +158,16 @@ namespace Continua.Web.Builds
                 case BuildState.WaitingForQuietPeriod:
                 case BuildState.WaitingForPromotion:
                     return "notificationQueued";
-                case BuildState.Executing:
+                case BuildState.StageExecuting:
                 case BuildState.Finishing:
                 case BuildState.Promoting:
                     return "notificationExecuting";
                 case BuildState.Promoted:
                     return "notificationPendingPromotion";
                 case BuildState.ExecutedSuccessfully:
-                case BuildState.Successful:
+                case BuildState.BuildCompleted:
                     return "notificationSuccess";
-                case BuildState.Cancelled:
+                case BuildState.BuildStoppedByUser:
                 case BuildState.CancelComplete:
                 case BuildState.CancelFailed:
                     return "notificationStopped";
@@ -408,7 +408,7 @@ namespace Continua.Web.Builds
                 PropertyRenderer renderer = new PropertyRenderer(timeZoneOffsetInfo);
                 // Choice lists are wrapped in a hidden span, so the value is still posted but the
                 // control is not shown directly.
-                if (property.Type == PlugInPropertyType.Selection)
+                if (property.Type == PlugInPropertyType.ChoiceList)
                 {
                     builder.Append("<span class=\"hidden\">");
                     renderer.Render(builder, RenderStyle.Prompt, property, HttpUtility.HtmlAttributeEncode(v.Name), v.Value, property.Default, false, enabled);

@@ -10,7 +10,7 @@ namespace Continua.Modules.Builds.Agents
     /// An agent registered with the server: where it is, what it can do and the conditions
     /// stages must meet to run on it.
     /// </summary>
-    public class RegisteredAgent : IAgentStatusInfo
+    public class RegisteredAgent : IAgentStatusInfo, IAgentInfo
     {
         public RegisteredAgent()
         {
@@ -31,7 +31,7 @@ namespace Continua.Modules.Builds.Agents
         public virtual bool ForceSSH { get; set; }
         public virtual bool ConditionsEnabled { get; set; }
         public virtual bool PropertiesCollected { get; set; }
-        public virtual int? ConcurrentStageLimit { get; set; }
+        public virtual int ConcurrentStageLimit { get; set; }
         public virtual Authorization Authorization { get; set; }
         public virtual IList<AgentFault> Faults { get; set; }
         public virtual IList<CachedRepository> CachedRepositories { get; set; }

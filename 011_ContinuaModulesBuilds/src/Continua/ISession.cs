@@ -18,7 +18,7 @@ namespace Continua
 
         T Resolve<T>();
 
-        T Resolve<T>(bool throwIfNotRegistered);
+        T Resolve<T>(bool requireTransaction);
     }
 
     /// <summary>

@@ -155,7 +155,7 @@ namespace Continua.Modules.Builds.EventHandlers
             using (var session = _sessionFactory.CreateSessionAsSystem())
             {
                 var buildManager = session.Resolve<IBuildManager>(false);
-                var build = buildManager.GetBuildById(buildId, fromLogData: false);
+                var build = buildManager.GetBuildById(buildId);
                 var project = build.Configuration.Project;
                 var configurationVersion = build.ConfigurationVersion;
                 
@@ -201,7 +201,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 Stage specialStage = null;
                 if (logBuildMessages)
                 {
-                    buildExecution.Begin();
+                    buildExecution.Begin(1);
                     // A separate log stage is opened only for events whose messages do not belong
                     // at build scope. The matching OnStageComplete below runs only when that stage
                     // exists.

@@ -10,16 +10,16 @@ namespace Continua.Modules.Builds.ImportExport
     public interface IImportValidationManager
     {
         // returns a tuple with IsValid, errorMessage
-        (bool isValid, string errorMessage) ValidateIssueConnectorSelections(IList<ImportEntitySelectionDTO> issueConnectors);
-        (bool isValid, string errorMessage) ValidateSharedResourceSelections(IList<ImportEntitySelectionDTO> sharedResources);
+        (bool IsValid, string ErrorMessage) ValidateIssueConnectorSelections(IList<ImportEntitySelectionDTO> issueConnectors);
+        (bool IsValid, string ErrorMessage) ValidateSharedResourceSelections(IList<ImportEntitySelectionDTO> sharedResources);
 
-        (bool isValid, string errorMessage) ValidateVariableImportSelections(ImportProjectDetailsDTO projectDetails,
+        (bool IsValid, string ErrorMessage) ValidateVariableImportSelections(ImportProjectDetailsDTO projectDetails,
             IList<ImportEntitySelectionDTO> configurations, IList<ImportEntitySelectionDTO> variables);
 
-        (bool isValid, string errorMessage) ValidateRepositoryImportSelections(IList<ImportEntitySelectionDTO> repositories,
+        (bool IsValid, string ErrorMessage) ValidateRepositoryImportSelections(IList<ImportEntitySelectionDTO> repositories,
             IList<ImportEntitySelectionDTO> configurations);
 
-        (bool isValid, string errorMessage) ValidateConfigurationImportSelections(ImportProjectDetailsDTO projectDetails, IList<ImportEntitySelectionDTO> configurations);
-        (bool isValid, string errorMessage) ValidateProjectImportSelections(ImportProjectDetailsDTO projectDetails);
+        (bool IsValid, string ErrorMessage) ValidateConfigurationImportSelections(ImportProjectDetailsDTO projectDetails, IList<ImportEntitySelectionDTO> configurations);
+        (bool IsValid, string ErrorMessage) ValidateProjectImportSelections(ImportProjectDetailsDTO projectDetails);
     }
 }

@@ -483,7 +483,7 @@ namespace Continua.Modules.Builds.ImportExport
                     {
                         _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Warning, "Repository with imported name '" + repository.Name + "' requires a reset.");
                         _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, "Triggering reset for repository '" + repository.Name + "'...");
-                        _repositoryManager.Reset(repository);
+                        _repositoryManager.Reset(repository, false);
                     }
                 }
             }

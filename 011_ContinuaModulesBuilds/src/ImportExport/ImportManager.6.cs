@@ -331,7 +331,7 @@ namespace Continua.Modules.Builds.ImportExport
                     operation: operation, 
                     lockType: lockType, 
                     numberRequired: importedSharedLock.NumberRequired,
-                    hrefRestriction: importedSharedLock.Expression);
+                    expression: importedSharedLock.Expression);
 
                 stageSharedResourceLock.HoldWhileWaitingPromotion = importedSharedLock.HoldWhileWaitingPromotion;
 
@@ -442,7 +442,7 @@ namespace Continua.Modules.Builds.ImportExport
                         // entry.
                         if (!_plugInDescriptionCache.ContainsKey(cacheName))
                         {
-                            _plugInDescriptionCache[cacheName] = actionPluginManager.CreatePlugInDescription(importedPlugin.Name, checkForEncryption: false);
+                            _plugInDescriptionCache[cacheName] = actionPluginManager.CreatePlugInDescription(importedPlugin.Name, false);
                         }
                         var plugInDescription = _plugInDescriptionCache[cacheName];
                         action = actionPluginManager.CreateDefaultInstance(importedPlugin.Name, properties, Continua.API.PlugIns.MultiSelectArrayFormat.Indexed, true, true, plugInDescription);

@@ -215,7 +215,7 @@ namespace Continua.Modules.Builds.ImportExport
             _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing,
                 $"Overwriting existing repository '{existingRepository.Name}' with imported repository '{newName}' with new {newScope} scope.");
             var existingRepositoryPlugin = existingRepository.PlugIn;
-            var pluginManager = new API.PlugIns.PlugInManager<API.PlugIns.IPlugIn>();
+            var pluginManager = new Continua.API.PlugIns.PlugInManager<Continua.API.PlugIns.IPlugIn>();
             var existingRepositoryPluginName = existingRepositoryPlugin.GetType().Name;
             var cacheKeyColl = $"RepositoryPlugIn::{existingRepositoryPluginName}";
             // Plugin descriptions are cached per plugin type name, so repeated overwrites of the
@@ -259,7 +259,7 @@ namespace Continua.Modules.Builds.ImportExport
                 // can then detect which values the import would change.
                 var specialProps = newRepositoryPlugin.GetSpecialPluginProperties();
                 pluginManager.OverwriteInstanceProperties(existingRepositoryPlugin, repositoryToImport.PlugIn.Properties,
-                    API.PlugIns.MultiSelectArrayFormat.None, true, specificPlugInDesc);
+                    Continua.API.PlugIns.MultiSelectArrayFormat.None, true, specificPlugInDesc);
                 foreach (var specialProp in specialProps)
                 {
                     var property = specialProp.PropertyInfo;

@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.ImportExport
 
             var value = new ObjectDescriptor(orderedDictionary, typeResolver.Resolve(typeof(System.Collections.IDictionary), orderedDictionary), typeof(System.Collections.IDictionary));
 
-            base.TraverseDictionary<TContext>(propertyDescriptor, dictionary, visitor, keyType, valueType, context, path, serializer);
+            base.TraverseDictionary<TContext>(propertyDescriptor, value, visitor, keyType, valueType, context, path, serializer);
         }
     }
 }

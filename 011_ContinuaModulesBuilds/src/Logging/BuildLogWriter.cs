@@ -476,7 +476,7 @@ namespace Continua.Modules.Builds.Logging
                 if (_executingExecutions.Count == 0)
                 {
                     endOfExecution = new Execution(Guid.NewGuid());
-                    endOfExecution.Begin();
+                    endOfExecution.Begin(1);
 
                     OnExecutionBegin(_executingActions.Peek(), endOfExecution);
                     _log.Debug(Logger, "Message received when no action execution was actually executing, message was '{0}'. Message type was '{1}'.", message.Text, message.MessageType);

@@ -1,6 +1,8 @@
 namespace Continua.Modules.Builds.Logging
 {
 	using System;
+	using System.Collections.Generic;
+	using Continua.Stepping.Common;
 
 	/// <summary>
 	/// An open build log store in a workspace folder that log writers and readers work through.
@@ -13,6 +15,12 @@ namespace Continua.Modules.Builds.Logging
 
 		bool KeepSessionAvailableAfterTimeout { get; }
 
+		bool IsClosed { get; }
+
 		void CloseConnection();
+
+		void ReOpenClosedConnection();
+
+		IList<Metric> GetMetrics(Guid stageId);
 	}
 }

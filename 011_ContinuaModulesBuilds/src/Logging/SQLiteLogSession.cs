@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds.Logging
 				try {
 					// The migration log is kept when the logger is at Debug level or more verbose,
 					// for diagnosis.
-					if(_log.Level < ContiLogLevel.Debug)
+					if(_log.Level < Level.Debug)
 						FileUtilities.DeleteFile(outputPath);
 				} catch(Exception ex) {
 					_log.Warning("Log Database", $"Ignoring an error which occurred while deleting migration log database at '{outputPath}': {ex.Message}.");

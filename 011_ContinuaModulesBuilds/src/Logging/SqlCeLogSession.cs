@@ -9,7 +9,7 @@ namespace Continua.Modules.Builds.Logging
 	using Continua.Shared.Logging;
     using Continua.Stepping.Common;
 
-    public partial class SqlCeLogSession : ILogSession, IDisposable
+    public abstract partial class SqlCeLogSession : ILogSession, IDisposable
 	{
 		/// <summary>
 		/// Null whenever no connection is open; IsClosed, CloseConnection and Dispose all depend on
@@ -72,6 +72,8 @@ namespace Continua.Modules.Builds.Logging
 			Connection = new SqlCeConnection(connectionString);
 			Connection.Open();
 		}
+
+		public abstract void ReOpenClosedConnection();
 
 	    public virtual int TimeOutInSeconds { get; }
 

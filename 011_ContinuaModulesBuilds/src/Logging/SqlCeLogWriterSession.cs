@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.Linq;
@@ -260,6 +261,27 @@ namespace Continua.Modules.Builds.Logging
                 // Set only after the row update succeeds, so later messages skip the UPDATE.
                 execution.HasMessages = true;
             }
+        }
+
+        public void AppendMessages(Execution execution, List<Message> messages)
+        {
+            foreach (var message in messages)
+                AppendMessage(execution, message);
+        }
+
+        public void AppendMetrics(Guid stageId, List<Metric> metrics)
+        {
+            foreach (var metric in metrics)
+                AppendMetric(stageId, metric);
+        }
+
+        /// <summary>
+        /// Metric ids are unique in the log, so no stage is needed to find them.
+        /// </summary>
+        public void UpdateMetrics(List<(int metricId, decimal value)> metricIdValues)
+        {
+            foreach (var (metricId, value) in metricIdValues)
+                UpdateMetric(Guid.Empty, metricId, value);
         }
 
         public void AppendMetric(Guid stageId, Metric metric)

@@ -161,6 +161,22 @@ namespace Continua.Modules.Builds.Logging
             _indent = _indentsAtExecutionStart.ContainsKey(execution.Id) ? _indentsAtExecutionStart[execution.Id] : 0;
         }
 
+        public void AppendMessages(Execution execution, List<Message> messages)
+        {
+            foreach (var message in messages)
+            {
+                // A group's lines are indented one step below its start line; its end line, if it
+                // has text, sits back at the start line's indent.
+                var group = message as MessageGroup;
+                if (group != null && group.GroupType != MessageGroupType.Begin)
+                    _indent--;
+                if (group == null || !string.IsNullOrEmpty(message.Text))
+                    Write(message.TimeStamp, message.Text);
+                if (group != null && group.GroupType == MessageGroupType.Begin)
+                    _indent++;
+            }
+        }
+
         public void AppendMetrics(Guid stageId, List<Metric> metrics) { }
 
         #region ILogWriterSession

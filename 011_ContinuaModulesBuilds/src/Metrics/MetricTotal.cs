@@ -9,7 +9,7 @@ namespace Continua.Modules.Builds.Metrics
         {
         }
 
-        public MetricTotal(string category, string name, decimal value) : this(category, name, value, MetricType.Standard)
+        public MetricTotal(string category, string name, decimal value) : this(category, name, value, MetricType.Decimal)
         {
         }
 

@@ -1,4 +1,6 @@
 using Continua.API.PlugIns;
+using Continua.Modules.Builds.API.Repositories;
+using Continua.Modules.Builds.Repositories;
 using Continua.Shared.Extensions;
 
 using System.Collections.Generic;
@@ -41,6 +43,13 @@ namespace Continua.Modules.Builds.PlugInOptionGetters {
                 repoList.Insert(0, new PlugInPropertyValueOption(string.Empty, blankSelectionText));
             }
             return repoList;
+        }
+
+        /// <summary>
+        /// Repositories whose plug-in is branch aware are tagged "DVCS", which visibility rules test for.
+        /// </summary>
+        private static string GetTags(Repository repository) {
+            return repository.PlugIn.GetType().Inherits<BranchAwareVersionControlPlugIn>() ? "DVCS" : string.Empty;
         }
     }
 }

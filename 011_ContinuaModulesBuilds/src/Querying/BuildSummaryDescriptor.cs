@@ -16,8 +16,8 @@ namespace Continua.Modules.Builds.Querying
 	public class BuildSummaryDescriptor : IntegerValueDescriptor
 	{
 		/// <summary>
-		/// Never assigned in the shown code, so every member below must handle a null summary. Each
-		/// one falls back to -1, 0, empty text, null dates or false.
+		/// May be null, so every member below must handle a null summary. Each one falls back to
+		/// -1, 0, empty text, null dates or false.
 		/// </summary>
 		private readonly BuildSummary _buildSummary;
 
@@ -26,6 +26,11 @@ namespace Continua.Modules.Builds.Querying
 		/// </summary>
 		public BuildSummaryDescriptor()
 		{}
+
+		public BuildSummaryDescriptor(BuildSummary buildSummary) : base(buildSummary?.Id)
+		{
+			_buildSummary = buildSummary;
+		}
 		
 		/// <summary>
 		/// Attempts to convert the provided <paramref name="name"/> to a descriptor associated with a component of the descriptor.

@@ -18,6 +18,7 @@ using Continua.Shared.Descriptors;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Shared.PropertyCollectors.Descriptors;
 using Continua.Shared.Utils;
+using TextDescriptor = Continua.Shared.Descriptors.TextDescriptor;
 
 namespace Continua.Modules.Builds.Querying
 {

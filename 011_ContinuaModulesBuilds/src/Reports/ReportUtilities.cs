@@ -123,10 +123,10 @@ namespace Continua.Modules.Builds.Reports
                 var variables = Stepping.Variables.Descriptors.NamespaceDescriptor.NewFromNamespace(build.Variables, true);
                 // The engine is built once and reused for every definition and include line of
                 // this build.
-                var expansionEngine = new QueryExpansionEngine(variables, RootDescriptorFactory.ForReport(build, workspacePath), null, raiseEvents: false, singleExpansion: true);
+                var expansionEngine = new QueryExpansionEngine(variables, RootDescriptorFactory.ForReport(build, workspacePath), null);
                 foreach (var reportRef in reportDefinitionsDtos)
                 {
-                    var expandedResult = expansionEngine.Expand(reportRef.Filename, raiseEvents: false);
+                    var expandedResult = expansionEngine.Expand(reportRef.Filename);
                     // A filename that expands to null or whitespace keeps its raw value, and its
                     // include list is left unexpanded as well.
                     if (expandedResult == null)
@@ -154,7 +154,7 @@ namespace Continua.Modules.Builds.Reports
                         var files = reportRef.IncludeFiles.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var file in files)
                         {
-                            var expandedFile = expansionEngine.Expand(file, raiseEvents: false)?.ToString();
+                            var expandedFile = expansionEngine.Expand(file)?.ToString();
                             if (!string.IsNullOrWhiteSpace(expandedFile))
                             {
                                 expandedFileList.Add(expandedFile);

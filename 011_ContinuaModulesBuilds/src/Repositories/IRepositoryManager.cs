@@ -1,3 +1,4 @@
+using Continua.API.PlugIns;
 using Continua.Core.Entities;
 using Continua.Modules.Builds.API.Repositories;
 using Continua.Modules.Builds.Common.Services;

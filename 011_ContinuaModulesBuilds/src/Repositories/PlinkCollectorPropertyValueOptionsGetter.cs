@@ -49,12 +49,12 @@ namespace Continua.Modules.Builds.Repositories
 				// comma-separated exclude list are skipped, also ignoring case.
 				if (regex.IsMatch(property.Namespace) &&
 				    (exludeValues.Length == 0 || !exludeValues.Any(excludeValue =>
-					    property.Name.Equals(excludeValue, StringComparison.OrdinalIgnoreCase))))
+					    property.PropertyName.Equals(excludeValue, StringComparison.OrdinalIgnoreCase))))
 				{
 					// The option value is the fully qualified name, such as Namespace.Name, while
 					// only Name is displayed.
-					var key = property.Namespace + "." + property.Name;
-					result.Add(new PlugInPropertyValueOption(key, property.Name));
+					var key = property.Namespace + "." + property.PropertyName;
+					result.Add(new PlugInPropertyValueOption(key, property.PropertyName));
 				}
 			}
 

@@ -176,15 +176,16 @@ namespace Continua.Modules.Builds.API.Repositories {
 		}
 
 		/// <summary>
-		/// The plug-in properties that need permissions to change.
+		/// The plug-in properties that need permissions to change, identify the repository or need a reset when changed.
 		/// </summary>
 		public List<SpecialPluginProperty> GetSpecialPluginProperties() {
 			var special = new List<SpecialPluginProperty>();
 			foreach (var prop in GetPlugInProperties()) {
-				foreach (var attribute in prop.GetCustomAttributes(typeof(PlugInPropertyAttribute), true)) {
-					var permissions = ((PlugInPropertyAttribute)attribute).PermissionsRequired;
-					if (!string.IsNullOrWhiteSpace(permissions)) {
-						special.Add(new SpecialPluginProperty { PropertyInfo = prop, PermissionsRequired = permissions });
+				foreach (PlugInPropertyAttribute attribute in prop.GetCustomAttributes(typeof(PlugInPropertyAttribute), true)) {
+					var permissions = attribute.PermissionsRequired;
+					if (!string.IsNullOrWhiteSpace(permissions) || attribute.IsIdentifying || attribute.IsIdentifyingUrl || attribute.RequiresReset) {
+						special.Add(new SpecialPluginProperty { PropertyInfo = prop, PermissionsRequired = permissions, Identifying = attribute.IsIdentifying,
+							IdentifyingUrl = attribute.IsIdentifyingUrl, RequiresReset = attribute.RequiresReset });
 					}
 				}
 			}

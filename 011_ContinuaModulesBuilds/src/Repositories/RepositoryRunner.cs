@@ -16,7 +16,7 @@ namespace Continua.Modules.Builds.Repositories
     using Shared.Extensions;
     using Shared.Logging;
     using Shared.Utils;
-    using Constants = Shared.Constants;
+    using Constants = Shared.Constants.Constants;
     using IObjectExtensions = Shared.Extensions.ObjectExtensions;
 
     public sealed class RepositoryRunner
@@ -297,7 +297,7 @@ namespace Continua.Modules.Builds.Repositories
             var plugIn = _repository.PlugIn;
             SetState(RepositoryState.Initialising);
             SetCurrentOperation("Initialising repository");
-            var tagRepository = Link.Tag(LogResource.REPOSITORY, id, name);
+            var tagRepository = Link.Tag(2002, id, name);
             _log.Debug("Repository Runner", "Initialising repository {0}", tagRepository);
             try
             {
@@ -532,7 +532,7 @@ namespace Continua.Modules.Builds.Repositories
                     ResetCurrentOperation();
                     return null;
                 }
-                var fault = "Cannot get changes for repository " + Link.Tag(LogResource.REPOSITORY, id, name) + ": " + message;
+                var fault = "Cannot get changes for repository " + Link.Tag(2002, id, name) + ": " + message;
                 _log.Error("Repository Runner", fault);
                 SetCurrentOperation(message);
                 SetState(RepositoryState.Errored);

@@ -481,7 +481,7 @@ namespace Continua.Modules.Builds.Services
                     var agent = agentManager.GetRegisteredAgentByHostname(hostname, port);
                     // The agent is looked up by hostname and port only so that the logged error
                     // can link to the registered agent.
-                    _log.Error("Agent", "Agent {0} reported an error: {1}", Link.Tag(OpenItemTagType.Agent, agent.Id, agent.Hostname), message);
+                    _log.Error("Agent", "Agent {0} reported an error: {1}", Link.Tag(2004, agent.Id, agent.Hostname), message);
                 }
             }
             catch (Exception ex) when (ex.IsDatabaseUnavailable())

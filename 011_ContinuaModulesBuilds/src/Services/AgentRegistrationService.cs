@@ -526,8 +526,7 @@ namespace Continua.Modules.Builds.Services
                 // The descriptor is built with no repositories and keeps application variables, so
                 // suggestions can cover application and agent namespaces but no repository data.
                 var queryDescriptor = RootDescriptorFactory.ForBuild_DesignTime(new Repository[0],
-                        true, true, _propertyCollectorManager, _agentDescriptorCache, _agentManager,
-                        omitApplicationVariables: false);
+                        true, true, _propertyCollectorManager, _agentDescriptorCache, _agentManager);
                 var queryExpansionEngine = new QueryExpansionEngine(
                     NamespaceDescriptor.NewFromNamespace(_variableNamespaceManager.GetApplicationNamespace()),
                     queryDescriptor);

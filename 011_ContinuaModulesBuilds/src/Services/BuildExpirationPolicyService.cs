@@ -258,7 +258,7 @@ namespace Continua.Modules.Builds.Services
                 {
                     currentAction = "getting exiting policy";
                     _log.Debug("Build Expiration Policy Service", "Getting existing cleanup policy to update");
-                    project = _projectManager.GetProjectById(policyDTO.ProjectId.Value, includeResourceData: false);
+                    project = _projectManager.GetProjectById(policyDTO.ProjectId.Value);
                     _authorizationManager.EnsureHasAllPermissions(project, "Projects.Edit");
                 }
 
@@ -304,7 +304,7 @@ namespace Continua.Modules.Builds.Services
                 }
                 else if (policyDTO.ProjectId != null)
                 {
-                    project = _projectManager.GetProjectById(policyDTO.ProjectId.Value, includeResourceData: false);
+                    project = _projectManager.GetProjectById(policyDTO.ProjectId.Value);
                     _authorizationManager.EnsureHasAllPermissions(project, "Projects.Edit");
                 }
                 

@@ -560,8 +560,8 @@ namespace Continua.Modules.Builds.Services
         /// Check if the current log text file exists for a build.
         /// </summary>
         /// <param name="buildId">The id of the build to check the log file for.</param>
-        /// <returns>The <see cref="LogFileStatus"/> associated with the given build, and the number of messages in the log file.</returns>
-        public (LogFileStatus status, long messageCount) CheckLogFile(int buildId)
+        /// <returns>The <see cref="LogFileStatus"/> associated with the given build, and the size of the log file in bytes.</returns>
+        public (LogFileStatus status, long size) CheckLogFile(int buildId)
         {
             try
             {
@@ -670,6 +670,36 @@ namespace Continua.Modules.Builds.Services
 
                 throw ex.AsFault();
             }
+        }
+
+        /// <summary>
+        /// Gets the text of the log file for a build; it must have been generated first.
+        /// </summary>
+        /// <param name="buildId">The id of the build.</param>
+        /// <returns>The contents of the log file.</returns>
+        public string GetLogFileContents(int buildId)
+        {
+            var localLogFilename = GetLogFileDetails(buildId).localLogFilename;
+            try
+            {
+                return File.ReadAllText(localLogFilename);
+            }
+            catch(Exception ex)
+            {
+                _log.Error("Build Log Service", "An error occurred while reading the build log file for build {0}. Details: {1}",
+                    buildId, ex.ToDetailedString());
+
+                throw ex.AsFault();
+            }
+        }
+
+        /// <summary>
+        /// The server writes no plug-in log file for a build, so there is none to return.
+        /// </summary>
+        /// <param name="buildId">The id of the build.</param>
+        public string GetPluginLogFileContents(int buildId)
+        {
+            throw new ResourceNotFoundException($"No plug-in log file is kept for build {buildId}.").AsFault();
         }
         #endregion
     }

@@ -83,7 +83,7 @@ namespace Continua.Modules.Builds.Services
 				result.DefaultForceRepositoryCheck = configuration.DefaultForceRepositoryCheck;
 				result.DefaultAccumulateChanges = configuration.DefaultAccumulateChanges;
 				result.ExpandedVariables = _buildManager.ExpandVariablesForBuildStart(configuration);
-				result.HasQueueConditions = configuration.Conditions.Any(c => c.Enabled && c.Behaviour == ConfigurationConditionBehaviour.Queue && c.Type == ConfigurationQueueConditionType.Boolean);
+				result.HasQueueConditions = configuration.Conditions.Any(c => c.Enabled && c.Behaviour == ConfigurationConditionBehaviour.Queue && c.Type == ConfigurationQueueConditionType.Expression);
 				result.RepositoryBranchesAndTags = GetDvcsRepositoryBranchesAndTagsForConfiguration(configuration, selectedRepositoryId, selectedRevision);
 				result.TabSequence = GetQueueOptionsTabSequence(configuration.Id);
 				return result;

@@ -27,6 +27,7 @@ using Continua.Shared;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
+using Continua.Shared.Utils;
 using Continua.Shared.Variables;
 using Continua.Variables.Common.DataTransferObjects;
 using Continua.Common.Enums;

@@ -87,8 +87,9 @@ namespace Continua.Modules.Builds.Services
         private readonly IAgentDescriptorCache _agentDescriptorCache;
         private readonly IServerAgentManager _serverAgentManager;
         private readonly IVariableController _variableController;
+        private readonly IChangesetManager _changesetManager;
 
-        public ConfigurationService(ISession session, ISessionFactory sessionFactory, IAuthorizationManager authorizationManager, IConfigurationManager configurationManager, IBuildManager buildManager, IRepositoryManager repositoryManager, IProjectManager projectManager, IMessageBroker messaging, IVariableNamespaceManager variableNamespaceManager, ILogger log, IPropertyCollectorManager propertyCollectorManager, ISharedResourceManager serverSharedResourceManager, IAgentDescriptorCache agentDescriptorCache, IServerAgentManager serverAgentManager, IVariableController variableController)
+        public ConfigurationService(ISession session, ISessionFactory sessionFactory, IAuthorizationManager authorizationManager, IConfigurationManager configurationManager, IBuildManager buildManager, IRepositoryManager repositoryManager, IProjectManager projectManager, IMessageBroker messaging, IVariableNamespaceManager variableNamespaceManager, ILogger log, IPropertyCollectorManager propertyCollectorManager, ISharedResourceManager serverSharedResourceManager, IAgentDescriptorCache agentDescriptorCache, IServerAgentManager serverAgentManager, IVariableController variableController, IChangesetManager changesetManager)
             : base(session, authorizationManager)
         {
             _sessionFactory = sessionFactory;
@@ -104,6 +105,7 @@ namespace Continua.Modules.Builds.Services
             _agentDescriptorCache = agentDescriptorCache;
             _serverAgentManager = serverAgentManager;
             _variableController = variableController;
+            _changesetManager = changesetManager;
         }
 
         #region Configuration Methods
@@ -943,7 +945,7 @@ namespace Continua.Modules.Builds.Services
         {
             try
             {
-                var configIds = _configurationManager.GetViewableConfigs().Select(c => c.Id).ToList();
+                var configIds = _configurationManager.GetViewableConfigs(null).Select(c => c.Id).ToList();
                 var builds = _buildManager.GetBuildsForChangeset(changesetId, paging, configIds);
 
                 return Mapping<Build,BuildDTO>.Map(builds);
@@ -994,6 +996,20 @@ namespace Continua.Modules.Builds.Services
             catch (Exception ex)
             {
                 if (!(ex is ContinuaExpectedException)) _log.Error("Configuration Service", "An error occurred while getting a paged list of  builds for changeset with id {0} and configuration with id {1}. Details: {2}", changesetId, configurationId, ex.ToDetailedString());
+                throw ex.AsFault();
+            }
+        }
+
+        public PageableEnumeration<ChangesetDTO> GetChangesetsForBuild(int buildId, Paging paging)
+        {
+            try
+            {
+                var build = _buildManager.GetBuildById(buildId);
+                return _changesetManager.GetChangesetsForBuild(build, paging).AsPageable();
+            }
+            catch (Exception ex)
+            {
+                if (!(ex is ContinuaExpectedException)) _log.Error("Configuration Service", "An error occurred while getting a paged list of changesets for build with id {0}. Details: {1}", buildId, ex.ToDetailedString());
                 throw ex.AsFault();
             }
         }
@@ -2243,13 +2259,13 @@ namespace Continua.Modules.Builds.Services
 
                         // Validate workspace rules
                         string message = null;
-                        if (!WorkspaceRule.TryParse(stageDefinitionDTO.WorkspaceRules, ref message))
+                        if (!WorkspaceRule.TryParse(stageDefinitionDTO.WorkspaceRules, out message))
                         {
                             throw new ValidationException($"Workspace rules for stage '{stageDefinitionDTO.Name}' are not valid. {message}");
                         }
 
                         // Validate repository rules
-                        if (!WorkspaceRule.TryParse(stageDefinitionDTO.WorkspaceRepositoryRules, ref message))
+                        if (!WorkspaceRule.TryParse(stageDefinitionDTO.WorkspaceRepositoryRules, out message))
                         {
                             throw new ValidationException($"Workspace repository rules for stage '{stageDefinitionDTO.Name}' are not valid. {message}");
                         }
@@ -2740,7 +2756,7 @@ namespace Continua.Modules.Builds.Services
             }
 
             // Get the matching action
-            var matchingAction = allActions.GetAction(actionId);
+            var matchingAction = SteppingUtilities.GetAction(allActions, actionId);
             if (matchingAction == null)
             {
                 return;
@@ -2781,7 +2797,7 @@ namespace Continua.Modules.Builds.Services
                 {
                     // Retrieve Decrypted value and set validating stage action to match existing value
                     string decryptedValue = null;
-                    if (matchingAction.GetDecryptedPropertyValue(propertyInfo.Name, ref decryptedValue))
+                    if (matchingAction.GetDecryptedPropertyValue(propertyInfo.Name, out decryptedValue))
                     {
                         propertyInfo.SetValue(action, decryptedValue, null);
                     }

@@ -10,6 +10,7 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Projects;
 using Continua.Services;
 using Continua.SharedResources;
+using Continua.Shared;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Logging;
 using Continua.Common.Enums;

@@ -4,6 +4,7 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.UnitTests;
 using Continua.Services;
+using Continua.Shared;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Logging;
 using System;

@@ -175,6 +175,40 @@ namespace Continua.Modules.Builds.Services
             return totalCount;
         }
 
+        // Returns number of replacements made: in the variable's value and, for a configuration's
+        // variable, in the option lists of its prompt
+        private int ReplaceAllVariableReferencesInVariable(Variable variable, string oldVariableName, string newVariableName, Configuration configuration)
+        {
+            if(variable == null) return 0;
+
+            string replacementText;
+            var totalCount = VariableUtilities.ReplaceVariablesInText(variable.Value, oldVariableName, newVariableName, _variablePrefixes, out replacementText);
+            if (totalCount > 0)
+            {
+                variable.Value = replacementText;
+            }
+
+            var prompt = configuration?.VariablePrompts.FirstOrDefault(x => x.Variable != null && x.Variable.Id == variable.Id);
+            if (prompt != null)
+            {
+                var replaceCount = VariableUtilities.ReplaceVariablesInText(prompt.OptionListValuesString, oldVariableName, newVariableName, _variablePrefixes, out replacementText);
+                if (replaceCount > 0)
+                {
+                    prompt.OptionListValuesString = replacementText;
+                    totalCount += replaceCount;
+                }
+
+                replaceCount = VariableUtilities.ReplaceVariablesInText(prompt.OptionListLabelsString, oldVariableName, newVariableName, _variablePrefixes, out replacementText);
+                if (replaceCount > 0)
+                {
+                    prompt.OptionListLabelsString = replacementText;
+                    totalCount += replaceCount;
+                }
+            }
+
+            return totalCount;
+        }
+
         // Returns number of replacements made
         private int ReplaceExpressions(IList<Expression> expressions, string oldVariableName, string newVariableName)
         {

@@ -25,7 +25,7 @@ public interface ISharedResourceLockController
         bool skipIfNoLocksAvailable,
         Func<Guid, SharedResourceItem> GetSharedResourceItem);
 
-    (int convertedWriteLocks, int obtainedReadLocks) ShelveBuildLocks(
+    (int shelfId, int transferrableLockCount) ShelveBuildLocks(
         int fromBuildId, 
         int maxBuildId, 
         bool convertWriteLocksToReadLocks);

@@ -73,7 +73,7 @@ namespace Continua.Modules.Builds.Triggers
 			// each enumeration below.
 			var plugins = pluginManager.GetPlugInTypes()
 				.Where(t => t.Implements<ITriggerMessageHandler>())
-				.Select(y => pluginManager.CreateInstance(y) as ITriggerMessageHandler);
+				.Select(y => pluginManager.CreateInstance(y, null) as ITriggerMessageHandler);
 
 			// Subscription happens only when at least one message-handling trigger plug-in exists;
 			// handlers returning null message types contribute none.

@@ -346,7 +346,7 @@ namespace Continua.Modules.Builds.Triggers
                 var triggerExplanation = string.Empty;
                 if (_trigger.Configuration != null)
                 {
-                    var configLink = Link.Tag((int)LinkModules.ConfigurationEditor, _trigger.Configuration.Id, _trigger.Configuration.Name);
+                    var configLink = Link.Tag(2001, _trigger.Configuration.Id, _trigger.Configuration.Name);
                     triggerExplanation = "of configuration '" + configLink + "'";
                     if (_trigger.Configuration.Project != null)
                     {
@@ -369,7 +369,7 @@ namespace Continua.Modules.Builds.Triggers
             // throwOnError is ignored.
             if ((object)variableNamespace == null)
                 return expression;
-            return new Continua.Querying.QueryExpansionEngine((IDescriptor) NamespaceDescriptor.NewFromNamespace(variableNamespace, true), (IDescriptor) local, (Func<string, string, IEnumerable<string>>) null, false, true, (Func<string, string>) null).Expand(expression, throwOnError).ToString();
+            return new Continua.Querying.QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(variableNamespace, true), (IDescriptor) local, (Func<string, string, IEnumerable<string>>) null, false, true, (Func<string, string>) null).Expand(expression, throwOnError).ToString();
         }
 
 

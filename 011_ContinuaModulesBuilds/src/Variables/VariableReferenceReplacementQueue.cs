@@ -9,6 +9,7 @@ using Continua.Variables;
 using Continua.Core.Entities;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Repositories;
+using Continua.Modules.Builds.Services;
 using Continua.Shared.Application;
 using Continua.Shared.Exceptions;
 using Continua.Shared.Extensions;

@@ -24,7 +24,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             // The app setting "Continua.Builds.AgentWorkspacePath" overrides the default, which is
             // the "Agent" folder under the application data path. The Ws and Repos subpaths are
             // built from whichever value wins.
-            var agentBP = Path.Combine(Constants.ApplicationDataPath, @"Agent");
+            var agentBP = Path.Combine(Constants.Constants.ApplicationDataPath, @"Agent");
             AgentLocalDataFolder = ConfigurationUtilities.GetAppSettingValueOrDefault<string>(@"Continua.Builds.AgentWorkspacePath", agentBP, false, false);
             AgentRepositoryCacheBasePath = Path.Combine(AgentLocalDataFolder, @"Repos");
             AgentWorkspaceBasePath = Path.Combine(AgentLocalDataFolder, @"Ws");

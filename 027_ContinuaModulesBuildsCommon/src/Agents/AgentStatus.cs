@@ -47,6 +47,7 @@ namespace Continua.Modules.Builds.Common.Agents
         /// <summary>
         /// Agent properties have been collected.
         /// </summary>
-        PropertiesCollected = 0b00000000000000000000001000000000
+        PropertiesCollected = 0b00000000000000000000001000000000,
+        Local = 0b00000000000000000000010000000000
     }
 }

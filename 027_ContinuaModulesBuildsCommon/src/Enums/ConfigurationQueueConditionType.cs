@@ -13,6 +13,8 @@ namespace Continua.Modules.Builds.Common.Enums
         /// Shared lock type.
         /// </summary>
         SharedResourceLock,
-        QueueBuild
+        QueueBuild,
+        Branch,
+        SkipConditions
     }
 }

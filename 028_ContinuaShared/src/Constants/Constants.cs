@@ -34,5 +34,21 @@ namespace Continua.Shared.Constants
         /// </summary>
         public static readonly DateTime MinSqlDateTimeUtc = new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         public static readonly DateTime MinSqlDateTimeLocal = new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Local);
+
+        /// <summary>
+        /// The longest namespace, name, value and description a stored variable or property may have, as the database columns hold them.
+        /// </summary>
+        public static class VariableDescriptor
+        {
+            public const int MAX_NAMESPACE_LENGTH = 128;
+            public const int MAX_NAME_LENGTH = 128;
+            public const int MAX_VALUE_AND_SCHEMA_LENGTH = 10485760;
+            public const int MAX_DESCRIPTION_LENGTH = 1024;
+        }
+
+        public static class Time
+        {
+            public const int SecondsPerMinute = 60;
+        }
     }
 }

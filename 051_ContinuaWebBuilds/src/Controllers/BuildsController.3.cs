@@ -381,7 +381,7 @@ namespace Continua.Web.Builds.Controllers
                     stageModel.Build.Metrics.Clear();
                 }
 
-                bool insertMetric = build.SummaryState == BuildSummaryState.Completed || build.State == BuildState.Parked;
+                bool insertMetric = build.SummaryState == BuildSummaryState.Finished || build.State == BuildState.Parked;
 
                 return Json(new
                 {

@@ -105,7 +105,7 @@ namespace Continua.Web.Builds.Controllers
         private Object ConvertStageForJson(StageDTO stageDTO)
         {
             var stateString = Enum.GetName(typeof (BuildState), stageDTO.State).DeCamelCase();
-            if(stageDTO.State == BuildState.Success && stageDTO.HasWarnings && ShowStageWarnings)
+            if(stageDTO.State == BuildState.StageCompleted && stageDTO.HasWarnings && ShowStageWarnings)
             {
                 stateString += " (with warnings)";
             }

@@ -119,7 +119,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 this.RequirePermissions("Administration.ManageCIAgents");
-                var flags = new AgentStatus[] { AgentStatus.Authorized, AgentStatus.Online };
+                var flags = new AgentStatus[] { AgentStatus.Authorized, AgentStatus.Local };
 
                 With<IAgentRegistrationService>(x =>
                 {

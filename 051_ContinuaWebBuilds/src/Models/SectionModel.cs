@@ -39,13 +39,13 @@ namespace Continua.Web.Builds.Models
         {
             TimeZoneOffsetInfo = timeZoneOffsetInfo;
             // Running builds are shown in build-number order, lowest first.
-            RunningBuilds = summary.SummaryBuilds.Where(x => x.SummaryState == BuildSummaryState.Active).OrderBy(x => x.BuildNumber);
+            RunningBuilds = summary.SummaryBuilds.Where(x => x.SummaryState == BuildSummaryState.Running).OrderBy(x => x.BuildNumber);
             // A stopped build that was not cancelled is listed under queued builds, while a
             // cancelled stopped build falls into none of the three lists.
-            QueuedBuilds = summary.SummaryBuilds.Where(x => x.SummaryState == BuildSummaryState.Queued || (x.SummaryState == BuildSummaryState.Stopped && x.State != BuildState.Cancelled)).OrderBy(x => x.BuildNumber);
+            QueuedBuilds = summary.SummaryBuilds.Where(x => x.SummaryState == BuildSummaryState.Queued || (x.SummaryState == BuildSummaryState.Stopped && x.State != BuildState.BuildStoppedByUser)).OrderBy(x => x.BuildNumber);
             // Crashed builds are grouped with completed ones, and the most recently finished build
             // comes first.
-            CompletedBuilds = summary.SummaryBuilds.Where(x => x.SummaryState == BuildSummaryState.Crashed || x.SummaryState == BuildSummaryState.Completed).OrderByDescending(x => x.Finished);
+            CompletedBuilds = summary.SummaryBuilds.Where(x => x.SummaryState == BuildSummaryState.Crashed || x.SummaryState == BuildSummaryState.Finished).OrderByDescending(x => x.Finished);
             // This constructor leaves ChangeSets and Activities null because it does not chain to
             // the empty constructor. The three filters are deferred queries, so they read
             // SummaryBuilds again each time they are enumerated.

@@ -5,6 +5,6 @@ namespace Continua.Web.Builds.Models
     /// </summary>
     public class WaitForBuildToCompleteModel
     {
-        public object BuildProgress { get; set; }
+        public string BuildProgress { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -38,6 +39,15 @@ namespace Continua.Plugins.DTO
 
         [DataMember( Order = 2 )]
         public IList<PlugInPropertyDTO> Properties { get; set; }
+
+        /// <summary>
+        /// For an action being edited: its id and the StageEditId of its stage (empty for a new one).
+        /// </summary>
+        [DataMember( Order = 3 )]
+        public Guid Id { get; set; }
+
+        [DataMember( Order = 4 )]
+        public Guid StageEditId { get; set; }
 
         public override string ToString()
         {

@@ -15,6 +15,11 @@ namespace Continua.Properties
         public virtual string Value { get; set; }
 
         /// <summary>
+        /// "namespace.name" in lower case, the key PropertyDTO gives a property.
+        /// </summary>
+        public virtual string Key => (Namespace + "." + Name).ToLower();
+
+        /// <summary>
         /// The value the collector found (or the default), kept when a user overrides Value.
         /// </summary>
         public virtual string DefaultOrCollectedValue { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Continua.Common.SharedResources;
 
 namespace Continua.SharedResources
 {
@@ -51,6 +52,17 @@ namespace Continua.SharedResources
             if (!ForAgent)
                 return Quota;
             return agentId == null ? 0 : GetQuotaItem(agentId.Value)?.Quota ?? 0;
+        }
+
+        /// <summary>
+        /// The item as lock messages name it, e.g. "'x86' label of shared resource 'Tools.Compilers'";
+        /// for an agent-scoped item with an agent, the agent's quota of it.
+        /// </summary>
+        public virtual string ToString(Guid? agentId)
+        {
+            var text = (SharedResource?.Type == SharedResourceType.QuotaList ? $"'{Label}' label of " : string.Empty) +
+                       $"shared resource '{SharedResource?.FullName}'";
+            return ForAgent && agentId.HasValue ? $"{text} (quota {GetQuota(agentId)} on the agent)" : text;
         }
 
         /// <summary>

@@ -179,7 +179,7 @@ namespace Continua.Modules.Builds.EventHandlers.Entities
                         //Log the error message to the build log
                         if (logBuildMessages)
                         {
-                            context.SendLogMessage(new Message(MessageStatusType.Error, message, logBuildMessageOnly: true));
+                            context.SendLogMessage(new Message(MessageStatusType.Error, message, true));
                         }
                     }
                     else
@@ -190,7 +190,7 @@ namespace Continua.Modules.Builds.EventHandlers.Entities
                         //Log the error message to the build log
                         if (logBuildMessages)
                         {
-                            context.SendLogMessage(new Message(MessageStatusType.Error, message, logBuildMessageOnly: true));
+                            context.SendLogMessage(new Message(MessageStatusType.Error, message, true));
                         }
                     }
                     result = Continua.Modules.Builds.Enums.Result.Error;

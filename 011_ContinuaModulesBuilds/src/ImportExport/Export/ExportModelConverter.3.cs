@@ -148,7 +148,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
         // AND starts as visible and flips to false on the first failing rule; OR starts as hidden
         // and flips to true on the first passing rule. With no rules at all, AND leaves the
         // property visible and OR removes it.
-        bool resultTreatedAsVisible = visibilityRuleEvaluationType == PlugInPropertyRuleEvaluationType.AND;
+        bool resultTreatedAsVisible = visibilityRuleEvaluationType == PlugInPropertyRuleEvaluationType.And;
 
         foreach (var validationRule in validationRules)
         {
@@ -161,7 +161,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
 
           if (valueIsTag || validationRule.IsValid(value))
           {
-            if (visibilityRuleEvaluationType == PlugInPropertyRuleEvaluationType.OR)
+            if (visibilityRuleEvaluationType == PlugInPropertyRuleEvaluationType.Or)
             {
               //Don't need to check anymore and we found at least one rule that is true and we are using OR semantics in rule evaluation
               resultTreatedAsVisible = true;
@@ -170,7 +170,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
           }
           else
           {
-            if (visibilityRuleEvaluationType == PlugInPropertyRuleEvaluationType.AND)
+            if (visibilityRuleEvaluationType == PlugInPropertyRuleEvaluationType.And)
             {
               //Don't need to check anymore and we found at least one rule that is false and we are using AND semantics in rule evaluation
               resultTreatedAsVisible = false;

@@ -73,6 +73,22 @@ namespace Continua.Modules.Builds.ImportExport.Export
             return repoBranchLinkageConfig;
         }
 
+        /// <summary>
+        /// The fields ImportedDefaultRepositoryBranch reads back; null for a repository the configuration does not hold.
+        /// </summary>
+        private dynamic ToDynamicModel(ConfigurationRepositoryDefaultBranch defaultBranch, Dictionary<Guid, Repository> configurationRepositoryDictionary)
+        {
+            if (!configurationRepositoryDictionary.TryGetValue(defaultBranch.RepositoryId, out var repository) || repository == null) return null;
+
+            dynamic defaultBranchConfig = new ExpandoObject();
+            defaultBranchConfig.RepositoryName = repository.Name;
+            if (_emitDefaults || defaultBranch.DefaultBranch != null) defaultBranchConfig.DefaultBranch = defaultBranch.DefaultBranch?.Path;
+            if (_emitDefaults || defaultBranch.DefaultBranchExpression != null) defaultBranchConfig.DefaultBranchExpression = defaultBranch.DefaultBranchExpression;
+            if (_emitDefaults || defaultBranch.AutoMatchBranchesToTriggeringBranch) defaultBranchConfig.AutoMatchBranchesToTriggeringBranch = defaultBranch.AutoMatchBranchesToTriggeringBranch;
+
+            return defaultBranchConfig;
+        }
+
         private dynamic ToDynamicModel(VariablePromptValidationExpression validationExpression)
         {
             dynamic validationExpressionModel = new ExpandoObject();

@@ -78,7 +78,7 @@ namespace Continua.Modules.Builds.ImportExport.Import
                                             {
                                                 // The flag becomes true when decryption of the
                                                 // captured group fails and false when it succeeds.
-                                                this.ImportedDocument.ContainsUndecryptables = !Shared.Extensions.StringExtensionsUtils.TryDecrypt(match.Groups[1].Value, out string _, out string _);
+                                                this.ImportedDocument.ContainsUndecryptables = !Shared.Extensions.StringExtensions.TryDecrypt(match.Groups[1].Value, out string _, out string _);
                                                 break;
                                             }
                                         }

@@ -450,7 +450,7 @@ namespace Continua.Modules.Builds.Repositories.Caching
                 _log.Debug("Repository Cache",
                     "Checking if the file " + modifiedWorkingFile + " has been case-renamed for repository at " +
                     Folder);
-                string[] equivalentCaseInsensitiveFiles = _mercurial.GetStoredFilePaths(Folder, modifiedWorkingFile);
+                List<string> equivalentCaseInsensitiveFiles = _mercurial.GetStoredFilePaths(Folder, modifiedWorkingFile);
                 foreach (string equivalentCaseInsensitiveFile in equivalentCaseInsensitiveFiles)
                 {
                     if (!string.IsNullOrEmpty(equivalentCaseInsensitiveFile) &&

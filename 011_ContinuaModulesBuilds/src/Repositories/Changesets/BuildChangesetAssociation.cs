@@ -19,6 +19,12 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             ToBuild = toBuild;
         }
 
+        public BuildChangesetAssociation(Build build, Changeset changeset, bool triggering, bool toBuild)
+            : this(changeset, triggering, toBuild)
+        {
+            Build = build;
+        }
+
         public virtual Guid Id { get; set; }
         public virtual bool Triggering { get; set; }
         public virtual bool ToBuild { get; set; }

@@ -421,7 +421,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                         foreach (var repositoryGroup in changesetFiles.GroupBy(f => f.Changeset?.Repository?.Name))
                         {
                             var repositoryName = repositoryGroup.Key;
-                            var changesetNames = repositoryGroup.Select(x => x.Changeset?.VCSRevision).Distinct().ToCommaDelimitedList(quotes: IEnumerableExtensions.Quotes.SingleQuote);
+                            var changesetNames = repositoryGroup.Select(x => x.Changeset?.VCSRevision).Distinct().ToCommaDelimitedList(quotes: IEnumerableExtensions.Quotes.Single);
                             if (changesetNamesAndRepositories.Length > 1)
                                 changesetNamesAndRepositories += ", ";
                             changesetNamesAndRepositories += $"{changesetNames} for repository {repositoryName}";

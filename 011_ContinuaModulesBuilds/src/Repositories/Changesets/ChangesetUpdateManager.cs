@@ -16,6 +16,7 @@ using Continua.Modules.Builds.Repositories.Branches;
 using Continua.Properties;
 using Continua.Shared;
 using Continua.Shared.Expressions;
+using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Shared.Messaging;
 using Continua.Shared.Utils;

@@ -21,7 +21,7 @@ public interface IChangesetManager
     /// With throwIfMissing false, a missing revision returns instead of throwing.
     /// </summary>
     Changeset GetChangesetByVcsRevision(string vcsRevision, bool throwIfMissing = true);
-    (string revision, string comment) GetLatestRevisionAndComment(Guid repositoryId);
+    (string LastRevision, string CommitComment) GetLatestRevisionAndComment(Guid repositoryId);
     /// <summary>
     /// Tag handling is set per call: tag names may compare case-sensitively, tags may be ignored,
     /// and tag-only changesets may be kept or dropped.

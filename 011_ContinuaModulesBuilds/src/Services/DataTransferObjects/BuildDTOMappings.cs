@@ -803,8 +803,8 @@ namespace Continua.Modules.Builds.Services.DataTransferObjects
                 // Configuration takes precedence over Project. A repository with a configuration
                 // is configuration-scoped whatever its project. With neither, it is system-scoped.
                 dto.Scope = r.Configuration == null
-                                ? r.Project == null ? ScopeType.System : ScopeType.AssociatedWithProject
-                                : ScopeType.AssociatedWithConfiguration;
+                                ? r.Project == null ? ScopeType.Global : ScopeType.Project
+                                : ScopeType.Configuration;
             });
 
             Mapping<RepositoryDTO, Repository>.Configure((dto, repository) =>

@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
       /// fromDeletedPolicy tells whether the rule came from a deleted policy.
       /// </summary>
       [OperationContract]
-      (Guid id, bool fromDeletedPolicy) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO policyRule);
+      (Guid Id, bool IsOverridingProjectPolicy) CreateOrUpdatePolicyRule(BuildCleanupPolicyRuleDTO policyRule);
 
       [OperationContract]
       BuildCleanupPolicyRuleDTO RemoveRuleOverrideById(Guid id);

@@ -55,6 +55,12 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         (LogFileStatus status, long size) CheckLogFile(int buildId);
 
         [OperationContract]
-        (string fileName, long size, string mimeType) GetLogFileDetails(int buildId);
+        (string localLogFilename, long lengthInBytes, string exportFilename) GetLogFileDetails(int buildId);
+
+        [OperationContract]
+        string GetLogFileContents(int buildId);
+
+        [OperationContract]
+        string GetPluginLogFileContents(int buildId);
     }
 }

@@ -545,6 +545,15 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         IList<BuildDTO> GetConfigurationBuildsForChangeset(Guid configurationId, Guid changesetId, Paging paging, bool successfulBuildsOnly = true, bool builtBuildsOnly = true);
 
         /// <summary>
+        /// Gets a paged result of the changesets associated with a build
+        /// </summary>
+        /// <param name="buildId">the identifier for the build to get changesets for</param>
+        /// <param name="paging">the paging object</param>
+        /// <returns>the changesets associated with the build</returns>
+        [OperationContract]
+        PageableEnumeration<ChangesetDTO> GetChangesetsForBuild(int buildId, Paging paging);
+
+        /// <summary>
         /// Deletes build based on query, excluding pinned builds (optional).
         /// </summary>
         /// <param name="projectSlug">The project slug.</param>

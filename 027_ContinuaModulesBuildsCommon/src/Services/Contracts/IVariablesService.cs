@@ -21,7 +21,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         /// <param name="projectId">The identifier of the project.</param>
         /// <param name="configurationId">The identifier of the configuration.</param>
         [OperationContract]
-        (VariableReferenceReplacementStatus Status, string ConfigurationName) 
+        (VariableReferenceReplacementStatus status, string message) 
             GetVariableReferenceReplacementStatus(Guid? projectId, Guid? configurationId);
 
         ///<summary>

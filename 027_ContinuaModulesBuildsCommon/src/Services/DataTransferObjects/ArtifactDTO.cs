@@ -18,6 +18,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     public ArtifactDTO()
     {
       Metadata = new Dictionary<string, string>();
+      Resources = new List<string>();
     }
 
     /// <summary>
@@ -72,5 +73,8 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 
     [DataMember(Order=13)]
     public bool Viewable { get; set; }
+
+    [DataMember(Order = 14)]
+    public IList<string> Resources { get; set; }
   }
 }

@@ -260,6 +260,15 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     [DataMember(Order = 73)]
     public string StartedFromIPAddress { get; set; }
 
+    [DataMember(Order = 74)]
+    public string Progress { get; set; }
+
+    [DataMember(Order = 75)]
+    public string ChangeNotes { get; set; }
+
+    [DataMember(Order = 76)]
+    public ChangesetDTO InitializationChangeset { get; set; }
+
     /// <summary>
     /// True only while the expiry is strictly in the future. Null, or an expiry equal to now, gives
     /// false.

@@ -16,24 +16,24 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 
     public LogMessageDTO(long messageId, string message, MessageStatusType messageType, string actionName, string expandedActionName, string stageName, DateTime? messageDateTime, int messageDepth)
     {
-      MessageId = messageId;
-      Message = message;
-      MessageType = messageType;
+      Id = messageId;
+      Text = message;
+      Type = messageType;
       ActionName = actionName;
       ExpandedActionName = expandedActionName;
       StageName = stageName;
-      MessageDateTime = messageDateTime;
-      MessageDepth = messageDepth;
+      TimeStamp = messageDateTime.GetValueOrDefault();
+      Depth = messageDepth;
     }
 
     [DataMember(Order = 1)]
-    public long MessageId { get; set; }
+    public long Id { get; set; }
 
     [DataMember(Order = 2)]
-    public string Message { get; set; }
+    public string Text { get; set; }
 
     [DataMember(Order = 3)]
-    public MessageStatusType MessageType { get; set; }
+    public MessageStatusType Type { get; set; }
 
     [DataMember(Order = 4)]
     public string ActionName { get; set; }
@@ -45,9 +45,9 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     public string StageName { get; set; }
 
     [DataMember(Order = 7)]
-    public DateTime? MessageDateTime { get; set; }
+    public DateTime TimeStamp { get; set; }
 
     [DataMember(Order = 8)]
-    public int MessageDepth { get; set; }
+    public int Depth { get; set; }
   }
 }

@@ -34,6 +34,15 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     [DataMember(Order = 4)]
     public MetricType Type { get; set; }
 
+    /// <summary>
+    /// The metric's row id in the build log, and whether the total is new there or has changed.
+    /// </summary>
+    public int Id { get; set; }
+
+    public bool IsNew { get; set; }
+
+    public bool HasChanged { get; set; }
+
     public object Clone()
     {
       return MemberwiseClone();

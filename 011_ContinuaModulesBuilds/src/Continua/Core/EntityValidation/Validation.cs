@@ -22,7 +22,7 @@ namespace Continua.Core.EntityValidation
         /// <summary>
         /// Throws a ValidationException that lists all failed validations.
         /// </summary>
-        public static void ValidateOrThrow<T>(T instance)
+        public static void ValidateOrThrow<T>(this T instance)
         {
             if (!Validate(instance, out var results))
             {

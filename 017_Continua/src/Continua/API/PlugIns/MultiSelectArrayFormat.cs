@@ -14,5 +14,6 @@ namespace Continua.API.PlugIns
         Standard,
         Indexed,
         Delimited,
+        None,
     }
 }

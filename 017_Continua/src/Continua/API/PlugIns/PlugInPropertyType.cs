@@ -42,6 +42,7 @@ namespace Continua.API.PlugIns
         NameValuePairList,
         [ValidElementTypes( "Numeric", "Text" )]
         RadioButtonSelection,
+        ChoiceList,
 
         /// <summary>
         /// Other names callers give these types; each means the type it is set to.

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Continua.Migrations;
+using FluentMigrator;
+using Npgsql;
+using Xunit;
+
+namespace Continua.Tests.Migrations
+{
+    /// <summary>
+    /// Runs the database migrations against PostgreSQL. CONTINUA_TEST_POSTGRES holds the connection
+    /// string of the server (default: localhost, user and password postgres); each test creates
+    /// its own database there and drops it afterwards.
+    /// </summary>
+    public class MigrationRunnerTests
+    {
+        private static readonly string Server = Environment.GetEnvironmentVariable("CONTINUA_TEST_POSTGRES")
+            ?? "Host=localhost;Port=5432;Username=postgres;Password=postgres";
+
+        [Fact]
+        public void AppliesEveryMigrationOnceAndCreatesWhatTheMappingsRead()
+        {
+            using (var database = new TestDatabase())
+            {
+                var reported = new List<string>();
+                MigrationRunner.Execute(MigrationRunner.DatabaseType.Postgres, database.ConnectionString, null, (type, message) => reported.Add(message));
+
+                var versions = PostgresVersions();
+                var migrated = reported.Select(m => Regex.Match(m, @"^(\d+): \S+ migrated$")).Where(m => m.Success);
+                Assert.Equal(versions, migrated.Select(m => long.Parse(m.Groups[1].Value)));
+                Assert.Equal(versions, database.Query<long>("select version from versioninfo order by version"));
+
+                reported.Clear();
+                MigrationRunner.Execute(MigrationRunner.DatabaseType.Postgres, database.ConnectionString, null, (type, message) => reported.Add(message));
+                Assert.DoesNotContain(reported, m => m.EndsWith(" migrating"));
+                Assert.Contains("Database migrations completed.", reported);
+
+                var columns = database.Query<string>("select table_name || '.' || column_name from information_schema.columns where table_schema = 'public'");
+                Assert.Subset(new HashSet<string>(columns), new HashSet<string>
+                {
+                    "builds_build.summarystate", "builds_build.state", "builds_build.startedfrombuildid", "builds_build.cleanedup",
+                    "builds_stage.buildid", "builds_stage.stagedefinitionid", "builds_stage.requeuedbyuserid",
+                    "builds_changeset.branchid", "builds_repositorybranch.path", "builds_configrepodefaultbranch.defaultbranchexpression",
+                    "builds_buildreportdef.includefiles", "builds_buildsummary_view.firsttagtype", "builds_buildsummaryhistory_view.firsttagtype",
+                    "core_user.username", "core_user.archived", "core_project.namesortcode"
+                });
+            }
+        }
+
+        [Fact]
+        public void WithAFileNameWritesTheSqlAndLeavesTheDatabaseEmpty()
+        {
+            using (var database = new TestDatabase())
+            {
+                var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sql");
+                try
+                {
+                    MigrationRunner.Execute(MigrationRunner.DatabaseType.Postgres, database.ConnectionString, file, (type, message) => { });
+
+                    var sql = File.ReadAllText(file);
+                    Assert.Contains("CREATE TABLE \"public\".\"core_user\"", sql);
+                    Assert.Contains("CREATE TABLE \"public\".\"builds_build\"", sql);
+                    Assert.Empty(database.Query<string>("select table_name from information_schema.tables where table_schema = 'public'"));
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The versions of the migration assembly, less those tagged for SQL Server alone.
+        /// </summary>
+        private static List<long> PostgresVersions()
+        {
+            return typeof(MigrationRunner).Assembly.GetTypes()
+                .Where(t => t.GetCustomAttributes(typeof(MigrationAttribute), false).Any())
+                .Where(t => !t.GetCustomAttributes(typeof(TagsAttribute), false).Cast<TagsAttribute>().SelectMany(a => a.TagNames).Contains("SQLServer"))
+                .Select(t => ((MigrationAttribute)t.GetCustomAttributes(typeof(MigrationAttribute), false)[0]).Version)
+                .OrderBy(v => v)
+                .ToList();
+        }
+
+        private sealed class TestDatabase : IDisposable
+        {
+            private readonly string _name = "continua_test_" + Guid.NewGuid().ToString("N");
+
+            public TestDatabase()
+            {
+                Execute(Server, "CREATE DATABASE " + _name);
+                ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = _name }.ConnectionString;
+            }
+
+            public string ConnectionString { get; }
+
+            public List<T> Query<T>(string sql)
+            {
+                var result = new List<T>();
+                using (var connection = new NpgsqlConnection(ConnectionString))
+                using (var command = new NpgsqlCommand(sql, connection))
+                {
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                        while (reader.Read())
+                            result.Add((T)reader.GetValue(0));
+                }
+                return result;
+            }
+
+            /// <summary>
+            /// MigrationRunner.Execute leaves its connection open, so the drop forces it closed.
+            /// </summary>
+            public void Dispose()
+            {
+                NpgsqlConnection.ClearAllPools();
+                Execute(Server, "DROP DATABASE IF EXISTS " + _name + " WITH (FORCE)");
+            }
+
+            private static void Execute(string connectionString, string sql)
+            {
+                using (var connection = new NpgsqlConnection(connectionString))
+                using (var command = new NpgsqlCommand(sql, connection))
+                {
+                    connection.Open();
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+    }
+}
