@@ -43,7 +43,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets the name or path of the target application or service to execute.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("OpenCover", "Target", Order = 1, IsRequired = true, Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "$Workspace$\\myApplication.exe or $Agent.NUnit.2.6.1.Path$", Description = "The name or path of the target application or service to execute. [-target]")]
+        [PlugInProperty("OpenCover", "Target", Order = 1, IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "$Workspace$\\myApplication.exe or $Agent.NUnit.2.6.1.Path$", Description = "The name or path of the target application or service to execute. [-target]")]
         public string TargetApplication { get; set; }
 
         /// <summary>
@@ -57,28 +57,28 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets the directory in which to execute the Target.
         /// </summary>
         [DataMember(Order = 3)]
-        [PlugInProperty("OpenCover", "Target Directory", Order = 3, Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "$Workspace$\\executeDirectory", Description = "The directory in which to execute the Target. If the Target argument already contains a path then this argument can be used to provide an alternate path where PDB files may be found. [-targetdir]")]
+        [PlugInProperty("OpenCover", "Target Directory", Order = 3, Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "$Workspace$\\executeDirectory", Description = "The directory in which to execute the Target. If the Target argument already contains a path then this argument can be used to provide an alternate path where PDB files may be found. [-targetdir]")]
         public string ExecuteTargetDirectory { get; set; }
 
         /// <summary>
         /// Gets or sets the arguments to be passed to the target process.
         /// </summary>
         [DataMember(Order = 4)]
-        [PlugInProperty("OpenCover", "Target Arguments", Order = 4, Type = PlugInPropertyType.String, Expandable = true, Description = "Arguments to be passed to the target process. Note that this should generally include the test files to run the code coverage on [-targetargs]")]
+        [PlugInProperty("OpenCover", "Target Arguments", Order = 4, Type = PlugInPropertyType.Text, Expandable = true, Description = "Arguments to be passed to the target process. Note that this should generally include the test files to run the code coverage on [-targetargs]")]
         public string TargetArgs { get; set; }
 
         /// <summary>
         /// Gets or sets the path to the output xml document.
         /// </summary>
         [DataMember(Order = 5)]
-        [PlugInProperty("OpenCover", "Output XML", Order = 5, IsRequired = true, Type = PlugInPropertyType.String, Expandable = true, Default = "$Workspace$\\Output\\codeCoverage.xml", PlaceHolderText = "$Workspace$\\Output\\codeCoverage.xml", Description = "The path of a file to store the output XML. [-output]")]
+        [PlugInProperty("OpenCover", "Output XML", Order = 5, IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, Default = "$Workspace$\\Output\\codeCoverage.xml", PlaceHolderText = "$Workspace$\\Output\\codeCoverage.xml", Description = "The path of a file to store the output XML. [-output]")]
         public string OutputXml { get; set; }
 
         /// <summary>
         /// Gets or sets filters to filter on property or type information.
         /// </summary>
         [DataMember(Order = 6)]
-        [PlugInProperty("Filtering", "Cover By Test", Order = 6, Type = PlugInPropertyType.StringArray, Size = 12,
+        [PlugInProperty("Filtering", "Cover By Test", Order = 6, Type = PlugInPropertyType.Memo, Size = 12,
             MaxLength = 10240, Group = "Filtering",
             Expandable = true, Description = "Gather coverage by test by analysing the assemblies that match these filters for Test methods. [-coverbytest]")]
 
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets filters to filter the output from the cover report.
         /// </summary>
         [DataMember(Order = 7)]
-        [PlugInProperty("Filtering", "Coverage Filter", Order = 7, Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Filtering", "Coverage Filter", Order = 7, Type = PlugInPropertyType.Memo,
             MaxLength = 10240, Description = "Filters the included classes and assemblies. Uses PartCover syntax (+|-)[Assembly-Filter]Type-Filter. [-filter]",
             Group = "Filtering", Expandable = true, Default = "+[*]*", PlaceHolderText = "+[*]*")]
         public string[] Filter { get; set; }
@@ -104,7 +104,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets filters to determine which classes to exclude from being instrumented.
         /// </summary>
         [DataMember(Order = 9)]
-        [PlugInProperty("Exclusions", "Exclude By Attribute", Order = 9, Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Exclusions", "Exclude By Attribute", Order = 9, Type = PlugInPropertyType.Memo,
             MaxLength = 10240, Expandable = true, Description = "Exclude a class or method by filters that match attributes that have been applied. [-excludebyattribute]", Group = "Exclusions")]
         public string[] ExcludeByAttribute { get; set; }
 
@@ -112,7 +112,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets filters to determine which file will be excluded from being instrumented.
         /// </summary>
         [DataMember(Order = 10)]
-        [PlugInProperty("Exclusions", "Exclude By File", Order = 10, Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Exclusions", "Exclude By File", Order = 10, Type = PlugInPropertyType.Memo,
             MaxLength = 10240, Expandable = true, Description = "Exclude a class (or methods) by filters that match the filenames. [-excludebyfile]", Group = "Exclusions")]
         public string[] ExcludeByFile { get; set; }
 
@@ -120,7 +120,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets skip assemblies which were loaded from these directories.
         /// </summary>
         [DataMember(Order = 11)]
-        [PlugInProperty("Exclusions", "Exclude By Directory", Order = 11, Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Exclusions", "Exclude By Directory", Order = 11, Type = PlugInPropertyType.Memo,
             MaxLength = 10240, Expandable = true, Description = "Exclude assemblies loaded from these locations. [-excludedirs]", Group = "Exclusions")]
         public string[] ExcludeByDirectory { get; set; }
 
@@ -135,8 +135,8 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets an offset to apply to OpenCover return code to a value outside the range returned by the target process.
         /// </summary>
         [DataMember(Order = 13)]
-        [PlugInProperty("Settings", "Return Code Offset", Default = "0", Order = 13, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Group = "Settings", Description = "Offset the OpenCover return code to a value outside the range returned by the target process.")]
-        [VisibilityRule("ReturnTargetCode", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Settings", "Return Code Offset", Default = "0", Order = 13, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Group = "Settings", Description = "Offset the OpenCover return code to a value outside the range returned by the target process.")]
+        [VisibilityRule("ReturnTargetCode", PlugInRuleOperator.EqualTo, "true")]
         public int ReturnCodeOffset { get; set; }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets paths to look for PDB files.
         /// </summary>
         [DataMember(Order = 19)]
-        [PlugInProperty("Settings", "PDB Search Directories", Order = 19, Type = PlugInPropertyType.StringArray, Size = 3,
+        [PlugInProperty("Settings", "PDB Search Directories", Order = 19, Type = PlugInPropertyType.Memo, Size = 3,
             MaxLength = 10240, Expandable = true, Description = "Alternative paths to look for PDB files. [-searchdirs]", Group = "Settings")]
         public string[] PDBSearchDirectories { get; set; }
 
@@ -186,7 +186,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets the process logging level.
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty("Options", "Log Verbosity", Default = "Info", Type = PlugInPropertyType.Enum, Order = 20, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options")]
+        [PlugInProperty("Options", "Log Verbosity", Default = "Info", Type = PlugInPropertyType.Selection, Order = 20, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options")]
         public OpenCoverVerbosity LogLevel { get; set; }
 
         /// <summary>
@@ -571,16 +571,16 @@ namespace Continua.Modules.Builds.Actions
             catch(ParsingException parsingException)
             {
                 // A null exception message is logged as an empty string.
-                context.SendLogMessage(new Message(MessageStatusType.Failure, parsingException.Message ?? "", true));
+                context.SendLogMessage(new Message(MessageStatusType.Error, parsingException.Message ?? "", true));
                 return false;
             }
             catch(SteppingException exception)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure, "An error occurred while parsing unit test results output.\n" + exception.ToDetailedString(), true));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "An error occurred while parsing unit test results output.\n" + exception.ToDetailedString(), true));
                 return false;
             }
 
-            Message myMessage = new Message(MessageStatusType.Successful, "OverCover Results: {0} ", summary);
+            Message myMessage = new Message(MessageStatusType.Success, "OverCover Results: {0} ", summary);
             context.SendLogMessage(myMessage);
 
             return base.OnInterpretResult(context, commandName, exitCode, output);

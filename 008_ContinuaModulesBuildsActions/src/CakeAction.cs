@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions
         public Boolean DryRun { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Options", "Verbosity", Order = 4, UseSmallInputBox = true, Default = "Normal", Description = "Specifies the amount of information to display in the build log. [--verbosity]", Type = PlugInPropertyType.COGSelect, Group = "Settings", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Verbosity", Order = 4, UseSmallInputBox = true, Default = "Normal", Description = "Specifies the amount of information to display in the build log. [--verbosity]", Type = PlugInPropertyType.Selection, Group = "Settings", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public CakeVerbosity Verbosity { get; set; }
 
         /// <summary>
@@ -80,119 +80,119 @@ namespace Continua.Modules.Builds.Actions
         #region Runtime Group
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Runtime", "Cake Runner", Order = 5, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, Description = "", Default = "GlobalDotNetCoreTool", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Runtime", "Cake Runner", Order = 5, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, Description = "", Default = "GlobalDotNetCoreTool", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public CakeRunner Runner { get; set; }
 
         [DataMember(Order = 10)]
         [PlugInProperty("Runtime", "Install Cake on agent using NuGet", Order = 7, Type = PlugInPropertyType.Boolean, Default = "False")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public Boolean InstallCake { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Runtime", "Install Cake To", Order = 8, Type = PlugInPropertyType.String, IsRequired = true, Default = @"$Workspace$\CakeInstallation")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Runtime", "Install Cake To", Order = 8, Type = PlugInPropertyType.Text, IsRequired = true, Default = @"$Workspace$\CakeInstallation")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "true")]
         public string CakeInstallationFolder { get; set; }
 
         [DataMember(Order = 12)]
         [PlugInProperty("Runtime", "Restore local .Net cake tool", Order = 9, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Restore local .Net cake tool as defined in tool manifest file. Leave unticked to use global .Net cake tool")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public Boolean RestoreLocalTool { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Runtime", "Using", Order = 10, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Cake")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "false")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [PlugInProperty("Runtime", "Using", Order = 10, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Cake")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "false")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public override String PropertyNamespace { get; set; }
 
         [DataMember(Order = 14)]
-        [PlugInProperty("Runtime", "Using DotNet Version", Order = 11, Type = PlugInPropertyType.COGSelect, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NetCore\\.App\\.(Default|2\\.[1-9]|[3-9])")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [PlugInProperty("Runtime", "Using DotNet Version", Order = 11, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NetCore\\.App\\.(Default|2\\.[1-9]|[3-9])")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public String DotNetPropertyNamespace { get; set; }
 
         [DataMember(Order = 15)]
-        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 12, DependencyFieldName = nameof(DotNetPropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule(nameof(DotNetPropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Order = 12, DependencyFieldName = nameof(DotNetPropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
+        [VisibilityRule(nameof(DotNetPropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public String DotNetCustomProperty { get; set; }
 
         [DataMember(Order = 16)]
-        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 13, DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "false")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Order = 13, DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "false")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public override String CustomProperty { get; set; }
 
         [DataMember(Order = 17)]
-        [PlugInProperty("NuGet", "Sources", Order = 1, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Group = "NuGet", Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [PlugInProperty("NuGet", "Sources", Order = 1, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Group = "NuGet", Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public String NuGetSources { get; set; }
 
         [DataMember(Order = 18)]
         [PlugInProperty("NuGet", "Install prerelease packages", Order = 2, Validation = PluginValidationType.None, Group = "NuGet", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public Boolean NuGetPrerelease { get; set; }
 
         [DataMember(Order = 19)]
         [PlugInProperty("NuGet", "Use cache", Order = 3, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = "NuGet")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public Boolean NuGetUseCache { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Collector", "Using NuGet", Order = 4, Group = "NuGet", UseSmallInputBox = true, Type = PlugInPropertyType.COGSelect, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [PlugInProperty("Collector", "Using NuGet", Order = 4, Group = "NuGet", UseSmallInputBox = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public String NuGetPropertyNamespace { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 5, DependencyFieldName = nameof(NuGetPropertyNamespace), Group = "NuGet", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of the NuGet executable.")]
-        [VisibilityRule(nameof(NuGetPropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule("InstallCake", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "CakeRunnerDotNetFramework")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Order = 5, DependencyFieldName = nameof(NuGetPropertyNamespace), Group = "NuGet", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of the NuGet executable.")]
+        [VisibilityRule(nameof(NuGetPropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule("InstallCake", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "CakeRunnerDotNetFramework")]
         public String NuGetCustomProperty { get; set; }
         #endregion
 
         [DataMember(Order = 31)]
-        [PlugInProperty("Settings", "Configuration File", Order = 1, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, PlaceHolderText = @"$Workspace$\nuget.config", Expandable = true, Group = ".Net Tool", Description = "The NuGet configuration file (nuget.config) to use for the .Net tool restore operation. [--configfile]")]
-        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [PlugInProperty("Settings", "Configuration File", Order = 1, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, PlaceHolderText = @"$Workspace$\nuget.config", Expandable = true, Group = ".Net Tool", Description = "The NuGet configuration file (nuget.config) to use for the .Net tool restore operation. [--configfile]")]
+        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public String DotNetToolConfigurationFile { get; set; }
 
         [DataMember(Order = 32)]
-        [PlugInProperty(".Net Tool", "Additional Package Sources", Order = 2, Size = 3, Type = PlugInPropertyType.StringArray, Expandable = true, Description = "One or more additional NuGet package sources to use during the .Net tool restore operation. [--add-source]", Group = ".Net Tool")]
-        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [PlugInProperty(".Net Tool", "Additional Package Sources", Order = 2, Size = 3, Type = PlugInPropertyType.Memo, Expandable = true, Description = "One or more additional NuGet package sources to use during the .Net tool restore operation. [--add-source]", Group = ".Net Tool")]
+        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public String[] DotNetToolAdditionalPackageSources { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty("Settings", "Tool Manifest", Order = 3, PlaceHolderText = @".config\dotnet-tools.json", Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, Group = ".Net Tool", Description = "Path to the .Net tool manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]")]
-        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [PlugInProperty("Settings", "Tool Manifest", Order = 3, PlaceHolderText = @".config\dotnet-tools.json", Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true, Group = ".Net Tool", Description = "Path to the .Net tool manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]")]
+        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public String DotNetToolManifest { get; set; }
 
         [DataMember(Order = 34)]
         [PlugInProperty("Flags", "Enable restoring multiple projects in parallel.", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = ".Net Tool", Description = "Untick to disable parallel restoring of the .Net tool. [--disable-parallel]")]
-        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public Boolean DotNetToolEnableParallelProcessing { get => _dotNetToolEnableParallelProcessing ?? true; set => _dotNetToolEnableParallelProcessing = value; }
 
         [DataMember(Order = 35)]
         [PlugInProperty("Flags", "Ignore failed sources", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Group = ".Net Tool", Description = "Treat package source failures as warnings when restoring the .Net tool. [--ignore-failed-sources]")]
-        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public Boolean DotNetToolIgnoreFailedSources { get; set; }
 
         [DataMember(Order = 36)]
         [PlugInProperty("Flags", "Cache packages and http requests.", Order = 6, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = ".Net Tool", Description = "Untick to disable caching when restoring the .Net tool. [--no-cache]")]
-        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule("Runner", PlugInRuleOperator.Equal, "GlobalDotNetCoreTool")]
+        [VisibilityRule("RestoreLocalTool", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("Runner", PlugInRuleOperator.EqualTo, "GlobalDotNetCoreTool")]
         public Boolean DotNetToolUseCache { get => _dotNetToolUseCache ?? true; set => _dotNetToolUseCache = value; }
 
         [DataMember(Order = 40)]
-        [PlugInProperty("Settings", "Additional Arguments", Order = 1, Size = 12, Type = PlugInPropertyType.StringArray, MaxLength = 10 * 1024, Group = "Additional Arguments", Expandable = true, Description = "Use this to specify additional command line arguments to be passed to the script.", PlaceHolderText = "--showstuff=true")]
+        [PlugInProperty("Settings", "Additional Arguments", Order = 1, Size = 12, Type = PlugInPropertyType.Memo, MaxLength = 10 * 1024, Group = "Additional Arguments", Expandable = true, Description = "Use this to specify additional command line arguments to be passed to the script.", PlaceHolderText = "--showstuff=true")]
         public String[] AdditionalArguments { get; set; }
 
         [DataMember(Order = 1002)]

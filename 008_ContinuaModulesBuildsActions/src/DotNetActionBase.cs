@@ -65,7 +65,7 @@ public class DotNetActionBase : BuildExecuteAction
         "returned Exit Code 1",
     };
 
-    [PlugInProperty("Collector", "Using", Order = 99, Type = PlugInPropertyType.Enum, UseSmallInputBox = true,
+    [PlugInProperty("Collector", "Using", Order = 99, Type = PlugInPropertyType.Selection, UseSmallInputBox = true,
         ValueOptionsGetterType = typeof(VersionedCollectorPropertyValueOptionsGetter),
         Default = "NetCore.App.Default")]
     [DataMember(Order = 99)]
@@ -94,7 +94,7 @@ public class DotNetActionBase : BuildExecuteAction
 
     [PlugInProperty("Runtime", "DotNet Bitness",
         Description = "The bitness of the DotNet executable.",
-        Order = 101, Type = PlugInPropertyType.Enum,
+        Order = 101, Type = PlugInPropertyType.Selection,
         UseSmallInputBox = true,
         ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
         Default = "Default")]
@@ -103,21 +103,21 @@ public class DotNetActionBase : BuildExecuteAction
 
     [PlugInProperty("Runtime", "SDK Version", Order = 102,
         Description = "The SDK version to set in global.json file before running the DotNet executable.",
-        Type = PlugInPropertyType.Enum, UseSmallInputBox = true,
+        Type = PlugInPropertyType.Selection, UseSmallInputBox = true,
         ValueOptionsGetterType = typeof(DotNetReleasePropertyValueOptionsGetter),
         ValueOptionsGetterTagFilter = "sdk",
         Default = "Default")]
     [DataMember(Order = 102)]
     public string SdkVersion { get; set; }
 
-    [PlugInProperty("Runtime", "Custom SDK Version", Type = PlugInPropertyType.String, Order = 104,
+    [PlugInProperty("Runtime", "Custom SDK Version", Type = PlugInPropertyType.Text, Order = 104,
         Expandable = true, PlaceHolderText = "3.0.100-preview3-010431", IsRequired = true,
         DependencyFieldName = nameof(SdkVersion), DependencyValue = "Custom")]
     [VisibilityRule(nameof(SdkVersion), PlugInRuleOperator.EqualTo, "Custom")]
     [DataMember(Order = 104)]
     public string CustomSdkVersion { get; set; }
 
-    [PlugInProperty("Options", "Log standard output", Order = 40, Type = PlugInPropertyType.Bool, Default = "True",
+    [PlugInProperty("Options", "Log standard output", Order = 40, Type = PlugInPropertyType.Boolean, Default = "True",
         Group = "Options")]
     [DataMember(Order = 40)]
     public bool LogDotNetOutput { get; set; }
@@ -125,7 +125,7 @@ public class DotNetActionBase : BuildExecuteAction
     [PlugInProperty("Options", "Verbosity", Order = 51,
         Description = "The verbosity of logging to use. [--verbosity]",
         Validation = PluginValidationType.Required,
-        Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Normal", Group = "Options")]
+        Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Normal", Group = "Options")]
     [VisibilityRule(nameof(LogDotNetOutput), PlugInRuleOperator.EqualTo, "true")]
     [DataMember(Order = 51)]
     public virtual MSBuildVerbosity LoggingVerbosity { get; set; }
@@ -190,14 +190,14 @@ public class DotNetActionBase : BuildExecuteAction
     /// <remarks>If no project is specified, a project in the current working directory will be used. If there are multiple projects or solutions in the same directory, there will be an error.</remarks>
     [PlugInProperty("Settings", "Project/Solution Path", Order = 2,
         Validation = PluginValidationType.Required,
-        Type = PlugInPropertyType.String, UseFileSpecs = true, FileSpecs = @".*proj|slnx?", IsRequired = false, Expandable = true,
+        Type = PlugInPropertyType.Text, UseFileSpecs = true, FileSpecs = @".*proj|slnx?", IsRequired = false, Expandable = true,
         Description = "Path to project file, solution file or folder. If a folder is specified, it will be searched for a file that has a file extension that ends in 'proj' or,  is 'sln' or 'slnx'. Defaults to the workspace folder.",
         PlaceHolderText = "$Workspace$\\project.csproj")]
     [DataMember(Order = 2)]
     public virtual string Project { get; set; }
 
     [PlugInProperty("Settings", "Working Folder", Order = 3, IsRequired = false,
-        Type = PlugInPropertyType.String, Expandable = true,
+        Type = PlugInPropertyType.Text, Expandable = true,
         Description = "Optional working folder for running the executable. Defaults to the project folder.",
         PlaceHolderText = "$Workspace$")]
     [DataMember(Order = 3)]
@@ -627,7 +627,7 @@ public class DotNetActionBase : BuildExecuteAction
     {
         if (_sdkVersionGroupOpened)
             return;
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Info, "Set SDK Version"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Set SDK Version"));
         _sdkVersionGroupOpened = true;
     }
 
@@ -635,7 +635,7 @@ public class DotNetActionBase : BuildExecuteAction
     {
         if (!_sdkVersionGroupOpened)
             return;
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Info, "Set SDK Version"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Set SDK Version"));
         _sdkVersionGroupOpened = false;
     }
 
@@ -715,7 +715,7 @@ public class DotNetActionBase : BuildExecuteAction
                 // backup the original file
                 try
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Info,
+                    context.SendLogMessage(new Message(MessageStatusType.Information,
                         $"Backing up the existing \"global.json\" file before updating the sdk version to \"{sdkVersion}\"."));
                     Alphaleonis.Win32.Filesystem.File.Copy(globalJsonFile, globalJsonBackupFile, overwrite: true);
                 }
@@ -729,7 +729,7 @@ public class DotNetActionBase : BuildExecuteAction
 
             try
             {
-                context.SendLogMessage(new Message(MessageStatusType.Info,
+                context.SendLogMessage(new Message(MessageStatusType.Information,
                     $"Writing the sdk version \"{sdkVersion}\" to the file \"{globalJsonFile}\"."));
                 Alphaleonis.Win32.Filesystem.File.WriteAllText(globalJsonFile, jsonFileText);
                 // Set only after a successful write, so cleanup never deletes a global.json this
@@ -757,7 +757,7 @@ public class DotNetActionBase : BuildExecuteAction
     {
         if (_cleanupGroupOpened)
             return;
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Info, "Cleanup"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Cleanup"));
         _cleanupGroupOpened = true;
     }
 
@@ -765,7 +765,7 @@ public class DotNetActionBase : BuildExecuteAction
     {
         if (!_cleanupGroupOpened)
             return;
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Info, "Cleanup"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Cleanup"));
         _cleanupGroupOpened = false;
     }
 
@@ -790,7 +790,7 @@ public class DotNetActionBase : BuildExecuteAction
                 // Delete temporary file
                 try
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Info, $"Deleting temporary file \"{globalJsonFile}\".", true));
+                    context.SendLogMessage(new Message(MessageStatusType.Information, $"Deleting temporary file \"{globalJsonFile}\".", true));
                     Alphaleonis.Win32.Filesystem.File.Delete(globalJsonFile);
                 }
                 catch (Exception ex)
@@ -809,7 +809,7 @@ public class DotNetActionBase : BuildExecuteAction
                 if (Alphaleonis.Win32.Filesystem.File.Exists(globalJsonFileBackup))
                 {
                     OpenCleanupGroup(context);
-                    context.SendLogMessage(new Message(MessageStatusType.Info,
+                    context.SendLogMessage(new Message(MessageStatusType.Information,
                         $"Restoring the original file \"{globalJsonFile}\" from backup."));
                     Alphaleonis.Win32.Filesystem.File.Copy(globalJsonFileBackup, globalJsonFile, overwrite: true);
                 }

@@ -21,7 +21,7 @@ namespace Continua.Modules.Builds.Actions
     public sealed class DotNetAddAction : DotNetActionBase
     {
         #region PlugIn Properties
-        [DataMember(Order = 1), PlugInProperty("Settings", "What To Add", Order = 1, Type = PlugInPropertyType.Enumeration,
+        [DataMember(Order = 1), PlugInProperty("Settings", "What To Add", Order = 1, Type = PlugInPropertyType.Selection,
                 ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public DotNetAddType AddType { get; set; }
         
@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 3), PlugInProperty("Settings", "Solution Path", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text,
             IsRequired = false, UseFileSpecs = true, FileSpecs = "slnx?", Expandable = true, Description = "Path to solution file to modify. If a folder is specified, the folder will be searched for a file that has a file extension `sln` or `slnx`. If there are multiple solution files in the folder, one must be specified. Defaults to the workspace folder.",
-            PlaceHolderText = "$Workspace$\\solution.sln"), VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.ProjectToSolution))]
+            PlaceHolderText = "$Workspace$\\solution.sln"), VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.ProjectToSolution))]
         public string Solution { get; set; }
         
         /// <summary>
@@ -49,7 +49,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 4), PlugInProperty("Settings", "Project Paths", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Memo, 
             UseFileSpecs = true, FileSpecs = ".*proj", IsRequired = true, Expandable = true, Patternable = true, Description = "Paths to project files to add to solution.",
-            PlaceHolderText = "$Workspace$\\project.csproj"), VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.ProjectToSolution))]
+            PlaceHolderText = "$Workspace$\\project.csproj"), VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.ProjectToSolution))]
         public string[] ProjectPaths { get; set; }
         
         [DataMember(Order = 5), PlugInProperty("Settings", "Target Framework", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text,
@@ -58,22 +58,22 @@ namespace Continua.Modules.Builds.Actions
         
         [DataMember(Order = 6), PlugInProperty("Settings", "Project References", Order = 6, Validation = PluginValidationType.None, Type = PlugInPropertyType.Memo, 
             IsRequired = true, Expandable = true, Description = "One or more project references to add."), 
-         VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.ReferenceToProject))]
+         VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.ReferenceToProject))]
         public string[] ProjectReferences { get; set; }
         
         [DataMember(Order = 7), PlugInProperty("Settings", "Package Name", Order = 7, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = true, Expandable = true, Description = "The name of the package reference to add."), 
-         VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
+         VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.PackageToProject))]
         public string PackageName { get; set; }
         
         [DataMember(Order = 8), PlugInProperty("Settings", "Package Version", Group = "Settings", Order = 8, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, IsRequired = false, 
             Expandable = true, Description = "The version of the package to add. [--version]", PlaceHolderText = "Release"),
-         VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
+         VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.PackageToProject))]
         public string Version { get; set; }
         
         [DataMember(Order = 9), PlugInProperty("Settings", "Package Source", Group = "Settings", Order = 9, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Description = "The NuGet package source to use during the restore operation. [--source]"),
-         VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
+         VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.PackageToProject))]
         public string PackageSource { get; set; }
         
         /// <summary>
@@ -82,12 +82,12 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 10), PlugInProperty("Options", "Package Directory", Group = "Settings", Order = 10, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Description = "Directory to restore the package to. [--package-directory]"),
-         VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
+         VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.PackageToProject))]
         public string PackageDirectory { get; set; }
         
-        [DataMember(Order = 11), PlugInProperty("Settings", "Skip restore preview and compatibility check. [--no-restore]", Group = "Settings", Order = 11, Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, 
+        [DataMember(Order = 11), PlugInProperty("Settings", "Skip restore preview and compatibility check. [--no-restore]", Group = "Settings", Order = 11, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, 
             IsRequired = false, Expandable = true),
-         VisibilityRule(nameof(AddType), PlugInRuleOperator.EQUALS, nameof(DotNetAddType.PackageToProject))]
+         VisibilityRule(nameof(AddType), PlugInRuleOperator.EqualTo, nameof(DotNetAddType.PackageToProject))]
         public bool NoRestore { get; set; }
         #endregion
 

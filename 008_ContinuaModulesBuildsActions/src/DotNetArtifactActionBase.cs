@@ -20,7 +20,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 14), PlugInProperty("Settings", "Artifacts Path", Order = 14, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Group = "Settings", Description = @"All build output files will go in subfolders under the specified path, separated by project. [--artifacts-path]"), 
-         VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_MATCHES, @"^NetCore\.App\.[1-7]\.")]
+         VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotMatchRegEx, @"^NetCore\.App\.[1-7]\.")]
         public virtual string ArtifactsPath { get; set; }
         #endregion
 

@@ -33,31 +33,31 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 17), PlugInProperty("Settings", "Source", Order = 17, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, 
             IsRequired = false, Expandable = true, Group = "Settings", Description = @"The URI of the NuGet package source to use during the restore operation. [--source]"), 
-         VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_MATCHES, @"^NetCore\.App\.[1-5]\.")]
+         VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotMatchRegEx, @"^NetCore\.App\.[1-5]\.")]
         public string Source { get; set; }
         #endregion
         
         #region Flags
         
         [DataMember(Order = 31), PlugInProperty("Flags", "No incremental build", Order = 31, Description = "Set this flag to mark the build as unsafe for incremental build. This turns off incremental compilation and forces a clean rebuild of the project dependency graph. [--no-incremental]",
-            Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags")]
+            Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Flags")]
         public bool NoIncremental { get; set; }
         
         [DataMember(Order = 32), PlugInProperty("Flags", "No dependencies", Order = 32, Description = "Set this flag to ignore project-to-project references and only build the root project. [--no-dependencies]", 
-            Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags")]
+            Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Flags")]
         public bool NoDependencies { get; set; }
 
-        [DataMember(Order = 33), PlugInProperty("Flags", "Force all dependencies to be resolved. [--force]", Order = 33, Validation = PluginValidationType.None, Type = PlugInPropertyType.Flag, 
+        [DataMember(Order = 33), PlugInProperty("Flags", "Force all dependencies to be resolved. [--force]", Order = 33, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, 
             Default = "False", Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotStartWith, @"NetCore.App.1.")]
         public bool Force { get; set; }
         
-        [DataMember(Order = 34), PlugInProperty("Flags", "Self-contained", Description = "Publish the .NET Core runtime with your application. [--self-contained]", Order = 34, Validation = PluginValidationType.None, UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration, 
+        [DataMember(Order = 34), PlugInProperty("Flags", "Self-contained", Description = "Publish the .NET Core runtime with your application. [--self-contained]", Order = 34, Validation = PluginValidationType.None, UseSmallInputBox = true, Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(TrueFalseDefault.Default), Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotStartWith, @"NetCore.App.1.")]
         public TrueFalseDefault SelfContainedOption { get; set; }
 
 
         [DataMember(Order = 35), PlugInProperty("Flags", "Use current runtime", Order = 35, Description = "Use the current runtime as the target runtime. [--use-current-runtime]", Validation = PluginValidationType.None, 
-            Type = PlugInPropertyType.Flag, Default = "False", Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.NOT_MATCHES, @"^NetCore\.App\.[1-5]\.")]
+            Type = PlugInPropertyType.Boolean, Default = "False", Group = "Flags"), VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotMatchRegEx, @"^NetCore\.App\.[1-5]\.")]
         public bool UseCurrentRuntime { get; set; }
         #endregion
 

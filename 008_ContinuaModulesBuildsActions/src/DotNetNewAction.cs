@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Template",
 			Order        = 1,
 			Validation   = PluginValidationType.None,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			IsRequired   = true,
 			Expandable   = true,
 			Group        = "Settings",
@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Output Name",
 			Order        = 4,
 			Validation   = PluginValidationType.None,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			IsRequired   = false,
 			Expandable   = true,
 			Group        = "Settings",
@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",     "Output Directory",
 			Order         = 5,
 			IsRequired    = false,
-			Type          = PlugInPropertyType.Normal,
+			Type          = PlugInPropertyType.Text,
 			Expandable    = true,
 			Group         = "Settings",
 			Description   = "Location to place the generated output. The default is the current directory. [--output]")]
@@ -71,7 +71,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Framework",
 			Order        = 6,
 			Validation   = PluginValidationType.None,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			IsRequired   = false,
 			Expandable   = true,
 			Group        = "Settings",
@@ -82,7 +82,7 @@ namespace Continua.Modules.Builds.Actions
 		
 		                   [PlugInProperty("Settings",       "Language",
 			Order          = 7,
-			Type           = PlugInPropertyType.Enum,
+			Type           = PlugInPropertyType.Selection,
 			UseSmallInputBox = true,
 			Default        = nameof(DotNetNewLanguage.Default),
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -92,7 +92,7 @@ namespace Continua.Modules.Builds.Actions
 		public DotNetNewLanguage Language { get; set; }
 
 		                   [PlugInProperty("Settings",    "Custom Language",
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			Order        = 8,
 			Expandable   = true,
 			Group        = "Settings",
@@ -102,7 +102,7 @@ namespace Continua.Modules.Builds.Actions
 			Description  = "Custom language identifier for the template. [--language]")]
 		[VisibilityRule(
 			nameof(Language),
-			PlugInRuleOperator.Equals,
+			PlugInRuleOperator.EqualTo,
 			nameof(DotNetNewLanguage.Custom))]
 		[DataMember(Order = 8)]
 		public string CustomLanguage { get; set; }
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Project Path",
 			Order        = 9,
 			Validation   = PluginValidationType.None,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			UseFileSpecs = true,
 			FileSpecs    = ".*proj",
 			IsRequired   = false,

@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Runtime",
 			Order        = 12,
 			Validation   = PluginValidationType.None,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			IsRequired   = false,
 			Expandable   = true,
 			Group        = "Settings",
@@ -48,7 +48,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Output Directory",
 			Order        = 15,
 			IsRequired   = false,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			Expandable   = true,
 			Description  = "Directory in which to place the built packages. [--output]")]
 		[DataMember(Order = 15)]
@@ -65,7 +65,7 @@ namespace Continua.Modules.Builds.Actions
 		                   [PlugInProperty("Settings",    "Version Suffix",
 			Order        = 16,
 			Validation   = PluginValidationType.None,
-			Type         = PlugInPropertyType.Normal,
+			Type         = PlugInPropertyType.Text,
 			IsRequired   = false,
 			Expandable   = true,
 			Group        = "Settings",

@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions
              Order = 12,
              Description = "Target runtime to publish for. This is used when creating a self-contained deployment (SCD). For a list of Runtime Identifiers (RIDs), see the <a target=\"_blank\" href=\"https://docs.microsoft.com/en-us/dotnet/core/rid-catalog\">RID catalog</a>. Default is to publish a framework-dependent deployment (FDD). [--runtime]",
              Validation = PluginValidationType.None,
-             Type = PlugInPropertyType.String,
+             Type = PlugInPropertyType.Text,
              IsRequired = false,
              Expandable = true,
              Group = "Settings")]
@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.Actions
             "Output Directory",
             Order = 15,
             IsRequired = false,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Expandable = true,
             HoverInformation = "If left empty, it will default to ./bin/[configuration]/[framework]/ for a framework-dependent deployment or ./bin/[configuration]/[framework]/[runtime] for a self-contained deployment.",
             Description = "Directory in which to place the published artifacts. [--output]")]
@@ -72,7 +72,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 16,
             Description = "Defines what * should be replaced with in the version field in the project file. The format follows NuGet's version guidelines. [--version-suffix]",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Expandable = true,
             Group = "Settings")]
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Actions
             "Manifests",
             Order = 20,
             Description = "Specify one or more paths of target manifest files to use to trim the set of packages published with the app. [--manifest]",
-            Type = PlugInPropertyType.Strings,
+            Type = PlugInPropertyType.Memo,
             IsRequired = false,
             Expandable = true,
             Group = "Manifests",
@@ -117,7 +117,7 @@ namespace Continua.Modules.Builds.Actions
             Type = PlugInPropertyType.Boolean,
             Default = "True",
             Group = "Flags")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.IsNotMatchForRegex, @"^NetCore\.App\.(1|2\.0)\.")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotMatchRegEx, @"^NetCore\.App\.(1|2\.0)\.")]
         public bool NoBuild { get; set; }
 
         [DataMember(Order = 32)]
@@ -160,7 +160,7 @@ namespace Continua.Modules.Builds.Actions
             Description = "Publish the .NET Core runtime with your application. [--self-contained]",
             Validation = PluginValidationType.None,
             UseSmallInputBox = true,
-            Type = PlugInPropertyType.Enumeration,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Default",
             Group = "Flags")]
@@ -197,7 +197,7 @@ namespace Continua.Modules.Builds.Actions
             Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.IsNotMatchForRegex, @"^NetCore\.App\.[1-5]\.")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotMatchRegEx, @"^NetCore\.App\.[1-5]\.")]
         public bool UseCurrentRuntime { get; set; }
 
         /// <summary>
@@ -211,11 +211,11 @@ namespace Continua.Modules.Builds.Actions
             Order = 18,
             Description = "The URI of the NuGet package source to use during the restore operation. [--source]",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Expandable = true,
             Group = "Settings")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.IsNotMatchForRegex, @"^NetCore\.App\.[1-5]\.")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.DoesNotMatchRegEx, @"^NetCore\.App\.[1-5]\.")]
         public string Source { get; set; }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Actions
             "Settings",
             "What To Remove",
             Order = 1,
-            Type = PlugInPropertyType.Enumeration,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public DotNetRemoveType RemoveType { get; set; }
 
@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 2,
             Description = "Path to project file or folder to modify. If a folder is specified, the folder will be searched for a file that has a file extension that ends in `proj`. Defaults to the workspace folder.",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Expandable = true,
             UseFileSpecs = true,
@@ -62,13 +62,13 @@ namespace Continua.Modules.Builds.Actions
             Order = 3,
             Description = "Path to solution file to modify. If a folder is specified, the folder will be searched for a file that has a file extension `sln` or `slnx`. If there are multiple solution files in the folder, one must be specified. Defaults to the workspace folder.",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Expandable = true,
             UseFileSpecs = true,
             FileSpecs = @"slnx?",
             PlaceHolderText = "$Workspace$\\solution.sln")]
-        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.IsEqual, nameof(DotNetRemoveType.ProjectFromSolution))]
+        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.EqualTo, nameof(DotNetRemoveType.ProjectFromSolution))]
         public string Solution { get; set; }
 
         [DataMember(Order = 4)]
@@ -78,12 +78,12 @@ namespace Continua.Modules.Builds.Actions
             Order = 4,
             Description = "Paths to project files to remove from solution.",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Strings,
+            Type = PlugInPropertyType.Memo,
             IsRequired = true,
             Expandable = true,
             Patternable = true,
             PlaceHolderText = "$Workspace$\\project.csproj")]
-        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.IsEqual, nameof(DotNetRemoveType.ProjectFromSolution))]
+        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.EqualTo, nameof(DotNetRemoveType.ProjectFromSolution))]
         public string[] ProjectPaths { get; set; }
 
         [DataMember(Order = 5)]
@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 5,
             Description = "Removes references only when targeting a specific framework. [--framework]",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Expandable = true)]
         [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.MatchesRegEx, nameof(DotNetRemoveType.ReferenceFromProject))]
@@ -106,10 +106,10 @@ namespace Continua.Modules.Builds.Actions
             Order = 6,
             Description = "One or more project references to remove.",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Strings,
+            Type = PlugInPropertyType.Memo,
             IsRequired = true,
             Expandable = true)]
-        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.IsEqual, nameof(DotNetRemoveType.ReferenceFromProject))]
+        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.EqualTo, nameof(DotNetRemoveType.ReferenceFromProject))]
         public string[] ProjectReferences { get; set; }
 
         [DataMember(Order = 7)]
@@ -119,10 +119,10 @@ namespace Continua.Modules.Builds.Actions
             Order = 7,
             Description = "The name of the package reference to remove.",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = true,
             Expandable = true)]
-        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.IsEqual, nameof(DotNetRemoveType.PackageFromProject))]
+        [VisibilityRule(nameof(RemoveType), PlugInRuleOperator.EqualTo, nameof(DotNetRemoveType.PackageFromProject))]
         public string PackageName { get; set; }
 
         #endregion "Actions Params"

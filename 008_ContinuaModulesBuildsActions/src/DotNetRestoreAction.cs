@@ -107,7 +107,7 @@ namespace Continua.Modules.Builds.Actions
             "Packages Directory",
             Order = 12,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.FileTextbox,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Group = "Settings",
             Expandable = true,
@@ -121,7 +121,7 @@ namespace Continua.Modules.Builds.Actions
             "Enable restoring multiple projects in parallel.", 
             Order = 20,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "True",
             Group = "Flags",
             Description = "Untick to disable parallel restoring. [--disable-parallel]")]
@@ -135,7 +135,7 @@ namespace Continua.Modules.Builds.Actions
             "Ignore failed sources", 
             Order = 21,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags",
             Description = "Only warn on failed sources if there are packages meeting a version requirement. [--ignore-failed-sources]")]
@@ -146,7 +146,7 @@ namespace Continua.Modules.Builds.Actions
             "Cache packages and http requests.", 
             Order = 22,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "True",
             Group = "Flags",
             Description = "Untick to disable caching. [--no-cache]")]
@@ -157,7 +157,7 @@ namespace Continua.Modules.Builds.Actions
             "Ignore dependencies.", 
             Order = 23,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags",
             Description = "Tick this to ignore project-to-project (P2P) references and only build the root project. [--no-dependencies]")]
@@ -168,7 +168,7 @@ namespace Continua.Modules.Builds.Actions
             "Force all dependencies to be resolved even if the last restore was successful. [--force]",
             Order = 24,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "NetCore.App.1.")]
@@ -179,7 +179,7 @@ namespace Continua.Modules.Builds.Actions
             "Force restore to reevaluate all dependencies even if a lock file already exists. [--force-evaluate]",
             Order = 25,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags",
             VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
@@ -191,7 +191,7 @@ namespace Continua.Modules.Builds.Actions
             "Lock the project lock file - don't update it. [--locked-mode]",
             Order = 26,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags",
             VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
@@ -203,7 +203,7 @@ namespace Continua.Modules.Builds.Actions
             "Generate a project lock file to be used with the restore. [--use-lock-file]",
             Order = 27,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags",
             HoverInformation = "An alternative lock file path can be specified on the Configuration tab",
@@ -216,7 +216,7 @@ namespace Continua.Modules.Builds.Actions
             "Configuration File",
             Order = 30,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.FileTextbox,
+            Type = PlugInPropertyType.Text,
             Group = "Configuration",
             IsRequired = false, 
             Expandable = true,
@@ -229,7 +229,7 @@ namespace Continua.Modules.Builds.Actions
             "Lock File",
             Order = 31,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.FileTextbox,
+            Type = PlugInPropertyType.Text,
             Group = "Configuration",
             IsRequired = false,
             Expandable = true,
@@ -237,7 +237,7 @@ namespace Continua.Modules.Builds.Actions
             PlaceHolderText = "version_1_packages.lock.json",
             VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.(1\.|2\.0\.|2\.1\.[0-5]$)")]
-        [VisibilityRule("UseLockFile", PlugInRuleOperator.IsEqual, "True")]
+        [VisibilityRule("UseLockFile", PlugInRuleOperator.EqualTo, "True")]
         public string LockFilePath { get; set; }
 
         
@@ -247,7 +247,7 @@ namespace Continua.Modules.Builds.Actions
             Description = "Use the current runtime as the target runtime. [--use-current-runtime]",
             Order = 28,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Flags")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[1-5]\.")]
@@ -259,7 +259,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 60,
             Description = "Suppress the startup banner and copyright message. [--nologo]",
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.Checkbox,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Group = "Options")]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[12]\.")]

@@ -84,33 +84,33 @@ namespace Continua.Modules.Builds.Actions
 		[DataMember(Order = 34)]
 		[PlugInProperty("Flags", "Self-contained", Order = 34,
 			Description = "Publish the .NET runtime with your application so the runtime doesn't need to be installed on the target machine. [--self-contained]",
-			Type = PlugInPropertyType.Enum, UseSmallInputBox = true,
+			Type = PlugInPropertyType.Selection, UseSmallInputBox = true,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Default = "Default")]
-		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegularExpression, @"^NetCore\.App\.[1-5]\.")]
+		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[1-5]\.")]
 		public TrueFalseDefault SelfContainedOption { get; set; }
 
 		[DataMember(Order = 22)]
 		[PlugInProperty("Application", "Application Arguments", Order = 22, IsRequired = false,
-			Size = 3, Type = PlugInPropertyType.MultiLineString,
+			Size = 3, Type = PlugInPropertyType.Memo,
 			Description = "Arguments to be passed to the application being run. [--]",
 			Expandable = true)]
 		public string[] ApplicationArguments { get; set; }
 
 		[DataMember(Order = 23)]
 		[PlugInProperty("Application", "Application Environment Variables", Order = 23, IsRequired = false,
-			Size = 3, Type = PlugInPropertyType.MultiLineString,
+			Size = 3, Type = PlugInPropertyType.Memo,
 			Description = "Environment variables to set in the process being run, one per line in KEY=VALUE format. [-e|--environment]", 
 			PlaceHolderText = "ASPNETCORE_ENVIRONMENT=Development",
 			Expandable = true)]
-		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegularExpression, @"^NetCore\.App\.[1-8]\.")]
+		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[1-8]\.")]
 		public string[] RunEnvironmentVariables { get; set; }
 
 		[DataMember(Order = 24)]
 		[PlugInProperty("Application", "Application File", Order = 24, IsRequired = false,
 			Description = "The path to the file-based app to run. If not specified, the current directory is used. [--file]",
 			Expandable = true)]
-		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegularExpression, @"^NetCore\.App\.[1-9]\.")]
+		[VisibilityRule("PropertyNamespace", PlugInRuleOperator.MatchesRegEx, @"^NetCore\.App\.[1-9]\.")]
 		public string FilePath { get; set; }
 		#region Obsoleted
 

@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 2)]
         [PlugInProperty(ActionPropertyGroups.Settings, "Project/Solution/\nAssembly Path",
           Order = 2,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
@@ -70,7 +70,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Settings, "Output Directory",
           Order = 4,
           IsRequired = false,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Expandable = true,
           Description = "Directory where test binaries can be found. [--output]")]
         public string OutputDirectory { get; set; }
@@ -80,7 +80,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Settings, "Settings File",
           Order = 5,
           IsRequired = false,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Expandable = true,
           Description = "Path to file with settings to use when running tests. [--settings]")]
         public string SettingsFile { get; set; }
@@ -90,7 +90,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Settings, "Framework",
           Order = 11,
           Group = ActionPropertyGroups.Settings,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
@@ -102,13 +102,13 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Settings, "Runtime",
           Order = 12,
           Group = ActionPropertyGroups.Settings,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
           Description = "Target runtime to build for. For a list of Runtime Identifiers (RIDs), " +
             "see the <a target=\"_blank\" href=\"https://docs.microsoft.com/en-us/dotnet/core/rid-catalog\">RID catalog</a>. [--runtime]")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.(1|2\.0|2\.1)\.")]
         public override string Runtime { get; set; }
 
@@ -138,7 +138,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Test, "Test Runner Arguments",
           Order = 21,
           Group = ActionPropertyGroups.Test,
-          Type = PlugInPropertyType.MultiLineString,
+          Type = PlugInPropertyType.Memo,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
@@ -154,7 +154,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Test, "Filter",
           Order = 22,
           Group = ActionPropertyGroups.Test,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
@@ -169,7 +169,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Test, "Test Diagnostics File",
           Order = 23,
           Group = ActionPropertyGroups.Test,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
@@ -182,7 +182,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Test, "Data Collector",
           Order = 24,
           Group = ActionPropertyGroups.Test,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
@@ -198,7 +198,7 @@ namespace Continua.Modules.Builds.Actions
           Order = 40,
           IsRequired = false,
           Group = ActionPropertyGroups.Logging,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Expandable = true,
           Description = "The directory where the test results files are saved to. If left blank, " +
             "a TestResults folder under the Working Folder is used. " +
@@ -227,7 +227,7 @@ namespace Continua.Modules.Builds.Actions
           Group = ActionPropertyGroups.Logging,
           Type = PlugInPropertyType.Boolean
           )]
-        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.EqualTo,
           "True")]
         public bool LoggerVerboseLogging { get; set; }
         
@@ -239,7 +239,7 @@ namespace Continua.Modules.Builds.Actions
           Type = PlugInPropertyType.Boolean,
           Default = "True"
           )]
-        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.EqualTo,
           "True")]
         public bool CleanupInternalLoggerResultFiles { get; set; }
 
@@ -248,13 +248,13 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Logging, "Test Adapter Path",
           Order = 44,
           Group = ActionPropertyGroups.Logging,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
           Description = "The path to custom test adapters to use for logging test results. [--test-adapter-path]"
           )]
-        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.EqualTo,
           "False")]
         public string TestAdapterPath { get; set; }
 
@@ -263,13 +263,13 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Logging, "Logger",
           Order = 45,
           Group = ActionPropertyGroups.Logging,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           Validation = PluginValidationType.None,
           IsRequired = false,
           Expandable = true,
           Description = "The name or url to a test results logger. [--logger]"
           )]
-        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(UseInternalLogger), PlugInRuleOperator.EqualTo,
           "False")]
         public string Logger { get; set; }
 
@@ -298,7 +298,7 @@ namespace Continua.Modules.Builds.Actions
             "[--list-tests]",
           Default = "False"
         )]
-        [VisibilityRule(nameof(LogDotNetOutput), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(LogDotNetOutput), PlugInRuleOperator.EqualTo,
           "true")]
         public bool ListTests { get; set; }
 
@@ -313,7 +313,7 @@ namespace Continua.Modules.Builds.Actions
             "that captures the order of tests execution before the crash." ,
           Default = "False"
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.(1|2\.0)\.")]
         public bool Blame { get; set; }
 
@@ -327,7 +327,7 @@ namespace Continua.Modules.Builds.Actions
             "[--blame-crash]",
           Default = "False"
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-3]\.")]
         public bool BlameCrash { get; set; }
 
@@ -336,7 +336,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Flags, "Blame crash dump type",
           Order = 35,
           Group = ActionPropertyGroups.Flags,
-          Type = PlugInPropertyType.Enum,
+          Type = PlugInPropertyType.Selection,
           UseSmallInputBox = true,
           Description = "The type of crash dump to collect. " +
             "[--blame-crash-dump-type]",
@@ -344,9 +344,9 @@ namespace Continua.Modules.Builds.Actions
           ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
           VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-3]\.")]
-        [VisibilityRule(nameof(BlameCrash), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(BlameCrash), PlugInRuleOperator.EqualTo,
           "True")]
         public BlameDumpType BlameCrashDumpType { get; set; }
 
@@ -361,9 +361,9 @@ namespace Continua.Modules.Builds.Actions
           Default = "False" ,
           VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-3]\.")]
-        [VisibilityRule(nameof(BlameCrash), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(BlameCrash), PlugInRuleOperator.EqualTo,
           "True")]
         public bool BlameCrashCollectAlways { get; set; }
 
@@ -376,7 +376,7 @@ namespace Continua.Modules.Builds.Actions
           Description = "Collect a hang dump when a test exceeds the given timeout. [--blame-hang]",
           Default = "False"
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-3]\.")]
         public bool BlameHang { get; set; }
 
@@ -385,7 +385,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Flags, "Blame hang dump type",
           Order = 38,
           Group = ActionPropertyGroups.Flags,
-          Type = PlugInPropertyType.Enum,
+          Type = PlugInPropertyType.Selection,
           UseSmallInputBox = true,
           Description = "The type of hang dump to collect. When 'None', test host is terminated on timeout but " +
             "no dump is collected. [--blame-hang-dump-type]",
@@ -393,9 +393,9 @@ namespace Continua.Modules.Builds.Actions
           ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
           VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-3]\.")]
-        [VisibilityRule(nameof(BlameHang), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(BlameHang), PlugInRuleOperator.EqualTo,
           "True")]
         public BlameHangDumpType BlameHangDumpType { get; set; }
 
@@ -404,7 +404,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Flags, "Blame hang timeout",
           Order = 39,
           Group = ActionPropertyGroups.Flags,
-          Type = PlugInPropertyType.String,
+          Type = PlugInPropertyType.Text,
           UseSmallInputBox = true,
           Description = "Per-test timeout after which a hang dump is triggered. " +
             "Specify as e.g. 30s, 5m, 1.5h. [--blame-hang-timeout]",
@@ -415,9 +415,9 @@ namespace Continua.Modules.Builds.Actions
           DependencyValue = "True",
           VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And
         )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-3]\.")]
-        [VisibilityRule(nameof(BlameHang), PlugInRuleOperator.IsEqualTo,
+        [VisibilityRule(nameof(BlameHang), PlugInRuleOperator.EqualTo,
           "True")]
         public string BlameHangTimeout { get; set; }
 
@@ -438,7 +438,7 @@ namespace Continua.Modules.Builds.Actions
           Order = 20,
           Group = ActionPropertyGroups.AdditionalArguments,
           MaxLength = 10240,
-          Type = PlugInPropertyType.MultiLineString,
+          Type = PlugInPropertyType.Memo,
           Size = 12,
           Expandable = true,
           Description = "Use this to specify additional command line arguments and properties. Note that these will placed at " +
@@ -452,7 +452,7 @@ namespace Continua.Modules.Builds.Actions
           ActionPropertyGroups.Test, "Test Environment Variables",
           Order = 25,
           Group = ActionPropertyGroups.Test,
-          Type = PlugInPropertyType.MultiLineString,
+          Type = PlugInPropertyType.Memo,
           Size = 3,
           Validation = PluginValidationType.None,
           IsRequired = false,
@@ -460,7 +460,7 @@ namespace Continua.Modules.Builds.Actions
           Description = "Environment variables to set for the test process, one per line in KEY=VALUE format. Use of this option forces the tests to be run in an isolated process. [-e|--environment]",
           PlaceHolderText = "DOTNET_ENVIRONMENT=Testing"
           )]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegex,
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.MatchesRegEx,
           @"^NetCore\.App\.[1-5]\.")]
         public string[] TestEnvironmentVariables { get; set; }
 
@@ -489,7 +489,7 @@ namespace Continua.Modules.Builds.Actions
           Validation = PluginValidationType.PositiveIntegerOr0,
           Description = "How many seconds to wait for command line to " +
             "write output before timing out. Set to zero to wait until the main timeout.")]
-        [ConditionalDefaultRule(nameof(LoggingVerbosity), PlugInRuleOperator.IsEqualTo,
+        [ConditionalDefaultRule(nameof(LoggingVerbosity), PlugInRuleOperator.EqualTo,
               new[] { "Quiet", "Minimal", "*" },
               new[] { "0", "300", "60" })]
         public override int NoOutputTimeoutInSeconds { get; set; }
@@ -784,7 +784,7 @@ namespace Continua.Modules.Builds.Actions
                 }
                 catch (ParsingException ce)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Failure,
+                    context.SendLogMessage(new Message(MessageStatusType.Error,
                       ce.Message ?? ""));
                     // A parse failure fails the step before anything is registered with the
                     // server, so partial results from earlier files are discarded.
@@ -792,7 +792,7 @@ namespace Continua.Modules.Builds.Actions
                 }
                 catch (SteppingException ex)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Failure,
+                    context.SendLogMessage(new Message(MessageStatusType.Error,
                       $"An error occurred while parsing unit test results output.\n{ex.ToDetailedString()}"));
                     return false;
                 }
@@ -911,7 +911,7 @@ namespace Continua.Modules.Builds.Actions
             // here.
             if (files.Count < 1)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure,
+                context.SendLogMessage(new Message(MessageStatusType.Error,
                 $"No test result files were logged by ContinuaCI DotNet Test Logger"));
             }
 

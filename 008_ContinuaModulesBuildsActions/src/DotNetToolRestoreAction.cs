@@ -21,11 +21,11 @@ namespace Continua.Modules.Builds.Actions
 
         #region Inputs
         [DataMember(Order = 3)]
-        [PlugInProperty("Settings", "Working Folder", Order = 3, IsRequired = false, Type = PlugInPropertyType.String, Expandable = true, Description = "Optional working folder for running the executable. Defaults to the workspace folder.", PlaceHolderText = "$Workspace$")]
+        [PlugInProperty("Settings", "Working Folder", Order = 3, IsRequired = false, Type = PlugInPropertyType.Text, Expandable = true, Description = "Optional working folder for running the executable. Defaults to the workspace folder.", PlaceHolderText = "$Workspace$")]
         public override string WorkingFolder { get; set; }
 
         [DataMember(Order = 5)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Settings", "Configuration File", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true, Description = "The NuGet configuration file (nuget.config) to use for the restore operation. [--configfile]", PlaceHolderText = "$Workspace$\\nuget.config")]
+        [PlugInProperty("Settings", "Configuration File", Order = 5, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true, Description = "The NuGet configuration file (nuget.config) to use for the restore operation. [--configfile]", PlaceHolderText = "$Workspace$\\nuget.config")]
         public string ConfigurationFile { get; set; }
 
         [DataMember(Order = 6)] //DataMember has to be added to all base properties to be serialisable
@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.Actions
         public string[] AdditionalPackageSources { get; set; }
 
         [DataMember(Order = 7)] //DataMember has to be added to all base properties to be serialisable
-        [PlugInProperty("Settings", "Tool Manifest", Order = 7, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true, Description = "Path to the manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]", PlaceHolderText = ".config\\dotnet-tools.json")]
+        [PlugInProperty("Settings", "Tool Manifest", Order = 7, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true, Description = "Path to the manifest file. Defaults to .config\\dotnet-tools.json. [--tool-manifest]", PlaceHolderText = ".config\\dotnet-tools.json")]
         public string ToolManifest { get; set; }
 
 

@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions
                 if (String.IsNullOrEmpty(expanded))
                 {
                     string message = "The File / Directory '" + Source + "' specified for the If Exists action expands to an empty string";
-                    context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                    context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
                     return false;
                 }
 
@@ -70,7 +70,7 @@ namespace Continua.Modules.Builds.Actions
                 string message = "An error occurred while checking for the existence of the " + (IsFile ? "file" : "directory") + " '" +
                     (String.IsNullOrEmpty(expanded) ? Source : expanded) + "': " + exp.Message;
 
-                context.SendLogMessage(new Message(MessageStatusType.Failed, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
                 fileExists = false;
             }
 
@@ -101,32 +101,32 @@ namespace Continua.Modules.Builds.Actions
             catch (System.Security.SecurityException sexp)
             {
                 message = "There was a security exception while checking for the existence of the file '" + fullFilePath + "': '" + sexp.Message + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (ArgumentException)
             {
                 message = "The file '" + Source + "' specified for the If Exists action expands to an invalid path '" + fullFilePath + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (UnauthorizedAccessException uexp)
             {
                 message = "There was a unauthorised access exception while checking for the existence of the file '" + fullFilePath + "': '" + uexp.Message + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (System.IO.PathTooLongException plexp)
             {
                 message = "The file '" + Source + "' specified for the If Exists action expands to an path which is too long for the operating system '" + fullFilePath + "': Message: " + plexp.Message;
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (NotSupportedException)
             {
                 message = "The file '" + Source + "' specified for the If Exists action expands to an invalid path '" + fullFilePath + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (System.Exception exp)
             {
                 message = "An exception occurred while checking for the existence of the file '" + fullFilePath + "': '" + exp.Message + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
 
             return fileExists;
@@ -152,22 +152,22 @@ namespace Continua.Modules.Builds.Actions
             catch (System.Security.SecurityException sexp)
             {
                 message = "There was a security exception while checking for the existence of the directory '" + fullDirectoryPath + "': '" + sexp.Message + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (ArgumentException)
             {
                 message = "The directory '" + Source + "' specified for the If Exists action expands to an invalid path '" + fullDirectoryPath + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (System.IO.PathTooLongException plexp)
             {
                 message = "The directory '" + Source + "' specified for the If Exists action expands to an path which is too long for the operating system '" + fullDirectoryPath + "': Message: " + plexp.Message;
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
             catch (System.Exception exp)
             {
                 message = "An exception occurred while checking for the existence of the directory '" + fullDirectoryPath + "': '" + exp.Message + "'";
-                context.SendLogMessage(new Message(MessageStatusType.Critical, message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
             }
 
             return directoryExists;

@@ -54,13 +54,13 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Paths", "Results Type", Default = "File", Order = 1, Type = PlugInPropertyType.Enumeration,
+        [PlugInProperty("Paths", "Results Type", Default = "File", Order = 1, Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public TestRunnerResultType ResultType { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Paths", "Results File", Order = 2, Type = PlugInPropertyType.String, IsRequired = true, Expandable = true, Description = "The path and filename of the results file from the test runner to generate a report from. [-i]", PlaceHolderText = "$Workspace$\\results\\nunit.xml")]
-        [VisibilityRule(nameof(ResultType), PlugInRuleOperator.Equal, "File")]
+        [PlugInProperty("Paths", "Results File", Order = 2, Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "The path and filename of the results file from the test runner to generate a report from. [-i]", PlaceHolderText = "$Workspace$\\results\\nunit.xml")]
+        [VisibilityRule(nameof(ResultType), PlugInRuleOperator.EqualTo, "File")]
         /// <summary>
         /// Gets or sets the folder and file to use as the input file (-i option)
         /// </summary>
@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 2)]
         [PlugInProperty("Paths", "Results Directory", Order = 2, IsRequired = true, Expandable = true, Description = "The path of the directory containing multiple results files from the test runner to generate a report from. [-d]", PlaceHolderText = "$Workspace$\\results\\")]
-        [VisibilityRule(nameof(ResultType), PlugInRuleOperator.Equal, "Directory")]
+        [VisibilityRule(nameof(ResultType), PlugInRuleOperator.EqualTo, "Directory")]
         /// <summary>
         /// Gets or sets the folder to use as the input folder (-d option)
         /// </summary>
@@ -80,26 +80,26 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 3)]
         [PlugInProperty("Paths", "Path", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule(nameof(ResultType), PlugInRuleOperator.Equal, "File", FieldIfTrue = nameof(ResultsFile), FieldIfFalse = nameof(ResultsDirectory))]
+        [ConditionalValueRule(nameof(ResultType), PlugInRuleOperator.EqualTo, "File", FieldIfTrue = nameof(ResultsFile), FieldIfFalse = nameof(ResultsDirectory))]
         public string Path { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Paths", "Output Directory", Order = 4, Type = PlugInPropertyType.String, IsRequired = true, Expandable = true, Description = "The path of the directory to output the report to. [-o]", PlaceHolderText = "$Workspace$\\output\\reports\\")]
+        [PlugInProperty("Paths", "Output Directory", Order = 4, Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "The path of the directory to output the report to. [-o]", PlaceHolderText = "$Workspace$\\output\\reports\\")]
         public string OutputDirectory { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Settings", "Reporter", Order = 5, Type = PlugInPropertyType.Enumeration,
+        [PlugInProperty("Settings", "Reporter", Order = 5, Type = PlugInPropertyType.Selection,
             Default = "Html", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public ReporterListType ReporterList { get; set; }
         
         [DataMember(Order = 6)]
-        [PlugInProperty("Settings", "Extent Report Version", Order = 6, Description = "The version of the Extent CLI being used to generate the report.", Default = nameof(ExtentVersion.Version003), Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Settings", "Extent Report Version", Order = 6, Description = "The version of the Extent CLI being used to generate the report.", Default = nameof(ExtentVersion.Version003), Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public ExtentVersion Version { get; set; }
 
         [DataMember(Order = 7)]
         [PlugInProperty("Settings", "Merge results files", Order = 7, Type = PlugInPropertyType.Boolean, Description = "Merge multiple results files into a single report. [--merge]")]
-        [VisibilityRule(nameof(ResultType), PlugInRuleOperator.Equal, "Directory")]
-        [VisibilityRule(nameof(Version), PlugInRuleOperator.NotEqual, "Version002")]
+        [VisibilityRule(nameof(ResultType), PlugInRuleOperator.EqualTo, "Directory")]
+        [VisibilityRule(nameof(Version), PlugInRuleOperator.NotEqualTo, "Version002")]
         public bool Merge { get; set; }
 
         [DataMember(Order = 8)]
@@ -108,17 +108,17 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 9)]
         [PlugInProperty("Report", "Name", Group = "Report", Order = 9, Expandable = true, MaxLength = 20, Validation = PluginValidationType.None, Description = "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action.")]
-        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.EqualTo, "true")]
         public string ReportName { get; set; }
 
         [DataMember(Order = 10)]
         [PlugInProperty("Report", "Description", Group = "Report", Order = 10, Type = PlugInPropertyType.Memo, Expandable = true, Description = "A description for the report shown as the tooltip title on the report selection tab.")]
-        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.EqualTo, "true")]
         public string[] ReportDescription { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Report", "Run Order", Group = "Report", Order = 11, Type = PlugInPropertyType.Number, UseSmallInputBox = true, Default = "0", Description = "The order in which the reports are displayed. Reports with higher run order numbers appear to the right of those with lower numbers. If run order numbers are equal then reports are ordered by report creation time.")]
-        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Report", "Run Order", Group = "Report", Order = 11, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default = "0", Description = "The order in which the reports are displayed. Reports with higher run order numbers appear to the right of those with lower numbers. If run order numbers are equal then reports are ordered by report creation time.")]
+        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.EqualTo, "true")]
         public int RunOrder { get; set; }
 
         [DataMember(Order = 12)]
@@ -126,47 +126,47 @@ namespace Continua.Modules.Builds.Actions
         public bool InstallExtent { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Settings", "Using", Order = 13, Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "ExtentReport")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "false")]
+        [PlugInProperty("Settings", "Using", Order = 13, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "ExtentReport")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "false")]
         public override string PropertyNamespace { get; set; }
 
         [DataMember(Order = 14)]
-        [PlugInProperty("Settings", "Custom Path", Type = PlugInPropertyType.String, Order = 14, DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of NuGet executable.")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "false")]
+        [PlugInProperty("Settings", "Custom Path", Type = PlugInPropertyType.Text, Order = 14, DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of NuGet executable.")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "false")]
         public override string CustomProperty { get; set; }
 
         #region NuGet install properties
 
         [DataMember(Order = 50)]
-        [PlugInProperty("NuGet", "Install Extent CLI To", Order = 50, Group = "NuGet", IsRequired = true, Type = PlugInPropertyType.String, Default = "$Workspace$\\ExtentInstallation")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("NuGet", "Install Extent CLI To", Order = 50, Group = "NuGet", IsRequired = true, Type = PlugInPropertyType.Text, Default = "$Workspace$\\ExtentInstallation")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "true")]
         public string ExtentInstallationFolder { get; set; }
 
         [DataMember(Order = 53)]
-        [PlugInProperty("NuGet", "Sources", Order = 53, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c", Group = "NuGet")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("NuGet", "Sources", Order = 53, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.", PlaceHolderText = "source_a;source_b;source_c", Group = "NuGet")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "true")]
         public string NuGetSources { get; set; }
 
         [DataMember(Order = 54)]
         [PlugInProperty("NuGet", "Install prerelease packages", Order = 54, Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Group = "NuGet")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "true")]
         public bool NuGetPrerelease { get; set; }
 
         [DataMember(Order = 55)]
         [PlugInProperty("NuGet", "Use cache", Order = 55, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "True", Group = "NuGet")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "true")]
         public bool NuGetUseCache { get; set; }
 
         [DataMember(Order = 56)]
-        [PlugInProperty("Collector", "Using NuGet", Order = 56, Group = "NuGet", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Collector", "Using NuGet", Order = 56, Group = "NuGet", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "true")]
         public string NuGetPropertyNamespace { get; set; }
 
         [DataMember(Order = 56)]
-        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 56, Group = "NuGet", DependencyFieldName = nameof(NuGetPropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule(nameof(NuGetPropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Order = 56, Group = "NuGet", DependencyFieldName = nameof(NuGetPropertyNamespace), DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
+        [VisibilityRule(nameof(NuGetPropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule(nameof(InstallExtent), PlugInRuleOperator.EqualTo, "true")]
         public string NuGetCustomProperty { get; set; }
 
         #endregion

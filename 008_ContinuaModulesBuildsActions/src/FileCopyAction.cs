@@ -39,7 +39,7 @@ namespace Continua.Modules.Builds.Actions
 
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Lines, MaxLength = 10240, IsRequired = true,
+        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Memo, MaxLength = 10240, IsRequired = true,
             Expandable = true, Patternable = true, Description = "The files to be copied. The files/patterns are relative to the Source Directory entered above. Specify one pattern/file per line. Prefix the file name or pattern with - to exclude files.", PlaceHolderText = "**.exe")]
         public string[] FilePatterns { get; set; }
 
@@ -48,21 +48,21 @@ namespace Continua.Modules.Builds.Actions
         public string Destination { get; set; }
         
         [DataMember(Order = 4)]
-        [PlugInProperty("Files", "Overwrite existing files", Type = PlugInPropertyType.Check)]
+        [PlugInProperty("Files", "Overwrite existing files", Type = PlugInPropertyType.Boolean)]
         public bool OverwriteExisting { get; set; }
 
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Files", "Overwrite read-only files", Type = PlugInPropertyType.Check)]
+        [PlugInProperty("Files", "Overwrite read-only files", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("OverwriteExisting", PlugInRuleOperator.EqualTo, "true")]
         public bool OverwriteExistingReadOnlyFiles { get; set; }
         
         [DataMember(Order = 6)]
-        [PlugInProperty("Logging", "Log the result of each file", Group = "Options", Type = PlugInPropertyType.Check, Default = "False")]
+        [PlugInProperty("Logging", "Log the result of each file", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool LogCopiedFiles { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Files", "Max Files To Log", Group = "Options", Type = PlugInPropertyType.Integer, Default = "1000", UseSmallInputBox = true)]
+        [PlugInProperty("Files", "Max Files To Log", Group = "Options", Type = PlugInPropertyType.Numeric, Default = "1000", UseSmallInputBox = true)]
         [VisibilityRule("LogCopiedFiles", PlugInRuleOperator.EqualTo, "True")]
         public int MaximumFilestoLog
         {
@@ -73,12 +73,12 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Files", "Fail if no files are copied", Group = "Options", Type = PlugInPropertyType.Check, Default = "True")]
+        [PlugInProperty("Files", "Fail if no files are copied", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public bool FailIfNoFilesCopied { get; set; }
 
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Preserve Directory Structure", "Recreate relative paths in the destination folder", Group = "Options", Type = PlugInPropertyType.Check, Default = "True")]
+        [PlugInProperty("Preserve Directory Structure", "Recreate relative paths in the destination folder", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public bool PreserveDirectoryStructure { get; set; }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Continua.Modules.Builds.Actions
             }
             catch (Exception ex)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true), false);
                 return false;
             }
 
@@ -167,7 +167,7 @@ namespace Continua.Modules.Builds.Actions
                     {
                         // The first exception ends the whole step. Files already copied stay in
                         // the destination.
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, "Failed to copy file '{0}'. {1}", file, ex.Message), false);
+                        context.SendLogMessage(new Message(MessageStatusType.Error, "Failed to copy file '{0}'. {1}", file, ex.Message), false);
                         return false;
                     }
                 }
@@ -179,7 +179,7 @@ namespace Continua.Modules.Builds.Actions
                 // refused.
                 if (!anyfilecopied)
                 {
-                    var warningOrFailure = FailIfNoFilesCopied ? MessageStatusType.Failed : MessageStatusType.Warning;
+                    var warningOrFailure = FailIfNoFilesCopied ? MessageStatusType.Error : MessageStatusType.Warning;
                     context.SendLogMessage(new Message(warningOrFailure, "No files were copied", true));
                     // Returns false to fail the step, or true after only a warning when failing is
                     // turned off.
@@ -190,7 +190,7 @@ namespace Continua.Modules.Builds.Actions
                 // The count is the number of matched files, not the number actually copied. For
                 // example, 3 matches with 1 refused still reports "3 files copied".
                 var plural = foundfiles.Count == 1 ? string.Empty : "s";
-                context.SendLogMessage(new Message(MessageStatusType.Successful, "Copy action completed successfully. {0} file{1} copied.", foundfiles.Count, plural), false);
+                context.SendLogMessage(new Message(MessageStatusType.Success, "Copy action completed successfully. {0} file{1} copied.", foundfiles.Count, plural), false);
 
             }
             return true;

@@ -28,20 +28,20 @@ namespace Continua.Modules.Builds.Actions
 
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Lines, MaxLength = 10240, IsRequired = true,
+        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Memo, MaxLength = 10240, IsRequired = true,
             Expandable = true, Patternable = true, Description = "The files to be deleted. The files/patterns are relative to the Root Directory entered above. Specify one pattern/file per line. Prefix the file name or pattern with - to exclude files.", PlaceHolderText = "**.tmp")]
         public string[] FilePatterns { get; set; }
 
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Logging", "Log each deleted item", Type = PlugInPropertyType.Check, Default = "False")]
+        [PlugInProperty("Logging", "Log each deleted item", Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool LogDeletedFiles { get; set; }
 
 
         /// <summary>
         /// This is not a DataMember, so it is not serialized as part of this contract here.
         /// </summary>
-        [PlugInProperty("Options", "Ignore warnings", Type = PlugInPropertyType.Check, Default = "False")]
+        [PlugInProperty("Options", "Ignore warnings", Type = PlugInPropertyType.Boolean, Default = "False")]
         public override bool IgnoreWarnings { get; set; }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Actions
             }
             catch (Exception ex)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true), false);
                 return false;
             }
             try
@@ -70,7 +70,7 @@ namespace Continua.Modules.Builds.Actions
             }
             catch (Exception ex)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true), false);
                 return false;
             }
 
@@ -102,7 +102,7 @@ namespace Continua.Modules.Builds.Actions
                     {
                         var msg = "Failed to delete file '" + file + "',' the following exceptions occurred: \r\n";
                         msg = DirectoryHelper.GetExceptionsMessage(errors, msg);
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, msg, true));
+                        context.SendLogMessage(new Message(MessageStatusType.Error, msg, true));
                     }
                     else
                     {
@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.Actions
                 {
                     // Execution continues to the next file, unlike the copy and move steps, which
                     // stop at the first exception.
-                    context.SendLogMessage(new Message(MessageStatusType.Failed, "Failed to delete file '{0}'. {1}", file, ex.Message), false);
+                    context.SendLogMessage(new Message(MessageStatusType.Error, "Failed to delete file '{0}'. {1}", file, ex.Message), false);
                 }
             }
 
@@ -134,7 +134,7 @@ namespace Continua.Modules.Builds.Actions
                 // The count is the number of matched files, so files that failed to delete are
                 // still included in it.
                 var plural = foundfiles.Count == 1 ? string.Empty : "s";
-                context.SendLogMessage(new Message(MessageStatusType.Successful, "Delete action completed successfully. {0} file{1} deleted.", foundfiles.Count, plural), false);
+                context.SendLogMessage(new Message(MessageStatusType.Success, "Delete action completed successfully. {0} file{1} deleted.", foundfiles.Count, plural), false);
             }
 
             return true;

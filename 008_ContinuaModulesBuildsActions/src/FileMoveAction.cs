@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions
 
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Lines, MaxLength = 10240, IsRequired = true,
+        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Memo, MaxLength = 10240, IsRequired = true,
             Expandable = true, Patternable = true, Description = "The files to be moved. The files/patterns are relative to the Source Directory entered above. Specify one pattern/file per line. Prefix the file name or pattern with - to exclude files.", PlaceHolderText = "**.exe")]
         public string[] FilePatterns { get; set; }
 
@@ -50,21 +50,21 @@ namespace Continua.Modules.Builds.Actions
         public string Destination { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Files", "Overwrite existing files", Type = PlugInPropertyType.Check)]
+        [PlugInProperty("Files", "Overwrite existing files", Type = PlugInPropertyType.Boolean)]
         public bool OverwriteExisting { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Files", "Overwrite read-only files", Type = PlugInPropertyType.Check)]
+        [PlugInProperty("Files", "Overwrite read-only files", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("OverwriteExisting", PlugInRuleOperator.EqualTo, "true")]
         public bool OverwriteExistingReadOnlyFiles { get; set; }
 
         [DataMember(Order = 6)]
-        [PlugInProperty("Logging", "Log each moved item", Group = "Options", Type = PlugInPropertyType.Check, Default = "False")]
+        [PlugInProperty("Logging", "Log each moved item", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool LogMovedFiles { get; set; }
 
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Files", "Max Files To Log", Group = "Options", Type = PlugInPropertyType.Integer, Default = "1000", UseSmallInputBox = true)]
+        [PlugInProperty("Files", "Max Files To Log", Group = "Options", Type = PlugInPropertyType.Numeric, Default = "1000", UseSmallInputBox = true)]
         [VisibilityRule("LogMovedFiles", PlugInRuleOperator.EqualTo, "True")]
         public int MaximumFilestoLog
         {
@@ -74,11 +74,11 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Files", "Fail if no files are moved", Group = "Options", Type = PlugInPropertyType.Check, Default = "True")]
+        [PlugInProperty("Files", "Fail if no files are moved", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public bool FailIfNoFilesMoved { get; set; }
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Preserve Directory Structure", "Recreate relative paths in destination folder", Group = "Options", Type = PlugInPropertyType.Check, Default = "True")]
+        [PlugInProperty("Preserve Directory Structure", "Recreate relative paths in destination folder", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "True")]
         public bool PreserveDirectoryStructure { get; set; }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions
             }
             catch (Exception ex)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true), false);
+                context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true), false);
                 return false;
             }
 
@@ -162,7 +162,7 @@ namespace Continua.Modules.Builds.Actions
                     {
                         // The step stops at the first exception. Files already moved stay in the
                         // destination.
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, "Failed to move file '{0}'. Exception: {1}", file, ex.Message), false);
+                        context.SendLogMessage(new Message(MessageStatusType.Error, "Failed to move file '{0}'. Exception: {1}", file, ex.Message), false);
                         return false;
                     }
                 }
@@ -172,7 +172,7 @@ namespace Continua.Modules.Builds.Actions
 
                 if (!anyfilemoved)
                 {
-                    var warningOrFailure = FailIfNoFilesMoved ? MessageStatusType.Failed : MessageStatusType.Warning;
+                    var warningOrFailure = FailIfNoFilesMoved ? MessageStatusType.Error : MessageStatusType.Warning;
                     context.SendLogMessage(new Message(warningOrFailure, "No files were moved", true));
                     // When FailIfNoFilesMoved is false, only a warning is logged and the step
                     // returns success.
@@ -181,7 +181,7 @@ namespace Continua.Modules.Builds.Actions
 
                 // The count is the number of matched files, not the number actually moved.
                 var plural = foundfiles.Count == 1 ? string.Empty : "s";
-                context.SendLogMessage(new Message(MessageStatusType.Successful, "Move action completed successfully. {0} file{1} moved.", foundfiles.Count, plural), false);
+                context.SendLogMessage(new Message(MessageStatusType.Success, "Move action completed successfully. {0} file{1} moved.", foundfiles.Count, plural), false);
             }
             return true;
         }

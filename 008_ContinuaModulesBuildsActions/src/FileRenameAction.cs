@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 4)]
         [PlugInProperty("Files", "Overwrite read-only file", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(OverwriteExisting), PlugInRuleOperator.Is, "true")]
+        [VisibilityRule(nameof(OverwriteExisting), PlugInRuleOperator.EqualTo, "true")]
         public bool OverwriteExistingReadOnlyFiles { get; set; } = false;
 
         [DataMember(Order = 5)]
@@ -51,9 +51,9 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         public override bool Execute(IBuildSteppingContext context)
         {
-            context.SendLogMessage(new Message(MessageStatusType.Progress, $"Overwrite existing file: {OverwriteExisting}"));
-            context.SendLogMessage(new Message(MessageStatusType.Progress, $"List each renamed file: {LogRenamedFile}"));
-            context.SendLogMessage(new Message(MessageStatusType.Progress, $"Fail if no files are renamed: {FailIfNoFilesRenamed}"));
+            context.SendLogMessage(new Message(MessageStatusType.Information, $"Overwrite existing file: {OverwriteExisting}"));
+            context.SendLogMessage(new Message(MessageStatusType.Information, $"List each renamed file: {LogRenamedFile}"));
+            context.SendLogMessage(new Message(MessageStatusType.Information, $"Fail if no files are renamed: {FailIfNoFilesRenamed}"));
 
             bool successful = true;
 
@@ -128,7 +128,7 @@ namespace Continua.Modules.Builds.Actions
                     else if (LogRenamedFile)
                     {
                         string message = "Renamed file '" + expandedSourcefilePath + "' to '" + destinationFilePath + "'";
-                        context.SendLogMessage(new Message(MessageStatusType.Progress, message));
+                        context.SendLogMessage(new Message(MessageStatusType.Information, message));
                     }
                 }
                 catch (Exception e)

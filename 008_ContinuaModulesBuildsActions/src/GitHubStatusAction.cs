@@ -25,12 +25,12 @@ namespace Continua.Modules.Builds.Actions
 		private string _accessToken;
 
 		[DataMember(Order = 1)]
-		[PlugInProperty("GitHub", "GitHub API Url", Type = PlugInPropertyType.String, Expandable = true, Validation = PluginValidationType.Required, Description = "GitHub API url, leave default unless using GitHub Enterprise",
+		[PlugInProperty("GitHub", "GitHub API Url", Type = PlugInPropertyType.Text, Expandable = true, Validation = PluginValidationType.Required, Description = "GitHub API url, leave default unless using GitHub Enterprise",
 			Default = "https://api.github.com", PlaceHolderText = "https://api.github.com")]
 		public string GitHubUrl { get; set; }
 
 		[DataMember(Order = 2)]
-		[PlugInProperty("GitHub", "Username", Type = PlugInPropertyType.String, Expandable = true, IsUserNameField = true, Description = "GitHub Username")]
+		[PlugInProperty("GitHub", "Username", Type = PlugInPropertyType.Text, Expandable = true, IsUserNameField = true, Description = "GitHub Username")]
 		public string UserName { get; set; }
 
 		[DataMember(Order = 3)]
@@ -78,16 +78,16 @@ namespace Continua.Modules.Builds.Actions
 		public string PrivateAccessToken { get; set; }
 
 		[DataMember(Order = 7)]
-		[PlugInProperty("GitHub", "Status", Type = PlugInPropertyType.Enum, Default = nameof(GitHubStatus.Success), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("GitHub", "Status", Type = PlugInPropertyType.Selection, Default = nameof(GitHubStatus.Success), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public GitHubStatus Status { get; set; }
 
 		[DataMember(Order = 8)]
-		[PlugInProperty("GitHub", "Comment", Type = PlugInPropertyType.MultiLineString, Expandable = true, IsRequired = true, Description = "Note, Max 140 characters will be used.",
+		[PlugInProperty("GitHub", "Comment", Type = PlugInPropertyType.Memo, Expandable = true, IsRequired = true, Description = "Note, Max 140 characters will be used.",
 			Default = "Continua CI Build $Project.Name$::$Configuration.Name$ - $Build.Version$ Completed OK.")]
 		public string[] Comment { get; set; }
 
 		[DataMember(Order = 9)]
-		[PlugInProperty("GitHub", "Repositories", Type = PlugInPropertyType.String, Expandable = true, IsRequired = true, Description = "The Continua Repository names to apply this status to (separated by commas)")]
+		[PlugInProperty("GitHub", "Repositories", Type = PlugInPropertyType.Text, Expandable = true, IsRequired = true, Description = "The Continua Repository names to apply this status to (separated by commas)")]
 		public string Repositories { get; set; }
 
 		/// <summary>
@@ -120,14 +120,14 @@ namespace Continua.Modules.Builds.Actions
 			request.Resource = "/repos/" + owner + "/" + repo + "/statuses/" + commit;
 
 			var resultOk = false;
-			context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Standard, "Updating status"));
+			context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Updating status"));
 			try
 			{
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Owner : " + owner));
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Repository : " + repo));
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Commit : " + commit));
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Comment : " + maskedComment));
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Link : " + linkUrl));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Owner : " + owner));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Repository : " + repo));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Commit : " + commit));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Comment : " + maskedComment));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Link : " + linkUrl));
 
 				// create new anonymous object
 				// making sure that id producing proper JSON that matches what teh GitHub API is expecting
@@ -253,7 +253,7 @@ namespace Continua.Modules.Builds.Actions
 				// Username and password win when both are set; the token is cleared so the pull
 				// request lookup and the post use the same scheme.
 				accessToken = null;
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Using username/password authentication."));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Using username/password authentication."));
 			}
 			else if (!string.IsNullOrEmpty(accessToken))
 			{
@@ -261,7 +261,7 @@ namespace Continua.Modules.Builds.Actions
 				// present, falls through to the token header.
 				username = null;
 				password = null;
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Using access token authentication."));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Using access token authentication."));
 			}
 			else
 			{
@@ -330,7 +330,7 @@ namespace Continua.Modules.Builds.Actions
 			context.Log.Debug("GitHub Status Action", "target_url: {0}", linkUrl);
 			foreach (var repo in repositories)
 			{
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Processing Continua repository '{0}' ", repo.Name));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Processing Continua repository '{0}' ", repo.Name));
 
 				var repositoryString = repo.NormalisedRepositoryUrl.Trim();
 
@@ -375,7 +375,7 @@ namespace Continua.Modules.Builds.Actions
 				context.Log.Debug("GitHub Status Action", "repoName: {0}", repoName);
 				
 				context.Log.Debug("GitHub Status Action", "repoName: {0}", repoName);
-				context.SendLogMessage(new Message(MessageStatusType.Standard, "Getting last changeset..."));
+				context.SendLogMessage(new Message(MessageStatusType.Information, "Getting last changeset..."));
 					
 					//get changeset id
 				IEnumerable<IChangesetInfo> changes = context.Build.Changesets;
@@ -386,7 +386,7 @@ namespace Continua.Modules.Builds.Actions
 				var changeSetInfo = changes.LastOrDefault();
 				if (changeSetInfo == null)
 				{
-					context.SendLogMessage(new Message(MessageStatusType.Standard, "No changesets found for repository {0}", repo.Name));
+					context.SendLogMessage(new Message(MessageStatusType.Information, "No changesets found for repository {0}", repo.Name));
 					continue;
 				}
 						
@@ -439,7 +439,7 @@ namespace Continua.Modules.Builds.Actions
 			// Strips the "pr/" prefix, e.g. "pr/42" becomes "42", which is used as the pull
 			// request number in the url.
 			branch = branch.SafeSubstring(3);
-			context.SendLogMessage(new Message(MessageStatusType.Standard, "Getting pull request {0} changeset id for Repository '{1}'",
+			context.SendLogMessage(new Message(MessageStatusType.Information, "Getting pull request {0} changeset id for Repository '{1}'",
 				branch, repoName));
 
 			var client = CreateClient(context);

@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Actions
         public string FileName { get; set; }
 
         [PlugInProperty("File", "XML Files",
-            Type = PlugInPropertyType.FilePath,
+            Type = PlugInPropertyType.Text,
             MaxLength = 10240,
             IsRequired = true,
             Expandable = true,
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [PlugInProperty("Settings", "Assembly Mapping", Description = "Choose what value to use for the Assembly column in the Unit Tests view",
-            Group = "Settings", Type = PlugInPropertyType.Enumeration,
+            Group = "Settings", Type = PlugInPropertyType.Selection,
             Default =nameof(JUnitAssemblyMapping.UsePackageAttributeOnTestSuite),
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [DataMember(Order = 3)]
@@ -82,11 +82,11 @@ namespace Continua.Modules.Builds.Actions
 
         [PlugInProperty("Settings", "Alternative Assembly Mapping", Description = "Choose what value to use for the Assembly column in the Unit Test view if the package attribute is missing or empty",
             Group = "Settings",
-            Type = PlugInPropertyType.Enumeration,
+            Type = PlugInPropertyType.Selection,
             Default = nameof(JUnitAssemblyMapping.UseFileName),
             ValueOptionsGetterExcludeDisplayNames = "Use Package Attribute On Test Suite",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("AssemblyMappingOption", PlugInRuleOperator.Equal, nameof(JUnitAssemblyMapping.UsePackageAttributeOnTestSuite))]
+        [VisibilityRule("AssemblyMappingOption", PlugInRuleOperator.EqualTo, nameof(JUnitAssemblyMapping.UsePackageAttributeOnTestSuite))]
         [DataMember(Order = 4)]
         public JUnitAssemblyMapping AlternativeAssemblyMappingOption { get; set; }
 
@@ -95,8 +95,8 @@ namespace Continua.Modules.Builds.Actions
                         Default ="_",
                         VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.Or
                         )]
-        [VisibilityRule("AssemblyMappingOption", PlugInRuleOperator.Equal, nameof(JUnitAssemblyMapping.UseSpecificValue))]
-        [VisibilityRule("AlternativeAssemblyMappingOption", PlugInRuleOperator.Equal, nameof(JUnitAssemblyMapping.UseSpecificValue))]
+        [VisibilityRule("AssemblyMappingOption", PlugInRuleOperator.EqualTo, nameof(JUnitAssemblyMapping.UseSpecificValue))]
+        [VisibilityRule("AlternativeAssemblyMappingOption", PlugInRuleOperator.EqualTo, nameof(JUnitAssemblyMapping.UseSpecificValue))]
         [DataMember(Order = 5)]
         public string Assembly { get; set; }
 
@@ -132,7 +132,7 @@ namespace Continua.Modules.Builds.Actions
             if (!matchingFiles.Any())
             {
                 errors = "No input files were found that match the specified patterns.";
-                Message message = new Message(MessageStatusType.Failed, errors);
+                Message message = new Message(MessageStatusType.Error, errors);
                 context.SendLogMessage(message, false);
                 return (false, errors);
             }
@@ -149,7 +149,7 @@ namespace Continua.Modules.Builds.Actions
                     if (!Alphaleonis.Win32.Filesystem.File.Exists(inputFile))
                     {
                         errors = "The input file " + inputFile + " was not found.";
-                        Message message = new Message(MessageStatusType.Failed, errors);
+                        Message message = new Message(MessageStatusType.Error, errors);
                         context.SendLogMessage(message, false);
                         success = false;
                     }
@@ -174,7 +174,7 @@ namespace Continua.Modules.Builds.Actions
                         // earlier files is lost.
                         errors = result.SystemErrorMessage;
 #pragma warning disable CS0618 // Type or member is obsolete
-                        Message message = new Message(MessageStatusType.Failed, errors);
+                        Message message = new Message(MessageStatusType.Error, errors);
                         context.SendLogMessage(message, false);
                         success = false;
                     }
@@ -196,7 +196,7 @@ namespace Continua.Modules.Builds.Actions
                             catch ( Exception ex)
                             {
                                 errors = "An error occurred while matching the regular expression '" + SystemOutErrorMatch + "' against the System Output message: " + ex.Message;
-                                Message message = new Message(MessageStatusType.Failed, errors);
+                                Message message = new Message(MessageStatusType.Error, errors);
                                 context.SendLogMessage(message, false);
                                 success = false;
                             }
@@ -207,7 +207,7 @@ namespace Continua.Modules.Builds.Actions
                         {
                             // The whole system output is logged as a failure when the pattern
                             // matches anywhere in it.
-                            context.SendLogMessage(new Message(MessageStatusType.Failed, result.SystemOutMessage), false);
+                            context.SendLogMessage(new Message(MessageStatusType.Error, result.SystemOutMessage), false);
 
                             success = false;
                         }
@@ -269,7 +269,7 @@ namespace Continua.Modules.Builds.Actions
                     // Any exception aborts the whole import with no further files processed,
                     // though files handled before this one stay registered.
                     errors = "Error importing file "+inputFile+" \n"+ex.Message+".";
-                    Message message = new Message(MessageStatusType.Failed, errors);
+                    Message message = new Message(MessageStatusType.Error, errors);
                     context.SendLogMessage(message, false);
 
                     return (false, errors);

@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("File", "TRX Files", Type = PlugInPropertyType.FileNames, MaxLength = 10240, IsRequired = true, Expandable = true, Patternable = true, Description = "The path or paths of MSTest output trx files to import.", PlaceHolderText = "$Workspace$\\**Test.trx")]
+        [PlugInProperty("File", "TRX Files", Type = PlugInPropertyType.Memo, MaxLength = 10240, IsRequired = true, Expandable = true, Patternable = true, Description = "The path or paths of MSTest output trx files to import.", PlaceHolderText = "$Workspace$\\**Test.trx")]
         public override string[] FilePatterns { get; set; }
 
         /// <summary>
@@ -41,8 +41,8 @@ namespace Continua.Modules.Builds.Actions
         {
             if (verbose)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Fail action if any tests fail: {0}", FailIfTestFails)));
-                context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Fail action if any tests error: {0}", FailIfTestErrors)));
+                context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Fail action if any tests fail: {0}", FailIfTestFails)));
+                context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Fail action if any tests error: {0}", FailIfTestErrors)));
             }
 
             // ExpandFilePatterns returns null when expansion throws; that null is passed on to the
@@ -90,7 +90,7 @@ namespace Continua.Modules.Builds.Actions
 
                     if (!quiet)
                     {
-                        Message msg = new Message(MessageStatusType.Info,
+                        Message msg = new Message(MessageStatusType.Information,
                             "MSTest results from file '{0}': {1} ", path, parseResult.ToString());
                         context.SendLogMessage(msg);
                     }
@@ -99,7 +99,7 @@ namespace Continua.Modules.Builds.Actions
                     var unitTestCount = parseResult.UnitTests?.Count ?? 0;
                     if (verbose)
                     {
-                        context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Registering {0} unit tests with server", unitTestCount)));
+                        context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Registering {0} unit tests with server", unitTestCount)));
                     }
 
                     context.RegisterUnitTests(parseResult.UnitTests, parseResult.UnitTestTotals);

@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Actions
         public string FileName { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("File", "XML Files", Type = PlugInPropertyType.FileNames, MaxLength = 10240, IsRequired = true, Expandable = true, Patternable = true, Description = "The path or paths of XUnit output XML files to import.", PlaceHolderText = "$Workspace$\\**Test.xml")]
+        [PlugInProperty("File", "XML Files", Type = PlugInPropertyType.Memo, MaxLength = 10240, IsRequired = true, Expandable = true, Patternable = true, Description = "The path or paths of XUnit output XML files to import.", PlaceHolderText = "$Workspace$\\**Test.xml")]
         public override string[] FilePatterns
         {
             get
@@ -77,8 +77,8 @@ namespace Continua.Modules.Builds.Actions
         {
             if (verbose)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Fail action if any tests fail: {0}", FailIfTestFails)));
-                context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Fail action if any tests error: {0}", FailIfTestErrors)));
+                context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Fail action if any tests fail: {0}", FailIfTestFails)));
+                context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Fail action if any tests error: {0}", FailIfTestErrors)));
             }
 
             // Null comes back when expansion throws and goes on to the matcher unchanged.
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Actions
                     // Let the user know what we found
                     if (!quiet)
                     {
-                        Message msg = new Message(MessageStatusType.Info,
+                        Message msg = new Message(MessageStatusType.Information,
                             "XUnit results from file '{0}': {1} ", path, parseResult.ToString());
                         context.SendLogMessage(msg);
                     }
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds.Actions
                     var unitTestCount = parseResult.UnitTests?.Count ?? 0;
                     if (verbose)
                     {
-                        context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Registering {0} unit tests with server", unitTestCount)));
+                        context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Registering {0} unit tests with server", unitTestCount)));
                     }
 
                     context.RegisterUnitTests(parseResult.UnitTests, parseResult.UnitTestTotals);

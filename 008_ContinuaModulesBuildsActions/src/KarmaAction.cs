@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Actions {
         /// </summary>
         [DataMember(Order = 1)]
         [PlugInProperty("Settings", "Configuration File", IsRequired = true, Expandable = true, MaxLength = 10240,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Path to the Karma configuration file. Path can be full or relative to working directory e.g. test\\karma.conf.js.")]
         public string ConfigurationFile { get; set; }
 
@@ -54,7 +54,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Path to the working directory. Defaults to workspace folder.
         /// </summary>
         [DataMember(Order = 3)]
-        [PlugInProperty("Settings", "Root Directory", Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Root Directory", Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Text,
             Description = "Path to the root directory for running the karma action. Defaults to workspace folder.")]
         public string WorkingDirectory { get; set; }
 
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Actions {
             Description = "Paths or ANT patterns matching one or more JUnit report files to import.",
             HoverInformation = "Note that the karma-junit-reporter must be used to generate results. By default, the result files for this reporter are added to the Root Directory with a name based on the OS and browser. A specific path can be defined using the outputDir and outputFile parameters in the junitReporter section of the configuration file.",
             Size = 3, Patternable = true, PlaceHolderText = @"output\tests\testResults.xml", MaxLength = 10240,
-            Type = PlugInPropertyType.StringList, Expandable = true)]
+            Type = PlugInPropertyType.Memo, Expandable = true)]
         public string[] ReportFilesToImport { get; set; }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions {
         /// </summary>
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Browser(s)", Group = "Settings", Size = 3, IsRequired = false, MaxLength = 10240,
-            Type = PlugInPropertyType.StringList, Expandable = true, Default = "PhantomJS",
+            Type = PlugInPropertyType.Memo, Expandable = true, Default = "PhantomJS",
             HoverInformation = "Note that the browser must be headless (i.e. without a UI) to run under the agent service. PhantomJS is the preferred browser.",
             Description = "List of browsers to run the Karma configuration against. One name per line. Clear the field to use those specified in the configuration. [--browsers]")]
         public string[] Browsers { get; set; }
@@ -84,7 +84,7 @@ namespace Continua.Modules.Builds.Actions {
         /// </summary>
         [DataMember(Order = 11)]
         [PlugInProperty("Settings", "Reporter(s)", Group = "Settings", Size = 3, IsRequired = false, MaxLength = 10240,
-            Type = PlugInPropertyType.StringList, Expandable = true, Default = "junit",
+            Type = PlugInPropertyType.Memo, Expandable = true, Default = "junit",
             HoverInformation = "Note that only reports in JUnit format will be parsed. So leave 'junit' here if you want to test result values and see results presented on the Unit Tests page.",
             Description = "List of reporters to handle the Karma results. One name per line. Clear the field to use those specified in the configuration. [--reporters]")]
         public string[] Reporters { get; set; }
@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Port - Port for server to run on.
         /// </summary>
         [DataMember(Order = 15)]
-        [PlugInProperty("Settings", "Port", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", UseSmallInputBox = true,
+        [PlugInProperty("Settings", "Port", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, Default = "0", UseSmallInputBox = true,
             Description = "Port for server to run on. Enter zero to use the default from the configuration file. [--port]")]
         public int Port { get; set; }
 
@@ -102,7 +102,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Note: If any browser does not get captured within the timeout, Karma will kill it and try to launch it again and, after three attempts to capture it, Karma will give up.   
         /// </summary>
         [DataMember(Order = 20)]
-        [PlugInProperty("Settings", "Capture Timeout (ms)", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", HoverInformation = "If any browser does not get captured within the timeout, Karma will kill it and try to launch it again and, after three attempts to capture it, Karma will give up.", UseSmallInputBox = true,
+        [PlugInProperty("Settings", "Capture Timeout (ms)", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, Default = "0", HoverInformation = "If any browser does not get captured within the timeout, Karma will kill it and try to launch it again and, after three attempts to capture it, Karma will give up.", UseSmallInputBox = true,
             Description = "Maximum boot-up time allowed for a browser to start and connect to Karma in milliseconds. Enter zero to use the default from the configuration file. [--capture-timeout]")]
         public int? Timeout { get; set; }
 
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Slow Test Threshold - Test is slower than the given time in milliseconds.
         /// </summary>
         [DataMember(Order = 25)]
-        [PlugInProperty("Settings", "Slow Test Threshold (ms)", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", UseSmallInputBox = true,
+        [PlugInProperty("Settings", "Slow Test Threshold (ms)", Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, Default = "0", UseSmallInputBox = true,
             Description = "Report tests that are slower than the given time in milliseconds. Enter zero to use the default from the configuration file. [--report-slower-than]")]
         public int SlowTestThreshold { get; set; }
 
@@ -123,7 +123,7 @@ namespace Continua.Modules.Builds.Actions {
         public bool InstallKarma { get; set; }
 
         [DataMember(Order = 40)]
-        [PlugInProperty("Collector", "Using", UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration,
+        [PlugInProperty("Collector", "Using", UseSmallInputBox = true, Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Karma")]
         public override string PropertyNamespace { get; set; }
 
@@ -134,14 +134,14 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Behaviour", "NPM Packages",
             Description = "Packages to install to the working directory using NPM.",
             HoverInformation = " Note that the karma-junit-reporter is required to produce test results in a format which Continua CI can read. A headless browser such as karma-phantomjs-launcher needs to be installed run tests without requiring a UI.",
-            Group = "Options", Type = PlugInPropertyType.String, Default = "karma karma-junit-reporter karma-phantomjs-launcher jasmine karma-jasmine ")]
-        [VisibilityRule("InstallKarma", PlugInRuleOperator.Equals, "true")]
+            Group = "Options", Type = PlugInPropertyType.Text, Default = "karma karma-junit-reporter karma-phantomjs-launcher jasmine karma-jasmine ")]
+        [VisibilityRule("InstallKarma", PlugInRuleOperator.EqualTo, "true")]
         public string NPMPackages { get; set; }
 
         [DataMember(Order = 46)]
-        [PlugInProperty("Collector", "Run NPM Using", Group = "Options", UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration,
+        [PlugInProperty("Collector", "Run NPM Using", Group = "Options", UseSmallInputBox = true, Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NPM")]
-        [VisibilityRule("InstallKarma", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("InstallKarma", PlugInRuleOperator.EqualTo, "True")]
         [VisibilityRule("NPMPackages", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public string NPMPropertyNamespace { get; set; }
         
@@ -149,10 +149,10 @@ namespace Continua.Modules.Builds.Actions {
         /// Path - Directory containing the NPM executable
         /// </summary>
         [DataMember(Order = 29)]
-        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Group = "Options", DependencyFieldName = "NPMPropertyNamespace", IsRequired = true,
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Group = "Options", DependencyFieldName = "NPMPropertyNamespace", IsRequired = true,
             DependencyValue = "Custom", Description = "Directory and filename of the NPM executable.")]
-        [VisibilityRule("NPMPropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
-        [VisibilityRule("InstallKarma", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("NPMPropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule("InstallKarma", PlugInRuleOperator.EqualTo, "true")]
         [VisibilityRule("NPMPackages", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public string NPMCustomProperty { get; set; }
         
@@ -160,7 +160,7 @@ namespace Continua.Modules.Builds.Actions {
         /// Name of the encoding to use.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Enumeration, Default = "UTF8", UseSmallInputBox = true,
+        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Selection, Default = "UTF8", UseSmallInputBox = true,
             Group = "Environment", 
             HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public override ActionProcessEncoding ProcessOutputEncodingType { get; set; }
@@ -231,7 +231,7 @@ namespace Continua.Modules.Builds.Actions {
                 // logged.
                 if (!string.IsNullOrWhiteSpace(pathLookup) && !File.Exists(pathLookup))
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Warn,
+                    context.SendLogMessage(new Message(MessageStatusType.Warning,
                         @"Could not find the installed Karma executable at " + pathLookup + ". Attempting to locate executable using property collector."));
                     pathLookup = null;
                 }
@@ -386,7 +386,7 @@ namespace Continua.Modules.Builds.Actions {
             // report files, so parsing is skipped without failing here.
             if (fileNames == null || fileNames.All(x => string.IsNullOrWhiteSpace(x)))
             {
-                context.SendLogMessage(new Message(MessageStatusType.Warn,
+                context.SendLogMessage(new Message(MessageStatusType.Warning,
                     "No report files were specified. Unit Test results will not be evaluated or presented from this action."));
                 return reportFiles;
             }

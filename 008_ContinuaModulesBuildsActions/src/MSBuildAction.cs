@@ -72,7 +72,7 @@ namespace Continua.Modules.Builds.Actions
 		/// The verbosity of the build log.
 		/// </summary>
 		[DataMember(Order = 2)]
-		[PlugInProperty("Logging", "Verbosity", Default = "Normal", Description = "Specifies the amount of information to display in the build log. [/verbosity]", Type = PlugInPropertyType.ValueOptions, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Logging", "Verbosity", Default = "Normal", Description = "Specifies the amount of information to display in the build log. [/verbosity]", Type = PlugInPropertyType.Selection, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public MSBuildVerbosity Verbosity { get; set; }
 
 		/// <summary>
@@ -86,7 +86,7 @@ namespace Continua.Modules.Builds.Actions
 		/// The Node Reuse flag.
 		/// </summary>
 		[DataMember(Order = 4)]
-		[PlugInProperty("Behaviour", "Disable Node Reuse", Type = PlugInPropertyType.CheckBox, Group = "Settings", Default = "True", Description = "Ensure this is ticked to disable reuse of MSBuild nodes. If this is not checked nodes will remain after the build finished. This may result in issues with files being locked in subsequent actions. [/nodeReuse]")]
+		[PlugInProperty("Behaviour", "Disable Node Reuse", Type = PlugInPropertyType.Boolean, Group = "Settings", Default = "True", Description = "Ensure this is ticked to disable reuse of MSBuild nodes. If this is not checked nodes will remain after the build finished. This may result in issues with files being locked in subsequent actions. [/nodeReuse]")]
 		public bool DisableNodeReuse { get; set; }
 
 		/// <summary>
@@ -100,7 +100,7 @@ namespace Continua.Modules.Builds.Actions
 		/// The properties to pass to the MSBuild process.
 		/// </summary>
 		[DataMember(Order = 6)]
-		[PlugInProperty("Properties", "Properties", Size = 12, Type = PlugInPropertyType.MultiLine, MaxLength = 10240, Group = "Properties", Expandable = true, Description = "Specify one MSBuild property per line. [/property]", PlaceHolderText = "property_name=property_value")]
+		[PlugInProperty("Properties", "Properties", Size = 12, Type = PlugInPropertyType.Memo, MaxLength = 10240, Group = "Properties", Expandable = true, Description = "Specify one MSBuild property per line. [/property]", PlaceHolderText = "property_name=property_value")]
 		public string[] Properties { get; set; }
 
 		/// <summary>
@@ -135,7 +135,7 @@ namespace Continua.Modules.Builds.Actions
 		/// Which version of MSBuild to run
 		/// </summary>
 		[DataMember(Order = 12)]
-		[PlugInProperty("Behaviour", "MSBuild Bitness", Description = "The bitness of the MSBuild executable.", Type = PlugInPropertyType.ValueOptions, Group = "Settings", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Behaviour", "MSBuild Bitness", Description = "The bitness of the MSBuild executable.", Type = PlugInPropertyType.Selection, Group = "Settings", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public MSBuildBitness Platform { get; set; }
 
 		/// <summary>

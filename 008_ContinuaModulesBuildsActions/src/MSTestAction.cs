@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 2)]
         [PlugInProperty("Test", "Metadata File", Description = "The name of the metadata test file. [/testmetadata]", Expandable = true, IsRequired = true, PlaceHolderText = @"Source\UnitTests\TestSolution.vsmdi", UseFileSpecs = true, FileSpecs = "vsmdi")]
-        [VisibilityRule("MSTestFileType", PlugInRuleOperator.Equals, "TestMetadata")]
+        [VisibilityRule("MSTestFileType", PlugInRuleOperator.EqualTo, "TestMetadata")]
         public virtual string MetadataFile
         {
             get;
@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 3)]
         [PlugInProperty("Test", "Container or Assembly Files", Type = PlugInPropertyType.Memo, MaxLength = 10240, Description = "List of test assemblies. [/testcontainer]", PlaceHolderText = @"Source\UnitTests\Tests*.dll", Expandable = true, IsRequired = true, Patternable = true)]
-        [VisibilityRule("MSTestFileType", PlugInRuleOperator.Equals, "TestContainerOrAssembly")]
+        [VisibilityRule("MSTestFileType", PlugInRuleOperator.EqualTo, "TestContainerOrAssembly")]
         public virtual string[] TestAssembliesOrContainers
         {
             get;
@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 4)]
         [PlugInProperty("Test", "Tests", Group = "Settings", Description = "The names of tests you want to test. Comma separated. [/test]", PlaceHolderText = "TestMethod1,TestMethod3,TestMethod10", Expandable = true)]
-        [VisibilityRule("MSTestFileType", PlugInRuleOperator.NotEquals, "TestMetadata,TestContainerOrAssembly")]
+        [VisibilityRule("MSTestFileType", PlugInRuleOperator.NotEqualTo, "TestMetadata,TestContainerOrAssembly")]
         public virtual string Tests
         {
             get;
@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 5)]
         [PlugInProperty("Test", "Test Lists", Group = "Settings", Description = "The names of test lists you want to test. Comma separated. [/testlist]", PlaceHolderText = "TestList2,TestList3", Expandable = true)]
-        [VisibilityRule("MSTestFileType", PlugInRuleOperator.Equals, "TestMetadata")]
+        [VisibilityRule("MSTestFileType", PlugInRuleOperator.EqualTo, "TestMetadata")]
         public virtual string TestLists
         {
             get;
@@ -69,7 +69,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 6)]
         [PlugInProperty("Test", "Test Categories", Group = "Settings", Description = "The names of test categories you wish to test. <br/>This field supports MSTest category filter syntax, please see <a target='_blank' href='http://msdn.microsoft.com/en-us/library/ms182489.aspx#category'>Microsoft MSTest documentation</a> for further usage information. [/category]", HoverInformation = "This field represents the names of test categories that you wish to execute. It supports the MSTest category filter syntax <br/>e.g. <ul style=\"list-style-type: none;\"><li><b>TestCategory1&TestCategory2</b> - will run tests that exist only in both categories</li><li><b>TestCategory1|TestCategory2</b> - will run tests that exist in either category</li><li><b>TestCategory1&!TestCategory2</b> - will run tests from TestCategory1 that are not in TestCategory2</li>", PlaceHolderText = "TestCategory1|TestCategory2", Expandable = true)]
-        [VisibilityRule("MSTestFileType", PlugInRuleOperator.NotEquals, "TestMetadata,TestContainerOrAssembly")]
+        [VisibilityRule("MSTestFileType", PlugInRuleOperator.NotEqualTo, "TestMetadata,TestContainerOrAssembly")]
         public virtual string TestCategories
         {
             get;
@@ -94,7 +94,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 9)]
         [PlugInProperty("Test", "File Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("MSTestFileType", PlugInRuleOperator.Equals, "TestMetadata", FieldIfTrue = "MetadataFile", FieldIfFalse = "TestAssembliesOrContainers", ResultJSFunction = "if (typeof value === 'undefined' || value == null) return ''; return value.split(',')[0];")]
+        [ConditionalValueRule("MSTestFileType", PlugInRuleOperator.EqualTo, "TestMetadata", FieldIfTrue = "MetadataFile", FieldIfFalse = "TestAssembliesOrContainers", ResultJSFunction = "if (typeof value === 'undefined' || value == null) return ''; return value.split(',')[0];")]
         public virtual string FileName
         {
             get;

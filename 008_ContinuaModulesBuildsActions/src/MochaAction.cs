@@ -35,7 +35,7 @@ namespace Continua.Modules.Builds.Actions
         #region Action Properties
 
         [DataMember(Order = 10)]
-		[PlugInProperty("Settings", "Interface", Type = PlugInPropertyType.Dropdown, Default = "Bdd", Description = "Test interface to use. [--ui]", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Settings", "Interface", Type = PlugInPropertyType.Selection, Default = "Bdd", Description = "Test interface to use. [--ui]", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public MochaUserInterface UserInterface { get; set; }
 
         [DataMember(Order = 11)]
@@ -55,11 +55,11 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 12)]
-        [PlugInProperty("Settings", "Test Files", Size = 4, IsRequired = false, Expandable = true, Patternable = true, MaxLength = 10240, Type = PlugInPropertyType.MultiLineText, Description = "Paths or ANT patterns matching one or more test files. Paths can be full or relative to working directory e.g. test\\**\\*test.js.")]
+        [PlugInProperty("Settings", "Test Files", Size = 4, IsRequired = false, Expandable = true, Patternable = true, MaxLength = 10240, Type = PlugInPropertyType.Memo, Description = "Paths or ANT patterns matching one or more test files. Paths can be full or relative to working directory e.g. test\\**\\*test.js.")]
         public string[] TestFiles { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Settings", "Recursive", Validation = PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Include tests in sub directories. [--recursive]")]
+        [PlugInProperty("Settings", "Recursive", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Include tests in sub directories. [--recursive]")]
         public bool Recursive { get; set; }
 
         [DataMember(Order = 14)]
@@ -67,15 +67,15 @@ namespace Continua.Modules.Builds.Actions
         public virtual string ReportFile { get; set; }
 
         [DataMember(Order = 15)]
-        [PlugInProperty("Filters", "Test Filters", Group = "Filters / Modules", Size = 4, IsRequired = false, MaxLength = 10240, Type = PlugInPropertyType.MultiLineText, Expandable = true, Description = "Only process tests containing a string or strings. Case-sensitive. One filter string per line. [--fgrep]")]
+        [PlugInProperty("Filters", "Test Filters", Group = "Filters / Modules", Size = 4, IsRequired = false, MaxLength = 10240, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Only process tests containing a string or strings. Case-sensitive. One filter string per line. [--fgrep]")]
         public string[] TestFilters { get; set; }
 
         [DataMember(Order=16)]
-        [PlugInProperty("Filters", "Use regular expressions", Group="Filters / Modules", Validation=PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick this if the test filter or filters should be treated as a regular expression. [--grep]")]
+        [PlugInProperty("Filters", "Use regular expressions", Group="Filters / Modules", Validation=PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick this if the test filter or filters should be treated as a regular expression. [--grep]")]
         public bool UsePattern { get; set; }
 
         [DataMember(Order=17)]
-        [PlugInProperty("Filters", "Invert filters", Group="Filters / Modules", Validation=PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick this to only process tests NOT matching the test filters. [--invert]")]
+        [PlugInProperty("Filters", "Invert filters", Group="Filters / Modules", Validation=PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick this to only process tests NOT matching the test filters. [--invert]")]
         public bool Invert { get; set; }
 
         [DataMember(Order = 17)]
@@ -83,7 +83,7 @@ namespace Continua.Modules.Builds.Actions
         public string OptionsFile { get; set; }
 
         [DataMember(Order=18)]
-        [PlugInProperty("Modules", "Required Modules", Group="Filters / Modules", Size = 4, IsRequired = false, MaxLength = 10240, Type = PlugInPropertyType.MultiLineText, Expandable = true, Description = "Specify any modules required for all test. One module name per line. Note that this only works with modules which you do not need to reference e.g. ones which argument existing prototypes. [--require]")]
+        [PlugInProperty("Modules", "Required Modules", Group="Filters / Modules", Size = 4, IsRequired = false, MaxLength = 10240, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Specify any modules required for all test. One module name per line. Note that this only works with modules which you do not need to reference e.g. ones which argument existing prototypes. [--require]")]
         public string[] RequiredModules { get; set; }
 
         [DataMember(Order = 18)]
@@ -91,60 +91,60 @@ namespace Continua.Modules.Builds.Actions
         public string Compilers { get; set; }
 
         [DataMember(Order = 19)]
-        [PlugInProperty("Settings", "Check for global variable leaks", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick to check for global variables leaked during tests. [--check-leaks]")]
+        [PlugInProperty("Settings", "Check for global variable leaks", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick to check for global variables leaked during tests. [--check-leaks]")]
         public bool CheckLeaks { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Settings", "Accepted Global Variables", Group = "Settings", IsRequired = false, Type = PlugInPropertyType.Text, Default = "", Description = "Comma-delimited list of accepted global variable names. Accepts * as a wildcard.  Leave empty to check all globals. Use '*' to ignore all globals. [--globals]"), VisibilityRule("CheckLeaks", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Settings", "Accepted Global Variables", Group = "Settings", IsRequired = false, Type = PlugInPropertyType.Text, Default = "", Description = "Comma-delimited list of accepted global variable names. Accepts * as a wildcard.  Leave empty to check all globals. Use '*' to ignore all globals. [--globals]"), VisibilityRule("CheckLeaks", PlugInRuleOperator.EqualTo, "true")]
         public string Globals { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty("Settings", "Timeout (ms)", Group = "Settings", IsRequired = false, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Number, Default = "2000", Description = "Test case timeout in milliseconds. Enter zero for no timeout. [--timeout | --no-timeout]")]
+        [PlugInProperty("Settings", "Timeout (ms)", Group = "Settings", IsRequired = false, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, Default = "2000", Description = "Test case timeout in milliseconds. Enter zero for no timeout. [--timeout | --no-timeout]")]
         public int? Timeout { get; set; }
 
         [DataMember(Order = 22)]
-        [PlugInProperty("Settings", "Bail", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick to bail out on first test failure. [--bail]")]
+        [PlugInProperty("Settings", "Bail", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick to bail out on first test failure. [--bail]")]
         public bool Bail { get; set; }
 
         [DataMember(Order = 23)]
         [PlugInProperty("Options", "Async only", Group = "Settings",
-            Validation = PluginValidationType.None, Type = PlugInPropertyType.CheckBox,
+            Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean,
             Default = "False",
             Description = "Force all tests to take a asynchronous callback. [--async-only]")]
         public bool AsyncOnly { get; set; }
 
         [DataMember(Order = 24)]
-        [PlugInProperty("Options", "Show full stack trace", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick to show full stack trace in report. [--full-trace]")]
+        [PlugInProperty("Options", "Show full stack trace", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick to show full stack trace in report. [--full-trace]")]
         public bool FullTrace { get; set; }
 
         [DataMember(Order = 25)]
-        [PlugInProperty("Options", "Expose gc extension. [--expose-gc]", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.CheckBox, Default = "False")]
+        [PlugInProperty("Options", "Expose gc extension. [--expose-gc]", Group = "Settings", Validation = PluginValidationType.None, Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool ExposeGcExtension { get; set; }
 
         [DataMember(Order = 26)]
         [PlugInProperty("Behaviour", "Pre-install Mocha to working directory using NPM", Group= "Options",
-            Type=PlugInPropertyType.CheckBox,Default = "False")]
+            Type=PlugInPropertyType.Boolean,Default = "False")]
         public bool InstallMocha { get; set; }
 
         [DataMember(Order = 27)]
-		[PlugInProperty("Collector", "Using", UseSmallInputBox = true, Type=PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Mocha")]
+		[PlugInProperty("Collector", "Using", UseSmallInputBox = true, Type=PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Mocha")]
         public override string PropertyNamespace { get; set; }
 
         [DataMember(Order = 28)]
         [PlugInProperty("Collector", "Run NPM Using", UseSmallInputBox=true, Group = "Options",
-            Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NPM"), VisibilityRule("InstallMocha", PlugInRuleOperator.Equals, "true")]
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NPM"), VisibilityRule("InstallMocha", PlugInRuleOperator.EqualTo, "true")]
         public string NPMPropertyNamespace { get; set; }
 
         [DataMember(Order = 29)]
         [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Group = "Options",
             DependencyFieldName="NPMPropertyNamespace", DependencyValue="Custom", IsRequired = true,
             Description = "Directory and filename of the NPM executable.")]
-        [VisibilityRule("NPMPropertyNamespace", PlugInRuleOperator.Equals, "Custom"), VisibilityRule("InstallMocha", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("NPMPropertyNamespace", PlugInRuleOperator.EqualTo, "Custom"), VisibilityRule("InstallMocha", PlugInRuleOperator.EqualTo, "true")]
         public string NPMCustomProperty { get; set; }
 
 
         [DataMember, PlugInProperty("Process Output", "Encoding Name"
-                , Order = 1100, Type = PlugInPropertyType.Dropdown
+                , Order = 1100, Type = PlugInPropertyType.Selection
                 , Default = "UTF8", UseSmallInputBox = true
                 , Group = "Environment", HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number."
                 , ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]

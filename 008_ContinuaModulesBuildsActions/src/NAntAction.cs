@@ -49,7 +49,7 @@ namespace Continua.Modules.Builds.Actions
 		/// </summary>
 		[DataMember(Order = 2)]
 		[PlugInProperty("Behaviour", "Target Framework", Default = "DotNet40"
-			, Type = PlugInPropertyType.FixedValues
+			, Type = PlugInPropertyType.Selection
 			, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
 			, Group = "NAnt", Description = "The .NET framework NAnt should use for the build run. [-targetframework]")]
 		public NAntTargetFramework TargetFramework { get; set; }
@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds.Actions
 		/// </summary>
 		[DataMember(Order = 4)]
 		[PlugInProperty("Options", "Verbosity", Default = "Normal"
-			, Type = PlugInPropertyType.FixedValues
+			, Type = PlugInPropertyType.Selection
 			, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
 			, Group = "Options")]
 		public NAntVerbosity Verbosity { get; set; }
@@ -78,7 +78,7 @@ namespace Continua.Modules.Builds.Actions
 		/// </summary>
 		[DataMember(Order = 5)]
 		[PlugInProperty("Options", "Indentation Level", Default = "Default"
-			, Type = PlugInPropertyType.FixedValues
+			, Type = PlugInPropertyType.Selection
 			, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
 			, Group = "Options")]
 		public NAntLogIndentationLevel LogIndentationLevel { get; set; }
@@ -88,23 +88,23 @@ namespace Continua.Modules.Builds.Actions
 		/// Determins if the logo banner should be suppressed.
 		/// </summary>
 		[DataMember(Order = 6)]
-		[PlugInProperty("Options", "Suppress display of logo banner. [-nologo]", Type = PlugInPropertyType.CheckBox, Group = "Options")]
+		[PlugInProperty("Options", "Suppress display of logo banner. [-nologo]", Type = PlugInPropertyType.Boolean, Group = "Options")]
 		public bool SuppressLogoBanner { get; set; }
 
 		/// <summary>
 		/// Determins if the output should be logged to file.
 		/// </summary>
 		[DataMember(Order = 7)]
-		[PlugInProperty("Options", "Log output to file. [-logfile]", Type = PlugInPropertyType.CheckBox, Group = "Options")]
+		[PlugInProperty("Options", "Log output to file. [-logfile]", Type = PlugInPropertyType.Boolean, Group = "Options")]
 		public bool LogToFile { get; set; }
 
 		/// <summary>
 		/// Gets or sets the log file name.
 		/// </summary>
 		[DataMember(Order = 8)]
-		[PlugInProperty("Options", "Log File", Type = PlugInPropertyType.String
+		[PlugInProperty("Options", "Log File", Type = PlugInPropertyType.Text
 			, Group = "Options", PlaceHolderText = "$Workspace$\\Output\\NAntLog.txt", Expandable = true)]
-		[VisibilityRule("LogToFile", PlugInRuleOperator.Equals, "true")]
+		[VisibilityRule("LogToFile", PlugInRuleOperator.EqualTo, "true")]
 		public string LogFile { get; set; }
 
 		/// <summary>

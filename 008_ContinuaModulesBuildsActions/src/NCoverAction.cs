@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Actions
         /// Chooses which of the Profiling fields below are shown and written to the command line.
         /// An unset value is Application, the first enum member.
         /// </summary>
-        [PlugInProperty("Profiling", "Profiling Target", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+        [PlugInProperty("Profiling", "Profiling Target", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
         [DataMember(Order = 1)]
         public ProfilingTargets ProfilingTarget { get; set; }
 
@@ -34,8 +34,8 @@ namespace Continua.Modules.Builds.Actions
         /// The dependency and visibility rules compare against the enum member name "Application",
         /// so renaming that member hides this field.
         /// </summary>
-        [PlugInProperty("Profiling", "Application to Profile", Type = PlugInPropertyType.ExpressionString, IsRequired = true, Expandable = true, Description = "The path of the application to profile.", PlaceHolderText = @"$Workspace$\myApplication.exe", DependencyFieldName = "ProfilingTarget", DependencyValue = "Application")]
-        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.Equals, "Application")]
+        [PlugInProperty("Profiling", "Application to Profile", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "The path of the application to profile.", PlaceHolderText = @"$Workspace$\myApplication.exe", DependencyFieldName = "ProfilingTarget", DependencyValue = "Application")]
+        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.EqualTo, "Application")]
         [DataMember(Order = 2)]
         public string Application { get; set; }
 
@@ -43,13 +43,13 @@ namespace Continua.Modules.Builds.Actions
         /// The whole text goes onto the command line as one unquoted piece, so it can hold several
         /// space-separated arguments.
         /// </summary>
-        [PlugInProperty("Profiling", "Application Arguments", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "A list of arguments to pass to your application. ie. unit test assemblies.", DependencyFieldName = "ProfilingTarget", DependencyValue = "Application")]
-        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.Equals, "Application")]
+        [PlugInProperty("Profiling", "Application Arguments", Type = PlugInPropertyType.Text, Expandable = true, Description = "A list of arguments to pass to your application. ie. unit test assemblies.", DependencyFieldName = "ProfilingTarget", DependencyValue = "Application")]
+        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.EqualTo, "Application")]
         [DataMember(Order = 3)]
         public string AppArgs { get; set; }
 
-        [PlugInProperty("Profiling", "Working Folder", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Your application assemblies working folder. [//working-directory]", PlaceHolderText = @"$Source.MyRepository$\bin\", DependencyFieldName = "ProfilingTarget", DependencyValue = "Application")]
-        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.Equals, "Application")]
+        [PlugInProperty("Profiling", "Working Folder", Type = PlugInPropertyType.Text, Expandable = true, Description = "Your application assemblies working folder. [//working-directory]", PlaceHolderText = @"$Source.MyRepository$\bin\", DependencyFieldName = "ProfilingTarget", DependencyValue = "Application")]
+        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.EqualTo, "Application")]
         [DataMember(Order = 4)]
         public string WorkingFolder { get; set; }
 
@@ -57,16 +57,16 @@ namespace Continua.Modules.Builds.Actions
         /// The visibility rule matches the text "Service" to the enum member name, so the two must
         /// stay in step.
         /// </summary>
-        [PlugInProperty("Profiling", "Service Name", Type = PlugInPropertyType.ExpressionString, IsRequired = true, Expandable = true, Description = "NCover will start and cover any code executed within the given service.", PlaceHolderText = "MSDTC", DependencyFieldName = "ProfilingTarget", DependencyValue = ProfilingTargets.Service)]
-        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.Equals, "Service")]
+        [PlugInProperty("Profiling", "Service Name", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "NCover will start and cover any code executed within the given service.", PlaceHolderText = "MSDTC", DependencyFieldName = "ProfilingTarget", DependencyValue = ProfilingTargets.Service)]
+        [VisibilityRule("ProfilingTarget", PlugInRuleOperator.EqualTo, "Service")]
         [DataMember(Order = 5)]
         public string ServiceName { get; set; }
 
-        [PlugInProperty("Options", "Settings File", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Set coverage settings based on a settings file. [//read-settings-file]", PlaceHolderText = @"$Source.MyRepository$\tests\settingsfile.xml", UseFileSpecs = true, FileSpecs = "xml")]
+        [PlugInProperty("Options", "Settings File", Type = PlugInPropertyType.Text, Expandable = true, Description = "Set coverage settings based on a settings file. [//read-settings-file]", PlaceHolderText = @"$Source.MyRepository$\tests\settingsfile.xml", UseFileSpecs = true, FileSpecs = "xml")]
         [DataMember(Order = 6)]
         public string SettingsFile { get; set; }
 
-        [PlugInProperty("Output", "Output File", Type = PlugInPropertyType.ExpressionString, IsRequired = true, Expandable = true, Description = "The path and file name of your coverage output file. [//xml]", PlaceHolderText = @"$Workspace$\Output\coverage.xml")]
+        [PlugInProperty("Output", "Output File", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "The path and file name of your coverage output file. [//xml]", PlaceHolderText = @"$Workspace$\Output\coverage.xml")]
         [DataMember(Order = 7)]
         public string OutFile { get; set; }
 

@@ -32,19 +32,19 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 1)]
         public string[] CoverageFiles { get; set; }
 
-        [PlugInProperty("Reporting", "Project Name", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Specifies the name of the project for HTML output. [//project]", PlaceHolderText = "Project Name")]
+        [PlugInProperty("Reporting", "Project Name", Type = PlugInPropertyType.Text, Expandable = true, Description = "Specifies the name of the project for HTML output. [//project]", PlaceHolderText = "Project Name")]
         [DataMember(Order = 2)]
         public string ProjectName { get; set; }
 
-        [PlugInProperty("Reporting", "Build ID", Group = "Settings", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Specify the build ID for the MergedCoverageDataFileName. Defaults to the build ID of the first coverage data file loaded. [//build-id]", PlaceHolderText = "1234")]
+        [PlugInProperty("Reporting", "Build ID", Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the build ID for the MergedCoverageDataFileName. Defaults to the build ID of the first coverage data file loaded. [//build-id]", PlaceHolderText = "1234")]
         [DataMember(Order = 3)]
         public string BuildId { get; set; }
 
-        [PlugInProperty("Trends", "Append Trend To File", Group = "Settings", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Creates or appends trend data to a file. [//append-trend]", PlaceHolderText = @"$Workspace$\Output\myproject.trend")]
+        [PlugInProperty("Trends", "Append Trend To File", Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true, Description = "Creates or appends trend data to a file. [//append-trend]", PlaceHolderText = @"$Workspace$\Output\myproject.trend")]
         [DataMember(Order = 4)]
         public string AppendTrend { get; set; }
 
-        [PlugInProperty("Trends", "Load Trend From File", Group = "Settings", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Loads saved trend data to use in a trend report. [//loadtrend]", PlaceHolderText = @"$Workspace$\Output\myproject.trend")]
+        [PlugInProperty("Trends", "Load Trend From File", Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true, Description = "Loads saved trend data to use in a trend report. [//loadtrend]", PlaceHolderText = @"$Workspace$\Output\myproject.trend")]
         [DataMember(Order = 5)]
         public string LoadTrend { get; set; }
 
@@ -55,19 +55,19 @@ namespace Continua.Modules.Builds.Actions
         /// <summary>
         /// This is always sent as //tu, so the default of 10 is written out explicitly.
         /// </summary>
-        [PlugInProperty("Options", "Top Uncovered To Show", Group = "Settings", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.PositiveInteger, Default = "10", IsRequired = true, Description = "By default, only reports the top 10 most uncovered items in the \"Top Uncovered\" reports. Set this value to control how many are shown. [//topuncovered]")]
+        [PlugInProperty("Options", "Top Uncovered To Show", Group = "Settings", Type = PlugInPropertyType.Numeric, Validation = PluginValidationType.PositiveInteger, Default = "10", IsRequired = true, Description = "By default, only reports the top 10 most uncovered items in the \"Top Uncovered\" reports. Set this value to control how many are shown. [//topuncovered]")]
         [DataMember(Order = 7)]
         public int TopToReport { get; set; }
 
-        [PlugInProperty("Options", "Sort Report Elements By", Group = "Settings", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Sort Report Elements By", Group = "Settings", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [DataMember(Order = 8)]
         public SortElementsBy SortBy { get; set; }
         
-        [PlugInProperty("Options", "Hide Report Elements", Group = "Settings", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Hide Report Elements", Group = "Settings", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [DataMember(Order = 9)]
         public HideElements Hide { get; set; }
 
-        [PlugInProperty("Options", "XSLT Override File", Group = "Settings", Type = PlugInPropertyType.ExpressionString, Expandable = true, Description = "Provide an override XSLT file for the reports. [//xslt]", PlaceHolderText = @"$Workspace$\Output\mycustomfile.xslt")]
+        [PlugInProperty("Options", "XSLT Override File", Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true, Description = "Provide an override XSLT file for the reports. [//xslt]", PlaceHolderText = @"$Workspace$\Output\mycustomfile.xslt")]
         [DataMember(Order = 10)]
         public string XsltFile { get; set; }
 
@@ -76,15 +76,15 @@ namespace Continua.Modules.Builds.Actions
         /// Whether this must be a directory or a file depends on ReportType: a directory only for
         /// FullCoverageReport, a file otherwise. Validate enforces this.
         /// </summary>
-        [PlugInProperty("Output", "Output Path", Type = PlugInPropertyType.ExpressionString, IsRequired = true, Expandable = true, Description = "The output path for all generated reports. This should be the path to a directory for a Full Coverage Report and a file for every other report type. [//outputpath]")]
+        [PlugInProperty("Output", "Output Path", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "The output path for all generated reports. This should be the path to a directory for a Full Coverage Report and a file for every other report type. [//outputpath]")]
         [DataMember(Order = 11)]
         public string OutputPath { get; set; }
 
-        [PlugInProperty("Output", "Report Type", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+        [PlugInProperty("Output", "Report Type", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
         [DataMember(Order = 12)]
         public ReportTypes ReportType { get; set; }
 
-        [PlugInProperty("Output", "Report Format", Default = "Html", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+        [PlugInProperty("Output", "Report Format", Default = "Html", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
         [DataMember(Order = 13)]
         public ReportFormats ReportFormat { get; set; }
 

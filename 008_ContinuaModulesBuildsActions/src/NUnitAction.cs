@@ -141,7 +141,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Options", "Run tests in separate thread. [/thread]", Type = PlugInPropertyType.Checkbox)]
+        [PlugInProperty("Options", "Run tests in separate thread. [/thread]", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("PropertyNamespace", PlugInRuleOperator.Contains, "NUnit.2.")]
         public bool UseThread { get; set; }
 
@@ -168,31 +168,31 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 10)]
         [PlugInProperty("Collector", "Using", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NUnit", UseSmallInputBox = true)]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "false")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "false")]
         public override string PropertyNamespace { get; set; }
 
         [DataMember(Order = 11)]
         [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, DependencyFieldName = "PropertyNamespace", DependencyValue = "Custom", IsRequired = true, Description="Directory and filename of executable used to run this action.")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "false")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "false")]
         public override string CustomProperty { get; set; }
 
         [DataMember(Order = 12)]
-        [PlugInProperty("Assembly", "Install NUnit on agent using NuGet", Type = PlugInPropertyType.Checkbox, Default = "False")]
+        [PlugInProperty("Assembly", "Install NUnit on agent using NuGet", Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool InstallNUnit { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Assembly", "Continue with warning if any of the test assemblies are missing or invalid.", Type = PlugInPropertyType.Checkbox)]
+        [PlugInProperty("Assembly", "Continue with warning if any of the test assemblies are missing or invalid.", Type = PlugInPropertyType.Boolean)]
         public bool ContinueOnInvalidAssembly { get; set; }
 
         [DataMember(Order = 13)]
         [PlugInProperty("NuGet", "Install NUnit To", IsRequired = true, Type = PlugInPropertyType.Text, Group = "NuGet", Default = "$Workspace$\\NUnitInstallation")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public string NUnitInstallationFolder { get; set; }
 
         [DataMember(Order = 14)]
         [PlugInProperty("NuGet", "NUnit Version To Install", Description = "Leave blank to install the latest version.", Type = PlugInPropertyType.Text, PlaceHolderText = "3.0.1", Group = "NuGet")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public string InstallNUnitVersion { get; set; }
 
         /// <summary>   
@@ -201,35 +201,35 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 15)]
         [PlugInProperty("NuGet", "Platform", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "NuGet")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         [VisibilityRule("InstallNUnitVersion", PlugInRuleOperator.StartsWith, "2.")]
         public InstallationPlatform Platform { get; set; }
 
         [DataMember(Order = 16)]
         [PlugInProperty("NuGet", "Sources", Type = PlugInPropertyType.Text, Expandable = true, Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.",
             PlaceHolderText = "source_a;source_b;source_c", Validation = PluginValidationType.None, Group = "NuGet")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public string NuGetSources { get; set; }
 
         [DataMember(Order = 17)]
-        [PlugInProperty("NuGet", "Install prerelease packages", Type = PlugInPropertyType.Checkbox, Validation = PluginValidationType.None, Group = "NuGet")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("NuGet", "Install prerelease packages", Type = PlugInPropertyType.Boolean, Validation = PluginValidationType.None, Group = "NuGet")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public bool NuGetPrerelease { get; set; }
 
         [DataMember(Order = 18)]
-        [PlugInProperty("NuGet", "Use cache", Description = "Use the machine cache as the first package source.", Type = PlugInPropertyType.Checkbox, Validation = PluginValidationType.None, Default = "True", Group = "NuGet")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("NuGet", "Use cache", Description = "Use the machine cache as the first package source.", Type = PlugInPropertyType.Boolean, Validation = PluginValidationType.None, Default = "True", Group = "NuGet")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public bool NuGetUseCache { get; set; }
 
         [DataMember(Order = 19)]
         [PlugInProperty("Collector", "Using NuGet", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet", Group = "NuGet", UseSmallInputBox = true)]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public string NuGetPropertyNamespace { get; set; }
 
         [DataMember(Order = 20)]
         [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text,  Group = "NuGet", DependencyFieldName = "NuGetPropertyNamespace", DependencyValue = "Custom", IsRequired = true, Description="Directory and filename of the NuGet executable.")]
-        [VisibilityRule("NuGetPropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
-        [VisibilityRule("InstallNUnit", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("NuGetPropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule("InstallNUnit", PlugInRuleOperator.EqualTo, "true")]
         public string NuGetCustomProperty { get; set; }
 
         #endregion

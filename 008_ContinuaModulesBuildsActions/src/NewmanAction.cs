@@ -100,7 +100,7 @@ namespace Continua.Modules.Builds.Actions
         public virtual string Folder { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Settings", "Iteration Count", Order = 4, Type = PlugInPropertyType.Number,
+        [PlugInProperty("Settings", "Iteration Count", Order = 4, Type = PlugInPropertyType.Numeric,
             IsRequired = false, UseSmallInputBox = true, Default = "1",
             Description = "Number of iterations to run. [--iteration-count]")]
         public string IterationCount { get; set; }
@@ -112,37 +112,37 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 8)]
         [PlugInProperty("Settings", "Using", Order = 8,
-            Type = PlugInPropertyType.Predefined,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Newman")]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "false")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "false")]
         public override string PropertyNamespace { get; set; }
 
         [DataMember(Order = 9)]
         [PlugInProperty("Settings", "Custom Path", Type = PlugInPropertyType.Text, Order = 9,
             DependencyFieldName = nameof(PropertyNamespace), DependencyValue = "Custom",
             IsRequired = true, Description = "Directory and filename of NPM executable.")]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.WhenEqual, "Custom")]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "false")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "false")]
         public override string CustomProperty { get; set; }
 
         [DataMember(Order = 10)]
         [PlugInProperty("NPM", "Install Newman CLI To", Order = 10, Group = "NPM", IsRequired = true,
             Type = PlugInPropertyType.Text, Default = @"$Workspace$\NewmanInstallation")]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "true")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "true")]
         public string NewmanInstallationFolder { get; set; }
 
         [DataMember(Order = 14)]
-        [PlugInProperty("Collector", "Using NPM", Order = 14, Group = "NPM", Type = PlugInPropertyType.Predefined,
+        [PlugInProperty("Collector", "Using NPM", Order = 14, Group = "NPM", Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NPM")]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "true")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "true")]
         public string NPMPropertyNamespace { get; set; }
 
         [DataMember(Order = 15)]
         [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Order = 15, Group = "NPM",
             DependencyFieldName = nameof(NPMPropertyNamespace), DependencyValue = "Custom",
             IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule(nameof(NPMPropertyNamespace), PlugInRuleOperator.WhenEqual, "Custom")]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "true")]
+        [VisibilityRule(nameof(NPMPropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "true")]
         public string NPMCustomProperty { get; set; }
 
         [DataMember(Order = 20)]
@@ -174,13 +174,13 @@ namespace Continua.Modules.Builds.Actions
         public string CookieJarFile { get; set; }
 
         [DataMember(Order = 30)]
-        [PlugInProperty("Settings", "Postman Global Variables", Order = 30, Group = "Variables", Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Settings", "Postman Global Variables", Order = 30, Group = "Variables", Type = PlugInPropertyType.Memo,
             Size = 8, IsRequired = false,
             Expandable = true, Description = "Global variables to pass to the Postman collection. One key=value pair per line. [--global-var]", PlaceHolderText = "companyName=ACME Corporation")]
         public virtual string[] GlobalVariables { get; set; }
 
         [DataMember(Order = 31)]
-        [PlugInProperty("Settings", "Postman Environment Variables", Order = 31, Group = "Variables", Type = PlugInPropertyType.StringArray, Size = 8,
+        [PlugInProperty("Settings", "Postman Environment Variables", Order = 31, Group = "Variables", Type = PlugInPropertyType.Memo, Size = 8,
             IsRequired = false, Expandable = true,
             Description = "Environment variables to pass to the Postman collection. One key=value pair per line. [--env-var]",
             PlaceHolderText = "hostUrl=http://localhost")]
@@ -206,25 +206,25 @@ namespace Continua.Modules.Builds.Actions
         public bool IgnoreRedirects { get; set; }
 
         [DataMember(Order = 43)]
-        [PlugInProperty("Settings", "Request Delay", Order = 43, Group = "Settings", Type = PlugInPropertyType.Number,
+        [PlugInProperty("Settings", "Request Delay", Order = 43, Group = "Settings", Type = PlugInPropertyType.Numeric,
             IsRequired = false, UseSmallInputBox = true, Default = "0",
             Description = "Delay (in milliseconds) between requests. [--delay-request]")]
         public string RequestDelay { get; set; }
 
         [DataMember(Order = 44)]
-        [PlugInProperty("Settings", "Timeout", Order = 44, Group = "Settings", Type = PlugInPropertyType.Number,
+        [PlugInProperty("Settings", "Timeout", Order = 44, Group = "Settings", Type = PlugInPropertyType.Numeric,
             IsRequired = false, UseSmallInputBox = true, Default = "0",
             Description = "Time (in milliseconds) to wait for collection run to complete execution. Leave blank (or 0) for no timeout. [--timeout]")]
         public string Timeout { get; set; }
 
         [DataMember(Order = 45)]
-        [PlugInProperty("Settings", "Request Timeout", Order = 45, Group = "Settings", Type = PlugInPropertyType.Number,
+        [PlugInProperty("Settings", "Request Timeout", Order = 45, Group = "Settings", Type = PlugInPropertyType.Numeric,
             IsRequired = false, UseSmallInputBox = true, Default = "0",
             Description = "Time (in milliseconds) to wait for each request. Leave blank (or 0) for no timeout. [--timeout-request]")]
         public string RequestTimeout { get; set; }
 
         [DataMember(Order = 46)]
-        [PlugInProperty("Settings", "Script Timeout", Order = 46, Group = "Settings", Type = PlugInPropertyType.Number,
+        [PlugInProperty("Settings", "Script Timeout", Order = 46, Group = "Settings", Type = PlugInPropertyType.Numeric,
             IsRequired = false, UseSmallInputBox = true, Default = "0",
             Description = "Time (in milliseconds) to wait for scripts to complete execution. Leave blank (or 0) for no timeout. [--timeout-script]")]
         public string ScriptTimeout { get; set; }
@@ -240,14 +240,14 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Settings", "Suppress all output. [--silent]", Order = 48, Group = "Settings",
             Default = "false",
             Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Verbose), PlugInRuleOperator.WhenEqual, "False")]
+        [VisibilityRule(nameof(Verbose), PlugInRuleOperator.EqualTo, "False")]
         public bool Silent { get; set; }
 
         [DataMember(Order = 49)]
         [PlugInProperty("Settings", "Show detailed information of collection run and each request sent. [--verbose]",
             Order = 49, Group = "Settings", Default = "false",
             Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Silent), PlugInRuleOperator.WhenEqual, "False")]
+        [VisibilityRule(nameof(Silent), PlugInRuleOperator.EqualTo, "False")]
         public bool Verbose { get; set; }
 
         [DataMember(Order = 50)]
@@ -330,7 +330,7 @@ namespace Continua.Modules.Builds.Actions
             Default = "True",
             HoverInformation = "HTML Extra provides an improved report to the built in HTML reporter, but must be installed.",
             Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public bool UseHTMLExtraReporter { get; set; }
 
         [DataMember(Order = 72)]
@@ -338,7 +338,7 @@ namespace Continua.Modules.Builds.Actions
             Default = "True",
             HoverInformation = "JUnit Full provides an improved report to the built in JUnit reporter, but must be installed.",
             Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.JUnit))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.JUnit))]
         public bool UseJUnitFullReporter { get; set; }
 
         [DataMember(Order = 73)]
@@ -348,7 +348,7 @@ namespace Continua.Modules.Builds.Actions
             Description = "The path to export the HTML report to. [--reporter-html[extra]-export]",
             HoverInformation = "Defaults to a unique file in the 'newman-reports' subfolder of working folder.",
             PlaceHolderText = @"$Workspace$\output\reports\newman-report.htm")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public string HtmlReporterExportPath { get; set; }
 
         [DataMember(Order = 74)]
@@ -356,7 +356,7 @@ namespace Continua.Modules.Builds.Actions
             UseFileSpecs = true, FileSpecs = "hbs", IsRequired = false,
             Expandable = true, Description = "The path to a custom Handlebars template used to render the HTML report. [--reporter-html[extra]-template]",
             PlaceHolderText = @"$Workspace$\templates\newman-report.hbs")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public string HtmlReporterTemplatePath { get; set; }
 
         [DataMember(Order = 75)]
@@ -366,7 +366,7 @@ namespace Continua.Modules.Builds.Actions
             Description = "The path to export the JUnit XML report to. [--reporter-junit[full]-export]",
             HoverInformation = "Defaults to a unique file in the 'newman-reports' subfolder of working folder.",
             PlaceHolderText = @"$Workspace$\output\reports\newman-report.xml")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.JUnit))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.JUnit))]
         public string JUnitReporterExportPath { get; set; }
 
         [DataMember(Order = 76)]
@@ -375,7 +375,7 @@ namespace Continua.Modules.Builds.Actions
             Expandable = true, Description = "The path to export the JSON report to. [--reporter-json-export]",
             HoverInformation = "Defaults to a unique file in the 'newman-reports' subfolder of working folder.",
             PlaceHolderText = @"$Workspace$\output\reports\newman-report.json")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Json))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Json))]
         public string JsonReporterExportPath { get; set; }
 
         [DataMember(Order = 77)]
@@ -386,7 +386,7 @@ namespace Continua.Modules.Builds.Actions
         public string CustomReporter { get; set; }
 
         [DataMember(Order = 78)]
-        [PlugInProperty("Reporters", "Additional\nReporter Arguments", Order = 78, Group = "Reporters", Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Reporters", "Additional\nReporter Arguments", Order = 78, Group = "Reporters", Type = PlugInPropertyType.Memo,
             Size = 3,
             IsRequired = false, Expandable = true,
             Description = "Additional arguments for reporters. One argument value pair per line.",
@@ -395,16 +395,16 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 79)]
         [PlugInProperty("Reporters", "Install Newman HTML Extra Reporter on agent using NPM", Group = "Reporters", Order = 79, Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "True")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
-        [VisibilityRule(nameof(UseHTMLExtraReporter), PlugInRuleOperator.WhenEqual, "True")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "True")]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(UseHTMLExtraReporter), PlugInRuleOperator.EqualTo, "True")]
         public bool InstallHtmlExtraReporter { get; set; }
 
         [DataMember(Order = 80)]
         [PlugInProperty("Reporters", "Install Newman JUnit Full Reporter on agent using NPM", Group = "Reporters", Order = 80, Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.WhenEqual, "True")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.JUnit))]
-        [VisibilityRule(nameof(UseJUnitFullReporter), PlugInRuleOperator.WhenEqual, "True")]
+        [VisibilityRule(nameof(InstallNewman), PlugInRuleOperator.EqualTo, "True")]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.JUnit))]
+        [VisibilityRule(nameof(UseJUnitFullReporter), PlugInRuleOperator.EqualTo, "True")]
         public bool InstallJUnitFullReporter { get; set; }
 
         [DataMember(Order = 81)]
@@ -412,7 +412,7 @@ namespace Continua.Modules.Builds.Actions
             Default = "True",
             HoverInformation = "Tests will be displayed in the Unit Tests tab on the Build page.",
             Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.JUnit))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.JUnit))]
         public bool RegisterAsUnitTests { get; set; }
 
         [DataMember(Order = 82)]
@@ -420,36 +420,36 @@ namespace Continua.Modules.Builds.Actions
             Default = "True",
             HoverInformation = "Note that the HTML report export file needs to be in the workspace to register the report with the server.",
             Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public bool AutoReport { get; set; }
 
         [DataMember(Order = 90)]
         [PlugInProperty("Report", "Name", Group = "Report", Order = 90,
             Expandable = true, MaxLength = 20, Validation = PluginValidationType.None,
             Description = "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action.")]
-        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.WhenEqual, "true")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public string ReportName { get; set; }
 
         [DataMember(Order = 91)]
-        [PlugInProperty("Report", "Description", Group = "Report", Order = 91, Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Report", "Description", Group = "Report", Order = 91, Type = PlugInPropertyType.Memo,
             Expandable = true,
             Description = "A description for the report shown as the tooltip title on the report selection tab.")]
-        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.WhenEqual, "true")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public string[] ReportDescription { get; set; }
 
         [DataMember(Order = 92)]
-        [PlugInProperty("Report", "Run Order", Group = "Report", Order = 92, Type = PlugInPropertyType.Number,
+        [PlugInProperty("Report", "Run Order", Group = "Report", Order = 92, Type = PlugInPropertyType.Numeric,
             UseSmallInputBox = true, Default = "0",
             Description = "The order in which the reports are displayed. Reports with higher run order numbers appear to the right of those with lower numbers. If run order numbers are equal then reports are ordered by report creation time.")]
-        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.WhenEqual, "true")]
-        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.WhenContains, nameof(ReporterType.Html))]
+        [VisibilityRule(nameof(AutoReport), PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule(nameof(Reporters), PlugInRuleOperator.Contains, nameof(ReporterType.Html))]
         public int RunOrder { get; set; }
 
         [DataMember]
         [PlugInProperty("Process Output", "Encoding Name", Order = 1100,
-            Type = PlugInPropertyType.Predefined,
+            Type = PlugInPropertyType.Selection,
             Default = "UTF8", UseSmallInputBox = true, Group = "Environment",
             HoverInformation =
                 "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.",

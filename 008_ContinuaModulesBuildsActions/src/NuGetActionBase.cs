@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds.Actions
         private NuGetVerbosity? _verbosity = null;
         [DataMember]
         [PlugInProperty(PropertyDisplayGroups.Options, "Verbosity", Order = 1,
-            Type = PlugInPropertyType.PickOne,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             UseSmallInputBox = true, Default = "Normal", Group = PropertyDisplayGroups.Options)]
         public NuGetVerbosity Verbosity
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember]
         [PlugInProperty(PropertyDisplayGroups.Settings, "Configuration File", Order = 1,
             Group = PropertyDisplayGroups.Settings,
-            Type = PlugInPropertyType.FilePath,
+            Type = PlugInPropertyType.Text,
             FileSpecs = "config", UseFileSpecs = true,
             Expandable = true,
             Description = "A specific NuGet configuration file to use. If omitted, %appdata%\\NuGet\\nuget.config is used. [-ConfigFile]",
@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(PropertyDisplayGroups.Settings, "Command Line Version", Order = 100,
-            Type = PlugInPropertyType.PickOne, UseSmallInputBox = true,
+            Type = PlugInPropertyType.Selection, UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "_TagWithDisplayName",
             Default = nameof(NuGetCommandLineVersion.Latest))]

@@ -16,14 +16,14 @@ namespace Continua.Modules.Builds.Actions
     public class NuGetDeleteAction : NuGetActionBase
     {
         [DataMember]
-        [PlugInProperty("Settings", "Package ID", IsRequired = true, Order = 1, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Package ID", IsRequired = true, Order = 1, Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "The ID of the NuGet package you want to delete.",
             PlaceHolderText = "MyPackage")]
         public string PackageID { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Version", IsRequired = true, Order = 2, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Version", IsRequired = true, Order = 2, Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "The version of the NuGet package you want to delete.",
             PlaceHolderText = "1.0")]
@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(PropertyDisplayGroups.Options, "Source Server", Order = 4,
-            Type = PlugInPropertyType.String, Group = "Settings",
+            Type = PlugInPropertyType.Text, Group = "Settings",
             Expandable = true,
             Description = "If you use your own private NuGet feed, specify the server URL here. [-Source]",
             PlaceHolderText = "http://www.myserver.com/api/v3")]

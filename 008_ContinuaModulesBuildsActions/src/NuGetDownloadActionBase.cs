@@ -27,7 +27,7 @@ namespace Continua.Modules.Builds.Actions
         string[] _packageSources = null;
         [DataMember(Order = 2)]
         [PlugInProperty(PropertyDisplayGroups.Settings, "Sources", Order = 1,
-            Type = PlugInPropertyType.List, Size = 5,
+            Type = PlugInPropertyType.Memo, Size = 5,
             Expandable = true, Group = "Download",
             Description = "A list of package source feeds to use. One source per line. [-Source]",
             PlaceHolderText = "source_a\nsource_b\nsource_c")]
@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty(PropertyDisplayGroups.Settings, "Fallback Sources",
-            Type = PlugInPropertyType.List, Order = 2, 
+            Type = PlugInPropertyType.Memo, Order = 2, 
             Expandable = true, Size = 3, Group = "Download",
             Description = "A list of package sources to use as fallbacks in case the package isn't found in any of the primary or default sources. One source per line. [-FallbackSource]",
             PlaceHolderText = "source_d\nsource_e")]
@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember]
         [PlugInProperty(PropertyDisplayGroups.Settings, "Package Save Mode", 
             Order = 3, Group = "Download",
-            Type = PlugInPropertyType.PickOne,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true, 
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "The type of files to save after package installation. [-PackageSaveMode]",

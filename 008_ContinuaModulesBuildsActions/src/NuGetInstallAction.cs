@@ -66,15 +66,15 @@ namespace Continua.Modules.Builds.Actions
 		public string Framework { get; set; }
 
 		[DataMember]
-		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Exclude version in folder name. [-ExcludeVersion]", Order = 4, Type = PlugInPropertyType.Bool, Group = OrderConstants.PluginPropertyGroup_Settings )]
+		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Exclude version in folder name. [-ExcludeVersion]", Order = 4, Type = PlugInPropertyType.Boolean, Group = OrderConstants.PluginPropertyGroup_Settings )]
 		public bool ExcludeVersion { get; set; }
 
 		[DataMember]
-		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Install prerelease packages. [-Prerelease]", Order = 5, Type = PlugInPropertyType.Bool, Group = OrderConstants.PluginPropertyGroup_Settings )]
+		[PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Install prerelease packages. [-Prerelease]", Order = 5, Type = PlugInPropertyType.Boolean, Group = OrderConstants.PluginPropertyGroup_Settings )]
         public bool Prerelease { get; set; }
 
         [DataMember]
-        [PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Require consent", Order = 6, Description = "Checks if package restore consent is granted before restoring a package. [-RequireConsent]", Type = PlugInPropertyType.Bool, Default = "False", Group = OrderConstants.PluginPropertyGroup_Settings )]
+        [PlugInProperty( OrderConstants.PluginPropertyGroup_Settings, "Require consent", Order = 6, Description = "Checks if package restore consent is granted before restoring a package. [-RequireConsent]", Type = PlugInPropertyType.Boolean, Default = "False", Group = OrderConstants.PluginPropertyGroup_Settings )]
 		public bool RequireConsent { get; set; }
 
 		#endregion

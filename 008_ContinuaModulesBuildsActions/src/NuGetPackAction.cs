@@ -22,22 +22,22 @@ namespace Continua.Modules.Builds.Actions
         private string[] _exclude;
 
         [DataMember]
-        [PlugInProperty("Settings", "Project/NuSpec File", Order = 1, IsRequired = true, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Project/NuSpec File", Order = 1, IsRequired = true, Type = PlugInPropertyType.Text,
             Expandable = true, Description = "The path to the project or NuSpec file.", PlaceHolderText = "$Source.YourRepo$\\nuget\\myproj.nuspec", UseFileSpecs = true, FileSpecs = "nuspec|.*proj")]
         public string File { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Output Directory", Order = 2, IsRequired = true, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Output Directory", Order = 2, IsRequired = true, Type = PlugInPropertyType.Text,
             Expandable = true, Description = "Specify the directory for the created NuGet package file. [-OutputDirectory]", PlaceHolderText = "$Workspace$\\nuget\\")]
         public string OutputDirectory { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Base Path", Order = 3, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Base Path", Order = 3, Type = PlugInPropertyType.Text,
             Expandable = true, Description = "The base path of the files defined in the nuspec file. [-BasePath]", PlaceHolderText = "$Source.YourRepo$\\nuget\\")]
         public string BasePath { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Version", Order = 5, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Version", Order = 5, Type = PlugInPropertyType.Text,
             Expandable = true, Description = "Overrides the version number from the nuspec file. [-Version]", PlaceHolderText = "2.0")]
         public string Version { get; set; }
 
@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Actions
         public bool BuildProject { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Configuration", Order = 2, Group = "Build", Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Configuration", Order = 2, Group = "Build", Type = PlugInPropertyType.Text, Expandable = true,
             Description = "Specify the project configuration to pack. This is the equivalent of adding the Configuration=<value you enter> to the Properties list.", HoverInformation = "Note that any value added for the same property in the Properties List will be overridden by this.", PlaceHolderText = "Release")]
         public string Configuration { get; set; }
 
@@ -55,16 +55,16 @@ namespace Continua.Modules.Builds.Actions
         /// onward.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "MSBuild Version", Order = 3, Group = "Build", Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "MSBuild Version", Order = 3, Group = "Build", Type = PlugInPropertyType.Text,
             Expandable = true, PlaceHolderText = "15.9",
             Description = "The version of MSBuild to use with this command. Leave blank to default to the MSBuild executable in your path, or otherwise the highest installed version of MSBuild. [-MSBuildVersion]")]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^(?:[12](?:\\..*)?|3(?:\\.[01](?:\\..*)?)?)$", UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?:[12](?:\\..*)?|3(?:\\.[01](?:\\..*)?)?)$", UseTag = true)]
         public string MSBuildVersion { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "MSBuild Path", Order = 4, Group = "Build", Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "MSBuild Path", Order = 4, Group = "Build", Type = PlugInPropertyType.Text, Expandable = true,
             PlaceHolderText = "$Agent.MSBuild.16.0.Path$", Description = "The path to the MSBuild executable to use with the command. This takes precedence over the MSBuild Version.<br/>[-MSBuildPath]")]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^[1-3](?:\\..*)?$", UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^[1-3](?:\\..*)?$", UseTag = true)]
         public string MSBuildPath { get; set; }
 
         [DataMember]
@@ -72,14 +72,14 @@ namespace Continua.Modules.Builds.Actions
         public bool NoPackageAnalysis { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Properties", Order = 5, Size = 10, Group = "Properties", Type = PlugInPropertyType.StringArray,
+        [PlugInProperty("Settings", "Properties", Order = 5, Size = 10, Group = "Properties", Type = PlugInPropertyType.Memo,
             Expandable = true, Description = "A list of properties that override values in the project file. [-Properties]", PlaceHolderText = "Configuration=Release")]
         public string[] Properties { get; set; }
 
         public string ExcludePatterns { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Exclude Patterns", Order = 1, Type = PlugInPropertyType.StringArray, Expandable = true, 
+        [PlugInProperty("Settings", "Exclude Patterns", Order = 1, Type = PlugInPropertyType.Memo, Expandable = true, 
             Description = "Specify one or more wildcard patterns, one per line, to match files to exclude when creating the package. [-Exclude]", PlaceHolderText = "*.exe\n*.bat", Group = "Filtering")]
         public string[] Exclude
         {
@@ -109,14 +109,14 @@ namespace Continua.Modules.Builds.Actions
         public bool ExcludeEmptyDirectories { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Version Suffix", Order = 3, Group = "Settings", Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Version Suffix", Order = 3, Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true,
             CustomValidationRegex = "^[a-zA-Z]", CustomValidationMessage = " must start with a letter",
             Description = "A suffix to append to the internally generated version number. This is typically used for appending build or other<br/>pre-release identifiers. [-Suffix].", HoverInformation = "Suffixes must start with a letter to avoid warnings, errors, and potential incompatibilities with different versions of NuGet and the NuGet Package Manager.")]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^(?:[12](?:\\..*)?|3(?:\\.[0-3](?:\\..*)?)?)$", UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?:[12](?:\\..*)?|3(?:\\.[0-3](?:\\..*)?)?)$", UseTag = true)]
         public string Suffix { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Min Client Version", Order = 4, UseSmallInputBox = true, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Min Client Version", Order = 4, UseSmallInputBox = true, Type = PlugInPropertyType.Text,
             Description = "Specify the minimum version of the NuGet client that can install the created package. [-MinClientVersion]", HoverInformation = "This sets the minClientVersion attribute for the created package. The value will override the value of the existing minClientVersion attribute (if any) in the .nuspec file.", PlaceHolderText = "4.4", Group = "Settings")]
         public string MinClientVersion { get; set; }
 
@@ -128,7 +128,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Settings", "Symbol Package Format", Order = 6, Type = PlugInPropertyType.Selection, Group = "Settings", UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Defaults to legacy symbol package format 'symbols.nupkg'. [-SymbolPackageFormat]", Default = "Default")]
         [VisibilityRule("Symbols", PlugInRuleOperator.EqualTo, "True")]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^[1-4](?:\\..*)?$", UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^[1-4](?:\\..*)?$", UseTag = true)]
         public SymbolPackageFormat SymbolPackageFormat { get; set; }
 
         [DataMember]
@@ -141,12 +141,12 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember]
         [PlugInProperty("Settings", "Install the package to the output directory", Order = 9, Type = PlugInPropertyType.Boolean, Description = "Prepare the package output directory to support share as feed. [-InstallPackageToOutputPath]", Group = "Settings")]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^(?:[1-3](?:\\..*)?|4(?:\\.[0-5](?:\\..*)?)?)$", UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?:[1-3](?:\\..*)?|4(?:\\.[0-5](?:\\..*)?)?)$", UseTag = true)]
         public bool InstallPackageToOutputPath { get; set; }
 
         [DataMember]
         [PlugInProperty("Settings", "Output filenames without version", Order = 10, Type = PlugInPropertyType.Boolean, Description = "Prepare the package output name without the version. [-OutputFileNamesWithoutVersion]", Group = "Settings")]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegex, "^(?:[1-3](?:\\..*)?|4(?:\\.[0-5](?:\\..*)?)?)$", UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?:[1-3](?:\\..*)?|4(?:\\.[0-5](?:\\..*)?)?)$", UseTag = true)]
         public bool OutputFileNamesWithoutVersion { get; set; }
 
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)

@@ -25,7 +25,7 @@ namespace Continua.Modules.Builds.Actions
     /// </summary>
     private string _apikey = null;
     [DataMember]
-    [PlugInProperty("Settings", "Package", Order = 1, IsRequired = true, Type = PlugInPropertyType.SingleLine, Expandable = true, Description = "Specify the path to the package.", PlaceHolderText = "$Workspace$\\nuget_output\\package.nupkg")]
+    [PlugInProperty("Settings", "Package", Order = 1, IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the path to the package.", PlaceHolderText = "$Workspace$\\nuget_output\\package.nupkg")]
     public string Package { get; set; }
 
     [DataMember]
@@ -44,27 +44,27 @@ namespace Continua.Modules.Builds.Actions
     public string PrivateAPIKey { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Source", Order = 2, Type = PlugInPropertyType.SingleLine, Group = "Settings", Expandable = true, Description = "Specify the URL for the server to push to. If not specified, the action will fail, unless the DefaultPushSource value is set in the NuGet config file. [-Source]", HoverInformation = "Note that you can specify UNC or local folder, in which case the package is simply copied there rather than being pushed using HTTP.", PlaceHolderText = "http://www.myserver.com/nuget")]
+    [PlugInProperty("Settings", "Source", Order = 2, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true, Description = "Specify the URL for the server to push to. If not specified, the action will fail, unless the DefaultPushSource value is set in the NuGet config file. [-Source]", HoverInformation = "Note that you can specify UNC or local folder, in which case the package is simply copied there rather than being pushed using HTTP.", PlaceHolderText = "http://www.myserver.com/nuget")]
     public string SourceServer { get; set; }
 
     [DataMember]
     [PlugInProperty("Settings", "Exclude symbols", Order = 3, Group = "Settings", Description = "If this option is ticked, any existing symbols package will not be pushed to a symbol server. [-NoSymbols]",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[12](?:\..*)?|3(?:\.[0-4](?:\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[12](?:\..*)?|3(?:\.[0-4](?:\..*)?)?)$", UseTag = true)]
     public bool NoSymbols { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Symbol Server", Order = 4, Group = "Settings", Type = PlugInPropertyType.SingleLine, Expandable = true, Description = "Specify the symbol server URL. If not specified, nuget.smbsrc.net is used when pushing to nuget.org. [-SymbolSource]")]
-    [VisibilityRule("NoSymbols", PlugInRuleOperator.Equal, "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[12](?:\..*)?|3(?:\.[0-4](?:\..*)?)?)$", UseTag = true)]
+    [PlugInProperty("Settings", "Symbol Server", Order = 4, Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the symbol server URL. If not specified, nuget.smbsrc.net is used when pushing to nuget.org. [-SymbolSource]")]
+    [VisibilityRule("NoSymbols", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[12](?:\..*)?|3(?:\.[0-4](?:\..*)?)?)$", UseTag = true)]
     public string SymbolSource { get; set; }
 
     private string _symbolApikey = null;
     [DataMember]
     [PlugInProperty("Settings", "Symbol API Key", Order = 5, Group = "Settings", Type = PlugInPropertyType.Password, Expandable = true, Description = "The API key for the symbol server. It's recommended you put this value in a variable. [-SymbolApiKey]", PlaceHolderText = "29ab48e3-c3dd-90cd-a944-93c1ad63e892")]
-    [VisibilityRule("NoSymbols", PlugInRuleOperator.Equal, "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[12](?:\..*)?|3(?:\.[0-4](?:\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NoSymbols", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[12](?:\..*)?|3(?:\.[0-4](?:\..*)?)?)$", UseTag = true)]
     public string SymbolApiKey
     {
       get => _symbolApikey == null || _symbolApikey == "_ʘʘ_(Not Copied)_ʘʘ_" ? _symbolApikey : "**********";
@@ -77,21 +77,21 @@ namespace Continua.Modules.Builds.Actions
 
     [DataMember]
     [PlugInProperty("Options", "Skip duplicate packages", Order = 6, Group = "Settings", Description = "If a package and version already exists, skip it and continue with the next package in the push, if any. [-SkipDuplicate]",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[1-4](?:\..*)?|5(?:\.[01](?:\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[1-4](?:\..*)?|5(?:\.[01](?:\..*)?)?)$", UseTag = true)]
     public bool SkipDuplicate { get; set; }
 
     [DataMember]
     [PlugInProperty("Options", "No service endpoint", Order = 7, Group = "Settings", Description = "Don't append 'api/v2/packages' to the source URL. [-NoServiceEndpoint]",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[1-3](?:\..*)?|4(?:\.[0-6](?:\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[1-3](?:\..*)?|4(?:\.[0-6](?:\..*)?)?)$", UseTag = true)]
     public bool NoServiceEndpoint { get; set; }
 
     [DataMember]
     [PlugInProperty("Options", "Disable buffering", Order = 8, Group = "Settings", Description = "Disables buffering when pushing to an HTTP(s) server to decrease memory usage. [-DisableBuffering]",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
     public bool DisableBuffering { get; set; }
 

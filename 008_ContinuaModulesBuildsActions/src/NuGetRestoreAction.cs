@@ -25,36 +25,36 @@ namespace Continua.Modules.Builds.Actions
     /// The file path.
     /// </value>
     [DataMember]
-    [PlugInProperty("Paths", "Project Path", Order = 1, Type = PlugInPropertyType.SingleLine, Expandable = true, Description = "The path to a solution, packages.config or MSBuild project file.", PlaceHolderText = "$Source.YourRepo$\\project\\solution.sln", UseFileSpecs = true, FileSpecs = "slnx?|config|proj", HoverInformation = "\r\n\t\t\t<dl>\r\n\t\t\t\t<dt>\r\n\t\t\t\t<dt>Folder</dt>\r\n\t\t\t\t<dd>NuGet looks for a '.sln' or '.slnx' file and uses that if found; otherwise gives an error. '(SolutionDir)\\.nuget' is used as the starting folder.</dd>\r\n\t\t\t\t<dt>*.sln or *.slnx file</dt>\r\n\t\t\t\t<dd>NuGet restore packages identified by the solution;  '(SolutionDir)\\.nuget' is used as the starting folder.</dd>\r\n\t\t\t\t<dt>packages.config or project file</dt>\r\n\t\t\t\t<dd>Restore packages listed in the file, resolving and installing dependencies.</dd>\r\n\t\t\t\t<dt>Other file type</dt>\r\n\t\t\t\t<dd>File is assumed to be a '.sln' or '.slnx' file as above; if it's not a solution, NuGet returns an error.  </dd>\r\n\t\t\t\t<dt>(not specified)</dt>\r\n\t\t\t\t<dd>\r\n\t\t\t\t\t<ul>\r\n\t\t\t\t\t\t<li>NuGet looks for solution files in the Solution Directory, Packages Directory or, if neither is supplied the workspace folder. If a single file is found, that one is used to restore packages; if multiple solutions are found, NuGet returns an error.</li>\r\n\t\t\t\t\t\t<li>If there are no solution files, NuGet looks for a 'packages.config' and uses that to  restore packages.</li>\r\n\t\t\t\t\t\t<li>If no solution or 'packages.config' file is found, NuGet returns an error.</li>\r\n\t\t\t\t\t</ul>\r\n\t\t\t\t</dd>\r\n\t\t\t</dl>")]
+    [PlugInProperty("Paths", "Project Path", Order = 1, Type = PlugInPropertyType.Text, Expandable = true, Description = "The path to a solution, packages.config or MSBuild project file.", PlaceHolderText = "$Source.YourRepo$\\project\\solution.sln", UseFileSpecs = true, FileSpecs = "slnx?|config|proj", HoverInformation = "\r\n\t\t\t<dl>\r\n\t\t\t\t<dt>\r\n\t\t\t\t<dt>Folder</dt>\r\n\t\t\t\t<dd>NuGet looks for a '.sln' or '.slnx' file and uses that if found; otherwise gives an error. '(SolutionDir)\\.nuget' is used as the starting folder.</dd>\r\n\t\t\t\t<dt>*.sln or *.slnx file</dt>\r\n\t\t\t\t<dd>NuGet restore packages identified by the solution;  '(SolutionDir)\\.nuget' is used as the starting folder.</dd>\r\n\t\t\t\t<dt>packages.config or project file</dt>\r\n\t\t\t\t<dd>Restore packages listed in the file, resolving and installing dependencies.</dd>\r\n\t\t\t\t<dt>Other file type</dt>\r\n\t\t\t\t<dd>File is assumed to be a '.sln' or '.slnx' file as above; if it's not a solution, NuGet returns an error.  </dd>\r\n\t\t\t\t<dt>(not specified)</dt>\r\n\t\t\t\t<dd>\r\n\t\t\t\t\t<ul>\r\n\t\t\t\t\t\t<li>NuGet looks for solution files in the Solution Directory, Packages Directory or, if neither is supplied the workspace folder. If a single file is found, that one is used to restore packages; if multiple solutions are found, NuGet returns an error.</li>\r\n\t\t\t\t\t\t<li>If there are no solution files, NuGet looks for a 'packages.config' and uses that to  restore packages.</li>\r\n\t\t\t\t\t\t<li>If no solution or 'packages.config' file is found, NuGet returns an error.</li>\r\n\t\t\t\t\t</ul>\r\n\t\t\t\t</dd>\r\n\t\t\t</dl>")]
     public string File { get; set; }
 
     [DataMember]
-    [PlugInProperty("Directories", "Packages Directory", Order = 2, IsRequired = false, Type = PlugInPropertyType.SingleLine, Expandable = true, Description = "Specify the folder in which the packages are installed.  [-PackagesDirectory]",
+    [PlugInProperty("Directories", "Packages Directory", Order = 2, IsRequired = false, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the folder in which the packages are installed.  [-PackagesDirectory]",
       HoverInformation = "If no Solution Directory is specified, then the Packages Directory will be used as the working directory for running the command line. If the Package Directory is left blank, then the workspace folder is used as the working directory.",
       PlaceHolderText = @"C:\Program Files\MyApp")]
     public string PackagesDirectory { get; set; }
 
     [DataMember]
-    [PlugInProperty("Directories", "Solution Directory", Order = 3, IsRequired = false, Type = PlugInPropertyType.SingleLine, Expandable = true, Description = "Specify the solution directory. Not valid when restoring packages for a solution file (specified as the Project Path).<br/>[-SolutionDirectory]", HoverInformation = "The Solution Directory will be used as the working directory for running the command line. If the Solution Directory is left blank, then the Packages Directory or workspace folder is used as the working directory.", PlaceHolderText = @"C:\Program Files\MyApp")]
+    [PlugInProperty("Directories", "Solution Directory", Order = 3, IsRequired = false, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the solution directory. Not valid when restoring packages for a solution file (specified as the Project Path).<br/>[-SolutionDirectory]", HoverInformation = "The Solution Directory will be used as the working directory for running the command line. If the Solution Directory is left blank, then the Packages Directory or workspace folder is used as the working directory.", PlaceHolderText = @"C:\Program Files\MyApp")]
     public string SolutionDirectory { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "MSBuild Version", Order = 1, Group = "Build", Type = PlugInPropertyType.SingleLine, Expandable = true, PlaceHolderText = "15.9", Description =
+    [PlugInProperty("Settings", "MSBuild Version", Order = 1, Group = "Build", Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "15.9", Description =
         "The version of MSBuild use with this command. Leave blank to default to the MSBuild executable in your path, or otherwise the highest installed version of MSBuild. [-MSBuildVersion]")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[12](?:\..*)?|3(?:\.[01](?:\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[12](?:\..*)?|3(?:\.[01](?:\..*)?)?)$", UseTag = true)]
     public string MSBuildVersion { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "MSBuild Path", Order = 2, Group = "Build", Type = PlugInPropertyType.SingleLine, Expandable = true, PlaceHolderText = "$Agent.MSBuild.16.0.Path$", Description =
+    [PlugInProperty("Settings", "MSBuild Path", Order = 2, Group = "Build", Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "$Agent.MSBuild.16.0.Path$", Description =
         "The path to the MSBuild executable to use with the command. This takes precedence over the MSBuild Version.<br/>[-MSBuildPath]")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^[1-3](?:\..*)?$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^[1-3](?:\..*)?$", UseTag = true)]
     public string MSBuildPath { get; set; }
 
     [DataMember]
     [PlugInProperty("Settings", "Recursive", Order = 3, Group = "Build", Description = "Restores all references projects for UWP and .NET Core projects. Does not apply to projects using packages.config.",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^[1-3](?:\..*)?$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^[1-3](?:\..*)?$", UseTag = true)]
     public bool Recursive { get; set; }
 
     [DataMember]
@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Actions
 
     [DataMember]
     [PlugInProperty("Settings", "Require consent", Order = 5, Group = "Settings", Description = "Checks if package restore consent is granted before restoring a package. [-RequireConsent]",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
     public bool RequireConsent { get; set; }
 
@@ -76,7 +76,7 @@ namespace Continua.Modules.Builds.Actions
 
     private bool? _disableParallelProcessing;
     [DataMember(Order = 2)]
-    [PlugInProperty("Settings", "Disable parallel processing", Order = 6, Group = "Settings", Type = PlugInPropertyType.CheckBox, Description = "Tick to disable installing multiple packages in parallel. [-DisableParallelProcessing]")]
+    [PlugInProperty("Settings", "Disable parallel processing", Order = 6, Group = "Settings", Type = PlugInPropertyType.Boolean, Description = "Tick to disable installing multiple packages in parallel. [-DisableParallelProcessing]")]
     public override bool DisableParallelProcessing
     {
       // Older saved data only has EnableParallelProcessing. Until DisableParallelProcessing is set
@@ -89,9 +89,9 @@ namespace Continua.Modules.Builds.Actions
     [PlugInProperty("Settings", "Force", Order = 8, Group = "Settings",
         Description =
         "Force all dependencies to be resolved even if the last restore was successful. This is equivalent to deleting project.assets.json. Does not apply to projects using packages.config. [-Force]",
-       Type = PlugInPropertyType.CheckBox,
+       Type = PlugInPropertyType.Boolean,
        Default = "False")]
-    [VisibilityRule("NugetVersion", PlugInRuleOperator.RegularExpression, @"^(?:[1-3](?:\..*)?|4(?:\.[0-2](?:\..*)?)?)$", UseTag = true)]
+    [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, @"^(?:[1-3](?:\..*)?|4(?:\.[0-2](?:\..*)?)?)$", UseTag = true)]
     public bool Force { get; set; }
 
     /// <summary>

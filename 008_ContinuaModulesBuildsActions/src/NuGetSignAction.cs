@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Actions
         /// Paths to the NuGet packages to be signed.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Package(s)", Order = 1, IsRequired = true, Type = PlugInPropertyType.MultiLineString, Expandable = true, Description = "Specify paths to the .nupkg package files to sign. One path per line.", PlaceHolderText = "$Workspace$\\MyPackage.nupkg")]
+        [PlugInProperty("Settings", "Package(s)", Order = 1, IsRequired = true, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Specify paths to the .nupkg package files to sign. One path per line.", PlaceHolderText = "$Workspace$\\MyPackage.nupkg")]
         public string[] Packages { get; set; }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.Actions
         /// overwritten with the signed packages.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Output Directory", Order = 2, Type = PlugInPropertyType.String, Expandable = true, Description = @"Specify the directory where the signed package should be saved. Leave blank to overwrite to original package with the signed package. [-OutputDirectory]")]
+        [PlugInProperty("Settings", "Output Directory", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, Description = @"Specify the directory where the signed package should be saved. Leave blank to overwrite to original package with the signed package. [-OutputDirectory]")]
         public string OutputDirectory { get; set; }
 
 #region Certificate
@@ -48,21 +48,21 @@ namespace Continua.Modules.Builds.Actions
         /// Full path to the certificate file to be used for signing. It should have the extension PFX.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Certificate", "Path", Order = 1, Group="Certificate", Type = PlugInPropertyType.String, Expandable = true, Description = @"The path to the certificate file to be used to sign the package. [-CertificatePath]")]
+        [PlugInProperty("Certificate", "Path", Order = 1, Group="Certificate", Type = PlugInPropertyType.Text, Expandable = true, Description = @"The path to the certificate file to be used to sign the package. [-CertificatePath]")]
         public string CertificatePath { get; set; }
 
         /// <summary>
         /// The location of the certificate store to search for the certificate.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Certificate", "Store Location", Order = 2, Group="Certificate", UseSmallInputBox = true, Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter), Default = "CurrentUser", Description = "The location of the X.509 certificate store used to search for the certificate. [-CertificateStoreLocation]", HoverInformation = "Defaults to 'CurrentUser', the certificate store for the user the agent service is running under.")]
+        [PlugInProperty("Certificate", "Store Location", Order = 2, Group="Certificate", UseSmallInputBox = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter), Default = "CurrentUser", Description = "The location of the X.509 certificate store used to search for the certificate. [-CertificateStoreLocation]", HoverInformation = "Defaults to 'CurrentUser', the certificate store for the user the agent service is running under.")]
         public NuGetStoreLocation CertificateStoreLocation { get; set; }
 
         /// <summary>
         /// The name of the certificate store to search for the certificate.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Certificate", "Store Name", Order = 3, Group="Certificate", UseSmallInputBox = true, Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "My", Description = "The name of the X.509 certificate store used to search for the certificate. [-CertificateStoreName]", HoverInformation = "Defaults to 'My', the certificate store for personal certificates.")]
+        [PlugInProperty("Certificate", "Store Name", Order = 3, Group="Certificate", UseSmallInputBox = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "My", Description = "The name of the X.509 certificate store used to search for the certificate. [-CertificateStoreName]", HoverInformation = "Defaults to 'My', the certificate store for personal certificates.")]
         public NuGetStoreName CertificateStoreName { get; set; }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions
         /// string, regardless of other subject values.
         /// </remarks>
         [DataMember]
-        [PlugInProperty("Certificate", "Subject Name", Order = 4, Group="Certificate", Type = PlugInPropertyType.String, Expandable = true, Description = @"The subject name of the certificate used to search for the certificate. [-CertificateSubjectName]", HoverInformation = "The search is a case-insensitive string comparison using the supplied value, which will find all certificates with the subject name containing that string, regardless of other subject values.")]
+        [PlugInProperty("Certificate", "Subject Name", Order = 4, Group="Certificate", Type = PlugInPropertyType.Text, Expandable = true, Description = @"The subject name of the certificate used to search for the certificate. [-CertificateSubjectName]", HoverInformation = "The search is a case-insensitive string comparison using the supplied value, which will find all certificates with the subject name containing that string, regardless of other subject values.")]
         public string CertificateSubjectName { get; set; }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Continua.Modules.Builds.Actions
         /// The fingerprint uniquely identifies the certificate to be used to sign the package.
         /// </remarks>
         [DataMember]
-        [PlugInProperty("Certificate", "Fingerprint", Order = 5, Type = PlugInPropertyType.String, Expandable = true, Group="Certificate", Description = @"The SHA-1 fingerprint of the certificate used to search a local certificate store for the certificate. [-CertificateFingerprint]")]
+        [PlugInProperty("Certificate", "Fingerprint", Order = 5, Type = PlugInPropertyType.Text, Expandable = true, Group="Certificate", Description = @"The SHA-1 fingerprint of the certificate used to search a local certificate store for the certificate. [-CertificateFingerprint]")]
         public string CertificateFingerprint { get; set; }
         
         /// <summary>
@@ -123,14 +123,14 @@ namespace Continua.Modules.Builds.Actions
         /// Hash algorithm to use to generate the signature.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Hash Algorithm", Order = 2, Group = "Settings", Type=PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SHA256", Description = "The hash algorithm to used to sign the package. Default is SHA256. [-HashAlgorithm]")]
+        [PlugInProperty("Settings", "Hash Algorithm", Order = 2, Group = "Settings", Type=PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SHA256", Description = "The hash algorithm to used to sign the package. Default is SHA256. [-HashAlgorithm]")]
         public NuGetHashAlgorithmName HashAlgorithm { get; set; }
 
         /// <summary>
         /// URL to an RFC 3161 timestamping server.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Timestamper", Order = 3, Group="Settings", Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "http://sha256timestamp.ws.symantec.com/sha256/timestamp", Description = @"URL to an RFC 3161 timestamping server. [-Timestamper]")]
+        [PlugInProperty("Settings", "Timestamper", Order = 3, Group="Settings", Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "http://sha256timestamp.ws.symantec.com/sha256/timestamp", Description = @"URL to an RFC 3161 timestamping server. [-Timestamper]")]
         public string Timestamper { get; set; }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace Continua.Modules.Builds.Actions
         /// This must be a value that the timestamping server supports.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Timestamp Hash Algorithm", Order = 4, Group = "Settings", Type = PlugInPropertyType.DropDown, Expandable = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SHA256", Description = @"Hash algorithm to be used by the RFC 3161 timestamp server. Default is SHA256. [-TimestampHashAlgorithm]")]
+        [PlugInProperty("Settings", "Timestamp Hash Algorithm", Order = 4, Group = "Settings", Type = PlugInPropertyType.Selection, Expandable = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SHA256", Description = @"Hash algorithm to be used by the RFC 3161 timestamp server. Default is SHA256. [-TimestampHashAlgorithm]")]
         public NuGetHashAlgorithmName TimestampHashAlgorithm { get; set; }
 
         /// <summary>

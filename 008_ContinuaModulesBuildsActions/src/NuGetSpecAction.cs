@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets the directory to run the command line in.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Working Directory", Order = 1, IsRequired = true, Type = PlugInPropertyType.String, Expandable = true, Description = "The directory to run the command line in. This should contain a convention-based folder structure or a Visual Studio project file (.csproj, .vbproj, .fsproj) to describe the package contents. If the directory is empty, then a .nuspec file with default values will be created.")]
+        [PlugInProperty("Settings", "Working Directory", Order = 1, IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, Description = "The directory to run the command line in. This should contain a convention-based folder structure or a Visual Studio project file (.csproj, .vbproj, .fsproj) to describe the package contents. If the directory is empty, then a .nuspec file with default values will be created.")]
         public string WorkingDirectory
         {
             get
@@ -68,14 +68,14 @@ namespace Continua.Modules.Builds.Actions
         /// Optional path to an assembly to use for metadata
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Assembly Path", Order = 2, Type = PlugInPropertyType.String, Expandable = true, Description = @"Path to an assembly to use for metadata. [-AssemblyPath]", PlaceHolderText = "$Source.YourRepo$\\src\\MyAssembly.dll")]
+        [PlugInProperty("Settings", "Assembly Path", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, Description = @"Path to an assembly to use for metadata. [-AssemblyPath]", PlaceHolderText = "$Source.YourRepo$\\src\\MyAssembly.dll")]
         public string Assembly { get; set; }
 
         /// <summary>
         /// The PackageId to be saved in the .nuspec file.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Package Id", Order = 2, Group="Settings", Type = PlugInPropertyType.String, Expandable = true, Description = "Optional package identifier to save in the .nuspec file.")]
+        [PlugInProperty("Settings", "Package Id", Order = 2, Group="Settings", Type = PlugInPropertyType.Text, Expandable = true, Description = "Optional package identifier to save in the .nuspec file.")]
         public string PackageId { get; set; }
 
         /// <summary>

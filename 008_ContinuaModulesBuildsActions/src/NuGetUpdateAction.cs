@@ -20,15 +20,15 @@ namespace Continua.Modules.Builds.Actions
     #region Properties
 
     [DataMember]
-    [PlugInProperty("Settings", "Configuration or Solution File", Order = 1, IsRequired = true, Type = PlugInPropertyType.String, Expandable = true, Description = "The path and file name to a packages.config, project or solution file that lists the project's dependencies.", PlaceHolderText = "$Source.YourRepo$\\project\\solution.sln", UseFileSpecs = true, FileSpecs = @"slnx?|config|.*proj")]
+    [PlugInProperty("Settings", "Configuration or Solution File", Order = 1, IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, Description = "The path and file name to a packages.config, project or solution file that lists the project's dependencies.", PlaceHolderText = "$Source.YourRepo$\\project\\solution.sln", UseFileSpecs = true, FileSpecs = @"slnx?|config|.*proj")]
     public string File { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Repository Path", Order = 2, Type = PlugInPropertyType.String, Expandable = true, Description = "Path to the local packages folder (location where packages are installed). Leave blank to use a 'Packages' subfolder under the directory of the configuration or solution file. [-RepositoryPath]", PlaceHolderText = "$Source.YourRepo$\\project\\packages")]
+    [PlugInProperty("Settings", "Repository Path", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, Description = "Path to the local packages folder (location where packages are installed). Leave blank to use a 'Packages' subfolder under the directory of the configuration or solution file. [-RepositoryPath]", PlaceHolderText = "$Source.YourRepo$\\project\\packages")]
     public string RepositoryPath { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Packages", Order = 3, Description = "Comma separated list of IDs for the packages to update. By default, all packages are updated. [-Id]", PlaceHolderText = "package1,package2", Type = PlugInPropertyType.String, Expandable = true)]
+    [PlugInProperty("Settings", "Packages", Order = 3, Description = "Comma separated list of IDs for the packages to update. By default, all packages are updated. [-Id]", PlaceHolderText = "package1,package2", Type = PlugInPropertyType.Text, Expandable = true)]
     public string Packages { get; set; }
 
     /// <summary>
@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions
     private string[] _packageSources;
 
     [DataMember(Order = 2)]
-    [PlugInProperty("Settings", "Sources", Order = 1, Group = "Download", Size = 6, Type = PlugInPropertyType.MultiLineString, Expandable = true, Description = "A list of package source feeds to use. One source per line. [-Source]")]
+    [PlugInProperty("Settings", "Sources", Order = 1, Group = "Download", Size = 6, Type = PlugInPropertyType.Memo, Expandable = true, Description = "A list of package source feeds to use. One source per line. [-Source]")]
     public string[] PackageSources
     {
       get
@@ -63,21 +63,21 @@ namespace Continua.Modules.Builds.Actions
     }
 
     [DataMember]
-    [PlugInProperty("Settings", "File Conflict Action", Order = 2, Group = "Download", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "None", Description = "The action to take, when asked to overwrite or ignore existing files referenced by the project. [-FileConflictAction]")]
+    [PlugInProperty("Settings", "File Conflict Action", Order = 2, Group = "Download", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "None", Description = "The action to take, when asked to overwrite or ignore existing files referenced by the project. [-FileConflictAction]")]
     public NuGetFileConflictAction FileConflictAction { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "MSBuild Version", Order = 1, Group = "Build", Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "15.9", Description = "The version of MSBuild use with this command. Leave blank to default to the MSBuild executable in your path, or otherwise the highest installed version of MSBuild. [-MSBuildVersion]")]
+    [PlugInProperty("Settings", "MSBuild Version", Order = 1, Group = "Build", Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "15.9", Description = "The version of MSBuild use with this command. Leave blank to default to the MSBuild executable in your path, or otherwise the highest installed version of MSBuild. [-MSBuildVersion]")]
     [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?:[12](?:\\..*)?|3(?:\\.[01](?:\\..*)?)?)$", UseTag = true)]
     public string MSBuildVersion { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "MSBuild Path", Order = 2, Group = "Build", Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "$Agent.MSBuild.16.0.Path$", Description = "The path to the MSBuild executable to use with the command. This takes precedence over the MSBuild Version.<br/>[-MSBuildPath]")]
+    [PlugInProperty("Settings", "MSBuild Path", Order = 2, Group = "Build", Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "$Agent.MSBuild.16.0.Path$", Description = "The path to the MSBuild executable to use with the command. This takes precedence over the MSBuild Version.<br/>[-MSBuildPath]")]
     [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^[1-3](?:\\..*)?$", UseTag = true)]
     public string MSBuildPath { get; set; }
 
     [DataMember]
-    [PlugInProperty("Settings", "Version", Order = 2, Group = "Settings", Type = PlugInPropertyType.String, Expandable = true, PlaceHolderText = "1.2.3", Description = "The version of the package to update to. [-Version]", HoverInformation = "This parameter only applies if a single package ID has been enter under Packages.")]
+    [PlugInProperty("Settings", "Version", Order = 2, Group = "Settings", Type = PlugInPropertyType.Text, Expandable = true, PlaceHolderText = "1.2.3", Description = "The version of the package to update to. [-Version]", HoverInformation = "This parameter only applies if a single package ID has been enter under Packages.")]
     public string Version { get; set; }
 
     [DataMember]

@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.Actions
     #region Properties
 
     [DataMember(Order = 80)]
-    [PlugInProperty("Options", "Log Level", Order = 80, Group = "Options", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Default")]
+    [PlugInProperty("Options", "Log Level", Order = 80, Group = "Options", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Default")]
     public virtual OctoLogLevel LogLevel { get; set; }
 
     #endregion

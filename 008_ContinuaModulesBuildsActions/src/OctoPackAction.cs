@@ -22,48 +22,48 @@ namespace Continua.Modules.Builds.Actions
     #region Properties
 
     [DataMember(Order = 1)]
-    [PlugInProperty("Settings", "Package Id", Order = 1, IsRequired = true, Type = PlugInPropertyType.String, Expandable = true)]
+    [PlugInProperty("Settings", "Package Id", Order = 1, IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true)]
     public string PackageId { get; set; }
 
     [DataMember(Order = 2)]
-    [PlugInProperty("Settings", "Package Format", Order = 2, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Zip")]
+    [PlugInProperty("Settings", "Package Format", Order = 2, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Zip")]
     public OctoPackageFormat PackageFormat { get; set; }
 
     [DataMember(Order = 3)]
-    [PlugInProperty("Settings", "Version", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, Description = "The version of the package. This must be in semantic version format. If left empty, it will default to a timestamp-based version. [--version]", PlaceHolderText = "$Build.Version$")]
+    [PlugInProperty("Settings", "Version", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true, Description = "The version of the package. This must be in semantic version format. If left empty, it will default to a timestamp-based version. [--version]", PlaceHolderText = "$Build.Version$")]
     public string Version { get; set; }
 
     [DataMember(Order = 4)]
-    [PlugInProperty("Settings", "Working Folder", Order = 4, Type = PlugInPropertyType.String, Expandable = true, Description = "The folder containing files and folders to pack. If left empty, it will default to the workspace folder.", PlaceHolderText = "$Source.YourRepo$")]
+    [PlugInProperty("Settings", "Working Folder", Order = 4, Type = PlugInPropertyType.Text, Expandable = true, Description = "The folder containing files and folders to pack. If left empty, it will default to the workspace folder.", PlaceHolderText = "$Source.YourRepo$")]
     public string WorkingFolder { get; set; }
 
     [DataMember(Order = 5)]
-    [PlugInProperty("Settings", "Output Folder", Order = 5, Type = PlugInPropertyType.String, Expandable = true, Description = "Specify the directory for the generated package file. Relative to the working folder. [--outFolder]", PlaceHolderText = "$Workspace$\\packages")]
+    [PlugInProperty("Settings", "Output Folder", Order = 5, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the directory for the generated package file. Relative to the working folder. [--outFolder]", PlaceHolderText = "$Workspace$\\packages")]
     public string OutputFolder { get; set; }
 
     [DataMember(Order = 6)]
-    [PlugInProperty("Metadata", "Author", Order = 1, Group = "Metadata", Type = PlugInPropertyType.String, Expandable = true, Description = "Add an author to the package metadata. [--author]")]
-    [VisibilityRule("PackageFormat", PlugInRuleOperator.Equals, "Nuget")]
+    [PlugInProperty("Metadata", "Author", Order = 1, Group = "Metadata", Type = PlugInPropertyType.Text, Expandable = true, Description = "Add an author to the package metadata. [--author]")]
+    [VisibilityRule("PackageFormat", PlugInRuleOperator.EqualTo, "Nuget")]
     public string Author { get; set; }
 
     [DataMember(Order = 7)]
-    [PlugInProperty("Options", "Title", Order = 2, Group = "Metadata", Type = PlugInPropertyType.String, Expandable = true, Description = "The title of the package. [--title]")]
-    [VisibilityRule("PackageFormat", PlugInRuleOperator.Equals, "Nuget")]
+    [PlugInProperty("Options", "Title", Order = 2, Group = "Metadata", Type = PlugInPropertyType.Text, Expandable = true, Description = "The title of the package. [--title]")]
+    [VisibilityRule("PackageFormat", PlugInRuleOperator.EqualTo, "Nuget")]
     public string Title { get; set; }
 
     [DataMember(Order = 8)]
-    [PlugInProperty("Options", "Description", Group = "Metadata", Order = 3, Type = PlugInPropertyType.MultiLineString, Size = 3, Expandable = true, Description = "A description of the package. [--description]")]
-    [VisibilityRule("PackageFormat", PlugInRuleOperator.Equals, "Nuget")]
+    [PlugInProperty("Options", "Description", Group = "Metadata", Order = 3, Type = PlugInPropertyType.Memo, Size = 3, Expandable = true, Description = "A description of the package. [--description]")]
+    [VisibilityRule("PackageFormat", PlugInRuleOperator.EqualTo, "Nuget")]
     public string[] Description { get; set; }
 
     [DataMember(Order = 9)]
-    [PlugInProperty("Options", "Release Notes", Group = "Metadata", Order = 4, Type = PlugInPropertyType.MultiLineString, Size = 3, Expandable = true, Description = "Release notes for this version of the package. [--releaseNotes]")]
-    [VisibilityRule("PackageFormat", PlugInRuleOperator.Equals, "Nuget")]
+    [PlugInProperty("Options", "Release Notes", Group = "Metadata", Order = 4, Type = PlugInPropertyType.Memo, Size = 3, Expandable = true, Description = "Release notes for this version of the package. [--releaseNotes]")]
+    [VisibilityRule("PackageFormat", PlugInRuleOperator.EqualTo, "Nuget")]
     public string[] ReleaseNotes { get; set; }
 
     [DataMember(Order = 10)]
-    [PlugInProperty("Options", "Release Notes File", Order = 5, Group = "Metadata", Type = PlugInPropertyType.String, UseFileSpecs = true, FileSpecs = "txt", Expandable = true, Description = "Path to a file containing release notes for this version of the package. [--releaseNotesFile]")]
-    [VisibilityRule("PackageFormat", PlugInRuleOperator.Equals, "Nuget")]
+    [PlugInProperty("Options", "Release Notes File", Order = 5, Group = "Metadata", Type = PlugInPropertyType.Text, UseFileSpecs = true, FileSpecs = "txt", Expandable = true, Description = "Path to a file containing release notes for this version of the package. [--releaseNotesFile]")]
+    [VisibilityRule("PackageFormat", PlugInRuleOperator.EqualTo, "Nuget")]
     public string ReleaseNotesFile { get; set; }
 
     /// <summary>
@@ -75,7 +75,7 @@ namespace Continua.Modules.Builds.Actions
     private List<string> _includePaths;
 
     [DataMember(Order = 11)]
-    [PlugInProperty("Options", "Include Paths", Order = 1, Group = "Options", Type = PlugInPropertyType.MultiLineString, Size = 3, Expandable = true, Patternable = true, PlaceHolderText = "/bin/*.dll", Description = "List of file patterns to include, relative to the base path. If left empty, defaults to all files e.g. **. [--include]")]
+    [PlugInProperty("Options", "Include Paths", Order = 1, Group = "Options", Type = PlugInPropertyType.Memo, Size = 3, Expandable = true, Patternable = true, PlaceHolderText = "/bin/*.dll", Description = "List of file patterns to include, relative to the base path. If left empty, defaults to all files e.g. **. [--include]")]
     public string[] IncludePathList
     {
       get
@@ -114,8 +114,8 @@ namespace Continua.Modules.Builds.Actions
     private OctoCompressionLevel? _compressionLevel;
 
     [DataMember(Order = 14)]
-    [PlugInProperty("Options", "Compression Level", Order = 3, Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Optimal", Description = "Compression level of package. [--compressionLevel]", Group = "Options")]
-    [VisibilityRule("PackageFormat", PlugInRuleOperator.Equals, "Zip")]
+    [PlugInProperty("Options", "Compression Level", Order = 3, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Optimal", Description = "Compression level of package. [--compressionLevel]", Group = "Options")]
+    [VisibilityRule("PackageFormat", PlugInRuleOperator.EqualTo, "Zip")]
     public OctoCompressionLevel CompressionLevel
     {
       get => _compressionLevel ?? OctoCompressionLevel.Optimal; set => _compressionLevel = value;

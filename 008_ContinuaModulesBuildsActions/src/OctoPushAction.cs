@@ -31,7 +31,7 @@ namespace Continua.Modules.Builds.Actions
         /// Provide one or more package files (NuGet .nupkg or Zip)<b>[--package]</b>
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "Package Files", Order = 1, IsRequired = true, Type = PlugInPropertyType.MultiLine, Size = 4, Expandable = true,
+        [PlugInProperty("Settings", "Package Files", Order = 1, IsRequired = true, Type = PlugInPropertyType.Memo, Size = 4, Expandable = true,
             Patternable = true, Description = "One or more package files to push. Relative to the working folder. [--package]", PlaceHolderText = "$Workspace$\\packages\\project*.zip")]
         public string[] PackageFiles { get; set; }
 
@@ -39,17 +39,17 @@ namespace Continua.Modules.Builds.Actions
         /// OctoCLI working folder relative to the workspace root
         /// </summary>
         [DataMember(Order = 2)]
-        [PlugInProperty("Settings", "Working Folder", Order = 2, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Working Folder", Order = 2, Type = PlugInPropertyType.Text, Expandable = true,
             Description = "The base folder for running command line. If left empty, it will default to the workspace folder.", PlaceHolderText = @"$Workspace$\package")]
         public string WorkingFolder { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Settings", "Octopus Server", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Octopus Server", Order = 3, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true, IsRequired = true,
             Description = "The base URL for the Octopus Server. [--server]", PlaceHolderText = "http://your-octopus/")]
         public string ServerUrl { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Settings", "Proxy Server", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Proxy Server", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true,
             Description = "The URL of a proxy server to use when connecting to the server. [--proxy]")]
         public string ProxyServer { get; set; }
 
@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Actions
         /// Determines the behavior if the package already exists in the repository. [--overwrite-mode]
         /// </summary>
         [DataMember(Order = 6)]
-        [PlugInProperty("Options", "Overwrite mode", Type = PlugInPropertyType.Enum, Order = 5, UseSmallInputBox = true, Default = "FailIfExists",
+        [PlugInProperty("Options", "Overwrite mode", Type = PlugInPropertyType.Selection, Order = 5, UseSmallInputBox = true, Default = "FailIfExists",
             Description = "Determines the behavior if the package already exists in the repository. [--overwrite-mode]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public OctoOverwriteMode OverwriteMode
@@ -106,7 +106,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 9)]
         [PlugInProperty("Credentials", "Username", Group = "Credentials", Order = 2,
-            Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, IsUserNameField = true,
+            Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true, IsUserNameField = true,
             Description = "Username to use when authenticating with the server. You must provide either an API Key or a Username and Password. [--user]")]
         public string Username { get; set; }
 
@@ -130,7 +130,7 @@ namespace Continua.Modules.Builds.Actions
 
         string _proxyPassword = null;
         [DataMember(Order = 12)]
-        [PlugInProperty("Options", "Proxy User", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.String, Expandable = true, IsUserNameField = true,
+        [PlugInProperty("Options", "Proxy User", Order = 4, Validation = PluginValidationType.None, Type = PlugInPropertyType.Text, Expandable = true, IsUserNameField = true,
             Description = "The username for the proxy server. [--proxyUser]", Group = "Credentials")]
         public string ProxyUser { get; set; }
 
@@ -155,12 +155,12 @@ namespace Continua.Modules.Builds.Actions
         /// <b>[--configFile]</b> 
         /// </summary>
         [DataMember(Order = 15)]
-        [PlugInProperty("Options", "Configuration File", Group = "Options", Order = 1, Type = PlugInPropertyType.String, UseFileSpecs = true, FileSpecs = "txt", Expandable = true,
+        [PlugInProperty("Options", "Configuration File", Group = "Options", Order = 1, Type = PlugInPropertyType.Text, UseFileSpecs = true, FileSpecs = "txt", Expandable = true,
             Description = "Text file of default values, with one 'key = value' per line. [--configFile]")]
         public string ConfigurationFile { get; set; }
 
         [DataMember(Order = 16)]
-        [PlugInProperty("Options", "Space", Order = 2, Group = "Options", Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Options", "Space", Order = 2, Group = "Options", Type = PlugInPropertyType.Text, Expandable = true,
             Description = "The name or ID of a space within\twhich this command will be executed. The default space will be used if it is omitted. [--space]")]
         public string Space { get; set; }
 
@@ -180,7 +180,7 @@ namespace Continua.Modules.Builds.Actions
         public bool DisableDeltaCompression { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Options", "Timeout (in seconds)", Order = 6, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Group = "Options",
+        [PlugInProperty("Options", "Timeout (in seconds)", Order = 6, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, Group = "Options",
             Description = "Specifies the timeout for pushing to a server in seconds. If set to zero, it will default to 600 seconds (10 minutes).<br/>[--timeout]", Default = "600", PlaceHolderText = "600")]
         public int PushTimeoutInSeconds { get; set; }
 

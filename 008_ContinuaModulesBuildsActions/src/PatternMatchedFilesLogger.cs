@@ -48,7 +48,7 @@ namespace Continua.Modules.Builds.Actions
                     // logging first 1000)".
                     string limitText = allFilesLogged ? string.Empty : string.Format(" - logging first {0}", loggedCount);
                     header = string.Format("{0} ({1} matching file{2}{3}).", header, matchCount, plural, limitText);
-                    ctx.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, header));
+                    ctx.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, header));
 
                     foreach (FileLog fileLog in loggedFiles)
                     {

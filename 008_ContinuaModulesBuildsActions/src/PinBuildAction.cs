@@ -20,7 +20,7 @@ namespace Continua.Modules.Builds.Actions
         /// Text of comment to include with pin
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Comment", "Comment", Order = 1, Type = PlugInPropertyType.MultiLine, Size = 2,
+        [PlugInProperty("Comment", "Comment", Order = 1, Type = PlugInPropertyType.Memo, Size = 2,
             MaxLength = 256, Expandable = true,
             Description = "Enter the pin comment here.", PlaceHolderText = "")]
         public string[] Comment { get; set; }

@@ -15,49 +15,49 @@ namespace Continua.Modules.Builds.Actions
 	public class PipActionBase : BuildExecuteAction
 	{
 		// Settings.
-		[DataMember, PlugInProperty("Settings", "Working Folder", Order = 1, Type = PlugInPropertyType.String, Expandable = true, Description = "The working directory for the pip command line. Leave blank to default to the workspace folder.")]
+		[DataMember, PlugInProperty("Settings", "Working Folder", Order = 1, Type = PlugInPropertyType.Text, Expandable = true, Description = "The working directory for the pip command line. Leave blank to default to the workspace folder.")]
 		public string WorkingFolder { get; set; }
-		[DataMember, PlugInProperty("Settings", "Requirements File(s)", PlaceHolderText = "requirementsfile.txt\nrequirementsfile2.txt", Order = 3, Expandable = true, Size = 3, Type = PlugInPropertyType.StringMultiLine, Description = "Install packages from the given requirements files. One file path per line. [--requirement]")]
+		[DataMember, PlugInProperty("Settings", "Requirements File(s)", PlaceHolderText = "requirementsfile.txt\nrequirementsfile2.txt", Order = 3, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, Description = "Install packages from the given requirements files. One file path per line. [--requirement]")]
 		public string[] RequirementsFiles { get; set; }
-		[DataMember, PlugInProperty("Settings", "Constraints File(s)", PlaceHolderText = "constraintsfile.txt", Order = 5, Expandable = true, Group = "Settings", Size = 2, Type = PlugInPropertyType.StringMultiLine, Description = "Constrain versions using the given constraints files. One file path per line. [--constraint]")]
+		[DataMember, PlugInProperty("Settings", "Constraints File(s)", PlaceHolderText = "constraintsfile.txt", Order = 5, Expandable = true, Group = "Settings", Size = 2, Type = PlugInPropertyType.Memo, Description = "Constrain versions using the given constraints files. One file path per line. [--constraint]")]
 		public string[] ConstraintsFiles { get; set; }
 		[DataMember, PlugInProperty("Settings", "Use command line executable in virtual environment scripts folder if it exists.", Default = "True", Order = 9, Type = PlugInPropertyType.Boolean)]
 		public bool UseExecutableInVirtualEnvironment { get; set; }
 
 		// Connection.
-		[DataMember, PlugInProperty("Settings", "Proxy", Group = "Connection", PlaceHolderText = "[user:passwd@]proxy.server:port", Order = 1, Expandable = true, Type = PlugInPropertyType.String, Description = "Specify a proxy in the form [user:passwd@]proxy.server:port. It is recommended to use a password type variable to store the password. [--proxy]")]
+		[DataMember, PlugInProperty("Settings", "Proxy", Group = "Connection", PlaceHolderText = "[user:passwd@]proxy.server:port", Order = 1, Expandable = true, Type = PlugInPropertyType.Text, Description = "Specify a proxy in the form [user:passwd@]proxy.server:port. It is recommended to use a password type variable to store the password. [--proxy]")]
 		public string Proxy { get; set; }
-		[DataMember, PlugInProperty("Settings", "Trusted Host", Group = "Connection", PlaceHolderText = "pypi.org", Order = 1, Expandable = true, Type = PlugInPropertyType.String, Description = "Mark this host as trusted even if it does not have valid or any HTTPS. [--trusted-host]")]
+		[DataMember, PlugInProperty("Settings", "Trusted Host", Group = "Connection", PlaceHolderText = "pypi.org", Order = 1, Expandable = true, Type = PlugInPropertyType.Text, Description = "Mark this host as trusted even if it does not have valid or any HTTPS. [--trusted-host]")]
 		public string TrustedHost { get; set; }
-		[DataMember, PlugInProperty("Settings", "CA Certificate", Group = "Connection", PlaceHolderText = "ca.pem", Order = 3, Expandable = true, Type = PlugInPropertyType.String, Description = "Path to the alternate CA bundle. [--cert]")]
+		[DataMember, PlugInProperty("Settings", "CA Certificate", Group = "Connection", PlaceHolderText = "ca.pem", Order = 3, Expandable = true, Type = PlugInPropertyType.Text, Description = "Path to the alternate CA bundle. [--cert]")]
 		public string Cert { get; set; }
-		[DataMember, PlugInProperty("Settings", "Client Certificate", Group = "Connection", PlaceHolderText = "cert.pem", Order = 4, Expandable = true, Type = PlugInPropertyType.String, Description = "Path to the SSL client certificate. A single file containing the private key and the certificate in PEM format. [--client-cert]")]
+		[DataMember, PlugInProperty("Settings", "Client Certificate", Group = "Connection", PlaceHolderText = "cert.pem", Order = 4, Expandable = true, Type = PlugInPropertyType.Text, Description = "Path to the SSL client certificate. A single file containing the private key and the certificate in PEM format. [--client-cert]")]
 		public string ClientCert { get; set; }
-		[DataMember, PlugInProperty("Settings", "Timeout", Group = "Connection", Default = "0", Order = 5, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Set the socket timeout in seconds. Leave zero to default to 15 seconds. [--timeout]")]
+		[DataMember, PlugInProperty("Settings", "Timeout", Group = "Connection", Default = "0", Order = 5, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Set the socket timeout in seconds. Leave zero to default to 15 seconds. [--timeout]")]
 		public string Timeout { get; set; }
-		[DataMember, PlugInProperty("Settings", "Retries", Group = "Connection", Default = "0", Order = 6, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Maximum number of retries each connection should attempt. Leave zero to default to 5 times. [--retries]")]
+		[DataMember, PlugInProperty("Settings", "Retries", Group = "Connection", Default = "0", Order = 6, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Maximum number of retries each connection should attempt. Leave zero to default to 5 times. [--retries]")]
 		public string Retries { get; set; }
 
 		// Settings.
-		[DataMember, PlugInProperty("Settings", "Non-Binary Packages", Group = "Settings", Default = nameof(PipBinaryOption.Default), Order = 1, Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Specify any packages for which binary packages should not be used. [--no-binary]")]
+		[DataMember, PlugInProperty("Settings", "Non-Binary Packages", Group = "Settings", Default = nameof(PipBinaryOption.Default), Order = 1, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Specify any packages for which binary packages should not be used. [--no-binary]")]
 		public PipBinaryOption NoBinary { get; set; }
 
-		[DataMember, PlugInProperty("Settings", "Non-Binary Package Names", Group = "Settings", PlaceHolderText = "MyPackage", Order = 2, Expandable = true, Size = 3, Type = PlugInPropertyType.StringMultiLine, Description = "The names of the non-binary packages. One per line.")]
-		[VisibilityRule(nameof(NoBinary), PlugInRuleOperator.IsEqualTo, nameof(PipBinaryOption.CustomList))]
+		[DataMember, PlugInProperty("Settings", "Non-Binary Package Names", Group = "Settings", PlaceHolderText = "MyPackage", Order = 2, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, Description = "The names of the non-binary packages. One per line.")]
+		[VisibilityRule(nameof(NoBinary), PlugInRuleOperator.EqualTo, nameof(PipBinaryOption.CustomList))]
 		public string[] NoBinaryNames { get; set; }
 
-		[DataMember, PlugInProperty("Settings", "Binary Only Packages", Group = "Settings", Default = nameof(PipBinaryOption.Default), Order = 3, Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Specify any packages for which only binary packages should not be used. [--only-binary]")]
+		[DataMember, PlugInProperty("Settings", "Binary Only Packages", Group = "Settings", Default = nameof(PipBinaryOption.Default), Order = 3, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Specify any packages for which only binary packages should not be used. [--only-binary]")]
 		public PipBinaryOption OnlyBinary { get; set; }
-		[DataMember, PlugInProperty("Settings", "Binary Only Package Names", Group = "Settings", PlaceHolderText = "MyPackage", Order = 4, Expandable = true, Size = 3, Type = PlugInPropertyType.StringMultiLine, Description = "The names of the binary only packages. One per line.")]
-		[VisibilityRule(nameof(OnlyBinary), PlugInRuleOperator.IsEqualTo, nameof(PipBinaryOption.CustomList))]
+		[DataMember, PlugInProperty("Settings", "Binary Only Package Names", Group = "Settings", PlaceHolderText = "MyPackage", Order = 4, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, Description = "The names of the binary only packages. One per line.")]
+		[VisibilityRule(nameof(OnlyBinary), PlugInRuleOperator.EqualTo, nameof(PipBinaryOption.CustomList))]
 		public string[] OnlyBinaryNames { get; set; }
 		[DataMember, PlugInProperty("Settings", "Prefer older binary packages over newer source packages. [--prefer-binary]", Order = 6, Type = PlugInPropertyType.Boolean, Group = "Settings")]
 		public bool PreferBinary { get; set; }
 
 		// Installation.
-		[DataMember, PlugInProperty("Settings", "Build", Group = "Installation", HoverInformation = "Note that an initial build still takes place in a temporary directory. The location of temporary directories can be controlled by setting the TEMP environment variable appropriately. Also note that the build directories are not cleaned in case of failures.", PlaceHolderText = "MyPackage", Order = 3, Expandable = true, Type = PlugInPropertyType.String, Description = "Directory to unpack packages into and build in. [--build]")]
+		[DataMember, PlugInProperty("Settings", "Build", Group = "Installation", HoverInformation = "Note that an initial build still takes place in a temporary directory. The location of temporary directories can be controlled by setting the TEMP environment variable appropriately. Also note that the build directories are not cleaned in case of failures.", PlaceHolderText = "MyPackage", Order = 3, Expandable = true, Type = PlugInPropertyType.Text, Description = "Directory to unpack packages into and build in. [--build]")]
 		public string Build { get; set; }
-		[DataMember, PlugInProperty("Settings", "Source Distribution", Group = "Installation", Default = nameof(PipPep517Option.Default), Order = 5, Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Select whether to use PEP 517 for building source distributions or force legacy behaviour.<br/>[--use-pep517 | --no-use-pep517]")]
+		[DataMember, PlugInProperty("Settings", "Source Distribution", Group = "Installation", Default = nameof(PipPep517Option.Default), Order = 5, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Select whether to use PEP 517 for building source distributions or force legacy behaviour.<br/>[--use-pep517 | --no-use-pep517]")]
 		public PipPep517Option Pep517Option { get; set; }
 		[DataMember, PlugInProperty("Settings", "Don’t install package dependencies. [--no-deps]", Group = "Installation", Order = 7, Type = PlugInPropertyType.Boolean)]
 		public bool NoDependencies { get; set; }
@@ -69,33 +69,33 @@ namespace Continua.Modules.Builds.Actions
 		// Package Index.
 		[DataMember, PlugInProperty("Settings", "No index. [--no-index]", Group = "Package Index", Order = 1, Type = PlugInPropertyType.Boolean)]
 		public bool NoIndex { get; set; }
-		[DataMember, PlugInProperty("Settings", "Index URL", Group = "Package Index", PlaceHolderText = "https://pypi.org/simple", Order = 2, Expandable = true, Type = PlugInPropertyType.String, Description = "Base URL of Python Package Index. Default is https://pypi.org/simple. This should point to a repository compliant with PEP 503 (the simple repository API) or a local directory laid out in the same format. [--index-url]")]
-		[VisibilityRule(nameof(NoIndex), PlugInRuleOperator.IsEqualTo, "false")]
+		[DataMember, PlugInProperty("Settings", "Index URL", Group = "Package Index", PlaceHolderText = "https://pypi.org/simple", Order = 2, Expandable = true, Type = PlugInPropertyType.Text, Description = "Base URL of Python Package Index. Default is https://pypi.org/simple. This should point to a repository compliant with PEP 503 (the simple repository API) or a local directory laid out in the same format. [--index-url]")]
+		[VisibilityRule(nameof(NoIndex), PlugInRuleOperator.EqualTo, "false")]
 		public string IndexUrl { get; set; }
-		[DataMember, PlugInProperty("Settings", "Extra Index URLs", Group = "Package Index", PlaceHolderText = "https://pypi.org/simple", Order = 3, Expandable = true, Type = PlugInPropertyType.StringMultiLine, Description = "Extra URLs of package indexes to use in addition to --index-url. Should follow the same rules as --index-url. One per line.<br/>[--extra-index-url]")]
-		[VisibilityRule(nameof(NoIndex), PlugInRuleOperator.IsEqualTo, "false")]
+		[DataMember, PlugInProperty("Settings", "Extra Index URLs", Group = "Package Index", PlaceHolderText = "https://pypi.org/simple", Order = 3, Expandable = true, Type = PlugInPropertyType.Memo, Description = "Extra URLs of package indexes to use in addition to --index-url. Should follow the same rules as --index-url. One per line.<br/>[--extra-index-url]")]
+		[VisibilityRule(nameof(NoIndex), PlugInRuleOperator.EqualTo, "false")]
 		public string[] ExtraIndexUrls { get; set; }
-		[DataMember, PlugInProperty("Settings", "Find Links", Group = "Package Index", PlaceHolderText = "https://pypi.org/simple", Order = 2, Expandable = true, Type = PlugInPropertyType.StringMultiLine, Description = "If a URL or path to a HTML file is specified, then it is parsed for links to archives. If a local path or file:// URL that’s a directory is specified, then the directory listing will be searched for archives. One per line. [--find-links]")]
-		[VisibilityRule(nameof(NoIndex), PlugInRuleOperator.IsEqualTo, "true")]
+		[DataMember, PlugInProperty("Settings", "Find Links", Group = "Package Index", PlaceHolderText = "https://pypi.org/simple", Order = 2, Expandable = true, Type = PlugInPropertyType.Memo, Description = "If a URL or path to a HTML file is specified, then it is parsed for links to archives. If a local path or file:// URL that’s a directory is specified, then the directory listing will be searched for archives. One per line. [--find-links]")]
+		[VisibilityRule(nameof(NoIndex), PlugInRuleOperator.EqualTo, "true")]
 		public string[] FindLinks { get; set; }
 
 		// Extra Arguments.
-		[DataMember, PlugInProperty("Settings", "Global Options", Group = "Extra Arguments", Order = 1, Size = 6, Expandable = true, Type = PlugInPropertyType.StringMultiLine, Description = "Extra global options to be supplied to the setup.py call before the install command. One per line. [--global-option]", PlaceHolderText = "--no-user-cfg")]
+		[DataMember, PlugInProperty("Settings", "Global Options", Group = "Extra Arguments", Order = 1, Size = 6, Expandable = true, Type = PlugInPropertyType.Memo, Description = "Extra global options to be supplied to the setup.py call before the install command. One per line. [--global-option]", PlaceHolderText = "--no-user-cfg")]
 		public string[] GlobalOptions { get; set; }
 
 		// Options.
-		[DataMember, PlugInProperty("Options", "Verbosity", Group = "Options", Default = nameof(PipVerbosity.Normal), Order = 1, Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Specifies the amount of information to display in the build log.")]
+		[DataMember, PlugInProperty("Options", "Verbosity", Group = "Options", Default = nameof(PipVerbosity.Normal), Order = 1, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Specifies the amount of information to display in the build log.")]
 		public PipVerbosity Verbosity { get; set; }
-		[DataMember, PlugInProperty("Options", "Log File", Group = "Options", PlaceHolderText = "Logfile.txt", Order = 2, Expandable = true, Type = PlugInPropertyType.String, Description = "The path to a verbose appending log file. [--log]")]
+		[DataMember, PlugInProperty("Options", "Log File", Group = "Options", PlaceHolderText = "Logfile.txt", Order = 2, Expandable = true, Type = PlugInPropertyType.Text, Description = "The path to a verbose appending log file. [--log]")]
 		public string LogFile { get; set; }
 		[DataMember, PlugInProperty("Options", "Disable the cache. [--no-cache-dir]", Group = "Options", Order = 3, Type = PlugInPropertyType.Boolean)]
 		public bool NoCache { get; set; }
-		[DataMember, PlugInProperty("Options", "Cache Directory", Group = "Options", PlaceHolderText = "CacheDir", Order = 4, Expandable = true, Type = PlugInPropertyType.String, Description = "The path to a directory to store the cache data. [--cache-dir]")]
-		[VisibilityRule(nameof(NoCache), PlugInRuleOperator.IsEqualTo, "false")]
+		[DataMember, PlugInProperty("Options", "Cache Directory", Group = "Options", PlaceHolderText = "CacheDir", Order = 4, Expandable = true, Type = PlugInPropertyType.Text, Description = "The path to a directory to store the cache data. [--cache-dir]")]
+		[VisibilityRule(nameof(NoCache), PlugInRuleOperator.EqualTo, "false")]
 		public string CacheDir { get; set; }
 		[DataMember, PlugInProperty("Options", "Run pip in an isolated mode, ignoring environment variables and user configuration. [--isolated]", Group = "Options", Order = 5, Type = PlugInPropertyType.Boolean)]
 		public bool Isolated { get; set; }
-		[DataMember, PlugInProperty("Options", "Exists Action", Group = "Options", Default = nameof(PipExistsAction.Ignore), Order = 8, Type = PlugInPropertyType.Enum, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), HoverInformation = "<dl>\r\n\t\t\t\t\t\t\t\t\t<dt>Switch</dt><dd>Only relevant to VCS checkout. Attempt to switch the checkout to the appropriate URL and / or revision.</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Ignore</dt><dd>Skip current operation (e.g. don’t copy file, don’t create archive, don’t modify a checkout).</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Wipe</dt><dd>Delete the file or VCS checkout before trying to create, download, or checkout a new one.</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Backup</dt><dd>Rename the file or checkout to {name}{'.bak' * n}, where n is a number added to .bak extension such that the file doesn’t exist. So the most recent backup will be the one with the largest number after .bak.</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Abort</dt><dd>Abort pip and return non-zero exit status.</dd>\r\n\t\t\t\t\t\t\t\t</dl>", Description = "Specify what to do if path already exists. [--exists-action]")]
+		[DataMember, PlugInProperty("Options", "Exists Action", Group = "Options", Default = nameof(PipExistsAction.Ignore), Order = 8, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), HoverInformation = "<dl>\r\n\t\t\t\t\t\t\t\t\t<dt>Switch</dt><dd>Only relevant to VCS checkout. Attempt to switch the checkout to the appropriate URL and / or revision.</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Ignore</dt><dd>Skip current operation (e.g. don’t copy file, don’t create archive, don’t modify a checkout).</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Wipe</dt><dd>Delete the file or VCS checkout before trying to create, download, or checkout a new one.</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Backup</dt><dd>Rename the file or checkout to {name}{'.bak' * n}, where n is a number added to .bak extension such that the file doesn’t exist. So the most recent backup will be the one with the largest number after .bak.</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Abort</dt><dd>Abort pip and return non-zero exit status.</dd>\r\n\t\t\t\t\t\t\t\t</dl>", Description = "Specify what to do if path already exists. [--exists-action]")]
 		public PipExistsAction PipExists { get; set; }
 
 		protected override string GetExecutablePath(IBuildSteppingContext context)

@@ -22,7 +22,7 @@ namespace Continua.Modules.Builds.Actions
         /// Defaults to the platform of the running system. [--platform]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Python", "Platform", Order = 1, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Python", "Platform", Order = 1, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Only use wheels compatible with specified platform (e.g. 'win32', 'linux_i386', 'linux_x86_64'). Defaults to the platform of the running system. [--platform]",
 			PlaceHolderText = "win32")]
         public string Platform { get; set; }
@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Actions
         /// Defaults to the current interpreter implementation. Use ‘py’ to force implementation-agnostic wheels. [--implementation]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Python", "Implementation", Order = 2, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Python", "Implementation", Order = 2, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Only use wheels compatible with specified Python implementation (e.g. ‘pp’, ‘jy’, ‘cp’, or ‘ip’). Defaults to the current interpreter implementation. Use ‘py’ to force implementation-agnostic wheels. [--implementation]",
 			PlaceHolderText = "pp")]
         public string Implementation { get; set; }
@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions
         /// Only use wheels compatible with specified Python interpreter version. If not specified, then the current system interpreter minor version is used. Either a major version (e.g. ‘3’) can be specified to match all minor revs of that major version or a minor version (e.g. ‘34’) can also be specified. [--python-version]
         /// </summary>
 		[DataMember]
-        [PlugInProperty("Python", "Python Version", Order = 3, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Python", "Python Version", Order = 3, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Only use wheels compatible with specified Python interpreter version. If not specified, then the current system interpreter minor version is used. Either a major version (e.g. ‘3’) can be specified to match all minor revs of that major version or a minor version (e.g. ‘34’) can also be specified. [--python-version]",
 			PlaceHolderText = "3")]
         public string PythonVersion { get; set; }
@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions
         /// Only use wheels compatible with specified Python ABI (e.g. ‘pypy_41’). Defaults to the current interpreter ABI tag. Generally you will need to specify --implementation, --platform and --python-version when using this option. [--abi]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Python", "Python ABI", Order = 4, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Python", "Python ABI", Order = 4, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Only use wheels compatible with specified Python ABI (e.g. ‘pypy_41’). Defaults to the current interpreter ABI tag. Generally you will need to specify --implementation, --platform and --python-version when using this option. [--abi]",
 			PlaceHolderText = "pypy_41")]
         public string Abi { get; set; }

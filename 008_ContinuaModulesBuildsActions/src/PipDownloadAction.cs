@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Actions
         /// The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Package To Download", Order = 2, Type = PlugInPropertyType.String, Expandable = true, 
+        [PlugInProperty("Settings", "Package To Download", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, 
 			Description = "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install. Leave blank or '.' to search in working folder.", 
 			PlaceHolderText = "MyPackage")]
         public string PackageID { get; set; }
@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 20)]
         [PlugInProperty("Tags", "Action Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("PackageID", PlugInRuleOperator.Equal, "", FieldIfTrue = "RequirementsFiles",
+        [ConditionalValueRule("PackageID", PlugInRuleOperator.EqualTo, "", FieldIfTrue = "RequirementsFiles",
             FieldIfFalse = "PackageID")]
         public string PipDownloadName { get; set; }
 
@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.Actions
         /// Download packages into dir. [-d], [--dest], [--destination-dir], [--download-dir] 
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Output Directory", Order = 5, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Output Directory", Order = 5, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "The directory the packages will be downloaded to. Defaults to the current working directory. [--dest]", 
 			PlaceHolderText = "MyPackage")]
         public string OutputDirectory { get; set; }

@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Actions
         /// The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Package To Install", Order = 2, Type = PlugInPropertyType.String, Expandable = true, 
+        [PlugInProperty("Settings", "Package To Install", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, 
 			Description = "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to install. Leave blank or '.' to search in working folder.", 
 			PlaceHolderText = "MyPackage")]
         public string PackageID { get; set; }
@@ -48,20 +48,20 @@ namespace Continua.Modules.Builds.Actions
         /// Path to the directory where the packages will be installed. This will not replace existing files/folders, unless the Upgrade option is ticked. [-t], [--target]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Target Directory", Order = 5, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Target Directory", Order = 5, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Path to the directory where the packages will be installed. This will not replace existing files/folders, unless the Upgrade option is ticked. [--target]", 
 			PlaceHolderText = "MyPackage")]
-        [VisibilityRule("EditableMode", PlugInRuleOperator.Equal, "false")]
+        [VisibilityRule("EditableMode", PlugInRuleOperator.EqualTo, "false")]
         public string TargetDirectory { get; set; }
 
         /// <summary>
         /// Directory to check out editable projects into. The default is "src" under the current working folder (or virtual environment folder). [--src]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Source Directory", Order = 6, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Settings", "Source Directory", Order = 6, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Directory to check out editable projects into. The default is \"src\" under the current working folder (or virtual environment folder). [--src]", 
 			PlaceHolderText = "MyPackage")]
-        [VisibilityRule("EditableMode", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("EditableMode", PlugInRuleOperator.EqualTo, "true")]
         public string Src { get; set; }
 
         #region Python
@@ -91,7 +91,7 @@ namespace Continua.Modules.Builds.Actions
         /// <para>Only If Needed - are upgraded only when they do not 'satisfy the requirements of the upgraded package(s). [only-if-needed]</para>
         /// </summary>
         [DataMember]
-        [PlugInProperty("Settings", "Upgrade Strategy", Order = 8, Type = PlugInPropertyType.Enum,
+        [PlugInProperty("Settings", "Upgrade Strategy", Order = 8, Type = PlugInPropertyType.Selection,
 			Description = "Determines how dependency upgrading should be handled. [--upgrade-strategy]",
 			HoverInformation = @"<dl class=""dl-horizontal"">
 									<dt>Eager</dt>
@@ -101,7 +101,7 @@ namespace Continua.Modules.Builds.Actions
 								</dl>
 								As of pip version 10.0, the default strategy is 'Only If Needed'", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Default", UseSmallInputBox = true)]
-        [VisibilityRule("Upgrade", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("Upgrade", PlugInRuleOperator.EqualTo, "true")]
         public PipUpgradeStrategy UpgradeStrategy { get; set; }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.Actions
         /// Install everything relative to this alternate root directory. [--root]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Installation", "Root", Order = 1, Type = PlugInPropertyType.String, Expandable = true,
+        [PlugInProperty("Installation", "Root", Order = 1, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Install everything relative to this alternate root directory. [--root]", 
 			PlaceHolderText = "MyPackage")]
         public string Root { get; set; }
@@ -128,7 +128,7 @@ namespace Continua.Modules.Builds.Actions
         /// Installation prefix where lib, bin and other top-level folders are placed. [--prefix]             
         /// </summary>
         [DataMember]
-        [PlugInProperty("Installation", "Prefix", Order = 2, Type = PlugInPropertyType.String, Expandable = true, 
+        [PlugInProperty("Installation", "Prefix", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, 
 			Description = "Installation prefix where lib, bin and other top-level folders are placed. [--prefix]", 
 			PlaceHolderText = "MyPackage")]
         public string Prefix { get; set; }
@@ -145,7 +145,7 @@ namespace Continua.Modules.Builds.Actions
         /// Compile Python source files to bytecode [--compile] or not [--no-compile].
         /// </summary>
         [DataMember]
-        [PlugInProperty("Installation", "Compilation Option", Order = 6, Type = PlugInPropertyType.Enum, Description = "Select whether or not to compile Python source files to bytecode. [--compile | --no-compile]", 
+        [PlugInProperty("Installation", "Compilation Option", Order = 6, Type = PlugInPropertyType.Selection, Description = "Select whether or not to compile Python source files to bytecode. [--compile | --no-compile]", 
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Default", UseSmallInputBox = true)]
         public PipCompileOption Compile { get; set; }
 
@@ -175,7 +175,7 @@ namespace Continua.Modules.Builds.Actions
         /// Extra arguments to be supplied to the setup.py install command. [--install-option]
         /// </summary>
         [DataMember]
-        [PlugInProperty("Extra Arguments", "Install Options", Order = 2, Type = PlugInPropertyType.StringArray, Expandable = true,
+        [PlugInProperty("Extra Arguments", "Install Options", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true,
 			Description = "Extra arguments to be supplied to the setup.py install command. One per line. [--install-option]",
 			PlaceHolderText = "--install-scripts=/usr/local/bin")]
         public string[] InstallOption { get; set; }
@@ -187,7 +187,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 20)]
         [PlugInProperty("Tags", "Action Name", Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("PackageID", PlugInRuleOperator.Equal, "", FieldIfTrue = "RequirementsFiles",
+        [ConditionalValueRule("PackageID", PlugInRuleOperator.EqualTo, "", FieldIfTrue = "RequirementsFiles",
             FieldIfFalse = "PackageID")]
         public string PipInstallName { get; set; }
 

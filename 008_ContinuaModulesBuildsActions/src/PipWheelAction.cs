@@ -30,7 +30,7 @@ public class PipWheelAction : PipActionBase
     /// The package ID.
     /// </value>
     [DataMember]
-    [PlugInProperty("Settings", "Package To Build Wheel For", Order = 2, Type = PlugInPropertyType.MultiLineString, Expandable = true,
+    [PlugInProperty("Settings", "Package To Build Wheel For", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true,
         Description = "The name of the Python package, the URL of the VCS project, a local project directory, or the path/URL of a local/remote package archive to build the wheel for. Leave blank or '.' to search in working folder.", PlaceHolderText = "MyPackage")]
     public string PackageID { get; set; }
 
@@ -51,7 +51,7 @@ public class PipWheelAction : PipActionBase
     /// The wheel directory.
     /// </value>
     [DataMember]
-    [PlugInProperty("Settings", "Output Directory", Order = 5, Type = PlugInPropertyType.MultiLineString, Expandable = true,
+    [PlugInProperty("Settings", "Output Directory", Order = 5, Type = PlugInPropertyType.Memo, Expandable = true,
         Description = "Path to the directory where the wheel will be built. Defaults to the working folder. [--wheel]", PlaceHolderText = "MyPackage")]
     [VisibilityRule("EditableMode", PlugInRuleOperator.EqualTo, "false")]
     public string WheelDir { get; set; }
@@ -63,7 +63,7 @@ public class PipWheelAction : PipActionBase
     /// The source folder.
     /// </value>
     [DataMember]
-    [PlugInProperty("Settings", "Source Directory", Order = 6, Type = PlugInPropertyType.MultiLineString, Expandable = true,
+    [PlugInProperty("Settings", "Source Directory", Order = 6, Type = PlugInPropertyType.Memo, Expandable = true,
         Description = "Directory to check out editable projects into. The default when running under a virtual environment is “&lt;venv path&gt;\\src”. The default for global installs is “&lt;current dir&gt;\\src”. [--src]", PlaceHolderText = "MyPackage")]
     [VisibilityRule("EditableMode", PlugInRuleOperator.EqualTo, "true")]
     public string Src { get; set; }

@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.Actions
             "Script File (.ps1 file)",
             Order = 1,
             Description = "The path and file name of PowerShell script file.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             UseFileSpecs = true,
             FileSpecs = "ps1",
             IsRequired = true,
@@ -76,7 +76,7 @@ namespace Continua.Modules.Builds.Actions
             "Script Arguments",
             Order = 2,
             Description = "The arguments to pass to your script. e.g. -param1 'value 1' -param2 'value 2' 'unnamed argument'",
-            Type = PlugInPropertyType.StringArray,
+            Type = PlugInPropertyType.Memo,
             Size = 4,
             Expandable = true,
             PlaceHolderText = @"-username foo -execute all")]
@@ -111,7 +111,7 @@ namespace Continua.Modules.Builds.Actions
             "Version",
             "PowerShell Version",
             Order = 3,
-            Type = PlugInPropertyType.EnumSelectBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             Default = "CoreDefault",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 1,
             Group = "Settings",
             Description = "The path and file name of the console script to use when executing your script. [-PSConsoleFile]",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             UseFileSpecs = true,
             FileSpecs = "psc1",
             Expandable = true,
@@ -139,7 +139,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 1,
             Group = "Settings",
             Description = "The path and file name of a settings file overriding the system-wide settings for the session. [-SettingsFile]",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             UseFileSpecs = true,
             FileSpecs = "json",
             Expandable = true,
@@ -153,7 +153,7 @@ namespace Continua.Modules.Builds.Actions
             "PowerShell\nExecution Policy",
             Order = 3,
             Group = "Settings",
-            Type = PlugInPropertyType.EnumSelectBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public PowershellExecutionPolicy ExecutionPolicy { get; set; }
@@ -165,10 +165,10 @@ namespace Continua.Modules.Builds.Actions
             Order = 4,
             Group = "Settings",
             Description = "Starts PowerShell using a multi-threaded apartment. PS3.0 and above. [-Sta | -Mta]",
-            Type = PlugInPropertyType.EnumSelectBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "Six")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "Six")]
         public ApartmentType ApartmentType { get; set; }
 
         [DataMember]
@@ -178,7 +178,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 5,
             Group = "Settings",
             HoverInformation = "Lines output with this foreground colour will be treated as errors. Only change from the default of Red, if there are any ErrorForegroundColor settings in your script.",
-            Type = PlugInPropertyType.EnumSelectBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             Default = "Red",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
@@ -192,7 +192,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 6,
             Group = "Settings",
             HoverInformation = "Lines output with this foreground colour will be treated as warnings. Only change from the default of Yellow, if there are any WarningForegroundColor settings in your script.",
-            Type = PlugInPropertyType.EnumSelectBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             Default = "Yellow",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
@@ -204,7 +204,7 @@ namespace Continua.Modules.Builds.Actions
             "Variables",
             "Exit Code Variable",
             Group = "Variables",
-            Type = PlugInPropertyType.EnumSelectBox,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Order = 20,
@@ -235,7 +235,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
         [PlugInProperty(
             "Variables",
             "Use case-sensitive regular expressions on output text",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Group = "Variables",
             Order = 22,
             Default = "false")]
@@ -245,7 +245,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
         [PlugInProperty(
             "Variables",
             "Don't overwrite variable value set from a match on a previous output line",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Group = "Variables",
             Order = 23,
             HoverInformation = "If a match is found in multiple lines, set variable to value from first line. Leave unchecked to set variable to value from last line.",
@@ -258,7 +258,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Generate a context XML file",
             Order = 1,
             Group = "Options",
-            Type = PlugInPropertyType.Bool)]
+            Type = PlugInPropertyType.Boolean)]
         public override bool GenerateContextXml { get; set; }
 
         [DataMember]
@@ -267,13 +267,13 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Context XML File Path",
             Order = 2,
             Group = "Options",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Default = "$Workspace$\\ContinuaContext.xml",
             IsRequired = true,
             DependencyFieldName = nameof(GenerateContextXml),
             DependencyValue = "True",
             Description = "Directory and filename of the content XML file.")]
-        [VisibilityRule(nameof(GenerateContextXml), PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule(nameof(GenerateContextXml), PlugInRuleOperator.EqualTo, "True")]
         public override string PathToContextXmlFile { get; set; }
 
         [DataMember]
@@ -282,11 +282,11 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Remove context XML file on completion",
             Order = 3,
             Group = "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             DependencyFieldName = nameof(GenerateContextXml),
             DependencyValue = "True",
             Default = "True")]
-        [VisibilityRule(nameof(GenerateContextXml), PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule(nameof(GenerateContextXml), PlugInRuleOperator.EqualTo, "True")]
         public override bool RemoveContextXmlOnCompletion { get; set; }
 
         [DataMember]
@@ -295,10 +295,10 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Save sensitive variable values to context XML file.",
             Order = 4,
             Group = "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             HoverInformation = "All build variables are written to the context file. By default, the values for variables marked as sensitive are masked with asterisks. If this option is ticked then all variable values are stored in the XML file as plain text.",
             Default = "False")]
-        [VisibilityRule(nameof(GenerateContextXml), PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule(nameof(GenerateContextXml), PlugInRuleOperator.EqualTo, "True")]
         public override bool? UnmaskSecureContinuaContextVariables { get; set; }
 
         [DataMember]
@@ -307,7 +307,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Automatically set PowerShell console output encoding to match process output encoding",
             Order = 5,
             Group = "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "False")]
         [VisibilityRule("Version", PlugInRuleOperator.In, "Six,Seven,CoreDefault")]
         public bool SetConsoleOutputEncoding { get; set; }
@@ -316,7 +316,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
         [PlugInProperty(
             "Options",
             "Wait for completion",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Group = "Options",
             Order = 6,
             Default = "True")]
@@ -328,9 +328,9 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Log output",
             Order = 7,
             Group = "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "True")]
-        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.EqualTo, "true")]
         public bool LogScriptOutput { get; set; }
 
         [DataMember]
@@ -344,7 +344,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             Order = 101,
             IsRequired = false,
             Description = "How long to wait for the action to finish running before timing out. Leaving this blank (or zero) will default to 86400 seconds (24 hours).")]
-        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.EqualTo, "True")]
         public override int TimeoutInSeconds { get; set; }
 
         [DataMember]
@@ -353,20 +353,20 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Treat failure as warning",
             Group = "Options",
             Description = "Tick to continue build on failure marking the action with a warning status.",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Order = 102)]
-        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.EqualTo, "True")]
         public override bool TreatFailureAsWarning { get; set; }
 
         [PlugInProperty(
             "Options",
             "Ignore warnings",
             Group = "Options",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Default = "False",
             Order = 999)]
-        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule(nameof(WaitForScriptCompletion), PlugInRuleOperator.EqualTo, "True")]
         [DataMember]
         public override bool IgnoreWarnings { get; set; }
 
@@ -378,7 +378,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = @"\.Default",
-            Type = PlugInPropertyType.EnumSelectBox)]
+            Type = PlugInPropertyType.Selection)]
         [VisibilityRule("Version", PlugInRuleOperator.NotIn, "Six,Seven,CoreDefault")]
         public override string PropertyNamespace { get; set; }
 
@@ -391,9 +391,9 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = @"\.Core",
-            Type = PlugInPropertyType.EnumSelectBox)]
+            Type = PlugInPropertyType.Selection)]
         [VisibilityRule("Version", PlugInRuleOperator.In, "Six,Seven,CoreDefault")]
-        [ConditionalDefaultRule("Version", PlugInRuleOperator.Equals, new[] { "Six", "Seven", "CoreDefault", "*" }, new[] { "PowerShell.Core.6", "PowerShell.Core.7", "PowerShell.Core.Default", "PowerShell.Default" })]
+        [ConditionalDefaultRule("Version", PlugInRuleOperator.EqualTo, new[] { "Six", "Seven", "CoreDefault", "*" }, new[] { "PowerShell.Core.6", "PowerShell.Core.7", "PowerShell.Core.Default", "PowerShell.Default" })]
         public string CorePropertyNamespace { get; set; }
 
         [DataMember]
@@ -401,14 +401,14 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             "Runtime",
             "Path",
             Description = "Directory and filename of executable used to run this action.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 100,
             Expandable = true,
             IsRequired = true,
             DependencyFieldName = "PropertyNamespace",
             DependencyValue = "Custom")]
         [VisibilityRule("Version", PlugInRuleOperator.NotIn, "Six,Seven,CoreDefault")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
         public override string CustomProperty { get; set; }
 
         #endregion

@@ -49,34 +49,34 @@ namespace Continua.Modules.Builds.Actions
 		#region Action Settings Properties
 
 		[DataMember]
-		[PlugInProperty("Settings", "Working Folder", Order = 1, Type = PlugInPropertyType.Path, Expandable = true, Description="The working directory for the pytest command line. Leave blank to default to the workspace folder." )]
+		[PlugInProperty("Settings", "Working Folder", Order = 1, Type = PlugInPropertyType.Text, Expandable = true, Description="The working directory for the pytest command line. Leave blank to default to the workspace folder." )]
 		public string WorkingFolder { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Tests", Order = 2, Type = PlugInPropertyType.CommandArray, Expandable = true, Description="Path to files or directories containing tests to run. Run specific tests within a module by specifying its node id.<br/>One path per line.",
+		[PlugInProperty("Settings", "Tests", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true, Description="Path to files or directories containing tests to run. Run specific tests within a module by specifying its node id.<br/>One path per line.",
 			PlaceHolderText = "pytestfile.py\npytestdir\ntest_mod.py::test_func\ntest_mod.py::TestClass::test_method")]
 		public string[] TestPaths { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Settings", "Try to interpret all tests as python packages.", Order = 3, Description="This options allows you to specify package names for tests. If the package exists, its file system location will be used to find and run tests. [--pyargs]", Type = PlugInPropertyType.YesNo, Group="Settings" )]
+		[PlugInProperty("Settings", "Try to interpret all tests as python packages.", Order = 3, Description="This options allows you to specify package names for tests. If the package exists, its file system location will be used to find and run tests. [--pyargs]", Type = PlugInPropertyType.Boolean, Group="Settings" )]
 		public bool PyArgs { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Root Directory", Order = 4, Type = PlugInPropertyType.Path, Expandable = true, Description="Path to root directory for tests. [--rootdir]",
+		[PlugInProperty("Settings", "Root Directory", Order = 4, Type = PlugInPropertyType.Text, Expandable = true, Description="Path to root directory for tests. [--rootdir]",
 			PlaceHolderText = "pytest\\root")]
 		public string Root { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Report File", Order = 5, Type = PlugInPropertyType.Path, Expandable = true, IsRequired = true, Description="Path to store JUnit-XML style report. [--junit-xml]",
+		[PlugInProperty("Settings", "Report File", Order = 5, Type = PlugInPropertyType.Text, Expandable = true, IsRequired = true, Description="Path to store JUnit-XML style report. [--junit-xml]",
 			PlaceHolderText = @"output\tests\TestResults.xml")]
 		public string ReportFile { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Use command line executable in virtual environment scripts folder if it exists.", Order = 6, Default="True", Type = PlugInPropertyType.YesNo )]
+		[PlugInProperty("Settings", "Use command line executable in virtual environment scripts folder if it exists.", Order = 6, Default="True", Type = PlugInPropertyType.Boolean )]
 		public bool UseExecutableInVirtualEnvironment { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Installation", "Install PyTest on agent using Pip", Order = 7, Type = PlugInPropertyType.YesNo )]
+		[PlugInProperty("Installation", "Install PyTest on agent using Pip", Order = 7, Type = PlugInPropertyType.Boolean )]
 		public bool InstallPyTest { get; set; }
 
 		/// <summary>
@@ -84,69 +84,69 @@ namespace Continua.Modules.Builds.Actions
 		/// GetAgentRequirements then falls back to the base class behaviour.
 		/// </summary>
 		[DataMember]
-		[PlugInProperty("Collector", "Using", Type = PlugInPropertyType.ValueList, UseSmallInputBox = true, Order = 11, 
+		[PlugInProperty("Collector", "Using", Type = PlugInPropertyType.Selection, UseSmallInputBox = true, Order = 11, 
 			ValueOptionsGetterType = typeof( CollectorPropertyValueOptionsGetter ),
 			ValueOptionsGetterTagFilter = "PyTest")]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "false" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "false" )]
 		public override string PropertyNamespace { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Path, DependencyFieldName = "PropertyNamespace",
+		[PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, DependencyFieldName = "PropertyNamespace",
 			DependencyValue = "Custom", IsRequired = true, Order = 12, Description = "Directory and filename of executable used to run this action." )]
-		[VisibilityRule( nameof( PropertyNamespace ), PlugInRuleOperator.Equals, "Custom" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "false" )]
+		[VisibilityRule( nameof( PropertyNamespace ), PlugInRuleOperator.EqualTo, "Custom" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "false" )]
 		public override string CustomProperty { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Pip", "Use an alternate source to PyPI to install PyTest", Order = 1, Type = PlugInPropertyType.YesNo, Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[PlugInProperty("Pip", "Use an alternate source to PyPI to install PyTest", Order = 1, Type = PlugInPropertyType.Boolean, Group = "Pip" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public bool PipUseAlternateSource { get; set; }
 
 		[DataMember]
 		[PlugInProperty("Pip", "Package Source", Order = 2,
-			Type = PlugInPropertyType.Path,
+			Type = PlugInPropertyType.Text,
 			Expandable = true,
 			IsRequired = true,
 			Description = "PyTest package source to use for the install.",
 			PlaceHolderText = "git+https://git.repo/pytest.git#egg=pytest",
 			Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
-		[VisibilityRule( nameof( PipUseAlternateSource ), PlugInRuleOperator.Equals, "true" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
+		[VisibilityRule( nameof( PipUseAlternateSource ), PlugInRuleOperator.EqualTo, "true" )]
 		public string PipPackageSource { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Pip", "Install project in editable mode", Order = 3, Type = PlugInPropertyType.YesNo, Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[PlugInProperty("Pip", "Install project in editable mode", Order = 3, Type = PlugInPropertyType.Boolean, Group = "Pip" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public bool PipEditableMode { get; set; }
 		
 		[DataMember]
 		[PlugInProperty("Pip", "Source Directory", Order = 4,
-			Type = PlugInPropertyType.Path,
+			Type = PlugInPropertyType.Text,
 			Expandable = true,
 			Description = "Directory to check out editable projects into. The default in a virtualenv is “&lt;venv path&gt;\\src”. The default for global installs is “&lt;current dir&gt;\\src”.",
 			PlaceHolderText = @"MyProject",
 			Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
-		[VisibilityRule( nameof( PipEditableMode ), PlugInRuleOperator.Equals, "true" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
+		[VisibilityRule( nameof( PipEditableMode ), PlugInRuleOperator.EqualTo, "true" )]
 		public string PipSrc { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Pip", "Install prerelease or development package version", Order = 5, Type = PlugInPropertyType.YesNo, Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[PlugInProperty("Pip", "Install prerelease or development package version", Order = 5, Type = PlugInPropertyType.Boolean, Group = "Pip" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public bool PipPreRelease { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Pip", "Disable cache", Order = 6, Type = PlugInPropertyType.YesNo, Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[PlugInProperty("Pip", "Disable cache", Order = 6, Type = PlugInPropertyType.Boolean, Group = "Pip" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public bool PipDisableCache { get; set; }
 		
 		[DataMember]
 		[PlugInProperty("Pip", "Pip Verbosity", Order = 7, Group = "Pip", UseSmallInputBox = true,
-			Type = PlugInPropertyType.ValueList,
+			Type = PlugInPropertyType.Selection,
 			Description = "Specifies the amount of information to display in the build log.",
 			ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ),
 			Default = "Normal" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public PipVerbosity PipVerbosityOption { get; set; }
 		
 		/// <summary>
@@ -154,24 +154,24 @@ namespace Continua.Modules.Builds.Actions
 		/// the pytest executable separately.
 		/// </summary>
 		[DataMember]
-		[PlugInProperty("Settings", "Use command line executable in virtual environment scripts folder if it exists.", Order = 8, Default="True", Type = PlugInPropertyType.YesNo, Group = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[PlugInProperty("Settings", "Use command line executable in virtual environment scripts folder if it exists.", Order = 8, Default="True", Type = PlugInPropertyType.Boolean, Group = "Pip" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public bool PipUseExecutableInVirtualEnvironment { get; set; }
 
 		[DataMember]
 		[PlugInProperty("Collector", "Using Pip", Order = 9, Group = "Pip", UseSmallInputBox = true,
-			Type = PlugInPropertyType.ValueList,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof( CollectorPropertyValueOptionsGetter ),
 			ValueOptionsGetterTagFilter = "Pip" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public string PipPropertyNamespace { get; set; }
         
 		[DataMember]
-		[PlugInProperty("Runtime", "Pip Custom Path", Order = 9, Type = PlugInPropertyType.Path,
+		[PlugInProperty("Runtime", "Pip Custom Path", Order = 9, Type = PlugInPropertyType.Text,
 			DependencyFieldName = "PipPropertyNamespace", Group = "Pip",
 			DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of the Pip executable." )]
-		[VisibilityRule( nameof( PipPropertyNamespace ), PlugInRuleOperator.Equals, "Custom" )]
-		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.Equals, "true" )]
+		[VisibilityRule( nameof( PipPropertyNamespace ), PlugInRuleOperator.EqualTo, "Custom" )]
+		[VisibilityRule( nameof( InstallPyTest ), PlugInRuleOperator.EqualTo, "true" )]
 		public string PipCustomProperty { get; set; }
 		
 		#endregion
@@ -179,12 +179,12 @@ namespace Continua.Modules.Builds.Actions
 		#region Test Settings Properties
 
 		[DataMember]
-		[PlugInProperty("Settings", "Keyword Expression", Order = 1, Type = PlugInPropertyType.Path, Expandable = true, Group = "Settings", Description = "Run tests which contain names that match the given string expression. [-k]",
+		[PlugInProperty("Settings", "Keyword Expression", Order = 1, Type = PlugInPropertyType.Text, Expandable = true, Group = "Settings", Description = "Run tests which contain names that match the given string expression. [-k]",
 			PlaceHolderText = "MyClass and not method" )]
 		public string KeywordExpression { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Settings", "Mark Expression", Order = 2, Type = PlugInPropertyType.Path, Group = "Settings", Expandable = true, Description = "Run tests which match the given mark expression. [-m]",
+		[PlugInProperty("Settings", "Mark Expression", Order = 2, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true, Description = "Run tests which match the given mark expression. [-m]",
 			PlaceHolderText = "mark1 and not mark2" )]
 		public string MarkExpression { get; set; }	
 
@@ -194,16 +194,16 @@ namespace Continua.Modules.Builds.Actions
 		/// </summary>
 		[DataMember]
 		[PlugInProperty("Settings", "Max Fails", Order = 3, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Maximum number of errors or failures before exiting. Leave zero for continue on all errors and failures. [--maxfail]",
-			Group = "Settings", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Default="0" )]
+			Group = "Settings", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default="0" )]
 		public string MaxFails { get; set; }
         
 		[DataMember]
-		[PlugInProperty("Settings", "JUnit Classname Prefix", Order = 5, Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Path, Description = "Prefix to prepend to classnames in junit-xml output. [--junit-prefix]",
+		[PlugInProperty("Settings", "JUnit Classname Prefix", Order = 5, Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Text, Description = "Prefix to prepend to classnames in junit-xml output. [--junit-prefix]",
 			PlaceHolderText = "prefix", Group = "Settings" )]
 		public string JUnitClassnamePrefix { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Import Mode", Order = 6, Type = PlugInPropertyType.ValueList, UseSmallInputBox = true, Description = "Select whether to prepend or append to sys.path when importing test modules. Default is to 'prepend'. [--import-mode]",
+		[PlugInProperty("Settings", "Import Mode", Order = 6, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, Description = "Select whether to prepend or append to sys.path when importing test modules. Default is to 'prepend'. [--import-mode]",
 			ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter), Default = "Default", Group = "Settings" )]
 		public PyTestImportMode ImportMode { get; set; }
         
@@ -212,39 +212,39 @@ namespace Continua.Modules.Builds.Actions
 		#region Configuration Properties
 
 		[DataMember]
-		[PlugInProperty("Settings", "Configuration File", Order = 1, Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Path, Description = "Path to the PyTest configuration or INI file. Path can be full or relative to working directory e.g. test\\pytest.ini. [-c]",
+		[PlugInProperty("Settings", "Configuration File", Order = 1, Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Text, Description = "Path to the PyTest configuration or INI file. Path can be full or relative to working directory e.g. test\\pytest.ini. [-c]",
 			PlaceHolderText = "pytest.ini",
 			Group = "Configuration" )]
 		public string ConfigurationFile { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Override INI Options", Order = 2, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Override or set INI options with 'option=value' style. One per line. [-o]",
+		[PlugInProperty("Settings", "Override INI Options", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Override or set INI options with 'option=value' style. One per line. [-o]",
 			PlaceHolderText = "log_cli=true", Group = "Configuration" )]
 		public string[] OverrideIniOptions { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Markers not registered in the 'markers' section of the configuration file will raise errors. [--strict-markers]", Order = 3, Type = PlugInPropertyType.YesNo, Group = "Configuration" )]
+		[PlugInProperty("Settings", "Markers not registered in the 'markers' section of the configuration file will raise errors. [--strict-markers]", Order = 3, Type = PlugInPropertyType.Boolean, Group = "Configuration" )]
 		public bool StrictMarkers { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Plugin Loading", Order = 4, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Early-load given plugin module names or entry points. Use the 'no:' prefix to disable given plugin. One per line. [-p]",
+		[PlugInProperty("Settings", "Plugin Loading", Order = 4, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Early-load given plugin module names or entry points. Use the 'no:' prefix to disable given plugin. One per line. [-p]",
 			PlaceHolderText = "NAME\nNO:NAME2", Group = "Configuration" )]
 		public string[] PluginFilter { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Don't load any conftest.py files. [--noconftest]", Order = 5, Type = PlugInPropertyType.YesNo, Group = "Configuration" )]
+		[PlugInProperty("Settings", "Don't load any conftest.py files. [--noconftest]", Order = 5, Type = PlugInPropertyType.Boolean, Group = "Configuration" )]
 		public bool NoConfTestFiles { get; set; }
 
 		[DataMember]
 		[PlugInProperty("Settings", "Root Directory For Conftest Files", Order = 6, Description = "Only load conftest.py's relative to specified directory. [--confcutdir]",
-			Type = PlugInPropertyType.Path, Expandable = true,
+			Type = PlugInPropertyType.Text, Expandable = true,
 			PlaceHolderText = "ConftestRoot",
 			Group = "Configuration" )]
-		[VisibilityRule( nameof( NoConfTestFiles ), PlugInRuleOperator.Equals, "false" )]
+		[VisibilityRule( nameof( NoConfTestFiles ), PlugInRuleOperator.EqualTo, "false" )]
 		public string ConfCutDir { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Base Temporary Directory", Order = 7, Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Path, Description = "Base temporary directory for this test run. Note that this directory is removed if it exists. [--basetemp]",
+		[PlugInProperty("Settings", "Base Temporary Directory", Order = 7, Expandable = true, MaxLength = 10240, Type = PlugInPropertyType.Text, Description = "Base temporary directory for this test run. Note that this directory is removed if it exists. [--basetemp]",
 			PlaceHolderText = "BaseTempDir", Group = "Settings" )]
 		public string BaseTempDir { get; set; }
 		
@@ -253,30 +253,30 @@ namespace Continua.Modules.Builds.Actions
 		#region Collection Properties
 
 		[DataMember]
-		[PlugInProperty("Settings", "Ignore Paths", Order = 1, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Specify paths to ignore during collection of tests to run. One path per line. [--ignore]",
+		[PlugInProperty("Settings", "Ignore Paths", Order = 1, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Specify paths to ignore during collection of tests to run. One path per line. [--ignore]",
 			PlaceHolderText = "mypytest.py", Group = "Collection" )]
 		public string[] IgnorePaths { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Ignore Path Patterns", Order = 2, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Specify path patterns to ignore during collection of tests to run. Globbing patterns are allowed. One path per line.<br/>[--ignore-glob]",
+		[PlugInProperty("Settings", "Ignore Path Patterns", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Specify path patterns to ignore during collection of tests to run. Globbing patterns are allowed. One path per line.<br/>[--ignore-glob]",
 			 PlaceHolderText = "mypytest.py\ntests*", Group = "Collection" )]
 		public string[] IgnoreGlobs { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Deselect By Node Id", Order = 3, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Specify items by node id to deselect during collection. One per line. [--deselect]",
+		[PlugInProperty("Settings", "Deselect By Node Id", Order = 3, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Specify items by node id to deselect during collection. One per line. [--deselect]",
 			 PlaceHolderText = "mypytest.py\nmypytest.py::my_test", Group = "Collection" )]
 		public string[] DeselectByNodeIds { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Keep duplicate tests. [--keep-duplicates]", Order = 4, Type = PlugInPropertyType.YesNo, Group = "Collection" )]
+		[PlugInProperty("Settings", "Keep duplicate tests. [--keep-duplicates]", Order = 4, Type = PlugInPropertyType.Boolean, Group = "Collection" )]
 		public bool KeepDuplicateTests { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Don't ignore tests in a local virtualenv directory. [--collect-in-virtualenv]", Order = 5, Type = PlugInPropertyType.YesNo, Group = "Collection" )]
+		[PlugInProperty("Settings", "Don't ignore tests in a local virtualenv directory. [--collect-in-virtualenv]", Order = 5, Type = PlugInPropertyType.Boolean, Group = "Collection" )]
 		public bool CollectInVirtualEnv { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Force test execution even if collection errors occur. [--continue-on-collection-errors]", Order = 6, Type = PlugInPropertyType.YesNo, Group = "Collection" )]
+		[PlugInProperty("Settings", "Force test execution even if collection errors occur. [--continue-on-collection-errors]", Order = 6, Type = PlugInPropertyType.Boolean, Group = "Collection" )]
 		public bool ContinueOnCollectionErrors { get; set; }
 
 		#endregion
@@ -284,25 +284,25 @@ namespace Continua.Modules.Builds.Actions
 		#region Doctests Properties
 
 		[DataMember]
-		[PlugInProperty("Settings", "Run doctests in all python modules. [--doctest-modules]", Order = 1, Type = PlugInPropertyType.YesNo, Group = "Doctests" )]
+		[PlugInProperty("Settings", "Run doctests in all python modules. [--doctest-modules]", Order = 1, Type = PlugInPropertyType.Boolean, Group = "Doctests" )]
 		public bool Doctest { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Doctests Paths", Order = 2, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Include doctests in files matching globbing pattern. Leave empty to default to test*.txt. One path per line. [--doctest-glob]",
+		[PlugInProperty("Settings", "Doctests Paths", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Include doctests in files matching globbing pattern. Leave empty to default to test*.txt. One path per line. [--doctest-glob]",
 			 PlaceHolderText = "doctest1.py\ndoctest*", Group = "Doctests" )]
 		public string[] DoctestPathGlob { get; set; }
         
 		[DataMember]
-		[PlugInProperty("Settings", "Doctest Report Format", Order = 3, Type = PlugInPropertyType.ValueList, UseSmallInputBox = true, Description = "The output report format for diffs on doctest failure. [--doctest-report]",
+		[PlugInProperty("Settings", "Doctest Report Format", Order = 3, Type = PlugInPropertyType.Selection, UseSmallInputBox = true, Description = "The output report format for diffs on doctest failure. [--doctest-report]",
 			ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter), Default = "Default", Group = "Doctests" )]
 		public PyTestDoctestReportFormat DoctestReportFormat { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Ignore doctest import errors. [--doctest-ignore-import-errors]", Order = 4, Type = PlugInPropertyType.YesNo, Group = "Doctests" )]
+		[PlugInProperty("Settings", "Ignore doctest import errors. [--doctest-ignore-import-errors]", Order = 4, Type = PlugInPropertyType.Boolean, Group = "Doctests" )]
 		public bool DoctestIgnoreImportErrors { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "For a given doctest, continue to run after the first failure. [--doctest-continue-on-failure]", Order = 5, Type = PlugInPropertyType.YesNo, Group = "Doctests" )]
+		[PlugInProperty("Settings", "For a given doctest, continue to run after the first failure. [--doctest-continue-on-failure]", Order = 5, Type = PlugInPropertyType.Boolean, Group = "Doctests" )]
 		public bool DoctestContinueOnFailure { get; set; }
 		
 		#endregion
@@ -310,40 +310,40 @@ namespace Continua.Modules.Builds.Actions
 		#region Logging Properties
 
 		[DataMember]
-		[PlugInProperty("Settings", "Log File", Order = 1, Type = PlugInPropertyType.Path, Expandable = true, Description = "Path to file to write the log to. [--log-file]",
+		[PlugInProperty("Settings", "Log File", Order = 1, Type = PlugInPropertyType.Text, Expandable = true, Description = "Path to file to write the log to. [--log-file]",
 			 PlaceHolderText = "Logfile.txt", Group = "Logging" )]
 		public string LogFile { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Log Level", Order = 2, Type = PlugInPropertyType.Path, Expandable = true, Description = "Specify the amount of information to be written to the log file. [--log-level]",
+		[PlugInProperty("Settings", "Log Level", Order = 2, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the amount of information to be written to the log file. [--log-level]",
 			 PlaceHolderText = "INFO", Group = "Logging" )]
 		public string LogLevel { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Log Format", Order = 3, Type = PlugInPropertyType.Path, Expandable = true, Description = "Specify the format as used by the logging module. [--log-format]",
+		[PlugInProperty("Settings", "Log Format", Order = 3, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the format as used by the logging module. [--log-format]",
 			 PlaceHolderText = "%(asctime)s [%(levelname)8s] %(message)s (%(filename)s:%(lineno)s)", Group = "Logging" )]
 		public string LogFormat { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Settings", "Log Date Format", Order = 4, Type = PlugInPropertyType.Path, Expandable = true, Description = "Specify the log date format as used by the logging module. [--log-date-format]",
+		[PlugInProperty("Settings", "Log Date Format", Order = 4, Type = PlugInPropertyType.Text, Expandable = true, Description = "Specify the log date format as used by the logging module. [--log-date-format]",
 			 PlaceHolderText = "%Y-%m-%d %H:%M:%S", Group = "Logging" )]
 		public string LogDateFormat { get; set; }
 
 		[DataMember]
 		[PlugInProperty("Settings", "Number of Slowest Durations", Order = 5, Validation = PluginValidationType.PositiveIntegerOr0, Description = "Specify the number of slowest durations to output. Leave 0 for all. [--durations]",
-			Group = "Logging", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Default="0" )]
+			Group = "Logging", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default="0" )]
 		public int Durations { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Settings", "Show setup of fixtures while executing tests. [--setup-show]", Order = 5, Type = PlugInPropertyType.YesNo, Group = "Logging" )]
+		[PlugInProperty("Settings", "Show setup of fixtures while executing tests. [--setup-show]", Order = 5, Type = PlugInPropertyType.Boolean, Group = "Logging" )]
 		public bool SetupShow { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Settings", "Report the results of 'xfail' tests as if they were not marked. [--runxfail]", Order = 6, Type = PlugInPropertyType.YesNo, Group = "Logging" )]
+		[PlugInProperty("Settings", "Report the results of 'xfail' tests as if they were not marked. [--runxfail]", Order = 6, Type = PlugInPropertyType.Boolean, Group = "Logging" )]
 		public bool RunXFail { get; set; }
 		
 		[DataMember]
-		[PlugInProperty("Settings", "Extra Test Summary", Order = 6, Type = PlugInPropertyType.Path,
+		[PlugInProperty("Settings", "Extra Test Summary", Order = 6, Type = PlugInPropertyType.Text,
 			Expandable = true,
 			Description = "Enter one or more characters which represent extra test summary info to output to log. [-r]",
 			 PlaceHolderText = "Ef", Group = "Logging",
@@ -367,7 +367,7 @@ namespace Continua.Modules.Builds.Actions
 		#region Extra Arguments
 
 		[DataMember]
-		[PlugInProperty("Settings", "Extra Arguments", Order = 1, Size = 10, Type = PlugInPropertyType.CommandArray, Expandable = true, Description = "Extra arguments to be supplied to the command line. One per line.", Group = "Extra Arguments" )]
+		[PlugInProperty("Settings", "Extra Arguments", Order = 1, Size = 10, Type = PlugInPropertyType.Memo, Expandable = true, Description = "Extra arguments to be supplied to the command line. One per line.", Group = "Extra Arguments" )]
 		public string[] ExtraOptions { get; set; }
 		
 		#endregion
@@ -376,21 +376,21 @@ namespace Continua.Modules.Builds.Actions
 
 		[DataMember]
 		[PlugInProperty("Options", "Verbosity", Order = 1,
-			Type = PlugInPropertyType.ValueList, UseSmallInputBox = true,
+			Type = PlugInPropertyType.Selection, UseSmallInputBox = true,
 			Description = "Select the level of information to display in the build log.",
 			ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter), Default = "Normal", Group = "Options" )]
 		public PyTestVerbosity Verbosity { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Options", "Remove all cache contents at start of test run. [--cache-clear]", Type = PlugInPropertyType.YesNo, Group = "Options", Order = 2 )]
+		[PlugInProperty("Options", "Remove all cache contents at start of test run. [--cache-clear]", Type = PlugInPropertyType.Boolean, Group = "Options", Order = 2 )]
 		public bool CacheClear { get; set; }
 
 		[DataMember]
-		[PlugInProperty("Options", "Disable warnings [--disable-warnings]", Type = PlugInPropertyType.YesNo, Group = "Options", Order = 3 )]
+		[PlugInProperty("Options", "Disable warnings [--disable-warnings]", Type = PlugInPropertyType.Boolean, Group = "Options", Order = 3 )]
 		public bool DisableWarnings { get; set; }
         
 		[DataMember]
-		[PlugInProperty("Options", "Warning Control", Order = 4, Group = "Options", Type = PlugInPropertyType.CommandArray, PlaceHolderText = "ignore\ndefault:::module", 
+		[PlugInProperty("Options", "Warning Control", Order = 4, Group = "Options", Type = PlugInPropertyType.Memo, PlaceHolderText = "ignore\ndefault:::module", 
 			Description="This option controls how often warnings are output to stderr. Leave blank to default to one warning for each source line where it occurs. [-W]",
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter) ,
 			HoverInformation= @"<p>Multiple options may be given; when a warning matches more than one option, the action for the last matching option is performed. Invalid options are ignored(though, a warning message is printed about invalid options when the first warning is issued).</p>

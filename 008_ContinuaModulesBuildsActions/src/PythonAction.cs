@@ -62,7 +62,7 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Settings",
             "Working Folder",
             Order = 1,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "The working directory for the python command line. Leave blank to default to the workspace folder.")]
         public string WorkingFolder { get; set; }
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Settings",
             "What To Run",
             Order = 1,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             Default = "Script",
             Expandable = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
@@ -84,26 +84,26 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Settings",
             "Script",
             Order = 2,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Group = "Script",
             Expandable = true,
             IsRequired = true,
             Description = "Path to a python script file, a directory containing a __main__.py file, or a zipfile containing a __main__.py file to run.",
             PlaceHolderText = "myscript.py")]
-        [VisibilityRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Script))]
+        [VisibilityRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Script))]
         public string Script { get; set; }
 
         [DataMember]
         [PlugInProperty("Settings",
             "Module",
             Order = 3,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Group = "Module",
             Expandable = true,
             IsRequired = true,
             Description = "The name of the module or package to run. [-m]",
             PlaceHolderText = "MyModule")]
-        [VisibilityRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Module))]
+        [VisibilityRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Module))]
         public string Module { get; set; }
 
         [DataMember]
@@ -117,7 +117,7 @@ namespace Continua.Modules.Builds.Actions {
             IsRequired = true,
             Description = "Python code to be executed in command. One statement per line or separated by a \';\' with significant leading white space as in normal module code. It is suggested that this method is used only when running simple commands. [-c]",
             PlaceHolderText = "print(&apos;This is a statement&apos;)\nprint(&quot;This also works&quot;); print(&quot;using \';\' for multiple statements&quot;)\nfor n in range(1,4):\n  print(n)")]
-        [VisibilityRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Commands))]
+        [VisibilityRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Commands))]
         public string[] Commands { get; set; }
 
         [DataMember]
@@ -130,7 +130,7 @@ namespace Continua.Modules.Builds.Actions {
             Expandable = true,
             Description = "List of arguments to be passed to the command. One per line.",
             PlaceHolderText = "-argumentName value\n-argumentName")]
-        [VisibilityRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Commands))]
+        [VisibilityRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Commands))]
         public string[] CommandArguments { get; set; }
 
         [DataMember]
@@ -143,7 +143,7 @@ namespace Continua.Modules.Builds.Actions {
             Expandable = true,
             Description = "List of arguments to be passed to the module. One per line.",
             PlaceHolderText = "-argumentName value\n-argumentName")]
-        [VisibilityRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Module))]
+        [VisibilityRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Module))]
         public string[] ModuleArguments { get; set; }
 
         [DataMember]
@@ -156,14 +156,14 @@ namespace Continua.Modules.Builds.Actions {
             Expandable = true,
             Description = "List of arguments to be passed to the script. One per line.",
             PlaceHolderText = "-argumentName value\n-argumentName")]
-        [VisibilityRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Script))]
+        [VisibilityRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Script))]
         public string[] ScriptArguments { get; set; }
 
         [DataMember]
         [PlugInProperty("Settings",
             "Command Line Version",
             Order = 6,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             Default = "Latest",
             Expandable = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -184,7 +184,7 @@ namespace Continua.Modules.Builds.Actions {
             Order = 1,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre3_4VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre3_4VersionPattern, UseTag = true)]
         public bool IsolatedMode { get; set; }
 
         [DataMember]
@@ -193,8 +193,8 @@ namespace Continua.Modules.Builds.Actions {
             Order = 2,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre2_2VersionPattern, UseTag = true)]
-        [VisibilityRule("IsolatedMode", PlugInRuleOperator.Equals, "False")]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre2_2VersionPattern, UseTag = true)]
+        [VisibilityRule("IsolatedMode", PlugInRuleOperator.EqualTo, "False")]
         public bool IgnoreEnvironmentVariables { get; set; }
 
         [DataMember]
@@ -203,8 +203,8 @@ namespace Continua.Modules.Builds.Actions {
             Order = 5,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre2_6VersionPattern, UseTag = true)]
-        [VisibilityRule("IsolatedMode", PlugInRuleOperator.Equals, "False")]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre2_6VersionPattern, UseTag = true)]
+        [VisibilityRule("IsolatedMode", PlugInRuleOperator.EqualTo, "False")]
         public bool DontAddUserSitePackage { get; set; }
 
 
@@ -213,19 +213,19 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Settings",
             "Validation of Hash-Based .pyc Files",
             Order = 4,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             Default = "Nothing",
             Expandable = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre3_0VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre3_0VersionPattern, UseTag = true)]
         public PythonCheckHashBasedPycsOption CheckHashBasedPycsOption { get; set; }
 
         [DataMember]
         [PlugInProperty("Settings",
             "Code Optimisation",
             Order = 5,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             Default = "Nothing",
             Expandable = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -236,12 +236,12 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Settings",
             "Division Control Semantics",
             Order = 6,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             Default = "Default",
             Expandable = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsMatch, pre3_0VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.MatchesRegEx, pre3_0VersionPattern, UseTag = true)]
         public PythonDivisionControl DivisionControl { get; set; }
 
         [DataMember]
@@ -250,7 +250,7 @@ namespace Continua.Modules.Builds.Actions {
             Order = 7,
             Type = PlugInPropertyType.Boolean,
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre2_6VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre2_6VersionPattern, UseTag = true)]
         public bool PythonNoWriteByteCode { get; set; }
 
         [DataMember]
@@ -260,8 +260,8 @@ namespace Continua.Modules.Builds.Actions {
             Type = PlugInPropertyType.Boolean,
             Group = "Settings",
             HoverInformation = "Note that this option only has an effect if the PYTHONHASHSEED environment variable is set to 0, since hash randomisation is enabled by default")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre2_6_8VersionPattern, UseTag = true)]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, post3AndPre3_2_3VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre2_6_8VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, post3AndPre3_2_3VersionPattern, UseTag = true)]
         public bool HashRandomisation { get; set; }
 
         [DataMember]
@@ -301,14 +301,14 @@ namespace Continua.Modules.Builds.Actions {
             Description = "Enter any implementation-specific options. These can be predefined or arbitrary values. One per line. [-X]",
             PlaceHolderText = "importtime\na=b",
             Group = "Settings")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre3_2VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre3_2VersionPattern, UseTag = true)]
         public string[] ImplementationSpecificOptions { get; set; }
 
         [DataMember]
         [PlugInProperty("Options",
             "Verbosity",
             Order = 1,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             Description = "Specify the amount of information to display in the build log. [-v | -vv]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
@@ -320,26 +320,26 @@ namespace Continua.Modules.Builds.Actions {
         [PlugInProperty("Options",
             "Byte / Literals Comparison",
             Order = 1,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             Description = "Whether to issue a warning or error when comparing bytes or bytearray with str or bytes with int. [-b | -bb]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Default",
             Group = "Options")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsNotMatch, pre2_6VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.DoesNotMatchRegEx, pre2_6VersionPattern, UseTag = true)]
         public PythonComparingBytesOption ComparingBytesOption { get; set; }
 
         [DataMember]
         [PlugInProperty("Options",
             "Indentation Issues",
             Order = 1,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             Description = "Select whether to issue a warning or error when a source file mixes tabs and spaces for indentation in a way that makes it depend on the worth of a tab expressed in spaces. [-t | -tt]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Default",
             Group = "Options")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsMatch, pre3_0VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.MatchesRegEx, pre3_0VersionPattern, UseTag = true)]
         public PythonIndentationOption IndentationOption { get; set; }
 
         [DataMember(Order = 2)]
@@ -373,7 +373,7 @@ namespace Continua.Modules.Builds.Actions {
             Type = PlugInPropertyType.Boolean,
             Group = "Options",
             Description = "With this option ticked, a \'DeprecationWarning\' is emitted for features that are removed or significantly changed in Python 3 and can’t be detected using static code analysis. [-3]")]
-        [VisibilityRule("PythonVersion", PlugInRuleOperator.IsMatch, only2_6And2_7VersionPattern, UseTag = true)]
+        [VisibilityRule("PythonVersion", PlugInRuleOperator.MatchesRegEx, only2_6And2_7VersionPattern, UseTag = true)]
         public bool Python3IncompatibilitiesWarning { get; set; }
 
         #region Tags
@@ -387,8 +387,8 @@ namespace Continua.Modules.Builds.Actions {
             "Action Name",
             Description = "Hidden control to store action identifier.",
             Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Commands), FieldIfTrue = nameof(Commands), FieldIfFalse = nameof(Script))]
-        [ConditionalValueRule("RunType", PlugInRuleOperator.Equals, nameof(PythonRunType.Module), FieldIfTrue = nameof(Module))]
+        [ConditionalValueRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Commands), FieldIfTrue = nameof(Commands), FieldIfFalse = nameof(Script))]
+        [ConditionalValueRule("RunType", PlugInRuleOperator.EqualTo, nameof(PythonRunType.Module), FieldIfTrue = nameof(Module))]
         public string PythonName { get; set; }
 
         #endregion

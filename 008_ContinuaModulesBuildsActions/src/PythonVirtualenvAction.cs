@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Actions
             Description = "Path to the directory where the virtual environment is created.",
             PlaceHolderText = "MyVirtualEnv",
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = true)]
         public string TargetDirectory { get; set; }
 
@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Actions
             Expandable = true,
             Description = "The path to the Python interpreter to use. Leave blank to use the interpreter that virtualenv was installed with. [--python]",
             PlaceHolderText = "python3.7",
-            Type = PlugInPropertyType.String)]
+            Type = PlugInPropertyType.Text)]
         public string PythonInterpreter { get; set; }
 
         [DataMember]
@@ -85,143 +85,143 @@ namespace Continua.Modules.Builds.Actions
             "Installation",
             "Install VirtualEnv on agent using Pip",
             Order = 5,
-            Type = PlugInPropertyType.Bool)]
+            Type = PlugInPropertyType.Boolean)]
         public bool InstallVirtualEnv { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Collector",
             "Using",
-            Type = PlugInPropertyType.ComboBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "Python.VirtualEnv")]
-        [VisibilityRule("InstallVirtualEnv", PlugInRuleOperator.Equal, "false")]
+        [VisibilityRule("InstallVirtualEnv", PlugInRuleOperator.EqualTo, "false")]
         public override string PropertyNamespace { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Runtime",
             "Path",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             DependencyFieldName = nameof(PropertyNamespace),
             DependencyValue = "Custom",
             Description = "Directory and filename of executable used to run this action.",
             IsRequired = true)]
-        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "false")]
+        [VisibilityRule(nameof(PropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "false")]
         public override string CustomProperty { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Pip",
             "Use an alternate source to PyPI to install VirtualEnv",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 1)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public bool PipUseAlternateSource { get; set; }
 
         [DataMember(Order = 2)]
         [PlugInProperty(
             "Pip",
             "Package Source",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 2,
             Description = "VirtualEnv package source to use for the install.",
             PlaceHolderText = "git+https://git.repo/virtualenv.git#egg=virtualenv",
             Expandable = true,
             IsRequired = true)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule(nameof(PipUseAlternateSource), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule(nameof(PipUseAlternateSource), PlugInRuleOperator.EqualTo, "true")]
         public string PipPackageSource { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Pip",
             "Install project in editable mode",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 3)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public bool PipEditableMode { get; set; }
 
         [DataMember(Order = 4)]
         [PlugInProperty(
             "Pip",
             "Source Directory",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 4,
             Description = "Directory to check out editable projects into. The default is \"$Workspace$\\src\".",
             PlaceHolderText = "$Workspace$\\MyProject",
             Expandable = true)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
-        [VisibilityRule(nameof(PipEditableMode), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule(nameof(PipEditableMode), PlugInRuleOperator.EqualTo, "true")]
         public string PipSrc { get; set; }
 
         [DataMember(Order = 5)]
         [PlugInProperty(
             "Pip",
             "Install pre-release or development package version",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 5)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public bool PipPreRelease { get; set; }
 
         [DataMember(Order = 6)]
         [PlugInProperty(
             "Pip",
             "Disable cache",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 6)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public bool PipDisableCache { get; set; }
 
         [DataMember(Order = 7)]
         [PlugInProperty(
             "Pip",
             "Pip Verbosity",
-            Type = PlugInPropertyType.ComboBox,
+            Type = PlugInPropertyType.Selection,
             Order = 7,
             Description = "Specifies the amount of information to display in the build log.",
             Default = nameof(PipVerbosity.Normal),
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             UseSmallInputBox = true,
             IsRequired = false)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public PipVerbosity PipVerbosityOption { get; set; }
 
         [DataMember(Order = 7)]
         [PlugInProperty(
             "Collector",
             "Using Pip",
-            Type = PlugInPropertyType.ComboBox,
+            Type = PlugInPropertyType.Selection,
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "Pip",
             Group = "Pip",
             Order = 8)]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public string PipPropertyNamespace { get; set; }
 
         [DataMember(Order = 8)]
         [PlugInProperty(
             "Runtime",
             "Pip Custom Path",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             DependencyFieldName = nameof(PipPropertyNamespace),
             DependencyValue = "Custom",
             Description = "Directory and filename of the Pip executable.",
             IsRequired = true,
             Group = "Pip",
             Order = 9)]
-        [VisibilityRule(nameof(PipPropertyNamespace), PlugInRuleOperator.Equal, "Custom")]
-        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule(nameof(PipPropertyNamespace), PlugInRuleOperator.EqualTo, "Custom")]
+        [VisibilityRule(nameof(InstallVirtualEnv), PlugInRuleOperator.EqualTo, "true")]
         public string PipCustomProperty { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Settings",
             "Do not install pip in the new virtual environment. [--no-pip]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 1)]
         public bool NoPip { get; set; }
 
@@ -229,7 +229,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Do not install wheel in the new virtual environment. [--no-wheel]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 2)]
         public bool NoWheel { get; set; }
 
@@ -237,7 +237,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Do not install setuptools in the new virtual environment. [--no-setuptools]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 3)]
         public bool NoSetuptools { get; set; }
 
@@ -245,16 +245,16 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Unzip setuptools when installing it. [--unzip-setuptools]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 4)]
-        [VisibilityRule(nameof(NoSetuptools), PlugInRuleOperator.Equal, "false")]
+        [VisibilityRule(nameof(NoSetuptools), PlugInRuleOperator.EqualTo, "false")]
         public bool UnzipSetuptools { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Settings",
             "Preinstalled PyPI Packages",
-            Type = PlugInPropertyType.ComboBox,
+            Type = PlugInPropertyType.Selection,
             Order = 5,
             UseSmallInputBox = true,
             Default = nameof(PythonVirtualenvDownloadOption.Default),
@@ -266,7 +266,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Clear out the non-root install and start from scratch. [--clear]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 6)]
         public bool Clear { get; set; }
 
@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Give the virtual environment access to the global site-packages. [--system-site-packages]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 7)]
         public bool SystemSitePackages { get; set; }
 
@@ -282,7 +282,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Settings",
             "Always copy files rather than symlinking. [--always-copy]",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 8)]
         public bool AlwaysCopy { get; set; }
 
@@ -290,7 +290,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Options",
             "Verbosity",
-            Type = PlugInPropertyType.ComboBox,
+            Type = PlugInPropertyType.Selection,
             Order = 1,
             UseSmallInputBox = true,
             Description = "Specifies the amount of information to display in the build log. [--quiet | --verbose]",
@@ -305,7 +305,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
             "Options",
             "Remove virtual environment upon completion.",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Order = 2,
             Default = "True")]
         public bool RemoveVirtualEnvDir { get; set; }

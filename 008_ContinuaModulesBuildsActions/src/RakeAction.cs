@@ -84,11 +84,11 @@ namespace Continua.Modules.Builds.Actions
         public string ExtraArgs { get; set; }
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Options", "Enable trace", IsRequired = false, Type = PlugInPropertyType.YesNo, Expandable = true, Group = "Options", Description = "Turn on invoke/execute tracing, enable full backtrace. [--trace=stdout]")]
+        [PlugInProperty("Options", "Enable trace", IsRequired = false, Type = PlugInPropertyType.Boolean, Expandable = true, Group = "Options", Description = "Turn on invoke/execute tracing, enable full backtrace. [--trace=stdout]")]
         public bool EnableTrace { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Options", "Use bundler", IsRequired = true, Type = PlugInPropertyType.YesNo, Group = "Options", Description = "Use bundler. [bundle exec -- rake]")]
+        [PlugInProperty("Options", "Use bundler", IsRequired = true, Type = PlugInPropertyType.Boolean, Group = "Options", Description = "Use bundler. [bundle exec -- rake]")]
         public bool UseBundler { get; set; }
 
         /// <summary>

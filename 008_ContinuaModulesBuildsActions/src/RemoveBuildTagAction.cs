@@ -16,24 +16,24 @@ namespace Continua.Modules.Builds.Actions
     public class RemoveBuildTagAction : BuildAction
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Tags", "Remove all tags", Order = 1, Type = PlugInPropertyType.YesNo, Default = "False")]
+        [PlugInProperty("Tags", "Remove all tags", Order = 1, Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool RemoveAllTags { get; set; }
 
         [PlugInProperty("Tags", "Tags", Order = 2, Type = PlugInPropertyType.Memo, MaxLength = 10240, Expandable = true, IsRequired = true, Description = "Enter tags separated by a space. New lines are not required between tags.", PlaceHolderText = "")]
-        [VisibilityRule("RemoveAllTags", PlugInRuleOperator.Equal, "false")]
+        [VisibilityRule("RemoveAllTags", PlugInRuleOperator.EqualTo, "false")]
         [DataMember(Order = 2)]
         public string[] Tags { get; set; }
 
         [DataMember(Order = 3)]
         [PlugInProperty("Tags", "Removed Name", Order = 3, Description = "Hidden control to store action identifier.", Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("RemoveAllTags", PlugInRuleOperator.Equal, "true", ValueIfTrue = "Remove All Tags", FieldIfFalse = "Tags")]
+        [ConditionalValueRule("RemoveAllTags", PlugInRuleOperator.EqualTo, "true", ValueIfTrue = "Remove All Tags", FieldIfFalse = "Tags")]
         public string RemovedName { get; set; }
 
         [DataMember]
-        [PlugInProperty("Options", "Treat failure as warning", Order = 4, Type = PlugInPropertyType.YesNo, Default = "False", Description = "Tick to continue build on failure marking the action with a warning status.")]
+        [PlugInProperty("Options", "Treat failure as warning", Order = 4, Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick to continue build on failure marking the action with a warning status.")]
         public virtual bool TreatFailureAsWarning { get; set; }
 
-        [PlugInProperty("Options", "Ignore warnings", Order = 5, Type = PlugInPropertyType.YesNo, Default = "False")]
+        [PlugInProperty("Options", "Ignore warnings", Order = 5, Type = PlugInPropertyType.Boolean, Default = "False")]
         public override bool IgnoreWarnings { get; set; }
 
         public override bool Execute(IBuildSteppingContext context)
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions
                 {
                     // With the warning option on, failed server messages are logged as warnings so
                     // the build goes on.
-                    if (TreatFailureAsWarning && message.MessageType == MessageStatusType.Failed)
+                    if (TreatFailureAsWarning && message.MessageType == MessageStatusType.Error)
                     {
                         context.HasWarnings = true;
                         context.SendLogMessage(new Message(MessageStatusType.Warning, "Warning: " + message.Text), false);
@@ -103,7 +103,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // An exception from expansion or the server call follows the same rule: a warning
                 // that continues the build, or a failure.
-                MessageStatusType type = TreatFailureAsWarning ? MessageStatusType.Warning : MessageStatusType.Failed;
+                MessageStatusType type = TreatFailureAsWarning ? MessageStatusType.Warning : MessageStatusType.Error;
                 string message = TreatFailureAsWarning ? "Warning: " + ex.Message : "Error: " + ex.Message;
 
                 context.SendLogMessage(new Message(type, message), false);

@@ -40,12 +40,12 @@ namespace Continua.Modules.Builds.Actions
         public string NewName { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Path", "Action if directory already exists", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "FailAction")]
+        [PlugInProperty("Path", "Action if directory already exists", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "FailAction")]
         public DirectoryExistsAction ActionIfDirectoryExists { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Path", "Action if file already exists", Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "FailAction")]
-        [VisibilityRule(nameof(ActionIfDirectoryExists), PlugInRuleOperator.Is, nameof(DirectoryExistsAction.MoveAllFiles))]
+        [PlugInProperty("Path", "Action if file already exists", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "FailAction")]
+        [VisibilityRule(nameof(ActionIfDirectoryExists), PlugInRuleOperator.EqualTo, nameof(DirectoryExistsAction.MoveAllFiles))]
         public FileExistsAction ActionIfFileExists { get; set; }
 
         [PlugInProperty("Options", "Ignore warnings", Type = PlugInPropertyType.Boolean, Default = "False")]
@@ -77,12 +77,12 @@ namespace Continua.Modules.Builds.Actions
 
         public override bool Execute(IBuildSteppingContext context)
         {
-            context.SendLogMessage(new Message(MessageStatusType.Progress, $"Action if directory exists: {ActionIfDirectoryExists}"));
+            context.SendLogMessage(new Message(MessageStatusType.Information, $"Action if directory exists: {ActionIfDirectoryExists}"));
             if (ActionIfDirectoryExists == DirectoryExistsAction.MoveAllFiles)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Progress, $"Action if file exists: {ActionIfFileExists}"));
+                context.SendLogMessage(new Message(MessageStatusType.Information, $"Action if file exists: {ActionIfFileExists}"));
             }
-            context.SendLogMessage(new Message(MessageStatusType.Progress, $"Ignore Warnings: {IgnoreWarnings}"));
+            context.SendLogMessage(new Message(MessageStatusType.Information, $"Ignore Warnings: {IgnoreWarnings}"));
 
             string expandedSourceDirectoryPath;
             try
@@ -248,7 +248,7 @@ namespace Continua.Modules.Builds.Actions
                     context.SendLogMessage(new Message(MessageStatusType.Error, $"Failed to move directory from '{expandedSourceDirectoryPath}' to path '{destinationPath}'. {e.Message}"));
                     return false;
                 }
-                context.SendLogMessage(new Message(MessageStatusType.Progress, $"Renamed Directory '{expandedSourceDirectoryPath}' to '{destinationPath}'"));
+                context.SendLogMessage(new Message(MessageStatusType.Information, $"Renamed Directory '{expandedSourceDirectoryPath}' to '{destinationPath}'"));
             }
             catch (Exception e)
             {

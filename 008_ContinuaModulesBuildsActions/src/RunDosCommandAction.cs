@@ -67,17 +67,17 @@ namespace Continua.Modules.Builds.Actions
         /// stored nor checked.
         /// </summary>
         [DataMember(Order = 3)]
-        [PlugInProperty("Behaviour", "Wait for completion", Type = PlugInPropertyType.Bool, Default = "True", Group = "Options")]
+        [PlugInProperty("Behaviour", "Wait for completion", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Options")]
         public bool WaitForCommandCompletion { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Behaviour", "Log output", Type = PlugInPropertyType.Bool, Default = "True", Group = "Options")]
-        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Behaviour", "Log output", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Options")]
+        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.EqualTo, "true")]
         public bool LogCommandOutput { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Behaviour", "Check command exit code", Type = PlugInPropertyType.Bool, Default = "True", Group = "Options")]
-        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Behaviour", "Check command exit code", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Options")]
+        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.EqualTo, "true")]
         public bool CheckExitCode { get; set; }
 
         /// <summary>
@@ -86,34 +86,34 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 6)]
         [PlugInProperty("Behaviour", "Exit Code Must Be", Type = PlugInPropertyType.Selection, UseSmallInputBox = true, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Equal")]
-        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.Equals, "true")]
-        [VisibilityRule("CheckExitCode", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("CheckExitCode", PlugInRuleOperator.EqualTo, "true")]
         public ExitCodeEqualityOperator ExitCodeOperator { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Behaviour", "Exit Code", UseSmallInputBox = true, Type = PlugInPropertyType.Integer, Default = "0", Group = "Options")]
-        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.Equals, "true")]
-        [VisibilityRule("CheckExitCode", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Behaviour", "Exit Code", UseSmallInputBox = true, Type = PlugInPropertyType.Numeric, Default = "0", Group = "Options")]
+        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("CheckExitCode", PlugInRuleOperator.EqualTo, "true")]
         public int ExpectedExitCode { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Options", "Generate a context XML file", Type = PlugInPropertyType.Bool, Group = "Options")]
+        [PlugInProperty("Options", "Generate a context XML file", Type = PlugInPropertyType.Boolean, Group = "Options")]
         public override bool GenerateContextXml { get; set; }
 
         [DataMember(Order = 9)]
-        [PlugInProperty("Options", "Context XML file path", Type = PlugInPropertyType.String, DependencyFieldName = "GenerateContextXml", DependencyValue = "True", Default = @"$Workspace$\ContinuaContext.xml", IsRequired = true, Group = "Options", Description = "Directory and filename of the content XML file.")]
-        [VisibilityRule("GenerateContextXml", PlugInRuleOperator.Equals, "True")]
+        [PlugInProperty("Options", "Context XML file path", Type = PlugInPropertyType.Text, DependencyFieldName = "GenerateContextXml", DependencyValue = "True", Default = @"$Workspace$\ContinuaContext.xml", IsRequired = true, Group = "Options", Description = "Directory and filename of the content XML file.")]
+        [VisibilityRule("GenerateContextXml", PlugInRuleOperator.EqualTo, "True")]
         public override string PathToContextXmlFile { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Options", "Remove context XML file on completion", DependencyFieldName = "GenerateContextXml", DependencyValue = "True", Default="True", Group = "Options", Type = PlugInPropertyType.Bool)]
-        [VisibilityRule("GenerateContextXml", PlugInRuleOperator.Equals, "True")]
-        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.Equals, "true")]
+        [PlugInProperty("Options", "Remove context XML file on completion", DependencyFieldName = "GenerateContextXml", DependencyValue = "True", Default="True", Group = "Options", Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule("GenerateContextXml", PlugInRuleOperator.EqualTo, "True")]
+        [VisibilityRule("WaitForCommandCompletion", PlugInRuleOperator.EqualTo, "true")]
         public override bool RemoveContextXmlOnCompletion { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Options", "Save sensitive variable values to context XML file", Group = "Options", Type = PlugInPropertyType.Bool, HoverInformation = "All build variables are written to the context file. By default, the values for variables marked as sensitive are masked with asterisks. If this option is ticked then all variable values are stored in the XML file as plain text.", Default = "False")]
-        [VisibilityRule("GenerateContextXml", PlugInRuleOperator.Equals, "True")]
+        [PlugInProperty("Options", "Save sensitive variable values to context XML file", Group = "Options", Type = PlugInPropertyType.Boolean, HoverInformation = "All build variables are written to the context file. By default, the values for variables marked as sensitive are masked with asterisks. If this option is ticked then all variable values are stored in the XML file as plain text.", Default = "False")]
+        [VisibilityRule("GenerateContextXml", PlugInRuleOperator.EqualTo, "True")]
         public override bool? UnmaskSecureContinuaContextVariables { get; set; }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Continua.Modules.Builds.Actions
         public override int TimeoutInSeconds { get; set; }
 
         [DataMember(Order = 16)]
-        [PlugInProperty("Options", "Treat failure as warning", Type = PlugInPropertyType.Bool, Default="False", Group="Options", Description="Tick to continue build on failure marking the action with a warning status.")]
+        [PlugInProperty("Options", "Treat failure as warning", Type = PlugInPropertyType.Boolean, Default="False", Group="Options", Description="Tick to continue build on failure marking the action with a warning status.")]
         public override bool TreatFailureAsWarning { get; set; }
 
         #endregion
@@ -149,11 +149,11 @@ namespace Continua.Modules.Builds.Actions
         public override string OutputVariables { get; set; }
 
         [DataMember(Order = 22)]
-        [PlugInProperty("Variables", "Use case-sensitive regular expressions on output text", Group = "Variables", Order = 22, Type = PlugInPropertyType.Bool, Default = "false")]
+        [PlugInProperty("Variables", "Use case-sensitive regular expressions on output text", Group = "Variables", Order = 22, Type = PlugInPropertyType.Boolean, Default = "false")]
         public override bool CaseSensitiveOutputMatch { get; set; }
 
         [DataMember(Order = 23)]
-        [PlugInProperty("Variables", "Don't overwrite variable value set from a match on a previous output line", Group = "Variables", Order = 23, HoverInformation = "If a match is found in multiple lines, set variable to value from first line. Leave unchecked to set variable to value from last line.", Type = PlugInPropertyType.Bool, Default = "false")]
+        [PlugInProperty("Variables", "Don't overwrite variable value set from a match on a previous output line", Group = "Variables", Order = 23, HoverInformation = "If a match is found in multiple lines, set variable to value from first line. Leave unchecked to set variable to value from last line.", Type = PlugInPropertyType.Boolean, Default = "false")]
         public override bool TakeFirstOutputMatchLine { get; set; }
 
         #endregion
@@ -161,20 +161,20 @@ namespace Continua.Modules.Builds.Actions
         #region --- Environment Variables ---
 
         [DataMember(Order = 1000)]
-        [PlugInProperty("Environment", "Environment Variables", Description = "Specify one name & value pair per line.", PlaceHolderText = @"variable_name=variable_value", Expandable = true, MaxLength = 10240, Size = 12, Type = PlugInPropertyType.MultiLineString, Group = "Environment")]
+        [PlugInProperty("Environment", "Environment Variables", Description = "Specify one name & value pair per line.", PlaceHolderText = @"variable_name=variable_value", Expandable = true, MaxLength = 10240, Size = 12, Type = PlugInPropertyType.Memo, Group = "Environment")]
         public override string[] EnvironmentVariables { get; set; }
 
         [DataMember(Order = 1001)]
-        [PlugInProperty("Environment", "Log environment variables", Type = PlugInPropertyType.Bool, Default = "True", Group = "Environment")]
+        [PlugInProperty("Environment", "Log environment variables", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Environment")]
         public override bool LogEnvironmentVariables { get; set; }
 
         [DataMember(Order = 1002)]
-        [PlugInProperty("Environment", "Generate system environment variables", Type = PlugInPropertyType.Bool, Default = "False", Group = "Environment", Description = "Tick this to set new environment variables prefixed with 'ContinuaCI.' for system objects and variables.")]
+        [PlugInProperty("Environment", "Generate system environment variables", Type = PlugInPropertyType.Boolean, Default = "False", Group = "Environment", Description = "Tick this to set new environment variables prefixed with 'ContinuaCI.' for system objects and variables.")]
         public override bool SendSystemEnvironmentVariables { get; set; }
 
         [DataMember(Order = 1003)]
-        [PlugInProperty("Environment", "Mask sensitive variable values in system environment variables", Type = PlugInPropertyType.Bool, Default = "True", Group = "Environment")]
-        [VisibilityRule("SendSystemEnvironmentVariables", PlugInRuleOperator.Equals, "True")]
+        [PlugInProperty("Environment", "Mask sensitive variable values in system environment variables", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Environment")]
+        [VisibilityRule("SendSystemEnvironmentVariables", PlugInRuleOperator.EqualTo, "True")]
         public override bool MaskSensitiveValuesInSystemEnvironmentVariables { get; set; }
 
         #endregion

@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Project",
             "Targets", Order = 3, Expandable = true, PlaceHolderText = "compile;resources;deploy",
             Description = "A list of targets to run from the SelneLio project. Leaving this blank will cause the default target to be used. Separate targets by a semicolon. [-targets]")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "SelneLio.7")]
         public string Targets { get; set; }
 
         [DataMember]
@@ -105,7 +105,7 @@ namespace Continua.Modules.Builds.Actions
             "Automatically apply Continua CI variable values to matching SelneLio variables.", Group = "Variables", Order = 1, Type = PlugInPropertyType.Boolean,
             Description = "Note that any variables specified below will override values that are set automatically.",
             Default = "False")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "SelneLio.7")]
         public bool AutoApplyContinuaVariables { get; set; }
 
         [DataMember]
@@ -114,7 +114,7 @@ namespace Continua.Modules.Builds.Actions
             HoverInformation =
                 "This action writes all variables to an XML file which is read by SelneLio and then deleted. By default the values for variables marked as sensitive are masked with asterisks. If this option is ticked then all variable values are stored as plain text.",
             Default = "False")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "SelneLio.7")]
         public override bool? UnmaskSecureContinuaContextVariables { get; set; }
 
         [DataMember]
@@ -134,14 +134,14 @@ namespace Continua.Modules.Builds.Actions
         [DataMember]
         [PlugInProperty(
             "Project",
-            "HTML Style", Type = PlugInPropertyType.EnumList, Group = "Export Log", Order = 2,
+            "HTML Style", Type = PlugInPropertyType.Selection, Group = "Export Log", Order = 2,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Tree",
             UseSmallInputBox = true, IsRequired = false, Description =
                 "The style of the exported HTML log file. [-htmlstyle]",
             HoverInformation =
                 "Note that styles only apply if the log file has an .html (or .htm) extension.")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "SelneLio.7")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
         public SelneLioExportLogStyle ExportLogStyle { get; set; }
 
         [DataMember]
@@ -151,53 +151,53 @@ namespace Continua.Modules.Builds.Actions
             IsRequired = true, Expandable = true, Description =
                 "The path to an XSLT stylesheet to use to build the exported HTML log file. [-stylesheet]", HoverInformation = "Note that custom stylesheets are only used if the log file has an .html (or .htm) extension.",
             PlaceHolderText = @"$Workspace$\LogStylesheet.xsl")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
-        [VisibilityRule("ExportLogStyle", PlugInRuleOperator.Equals, "Custom")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "SelneLio.7")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
+        [VisibilityRule("ExportLogStyle", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomExportLogPath { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Project",
-            "HTML Theme", Type = PlugInPropertyType.EnumList, Group = "Export Log", Order = 4,
+            "HTML Theme", Type = PlugInPropertyType.Selection, Group = "Export Log", Order = 4,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Light",
             UseSmallInputBox = true, Description =
                 "The theme to use for the exported HTML log file. [-htmltheme]", HoverInformation = "Note that theme only apply if the log file has an .html (or .htm) extension, but they do not apply to the flat HTML style.")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEquals, "SelneLio.7")]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
-        [VisibilityRule("ExportLogStyle", PlugInRuleOperator.NotEquals, "Flat")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.NotEqualTo, "SelneLio.7")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
+        [VisibilityRule("ExportLogStyle", PlugInRuleOperator.NotEqualTo, "Flat")]
         public SelneLioExportLogTheme ExportLogTheme { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Settings",
             "Automatically register exported log file as a report with the server", Group = "Export Log", Order = 5, Default = "True", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
         public bool AutoReport { get; set; }
 
         [DataMember]
         [PlugInProperty("Report", "Name", Group = "Report", Order = 6, Expandable = true, MaxLength = 20,
             Validation = PluginValidationType.None, Description =
             "The name of the report shown on the report selection tab. This defaults to a name derived from the name of the action")]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
         public string ReportName { get; set; }
 
         [DataMember]
         [PlugInProperty(
             "Report",
-            "Description", Group = "Report", Order = 7, Expandable = true, Type = PlugInPropertyType.MultiLineString,
+            "Description", Group = "Report", Order = 7, Expandable = true, Type = PlugInPropertyType.Memo,
             Description = "A description for the report shown as the tooltip title on the report selection tab.")]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
         public string[] ReportDescription { get; set; }
 
         [DataMember(Order = 15)]
         [PlugInProperty(
             "Report",
-            "Run Order", Group = "Report", Order = 8, Type = PlugInPropertyType.Integer, UseSmallInputBox = true,
+            "Run Order", Group = "Report", Order = 8, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true,
             Default = "0",
             Description =
                 "The order in which the reports are displayed. Reports with higher run order numbers appear to the right of those with lower numbers. If run order numbers are equal then reports are ordered by report creation time.")]
-        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEquals, "")]
+        [VisibilityRule("ExportLogFile", PlugInRuleOperator.NotEqualTo, "")]
         public int RunOrder { get; set; }
 
         [DataMember]
@@ -210,7 +210,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty(
                 "Options",
                 "Log File Location", Group = "Options", Order = 2, UseSmallInputBox = true,
-                Type = PlugInPropertyType.EnumList, Default = nameof(SelneLioLogFileLocation.Default),
+                Type = PlugInPropertyType.Selection, Default = nameof(SelneLioLogFileLocation.Default),
                 ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "By default, the log file is stored in a temporary folder unless the agent property 'SelneLio.Options.UseTempLog' is set to 'False'. Set to 'Working folder' if you want to keep a copy of the log file.",
                 HoverInformation = "Note: The log file is a single user database. It is recommended that you only set the log file location to the working folder, if the project file is within the build workspace. Otherwise, if a project file in a shared location is open by another user or process, the log file will be locked and the action will fail.")]
         public SelneLioLogFileLocation LogFilelocation { get; set; }
@@ -579,7 +579,7 @@ namespace Continua.Modules.Builds.Actions
             // int.MinValue is treated as meaning no exit code is available, so the number is left
             // out of the message.
             var exitCodeMessage = exitCode == int.MinValue ? string.Empty : $" with exit code {exitCode}";
-            context.SendLogMessage(new Message(MessageStatusType.Failure,
+            context.SendLogMessage(new Message(MessageStatusType.Error,
                 "SelneLio action failed" + exitCodeMessage + "."));
             base.OnFailure(context, exitCode);
         }
@@ -781,7 +781,7 @@ namespace Continua.Modules.Builds.Actions
                 {
                     // A report registration failure is logged as a failure message but does not
                     // throw, so base completion still runs.
-                    context.SendLogMessage(new Message(MessageStatusType.Failure, $"An error occurred while registering report files: {ex.Message}"));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, $"An error occurred while registering report files: {ex.Message}"));
                 }
             }
 

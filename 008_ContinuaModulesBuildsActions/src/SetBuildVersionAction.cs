@@ -20,20 +20,20 @@ namespace Continua.Modules.Builds.Actions
         #region --- Properties ---
         #region --- Group Set Build Version ---
         [DataMember(Order = 1)]
-        [PlugInProperty("Value", "Value", Type = PlugInPropertyType.String, Order = 1, Expandable = true, IsRequired = true, Description = "Enter an expression which evaluates to the build version.", PlaceHolderText = "")]
+        [PlugInProperty("Value", "Value", Type = PlugInPropertyType.Text, Order = 1, Expandable = true, IsRequired = true, Description = "Enter an expression which evaluates to the build version.", PlaceHolderText = "")]
         public string Value { get; set; }
 
         /// <summary>
         /// Has no Order on its DataMember, so it serializes after Value.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Options", "Treat failure as warning", Order=2, Type = PlugInPropertyType.Bool, Default="False", Description="Tick to continue build on failure marking the action with a warning status.")]
+        [PlugInProperty("Options", "Treat failure as warning", Order=2, Type = PlugInPropertyType.Boolean, Default="False", Description="Tick to continue build on failure marking the action with a warning status.")]
         public virtual bool TreatFailureAsWarning { get; set; }
 
         /// <summary>
         /// Carries no DataMember, so the data contract does not save this override's value.
         /// </summary>
-        [PlugInProperty("Options", "Ignore warnings", Order = 3, Type = PlugInPropertyType.Bool, Default = "False")]
+        [PlugInProperty("Options", "Ignore warnings", Order = 3, Type = PlugInPropertyType.Boolean, Default = "False")]
         public override bool IgnoreWarnings { get; set; }
         #endregion
         #endregion

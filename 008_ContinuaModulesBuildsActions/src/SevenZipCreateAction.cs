@@ -44,15 +44,15 @@ namespace Continua.Modules.Builds.Actions
         public string RootDirectory { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.MultiLine, MaxLength = 10240, Order = 3, Patternable = true, Expandable = true, Description = "Files/patterns to archive. These must be relative to <b>Root directory</b>.", PlaceHolderText = "**.exe")]
+        [PlugInProperty("Files", "File Names / Patterns", Type = PlugInPropertyType.Memo, MaxLength = 10240, Order = 3, Patternable = true, Expandable = true, Description = "Files/patterns to archive. These must be relative to <b>Root directory</b>.", PlaceHolderText = "**.exe")]
         public string[] FilePatterns { get; set; }
 
 		[DataMember(Order = 4)]
-		[PlugInProperty("Files", "Log files which match pattern", Order = 4, Type = PlugInPropertyType.Bool)]
+		[PlugInProperty("Files", "Log files which match pattern", Order = 4, Type = PlugInPropertyType.Boolean)]
 		public bool LogMatchingFiles { get; set; }
 
 		[DataMember(Order = 5)]
-		[PlugInProperty("Settings", "Archive Type", Type = PlugInPropertyType.Choice, Order = 5, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Settings")]
+		[PlugInProperty("Settings", "Archive Type", Type = PlugInPropertyType.Selection, Order = 5, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Settings")]
 		public ArchiveType Type { get; set; }
 		
 		[DataMember(Order = 6)]
@@ -69,49 +69,49 @@ namespace Continua.Modules.Builds.Actions
 		public string PrivatePassword { get; set; }
 
 		[DataMember(Order = 8)]
-		[PlugInProperty("Settings", "If Archive Exists", Type = PlugInPropertyType.Choice, Order = 8, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), UseSmallInputBox = true, Group = "Settings")]
+		[PlugInProperty("Settings", "If Archive Exists", Type = PlugInPropertyType.Selection, Order = 8, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), UseSmallInputBox = true, Group = "Settings")]
 		public OverwriteMode IfExists { get; set; }
 
 		[DataMember(Order = 9)]
-		[PlugInProperty("Settings", "Compression Level", Type = PlugInPropertyType.Choice, Order = 8, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description="Sets the compression level, controlling the balance between speed and compression ratio. [-mx]", Group = "Settings", Default = "Normal")]
-		[VisibilityRule("Type", PlugInRuleOperator.NotEquals, "Tar")]
-		[VisibilityRule("Type", PlugInRuleOperator.NotEquals, "SevenZ")]
+		[PlugInProperty("Settings", "Compression Level", Type = PlugInPropertyType.Selection, Order = 8, UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description="Sets the compression level, controlling the balance between speed and compression ratio. [-mx]", Group = "Settings", Default = "Normal")]
+		[VisibilityRule("Type", PlugInRuleOperator.NotEqualTo, "Tar")]
+		[VisibilityRule("Type", PlugInRuleOperator.NotEqualTo, "SevenZ")]
 		public CompressionLevels CompressionLevel { get; set; }
 
 		[DataMember(Order = 10)]
-		[PlugInProperty("Settings", "Compression Level", Type = PlugInPropertyType.Choice, Order = 10, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Settings", UseSmallInputBox = true, Description="Sets the compression level, controlling the balance between speed and compression ratio. [-mx]", Default = "Normal")]
-		[VisibilityRule("Type", PlugInRuleOperator.Equals, "SevenZ")]
+		[PlugInProperty("Settings", "Compression Level", Type = PlugInPropertyType.Selection, Order = 10, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Settings", UseSmallInputBox = true, Description="Sets the compression level, controlling the balance between speed and compression ratio. [-mx]", Default = "Normal")]
+		[VisibilityRule("Type", PlugInRuleOperator.EqualTo, "SevenZ")]
 		public SZCompressionLevels SZCompressionLevel { get; set; }
 
 		[DataMember(Order = 11)]
-		[PlugInProperty("Settings", "Solid Mode [-ms=on]", Type = PlugInPropertyType.Bool, Order = 11, Group = "Settings", Default = "True")]
-		[VisibilityRule("Type", PlugInRuleOperator.Equals, "SevenZ")]
-		[VisibilityRule("IfExists", PlugInRuleOperator.NotEquals, "Update")]
+		[PlugInProperty("Settings", "Solid Mode [-ms=on]", Type = PlugInPropertyType.Boolean, Order = 11, Group = "Settings", Default = "True")]
+		[VisibilityRule("Type", PlugInRuleOperator.EqualTo, "SevenZ")]
+		[VisibilityRule("IfExists", PlugInRuleOperator.NotEqualTo, "Update")]
 		public bool SolidMode { get; set; }
 
 		[DataMember(Order = 12)]
-		[PlugInProperty("Settings", "Create Self Extracting Archive (SFX) [-sfx]", Type = PlugInPropertyType.Bool, Order = 12, Group = "Settings")]
-		[VisibilityRule("Type", PlugInRuleOperator.Equals, "SevenZ")]
-		[VisibilityRule("IfExists", PlugInRuleOperator.NotEquals, "Update")]
+		[PlugInProperty("Settings", "Create Self Extracting Archive (SFX) [-sfx]", Type = PlugInPropertyType.Boolean, Order = 12, Group = "Settings")]
+		[VisibilityRule("Type", PlugInRuleOperator.EqualTo, "SevenZ")]
+		[VisibilityRule("IfExists", PlugInRuleOperator.NotEqualTo, "Update")]
 		public bool CreateSFX { get; set; }
 		
 		[DataMember(Order = 13)]
-		[PlugInProperty("Settings", "Multithreaded Mode [-mmt=on]", Type = PlugInPropertyType.Bool, Order = 13, Group = "Settings")]
-		[VisibilityRule("Type", PlugInRuleOperator.Equals, "SevenZ")]
+		[PlugInProperty("Settings", "Multithreaded Mode [-mmt=on]", Type = PlugInPropertyType.Boolean, Order = 13, Group = "Settings")]
+		[VisibilityRule("Type", PlugInRuleOperator.EqualTo, "SevenZ")]
 		public bool MultithreadedMode { get; set; }
 		
 		[DataMember(Order = 14)]
-		[PlugInProperty("Settings", "Output Verbosity", Type = PlugInPropertyType.Choice, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Settings", Order = 14, Default="Minimal", UseSmallInputBox=true, HoverInformation="<dl>\r\n\t<dt>Minimal output:</dt>\r\n\t<dd>Only essential information, such as the operation summary, is displayed.</dd>\r\n\t<dt>Detailed output:</dt>\r\n\t<dd>Shows the names of files being added, extracted, or processed.</dd>\r\n\t<dt>Debug output:</dt>\r\n\t<dd>Full debug output. Includes detailed file info, metadata, and internal processing messages.</dd>\r\n</dl>", 
+		[PlugInProperty("Settings", "Output Verbosity", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Settings", Order = 14, Default="Minimal", UseSmallInputBox=true, HoverInformation="<dl>\r\n\t<dt>Minimal output:</dt>\r\n\t<dd>Only essential information, such as the operation summary, is displayed.</dd>\r\n\t<dt>Detailed output:</dt>\r\n\t<dd>Shows the names of files being added, extracted, or processed.</dd>\r\n\t<dt>Debug output:</dt>\r\n\t<dd>Full debug output. Includes detailed file info, metadata, and internal processing messages.</dd>\r\n</dl>", 
 			Description="The level of output from the 7-Zip command line [-bbX]")]
 		public VerbosityLevels OutputVerbosity { get; set; }
 
 		[DataMember(Order = 15)]
-		[PlugInProperty("Options", "Skip deletion of temporary list file", Type = PlugInPropertyType.Bool, Order = 15, Group="Options", Description="A list of files is created to pass to the 7Zip command line ")]
+		[PlugInProperty("Options", "Skip deletion of temporary list file", Type = PlugInPropertyType.Boolean, Order = 15, Group="Options", Description="A list of files is created to pass to the 7Zip command line ")]
 		public bool SkipTemporaryListFileDeletion { get; set; }
 
 		[DataMember(Order = 16)]
 		[PlugInProperty("Options", "Max Files To Log", Group="Options", Type = PlugInPropertyType.Numeric, Order = 16, Default="1000", UseSmallInputBox=true)]
-		[VisibilityRule("LogMatchingFiles", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("LogMatchingFiles", PlugInRuleOperator.EqualTo, "True")]
 		public int MaximumFilestoLog
 		{
 			// When no value has been set, 1000 is used, matching the property's Default.
@@ -152,9 +152,9 @@ namespace Continua.Modules.Builds.Actions
 				return true;
 
 			var filesToExclude = _matchingFilePaths.ToDictionary(x => x, x => string.Empty);
-			context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Info, "List of files matching patterns"), false);
+			context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "List of files matching patterns"), false);
 			PatternMatchedFilesLogger.LogFiles(_expandedFilePatterns, _fileMatcher, context, filesToExclude, null, "Added");
-			context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Info, String.Empty), false);
+			context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, String.Empty), false);
 
 			_fileMatcher.Dispose();
 			_fileMatcher = null;
@@ -174,7 +174,7 @@ namespace Continua.Modules.Builds.Actions
 			{
 				if (SkipTemporaryListFileDeletion)
 				{
-					context.SendLogMessage(new Message(MessageStatusType.Info, $"Skipping deletion of temporary list file: {_tempListFilePath}", true), false);
+					context.SendLogMessage(new Message(MessageStatusType.Information, $"Skipping deletion of temporary list file: {_tempListFilePath}", true), false);
 				}
 				else
 				{

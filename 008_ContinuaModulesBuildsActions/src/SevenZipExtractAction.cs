@@ -35,7 +35,7 @@ namespace Continua.Modules.Builds.Actions
         ///  Gets or sets the path and file name of the archive to extract.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("General", "Archive File", Type = PlugInPropertyType.Path, IsRequired = true, Expandable = true,
+        [PlugInProperty("General", "Archive File", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true,
             Description = "The path and file name of the archive to extract.",
             PlaceHolderText = "$Source.MyRepository$\\src\\zipToExtract.7z"
         )]
@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds.Actions
         ///  Gets or sets the directory where the archive contents are to be extracted to.
         /// </summary>
         [DataMember(Order = 2)]
-        [PlugInProperty("General", "Output Directory", Type = PlugInPropertyType.Path, IsRequired = true, Expandable = true,
+        [PlugInProperty("General", "Output Directory", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true,
             Description = "Extract the archive to this directory. [-o]",
             PlaceHolderText = "$Workspace$\\Output\\extractedFiles\\")]
         public string ArchiveOutputDirectory { get; set; }
@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Actions
         ///  Gets or sets the password to use when decrypting and extracting the archive.
         /// </summary>
         [DataMember(Order = 3)]
-        [PlugInProperty("Options", "Password", Type = PlugInPropertyType.Protected, Group = "Options", Description = "The password required to decrypt and extract the archive. [-p]")]
+        [PlugInProperty("Options", "Password", Type = PlugInPropertyType.Password, Group = "Options", Description = "The password required to decrypt and extract the archive. [-p]")]
         public string Password
         {
             // Returns the mask whenever a real value is held, so the plain password never leaves
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions
         /// Gets or sets the mode to use when handling overwrite prompting
         /// </summary>
         [DataMember(Order = 4)]
-        [PlugInProperty("Options", "Overwrite Mode", Type = PlugInPropertyType.Choice, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Overwrite Mode", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public OverwriteMode Mode { get; set; }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Continua.Modules.Builds.Actions
         public virtual bool NoBanner { get; set; }
 
         [DataMember(Order = 1100)]
-        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Choice, Default = "UTF8", UseSmallInputBox = true, Group = "Environment", HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.",
+        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Selection, Default = "UTF8", UseSmallInputBox = true, Group = "Environment", HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public override ActionProcessEncoding ProcessOutputEncodingType { get; set; }
 
@@ -130,7 +130,7 @@ namespace Continua.Modules.Builds.Actions
             // int.MinValue stands for no exit code, so the message then leaves out the "with exit
             // code" part.
             var exitCodeMsg = exitCode == int.MinValue ? string.Empty : $" with exit code {exitCode}";
-            context.SendLogMessage(new Message(MessageStatusType.Failed, $"Signotaur action failed{exitCodeMsg}.", true), false);
+            context.SendLogMessage(new Message(MessageStatusType.Error, $"Signotaur action failed{exitCodeMsg}.", true), false);
             base.OnFailure(context, exitCode);
         }
 

@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.Actions
         #region Key Rotation Properties
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Rotation", "Overlap Days", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Order = 2, Default = "7", Description = "Number of days for key overlap period (0-30). [--overlap-days]",
+        [PlugInProperty("Rotation", "Overlap Days", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Order = 2, Default = "7", Description = "Number of days for key overlap period (0-30). [--overlap-days]",
             HoverInformation = "During the overlap period, both the old and new keys are valid.")]
         public int OverlapDays { get; set; }
 
@@ -63,13 +63,13 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 7)]
         [PlugInProperty("Renewal", "Renew Duration", Group = "Renewal", Type = PlugInPropertyType.TimeSpan, UseSmallInputBox = true, TimeSpanUnits = "Weeks,Days", Order = 7, Default = "0", Description = "Custom renewal duration. Set to 0 for server default (90 days). Max 365 days. [--renew <duration>]",
             HoverInformation = "When set to 0, the server applies a default of 90 days. When set to a specific duration, the new key's expiry is set to that many days from now. Maximum: 365 days.")]
-        [VisibilityRule("Renew", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("Renew", PlugInRuleOperator.EqualTo, "True")]
         public TimeSpan RenewDuration { get; set; }
 
         [DataMember(Order = 8)]
         [PlugInProperty("Renewal", "Allow validity reduction", Group = "Renewal", Type = PlugInPropertyType.Boolean, Order = 8, Default = "False", Description = "Allow rotation even when renewal results in shorter validity than the current key. [--allow-validity-reduction]",
             HoverInformation = "Without this option, the server rejects a rotation if the new key would expire sooner than the old key. Enable this to allow a shorter renewal duration (e.g., renewing for 7 days when the old key still has 90 days remaining).")]
-        [VisibilityRule("Renew", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("Renew", PlugInRuleOperator.EqualTo, "True")]
         public bool AllowValidityReduction { get; set; }
 
         #endregion
@@ -92,13 +92,13 @@ namespace Continua.Modules.Builds.Actions
         #region API Key Properties
 
         [DataMember(Order = 12)]
-        [PlugInProperty("API Key", "API Key Source", Group = "Server", Order = 12, Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Value", UseSmallInputBox = true,
+        [PlugInProperty("API Key", "API Key Source", Group = "Server", Order = 12, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Value", UseSmallInputBox = true,
             HoverInformation = "Value: enter the key directly (shown in command line as masked). File: read from a file (plain text or dotenv format). Environment Variable: read from an environment variable at build time.")]
         public ApiKeySource ApiKeySelection { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("API Key", "Value", Group = "Server", Type = PlugInPropertyType.String, Expandable = true, IsRequired = true, Order = 13, Description = "The API key for authentication with the Signotaur server. [--api-key]", PlaceHolderText = "BgXAFGh6spOEGoE7mbT_woyE65Ili8jQfNERv1Qt9eFH0S71p=")]
-        [VisibilityRule("ApiKeySelection", PlugInRuleOperator.Equals, "Value")]
+        [PlugInProperty("API Key", "Value", Group = "Server", Type = PlugInPropertyType.Text, Expandable = true, IsRequired = true, Order = 13, Description = "The API key for authentication with the Signotaur server. [--api-key]", PlaceHolderText = "BgXAFGh6spOEGoE7mbT_woyE65Ili8jQfNERv1Qt9eFH0S71p=")]
+        [VisibilityRule("ApiKeySelection", PlugInRuleOperator.EqualTo, "Value")]
         public string ApiKey
         {
             get
@@ -126,13 +126,13 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 15)]
         [PlugInProperty("API Key", "File", Group = "Server", Expandable = true, IsRequired = true, UseFileSpecs = true, Order = 15, Description = "Path to file containing API key. Alternative to Value field. [--api-key-file]", PlaceHolderText = "$Source.MyRepository$\\signing\\api_key.txt")]
-        [VisibilityRule("ApiKeySelection", PlugInRuleOperator.Equals, "File")]
+        [VisibilityRule("ApiKeySelection", PlugInRuleOperator.EqualTo, "File")]
         public string ApiKeyFile { get; set; }
 
         [DataMember(Order = 16)]
         [PlugInProperty("API Key", "Environment Variable Name", Group = "Server", Expandable = true, Order = 16, Default= "SIGNOTAUR_API_KEY", Description = "The variable name used when reading the API key from a dotenv-formatted API Key File, or from an environment variable. Defaults to SIGNOTAUR_API_KEY. [--api-key-name]",
             HoverInformation = "When API Key File points to a dotenv-formatted file, this specifies which variable to extract (e.g., <code>MY_SIGNING_KEY=abc...</code>). It is also the environment variable name checked as the lowest-priority API key source.")]
-        [VisibilityRule("ApiKeySelection", PlugInRuleOperator.NotEquals, "Value")]
+        [VisibilityRule("ApiKeySelection", PlugInRuleOperator.NotEqualTo, "Value")]
         public string ApiKeyName { get; set; }
 
         #endregion
@@ -140,45 +140,45 @@ namespace Continua.Modules.Builds.Actions
         #region Output Properties
 
         [DataMember(Order = 29)]
-        [PlugInProperty("Output", "Output Destination", Group = "Output", Order = 29, Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SetVariable", UseSmallInputBox = true, Description = "Choose where to write the new API key after rotation.",
+        [PlugInProperty("Output", "Output Destination", Group = "Output", Order = 29, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SetVariable", UseSmallInputBox = true, Description = "Choose where to write the new API key after rotation.",
             HoverInformation = "Set Variable: set a Continua CI variable with the new key via service messages. Key File: write to a plain text file. Environment File: write in dotenv format. Custom Output Template: emit to stdout using a custom format string. Log Output: key is displayed in the build log (not recommended for CI — the key is visible in the log).")]
         public KeyOutputMode OutputSelection { get; set; }
 
         [DataMember(Order = 30)]
         [PlugInProperty("Output", "Key File", Group = "Output", Expandable = true, IsRequired = true, Order = 30, Description = "Write new API key to plain text file. [--write-key-file]", PlaceHolderText = "$Workspace$\\signing\\api_key.txt")]
-        [VisibilityRule("OutputSelection", PlugInRuleOperator.Equals, "WriteToKeyFile")]
+        [VisibilityRule("OutputSelection", PlugInRuleOperator.EqualTo, "WriteToKeyFile")]
         public string WriteKeyFile { get; set; }
 
         [DataMember(Order = 31)]
         [PlugInProperty("Output", "Environment File", Group = "Output", Expandable = true, IsRequired = true, Order = 31, Description = "Write new API key to dotenv file. [--write-env-file]", 
             HoverInformation = "The key will be written as <varName>=<key> in dotenv format.", PlaceHolderText = "$Workspace$\\.env")]
-        [VisibilityRule("OutputSelection", PlugInRuleOperator.Equals, "WriteToEnvironmentFile")]
+        [VisibilityRule("OutputSelection", PlugInRuleOperator.EqualTo, "WriteToEnvironmentFile")]
         public string WriteEnvFile { get; set; }
 
         [DataMember(Order = 32)]
         [PlugInProperty("Output", "Environment Variable Name", Group = "Output", Expandable = true, Order = 32, Default = "SIGNOTAUR_API_KEY", Description = "Variable name for dotenv file. [--write-env-var-name]", 
             HoverInformation = "Used when writing to environment file. Default is SIGNOTAUR_API_KEY.")]
-        [VisibilityRule("OutputSelection", PlugInRuleOperator.Equals, "WriteToEnvironmentFile")]
+        [VisibilityRule("OutputSelection", PlugInRuleOperator.EqualTo, "WriteToEnvironmentFile")]
         public string WriteEnvVarName { get; set; }
 
         [DataMember(Order = 33)]
         [PlugInProperty("Output", "Custom Output Template", Group = "Output", Expandable = true, IsRequired = true, Order = 33, Description = "A custom output template for emitting the new key to stdout. [--emit-secret]", 
             HoverInformation = "Formats: 'continua:serverVar=NAME' or 'template:{{secret}}-{{keyId}}'", PlaceHolderText = "template:{{secret}}")]
-        [VisibilityRule("OutputSelection", PlugInRuleOperator.Equals, "CustomOutputTemplate")]
+        [VisibilityRule("OutputSelection", PlugInRuleOperator.EqualTo, "CustomOutputTemplate")]
         public string CustomOutputTemplate { get; set; }
 
         [DataMember(Order = 34)]
-        [PlugInProperty("Output", "Set", Group = "Output", Order = 34, Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "Server variable and overwrite build variable with result", Default = "ServerVariable", UseSmallInputBox = true,
+        [PlugInProperty("Output", "Set", Group = "Output", Order = 34, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "Server variable and overwrite build variable with result", Default = "ServerVariable", UseSmallInputBox = true,
             Description = "Choose whether to set the configuration/project/application variable on the server or the build variable on the agent.",
             HoverInformation = "Build variable: sets the variable for the current build only. Server variable: updates the underlying configuration, project or application variable on the server (persists across builds).<br/><br/><b>Note</b> that updating the server variable may cause unexpected concurrency issues if more than one build is running.")]
-        [VisibilityRule("OutputSelection", PlugInRuleOperator.Equals, "SetVariable")]
+        [VisibilityRule("OutputSelection", PlugInRuleOperator.EqualTo, "SetVariable")]
         public SetVariableScope VariableScope { get; set; }
 
         [DataMember(Order = 35)]
-        [PlugInProperty("Output", "Variable", Group = "Output", Order = 35, Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), IsRequired = true, UseSmallInputBox = true,
+        [PlugInProperty("Output", "Variable", Group = "Output", Order = 35, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), IsRequired = true, UseSmallInputBox = true,
             Description = "Select the variable to store the new API key in after rotation.",
             HoverInformation = "Select a variable to receive the new API key value. The action will emit the key using Continua CI service messages.")]
-        [VisibilityRule("OutputSelection", PlugInRuleOperator.Equals, "SetVariable")]
+        [VisibilityRule("OutputSelection", PlugInRuleOperator.EqualTo, "SetVariable")]
         public string Variable { get; set; }
 
         #endregion
@@ -252,13 +252,13 @@ namespace Continua.Modules.Builds.Actions
                 // Any expansion exception is logged and validation carries on, so later fields can
                 // still report their own failures. Fields after the one that failed remain null
                 // and are treated as empty.
-                context.SendLogMessage(new Message(MessageStatusType.Failure, ex.Message));
+                context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message));
                 haveError = true;
             }
 
             if (string.IsNullOrWhiteSpace(resolvedSignServer))
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure, "Signing Server URL is required"));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "Signing Server URL is required"));
                 haveError = true;
             }
             else
@@ -266,12 +266,12 @@ namespace Continua.Modules.Builds.Actions
                 Uri parsedUri;
                 if (!Uri.TryCreate(resolvedSignServer, UriKind.Absolute, out parsedUri) || parsedUri == null)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Failure, "Signing Server URL is invalid"));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, "Signing Server URL is invalid"));
                     haveError = true;
                 }
                 else if (!string.Equals(parsedUri.Scheme, Uri.UriSchemeHttps, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Failure, "Signing Server URL must be https"));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, "Signing Server URL must be https"));
                     haveError = true;
                 }
             }
@@ -280,7 +280,7 @@ namespace Continua.Modules.Builds.Actions
             // is not File. An empty path skips the check.
             if (!string.IsNullOrWhiteSpace(resolvedApiKeyFile) && !File.Exists(resolvedApiKeyFile))
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure, "API Key File does not exist"));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "API Key File does not exist"));
                 haveError = true;
             }
 
@@ -298,7 +298,7 @@ namespace Continua.Modules.Builds.Actions
                 case ApiKeySource.Value:
                     if (string.IsNullOrWhiteSpace(maskedApiKey?.Value))
                     {
-                        context.SendLogMessage(new Message(MessageStatusType.Failure, "API Key is required when API Key Source is Value"));
+                        context.SendLogMessage(new Message(MessageStatusType.Error, "API Key is required when API Key Source is Value"));
                         haveError = true;
                     }
                     else
@@ -312,7 +312,7 @@ namespace Continua.Modules.Builds.Actions
                 case ApiKeySource.File:
                     if (string.IsNullOrWhiteSpace(resolvedApiKeyFile))
                     {
-                        context.SendLogMessage(new Message(MessageStatusType.Failure, "API Key File is required when API Key Source is File"));
+                        context.SendLogMessage(new Message(MessageStatusType.Error, "API Key File is required when API Key Source is File"));
                         haveError = true;
                     }
                     else

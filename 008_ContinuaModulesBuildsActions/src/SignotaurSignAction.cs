@@ -42,7 +42,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The files to be signed.
     /// </summary>
     [DataMember(Order = 2)]
-    [PlugInProperty("Files", "Files", Order = 2, Type = PlugInPropertyType.MultiLineString, MaxLength = 10240, Expandable = true,
+    [PlugInProperty("Files", "Files", Order = 2, Type = PlugInPropertyType.Memo, MaxLength = 10240, Expandable = true,
         Patternable = true, Description = "The files to be signed. The files/patterns are relative to the Working Folder entered above. Specify one pattern/file path per line.", PlaceHolderText = "**.exe")]
     public string[] FilePatterns { get; set; }
 
@@ -87,7 +87,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// Selects how the API key is supplied.
     /// </summary>
     [DataMember(Order = 12)]
-    [PlugInProperty("API Key", "API Key Source", Group = "Server", Order = 12, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Value", UseSmallInputBox = true,
+    [PlugInProperty("API Key", "API Key Source", Group = "Server", Order = 12, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Value", UseSmallInputBox = true,
         HoverInformation = "Value: enter the key directly (shown in command line as masked). " +
             "File: read from a file (plain text or dotenv format). " +
             "Environment Variable: read from an environment variable at build time.")]
@@ -98,7 +98,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// </summary>
     [DataMember(Order = 13)]
     [PlugInProperty("API Key", "Value", Group = "Server", Type = PlugInPropertyType.Password, Expandable = true, IsRequired = true, Order = 13, Description = "The value of the API key for authentication with the Signotaur server. [--api-key]", PlaceHolderText = "BgXAFGh6spOEGoE7mbT_woyE65Ili8jQfNERv1Qt9eFH0S71p=")]
-    [VisibilityRule("ApiKeySelection", PlugInRuleOperator.Equal, "Value")]
+    [VisibilityRule("ApiKeySelection", PlugInRuleOperator.EqualTo, "Value")]
     public string ApiKey { get => (_apiKey is null || _apiKey.Equals("_ʘʘ_(Not Copied)_ʘʘ_")) ? _apiKey : "**********"; set => _apiKey = value; }
 
     /// <summary>
@@ -115,7 +115,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     [PlugInProperty("API Key", "File", Group = "Server", Expandable = true, IsRequired = true, Order = 15, Description = "Path to file containing API key. Alternative to Value field. [--api-key-file]",
         HoverInformation = "The file can be a plain text file containing just the API key, or a dotenv file with SIGNOTAUR_API_KEY=<key> format.",
         PlaceHolderText = "$Source.MyRepository$\\signing\\api_key.txt")]
-    [VisibilityRule("ApiKeySelection", PlugInRuleOperator.Equal, "File")]
+    [VisibilityRule("ApiKeySelection", PlugInRuleOperator.EqualTo, "File")]
     public string ApiKeyFile { get; set; }
 
     /// <summary>
@@ -126,7 +126,7 @@ public class SignotaurSignAction : SignotaurBaseAction
         HoverInformation = "When API Key File points to a dotenv-formatted file, " +
             "this specifies which variable to extract (e.g., <code>MY_SIGNING_KEY=abc...</code>). " +
             "It is also the environment variable name checked as the lowest-priority API key source.")]
-    [VisibilityRule("ApiKeySelection", PlugInRuleOperator.NotEqual, "Value")]
+    [VisibilityRule("ApiKeySelection", PlugInRuleOperator.NotEqualTo, "Value")]
 
     public string ApiKeyName { get; set; }
 
@@ -144,7 +144,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The number of seconds to wait for the Signotaur server to respond.
     /// </summary>
     [DataMember(Order = 18)]
-    [PlugInProperty("Server", "Request Timeout", Group = "Server", Order = 18, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Default = "0", Description = "The request timeout for server requests in seconds. Default is 0 for automatic timeout calculation based on number of files. [--request-timeout]",
+    [PlugInProperty("Server", "Request Timeout", Group = "Server", Order = 18, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default = "0", Description = "The request timeout for server requests in seconds. Default is 0 for automatic timeout calculation based on number of files. [--request-timeout]",
         HoverInformation="If the server takes longer than the specified time to respond, the operation will be aborted.")]
     public int RequestTimeoutInSeconds { get; set; }
     #endregion
@@ -155,7 +155,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// Selects how the signing certificate is specified on the Signotaur server.
     /// </summary>
     [DataMember(Order = 19)]
-    [PlugInProperty("Certificate", "Selection Mode", Group = "Certificate", Order = 19, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Thumbprint", UseSmallInputBox = true, Description = "Choose how to identify the signing certificate on the Signotaur server.",
+    [PlugInProperty("Certificate", "Selection Mode", Group = "Certificate", Order = 19, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Thumbprint", UseSmallInputBox = true, Description = "Choose how to identify the signing certificate on the Signotaur server.",
         HoverInformation = "Thumbprint provides the most precise identification. " +
             "Label is convenient for certificate rotation without updating build scripts. " +
             "Subject matches by Common Name (CN). " +
@@ -169,7 +169,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     [PlugInProperty("Certificate", "Thumbprint", Group = "Certificate", Expandable = true, IsRequired = true, Order = 20, Description = "The thumbprint of the certificate to be used for signing. [--thumbprint]",
         HoverInformation = "You can find the certificate thumbprint on the Signotaur server's certificate management page. " +
         "The thumbprint provides the most precise certificate identification. Can also be set as a default in the config file (<code>%USERPROFILE%\\.signotaur\\config.json</code>).", PlaceHolderText = "36DFCC0B0C37DD1B9AB75EFCAB6623745E6E94B6")]
-    [VisibilityRule("CertificateSelection", PlugInRuleOperator.Equal, "Thumbprint")]
+    [VisibilityRule("CertificateSelection", PlugInRuleOperator.EqualTo, "Thumbprint")]
     public string Thumbprint { get; set; }
 
     /// <summary>
@@ -186,7 +186,7 @@ public class SignotaurSignAction : SignotaurBaseAction
         HoverInformation = "The certificate Common Name (CN) to match. " +
         "If multiple non-expired certificates share the same subject, the signing operation will fail. " +
         "For more reliable selection, prefer using a thumbprint or label.")]
-    [VisibilityRule("CertificateSelection", PlugInRuleOperator.Equal, "Subject")]
+    [VisibilityRule("CertificateSelection", PlugInRuleOperator.EqualTo, "Subject")]
     public string Subject { get; set; }
 
     /// <summary>
@@ -198,14 +198,14 @@ public class SignotaurSignAction : SignotaurBaseAction
         "in the Signotaur server. When multiple non-expired certificates share the same label, the certificate " +
         "with the latest expiration date is automatically selected. This allows certificate renewal without " +
         "updating build scripts.")]
-    [VisibilityRule("CertificateSelection", PlugInRuleOperator.Equal, "Label")]
+    [VisibilityRule("CertificateSelection", PlugInRuleOperator.EqualTo, "Label")]
     public string Label { get; set; }
 
     /// <summary>
     /// Additional X509 certificates to be added to the signature block.
     /// </summary>
     [DataMember(Order = 24)]
-    [PlugInProperty("Certificate", "Additional Certificates", Type = PlugInPropertyType.MultiLineString, Group = "Certificate", Order = 24, MaxLength = 10240, Expandable = true, Description = "Additional X509 certificates to add to the signature block. Specify one certificate file path per line. [--additional-certs]",
+    [PlugInProperty("Certificate", "Additional Certificates", Type = PlugInPropertyType.Memo, Group = "Certificate", Order = 24, MaxLength = 10240, Expandable = true, Description = "Additional X509 certificates to add to the signature block. Specify one certificate file path per line. [--additional-certs]",
         HoverInformation = "This is useful for including intermediate or root certificates that may be necessary for validation.")]
     public string[] AdditionalCerts { get; set; }
 
@@ -217,7 +217,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The file digest algorithm to use for creating file signatures.
     /// </summary>
     [DataMember(Order = 30)]
-    [PlugInProperty("Signature", "File Digest Algorithm", Type = PlugInPropertyType.Enum, Group = "Signature", Order = 30, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+    [PlugInProperty("Signature", "File Digest Algorithm", Type = PlugInPropertyType.Selection, Group = "Signature", Order = 30, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
         ValueOptionsGetterExcludeDisplayNames = "None", Default = "SHA256", UseSmallInputBox = true, IsRequired = true, Description = "The file digest algorithm to use for creating file signatures. [--file-digest]",
         HoverInformation = "SHA256 is the most widely supported and recommended for general use. SHA384 and SHA512 provide stronger hashing but may not be supported by all verification tools.")]
     public SignotaurDigestAlgorithm FileDigestAlgorithm { get; set; }
@@ -249,7 +249,7 @@ public class SignotaurSignAction : SignotaurBaseAction
         "the system’s current configuration for page hashing will be used. If not explicitly configured, " +
         "the default behaviour is to exclude page hashes. This setting is influenced by system-wide policies " +
         "or defaults, such as those set by the WintrustSetDefaultIncludePEPageHashes function.",
-        Order = 33, Type = PlugInPropertyType.Enum, Group = "Signature", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+        Order = 33, Type = PlugInPropertyType.Selection, Group = "Signature", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
         Default = "Default", UseSmallInputBox = true)]
     public TrueFalseDefault PageHashing { get; set; }
 
@@ -293,7 +293,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// Determines how certificate revocation is checked when VerifyCertificateChain is enabled.
     /// </summary>
     [DataMember(Order = 37)]
-    [PlugInProperty("Verification", "Revocation Check Mode", Group = "Verification", Type = PlugInPropertyType.Enum, Order = 37, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+    [PlugInProperty("Verification", "Revocation Check Mode", Group = "Verification", Type = PlugInPropertyType.Selection, Order = 37, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
         Default = "Online", UseSmallInputBox = true, Description = "Specify the certificate revocation check mode. [--revocation-mode]",
         HoverInformation = "Determines how certificate revocation is checked when <code>--verify-cert-chain</code> is enabled:<br/>" +
         @"<ul>
@@ -301,7 +301,7 @@ public class SignotaurSignAction : SignotaurBaseAction
   <li><b>Offline</b> – Use cached CRL/OCSP information only, which can speed signing if network access is restricted.</li>
   <li><b>NoCheck</b> – Skip all revocation checking, increasing the risk of accepting revoked certificates.</li>
 </ul>")]
-    [VisibilityRule("VerifyCertificateChain", PlugInRuleOperator.Equal, "True")]
+    [VisibilityRule("VerifyCertificateChain", PlugInRuleOperator.EqualTo, "True")]
     public RevocationCheckMode RevocationMode { get; set; }
 
     /// <summary>
@@ -310,7 +310,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     [DataMember(Order = 38)]
     [PlugInProperty("Verification", "Ignore untrusted root", Group = "Verification", Order = 38, Type = PlugInPropertyType.Boolean, Description = "Ignore untrusted root errors when verifying the certificate chain. [--ignore-untrusted-root]",
         Default = "False")]
-    [VisibilityRule("VerifyCertificateChain", PlugInRuleOperator.Equal, "True")]
+    [VisibilityRule("VerifyCertificateChain", PlugInRuleOperator.EqualTo, "True")]
     public bool IgnoreUntrustedRoot { get; set; }
 
     #endregion
@@ -330,7 +330,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The digest algorithm used by the RFC 3161 time stamp server. This option is required if the time stamp server URL is provided.
     /// </summary>
     [DataMember(Order = 41)]
-    [PlugInProperty("Timestamp", "Timestamp Digest Algorithm", Type = PlugInPropertyType.Enum, Group = "Timestamp", Order = 41, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+    [PlugInProperty("Timestamp", "Timestamp Digest Algorithm", Type = PlugInPropertyType.Selection, Group = "Timestamp", Order = 41, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
         Default = "None", UseSmallInputBox = true, Description = "The digest algorithm used by the RFC 3161 timestamp server. This option is required if the Timestamp Server URL is provided. [--timestamp-digest]",
         HoverInformation = "Must be specified when a Timestamp Server URL is provided. " +
         "The algorithm must be supported by the timestamp server. SHA256 is the most common choice.")]
@@ -340,7 +340,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The URLs of fallback RFC 3161 time stamp servers to try if the primary time stamp server fails. One or more servers can be specified, one per line.
     /// </summary>
     [DataMember(Order = 42)]
-    [PlugInProperty("Timestamp", "Fallback Timestamp Server URL(s)", Type = PlugInPropertyType.MultiLineString, Group = "Timestamp", Order = 42, MaxLength = 10240, Expandable = true, Description = "One or more URLs for RFC 3161-compliant timestamp servers to use as fallbacks if the primary timestamp server fails. Specify one server url per line. [--fallback-timestamp-server]",
+    [PlugInProperty("Timestamp", "Fallback Timestamp Server URL(s)", Type = PlugInPropertyType.Memo, Group = "Timestamp", Order = 42, MaxLength = 10240, Expandable = true, Description = "One or more URLs for RFC 3161-compliant timestamp servers to use as fallbacks if the primary timestamp server fails. Specify one server url per line. [--fallback-timestamp-server]",
         HoverInformation = "The servers are tried sequentially, stopping at the first successful response.")]
     public string[] FallbackTimestampServerURLs { get; set; }
 
@@ -353,8 +353,8 @@ public class SignotaurSignAction : SignotaurBaseAction
         "independently of the timestamp server. If any fallback timestamp server URLs are specified, " +
         "this option is enabled automatically.",
         Default = "False")]
-    [VisibilityRule("TimestampServerURL", PlugInRuleOperator.NotEqual, "")]
-    [VisibilityRule("FallbackTimestampServerURLs", PlugInRuleOperator.Equal, "")]
+    [VisibilityRule("TimestampServerURL", PlugInRuleOperator.NotEqualTo, "")]
+    [VisibilityRule("FallbackTimestampServerURLs", PlugInRuleOperator.EqualTo, "")]
     public bool SeparateTimestampStep { get; set; }
 
     #endregion
@@ -378,7 +378,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     [PlugInProperty("Verification", "Strict lifetime enforcement", Group = "Verification", Order = 51, Type = PlugInPropertyType.Boolean, Description = "Strictly enforce signature validity to the certificate's validity period when verifying. [--strict-lifetime]",
         HoverInformation = "When enabled and a timestamp is present, signature validity is strictly enforced to match the certificate's validity period during verification.",
         Default = "False")]
-    [VisibilityRule("Verify", PlugInRuleOperator.Equal, "True")]
+    [VisibilityRule("Verify", PlugInRuleOperator.EqualTo, "True")]
     public bool EnforceSignatureLifetime { get; set; }
 
     /// <summary>
@@ -404,7 +404,7 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The maximum number of concurrent file signing operations. Adjust based on your machine's capabilities. The default setting usually suffices.
     /// </summary>
     [DataMember(Order = 54)]
-    [PlugInProperty("Settings", "Max Degree Of Parallelism", Group = "Settings", Order = 54, Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Default = "4", Description = "The maximum number of concurrent file signing operations. [--max-degree-of-parallelism]",
+    [PlugInProperty("Settings", "Max Degree Of Parallelism", Group = "Settings", Order = 54, Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default = "4", Description = "The maximum number of concurrent file signing operations. [--max-degree-of-parallelism]",
         HoverInformation="This setting allows you to control the degree of parallelism to optimize performance. The default value is 4, " +
         "but you can adjust this based on the capabilities of your machine.")]
     public int MaxDegreeOfParallelism { get; set; }
@@ -421,13 +421,13 @@ public class SignotaurSignAction : SignotaurBaseAction
     /// The method by which the automatic self-update determines when to update.
     /// </summary>
     [DataMember(Order = 57)]
-    [PlugInProperty("Settings", "Update Mode", Group = "Settings", Order = 57, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SourceHash", UseSmallInputBox = true, Description = "Specify how the automatic self-update feature determines when to update. [--update-mode]",
+    [PlugInProperty("Settings", "Update Mode", Group = "Settings", Order = 57, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SourceHash", UseSmallInputBox = true, Description = "Specify how the automatic self-update feature determines when to update. [--update-mode]",
         HoverInformation = "Controls how <code>--auto-self-update</code> decides whether a new version should be installed:<br/>" +
         @"<ul>
   <li><b>SourceHash</b> – Default. Update only when the hash of the source code has changed. This prevents unnecessary updates when only the version number changes.</li>
   <li><b>Version</b> – Update to every new released version, even if the source code is unchanged.</li>
 </ul>")]
-    [VisibilityRule("AutoSelfUpdate", PlugInRuleOperator.Equal, "True")]
+    [VisibilityRule("AutoSelfUpdate", PlugInRuleOperator.EqualTo, "True")]
     public UpdateMode UpdateMode { get; set; }
 
     /// <summary>

@@ -28,7 +28,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "Files", Order = 2, Type = PlugInPropertyType.MultiLineString,
+        [PlugInProperty("Files", "Files", Order = 2, Type = PlugInPropertyType.Memo,
             Description = @"The files to be timestamped. The files/patterns are relative to the Working Folder entered above. Specify one pattern/file path per line.",
             PlaceHolderText = @"**.exe", Expandable = true, Patternable = true, MaxLength = 10 * 1024)]
         public string[] FilePatterns { get; set; }
@@ -46,14 +46,14 @@ namespace Continua.Modules.Builds.Actions
         public string TimestampServerURL { get; set; }
 
         [DataMember(Order = 41)]
-        [PlugInProperty("Servers", "Timestamp Digest Algorithm", Type = PlugInPropertyType.Enumeration, Group = "Servers",
+        [PlugInProperty("Servers", "Timestamp Digest Algorithm", Type = PlugInPropertyType.Selection, Group = "Servers",
             Order = 41, IsRequired = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             ValueOptionsGetterExcludeDisplayNames = "None", Default = "SHA256", UseSmallInputBox = true,
             Description = $"The digest algorithm used by the RFC 3161 timestamp server. This option is required if the Timestamp Server URL is provided. [--timestamp-digest]")]
         public SignotaurDigestAlgorithm TimestampDigestAlgorithm { get; set; }
 
         [DataMember(Order = 42)]
-        [PlugInProperty("Servers", "Fallback Timestamp Server URL(s)", Type = PlugInPropertyType.MultiLineString,
+        [PlugInProperty("Servers", "Fallback Timestamp Server URL(s)", Type = PlugInPropertyType.Memo,
             Group = "Servers", Order = 42, Expandable = true, MaxLength = 10 * 1024,
             Description =
                 "One or more URLs for RFC 3161-compliant timestamp servers to use as fallbacks if the primary timestamp server fails. Specify one server url per line. [--fallback-timestamp-server]",
@@ -72,7 +72,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 54)]
         [PlugInProperty("Settings", "Max Degree Of Parallelism", Group = "Settings", Order = 54, UseSmallInputBox = true,
-            Type = PlugInPropertyType.Int,
+            Type = PlugInPropertyType.Numeric,
             Description = "The maximum number of concurrent file timestamping operations. [--max-degree-of-parallelism]",
             HoverInformation =
                 "This setting allows you to control the degree of parallelism to optimize performance. The default value is 4, but you can adjust this based on the capabilities of your machine.",

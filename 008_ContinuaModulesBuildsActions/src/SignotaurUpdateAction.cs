@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Actions
         public bool AllowUntrusted { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Settings", "Update Mode", Type = PlugInPropertyType.Enumeration, Order = 4,
+        [PlugInProperty("Settings", "Update Mode", Type = PlugInPropertyType.Selection, Order = 4,
             UseSmallInputBox = true,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "SourceHash",
             Description =
@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 5)]
         [PlugInProperty("Settings", "Retries", Group = "Options", Order = 5, UseSmallInputBox = true,
-            Type = PlugInPropertyType.Int,
+            Type = PlugInPropertyType.Numeric,
             Description = "Number of times to retry update on failure. [--retries-on-failure]",
             Default = "1")]
         public int NumberOfRetriesOnFailure { get; set; }

@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Actions
         }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "Files", Order = 2, Type = PlugInPropertyType.MultiLineString,
+        [PlugInProperty("Files", "Files", Order = 2, Type = PlugInPropertyType.Memo,
             Description = @"The files to be verified. The files/patterns are relative to the Working Folder entered above. Specify one pattern/file path per line.",
             PlaceHolderText = @"**.exe", Expandable = true, Patternable = true, MaxLength = 10 * 1024)]
         public string[] FilePatterns { get; set; }
@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 40)]
         [PlugInProperty("Settings", "Revocation Check Mode", Group = "Settings", Order = 40,
-            Type = PlugInPropertyType.Enumeration, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Online", UseSmallInputBox = true,
             Description =
                 "Specify how certificate revocation is checked when verifying signatures. [--revocation-mode]",
@@ -85,7 +85,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 54)]
         [PlugInProperty("Settings", "Max Degree Of Parallelism", Group = "Settings", Order = 54, UseSmallInputBox = true,
-            Type = PlugInPropertyType.Int,
+            Type = PlugInPropertyType.Numeric,
             Description = "The maximum number of concurrent file verifying operations. [--max-degree-of-parallelism]",
             HoverInformation =
                 "This setting allows you to control the degree of parallelism to optimize performance. The default value is 4, but you can adjust this based on the capabilities of your machine.",

@@ -48,7 +48,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 1)]
         [PlugInProperty("Behaviour", "Stop",
             Description = "Note that stopping stage as success or failure will allow the stage gate to be evaluated. If the gate conditions are met, any subsequent stages will run.",
-            Type = PlugInPropertyType.Enumeration,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             ValueOptionsGetterExcludeDisplayNames = "Stage And Build As Failure")]
         public StopActionTargetAndResult TargetAndResult { get; set; }

@@ -15,7 +15,7 @@ namespace Continua.Modules.Builds.Actions
     public class TagBuildAction : BuildAction
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Tags", "Tags", Order = 1, Type = PlugInPropertyType.String,
+        [PlugInProperty("Tags", "Tags", Order = 1, Type = PlugInPropertyType.Text,
             MaxLength = 10240, Expandable = true, IsRequired = true, PlaceHolderText = "",
             Description = "Enter tags separated by a space. New lines are not required between tags.")]
         public string[] Tags { get; set; }

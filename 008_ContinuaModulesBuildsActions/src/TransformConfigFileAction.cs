@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.Actions
         
         [DataMember(Order = 1)]
         [PlugInProperty("Files", "Source File",
-            Type = PlugInPropertyType.FilePath,
+            Type = PlugInPropertyType.Text,
             Description = "The configuration file that will be transformed.",
             PlaceHolderText = "$Source.Repo$\\configToTransform.config",
             UseFileSpecs = true,
@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 2)]
         [PlugInProperty("Files", "Transform File",
-            Type = PlugInPropertyType.FilePath,
+            Type = PlugInPropertyType.Text,
             Description = "The file which contains the configuration transformation instructions.",
             PlaceHolderText = "$Source.Repo$\\transformInstructions.config",
             UseFileSpecs = true,
@@ -55,7 +55,7 @@ namespace Continua.Modules.Builds.Actions
 
         [DataMember(Order = 3)]
         [PlugInProperty("Files", "Destination File",
-            Type = PlugInPropertyType.FilePath,
+            Type = PlugInPropertyType.Text,
             Description = "The configuration once it has been transformed.",
             PlaceHolderText = "$Workspace$\\Output\\transformedConfig.config",
             Expandable = true,

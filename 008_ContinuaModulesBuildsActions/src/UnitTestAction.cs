@@ -18,15 +18,15 @@ namespace Continua.Modules.Builds.Actions
 		protected abstract IUnitTestParserHelper Parser { get; }
 
 		[DataMember(Order = 1)]
-		[PlugInProperty("Options", "Fail action if any tests fail", Order = 80, Group="Options", Type = PlugInPropertyType.CheckBox, Default = "False")]
+		[PlugInProperty("Options", "Fail action if any tests fail", Order = 80, Group="Options", Type = PlugInPropertyType.Boolean, Default = "False")]
 		public bool FailIfTestFails { get; set; }
 
 		[DataMember(Order = 2)]
-		[PlugInProperty("Options", "Fail action if any tests error", Order = 81, Group="Options", Type = PlugInPropertyType.CheckBox, Default = "True")]
+		[PlugInProperty("Options", "Fail action if any tests error", Order = 81, Group="Options", Type = PlugInPropertyType.Boolean, Default = "True")]
 		public bool FailIfTestErrors { get; set; }
 
 		[DataMember(Order = 3)]
-		[PlugInProperty("Options", "Fail action if any tests are inconclusive", Order = 82, Group="Options", Type = PlugInPropertyType.CheckBox, Default = "True")]
+		[PlugInProperty("Options", "Fail action if any tests are inconclusive", Order = 82, Group="Options", Type = PlugInPropertyType.Boolean, Default = "True")]
 		public bool FailIfTestIsInconclusive { get; set; }
 
 		protected bool AllPassed { get; set; }

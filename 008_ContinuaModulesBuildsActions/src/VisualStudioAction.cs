@@ -78,7 +78,7 @@ namespace Continua.Modules.Builds.Actions
         public bool SafeMode { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Behaviour", "Action", Description = "The action type.", Default = "Build", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Behaviour", "Action", Description = "The action type.", Default = "Build", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public VisualStudioActionType ActionType { get; set; }
 
         #endregion

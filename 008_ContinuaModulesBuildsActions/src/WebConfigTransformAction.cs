@@ -17,15 +17,15 @@ namespace Continua.Modules.Builds.Actions
         /// Each DataMember Order fixes the member's place when the step is serialized. Keep the
         /// existing numbers when adding members.
         /// </summary>
-        [PlugInProperty("Files", "Source File", Expandable = true, Type = PlugInPropertyType.FilePath, Description = "The Web.Config file that will be transformed.", PlaceHolderText = "$Source.Repo$\\configToTransform.config", UseFileSpecs=true, FileSpecs = "config|xml")]
+        [PlugInProperty("Files", "Source File", Expandable = true, Type = PlugInPropertyType.Text, Description = "The Web.Config file that will be transformed.", PlaceHolderText = "$Source.Repo$\\configToTransform.config", UseFileSpecs=true, FileSpecs = "config|xml")]
         [DataMember(Order = 1)]
         public string SourceFile { get; set; }
 
-        [PlugInProperty("Files", "Transform File", Expandable = true, Type = PlugInPropertyType.FilePath, Description = "The file which contains the Web.config Transformation instructions.", PlaceHolderText = "$Source.Repo$\\transformInstructions.config", UseFileSpecs = true, FileSpecs = "config|xml")]
+        [PlugInProperty("Files", "Transform File", Expandable = true, Type = PlugInPropertyType.Text, Description = "The file which contains the Web.config Transformation instructions.", PlaceHolderText = "$Source.Repo$\\transformInstructions.config", UseFileSpecs = true, FileSpecs = "config|xml")]
         [DataMember(Order = 2)]
         public string TransformFile { get; set; }
 
-        [PlugInProperty("Files", "Destination File", Expandable = true, Type = PlugInPropertyType.FilePath, Description = "The Web.Config once it has been transformed.", PlaceHolderText = "$Workspace$\\Output\\transformedConfig.config")]
+        [PlugInProperty("Files", "Destination File", Expandable = true, Type = PlugInPropertyType.Text, Description = "The Web.Config once it has been transformed.", PlaceHolderText = "$Workspace$\\Output\\transformedConfig.config")]
         [DataMember(Order = 3)]
         public string DestinationFile { get; set; }
 

@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Actions
         public string FileName { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Settings", "Assembly File Patterns", Order = 2, Type = PlugInPropertyType.MultiLineText, Expandable = true, Patternable = true, IsRequired = true, Default = "$Workspace$\\Output\\**Tests.dll", Description = "File names or patterns to match assembly files to test.", PlaceHolderText = "$Workspace\\Output\\**Tests.dll", MaxLength = 10240, Size = 3)]
+        [PlugInProperty("Settings", "Assembly File Patterns", Order = 2, Type = PlugInPropertyType.Memo, Expandable = true, Patternable = true, IsRequired = true, Default = "$Workspace$\\Output\\**Tests.dll", Description = "File names or patterns to match assembly files to test.", PlaceHolderText = "$Workspace\\Output\\**Tests.dll", MaxLength = 10240, Size = 3)]
         public string[] FilePatterns
         {
             get
@@ -75,11 +75,11 @@ namespace Continua.Modules.Builds.Actions
         public string ReportFilename { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Settings", "XUnit Version", Order = 4, Default = "Version242", Type = PlugInPropertyType.DropDown, Description = "The version of XUnit being used to run the tests.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Settings", "XUnit Version", Order = 4, Default = "Version242", Type = PlugInPropertyType.Selection, Description = "The version of XUnit being used to run the tests.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public XUnitVersion Version { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Settings", "Install XUnit on agent using NuGet", Order = 7, Type = PlugInPropertyType.CheckBox)]
+        [PlugInProperty("Settings", "Install XUnit on agent using NuGet", Order = 7, Type = PlugInPropertyType.Boolean)]
         public bool InstallXUnit { get; set; }
 
         [DataMember(Order = 8)]
@@ -89,7 +89,7 @@ namespace Continua.Modules.Builds.Actions
         public string CustomVersion { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Settings", "Using", UseSmallInputBox = true, Order = 10, Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "XUnit"),
+        [PlugInProperty("Settings", "Using", UseSmallInputBox = true, Order = 10, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "XUnit"),
          VisibilityRule("InstallXUnit", PlugInRuleOperator.EqualTo, "false")]
         public override string PropertyNamespace { get; set; }
 
@@ -101,67 +101,67 @@ namespace Continua.Modules.Builds.Actions
 
         #region Filters
         [DataMember(Order = 20)]
-        [PlugInProperty("Filters", "Include Traits", Order = 20, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, Description = "Only run tests with any of the matching name/value traits. One per line. [-trait]", Group = "Include")]
+        [PlugInProperty("Filters", "Include Traits", Order = 20, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, Description = "Only run tests with any of the matching name/value traits. One per line. [-trait]", Group = "Include")]
         public string[] Traits { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty("Filters", "Include Methods", Order = 21, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass.MyTestMethod", Description = "Only run any of the given test methods. One per line. Each method can be fully specified or use a wildcard. i.e. 'MyNamespace.MyClass.MyTestMethod' or '*.MyTestMethod'. [-method]", Group = "Include"),
+        [PlugInProperty("Filters", "Include Methods", Order = 21, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, PlaceHolderText = "MyNamespace.MyClass.MyTestMethod", Description = "Only run any of the given test methods. One per line. Each method can be fully specified or use a wildcard. i.e. 'MyNamespace.MyClass.MyTestMethod' or '*.MyTestMethod'. [-method]", Group = "Include"),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19")]
         public string[] Methods { get; set; }
 
         [DataMember(Order = 22)]
-        [PlugInProperty("Filters", "Include Classes", Order = 22, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass", Description = "Only run any of the given test classes. One class per line. Each class should be fully specified. i.e. 'MyNamespace.MyClass. [-class]", Group = "Include"),
+        [PlugInProperty("Filters", "Include Classes", Order = 22, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, PlaceHolderText = "MyNamespace.MyClass", Description = "Only run any of the given test classes. One class per line. Each class should be fully specified. i.e. 'MyNamespace.MyClass. [-class]", Group = "Include"),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19")]
         public string[] Classes { get; set; }
 
         [DataMember(Order = 23)]
-        [PlugInProperty("Filters", "Include Namespaces", Order = 23, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MySubNamespace", Description = "Only run any of the given test namespaces. One per line. i.e. 'MyNamespace.MySubNamespace. [-namespace]", Group = "Include"),
+        [PlugInProperty("Filters", "Include Namespaces", Order = 23, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, PlaceHolderText = "MyNamespace.MySubNamespace", Description = "Only run any of the given test namespaces. One per line. i.e. 'MyNamespace.MySubNamespace. [-namespace]", Group = "Include"),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")]
         public string[] Namespaces { get; set; }
 
         [DataMember(Order = 30)]
-        [PlugInProperty("Filters", "Exclude Traits", Order = 30, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, Description = "Do not run tests with any of the matching name/value traits. One per line. [-notrait]", Group = "Exclude")]
+        [PlugInProperty("Filters", "Exclude Traits", Order = 30, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, Description = "Do not run tests with any of the matching name/value traits. One per line. [-notrait]", Group = "Exclude")]
         public string[] ExcludeTraits { get; set; }
 
         [DataMember(Order = 31)]
-        [PlugInProperty("Filters", "Exclude Methods", Order = 31, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass.MyTestMethod", Description = "Do not run any of the given test method. One per line. Each method can be fully specified or use a wildcard. i.e. 'MyNamespace.MyClass.MyTestMethod' or '*.MyTestMethod'. [-nomethod]", Group = "Exclude"),
+        [PlugInProperty("Filters", "Exclude Methods", Order = 31, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, PlaceHolderText = "MyNamespace.MyClass.MyTestMethod", Description = "Do not run any of the given test method. One per line. Each method can be fully specified or use a wildcard. i.e. 'MyNamespace.MyClass.MyTestMethod' or '*.MyTestMethod'. [-nomethod]", Group = "Exclude"),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22,Version23,Version231")]
         public string[] ExcludeMethods { get; set; }
 
         [DataMember(Order = 32)]
-        [PlugInProperty("Filters", "Exclude Classes", Order = 32, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MyClass", Description = "Do not run any of the given test classes. One class per line. Each class should be fully specified i.e. 'MyNamespace.MyClass'. [-noclass]", Group = "Exclude"),
+        [PlugInProperty("Filters", "Exclude Classes", Order = 32, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, PlaceHolderText = "MyNamespace.MyClass", Description = "Do not run any of the given test classes. One class per line. Each class should be fully specified i.e. 'MyNamespace.MyClass'. [-noclass]", Group = "Exclude"),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22,Version23,Version231")]
         public string[] ExcludeClasses { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty("Filters", "Exclude Namespaces", Order = 33, Expandable = true, Size = 3, Type = PlugInPropertyType.MultiLineText, PlaceHolderText = "MyNamespace.MySubNamespace", Description = "Do not run any of the given test namespaces. One per line. 'MyNamespace.MySubNamespace'. [-nonamespace]", Group = "Exclude"),
+        [PlugInProperty("Filters", "Exclude Namespaces", Order = 33, Expandable = true, Size = 3, Type = PlugInPropertyType.Memo, PlaceHolderText = "MyNamespace.MySubNamespace", Description = "Do not run any of the given test namespaces. One per line. 'MyNamespace.MySubNamespace'. [-nonamespace]", Group = "Exclude"),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22,Version23,Version231")]
         public string[] ExcludeNamespaces { get; set; }
         #endregion
 
         #region Options
         [DataMember(Order = 40)]
-        [PlugInProperty("Options", "Convert skipped tests into failures. [-failskips]", Order = 40, Group = "Options", Type = PlugInPropertyType.CheckBox),
+        [PlugInProperty("Options", "Convert skipped tests into failures. [-failskips]", Order = 40, Group = "Options", Type = PlugInPropertyType.Boolean),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")]
         public bool FailSkips { get; set; }
 
         [DataMember(Order = 41)]
-        [PlugInProperty("Options", "Stop on first test failure. [-stoponfail]", Order = 41, Group = "Options", Type = PlugInPropertyType.CheckBox),
+        [PlugInProperty("Options", "Stop on first test failure. [-stoponfail]", Order = 41, Group = "Options", Type = PlugInPropertyType.Boolean),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20,Version21,Version22")]
         public bool StopOnFail { get; set; }
 
         [DataMember(Order = 42)]
-        [PlugInProperty("Options", "Level of Parallelism", Order = 42, Default = "Default", Group = "Options", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
+        [PlugInProperty("Options", "Level of Parallelism", Order = 42, Default = "Default", Group = "Options", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
         , VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19")]
         public XUnitParallelismOption LevelOfParallelism { get; set; }
 
         [DataMember(Order = 43)]
-        [PlugInProperty("Options", "Logging Level", Order = 43, Default = "Normal", Group = "Options", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
+        [PlugInProperty("Options", "Logging Level", Order = 43, Default = "Normal", Group = "Options", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
         , VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")]
         public XUnitLoggingLevel LoggingLevel { get; set; }
 
         [DataMember(Order = 44)]
-        [PlugInProperty("Options", "Enable diagnostic messages for all test assemblies. [-diagnostics]", Order = 44, Group = "Options", Type = PlugInPropertyType.CheckBox),
+        [PlugInProperty("Options", "Enable diagnostic messages for all test assemblies. [-diagnostics]", Order = 44, Group = "Options", Type = PlugInPropertyType.Boolean),
          VisibilityRule("Version", PlugInRuleOperator.NotIn, "Version19,Version20")
        , VisibilityRule("LoggingLevel", PlugInRuleOperator.NotEqualTo, "Quiet")]
         public bool Diagnostics { get; set; }
@@ -178,7 +178,7 @@ namespace Continua.Modules.Builds.Actions
         public string XUnitInstallationFolder { get; set; }
 
         [DataMember(Order = 51)]
-        [PlugInProperty("Settings", "Platform", Order = 51, Group = "NuGet", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
+        [PlugInProperty("Settings", "Platform", Order = 51, Group = "NuGet", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))
         , VisibilityRule("InstallXUnit", PlugInRuleOperator.EqualTo, "true")]
         public InstallationPlatform PlatformVersion { get; set; }
 
@@ -189,7 +189,7 @@ namespace Continua.Modules.Builds.Actions
         public XUnitTargetFrameworkV2_4? TargetFrameworkV24 { get; set; }
 
         [DataMember(Order = 52)]
-        [PlugInProperty("Settings", "Target Framework", Order = 52, Default = "net472", Group = "NuGet", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Used to select a targeted XUnit executable to run the tests.")
+        [PlugInProperty("Settings", "Target Framework", Order = 52, Default = "net472", Group = "NuGet", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Used to select a targeted XUnit executable to run the tests.")
         , VisibilityRule("InstallXUnit", PlugInRuleOperator.EqualTo, "true")
         , VisibilityRule("Version", PlugInRuleOperator.StartsWith, "Version24")]
         public XUnitTargetFrameworkV2_4_Options TargetFrameworkV24Option
@@ -248,17 +248,17 @@ namespace Continua.Modules.Builds.Actions
         public string NuGetSources { get; set; }
 
         [DataMember(Order = 54)]
-        [PlugInProperty("NuGet", "Install pre-release packages", Order = 54, Type = PlugInPropertyType.CheckBox, Validation = PluginValidationType.None, Group = "NuGet"),
+        [PlugInProperty("NuGet", "Install pre-release packages", Order = 54, Type = PlugInPropertyType.Boolean, Validation = PluginValidationType.None, Group = "NuGet"),
          VisibilityRule("InstallXUnit", PlugInRuleOperator.EqualTo, "true")]
         public bool NuGetPrerelease { get; set; }
 
         [DataMember(Order = 55)]
-        [PlugInProperty("NuGet", "Use cache", Order = 55, Default = "True", Type = PlugInPropertyType.CheckBox, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.None, Group = "NuGet"),
+        [PlugInProperty("NuGet", "Use cache", Order = 55, Default = "True", Type = PlugInPropertyType.Boolean, Description = "Use the machine cache as the first package source.", Validation = PluginValidationType.None, Group = "NuGet"),
          VisibilityRule("InstallXUnit", PlugInRuleOperator.EqualTo, "true")]
         public bool NuGetUseCache { get; set; }
 
         [DataMember(Order = 56)]
-        [PlugInProperty("Collector", "Using NuGet", Order = 56, UseSmallInputBox = true, Group = "NuGet", Type = PlugInPropertyType.DropDown, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet"),
+        [PlugInProperty("Collector", "Using NuGet", Order = 56, UseSmallInputBox = true, Group = "NuGet", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "NuGet"),
          VisibilityRule("InstallXUnit", PlugInRuleOperator.EqualTo, "true")]
         public string NuGetPropertyNamespace { get; set; }
 

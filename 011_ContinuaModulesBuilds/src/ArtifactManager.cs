@@ -148,7 +148,7 @@ namespace Continua.Modules.Builds
                 logWriter.OnActionBegin(logAction);
                 logWriter.OnExecutionBegin(logAction, execution);
 
-                logWriter.OnMessage(new Message(MessageStatusType.View, "Started extracting artifacts"));
+                logWriter.OnMessage(new Message(MessageStatusType.Information, "Started extracting artifacts"));
 
 				// Disposed before the finally block runs, so the finish messages are logged after
 				// matching has stopped.
@@ -191,7 +191,7 @@ namespace Continua.Modules.Builds
 			//Log rule
 			if (logFiles)
 			{
-                logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.View, rule.Line));
+                logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, rule.Line));
 			}
 
 			bool error = false;
@@ -214,7 +214,7 @@ namespace Continua.Modules.Builds
 					// clean if required
 					if (logFiles)
 					{
-						logWriter.OnMessage(new Message(MessageStatusType.View, "Cleaning archive destination path '" + relativeDestinationPath + "'."));
+						logWriter.OnMessage(new Message(MessageStatusType.Information, "Cleaning archive destination path '" + relativeDestinationPath + "'."));
 					}
 				
 					try
@@ -261,7 +261,7 @@ namespace Continua.Modules.Builds
 							
 							string filterLog = string.IsNullOrWhiteSpace(archiveFilter) ? "**" : archiveFilter;
 
-							logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.View, "Extracting files matching pattern '" + filterLog + "' from archive '" + artifactLogPath + "'."));
+							logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Extracting files matching pattern '" + filterLog + "' from archive '" + artifactLogPath + "'."));
 						}
 						#endregion
 
@@ -269,7 +269,7 @@ namespace Continua.Modules.Builds
 						{
 							// MatchArchiveFilterPattern is passed as the per-file check; message
 							// output is routed to the log only when file logging is on.
-							int results = ZipCompression.ExtractSetOfFiles(archivesStr, relativeStartDirectory, relativeDestinationPath, archiveFilter, MatchArchiveFilterPattern, archivePreserveStructure, message => { if (logFiles) { logWriter.OnMessage(new Message(MessageStatusType.View, message)); } });
+							int results = ZipCompression.ExtractSetOfFiles(archivesStr, relativeStartDirectory, relativeDestinationPath, archiveFilter, MatchArchiveFilterPattern, archivePreserveStructure, message => { if (logFiles) { logWriter.OnMessage(new Message(MessageStatusType.Information, message)); } });
 							
 							if (results<1 && logFiles)
 							{
@@ -346,7 +346,7 @@ namespace Continua.Modules.Builds
                 logWriter.OnActionBegin(logAction);
                 logWriter.OnExecutionBegin(logAction, execution);
 
-                logWriter.OnMessage( new Message(MessageStatusType.View, "Started registering artifacts"));
+                logWriter.OnMessage( new Message(MessageStatusType.Information, "Started registering artifacts"));
 
 		        using (var fileMatcher = new FileMatcher(false, 1000))
 		        {
@@ -361,7 +361,7 @@ namespace Continua.Modules.Builds
 
                         if (logFiles)
                         {
-                            logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.View, rule.Line));
+                            logWriter.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, rule.Line));
                         }
 
                         IList<string> artifacts = fileMatcher.GetMatches(new List<string> { artifactPattern }, null, stage.Build.Workspace.LocalLocation);
@@ -398,7 +398,7 @@ namespace Continua.Modules.Builds
 
 										if (logFiles)
 										{
-											logWriter.OnMessage(new Message(MessageStatusType.View, artifactFilename));
+											logWriter.OnMessage(new Message(MessageStatusType.Information, artifactFilename));
 										}
 									}
 									else

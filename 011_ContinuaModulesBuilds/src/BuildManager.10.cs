@@ -260,7 +260,7 @@ namespace Continua.Modules.Builds
             // A variable with no namespace name is shown in the message as a server variable.
             var variableNamespaceName = resolvedVariable?.Namespace?.Name ?? "server";
 
-            result.Messages.Add(new Message(MessageStatusType.Verbose,
+            result.Messages.Add(new Message(MessageStatusType.Debug,
                 $"Loaded the value {returnValue.MaskedValue} from {variableNamespaceName} variable {variableName}"));
             result.Success = true;
 

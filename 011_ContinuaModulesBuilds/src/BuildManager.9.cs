@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds {
                     try {
                         string message = $"Copying artifacts from build '{triggeringBuild.BuildNumber}' for configuration '{ourProject.Name} : {build.Configuration.Name}'.";
                         UpdateStatus(build, build.State, message);
-                        buildLogWriter.OnMessage(new Message(MessageStatusType.Info, message));
+                        buildLogWriter.OnMessage(new Message(MessageStatusType.Information, message));
                         var (result, artifactsCopied, cancelled) = CopyArtefacts(build, triggeringBuild, triggerPlugIn, logCopiedFiles, localWorkspace, buildLogWriter, tokenSource);
                         actionResult = result;
                         isCancelled = cancelled;
@@ -154,7 +154,7 @@ namespace Continua.Modules.Builds {
                     try {
                         string message = $"Transferring shared resource locks from build '{triggeringBuild.BuildNumber}' of configuration '{ourProject.Name}:{build.Configuration.Name}'.";
                         UpdateStatus(build, build.State, message);
-                        buildLogWriter.OnMessage(new Message(MessageStatusType.Info, message));
+                        buildLogWriter.OnMessage(new Message(MessageStatusType.Information, message));
                         var failIfLocksNotAvailable = triggerPlugIn.FailIfNoLocksAvailable;
                         // The locks handed over are the ones from the triggering build's enabled
                         // shared resource lock queue conditions, flattened into a single list.
@@ -200,7 +200,7 @@ namespace Continua.Modules.Builds {
                             }
                         }
                         else {
-                            buildLogWriter.OnMessage(new Message(MessageStatusType.Info, message));
+                            buildLogWriter.OnMessage(new Message(MessageStatusType.Information, message));
                             // A warning or a failure left by the copy step is kept. Only None
                             // becomes Completed.
                             if (actionResult == SteppingActionResult.Unknown) {
@@ -368,7 +368,7 @@ namespace Continua.Modules.Builds {
                         copiedArtefacts++;
                         _log.Debug("Build Completed Trigger", $"Copied artifact '{file}' to '{destinationPath}'.");
                         if (logCopiedFiles) {
-                            buildLogWriter.OnMessage(new Message(MessageStatusType.Info, $"Copied artifact '{file}' to '{destinationPath}'."));
+                            buildLogWriter.OnMessage(new Message(MessageStatusType.Information, $"Copied artifact '{file}' to '{destinationPath}'."));
                         }
                     }
 

@@ -210,7 +210,7 @@ namespace Continua.Modules.Builds.Agent
                     // check destination is within the workspace
                     if (!PathUtilities.PathIsSubPathOf(destination, WorkspacePath))
                     {
-                        workspaceCtx.LogMessage(MessageStatusType.Failure, $"Agent pattern '{archiveRule.AgentPattern}' in {rule} rule '{archiveRule.Line}' contains a relative path which resolves to a path outside of the workspace.");
+                        workspaceCtx.LogMessage(MessageStatusType.Error, $"Agent pattern '{archiveRule.AgentPattern}' in {rule} rule '{archiveRule.Line}' contains a relative path which resolves to a path outside of the workspace.");
                         continue;
                     }
 
@@ -227,7 +227,7 @@ namespace Continua.Modules.Builds.Agent
                         }
                         catch(Exception cleanException)
                         {
-                            workspaceCtx.LogMessage(MessageStatusType.Failure, $"An error occurred while cleaning target directory '{destination}': {cleanException.Message}. Continuing to extract files...");
+                            workspaceCtx.LogMessage(MessageStatusType.Error, $"An error occurred while cleaning target directory '{destination}': {cleanException.Message}. Continuing to extract files...");
                         }
                     }
 
@@ -238,7 +238,7 @@ namespace Continua.Modules.Builds.Agent
                         zips = matcher.GetMatches(pattern, null, tempFolder);
 
                     if (zips.Count < 1 && logFiles)
-                        workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, "0 zip files found.");
+                        workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, "0 zip files found.");
 
                     // Determine if the folder structure contained within the zip file should be preserved
                     string rootFolderFilter = string.Empty;
@@ -259,11 +259,11 @@ namespace Continua.Modules.Builds.Agent
                         try
                         {
                             if (ZipCompression.ExtractSetOfFiles(zipFile, rootFolderFilter, destination, archiveRule.ServerFilter, MatchArchiveFilterPattern, archiveRule.PreservePaths, (message) => { if (logFiles) workspaceCtx.LogMessage(MessageStatusType.Information, message); }) < 1 && logFiles)
-                                workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, "0 files extracted.");
+                                workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, "0 files extracted.");
                         }
                         catch (Exception zipExtractException)
                         {
-                            workspaceCtx.LogMessage(MessageStatusType.Failure, $"An error occurred while extracting archive '{zipFile}': {zipExtractException.Message}.");
+                            workspaceCtx.LogMessage(MessageStatusType.Error, $"An error occurred while extracting archive '{zipFile}': {zipExtractException.Message}.");
                             // Marks the failure as logged so the outer catch does not report the
                             // same error twice before rethrowing.
                             isExceptionLogged = true;
@@ -279,7 +279,7 @@ namespace Continua.Modules.Builds.Agent
                 catch (Exception ex)
                 {
                     if (!isExceptionLogged)
-                        workspaceCtx.LogMessage(MessageStatusType.Failure, $"An error occurred while running archive {rule} rule '{archiveRule}': {ex.Message}.");
+                        workspaceCtx.LogMessage(MessageStatusType.Error, $"An error occurred while running archive {rule} rule '{archiveRule}': {ex.Message}.");
                     throw;
                 }
                 finally
@@ -311,7 +311,7 @@ namespace Continua.Modules.Builds.Agent
                 string errMsg = "The following exceptions occurred: \r\n";
                 errMsg = DirectoryHelper.GetExceptionsMessage(deletionErrorInfo, errMsg);
 
-                workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, $"Could not clean workspace while initialising workspace for requeued stage on the agent '{Environment.MachineName.ToLower()}': {errMsg}");
+                workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, $"Could not clean workspace while initialising workspace for requeued stage on the agent '{Environment.MachineName.ToLower()}': {errMsg}");
             } 
             
         }
@@ -332,7 +332,7 @@ namespace Continua.Modules.Builds.Agent
                 // passed on through EndSync for the server to act on.
                 if (!source.LocalAgent && !source.UseSSH && !source.UncPath.StartsWith(@"\\"))
                 {
-                    workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, $@"The server workspace path '{source.UncPath}' is not a UNC path. It is unlikely to be accessible from a remote agent. Ensure that the Data Share path in the server configuration file is set to the UNC path of a share on the server.");
+                    workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, $@"The server workspace path '{source.UncPath}' is not a UNC path. It is unlikely to be accessible from a remote agent. Ensure that the Data Share path in the server configuration file is set to the UNC path of a share on the server.");
                     checkSSHServerKey = true;
                 }
 
@@ -350,7 +350,7 @@ namespace Continua.Modules.Builds.Agent
                     FuncResult trustFingerprint = SFTPTransport.CheckServerKeyForPlink(AppConfig.Current.Endpoints.ServerHostName, AppConfig.Current.Endpoints.ServerSSHPort);
                     if (!trustFingerprint.Success)
                     {
-                        workspaceCtx.LogMessage(MessageStatusType.Failure, trustFingerprint.ErrorMessage);
+                        workspaceCtx.LogMessage(MessageStatusType.Error, trustFingerprint.ErrorMessage);
                         workspaceCtx.EndSync(false, false);
                         return;
                     }
@@ -479,7 +479,7 @@ namespace Continua.Modules.Builds.Agent
             {
                 string msg = "An expression expansion error occurred while syncing files from the server to the agent. Details: " + ex.Message + ".";
                 _log.Debug(nameof(AgentBuildHelper), $"InitialiseWorkspaceOnAgent >> ExpressionException: {msg}");
-                workspaceCtx.LogMessage(MessageStatusType.Failure, msg);
+                workspaceCtx.LogMessage(MessageStatusType.Error, msg);
                 workspaceCtx.EndSync(false, false);
                 throw;
             }
@@ -487,7 +487,7 @@ namespace Continua.Modules.Builds.Agent
             {
                 string msg = "A transport error occurred while syncing files from the server to the agent. Details: " + ex.Message + ".";
                 _log.Debug(nameof(AgentBuildHelper), $"InitialiseWorkspaceOnAgent >> TransportException: {msg}");
-                workspaceCtx.LogMessage(MessageStatusType.Failure, msg);
+                workspaceCtx.LogMessage(MessageStatusType.Error, msg);
                 workspaceCtx.EndSync(false, false);
                 throw;
             }
@@ -593,7 +593,7 @@ namespace Continua.Modules.Builds.Agent
                     {
                         string msg = $"Repository with id '{repoId}' was not found when syncing.";
                         _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> {msg}");
-                        workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, msg);
+                        workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, msg);
                         continue;
                     }
 
@@ -602,7 +602,7 @@ namespace Continua.Modules.Builds.Agent
                         string msg = $"Repository '{buildRepository.Name}' excluded from syncing as it is currently disabled.";
                         _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> {msg}");
                         if (logFiles)
-                            workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, msg);
+                            workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, msg);
 
                         continue;
                     }
@@ -612,7 +612,7 @@ namespace Continua.Modules.Builds.Agent
                         string msg = $"Repository '{buildRepository.Name}' excluded from syncing as the 'checkout files to workspace' option is currently not set.";
                         _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> {msg}");
                         if (logFiles)
-                            workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, msg);
+                            workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, msg);
                         continue;
                     }
 
@@ -667,7 +667,7 @@ namespace Continua.Modules.Builds.Agent
                         {
                             string msg = "Ignoring invalid repository archive rule '" + b.Line + "' as the repository is not specified.";
                             _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> Warning: {msg}");
-                            workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, msg);
+                            workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, msg);
                             b.IsValid = false;
                             continue;
                         }
@@ -680,7 +680,7 @@ namespace Continua.Modules.Builds.Agent
                         {
                             string msg = "Ignoring invalid repository archive rule '" + b.Line + "' as the repository is not specified.";
                             _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> Warning: {msg}");
-                            workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, msg);
+                            workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, msg);
                             b.IsValid = false;
                             continue;
                         }
@@ -730,7 +730,7 @@ namespace Continua.Modules.Builds.Agent
                             // log error, don't let sync it
                             string msg = "Agent pattern '" + rule.AgentPattern + "' in repository rule '" + rule.Line + "' contains a relative path which resolves to a path outside the workspace.";
                             _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> Error: {msg}");
-                            workspaceCtx.LogMessage(MessageStatusType.Failure, msg);
+                            workspaceCtx.LogMessage(MessageStatusType.Error, msg);
                             continue;
                         }
 
@@ -760,7 +760,7 @@ namespace Continua.Modules.Builds.Agent
                                     if (errorInfo.lockedByProcesses.Count > 0)
                                         msg += "Locked processes: " + errorInfo.lockedByProcesses.ToCommaDelimitedList(IEnumerableExtensions.Quotes.Double, true);
                                     _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> Error: {msg}");
-                                    workspaceCtx.LogMessage(MessageStatusType.Failure, msg);
+                                    workspaceCtx.LogMessage(MessageStatusType.Error, msg);
                                 }
                             }
                         }
@@ -810,7 +810,7 @@ namespace Continua.Modules.Builds.Agent
                                 {
                                     string msg = $"Repository '{buildRepository.Name}' excluded from syncing due to exclude rule {collisionRule}.";
                                     _log.Debug(nameof(AgentBuildHelper), $"SyncSourceFromServer >> Warning: {msg}");
-                                    workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, msg);
+                                    workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, msg);
                                 }
                             }
                         }
@@ -841,7 +841,7 @@ namespace Continua.Modules.Builds.Agent
                     if (!sourcesCopied)
                     {
                         _log.Debug(nameof(AgentBuildHelper), "SyncSourceFromServer >> Warning: No repositories synced.");
-                        workspaceCtx.LogMessage(MessageStatusType.ImportantInformation, "No repositories synced.");
+                        workspaceCtx.LogMessage(MessageStatusType.DisplayInformation, "No repositories synced.");
                     }
 
                     workspaceCtx.EndMessageGroup();

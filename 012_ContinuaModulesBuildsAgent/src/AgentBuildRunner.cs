@@ -109,7 +109,7 @@ namespace Continua.Modules.Builds.Agent
         /// _result starts as Failed. Any path that reaches Done without running the engine
         /// therefore reports a failure, not a success.
         /// </summary>
-        private Result _result = Result.Failed;
+        private Result _result = Result.Failure;
         private readonly StateMachine<AgentBuildRunnerState> _sm;
         private bool _hasWarnings;
         private readonly int _buildId;
@@ -151,13 +151,13 @@ namespace Continua.Modules.Builds.Agent
 
                 _buildHelper.InitialiseWorkspaceOnAgent(_proxy, _agentExecutionContext.TransportContext, AsyncCallId, isRequeue);
 
-                Result result = Result.Successful;
+                Result result = Result.Success;
 
                 // A stop that arrives during initialisation is reported to the server as Stopped,
                 // even though the workspace was set up without error.
                 if (_stopRequested)
                 {
-                    result = Result.Stopped;
+                    result = Result.StopRequested;
                 }
 
                 _log.Debug("Agent Build Runner", "Workspace initialisation complete. Result: {0}", result);
@@ -176,7 +176,7 @@ namespace Continua.Modules.Builds.Agent
                 _log.Error("Agent Build Runner", "Expression error while initialising workspace: {0}", ee.ToDetailedString());
                 _errorMessage = $"Expression error while initialising workspace on agent '{Environment.MachineName.ToLower()}': {ee.Message}";
 
-                _proxy.CompleteWorkspaceInitialisation(AsyncCallId, Result.Failed, _errorMessage);
+                _proxy.CompleteWorkspaceInitialisation(AsyncCallId, Result.Failure, _errorMessage);
 
                 // Expression errors are treated as a failed build, not an agent error. The stage
                 // ends through Done with _result still Failed and this message attached.
@@ -185,7 +185,7 @@ namespace Continua.Modules.Builds.Agent
             catch (ProcessTerminatedException)
             {
                 _log.Debug("Agent Build Runner", "Terminated workspace initialisation");
-                _proxy.CompleteWorkspaceInitialisation(AsyncCallId , Result.Stopped, null);
+                _proxy.CompleteWorkspaceInitialisation(AsyncCallId , Result.StopRequested, null);
 
                 return AgentBuildRunnerState.StopRequested;
             }
@@ -225,7 +225,7 @@ namespace Continua.Modules.Builds.Agent
             using (var stepKeeper = new AgentSteppingLog(this.AsyncCallId, this._proxy, this._log, this._buildId))
             {
                 // Waiting for max 60s on any slow agents to serialise and upload collected properties
-                stepKeeper.OnMessage(new Message(MessageStatusType.Info, "Waiting up to 60 seconds for agent properties to be collected."));
+                stepKeeper.OnMessage(new Message(MessageStatusType.Information, "Waiting up to 60 seconds for agent properties to be collected."));
                 // The wait gives up after 60000 ms, which is 60 seconds. The result is re-checked
                 // afterwards, because SpinUntil returns when the timeout expires as well as when
                 // the condition becomes true.
@@ -346,15 +346,15 @@ namespace Continua.Modules.Builds.Agent
                         {
                             _result = result.Success
                                 ? steppingContext.StopTarget == StopTarget.Stage
-                                    ? Result.SuccessfulStageStopRequest
-                                    : Result.SuccessfulBuildStopRequest
+                                    ? Result.StageSuccessStopRequestedByAction
+                                    : Result.BuildSuccessStopRequestedByAction
                                 : steppingContext.StopTarget == StopTarget.Stage
-                                    ? Result.FailedStageStopRequest
-                                    : Result.FailedBuildStopRequest;
+                                    ? Result.StageFailureStopRequestedByAction
+                                    : Result.BuildFailureStopRequestedByAction;
                         }
                         else
                         {
-                            _result = result.Success ? Result.Successful : Result.Failed;
+                            _result = result.Success ? Result.Success : Result.Failure;
                         }
 
                         _log.Debug("Agent Build Runner", "Executing action '{0}'. Run result: {1}", actionName, _result);
@@ -461,7 +461,7 @@ namespace Continua.Modules.Builds.Agent
 
                     if (_logWorkspaceFiles)
                     {
-                        workspaceCtx.LogMessage(MessageStatusType.Info, $"Adding {filesToCompress.Count} files to archive '{destinationArchivePath}'");
+                        workspaceCtx.LogMessage(MessageStatusType.Information, $"Adding {filesToCompress.Count} files to archive '{destinationArchivePath}'");
                     }
                     // Files are stored relative to the pattern's leading directory that has no
                     // wildcards. For example, a pattern "out\bin\*.dll" stores files relative to
@@ -488,7 +488,7 @@ namespace Continua.Modules.Builds.Agent
                         {
                             if (_logWorkspaceFiles)
                             {
-                                workspaceCtx.LogMessage(MessageStatusType.Info, filePath);
+                                workspaceCtx.LogMessage(MessageStatusType.Information, filePath);
                             }
                         }
                     );
@@ -687,7 +687,7 @@ namespace Continua.Modules.Builds.Agent
                     "' to the server '" +
                     AppConfig.Current.Endpoints.ServerHostName + "'.";
                 _log.Debug("Agent Build Runner", msg);
-                workspaceCtx.LogMessage(MessageStatusType.Info, msg);
+                workspaceCtx.LogMessage(MessageStatusType.Information, msg);
 
                 // The share path is only checked for remote agents that use UNC transport.
                 // hasServerToAgentRule is passed to EndSync as a flag, and only this check sets it
@@ -716,7 +716,7 @@ namespace Continua.Modules.Builds.Agent
                     if (logWorkspaceFiles)
                     {
                         string transportMessage = _agentExecutionContext.TransportContext.UseSSH ? "Using SSH transport." : "Using UNC transport.";
-                        workspaceCtx.LogMessage(MessageStatusType.Info, transportMessage);
+                        workspaceCtx.LogMessage(MessageStatusType.Information, transportMessage);
                         if (rules == null || rules.Count < 1)
                         {
                             workspaceCtx.LogMessage(MessageStatusType.Warning, "0 rules");
@@ -826,7 +826,7 @@ namespace Continua.Modules.Builds.Agent
             _proxy.UpdateBuildStatus(_buildId, null, $"Stop requested on agent '{Environment.MachineName.ToLower()}'.");
 
             _log.Debug("Agent Build Runner", "Calling back, stage requested.");
-            ReportStageExecutionComplete(Result.Stopped, _errorMessage, _hasWarnings);
+            ReportStageExecutionComplete(Result.StopRequested, _errorMessage, _hasWarnings);
 
             return null;
         }
@@ -889,7 +889,7 @@ namespace Continua.Modules.Builds.Agent
                 if (!_stageExecutionReported)
                 {
                     _log.Warning("Agent Build Runner", "State machine exited without reporting stage completion - sending a completion callback so the server is not left waiting.");
-                    ReportStageExecutionComplete(_stopRequested ? Result.Stopped : Result.Error, _errorMessage, _hasWarnings);
+                    ReportStageExecutionComplete(_stopRequested ? Result.StopRequested : Result.Error, _errorMessage, _hasWarnings);
                 }
 
                 // Queued callbacks, including the completion, are flushed before the proxy is

@@ -327,7 +327,7 @@ namespace Continua.Modules.Builds.Agent
         /// </summary>
         public void CompleteWorkspaceInitialisation(Guid asyncCallId, Result result, string errorMessage)
         {
-            if (result == Result.Failed)
+            if (result == Result.Failure)
             {
                 lock (_servicelock)
                 {
@@ -382,7 +382,7 @@ namespace Continua.Modules.Builds.Agent
         /// </summary>
         public void CompleteStageExecution(Guid asyncCallId, Result result, string errorMessage, bool hasWarnings)
         {
-            if (result == Result.Failed)
+            if (result == Result.Failure)
             {
                 lock (_servicelock)
                 {

@@ -104,7 +104,7 @@ namespace Continua.Modules.Builds.Agent
         /// <param name="message">The title of the message</param>
         public void StartMessageGroup(string message)
         {
-            _agentCallbackSvc.OnMessage(_callId, new MessageGroup(MessageGroupType.Start, MessageStatusType.Normal, message));
+            _agentCallbackSvc.OnMessage(_callId, new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, message));
         }
 
         /// <summary>

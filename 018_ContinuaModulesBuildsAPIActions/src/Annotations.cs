@@ -32,24 +32,7 @@ public enum BuildStepUnitTestResult
     /// nothing for this result.
     /// </summary>
     [Description("")]
-    NotRunWithDescription,
-
-    // Other names callers give these results; each carries the Description of the result it is
-    // set to, so ToDescription gives the same text whichever name a value is shown under.
-    [Description("Success")]
-    TestPassedWithNoDiagnosticOutput = Success,
-    [Description("Inconclusive")]
-    TestInconclusive = Inconclusive,
-    [Description("Inconclusive")]
-    Ignored = Inconclusive,
-    [Description("Failure")]
-    Failed = Failure,
-    [Description("Failure")]
-    Fail = Failure,
-    [Description("Failure")]
-    TestFailure = Failure,
-    [Description("")]
-    NotRun = NotRunWithDescription
+    NotRunWithDescription
 }
 
 /// <summary>

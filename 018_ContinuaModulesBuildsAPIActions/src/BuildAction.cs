@@ -123,7 +123,7 @@ namespace Continua.Modules.Builds.API.Actions
                     {
                         // An invalid pattern is logged as a failure and skipped, so the remaining
                         // pairs still load.
-                        context.SendLogMessage(new Message(MessageStatusType.Failure, $"Output variable regular expression '{outputPair.Value}' for variable '{outputPair.Key}' is invalid: {e.Message}", true));
+                        context.SendLogMessage(new Message(MessageStatusType.Error, $"Output variable regular expression '{outputPair.Value}' for variable '{outputPair.Key}' is invalid: {e.Message}", true));
                         continue;
                     }
                     // Keeps the group name as written (e.g. "CI"), because Groups[] lookup by name

@@ -37,15 +37,15 @@ namespace Continua.Modules.Builds.API.Actions
         /// <summary>
         /// Gets or sets the property collector that provides the installation location for this action.
         /// </summary>
-        [PlugInProperty("Runtime", "Using", UseSmallInputBox = true, Order = 99, Type = PlugInPropertyType.Dropdown, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter))]
+        [PlugInProperty("Runtime", "Using", UseSmallInputBox = true, Order = 99, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter))]
         [DataMember(Order = 1)]
         public virtual string PropertyNamespace { get; set; }
 
         /// <summary>
         /// Gets or sets the custom property used for custom property collectors.
         /// </summary>
-        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.String, Order = 100, Expandable = true, DependencyFieldName = "PropertyNamespace", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
-        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
+        [PlugInProperty("Runtime", "Path", Type = PlugInPropertyType.Text, Order = 100, Expandable = true, DependencyFieldName = "PropertyNamespace", DependencyValue = "Custom", IsRequired = true, Description = "Directory and filename of executable used to run this action.")]
+        [VisibilityRule("PropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
         [DataMember(Order = 2)]
         public virtual string CustomProperty { get; set; }
 
@@ -67,7 +67,7 @@ namespace Continua.Modules.Builds.API.Actions
         /// <summary>
         /// Environment variables to set for the action environment.
         /// </summary>
-        [PlugInProperty("Environment", "Environment Variables", Order = 1000, Description = "Specify one name & value pair per line.", PlaceHolderText = "variable_name=variable_value", Expandable = true, MaxLength = 10240, Size = 8, Type = PlugInPropertyType.StringArray, Group = "Environment")]
+        [PlugInProperty("Environment", "Environment Variables", Order = 1000, Description = "Specify one name & value pair per line.", PlaceHolderText = "variable_name=variable_value", Expandable = true, MaxLength = 10240, Size = 8, Type = PlugInPropertyType.Memo, Group = "Environment")]
         [DataMember(Order = 1000)]
         public virtual string[] EnvironmentVariables { get; set; }
 
@@ -91,7 +91,7 @@ namespace Continua.Modules.Builds.API.Actions
         /// Note that if this is disabled, any sensitive variables will be visible to users of the new system environment variables.
         /// </summary>
         [PlugInProperty("Environment", "Mask sensitive variable values in system environment variables", Type = PlugInPropertyType.Boolean, Default = "True", Order = 1003, Group = "Environment")]
-        [VisibilityRule("SendSystemEnvironmentVariables", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("SendSystemEnvironmentVariables", PlugInRuleOperator.EqualTo, "True")]
         [DataMember(Order = 1003)]
         public override bool MaskSensitiveValuesInSystemEnvironmentVariables { get; set; }
 

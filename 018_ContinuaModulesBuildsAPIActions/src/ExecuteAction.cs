@@ -47,7 +47,7 @@ namespace Continua.Modules.Builds.API.Actions
 			"Process Output",
 			"Encoding Name",
 			Order = 1100,
-			Type = PlugInPropertyType.Enum,
+			Type = PlugInPropertyType.Selection,
 			UseSmallInputBox = true,
 			Group = "Environment",
 			HoverInformation =
@@ -62,9 +62,9 @@ namespace Continua.Modules.Builds.API.Actions
 			Order = 1101,
 			Default = "850",
 			UseSmallInputBox = true,
-			Type = PlugInPropertyType.Integer,
+			Type = PlugInPropertyType.Numeric,
 			Group = "Environment")]
-		[VisibilityRule("ProcessOutputEncodingType", PlugInRuleOperator.Equals,
+		[VisibilityRule("ProcessOutputEncodingType", PlugInRuleOperator.EqualTo,
 			"OtherCodePage")]
 		public virtual int ProcessOutputCodePage { get; set; }
 
@@ -672,7 +672,7 @@ namespace Continua.Modules.Builds.API.Actions
 										"Action '{0}' has {1}. Exit code is {2}", actionName, timeOutInfo.Value, exitCode);
 
 									context.SendLogMessage(
-										new Message(MessageStatusType.Failure,
+										new Message(MessageStatusType.Error,
 											"Action '" + actionName +
 											"' has " + timeOutInfo.Value),
 										false);
@@ -803,10 +803,10 @@ namespace Continua.Modules.Builds.API.Actions
 				context.Log.Error("Execute Action", "Action '{0}' has failed due to an error: {1}",
 					actionName, e.Message);
 				context.SendLogMessage(
-					new Message(MessageStatusType.Failure,
+					new Message(MessageStatusType.Error,
 						"Action '{0}' has failed due to an error.", actionName),
 					false);
-				context.SendLogMessage(new Message(MessageStatusType.Failure, e.Message),
+				context.SendLogMessage(new Message(MessageStatusType.Error, e.Message),
 					false);
 				return false;
 			}

@@ -64,8 +64,7 @@ namespace Continua.Modules.Builds.Common
         /// <summary>
         /// Include everything.
         /// </summary>
-        All = Metrics | Comments | StatusHistory | UnitTests | ReportPaths | AllComments | Variables,
-        Reports = ReportPaths
+        All = Metrics | Comments | StatusHistory | UnitTests | ReportPaths | AllComments | Variables
     }
 
 

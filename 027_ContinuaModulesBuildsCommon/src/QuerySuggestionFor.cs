@@ -39,12 +39,6 @@ namespace Continua.Modules.Builds.Common
         NotificationCondition,
         NotificationGroupConditions,
         Trigger,
-        RegularExpression,
-
-        // Other names callers use for the same targets.
-        StageSkip = SkipConditions,
-        StagePromote = PromoteConditions,
-        Report = Reports,
-        TriggerCondition = Triggers
+        RegularExpression
     }
 }

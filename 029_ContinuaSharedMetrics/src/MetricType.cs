@@ -8,11 +8,6 @@ namespace Continua.Shared.Metrics
 		Decimal,
 		Integer,
 		Percentage,
-		Time,
-
-		/// <summary>
-		/// A count, such as of tests run: a whole number.
-		/// </summary>
-		Count = Integer
+		Time
 	}
 }

@@ -64,7 +64,7 @@ namespace Continua.Modules.Builds.Repositories
 
 		[PlugInProperty("Changeset Details", "Include list of changed files in changeset details file",
 			Type = PlugInPropertyType.Boolean, Default = "True", Order = 5),
-		 VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.Equals, "True")]
+		 VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.EqualTo, "True")]
 		public override bool IncludeFileListInChangesetDetailsFile { get; set; }
 
 		public override string ExecutableFileName

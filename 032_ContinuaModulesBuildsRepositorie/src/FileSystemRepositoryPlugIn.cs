@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Repositories {
         public override bool ChangesetDetailsFileRequired { get; set; }
 
         [PlugInProperty("Changeset Details", "Include list of changed files in changeset details file", Type = PlugInPropertyType.Boolean, Order = 901, Default="True")]
-        [VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.EqualTo, "True")]
         public override bool IncludeFileListInChangesetDetailsFile { get; set; }
 
         [PlugInProperty("Options", "Preserve original file modified timestamps when copying files to agent workspace", Type = PlugInPropertyType.Boolean, Order = 902, Default="False")]

@@ -235,12 +235,12 @@ namespace Continua.Modules.Builds.Repositories {
 											<dt>Embed username and password in URL:</dt>
 											<dd>The username and password are passed as part of the Git repository URL. This option is insecure and <b>not recommended</b>. It is only available for only backwards compatibility.</dd>
 										</dl>",
-			Type = PlugInPropertyType.Select,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Order = 850
 		)]
 
-		[VisibilityRule("RepositoryURL", PlugInRuleOperator.Matches, @"(?i)^ *https?://")]
+		[VisibilityRule("RepositoryURL", PlugInRuleOperator.MatchesRegEx, @"(?i)^ *https?://")]
 
 		public GitAuthenticationMode Authentication {
 			get {
@@ -280,11 +280,11 @@ namespace Continua.Modules.Builds.Repositories {
 			category: "Remote",
 			name: "Proxy",
 			Default = "NoProxy",
-			Type = PlugInPropertyType.Select,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Order = 851
 		)]
-		[VisibilityRule("RepositoryURL", PlugInRuleOperator.Matches, @"(?i)^ *https?://")]
+		[VisibilityRule("RepositoryURL", PlugInRuleOperator.MatchesRegEx, @"(?i)^ *https?://")]
 		public GitProxyType ProxyType { get; set; }
 
 
@@ -304,8 +304,8 @@ namespace Continua.Modules.Builds.Repositories {
 			Description = "The username to connect to the remote Git repository."
 		)]
 
-		[VisibilityRule("RepositoryURL", PlugInRuleOperator.Matches, @"(?i)^ *https?://")]
-		[VisibilityRule("Authentication", PlugInRuleOperator.NotEqual, "None")]
+		[VisibilityRule("RepositoryURL", PlugInRuleOperator.MatchesRegEx, @"(?i)^ *https?://")]
+		[VisibilityRule("Authentication", PlugInRuleOperator.NotEqualTo, "None")]
 		public string UserName { get; set; }
 
 
@@ -322,8 +322,8 @@ namespace Continua.Modules.Builds.Repositories {
 			Description = "The password (or personal access token) to connect to the remote Git repository."
 		)]
 
-		[VisibilityRule("RepositoryURL", PlugInRuleOperator.Matches, @"(?i)^ *https?://")]
-		[VisibilityRule("Authentication", PlugInRuleOperator.NotEqual, "None")]
+		[VisibilityRule("RepositoryURL", PlugInRuleOperator.MatchesRegEx, @"(?i)^ *https?://")]
+		[VisibilityRule("Authentication", PlugInRuleOperator.NotEqualTo, "None")]
 		public string Password { get; set; }
 
 
@@ -352,7 +352,7 @@ namespace Continua.Modules.Builds.Repositories {
 			category: "References",
 			name: "Other Refs",
 			Description = "Refspec for other remote references to fetch.",
-			Type = PlugInPropertyType.MultiLineString,
+			Type = PlugInPropertyType.Memo,
 			Default = "+refs/pull/*/merge:refs/remotes/origin/pr/*",
 			HoverInformation = @"<p>Use these refspecs to fetch pull request changesets from the following services:</p>
 							<dl>
@@ -371,7 +371,7 @@ namespace Continua.Modules.Builds.Repositories {
 		)]
 		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.In, "ByPattern,AllBranches" )]
 
-		[VisibilityRule("FetchOtherRefs", PlugInRuleOperator.Equal, "true" )]
+		[VisibilityRule("FetchOtherRefs", PlugInRuleOperator.EqualTo, "true" )]
 		public string OtherRefs { get; set; }
 
 
@@ -392,7 +392,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Description = "Set to true to hold off fetching blobs during initialisation until they are needed at checkout. The default is set by the server property Server.Git.UseBloblessClone.",
 			HoverInformation = "If the repository contains a lot of large files, then selecting this option will speed up the initial clone. If, however, it contains a lot of branches, pull requests and tags, it will take much longer to get the read the initial list of changesets.",
 			Group = "Options",
-			Type = PlugInPropertyType.Select,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Default = "Default",
 			
@@ -415,7 +415,7 @@ namespace Continua.Modules.Builds.Repositories {
 			RequiresReset = true,
 			Protected = "Changing this setting will cause a repository cache reset."
 		)]
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.Equal, "SingleBranch" )]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.EqualTo, "SingleBranch" )]
 		public override string Branch { get; set; }
 
 
@@ -437,7 +437,7 @@ namespace Continua.Modules.Builds.Repositories {
 			name: "Tag Changes",
 			Description = "Choose the mode for dealing with tag changes. You can either ignore tag completely, detect and show tags next to changesets, or additionally create a new changeset for the tag change. This new changeset can be used to trigger a build.",
 			Group = "Tags",
-			Type = PlugInPropertyType.Select,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Default = "Detect",
 			Order = 820
@@ -514,7 +514,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Description = "The path to a Bash shell script file to execute in the repository working folder directly after each changeset is checked out. Relative paths are rooted in the repository cache working folder.",
 			Group = "Scripts",
 			Order = 826,
-			Type = PlugInPropertyType.SingleLineString,
+			Type = PlugInPropertyType.Text,
 			PermissionsRequired = "Administration.ManageServerSideScripts",
 			Expandable = true
 		)] 
@@ -540,14 +540,14 @@ namespace Continua.Modules.Builds.Repositories {
 			name: "Post Checkout Output Paths",
 			Description = "Specify the path(s) of your script output files to ensure that any new files created by the script are added to the repository cache.",
 			Group = "Scripts",
-			Type = PlugInPropertyType.MultiLineString,
+			Type = PlugInPropertyType.Memo,
 			Order = 828,
 			Patternable = true,
 			Expandable = true,
 			HoverInformation = "Untracked files are cleaned up after the Git checkout command is run. Paths listed here are excluded from the clean up. If using a pattern, be specific to avoid including unrelated files.",
 			PermissionsRequired = "Administration.ManageServerSideScripts"
 		)]
-		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.Equal, "true" )]
+		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.EqualTo, "true" )]
 		public string[] PostCheckoutOutputPaths { get; set; }
 
 
@@ -562,7 +562,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Expandable = true,
 			PermissionsRequired = "Administration.ManageServerSideScripts"
 		)]
-		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.Equal, "false" )]
+		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.EqualTo, "false" )]
 		public bool RunShellLoginFiles { get; set; }
 
 
@@ -577,7 +577,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Expandable = true,
 			PermissionsRequired = "Administration.ManageServerSideScripts"
 		)]
-		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.Equal, "false" )]
+		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.EqualTo, "false" )]
 		public bool RestrictedShell { get; set; }
 
 
@@ -592,7 +592,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Expandable = true,
 			PermissionsRequired = "Administration.ManageServerSideScripts"
 		)]
-		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.Equal, "false" )]
+		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.EqualTo, "false" )]
 		public bool UserPosixStandard { get; set; }
 
 
@@ -601,13 +601,13 @@ namespace Continua.Modules.Builds.Repositories {
 			name: "Script Arguments",
 			Description = "Arguments to pass to the post-checkout script.",
 			Group = "Scripts",
-			Type = PlugInPropertyType.SingleLineString,
+			Type = PlugInPropertyType.Text,
 			PermissionsRequired = "Administration.ManageServerSideScripts",
 			Order = 832,
 			Expandable = true
 		)] 
 
-		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.Equal, "false" )]
+		[VisibilityRule("RunAsGitHook", PlugInRuleOperator.EqualTo, "false" )]
 		public string ScriptArguments { get; set; }
 
 
@@ -615,13 +615,13 @@ namespace Continua.Modules.Builds.Repositories {
 			category: "Proxy",
 			name: "Hostname",
 			Group = "Proxy",
-			Type = PlugInPropertyType.SingleLineString,
+			Type = PlugInPropertyType.Text,
 			Default = "",
 			
 			Order = 840
 		)]
 
-		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqual, "NoProxy" )]
+		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqualTo, "NoProxy" )]
 		public string ProxyHostName { get; set; }
 
 
@@ -633,13 +633,13 @@ namespace Continua.Modules.Builds.Repositories {
 			category: "Proxy",
 			name: "Port",
 			Group = "Proxy",
-			Type = PlugInPropertyType.Integer,
+			Type = PlugInPropertyType.Numeric,
 			Expandable = true,
 			Default = "21",
 			Order = 841
 		)]
 
-		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqual, "NoProxy" )]
+		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqualTo, "NoProxy" )]
 		public int ProxyPort { get; set; }
 
 
@@ -647,14 +647,14 @@ namespace Continua.Modules.Builds.Repositories {
 			category: "Proxy",
 			name: "Username",
 			Group = "Proxy",
-			Type = PlugInPropertyType.SingleLineString,
+			Type = PlugInPropertyType.Text,
 			
 			IsUserNameField = true,
 			Default = "",
 			Order = 842
 		)]
 
-		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqual, "NoProxy" )]
+		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqualTo, "NoProxy" )]
 		public string ProxyUserName { get; set; }
 
 
@@ -669,7 +669,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Order = 843
 		)]
 
-		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqual, "NoProxy" )]
+		[VisibilityRule("ProxyType", PlugInRuleOperator.NotEqualTo, "NoProxy" )]
 		public string ProxyPassword { get; set; }
 
 
@@ -693,7 +693,7 @@ namespace Continua.Modules.Builds.Repositories {
 			Default = "True",
 			Order = 901
 		)]
-		[VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.Equal, "True" )]
+		[VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.EqualTo, "True" )]
 		public override bool IncludeFileListInChangesetDetailsFile { get; set; }
 
 

@@ -179,18 +179,18 @@ namespace Continua.Modules.Builds.Repositories
 		public string UserName { get; set; }
 
 		[PlugInProperty("Credentials", Description = "The password for hg repository.", Order = 704, Group = "Mercurial",
-			HasAssociatedUserNameField = true, Expandable = true, Type = PlugInPropertyType.String | PlugInPropertyType.Password)]
+			HasAssociatedUserNameField = true, Expandable = true, Type = PlugInPropertyType.Text | PlugInPropertyType.Password)]
 		public string Password { get; set; }
 
-		[PlugInProperty("SSL", "Allow insecure certificates", Description = "Allow insecure (such as self-signed) SSL certificates.", Order = 705, Group = "Options", Default = "False", Type = PlugInPropertyType.TrueFalse)]
+		[PlugInProperty("SSL", "Allow insecure certificates", Description = "Allow insecure (such as self-signed) SSL certificates.", Order = 705, Group = "Options", Default = "False", Type = PlugInPropertyType.Boolean)]
 		public bool AllowInsecureCertificates
 		{
 			get { return _allowInsecureCertificates; }
 			set { _allowInsecureCertificates = value; }
 		}
 
-		[PlugInProperty("Encoding", "Code Page", Description = "The code page to use when running hg commands. Leave blank to use default Windows code page.", Order = 706, Group = "Options", Default = "", UseSmallInputBox = true, Type = PlugInPropertyType.Int)]
-		[VisibilityRule("UseUTF8", PlugInRuleOperator.Equal, "false")]
+		[PlugInProperty("Encoding", "Code Page", Description = "The code page to use when running hg commands. Leave blank to use default Windows code page.", Order = 706, Group = "Options", Default = "", UseSmallInputBox = true, Type = PlugInPropertyType.Numeric)]
+		[VisibilityRule("UseUTF8", PlugInRuleOperator.EqualTo, "false")]
 		public int CodePage
 		{
 			// A null or zero code page means "use the console's current Windows code page". The
@@ -202,7 +202,7 @@ namespace Continua.Modules.Builds.Repositories
 			set { _codePage = value == 0 ? System.Console.OutputEncoding.WindowsCodePage : value; }
 		}
 		
-		[PlugInProperty("Encoding", "Use UTF8", Description = "Use UTF8 when running hg commands.", Order = 707, Group = "Options", Default = "False", Type = PlugInPropertyType.TrueFalse)]
+		[PlugInProperty("Encoding", "Use UTF8", Description = "Use UTF8 when running hg commands.", Order = 707, Group = "Options", Default = "False", Type = PlugInPropertyType.Boolean)]
 		public bool UseUTF8
 		{
 			get { return _useUtf8.GetValueOrDefault(); }
@@ -214,22 +214,22 @@ namespace Continua.Modules.Builds.Repositories
 		#region VersionControlPlugIn overrides
 
 		[PlugInProperty("Branches", "Branch Name", Description = "The name of the branch to monitor.", Order = 802, Group = "Branches", Default = "${Server.Mercurial.DefaultBranchName}", IsRequired = true)]
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.Equal, "SingleBranch")]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.EqualTo, "SingleBranch")]
 		public override string Branch { get; set; }
 
 		[PlugInProperty("Branches", "Default Branch", Description = "Branch to use when not performing a feature branch build.", Default = "${Server.Mercurial.DefaultBranchName}", Group = "Branches", Order = 803, IsRequired = true)]
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.NotEqual, "ByPattern,AllBranches")]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.NotEqualTo, "ByPattern,AllBranches")]
 		public override string DefaultBranch { get; set; }
 
-		[PlugInProperty("Branches", "Hide inactive branches.", Description = "Tick to hide inactive branches from Start Build and Trigger dialogs.", HoverInformation = "Inactive branches are those which have been merged into another branch and therefore have no head.", Order = 812, Default = "False", Group = "Branch Options", Type = PlugInPropertyType.TrueFalse)]
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.NotEqual, "ByPattern,AllBranches")]
+		[PlugInProperty("Branches", "Hide inactive branches.", Description = "Tick to hide inactive branches from Start Build and Trigger dialogs.", HoverInformation = "Inactive branches are those which have been merged into another branch and therefore have no head.", Order = 812, Default = "False", Group = "Branch Options", Type = PlugInPropertyType.Boolean)]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.NotEqualTo, "ByPattern,AllBranches")]
 		public override bool HideInactiveBranches { get; set; }
 
 		#endregion
 
 		#region tag properties
 
-		[PlugInProperty("Tags", "Tag Changes", Description = "Choose the mode for dealing with tag changes. You can either ignore tag completely, detect and show tags next to changesets, or additionally create a new changeset for the tag change. This new changeset can be used to trigger a build.", Default = "DetectAndListAsNewChangeset", Group = "Tags", Order = 850, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Tags", "Tag Changes", Description = "Choose the mode for dealing with tag changes. You can either ignore tag completely, detect and show tags next to changesets, or additionally create a new changeset for the tag change. This new changeset can be used to trigger a build.", Default = "DetectAndListAsNewChangeset", Group = "Tags", Order = 850, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public TagsMode TagMonitoringMode { get; set; }
 
 		[PlugInProperty("Tags", "Load any older changesets which have been tagged", Group = "Tags",
@@ -237,8 +237,8 @@ namespace Continua.Modules.Builds.Repositories
 				+ "When this option is ticked earlier changesets which are the source of a tag are also loaded during initialisation. "
 				+ "All tags are then available to be selected when starting a build.", Order = 851, Default = "True", RequiresReset = true,
 			Protected = "Changing this option will cause a repository cache reset",
-			Type = PlugInPropertyType.TrueFalse)]
-		[VisibilityRule("TagMonitoringMode", PlugInRuleOperator.NotEqual, "Detect,DetectAndListAsNewChangeset")]
+			Type = PlugInPropertyType.Boolean)]
+		[VisibilityRule("TagMonitoringMode", PlugInRuleOperator.NotEqualTo, "Detect,DetectAndListAsNewChangeset")]
 		public bool LoadOldTaggedChangesets { get; set; }
 
 		[PlugInProperty("Credentials", "Commit Username", Description = "The username for committing tag changes to the hg repository.", Order = 853, Expandable = true,
@@ -246,7 +246,7 @@ namespace Continua.Modules.Builds.Repositories
 		public string CommitUserName { get; set; }
 
 		[PlugInProperty("Credentials", "Commit Password", Description = "The password for committing tag changes to the hg repository.", Order = 854, Group = "Tags", Expandable = true,
-			HasAssociatedUserNameField = true, Type = PlugInPropertyType.String | PlugInPropertyType.Password)]
+			HasAssociatedUserNameField = true, Type = PlugInPropertyType.Text | PlugInPropertyType.Password)]
 		public string CommitPassword { get; set; }
 
 		#endregion
@@ -254,19 +254,19 @@ namespace Continua.Modules.Builds.Repositories
 		#region ssh properties
 
 		[PlugInProperty("SSH", "Private Key File", Order = 901, Description = "The private key file to use when connecting over SSH.",
-			 Group = "SSH", Type = PlugInPropertyType.String, PlaceHolderText = @"C:\ProgramData\RentaRel\Continua\Myprivatekey.ppk")]
+			 Group = "SSH", Type = PlugInPropertyType.Text, PlaceHolderText = @"C:\ProgramData\RentaRel\Continua\Myprivatekey.ppk")]
 		public string PrivateKeyFile { get; set; }
 
 		[PlugInProperty("SSH", "SSH Command", Order = 902, Description = "A template for the SSH command to use when running hg. #PLink# will be replaced with path to the selected PLink executable. #PrivateKeyFile# will be replaced by the path entered in the Private Key File field.",
-			 Group = "SSH", Type = PlugInPropertyType.String, Default = "\"#PLink# -ssh -2 -batch -C -i \"\"#PrivateKeyFile#\"\"\"")]
+			 Group = "SSH", Type = PlugInPropertyType.Text, Default = "\"#PLink# -ssh -2 -batch -C -i \"\"#PrivateKeyFile#\"\"\"")]
 		public string SSHCommand { get; set; }
 
-		[PlugInProperty("SSH", "PLink Version", Type = PlugInPropertyType.Enum,
+		[PlugInProperty("SSH", "PLink Version", Type = PlugInPropertyType.Selection,
 			Description = "The version of PLink to use.", Default = "Server.Plink.Default", Group = "SSH", Order = 903,
 			ValueOptionsGetterType = typeof(PlinkCollectorPropertyValueOptionsGetterType))]
 		public string PLinkVersion { get; set; }
 
-		[PlugInProperty("SSH", "SSH Port Number", Order = 904, Group = "SSH", Default = "22", UseSmallInputBox = true, Type = PlugInPropertyType.Int)]
+		[PlugInProperty("SSH", "SSH Port Number", Order = 904, Group = "SSH", Default = "22", UseSmallInputBox = true, Type = PlugInPropertyType.Numeric)]
 		public int SSHPortNumber
 		{
 			// An unset (0) port falls back to 22. Negative values pass through unchanged and are
@@ -275,7 +275,7 @@ namespace Continua.Modules.Builds.Repositories
 			set { _sshPortNumber = value; }
 		}
 
-		[PlugInProperty("SSH", "Minimum RSA Key Size",  Order = 905, Description = "The minimum allowed size (in bits) for the server's RSA key.", Group = "SSH", Default = "4096", UseSmallInputBox = true, Type = PlugInPropertyType.Int)]
+		[PlugInProperty("SSH", "Minimum RSA Key Size",  Order = 905, Description = "The minimum allowed size (in bits) for the server's RSA key.", Group = "SSH", Default = "4096", UseSmallInputBox = true, Type = PlugInPropertyType.Numeric)]
 		public int MinimumSSHServerRSAKeySize
 		{
 			// An unset (0) value means 4096 bits, matching the property's declared default.
@@ -283,7 +283,7 @@ namespace Continua.Modules.Builds.Repositories
 			set { _minimumSSHServerRSAKeySize = value; }
 		}
 
-		[PlugInProperty("SSH", "Minimum Diffie-Hellman Prime Size", Order = 906, Description = "The minimum allowed size (in bits) for the server's ephemeral Diffie-Hellman prime.", Group = "SSH", Default = "4096", UseSmallInputBox = true, Type = PlugInPropertyType.Int)]
+		[PlugInProperty("SSH", "Minimum Diffie-Hellman Prime Size", Order = 906, Description = "The minimum allowed size (in bits) for the server's ephemeral Diffie-Hellman prime.", Group = "SSH", Default = "4096", UseSmallInputBox = true, Type = PlugInPropertyType.Numeric)]
 		public int MinimumSSHServerDFPrimeSize
 		{
 			// An unset (0) value means 4096 bits, matching the property's declared default.
@@ -303,7 +303,7 @@ namespace Continua.Modules.Builds.Repositories
 			Group = "Options",
 			Description = "Tick to write changeset details to the file \"_CI_ChangesetDetails.xml\" after checking out each changeset.",
 			HoverInformation = "Note that this happens on checkout - so the \"Checkout files to workspace\" option must be ticked before the changeset details file is generated.",
-			Type = PlugInPropertyType.TrueFalse, Order = 904)]
+			Type = PlugInPropertyType.Boolean, Order = 904)]
 		public override bool ChangesetDetailsFileRequired { get; set; }
 
 		/// <summary>
@@ -311,8 +311,8 @@ namespace Continua.Modules.Builds.Repositories
 		/// </summary>
 		/// <value><see langword="true"/> if the list of changed files should be included in the changeset details file; otherwise, <see langword="false"/>.</value>
 		[PlugInProperty("Changeset Details", "Include list of changed files in changeset details file",
-			Group = "Options", Type = PlugInPropertyType.TrueFalse, Default = "True", Order = 905)]
-		[VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.Equal, "True")]
+			Group = "Options", Type = PlugInPropertyType.Boolean, Default = "True", Order = 905)]
+		[VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.EqualTo, "True")]
 		public override bool IncludeFileListInChangesetDetailsFile { get; set; }
 
 		#endregion

@@ -75,7 +75,7 @@ namespace Continua.Modules.Builds.Repositories
         /// <value>
         ///   <c>true</c> if file required; otherwise, <c>false</c>.
         /// </value>
-        [PlugInProperty("Changeset Details", "Write changeset details to file", Description = "Tick to write changeset details to the file \"_CI_ChangesetDetails.xml\" after checking out each changeset.", Type = PlugInPropertyType.Bool, Order = 3, HoverInformation = "Note that this happens on checkout - so the \"Checkout files to workspace\" option must be ticked before the changeset details file is generated.")]
+        [PlugInProperty("Changeset Details", "Write changeset details to file", Description = "Tick to write changeset details to the file \"_CI_ChangesetDetails.xml\" after checking out each changeset.", Type = PlugInPropertyType.Boolean, Order = 3, HoverInformation = "Note that this happens on checkout - so the \"Checkout files to workspace\" option must be ticked before the changeset details file is generated.")]
         public override bool ChangesetDetailsFileRequired
         {
             get;
@@ -88,8 +88,8 @@ namespace Continua.Modules.Builds.Repositories
         /// <value>
         ///   <c>true</c> if to include the list of changed files; otherwise, <c>false</c>.
         /// </value>
-        [PlugInProperty("Changeset Details", "Include list of changed files in changeset details file", Type = PlugInPropertyType.Bool, Default = "True", Order = 4)]
-        [VisibilityRule(nameof(ChangesetDetailsFileRequired), PlugInRuleOperator.Equals, "True")]
+        [PlugInProperty("Changeset Details", "Include list of changed files in changeset details file", Type = PlugInPropertyType.Boolean, Default = "True", Order = 4)]
+        [VisibilityRule(nameof(ChangesetDetailsFileRequired), PlugInRuleOperator.EqualTo, "True")]
         public override bool IncludeFileListInChangesetDetailsFile
         {
             get;
@@ -101,7 +101,7 @@ namespace Continua.Modules.Builds.Repositories
         /// </summary>
         /// <value>The name of the branch.</value>
         [PlugInProperty("Branches", "Branch Name", Group = "Branches", Order = 802, Default = "/main", Description = "The name of the branch to monitor.", RequiresReset = true, Protected = "Changing this setting will cause a repository cache reset.", IsRequired = true)]
-        [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.Equals, "SingleBranch")]
+        [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.EqualTo, "SingleBranch")]
         public override string Branch
         {
             get;
@@ -113,7 +113,7 @@ namespace Continua.Modules.Builds.Repositories
         /// </summary>
         /// <value>The name of the branch.</value>
         [PlugInProperty("Branches", "Default Branch", Group = "Branches", Order = 803, Default = "/main", Description = "Branch to use when not performing a pattern branch build.", IsRequired = true)]
-        [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.NotEquals, "ByPattern,AllBranches")]
+        [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.NotEqualTo, "ByPattern,AllBranches")]
         public override string DefaultBranch
         {
             get;
@@ -140,7 +140,7 @@ namespace Continua.Modules.Builds.Repositories
         /// <value>The branch pattern.</value>
         [PlugInProperty("Branches", "Branch Pattern", Description = "Regex describing the branches to monitor.", Order = 801, Default = "/feature-.*", Group = "Branches", Protected = "Changing this setting will cause a repository cache reset.", RequiresReset = true,
                         IsRequired = true, Validation = PluginValidationType.RegexPattern)]
-        [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.Equals, "ByPattern")]
+        [VisibilityRule(nameof(BranchMonitorType), PlugInRuleOperator.EqualTo, "ByPattern")]
         public override string BranchPattern { get; set; }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Continua.Modules.Builds.Repositories
         [PlugInProperty("Tags", "Tags Path", Description = "The folder holding the tags.", Order = 850, Group = "Tags", Default = "/tags")]
         public string TagsPath { get; set; }
 
-        [PlugInProperty("Tags", "Tag Changes", Order = 851, Group = "Tags", Type = PlugInPropertyType.Enum, Default = "Detect", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Tags", "Tag Changes", Order = 851, Group = "Tags", Type = PlugInPropertyType.Selection, Default = "Detect", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public TagsMode TagMonitoringMode { get; set; } = TagsMode.Detect;
 
         [PlugInProperty("Tags", "Commit Username", Order = 852, Group = "Tags", Expandable = true, IsUserNameField = true)]
@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Repositories
         [PlugInProperty("Tags", "Commit Password", Order = 853, Group = "Tags", Expandable = true, HasAssociatedUserNameField = true, Type = PlugInPropertyType.Password)]
         public string CommitPassword { get; set; }
 
-        [PlugInProperty("Externals", "Externals", Order = 900, Group = "Options", Type = PlugInPropertyType.Enum, Default = "Ignore", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Externals", "Externals", Order = 900, Group = "Options", Type = PlugInPropertyType.Selection, Default = "Ignore", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public SubversionExternalsMode Externals { get; set; }
 
         [PlugInProperty("Externals", "Include externals of externals", Order = 901, Group = "Options", Type = PlugInPropertyType.Boolean, Default = "False")]

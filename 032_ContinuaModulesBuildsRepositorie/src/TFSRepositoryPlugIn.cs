@@ -71,14 +71,14 @@ namespace Continua.Modules.Builds.Repositories
         public string Server { get; set; }
 
         [PlugInProperty("Server", "TFS Version", Order = 2, Default = "TFS2017", 
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), 
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), 
             Description = "Version of TFS Client or Team Explorer.", HoverInformation = "We recommend that you select 'TFS 2017 or later' when connecting to TFS repositories on Visual Studio online or Azure DevOps.<br />Note: This repository type is for Team Foundation repositories only. When using Git repositories on Team Foundation Services, Visual Studio Online or Azure DevOps, use the Git repository type.")]
         public TFSVersion Version { get; set; }
 
         [PlugInProperty("Server", "Authentication Method", Order = 3, Default = "PersonalAccessToken", Group = "Credentials", 
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             HoverInformation = "Windows authentication is recommended when connecting to a service which is on a local domain. Otherwise, personal access token is recommended. <br />Note: basic authentication is no longer supported for Azure DevOps.")]
-        [VisibilityRule("Version", PlugInRuleOperator.Equals, "TFS2017")]
+        [VisibilityRule("Version", PlugInRuleOperator.EqualTo, "TFS2017")]
         public TFSAuthenticationMethod AuthenticationMethod
         {
             get
@@ -99,22 +99,22 @@ namespace Continua.Modules.Builds.Repositories
         }
 
         [PlugInProperty("Server", "Username", Order = 5, Group = "Credentials", Expandable = true, IsUserNameField = true, Description = "The username to connect to the Team Foundation Service. If using Windows authentication, leave this blank to connect using the Continua CI Server service credentials.", VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2017")]
-        [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.ContainedInList, "WindowsAuthentication,BasicAuthentication")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2017")]
+        [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.In, "WindowsAuthentication,BasicAuthentication")]
         public string UserName { get; set; }
 
         [PlugInProperty("Server", "Password", Order = 6, Group = "Credentials", Expandable = true, Description = "The password to connect to the Team Foundation Service.", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true, VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And)]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2017")]
-        [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.ContainedInList, "WindowsAuthentication,BasicAuthentication")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2017")]
+        [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.In, "WindowsAuthentication,BasicAuthentication")]
         public string Password { get; set; }
 
         [PlugInProperty("Server", "Personal Access Token", Order = 7, Group = "Credentials", Expandable = true, Description = "The personal access token to connect to the Team Foundation Service.", HasAssociatedUserNameField = true, Type = PlugInPropertyType.Password)]
-        [VisibilityRule("Version", PlugInRuleOperator.Equals, "TFS2017")]
-        [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.Equals, "PersonalAccessToken")]
+        [VisibilityRule("Version", PlugInRuleOperator.EqualTo, "TFS2017")]
+        [VisibilityRule("AuthenticationMethod", PlugInRuleOperator.EqualTo, "PersonalAccessToken")]
         public string PersonalAccessToken { get; set; }
 
         [PlugInProperty("Server", "Use basic authentication", Order = 8, Group = "Credentials", Type = PlugInPropertyType.Boolean, Description = "Tick to use basic authentication when connecting. Use this when connecting to a service which is not on a local domain.")]
-        [VisibilityRule("Version", PlugInRuleOperator.ContainedInList, "TFS2012,TFS2013,TFS2015")]
+        [VisibilityRule("Version", PlugInRuleOperator.In, "TFS2012,TFS2013,TFS2015")]
         public bool? UseBasicAuthentication { get; set; }
 
         [PlugInProperty("Location", "Team Project", Order = 9, Description = "Path to the root of the repository Team Project. This should start with '$/'. e.g. $/Project1", IsIdentifying = true, IsRequired = true, CustomValidationRegex = @"^\$/", CustomValidationMessage = " must start with $/",
@@ -170,8 +170,8 @@ namespace Continua.Modules.Builds.Repositories
             }
         }
 
-        [PlugInProperty("Branches", "Branches to Monitor", Default = "IgnoreBranches", Group = "Branches", Order = 800, RequiresReset = true, Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
+        [PlugInProperty("Branches", "Branches to Monitor", Default = "IgnoreBranches", Group = "Branches", Order = 800, RequiresReset = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof (EnumPlugInPropertyValueOptionsGetter))]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")]
         public TFSBranchMonitorType TFSBranchMonitorType
         {
             get { return _tfsBranchMonitorType; }
@@ -185,15 +185,15 @@ namespace Continua.Modules.Builds.Repositories
         }
 
         [PlugInProperty("Branches", "Branch Pattern", Description = "Regex describing the branches to monitor.", Default = "feature-.*", Group = "Branches", Order = 801, IsRequired = true, RequiresReset = true, Validation = PluginValidationType.RegexPattern)]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.Equals, "ByPattern")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.EqualTo, "ByPattern")]
         public override string BranchPattern { get; set; }
 
         [PlugInProperty("Branches", "Branch Path", Description = "The path of the branch to monitor. Leave empty or enter / to monitor from the Team Project including any Relative Folder (no branch).",  Order = 802, RequiresReset = true,
             Protected = "Changing branch path will result in creating a new repository in the database. The old repository and any changesets associated with it will be archived.",
             Group = "Branches", IsRequired = false)]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.Equals, "SingleBranch")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.EqualTo, "SingleBranch")]
         public override string Branch 
         {
             // Readers always get a leading "/", for example "Main" becomes "/Main". The raw value
@@ -203,8 +203,8 @@ namespace Continua.Modules.Builds.Repositories
         }
 
         [PlugInProperty("Branches", "Default Branch", Description = "Path to branch to use when not performing a feature branch build. Leave empty or enter / to build from the Team Project and any Relative Folder.", Order = 803, Group = "Branches", RequiresReset = true, IsRequired = false)]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")] 
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.ContainedInList, "ByPattern,AllBranches")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")] 
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.In, "ByPattern,AllBranches")]
         public override string DefaultBranch
         {
             // Same normalisation as Branch: a leading "/" is added on read.
@@ -214,37 +214,37 @@ namespace Continua.Modules.Builds.Repositories
         }
 
         [PlugInProperty("Branches", "Exclude changesets not in a branch", Description = "Tick to exclude changes to files and folders which are not within a TFS branch.", HoverInformation = "If not excluded any changesets which are not within a TFS branch will be associated with a root branch path \"/\" displayed as \"(no branch)\"", Order = 803, Group = "Branches", Type=PlugInPropertyType.Boolean, Default="False")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.ContainedInList, "ByPattern,AllBranches")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.In, "ByPattern,AllBranches")]
         public bool ExcludeNonBranch { get; set; }
 
         [PlugInProperty("Branches", "Exclude changesets in a branch", Description = "Tick to exclude changes to files and folders which are within a TFS branch.", Order = 804, RequiresReset = true, Group = "Branches", Type = PlugInPropertyType.Boolean,Default = "False",
             Protected = "Changing this setting will cause a repository cache reset."
             )]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.Equals, "IgnoreBranches")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.EqualTo, "IgnoreBranches")]
         public bool ExcludeBranchChanges { get; set; }
 
         [PlugInProperty("Branches", "Relative Folder Under Branch", Order = 805, Group = "Branches", RequiresReset = true,
             Protected = "Changing relative folder settings will cause a repository cache reset.",
             Description = "Use this to restrict checking and exporting of the repository source to a specific folder under each branch.")]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEquals, "IgnoreBranches")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEqualTo, "IgnoreBranches")]
         public string RelativeFolderUnderBranch { get; set; }
 
         [PlugInProperty("Location", "Include relative folder under branch", Description = "Tick to include the relative folder path under branch when exporting source from repository.", Order = 808, Group = "Paths", Type = PlugInPropertyType.Boolean, RequiresReset = true,
             Protected = "Changing settings relating how the source is exported from TFS will result in creating a new repository in the database. The old repository and any changesets associated with it will be archived.",
             Default = "False")]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEquals, "IgnoreBranches")]
-        [DisabledRule("IncludeRelativeFolder", PlugInRuleOperator.Equals, "true", SetDisabledValue = "true")]
-        [DisabledRule("IncludeBranchPath", PlugInRuleOperator.Equals, "true", SetDisabledValue = "true")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEqualTo, "IgnoreBranches")]
+        [DisabledRule("IncludeRelativeFolder", PlugInRuleOperator.EqualTo, "true", SetDisabledValue = "true")]
+        [DisabledRule("IncludeBranchPath", PlugInRuleOperator.EqualTo, "true", SetDisabledValue = "true")]
         public bool IncludeRelativeFolderOnly { get; set; }
 
         [PlugInProperty("Location", "Include branch path", Description = "Tick to include the branch path and any relative folder under branch path when exporting source from repository.", Order = 809, Group = "Paths", RequiresReset = true,
             Protected = "Changing settings relating how the source is exported from TFS will cause a repository cache reset.",
             Type = PlugInPropertyType.Boolean, Default = "False")]
-        [VisibilityRule("Version", PlugInRuleOperator.NotEquals, "TFS2008")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEquals, "IgnoreBranches")]
-        [DisabledRule("IncludeRelativeFolder", PlugInRuleOperator.Equals, "true", SetDisabledValue="true")]
+        [VisibilityRule("Version", PlugInRuleOperator.NotEqualTo, "TFS2008")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEqualTo, "IgnoreBranches")]
+        [DisabledRule("IncludeRelativeFolder", PlugInRuleOperator.EqualTo, "true", SetDisabledValue="true")]
         public bool IncludeBranchPath { get; set; }
 
         [PlugInProperty("Location", "Include relative folder", Description = "Tick to include the relative folder path in addition to any branch path and any relative folder under branch path when exporting source from repository.", Group = "Paths", Order = 810, RequiresReset = true,
@@ -253,16 +253,16 @@ namespace Continua.Modules.Builds.Repositories
         public bool IncludeRelativeFolder { get; set; }
 
         [PlugInProperty("Branches", "Use case-sensitive branch matching", Default = "False", Type=PlugInPropertyType.Boolean, Group="Branches", RequiresReset = true, Protected = "Changing this option will cause a repository cache reset", Order = 811)]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEquals, "AllBranches")]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEquals, "IgnoreBranches")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEqualTo, "AllBranches")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.NotEqualTo, "IgnoreBranches")]
         public override bool CaseSensitiveBranchMatching { get; set; }
 
         [PlugInProperty("Branches", "Maximum Active Branch Age (days)", Description = "Branches with commits or builds older than the specified number of days will be hidden from Start Build and Trigger dialogs. Enter 0 to ignore branch age.", Default="0", Order = 812, Group= "Branch Options", IsRequired=true)]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.ContainedInList, "ByPattern,AllBranches")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.In, "ByPattern,AllBranches")]
         public override int MaximumBranchAgeInDays { get; set; }
 
         [PlugInProperty("Branches", "Manual Branch Selection Filter", Description = "Branches matching the specified regular expression will be hidden from the Queue Options dialog. Leave blank to show all branches.", Order = 813, PlaceHolderText="", Group= "Branch Options", IsRequired=false)]
-        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.ContainedInList, "ByPattern,AllBranches")]
+        [VisibilityRule("TFSBranchMonitorType", PlugInRuleOperator.In, "ByPattern,AllBranches")]
         public override string ManualBranchFilter { get; set; }
 
         [PlugInProperty("Changeset Details", "Write changeset details to file", Group = "Options",
@@ -272,7 +272,7 @@ namespace Continua.Modules.Builds.Repositories
         public override bool ChangesetDetailsFileRequired { get; set; }
 
         [PlugInProperty("Changeset Details", "Include list of changed files in changeset details file", Group = "Options", Type = PlugInPropertyType.Boolean, Default = "True", Order = 901)]
-        [VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("ChangesetDetailsFileRequired", PlugInRuleOperator.EqualTo, "True")]
         public override bool IncludeFileListInChangesetDetailsFile { get; set; }
         #endregion
 

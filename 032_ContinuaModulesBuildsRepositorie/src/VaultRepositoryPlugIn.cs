@@ -50,14 +50,14 @@ namespace Continua.Modules.Builds.Repositories
                 }
             }
         }
-        [PlugInProperty("Server", "Enable SSL", Order = 2, Type = PlugInPropertyType.Checkbox)]
+        [PlugInProperty("Server", "Enable SSL", Order = 2, Type = PlugInPropertyType.Boolean)]
         public bool EnableSSL { get; set; }
 
         [PlugInProperty("Server", "Username", Group = "Credentials", Order = 3, IsUserNameField = true, Description = "The username to connect to the Vault server.")]
         public string UserName { get; set; }
 
         [PlugInProperty("Server", Group = "Credentials", Order = 4, Description = "The password to connect to the Vault server.",
-            HasAssociatedUserNameField = true, Type = PlugInPropertyType.Protected) ]
+            HasAssociatedUserNameField = true, Type = PlugInPropertyType.Password) ]
         public string Password { get; set; }
 
         [PlugInProperty("Server", "Repository Name", Description = "The name of the Vault repository.", Order = 5, PlaceHolderText = "Main",
@@ -73,7 +73,7 @@ namespace Continua.Modules.Builds.Repositories
         [PlugInProperty("Changeset Details", "Write changeset details to file", Order = 7,
             Description = "Tick to write changeset details to the file \"_CI_ChangesetDetails.xml\" after checking out each changeset.",
             HoverInformation ="Note that this happens on checkout - so the \"Checkout files to workspace\" option must be ticked before the changeset details file is generated.", 
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public override bool ChangesetDetailsFileRequired { get; set; }
 
 

@@ -27,26 +27,26 @@ namespace Continua.Modules.Builds.API.Metrics
             // percentages are recomputed from the summed totals rather than summed themselves.
             return new[]
             {
-                new MetricTotalDTO(Category, "FixtureCount", CalculateSumOf(metrics, Category, "FixtureCount"), MetricType.Count),
-                new MetricTotalDTO(Category, "CaseCount", CalculateSumOf(metrics, Category, "CaseCount"), MetricType.Count),
-                new MetricTotalDTO(Category, "Passed", CalculateSumOf(metrics, Category, "Passed"), MetricType.Count),
-                new MetricTotalDTO(Category, "Error", CalculateSumOf(metrics, Category, "Error"), MetricType.Count),
-                new MetricTotalDTO(Category, "Failed", CalculateSumOf(metrics, Category, "Failed"), MetricType.Count),
-                new MetricTotalDTO(Category, "NotRun", CalculateSumOf(metrics, Category, "NotRun"), MetricType.Count),
-                new MetricTotalDTO(Category, "FixedTests", CalculateSumOf(metrics, Category, "FixedTests"), MetricType.Count),
-                new MetricTotalDTO(Category, "NewFailures", CalculateSumOf(metrics, Category, "NewFailures"), MetricType.Count),
-                new MetricTotalDTO(Category, "Inconclusive", CalculateSumOf(metrics, Category, "Inconclusive"), MetricType.Count),
-                new MetricTotalDTO(Category, "Ignored", CalculateSumOf(metrics, Category, "Ignored"), MetricType.Count),
-                new MetricTotalDTO(Category, "Invalid", CalculateSumOf(metrics, Category, "Invalid"), MetricType.Count),
-                new MetricTotalDTO(Category, "Skipped", CalculateSumOf(metrics, Category, "Skipped"), MetricType.Count),
-                new MetricTotalDTO(Category, "Shelved", CalculateSumOf(metrics, Category, "Shelved"), MetricType.Count),
+                new MetricTotalDTO(Category, "FixtureCount", CalculateSumOf(metrics, Category, "FixtureCount"), MetricType.Integer),
+                new MetricTotalDTO(Category, "CaseCount", CalculateSumOf(metrics, Category, "CaseCount"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Passed", CalculateSumOf(metrics, Category, "Passed"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Error", CalculateSumOf(metrics, Category, "Error"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Failed", CalculateSumOf(metrics, Category, "Failed"), MetricType.Integer),
+                new MetricTotalDTO(Category, "NotRun", CalculateSumOf(metrics, Category, "NotRun"), MetricType.Integer),
+                new MetricTotalDTO(Category, "FixedTests", CalculateSumOf(metrics, Category, "FixedTests"), MetricType.Integer),
+                new MetricTotalDTO(Category, "NewFailures", CalculateSumOf(metrics, Category, "NewFailures"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Inconclusive", CalculateSumOf(metrics, Category, "Inconclusive"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Ignored", CalculateSumOf(metrics, Category, "Ignored"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Invalid", CalculateSumOf(metrics, Category, "Invalid"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Skipped", CalculateSumOf(metrics, Category, "Skipped"), MetricType.Integer),
+                new MetricTotalDTO(Category, "Shelved", CalculateSumOf(metrics, Category, "Shelved"), MetricType.Integer),
                 new MetricTotalDTO(Category, "TotalTime", CalculateSumOf(metrics, Category, "TotalTime"), MetricType.Time),
                 new MetricTotalDTO(Category, "AverageTime", CalculateMeanOf(metrics, Category, "TotalTime", "CaseCount"), MetricType.Time),
                 new MetricTotalDTO(Category, "PercentPassed", CalculatePercentageOf(metrics, Category, "Passed", "CaseCount"), MetricType.Percentage),
                 new MetricTotalDTO(Category, "PercentFailed", CalculatePercentageOf(metrics, Category, "Failed", "CaseCount"), MetricType.Percentage),
                 new MetricTotalDTO(Category, "PercentErrors", CalculatePercentageOf(metrics, Category, "Error", "CaseCount"), MetricType.Percentage),
                 new MetricTotalDTO(Category, "PercentNotRun", CalculatePercentageOf(metrics, Category, "NotRun", "CaseCount"), MetricType.Percentage),
-                new MetricTotalDTO(Category, "NewTests", CalculateSumOf(metrics, Category, "NewTests"), MetricType.Count)
+                new MetricTotalDTO(Category, "NewTests", CalculateSumOf(metrics, Category, "NewTests"), MetricType.Integer)
             };
         }
 
@@ -54,26 +54,26 @@ namespace Continua.Modules.Builds.API.Metrics
         {
             return new List<MetricTotalDTO>
             {
-                new MetricTotalDTO(Category, "FixtureCount", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "CaseCount", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Passed", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Failed", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Error", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "NotRun", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Inconclusive", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Ignored", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Invalid", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Skipped", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "Shelved", 0.0M, MetricType.Count),
+                new MetricTotalDTO(Category, "FixtureCount", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "CaseCount", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Passed", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Failed", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Error", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "NotRun", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Inconclusive", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Ignored", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Invalid", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Skipped", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "Shelved", 0.0M, MetricType.Integer),
                 new MetricTotalDTO(Category, "TotalTime", 0.0M, MetricType.Time),
                 new MetricTotalDTO(Category, "AverageTime", 0.0M, MetricType.Time),
                 new MetricTotalDTO(Category, "PercentPassed", 0.0M, MetricType.Percentage),
                 new MetricTotalDTO(Category, "PercentFailed", 0.0M, MetricType.Percentage),
                 new MetricTotalDTO(Category, "PercentErrors", 0.0M, MetricType.Percentage),
                 new MetricTotalDTO(Category, "PercentNotRun", 0.0M, MetricType.Percentage),
-                new MetricTotalDTO(Category, "FixedTests", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "NewFailures", 0.0M, MetricType.Count),
-                new MetricTotalDTO(Category, "NewTests", 0.0M, MetricType.Count)
+                new MetricTotalDTO(Category, "FixedTests", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "NewFailures", 0.0M, MetricType.Integer),
+                new MetricTotalDTO(Category, "NewTests", 0.0M, MetricType.Integer)
             };
         }
 

@@ -167,7 +167,7 @@ namespace Continua.Shared.Variables
 
                     return string.Empty;
                 }
-                case ElementType.String:
+                case ElementType.Text:
                 default:
                     return string.Empty;
             }

@@ -71,7 +71,7 @@ namespace Continua.Shared.Variables
                 // Example: "ProgramFiles(x86)" becomes "ProgramFiles_x86_". Two keys that differ
                 // only in replaced characters end up with the same variable name.
                 var variableName = _variableNameRegex.Replace(kvp.Key, "_");
-                globalNamespace.Add(variableName, string.Empty, kvp.Value, ElementType.String);
+                globalNamespace.Add(variableName, string.Empty, kvp.Value, ElementType.Text);
             }
 
             return globalNamespace;

@@ -26,17 +26,6 @@ namespace Continua.Modules.Builds.Enums
         [EnumMember]
         BuildSuccessStopRequestedByAction = 8,
         [EnumMember]
-        NotFound = 9,
-
-        // Names the agent, the callback service and the event handlers use for the values above.
-        Successful = Success,
-        Succeeded = Success,
-        Continue = Success,
-        Failed = Failure,
-        Stopped = StopRequested,
-        FailedStageStopRequest = StageFailureStopRequestedByAction,
-        FailedBuildStopRequest = BuildFailureStopRequestedByAction,
-        SuccessfulStageStopRequest = StageSuccessStopRequestedByAction,
-        SuccessfulBuildStopRequest = BuildSuccessStopRequestedByAction
+        NotFound = 9
     }
 }

@@ -9,7 +9,6 @@ namespace Continua.Modules.Builds.Enums
         Correct = 1,
         Incorrect = -2,
         None = -1,
-        NotPopulated = None,
         GitLabMergeRequest = 2
     }
 }

@@ -479,7 +479,7 @@ namespace Continua.Web.Builds
 
             // Any value that bool.TryParse rejects (for example "on" or an empty string) is stored
             // as "False". A value that parses is stored in its .NET form, "True" or "False".
-            if (variableType == PlugInPropertyType.CheckBox)
+            if (variableType == PlugInPropertyType.Boolean)
             {
                 // Correctly serialize the 'bool' value into a string...
                 if (!bool.TryParse(values[0], out var boolValue))

@@ -8,9 +8,6 @@ namespace Continua.Stepping.Common
     public enum MessageGroupType
     {
         Begin,
-        End,
-        Start = Begin,
-        Open = Begin,
-        Close = End
+        End
     }
 }

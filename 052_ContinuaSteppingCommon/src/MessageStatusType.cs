@@ -28,23 +28,6 @@ namespace Continua.Stepping.Common
         [EnumMember]
         DisplayError,
         [EnumMember]
-        Snip,
-
-        // Other names callers use for the same statuses.
-        Info = Information,
-        Normal = Information,
-        Standard = Information,
-        Suppressed = Information,
-        Progress = Information,
-        View = Information,
-        ImportantInformation = DisplayInformation,
-        Failure = Error,
-        Failed = Error,
-        Fail = Error,
-        Critical = Error,
-        Warn = Warning,
-        Successful = Success,
-        Verbose = Debug,
-        Notification = Information
+        Snip
     }
 }

@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
 
         [DataMember(Order = 41)]
         [PlugInProperty("Behaviour", "Verbose logging. [--verbose]", Type = PlugInPropertyType.Boolean, Default = "False", Group = "Options")]
-        [VisibilityRule("LogStandardOutput", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("LogStandardOutput", PlugInRuleOperator.EqualTo, "true")]
         public bool VerboseLogging { get; set; }
 
         [DataMember]

@@ -25,7 +25,7 @@ namespace Continua.Modules.Builds.Actions.BowerActions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "Target Directory", IsRequired = true, Type = PlugInPropertyType.ExpressionPath, Expandable = true, Description = "Path where the package is be installed.", PlaceHolderText = @"$Workspace$\MyApp")]
+        [PlugInProperty("Settings", "Target Directory", IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, Description = "Path where the package is be installed.", PlaceHolderText = @"$Workspace$\MyApp")]
         public string TargetDirectory { get; set; }
 
         [DataMember(Order = 4)]

@@ -20,12 +20,12 @@ namespace Continua.Modules.Builds.Actions.BowerActions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "Package Directory", IsRequired = true, Type = PlugInPropertyType.ExpressionPath, Expandable = true, Description = "Path where the packages to update is located.", 
+        [PlugInProperty("Settings", "Package Directory", IsRequired = true, Type = PlugInPropertyType.Text, Expandable = true, Description = "Path where the packages to update is located.", 
              PlaceHolderText = @"$Workspace$\MyApp")]
         public string PackageDirectory { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Settings", "Package Names(s)", IsRequired = false, Type = PlugInPropertyType.ExpressionPath, Expandable = true, Description = "Name(s) of package or packages to update.",
+        [PlugInProperty("Settings", "Package Names(s)", IsRequired = false, Type = PlugInPropertyType.Text, Expandable = true, Description = "Name(s) of package or packages to update.",
             PlaceHolderText = "[<name> [<name> ...]]")]
         public string PackageNames { get; set; }
 

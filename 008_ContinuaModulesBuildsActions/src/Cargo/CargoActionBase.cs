@@ -35,7 +35,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Description = "Hidden control to store action identifier.",
 			Type = PlugInPropertyType.Hidden)]
 		[ConditionalValueRule("ManifestPath",
-			PlugInRuleOperator.Equal,
+			PlugInRuleOperator.EqualTo,
 			"",
 			FieldIfTrue = "WorkingFolder",
 			FieldIfFalse = "ManifestPath")]
@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			"Settings", "Working Folder",
 			Order = 2,
 			Expandable = true,
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Working directory for cargo. If not specified, derived from the Manifest Path or defaults to the current workspace.",
 			PlaceHolderText = "$Workspace$\\my-project")]
 		public string WorkingFolder { get; set; }
@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Expandable = true,
 			UseFileSpecs = true,
 			FileSpecs = "Cargo.toml",
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Path to Cargo.toml. [--manifest-path]",
 			HoverInformation = "By default, Cargo searches the current directory and parent directories for Cargo.toml. " +
 			                   "Only specify this when the manifest is not discoverable from the working folder.",
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			"Settings", "Toolchain",
 			Order = 4,
 			Expandable = true,
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Rust toolchain override, e.g. stable, nightly, 1.75.0. " +
 			              "Prepended as +{value} to the command. [+<toolchain>]",
 			HoverInformation = "Common values:<br/>" +
@@ -94,7 +94,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Order = 5,
 			Expandable = true,
 			Group = "Packages",
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Space-separated package names. Each name is passed as --package. [--package]",
 			HoverInformation = "Each space-separated name is passed as a separate <code>--package</code> argument. " +
 			                   "Supports glob patterns (<code>*</code>, <code>?</code>, <code>[]</code>) — quote " +
@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			"Settings", "Additional Arguments",
 			Order = 40,
 			Size = 8,
-			Type = PlugInPropertyType.StringArray,
+			Type = PlugInPropertyType.Memo,
 			MaxLength = 10240, // 10 KB
 			Group = "Additional Arguments",
 			Expandable = true,
@@ -147,7 +147,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[PlugInProperty(
 			"Collector", "Using",
 			Order = 99,
-			Type = PlugInPropertyType.Combo,
+			Type = PlugInPropertyType.Selection,
 			UseSmallInputBox = true,
 			Default = "Cargo.Default",
 			ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),

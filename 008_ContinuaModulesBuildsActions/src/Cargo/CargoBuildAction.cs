@@ -36,11 +36,11 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			"Targets", "Build Targets",
 			Order = 51,
 			Group = "Targets",
-			Type = PlugInPropertyType.EnumArray,
+			Type = PlugInPropertyType.MultipleSelection,
 			Description = "Select specific target types to build. Leave empty for default behaviour. " +
 			              "[--lib, --bins, --examples, --tests, --benches]",
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
 		public override CargoTargetSelection[] Targets { get; set; }
 
 		/// <summary>
@@ -69,13 +69,13 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Order = 52,
 			Expandable = true,
 			Group = "Targets",
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Space-separated binary target names. [--bin]",
 			HoverInformation = "Build only the specified binary targets by name. Each space-separated name is " +
 			                   "passed as a separate <code>--bin</code> argument. Use instead of <strong>Bins</strong> " +
 			                   "(which selects all binaries) when you only need specific ones.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
-		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Bins")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Bins")]
 		public override string Bin { get; set; }
 
 		/// <summary>
@@ -87,12 +87,12 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Order = 53,
 			Expandable = true,
 			Group = "Targets",
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Space-separated example target names. [--example]",
 			HoverInformation = "Build only the specified example targets by name. Each space-separated name is " +
 			                   "passed as a separate <code>--example</code> argument.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
-		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Examples")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Examples")]
 		public override string Example { get; set; }
 
 		/// <summary>
@@ -104,13 +104,13 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Order = 54,
 			Expandable = true,
 			Group = "Targets",
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Space-separated test target names. [--test]",
 			HoverInformation = "Build only the specified test targets (integration test files in the <code>tests/</code> " +
 			                   "directory or test targets declared in Cargo.toml). Each space-separated name is passed " +
 			                   "as a separate <code>--test</code> argument.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
-		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Tests")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Tests")]
 		public override string Test { get; set; }
 
 		/// <summary>
@@ -122,12 +122,12 @@ namespace Continua.Modules.Builds.Actions.Cargo
 			Order = 55,
 			Expandable = true,
 			Group = "Targets",
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "Space-separated benchmark target names. [--bench]",
 			HoverInformation = "Build only the specified benchmark targets by name. Each space-separated name is " +
 			                   "passed as a separate <code>--bench</code> argument.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
-		[VisibilityRule("Targets", PlugInRuleOperator.ContainsWithin, "Benches")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Benches")]
 		public override string Bench { get; set; }
 
 		/// <summary>

@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
             Type = PlugInPropertyType.MultipleSelection,
             Description = "Select specific target types to lint. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
+        [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
         public override CargoTargetSelection[] Targets { get; set; }
 
         [DataMember(Order = 50)]
@@ -62,11 +62,11 @@ namespace Continua.Modules.Builds.Actions.Cargo
             "Targets", "Bin", Order = 52,
             Expandable = true,
             Group = "Targets",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Space-separated binary target names. [--bin]",
             HoverInformation = "Lint only the specified binary targets by name. Each space-separated name is passed as a separate <code>--bin</code> argument. Use instead of <strong>Bins</strong> (which selects all binaries) when you only need specific ones.")]
-        [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-        [VisibilityRule("Targets", PlugInRuleOperator.Has, "Bins")]
+        [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+        [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Bins")]
         public override string Bin { get; set; }
 
         [DataMember(Order = 53)]
@@ -74,11 +74,11 @@ namespace Continua.Modules.Builds.Actions.Cargo
             "Targets", "Example", Order = 53,
             Expandable = true,
             Group = "Targets",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Space-separated example target names. [--example]",
             HoverInformation = "Lint only the specified example targets by name. Each space-separated name is passed as a separate <code>--example</code> argument.")]
-        [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-        [VisibilityRule("Targets", PlugInRuleOperator.Has, "Examples")]
+        [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+        [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Examples")]
         public override string Example { get; set; }
 
         [DataMember(Order = 54)]
@@ -86,11 +86,11 @@ namespace Continua.Modules.Builds.Actions.Cargo
             "Targets", "Test", Order = 54,
             Expandable = true,
             Group = "Targets",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Space-separated test target names. [--test]",
             HoverInformation = "Lint only the specified test targets (integration test files in the <code>tests/</code> directory or test targets declared in Cargo.toml). Each space-separated name is passed as a separate <code>--test</code> argument.")]
-        [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-        [VisibilityRule("Targets", PlugInRuleOperator.Has, "Tests")]
+        [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+        [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Tests")]
         public override string Test { get; set; }
 
         [DataMember(Order = 55)]
@@ -98,11 +98,11 @@ namespace Continua.Modules.Builds.Actions.Cargo
             "Targets", "Bench", Order = 55,
             Expandable = true,
             Group = "Targets",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Space-separated benchmark target names. [--bench]",
             HoverInformation = "Lint only the specified benchmark targets by name. Each space-separated name is passed as a separate <code>--bench</code> argument.")]
-        [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-        [VisibilityRule("Targets", PlugInRuleOperator.Has, "Benches")]
+        [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+        [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Benches")]
         public override string Bench { get; set; }
 
         [DataMember(Order = 56)]
@@ -145,7 +145,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
         [DataMember(Order = 81)]
         [PlugInProperty("Settings", "Clippy Arguments", Order = 81,
             Size = 6,
-            Type = PlugInPropertyType.MultilineString,
+            Type = PlugInPropertyType.Memo,
             MaxLength = 10240,
             Group = "Additional Arguments",
             Expandable = true,
@@ -178,14 +178,14 @@ namespace Continua.Modules.Builds.Actions.Cargo
 
         [DataMember(Order = 102)]
         [PlugInProperty("Runtime", "Clippy Path",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 102,
             Expandable = true,
             DependencyFieldName = "ClippyPropertyNamespace",
             DependencyValue = "Custom",
             IsRequired = true,
             Description = "Directory and filename of the cargo-clippy executable.")]
-        [VisibilityRule("ClippyPropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
+        [VisibilityRule("ClippyPropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
         public string ClippyCustomProperty { get; set; }
 
         #endregion
@@ -366,7 +366,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
                 if (FailOnWarnings)
                 {
                     context.SendLogMessage(
-                        new Message(MessageStatusType.Failed,
+                        new Message(MessageStatusType.Error,
                             $"Cargo clippy failed with exit code {exitCode}."),
                         processImmediately: false);
                     return false;

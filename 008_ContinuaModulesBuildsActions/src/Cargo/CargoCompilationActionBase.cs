@@ -31,7 +31,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 31)]
 		[PlugInProperty("Packages", "Packages", Order = 31, Expandable = true, Group = "Packages",
 			Description = "Space-separated package names. Each name is passed as --package. [--package]", HoverInformation = "Each space-separated name is passed as a separate <code>--package</code> argument. Supports glob patterns (<code>*</code>, <code>?</code>, <code>[]</code>) — quote patterns to prevent shell expansion. Mutually exclusive with Workspace.")]
-		[VisibilityRule("Workspace", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Workspace", PlugInRuleOperator.EqualTo, "False")]
 		public override string Packages { get; set; }
 
 		/// <summary>
@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 32)]
 		[PlugInProperty("Packages", "Exclude", Order = 32, Expandable = true, Group = "Packages",
 			Description = "Space-separated packages to exclude. [--exclude]", HoverInformation = "Only applies when Workspace is enabled. Supports glob patterns. Useful for skipping packages that are broken, platform-specific, or intentionally excluded from CI.")]
-		[VisibilityRule("Workspace", PlugInRuleOperator.Equal, "True")]
+		[VisibilityRule("Workspace", PlugInRuleOperator.EqualTo, "True")]
 		public string Exclude { get; set; }
 
 		[DataMember(Order = 35)]
@@ -56,7 +56,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 36)]
 		[PlugInProperty("Packages", "Features", Order = 36, Expandable = true, Group = "Packages",
 			Description = "Space-separated list of features to activate. [--features]", HoverInformation = "Specify which optional features to activate. Use <code>package-name/feature-name</code> syntax when targeting a specific package in a workspace. Can also be comma-separated. Cargo always activates the <code>default</code> feature unless No Default Features is ticked.")]
-		[VisibilityRule("AllFeatures", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllFeatures", PlugInRuleOperator.EqualTo, "False")]
 		public string Features { get; set; }
 
 		/// <summary>
@@ -65,7 +65,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 37)]
 		[PlugInProperty("Packages", "No default features", Order = 37, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Packages",
 			Description = "Do not activate the default feature. [--no-default-features]", HoverInformation = "Prevents activation of the <code>default</code> feature. Useful for testing minimal dependency builds. Can be combined with Features to selectively re-enable specific features.")]
-		[VisibilityRule("AllFeatures", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllFeatures", PlugInRuleOperator.EqualTo, "False")]
 		public bool NoDefaultFeatures { get; set; }
 
 		[DataMember(Order = 40)]
@@ -79,7 +79,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 41)]
 		[PlugInProperty("Packages", "Locked", Order = 41, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Packages",
 			Description = "Assert that Cargo.lock will remain unchanged. [--locked]", HoverInformation = "Ensures deterministic builds by requiring that the existing <code>Cargo.lock</code> is exactly up to date. Fails if the lock file is missing or if Cargo would need to modify it. <strong>Recommended for CI builds</strong> to catch dependency drift.")]
-		[VisibilityRule("Frozen", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Frozen", PlugInRuleOperator.EqualTo, "False")]
 		public bool Locked { get; set; } = false;
 
 		/// <summary>
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 42)]
 		[PlugInProperty("Packages", "Offline", Order = 42, Type = PlugInPropertyType.Boolean, Default = "False", Group = "Packages",
 			Description = "Run without accessing the network. [--offline]", HoverInformation = "Prevents Cargo from accessing the network for any reason. Only locally cached packages will be used. Run <code>cargo fetch</code> beforehand to ensure all dependencies are cached.")]
-		[VisibilityRule("Frozen", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Frozen", PlugInRuleOperator.EqualTo, "False")]
 		public bool Offline { get; set; } = false;
 
 		// ==================================================================
@@ -107,7 +107,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 51)]
 		[PlugInProperty("Targets", "Targets", Order = 51, Group = "Targets", Type = PlugInPropertyType.MultipleSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
 			Description = "Select specific target types. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]", HoverInformation = "<strong>Lib</strong> — the library (<code>--lib</code>)<br/><strong>Bins</strong> — all executables (<code>--bins</code>)<br/><strong>Examples</strong> — all example programs (<code>--examples</code>)<br/><strong>Tests</strong> — all test suites (<code>--tests</code>)<br/><strong>Benches</strong> — all benchmarks (<code>--benches</code>)<br/><br/>Leave empty to use Cargo's default selection.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
 		public virtual CargoTargetSelection[] Targets { get; set; }
 
 		/// <summary>
@@ -117,14 +117,14 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 52)]
 		[PlugInProperty("Targets", "Bin", Order = 52, Expandable = true, Group = "Targets",
 			Description = "Space-separated binary target names. [--bin]", HoverInformation = "Build/test/lint only the specified binary targets by name. Each space-separated name is passed as a separate <code>--bin</code> argument. Use instead of <strong>Bins</strong> (which selects all binaries) when you only need specific ones.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
 		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Bins")]
 		public virtual string Bin { get; set; }
 
 		[DataMember(Order = 53)]
 		[PlugInProperty("Targets", "Example", Order = 53, Expandable = true, Group = "Targets",
 			Description = "Space-separated example target names. [--example]", HoverInformation = "Build/test/lint only the specified example targets by name. Each space-separated name is passed as a separate <code>--example</code> argument.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
 		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Examples")]
 		public virtual string Example { get; set; }
 
@@ -135,14 +135,14 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 54)]
 		[PlugInProperty("Targets", "Test", Order = 54, Expandable = true, Group = "Targets",
 			Description = "Space-separated test target names. [--test]", HoverInformation = "Build/test/lint only the specified test targets (integration test files in the <code>tests/</code> directory or test targets declared in Cargo.toml). Each space-separated name is passed as a separate <code>--test</code> argument.<br/><br/>This selects <em>which test binary to build</em> — distinct from the Test Name filter which selects <em>which test functions to run</em> within a binary.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
 		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Tests")]
 		public virtual string Test { get; set; }
 
 		[DataMember(Order = 55)]
 		[PlugInProperty("Targets", "Bench", Order = 55, Expandable = true, Group = "Targets",
 			Description = "Space-separated benchmark target names. [--bench]", HoverInformation = "Build/test/lint only the specified benchmark targets by name. Each space-separated name is passed as a separate <code>--bench</code> argument.")]
-		[VisibilityRule("AllTargets", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
 		[VisibilityRule("Targets", PlugInRuleOperator.Contains, "Benches")]
 		public virtual string Bench { get; set; }
 
@@ -162,7 +162,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		[DataMember(Order = 61)]
 		[PlugInProperty("Compilation", "Profile", Order = 61, Expandable = true, Group = "Compilation",
 			Description = "Build profile to use. Leave empty for default (dev). [--profile]", PlaceHolderText = "release", HoverInformation = "Built-in profiles: <code>dev</code> (default for build/test), <code>release</code> (optimised), <code>test</code>, <code>bench</code>. Custom profiles can be defined in Cargo.toml under <code>[profile.&lt;name&gt;]</code>.")]
-		[VisibilityRule("Release", PlugInRuleOperator.Equal, "False")]
+		[VisibilityRule("Release", PlugInRuleOperator.EqualTo, "False")]
 		public string Profile { get; set; }
 
 		/// <summary>
@@ -193,7 +193,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		// ==================================================================
 
 		[DataMember(Order = 70)]
-		[PlugInProperty("Options", "Jobs", Order = 70, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Integer, Default = "0", Group = "Options",
+		[PlugInProperty("Options", "Jobs", Order = 70, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, Default = "0", Group = "Options",
 			Description = "Number of parallel jobs. Set to 0 to use the Cargo default (number of logical CPUs). [--jobs]", HoverInformation = "Controls how many compiler processes run simultaneously.")]
 		public string Jobs { get; set; }
 
@@ -215,7 +215,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 		/// The default is Human, which produces no --message-format flag.
 		/// </summary>
 		[DataMember(Order = 81)]
-		[PlugInProperty("Output", "Message Format", Order = 81, UseSmallInputBox = true, Type = PlugInPropertyType.EnumList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Human", Group = "Output",
+		[PlugInProperty("Output", "Message Format", Order = 81, UseSmallInputBox = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Human", Group = "Output",
 			Description = "Diagnostic output format. [--message-format]", HoverInformation = "<strong>Human</strong> — default human-readable output.<br/><strong>Short</strong> — shorter one-line diagnostics.<br/><strong>JSON</strong> — machine-readable JSON messages, one per line. Useful for integration with external tools.")]
 		public CargoMessageFormat MessageFormat { get; set; }
 

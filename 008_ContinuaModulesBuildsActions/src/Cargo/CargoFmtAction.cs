@@ -31,7 +31,7 @@ public class CargoFmtAction : CargoActionBase
     /// unless this is cleared.
     /// </summary>
     [DataMember(Order = 6)]
-    [PlugInProperty("Settings", "Check", Order = 6, Type = PlugInPropertyType.Bool, Default = "True",
+    [PlugInProperty("Settings", "Check", Order = 6, Type = PlugInPropertyType.Boolean, Default = "True",
         Description = "Check formatting without modifying files. Recommended for CI. [--check]",
         HoverInformation = "Exits with code 0 if all files are correctly formatted, or code 1 if any files need formatting changes. No files are modified. <strong>Recommended for CI</strong> to enforce formatting standards.")]
     public bool Check { get; set; }
@@ -41,20 +41,20 @@ public class CargoFmtAction : CargoActionBase
     /// passed to AddPackageArguments.
     /// </summary>
     [DataMember(Order = 30)]
-    [PlugInProperty("Packages", "All", Order = 30, Group = "Packages", Type = PlugInPropertyType.Bool,
+    [PlugInProperty("Packages", "All", Order = 30, Group = "Packages", Type = PlugInPropertyType.Boolean,
         Default = "False", Description = "Format all packages in the workspace. [--all]",
         HoverInformation = "Format every package in the workspace. Without this flag, only the current (root) package is formatted.")]
     public bool All { get; set; }
 
     [DataMember(Order = 31)]
-    [PlugInProperty("Packages", "Packages", Order = 31, Expandable = true, Group = "Packages", Type = PlugInPropertyType.String,
+    [PlugInProperty("Packages", "Packages", Order = 31, Expandable = true, Group = "Packages", Type = PlugInPropertyType.Text,
         Description = "Space-separated package names to format. [--package]",
         HoverInformation = "Each space-separated name is passed as a separate <code>--package</code> argument. Use to format specific packages in a workspace rather than all of them.")]
-    [VisibilityRule("All", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("All", PlugInRuleOperator.EqualTo, "False")]
     public override string? Packages { get; set; }
 
     [DataMember(Order = 70)]
-    [PlugInProperty("Settings", "Rustfmt Arguments", Order = 70, Size = 6, Type = PlugInPropertyType.StringList,
+    [PlugInProperty("Settings", "Rustfmt Arguments", Order = 70, Size = 6, Type = PlugInPropertyType.Memo,
         MaxLength = 10240, Group = "Additional Arguments", Expandable = true,
         Description = "Arguments passed to rustfmt after the -- separator.",
         HoverInformation = "Arguments passed to <code>rustfmt</code> after the <code>--</code> separator. Common options:<br/><code>--edition 2021</code> — override the Rust edition<br/><code>--emit stdout</code> — write formatted output to stdout instead of modifying files<br/><br/>Configure persistent formatting rules in <code>rustfmt.toml</code> or <code>.rustfmt.toml</code> in the project root.",
@@ -67,7 +67,7 @@ public class CargoFmtAction : CargoActionBase
     /// </summary>
     [DataMember(Order = 80)]
     [PlugInProperty("Options", "Fail action on formatting errors", Order = 80, Group = "Options",
-        Type = PlugInPropertyType.Bool, Default = "True",
+        Type = PlugInPropertyType.Boolean, Default = "True",
         Description = "Fail the action if cargo fmt returns a non-zero exit code.")]
     public bool FailOnFormattingErrors { get; set; }
 
@@ -77,16 +77,16 @@ public class CargoFmtAction : CargoActionBase
     /// </summary>
     [DataMember(Order = 101)]
     [PlugInProperty("Runtime", "Fmt Using", Order = 101,
-        UseSmallInputBox = true, Type = PlugInPropertyType.Enumeration,
+        UseSmallInputBox = true, Type = PlugInPropertyType.Selection,
         ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
         ValueOptionsGetterTagFilter = "Cargo.Fmt")]
     public string? FmtPropertyNamespace { get; set; }
 
     [DataMember(Order = 102)]
-    [PlugInProperty("Runtime", "Fmt Path", Type = PlugInPropertyType.String, Order = 102, Expandable = true,
+    [PlugInProperty("Runtime", "Fmt Path", Type = PlugInPropertyType.Text, Order = 102, Expandable = true,
         DependencyFieldName = "FmtPropertyNamespace", DependencyValue = "Custom", IsRequired = true,
         Description = "Directory and filename of the cargo-fmt executable.")]
-    [VisibilityRule("FmtPropertyNamespace", PlugInRuleOperator.Equals, "Custom")]
+    [VisibilityRule("FmtPropertyNamespace", PlugInRuleOperator.EqualTo, "Custom")]
     public string? FmtCustomProperty { get; set; }
 
     /// <summary>

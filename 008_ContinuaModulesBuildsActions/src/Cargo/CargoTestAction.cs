@@ -41,7 +41,7 @@ public class CargoTestAction : CargoCompilationActionBase
     /// </summary>
     [DataMember(Order = 49)]
     [PlugInProperty("Targets", "Doc tests only", Order = 49, Group = "Targets",
-        Type = PlugInPropertyType.Bool, Default = "False", Description = "Test only documentation examples. [--doc]",
+        Type = PlugInPropertyType.Boolean, Default = "False", Description = "Test only documentation examples. [--doc]",
         HoverInformation = "Runs only the code examples embedded in documentation comments. Each example is compiled and executed separately to verify it works. Cannot be combined with target selection or No Run.")]
     public bool Doc { get; set; }
 
@@ -49,8 +49,8 @@ public class CargoTestAction : CargoCompilationActionBase
 
     [DataMember(Order = 50)]
     [PlugInProperty("Targets", "Test all targets", Order = 50, Group = "Targets",
-        Type = PlugInPropertyType.Bool, Default = "False", Description = "Test all targets. [--all-targets]")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+        Type = PlugInPropertyType.Boolean, Default = "False", Description = "Test all targets. [--all-targets]")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public override bool AllTargets { get; set; }
 
     /// <summary>
@@ -60,8 +60,8 @@ public class CargoTestAction : CargoCompilationActionBase
     [PlugInProperty("Targets", "Test Targets", Order = 51, Group = "Targets",
         Type = PlugInPropertyType.MultipleSelection, Description = "Select specific target types to test. Leave empty for default behaviour. [--lib, --bins, --examples, --tests, --benches]",
         HoverInformation = "<strong>Lib</strong> — library unit tests<br/><strong>Bins</strong> — binary unit tests<br/><strong>Examples</strong> — example targets (compiled, not run unless named)<br/><strong>Tests</strong> — integration tests in the <code>tests/</code> directory<br/><strong>Benches</strong> — benchmark targets<br/><br/>Leave empty for default behaviour (lib + bins + tests).", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-    [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public override CargoTargetSelection[]? Targets { get; set; }
 
     /// <summary>
@@ -69,38 +69,38 @@ public class CargoTestAction : CargoCompilationActionBase
     /// </summary>
     [DataMember(Order = 52)]
     [PlugInProperty("Targets", "Bin", Order = 52, Expandable = true, Group = "Targets",
-        Type = PlugInPropertyType.String, Description = "Space-separated binary target names. [--bin]",
+        Type = PlugInPropertyType.Text, Description = "Space-separated binary target names. [--bin]",
         HoverInformation = "Test only the specified binary targets by name. Each space-separated name is passed as a separate <code>--bin</code> argument. Use instead of <strong>Bins</strong> (which selects all binaries) when you only need specific ones.")]
-    [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-    [VisibilityRule("Targets", PlugInRuleOperator.ContainsAny, "Bins")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Bins")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public override string? Bin { get; set; }
 
     [DataMember(Order = 53)]
     [PlugInProperty("Targets", "Example", Order = 53, Expandable = true, Group = "Targets",
-        Type = PlugInPropertyType.String, Description = "Space-separated example target names. [--example]",
+        Type = PlugInPropertyType.Text, Description = "Space-separated example target names. [--example]",
         HoverInformation = "Test only the specified example targets by name. Each space-separated name is passed as a separate <code>--example</code> argument.")]
-    [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-    [VisibilityRule("Targets", PlugInRuleOperator.ContainsAny, "Examples")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Examples")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public override string? Example { get; set; }
 
     [DataMember(Order = 54)]
     [PlugInProperty("Targets", "Test", Order = 54, Expandable = true, Group = "Targets",
-        Type = PlugInPropertyType.String, Description = "Space-separated test target names. [--test]",
+        Type = PlugInPropertyType.Text, Description = "Space-separated test target names. [--test]",
         HoverInformation = "Test only the specified test targets (integration test files in the <code>tests/</code> directory or test targets declared in Cargo.toml). Each space-separated name is passed as a separate <code>--test</code> argument.<br/><br/>This selects <em>which test binary to build</em> — distinct from the Test Name filter which selects <em>which test functions to run</em> within a binary.")]
-    [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-    [VisibilityRule("Targets", PlugInRuleOperator.ContainsAny, "Tests")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Tests")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public override string? Test { get; set; }
 
     [DataMember(Order = 55)]
     [PlugInProperty("Targets", "Bench", Order = 55, Expandable = true, Group = "Targets",
-        Type = PlugInPropertyType.String, Description = "Space-separated benchmark target names. [--bench]",
+        Type = PlugInPropertyType.Text, Description = "Space-separated benchmark target names. [--bench]",
         HoverInformation = "Test only the specified benchmark targets by name. Each space-separated name is passed as a separate <code>--bench</code> argument.")]
-    [VisibilityRule("AllTargets", PlugInRuleOperator.Equals, "False")]
-    [VisibilityRule("Targets", PlugInRuleOperator.ContainsAny, "Benches")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("AllTargets", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("Targets", PlugInRuleOperator.Contains, "Benches")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public override string? Bench { get; set; }
 
     /// <summary>
@@ -109,7 +109,7 @@ public class CargoTestAction : CargoCompilationActionBase
     /// </summary>
     [DataMember(Order = 56)]
     [PlugInProperty("Targets", "Test Name", Order = 56, Expandable = true, Group = "Targets",
-        Type = PlugInPropertyType.String, Description = "Filter tests by name substring. Only tests containing this string will be run. [TESTNAME]",
+        Type = PlugInPropertyType.Text, Description = "Filter tests by name substring. Only tests containing this string will be run. [TESTNAME]",
         HoverInformation = "Substring filter — only tests whose fully qualified name contains this string will run. This is not a regex; it is a simple substring match.")]
     public string? TestName { get; set; }
 
@@ -117,16 +117,16 @@ public class CargoTestAction : CargoCompilationActionBase
 
     [DataMember(Order = 65)]
     [PlugInProperty("Compilation", "No run (compile only)", Order = 65, Group = "Compilation",
-        Type = PlugInPropertyType.Bool, Default = "False", Description = "Compile tests but do not run them. [--no-run]",
+        Type = PlugInPropertyType.Boolean, Default = "False", Description = "Compile tests but do not run them. [--no-run]",
         HoverInformation = "Compiles all test targets without executing them. Useful for verifying that tests compile successfully, for example in a separate CI stage before running them.")]
-    [VisibilityRule("Doc", PlugInRuleOperator.Equals, "False")]
+    [VisibilityRule("Doc", PlugInRuleOperator.EqualTo, "False")]
     public bool NoRun { get; set; }
 
     // ── Options ────────────────────────────────────────────────────────────
 
     [DataMember(Order = 72)]
     [PlugInProperty("Options", "No fail fast", Order = 72, Group = "Options",
-        Type = PlugInPropertyType.Bool, Default = "False", Description = "Run all tests regardless of failure. [--no-fail-fast]",
+        Type = PlugInPropertyType.Boolean, Default = "False", Description = "Run all tests regardless of failure. [--no-fail-fast]",
         HoverInformation = "By default, Cargo stops as soon as any test suite fails. Enable this to run <em>all</em> test suites regardless of failures. <strong>Recommended for CI</strong> so that all failures are reported in a single run.")]
     public bool NoFailFast { get; set; }
 
@@ -136,7 +136,7 @@ public class CargoTestAction : CargoCompilationActionBase
     /// </summary>
     [DataMember(Order = 80)]
     [PlugInProperty("Options", "Test Threads", Order = 80, Group = "Options",
-        Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Default = "0", Expandable = true,
+        Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default = "0", Expandable = true,
         Validation = PluginValidationType.PositiveIntegerOr0,
         Description = "Number of threads for running tests in parallel. Set to 0 to use the cargo default (number of logical CPUs). [-- --test-threads]",
         HoverInformation = "Controls how many tests run concurrently within each test suite. This is independent of the Jobs setting, which controls <em>build</em> parallelism. Set to 1 to run tests sequentially — useful when tests share state or files.")]
@@ -147,7 +147,7 @@ public class CargoTestAction : CargoCompilationActionBase
     /// the Test Threads value.
     /// </summary>
     [DataMember(Order = 81)]
-    [PlugInProperty("Settings", "Test Binary Arguments", Order = 81, Size = 6, Type = PlugInPropertyType.StringList,
+    [PlugInProperty("Settings", "Test Binary Arguments", Order = 81, Size = 6, Type = PlugInPropertyType.Memo,
         MaxLength = 10240, Group = "Additional Arguments", Expandable = true,
         Description = "Arguments passed to the test binary after the -- separator.",
         HoverInformation = "Arguments passed directly to the Rust test harness after the <code>--</code> separator. Common options:<br/><code>--nocapture</code> — show println!/eprintln! output from tests<br/><code>--test-threads N</code> — override thread count<br/><code>--ignored</code> — run only <code>#[ignore]</code> tests<br/><code>--include-ignored</code> — run ignored tests alongside normal tests<br/><code>--exact</code> — match test name exactly instead of substring",
@@ -158,7 +158,7 @@ public class CargoTestAction : CargoCompilationActionBase
 
     [DataMember(Order = 85)]
     [PlugInProperty("Options", "Fail action if any tests fail", Order = 85, Group = "Options",
-        Type = PlugInPropertyType.Bool, Default = "True", Description = "Fail the action if any tests fail. Untick to always succeed regardless of test results.")]
+        Type = PlugInPropertyType.Boolean, Default = "True", Description = "Fail the action if any tests fail. Untick to always succeed regardless of test results.")]
     public bool FailOnTestFailure { get; set; }
 
     // ── Validation ─────────────────────────────────────────────────────────
@@ -285,12 +285,12 @@ public class CargoTestAction : CargoCompilationActionBase
         // registers nothing.
         if (results != null && results.Total > 0)
         {
-            context.SendLogMessage(new Message(MessageStatusType.Info,
+            context.SendLogMessage(new Message(MessageStatusType.Information,
                 $"Cargo test results: {results}"));
             // This is the number of individual tests sent to the server; it can differ from
             // results.Total.
             int registeredCount = results.UnitTests?.Count ?? 0;
-            context.SendLogMessage(new Message(MessageStatusType.Info,
+            context.SendLogMessage(new Message(MessageStatusType.Information,
                 $"Registering {registeredCount} unit tests with server"));
             context.RegisterUnitTests(results.UnitTests, results.UnitTestTotals);
             // Shelved-test metrics are adjusted after registration.

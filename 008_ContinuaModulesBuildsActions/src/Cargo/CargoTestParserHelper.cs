@@ -162,7 +162,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
 
                         case "ignored":
                             passedTest = false;
-                            testResult = BuildStepUnitTestResult.Ignored;
+                            testResult = BuildStepUnitTestResult.Inconclusive;
                             string reason = ignoreReason;
                             resultState = string.IsNullOrEmpty(reason) ? "Ignored" : "Ignored: " + reason;
                             // Ignored tests are reported but excluded from result analysis, and
@@ -206,18 +206,18 @@ namespace Continua.Modules.Builds.Actions.Cargo
             int fixtureCount = seenFilteredNames.Count;
             var metrics = new List<IMetricTotalInfo>
             {
-                context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "CaseCount", caseCount, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "CaseCount", caseCount, MetricType.Integer),
                 context.CreateMetricTotal("UnitTests", "TotalTime", totalDurationSeconds, MetricType.Time),
-                context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Error", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "NotRun", ignored, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Ignored", ignored, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Skipped", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Count)
+                context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Error", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "NotRun", ignored, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Ignored", ignored, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Skipped", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Integer)
             };
             // Shelved count is computed from the built results rather than from the output.
             int shelvedTestCount = UnitTestHelper.GetShelvedTestCount(context, testResults, null);

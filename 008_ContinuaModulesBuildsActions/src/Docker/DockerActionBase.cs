@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "Working Directory", Order = 1, IsRequired = false, Expandable = true, Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Working Directory", Order = 1, IsRequired = false, Expandable = true, Type = PlugInPropertyType.Text,
               Description = "The directory from where Docker commands should be run. Defaults to the workspace folder if left empty.",
             PlaceHolderText = @"$Workspace$")]
         public virtual string WorkingDirectory { get; set; }
@@ -43,43 +43,43 @@ namespace Continua.Modules.Builds.Actions.Docker
         public bool UseRemoteDockerHost { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Host", "Docker Host URL", Order = 3,Group = "Host", Expandable = true, Type = PlugInPropertyType.String,
+        [PlugInProperty("Host", "Docker Host URL", Order = 3,Group = "Host", Expandable = true, Type = PlugInPropertyType.Text,
             Description = "Docker host to run Docker commands from. [--host]", PlaceHolderText = @"docker.ourswarm.company.com or 10.0.1.172")]
-        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.EqualTo, "true")]
         public string DockerHostURL { get; set; }
 
         [DataMember(Order = 4)]
         [PlugInProperty("Host", "Use TLS", Order = 4, Group = "Host", Type = PlugInPropertyType.Boolean,
             Description = "Tick to connect to the Docker host using TLS. [--tls]")]
-        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.EqualTo, "true")]
         public bool UseTLS { get; set; }
 
         [DataMember(Order = 5)]
         [PlugInProperty("Host", "Verify TLS", Order = 5, Group = "Host", Type = PlugInPropertyType.Boolean,
             Description = "Verify the certificate with a root authority. [--tlsverify]")]
-        [VisibilityRule("UseTLS", PlugInRuleOperator.IsEqual, "true")]
-        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("UseTLS", PlugInRuleOperator.EqualTo, "true")]
+        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.EqualTo, "true")]
         public bool VerifyTLS { get; set; }
 
         [DataMember(Order = 6)]
-        [PlugInProperty("Host", "CA Certificate", Order = 6, Group = "Host", Expandable = true, UseFileSpecs = true, FileSpecs = "pem", Type = PlugInPropertyType.String,
+        [PlugInProperty("Host", "CA Certificate", Order = 6, Group = "Host", Expandable = true, UseFileSpecs = true, FileSpecs = "pem", Type = PlugInPropertyType.Text,
             Description = "Path to Docker host CA certificate file. [--tlscacert]",
             PlaceHolderText = "ca.pem")]
-        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.EqualTo, "true")]
         public string DockerHostCACertificate { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Host", "Certificate", Order = 7, Group = "Host", Expandable = true, UseFileSpecs = true, FileSpecs = "pem", Type = PlugInPropertyType.String,
+        [PlugInProperty("Host", "Certificate", Order = 7, Group = "Host", Expandable = true, UseFileSpecs = true, FileSpecs = "pem", Type = PlugInPropertyType.Text,
             Description = "Path to Docker host certificate file. [--tlscert]",
             PlaceHolderText = "cert.pem")]
-        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.EqualTo, "true")]
         public string DockerHostCertificate { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Host", "Docker Host Key", Order = 8, Group = "Host", UseFileSpecs = true, FileSpecs = "pem", Expandable = true, Type = PlugInPropertyType.String,
+        [PlugInProperty("Host", "Docker Host Key", Order = 8, Group = "Host", UseFileSpecs = true, FileSpecs = "pem", Expandable = true, Type = PlugInPropertyType.Text,
             Description = "Path to Docker host key file. [--tlskey]",
             PlaceHolderText = "key.pem")]
-        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("UseRemoteDockerHost", PlugInRuleOperator.EqualTo, "true")]
         public string DockerHostKey { get; set; }
 
         [DataMember(Order = 9)]
@@ -87,9 +87,9 @@ namespace Continua.Modules.Builds.Actions.Docker
         public bool LogStandardOutput { get; set; }
 
         [DataMember(Order = 10)]
-        [PlugInProperty("Options", "Log Level", Order = 10, Group = "Options", Type = PlugInPropertyType.Enum, 
+        [PlugInProperty("Options", "Log Level", Order = 10, Group = "Options", Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Info")]
-        [VisibilityRule("LogStandardOutput", PlugInRuleOperator.IsEqual, "true")]
+        [VisibilityRule("LogStandardOutput", PlugInRuleOperator.EqualTo, "true")]
         public virtual DockerLogLevel LogLevel { get; set; }
 
         protected DockerActionBase()

@@ -29,7 +29,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 			"Registry Server",
 			"Registry",
 			Order = 20,
-			Expandable = true, Type = PlugInPropertyType.String,
+			Expandable = true, Type = PlugInPropertyType.Text,
 			Description = "The URL or server name to the registry to upload the image to. Leave blank to use Docker Hub.",
 			PlaceHolderText = "https://index.docker.io/v1/")]
 		public string RegistryServer { get; set; }
@@ -43,7 +43,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 			"Username",
 			"Registry",
 			Order = 21,
-			Expandable = true, Type = PlugInPropertyType.String,
+			Expandable = true, Type = PlugInPropertyType.Text,
 			IsUserNameField = true,
 			Description = "Username for the registry account.",
 			PlaceHolderText = "timmy")]
@@ -165,16 +165,16 @@ namespace Continua.Modules.Builds.Actions.Docker
 			switch (commandName)
 			{
 				case "login":
-					context.SendLogMessage(new Message(MessageStatusType.Info, string.Empty, true));
-					context.SendLogMessage(new Message(MessageStatusType.Info, "Logging into Docker registry", true));
+					context.SendLogMessage(new Message(MessageStatusType.Information, string.Empty, true));
+					context.SendLogMessage(new Message(MessageStatusType.Information, "Logging into Docker registry", true));
 					break;
 				case "logout":
-					context.SendLogMessage(new Message(MessageStatusType.Info, string.Empty, true));
-					context.SendLogMessage(new Message(MessageStatusType.Info, "Logging out of Docker registry", true));
+					context.SendLogMessage(new Message(MessageStatusType.Information, string.Empty, true));
+					context.SendLogMessage(new Message(MessageStatusType.Information, "Logging out of Docker registry", true));
 					break;
 				default:
-					context.SendLogMessage(new Message(MessageStatusType.Info, string.Empty, true));
-					context.SendLogMessage(new Message(MessageStatusType.Info, "Running main Docker command", true));
+					context.SendLogMessage(new Message(MessageStatusType.Information, string.Empty, true));
+					context.SendLogMessage(new Message(MessageStatusType.Information, "Running main Docker command", true));
 					break;
 			}
 			// The blank line and heading come before the base logging for each stage.

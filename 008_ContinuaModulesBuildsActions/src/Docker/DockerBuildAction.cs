@@ -38,7 +38,7 @@ namespace Continua.Modules.Builds.Actions.Docker
 			Order = 1,
 			IsRequired = false,
 			Expandable = true,
-			Type = PlugInPropertyType.String,
+			Type = PlugInPropertyType.Text,
 			Description = "The directory from where Docker commands should be run. Defaults to the location of the Dockerfile or the workspace folder if left empty.",
 			PlaceHolderText = "$Workspace$")]
         public override string WorkingDirectory { get; set; }
@@ -49,7 +49,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Docker Context",
             Order = 101,
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The path or URL to the set of Docker files to build. Leave blank to use the working directory.")]
         public string DockerContext { get; set; }
 
@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Image Name",
             Order = 102,
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = @"^\s*[\w\d\-\.:@/]*\s*$",
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Dockerfile Path",
             Order = 103,
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The location of the Dockerfile containing the instructions for building the docker image. The file must reside in the Docker Context. Leave blank to default to a file named DockerFile in the root of the build context. [--file]",
             PlaceHolderText = "$Workspace$\\Dockerfile")]
         public string DockerFile { get; set; }
@@ -85,7 +85,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Target Build Stage",
             Order = 104,
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The name of an intermediate build stage to use as a final stage for the resulting image. [--target]")]
         public string Target { get; set; }
 
@@ -98,7 +98,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             PlaceHolderText = "variable_name=variable_value",
             Expandable = true,
             MaxLength = 10240,
-            Type = PlugInPropertyType.List,
+            Type = PlugInPropertyType.Memo,
 			Size = 6,
             Description = "Variables that can be accessed like regular environment variables in the RUN instruction of the Dockerfile. Specify one name & value pair per line. [--build-arg]")]
         public string[] BuildTimeVariables { get; set; }
@@ -113,7 +113,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             PlaceHolderText = "hostname:ip_address",
             Expandable = true,
             MaxLength = 10240,
-            Type = PlugInPropertyType.List,
+            Type = PlugInPropertyType.Memo,
 			Size = 3,
             Description = "Host IP address mappings to add to the containers host file. [--add-host]")]
         public string[] HostIPMappings { get; set; }
@@ -128,7 +128,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             PlaceHolderText = "label_name=label_value",
             Expandable = true,
             MaxLength = 10240,
-            Type = PlugInPropertyType.List,
+            Type = PlugInPropertyType.Memo,
 			Size = 6,
             Description = "Metadata to add to your docker image. Specify one name & value pair per line. [--label]")]
         public string[] Labels { get; set; }
@@ -150,7 +150,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Isolation Mode",
             Order = 109,
             Expandable = true,
-            Type = PlugInPropertyType.Choice,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = nameof(DockerIsolationMode.Default),
             Description = "The container's isolation technology: Either Process namespace isolation, or Hyper-V hypervisor partition-based isolation. [--isolation]")]
@@ -162,7 +162,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Force removal of intermediate containers. [--force-rm]",
             Order = 110,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool ForceRemove { get; set; }
 
         [DataMember(Order = 111)]
@@ -171,7 +171,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Remove intermediate containers after successful build. [--rm]",
             Order = 111,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool Remove { get; set; }
 
         [DataMember(Order = 112)]
@@ -180,7 +180,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Skip image verification. [--disable-content-trust]",
 			Order = 112,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool DisableContentTrust { get; set; }
 
         [DataMember(Order = 113)]
@@ -189,8 +189,8 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Force image verification. [--disable-content-trust=false]",
 			Order = 113,
-            Type = PlugInPropertyType.Checkbox)]
-        [VisibilityRule(nameof(DisableContentTrust), PlugInRuleOperator.Equals, "False")]
+            Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule(nameof(DisableContentTrust), PlugInRuleOperator.EqualTo, "False")]
         public bool ForceContentTrust { get; set; }
 
         [DataMember(Order = 114)]
@@ -199,7 +199,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Compress the build context using gzip. [--compress]",
             Order = 114,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool Compress { get; set; }
         
         [DataMember(Order = 115)]
@@ -208,7 +208,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Ignore cache when building the image. [--no-cache]",
             Order = 115,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool NoCache { get; set; }
 
         [DataMember(Order = 116)]
@@ -217,7 +217,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Always attempt to pull a newer version of the image. [--pull]",
 			Order = 116,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool Pull { get; set; }
 
         [DataMember(Order = 117)]
@@ -226,7 +226,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
             "Write the image ID to the image file. [--iidfile]",
 			Order = 117,
-            Type = PlugInPropertyType.Checkbox)]
+            Type = PlugInPropertyType.Boolean)]
         public bool WriteImageIdToFile { get; set; }
         
         [DataMember(Order = 118)]

@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             "Settings",
 			"Command Line",
             IsRequired = true,
-			Expandable = true, Type = PlugInPropertyType.String,
+			Expandable = true, Type = PlugInPropertyType.Text,
 			MaxLength = 10240,
 			Description = "Docker command line and arguments.")]
 		public string CommandLine { get; set; }

@@ -20,7 +20,7 @@ namespace Continua.Modules.Builds.Actions.Docker
     {
         [DataMember(Order = 101)]
         [PlugInProperty(NameofStrings.Settings, "Container ID", Order = 101, IsRequired = true, Expandable = true, 
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "ID of the container to create a new image from.",
             PlaceHolderText = "your-username/webapp:$Build.Id$")]
         public string ContainerId { get; set; }
@@ -29,25 +29,25 @@ namespace Continua.Modules.Builds.Actions.Docker
             Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = "^\\s*[\\w\\d\\-\\.:@/]*\\s*$",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Target name and tag for the image in the format [registry/]user_name/image-name[:tag]",
             PlaceHolderText = "registry_name/user_name/image_name:$Build.Id$")]
         public string TargetImageName { get; set; }
         [DataMember(Order = 103)]
         [PlugInProperty(NameofStrings.Settings, "Author", Order = 103, Group = NameofStrings.Settings, Expandable = true, 
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             PlaceHolderText = "$Build.StartedBy.FullName$ $Build.StartedBy.EmailAddress")]
         public string Author { get; set; }
         [DataMember(Order = 104)]
         [PlugInProperty(NameofStrings.Settings, "Commit Message", Order = 104, Expandable = true,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String)]
+            Type = PlugInPropertyType.Text)]
         public string Message { get; set; }
         [DataMember(Order = 105)]
         [PlugInProperty(NameofStrings.Settings, "Change", Order = 105, Group = NameofStrings.Settings, Expandable = true,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Dockerfile instruction to apply to the created image [--change]. Supported instructions are: CMD|ENTRYPOINT|ENV|EXPOSE|LABEL|ONBUILD|USER|VOLUME|WORKDIR",
             PlaceHolderText = "ENV BuildWithContinuaCI true")]
         public string Change { get; set; }

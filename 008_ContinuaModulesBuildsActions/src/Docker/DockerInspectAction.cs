@@ -28,44 +28,44 @@ namespace Continua.Modules.Builds.Actions.Docker
     {
         [DataMember(Order = 101)]
         [PlugInProperty(NameofStrings.Settings, "Object Identifier", Order = 101, IsRequired = true, Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The ID or name of the object (e.g. container, image, volume, network, node, service, or task) to inspect.")]
         public string Identifier { get; set; }
         [DataMember(Order = 102)]
         [PlugInProperty(NameofStrings.Settings, "Type", Order = 102, IsRequired = false, Expandable = false,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = nameof(DockerObjectType.Any),
             Description = "The type of object that we are inspecting. If you leave this as 'Any', a container will be inspected in preference to an image with the same name. [--type]")]
         public DockerObjectType ObjectType { get; set; }
         [DataMember(Order = 103)]
         [PlugInProperty(NameofStrings.Settings, "Value Selection Format", Order = 103, Group = "Value Selection", IsRequired = false, Expandable = false,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = nameof(DockerSelectionFormat.GoTemplate))]
         public DockerSelectionFormat SelectionFormat { get; set; }
         [DataMember(Order = 104)]
         [PlugInProperty(NameofStrings.Settings, "JSONPath", Order = 104, Group = "Value Selection", IsRequired = true, Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Enter a JSONPath query to select a value to output to a variable",
             PlaceHolderText = "")]
-        [VisibilityRule(nameof(SelectionFormat), PlugInRuleOperator.Equals, nameof(DockerSelectionFormat.JsonPath))]
+        [VisibilityRule(nameof(SelectionFormat), PlugInRuleOperator.EqualTo, nameof(DockerSelectionFormat.JsonPath))]
         public string JsonPath { get; set; }
         [DataMember(Order = 105)]
         [PlugInProperty(NameofStrings.Settings, "Ignore errors if JSONPath does not match a node. Log warning only", Order = 105, Group = "Value Selection", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(SelectionFormat), PlugInRuleOperator.Equals, nameof(DockerSelectionFormat.JsonPath))]
+        [VisibilityRule(nameof(SelectionFormat), PlugInRuleOperator.EqualTo, nameof(DockerSelectionFormat.JsonPath))]
         public bool WarnOnlyIfJsonQueryFails { get; set; }
         [DataMember(Order = 106)]
         [PlugInProperty(NameofStrings.Settings, "Go Template", Order = 106, Group = "Value Selection", IsRequired = true, Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Enter a Go template to select a value to output to a variable. See <a href=\"https://docs.docker.com/config/formatting/#join\" target=\"_blank\">Format command</a>. [--format]",
             PlaceHolderText = "{{ .NetworkSettings.Networks.nat.IPAddress }}")]
-        [VisibilityRule(nameof(SelectionFormat), PlugInRuleOperator.Equals, nameof(DockerSelectionFormat.GoTemplate))]
+        [VisibilityRule(nameof(SelectionFormat), PlugInRuleOperator.EqualTo, nameof(DockerSelectionFormat.GoTemplate))]
         public string GoTemplate { get; set; }
 
         [DataMember(Order = 107)]
         [PlugInProperty(NameofStrings.Settings, "Output Variable",
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Group = "Value Selection",

@@ -23,7 +23,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = "^\\s*[\\w\\d\\-\\.:@/]*\\s*$",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name of the image to pull from the registry in the format your-username/image-name[:tag|@digest]",
             PlaceHolderText = "your-username/webapp:latest")]
         public string ImageName { get; set; }

@@ -22,7 +22,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             Validation = PluginValidationType.None,
             CustomValidationMessage = " can only contain alphanumeric characters (no spaces) and the following special characters: _-.:/@",
             CustomValidationRegex = "^\\s*[\\w\\d\\-\\.:@/]*\\s*$",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name of the image to push to the registry in the format your-username/image-name[:tag]",
             PlaceHolderText = "your-username/webapp:$Build.Id$")]
         public string ImageName { get; set; }

@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
         /// to OEM even though the attribute shows UTF8.
         /// </summary>
         [DataMember]
-        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Select, Default = "UTF8", UseSmallInputBox = true, Group = "Environment", HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Process Output", "Encoding Name", Order = 1100, Type = PlugInPropertyType.Selection, Default = "UTF8", UseSmallInputBox = true, Group = "Environment", HoverInformation = "If your output encoding is not listed, select 'Other Code Page' to enter a code page number.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public override ActionProcessEncoding ProcessOutputEncodingType { get; set; }
 
         #endregion

@@ -18,27 +18,27 @@ namespace Continua.Modules.Builds.Actions.NPMActions
 
         [DataMember(Order = 51)]
         [PlugInProperty("Settings", "Use custom registry. [--registry]",
-                        Type = PlugInPropertyType.CheckBox, IsRequired = false, Expandable = true, Default = "False")]
+                        Type = PlugInPropertyType.Boolean, IsRequired = false, Expandable = true, Default = "False")]
         public bool UseCustomRegistry { get; set; }
 
         [DataMember(Order = 52)]
-        [PlugInProperty("Options", "Registry URL", Group = "Registry", Type = PlugInPropertyType.TextBox,
+        [PlugInProperty("Options", "Registry URL", Group = "Registry", Type = PlugInPropertyType.Text,
                         IsRequired = false, Expandable = true, PlaceHolderText = "https://registry.npmjs.org/",
                         Description = "Note that the end slash may be important for some registries.",
                         Default = "")]
-        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.EqualTo, "true")]
         public string Registry { get; set; }
 
         [DataMember(Order = 53)]
-        [PlugInProperty("Options", "Username", Group = "Registry", Type = PlugInPropertyType.TextBox,
+        [PlugInProperty("Options", "Username", Group = "Registry", Type = PlugInPropertyType.Text,
                         IsRequired = false, Expandable = true, IsUserNameField = true, PlaceHolderText = "jdoe", Default = "")]
-        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.EqualTo, "true")]
         public string RegistryUsername { get; set; }
 
         [DataMember(Order = 54)]
         [PlugInProperty("Options", "Password", Group = "Registry", Description = "Password or API key.", Type = PlugInPropertyType.Password,
                         HasAssociatedUserNameField = true, IsRequired = false, Expandable = true, Default = "")]
-        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.EqualTo, "true")]
         public string RegistryPassword
         {
             get {
@@ -63,15 +63,15 @@ namespace Continua.Modules.Builds.Actions.NPMActions
         public string PrivateRegistryPassword { get; set; }
 
         [DataMember(Order = 55)]
-        [PlugInProperty("Options", "Email Address", Group = "Registry", Type = PlugInPropertyType.TextBox,
+        [PlugInProperty("Options", "Email Address", Group = "Registry", Type = PlugInPropertyType.Text,
                         IsRequired = false, Expandable = true, PlaceHolderText = "", Default = "")]
-        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.EqualTo, "true")]
         public string RegistryEmail { get; set; }
 
         [DataMember(Order = 56)]
         [PlugInProperty("Options", "Always authenticate", Group = "Registry", Description = "Indicates that all requests to the given registry should include authorisation information.",
-                        Type = PlugInPropertyType.CheckBox, IsRequired = false, Expandable = true, Default = "False")]
-        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.Equals, "true")]
+                        Type = PlugInPropertyType.Boolean, IsRequired = false, Expandable = true, Default = "False")]
+        [VisibilityRule("UseCustomRegistry", PlugInRuleOperator.EqualTo, "true")]
         public bool RegistryAlwaysAuth { get; set; }
 
         protected override List<string> GetNpmProjectConfigFileContents(IBuildSteppingContext context)

@@ -24,7 +24,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
         [DataMember(Order = 1)]
         [PlugInProperty("Settings",
             "Working Folder",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 1,
             IsRequired = true,
             Expandable = true,
@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
             "Command",
             IsRequired = true,
             Order = 2,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "Name of the script command to run.",
             PlaceHolderText = "build")]
@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
         [PlugInProperty("Settings",
             "Command Arguments",
             Order = 3,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "Arguments to pass to the script command. [--]")]
         public string CommandArguments { get; set; }
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
             "Script Shell",
             Order = 4,
             Group = "Settings",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             PlaceHolderText = "$Agent.Bash.Default.Path$",
             Expandable = true,
             Description = "Path to the shell to use to run the script. Leave blank to use the default 'cmd.exe'. [script-shell]")]

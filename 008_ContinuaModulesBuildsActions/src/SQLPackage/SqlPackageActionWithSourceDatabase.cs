@@ -18,12 +18,12 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         private string _sourceConnectionString, _sourcePassword;
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Source", "Source Type", Order = 20, Group = "Source", IsRequired = true, Expandable = true, Type = PlugInPropertyType.Enum, Description = "", PlaceHolderText = "", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "File")]
+        [PlugInProperty("Source", "Source Type", Order = 20, Group = "Source", IsRequired = true, Expandable = true, Type = PlugInPropertyType.Selection, Description = "", PlaceHolderText = "", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "File")]
         public virtual SqlPackageConnectionType SourceConnectionType { get; set; }
 
         [DataMember(Order = 22)]
         [PlugInProperty("Source", "Connection String", Order = 22, Group = "Source", Expandable = true, IsRequired = true, Default = "", Type = PlugInPropertyType.Password, Description = "A valid SQL Server/Azure connection string to connect to the source database. [/SourceConnectionString]")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionString")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionString")]
         public string SourceConnectionString
         {
             // The getter masks any stored value as asterisks; only null and the not-copied marker
@@ -38,29 +38,29 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         [DataMember(Order = 24)]
         [PlugInProperty("Source", "Server Name", Order = 24, Group = "Source", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text, Description = "The name of the server hosting the source database. [/SourceServerName]", PlaceHolderText = "SERVER\\INSTANCE")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string SourceServerName { get; set; }
 
         [DataMember(Order = 25)]
         [PlugInProperty("Source", "Database Name", Order = 25, Group = "Source", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text, Description = "The name of the source database. [/SourceDatabaseName]", PlaceHolderText = "Production")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string SourceDatabaseName { get; set; }
 
         [DataMember(Order = 26)]
-        [PlugInProperty("Source", "Authentication Type", Order = 26, Group = "Source", IsRequired = true, Default = "UsernameAndPassword", Type = PlugInPropertyType.Enum, HoverInformation = "Note, when using Windows Authentication, the user account that the Agent service is logged in as will need permissions to access the source database", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [PlugInProperty("Source", "Authentication Type", Order = 26, Group = "Source", IsRequired = true, Default = "UsernameAndPassword", Type = PlugInPropertyType.Selection, HoverInformation = "Note, when using Windows Authentication, the user account that the Agent service is logged in as will need permissions to access the source database", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public SqlPackageAuthenticationType SourceAuthenticationType { get; set; }
 
         [DataMember(Order = 27)]
         [PlugInProperty("Source", "Username", Order = 27, Group = "Source", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text, IsUserNameField = true)]
-        [VisibilityRule("SourceAuthenticationType", PlugInRuleOperator.Equals, "UsernameAndPassword")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("SourceAuthenticationType", PlugInRuleOperator.EqualTo, "UsernameAndPassword")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string SourceUsername { get; set; }
 
         [DataMember(Order = 28)]
         [PlugInProperty("Source", "Password", Order = 28, Group = "Source", Expandable = true, Default = "", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true)]
-        [VisibilityRule("SourceAuthenticationType", PlugInRuleOperator.Equals, "UsernameAndPassword")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("SourceAuthenticationType", PlugInRuleOperator.EqualTo, "UsernameAndPassword")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string SourcePassword
         {
             get => this._sourcePassword == null || this._sourcePassword == "_ʘʘ_(Not Copied)_ʘʘ_" ? this._sourcePassword : "**********";
@@ -72,18 +72,18 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public string PrivateSourcePassword { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty("Source", "Use SQL encryption. [/SourceEncryptConnection]", Order = 33, Group = "Source", Expandable = true, Default = "False", Type = PlugInPropertyType.Bool)]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [PlugInProperty("Source", "Use SQL encryption. [/SourceEncryptConnection]", Order = 33, Group = "Source", Expandable = true, Default = "False", Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public bool SourceEncryptConnection { get; set; }
 
         [DataMember(Order = 34)]
-        [PlugInProperty("Source", "Trust server certificate", Order = 34, Group = "Source", Expandable = true, Default = "False", Type = PlugInPropertyType.Bool, Description = "Tick to bypass SSL certificate validation. [/SourceTrustServerCertificate]")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [PlugInProperty("Source", "Trust server certificate", Order = 34, Group = "Source", Expandable = true, Default = "False", Type = PlugInPropertyType.Boolean, Description = "Tick to bypass SSL certificate validation. [/SourceTrustServerCertificate]")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public bool SourceTrustServerCertificate { get; set; }
 
         [DataMember(Order = 35)]
         [PlugInProperty("Source", "Connection Timeout", Order = 35, Group = "Source", Expandable = true, Default = "", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Text, Description = "The timeout for establishing a connection to the database in seconds. Leave blank to use the default of 15 seconds. [/SourceTimeout]")]
-        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("SourceConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string SourceTimeout { get; set; }
 
         protected virtual void AddSourceDatabaseParameters(IBuildSteppingContext context, ProcessArguments args)

@@ -18,12 +18,12 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         private string _targetConnectionString, _targetPassword;
 
         [DataMember(Order = 40)]
-        [PlugInProperty("Target", "Connection Type", Order = 40, Group = "Target", IsRequired = true, Expandable = true, Type = PlugInPropertyType.Enum, Description = "", PlaceHolderText = "", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "File")]
+        [PlugInProperty("Target", "Connection Type", Order = 40, Group = "Target", IsRequired = true, Expandable = true, Type = PlugInPropertyType.Selection, Description = "", PlaceHolderText = "", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), ValueOptionsGetterExcludeDisplayNames = "File")]
         public virtual SqlPackageConnectionType TargetConnectionType { get; set; }
 
         [DataMember(Order = 41)]
         [PlugInProperty("Target", "Connection String", Order = 41, Group = "Target", Expandable = true, IsRequired = true, Default = "", Type = PlugInPropertyType.Password, Description = "A valid SQL Server/Azure connection string to connect to the target database. [/TargetConnectionString]")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionString")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionString")]
         public string TargetConnectionString
         {
             // Masks any real value as asterisks; only null and the not-copied marker are returned
@@ -38,7 +38,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         [DataMember(Order = 43)]
         [PlugInProperty("Target", "Server Name", Order = 43, Group = "Target", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text, Description = "The name of the server hosting the target database. [/TargetServerName]", PlaceHolderText = "SERVER\\INSTANCE")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string TargetServerName { get; set; }
 
         /// <summary>
@@ -47,24 +47,24 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         /// </summary>
         [DataMember(Order = 44)]
         [PlugInProperty("Target", "Database Name", Order = 44, Group = "Target", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text, Description = "The name of the target database. [/TargetDatabaseName]", PlaceHolderText = "Production")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.NotEquals, "ConnectionString")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.NotEqualTo, "ConnectionString")]
         public string TargetDatabaseName { get; set; }
 
         [DataMember(Order = 45)]
-        [PlugInProperty("Target", "Authentication Type", Order = 45, Group = "Target", Default = "UsernameAndPassword", IsRequired = true, Type = PlugInPropertyType.Enum, HoverInformation = "Note, when using Windows Authentication, the user account that the Agent service is logged in as will need permissions to access the source database", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [PlugInProperty("Target", "Authentication Type", Order = 45, Group = "Target", Default = "UsernameAndPassword", IsRequired = true, Type = PlugInPropertyType.Selection, HoverInformation = "Note, when using Windows Authentication, the user account that the Agent service is logged in as will need permissions to access the source database", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public SqlPackageAuthenticationType TargetAuthenticationType { get; set; }
 
         [DataMember(Order = 46)]
         [PlugInProperty("Target", "Username", Order = 46, Group = "Target", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text, IsUserNameField = true)]
-        [VisibilityRule("TargetAuthenticationType", PlugInRuleOperator.Equals, "UsernameAndPassword")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("TargetAuthenticationType", PlugInRuleOperator.EqualTo, "UsernameAndPassword")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string TargetUsername { get; set; }
 
         [DataMember(Order = 47)]
         [PlugInProperty("Target", "Password", Order = 47, Group = "Target", Expandable = true, Default = "", Type = PlugInPropertyType.Password, HasAssociatedUserNameField = true)]
-        [VisibilityRule("TargetAuthenticationType", PlugInRuleOperator.Equals, "UsernameAndPassword")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("TargetAuthenticationType", PlugInRuleOperator.EqualTo, "UsernameAndPassword")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string TargetPassword
         {
             get => this._targetPassword == null || this._targetPassword == "_ʘʘ_(Not Copied)_ʘʘ_" ? this._targetPassword : "**********";
@@ -76,18 +76,18 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public string PrivateTargetPassword { get; set; }
 
         [DataMember(Order = 50)]
-        [PlugInProperty("Target", "Use SQL encryption. [/TargetEncryptConnection]", Order = 50, Group = "Target", Expandable = true, Default = "False", Type = PlugInPropertyType.Bool)]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [PlugInProperty("Target", "Use SQL encryption. [/TargetEncryptConnection]", Order = 50, Group = "Target", Expandable = true, Default = "False", Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public bool TargetEncryptConnection { get; set; }
 
         [DataMember(Order = 51)]
-        [PlugInProperty("Target", "Trust server certificate", Order = 51, Group = "Target", Expandable = true, Default = "False", Type = PlugInPropertyType.Bool, Description = "Tick to bypass SSL certificate validation. [/TargetTrustServerCertificate]")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [PlugInProperty("Target", "Trust server certificate", Order = 51, Group = "Target", Expandable = true, Default = "False", Type = PlugInPropertyType.Boolean, Description = "Tick to bypass SSL certificate validation. [/TargetTrustServerCertificate]")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public bool TargetTrustServerCertificate { get; set; }
 
         [DataMember(Order = 52)]
         [PlugInProperty("Target", "Connection Timeout", Order = 52, Group = "Target", Expandable = true, Default = "", Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Text, Description = "The timeout for establishing a connection to the database in seconds. Left blank to use the default of 15 seconds. [/TargetTimeout]")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.Equals, "ConnectionProperties")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "ConnectionProperties")]
         public string TargetTimeout { get; set; }
 
         protected virtual void AddTargetDatabaseParameters(IBuildSteppingContext context, ProcessArguments args)

@@ -21,21 +21,21 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         #region Options
 
         [DataMember(Order = 40)]
-        [PlugInProperty("Logging", "Logging Verbosity", Order = 40, Default = "Normal", Description = "Specifies the amount of information to display in the build log. [/Quiet|/Diagnostics]", Type = PlugInPropertyType.Enum, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Logging", "Logging Verbosity", Order = 40, Default = "Normal", Description = "Specifies the amount of information to display in the build log. [/Quiet|/Diagnostics]", Type = PlugInPropertyType.Selection, Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public SqlPackageVerbosity Verbosity { get; set; }
 
         [DataMember(Order = 12)]
         [PlugInProperty("Options", "Command Timeout", Order = 12, Group = "Options", Default = "", Expandable = true, Validation = PluginValidationType.ExpandablePositiveIntegerOr0,
-            Type = PlugInPropertyType.String, Description = "The command timeout in seconds when executing queries against SQL Server. Leave blank to use the default of 30 seconds. [/p:CommandTimeout]")]
+            Type = PlugInPropertyType.Text, Description = "The command timeout in seconds when executing queries against SQL Server. Leave blank to use the default of 30 seconds. [/p:CommandTimeout]")]
         public string CommandTimout { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Options", "Max Parallelism", Order = 13, Group = "Options", Default = "8", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0,
+        [PlugInProperty("Options", "Max Parallelism", Order = 13, Group = "Options", Default = "8", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0,
             MaxLength = 3, Description = "Degree of parallelism for concurrent operations running against a database. [/MaxParallelism]")]
         public int MaxParallelism { get; set; }
 
         [DataMember(Order = 14)]
-        [PlugInProperty("Options", "Additional Arguments", Order = 14, Group = "Options", Expandable = true, Default = "", Type = PlugInPropertyType.String,
+        [PlugInProperty("Options", "Additional Arguments", Order = 14, Group = "Options", Expandable = true, Default = "", Type = PlugInPropertyType.Text,
             Description = "Any extra command-line parameters for SQLPackage.exe.", PlaceHolderText = "")]
         public string AdditionalArguments { get; set; }
 
@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         #region Properties
 
         [DataMember(Order = 80)]
-        [PlugInProperty("Properties", "Properties", Order = 80, Group = "Properties", Size = 12, Type = PlugInPropertyType.MultiLineString, MaxLength = 10240, Expandable = true,
+        [PlugInProperty("Properties", "Properties", Order = 80, Group = "Properties", Size = 12, Type = PlugInPropertyType.Memo, MaxLength = 10240, Expandable = true,
             Description = "Specify one property per line. [/p]", PlaceHolderText = "property_name=property_value")]
         public string[] Properties { get; set; }
 

@@ -22,7 +22,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Target File", Order = 10, IsRequired = true, Expandable = true, Default = "",
-            Type = PlugInPropertyType.String, Description = "Path to a target data-tier application package file to save a logical copy of the database schema and data to. This should have the extension .bacpac. [/TargetFile]", PlaceHolderText = @"$Workspace$\extract.bacpac")]
+            Type = PlugInPropertyType.Text, Description = "Path to a target data-tier application package file to save a logical copy of the database schema and data to. This should have the extension .bacpac. [/TargetFile]", PlaceHolderText = @"$Workspace$\extract.bacpac")]
         public string TargetFile { get; set; }
 
         #region Options

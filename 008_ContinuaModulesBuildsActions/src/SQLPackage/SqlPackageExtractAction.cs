@@ -22,7 +22,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Target File", Order = 10, IsRequired = true, Expandable = true, Default = "",
-            Type = PlugInPropertyType.String, Description = "Path to a target data-tier application package file to save the live database snapshot to. This should have the extension .dacpac. [/TargetFile]", PlaceHolderText = @"$Workspace$\extract.dacpac")]
+            Type = PlugInPropertyType.Text, Description = "Path to a target data-tier application package file to save the live database snapshot to. This should have the extension .dacpac. [/TargetFile]", PlaceHolderText = @"$Workspace$\extract.dacpac")]
         public string TargetFile { get; set; }
 
         #region Options

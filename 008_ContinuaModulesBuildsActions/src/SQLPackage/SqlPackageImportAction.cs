@@ -22,7 +22,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         [DataMember(Order = 21)]
         [PlugInProperty("Settings", "Source File", Order = 21, IsRequired = true, Expandable = true, Default = "",
-            Type = PlugInPropertyType.String, FileSpecs = "bacpac", UseFileSpecs = true, Description = "The path to a file to be used as the source. This would generally have the extension .bacpac. [/SourceFile]", PlaceHolderText = @"$Workspace$\source.bacpac")]
+            Type = PlugInPropertyType.Text, FileSpecs = "bacpac", UseFileSpecs = true, Description = "The path to a file to be used as the source. This would generally have the extension .bacpac. [/SourceFile]", PlaceHolderText = @"$Workspace$\source.bacpac")]
         public string SourceFile { get; set; }
 
         #endregion

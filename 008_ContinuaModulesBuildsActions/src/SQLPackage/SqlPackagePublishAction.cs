@@ -23,12 +23,12 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
 
         [DataMember(Order = 23)]
         [PlugInProperty("Settings", "Deployment Script", Order = 23, Expandable = true, Default = "",
-            Type = PlugInPropertyType.String, Description = "An optional file path to output the deployment script to. [/DeployScriptPath]", HoverInformation = "For Azure deployments, if there are TSQL commands to create or modify the master database, a script will be written to the same path but with \"Filename_Master.sql\" as the output file name.",
+            Type = PlugInPropertyType.Text, Description = "An optional file path to output the deployment script to. [/DeployScriptPath]", HoverInformation = "For Azure deployments, if there are TSQL commands to create or modify the master database, a script will be written to the same path but with \"Filename_Master.sql\" as the output file name.",
             PlaceHolderText = @"$Workspace$\DeployScript.sql")]
         public string DeploymentScript { get; set; }
 
         [DataMember(Order = 24)]
-        [PlugInProperty("Settings", "Deployment Report", Order = 24, Expandable = true, Default = "", Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Deployment Report", Order = 24, Expandable = true, Default = "", Type = PlugInPropertyType.Text,
             Description = "An optional file path to output the deployment report to. [/DeployReportPath]", PlaceHolderText = @"$Workspace$\DeployReport.xml")]
         public string DeploymentReport { get; set; }
 

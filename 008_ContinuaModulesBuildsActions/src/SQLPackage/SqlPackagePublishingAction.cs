@@ -13,7 +13,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
     public class SqlPackagePublishingAction : SqlPackageActionWithTargetDatabase
     {
         [DataMember(Order = 21)]
-        [PlugInProperty("Settings", "Source File", Order = 21, IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Source File", Order = 21, IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text,
         FileSpecs = "dacpac", UseFileSpecs = true,
         Description = "The path to a file to be used as the source. This would generally have the extension .dacpac. [/SourceFile]",
         PlaceHolderText = @"$Workspace$\source.dacpac")]
@@ -24,7 +24,7 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
         public bool OverwriteFiles { get; set; }
 
         [DataMember(Order = 26)]
-        [PlugInProperty("Settings", "Publish Profile", Order = 26, Expandable = true, Default = "", UseFileSpecs = true, FileSpecs = "xml", Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Publish Profile", Order = 26, Expandable = true, Default = "", UseFileSpecs = true, FileSpecs = "xml", Type = PlugInPropertyType.Text,
         Description = "The file path to a DAC Publish Profile. The profile defines a collection of properties and variables defining the target database connection and deployment settings. [/Profile]",
         PlaceHolderText = @"$Workspace$\publish.xml")]
         public string PublishProfile { get; set; }

@@ -23,24 +23,24 @@ namespace Continua.Modules.Builds.Actions.SQLPackage
     public class SqlPackageScriptAction : SqlPackagePublishingAction
     {
         [DataMember(Order = 23)]
-        [PlugInProperty("Settings", "Output Path", Order = 23, IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.String,
+        [PlugInProperty("Settings", "Output Path", Order = 23, IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text,
         Description = "The path for the generated script file. [/OutputPath]",
         PlaceHolderText = @"$Workspace$\output.sql")]
         public string OutputPath { get; set; }
 
         [DataMember(Order = 40)]
         [PlugInProperty("Target", "Connection Type", Order = 40, Group = "Target", IsRequired = true, Expandable = true,
-            Type = PlugInPropertyType.Enum, Description = "", PlaceHolderText = "",
+            Type = PlugInPropertyType.Selection, Description = "", PlaceHolderText = "",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public override SqlPackageConnectionType TargetConnectionType { get; set; }
 
 
         [DataMember(Order = 41)]
-        [PlugInProperty("Target", "Target File", Order = 41, Group = "Target", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.String,
+        [PlugInProperty("Target", "Target File", Order = 41, Group = "Target", IsRequired = true, Expandable = true, Default = "", Type = PlugInPropertyType.Text,
          FileSpecs = "dacpac", UseFileSpecs = true,
          Description = "A target file (that is, a .dacpac file) to be used as the target of action instead of a database. [/TargetFile]",
          PlaceHolderText = @"$Workspace$\target.dacpac")]
-        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.IsEqual, "File")]
+        [VisibilityRule("TargetConnectionType", PlugInRuleOperator.EqualTo, "File")]
         public string TargetFile { get; set; }
 
 

@@ -75,7 +75,7 @@ namespace Continua.Modules.Builds.Actions.SSH
             }
 
             // Warn is the level used for stderr text, and it is the only level logged as an error.
-            var isAnErrorMessage = messageStatus == MessageStatusType.Warn;
+            var isAnErrorMessage = messageStatus == MessageStatusType.Warning;
             var isDebug = messageStatus == MessageStatusType.Debug;
             _context.SendLogMessage(messageText, isAnErrorMessage, isDebug, _actionName, true, true);
         }
@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions.SSH
                 try
                 {
                     chan.ExtendedDataReceived += Channel_ExtendedDataReceived;
-                    SendLogMessage(MessageStatusType.Info, "> " + command.MaskedValue, false);
+                    SendLogMessage(MessageStatusType.Information, "> " + command.MaskedValue, false);
                     chan.RequestExec(command.Value);
                     var buffer = new byte[4096];
                     var data = string.Empty;
@@ -144,7 +144,7 @@ namespace Continua.Modules.Builds.Actions.SSH
                                     // Decoding each slice separately can split a multibyte
                                     // character that straddles a 4096-byte read boundary.
                                     var singleLine = _encoding.GetString(buffer, lastdata, i - lastdata);
-                                    SendLogMessage(MessageStatusType.Info, data + singleLine);
+                                    SendLogMessage(MessageStatusType.Information, data + singleLine);
                                     lastdata = i + 1;
                                     data = string.Empty;
                                 }
@@ -161,7 +161,7 @@ namespace Continua.Modules.Builds.Actions.SSH
                     // still logged.
                     if (!string.IsNullOrEmpty(data))
                     {
-                        SendLogMessage(MessageStatusType.Info, data);
+                        SendLogMessage(MessageStatusType.Information, data);
                     }
 
                     // If there was a -1 return from the poll, we don't want to overwrite the result here with an exit status.
@@ -198,7 +198,7 @@ namespace Continua.Modules.Builds.Actions.SSH
                         // cleared so it cannot leak into the next command.
                         if (_errorSB.Length > 0)
                         {
-                            SendLogMessage(MessageStatusType.Warn, _errorSB.ToString());
+                            SendLogMessage(MessageStatusType.Warning, _errorSB.ToString());
                         }
                         _errorSB.Clear();
                     }                    
@@ -223,7 +223,7 @@ namespace Continua.Modules.Builds.Actions.SSH
                     return;
                 }
                 _errorSB.Append(data.Substring(0, i));
-                SendLogMessage(MessageStatusType.Warn, _errorSB.ToString());
+                SendLogMessage(MessageStatusType.Warning, _errorSB.ToString());
                 _errorSB.Clear();
                 _errorSB.Append(data.Substring(i+1));
             }
@@ -244,10 +244,10 @@ namespace Continua.Modules.Builds.Actions.SSH
             {
                 if (!string.IsNullOrWhiteSpace(command.Value))
                 {
-                    SendLogMessage(MessageStatusType.Info, "> " + command.MaskedValue, false);
+                    SendLogMessage(MessageStatusType.Information, "> " + command.MaskedValue, false);
                     scripting.SendCommand(command.Value);
                     var data = scripting.ReadUntilPrompt();
-                    SendLogMessage(MessageStatusType.Info, data);
+                    SendLogMessage(MessageStatusType.Information, data);
                 }
             }
             // Only the shell's final exit code is checked, after every command has run, so a

@@ -31,15 +31,15 @@ namespace Continua.Modules.Builds.Actions.SSH
 
 
         [DataMember(Order = 1)]
-        [PlugInProperty("SSH Run Script", "Host Name", Order = 1, Type = PlugInPropertyType.SingleLineText, IsRequired = true, Expandable = true, PlaceHolderText = "sshhost.ourdomain.com", Description = "The remote SSH host address. Can be URL or IP4 address format.")]
+        [PlugInProperty("SSH Run Script", "Host Name", Order = 1, Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, PlaceHolderText = "sshhost.ourdomain.com", Description = "The remote SSH host address. Can be URL or IP4 address format.")]
         public string HostName { get; set; }
         
         [DataMember(Order = 2)]
-        [PlugInProperty("SSH Run Script", "Port", Order = 2, UseSmallInputBox = true, Type = PlugInPropertyType.Integer, IsRequired = true, Expandable = true, Default = "22", HoverInformation="Typically public SSH servers use a custom SSH port. The default is 22.")]
+        [PlugInProperty("SSH Run Script", "Port", Order = 2, UseSmallInputBox = true, Type = PlugInPropertyType.Numeric, IsRequired = true, Expandable = true, Default = "22", HoverInformation="Typically public SSH servers use a custom SSH port. The default is 22.")]
         public int Port { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("SSH Run Script", "Username", Order = 3, Group="Authentication", Type = PlugInPropertyType.SingleLineText, IsRequired = true, Expandable = true, IsUserNameField = true, Description="The username for logging into the SSH server. The user should have all the permissions required to run the supplied script/commands.")]
+        [PlugInProperty("SSH Run Script", "Username", Order = 3, Group="Authentication", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, IsUserNameField = true, Description="The username for logging into the SSH server. The user should have all the permissions required to run the supplied script/commands.")]
         public string UserName { get; set; }
 
         [DataMember(Order = 4)]
@@ -57,31 +57,31 @@ namespace Continua.Modules.Builds.Actions.SSH
         public string PrivatePassword { get; set; }
 
         [DataMember(Order = 6)]
-        [PlugInProperty("SSH Run Script", "Run Type", Order = 6, Type = PlugInPropertyType.Enum, Default = "Commands", Expandable = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("SSH Run Script", "Run Type", Order = 6, Type = PlugInPropertyType.Selection, Default = "Commands", Expandable = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public SSHRunScriptOption RunOption { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("SSH Run Script", "Script", Order = 7, Type = PlugInPropertyType.MultiLineText, Size = 6, IsRequired = true, Expandable = true, Description="Set of commands to run one after the other on the target host. Note that for each subsequent command to be run, the terminal must return to a shell prompt. It is suggested that this method is used only when running simple commands.")]
-        [VisibilityRule("RunOption", PlugInRuleOperator.Equals, "Commands")]
+        [PlugInProperty("SSH Run Script", "Script", Order = 7, Type = PlugInPropertyType.Memo, Size = 6, IsRequired = true, Expandable = true, Description="Set of commands to run one after the other on the target host. Note that for each subsequent command to be run, the terminal must return to a shell prompt. It is suggested that this method is used only when running simple commands.")]
+        [VisibilityRule("RunOption", PlugInRuleOperator.EqualTo, "Commands")]
         public string[] Script { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("SSH Run Script", "Script File", Order = 8, Type = PlugInPropertyType.SingleLineText, IsRequired = true, UseFileSpecs = true, FileSpecs="|.*sh", Expandable = true, Description="Script file to run on the host system. SFTP is used to upload the file to the host. If the host is not running an SFTP server on the same connection then the action will fail.")]
-        [VisibilityRule("RunOption", PlugInRuleOperator.Equals, "ScriptFile")]
+        [PlugInProperty("SSH Run Script", "Script File", Order = 8, Type = PlugInPropertyType.Text, IsRequired = true, UseFileSpecs = true, FileSpecs="|.*sh", Expandable = true, Description="Script file to run on the host system. SFTP is used to upload the file to the host. If the host is not running an SFTP server on the same connection then the action will fail.")]
+        [VisibilityRule("RunOption", PlugInRuleOperator.EqualTo, "ScriptFile")]
         public string ScriptFile { get; set; }
 
         [DataMember(Order = 9)]
         [PlugInProperty("SSH Run Script", "Convert any Windows newlines (CRLF) in script file to UNIX newlines (LF)", Order = 9, Default = "True", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("RunOption", PlugInRuleOperator.Equals, "ScriptFile")]
+        [VisibilityRule("RunOption", PlugInRuleOperator.EqualTo, "ScriptFile")]
         public bool ConvertCRLFToLF { get; set; }
 
         [DataMember(Order = 10)]
         [PlugInProperty("SSH Run Script", "Clean up script after run", Order = 10, Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("RunOption", PlugInRuleOperator.Equals, "ScriptFile")]
+        [VisibilityRule("RunOption", PlugInRuleOperator.EqualTo, "ScriptFile")]
         public bool CleanUpScriptAfterRun { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("SSH Run Script", "Private Key File", Group="Authentication", Order = 11, Type = PlugInPropertyType.SingleLineText, UseFileSpecs = true, FileSpecs = "pkcs8|ppk|pem|ssleay|key", IsRequired = false, Expandable = true, PlaceHolderText = "$Workspace$\\key_rsa.pem", Description = "Path to a PKCS #8 or SSLeay-format RSA or DSA private key for key-based authentication.")]
+        [PlugInProperty("SSH Run Script", "Private Key File", Group="Authentication", Order = 11, Type = PlugInPropertyType.Text, UseFileSpecs = true, FileSpecs = "pkcs8|ppk|pem|ssleay|key", IsRequired = false, Expandable = true, PlaceHolderText = "$Workspace$\\key_rsa.pem", Description = "Path to a PKCS #8 or SSLeay-format RSA or DSA private key for key-based authentication.")]
         public string PrivateKeyFile { get; set; }
 
         [DataMember(Order = 12)]
@@ -98,7 +98,7 @@ namespace Continua.Modules.Builds.Actions.SSH
         public string PrivatePassphrase { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Variables", "Exit Code Variable", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Order = 20, Group = "Variables", Description = "Select the name of the build variable to set with the exit code from this command. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Variables", "Exit Code Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Order = 20, Group = "Variables", Description = "Select the name of the build variable to set with the exit code from this command. Expression variables which cannot be modified are not listed.")]
         public string ExitCodeVariable { get; set; }
 
         [DataMember(Order = 21)]
@@ -125,8 +125,8 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
         public bool UseUTF8Encoding { get; set; }
         
         [DataMember(Order = 31)]
-        [PlugInProperty("SSH Run Script", "Character Encoding Name", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Order = 31, Group="Options", Description="Enter the international standard name for the encoding of you SSH server response. See <a href=\"https://docs.microsoft.com/en-us/dotnet/api/system.text.encoding\" target=\"_blank\">Encoding</a> for full list. Leave blank to use the current code page for the operating system.")]
-        [VisibilityRule("UseUTF8Encoding", PlugInRuleOperator.Equals, "False")]
+        [PlugInProperty("SSH Run Script", "Character Encoding Name", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Order = 31, Group="Options", Description="Enter the international standard name for the encoding of you SSH server response. See <a href=\"https://docs.microsoft.com/en-us/dotnet/api/system.text.encoding\" target=\"_blank\">Encoding</a> for full list. Leave blank to use the current code page for the operating system.")]
+        [VisibilityRule("UseUTF8Encoding", PlugInRuleOperator.EqualTo, "False")]
         public string EncodingName { get; set; }
 
         [DataMember(Order = 32)]
@@ -134,16 +134,16 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
         public bool FailOnNonZeroExitCode { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty("SSH Run Script", "Ignore Exit Codes", Order = 33, Group = "Options", Type = PlugInPropertyType.SingleLineText, PlaceHolderText = "1,2", Description = "Comma-delimited list of exit codes to ignore.", Expandable = true)]
+        [PlugInProperty("SSH Run Script", "Ignore Exit Codes", Order = 33, Group = "Options", Type = PlugInPropertyType.Text, PlaceHolderText = "1,2", Description = "Comma-delimited list of exit codes to ignore.", Expandable = true)]
         public string IgnoreExitCodes { get; set; }
 
         [DataMember(Order = 34)]
         [PlugInProperty("SSH Run Script", "Continue running next command on failure", Order = 34, Group = "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
-        [VisibilityRule("RunOption", PlugInRuleOperator.Equals, "Commands")]
+        [VisibilityRule("RunOption", PlugInRuleOperator.EqualTo, "Commands")]
         public bool ContinueRunningNextOnFailure { get; set; }
 
         [DataMember(Order = 35)]
-        [PlugInProperty("SSH Run Script", "Script Timeout (in ms)", Order = 35, Group = "Options", Type = PlugInPropertyType.Integer, UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Default = "20000", IsRequired = false, Expandable = true)]
+        [PlugInProperty("SSH Run Script", "Script Timeout (in ms)", Order = 35, Group = "Options", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Default = "20000", IsRequired = false, Expandable = true)]
         public int ScriptTimeoutInMilliseconds { get; set; }
         
         public override bool Execute(IBuildSteppingContext context)

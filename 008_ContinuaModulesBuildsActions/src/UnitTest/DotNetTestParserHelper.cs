@@ -157,7 +157,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     // is added to no counter.
                     var passed = false;
                     var success = false;
-                    var result = BuildStepUnitTestResult.NotRun;
+                    var result = BuildStepUnitTestResult.NotRunWithDescription;
                     var status = string.Empty;
 
                     switch (outcome)
@@ -182,7 +182,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                             }
                             else
                             {
-                                result = BuildStepUnitTestResult.Failed;
+                                result = BuildStepUnitTestResult.Failure;
                                 failed++;
                             }
                             // success is true for failed cases too, while passed stays false, so

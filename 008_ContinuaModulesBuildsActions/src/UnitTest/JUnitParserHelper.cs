@@ -282,7 +282,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     else if (failureElement != null)
                     {
                         passed = false;
-                        tr = BuildStepUnitTestResult.Failed;
+                        tr = BuildStepUnitTestResult.Failure;
 
                         if (failureElement.HasAttribute("message"))
                         {
@@ -294,7 +294,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     else if (skipElement != null)
                     {
                         passed = false;
-                        tr = BuildStepUnitTestResult.NotRun;
+                        tr = BuildStepUnitTestResult.NotRunWithDescription;
                         shelvedBy = "Skipped";
                         isShelved = false;
 
@@ -309,7 +309,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     {
                         passed = false;
                         isShelved = false;
-                        tr = BuildStepUnitTestResult.NotRun;
+                        tr = BuildStepUnitTestResult.NotRunWithDescription;
                         shelvedBy = "Ignored";
                         if (ignoreElement.HasAttribute("message"))
                         {
@@ -334,18 +334,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             total = totalDisabled + totalSkipped;
             var metrics = new List<IMetricTotalInfo>
             {
-                context.CreateMetricTotal("UnitTests", "FixtureCount", totalFixture, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "CaseCount", totalCases, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "FixtureCount", totalFixture, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "CaseCount", totalCases, MetricType.Integer),
                 context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Time),
-                context.CreateMetricTotal("UnitTests", "Passed", totalPassed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Failed", totalFailed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Error", totalErrors, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "NotRun", total, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Skipped", totalSkipped, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "Passed", totalPassed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Failed", totalFailed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Error", totalErrors, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "NotRun", total, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Skipped", totalSkipped, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Integer),
             };
             var shelvedTests = UnitTestHelper.GetShelvedTestCount(context, unitTests, null);
             // totalCases is passed twice, once as the case count and once as the total run.

@@ -148,18 +148,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
             var metrics = new List<IMetricTotalInfo>
             {
-                context.CreateMetricTotal("UnitTests", "FixtureCount", numberOfClass, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "CaseCount", numberOfTests, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "FixtureCount", numberOfClass, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "CaseCount", numberOfTests, MetricType.Integer),
                 context.CreateMetricTotal("UnitTests", "TotalTime", time, MetricType.Time),
-                context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Failed", failures, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Error", errors, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "NotRun", skipped, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Skipped", skipped, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Failed", failures, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Error", errors, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "NotRun", skipped, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Skipped", skipped, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Integer),
             };
             var shelvedTests = UnitTestHelper.GetShelvedTestCount(context, unitTests, null);
             return new UnitTestParseResult(numberOfClass, numberOfTests, numberOfTests, passed, failures, errors, 0, skipped, 0, skipped, 0, shelvedTests, unitTests, time, metrics);
@@ -205,7 +205,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     }
 
                     var failed = testCaseElement.Element("failure") != null;
-                    var testResult = failed ? BuildStepUnitTestResult.Failed : BuildStepUnitTestResult.Success;
+                    var testResult = failed ? BuildStepUnitTestResult.Failure : BuildStepUnitTestResult.Success;
 
                     var message = failed ? testCaseElement.Element("failure").Value : string.Empty;
                     var stackTrace = string.Empty;

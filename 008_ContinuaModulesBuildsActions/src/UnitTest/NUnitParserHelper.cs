@@ -195,7 +195,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             string stackTrace = string.Empty;
             string result = testCase.ReadAttribute("result", string.Empty);
             
-            var buildStepUnitTestResult = BuildStepUnitTestResult.TestPassedWithNoDiagnosticOutput;
+            var buildStepUnitTestResult = BuildStepUnitTestResult.Success;
             // A missing "executed" attribute means the test ran.
             var executed = testCase.ReadAttribute("executed", true);
             if (executed)
@@ -209,13 +209,13 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     switch (result)
                     {
                         case "Failure":
-                            buildStepUnitTestResult = BuildStepUnitTestResult.TestFailure;
+                            buildStepUnitTestResult = BuildStepUnitTestResult.Failure;
                             break;
                         case "Error":
                             buildStepUnitTestResult = BuildStepUnitTestResult.Error;
                             break;
                         case "Inconclusive":
-                            buildStepUnitTestResult = BuildStepUnitTestResult.TestInconclusive;
+                            buildStepUnitTestResult = BuildStepUnitTestResult.Inconclusive;
                             break;
                     }
 
@@ -233,7 +233,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                                 {
                                     if (result == string.Empty)
                                     {
-                                        buildStepUnitTestResult = BuildStepUnitTestResult.TestFailure;
+                                        buildStepUnitTestResult = BuildStepUnitTestResult.Failure;
                                     }
 
                                     var message = failure.Element("message");
@@ -267,9 +267,9 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
                     // Any unsuccessful test whose result is not Failure, Error or Inconclusive is
                     // reported as a failure.
-                    if (buildStepUnitTestResult == BuildStepUnitTestResult.TestPassedWithNoDiagnosticOutput)
+                    if (buildStepUnitTestResult == BuildStepUnitTestResult.Success)
                     {
-                        buildStepUnitTestResult = BuildStepUnitTestResult.TestFailure;
+                        buildStepUnitTestResult = BuildStepUnitTestResult.Failure;
                     }
                 }
                 else
@@ -281,7 +281,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             {
                 // A test that did not run gets the result "Ignored". Its description is the
                 // element's whole text content.
-                if (buildStepUnitTestResult == BuildStepUnitTestResult.TestPassedWithNoDiagnosticOutput)
+                if (buildStepUnitTestResult == BuildStepUnitTestResult.Success)
                 {
                     result = "Ignored";
                 }
@@ -314,7 +314,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             bool success = false;
             string stackTrace = string.Empty;
             string result = testCase.ReadAttribute("result", "Inconclusive");
-            BuildStepUnitTestResult buildStepUnitTestResult = BuildStepUnitTestResult.TestInconclusive;
+            BuildStepUnitTestResult buildStepUnitTestResult = BuildStepUnitTestResult.Inconclusive;
 
             // NUnit 3 stores elapsed seconds in "duration", not "time".
             time = testCase.ReadAttribute("duration", time, CultureInfo.InvariantCulture);
@@ -327,7 +327,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     break;
                 case "failed":
                     {
-                        buildStepUnitTestResult = BuildStepUnitTestResult.TestFailure;
+                        buildStepUnitTestResult = BuildStepUnitTestResult.Failure;
 
                         // NUnit 3 reports errors and invalid tests as Failed with a label. Those
                         // labels are raised to TestError, while the result text stays "Failed".
@@ -356,14 +356,14 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     break;
                 case "inconclusive":
                     {
-                        buildStepUnitTestResult = BuildStepUnitTestResult.TestInconclusive;
+                        buildStepUnitTestResult = BuildStepUnitTestResult.Inconclusive;
                     }
                     break;
                 // Skipped tests count as successful and not executed. They use the no-diagnostic
                 // status, so they never fail the build.
                 case "skipped":
                     {
-                        buildStepUnitTestResult = BuildStepUnitTestResult.TestPassedWithNoDiagnosticOutput;
+                        buildStepUnitTestResult = BuildStepUnitTestResult.Success;
 
                         success = true;
 
@@ -440,7 +440,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                         break;
                     default:
                         {
-                            context.SendLogMessage(new Message(MessageStatusType.Failed, "Error reading NUnit XML Schema", true), false);
+                            context.SendLogMessage(new Message(MessageStatusType.Error, "Error reading NUnit XML Schema", true), false);
                             context.Log.Error(nameof(NUnitParserHelper) + ".ReadAndValidateReportFile", "Error reading NUnit Schema:{0}  ERROR:{1}", nUnitXMLSchemaFile, "Unable to detect version of NUnit in XML results file.");
                             // An unknown format stops parsing only when validation is on.
                             // Otherwise the file is loaded and the root lookup in ParseReport
@@ -467,7 +467,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                         {
                             if (args.Severity == XmlSeverityType.Error)
                             {
-                                context.SendLogMessage(new Message(MessageStatusType.Failed, "Error reading NUnit XML Schema", true), false);
+                                context.SendLogMessage(new Message(MessageStatusType.Error, "Error reading NUnit XML Schema", true), false);
                                 context.Log.Error(nameof(NUnitParserHelper) + ".ReadAndValidateReportFile", "Error reading NUnit Schema:{0}  ERROR:{1}", nUnitXMLSchemaFile, args.Message);
                                 errorCount++;
                                 return;
@@ -501,7 +501,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     {
                         string message = string.Format("Error found while processing NUnit Report File: {0} on line: {1} position: {2}",
                             args.Message, args.Exception.LineNumber, args.Exception.LinePosition);
-                        context.SendLogMessage(new Message(MessageStatusType.Failed, message, true), false);
+                        context.SendLogMessage(new Message(MessageStatusType.Error, message, true), false);
                         validationErrorsCount++;
                         return;
                     }

@@ -24,7 +24,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     return BuildStepUnitTestResult.Success;
 
                 case TrxResultOutcome.Failed:
-                    return BuildStepUnitTestResult.Fail;
+                    return BuildStepUnitTestResult.Failure;
 
                 case TrxResultOutcome.Error:
                 case TrxResultOutcome.Timeout:
@@ -37,12 +37,12 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
                 case TrxResultOutcome.NotRunnable:
                     notRunDescription = "NotRunnable";
-                    return BuildStepUnitTestResult.NotRun;
+                    return BuildStepUnitTestResult.NotRunWithDescription;
 
                 case TrxResultOutcome.NotExecuted:
                 case TrxResultOutcome.Pending:
                     notRunDescription = "Skipped";
-                    return BuildStepUnitTestResult.NotRun;
+                    return BuildStepUnitTestResult.NotRunWithDescription;
 
                 // Outcomes not listed, such as Aborted and Executed, fall back to Inconclusive
                 // rather than failing the step.

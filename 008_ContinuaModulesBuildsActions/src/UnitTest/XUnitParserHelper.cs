@@ -134,18 +134,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
             var totals = new List<IMetricTotalInfo>
             {
-                context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "CaseCount", testCount, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "CaseCount", testCount, MetricType.Integer),
                 context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Time),
-                context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Error", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "NotRun", notRun, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Skipped", notRun, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Count),
-                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Count),
+                context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Error", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "NotRun", notRun, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Skipped", notRun, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Integer),
             };
 
             // The Shelved metric above is always 0; the real shelved count goes only into the
@@ -274,18 +274,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
             var totals = new List<IMetricTotalInfo>
                 {
-                    context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "CaseCount", testCount, MetricType.Count),
+                    context.CreateMetricTotal("UnitTests", "FixtureCount", fixtureCount, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "CaseCount", testCount, MetricType.Integer),
                     context.CreateMetricTotal("UnitTests", "TotalTime", totalTime, MetricType.Time),
-                    context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Error", errors, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "NotRun", notRun, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Skipped", notRun, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Count),
-                    context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Count),
+                    context.CreateMetricTotal("UnitTests", "Passed", passed, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Failed", failed, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Error", errors, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "NotRun", notRun, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Inconclusive", 0, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Ignored", 0, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Skipped", notRun, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Invalid", 0, MetricType.Integer),
+                    context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Integer),
                 };
 
             var shelvedCount = UnitTestHelper.GetShelvedTestCount(context, unitTests);
@@ -310,7 +310,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             testName = testName.Replace('_', ' ');
             var testResult = (string)test.Attribute("result");
 
-            var unitTestResult = BuildStepUnitTestResult.NotRun;
+            var unitTestResult = BuildStepUnitTestResult.NotRunWithDescription;
             // The explicit cast throws when a non-skipped test has no time attribute. Skip tests
             // get 0 without reading it.
             var totalTime = testResult == "Skip" ? 0 : (decimal)test.Attribute("time");
@@ -323,7 +323,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             if (testResult == "Fail")
             {
                 // Test executed but did not pass
-                unitTestResult = BuildStepUnitTestResult.Fail;
+                unitTestResult = BuildStepUnitTestResult.Failure;
 
                 var failureResultNode = test.Element("failure");
                 if (failureResultNode != null)
@@ -335,7 +335,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             else if (testResult == "Skip")
             {
                 // Test skipped
-                unitTestResult = BuildStepUnitTestResult.NotRun;
+                unitTestResult = BuildStepUnitTestResult.NotRunWithDescription;
 
                 var skipResultNode = test.Element("reason");
 
@@ -360,7 +360,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     // true, and unmatched results stay NotRun.
                     case "Failure":
                         // Test executed but did not pass
-                        unitTestResult = BuildStepUnitTestResult.Fail;
+                        unitTestResult = BuildStepUnitTestResult.Failure;
                         break;
 
                     case "Error":

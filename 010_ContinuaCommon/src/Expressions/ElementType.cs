@@ -58,11 +58,7 @@ namespace Continua.Common.Expressions {
 		Version = 8,
 
 		[EnumMember]
-		Constant = 9,
-
-		// Other names callers use for the same types.
-		String = Text,
-		Property = Text
+		Constant = 9
 	}
 
 }

@@ -440,14 +440,14 @@ namespace Continua.Modules.Builds.EventHandlers
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
-                    var failMessage = new Message(MessageStatusType.Fail, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
+                    var failMessage = new Message(MessageStatusType.Error, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return false;
                 }
 
                 if (!build.Variables.TryResolve(name, out Variable buildVariable))
                 {
-                    var failMessage = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
+                    var failMessage = new Message(MessageStatusType.Error, "Variable '%{0}%' was not found.", name);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);                    
                     return false;
                 }
@@ -459,7 +459,7 @@ namespace Continua.Modules.Builds.EventHandlers
             catch (Exception ex)
             {
                 _log.Error("Build Event Build Manager", "An error occurred while setting the value of build variable '%{0}%': {1} ", name, ex.ToDetailedString());
-                var failMessage = new Message(MessageStatusType.Fail, "An error occurred while setting the value of build variable '%{0}%': {1}. See the event log for further details.", name, ex.Message);
+                var failMessage = new Message(MessageStatusType.Error, "An error occurred while setting the value of build variable '%{0}%': {1}. See the event log for further details.", name, ex.Message);
                 steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                 return false;
             }
@@ -477,7 +477,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
-                    var failMessage = new Message(MessageStatusType.Fail, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
+                    var failMessage = new Message(MessageStatusType.Error, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
@@ -486,7 +486,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // the build's own copy.
                 if (!build.Variables.Parent.TryResolve(name, out Variable configurationVariable))
                 {
-                    var failMessage = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
+                    var failMessage = new Message(MessageStatusType.Error, "Variable '%{0}%' was not found.", name);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
@@ -495,7 +495,7 @@ namespace Continua.Modules.Builds.EventHandlers
             catch (Exception ex)
             {
                 _log.Error("Build Event Build Manager", "An error occurred while retrieving the value of configuration variable '%{0}%': {1} ", name, ex.ToDetailedString());
-                var failMessage = new Message(MessageStatusType.Fail, "An error occurred while retrieving the value of configuration variable '%{0}%': {1}. See the event log for further details.", name, ex.Message);
+                var failMessage = new Message(MessageStatusType.Error, "An error occurred while retrieving the value of configuration variable '%{0}%': {1}. See the event log for further details.", name, ex.Message);
                 steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                 return null;
             }
@@ -513,7 +513,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
-                    var failMessage = new Message(MessageStatusType.Fail, 
+                    var failMessage = new Message(MessageStatusType.Error, 
                         "An error occurred while loading the build information for build id {0} from the database: {1}. " +
                         "See the event log for further details.", buildId, ex.Message);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
@@ -522,7 +522,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
                 if (!build.Variables.TryResolve(name, out Variable buildVariable))
                 {
-                    var failMessage = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
+                    var failMessage = new Message(MessageStatusType.Error, "Variable '%{0}%' was not found.", name);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return null;
                 }
@@ -532,7 +532,7 @@ namespace Continua.Modules.Builds.EventHandlers
             catch (Exception ex)
             {
                 _log.Error("Build Event Build Manager", "An error occurred while retrieving the value of build variable '%{0}%': {1} ", name, ex.ToDetailedString());
-                var failMessage = new Message(MessageStatusType.Fail, "An error occurred while retrieving the value of build variable '%{0}%': {1}" +
+                var failMessage = new Message(MessageStatusType.Error, "An error occurred while retrieving the value of build variable '%{0}%': {1}" +
                                                                           ". See the event log for further details.", name, ex.Message);
                 steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                 return null;
@@ -573,7 +573,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
-                    var failMessage = new Message(MessageStatusType.Fail, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
+                    var failMessage = new Message(MessageStatusType.Error, "An error occurred while loading the build information for build id {0} from the database: {1}. See the event log for further details.", buildId, ex.Message);
                     steppingLog.OnMessage(failMessage, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -584,14 +584,14 @@ namespace Continua.Modules.Builds.EventHandlers
                 // itself. Both must exist before anything is locked or changed.
                 if (!variableNamespace.Parent.TryResolve(variableName, out Variable serverVariable))
                 {
-                    message = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", variableName);
+                    message = new Message(MessageStatusType.Error, "Variable '%{0}%' was not found.", variableName);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
 
                 if (!variableNamespace.TryResolve(variableName, out Variable buildVariable))
                 {
-                    message = new Message(MessageStatusType.Fail, "Build variable '%{0}%' was not found.", variableName);
+                    message = new Message(MessageStatusType.Error, "Build variable '%{0}%' was not found.", variableName);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -603,7 +603,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // lock is acquired for a call that can never succeed.
                 if(serverVariable.ElementType == ElementType.Expression)
                 {
-                    message = new Message(MessageStatusType.Fail, "{0} variable '%{1}%' is an expression variable and cannot be overwritten with new build variable", serverNamespace, variableName);
+                    message = new Message(MessageStatusType.Error, "{0} variable '%{1}%' is an expression variable and cannot be overwritten with new build variable", serverNamespace, variableName);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -612,7 +612,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 var project = config?.Project;
                 if (project == null)
                 {
-                    message = new Message(MessageStatusType.Fail, $"Project was not found for build with id {buildId} when persisting build variable '{variableName}'", true);
+                    message = new Message(MessageStatusType.Error, $"Project was not found for build with id {buildId} when persisting build variable '{variableName}'", true);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -623,7 +623,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // block below, so a lock taken here is never left behind by an early return or an
                 // exception.
                 var lockResult = _variableController.AcquireLock(variableName, buildId, build.Version, config.Name, project.Name);
-                message = new Message(MessageStatusType.Info, lockResult.Message, true);
+                message = new Message(MessageStatusType.Information, lockResult.Message, true);
                 steppingLog.OnMessage(message, false, MessageLocationType.Remote);
 
                 locked = lockResult.IsLocked;
@@ -634,7 +634,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // already set at this point, so the caller can tell a lock conflict apart from a
                 // hard error.
                 if (!lockResult.LockAcquired)
-                    return Result.Failed;
+                    return Result.Failure;
 
                 // The new value is applied to the build variable only after the lock is held. This
                 // keeps the compare-and-write against the server variable below inside the locked
@@ -654,7 +654,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     // Success without saving. In that case Persisted is not set.
                     if (variableValue == buildVariable.Value)
                     {
-                        message = new Message(MessageStatusType.Info, "Build variable '%{0}%' has not changed. Nothing to persist.", variableName);
+                        message = new Message(MessageStatusType.Information, "Build variable '%{0}%' has not changed. Nothing to persist.", variableName);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Success;
                     }
@@ -669,7 +669,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         message = new Message(failIfNotChanged ? MessageStatusType.Error : MessageStatusType.Warning,
                             "{0} variable '%{1}%' has been changed by another build. Not overwriting with new build variable value '{2}'.", serverNamespace, variableName, buildVariable.Value);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
-                        return Result.Failed;
+                        return Result.Failure;
                     }
 
                     var oldValue = variableValue;
@@ -695,7 +695,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         }
 
                         message =
-                            new Message(MessageStatusType.Info,
+                            new Message(MessageStatusType.Information,
                                 "Build variable '%{0}%' value '{1}' has been persisted to the {2} variable overwriting the previous value of '{3}'", variableName, buildVariable.Value, scopeNamespaceName, oldValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
 
@@ -707,7 +707,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     catch (Exception ex)
                     {
                         _log.Error("Build Event Build Manager", "An error occurred while saving the {0} variable '%{1}%' to the database: {2}. ", scopeNamespaceName, variableName, ex.ToDetailedString());
-                        message = new Message(MessageStatusType.Fail, "An error occurred while saving the {0} variable '%{1}%' to the database: {2}. See the event log for further details.", scopeNamespaceName, variableName, ex.Message);
+                        message = new Message(MessageStatusType.Error, "An error occurred while saving the {0} variable '%{1}%' to the database: {2}. See the event log for further details.", scopeNamespaceName, variableName, ex.Message);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Failure;
                     }
@@ -720,7 +720,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     // under one lock.
                     if (lockResult.LockAcquired && !lockResult.LockedByCurrentBuild)
                     {
-                        message = new Message(MessageStatusType.Info, $"Releasing acquired write lock", true);
+                        message = new Message(MessageStatusType.Information, $"Releasing acquired write lock", true);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         _variableController.ReleaseLock(variableName, buildId);
                     }
@@ -729,7 +729,7 @@ namespace Continua.Modules.Builds.EventHandlers
             catch (Exception ex)
             {
                 _log.Error("Build Event Build Manager", "An error occurred while persisting the variable '%{0}%': {1} ", variableName, ex.ToDetailedString());
-                message = new Message(MessageStatusType.Fail, "An error occurred while persisting the variable '%{0}%': {1}" +
+                message = new Message(MessageStatusType.Error, "An error occurred while persisting the variable '%{0}%': {1}" +
                                                                ". See the event log for further details.", variableName, ex.Message);
                 steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                 return Result.Failure;
@@ -760,7 +760,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while loading the build information for build id {0} from the database: {1}. ", buildId, ex.ToDetailedString());
-                    message = new Message(MessageStatusType.Fail, 
+                    message = new Message(MessageStatusType.Error, 
                         "An error occurred while loading the build information for build id {0} from the database: {1}. " +
                         "See the event log for further details.", buildId, ex.Message);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
@@ -770,14 +770,14 @@ namespace Continua.Modules.Builds.EventHandlers
                 var variableNamespace = build.Variables;
                 if (!variableNamespace.Parent.TryResolve(name, out Variable serverVariable))
                 {
-                    message = new Message(MessageStatusType.Fail, "Variable '%{0}%' was not found.", name);
+                    message = new Message(MessageStatusType.Error, "Variable '%{0}%' was not found.", name);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
                 
                 if (!variableNamespace.TryResolve(name, out Variable buildVariable))
                 {
-                    message = new Message(MessageStatusType.Fail, "Build variable '%{0}%' was not found.", name);
+                    message = new Message(MessageStatusType.Error, "Build variable '%{0}%' was not found.", name);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -786,7 +786,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
                 if(serverVariable.ElementType == ElementType.Expression)
                 {
-                    message = new Message(MessageStatusType.Fail, "{0} variable '%{1}%' is an expression variable and cannot be loaded with new value '{2}'", configurationnNamespace, name);
+                    message = new Message(MessageStatusType.Error, "{0} variable '%{1}%' is an expression variable and cannot be loaded with new value '{2}'", configurationnNamespace, name);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -811,7 +811,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // save and refresh the workspace even though the value is unchanged.
                 if (configurationVariableValue == buildVariableValue)
                 {
-                    message = new Message(MessageStatusType.Info, "The value of server variable '%{0}%' has not changed. Nothing to load.", name);
+                    message = new Message(MessageStatusType.Information, "The value of server variable '%{0}%' has not changed. Nothing to load.", name);
                     if (!updateWorkspaceVariables)
                     {
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
@@ -823,7 +823,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     message = new Message(logWarningIfNotChanged ? MessageStatusType.Error : MessageStatusType.Warning, 
                         "Build variable '%{0}%' has been modified previously in during the build process. Not overwriting with new build variable value '{1}'.", name, buildVariable.Value);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
-                    return Result.Failed;
+                    return Result.Failure;
                 }
                 
                 var oldBuildValue = buildVariableValue;
@@ -840,14 +840,14 @@ namespace Continua.Modules.Builds.EventHandlers
                         build.Workspace.UpdateVariables(build);
                     }
 
-                    message = new Message(MessageStatusType.Info, serverNamespace + " variable '%" + name + "%' value '" + configurationVariableValue + "' has been loaded into the Build variable overwriting the previous value of '" + oldBuildValue + "'", true);
+                    message = new Message(MessageStatusType.Information, serverNamespace + " variable '%" + name + "%' value '" + configurationVariableValue + "' has been loaded into the Build variable overwriting the previous value of '" + oldBuildValue + "'", true);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Success;
                 }
                 catch (Exception ex)
                 {
                     _log.Error("Build Event Build Manager", "An error occurred while saving the Build variable '%{0}%' to the database: {1}. ", name, ex.ToDetailedString());
-                    message = new Message(MessageStatusType.Fail, "An error occurred while saving the Build variable '%{0}%' to the database: {1}. See the event log for further details.", name, ex.Message);
+                    message = new Message(MessageStatusType.Error, "An error occurred while saving the Build variable '%{0}%' to the database: {1}. See the event log for further details.", name, ex.Message);
                     steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                     return Result.Failure;
                 }
@@ -855,7 +855,7 @@ namespace Continua.Modules.Builds.EventHandlers
             catch (Exception ex)
             {
                 _log.Error("Build Event Build Manager", "An error occurred while loading the variable '%{0}%': {1} ", name, ex.ToDetailedString());
-                message = new Message(MessageStatusType.Fail, "An error occurred while loading the variable '%{0}%': {1}" +
+                message = new Message(MessageStatusType.Error, "An error occurred while loading the variable '%{0}%': {1}" +
                                                                ". See the event log for further details.", name, ex.Message);
                 steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                 return Result.Failure;
@@ -886,7 +886,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         // one fails to parse, the variable is left unchanged.
                         if (!decimal.TryParse(newValue, out var incrementBy) || !decimal.TryParse(buildVariableValue, out var buildVariableNumericalValue))
                         {
-                            message = new Message(MessageStatusType.Fail, "Variable '%{0}%' is a numeric variable and it could not be incremented as the new value '{1}' is not numeric.", buildVariableName, newValue);
+                            message = new Message(MessageStatusType.Error, "Variable '%{0}%' is a numeric variable and it could not be incremented as the new value '{1}' is not numeric.", buildVariableName, newValue);
                             steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                             return Result.Failure;
                         }
@@ -896,13 +896,13 @@ namespace Continua.Modules.Builds.EventHandlers
 
                         messageOutputValue = buildVariable.MaskValue ? "**********" : string.Format("now '{0}'", incrementedValue);
 
-                        message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been incremented by '{1}' and it's value is {2}.", buildVariableName, incrementBy, messageOutputValue);
+                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has been incremented by '{1}' and it's value is {2}.", buildVariableName, incrementBy, messageOutputValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     case ElementType.DateTime:
                     case ElementType.Date:
                     case ElementType.Time:
-                        message = new Message(MessageStatusType.Fail, "Variable '%{0}%' is a '{1}' variable and '{1}' variables cannot be incremented.", buildVariableName, buildVariable.ElementType.ToString());
+                        message = new Message(MessageStatusType.Error, "Variable '%{0}%' is a '{1}' variable and '{1}' variables cannot be incremented.", buildVariableName, buildVariable.ElementType.ToString());
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         return Result.Failure;
                     // For any other element type, increment means appending text. For example, a
@@ -912,7 +912,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         messageOutputValue = buildVariable.MaskValue ? "**********" : buildVariable.Value + newValue;
                         buildVariable.Value = newBuildVariableValue;
 
-                        message = new Message(MessageStatusType.Info, "Variable '%{0}%' has had '{1}' appended to it and its value is now '{2}'.", buildVariableName, newValue, messageOutputValue);
+                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has had '{1}' appended to it and its value is now '{2}'.", buildVariableName, newValue, messageOutputValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                 }
@@ -935,7 +935,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         // local time.
                         if (!DateTime.TryParse(newValue, out var parsedDateTime))
                         {
-                            message = new Message(MessageStatusType.Fail, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid {2}.", buildVariableName, newValue, buildVariable.ElementType);
+                            message = new Message(MessageStatusType.Error, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid {2}.", buildVariableName, newValue, buildVariable.ElementType);
                             steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                             return Result.Failure;
                         }
@@ -945,13 +945,13 @@ namespace Continua.Modules.Builds.EventHandlers
                         buildVariable.Value = newDateTime;
 
                         messageOutputValue = buildVariable.MaskValue ? "**********" : newDateTime;
-                        message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been set to '{1}' (UTC).", buildVariableName, messageOutputValue);
+                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has been set to '{1}' (UTC).", buildVariableName, messageOutputValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     case ElementType.Numeric:
                         if (!decimal.TryParse(newValue, out var number))
                         {
-                            message = new Message(MessageStatusType.Fail, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid Number.", buildVariableName, newValue);
+                            message = new Message(MessageStatusType.Error, "Variable '%{0}%' could not be set to the value '{1}' as that is not a valid Number.", buildVariableName, newValue);
                             steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                             return Result.Failure;
                         }
@@ -961,13 +961,13 @@ namespace Continua.Modules.Builds.EventHandlers
                         buildVariable.Value = number.ToString();
 
                         messageOutputValue = buildVariable.MaskValue ? "**********" : number.ToString();
-                        message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been set to '{1}'.", buildVariableName, messageOutputValue);
+                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has been set to '{1}'.", buildVariableName, messageOutputValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     default:
                         buildVariable.Value = newValue;
                         messageOutputValue = buildVariable.MaskValue ? "**********" : newValue;
-                        message = new Message(MessageStatusType.Info, "Variable '%{0}%' has been set to '{1}'.", buildVariableName, messageOutputValue);
+                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has been set to '{1}'.", buildVariableName, messageOutputValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                 }

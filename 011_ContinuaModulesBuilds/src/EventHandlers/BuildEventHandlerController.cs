@@ -149,7 +149,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
         public Result RunBuildEventHandlers(BuildEventType buildEventType, BuildEventArgs buildEventArgs, BuildLogWriter logWriter = null)
         {
-            var overallResult = Result.Succeeded;
+            var overallResult = Result.Success;
             var buildId = buildEventArgs.BuildId;
 
             using (var session = _sessionFactory.CreateSessionAsSystem())
@@ -163,19 +163,19 @@ namespace Continua.Modules.Builds.EventHandlers
                 // Initial checks to see if work is needed in this method:
                 if (configurationVersion.BuildEventHandlers.Count == 0)
                 {
-                    return Result.Succeeded;
+                    return Result.Success;
                 }
 
                 var enabledHandlers = configurationVersion.BuildEventHandlers.Where(eh => !eh.Archived && eh.Enabled).ToList();
                 if (!enabledHandlers.Any())
                 {
-                    return Result.Succeeded;
+                    return Result.Success;
                 }
 
                 var handlersForEvent = enabledHandlers.Where(eh => eh.HandlesEvent(buildEventType, buildEventArgs));
                 if (!handlersForEvent.Any())
                 {
-                    return Result.Succeeded;
+                    return Result.Success;
                 }
 
                 // Handlers run in ascending RunOrder. Earlier filters are cheap checks that let
@@ -183,7 +183,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 var handlersForResult = handlersForEvent.Where(eh => eh.HandlesResult(buildEventType, buildEventArgs)).OrderBy(beh => beh.RunOrder);
                 if (!handlersForResult.Any())
                 {
-                    return Result.Succeeded;
+                    return Result.Success;
                 }
 
                 // The log writer is opened only if at least one matching plug-in asks for build
@@ -223,7 +223,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     foreach (var buildEventHandler in handlersForResult)
                     {
                         var result = ExecuteBuildEventHandler(session, configurationVersionId, buildEventType, buildEventArgs, logWriter, build, buildManager, logBuildMessages, buildAction, buildEventHandler);
-                        if (result == Result.Stopped)
+                        if (result == Result.StopRequested)
                         {
                             _log.Debug("Build Event Handlers", "Stop requested while running event handlers for event {0}.", buildEventType);
                             overallResult = result;
@@ -233,7 +233,7 @@ namespace Continua.Modules.Builds.EventHandlers
                         // Only the first non-success result is kept; later results do not
                         // overwrite it. Stopped ends the loop at once and is always reported,
                         // whatever came before.
-                        if (overallResult == Result.Succeeded)
+                        if (overallResult == Result.Success)
                         {
                             overallResult = result;
                         }
@@ -243,10 +243,10 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     // A pending application stop takes precedence in the message, even when every
                     // handler succeeded.
-                    var resultMessageString = (_applicationState.IsStopRequested ? "Build stopped while executing" : overallResult == Result.Succeeded ? "Finished executing" : "Build failed while executing") + " event handlers for '" + buildEventType.DisplayName + "' build event";
+                    var resultMessageString = (_applicationState.IsStopRequested ? "Build stopped while executing" : overallResult == Result.Success ? "Finished executing" : "Build failed while executing") + " event handlers for '" + buildEventType.DisplayName + "' build event";
                     if (logBuildMessages)
                     {
-                        if (overallResult == Result.Succeeded)
+                        if (overallResult == Result.Success)
                         {
                             logWriter!.OnMessage(new Message(MessageStatusType.Success, resultMessageString, true), false, MessageLocationType.BuildScopedMessage, false);
                             buildExecution.End(SteppingActionResult.Success);
@@ -378,12 +378,12 @@ namespace Continua.Modules.Builds.EventHandlers
                 // result is not affected.
                 if (!conditionsMet)
                 {
-                    return Result.Succeeded;
+                    return Result.Success;
                 }
             }
 
             var thisResult = buildEventArgs.CurrentResult;
-            var currResult = Result.Succeeded;
+            var currResult = Result.Success;
 
             var beheTokenSource = new CancellationTokenSource();
             var buildEventHandlerExecutionId = Guid.NewGuid();

@@ -182,7 +182,7 @@ namespace Continua.Modules.Builds.EventHandlers
             // The exclusive lock keeps other cache users out while the tag is written through the
             // cache. The resetting check sits inside the lock so that a reset cannot start between
             // the check and the tag operation.
-            cache.WithLock(LockType.Exclusive, repoCache =>
+            cache.WithLock(LockType.Write, repoCache =>
             {
                 if (repository.IsResetting)
                 {
@@ -281,7 +281,7 @@ namespace Continua.Modules.Builds.EventHandlers
             Changeset newChangeset = null;
             var username = $"ContinuaCI[{build.Configuration.Id.ToShortString()}]";
             var cacheResult = Result.Success;
-            cache.WithLock(LockType.Exclusive, repoCache =>
+            cache.WithLock(LockType.Write, repoCache =>
             {
                 try
                 {
@@ -304,7 +304,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     if (logBuildMessages)
                     {
-                        SendLogMessage(new Message(MessageStatusType.Notification, ex.Message, true));
+                        SendLogMessage(new Message(MessageStatusType.Information, ex.Message, true));
                     }
                     _log.Warning("Tag Repository", ex.Message);
                     // This result must stay Success so that a missing tag does not fail the step.

@@ -54,7 +54,7 @@ namespace Continua.Modules.Builds.Services
             {
                 // A failed result with no message is only noted at debug level. It is still passed
                 // to the controller unchanged.
-                if (result == Result.Failed && string.IsNullOrEmpty(errorMessage))
+                if (result == Result.Failure && string.IsNullOrEmpty(errorMessage))
                 {
                     _log.Debug("AgentCallbackService.CompleteWorkspaceInitialisation", "Workspace initialisation complete signalled with error result and no error message");
                 }
@@ -387,7 +387,7 @@ namespace Continua.Modules.Builds.Services
                 var plural = tags.Length > 1;
                 var singleOrPluralTags = plural ? "tags '" + tagsList + "'" : "tag '" + tagsList + "'";
                 var addUpdateTags = appendTags ? "appending " + singleOrPluralTags + " to the build tags" : "replacing the build tags with the " + singleOrPluralTags;
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while " + addUpdateTags + ": " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while " + addUpdateTags + ": " + ex.Message));
             }
             return result;
         }
@@ -419,7 +419,7 @@ namespace Continua.Modules.Builds.Services
                 var tagsList = tags.ToCommaDelimitedList();
                 // "all tags" takes precedence over the listed tags when removeAllTags is set.
                 var singleOrPluralTags = removeAllTags ? "all tags" : tags.Length > 1 ? "tags '" + tagsList + "'" : "tag '" + tagsList + "'";
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while removing " + singleOrPluralTags + " from the build: " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while removing " + singleOrPluralTags + " from the build: " + ex.Message));
 
             }
             return result;
@@ -444,7 +444,7 @@ namespace Continua.Modules.Builds.Services
                 var commentMode = appendComment ? "appending to any existing pin comment" : "replacing any existing pin comment";
                 // The comment is snipped to 20 characters so that a long pin comment does not
                 // swamp the failure message.
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred setting a build pin with the comment '" + comment.Snip(20) + "' " + commentMode + ": " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred setting a build pin with the comment '" + comment.Snip(20) + "' " + commentMode + ": " + ex.Message));
             }
             return result;
         }
@@ -466,7 +466,7 @@ namespace Continua.Modules.Builds.Services
             catch (Exception ex)
             {
                 result.Success = false;
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while removing the build pin: " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while removing the build pin: " + ex.Message));
             }
             return result;
         }
@@ -510,7 +510,7 @@ namespace Continua.Modules.Builds.Services
             catch (Exception ex)
             {
                 result.Success = false;
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while updating the build version to '" + value + "': " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while updating the build version to '" + value + "': " + ex.Message));
             }
             return result;
         }
@@ -542,7 +542,7 @@ namespace Continua.Modules.Builds.Services
             {
                 result.Success = false;
                 string commentMode = appendComment ? "appending '" + comment + "' to the build comment" : "replacing the build comment with '" + comment + "'";
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while " + commentMode + ": " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while " + commentMode + ": " + ex.Message));
 
             }
             return result;
@@ -573,7 +573,7 @@ namespace Continua.Modules.Builds.Services
             catch (Exception ex)
             {
                 result.Success = false;
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while updating the build status to " + value + ": " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while updating the build status to " + value + ": " + ex.Message));
             }
             return result;
         }
@@ -598,7 +598,7 @@ namespace Continua.Modules.Builds.Services
                     // Returning here leaves Success unset, with only the failure message added.
                     if (build == null)
                     {
-                        result.Messages.Add(new Message(MessageStatusType.Failure, $"Build with id {buildId} was not found when updating server variable '{variableName}'"));
+                        result.Messages.Add(new Message(MessageStatusType.Error, $"Build with id {buildId} was not found when updating server variable '{variableName}'"));
                         return result;
                     }
 
@@ -606,7 +606,7 @@ namespace Continua.Modules.Builds.Services
                     var project = configuration?.Project;
                     if (project == null)
                     {
-                        result.Messages.Add(new Message(MessageStatusType.Failure, $"Project was not found for build with id {buildId} when updating server variable '{variableName}'"));
+                        result.Messages.Add(new Message(MessageStatusType.Error, $"Project was not found for build with id {buildId} when updating server variable '{variableName}'"));
                         return result;
                     }
 
@@ -660,7 +660,7 @@ namespace Continua.Modules.Builds.Services
             {
                 result.Success = false;
                 var appendOrIncrementString = appendOrIncrement ? "appending or incrementing" : "setting";
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while " + appendOrIncrementString + " the server variable '" + variableName + "' with the value '" + value + "': " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while " + appendOrIncrementString + " the server variable '" + variableName + "' with the value '" + value + "': " + ex.Message));
             }
             return result;
         }
@@ -681,7 +681,7 @@ namespace Continua.Modules.Builds.Services
                     var build = buildManager.GetBuildById(buildId);
                     if (build == null)
                     {
-                        result.Messages.Add(new Message(MessageStatusType.Failure, $"Build with id {buildId} was not found when loading server variable '{variableName}'"));
+                        result.Messages.Add(new Message(MessageStatusType.Error, $"Build with id {buildId} was not found when loading server variable '{variableName}'"));
                         return result;
                     }
 
@@ -695,7 +695,7 @@ namespace Continua.Modules.Builds.Services
                         var project = configuration?.Project;
                         if (project == null)
                         {
-                            result.Messages.Add(new Message(MessageStatusType.Failure, $"Project was not found for build with id {buildId} when loading server variable '{variableName}'"));
+                            result.Messages.Add(new Message(MessageStatusType.Error, $"Project was not found for build with id {buildId} when loading server variable '{variableName}'"));
                             return result;
                         }
 
@@ -745,7 +745,7 @@ namespace Continua.Modules.Builds.Services
             catch (Exception ex)
             {
                 result.Success = false;
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while loading the server variable '" + variableName + "': " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while loading the server variable '" + variableName + "': " + ex.Message));
             }
             return result;
         }
@@ -761,7 +761,7 @@ namespace Continua.Modules.Builds.Services
                     var build = buildManager.GetBuildById(buildId);
                     if (build == null)
                     {
-                        result.Messages.Add(new Message(MessageStatusType.Failure, $"Build with id {buildId} was not found when acquiring write lock on server variable '{variableName}'"));
+                        result.Messages.Add(new Message(MessageStatusType.Error, $"Build with id {buildId} was not found when acquiring write lock on server variable '{variableName}'"));
                         return result;
                     }
 
@@ -769,7 +769,7 @@ namespace Continua.Modules.Builds.Services
                     var project = configuration?.Project;
                     if (project == null)
                     {
-                        result.Messages.Add(new Message(MessageStatusType.Failure, $"Project was not found for build with id {buildId} when acquiring write lock on server variable '{variableName}'"));
+                        result.Messages.Add(new Message(MessageStatusType.Error, $"Project was not found for build with id {buildId} when acquiring write lock on server variable '{variableName}'"));
                         return result;
                     }
 
@@ -788,7 +788,7 @@ namespace Continua.Modules.Builds.Services
                         }
                         else
                         {
-                            result.Messages.Add(new Message(MessageStatusType.Failure, message));
+                            result.Messages.Add(new Message(MessageStatusType.Error, message));
                             return result;
                         }
                     }
@@ -809,7 +809,7 @@ namespace Continua.Modules.Builds.Services
             catch (Exception ex)
             {
                 result.Success = false;
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while acquiring write lock on server variable '" + variableName + "': " + ex.Message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while acquiring write lock on server variable '" + variableName + "': " + ex.Message));
             }
             return result;
         }
@@ -844,7 +844,7 @@ namespace Continua.Modules.Builds.Services
                 // A ContinuaException already carries a readable message. Any other exception is
                 // reported with full details.
                 var message = ex is ContinuaException ? ex.Message : ex.ToDetailedString();
-                result.Messages.Add(new Message(MessageStatusType.Failure, "An error occurred while releasing write lock for server variable '" + variableName + "': " + message));
+                result.Messages.Add(new Message(MessageStatusType.Error, "An error occurred while releasing write lock for server variable '" + variableName + "': " + message));
             }
 
             return result;

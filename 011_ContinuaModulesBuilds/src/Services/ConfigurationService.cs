@@ -1882,8 +1882,8 @@ namespace Continua.Modules.Builds.Services
                         rootDescriptor = RootDescriptorFactory.ForAgentRequirements_DesignTime(repositories, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager, sharedResources);
                         break;
                     case QuerySuggestionFor.StageGate:
-                    case QuerySuggestionFor.StageSkip:
-                    case QuerySuggestionFor.StagePromote:
+                    case QuerySuggestionFor.SkipConditions:
+                    case QuerySuggestionFor.PromoteConditions:
                         rootDescriptor = RootDescriptorFactory.ForStageGate_DesignTime();
                         break;
                     case QuerySuggestionFor.VersionFormat:
@@ -1902,10 +1902,10 @@ namespace Continua.Modules.Builds.Services
                         var copyModeIsRevisions = suggestionsFor == QuerySuggestionFor.NotificationGroupConditions;
                         rootDescriptor = RootDescriptorFactory.ForBuild_DesignTime(repositories, supportAgents, serverContext, _propertyCollectorManager, _agentDescriptorCache, _serverAgentManager, copyModeIsRevisions);
                         break;
-                    case QuerySuggestionFor.TriggerCondition:
+                    case QuerySuggestionFor.Triggers:
                         rootDescriptor = RootDescriptorFactory.ForConfiguration_DesignTime();
                         break;
-                    case QuerySuggestionFor.Report:
+                    case QuerySuggestionFor.Reports:
                         rootDescriptor = RootDescriptorFactory.ForReport_DesignTime();
                         break;
                     case QuerySuggestionFor.Trigger:

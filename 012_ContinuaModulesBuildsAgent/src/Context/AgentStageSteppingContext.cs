@@ -174,7 +174,7 @@ namespace Continua.Modules.Builds.Agent.Context
             if (string.IsNullOrEmpty(message))
             {
                 SendLogMessage(Message.Blank, false);
-                return MessageStatusType.Suppressed;
+                return MessageStatusType.Information;
             }
 
             // The whole text is repaired before splitting, so a misread UTF-16 newline cannot
@@ -186,7 +186,7 @@ namespace Continua.Modules.Builds.Agent.Context
                 HasWarnings = true;
             }
 
-            var retVal = MessageStatusType.Suppressed;
+            var retVal = MessageStatusType.Information;
             foreach (var variable in adjusted.Split(new[] { "\n" }, StringSplitOptions.None))
             {
                 // The text is split on LF alone, so this strips the CR of a CRLF ending.
@@ -205,14 +205,14 @@ namespace Continua.Modules.Builds.Agent.Context
                     }
 
                     var customMessageCheck = singleLineMessage.Substring(0, 2);
-                    var messageStatus = MessageStatusType.Suppressed;
+                    var messageStatus = MessageStatusType.Information;
 
                     if (!customMessageCheck.Equals("@@") && !customMessageCheck.Equals("##"))
                     {
                         var result = base.SendLogMessage(singleLineMessage, isError, isWarning, actionTypeName, true, true);
-                        if (result == MessageStatusType.Failure)
+                        if (result == MessageStatusType.Error)
                         {
-                            messageStatus = MessageStatusType.Failure;
+                            messageStatus = MessageStatusType.Error;
                         }
                         else if (result == MessageStatusType.Warning)
                         {
@@ -313,7 +313,7 @@ namespace Continua.Modules.Builds.Agent.Context
 
                             if (!updateResult.Item1)
                             {
-                                messageStatus = MessageStatusType.Failure;
+                                messageStatus = MessageStatusType.Error;
                             }
 
                             processedMetricsOrLocksOrVariables = true;
@@ -351,7 +351,7 @@ namespace Continua.Modules.Builds.Agent.Context
 
                             if (!setProcessResult)
                             {
-                                messageStatus = MessageStatusType.Failure;
+                                messageStatus = MessageStatusType.Error;
                             }
 
                             processedMetricsOrLocksOrVariables = true;
@@ -453,10 +453,10 @@ namespace Continua.Modules.Builds.Agent.Context
                         // set. A warning stream only raises the level, never lowers a Failure.
                         if (isError)
                         {
-                            details.Message.MessageType = MessageStatusType.Failure;
+                            details.Message.MessageType = MessageStatusType.Error;
                         }
 
-                        if (isWarning && details.Message.MessageType != MessageStatusType.Failure)
+                        if (isWarning && details.Message.MessageType != MessageStatusType.Error)
                         {
                             details.Message.MessageType = MessageStatusType.Warning;
                         }
@@ -509,7 +509,7 @@ namespace Continua.Modules.Builds.Agent.Context
                     // this one are then abandoned.
                     BuildFailedMessage = failedMessage;
                     _log.Error("Agent Stepping", failedMessage);
-                    var failedLogMessage = new Message(MessageStatusType.Failure, failedMessage, true);
+                    var failedLogMessage = new Message(MessageStatusType.Error, failedMessage, true);
                     SendLogMessage(failedLogMessage, false);
                     break;
                 }
@@ -524,7 +524,7 @@ namespace Continua.Modules.Builds.Agent.Context
         /// </summary>
         private MessageStatusType UpdateLatestMessages(MessageStatusType messageStatusType, string message, MessageStatusType newMessageStatusType)
         {
-            if (!newMessageStatusType.In(MessageStatusType.Failure, MessageStatusType.Warning))
+            if (!newMessageStatusType.In(MessageStatusType.Error, MessageStatusType.Warning))
             {
                 return messageStatusType;
             }
@@ -553,9 +553,9 @@ namespace Continua.Modules.Builds.Agent.Context
                 groupIdentifier = "##🍞" + groupIdentifier.TrimEnd() + "🍞## ";
             }
 
-            if (newMessageStatusType == MessageStatusType.Failure)
+            if (newMessageStatusType == MessageStatusType.Error)
             {
-                messageStatusType = MessageStatusType.Failure;
+                messageStatusType = MessageStatusType.Error;
 
                 //	The max count is small so no concern about using break on an lock object - however, still, this can generate
                 //	'Thread was being aborted' when this function continues during a stage unwind.
@@ -573,7 +573,7 @@ namespace Continua.Modules.Builds.Agent.Context
             }
             else
             {
-                if (messageStatusType != MessageStatusType.Failure)
+                if (messageStatusType != MessageStatusType.Error)
                 {
                     messageStatusType = newMessageStatusType;
                 }
@@ -616,9 +616,9 @@ namespace Continua.Modules.Builds.Agent.Context
             }
             if (!serverActionResult.Success)
             {
-                if (messageStatusType != MessageStatusType.Failure)
+                if (messageStatusType != MessageStatusType.Error)
                 {
-                    messageStatusType = MessageStatusType.Failure;
+                    messageStatusType = MessageStatusType.Error;
                 }
 
                 if (failBuildOnError && !string.IsNullOrWhiteSpace(serverActionResult?.FailureMessage?.Text))
@@ -671,7 +671,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             // Only NotRun results use the caller's description. All other results use the enum's
             // description text.
-            var description = testResult == BuildStepUnitTestResult.NotRun ? notRunDescription : testResult.ToDescription();
+            var description = testResult == BuildStepUnitTestResult.NotRunWithDescription ? notRunDescription : testResult.ToDescription();
             return new UnitTestInfo(_build.Configuration.Id, _build.Id, _stage.Id, assemblyName, @namespace, fixture, test, success, description, messages, stackTrace, executed,
                 time, false);
         }
@@ -729,7 +729,7 @@ namespace Continua.Modules.Builds.Agent.Context
 
                             // Ignored results count toward Inconclusive. Other results, such as
                             // passes, count only toward the shelved total.
-                            if (test.Result == BuildStepUnitTestResult.Failed.ToDescription())
+                            if (test.Result == BuildStepUnitTestResult.Failure.ToDescription())
                             {
                                 shelvedFailuresCount++;
                             }
@@ -737,7 +737,7 @@ namespace Continua.Modules.Builds.Agent.Context
                             {
                                 shelvedErrorsCount++;
                             }
-                            else if (test.Result == BuildStepUnitTestResult.Ignored.ToDescription())
+                            else if (test.Result == BuildStepUnitTestResult.Inconclusive.ToDescription())
                             {
                                 shelvedInconclusivesCount++;
                             }
@@ -779,21 +779,21 @@ namespace Continua.Modules.Builds.Agent.Context
 
             if (shelvedFailuresCount > 0)
             {
-                var message = new Message(MessageStatusType.Suppressed, "{0} failed test{1} shelved. Adjusted Failures: {2}.",
+                var message = new Message(MessageStatusType.Information, "{0} failed test{1} shelved. Adjusted Failures: {2}.",
                 (shelvedFailuresCount), shelvedFailuresCount > 1 ? "s were" : " was", parseResult.Failures);
                 SendLogMessage(message, false);
             }
 
             if (shelvedErrorsCount > 0)
             {
-                var message = new Message(MessageStatusType.Suppressed, "{0} tests with error{1} shelved. Adjusted Errors: {2}.",
+                var message = new Message(MessageStatusType.Information, "{0} tests with error{1} shelved. Adjusted Errors: {2}.",
                 (shelvedErrorsCount), shelvedErrorsCount > 1 ? "s were" : " was", parseResult.Errors);
                 SendLogMessage(message, false);
             }
 
             if (shelvedInconclusivesCount > 0)
             {
-                var message = new Message(MessageStatusType.Suppressed, "{0} inconclusive test{1} shelved. Adjusted Inconclusive: {2}.",
+                var message = new Message(MessageStatusType.Information, "{0} inconclusive test{1} shelved. Adjusted Inconclusive: {2}.",
                 (shelvedInconclusivesCount), shelvedInconclusivesCount > 1 ? "s were" : " was", parseResult.Inconclusive);
                 SendLogMessage(message, false);
             }
@@ -996,11 +996,11 @@ namespace Continua.Modules.Builds.Agent.Context
             {
                 // When logging, this always says all existing tags are being removed, even when
                 // appendTags is true.
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Removing all existing tags.", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Removing all existing tags.", true), false);
 
                 var s = tags.Length > 1 ? "tags" : "tag";
                 var list = tags.ToCommaDelimitedList(IEnumerableExtensions.Quotes.Single, true);
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Adding " + s + " " + list + " to build.", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Adding " + s + " " + list + " to build.", true), false);
             }
 
             return _agentCallbackSvc.RegisterBuildTags(_build.Id, tags, appendTags);
@@ -1010,7 +1010,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if (logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, 
+                SendLogMessage(new Message(MessageStatusType.Information, 
                     removeAllTags ? "Removing all build tags" : "Removing build tags " + tags.ToCommaDelimitedList(IEnumerableExtensions.Quotes.Single, true), true), false);
             }
 
@@ -1021,7 +1021,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if (logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Pinning build " + (appendComment ? "appending" : "with") + " pin comment '" + comment + "'", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Pinning build " + (appendComment ? "appending" : "with") + " pin comment '" + comment + "'", true), false);
             }
 
             return _agentCallbackSvc.RegisterBuildPin(_build.Id, comment, appendComment);
@@ -1031,7 +1031,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if (logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Unpinning build", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Unpinning build", true), false);
             }
 
             return _agentCallbackSvc.UnregisterBuildPin(_build.Id);
@@ -1104,7 +1104,7 @@ namespace Continua.Modules.Builds.Agent.Context
                     failureOutput = " failing stage if any test fails.";
                 }
 
-                SendLogMessage(new Message(MessageStatusType.Suppressed, string.Format("Importing {0} unit tests from files matching the pattern(s) '{1}'{2}", messageDetails.UnitTestType, messageDetails.UnitTestFilePatterns, failureOutput), true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, string.Format("Importing {0} unit tests from files matching the pattern(s) '{1}'{2}", messageDetails.UnitTestType, messageDetails.UnitTestFilePatterns, failureOutput), true), false);
             }
 
             var (success, failureMessage) = action.Execute(this, messageDetails.Verbose, messageDetails.Quiet);
@@ -1113,7 +1113,7 @@ namespace Continua.Modules.Builds.Agent.Context
             {
                 if (messageDetails.Verbose)
                 {
-                    SendLogMessage(new Message(MessageStatusType.Suppressed, string.Format("Successfully imported {0} unit tests from files matching the pattern(s) '{1}'.", messageDetails.UnitTestType, messageDetails.UnitTestFilePatterns), true), false);
+                    SendLogMessage(new Message(MessageStatusType.Information, string.Format("Successfully imported {0} unit tests from files matching the pattern(s) '{1}'.", messageDetails.UnitTestType, messageDetails.UnitTestFilePatterns), true), false);
                 }
                 return MessageStatusType.Success;
             }
@@ -1121,7 +1121,7 @@ namespace Continua.Modules.Builds.Agent.Context
             // A failed import is returned as Failure rather than thrown, and the action's message
             // becomes the build failure reason.
             BuildFailedMessage = failureMessage;
-            return MessageStatusType.Failure;
+            return MessageStatusType.Error;
         }
 
         protected virtual Actions.ImportTestsBaseAction UnitTestActionFactory(MessageParser.UnitTestParserType unitTestType)
@@ -1168,7 +1168,7 @@ namespace Continua.Modules.Builds.Agent.Context
             // A non-short-circuit & on two bools gives the same result as &&.
             if (result.Success & logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Build version has been set to '{0}'.", value), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Build version has been set to '{0}'.", value), false);
             }
 
             return result;
@@ -1180,7 +1180,7 @@ namespace Continua.Modules.Builds.Agent.Context
 
             if (logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Setting Build Status to '{0}'.", value), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Setting Build Status to '{0}'.", value), false);
             }
 
             return _agentCallbackSvc.UpdateBuildStatus(_build.Id, action, value);
@@ -1212,7 +1212,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if (verbose)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Releasing write lock for variable '" + variableName + "'.", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Releasing write lock for variable '" + variableName + "'.", true), false);
             }
 
             return _agentCallbackSvc.ReleaseServerVariableLock(variableName, _build.Id, _stage?.Id);
@@ -1251,7 +1251,7 @@ namespace Continua.Modules.Builds.Agent.Context
                 {
                     if (updateResult.Locked)
                     {
-                        SendLogMessage(new Message(MessageStatusType.Failure, updateResult.LockedMessage, true), false);
+                        SendLogMessage(new Message(MessageStatusType.Error, updateResult.LockedMessage, true), false);
                     }
                     return false;
                 }
@@ -1297,7 +1297,7 @@ namespace Continua.Modules.Builds.Agent.Context
             }
             catch (Exception ex)
             {
-                SendLogMessage(new Message(MessageStatusType.Failure, ex.Message, true), false);
+                SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true), false);
                 return false;
             }
         }
@@ -1357,7 +1357,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if(logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Loading value of variable '" + variableName + "' from server into build variable", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Loading value of variable '" + variableName + "' from server into build variable", true), false);
             }
 
             var releaseLockOnStageId = default(Guid?);
@@ -1373,7 +1373,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if (logMessage)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Acquiring write lock on server variable '" + variableName + "'", true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Acquiring write lock on server variable '" + variableName + "'", true), false);
             }
 
             var releaseLockOnStageId = default(Guid?);
@@ -1432,7 +1432,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             if (verbose)
             {
-                SendLogMessage(new Message(MessageStatusType.Suppressed, "Adding comment '" + comment + "' to build." + (appendComment ? string.Empty : " Replacing existing comments."), true), false);
+                SendLogMessage(new Message(MessageStatusType.Information, "Adding comment '" + comment + "' to build." + (appendComment ? string.Empty : " Replacing existing comments."), true), false);
             }
 
             return _agentCallbackSvc.AddBuildComment(_build.Id, comment, appendComment);
@@ -1539,7 +1539,7 @@ namespace Continua.Modules.Builds.Agent.Context
         {
             foreach (var message in messages)
             {
-                if (message.MessageType == MessageStatusType.Failure)
+                if (message.MessageType == MessageStatusType.Error)
                 {
                     message.MessageType = MessageStatusType.Warning;
                 }

@@ -216,7 +216,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
 			{
 				if (logFiles)
 				{
-					_workspaceCtx.LogMessage(MessageStatusType.Info, "Cleaning target directory : " + destination);
+					_workspaceCtx.LogMessage(MessageStatusType.Information, "Cleaning target directory : " + destination);
 				}
 				Log.Write.Debug("UNC Transport", "Cleaning target directory : " + destination);
 				var deleteErrors = new List<(string path, Exception ex, List<string> lockingProcesses)>();
@@ -328,7 +328,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
 							? workspaceFile + " " + op1 + " " + finalDestination
 							: finalDestination + " " + op1 + " " + workspaceFile;
 
-						_workspaceCtx.LogMessage(MessageStatusType.Info, msg);
+						_workspaceCtx.LogMessage(MessageStatusType.Information, msg);
 					}
 				} catch (Exception ex)
 				{

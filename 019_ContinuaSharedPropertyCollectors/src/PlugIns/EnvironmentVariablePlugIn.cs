@@ -48,7 +48,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             var val = EnvironmentVariableUtilities.GetLatestEnvironmentVariableValue(Name);
             if (!string.IsNullOrEmpty(val))
             {
-                retVal.Add(new PropertyInfo(@namespace, Name, val, ElementType.String, false));
+                retVal.Add(new PropertyInfo(@namespace, Name, val, ElementType.Text, false));
             }
             return retVal;
         }

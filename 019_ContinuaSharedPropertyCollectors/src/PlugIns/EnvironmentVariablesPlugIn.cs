@@ -39,7 +39,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             var retVal = new List<PropertyInfo>();
             foreach (var env in EnvironmentVariableUtilities.GetUserOrMachineEnvironmentVariables())
             {
-                retVal.Add(new PropertyInfo(@namespace, env.Key, env.Value, ElementType.String, true));
+                retVal.Add(new PropertyInfo(@namespace, env.Key, env.Value, ElementType.Text, true));
             }
             return retVal;
         }

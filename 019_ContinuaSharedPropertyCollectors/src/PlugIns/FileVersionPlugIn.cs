@@ -42,7 +42,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             set;
         }
 
-        [PlugInProperty("Behavior", "Version Type", Type = PlugInPropertyType.Enumeration,
+        [PlugInProperty("Behavior", "Version Type", Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public VersionType VersionType
         {
@@ -50,7 +50,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             set;
         }
 
-        [PlugInProperty("Naming", "Version Scheme", Type = PlugInPropertyType.Enumeration,
+        [PlugInProperty("Naming", "Version Scheme", Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             HoverInformation = "The version will be split is to four parts.\nIf the Win32 version scheme is used these parts will be assigned to the properties MajorVersion, MinorVersion, ReleaseVersion and BuildVersion.\n If the Managed version scheme is used these parts will be assigned to the properties MajorVersion, MinorVersion, BuildVersion and RevisionVersion.\nYou can also define a custom scheme format. This format is a list of version property names separated by dots or commas. Each name will be suffixed with Version.")]
         public VersionScheme Scheme
@@ -63,7 +63,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             DependencyFieldName = "Scheme", DependencyValue = "Custom",
             Description = "Specify the names of the properties you want the version numbers to be extracted to. e.g. \"Major.Minor.Revision.Build\". Each name will be suffixed with " +
                           VersionPostfix + ".")]
-        [VisibilityRule("Scheme", PlugInRuleOperator.Equal, "Custom")]
+        [VisibilityRule("Scheme", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomSchemeFormat
         {
             get;
@@ -94,7 +94,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                 // the full version is a String
                 var type = name.EndsWith(VersionPostfix) && name != VersionPostfix
                                ? ElementType.Numeric
-                               : ElementType.String;
+                               : ElementType.Text;
                 retVal.Add(new PropertyInfo(name, type));
             }
             return retVal;
@@ -122,7 +122,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                     }
                     // always return a version element too
                     var fullVersion = string.Join(@".", versionVals);
-                    retVal.Add(new PropertyInfo(@namespace, VersionPostfix, fullVersion, ElementType.String, false));
+                    retVal.Add(new PropertyInfo(@namespace, VersionPostfix, fullVersion, ElementType.Text, false));
                 }
             }
             catch

@@ -77,23 +77,23 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
         {
             var retVal = new List<PropertyInfo>
                          {
-                             new PropertyInfo(@namespace, @"Path", AgentLocalDataFolder, ElementType.String, true),
-                             new PropertyInfo(@namespace, "WorkspacePath", AgentWorkspaceBasePath, ElementType.String, true),
+                             new PropertyInfo(@namespace, @"Path", AgentLocalDataFolder, ElementType.Text, true),
+                             new PropertyInfo(@namespace, "WorkspacePath", AgentWorkspaceBasePath, ElementType.Text, true),
                              new PropertyInfo(@namespace, "RepositoryCachePath", AgentRepositoryCacheBasePath,
-                                              ElementType.String, true)
+                                              ElementType.Text, true)
 
                          };
             var diskSpace = GetDiskSpaceInfo();
             // When the disk query fails, the text properties become "Unknown" and the byte count
             // becomes 0. A zero here can therefore also mean "unknown".
             retVal.Add(new PropertyInfo(@namespace, "Drive", diskSpace?.DriveName ?? "Unknown",
-                                        ElementType.String, true));
+                                        ElementType.Text, true));
             retVal.Add(new PropertyInfo(@namespace, "AvailableDiskSpaceInBytes", (diskSpace?.FreeBytesAvailable ?? 0).ToString(),
                                         ElementType.Numeric, true));
             retVal.Add(new PropertyInfo(@namespace, "AvailableDiskSpaceInUnits", diskSpace?.AvailableFreeSpaceUnitSize ?? "Unknown",
-                                        ElementType.String, true));
+                                        ElementType.Text, true));
             retVal.Add(new PropertyInfo(@namespace, "AvailableDiskSpaceAsPercentage", diskSpace?.AvailableFreeSpacePercent ?? "Unknown",
-                                        ElementType.String, true));
+                                        ElementType.Text, true));
             return retVal;
         }
 

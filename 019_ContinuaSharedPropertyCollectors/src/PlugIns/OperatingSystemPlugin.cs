@@ -50,10 +50,10 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             {
                 runtime = @"Mono";
             }
-            retVal.Add(new PropertyInfo(@namespace, @"Runtime", runtime, ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, @"Runtime", runtime, ElementType.Text, true));
 
             var envOS = Environment.OSVersion;
-            retVal.Add(new PropertyInfo(@namespace, "Platform", envOS.Platform.ToString(), ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "Platform", envOS.Platform.ToString(), ElementType.Text, true));
 
             // OS Name and Full Name
             var name = string.Empty;
@@ -149,11 +149,11 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                 fullName = name;
             }
 
-            retVal.Add(new PropertyInfo(@namespace, "Name", name, ElementType.String, true));
-            retVal.Add(new PropertyInfo(@namespace, "FullName", fullName, ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "Name", name, ElementType.Text, true));
+            retVal.Add(new PropertyInfo(@namespace, "FullName", fullName, ElementType.Text, true));
 
             // version string and number
-            retVal.Add(new PropertyInfo(@namespace, "VersionString", envOS.VersionString, ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "VersionString", envOS.VersionString, ElementType.Text, true));
             retVal.Add(new PropertyInfo(@namespace, "MajorVersion", envOS.Version.Major.ToString(), ElementType.Numeric, true));
             retVal.Add(new PropertyInfo(@namespace, "MinorVersion", envOS.Version.Minor.ToString(), ElementType.Numeric, true));
             retVal.Add(new PropertyInfo(@namespace, "BuildVersion", envOS.Version.Build.ToString(), ElementType.Numeric, true));
@@ -161,17 +161,17 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
 
             // calculated architecture, not from version or not available from version
             var arch = EnvironmentVariableUtilities.GetLatestEnvironmentVariableValue("PROCESSOR_ARCHITECTURE");
-            retVal.Add(new PropertyInfo(@namespace, "Arch", arch, ElementType.String, true));
-            retVal.Add(new PropertyInfo(@namespace, "ServicePack", envOS.ServicePack, ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "Arch", arch, ElementType.Text, true));
+            retVal.Add(new PropertyInfo(@namespace, "ServicePack", envOS.ServicePack, ElementType.Text, true));
 
-            retVal.Add(new PropertyInfo(@namespace, "IsWindowsOS", isWindows.ToString(), ElementType.String, true));
-            retVal.Add(new PropertyInfo(@namespace, "IsMacOS", isMac.ToString(), ElementType.String, true));
-            retVal.Add(new PropertyInfo(@namespace, "IsLinuxOS", isLinux.ToString(), ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "IsWindowsOS", isWindows.ToString(), ElementType.Text, true));
+            retVal.Add(new PropertyInfo(@namespace, "IsMacOS", isMac.ToString(), ElementType.Text, true));
+            retVal.Add(new PropertyInfo(@namespace, "IsLinuxOS", isLinux.ToString(), ElementType.Text, true));
 
             var bitness = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit";
-            retVal.Add(new PropertyInfo(@namespace, "Bitness", bitness, ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "Bitness", bitness, ElementType.Text, true));
 
-            retVal.Add(new PropertyInfo(@namespace, "WindowsUpdateBuildRevision", updateBuildRevision, ElementType.String, true));
+            retVal.Add(new PropertyInfo(@namespace, "WindowsUpdateBuildRevision", updateBuildRevision, ElementType.Text, true));
 
             return retVal;
         }

@@ -62,11 +62,11 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                 // Deleting straight away leaves the folder unchanged; if the delete fails after a
                 // successful write, the result is still "False".
                 File.Delete(resultPath);
-                result.Add(new PropertyInfo(@namespace, "HasAccess", "True", ElementType.Property));
+                result.Add(new PropertyInfo(@namespace, "HasAccess", "True", ElementType.Text));
             }
             catch
             {
-                result.Add(new PropertyInfo(@namespace, "HasAccess", "False", ElementType.Property));
+                result.Add(new PropertyInfo(@namespace, "HasAccess", "False", ElementType.Text));
             }
 
             return result;

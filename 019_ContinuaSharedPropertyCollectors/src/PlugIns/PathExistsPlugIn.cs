@@ -42,14 +42,14 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                 // Directories are checked first, so a path naming a folder never needs the file
                 // check.
                 var boolResult = Directory.Exists(expandedPath) || File.Exists(expandedPath) ? "True" : "False";
-                result.Add(new PropertyInfo(@namespace, "Exists", boolResult, ElementType.Property));
+                result.Add(new PropertyInfo(@namespace, "Exists", boolResult, ElementType.Text));
             }
             catch
             {
                 // An expansion failure or invalid path is logged and reported as "False" rather
                 // than thrown, so one bad collector does not stop the others.
                 Log.Write.Warning("Property Collectors", "Invalid path '{0}' found when getting path exists property values for property collector namespace '{1}'", expandedPath ?? Path, @namespace);
-                result.Add(new PropertyInfo(@namespace, "Exists", "False", ElementType.Property));
+                result.Add(new PropertyInfo(@namespace, "Exists", "False", ElementType.Text));
             }
 
             return result;

@@ -48,21 +48,21 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                         HoverInformation = "One path per line. Note that environment variables e.g. %HOME% can be used and will be expanded.")]
         public string[] SearchPaths { get; set; }
 
-        [PlugInProperty("Options", "Register folder property", HoverInformation = "Tick to assign the path to the folder where the executable is found to a property", Type = PlugInPropertyType.Bool, Order = 4)]
+        [PlugInProperty("Options", "Register folder property", HoverInformation = "Tick to assign the path to the folder where the executable is found to a property", Type = PlugInPropertyType.Boolean, Order = 4)]
         public bool RegisterFolder { get; set; }
 
         [PlugInProperty("Options", "Folder Property Name", Order = 5, PlaceHolderText = "Folder")]
-        [VisibilityRule("RegisterFolder", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("RegisterFolder", PlugInRuleOperator.EqualTo, "true")]
         public string FolderPropertyName { get; set; }
 
-        [PlugInProperty("Options", "Extract version info", Type = PlugInPropertyType.Bool, Order = 7,
+        [PlugInProperty("Options", "Extract version info", Type = PlugInPropertyType.Boolean, Order = 7,
                         HoverInformation = "Tick to assign version details for the executable to a Version property")]
         public bool ExtractVersionInfo { get; set; }
 
         [PlugInProperty("Options", "Version type", Type = PlugInPropertyType.Selection,
                         ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
                         Order = 8)]
-        [VisibilityRule("ExtractVersionInfo", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("ExtractVersionInfo", PlugInRuleOperator.EqualTo, "true")]
         public VersionType VersionType { get; set; }
 
         [PlugInProperty("Options", "Version scheme",
@@ -73,12 +73,12 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                                            "<br />If the Win32 version scheme is used these parts will be assigned to the properties MajorVersion, MinorVersion, ReleaseVersion and BuildVersion." +
                                            "<br />If the Managed version scheme is used these parts will be assigned to the properties MajorVersion, MinorVersion, BuildVersion and RevisionVersion." +
                                            "<br />You can also define a custom scheme format. This format is a list of version property names separated by dots or commas. Each name will be suffixed with Version.")]
-        [VisibilityRule("ExtractVersionInfo", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("ExtractVersionInfo", PlugInRuleOperator.EqualTo, "true")]
         public VersionScheme Scheme { get; set; }
 
         [PlugInProperty("Options", "Scheme format", IsRequired = true, Order = 10, PlaceHolderText = "Major.Minor.Revision.Build",
                         HoverInformation = "Specify the names of the properties you want the version numbers to be extracted to. e.g. \"Major.Minor.Revision.Build\". Each name will be suffixed with Version.")]
-        [VisibilityRule("Scheme", PlugInRuleOperator.Equal, "Custom")]
+        [VisibilityRule("Scheme", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomSchemeFormat { get; set; }
 
         [PlugInProperty("Options", "Extra File Properties", IsRequired = false, MaxLength = 10240,
@@ -97,7 +97,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
         {
             return
                 (from name in GetPropertyNames()
-                 let type = name.EndsWith("Version") && name != "Version" ? ElementType.Constant : ElementType.Property
+                 let type = name.EndsWith("Version") && name != "Version" ? ElementType.Constant : ElementType.Text
                  select new PropertyInfo(name, type))
                 .ToList();
         }
@@ -181,15 +181,15 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                         mainPath = dir;
                     }
 
-                    result.Add(new PropertyInfo(@namespace, PropertyName, mainPath, ElementType.Property));
+                    result.Add(new PropertyInfo(@namespace, PropertyName, mainPath, ElementType.Text));
                     if (RegisterFolder && !string.IsNullOrEmpty(FolderPropertyName))
-                        result.Add(new PropertyInfo(@namespace, FolderPropertyName, dir, ElementType.Property));
+                        result.Add(new PropertyInfo(@namespace, FolderPropertyName, dir, ElementType.Text));
 
                     if (ExtractVersionInfo)
                     {
                         var propertyNamesForScheme = GetPropertyNamesForScheme();
                         var values = GetVersionFromFile(mainPath);
-                        result.Add(new PropertyInfo(@namespace, "Version", string.Join(".", values), ElementType.Property));
+                        result.Add(new PropertyInfo(@namespace, "Version", string.Join(".", values), ElementType.Text));
                         // A custom scheme with fewer or more names than the four version parts
                         // only assigns as many as both sides have.
                         for (var i = 0; i < Math.Min(propertyNamesForScheme.Length, values.Length); i++)
@@ -239,7 +239,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                             @namespaceForExtraProp = @namespace;
                         }
 
-                        result.Add(new PropertyInfo(@namespaceForExtraProp, propertyName, mainPath, ElementType.Property));
+                        result.Add(new PropertyInfo(@namespaceForExtraProp, propertyName, mainPath, ElementType.Text));
                     }
 
                     // Stops after the first folder that holds the executable, so earlier search

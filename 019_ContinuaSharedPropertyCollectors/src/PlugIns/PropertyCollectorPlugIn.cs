@@ -41,7 +41,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
             var result = new List<PropertyInfo>();
             foreach (var propertyName in GetPropertyNames())
             {
-                result.Add(new PropertyInfo(propertyName, ElementType.Property));
+                result.Add(new PropertyInfo(propertyName, ElementType.Text));
             }
             return result;
         }
@@ -137,7 +137,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                                                propertyName,
                                                string.Empty,
                                                string.Empty,
-                                               ElementType.Property);
+                                               ElementType.Text);
                     list.Add(temp);
                 }
             }

@@ -63,7 +63,7 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                 // property is reported.
                 if (value != null)
                 {
-                    result.Add(new PropertyInfo(@namespace, PropertyName, value.ToString(), ElementType.Property));
+                    result.Add(new PropertyInfo(@namespace, PropertyName, value.ToString(), ElementType.Text));
                 }
             }
             catch (ArgumentException)

@@ -266,7 +266,7 @@ namespace Continua.Stepping
 			// default flag changes the suffix.
 			messageText = releaseLockOnStageEnd ? $"{messageText} until the stage completes" : $"{messageText} until the build completes";
 
-			SendLogMessage(new Message(MessageStatusType.Info, messageText), false);
+			SendLogMessage(new Message(MessageStatusType.Information, messageText), false);
 		}
 
 		/// <summary>
@@ -425,7 +425,7 @@ namespace Continua.Stepping
 			if (string.IsNullOrEmpty(messageText))
 			{
 				SendLogMessage(Message.Blank);
-				return MessageStatusType.Info;
+				return MessageStatusType.Information;
 			}
 			
 			MessageStatusType statusType;
@@ -459,7 +459,7 @@ namespace Continua.Stepping
 			// Whitespace is removed from the action type name before matching, so "Run Tests" and
 			// "RunTests" match the same patterns.
 			actionTypeName = System.Text.RegularExpressions.Regex.Replace(actionTypeName, "\\s", string.Empty, System.Text.RegularExpressions.RegexOptions.Singleline);
-			var statusType = MessageStatusType.Info;
+			var statusType = MessageStatusType.Information;
 			if (_errorMessagePatterns != null)
 			{
 				foreach (var messagePattern in _errorMessagePatterns.Where(p => !p.Exclude))
@@ -479,7 +479,7 @@ namespace Continua.Stepping
 					{
 						if (messagePattern.IsMatch(messageText, actionTypeName))
 						{
-							statusType = MessageStatusType.Info;
+							statusType = MessageStatusType.Information;
 							break;
 						}
 					}
@@ -510,7 +510,7 @@ namespace Continua.Stepping
 					{
 						if (messagePattern.IsMatch(messageText, actionTypeName))
 						{
-							statusType = MessageStatusType.Info;
+							statusType = MessageStatusType.Information;
 							// An excluded warning returns before HasWarnings is set, so it leaves
 							// no warning state.
 							return statusType;
@@ -560,7 +560,7 @@ namespace Continua.Stepping
 				// empty stack is ignored, so an unmatched end does nothing.
 				lock (_latestWarningAndErrorMessagesLock)
 				{
-					if (group.GroupType == MessageGroupType.Start)
+					if (group.GroupType == MessageGroupType.Begin)
 					{
 						_messageGroupStack.Push(group.Text);
 					}

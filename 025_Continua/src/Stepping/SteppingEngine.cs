@@ -271,8 +271,8 @@ namespace Continua.Stepping
                         }
                         catch (Exception exception)
                         {
-                            _buildLog.OnMessage(new Message(MessageStatusType.Critical, "The action that was executing threw an exception that was not handled."));
-                            _buildLog.OnMessage(new Message(MessageStatusType.Critical, exception.ToString()));
+                            _buildLog.OnMessage(new Message(MessageStatusType.Error, "The action that was executing threw an exception that was not handled."));
+                            _buildLog.OnMessage(new Message(MessageStatusType.Error, exception.ToString()));
                             lastResult = false;
                             _fatality = true;
                         }

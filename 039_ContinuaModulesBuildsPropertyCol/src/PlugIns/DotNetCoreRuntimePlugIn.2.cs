@@ -184,11 +184,11 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
             // gets the other.
             if ( !propertyDictonary.ContainsKey( versionPropertyName ) )
                 propertyDictonary.Add(versionPropertyName,
-                                      new PropertyInfo( $"{BaseNamespace}.{versionString}.CLI", bitnessPropertyName, executablePath, ElementType.String ) );
+                                      new PropertyInfo( $"{BaseNamespace}.{versionString}.CLI", bitnessPropertyName, executablePath, ElementType.Text ) );
 
             if ( !propertyDictonary.ContainsKey( pathPropertyName ) )
                 propertyDictonary.Add(pathPropertyName,
-                                      new PropertyInfo( $"{BaseNamespace}.{versionString}.CLI", "Path", executablePath, ElementType.String ) );
+                                      new PropertyInfo( $"{BaseNamespace}.{versionString}.CLI", "Path", executablePath, ElementType.Text ) );
         }
     }
 }

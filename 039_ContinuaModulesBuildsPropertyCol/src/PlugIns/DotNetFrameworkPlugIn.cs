@@ -236,35 +236,35 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
             if ( !CheckVersionInstalled( out servicePack, out isFull, out release ) )
                 return values;
 
-            values.Add( new PropertyInfo( @namespace, "Installed", "true", ElementType.String ) );
-            values.Add( new PropertyInfo( @namespace, "SP", servicePack.ToString(), ElementType.String ) );
+            values.Add( new PropertyInfo( @namespace, "Installed", "true", ElementType.Text ) );
+            values.Add( new PropertyInfo( @namespace, "SP", servicePack.ToString(), ElementType.Text ) );
             // Lowercased so the value reads "true"/"false", matching "Installed".
-            values.Add( new PropertyInfo( @namespace, "IsFull", isFull.ToString().ToLower(), ElementType.String ) );
-            values.Add( new PropertyInfo( @namespace, "Release", release.ToString(), ElementType.String ) );
+            values.Add( new PropertyInfo( @namespace, "IsFull", isFull.ToString().ToLower(), ElementType.Text ) );
+            values.Add( new PropertyInfo( @namespace, "Release", release.ToString(), ElementType.Text ) );
             
             // Also, check native (default)
             var defaultPath = GetFrameworkPath( FrameworkVersion, MSBuildBitness.Default );
 
             if ( Directory.Exists( defaultPath ) )
             {
-                values.Add( new PropertyInfo( @namespace, "FrameworkPath", defaultPath, ElementType.String ) );
-                values.Add( new PropertyInfo( @namespace, "Path", defaultPath, ElementType.String ) );
+                values.Add( new PropertyInfo( @namespace, "FrameworkPath", defaultPath, ElementType.Text ) );
+                values.Add( new PropertyInfo( @namespace, "Path", defaultPath, ElementType.Text ) );
             }
 
             var x86Path = GetFrameworkPath( FrameworkVersion, MSBuildBitness.X86 );
 
             if ( Directory.Exists( x86Path ) )
             {
-                values.Add( new PropertyInfo( @namespace, "FrameworkPathX86", x86Path, ElementType.String ) );
-                values.Add( new PropertyInfo( @namespace, "PathX86", x86Path, ElementType.String ) );
+                values.Add( new PropertyInfo( @namespace, "FrameworkPathX86", x86Path, ElementType.Text ) );
+                values.Add( new PropertyInfo( @namespace, "PathX86", x86Path, ElementType.Text ) );
             }
 
                 var x64Path = GetFrameworkPath( FrameworkVersion, MSBuildBitness.X64 );
 
             if ( Directory.Exists( x64Path ) )
             {
-                values.Add( new PropertyInfo( @namespace, "FrameworkPathX64", x64Path, ElementType.String ) );
-                values.Add( new PropertyInfo( @namespace, "PathX64", x64Path, ElementType.String ) );
+                values.Add( new PropertyInfo( @namespace, "FrameworkPathX64", x64Path, ElementType.Text ) );
+                values.Add( new PropertyInfo( @namespace, "PathX64", x64Path, ElementType.Text ) );
             }
 
             return values;

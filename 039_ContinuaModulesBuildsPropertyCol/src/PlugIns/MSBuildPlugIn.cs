@@ -29,7 +29,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         /// The MSBuild version being used.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Behaviour", "MSBuild Version", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(MSBuildVersion.MSBuild16))]
+        [PlugInProperty("Behaviour", "MSBuild Version", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(MSBuildVersion.MSBuild16))]
         public MSBuildVersion Version { get; set; }
 
         [PlugInProperty("Path", "Extra Search Paths", Type = PlugInPropertyType.Text, MaxLength = 10240, Order = 100, Description = "Additional (non-default) paths to search for the MSBuild installation", HoverInformation = "One path per line. Note that environment variables e.g. %HOME% can be used and will be expanded.")]

@@ -18,7 +18,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         /// The MSTest version that is currently available.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Options", "Version", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(MSTestVersion.VS2019))]
+        [PlugInProperty("Options", "Version", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(MSTestVersion.VS2019))]
         public MSTestVersion Version { get; set; }
 
         /// <summary>

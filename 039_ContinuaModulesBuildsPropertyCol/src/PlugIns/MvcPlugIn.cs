@@ -22,7 +22,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         /// The MVC version required.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Tools", "MVC Version", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Tools", "MVC Version", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public MvcVersion Version { get; set; }
 
 

@@ -57,19 +57,19 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
                 if ( File.Exists( path ) )
                 {
                     // Executable Path
-                    values.Add( new PropertyInfo( @namespace, "path", path, ElementType.String ) );
+                    values.Add( new PropertyInfo( @namespace, "path", path, ElementType.Text ) );
 
                     // Retrieve version
                     var versionInfo = FileVersionInfo.GetVersionInfo( path );
                     // Built from the product version parts, e.g. 8, 0, 0, 1234 gives "8.0.0.1234",
                     // which can differ from the file version.
                     var versionString = String.Join( ".", versionInfo.ProductMajorPart, versionInfo.ProductMinorPart, versionInfo.ProductBuildPart, versionInfo.ProductPrivatePart );
-                    values.Add( new PropertyInfo( @namespace, "Version", versionString, ElementType.String ) );
+                    values.Add( new PropertyInfo( @namespace, "Version", versionString, ElementType.Text ) );
 
-                    values.Add( new PropertyInfo( @namespace, "MajorVersion", versionInfo.ProductMajorPart.ToString(), ElementType.String ) );
-                    values.Add( new PropertyInfo( @namespace, "MinorVersion", versionInfo.ProductMinorPart.ToString(), ElementType.String ) );
-                    values.Add( new PropertyInfo( @namespace, "ReleaseVersion", versionInfo.ProductBuildPart.ToString(), ElementType.String ) );
-                    values.Add( new PropertyInfo( @namespace, "BuildVersion", versionInfo.ProductPrivatePart.ToString(), ElementType.String ) );
+                    values.Add( new PropertyInfo( @namespace, "MajorVersion", versionInfo.ProductMajorPart.ToString(), ElementType.Text ) );
+                    values.Add( new PropertyInfo( @namespace, "MinorVersion", versionInfo.ProductMinorPart.ToString(), ElementType.Text ) );
+                    values.Add( new PropertyInfo( @namespace, "ReleaseVersion", versionInfo.ProductBuildPart.ToString(), ElementType.Text ) );
+                    values.Add( new PropertyInfo( @namespace, "BuildVersion", versionInfo.ProductPrivatePart.ToString(), ElementType.Text ) );
                 }
             }
 

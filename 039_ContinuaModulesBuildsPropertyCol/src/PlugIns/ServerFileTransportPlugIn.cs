@@ -68,11 +68,11 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
             listOfMachines.Add(forceSSH);
 
             // Assume UNC available.  If we are wrong we will find out when running test for ssh availablility
-            PropertyInfo useUNC = new PropertyInfo(@namespace, "UNCAvailable", "True", ElementType.String, true);
+            PropertyInfo useUNC = new PropertyInfo(@namespace, "UNCAvailable", "True", ElementType.Text, true);
             listOfMachines.Add(useUNC);
 
 
-            PropertyInfo useSSH = new PropertyInfo(@namespace, "SSHAvailable", "False", ElementType.String, true);
+            PropertyInfo useSSH = new PropertyInfo(@namespace, "SSHAvailable", "False", ElementType.Text, true);
             listOfMachines.Add(useSSH);
 
 

@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         /// The VS version currently in use.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Options", "Version", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(VisualStudioVersion.VS2019))]
+        [PlugInProperty("Options", "Version", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(VisualStudioVersion.VS2019))]
         public VisualStudioVersion Version { get; set; }
 
         /// <summary>

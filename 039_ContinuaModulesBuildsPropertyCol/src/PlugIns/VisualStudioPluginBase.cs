@@ -67,7 +67,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
 		/// expanded before splitting.
 		/// </summary>
 		[PlugInProperty("Path", "Extra Search Paths", Description = "Additional (non-default) paths to search for the Visual Studio installation",
-				MaxLength = 10240, Type = PlugInPropertyType.MultilineText, Order = 100,
+				MaxLength = 10240, Type = PlugInPropertyType.Memo, Order = 100,
 				HoverInformation = "One path per line. Note that environment variables e.g. %HOME% can be used and will be expanded.")]
 		public string[] ExtraSearchPaths { get; set; }
 

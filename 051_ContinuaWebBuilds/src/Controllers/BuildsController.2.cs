@@ -31,7 +31,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                BuildSummaryFetchOptions fetchOptions = new BuildSummaryFetchOptions() { FetchType = BuildSummaryFetchType.Reports };
+                BuildSummaryFetchOptions fetchOptions = new BuildSummaryFetchOptions() { FetchType = BuildSummaryFetchType.ReportPaths };
                 var build = new BuildDTO();
                 With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
                 var model = new BuildSectionModel(TimeZoneOffsetInfo, build) { ShowStageWarnings = ShowStageWarnings };

@@ -71,7 +71,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         #region Settings
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "Transport Protocol", Order = 1, IsRequired = true, Type = PlugInPropertyType.DropDown, Default = nameof(TransportProtocol.FTP), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Settings", "Transport Protocol", Order = 1, IsRequired = true, Type = PlugInPropertyType.Selection, Default = nameof(TransportProtocol.FTP), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public TransportProtocol Protocol { get; set; }
 
         [DataMember(Order = 2)]
@@ -116,13 +116,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
         public string RemoteFolder { get; set; }
 
         [DataMember(Order = 8)]
-        [PlugInProperty("Settings", "Passive", Order = 8, Type = PlugInPropertyType.Checkbox)]
+        [PlugInProperty("Settings", "Passive", Order = 8, Type = PlugInPropertyType.Boolean)]
         public bool Passive { get; set; }
         #endregion
 
         #region Proxy
         [DataMember(Order = 9)]
-        [PlugInProperty("Proxy", "Use proxy", Order = 9, Type = PlugInPropertyType.Checkbox)]
+        [PlugInProperty("Proxy", "Use proxy", Order = 9, Type = PlugInPropertyType.Boolean)]
         public bool UseProxy { get; set; }
         #endregion
 
@@ -133,14 +133,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
         public string SourceFolder { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Files", "File Names / Patterns", Order = 11, Type = PlugInPropertyType.StringArray, MaxLength = 10240, Group = "Source", IsRequired = true, Expandable = true, Patternable = true, Size = 8, Default = "**", PlaceHolderText = "**")]
+        [PlugInProperty("Files", "File Names / Patterns", Order = 11, Type = PlugInPropertyType.Memo, MaxLength = 10240, Group = "Source", IsRequired = true, Expandable = true, Patternable = true, Size = 8, Default = "**", PlaceHolderText = "**")]
         public string[] FilePatterns { get; set; }
 
         #endregion
         #region Proxy
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Proxy", "Proxy Type", Order = 20, Group = "Proxy", Type = PlugInPropertyType.DropDown, Default = nameof(FileTransferProxyType.HttpConnect), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Proxy", "Proxy Type", Order = 20, Group = "Proxy", Type = PlugInPropertyType.Selection, Default = nameof(FileTransferProxyType.HttpConnect), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public FileTransferProxyType ProxyType { get; set; }
 
@@ -179,7 +179,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
         public string PrivateProxyPassword { get; set; }
 
         [DataMember(Order = 26)]
-        [PlugInProperty("Proxy", "Proxy Authentication Method", Order = 26, Group = "Proxy", Type = PlugInPropertyType.DropDown, Default = nameof(ProxyAuthentication.Basic), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Proxy", "Proxy Authentication Method", Order = 26, Group = "Proxy", Type = PlugInPropertyType.Selection, Default = nameof(ProxyAuthentication.Basic), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("UseProxy", PlugInRuleOperator.EqualTo, "True")]
         public ProxyAuthentication ProxyAuthenticationMethod { get; set; }
         #endregion
@@ -188,46 +188,46 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
         [DataMember(Order = 30)]
         [PlugInProperty("TLS/SSL", "Secure Modes Allowed", Order = 30, Group = "TLS/SSL", Default = "TLS11,TLS12,TLS13", Type = PlugInPropertyType.MultipleSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
+        [VisibilityRule("Protocol", PlugInRuleOperator.In, "FTPSImplicit,FTPSExplicit")]
         public TlsSsl[] TlsSslAllowed { get; set; }
 
         [DataMember(Order = 31)]
-        [PlugInProperty("TLS/SSL", "Certificate Validation", Order = 31, Group = "TLS/SSL", Type = PlugInPropertyType.DropDown, Default = nameof(CertificateVerifyingMode.UseWindowsInfrastructure), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
+        [PlugInProperty("TLS/SSL", "Certificate Validation", Order = 31, Group = "TLS/SSL", Type = PlugInPropertyType.Selection, Default = nameof(CertificateVerifyingMode.UseWindowsInfrastructure), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.In, "FTPSImplicit,FTPSExplicit")]
         public CertificateVerifyingMode CertificateValidation { get; set; }
 
         [DataMember(Order = 32)]
         [PlugInProperty("TLS/SSL", "Thumbprint (SHA1 hash)", Order = 32, Group = "TLS/SSL", Type = PlugInPropertyType.Text, Default = "")]
         [VisibilityRule("CertificateValidation", PlugInRuleOperator.EqualTo, nameof(CertificateVerifyingMode.LocallyStoredThumbprint))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
+        [VisibilityRule("Protocol", PlugInRuleOperator.In, "FTPSImplicit,FTPSExplicit")]
         public string CertificateThumbprint { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty("TLS/SSL", "Allowed Cypher Suites", Order = 33, Group = "TLS/SSL", Type = PlugInPropertyType.DropDown, Default = nameof(CypherSuites.All), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
+        [PlugInProperty("TLS/SSL", "Allowed Cypher Suites", Order = 33, Group = "TLS/SSL", Type = PlugInPropertyType.Selection, Default = nameof(CypherSuites.All), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.In, "FTPSImplicit,FTPSExplicit")]
         public CypherSuites CertificateAllowedSuites { get; set; }
 
         [DataMember(Order = 34)]
-        [PlugInProperty("TLS/SSL", "Clear command channel", Order = 34, Group = "TLS/SSL", Type = PlugInPropertyType.Checkbox, Default = "False", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Protocol", PlugInRuleOperator.ContainsInList, "FTPSImplicit,FTPSExplicit")]
+        [PlugInProperty("TLS/SSL", "Clear command channel", Order = 34, Group = "TLS/SSL", Type = PlugInPropertyType.Boolean, Default = "False", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [VisibilityRule("Protocol", PlugInRuleOperator.In, "FTPSImplicit,FTPSExplicit")]
         public bool ClearCommandChannel { get; set; }
 
         #endregion
         #region SSH
 
         [DataMember(Order = 40)]
-        [PlugInProperty("SSH", "Key Validation", Order = 40, Group = "SSH", Type = PlugInPropertyType.DropDown, Default = nameof(KeyVerifyingMode.LocalyStoredFingerprint), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("SSH", "Key Validation", Order = 40, Group = "SSH", Type = PlugInPropertyType.Selection, Default = nameof(KeyVerifyingMode.LocalyStoredFingerprint), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
         public KeyVerifyingMode KeyVerifying { get; set; }
 
         [DataMember(Order = 41)]
-        [PlugInProperty("SSH", "Key Algorithm", Order = 41, Group = "SSH", Type = PlugInPropertyType.DropDown, Default = nameof(KeyAlgorithmMode.Rsa), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("SSH", "Key Algorithm", Order = 41, Group = "SSH", Type = PlugInPropertyType.Selection, Default = nameof(KeyAlgorithmMode.Rsa), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
         [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualTo, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
         public KeyAlgorithmMode KeyAlgorithm { get; set; }
 
         [DataMember(Order = 42)]
-        [PlugInProperty("SSH", "Hash Algorithm", Order = 42, Group = "SSH", Type = PlugInPropertyType.DropDown, Default = nameof(SFTPSignatureHashAlgorithm.MD5), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("SSH", "Hash Algorithm", Order = 42, Group = "SSH", Type = PlugInPropertyType.Selection, Default = nameof(SFTPSignatureHashAlgorithm.MD5), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Protocol", PlugInRuleOperator.EqualTo, nameof(TransportProtocol.SFTP))]
         [VisibilityRule("KeyVerifying", PlugInRuleOperator.EqualTo, nameof(KeyVerifyingMode.LocalyStoredFingerprint))]
         public SFTPSignatureHashAlgorithm HashAlgorithm { get; set; }
@@ -242,15 +242,15 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
         #region Options
 
         [DataMember(Order = 101)]
-        [PlugInProperty("Options", "Log the list of files transferred", Order = 101, Group = "Options", Type = PlugInPropertyType.Checkbox, Default = "False")]
+        [PlugInProperty("Options", "Log the list of files transferred", Order = 101, Group = "Options", Type = PlugInPropertyType.Boolean, Default = "False")]
         public bool LogCopiedFiles { get; set; }
 
         [DataMember(Order = 100)]
-        [PlugInProperty("Options", "Logging Level", Order = 100, Group = "Options", Type = PlugInPropertyType.DropDown, Default = nameof(FileTransferLoggingLevel.Info), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Logging Level", Order = 100, Group = "Options", Type = PlugInPropertyType.Selection, Default = nameof(FileTransferLoggingLevel.Info), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public FileTransferLoggingLevel LoggingLevel { get; set; }
 
         [DataMember(Order = 101)]
-        [PlugInProperty("Options", "Action When a File Exists", Order = 101, Group = "Options", Type = PlugInPropertyType.DropDown, Default = nameof(FileTransferActionOnExistingFiles.OverwriteAll), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Options", "Action When a File Exists", Order = 101, Group = "Options", Type = PlugInPropertyType.Selection, Default = nameof(FileTransferActionOnExistingFiles.OverwriteAll), ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public FileTransferActionOnExistingFiles ExistingFilesAction { get; set; }
 
         #endregion
@@ -466,7 +466,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
                     var expandedHost = context.ExpandSafeString(Host, "Host");
 
-                    context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; Connecting to {fileTransferMode} host '{expandedHost}' on port {Port}", true));
+                    context.SendLogMessage(new Message(MessageStatusType.Information, $"&rarr; Connecting to {fileTransferMode} host '{expandedHost}' on port {Port}", true));
                     client.Connect(expandedHost, Port, fileTransferMode);
 
                     #endregion
@@ -478,7 +478,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                         // fallback to _password.
                         var expandedPassword = context.ExpandSafeString(PrivatePassword.Decrypt(), "Password");
 
-                        context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; Logging in with username {expandedUserName}", true));
+                        context.SendLogMessage(new Message(MessageStatusType.Information, $"&rarr; Logging in with username {expandedUserName}", true));
 
                         client.Login(expandedUserName, expandedPassword);
                     }
@@ -505,8 +505,8 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                     // FileTransferActionOnExistingFiles and ActionOnExistingFiles.
                     var existingFilesAction = (ActionOnExistingFiles)ExistingFilesAction;
 
-                    context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; Transferring from source folder '{expandedSourceFolder}' to remote folder '{expandedRemoteFolder}'", true));
-                    context.SendLogMessage(new Message(MessageStatusType.Info, $"&rarr; When an existing remote file is found: {EnumUtils.GetDescription(ExistingFilesAction).ToLower()}", true));
+                    context.SendLogMessage(new Message(MessageStatusType.Information, $"&rarr; Transferring from source folder '{expandedSourceFolder}' to remote folder '{expandedRemoteFolder}'", true));
+                    context.SendLogMessage(new Message(MessageStatusType.Information, $"&rarr; When an existing remote file is found: {EnumUtils.GetDescription(ExistingFilesAction).ToLower()}", true));
 
                     //Kick off the asynchronous file transfer
                     Task.Run(() => client.UploadAsync(localFileSet, expandedRemoteFolder, TransferMethod.Copy, existingFilesAction, null))
@@ -525,7 +525,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
 
                     // Failures are reported through the log and a false return. No exception
                     // escapes to the build runner from this block.
-                    context.SendLogMessage(new Message(MessageStatusType.Failure, exceptionString, true));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, exceptionString, true));
                     return false;
                 }
                 finally {
@@ -540,7 +540,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                 }
                 // This counts the entries recorded by ClientOnTransferProgressChanged, so only
                 // completed file uploads are included and directories are not.
-                context.SendLogMessage(new Message(MessageStatusType.Successful, $"&rarr; File transfer action completed successfully. {_uploadedFiles.Values.Count} files uploaded!", true));
+                context.SendLogMessage(new Message(MessageStatusType.Success, $"&rarr; File transfer action completed successfully. {_uploadedFiles.Values.Count} files uploaded!", true));
             }
             finally {
                 _loggingContext = null;
@@ -684,7 +684,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                 }
             }
             else {
-                _loggingContext.SendLogMessage(new Message(MessageStatusType.Failure, resolveMessage, true));
+                _loggingContext.SendLogMessage(new Message(MessageStatusType.Error, resolveMessage, true));
             }
         }
         #endregion

@@ -29,7 +29,7 @@ namespace Continua.Modules.Builds.API.Repositories
         public abstract string PropertyCollectorPattern { get; }
 
         [PlugInProperty("Executable", "Executable Property Collector", Description = "The server property collector that finds the folder of the executable.", Group = "Options", Order = 990,
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(RepositoryCollectorPropertyValueOptionsGetterType))]
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(RepositoryCollectorPropertyValueOptionsGetterType))]
         public virtual string PropertyNamespace { get; set; }
 
         /// <summary>

@@ -204,7 +204,7 @@ namespace Continua.Modules.Builds.EventHandlers.Entities
                 return Continua.Modules.Builds.Enums.Result.Failure;
             }
 
-            return Continua.Modules.Builds.Enums.Result.Continue;
+            return Continua.Modules.Builds.Enums.Result.Success;
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ namespace Continua.Modules.Builds.Repositories.Caching
     {
         Read,
         Write,
-        UpgradeableRead,
-        Exclusive = Write
+        UpgradeableRead
     }
 }

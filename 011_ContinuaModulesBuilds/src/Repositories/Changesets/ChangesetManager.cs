@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
             foreach (Changeset changeset in changesets)
             {
                 var tagInfo = changeset.TagChangeInfo;
-                if (changeset.IsTagChange && tagInfo != null && changeset.TagInformationType != TagInfoType.NotPopulated)
+                if (changeset.IsTagChange && tagInfo != null && changeset.TagInformationType != TagInfoType.None)
                 {
                      if(tagInfo.ChangeType == ChangesetTagChangeType.Delete || tagInfo.ChangeType == ChangesetTagChangeType.Update)
                      {
@@ -1387,7 +1387,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
         {
             int commitCount;
             ChangesetTagChangeType tagChangeType = existingChangesetTag == null ? ChangesetTagChangeType.Insert : ChangesetTagChangeType.Update;
-            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.NotPopulated 
+            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.None 
                             || c.TagInformationType==TagInfoType.GitLabMergeRequest
                             || c.TagChangeInfo == null
                             || c.TagChangeInfo?.ChangeType == tagChangeType);

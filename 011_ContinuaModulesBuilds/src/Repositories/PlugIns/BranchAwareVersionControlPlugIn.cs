@@ -18,19 +18,19 @@ namespace Continua.Modules.Builds.API.Repositories {
 		/// <summary>
 		/// Each property is shown only for the monitor types named in its VisibilityRule.
 		/// </summary>
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.Equals, "ByPattern")]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.EqualTo, "ByPattern")]
 		[PlugInProperty("Branches", "Branch Pattern", Description = "Regex describing the branches to monitor", Group = "Branches", Order = 804, IsRequired = true, Default = "feature-.*")]
 		public virtual string BranchPattern { get; set; }
 
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.Equals, "SingleBranch")]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.EqualTo, "SingleBranch")]
 		[PlugInProperty("Branches", "Branch Name", Description = "The name of the branch to monitor", Order = 802, Group = "Branches", IsRequired = true)]
 		public virtual string Branch { get; set; }
 
-		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.NotEquals, "ByPattern,AllBranches")]
+		[VisibilityRule("BranchMonitorType", PlugInRuleOperator.NotEqualTo, "ByPattern,AllBranches")]
 		[PlugInProperty("Branches", "Default Branch", Description = "Branch to use when not performing a feature branch build", Order = 803, Group = "Branches", IsRequired = true)]
 		public virtual string DefaultBranch { get; set; }
 
-		[PlugInProperty("Branches", "Branches to Monitor", Group = "Branches", Order = 800, Type = PlugInPropertyType.Enum, Default = "AllBranches", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Branches", "Branches to Monitor", Group = "Branches", Order = 800, Type = PlugInPropertyType.Selection, Default = "AllBranches", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public virtual BranchMonitorType BranchMonitorType { get; set; } = BranchMonitorType.AllBranches;
 
 		public virtual bool CaseSensitiveBranchMatching { get; set; }

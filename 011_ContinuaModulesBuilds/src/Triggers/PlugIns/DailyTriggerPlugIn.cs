@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The schedule.
         /// </value>
-        [PlugInProperty("General", "Repeat", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("General", "Repeat", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public DailySchedule Repeat { get; set; }
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The repeat interval.
         /// </value>
-        [PlugInProperty("General", "Frequency", IsRequired = true, Default = "1", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.PositiveInteger)]
-        [VisibilityRule("Repeat", PlugInRuleOperator.Is, "EverySoManyDays")]
+        [PlugInProperty("General", "Frequency", IsRequired = true, Default = "1", Type = PlugInPropertyType.Numeric, Validation = PluginValidationType.PositiveInteger)]
+        [VisibilityRule("Repeat", PlugInRuleOperator.EqualTo, "EverySoManyDays")]
         public int RepeatInterval { get; set; }
 
         public override bool ExecuteAsynchronously

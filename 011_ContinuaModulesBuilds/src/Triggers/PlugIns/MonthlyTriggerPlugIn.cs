@@ -43,7 +43,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The schedule.
         /// </value>
-        [PlugInProperty("General", "Repeat", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("General", "Repeat", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public MonthlySchedule Repeat { get; set; }
 
         /// <summary>
@@ -52,8 +52,8 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The day number.
         /// </value>
-        [PlugInProperty("General", "Day Number", IsRequired = true, Type = PlugInPropertyType.Integer, Description = "The day of the month to trigger the build. If a month does not include the date then it will run on the last day of the month. eg. the 31st of Sept will run on the 30th.", Validation = PluginValidationType.DayOfMonth)]
-        [VisibilityRule("Repeat", PlugInRuleOperator.Is, "OnDayNumber")]
+        [PlugInProperty("General", "Day Number", IsRequired = true, Type = PlugInPropertyType.Numeric, Description = "The day of the month to trigger the build. If a month does not include the date then it will run on the last day of the month. eg. the 31st of Sept will run on the 30th.", Validation = PluginValidationType.DayOfMonth)]
+        [VisibilityRule("Repeat", PlugInRuleOperator.EqualTo, "OnDayNumber")]
         public int DayNumber { get; set; }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// <value>
         /// The day.
         /// </value>
-        [PlugInProperty("General", "Day", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("General", "Day", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("Repeat", PlugInRuleOperator.NotEqualTo, "OnDayNumber")]
         public DayOfWeek Day { get; set; }
 

@@ -27,19 +27,19 @@ namespace Continua.Modules.Builds.Triggers.PlugIns {
 
 		[PlugInProperty( "General", "Update trigger start time", Order = 2, Type = PlugInPropertyType.Boolean, Default = "True",
 			ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ) )]
-		[VisibilityRule( "Editing", PlugInRuleOperator.Equal, "true" )]
+		[VisibilityRule( "Editing", PlugInRuleOperator.EqualTo, "true" )]
 		public bool UpdateTriggerStart { get; set; }
 		
 		[PlugInProperty( "General", "Start Trigger", Order = 3, Description = "When to run first or next trigger.",
-			Type = PlugInPropertyType.Enum, Default = "OnSave", ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ),
+			Type = PlugInPropertyType.Selection, Default = "OnSave", ValueOptionsGetterType = typeof( EnumPlugInPropertyValueOptionsGetter ),
 			VisibilityRuleEvaluationType = PlugInPropertyRuleEvaluationType.And )]
-		[VisibilityRule( "UpdateTriggerStart", PlugInRuleOperator.Equal, "true" )]
-		[VisibilityRule( "Editing", PlugInRuleOperator.NotEqual, "true" )]
+		[VisibilityRule( "UpdateTriggerStart", PlugInRuleOperator.EqualTo, "true" )]
+		[VisibilityRule( "Editing", PlugInRuleOperator.NotEqualTo, "true" )]
 		public TriggerStartType StartTrigger { get; set; }
 
 		[PlugInProperty( "General", "Trigger Start", Order = 4, Type = PlugInPropertyType.DateTime )]
-		[VisibilityRule( "UpdateTriggerStart", PlugInRuleOperator.Equal, "true" )]
-		[VisibilityRule( "StartTrigger", PlugInRuleOperator.Equal, "AtSpecifiedTime" )]
+		[VisibilityRule( "UpdateTriggerStart", PlugInRuleOperator.EqualTo, "true" )]
+		[VisibilityRule( "StartTrigger", PlugInRuleOperator.EqualTo, "AtSpecifiedTime" )]
 		public DateTime TriggerStartTime {
 			get {
 				// With no stored start, the current time is returned, so the start time counts as
@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns {
 		private DateTime _triggerEnabledFrom;
 
 		[PlugInProperty( "Trigger Times", "Enabled From", Order = 21, Type = PlugInPropertyType.Time, IsRequired = true )]
-		[VisibilityRule( "TriggerOnlyBetweenSpecifiedTimes", PlugInRuleOperator.Equal, "true" )]
+		[VisibilityRule( "TriggerOnlyBetweenSpecifiedTimes", PlugInRuleOperator.EqualTo, "true" )]
 		public DateTime TriggerEnabledFrom {
 			get {
 				return _triggerEnabledFrom;
@@ -71,7 +71,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns {
 		private DateTime _triggerDisabledFrom;
 
 		[PlugInProperty( "Trigger Times", "Disabled From", Order = 22, Type = PlugInPropertyType.Time, IsRequired = true )]
-		[VisibilityRule( "TriggerOnlyBetweenSpecifiedTimes", PlugInRuleOperator.Equal, "true" )]
+		[VisibilityRule( "TriggerOnlyBetweenSpecifiedTimes", PlugInRuleOperator.EqualTo, "true" )]
 		public DateTime TriggerDisabledFrom {
 			get {
 				return _triggerDisabledFrom;

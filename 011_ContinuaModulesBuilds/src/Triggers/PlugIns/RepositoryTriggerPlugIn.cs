@@ -41,101 +41,101 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		private const string _usernamePattern = @"^ContinuaCI\[(?<configid>\w{16})\]$";
 		private static readonly Regex usernameRegex = new Regex(_usernamePattern, RegexOptions.Compiled);
 
-		[PlugInProperty("Trigger", "Repository", Type = PlugInPropertyType.RadioButtonList, IsRequired = true, ValueOptionsGetterType = typeof(RepositoryPropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "")]
+		[PlugInProperty("Trigger", "Repository", Type = PlugInPropertyType.RadioButtonSelection, IsRequired = true, ValueOptionsGetterType = typeof(RepositoryPropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "")]
 		public virtual Guid RepositoryId { get; set; }
 
-		[PlugInProperty("Trigger", "Quiet Period Type", Default = "Default", Type = PlugInPropertyType.RadioButtonList, HoverInformation = "If default is selected, the build will wait on the queue for {%Server.RepositoryTrigger.QuietPeriodInSeconds.Default%} seconds accumulating changesets before starting. The default is set by the server property 'Server.RepositoryTrigger.QuietPeriodInSeconds.Default'.", Description = "Select a non-default option to set a specific quiet period for this trigger.", UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+		[PlugInProperty("Trigger", "Quiet Period Type", Default = "Default", Type = PlugInPropertyType.RadioButtonSelection, HoverInformation = "If default is selected, the build will wait on the queue for {%Server.RepositoryTrigger.QuietPeriodInSeconds.Default%} seconds accumulating changesets before starting. The default is set by the server property 'Server.RepositoryTrigger.QuietPeriodInSeconds.Default'.", Description = "Select a non-default option to set a specific quiet period for this trigger.", UseSmallInputBox = true, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
 		public virtual QuietPeriodUnits QuietPeriodUnit { get; set; }
 
 		[PlugInProperty("Trigger", "Quiet Until", Description = "The build will wait on the queue until the specified time of day accumulating changesets before starting.", Type = PlugInPropertyType.TimeSpan, IsRequired = true)]
-		[VisibilityRule("QuietPeriodUnit", PlugInRuleOperator.Equals, nameof(QuietPeriodUnits.EndTime))]
+		[VisibilityRule("QuietPeriodUnit", PlugInRuleOperator.EqualTo, nameof(QuietPeriodUnits.EndTime))]
 		public virtual DateTime QuietPeriodEndTime { get; set; }
 
-		[PlugInProperty("Trigger", "Quiet Interval", Description = "Length of time that a build will wait on the queue accumulating changesets before starting. Set this to 0 if you want one build per changeset.", Default = "5",  Expandable = true, HoverInformation = "Note that the quiet period will be extended by the same length of time every time a new changeset is detected", Type = PlugInPropertyType.TextBox, UseSmallInputBox = true, Validation = PluginValidationType.ExpandablePositiveIntegerOr0, IsRequired = true)]
+		[PlugInProperty("Trigger", "Quiet Interval", Description = "Length of time that a build will wait on the queue accumulating changesets before starting. Set this to 0 if you want one build per changeset.", Default = "5",  Expandable = true, HoverInformation = "Note that the quiet period will be extended by the same length of time every time a new changeset is detected", Type = PlugInPropertyType.Text, UseSmallInputBox = true, Validation = PluginValidationType.ExpandablePositiveIntegerOr0, IsRequired = true)]
 		[VisibilityRule("QuietPeriodUnit", PlugInRuleOperator.NotIn, nameof(QuietPeriodUnits.Default) + "," + nameof(QuietPeriodUnits.EndTime))]
 		public virtual string QuietPeriod { get; set; }
 
-		[PlugInProperty("Trigger", "Associate Changesets", Type = PlugInPropertyType.RadioButtonList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), UseSmallInputBox = true, Description = "Which changesets to list on the Changes tab of the Build view for builds triggered by this trigger.", HoverInformation = "<dl class=\"dl-horizontal\"><dt>Latest:</dt><dd>Only list the latest changeset from each repository.</dd><dt>All since last successful build:</dt><dd>List all changesets from all repositories that have been committed since the last successful build.</dd></dl>", IsRequired = true)]
+		[PlugInProperty("Trigger", "Associate Changesets", Type = PlugInPropertyType.RadioButtonSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), UseSmallInputBox = true, Description = "Which changesets to list on the Changes tab of the Build view for builds triggered by this trigger.", HoverInformation = "<dl class=\"dl-horizontal\"><dt>Latest:</dt><dd>Only list the latest changeset from each repository.</dd><dt>All since last successful build:</dt><dd>List all changesets from all repositories that have been committed since the last successful build.</dd></dl>", IsRequired = true)]
 		public override BuildChangesetAssociationOptions ChangesetAssociation { get; set; }
 
-		[PlugInProperty("Trigger", "Only notify users who caused the build", Type = PlugInPropertyType.CheckBox, Description = "Tick this to restrict any notification subscriptions for this build to the changeset author.", HoverInformation = "Note that that users will to need set up <a href=\"/account/repositories\">Repository User Mappings</a> to be recognised as the author of a changeset.")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "DVCS", UseTag = true)]
+		[PlugInProperty("Trigger", "Only notify users who caused the build", Type = PlugInPropertyType.Boolean, Description = "Tick this to restrict any notification subscriptions for this build to the changeset author.", HoverInformation = "Note that that users will to need set up <a href=\"/account/repositories\">Repository User Mappings</a> to be recognised as the author of a changeset.")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "DVCS", UseTag = true)]
 		public virtual bool OnlyNotifyTriggeringUsers { get; set; }
 
-		[PlugInProperty("Trigger", "Trigger On", "Branch", Type = PlugInPropertyType.RadioButtonList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "MultiBranch", UseTag = true)]
+		[PlugInProperty("Trigger", "Trigger On", "Branch", Type = PlugInPropertyType.RadioButtonSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "MultiBranch", UseTag = true)]
 		public virtual TriggerBranchType TriggerBranchType { get; set; }
 
-		[PlugInProperty("Trigger", "Branch Pattern", "Branch", Type = PlugInPropertyType.TextBox, IsRequired = true, PlaceHolderText = "Regular expression", DependencyFieldName = nameof(TriggerBranchType), DependencyValue = nameof(TriggerBranchType.PatternMatchedBranches), Expandable = true, Description = "Regular expression to determine which branches trigger a build. This matches against the full branch path which depends on the repository type as follows:<br /><br /> \r\n\t\t\t\t\t\t\t\t<dl class=\"dl-horizontal\">\r\n\t\t\t\t\t\t\t\t\t<dt>Git and Mercurial:</dt><dd>branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>TFS and Plastic SCM:</dt><dd>/branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Subversion:</dt><dd>/branches/branchfolder/</dd>\r\n\t\t\t\t\t\t\t\t</dl>", Validation = PluginValidationType.RegexPattern)]
-		[VisibilityRule(nameof(TriggerBranchType), PlugInRuleOperator.Equals, nameof(TriggerBranchType.PatternMatchedBranches))]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "MultiBranch", UseTag = true)]
+		[PlugInProperty("Trigger", "Branch Pattern", "Branch", Type = PlugInPropertyType.Text, IsRequired = true, PlaceHolderText = "Regular expression", DependencyFieldName = nameof(TriggerBranchType), DependencyValue = nameof(TriggerBranchType.PatternMatchedBranches), Expandable = true, Description = "Regular expression to determine which branches trigger a build. This matches against the full branch path which depends on the repository type as follows:<br /><br /> \r\n\t\t\t\t\t\t\t\t<dl class=\"dl-horizontal\">\r\n\t\t\t\t\t\t\t\t\t<dt>Git and Mercurial:</dt><dd>branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>TFS and Plastic SCM:</dt><dd>/branchname</dd>\r\n\t\t\t\t\t\t\t\t\t<dt>Subversion:</dt><dd>/branches/branchfolder/</dd>\r\n\t\t\t\t\t\t\t\t</dl>", Validation = PluginValidationType.RegexPattern)]
+		[VisibilityRule(nameof(TriggerBranchType), PlugInRuleOperator.EqualTo, nameof(TriggerBranchType.PatternMatchedBranches))]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "MultiBranch", UseTag = true)]
 		public virtual string BranchPattern { get; set; }
 
-		[PlugInProperty("Duplicate Commits", "Skip commits previously built for this configuration", Group = "Branch", Type = PlugInPropertyType.CheckBox, Default = "False", HoverInformation = "Commits which have already been built on one branch may appear on a new branch after a merge. This option can be used to prevent this trigger starting a duplicate build for a commit previously built as a result of any trigger or manual build on this configuration.")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "Git", UseTag = true)]
+		[PlugInProperty("Duplicate Commits", "Skip commits previously built for this configuration", Group = "Branch", Type = PlugInPropertyType.Boolean, Default = "False", HoverInformation = "Commits which have already been built on one branch may appear on a new branch after a merge. This option can be used to prevent this trigger starting a duplicate build for a commit previously built as a result of any trigger or manual build on this configuration.")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "Git", UseTag = true)]
 		public virtual bool SkipDuplicateChangesetsBuiltForThisConfiguration { get; set; }
 
-		[PlugInProperty("Duplicate Commits", "Skip commits previously built by this trigger", Group = "Branch", Type = PlugInPropertyType.CheckBox, Default = "True", HoverInformation = "Commits which have already been built on one branch may appear on a new branch after a merge. This option can be used to prevent this trigger starting more than one build for the same commit.")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "Git", UseTag = true)]
-		[VisibilityRule(nameof(TriggerBranchType), PlugInRuleOperator.NotEquals, nameof(TriggerBranchType.DefaultBranch))]
-		[VisibilityRule(nameof(SkipDuplicateChangesetsBuiltForThisConfiguration), PlugInRuleOperator.Equals, "False")]
+		[PlugInProperty("Duplicate Commits", "Skip commits previously built by this trigger", Group = "Branch", Type = PlugInPropertyType.Boolean, Default = "True", HoverInformation = "Commits which have already been built on one branch may appear on a new branch after a merge. This option can be used to prevent this trigger starting more than one build for the same commit.")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "Git", UseTag = true)]
+		[VisibilityRule(nameof(TriggerBranchType), PlugInRuleOperator.NotEqualTo, nameof(TriggerBranchType.DefaultBranch))]
+		[VisibilityRule(nameof(SkipDuplicateChangesetsBuiltForThisConfiguration), PlugInRuleOperator.EqualTo, "False")]
 		public virtual bool? SkipDuplicateChangesetsBuiltByThisTrigger { get; set; }
 
-		[PlugInProperty("Trigger", "Trigger On", "Tags", Type = PlugInPropertyType.RadioButtonList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Trigger On", "Tags", Type = PlugInPropertyType.RadioButtonSelection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), IsRequired = true)]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		public virtual TriggerTagType TriggerTagType { get; set; }
 
-		[PlugInProperty("Trigger", "Tag Pattern", "Tags", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Default = @"release-.*", DependencyFieldName = nameof(TriggerTagType), DependencyValue = nameof(TriggerTagType.TagChangesForTagsMatchingPattern), Description = "Regular expression to determine which tags trigger a build.", Expandable = true, Validation = PluginValidationType.RegexPattern)]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
-		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.Equals, nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
+		[PlugInProperty("Trigger", "Tag Pattern", "Tags", Type = PlugInPropertyType.Text, IsRequired = false, PlaceHolderText = "Regular expression", Default = @"release-.*", DependencyFieldName = nameof(TriggerTagType), DependencyValue = nameof(TriggerTagType.TagChangesForTagsMatchingPattern), Description = "Regular expression to determine which tags trigger a build.", Expandable = true, Validation = PluginValidationType.RegexPattern)]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
+		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.EqualTo, nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual string TagPattern { get; set; }
 
-		[PlugInProperty("Trigger", "Trigger on new tags", "Tags", Type = PlugInPropertyType.CheckBox, Default = "True")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Trigger on new tags", "Tags", Type = PlugInPropertyType.Boolean, Default = "True")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.In, nameof(TriggerTagType.TagChangesForAllTags) + "," + nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual bool TriggerOnNewTags { get; set; }
 
-		[PlugInProperty("Trigger", "Trigger on tag deletions", "Tags", Type = PlugInPropertyType.CheckBox, Default = "False")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Trigger on tag deletions", "Tags", Type = PlugInPropertyType.Boolean, Default = "False")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.In, nameof(TriggerTagType.TagChangesForAllTags) + "," + nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual bool TriggerOnTagDeletions { get; set; }
 
-		[PlugInProperty("Trigger", "Trigger on tag movements", "Tags", Type = PlugInPropertyType.CheckBox, Default = "False")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Trigger on tag movements", "Tags", Type = PlugInPropertyType.Boolean, Default = "False")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.In, nameof(TriggerTagType.TagChangesForAllTags) + "," + nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual bool TriggerOnTagMovements { get; set; }
 
-		[PlugInProperty("Trigger", "Include tag changes made by Continua CI", "Tags", Description = "Tick to include any of the above tag changes which are made by ContinuaCI event handlers. To avoid circular dependencies, tag changes made by the current configuration are ignored.", Type = PlugInPropertyType.CheckBox, Default = "False")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Include tag changes made by Continua CI", "Tags", Description = "Tick to include any of the above tag changes which are made by ContinuaCI event handlers. To avoid circular dependencies, tag changes made by the current configuration are ignored.", Type = PlugInPropertyType.Boolean, Default = "False")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.In, nameof(TriggerTagType.TagChangesForAllTags) + "," + nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual bool TriggerOnContinuaTags { get; set; }
 
-		[PlugInProperty("Trigger", "Build tagged changeset", "Tags", Description = "If tag is new or updated, build the tagged changeset instead of the latest changeset. If triggering on a tag deletion, this will be ignored and the latest changeset will be built.", Type = PlugInPropertyType.CheckBox, Default = "False")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Build tagged changeset", "Tags", Description = "If tag is new or updated, build the tagged changeset instead of the latest changeset. If triggering on a tag deletion, this will be ignored and the latest changeset will be built.", Type = PlugInPropertyType.Boolean, Default = "False")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.In, nameof(TriggerTagType.TagChangesForAllTags) + "," + nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual bool BuildTaggedChangeset { get; set; }
 
-		[PlugInProperty("Trigger", "Only trigger on tag changes", "Tags", Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick this to ignore changesets which are not the result of a tag change.")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "TagAware", UseTag = true)]
+		[PlugInProperty("Trigger", "Only trigger on tag changes", "Tags", Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick this to ignore changesets which are not the result of a tag change.")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "TagAware", UseTag = true)]
 		[VisibilityRule(nameof(TriggerTagType), PlugInRuleOperator.In, nameof(TriggerTagType.TagChangesForAllTags) + "," + nameof(TriggerTagType.TagChangesForTagsMatchingPattern))]
 		public virtual bool TriggerOnlyOnTagChanges { get; set; }
 
 		private List<string> _fileIncludePatterns;
 
-		[PlugInProperty("Options", "Only trigger when files or folders are changed.", "Files", Type = PlugInPropertyType.CheckBox, Default = "False", Description = "Tick to show more file/folder filtering options.", HoverInformation = "Tick this to ignore changesets which do not include file or folder changes. Depending on the repository type, this will exclude changesets which are due only to property changes, tagging or branching. Note that some repository types only record file not folder changes")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
+		[PlugInProperty("Options", "Only trigger when files or folders are changed.", "Files", Type = PlugInPropertyType.Boolean, Default = "False", Description = "Tick to show more file/folder filtering options.", HoverInformation = "Tick this to ignore changesets which do not include file or folder changes. Depending on the repository type, this will exclude changesets which are due only to property changes, tagging or branching. Note that some repository types only record file not folder changes")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "FileAware", UseTag = true)]
 		public virtual bool TriggerOnlyOnFileChanges { get; set; }
 
 		[PlugInProperty("Options", "File or Folder\n Change Types", "Files", Type = PlugInPropertyType.MultipleSelection, Default = nameof(TriggerFileChangeAction.Added) + "," + nameof(TriggerFileChangeAction.Deleted) + "," + nameof(TriggerFileChangeAction.Modified) + "," + nameof(TriggerFileChangeAction.Moved) + "," + nameof(TriggerFileChangeAction.Unknown), DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Description = "Only changesets containing file or folder changes of these types will trigger a build.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
-		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "FileAware", UseTag = true)]
+		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.EqualTo, "True")]
 		public TriggerFileChangeAction[] TriggerOnlyOnFileChangeTypes { get; set; }
 
 		public virtual string FilePattern { get; set; }
 
 		[PlugInProperty("PathFiltering", "Include", "Files", Type = PlugInPropertyType.Memo, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 3, Description = "Only changesets containing paths which match ANY of these regular expressions will trigger a build.", HoverInformation = "One regular expression per line. Leave blank to include all changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
-		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "FileAware", UseTag = true)]
+		[VisibilityRule(nameof(TriggerOnlyOnFileChanges), PlugInRuleOperator.EqualTo, "True")]
 		public string[] FileIncludePatterns
 		{
 			get
@@ -160,39 +160,39 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
 		}
 
 		[PlugInProperty("PathFiltering", "Exclude", "Files", Type = PlugInPropertyType.Memo, IsRequired = false, PlaceHolderText = "List of regular expressions", Default = "", DependencyFieldName = nameof(TriggerOnlyOnFileChanges), DependencyValue = "True", Expandable = true, Size = 2, Description = "Exclude changesets which contain paths which match ANY of these regular expressions.", HoverInformation = "One regular expression per line. Leave blank to exclude no changesets.\nFor branch-aware repository types, each regular expression pattern is matched against each file path relative to the branch folder.", Validation = PluginValidationType.RegexPattern)]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "FileAware", UseTag = true)]
 		public virtual string[] FileExcludePatterns { get; set; }
 
-		[PlugInProperty("PathFiltering", "Exclude Where", "Files", Type = PlugInPropertyType.RadioButtonList, Default = "AllFileAndFolderPathsMatchExcludePatterns", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
+		[PlugInProperty("PathFiltering", "Exclude Where", "Files", Type = PlugInPropertyType.RadioButtonSelection, Default = "AllFileAndFolderPathsMatchExcludePatterns", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "FileAware", UseTag = true)]
 		public virtual RepoTriggerFileExcludeType ExcludeWhere { get; set; }
 
-		[PlugInProperty("PathFiltering", "Ignore case when matching files and folders", "Files", Type = PlugInPropertyType.CheckBox, Default = "False")]
-		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.For, "FileAware", UseTag = true)]
+		[PlugInProperty("PathFiltering", "Ignore case when matching files and folders", "Files", Type = PlugInPropertyType.Boolean, Default = "False")]
+		[VisibilityRule(nameof(RepositoryId), PlugInRuleOperator.Contains, "FileAware", UseTag = true)]
 		public virtual bool IgnoreCaseWithFilePattern { get; set; }
 
-		[PlugInProperty("CommentFiltering", "Include", "Comments", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with comments which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all comments", Validation = PluginValidationType.RegexPattern)]
+		[PlugInProperty("CommentFiltering", "Include", "Comments", Type = PlugInPropertyType.Text, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with comments which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all comments", Validation = PluginValidationType.RegexPattern)]
 		public virtual string CommentPattern { get; set; }
 
-		[PlugInProperty("CommentFiltering", "Exclude", "Comments", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with comments which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no comments", Validation = PluginValidationType.RegexPattern)]
+		[PlugInProperty("CommentFiltering", "Exclude", "Comments", Type = PlugInPropertyType.Text, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with comments which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no comments", Validation = PluginValidationType.RegexPattern)]
 		public virtual string CommentExcludePattern { get; set; }
 
-		[PlugInProperty("CommentFiltering", "Ignore case when matching comment", "Comments", Type = PlugInPropertyType.CheckBox, Default = "False")]
+		[PlugInProperty("CommentFiltering", "Ignore case when matching comment", "Comments", Type = PlugInPropertyType.Boolean, Default = "False")]
 		public virtual bool IgnoreCaseWithCommentPattern { get; set; }
 
-		[PlugInProperty("UserFiltering", "Include", "Users", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with user name fields which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all usernames", Validation = PluginValidationType.RegexPattern)]
+		[PlugInProperty("UserFiltering", "Include", "Users", Type = PlugInPropertyType.Text, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Only changesets with user name fields which match this regular expression will trigger a build.", HoverInformation = "Leave blank to include all usernames", Validation = PluginValidationType.RegexPattern)]
 		public virtual string UserPattern { get; set; }
 
-		[PlugInProperty("UserFiltering", "Exclude", "Users", Type = PlugInPropertyType.TextBox, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with user name fields which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no usernames", Validation = PluginValidationType.RegexPattern)]
+		[PlugInProperty("UserFiltering", "Exclude", "Users", Type = PlugInPropertyType.Text, IsRequired = false, PlaceHolderText = "Regular expression", Expandable = true, Default = "", Description = "Changesets with user name fields which match this regular expression will NOT trigger a build.", HoverInformation = "Leave blank to exclude no usernames", Validation = PluginValidationType.RegexPattern)]
 		public virtual string UserExcludePattern { get; set; }
 
-		[PlugInProperty("UserFiltering", "Ignore case when matching user name fields", "Users", Type = PlugInPropertyType.CheckBox, Default = "False")]
+		[PlugInProperty("UserFiltering", "Ignore case when matching user name fields", "Users", Type = PlugInPropertyType.Boolean, Default = "False")]
 		public virtual bool IgnoreCaseWithUserPattern { get; set; }
 
 		[PlugInProperty("UserFiltering", "Fields", "Users", Type = PlugInPropertyType.MultipleSelection, Default = nameof(UserTriggerFilteringFields.RepositoryUsername) + "," + nameof(UserTriggerFilteringFields.MappedUserUsername) + "," + nameof(UserTriggerFilteringFields.MappedUserFullName), Description = "Select which fields to apply the filters to.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public virtual UserTriggerFilteringFields[] UserFields { get; set; }
 
-		[PlugInProperty("UserFiltering", "Only trigger on changesets which are mapped to a Continua CI user", "Users", Type = PlugInPropertyType.CheckBox, Default = "False")]
+		[PlugInProperty("UserFiltering", "Only trigger on changesets which are mapped to a Continua CI user", "Users", Type = PlugInPropertyType.Boolean, Default = "False")]
 		public virtual bool OnlyAllowMappedUser { get; set; }
 
 		public override bool ExecuteAsynchronously => false;

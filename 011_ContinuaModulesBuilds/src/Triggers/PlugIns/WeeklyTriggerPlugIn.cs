@@ -43,7 +43,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         )]
         public DayOfWeek[] Day { get; set; }
 
-        [PlugInProperty("General", "Frequency", Type = PlugInPropertyType.Integer, Validation = PluginValidationType.PositiveInteger, IsRequired = true, Description = "Run the build every so many weeks.", Default = "1")]
+        [PlugInProperty("General", "Frequency", Type = PlugInPropertyType.Numeric, Validation = PluginValidationType.PositiveInteger, IsRequired = true, Description = "Run the build every so many weeks.", Default = "1")]
         public int RunEvery { get; set; }
 
         [PlugInProperty("General", "Week Starts On", Type = PlugInPropertyType.Selection,

@@ -37,7 +37,7 @@ namespace Continua.Stepping.Actions
         public string Variable { get; set; }
         
         [DataMember(Order = 2)]
-        [PlugInProperty("Variable", "Release write lock at end of stage", Order=14, Type=PlugInPropertyType.Bool, Group ="Options", Description = "Write lock will be automatically released at the end of the stage regardless of stage result" )]
+        [PlugInProperty("Variable", "Release write lock at end of stage", Order=14, Type=PlugInPropertyType.Boolean, Group ="Options", Description = "Write lock will be automatically released at the end of the stage regardless of stage result" )]
         public bool ReleaseLockOnStageEnd { get; set; }
 
         [DataMember(Order = 3)]
@@ -45,7 +45,7 @@ namespace Continua.Stepping.Actions
 
         public TimeSpan Timeout { get; set; }
         [DataMember(Order = 4)]
-        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order=17, Type = PlugInPropertyType.Number, Default="3", Group = "Options", UseSmallInputBox = true, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.", Validation = PluginValidationType.PositiveInteger)]
+        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order=17, Type = PlugInPropertyType.Numeric, Default="3", Group = "Options", UseSmallInputBox = true, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.", Validation = PluginValidationType.PositiveInteger)]
         public int LockRetryDelay { get
             {
                 // Covers the unset case and values stored without going through the setter, such
@@ -68,7 +68,7 @@ namespace Continua.Stepping.Actions
         }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Variable", "Verbose logging", Group="Options", Order=18, Type=PlugInPropertyType.Bool)]
+        [PlugInProperty("Variable", "Verbose logging", Group="Options", Order=18, Type=PlugInPropertyType.Boolean)]
         public bool Verbose { get; set; }
 
         public bool Execute(IBuildSteppingContext context)
@@ -124,7 +124,7 @@ namespace Continua.Stepping.Actions
                         // different holder, is logged again.
                         if (newMessage != lastMessage)
                         {
-                            context.SendLogMessage(new Message(MessageStatusType.Info, newMessage), false);
+                            context.SendLogMessage(new Message(MessageStatusType.Information, newMessage), false);
                             lastMessage = newMessage;
                         }
                         else
@@ -132,7 +132,7 @@ namespace Continua.Stepping.Actions
                             //just a reminder we're still working on it, this only logs every 10 times through
                             if (Math.Floor((watch.Elapsed).TotalSeconds)%(LockRetryDelay*10) == 0 )
                             {
-                                context.SendLogMessage(new Message(MessageStatusType.Info, "Still retrying to get write lock after " +  Math.Floor((watch.Elapsed).TotalSeconds) + " seconds"), false);
+                                context.SendLogMessage(new Message(MessageStatusType.Information, "Still retrying to get write lock after " +  Math.Floor((watch.Elapsed).TotalSeconds) + " seconds"), false);
                             }
                         }
                         Thread.Sleep(retryInMS);

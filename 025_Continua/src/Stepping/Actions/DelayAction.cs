@@ -9,14 +9,14 @@ namespace Continua.Stepping.Actions
     public class DelayAction : Action, IExecutable<ISteppingContext>
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Behavior", Default = "60", IsRequired = true, Type = PlugInPropertyType.Number, Validation = PluginValidationType.PositiveInteger)]
+        [PlugInProperty("Behavior", Default = "60", IsRequired = true, Type = PlugInPropertyType.Numeric, Validation = PluginValidationType.PositiveInteger)]
         public int Seconds { get; set; }
         /// <summary>
         /// Waits on the stop handle rather than sleeping, so a Stop request ends the delay early.
         /// </summary>
         public bool Execute(ISteppingContext context)
         {
-            context.SendLogMessage(new Message(MessageStatusType.Info, "Delaying build for {0} seconds.", Seconds));
+            context.SendLogMessage(new Message(MessageStatusType.Information, "Delaying build for {0} seconds.", Seconds));
 
             context.StopWaitHandle.WaitOne(Seconds * 1000);
 

@@ -10,36 +10,36 @@ namespace Continua.Stepping.Actions
     public class ExitLoopAction : Action, IExecutable<ISteppingContext>
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Expression", "Continue", Default = "False", Type = PlugInPropertyType.Bool, Description = "Exit current iteration only. Execution will continue with the next iteration of the current loop.")]
+        [PlugInProperty("Expression", "Continue", Default = "False", Type = PlugInPropertyType.Boolean, Description = "Exit current iteration only. Execution will continue with the next iteration of the current loop.")]
         public bool Continue { get; set; }
 
         /// <summary>
         /// Shares Order 1 with Continue; both remain data members.
         /// </summary>
         [DataMember(Order = 1)]
-        [PlugInProperty("Expression", "Conditional", Default = "False", Type = PlugInPropertyType.Bool, Description = "Exit only when a specified condition is true.")]
+        [PlugInProperty("Expression", "Conditional", Default = "False", Type = PlugInPropertyType.Boolean, Description = "Exit only when a specified condition is true.")]
         public bool Conditional { get; set; }
         
         [DataMember(Order = 2)]
         [PlugInProperty("Expression", "Left", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true)]
-        [VisibilityRule("Conditional", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("Conditional", PlugInRuleOperator.EqualTo, "True")]
         public string Left { get; set; }
 
         [DataMember(Order = 3)]
         [PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
-        [VisibilityRule("Conditional", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("Conditional", PlugInRuleOperator.EqualTo, "True")]
         public Operator Operator { get; set; }
         
         [DataMember(Order = 4)]
         [PlugInProperty("Expression", "Right", Type = PlugInPropertyType.Text, Expandable = true)]
-        [VisibilityRule("Conditional", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("Conditional", PlugInRuleOperator.EqualTo, "True")]
         [VisibilityRule("Operator", PlugInRuleOperator.NotIn, "Exists")]
         [VisibilityRule("Operator", PlugInRuleOperator.NotIn, "DoesNotExist")]
         public string Right { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Expression", "Case-sensitive text comparison", Type = PlugInPropertyType.Bool)]
-        [VisibilityRule("Conditional", PlugInRuleOperator.Equals, "True")]
+        [PlugInProperty("Expression", "Case-sensitive text comparison", Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule("Conditional", PlugInRuleOperator.EqualTo, "True")]
         [VisibilityRule("Operator", PlugInRuleOperator.NotIn, "Exists")]
         [VisibilityRule("Operator", PlugInRuleOperator.NotIn, "DoesNotExist")]
         public bool CaseSensitive { get; set; }
@@ -48,8 +48,8 @@ namespace Continua.Stepping.Actions
         /// </summary>
         public bool Execute(ISteppingContext context)
         {
-            context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Continue: {0}", Continue)));
-            context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Conditional: {0}", Conditional)));
+            context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Continue: {0}", Continue)));
+            context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Conditional: {0}", Conditional)));
 
             // Unconditional exits skip expression evaluation; Left, Operator and Right are then
             // ignored.
@@ -67,12 +67,12 @@ namespace Continua.Stepping.Actions
                 else
                 {
                     // Case sensitivity is logged only for operators that compare two values.
-                    context.SendLogMessage(new Message(MessageStatusType.Info, string.Format("Case-sensitive text comparision: {0}", CaseSensitive)));
+                    context.SendLogMessage(new Message(MessageStatusType.Information, string.Format("Case-sensitive text comparision: {0}", CaseSensitive)));
                    InstanceName = $"'{Left}' {Operator} '{Right}'";
                 }
 
                 var condition = $"The condition {InstanceName} has been evaluated to {(exit ? "true" : "false")}.";
-                context.SendLogMessage(new Message(MessageStatusType.Info, condition));
+                context.SendLogMessage(new Message(MessageStatusType.Information, condition));
             }
 
             return exit;

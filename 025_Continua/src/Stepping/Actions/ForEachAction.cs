@@ -17,39 +17,39 @@ namespace Continua.Stepping.Actions
     public class ForEachAction : Action, IIterable<ISteppingContext>, IConditional<ISteppingContext>, IConditionalMarker, IParent
     {
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "List of Items", Type = PlugInPropertyType.MultilineString, Order = 1, Expandable = true, Size = 8, IsRequired = true, HoverInformation = "Note that variables with a Checkbox Select prompt type and certain expressions will contain comma-delimited lists of values e.g. \"Item 1\", \"Item 2\" which can be iterated using a Comma separator and Double Quotes delimiters.", Description = "Enter a list of items, variable or expression which will expand to a list of items to iterate.")]
+        [PlugInProperty("Settings", "List of Items", Type = PlugInPropertyType.Memo, Order = 1, Expandable = true, Size = 8, IsRequired = true, HoverInformation = "Note that variables with a Checkbox Select prompt type and certain expressions will contain comma-delimited lists of values e.g. \"Item 1\", \"Item 2\" which can be iterated using a Comma separator and Double Quotes delimiters.", Description = "Enter a list of items, variable or expression which will expand to a list of items to iterate.")]
         public string[] ListOfItems { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Settings", "List Item Variable", Type = PlugInPropertyType.Select, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore list item value)", Order = 2, UseSmallInputBox = true, Description = "Select the name of the build variable to set with the value of the current list item. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Settings", "List Item Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore list item value)", Order = 2, UseSmallInputBox = true, Description = "Select the name of the build variable to set with the value of the current list item. Expression variables which cannot be modified are not listed.")]
         public string ListItemVariable { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Settings", "List Item Separator", Type = PlugInPropertyType.Select, Group = "Options", Order = 3, UseSmallInputBox = true, Default = "Newline", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Settings", "List Item Separator", Type = PlugInPropertyType.Selection, Group = "Options", Order = 3, UseSmallInputBox = true, Default = "Newline", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public ListSeparator ListItemSeparator { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Settings", "Custom List Item Separator", Type = PlugInPropertyType.String, Group = "Options", UseSmallInputBox = true, Description = "One or more separator characters.", Order = 4)]
-        [VisibilityRule(nameof(ListItemSeparator), PlugInRuleOperator.Equal, nameof(ListSeparator.Custom))]
+        [PlugInProperty("Settings", "Custom List Item Separator", Type = PlugInPropertyType.Text, Group = "Options", UseSmallInputBox = true, Description = "One or more separator characters.", Order = 4)]
+        [VisibilityRule(nameof(ListItemSeparator), PlugInRuleOperator.EqualTo, nameof(ListSeparator.Custom))]
         public string CustomListItemSeparator { get; set; }
 
         [DataMember(Order = 5)]
-        [PlugInProperty("Settings", "Text Delimiters", Type = PlugInPropertyType.Select, Group = "Options", Order = 5, UseSmallInputBox = true, Default = "None", Description = "Note that delimiters can be escaped in the List of Items by doubling up e.g. \"\". No error will be raised if the delimiters are missing from a list item.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Settings", "Text Delimiters", Type = PlugInPropertyType.Selection, Group = "Options", Order = 5, UseSmallInputBox = true, Default = "None", Description = "Note that delimiters can be escaped in the List of Items by doubling up e.g. \"\". No error will be raised if the delimiters are missing from a list item.", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public TextDelimiter TextDelimiter { get; set; }
 
         [DataMember(Order = 6)]
-        [PlugInProperty("Settings", "Custom Text Delimiters", Type = PlugInPropertyType.String, Group = "Options", UseSmallInputBox = true, Description = "One character for each of left and right delimiters - single character if both are the same.", MaxLength = 2, Order = 6)]
-        [VisibilityRule(nameof(TextDelimiter), PlugInRuleOperator.Equal, nameof(TextDelimiter.Custom))]
+        [PlugInProperty("Settings", "Custom Text Delimiters", Type = PlugInPropertyType.Text, Group = "Options", UseSmallInputBox = true, Description = "One character for each of left and right delimiters - single character if both are the same.", MaxLength = 2, Order = 6)]
+        [VisibilityRule(nameof(TextDelimiter), PlugInRuleOperator.EqualTo, nameof(TextDelimiter.Custom))]
         public string CustomTextDelimiter { get; set; }
 
         [DataMember(Order = 7)]
         [PlugInProperty("Options", "Remove delimiters", Type = PlugInPropertyType.Boolean, Group = "Options", Description = "Removes any delimiters from list item before setting variable.", Order = 7, Default = "True")]
-        [VisibilityRule(nameof(ListItemVariable), PlugInRuleOperator.NotEqual, "")]
+        [VisibilityRule(nameof(ListItemVariable), PlugInRuleOperator.NotEqualTo, "")]
         public bool RemoveDelimiters { get; set; }
 
         [DataMember(Order = 8)]
         [PlugInProperty("Options", "Trim spaces", Type = PlugInPropertyType.Boolean, Group = "Options", Description = "Removes any spaces from list item before setting variable. Note that spaces outside delimiters are always trimmed.", Order = 8, Default = "True")]
-        [VisibilityRule(nameof(ListItemVariable), PlugInRuleOperator.NotEqual, "")]
+        [VisibilityRule(nameof(ListItemVariable), PlugInRuleOperator.NotEqualTo, "")]
         public bool TrimSpaces { get; set; }
 
         [DataMember(Order = 9)]

@@ -24,11 +24,11 @@ namespace Continua.Stepping.Actions
     public class ForEachDirectoryAction : Action, IIterable<IBuildSteppingContext>, IConditional<IBuildSteppingContext>, IConditionalMarker, IParent
     {
         [DataMember]
-        [PlugInProperty("Directories", "Root Directory", Type = PlugInPropertyType.String, IsRequired = true, Expandable = true, Description = "Directory containing directories to iterate over.", PlaceHolderText = "$Source.MyRepository$\\src")]
+        [PlugInProperty("Directories", "Root Directory", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, Description = "Directory containing directories to iterate over.", PlaceHolderText = "$Source.MyRepository$\\src")]
         public string RootDirectory { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Directory Patterns", Type = PlugInPropertyType.MultilineString, Order = 1, Expandable = true, Patternable = true, Size = 8, IsRequired = true, PlaceHolderText = "**", Description = "Enter a list of paths or patterns matching directories to iterate over.<br /><b>Note:</b> Ensure that the number of matching directories is limited to the minimum you require. Too many iterations can affect build log performance.")]
+        [PlugInProperty("Settings", "Directory Patterns", Type = PlugInPropertyType.Memo, Order = 1, Expandable = true, Patternable = true, Size = 8, IsRequired = true, PlaceHolderText = "**", Description = "Enter a list of paths or patterns matching directories to iterate over.<br /><b>Note:</b> Ensure that the number of matching directories is limited to the minimum you require. Too many iterations can affect build log performance.")]
         public string[] DirectoryPatterns { get; set; }
 
         [DataMember]
@@ -36,15 +36,15 @@ namespace Continua.Stepping.Actions
         public bool ExcludeEmptyDirectories { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Directory Path Variable", Type = PlugInPropertyType.Select, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore directory path)", Order = 2, Group = "Options", UseSmallInputBox = true, Description = "Select the name of the build variable to set with the path of the current directory. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Settings", "Directory Path Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore directory path)", Order = 2, Group = "Options", UseSmallInputBox = true, Description = "Select the name of the build variable to set with the path of the current directory. Expression variables which cannot be modified are not listed.")]
         public string DirectoryPathVariable { get; set; }
 
         [DataMember]
-        [PlugInProperty("Settings", "Directory Name Variable", Type = PlugInPropertyType.Select, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore directory name)", Group = "Options", Order = 3, UseSmallInputBox = true, Description = "Select the name of the build variable to set with the name of the current directory. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Settings", "Directory Name Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore directory name)", Group = "Options", Order = 3, UseSmallInputBox = true, Description = "Select the name of the build variable to set with the name of the current directory. Expression variables which cannot be modified are not listed.")]
         public string DirectoryNameVariable { get; set; }
 
         [DataMember]
-        [PlugInProperty("Options", "Order By", Type = PlugInPropertyType.Select, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", Order = 4, Default = "Path")]
+        [PlugInProperty("Options", "Order By", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", Order = 4, Default = "Path")]
         public DirectoryOrder DirectoryOrder { get; set; }
 
         [DataMember]
@@ -52,7 +52,7 @@ namespace Continua.Stepping.Actions
         public bool DescendingDirectoryOrder { get; set; }
 
         [DataMember]
-        [PlugInProperty("Options", "Log Iteration Text", Type = PlugInPropertyType.Select, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", UseSmallInputBox = true, Description = "Select text to write to the build log for each iteration.", Order = 6, Default = "DirectoryPath")]
+        [PlugInProperty("Options", "Log Iteration Text", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", UseSmallInputBox = true, Description = "Select text to write to the build log for each iteration.", Order = 6, Default = "DirectoryPath")]
         public DirectoryLogTextOption LogIterationText { get; set; }
 
         [DataMember(Order = 10)]

@@ -39,32 +39,32 @@ namespace Continua.Stepping.Actions
         }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Files", "Root Directory", Type = PlugInPropertyType.Path, IsRequired = true, Expandable = true, PlaceHolderText = "$Source.MyRepository$\\src", Description = "Directory containing files to iterate over.")]
+        [PlugInProperty("Files", "Root Directory", Type = PlugInPropertyType.Text, IsRequired = true, Expandable = true, PlaceHolderText = "$Source.MyRepository$\\src", Description = "Directory containing files to iterate over.")]
         public string RootDirectory { get; set; }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Settings", "File Patterns", Type = PlugInPropertyType.StringArray, Order = 1, Expandable = true, Patternable = true, Size = 8, IsRequired = true, PlaceHolderText = "**", Description = "Enter a list of file paths or patterns matching files to iterate over.<br /><b>Note:</b> Ensure that the number of matching files is limited to the minimum you require. Too many iterations can affect build log performance.")]
+        [PlugInProperty("Settings", "File Patterns", Type = PlugInPropertyType.Memo, Order = 1, Expandable = true, Patternable = true, Size = 8, IsRequired = true, PlaceHolderText = "**", Description = "Enter a list of file paths or patterns matching files to iterate over.<br /><b>Note:</b> Ensure that the number of matching files is limited to the minimum you require. Too many iterations can affect build log performance.")]
         public string[] FilePatterns { get; set; }
 
         [DataMember(Order = 2)]
-        [PlugInProperty("Settings", "File Path Variable", Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore file path)", Order = 2, Group = "Options", UseSmallInputBox = true, Description = "Select the name of the build variable to set with the path of the current file. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Settings", "File Path Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore file path)", Order = 2, Group = "Options", UseSmallInputBox = true, Description = "Select the name of the build variable to set with the path of the current file. Expression variables which cannot be modified are not listed.")]
         public string FilePathVariable { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Settings", "File Name Variable", Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore file name)", Group = "Options", Order = 3, UseSmallInputBox = true, Description = "Select the name of the build variable to set with the name of the current file. Expression variables which cannot be modified are not listed.")]
+        [PlugInProperty("Settings", "File Name Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(Ignore file name)", Group = "Options", Order = 3, UseSmallInputBox = true, Description = "Select the name of the build variable to set with the name of the current file. Expression variables which cannot be modified are not listed.")]
         public string FileNameVariable { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Options", "Order By", Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", Order = 4, Default = nameof(Actions.FileOrder.Default))]
+        [PlugInProperty("Options", "Order By", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", Order = 4, Default = nameof(Actions.FileOrder.Default))]
         public FileOrder FileOrder { get; set; }
 
         [DataMember(Order = 5)]
         [PlugInProperty("Options", "Descending order", Type = PlugInPropertyType.Boolean, Group = "Options", Order = 5)]
-        [VisibilityRule(nameof(FileOrder), PlugInRuleOperator.NotEqual, nameof(Actions.FileOrder.Default))]
+        [VisibilityRule(nameof(FileOrder), PlugInRuleOperator.NotEqualTo, nameof(Actions.FileOrder.Default))]
         public bool DescendingFileOrder { get; set; }
 
         [DataMember(Order = 4)]
-        [PlugInProperty("Options", "Log Iteration Text", Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", UseSmallInputBox = true, Description = "Select text to write to the build log for each iteration.", Order = 6, Default = nameof(Actions.LogTextOption.FilePath))]
+        [PlugInProperty("Options", "Log Iteration Text", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Options", UseSmallInputBox = true, Description = "Select text to write to the build log for each iteration.", Order = 6, Default = nameof(Actions.LogTextOption.FilePath))]
         public LogTextOption LogIterationText { get; set; }
 
         [DataMember(Order = 10)]

@@ -67,19 +67,19 @@ namespace Continua.Stepping.Actions
         public string Left { get; set; }
 
         [DataMember(Order = 3)]
-        [PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         public Operator Operator { get; set; }
 
         [DataMember(Order = 4)]
         [PlugInProperty("Expression", "Right", Expandable = true)]
-        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqual, nameof(Operator.Exists))]
-        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqual, nameof(Operator.DoesNotExist))]
+        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.Exists))]
+        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.DoesNotExist))]
         public string Right { get; set; }
 
         [DataMember(Order = 5)]
         [PlugInProperty("Expression", "Case-sensitive text comparison", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqual, nameof(Operator.Exists))]
-        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqual, nameof(Operator.DoesNotExist))]
+        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.Exists))]
+        [VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.DoesNotExist))]
         public bool CaseSensitive { get; set; }
     }
 }

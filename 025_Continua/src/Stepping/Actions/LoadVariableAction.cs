@@ -32,7 +32,7 @@ namespace Continua.Stepping.Actions
         }
 
         [DataMember(Order = 1)]
-        [PlugInProperty("Variable", Type = PlugInPropertyType.ValueOptions, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), Order = 10, IsRequired = true, UseSmallInputBox = true, Description = "Select the name of the variable to load from the server. The current value of the build variable will be overwritten with the current value of the underlying server variable")]
+        [PlugInProperty("Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), Order = 10, IsRequired = true, UseSmallInputBox = true, Description = "Select the name of the variable to load from the server. The current value of the build variable will be overwritten with the current value of the underlying server variable")]
         public string Variable { get; set; }
 
         [DataMember(Order = 2)]
@@ -49,17 +49,17 @@ namespace Continua.Stepping.Actions
 
         [DataMember(Order = 5)]
         [PlugInProperty("Variable", "Release write lock at end of stage", Order = 14, Group = "Options", Type = PlugInPropertyType.Boolean, Description = "Write lock will be automatically released at the end of the stage regardless of stage result")]
-        [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.Equal, "True")]
+        [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.EqualTo, "True")]
         public bool ReleaseLockOnStageEnd { get; set; }
 
         [DataMember(Order = 6)]
         [PlugInProperty("Variable", "Lock Timeout", Order = 15, Default = "1.00:00:00", Group = "Options", UseSmallInputBox = true, Type = PlugInPropertyType.TimeSpan, TimeSpanUnits = "Seconds,Minutes,Hours", Description = "Maximum time to wait for a locked server variable to become available for writing. Default is 24 hours.")]
-        [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.Equal, "True")]
+        [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.EqualTo, "True")]
         public TimeSpan Timeout { get; set; }
 
         [DataMember(Order = 7)]
-        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 17, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Type = PlugInPropertyType.Integer, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.")]
-        [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.Equal, "True")]
+        [PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 17, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Type = PlugInPropertyType.Numeric, Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.")]
+        [VisibilityRule(nameof(AcquireBuildWriteLock), PlugInRuleOperator.EqualTo, "True")]
         public int LockRetryDelay
         {
             get

@@ -27,7 +27,7 @@ namespace Continua.Stepping.Actions
 		/// The name of the variable to release
 		/// </summary>
 		[DataMember(Order = 1)]
-		[PlugInProperty("Variable", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), Order = 10, IsRequired = true, UseSmallInputBox = true, Description = "Select the name of the server variable to release write locks for")]
+		[PlugInProperty("Variable", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), Order = 10, IsRequired = true, UseSmallInputBox = true, Description = "Select the name of the server variable to release write locks for")]
 		public string Variable { get; set; }
 
 		/// <summary>
@@ -62,7 +62,7 @@ namespace Continua.Stepping.Actions
 			}
 			catch (Exception ex)
 			{
-				context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true));
+				context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true));
 				return false;
 			}
 		}

@@ -53,7 +53,7 @@ namespace Continua.Stepping.Actions
 		/// </summary>
 		[DataMember(Order = 1)]
 		[PlugInProperty("Variable", 
-			Type = PlugInPropertyType.Enum,
+			Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(VariableNameTypeValueOptionsGetter), 
 			Order = 10, 
 			IsRequired = true, 
@@ -65,7 +65,7 @@ namespace Continua.Stepping.Actions
 		/// Whether the value should be set as the build variable on the agent and/or the configuration/project/application variable on the server.
 		/// </summary>
 		[DataMember(Order = 2)]
-		[PlugInProperty("Variable", "Set", Group = "Options", Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Variable", "Set", Group = "Options", Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(SetVariableScope.BuildVariable), UseSmallInputBox = true, Order = 11,
 			Description = "Choose whether to set the value of the build variable on the agent and/or the configuration/project/application variable on the server.",
 			HoverInformation = "Generally we recommend updating the build variable which is only available to the current build. Updating the server variable will change the value defined for the underlying configuration, project or application variable." +
@@ -79,14 +79,14 @@ namespace Continua.Stepping.Actions
 		[DataMember(Order = 3)]
 		[PlugInProperty("Variable", "Synchronise agent variable with updated server variable value", Order = 12, Group = "Options", Default = "True", Type = PlugInPropertyType.Boolean,
 			Description = "If this is ticked then agent expressions %Configuration.VariableName%, %Project.VariableName% and %Application.VariableName% are updated with the new value set on the server")]
-		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEquals, nameof(SetVariableScope.BuildVariable))]
+		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEqualTo, nameof(SetVariableScope.BuildVariable))]
 		public bool SynchroniseAgentNamespace { get; set; }
 
 		/// <summary>
 		/// The operation to do.
 		/// </summary>
 		[DataMember(Order = 4)]
-		[PlugInProperty("Variable", Type = PlugInPropertyType.Enum, 
+		[PlugInProperty("Variable", Type = PlugInPropertyType.Selection, 
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = nameof(SetVariableOperation.Replace), UseSmallInputBox = true, Order = 13, Description = "Replace value, increment Numeric value or append to Text value. Note that DateTime/Date/Time variables can only be replaced.")]
 		public SetVariableOperation Operation { get; set; }
 
@@ -121,15 +121,15 @@ namespace Continua.Stepping.Actions
 		/// </summary>
 		[DataMember(Order = 6)]
 		[PlugInProperty("Variable", "New Value", Order = 14, Type = PlugInPropertyType.Text, Size = 4, Expandable = true, Description = "The new value of the variable. Note that any date time variable values should be entered as UTC. Full date time format is yyyy-MM-dd'T'HH:mm:ss'Z' e.g. 2099-12-31T23:59:59Z")]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.NotEquals, nameof(SetVariableOperation.RegexReplace))]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.NotEqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public string[] Values { get; set; }
 
 		/// <summary>
 		/// Pattern to seach the existing variable value
 		/// </summary>
 		[DataMember(Order = 7)]
-		[PlugInProperty("Variable", "Pattern", Group = "Regular Expression", Order = 15, Type = PlugInPropertyType.String, Description = "A regular expression pattern to match against the existing variable value")]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.Equals, nameof(SetVariableOperation.RegexReplace))]
+		[PlugInProperty("Variable", "Pattern", Group = "Regular Expression", Order = 15, Type = PlugInPropertyType.Text, Description = "A regular expression pattern to match against the existing variable value")]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.EqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public string Pattern { get; set; }
 
 		/// <summary>
@@ -137,7 +137,7 @@ namespace Continua.Stepping.Actions
 		/// </summary>
 		[DataMember(Order = 8)]
 		[PlugInProperty("Variable", "Ignore case when matching regular expression", Group = "Regular Expression", Order = 16, Type = PlugInPropertyType.Boolean)]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.Equals, nameof(SetVariableOperation.RegexReplace))]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.EqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public bool RegExIgnoreCase { get; set; }
 
 		/// <summary>
@@ -145,17 +145,17 @@ namespace Continua.Stepping.Actions
 		/// </summary>
 		[DataMember(Order = 9)]
 		[PlugInProperty("Variable", "Replace first regular expression match only", Group = "Regular Expression", Order = 17, Type = PlugInPropertyType.Boolean)]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.Equals, nameof(SetVariableOperation.RegexReplace))]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.EqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public bool RegExFirstMatchOnly { get; set; }
 
 		/// <summary>
 		/// The replacement text to use if this action is doing a regular expression based replace operation and requires some new text to replace the match with
 		/// </summary>
 		[DataMember(Order = 10)]
-		[PlugInProperty("Variable", "Replace With", Group = "Regular Expression", Order = 18, Type = PlugInPropertyType.String, Expandable = true,
+		[PlugInProperty("Variable", "Replace With", Group = "Regular Expression", Order = 18, Type = PlugInPropertyType.Text, Expandable = true,
 			Description = "Regular expression replacement text.",
 			HoverInformation = "This may contain back references to captured groups in the regular expression pattern, see <a href=\"https://learn.microsoft.com/en-us/dotnet/standard/base-types/substitutions-in-regular-expressions\" target=\"_blank\" >Substitutions in Regular Expressions</a>. Note, if the \"expand expressions in replacement value\" option is ticked, these will need to be escaped e.g. $1 => $$1.")]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.Equals, nameof(SetVariableOperation.RegexReplace))]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.EqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public string ReplacementText { get; set; }
 
 		/// <summary>
@@ -164,7 +164,7 @@ namespace Continua.Stepping.Actions
 		[DataMember(Order = 11)]
 		[PlugInProperty("Variable", "Expand expressions in new value", Order = 19, Type = PlugInPropertyType.Boolean,
 			Description = "Specify whether New Value should be expanded. eg. When checked, $Server.HostName$ = &lt;server_hostname&gt;")]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.NotEquals, nameof(SetVariableOperation.RegexReplace))]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.NotEqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public bool ExpandVariableReferences { get; set; }
 
 		/// <summary>
@@ -173,7 +173,7 @@ namespace Continua.Stepping.Actions
 		[DataMember(Order = 12)]
 		[PlugInProperty("Variable", "Expand expressions in replacement value", Group = "Regular Expression", Order = 20, Type = PlugInPropertyType.Boolean,
 			Description = "Specify whether Replace With should be expanded. eg. When checked, $Server.HostName$ = &lt;server_hostname&gt;")]
-		[VisibilityRule(nameof(Operation), PlugInRuleOperator.Equals, nameof(SetVariableOperation.RegexReplace))]
+		[VisibilityRule(nameof(Operation), PlugInRuleOperator.EqualTo, nameof(SetVariableOperation.RegexReplace))]
 		public bool ExpandReplaceWith { get; set; }
 
 		/// <summary>
@@ -182,7 +182,7 @@ namespace Continua.Stepping.Actions
 		[DataMember(Order = 13)]
 		[PlugInProperty("Variable", "Keep write lock on the server variable", Order = 21, Group = "Options", Type = PlugInPropertyType.Boolean,
 			Description = "Write lock will be automatically released at the end of the build regardless of build result")]
-		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEquals, nameof(SetVariableScope.BuildVariable))]
+		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEqualTo, nameof(SetVariableScope.BuildVariable))]
 		public bool KeepBuildWriteLock { get; set; }
 
 		/// <summary>
@@ -191,8 +191,8 @@ namespace Continua.Stepping.Actions
 		[DataMember(Order = 14)]
 		[PlugInProperty("Variable", "Release write lock at end of stage", Order = 22, Group = "Options", Type = PlugInPropertyType.Boolean,
 			Description = "Write lock will be automatically released at the end of the stage regardless of stage result")]
-		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEquals, nameof(SetVariableScope.BuildVariable))]
-		[VisibilityRule(nameof(KeepBuildWriteLock), PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEqualTo, nameof(SetVariableScope.BuildVariable))]
+		[VisibilityRule(nameof(KeepBuildWriteLock), PlugInRuleOperator.EqualTo, "True")]
 		public bool ReleaseLockOnStageEnd { get; set; }
 
 		/// <summary>
@@ -201,16 +201,16 @@ namespace Continua.Stepping.Actions
 		[DataMember(Order = 15)]
 		[PlugInProperty("Variable", "Lock Timeout", Order = 23, Default = "1.00:00:00", Group = "Options", UseSmallInputBox = true, Type = PlugInPropertyType.TimeSpan,
 			TimeSpanUnits = "Seconds,Minutes,Hours", Description = "Maximum time to wait for a locked server variable to become available for writing. Default is 24 hours.")]
-		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEquals, nameof(SetVariableScope.BuildVariable))]
+		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEqualTo, nameof(SetVariableScope.BuildVariable))]
 		public TimeSpan Timeout { get; set; }
 
 		/// <summary>
 		/// The number of seconds to wait before retrying an operation. Must be greater than 1.
 		/// </summary>
 		[DataMember(Order = 16)]
-		[PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 24, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Type = PlugInPropertyType.Integer,
+		[PlugInProperty("Variable", "Lock Retry Delay\n(in seconds)", Order = 24, Default = "3", Group = "Options", UseSmallInputBox = true, Validation = PluginValidationType.PositiveInteger, Type = PlugInPropertyType.Numeric,
 			Description = "The number of seconds to wait before retrying if server variable is locked for writing. Default is 3 seconds.")]
-		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEquals, nameof(SetVariableScope.BuildVariable))]
+		[VisibilityRule(nameof(VariableScope), PlugInRuleOperator.NotEqualTo, nameof(SetVariableScope.BuildVariable))]
 		public int LockRetryDelay
 		{
 			get
@@ -320,7 +320,7 @@ namespace Continua.Stepping.Actions
 							var formatTimeout = Timeout.ToHumanizedSummary(default(TimeFormat));
 							var timeoutMessage = $"Unable to update server variable {variableName} because it is locked for writing. Lock timeout of {formatTimeout} has expired at {displayTimeMessage}";
 
-							context.SendLogMessage(new Message(MessageStatusType.Failed, timeoutMessage, true));
+							context.SendLogMessage(new Message(MessageStatusType.Error, timeoutMessage, true));
 							return false;
 						}
 
@@ -425,7 +425,7 @@ namespace Continua.Stepping.Actions
 			}
 			catch (Exception ex)
 			{
-				context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true));
+				context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true));
 				return false;
 			}
 		}

@@ -65,7 +65,7 @@ namespace Continua.Stepping.Actions
 		/// The operator used in the condition.
 		/// </summary>
 		[DataMember(Order = 2)]
-		[PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+		[PlugInProperty("Expression", "Operator", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
 		public Operator Operator { get; set; }
 
 		/// <summary>
@@ -73,8 +73,8 @@ namespace Continua.Stepping.Actions
 		/// </summary>
 		[DataMember(Order = 3)]
 		[PlugInProperty("Expression", "Right", Expandable = true)]
-		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEquals, nameof(Operator.Exists))]
-		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEquals, nameof(Operator.DoesNotExist))]
+		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.Exists))]
+		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.DoesNotExist))]
 		public string Right { get; set; }
 
 		/// <summary>
@@ -89,8 +89,8 @@ namespace Continua.Stepping.Actions
 		/// </summary>
 		[DataMember(Order = 5)]
 		[PlugInProperty("Expression", "Case-sensitive text comparison", Type = PlugInPropertyType.Boolean)]
-		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEquals, nameof(Operator.Exists))]
-		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEquals, nameof(Operator.DoesNotExist))]
+		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.Exists))]
+		[VisibilityRule(nameof(Operator), PlugInRuleOperator.NotEqualTo, nameof(Operator.DoesNotExist))]
 		public bool CaseSensitive { get; set; }
 
 		/// <summary>

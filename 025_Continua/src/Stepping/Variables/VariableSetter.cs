@@ -161,7 +161,7 @@ namespace Continua.Stepping.Variables
                                 variableValue.MaskedValue = maskedValue;
                             }
 
-                            SendLogMessage(new Message(MessageStatusType.Info, updatedVariableDescription + " has been incremented by '" + updateValueNumber + "' and its value is " + variableValue.MaskedValue + ".", true), logBuildMessages);
+                            SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " has been incremented by '" + updateValueNumber + "' and its value is " + variableValue.MaskedValue + ".", true), logBuildMessages);
                             return true;
                         }
 
@@ -183,7 +183,7 @@ namespace Continua.Stepping.Variables
                         var maskedNewValue = variable.MaskValue ? "**********" : variable.Value + maskedValue;
                         targetNamespace.SetValue(name, newValue);
                         variableValue = new MaskedString(newValue, maskedNewValue);
-                        SendLogMessage(new Message(MessageStatusType.Info, updatedVariableDescription + " has had '" + maskedValue + "' appended to it and its value is now '" + maskedNewValue + "'.", true), logBuildMessages);
+                        SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " has had '" + maskedValue + "' appended to it and its value is now '" + maskedNewValue + "'.", true), logBuildMessages);
                         return true;
                 }
             }
@@ -235,12 +235,12 @@ namespace Continua.Stepping.Variables
                         // The text depends on the namespace where the variable was found, not the
                         // target one.
                         var alreadyMessage = variable.Namespace.Name == "Build" ? "is already set to" : "already inherits the value";
-                        SendLogMessage(new Message(MessageStatusType.Info, updatedVariableDescription + " " + alreadyMessage + " '" + oldValue + "'. It will not be updated.", true), logBuildMessages);
+                        SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " " + alreadyMessage + " '" + oldValue + "'. It will not be updated.", true), logBuildMessages);
                         return true;
                     }
 
                     targetNamespace.SetValue(name, newDecimalValue);
-                    SendLogMessage(new Message(MessageStatusType.Info, updatedVariableDescription + " has been set to '" + variableValue.MaskedValue + "'.", true), logBuildMessages);
+                    SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " has been set to '" + variableValue.MaskedValue + "'.", true), logBuildMessages);
                     return true;
 
                 case ElementType.DateTime:
@@ -272,12 +272,12 @@ namespace Continua.Stepping.Variables
                         // see the comment for the same situation in decimals above
                         var oldValue = variable.MaskValue ? "**********" : variable.Value;
                         var alreadyMessage = variable.Namespace.Name == "Build" ? "is already set to" : "already inherits the value";
-                        SendLogMessage(new Message(MessageStatusType.Info, updatedVariableDescription + " " + alreadyMessage + " '" + oldValue + "'. It will not be updated.", true), logBuildMessages);
+                        SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " " + alreadyMessage + " '" + oldValue + "'. It will not be updated.", true), logBuildMessages);
                         return true;
                     }
 
                     targetNamespace.SetValue(name, newValue);
-                    SendLogMessage(new Message(MessageStatusType.Info, updatedVariableDescription + " has been set to '" + variableValue.MaskedValue + "'.", true), logBuildMessages);
+                    SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " has been set to '" + variableValue.MaskedValue + "'.", true), logBuildMessages);
                     return true;
             }
         }
@@ -498,12 +498,12 @@ namespace Continua.Stepping.Variables
                 // see the comment for the same situation in decimals above
                 var oldOtherValue = variable.MaskValue ? "**********" : variable.Value;
                 var alreadyMessage = variable.Namespace.Name == "Build" ? "is already set to" : "already inherits the value";
-                SendLogMessage(new Message(MessageStatusType.Info, variableDescription + " " + alreadyMessage + " '" + oldOtherValue + "'. It will not be updated.", true), logBuildMessages);
+                SendLogMessage(new Message(MessageStatusType.Information, variableDescription + " " + alreadyMessage + " '" + oldOtherValue + "'. It will not be updated.", true), logBuildMessages);
                 return true;
             }
 
             variableNamespaceToSet.SetValue(varName, updatedValue);
-            SendLogMessage(new Message(MessageStatusType.Info, variableDescription + " has been set to '" + maskedUpdatedValue + "' (UTC).", true), logBuildMessages);
+            SendLogMessage(new Message(MessageStatusType.Information, variableDescription + " has been set to '" + maskedUpdatedValue + "' (UTC).", true), logBuildMessages);
             return true;
         }
 

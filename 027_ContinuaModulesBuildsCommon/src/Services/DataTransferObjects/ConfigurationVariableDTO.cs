@@ -105,7 +105,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
                 return false;
             }
 
-            if (ElementType != ElementType.Property)
+            if (ElementType != ElementType.Text)
             {
                 return false;
             }

@@ -37,12 +37,12 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
         #region Configuration
         [DataMember(Order = 10)]
-        [PlugInProperty("Settings", "Function Name", Order = 10, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Function Name", Order = 10, Type = PlugInPropertyType.Text,Expandable = true, IsRequired = true,
             Description = "Name for the new function app. [--name]", Validation = PluginValidationType.None)]
         public string FunctionName { get; set; }
 
         [DataMember(Order = 11)]
-        [PlugInProperty("Settings", "Resource Group", Order = 11, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Resource Group", Order = 11, Type = PlugInPropertyType.Text,Expandable = true, IsRequired = true,
             Description = "Name of the resource group to create the new function app under. [--resource-group]",
             Validation = PluginValidationType.None, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
@@ -53,14 +53,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// configuration time.
         /// </summary>
         [DataMember(Order = 12)]
-        [PlugInProperty("Settings", "Storage Account", Order = 12, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Storage Account", Order = 12, Type = PlugInPropertyType.Text,Expandable = true, IsRequired = true,
             Description = "Name of the storage account to create the new function app under. [--storage-account]",
             Validation = PluginValidationType.None, CustomValidationRegex = "^[a-z\\d]+$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.")]
         public string StorageAccount { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Location", "Plan", Order = 13, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true,
+        [PlugInProperty("Location", "Plan", Order = 13, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true,
             Description = "Name or ID of app service plan to create the new function app under. [--plan]", Validation = PluginValidationType.None,
             CustomValidationRegex = "^[^<>?\\s]*$",
             CustomValidationMessage = " cannot contain space, >, < or ?.")]
@@ -70,7 +70,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// "None" means no consumption location is sent; Validate then requires a Plan instead.
         /// </summary>
         [DataMember(Order = 14)]
-        [PlugInProperty("Location", "Consumption Plan Location", Order = 14, Type = PlugInPropertyType.Enum, Group = "Settings",
+        [PlugInProperty("Location", "Consumption Plan Location", Order = 14, Type = PlugInPropertyType.Selection, Group = "Settings",
             Default = "None", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Geographic location where function app will be hosted. [--consumption-plan-location]")]
         public AzureConsumptionPlanLocation ConsumptionPlanLocation { get; set; }
@@ -80,40 +80,40 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// the enum choices.
         /// </summary>
         [DataMember(Order = 15)]
-        [PlugInProperty("Location", "Custom Consumption Plan Location", Order = 15, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true)]
-        [VisibilityRule("ConsumptionPlanLocation", PlugInRuleOperator.Equals, "Custom")]
+        [PlugInProperty("Location", "Custom Consumption Plan Location", Order = 15, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true)]
+        [VisibilityRule("ConsumptionPlanLocation", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomConsumptionPlanLocation { get; set; }
 
         [DataMember(Order = 16)]
-        [PlugInProperty("Settings", "Project Name", Order = 16, Type = PlugInPropertyType.String, Group = "App Insights", Expandable = true,
+        [PlugInProperty("Settings", "Project Name", Order = 16, Type = PlugInPropertyType.Text, Group = "App Insights", Expandable = true,
             Description = "Name of an existing App Insights project to be added to the function app. Must be in the same resource group.<br/>[--app-insights]")]
         public string AppInsights { get; set; }
 
         [DataMember(Order = 17)]
-        [PlugInProperty("Settings", "Instrumentation Key", Order = 17, Type = PlugInPropertyType.String, Group = "App Insights", Expandable = true,
+        [PlugInProperty("Settings", "Instrumentation Key", Order = 17, Type = PlugInPropertyType.Text, Group = "App Insights", Expandable = true,
             Description = "Instrumentation key of App Insights to be added. [--app-insights-key]")]
         public string AppInsightsKey { get; set; }
 
         [DataMember(Order = 18)]
-        [PlugInProperty("Platform", "Runtime", Order = 18, Type = PlugInPropertyType.Enum, Group = "Platform",
+        [PlugInProperty("Platform", "Runtime", Order = 18, Type = PlugInPropertyType.Selection, Group = "Platform",
             Default = "Default", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "The function's runtime stack. [--runtime]")]
         public AzureFunctionRuntime Runtime { get; set; }
 
         [DataMember(Order = 19)]
-        [PlugInProperty("Platform", "Container Image Name", Order = 19, Type = PlugInPropertyType.String, Group = "Platform", Expandable = true,
+        [PlugInProperty("Platform", "Container Image Name", Order = 19, Type = PlugInPropertyType.Text, Group = "Platform", Expandable = true,
             Description = "Linux only. Container image name from Docker Hub, e.g. publisher/image-name:tag.<br/>[--deployment-container-image-name]",
             Validation = PluginValidationType.None)]
         public string ContainerImageName { get; set; }
 
         [DataMember(Order = 20)]
-        [PlugInProperty("Platform", "OS Type", Order = 20, Type = PlugInPropertyType.Enum, Group = "Platform", Default = "Default",
+        [PlugInProperty("Platform", "OS Type", Order = 20, Type = PlugInPropertyType.Selection, Group = "Platform", Default = "Default",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "The type of OS that the function app will run under. [--os-type]")]
         public AzureOSType OSType { get; set; }
 
         [DataMember(Order = 21)]
-        [PlugInProperty("Settings", "Tags", Order = 21, Type = PlugInPropertyType.String, Group = "Settings", Expandable = true,
+        [PlugInProperty("Settings", "Tags", Order = 21, Type = PlugInPropertyType.Text, Group = "Settings", Expandable = true,
             Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
         public string Tags { get; set; }
 
@@ -125,32 +125,32 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         /// result; a blank selection sets nothing.
         /// </summary>
         [DataMember(Order = 30)]
-        [PlugInProperty("Variables", "Location", Group = "Variables", Order = 31, Type = PlugInPropertyType.Enum, Expandable = true,
+        [PlugInProperty("Variables", "Location", Group = "Variables", Order = 31, Type = PlugInPropertyType.Selection, Expandable = true,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the location of the new function app.")]
         public string LocationVariable { get; set; }
 
         [DataMember(Order = 32)]
-        [PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 32, Type = PlugInPropertyType.Enum, Expandable = true,
+        [PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 32, Type = PlugInPropertyType.Selection, Expandable = true,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the resource group of the new function app.")]
         public string ResourceGroupVariable { get; set; }
 
         [DataMember(Order = 33)]
-        [PlugInProperty("Variables", "Host Name", Group = "Variables", Order = 33, Type = PlugInPropertyType.Enum, Expandable = true,
+        [PlugInProperty("Variables", "Host Name", Group = "Variables", Order = 33, Type = PlugInPropertyType.Selection, Expandable = true,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the host name of the new function app.")]
         public string HostNameVariable { get; set; }
 
         [DataMember(Order = 34)]
-        [PlugInProperty("Variables", "Function App ID", Group = "Variables", Order = 34, Type = PlugInPropertyType.Enum, Expandable = true,
+        [PlugInProperty("Variables", "Function App ID", Group = "Variables", Order = 34, Type = PlugInPropertyType.Selection, Expandable = true,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the ID of the new function app.")]
         public string IdVariable { get; set; }
 
         [DataMember(Order = 35)]
-        [PlugInProperty("Variables", "Outgoing IP Addresses", Group = "Variables", Order = 35, Type = PlugInPropertyType.Enum, Expandable = true,
+        [PlugInProperty("Variables", "Outgoing IP Addresses", Group = "Variables", Order = 35, Type = PlugInPropertyType.Selection, Expandable = true,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the outgoing name of the new function app.")]
         public string IpAdressesVariable { get; set; }
 
         [DataMember(Order = 36)]
-        [PlugInProperty("Variables", "Repository Site Name", Group = "Variables", Order = 36, Type = PlugInPropertyType.Enum, Expandable = true,
+        [PlugInProperty("Variables", "Repository Site Name", Group = "Variables", Order = 36, Type = PlugInPropertyType.Selection, Expandable = true,
             ValueOptionsGetterType = typeof(Continua.Stepping.Variables.VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the repository site name of the new function app.")]
         public string RepositorySiteNameVariable { get; set; }
         #endregion
@@ -272,7 +272,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
                 // Start and End messages bracket the extracted values as one "Results" group in
                 // the build log.
-                context.SendLogMessage(new Continua.Stepping.Common.MessageGroup(Continua.Stepping.Common.MessageGroupType.Start, Continua.Stepping.Common.MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new Continua.Stepping.Common.MessageGroup(Continua.Stepping.Common.MessageGroupType.Begin, Continua.Stepping.Common.MessageStatusType.Information, "Results"));
 
                 ExtractAndOutputJsonValue(context, jsonObject, "Availability State", "availabilityState");
                 var defaultHostName = ExtractAndOutputJsonValue(context, jsonObject, "Default HostName", "defaultHostName");
@@ -309,7 +309,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
             }
             catch(JsonReaderException jsonReaderException)
             {
-                context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Failed,
+                context.SendLogMessage(new Continua.Stepping.Common.Message(Continua.Stepping.Common.MessageStatusType.Error,
                     "An exception occurred while parsing json in result: " + jsonReaderException.Message, true));
                 return false;
             }

@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "FunctionId", Order = 10, Type = PlugInPropertyType.Hidden,
             Description = "Hidden control to store action identifier.")]
-        [ConditionalValueRule("UseResourceIds", PlugInRuleOperator.Equals, "True",
+        [ConditionalValueRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True",
             FieldIfTrue = "ResourceIds",
             FieldIfFalse = "FunctionName")]
         public string FunctionId { get; set; }
@@ -47,31 +47,31 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
         public bool UseResourceIds { get; set; }
 
         [DataMember(Order = 12)]
-        [PlugInProperty("Settings", "Function Name", Order = 12, Type = PlugInPropertyType.String, Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Function Name", Order = 12, Type = PlugInPropertyType.Text, Expandable = true, IsRequired = true,
             Validation = PluginValidationType.None, Description = "Name of function app to delete. [--name]")]
-        [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+        [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string FunctionName { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Settings", "Resource Group", Order = 13, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Resource Group", Order = 13, Type = PlugInPropertyType.Text,Expandable = true, IsRequired = true,
             Description = "Name of the resource group the function app is under. [--resource-group]",
             Validation = PluginValidationType.None, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
-        [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+        [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string ResourceGroup { get; set; }
 
         /// <summary>
         /// Required only when shown, that is when UseResourceIds is true; one ID per line.
         /// </summary>
         [DataMember(Order = 14)]
-        [PlugInProperty("Settings", "Resource ID(s)", Order = 14, Type = PlugInPropertyType.StringArray, Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Resource ID(s)", Order = 14, Type = PlugInPropertyType.Memo, Expandable = true, IsRequired = true,
             Description = "List of resource IDs of function apps to delete. One ID per line. [--ids]")]
-        [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "True")]
+        [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
         public string[] ResourceIds { get; set; }
         #endregion
         #region Options
         [DataMember(Order = 50)]
-        [PlugInProperty("General", "Subscription", Order = 50, Type = PlugInPropertyType.String,
+        [PlugInProperty("General", "Subscription", Order = 50, Type = PlugInPropertyType.Text,
             Description = "Name or ID of the subscription. Leave blank for default. [--subscription]", Expandable = true)]
         public override string Subscription { get; set; }
         #endregion

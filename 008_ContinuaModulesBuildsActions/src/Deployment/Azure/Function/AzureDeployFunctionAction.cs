@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		 Type = PlugInPropertyType.Hidden,
 		 Description = "Hidden control to store action identifier.")]
 
-		[ConditionalValueRule("UseResourceIds", PlugInRuleOperator.Equals, "True",
+		[ConditionalValueRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True",
 		 FieldIfTrue = "ResourceIds",
 		 FieldIfFalse = "FunctionName")]
 
@@ -56,13 +56,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		// Settings
 		// ============================== >>
 		[DataMember(Order = 11), PlugInProperty("Settings", "Source File or Directory", Order = 11,				
-			 Type = PlugInPropertyType.String, 
+			 Type = PlugInPropertyType.Text, 
 			 IsRequired = true, 
 			 Expandable=true,
 			 Description = "Path to zip file or directory to deploy to Azure [--src]")]
 		public string Source { get; set; }
 		
-		[DataMember(Order = 12), PlugInProperty("Settings", "Use Resource Id(s)", Order = 12, Type = PlugInPropertyType.YesNo)]		 
+		[DataMember(Order = 12), PlugInProperty("Settings", "Use Resource Id(s)", Order = 12, Type = PlugInPropertyType.Boolean)]		 
 		public bool UseResourceIds { get; set; }
 
 
@@ -70,11 +70,11 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		/// Read only when UseResourceIds is false, together with ResourceGroup.
 		/// </summary>
 		[DataMember(Order = 13), PlugInProperty("Settings", "Function Name", Order = 13,
-			Type = PlugInPropertyType.String, Expandable=true, IsRequired = true,
+			Type = PlugInPropertyType.Text, Expandable=true, IsRequired = true,
 			Validation = PluginValidationType.None,					
 			Description = "Name of the function app to deploy to. [--name]")]
 
-		[VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
 		public string FunctionName { get; set; }
 
 		
@@ -83,13 +83,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		/// with a last character that is not a dot. For example, "rg-app.1" passes and "rg." fails.
 		/// </summary>
 		[DataMember(Order = 14), PlugInProperty("Settings", "Resource Group", Order = 14,
-			Type = PlugInPropertyType.String,Expandable=true, IsRequired = true,
+			Type = PlugInPropertyType.Text,Expandable=true, IsRequired = true,
 			Validation = PluginValidationType.None,
 			CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
 			CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
 			Description = "Name of the resource group the function app is under. [--resource-group]")]
 
-		[VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
 		public string ResourceGroup { get; set; }
 
 
@@ -100,14 +100,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		 Type = PlugInPropertyType.Memo, Expandable=true, IsRequired = true,
 		 Description = "List of web app resource IDs. One ID per line. [--ids]")]
 
-		[VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
 		public string[] ResourceIds { get; set; }
 
 
 		[DataMember(Order = 16),
 			PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 16,
 				Group= "Settings",				
-				Type = PlugInPropertyType.Int,
+				Type = PlugInPropertyType.Numeric,
 				Validation = PluginValidationType.PositiveIntegerOr0,
 				Default = "0", 
 				UseSmallInputBox = true, 
@@ -121,7 +121,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 		// ============================= >>
 		[DataMember(Order = 17), PlugInProperty("Variables", "Deployment ID",
 		 Group = "Variables", Order = 17,
-		 Type = PlugInPropertyType.ConditionalStringBySelection,
+		 Type = PlugInPropertyType.Selection,
 		 ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
 		 ValueOptionsGetterBlankSelectionText = "(select a variable)",
 		 Expandable = true,
@@ -131,7 +131,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
 		[DataMember(Order = 18), PlugInProperty("Variables", "Site Name",
 		 Group = "Variables", Order = 18,
-		 Type = PlugInPropertyType.ConditionalStringBySelection,
+		 Type = PlugInPropertyType.Selection,
 		 ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
 		 ValueOptionsGetterBlankSelectionText = "(select a variable)",
 		 Expandable = true,
@@ -141,7 +141,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
 		[DataMember(Order = 19), PlugInProperty("Variables", "Deployment URL",
 		 Group = "Variables", Order = 19,
-		 Type = PlugInPropertyType.ConditionalStringBySelection,
+		 Type = PlugInPropertyType.Selection,
 		 ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
 		 ValueOptionsGetterBlankSelectionText = "(select a variable)",
 		 Expandable = true,
@@ -151,7 +151,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 
 		[DataMember(Order = 20), PlugInProperty("Variables", "Deployment Log URL",
 		 Group = "Variables", Order = 20,
-		 Type = PlugInPropertyType.ConditionalStringBySelection,
+		 Type = PlugInPropertyType.Selection,
 		 ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
 		 ValueOptionsGetterBlankSelectionText = "(select a variable)",
 		 Expandable = true,
@@ -359,7 +359,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 				if (output == null) return false;
 
 				// Output result JSON to log
-				context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Information, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 
 			
 				// Each value is logged inside the Results group under the label given, then
@@ -375,7 +375,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 				string active = ExtractAndOutputJsonValue(context, output, "Active", "active");
 				string complete = ExtractAndOutputJsonValue(context, output, "Complete", "complete");
 
-				context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Information, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
 
 				// Set variables
 				SetVariableValue(context, this.IdVariable, deploymentId);

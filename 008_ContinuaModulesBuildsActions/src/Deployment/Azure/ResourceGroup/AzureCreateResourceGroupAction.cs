@@ -40,14 +40,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
             IsRequired = true,
-            Type = PlugInPropertyType.String, 
+            Type = PlugInPropertyType.Text, 
             Description = "Name for the new resource group. [--name]")]
         public string GroupName { get; set; }
 
         [DataMember(Order = 11)]
         [PlugInProperty("Settings",
             "Location", Order = 11, IsRequired = true,
-            Type = PlugInPropertyType.PlugInEnum,
+            Type = PlugInPropertyType.Selection,
             Default = "Default",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Select a global region for the new resource group. [--location]")]
@@ -59,14 +59,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
             Expandable = true,
             Validation = PluginValidationType.Required,
             IsRequired = true,
-            Type = PlugInPropertyType.String)]
-        [VisibilityRule("Location", PlugInRuleOperator.Equal, "Custom")]
+            Type = PlugInPropertyType.Text)]
+        [VisibilityRule("Location", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomLocation { get; set; }
 
         [DataMember(Order = 13)]
         [PlugInProperty("Settings", 
             "Tags", Order = 13, Group = "Settings",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
         public string Tags { get; set; }
 
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         [PlugInProperty("Variables", 
             "Location", Order = 14, 
             Group = "Variables", Expandable = true,
-            Type = PlugInPropertyType.PlugInEnum, 
+            Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the location of the new resource group.")]
@@ -84,7 +84,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         [PlugInProperty("Variables", 
             "Resource ID", Order = 15, 
             Group = "Variables", Expandable = true,
-            Type = PlugInPropertyType.PlugInEnum, 
+            Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the resource ID of the new resource group.")]
@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
                 var outputJson = consoleOutput.ExtractFirstJsonObject();
                 if (outputJson == null) return false;
 
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
                 var id               = ExtractAndOutputJsonValue(context, outputJson, "Resource ID", "id");
                 var location         = ExtractAndOutputJsonValue(context, outputJson, "Location", "location");
                 ExtractAndOutputJsonValue(context, outputJson, "Managed By", "managedBy");
@@ -180,7 +180,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
             }
             catch (Newtonsoft.Json.JsonReaderException excep)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure,
+                context.SendLogMessage(new Message(MessageStatusType.Error,
                     $"An exception occurred while parsing json in result: {excep.Message}"));
                 return false;
             }

@@ -34,7 +34,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
         /// "rg." fails validation before any command runs.
         /// </summary>
         [DataMember(Order = 10)]
-        [PlugInProperty("Settings", "Group Name", Order = 10, Type = PlugInPropertyType.String,Expandable = true, IsRequired = true,
+        [PlugInProperty("Settings", "Group Name", Order = 10, Type = PlugInPropertyType.Text,Expandable = true, IsRequired = true,
             Description = "Name of resource group to delete. [--name]", Validation = PluginValidationType.None, CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$")]
         public string GroupName { get; set; }
@@ -43,7 +43,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
 
         #region Options
         [DataMember(Order = 50)]
-        [PlugInProperty("General", "Subscription", Order = 50, Type = PlugInPropertyType.String,
+        [PlugInProperty("General", "Subscription", Order = 50, Type = PlugInPropertyType.Text,
             Description = "Name or ID of the subscription. Leave blank for default. [--subscription]", Expandable = true)]
         public override string Subscription { get; set; }
         #endregion

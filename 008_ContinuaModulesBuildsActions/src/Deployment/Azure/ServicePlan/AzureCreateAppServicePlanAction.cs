@@ -38,7 +38,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             Expandable = true,
             IsRequired = true,
             Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.String, 
+            Type = PlugInPropertyType.Text, 
             Description = "Name for the new app service plan. [--name]")]
         public string PlanName { get; set; }
 
@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             Validation = PluginValidationType.None,
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
-            Type = PlugInPropertyType.String, 
+            Type = PlugInPropertyType.Text, 
             Description = "Name of the resource group to create the new app service plan under. [--resource-group]")]
         public string ResourceGroup { get; set; }
 
@@ -58,7 +58,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Settings",
             "Location", Order = 12, Group = "Settings",
             Default = "Default",
-            Type = PlugInPropertyType.PlugInEnum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Select a global region for the new app service plan. [--location]")]
         public AzureLocation Location { get; set; }
@@ -68,8 +68,8 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Custom Location", Order = 13, 
             Group = "Settings",
             Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.String)]
-        [VisibilityRule("Location", PlugInRuleOperator.Equal, "Custom")]
+            Type = PlugInPropertyType.Text)]
+        [VisibilityRule("Location", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomLocation { get; set; }
 
         [DataMember(Order = 14)]
@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Host Type", Order = 14, 
             Default = "Default",
             Group = "Settings",
-            Type = PlugInPropertyType.PlugInEnum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Specify whether to host web apps under this plan on a Windows container or Linux workers. [--hyper-v|--is-linux]")]
         public AzurePlanHost HostType { get; set; }
@@ -87,7 +87,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Number of Workers", Order = 15, 
             Default = "1",
             Group = "Settings",
-            Type = PlugInPropertyType.Integer,
+            Type = PlugInPropertyType.Numeric,
             Validation = PluginValidationType.PositiveInteger,
             Description = "Number of workers to be allocated to plan. [--number-of-workers]")]
         public int NumberOfWorkers { get; set; }
@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Pricing Tier", Order = 16, 
             Default = "Default",
             Group = "Settings",
-            Type = PlugInPropertyType.PlugInEnum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Pricing tier for the app service plan. [--sku]")]
         public AzurePricingTier Sku { get; set; }
@@ -108,15 +108,15 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             Group = "Settings",
             Validation = PluginValidationType.Required,
             Expandable = true,
-            Type = PlugInPropertyType.String)]
-        [VisibilityRule("Sku", PlugInRuleOperator.Equal, "Custom")]
+            Type = PlugInPropertyType.Text)]
+        [VisibilityRule("Sku", PlugInRuleOperator.EqualTo, "Custom")]
         public string CustomSku { get; set; }
 
         [DataMember(Order = 18)]
         [PlugInProperty("Settings",
             "Tags", Order = 18, Expandable = true, 
             Group = "Settings",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
         public string Tags { get; set; }
 
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Variables", 
             "Location", Order = 19, 
             Group = "Variables", Expandable = true,
-            Type = PlugInPropertyType.PlugInEnum, 
+            Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the location of the new app service plan.")]
@@ -134,7 +134,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Variables", 
             "Resource Group", Order = 20, 
             Group = "Variables", Expandable = true,
-            Type = PlugInPropertyType.PlugInEnum, 
+            Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the resource group of the new app service plan.")]
@@ -144,7 +144,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Variables", 
             "Plan ID", Order = 21, 
             Group = "Variables", Expandable = true,
-            Type = PlugInPropertyType.PlugInEnum, 
+            Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the id of the new app service plan.")]
@@ -154,7 +154,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("Variables", 
             "Pricing Tier", Order = 22, 
             Group = "Variables", Expandable = true,
-            Type = PlugInPropertyType.PlugInEnum, 
+            Type = PlugInPropertyType.Selection, 
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the pricing tier of the new app service plan.")]
@@ -287,7 +287,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
 
                 // The Start and End group messages bracket the logged values; an exception thrown
                 // between them leaves the group unclosed.
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 
                 ExtractAndOutputJsonValue(context, outputJson, "Geographical Region", "geoRegion");
                 var location    = ExtractAndOutputJsonValue(context, outputJson, "Location", "location");
@@ -315,7 +315,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             }
             catch (Newtonsoft.Json.JsonReaderException excep)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure,
+                context.SendLogMessage(new Message(MessageStatusType.Error,
                     $"An exception occurred while parsing json in result: {excep.Message}"));
                 return false;
             }

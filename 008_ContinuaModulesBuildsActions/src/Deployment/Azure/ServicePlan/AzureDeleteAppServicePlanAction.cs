@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "PlanId", Order = 10,
             Description = "Hidden control to store action identifier.",
             Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("UseResourceIds", PlugInRuleOperator.Equal, "True",
+        [ConditionalValueRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True",
         FieldIfTrue = "ResourceIds", FieldIfFalse = "PlanName")]
         public string PlanId { get; set; }
 
@@ -52,9 +52,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             Expandable = true,
             IsRequired = true,
             Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.String, 
+            Type = PlugInPropertyType.Text, 
             Description = "Name of app service plan to delete. [--name]")]
-        [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equal, "False")]
+        [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string PlanName { get; set; }
 
         [DataMember(Order = 13)]
@@ -65,9 +65,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             Validation = PluginValidationType.None,
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
-            Type = PlugInPropertyType.String, 
+            Type = PlugInPropertyType.Text, 
             Description = "Name of the resource group the app service plan is under. [--resource-group]")]
-        [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equal, "False")]
+        [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string ResourceGroup { get; set; }
 
         [DataMember(Order = 14)]
@@ -75,9 +75,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             "Resource ID(s)", Order = 14, 
             Expandable = true,
             IsRequired = true,
-            Type = PlugInPropertyType.StringArray, 
+            Type = PlugInPropertyType.Memo, 
             Description = "List of resource IDs of app service plans to delete. One ID per line. [--ids]")]
-        [VisibilityRule("UseResourceIds", PlugInRuleOperator.Equal, "True")]
+        [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
         public string[] ResourceIds { get; set; }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
         [PlugInProperty("General", 
             "Subscription", Order = 50,
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name or ID of the subscription. Leave blank for default. [--subscription]")]
         public override string Subscription { get; set; }
 

@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		[DataMember(Order = 10)]
 		[PlugInProperty("Settings", "Account Name", Order = 10, Expandable = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[a-z\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.",
-			IsRequired = true, Type = PlugInPropertyType.String, Description = "Name for the new storage account. [--name]")]
+			IsRequired = true, Type = PlugInPropertyType.Text, Description = "Name for the new storage account. [--name]")]
 		public string AccountName { get; set; }
 
 		/// <summary>
@@ -46,14 +46,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		[DataMember(Order = 11)]
 		[PlugInProperty("Settings", "Resource Group", Order = 11, Expandable = true, IsRequired = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$",
-			Type = PlugInPropertyType.String, Description = "Name of the resource group to create the new storage account under. [--resource-group]")]
+			Type = PlugInPropertyType.Text, Description = "Name of the resource group to create the new storage account under. [--resource-group]")]
 		public string ResourceGroup { get; set; }
 
 		/// <summary>
 		/// The kind of storage account to create.
 		/// </summary>
 		[DataMember(Order = 12)]
-		[PlugInProperty("Settings", "Kind", Group ="Storage Account", Order = 12, Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Settings", "Kind", Group ="Storage Account", Order = 12, Type = PlugInPropertyType.Selection,
 			Default = "Storage", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "The type of storage account. Default is 'Storage'. [--kind]")]
 		public AzureStorageKind Kind { get; set; }
 
@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The location to create the new storage account.
 		/// </summary>
 		[DataMember(Order = 13)]
-		[PlugInProperty("Settings", "Location", Order = 13, Group = "Settings", Default = "Default", Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Settings", "Location", Order = 13, Group = "Settings", Default = "Default", Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Select a global region for the new web app. [--location]")]
 		public AzureLocation Location { get; set; }
 
@@ -69,7 +69,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The custom location to create the new storage account.
 		/// </summary>
 		[DataMember(Order = 14)]
-		[PlugInProperty("Settings", "Custom Location", Order = 14, Group = "Settings", Validation = PluginValidationType.Required, Type = PlugInPropertyType.String)]
+		[PlugInProperty("Settings", "Custom Location", Order = 14, Group = "Settings", Validation = PluginValidationType.Required, Type = PlugInPropertyType.Text)]
 		[VisibilityRule("Location", PlugInRuleOperator.EqualTo, "Custom")]
 		public string CustomLocation { get; set; }
 
@@ -77,7 +77,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The access tier used for billing StandardBlob accounts.
 		/// </summary>
 		[DataMember(Order = 15)]
-		[PlugInProperty("Settings", "Access Tier", Order = 15, Default = "Default", Group = "Settings", Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Settings", "Access Tier", Order = 15, Default = "Default", Group = "Settings", Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "The access tier used for billing StandardBlob accounts. [--access-tier]",
 			HoverInformation = "This cannot be set for StandardLRS, StandardGRS, StandardRAGRS, or PremiumLRS account types, but is required for creation of StandardBlob accounts.")]
 		public AzureAccessTier AccessTier { get; set; }
@@ -94,7 +94,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The traffic to bypass in the new network rule to create.
 		/// </summary>
 		[DataMember(Order = 17)]
-		[PlugInProperty("Settings", "Bypass Traffic", Order = 17, Default = "AzureServices", Group = "Networking", Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Settings", "Bypass Traffic", Order = 17, Default = "AzureServices", Group = "Networking", Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Traffic to bypass in network rule. Default is 'Azure Services'. [--bypass]")]
 		public AzureBypass Bypass { get; set; }
 
@@ -102,7 +102,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The custom domain name to assign to the storage account.
 		/// </summary>
 		[DataMember(Order = 18)]
-		[PlugInProperty("Settings", "Custom Domain", Order = 18, Expandable = true, Group = "Networking", Type = PlugInPropertyType.String,
+		[PlugInProperty("Settings", "Custom Domain", Order = 18, Expandable = true, Group = "Networking", Type = PlugInPropertyType.Text,
 			Description = "A custom domain name to assign to the storage account. [--custom-domain]")]
 		public string CustomDomain { get; set; }
 
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		///The default action to apply when no rule matches in the new network rule to create for the new storage account.
 		/// </summary>
 		[DataMember(Order = 19)]
-		[PlugInProperty("Settings", "Default Action", Order = 19, Type = PlugInPropertyType.Enum, Default = "Allow", Group = "Networking",
+		[PlugInProperty("Settings", "Default Action", Order = 19, Type = PlugInPropertyType.Selection, Default = "Allow", Group = "Networking",
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Default action to apply when no network rule matches. [--default-action]")]
 		public AzureDefaultAction DefaultAction { get; set; }
 
@@ -118,7 +118,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The storage services to apply encryption to for the new storage account.
 		/// </summary>
 		[DataMember(Order = 20)]
-		[PlugInProperty("Settings", "Services to Encrypt", Order = 20, Type = PlugInPropertyType.EnumArray, Group = "Storage Account",
+		[PlugInProperty("Settings", "Services to Encrypt", Order = 20, Type = PlugInPropertyType.MultipleSelection, Group = "Storage Account",
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Types of storage services to encrypt for this storage account. [--encryption-services]")]
 		public AzureStorageServices[] EncryptionServices { get; set; }
 
@@ -134,7 +134,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The pricing tier for the new storage account.
 		/// </summary>
 		[DataMember(Order = 22)]
-		[PlugInProperty("Settings", "Pricing Tier", Order = 22, Group = "Settings", Default = "Standard_RAGRS", Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Settings", "Pricing Tier", Order = 22, Group = "Settings", Default = "Standard_RAGRS", Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Pricing tier for the new storage account. Default is 'Standard_RAGRS'. [--sku]")]
 		public AzureStoragePricingTier Sku { get; set; }
 
@@ -142,7 +142,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The custom pricing tier to set for the new storage account.
 		/// </summary>
 		[DataMember(Order = 23)]
-		[PlugInProperty("Settings", "Custom Pricing Tier", Order = 23, Validation = PluginValidationType.Required, Group = "Settings", Expandable = true, Type = PlugInPropertyType.String)]
+		[PlugInProperty("Settings", "Custom Pricing Tier", Order = 23, Validation = PluginValidationType.Required, Group = "Settings", Expandable = true, Type = PlugInPropertyType.Text)]
 		[VisibilityRule("Sku", PlugInRuleOperator.EqualTo, "Custom")]
 		public string CustomSku { get; set; }
 
@@ -150,14 +150,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The tags to add to the new storage account.
 		/// </summary>
 		[DataMember(Order = 24)]
-		[PlugInProperty("Settings", "Tags", Order = 24, Group ="Settings", Expandable = true, Type = PlugInPropertyType.String, Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
+		[PlugInProperty("Settings", "Tags", Order = 24, Group ="Settings", Expandable = true, Type = PlugInPropertyType.Text, Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
 		public string Tags { get; set; }
 
 		/// <summary>
 		/// The name of the build variable to set with the storage account location.
 		/// </summary>
 		[DataMember(Order = 25)]
-		[PlugInProperty("Variables", "Location", Group = "Variables", Order = 25, Expandable = true, Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Variables", "Location", Group = "Variables", Order = 25, Expandable = true, Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
 			Description = "Select the name of the build variable to set with the location of the new storage account.")]
 		public string LocationVariable { get; set; }
@@ -166,7 +166,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The name of the build variable to set with the storage account resource group.
 		/// </summary>
 		[DataMember(Order = 26)]
-		[PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 26, Expandable = true, Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 26, Expandable = true, Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
 			Description = "Select the name of the build variable to set with the resource group of the new storage account.")]
 		public string ResourceGroupVariable { get; set; }
@@ -175,7 +175,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The name of the build variable to set with the storage account identifier.
 		/// </summary>
 		[DataMember(Order = 27)]
-		[PlugInProperty("Variables", "Account ID", Group = "Variables", Order = 27, Expandable = true, Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Variables", "Account ID", Group = "Variables", Order = 27, Expandable = true, Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
 			Description = "Select the name of the build variable to set with the ID of the new storage account.")]
 		public string AccountIdVariable { get; set; }
@@ -184,7 +184,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The name of the build variable to set with the storage account sku.
 		/// </summary>
 		[DataMember(Order = 28)]
-		[PlugInProperty("Variables", "Pricing Tier", Group = "Variables", Order = 28, Expandable = true, Type = PlugInPropertyType.Enum,
+		[PlugInProperty("Variables", "Pricing Tier", Group = "Variables", Order = 28, Expandable = true, Type = PlugInPropertyType.Selection,
 			ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
 			Description = "Select the name of the build variable to set with the pricing tier of the new storage account.")]
 		public string SkuVariable { get; set; }
@@ -316,7 +316,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 
 				// The Start group must be matched by the End group below. If a JsonReaderException
 				// interrupts the extraction in between, the group is left open.
-				context.SendLogMessage(new MessageGroup(MessageGroupType.Start, MessageStatusType.Information, "Results"), false);
+				context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"), false);
 
 				// Pull out the json values we need
 				this.ExtractAndOutputJsonValue(context, json, "Access Tier", "accessTier");

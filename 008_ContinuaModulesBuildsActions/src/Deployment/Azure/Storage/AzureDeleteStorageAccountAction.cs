@@ -44,7 +44,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		[DataMember(Order = 12)]
 		[PlugInProperty("Settings", "Account Name", Order = 12, Expandable = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[a-z\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.",
-			IsRequired = true, Type = PlugInPropertyType.String, Description = "Name of storage account to delete. [--name]")]
+			IsRequired = true, Type = PlugInPropertyType.Text, Description = "Name of storage account to delete. [--name]")]
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
 		public string AccountName { get; set; }
 
@@ -54,7 +54,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		[DataMember(Order = 13)]
 		[PlugInProperty("Settings", "Resource Group", Order = 13, Expandable = true, IsRequired = true, Validation = PluginValidationType.Required,
 			CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$",
-			Type = PlugInPropertyType.String, Description = "Name of the resource group the storage account is under. [--resource-group]")]
+			Type = PlugInPropertyType.Text, Description = "Name of the resource group the storage account is under. [--resource-group]")]
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
 		public string ResourceGroup { get; set; }
 
@@ -62,7 +62,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// A space-delimited list of resource ids for storage accounts to delete.
 		/// </summary>
 		[DataMember(Order = 14)]
-		[PlugInProperty("Settings", "Resource ID(s)", Order = 14, Expandable = true, IsRequired = true, Type = PlugInPropertyType.MultiLineString,
+		[PlugInProperty("Settings", "Resource ID(s)", Order = 14, Expandable = true, IsRequired = true, Type = PlugInPropertyType.Memo,
 			Description = "List of resource IDs of storage accounts to delete. One ID per line. [--ids]")]
 		[VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
 		public string[] ResourceIds { get; set; }
@@ -75,7 +75,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 		/// The optional subscription to be used when running commands.
 		/// </summary>
 		[DataMember(Order = 50)]
-		[PlugInProperty("General", "Subscription", Order = 50, Expandable = true, Type = PlugInPropertyType.String,
+		[PlugInProperty("General", "Subscription", Order = 50, Expandable = true, Type = PlugInPropertyType.Text,
 			Description = "Name or ID of the subscription. Leave blank for default. [--subscription]")]
 		public override string Subscription { get; set; }
 

@@ -109,7 +109,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage {
         }
 
         // Output all returned values
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Normal, "Results"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
         // Result should be a json array with two objects, one for each key
         string primaryKey = null;
         string secondaryKey = null;
@@ -142,12 +142,12 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage {
         // Both variables are set even when fewer than two objects were returned, in which case the
         // missing key is passed as null.
         SetVariableValue(context, SecondaryKeyVariable, secondaryKey);
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Normal, "Results"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
       }
       catch (JsonReaderException reader) {
         // Malformed JSON fails the step with the parser message rather than throwing out of the
         // result handler.
-        context.SendLogMessage(new Message(MessageStatusType.Failed, $"An exception occurred while parsing json in result: {reader.Message}", true));
+        context.SendLogMessage(new Message(MessageStatusType.Error, $"An exception occurred while parsing json in result: {reader.Message}", true));
         return false;
       }
 

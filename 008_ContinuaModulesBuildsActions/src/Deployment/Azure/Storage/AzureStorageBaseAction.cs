@@ -19,29 +19,29 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage {
 
     [DataMember(Order = 41)]
     [PlugInProperty("Settings", "Account Name", Expandable = true, Validation = PluginValidationType.None, Order = 41, Description = "The name of your storage account. [--account-name]", Type = PlugInPropertyType.Text, IsRequired = true, Group = "Storage Account", CustomValidationRegex = "^[a-z\\d]+$", CustomValidationMessage = " can only contain lowercase alphanumeric characters without spaces.", HoverInformation = "Must be used in conjunction with either storage account key or a SAS token. If neither are present, the command will try to query the storage account key using the authenticated Azure account. If a large number of storage commands are executed the API quota may be hit.")]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
     public string AccountName { get; set; }
 
     [DataMember(Order = 42)]
     [PlugInProperty("Settings", "Use Shared Access Signature (SAS) token", Order = 42, Group = "Storage Account", Type = PlugInPropertyType.Boolean)]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
     public bool UseSasToken { get; set; }
 
     [DataMember(Order = 43)]
     [PlugInProperty("Settings", "Account Key", Expandable = true, Order = 43, Description = "The primary or secondary access key for your storage account. [--account-key]", Type = PlugInPropertyType.Text, IsRequired = true, Group = "Storage Account")]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
-    [VisibilityRule("UseSasToken", PlugInRuleOperator.Equal, "False")]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "False")]
     public string AccountKey { get; set; }
 
     [DataMember(Order = 44)]
     [PlugInProperty("Settings", "SAS Token", Expandable = true, Order = 44, Description = "A Shared Access Signature token. Used in conjunction with storage account name. [--sas-token]", Type = PlugInPropertyType.Text, IsRequired = true, Group = "Storage Account")]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
-    [VisibilityRule("UseSasToken", PlugInRuleOperator.Equal, "True")]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
     public string SasToken { get; set; }
 
     [DataMember(Order = 45)]
     [PlugInProperty("Settings", "Connection String", Expandable = true, Order = 45, Description = "The connection string for you storage account. [--connection-string]", Type = PlugInPropertyType.Text, IsRequired = true, Group = "Storage Account")]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "True")]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "True")]
     public string ConnectionString { get; set; }
 
     #endregion Plugin Properties

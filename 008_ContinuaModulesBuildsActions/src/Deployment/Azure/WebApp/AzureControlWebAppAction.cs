@@ -31,7 +31,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the control action to perform on the web app.
         /// </summary>
-        [PlugInProperty("Settings", "Action", Order = 11, IsRequired = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("Settings", "Action", Order = 11, IsRequired = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [DataMember(Order = 11)]
         public AzureWebAppControlAction Action { get; set; }
 
@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the web app name.
         /// </summary>
-        [PlugInProperty("Settings", "Web App Name", Order = 13, Validation = PluginValidationType.None, Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name of the web app to control. [--name]")]
+        [PlugInProperty("Settings", "Web App Name", Order = 13, Validation = PluginValidationType.None, Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text, Description = "Name of the web app to control. [--name]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         [DataMember(Order = 13)]
         public string WebAppName { get; set; }
@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the resource group the target web app belongs to.
         /// </summary>
-        [PlugInProperty("Settings", "Resource Group", Order = 14, Expandable = true, Type = PlugInPropertyType.String, IsRequired = true, Validation = PluginValidationType.None, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Description = "Name of the resource group the web app is under. [--resource-group]")]
+        [PlugInProperty("Settings", "Resource Group", Order = 14, Expandable = true, Type = PlugInPropertyType.Text, IsRequired = true, Validation = PluginValidationType.None, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Description = "Name of the resource group the web app is under. [--resource-group]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         [DataMember(Order = 14)]
         public string ResourceGroup { get; set; }
@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the resource IDs of the target web apps.
         /// </summary>
-        [PlugInProperty("Settings", "Resource ID(s)", Order = 15, Expandable = true, Type = PlugInPropertyType.StringArray, IsRequired = true, Description = "List of web app resource IDs to control. One ID per line. [--ids]")]
+        [PlugInProperty("Settings", "Resource ID(s)", Order = 15, Expandable = true, Type = PlugInPropertyType.Memo, IsRequired = true, Description = "List of web app resource IDs to control. One ID per line. [--ids]")]
         [VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
         [DataMember(Order = 15)]
         public string[] ResourceIds { get; set; }
@@ -69,7 +69,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the name of the web apps slot.
         /// </summary>
-        [PlugInProperty("Settings", "Slot", Group = "Settings", Order = 16, Expandable = true, Type = PlugInPropertyType.String, Description = "The name of the slot. Leave empty to default to the production slot. [--slot]")]
+        [PlugInProperty("Settings", "Slot", Group = "Settings", Order = 16, Expandable = true, Type = PlugInPropertyType.Text, Description = "The name of the slot. Leave empty to default to the production slot. [--slot]")]
         [DataMember(Order = 16)]
         public string Slot { get; set; }
 

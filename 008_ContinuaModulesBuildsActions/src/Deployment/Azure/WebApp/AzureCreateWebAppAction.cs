@@ -30,35 +30,35 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the web app name.
         /// </summary>
-        [PlugInProperty("Settings", "Web App Name", Order = 10, Validation = PluginValidationType.None, Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name for the new web app. [--name]")]
+        [PlugInProperty("Settings", "Web App Name", Order = 10, Validation = PluginValidationType.None, Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text, Description = "Name for the new web app. [--name]")]
         [DataMember(Order = 10)]
         public string WebAppName { get; set; }
 
         /// <summary>
         /// Gets or sets the name or ID of app service plan to create the web app under.
         /// </summary>
-        [PlugInProperty("Settings", "Plan", Order = 11, Validation = PluginValidationType.None, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.", Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "Name or ID of app service plan to create the new web app under. [--plan]")]
+        [PlugInProperty("Settings", "Plan", Order = 11, Validation = PluginValidationType.None, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.", Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text, Description = "Name or ID of app service plan to create the new web app under. [--plan]")]
         [DataMember(Order = 11)]
         public string Plan { get; set; }
 
         /// <summary>
         /// Gets or sets the resource group to create the new web app under.
         /// </summary>
-        [PlugInProperty("Settings", "Resource Group", Order = 12, Expandable = true, IsRequired = true, Validation = PluginValidationType.None, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Type = PlugInPropertyType.String, Description = "Name of the resource group to create the new web app under. [--resource-group]")]
+        [PlugInProperty("Settings", "Resource Group", Order = 12, Expandable = true, IsRequired = true, Validation = PluginValidationType.None, CustomValidationRegex = @"^[-\w\._\(\)]+[^\.]$", CustomValidationMessage = @" names in Azure must conform to the regular expression: ^[-\w\._\(\)]+[^\.]$", Type = PlugInPropertyType.Text, Description = "Name of the resource group to create the new web app under. [--resource-group]")]
         [DataMember(Order = 12)]
         public string ResourceGroup { get; set; }
 
         /// <summary>
         /// Gets or sets the web runtime.
         /// </summary>
-        [PlugInProperty("Settings", "Runtime", Order = 13, Group = "Settings", Type = PlugInPropertyType.ComboList, Default = "Default", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Canonicalised web runtime in the format Framework|Version. [--runtime]")]
+        [PlugInProperty("Settings", "Runtime", Order = 13, Group = "Settings", Type = PlugInPropertyType.Selection, Default = "Default", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Canonicalised web runtime in the format Framework|Version. [--runtime]")]
         [DataMember(Order = 13)]
         public AzureWebRuntime Runtime { get; set; }
 
         /// <summary>
         /// Gets or sets the custom runtime string.
         /// </summary>
-        [PlugInProperty("Settings", "Custom Runtime", Order = 14, Group = "Settings", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.String)]
+        [PlugInProperty("Settings", "Custom Runtime", Order = 14, Group = "Settings", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.Text)]
         [VisibilityRule("Runtime", PlugInRuleOperator.EqualTo, "Custom")]
         [DataMember(Order = 14)]
         public string CustomRuntime { get; set; }
@@ -66,35 +66,35 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the container image name for the web app.
         /// </summary>
-        [PlugInProperty("Settings", "Container Image Name", Order = 15, Group = "Container", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. Container image name from Docker Hub, e.g. publisher/image-name:tag.<br/>[--deployment-container-image-name]")]
+        [PlugInProperty("Settings", "Container Image Name", Order = 15, Group = "Container", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.Text, Description = "Linux only. Container image name from Docker Hub, e.g. publisher/image-name:tag.<br/>[--deployment-container-image-name]")]
         [DataMember(Order = 15)]
         public string ContainerImageName { get; set; }
 
         /// <summary>
         /// Gets or sets the multi-container configuration file path.
         /// </summary>
-        [PlugInProperty("Settings", "Multi-container Configuration File", Order = 16, Group = "Container", Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. Path to configuration file for multi-container apps. (local or remote). [--multicontainer-config-file]", PlaceHolderText = "docker-compose.yml")]
+        [PlugInProperty("Settings", "Multi-container Configuration File", Order = 16, Group = "Container", Expandable = true, Type = PlugInPropertyType.Text, Description = "Linux only. Path to configuration file for multi-container apps. (local or remote). [--multicontainer-config-file]", PlaceHolderText = "docker-compose.yml")]
         [DataMember(Order = 16)]
         public string MultiContainerConfigFile { get; set; }
 
         /// <summary>
         /// Gets or sets the multi-container configuration type.
         /// </summary>
-        [PlugInProperty("Settings", "Multi-container Configuration Type", Order = 17, Group = "Container", Type = PlugInPropertyType.ComboList, Default = "None", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Linux only. Container configuration type. [--multicontainer-config-type]")]
+        [PlugInProperty("Settings", "Multi-container Configuration Type", Order = 17, Group = "Container", Type = PlugInPropertyType.Selection, Default = "None", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Description = "Linux only. Container configuration type. [--multicontainer-config-type]")]
         [DataMember(Order = 17)]
         public AzureLinuxContainerType MultiContainerConfigType { get; set; }
 
         /// <summary>
         /// Gets or sets the name of the web apps startup file.
         /// </summary>
-        [PlugInProperty("Settings", "Startup File", Order = 18, Group = "Settings", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.String, Description = "Linux only. The web apps startup file. [--startup-file]")]
+        [PlugInProperty("Settings", "Startup File", Order = 18, Group = "Settings", Validation = PluginValidationType.None, Expandable = true, Type = PlugInPropertyType.Text, Description = "Linux only. The web apps startup file. [--startup-file]")]
         [DataMember(Order = 18)]
         public string StartupFile { get; set; }
 
         /// <summary>
         /// Gets or sets a space delimited list of tags.
         /// </summary>
-        [PlugInProperty("Settings", "Tags", Order = 19, Group = "Settings", Expandable = true, Type = PlugInPropertyType.String, Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
+        [PlugInProperty("Settings", "Tags", Order = 19, Group = "Settings", Expandable = true, Type = PlugInPropertyType.Text, Description = "Space-separated tags in 'key[=value]' format. [--tags]")]
         [DataMember(Order = 19)]
         public string Tags { get; set; }
 
@@ -211,42 +211,42 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// <summary>
         /// Gets or sets the location variable.
         /// </summary>
-        [PlugInProperty("Variables", "Location", Group = "Variables", Order = 20, Expandable = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the location of the new web app.")]
+        [PlugInProperty("Variables", "Location", Group = "Variables", Order = 20, Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the location of the new web app.")]
         [DataMember(Order = 20)]
         public string LocationVariable { get; set; }
 
         /// <summary>
         /// Gets or sets the resource group variable.
         /// </summary>
-        [PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 21, Expandable = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the resource group of the new web app.")]
+        [PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 21, Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the resource group of the new web app.")]
         [DataMember(Order = 21)]
         public string ResourceGroupVariable { get; set; }
 
         /// <summary>
         /// Gets or sets the host name variable.
         /// </summary>
-        [PlugInProperty("Variables", "Host Name", Group = "Variables", Order = 22, Expandable = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the host name of the new web app.")]
+        [PlugInProperty("Variables", "Host Name", Group = "Variables", Order = 22, Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the host name of the new web app.")]
         [DataMember(Order = 22)]
         public string HostNameVariable { get; set; }
 
         /// <summary>
         /// Gets or sets the id variable.
         /// </summary>
-        [PlugInProperty("Variables", "Web App ID", Group = "Variables", Order = 23, Expandable = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the ID of the new web app.")]
+        [PlugInProperty("Variables", "Web App ID", Group = "Variables", Order = 23, Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the ID of the new web app.")]
         [DataMember(Order = 23)]
         public string IdVariable { get; set; }
 
         /// <summary>
         /// Gets or sets the outgoing IP address variable.
         /// </summary>
-        [PlugInProperty("Variables", "Outgoing IP Addresses", Group = "Variables", Order = 24, Expandable = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the outgoing name of the new web app.")]
+        [PlugInProperty("Variables", "Outgoing IP Addresses", Group = "Variables", Order = 24, Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the outgoing name of the new web app.")]
         [DataMember(Order = 24)]
         public string IpAdressesVariable { get; set; }
 
         /// <summary>
         /// Gets or sets the repository variable.
         /// </summary>
-        [PlugInProperty("Variables", "Repository Site Name", Group = "Variables", Order = 25, Expandable = true, Type = PlugInPropertyType.ComboList, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the repository site name of the new web app.")]
+        [PlugInProperty("Variables", "Repository Site Name", Group = "Variables", Order = 25, Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)", Description = "Select the name of the build variable to set with the repository site name of the new web app.")]
         [DataMember(Order = 25)]
         public string RepositorySiteNameVariable { get; set; }
 

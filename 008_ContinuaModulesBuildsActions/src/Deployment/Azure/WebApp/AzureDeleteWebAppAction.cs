@@ -26,7 +26,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// </summary>
         [DataMember(Order = 10), PlugInProperty("Settings", "WebAppId", Order = 10,
             Type = PlugInPropertyType.Hidden, Description = "Hidden control to store action identifier."), 
-            ConditionalValueRule("UseResourceIds", PlugInRuleOperator.Equals, "True", FieldIfTrue = "ResourceIds", FieldIfFalse = "WebAppName")]
+            ConditionalValueRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True", FieldIfTrue = "ResourceIds", FieldIfFalse = "WebAppName")]
         public string WebAppId { get; set; }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         [DataMember(Order = 12), PlugInProperty("Settings", "Web App Name", Order = 12, 
             Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Text, Description = "Name of web app to delete. [--name]"),
-         VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+         VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string WebAppName { get; set; }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
              Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
              CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$", CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
              Type = PlugInPropertyType.Text, Description = "Name of the resource group the web app is under. [--resource-group]"),
-         VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+         VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string ResourceGroup { get; set; }
         
         /// <summary>
@@ -59,8 +59,8 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// </summary>
         [DataMember(Order = 14), PlugInProperty("Settings", "Resource ID(s)", Order = 14,
             Expandable = true, IsRequired = true,
-            Type = PlugInPropertyType.MultilineText, Description = "List of resource IDs of web apps to delete. One ID per line. [--ids]"),
-         VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "True")]
+            Type = PlugInPropertyType.Memo, Description = "List of resource IDs of web apps to delete. One ID per line. [--ids]"),
+         VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
         public string[] ResourceIds { get; set; }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// </summary>
         [DataMember(Order = 10), PlugInProperty("Settings", "WebAppId", Order = 10,
             Type = PlugInPropertyType.Hidden, Description = "Hidden control to store action identifier."), 
-            ConditionalValueRule("UseResourceIds", PlugInRuleOperator.Equals, "True", FieldIfTrue = "ResourceIds", FieldIfFalse = "WebAppName")]
+            ConditionalValueRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True", FieldIfTrue = "ResourceIds", FieldIfFalse = "WebAppName")]
         public string WebAppId { get; set; }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         [DataMember(Order = 13), PlugInProperty("Settings", "Web App Name", Order = 13,
              Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
             Type = PlugInPropertyType.Text, Description = "Name of the web app to deploy to. [--name]"),
-         VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+         VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string WebAppName { get; set; }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
              Expandable = true, IsRequired = true, Validation = PluginValidationType.None,
              CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$", CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
              Type = PlugInPropertyType.Text, Description = "Name of the resource group the web app is under. [--resource-group]"),
-         VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "False")]
+         VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "False")]
         public string ResourceGroup { get; set; }
         
         /// <summary>
@@ -82,8 +82,8 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// </summary>
         [DataMember(Order = 15), PlugInProperty("Settings", "Resource ID(s)", Order = 15,
              Expandable = true, IsRequired = true,
-            Type = PlugInPropertyType.MultilineText, Description = "List of web app resource IDs. One ID per line. [--ids]"),
-         VisibilityRule("UseResourceIds", PlugInRuleOperator.Equals, "True")]
+            Type = PlugInPropertyType.Memo, Description = "List of web app resource IDs. One ID per line. [--ids]"),
+         VisibilityRule("UseResourceIds", PlugInRuleOperator.EqualTo, "True")]
         public string[] ResourceIds { get; set; }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Command Timeout
         /// </summary>
         [DataMember(Order = 17), PlugInProperty("Settings", "Command Timeout (in seconds)", Group = "Settings", UseSmallInputBox = true, Default = "0",
-            Order = 17, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Number, 
+            Order = 17, Validation = PluginValidationType.PositiveIntegerOr0, Type = PlugInPropertyType.Numeric, 
             Description = "The time in seconds to wait for the deployment to complete. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
 
@@ -107,7 +107,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of build variable to set to the id of the deployment.
         /// </summary>
         [DataMember(Order = 18), PlugInProperty("Variables", "Deployment ID", Group = "Variables", Order = 18,
-            Expandable = true, Type = PlugInPropertyType.Choice, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
+            Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
              ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the id of the deployment.")]
         public string IdVariable { get; set; }
@@ -116,7 +116,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of build variable to set to the site name of the deployed web app.
         /// </summary>
         [DataMember(Order = 19), PlugInProperty("Variables", "Site Name", Group = "Variables", Order = 19,
-            Expandable = true, Type = PlugInPropertyType.Choice, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
+            Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
              ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the site name of the deployed web app.")]
         public string SiteNameVariable { get; set; }
@@ -125,7 +125,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of build variable to set to the URL of the deployment.
         /// </summary>
         [DataMember(Order = 20), PlugInProperty("Variables", "Deployment URL", Group = "Variables", Order = 20,
-            Expandable = true, Type = PlugInPropertyType.Choice, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
+            Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
              ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the URL the deployment.")]
         public string DeploymentUrlVariable { get; set; }
@@ -134,7 +134,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// Name of build variable to set to the URL of the deployment log.
         /// </summary>
         [DataMember(Order = 21), PlugInProperty("Variables", "Deployment Log URL", Group = "Variables", Order = 21,
-            Expandable = true, Type = PlugInPropertyType.Choice, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
+            Expandable = true, Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
              ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the URL of the deployment log.")]
         public string DeploymentLogUrlVariable { get; set; }
@@ -158,7 +158,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 _sourceZipPath = context.ExpandSafeString(Source, "Source File or Directory");
             if (string.IsNullOrWhiteSpace(_sourceZipPath))
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure, "Nothing to deploy. No value was specified for the Source File or Directory."));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "Nothing to deploy. No value was specified for the Source File or Directory."));
                 return false;
             }
 
@@ -186,7 +186,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 }
                 catch (Exception e)
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Failure, "An error occurred while creating deployment archive '" + zipPath + "': " + e.Message));
+                    context.SendLogMessage(new Message(MessageStatusType.Error, "An error occurred while creating deployment archive '" + zipPath + "': " + e.Message));
                     // Set to empty, not null, so the failed source is not re-expanded within this
                     // run.
                     _sourceZipPath = string.Empty;
@@ -195,7 +195,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
             }
             else
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure, "The file or directory to deploy '" + anchoredPath + "' was not found"));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "The file or directory to deploy '" + anchoredPath + "' was not found"));
                 return false;
             }
 
@@ -336,7 +336,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
             }
             catch (JsonReaderException e)
             {
-                context.SendLogMessage(new Message(MessageStatusType.Failure, "An exception occurred while parsing json in result: " + e.Message));
+                context.SendLogMessage(new Message(MessageStatusType.Error, "An exception occurred while parsing json in result: " + e.Message));
                 return false;
             }
             return true;

@@ -30,13 +30,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         //http://docs.microsoft.com/en-us/cli/azure/webapp#az_webapp_up
         [DataMember(Order = 10)]
         [PlugInProperty("Settings", "Web App Name", Order = 10, Validation = PluginValidationType.Required,
-            Expandable = true, IsRequired = true, Type = PlugInPropertyType.String,
+            Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text,
             Description = "Name for the new web app. [--name]")]
         public String WebAppName { get; set; }
 
         [DataMember(Order = 11)]
         [PlugInProperty("Settings", "Location", Order = 11, Group = "Settings", Default = nameof(AzureLocation.Default),
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Select a global region for the new web app. [--location]")]
         public AzureLocation Location { get; set; }
 
@@ -46,13 +46,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// </summary>
         [DataMember(Order = 12)]
         [PlugInProperty("Settings", "Custom Location", Group = "Settings", Validation = PluginValidationType.Required, Order = 12,
-            Type = PlugInPropertyType.String)]
-        [VisibilityRule(nameof(Location), PlugInRuleOperator.Equal, nameof(AzureLocation.Custom))]
+            Type = PlugInPropertyType.Text)]
+        [VisibilityRule(nameof(Location), PlugInRuleOperator.EqualTo, nameof(AzureLocation.Custom))]
         public String CustomLocation { get; set; }
 
         [DataMember(Order = 13)]
         [PlugInProperty("Settings", "Pricing Tier", Group = "Settings", Order = 13, Default = nameof(AzurePricingTier.Default),
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Pricing tier for the service plan for the new web app. [--sku]")]
         public AzurePricingTier Sku { get; set; }
 
@@ -62,14 +62,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         [DataMember(Order = 14)]
         [PlugInProperty("Settings", "Custom Pricing Tier", Group = "Settings", Order = 14, Expandable = true,
             Validation = PluginValidationType.Required,
-            Type = PlugInPropertyType.String)]
-        [VisibilityRule(nameof(Sku), PlugInRuleOperator.Equal, nameof(AzurePricingTier.Custom))]
+            Type = PlugInPropertyType.Text)]
+        [VisibilityRule(nameof(Sku), PlugInRuleOperator.EqualTo, nameof(AzurePricingTier.Custom))]
         public String CustomSku { get; set; }
 
         [DataMember(Order = 15)]
         [PlugInProperty("Settings", "Plan", Group = "Settings", Order = 15, 
             Validation = PluginValidationType.Required, CustomValidationRegex = "^[^<>?\\s]*$", CustomValidationMessage = " cannot contain space, >, < or ?.",
-            Expandable = true, Type = PlugInPropertyType.String,
+            Expandable = true, Type = PlugInPropertyType.Text,
             Description = "Name of an existing or new app service plan to create the new web app under. [--plan]")]
         public String Plan { get; set; }
 
@@ -78,7 +78,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
             Validation = PluginValidationType.Required,            
             CustomValidationRegex = "^[-\\w\\._\\(\\)]+[^\\.]$",
             CustomValidationMessage = " names in Azure must conform to the regular expression: ^[-\\w\\._\\(\\)]+[^\\.]$",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name of an existing or new resource group to create the new web app under. [--resource-group]")]
         public String ResourceGroup { get; set; }
 
@@ -87,25 +87,25 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
         /// </summary>
         [DataMember(Order = 15)]
         [PlugInProperty("Variables", "Application URL", Group = "Variables", Order = 15, Expandable = true,
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the URL of the uploaded web app.")]
         public String ApplicationUrlVariable { get; set; }
 
         [DataMember(Order = 16)]
         [PlugInProperty("Variables", "Location", Group = "Variables", Order = 16, Expandable = true,
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the location of the uploaded web app.")]
         public String LocationVariable { get; set; }
 
         [DataMember(Order = 17)]
         [PlugInProperty("Variables", "Resource Group", Group = "Variables", Order = 17, Expandable = true,
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the resource group of the uploaded web app.")]
         public String ResourceGroupVariable { get; set; }
 
         [DataMember(Order = 18)]
         [PlugInProperty("Variables", "Pricing Tier", Group = "Variables", Order = 18, Expandable = true,
-            Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
+            Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter), ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the pricing tier of the uploaded web app.")]
         public String SkuVariable { get; set; }
 

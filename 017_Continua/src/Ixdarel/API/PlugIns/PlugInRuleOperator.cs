@@ -24,33 +24,6 @@ namespace Continua.API.PlugIns
         DoesNotMatchRegEx,
         NotIn,
         DoesNotContain,
-        ContainsOneOf,
-
-        // Other names callers give these operators; each is evaluated as the operator it is set to.
-        Equals = EqualTo,
-        Equal = EqualTo,
-        EQUALS = EqualTo,
-        IsEqual = EqualTo,
-        IsEqualTo = EqualTo,
-        WhenEqual = EqualTo,
-        Is = EqualTo,
-        NotEquals = NotEqualTo,
-        NotEqual = NotEqualTo,
-        ContainsInList = In,
-        ContainedInList = In,
-        Has = Contains,
-        ContainsAny = Contains,
-        ContainsWithin = Contains,
-        WhenContains = Contains,
-        For = Contains,
-        Matches = MatchesRegEx,
-        MatchesRegex = MatchesRegEx,
-        MatchesRegularExpression = MatchesRegEx,
-        RegularExpression = MatchesRegEx,
-        IsMatch = MatchesRegEx,
-        IsNotMatch = DoesNotMatchRegEx,
-        IsNotMatchForRegex = DoesNotMatchRegEx,
-        NOT_MATCHES = DoesNotMatchRegEx,
-        AnyOf = ContainsOneOf
+        ContainsOneOf
     }
 }

@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             IsRequired = true, Validation = PluginValidationType.None,
             CustomValidationRegex = @"^[a-z\d\-]+$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "A name for the new storage container. [--name]")]
         public string ContainerName { get; set; }
 
@@ -48,14 +48,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [PlugInProperty("Settings", "MetaData", Order = 12,
             Group = "Settings",
             Expandable = true,
-            Type = PlugInPropertyType.StringArray,
+            Type = PlugInPropertyType.Memo,
             Description = "One key=value pair per line. [--metadata]")]
         [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
         [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
         public string[] MetaData { get; set; }
 
         [DataMember(Order = 13)]
-        [PlugInProperty("Settings", "Public Access", Order = 13, Type = PlugInPropertyType.EnumList, Default = "off",
+        [PlugInProperty("Settings", "Public Access", Order = 13, Type = PlugInPropertyType.Selection, Default = "off",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Specifies whether data in the container may be accessed publicly. By default, container data is private to the account owner (\"off\"). Use \"blob\" to allow public read access for blobs. Use \"container\" to allow public read and list access to the entire container. [--public-access]")]
         public AzureStorageContainerPublicAccessType PublicAccess { get; set; }
@@ -64,7 +64,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 14, Group = "Settings", UseSmallInputBox=true,
             Default = "0",
             Validation = PluginValidationType.PositiveIntegerOr0,
-            Type = PlugInPropertyType.Integer,
+            Type = PlugInPropertyType.Numeric,
             Description = "The time in seconds to wait for the storage container to be created. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
 

@@ -53,7 +53,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			Description = "Hidden control to store action identifier.",
 			Type = PlugInPropertyType.Hidden
 		)]
-		[ConditionalValueRule("DeleteBatch", PlugInRuleOperator.Equals, "True", FieldIfTrue ="ContainerName", FieldIfFalse = "BlobName")]
+		[ConditionalValueRule("DeleteBatch", PlugInRuleOperator.EqualTo, "True", FieldIfTrue ="ContainerName", FieldIfFalse = "BlobName")]
 		public string ToDelete { get; set; }
 
 
@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			Description = "Hidden control to store action identifier.",
 			Type = PlugInPropertyType.Hidden
 		)]
-		[ConditionalValueRule("DeleteBatch", PlugInRuleOperator.Equals, "True", FieldIfTrue = "Pattern", ValueIfFalse = "")]
+		[ConditionalValueRule("DeleteBatch", PlugInRuleOperator.EqualTo, "True", FieldIfTrue = "Pattern", ValueIfFalse = "")]
 		public string PatternValue { get; set; }
 
 		[DataMember(Order = 12)]
@@ -76,42 +76,42 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		[DataMember(Order = 13)]
 		[PlugInProperty("Settings", "Blob Name", Order = 12, Expandable = true,
 			IsRequired = true,
-			Type = PlugInPropertyType.String, Description = "The name of the blob to delete. [ --name]"
+			Type = PlugInPropertyType.Text, Description = "The name of the blob to delete. [ --name]"
 		)]
-		[VisibilityRule("DeleteBatch", PlugInRuleOperator.Equals, "False")]
+		[VisibilityRule("DeleteBatch", PlugInRuleOperator.EqualTo, "False")]
 		public string BlobName { get; set; }
 
 
 		[DataMember(Order = 14)]
 		[PlugInProperty("Settings", "Container Name", Order = 13, Expandable = true,
 			IsRequired = true,
-			Type = PlugInPropertyType.String, Description = "The source blob container which the blobs will be deleted from. [--container-name | --source]"
+			Type = PlugInPropertyType.Text, Description = "The source blob container which the blobs will be deleted from. [--container-name | --source]"
 		)]
 		public string ContainerName { get; set; }
 
 
 		[DataMember(Order = 15)]
 		[PlugInProperty("Settings", "Pattern", Order = 14, Expandable = true,
-			Type = PlugInPropertyType.String, Description = "A globbing pattern used to select blobs in the container. Leave blank to match all blobs. [--pattern]",
+			Type = PlugInPropertyType.Text, Description = "A globbing pattern used to select blobs in the container. Leave blank to match all blobs. [--pattern]",
 			HoverInformation = "The supported pattern characters are: <dl class=\"dl-horizontal\"><dt>*</dt><dd>Matches zero or more of any character.</dd><dt>?</dt><dd>Matches exactly one of any character.</dd><dt>[seq]</dt><dd>Matches one character of any of the characters within the square brackets.</dd><dt>[!seq]</dt><dd>Matches one character which is not one of the characters within the square brackets.</dd></dl>Note that matching is case-insensitive."
 		)]
-		[VisibilityRule("DeleteBatch", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("DeleteBatch", PlugInRuleOperator.EqualTo, "True")]
 		public string Pattern { get; set; }
 
 
 		[DataMember(Order = 16)]
 		[PlugInProperty("Settings", "Snapshot", Order = 15, Group = "Settings", Expandable = true,
 			PlaceHolderText = "2019-04-01T03:26:24.97Z",
-			Type = PlugInPropertyType.String, Description = "The exact snapshot date time in the format yyyy-MM-dd'T'hh:mm:ss.fffffff'Z' identifying the snapshot to delete.<br/>[--snapshot]"
+			Type = PlugInPropertyType.Text, Description = "The exact snapshot date time in the format yyyy-MM-dd'T'hh:mm:ss.fffffff'Z' identifying the snapshot to delete.<br/>[--snapshot]"
 		)]
-		[VisibilityRule("DeleteBatch", PlugInRuleOperator.Equals, "False")]
+		[VisibilityRule("DeleteBatch", PlugInRuleOperator.EqualTo, "False")]
 		public string Snapshot { get; set; }
 
 
 		[DataMember(Order = 17)]
 		[PlugInProperty("Settings", "Content ETag To Allow", Order = 16, Group = "Conditions", Expandable = true,
 			PlaceHolderText = "0x8D6BBF106F886B1",
-			Type = PlugInPropertyType.String, Description = "Only allow deletion of blobs with a matching ETag. [--if-match]"
+			Type = PlugInPropertyType.Text, Description = "Only allow deletion of blobs with a matching ETag. [--if-match]"
 		)]
 		public string ContentETagToAllow { get; set; }
 
@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		[DataMember(Order = 18)]
 		[PlugInProperty("Settings", "Content ETag To Disallow", Order = 17, Group = "Conditions", Expandable = true,
 			PlaceHolderText = "0x8D6BBF106F886B2",
-			Type = PlugInPropertyType.String, Description = "Only allow deletion of blobs with ETags which do not match the specified value. [--if-none-match]"
+			Type = PlugInPropertyType.Text, Description = "Only allow deletion of blobs with ETags which do not match the specified value. [--if-none-match]"
 		)]
 		public string ContentETagToDisallow { get; set; }
 
@@ -133,9 +133,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
 		[DataMember(Order = 20)]
 		[PlugInProperty("Settings", "Modified Since Date Time", Order = 19, Group = "Conditions",
-			Type = PlugInPropertyType.DateAndTime
+			Type = PlugInPropertyType.DateTime
 		)]
-		[VisibilityRule("IfModifiedSince", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("IfModifiedSince", PlugInRuleOperator.EqualTo, "True")]
 		public DateTime ModifiedSinceDateTime { get; set; }
 
 
@@ -148,9 +148,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
 		[DataMember(Order = 22)]
 		[PlugInProperty("Settings", "Unmodified Since Date Time", Order = 21, Group = "Conditions",
-			Type = PlugInPropertyType.DateAndTime
+			Type = PlugInPropertyType.DateTime
 		)]
-		[VisibilityRule("IfUnmodifiedSince", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("IfUnmodifiedSince", PlugInRuleOperator.EqualTo, "True")]
 		public DateTime UnmodifiedSinceDateTime { get; set; }
 
 
@@ -158,7 +158,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		[PlugInProperty("Settings", "Lease ID", Order = 22, Expandable = true,
 			Validation = PluginValidationType.None, Group = "Settings",
 			PlaceHolderText = "d25ea45d-b0fe-44fd-bc25-ae1c59756c30",
-			Type = PlugInPropertyType.String, Description = "ID of a lease on the blob. Required if the blob has an active lease. [--lease-id]"
+			Type = PlugInPropertyType.Text, Description = "ID of a lease on the blob. Required if the blob has an active lease. [--lease-id]"
 		)]
 		public string LeaseId { get; set; }
 
@@ -175,7 +175,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 		[DataMember(Order = 25)]
 		[PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 24, Group = "Settings",
 			Default = "0", UseSmallInputBox = true, Validation = PluginValidationType.PositiveIntegerOr0,
-			Type = PlugInPropertyType.Integer,
+			Type = PlugInPropertyType.Numeric,
 			Description = "The time in seconds to wait for the blob to be deleted. Leave zero to wait until complete. [--timeout]"
 		)]
 		public int Timeout { get; set; }

@@ -50,7 +50,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			IsRequired = true, Validation = PluginValidationType.None,
 			CustomValidationRegex = @"^[a-z\d\-]+$",
 			CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces.",
-			Type = PlugInPropertyType.String, Description = "Name of storage container to delete. [--name]"
+			Type = PlugInPropertyType.Text, Description = "Name of storage container to delete. [--name]"
 			)]
 		public string ContainerName { get; set; }
 
@@ -85,17 +85,17 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			Type = PlugInPropertyType.Boolean,
 			Description = "If specified, action only succeeds if the container has been modified since the supplied date and time."
 		)]
-		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.Equals, "False")]
+		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.EqualTo, "False")]
 		public bool IfModifiedSince { get; set; }
 
 
 		[DataMember(Order = 14)]
 		[PlugInProperty("Settings", "Modified Since Date Time",
 			Order = 14 , Group = "Settings",
-			Type = PlugInPropertyType.DateAndTime
+			Type = PlugInPropertyType.DateTime
 		)]
-		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.Equals, "False")]
-		[VisibilityRule("IfModifiedSince", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.EqualTo, "False")]
+		[VisibilityRule("IfModifiedSince", PlugInRuleOperator.EqualTo, "True")]
 		public DateTime ModifiedSinceDateTime { get; set; }
 
 
@@ -105,16 +105,16 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			Type = PlugInPropertyType.Boolean,
 			Description = "If specified, action only succeeds if the container has not been modified since the supplied date and time."
 		)]
-		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.Equals, "False")]
+		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.EqualTo, "False")]
 		public bool IfUnmodifiedSince { get; set; }
 
 
 		[DataMember(Order = 16)]
 		[PlugInProperty("Settings", "Unmodified Since Date Time", 
-			Order = 16, Group = "Settings", Type = PlugInPropertyType.DateAndTime
+			Order = 16, Group = "Settings", Type = PlugInPropertyType.DateTime
 		)]
-		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.Equals, "False")]
-		[VisibilityRule("IfUnmodifiedSince", PlugInRuleOperator.Equals, "True")]
+		[VisibilityRule("BypassImmutabilityPolicy", PlugInRuleOperator.EqualTo, "False")]
+		[VisibilityRule("IfUnmodifiedSince", PlugInRuleOperator.EqualTo, "True")]
 		public DateTime UnmodifiedSinceDateTime { get; set; }
 
 
@@ -123,7 +123,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			Order = 17, Group = "Settings", Expandable = true,
 			Validation = PluginValidationType.None,
 			PlaceHolderText = "d25ea45d-b0fe-44fd-bc25-ae1c59756c30",
-			Type = PlugInPropertyType.String, Description = "If specified, action only succeeds if the container's lease is active and matches this ID. Required if the container has an active lease. [--lease-id]"
+			Type = PlugInPropertyType.Text, Description = "If specified, action only succeeds if the container's lease is active and matches this ID. Required if the container has an active lease. [--lease-id]"
 		)]
 		public string LeaseId { get; set; }
 
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 			Order = 18, Group = "Settings",
 			UseSmallInputBox = true, Default = "0",
 			Validation = PluginValidationType.PositiveIntegerOr0,
-			Type = PlugInPropertyType.Integer,
+			Type = PlugInPropertyType.Numeric,
 			Description = "The time in seconds to wait for the storage container to be deleted. Leave zero to wait until complete. [--timeout]"
 		)]
 		public int Timeout { get; set; }

@@ -69,7 +69,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [DataMember(Order = 12)]
         [PlugInProperty("Settings", "Batch upload all files in folder matching pattern",
             Order = 12,
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             IsRequired = true
         )]
         public bool UploadBatch { get; set; }
@@ -224,7 +224,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Order = 27,
             Group = "Conditions",
             Description = "Only allow changes to an existing blob if it has been modified since the specified date and time. [--if-modified-since]",
-            Type = PlugInPropertyType.Bool
+            Type = PlugInPropertyType.Boolean
         )]
         public bool IfModifiedSince { get; set; }
 
@@ -242,7 +242,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Order = 29,
             Group = "Conditions",
             Description = "Only allow changes to an existing blob if it has NOT been modified since the specified date and time. [--if-unmodified-since]",
-            Type = PlugInPropertyType.Bool
+            Type = PlugInPropertyType.Boolean
         )]
         public bool IfUnmodifiedSince { get; set; }
 
@@ -298,7 +298,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [PlugInProperty("Settings", "Blob Type",
             Order = 34,
             Group = "Settings",
-            Type = PlugInPropertyType.CustomValueOptions,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Default",
             Description = "The type of blob to upload to. Defaults to 'page' for *.vhd files, or 'block' otherwise. Once a blob has been created, its type cannot be changed. [--type]"
@@ -312,7 +312,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [PlugInProperty("Settings", "Page Blob Tier",
             Order = 35,
             Group = "Settings",
-            Type = PlugInPropertyType.CustomValueOptions,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Default = "Default",
             Description = "A page blob tier to set the blob to. The tier correlates to the size of the blob and number of allowed IOPS. This is only applicable to page blobs on premium storage accounts. [--tier]"
@@ -325,7 +325,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
         [PlugInProperty("Settings", "Validate content",
             Order = 36,
             Group = "Settings",
-            Type = PlugInPropertyType.Bool,
+            Type = PlugInPropertyType.Boolean,
             Description = "Specifies that an MD5 hash shall be calculated for each chunk of the blob and verified by the service when the chunk has arrived. [--validate-content]"
         )]
         public bool ValidateContent { get; set; }
@@ -372,7 +372,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Order = 40,
             Group = "Variables",
             Expandable = true,
-            Type = PlugInPropertyType.CustomValueOptions,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterBlankSelectionText = "(select a variable)",
             Description = "Select the name of the build variable to set with the ETag of the uploaded blob."
@@ -719,7 +719,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
                         return false;
                     }
 
-                    context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Success, "Results"));
+                    context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Success, "Results"));
                     
                     foreach (JObject value in jsonObjects)
                     {
@@ -743,7 +743,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
                         return false;
                     }
 
-                    context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Success, "Results"));
+                    context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Success, "Results"));
 
                     eTagValue = ExtractAndOutputJsonValue(context, jsonObject, "ETag", "etag");
                     ExtractAndOutputJsonValue(context, jsonObject, "Last Modified", "lastModified");
@@ -751,7 +751,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
 
                 // Closes the Results group opened in whichever branch ran. The early return false
                 // exits before the group is opened, so no group is left unbalanced.
-                context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Success, "Results"));
+                context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Success, "Results"));
 
                 // In batch mode eTagValue is still null here, so the variable is set with null.
                 SetVariableValue(context, ETagVariable, eTagValue);

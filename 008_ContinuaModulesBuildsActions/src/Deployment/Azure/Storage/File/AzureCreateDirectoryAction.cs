@@ -40,13 +40,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     public bool FailOnExist { get; set; }
 
     [DataMember(Order = 13)]
-    [PlugInProperty("Settings", "MetaData", Expandable = true, Group = "Settings", Order = 13, Description = "One key=value pair per line. [--metadata]", Type = PlugInPropertyType.MultiLineText)]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
-    [VisibilityRule("UseSasToken", PlugInRuleOperator.Equal, "True")]
+    [PlugInProperty("Settings", "MetaData", Expandable = true, Group = "Settings", Order = 13, Description = "One key=value pair per line. [--metadata]", Type = PlugInPropertyType.Memo)]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
     public string[] MetaData { get; set; }
 
     [DataMember(Order = 14)]
-    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the directory to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Integer)]
+    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the directory to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Numeric)]
     public int Timeout { get; set; }
 
     #endregion Plugin Properties
@@ -158,13 +158,13 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
         }
 
         // Output all returned values
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Normal, "Results"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
         // Logs the "created" field from the output JSON.
         ExtractAndOutputJsonValue(context, jsonObject, "Created", "created");
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Normal, "Results"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
       }
       catch (JsonReaderException reader) {
-        context.SendLogMessage(new Message(MessageStatusType.Failed, $"An exception occurred while parsing json in result: {reader.Message}", true));
+        context.SendLogMessage(new Message(MessageStatusType.Error, $"An exception occurred while parsing json in result: {reader.Message}", true));
         return false;
       }
 

@@ -35,17 +35,17 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
     public bool FailOnExist { get; set; }
 
     [DataMember(Order = 12)]
-    [PlugInProperty("Settings", "MetaData", Expandable = true, Group = "Settings", Order = 12, Description = "One key=value pair per line. [--metadata]", Type = PlugInPropertyType.MultiLineText)]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.Equal, "False")]
-    [VisibilityRule("UseSasToken", PlugInRuleOperator.Equal, "True")]
+    [PlugInProperty("Settings", "MetaData", Expandable = true, Group = "Settings", Order = 12, Description = "One key=value pair per line. [--metadata]", Type = PlugInPropertyType.Memo)]
+    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
+    [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
     public string[] MetaData { get; set; }
 
     [DataMember(Order = 13)]
-    [PlugInProperty("Settings", "Quota", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 13, Description = "The maximum size of the share in gigabytes. Must be less than or equal to 5TB (5120). Leave as zero to use default.<br/>[--quota]", Type = PlugInPropertyType.Integer)]
+    [PlugInProperty("Settings", "Quota", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 13, Description = "The maximum size of the share in gigabytes. Must be less than or equal to 5TB (5120). Leave as zero to use default.<br/>[--quota]", Type = PlugInPropertyType.Numeric)]
     public int Quota { get; set; }
 
     [DataMember(Order = 14)]
-    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the file share to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Integer)]
+    [PlugInProperty("Settings", "Command Timeout (in seconds)", Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Settings", UseSmallInputBox = true, Order = 14, Description = "The time in seconds to wait for the file share to be created. Leave zero to wait until complete. [--timeout]", Type = PlugInPropertyType.Numeric)]
     public int Timeout { get; set; }
 
     #endregion Plugin Properties
@@ -142,12 +142,12 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
         }
 
         // Output all returned values
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Open, MessageStatusType.Normal, "Results"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
         ExtractAndOutputJsonValue(context, jsonObject, "Created", "created");
-        context.SendLogMessage(new MessageGroup(MessageGroupType.Close, MessageStatusType.Normal, "Results"));
+        context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
       }
       catch (JsonReaderException reader) {
-        context.SendLogMessage(new Message(MessageStatusType.Failed, $"An exception occurred while parsing json in result: {reader.Message}", true));
+        context.SendLogMessage(new Message(MessageStatusType.Error, $"An exception occurred while parsing json in result: {reader.Message}", true));
         return false;
       }
 

@@ -38,7 +38,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Order = 10,
             Expandable = true,
             IsRequired = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name of the directory to delete. [--name]")]
         public string DirectoryName { get; set; }
 
@@ -59,7 +59,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Validation = PluginValidationType.None,
             CustomValidationRegex = @"^[a-z\d][a-z\d\-]+[a-z\d]$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name of the file share which the directory to delete is under. [ --share-name]")]
         public string FileShareName { get; set; }
 
@@ -94,7 +94,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Group = "Settings",
             UseSmallInputBox = true,
             Validation = PluginValidationType.PositiveIntegerOr0,
-            Type = PlugInPropertyType.Integer,
+            Type = PlugInPropertyType.Numeric,
             Description = "The time in seconds to wait for the directory to be deleted. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
 

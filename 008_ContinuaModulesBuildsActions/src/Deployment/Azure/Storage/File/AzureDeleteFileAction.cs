@@ -33,7 +33,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Order = 10,
             Description = "Hidden control to store action identifier.",
             Type = PlugInPropertyType.Hidden)]
-        [ConditionalValueRule("DeleteBatch", PlugInRuleOperator.Equal, "True", FieldIfTrue = "Pattern", FieldIfFalse = "Path")]
+        [ConditionalValueRule("DeleteBatch", PlugInRuleOperator.EqualTo, "True", FieldIfTrue = "Pattern", FieldIfFalse = "Path")]
         public string ToDelete { get; set; }
 
         /// <summary>
@@ -66,9 +66,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Expandable = true,
             IsRequired = true,
             Validation = PluginValidationType.Path,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The path to the file to delete within the file share. [--source]")]
-        [VisibilityRule("DeleteBatch", PlugInRuleOperator.Equal, "False")]
+        [VisibilityRule("DeleteBatch", PlugInRuleOperator.EqualTo, "False")]
         public string Path { get; set; }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Validation = PluginValidationType.None,
             CustomValidationRegex = @"^[a-z\d][a-z\d\-]+[a-z\d]$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The source file share which the file(s) will be deleted from. [--source | --sharename]")]
         public string FileShareName { get; set; }
 
@@ -105,14 +105,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             "Pattern", 
             Order = 14,
             Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "A globbing pattern used to select files in the file share. Leave blank to match all files. [--pattern]",
             HoverInformation = "The supported pattern characters are: <dl class=\"dl-horizontal\"><dt>*</dt><dd>Matches zero or more of any character.</dd>" +
             "<dt>?</dt><dd>Matches exactly one of any character.</dd>" +
             "<dt>[seq]</dt><dd>Matches one character of any of the characters within the square brackets.</dd>" +
             "<dt>[!seq]</dt><dd>Matches one character which is not one of the characters within the square brackets.</dd></dl>" +
             "Note that matching is case-insensitive.")]
-        [VisibilityRule("DeleteBatch", PlugInRuleOperator.Equal, "True")]
+        [VisibilityRule("DeleteBatch", PlugInRuleOperator.EqualTo, "True")]
         public string Pattern { get; set; }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Group = "Settings",
             UseSmallInputBox = true,
             Validation = PluginValidationType.PositiveIntegerOr0,
-            Type = PlugInPropertyType.Integer,
+            Type = PlugInPropertyType.Numeric,
             Description = "The time in seconds to wait for the file(s) to be deleted. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
         /// <summary>

@@ -40,7 +40,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Validation = PluginValidationType.None,
             CustomValidationRegex = @"^[a-z\d][a-z\d\-]+[a-z\d]$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Name of file share to delete. [--name]")]
         public string FileShareName { get; set; }
 
@@ -91,7 +91,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Group = "Settings",
             Expandable = true,
             PlaceHolderText = "2019-04-01T03:26:24.97Z",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The exact snapshot date time in the format yyyy-MM-dd'T'hh:mm:ss.fffffff'Z' identifying the snapshot to delete." +
             "<br/>[--snapshot]")]
         public string Snapshot { get; set; }
@@ -112,7 +112,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Group = "Settings",
             UseSmallInputBox = true,
             Validation = PluginValidationType.PositiveIntegerOr0,
-            Type = PlugInPropertyType.Integer,
+            Type = PlugInPropertyType.Numeric,
             Description = "The time in seconds to wait for the file share to be deleted. Leave zero to wait until complete. [--timeout]")]
         public int Timeout { get; set; }
 

@@ -61,7 +61,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         [PlugInProperty("Settings", "Source File", Order = 13, Expandable = true,
             IsRequired = true,
             UseFileSpecs = true, FileSpecs = ".*", Validation = PluginValidationType.Path,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Path to the source file to upload. [--source]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "False")]
         public string SourceFile { get; set; }
@@ -69,14 +69,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         [DataMember(Order = 14)]
         [PlugInProperty("Settings", "Source Folder", Order = 14, Expandable = true,
             IsRequired = true, Validation = PluginValidationType.Path,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Path to the source folder to batch upload to Azure. [--source]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "True")]
         public string SourceFolder { get; set; }
 
         [DataMember(Order = 15)]
         [PlugInProperty("Settings", "Pattern", Order = 15, Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "A globbing pattern used to select files in the source folder and its subfolders. Leave blank to match all files. [--pattern]",
             HoverInformation = "The supported pattern characters are: " +
                 "<dl class=\"dl-horizontal\"><dt>*</dt><dd>Matches zero or more of any character.</dd>" +
@@ -96,20 +96,20 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             IsRequired = true, Validation = PluginValidationType.None,
             CustomValidationRegex = "^[a-z\\d][a-z\\d\\-]+[a-z\\d]$",
             CustomValidationMessage = " can only contain lowercase alphanumeric characters and hyphens without spaces, and must begin and end with a letter or a number.",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The destination file share which the file(s) will be uploaded to. [--container-name | --destination]")]
         public string FileShareName { get; set; }
 
         [DataMember(Order = 17)]
         [PlugInProperty("Settings", "Destination Path", Order = 17, Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The destination folder within the file share to upload the files to. [--destination-path]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "True")]
         public string DestinationPath { get; set; }
 
         [DataMember(Order = 18)]
         [PlugInProperty("Settings", "Path", Order = 18, Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The destination path within the file share to upload the files to. " +
                 "If the file name is omitted, the source file name will be used. [--path]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "False")]
@@ -118,41 +118,41 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         [DataMember(Order = 19)]
         [PlugInProperty("Settings", "Content Cache Control", Order = 19, Group = "Headers", Expandable = true,
             PlaceHolderText = "max-age=300, must-revalidate",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "A string defining the content caching policy. [--content-cache-control]")]
         public string ContentCacheControlString { get; set; }
         
         [DataMember(Order = 20)]
         [PlugInProperty("Settings", "Content Disposition", Order = 20, Group = "Headers", Expandable = true,
             PlaceHolderText = "attachment; filename=\"filename.jpg\"",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "A header indicating how the content is expected to be displayed. [--content-disposition]")]
         public string ContentDisposition { get; set; }
 
         [DataMember(Order = 21)]
         [PlugInProperty("Settings", "Content Encoding", Order = 21, Group = "Headers", Expandable = true,
             PlaceHolderText = "gzip, identity",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Defines the encoding used to compress the content. [--content-encoding]")]
         public string ContentEncoding { get; set; }
 
         [DataMember(Order = 22)]
         [PlugInProperty("Settings", "Content Language", Order = 22, Group = "Headers",
             PlaceHolderText = "en-AU, en-US", Expandable = true, 
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "Describes the intended language(s) of the content. [--content-language]")]
         public string ContentLanguage { get; set; }
 
         [DataMember(Order = 23)]
         [PlugInProperty("Settings", "Content MD5 Hash", Order = 23, Group = "Headers", Expandable = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "An MD5 hash which can be used to verify the content. [--content-md5]")]
         public string ContentMD5 { get; set; }
 
         [DataMember(Order = 24)]
         [PlugInProperty("Settings", "Content MIME Type", Order = 24, Group = "Headers", Expandable = true,
             PlaceHolderText = "text/html; charset=utf-8",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Description = "The content MIME type header describing the type of content. [--content-type]")]
         public string ContentType { get; set; }
         
@@ -162,7 +162,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         /// </summary>
         [DataMember(Order = 25)]
         [PlugInProperty("Settings", "Maximum Connections", Default = "1", Order = 25, Group = "Settings", Validation = PluginValidationType.PositiveIntegerOr0,
-            Type = PlugInPropertyType.Integer, UseSmallInputBox = true,
+            Type = PlugInPropertyType.Numeric, UseSmallInputBox = true,
             Description = "Maximum number of parallel connections. Default is 1. [--max-connections]")]
         public int MaxConnections { get; set; }
 
@@ -171,7 +171,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         [PlugInProperty("Settings", "MetaData", Order = 26,
             Expandable = true,
             Group = "Settings",
-            Type = PlugInPropertyType.StringArray,
+            Type = PlugInPropertyType.Memo,
             Description = "One key=value pair per line. [--metadata")]
         [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
         [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
@@ -184,7 +184,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
         [DataMember(Order = 27)]
         [PlugInProperty("Settings", "Command Timeout (in seconds)", Order = 27, Default = "0", Group = "Settings", UseSmallInputBox=true,
             Validation = PluginValidationType.PositiveIntegerOr0,
-            Type = PlugInPropertyType.Integer,
+            Type = PlugInPropertyType.Numeric,
             Description = "The time in seconds to wait for file to be uploaded. Leave zero to wait until complete. [--timeout]")]
         [VisibilityRule("UploadBatch", PlugInRuleOperator.EqualTo, "False")]
         public int Timeout { get; set; }

@@ -89,7 +89,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Settings", "ReportGenerator Version",
             Order = 15,
             Description = "The version of the ReportGenerator being used to generate the report.",
-            Default = "Latest", Type = PlugInPropertyType.Enum,
+            Default = "Latest", Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
         )]
         public ReportGeneratorVersion Version { get; set; }
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 17)]
         [PlugInProperty("Settings", "Using",
             Order = 17,
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "ReportGenerator")]
         [VisibilityRule("InstallReportGenerator", PlugInRuleOperator.EqualTo, "false")]
@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds.Actions
         /// <remarks><database>$reform_ignore</database></remarks>
         [DataMember(Order = 18)]
         [PlugInProperty("Settings", "Custom Path",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 18,
             DependencyFieldName = "PropertyNamespace", DependencyValue = "Custom",
             IsRequired = true,
@@ -138,7 +138,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Settings", ".Net Version",
             Order = 16,
             Description = "The version of the .Net that the ReportGenerator should run for.",
-            Default = "Latest", Type = PlugInPropertyType.Enum,
+            Default = "Latest", Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter)
         )]
         [VisibilityRule("InstallReportGenerator", PlugInRuleOperator.EqualTo, "false")]
@@ -152,7 +152,7 @@ namespace Continua.Modules.Builds.Actions
             Order = 50,
             Group = "NuGet",
             IsRequired = true,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Default = @"$Workspace$\ReportGeneratorInstallation")]
         [VisibilityRule("InstallReportGenerator", PlugInRuleOperator.EqualTo, "true")]
         public string ReportGeneratorInstallationFolder { get; set; }
@@ -164,7 +164,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("NuGet", "Sources",
             Order = 53,
             Validation = PluginValidationType.None,
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "A list of packages sources to use for the install. Delimiter is semi-colon. Optional.",
             PlaceHolderText = "source_a;source_b;source_c",
@@ -205,7 +205,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Collector", "Using NuGet",
             Order = 56,
             Group = "NuGet",
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter),
             ValueOptionsGetterTagFilter = "NuGet")]
         [VisibilityRule("InstallReportGenerator", PlugInRuleOperator.EqualTo, "true")]
@@ -217,7 +217,7 @@ namespace Continua.Modules.Builds.Actions
         /// <remarks><database>$reform_ignore</database></remarks>
         [DataMember(Order = 56)]
         [PlugInProperty("Runtime", "Path",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 56,
             Group = "NuGet",
             DependencyFieldName = "NuGetPropertyNamespace", DependencyValue = "Custom",
@@ -235,7 +235,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 1)]
         [PlugInProperty("ReportGenerator", "Reports",
             Order = 1,
-            Type = PlugInPropertyType.FilePattern,
+            Type = PlugInPropertyType.Memo,
             MaxLength = 10240,
             Description = "The coverage reports that should be parsed. Wildcards are allowed. [-reports]",
             Group = "ReportGenerator",
@@ -252,7 +252,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("ReportGenerator", "Target Directory",
             Order = 2,
             Group = "ReportGenerator",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = true,
             Expandable = true,
             Description = "The directory where the generated report should be saved. [-targetdir]",
@@ -279,7 +279,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("ReportGenerator", "HTML Report Type",
             Order = 4,
             Group = "ReportGenerator",
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             IsRequired = true,
             Description = "The HTML output format and scope.",
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
@@ -292,7 +292,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 5)]
         [PlugInProperty("Options", "Source Directories",
             Order = 5,
-            Type = PlugInPropertyType.FilePattern,
+            Type = PlugInPropertyType.Memo,
             MaxLength = 10240,
             Description = "Directories which contain the corresponding source code.",
             HoverInformation = "These are used if the coverage report contains classes without path information. [-sourcedirs]",
@@ -307,7 +307,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 6)]
         [PlugInProperty("Filters", "Assembly Filters",
             Order = 6,
-            Type = PlugInPropertyType.FilePattern,
+            Type = PlugInPropertyType.Memo,
             MaxLength = 10240,
             Description = "List of assemblies that should be included (+) or excluded (-) in the report. [-assemblyfilters]",
             HoverInformation = "Exclusion filters take precedence over inclusion filters. Wildcards are allowed.",
@@ -322,7 +322,7 @@ namespace Continua.Modules.Builds.Actions
         [DataMember(Order = 7)]
         [PlugInProperty("Filters", "Class Filters",
             Order = 7,
-            Type = PlugInPropertyType.FilePattern,
+            Type = PlugInPropertyType.Memo,
             MaxLength = 10240,
             Description = "List of classes that should be included (+) or excluded (-) in the report. [-classfilters]",
             HoverInformation = "Exclusion filters take precedence over inclusion filters. Wildcards are allowed.",
@@ -338,7 +338,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Options", "History Directory",
             Order = 8,
             Group = "Options",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             IsRequired = false,
             Expandable = true,
             HoverInformation = "Note that this directory should be outside of the workspace directory to avoid being cleaned up. You should also make use of shared resources to deal with concurrency issues if multiple builds are running at the same time.",
@@ -352,7 +352,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Options", "Tag",
             Order = 9,
             Group = "Options",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Expandable = true,
             Description = "Optional tag or build version. [-tag]",
             PlaceHolderText = "$Build.Version$")]
@@ -365,7 +365,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Options", "Verbosity",
             Order = 10,
             Default = "Verbose",
-            Type = PlugInPropertyType.Enum,
+            Type = PlugInPropertyType.Selection,
             ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Group = "Options")]
         public ReportGeneratorVerbosity Verbosity { get; set; }
@@ -402,7 +402,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         [DataMember(Order = 13)]
         [PlugInProperty("Report", "Description", Group = "Report", Order = 13,
-            Type = PlugInPropertyType.FilePattern,
+            Type = PlugInPropertyType.Memo,
             Expandable = true,
             Description = "A description for the report  - shown as the tooltip title on the report selection tab.")]
         [VisibilityRule("AutoReport", PlugInRuleOperator.EqualTo, "true")]
@@ -415,7 +415,7 @@ namespace Continua.Modules.Builds.Actions
         [PlugInProperty("Report", "Run Order",
             Group = "Report",
             Order = 14,
-            Type = PlugInPropertyType.Int,
+            Type = PlugInPropertyType.Numeric,
             UseSmallInputBox = true,
             Default = "0",
             Description = "The order in which the reports are displayed. Reports with higher run order numbers appear to the right of those with lower numbers. If run order numbers are equal then reports are ordered by report creation time.")]

@@ -101,7 +101,7 @@ namespace Continua.Modules.Builds.Actions
 			Group = "Settings",
 			Order = 5,
 			Description = "This makes the vstest.console.exe process use the VSIX extensions installed (if any) in the test run. [/UseVsixExtensions]",
-			Type = PlugInPropertyType.CheckBox)]
+			Type = PlugInPropertyType.Boolean)]
 		public virtual bool UseVsixExtensions { get; set; }
 
 		[DataMember(Order = 6)]
@@ -110,7 +110,7 @@ namespace Continua.Modules.Builds.Actions
 			Group = "Settings",
 			Order = 6,
 			Description = "Run the tests in an isolated process. [/InIsolation]",
-			Type = PlugInPropertyType.CheckBox)]
+			Type = PlugInPropertyType.Boolean)]
 		public virtual bool InIsolation { get; set; }
 
 		/// <summary>
@@ -124,7 +124,7 @@ namespace Continua.Modules.Builds.Actions
 			Group = "Settings",
 			Order = 7,
 			Description = "Run the tests in parallel. [/Parallel]",
-			Type = PlugInPropertyType.CheckBox)]
+			Type = PlugInPropertyType.Boolean)]
 		public virtual bool Parallel { get; set; }
 
 		[DataMember(Order = 8)]
@@ -133,7 +133,7 @@ namespace Continua.Modules.Builds.Actions
 			Group = "Settings",
 			Order = 8,
 			Description = "Enables data diagnostic adapter CodeCoverage in the test run. [/EnableCodeCoverage]",
-			Type = PlugInPropertyType.CheckBox)]
+			Type = PlugInPropertyType.Boolean)]
 		public virtual bool EnableCodeCoverage { get; set; }
 
 		[DataMember(Order = 9)]
@@ -148,7 +148,7 @@ namespace Continua.Modules.Builds.Actions
 		public virtual Framework FrameworkVersion { get; set; }
 
 		[DataMember(Order = 10)]
-		[VisibilityRule("FrameworkVersion", PlugInRuleOperator.Equals, "Custom")]
+		[VisibilityRule("FrameworkVersion", PlugInRuleOperator.EqualTo, "Custom")]
 		[PlugInProperty("Options",
 			"Custom .NET Framework",
 			Group = "Settings",

@@ -62,7 +62,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 		#region Login
 
 		[DataMember(Order = 3)]
-		[PlugInProperty("Settings", "Working Folder", Order = 3, IsRequired = false, Type = PlugInPropertyType.String, Expandable = true, Description = "Optional working folder for running the executable. Defaults to the workspace folder.", PlaceHolderText = "$Workspace$")]
+		[PlugInProperty("Settings", "Working Folder", Order = 3, IsRequired = false, Type = PlugInPropertyType.Text, Expandable = true, Description = "Optional working folder for running the executable. Defaults to the workspace folder.", PlaceHolderText = "$Workspace$")]
 		public virtual string WorkingFolder { get; set; }
 
 		[DataMember(Order = 4)]
@@ -70,17 +70,17 @@ namespace Continua.Modules.Builds.Actions.Azure
 		public virtual AzureAuthenticationAction[] AuthenticationActions { get; set; }
 
 		[DataMember(Order = 50)]
-		[PlugInProperty("General", "Subscription", Group = "Settings", Order = 50, Expandable = true, Type = PlugInPropertyType.String, Description = "Name or ID of the subscription. Leave blank for default. [--subscription]")]
+		[PlugInProperty("General", "Subscription", Group = "Settings", Order = 50, Expandable = true, Type = PlugInPropertyType.Text, Description = "Name or ID of the subscription. Leave blank for default. [--subscription]")]
 		public virtual string Subscription { get; set; }
 
 		[DataMember(Order = 60)]
 		[PlugInProperty("Credentials", "Sign in/out using service principal [login --service-principal]", Order = 60, Group = "Authentication", Type = PlugInPropertyType.Boolean, PlaceHolderText = @"user@mail.example")]
-		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.AnyOf, "Login,Logout")]
+		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.ContainsOneOf, "Login,Logout")]
 		public bool ServicePrinciple { get; set; }
 
 		[DataMember(Order = 61)]
-		[PlugInProperty("Credentials", "Username", Order = 61, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, IsUserNameField = true, Description = "[login|logout --username]")]
-		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.AnyOf, "Login,Logout")]
+		[PlugInProperty("Credentials", "Username", Order = 61, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text, IsUserNameField = true, Description = "[login|logout --username]")]
+		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.ContainsOneOf, "Login,Logout")]
 		[VisibilityRule("ServicePrinciple", PlugInRuleOperator.EqualTo, "False")]
 		public string Username { get; set; }
 
@@ -105,8 +105,8 @@ namespace Continua.Modules.Builds.Actions.Azure
 		public string PrivatePassword { get; set; }
 
 		[DataMember(Order = 64)]
-		[PlugInProperty("Credentials", "Name or URL", Order = 64, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, IsUserNameField = true, Description = "The URL or name associated with the service principal. [login|logout --username]")]
-		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.AnyOf, "Login,Logout")]
+		[PlugInProperty("Credentials", "Name or URL", Order = 64, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text, IsUserNameField = true, Description = "The URL or name associated with the service principal. [login|logout --username]")]
+		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.ContainsOneOf, "Login,Logout")]
 		[VisibilityRule("ServicePrinciple", PlugInRuleOperator.EqualTo, "True")]
 		public string SPNameOrUrl { get; set; }
 
@@ -128,7 +128,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 		public string PrivateSPClientSecret { get; set; }
 
 		[DataMember(Order = 67)]
-		[PlugInProperty("Credentials", "Tenant", Order = 67, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.String, Description = "The tenant associated with the service principal, as either an .onmicrosoft.com domain or Azure object ID." +
+		[PlugInProperty("Credentials", "Tenant", Order = 67, Group = "Authentication", Expandable = true, IsRequired = true, Type = PlugInPropertyType.Text, Description = "The tenant associated with the service principal, as either an .onmicrosoft.com domain or Azure object ID." +
 				"<br/>[login --tenant]", PlaceHolderText = "00000000-0000-0000-0000-000000000000")]
 		[VisibilityRule("AuthenticationActions", PlugInRuleOperator.Contains, "Login")]
 		[VisibilityRule("ServicePrinciple", PlugInRuleOperator.EqualTo, "True")]
@@ -145,7 +145,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 		#region Options
 
 		[DataMember(Order = 80)]
-		[PlugInProperty("Options", "Log Level", Order = 80, Group = "Options", Type = PlugInPropertyType.Enum, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Normal")]
+		[PlugInProperty("Options", "Log Level", Order = 80, Group = "Options", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Default = "Normal")]
 		public virtual AzureLogLevel LogLevel { get; set; }
 
 		[DataMember(Order = 102)]
@@ -355,7 +355,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 
 			if (!string.IsNullOrWhiteSpace(value))
 			{
-				context.SendLogMessage(new Message(MessageStatusType.Normal, description + ":\t" + value));
+				context.SendLogMessage(new Message(MessageStatusType.Information, description + ":\t" + value));
 			}
 
 			return value;
@@ -370,7 +370,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 				return;
 			}
 
-			context.SendLogMessage(new Message(MessageStatusType.Normal, $"Setting variable '{variableName}' to '{value}'"));
+			context.SendLogMessage(new Message(MessageStatusType.Information, $"Setting variable '{variableName}' to '{value}'"));
 			var messages = context.SetBuildVariable(variableName, value).Item2;
 			context.LogMessagesWithErrorsAsWarnings(messages);
 		}
@@ -460,20 +460,20 @@ namespace Continua.Modules.Builds.Actions.Azure
 			{
 				case "login":
 					{
-						context.SendLogMessage(new Message(MessageStatusType.Normal, string.Empty));
-						context.SendLogMessage(new Message(MessageStatusType.Normal, "Logging into Azure"));
+						context.SendLogMessage(new Message(MessageStatusType.Information, string.Empty));
+						context.SendLogMessage(new Message(MessageStatusType.Information, "Logging into Azure"));
 						break;
 					}
 				case "logout":
 					{
-						context.SendLogMessage(new Message(MessageStatusType.Normal, string.Empty));
-						context.SendLogMessage(new Message(MessageStatusType.Normal, "Logging out of Azure"));
+						context.SendLogMessage(new Message(MessageStatusType.Information, string.Empty));
+						context.SendLogMessage(new Message(MessageStatusType.Information, "Logging out of Azure"));
 						break;
 					}
 				default:
 					{
-						context.SendLogMessage(new Message(MessageStatusType.Normal, string.Empty));
-						context.SendLogMessage(new Message(MessageStatusType.Normal, "Running main Azure command"));
+						context.SendLogMessage(new Message(MessageStatusType.Information, string.Empty));
+						context.SendLogMessage(new Message(MessageStatusType.Information, "Running main Azure command"));
 						break;
 					}
 			}
@@ -501,7 +501,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 					return false;
 				}
 
-				context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Normal, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "Results"));
 
 				ExtractAndOutputJsonValue(context, resultJson, "Cloud Name", "cloudName");
 				ExtractAndOutputJsonValue(context, resultJson, "Subscription", "name");
@@ -509,7 +509,7 @@ namespace Continua.Modules.Builds.Actions.Azure
 				ExtractAndOutputJsonValue(context, resultJson, "Tenant ID", "tenantId");
 				ExtractAndOutputJsonValue(context, resultJson, "User", "user.name");
 
-				context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Normal, "Results"));
+				context.SendLogMessage(new MessageGroup(MessageGroupType.End, MessageStatusType.Information, "Results"));
 			}
 			catch (JsonReaderException e)
 			{

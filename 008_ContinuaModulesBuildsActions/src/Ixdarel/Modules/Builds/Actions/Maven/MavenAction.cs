@@ -38,53 +38,53 @@ namespace Continua.Modules.Builds.Actions.Maven
         /// <summary>
         /// Shown only when Projects has text, since --also-make acts on that list.
         /// </summary>
-        [DataMember(Order = 30), PlugInProperty("Options", "Also build projects required by the Projects list. [--also-make]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 30), PlugInProperty("Options", "Also build projects required by the Projects list. [--also-make]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("Projects", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public bool AlsoMake { get; set; }
 
         /// <summary>
         /// Shown only when Projects has text, for the same reason as AlsoMake.
         /// </summary>
-        [DataMember(Order = 40), PlugInProperty("Options", "Also build projects that depend on projects on the Projects list. [--also-make-dependents]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 40), PlugInProperty("Options", "Also build projects that depend on projects on the Projects list. [--also-make-dependents]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.Boolean)]
         [VisibilityRule("Projects", PlugInRuleOperator.MatchesRegEx, @"\S")]
         public bool AlsoMakeDependents { get; set; }
 
         /// <summary>
         /// Defaults to Normal, which adds no logging flag.
         /// </summary>
-        [DataMember(Order = 53), PlugInProperty("Logging and Failure", "Log Level", IsRequired = false, Expandable = true, Default = "Normal", Type = PlugInPropertyType.Combo, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Logging and Failure")]
+        [DataMember(Order = 53), PlugInProperty("Logging and Failure", "Log Level", IsRequired = false, Expandable = true, Default = "Normal", Type = PlugInPropertyType.Selection, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Group = "Logging and Failure")]
         public MavenLoggingLevel LogLevel { get; set; }
 
-        [DataMember(Order = 54), PlugInProperty("Logging and Failure", "Produce execution error messages. [--errors]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 54), PlugInProperty("Logging and Failure", "Produce execution error messages. [--errors]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.Boolean)]
         public bool ProduceExecutionError { get; set; }
 
-        [DataMember(Order = 55), PlugInProperty("Logging and Failure", "Never fail the build regardless of project result. [--fail-never]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 55), PlugInProperty("Logging and Failure", "Never fail the build regardless of project result. [--fail-never]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.Boolean)]
         public bool FailNever { get; set; }
 
         /// <summary>
         /// Hidden in the UI while FailNever is checked. Visibility does not clear the stored value.
         /// </summary>
-        [DataMember(Order = 60), PlugInProperty("Logging and Failure", "Only fail the build afterwards; allow all non-impacted builds to continue. [--fail-at-end]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.CheckBox)]
-        [VisibilityRule("FailNever", PlugInRuleOperator.IsEqualTo, "False")]
+        [DataMember(Order = 60), PlugInProperty("Logging and Failure", "Only fail the build afterwards; allow all non-impacted builds to continue. [--fail-at-end]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule("FailNever", PlugInRuleOperator.EqualTo, "False")]
         public bool FailAtEnd { get; set; }
 
         /// <summary>
         /// Hidden in the UI while FailNever is checked. Visibility does not clear the stored value.
         /// </summary>
-        [DataMember(Order = 70), PlugInProperty("Logging and Failure", "Stop at first failure in reactorized builds. [--fail-fast]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.CheckBox)]
-        [VisibilityRule("FailNever", PlugInRuleOperator.IsEqualTo, "False")]
+        [DataMember(Order = 70), PlugInProperty("Logging and Failure", "Stop at first failure in reactorized builds. [--fail-fast]", IsRequired = false, Expandable = true, Group = "Logging and Failure", Type = PlugInPropertyType.Boolean)]
+        [VisibilityRule("FailNever", PlugInRuleOperator.EqualTo, "False")]
         public bool FailFast { get; set; }
 
-        [DataMember(Order = 90), PlugInProperty("Options", "Use Maven 2 Legacy Local Repository behaviour. i.e. no use of _remote.repositories. [--legacy-local-repository]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 90), PlugInProperty("Options", "Use Maven 2 Legacy Local Repository behaviour. i.e. no use of _remote.repositories. [--legacy-local-repository]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.Boolean)]
         public bool LegacyLocalRepository { get; set; }
 
-        [DataMember(Order = 100), PlugInProperty("Options", "Do not recurse into sub-projects. [--non-recursive]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 100), PlugInProperty("Options", "Do not recurse into sub-projects. [--non-recursive]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.Boolean)]
         public bool NonRecursive { get; set; }
 
-        [DataMember(Order = 110), PlugInProperty("Options", "Work offline. [--offline]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.CheckBox)]
+        [DataMember(Order = 110), PlugInProperty("Options", "Work offline. [--offline]", IsRequired = false, Expandable = true, Group = "Options", Type = PlugInPropertyType.Boolean)]
         public bool Offline { get; set; }
 
-        [DataMember(Order = 120), PlugInProperty("Options", "Snapshots", IsRequired = false, Expandable = true, Description = "Whether to update the snapshots or not. [--update-snapshots | --no-snapshots-update]", Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Type = PlugInPropertyType.Combo)]
+        [DataMember(Order = 120), PlugInProperty("Options", "Snapshots", IsRequired = false, Expandable = true, Description = "Whether to update the snapshots or not. [--update-snapshots | --no-snapshots-update]", Group = "Options", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Type = PlugInPropertyType.Selection)]
         public MavenUpdateSnapshots SnapshotsUpdate { get; set; }
 
         [DataMember(Order = 140), PlugInProperty("Project", "Build Strategy ID", IsRequired = false, Expandable = true, Group = "Settings", Type = PlugInPropertyType.Text)]
@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Actions.Maven
         /// <summary>
         /// Defaults to NoChecksums, which adds no checksum flag.
         /// </summary>
-        [DataMember(Order = 150), PlugInProperty("Options", "Checksums", IsRequired = false, Expandable = true, Group = "Options", Default = "NoChecksums", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Type = PlugInPropertyType.Combo)]
+        [DataMember(Order = 150), PlugInProperty("Options", "Checksums", IsRequired = false, Expandable = true, Group = "Options", Default = "NoChecksums", ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter), Type = PlugInPropertyType.Selection)]
         public MavenChecksum Checksums { get; set; }
 
         [DataMember(Order = 180), PlugInProperty("Project", "Global Settings Path", IsRequired = false, Expandable = true, Description = "Alternate path for the global settings files. [--global-settings]", Group = "Paths", Type = PlugInPropertyType.Text)]
@@ -144,7 +144,7 @@ namespace Continua.Modules.Builds.Actions.Maven
         /// <summary>
         /// The Using combo lists only collectors tagged Maven.
         /// </summary>
-        [DataMember(Order = 270), PlugInProperty("Collector", "Using", Type = PlugInPropertyType.Combo, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Maven")]
+        [DataMember(Order = 270), PlugInProperty("Collector", "Using", Type = PlugInPropertyType.Selection, UseSmallInputBox = true, ValueOptionsGetterType = typeof(CollectorPropertyValueOptionsGetter), ValueOptionsGetterTagFilter = "Maven")]
         public override string PropertyNamespace { get; set; }
 
         /// <summary>

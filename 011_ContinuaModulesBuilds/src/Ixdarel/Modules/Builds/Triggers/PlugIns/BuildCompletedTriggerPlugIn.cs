@@ -37,7 +37,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// true.
         /// </summary>
         [PlugInProperty("Trigger", "Allow multiple trigger events", Default = "False", Description = "Allow the trigger to run each time the build awaits promotion and when the build completes.", Type = PlugInPropertyType.Boolean)]
-        [VisibilityRule("TriggerWhenBuildAwaitsPromotion", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("TriggerWhenBuildAwaitsPromotion", PlugInRuleOperator.EqualTo, "true")]
         public bool? AllowMultipleTriggerEvents { get; set; }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         /// Orders triggers started by the same build, which also decides which builds get
         /// transferred locks when there are too few.
         /// </summary>
-        [PlugInProperty("Trigger", "Priority", Description = "Priority relative to other builds triggered by same configuration event", Type = PlugInPropertyType.Number, UseSmallInputBox = true, Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Options")]
+        [PlugInProperty("Trigger", "Priority", Description = "Priority relative to other builds triggered by same configuration event", Type = PlugInPropertyType.Numeric, UseSmallInputBox = true, Default = "0", Validation = PluginValidationType.PositiveIntegerOr0, Group = "Options")]
         public int Priority { get; set; }
 
         [PlugInProperty("Trigger", "Copy artifacts from triggering build", Type = PlugInPropertyType.Boolean, Group = "Options")]
@@ -66,30 +66,30 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
         public bool TransferSharedResourceLocksFromTriggeringBuild { get; set; }
 
         [PlugInProperty("Trigger", "Convert write locks from triggering build to read locks on triggered build", Type = PlugInPropertyType.Boolean, Group = "Options")]
-        [VisibilityRule("TransferSharedResourceLocksFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("TransferSharedResourceLocksFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public bool ConvertWriteLocksToReadLocks { get; set; }
 
         [PlugInProperty("Trigger", "Fail trigger with warning if no shared resource locks are available", Type = PlugInPropertyType.Boolean, Group = "Options")]
-        [VisibilityRule("TransferSharedResourceLocksFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("TransferSharedResourceLocksFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public bool FailIfNoLocksAvailable { get; set; }
 
-        [PlugInProperty("Trigger", "Artifact File Patterns", Type = PlugInPropertyType.StringArray, Description = "Patterns matching files in the triggering build workspace. Expressions expand in the context of the triggering build. Prefix with - to exclude files.", Expandable = true, Patternable = true, Default = "**", Group = "Artifacts")]
-        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Trigger", "Artifact File Patterns", Type = PlugInPropertyType.Memo, Description = "Patterns matching files in the triggering build workspace. Expressions expand in the context of the triggering build. Prefix with - to exclude files.", Expandable = true, Patternable = true, Default = "**", Group = "Artifacts")]
+        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public string[] FilePatterns { get; set; }
 
-        [PlugInProperty("Trigger", "Destination Folder", Description = "A folder relative to the triggered build workspace. Expressions expand in the context of the triggered build. Leave blank to copy artifacts to the root of workspace folder.", Expandable = true, Type = PlugInPropertyType.String, Group = "Artifacts")]
-        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [PlugInProperty("Trigger", "Destination Folder", Description = "A folder relative to the triggered build workspace. Expressions expand in the context of the triggered build. Leave blank to copy artifacts to the root of workspace folder.", Expandable = true, Type = PlugInPropertyType.Text, Group = "Artifacts")]
+        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public string DestinationFolder { get; set; }
         [PlugInProperty("Trigger", "Only copy files registered with the triggering build as artifacts ", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Artifacts")]
-        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public bool OnlyCopyFilesRegisteredAsArtifacts { get; set; }
 
         [PlugInProperty("Trigger", "Preserve directory structure when copying artifacts", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Artifacts")]
-        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public bool PreserveDirectoryStructure { get; set; }
 
         [PlugInProperty("Trigger", "Log copied artifact files", Type = PlugInPropertyType.Boolean, Default = "True", Group = "Artifacts")]
-        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.Equal, "true")]
+        [VisibilityRule("CopyArtifactsFromTriggeringBuild", PlugInRuleOperator.EqualTo, "true")]
         public bool LogCopiedFiles { get; set; }
 
         /// <summary>
