@@ -132,9 +132,9 @@ namespace Continua.Shared.Utils
             // result then has no leading separator.
             if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 basePath += Path.DirectorySeparatorChar;
-            // Only the base path is normalised to backslashes, so a file path written with forward
-            // slashes will not match it.
-            basePath = basePath.Replace(@"/", @"\");
+            // Only the base path is normalised to the platform separator, so a file path written
+            // with the other one will not match it.
+            basePath = basePath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
             if (!Path.IsPathRooted(basePath))
                 throw new ArgumentException("Base path is not rooted.");
             if (!Path.IsPathRooted(filePath))
@@ -435,16 +435,17 @@ namespace Continua.Shared.Utils
         public static string Combine(this string basePath, params string[] paths)
         {
             string path1 = RemoveInvalidPathChars(basePath);
-            path1 = path1?.Trim()?.Replace("/", @"\");
+            path1 = path1?.Trim()?.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
             if (paths == null)
                 return path1;
-            // Each part has slashes turned to backslashes and one leading backslash stripped, so
-            // Path.Combine does not treat it as rooted. Parts that end up blank are dropped.
+            // Each part has slashes turned to the platform separator and one leading separator
+            // stripped, so Path.Combine does not treat it as rooted. Parts that end up blank are
+            // dropped.
             return paths.Select((p =>
             {
                 string path2 = p;
-                path2 = path2.Trim().Replace("/", @"\");
-                if (path2.StartsWith(@"\"))
+                path2 = path2.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+                if (path2.StartsWith(Path.DirectorySeparatorChar.ToString()))
                     path2 = path2.Substring(1);
                 path2 = RemoveInvalidPathChars(path2);
                 return path2;
@@ -473,10 +474,10 @@ namespace Continua.Shared.Utils
                 string str3 = str1.Substring(Path.UncPrefix.Length);
                 // Each Replace pass collapses pairs, so "\\\\" (four backslashes) becomes "\\"
                 // (two), not one.
-                str2 = Path.UncPrefix + str3.Replace("/", @"\").Replace(@"\\", @"\");
+                str2 = Path.UncPrefix + str3.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).Replace(@"\\", @"\");
             }
             else
-                str2 = str1.Replace("/", @"\").Replace(@"\\", @"\");
+                str2 = str1.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).Replace(@"\\", @"\");
             return str2;
         }
 
@@ -559,7 +560,7 @@ namespace Continua.Shared.Utils
 
         public static bool IsRooted(string str)
         {
-            return _rootedRegex.IsMatch(str);
+            return _rootedRegex.IsMatch(str) || (Path.DirectorySeparatorChar == '/' && str.StartsWith("/"));
         }
 
         /// <summary>

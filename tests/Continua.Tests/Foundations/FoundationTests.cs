@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Threading;
+using Autofac;
+using Continua.Shared.Application;
+using Continua.Shared.Extensibility;
+using Continua.Shared.IoC;
+using Continua.Shared.Logging;
+using Continua.Stepping.Actions;
+using Xunit;
+using Action = Continua.Stepping.Common.Action;
+
+namespace Continua.Tests.Foundations
+{
+    public class FoundationTests
+    {
+        [Fact]
+        public void TypeDiscoveryRegistersOnlyTypesOfItsBase()
+        {
+            TypeDiscovery<Action>.RegisterPluginType(typeof(GroupAction));
+
+            Assert.Contains(typeof(GroupAction), TypeDiscovery<Action>.GetTypes());
+            Assert.Throws<ArgumentException>(() => TypeDiscovery<Action>.RegisterPluginType(typeof(FoundationTests)));
+            Assert.DoesNotContain(typeof(FoundationTests), TypeDiscovery<Action>.GetTypes());
+        }
+
+        [Fact]
+        public void TheRootContainerResolvesItselfAsTheLifetimeScope()
+        {
+            Assert.Same(RootContainer.ApplicationContainer, RootContainer.ApplicationContainer.Resolve<ILifetimeScope>());
+        }
+
+        [Theory]
+        [InlineData(Level.Minimal, "high")]
+        [InlineData(Level.Normal, "medium|high")]
+        [InlineData(Level.Information, "low|medium|high")]
+        [InlineData(Level.Debug, "debug {0}|low|medium|high")]
+        public void FileLoggerWritesTheMessagesOfItsLevel(Level level, string expected)
+        {
+            var folder = ProgramRunner.NewFolder();
+            var fileLogger = new FileLogger { Level = level, Options = folder };
+            ILogger log = new CompositeLogger(new ILogger[] { fileLogger });
+            log.SetUp(new LoggerSettings("Agent", fileLogger));
+
+            log.Debug("Test", "debug {0}");
+            log.Information(Importance.Low, "Test", "low");
+            log.Warning("Test", "medium");
+            log.Error(Importance.High, "Test", "high");
+
+            var lines = File.ReadAllLines(Path.Combine(folder, "Agent-" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+            Assert.Equal(expected, string.Join("|", Array.ConvertAll(lines, l => l.Substring(l.IndexOf("[Test] ", StringComparison.Ordinal) + 7))));
+        }
+
+        [Fact]
+        public void SchedulerRepeatsATaskPastFailuresUntilStopped()
+        {
+            var runs = 0;
+            var scheduler = new ApplicationScheduler(Log.Write);
+            scheduler.AddTask("Count", TimeSpan.FromMilliseconds(10), () => { if (Interlocked.Increment(ref runs) == 1) throw new InvalidOperationException(); }, TimeSpan.Zero);
+
+            scheduler.Start();
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref runs) >= 3, 5000));
+            scheduler.Stop();
+            var stoppedAt = Volatile.Read(ref runs);
+            Thread.Sleep(100);
+
+            Assert.Equal(stoppedAt, Volatile.Read(ref runs));
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System.Linq;
+using Continua.Common.Expressions;
+using Continua.Querying;
+using Continua.Shared.Descriptors;
+using Continua.Shared.Variables;
+using Continua.Stepping.Variables.Descriptors;
+using Xunit;
+
+namespace Continua.Tests.Stepping
+{
+    public class QueryExpansionTests
+    {
+        private static QueryExpansionEngine Engine()
+        {
+            var configuration = new VariableNamespace("Configuration");
+            configuration.Add("Target", "", "Release", ElementType.Text);
+            var build = new VariableNamespace("Build", configuration);
+            build.Add("Version", "", "1.2", ElementType.Text);
+            return new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build, true), new RootDescriptor());
+        }
+
+        [Fact]
+        public void ExpandsVariablesObjectsAndEscapesInText()
+        {
+            var expanded = Engine().TryExpand("v%Version% of %Configuration.Target% $Utils.GetString(\"a\\\"b\")$ $Utils.GetString(%Version%)$ 100%% $$", out var descriptor, out var error);
+
+            Assert.True(expanded, error);
+            Assert.Equal("v1.2 of Release a\"b 1.2 100% $", descriptor.ToString());
+        }
+
+        [Theory]
+        [InlineData("%Missing%")]
+        [InlineData("%Nowhere.Version%")]
+        [InlineData("abc %Version")]
+        [InlineData("$Utils.NoSuchFunction()$")]
+        public void UnresolvableQueriesFailWithTheParsersMessage(string text)
+        {
+            var engine = Engine();
+
+            Assert.False(engine.TryExpand(text, out _, out var error));
+            Assert.False(string.IsNullOrEmpty(error));
+            Assert.False(engine.ValidateExpression(text, out var validation));
+            Assert.Contains(text, validation);
+        }
+
+        [Fact]
+        public void SuggestsNamespacesVariablesAndMembers()
+        {
+            var engine = Engine();
+
+            var variables = engine.GetQuerySuggestions("%").Select(s => s.Value).ToList();
+            var members = engine.GetQuerySuggestions("$Utils.").Select(s => s.Value).ToList();
+
+            Assert.Contains("Configuration", variables);
+            Assert.Contains("Version", variables);
+            Assert.Contains("Target", variables);
+            Assert.Contains("GetString", members);
+        }
+    }
+}

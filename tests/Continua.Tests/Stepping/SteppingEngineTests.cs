@@ -1,0 +1,159 @@
+using System.Collections.Generic;
+using System.IO;
+using Continua.Common.Expressions;
+using Continua.Shared.Variables;
+using Continua.Stepping.Actions;
+using Continua.Stepping.Common;
+using Continua.Variables.Common;
+using Xunit;
+using Action = Continua.Stepping.Common.Action;
+
+namespace Continua.Tests.Stepping
+{
+    public class SteppingEngineTests
+    {
+        private static SetVariableAction Set(string variable, string value, SetVariableOperation operation = SetVariableOperation.Replace) =>
+            new SetVariableAction { Variable = variable, Values = new[] { value }, Operation = operation, ExpandVariableReferences = true };
+
+        private static StageRunner Stage(params string[] textVariables)
+        {
+            var stage = new StageRunner();
+            foreach (var name in textVariables)
+                stage.Build.Add(name, "", "", ElementType.Text);
+            return stage;
+        }
+
+        [Theory]
+        [InlineData("yes", "then")]
+        [InlineData("no", "else")]
+        public void IfRunsItsChildrenOrTheElseAfterIt(string answer, string expected)
+        {
+            var stage = Stage("Answer", "Branch");
+            stage.Build.SetValue("Answer", answer);
+
+            var result = stage.Run(
+                new IfAction("%Answer%", Operator.Equals, "yes") { FirstChild = Set("Branch", "then") },
+                new ElseAction { FirstChild = Set("Branch", "else") });
+
+            Assert.True(result.Success);
+            Assert.Equal(expected, stage.Value("Branch"));
+        }
+
+        [Fact]
+        public void WhileRepeatsItsChildrenUntilTheConditionIsFalse()
+        {
+            var stage = Stage();
+            stage.Build.Add("Count", "", "0", ElementType.Numeric);
+
+            var result = stage.Run(new WhileAction("%Count%", Operator.LessThan, "3") { FirstChild = Set("Count", "1", SetVariableOperation.AppendOrIncrement) });
+
+            Assert.True(result.Success);
+            Assert.Equal("3", stage.Value("Count"));
+        }
+
+        [Fact]
+        public void ForEachSetsItsVariableToEachItem()
+        {
+            var stage = Stage("Item", "Seen");
+
+            stage.Run(new ForEachAction { ListOfItems = new[] { "a, b,,c" }, ListItemSeparator = ListSeparator.Comma, TrimSpaces = true, SkipBlankEntries = true, ListItemVariable = "Item",
+                FirstChild = Set("Seen", "%Item%", SetVariableOperation.AppendOrIncrement) });
+
+            Assert.Equal("abc", stage.Value("Seen"));
+        }
+
+        [Fact]
+        public void ForEachFileSetsItsVariableToEachMatchedFile()
+        {
+            var stage = Stage("File", "Seen");
+            foreach (var name in new[] { "a.txt", "b.txt", "c.log" })
+                File.WriteAllText(Path.Combine(stage.WorkspacePath, name), "");
+
+            stage.Run(new ForEachFileAction { RootDirectory = stage.WorkspacePath, FilePatterns = new[] { "*.txt" }, FileNameVariable = "File", FileOrder = FileOrder.Name,
+                FirstChild = Set("Seen", "%File%;", SetVariableOperation.AppendOrIncrement) });
+
+            Assert.Equal("a.txt;b.txt;", stage.Value("Seen"));
+        }
+
+        [Theory]
+        [InlineData(false, "a")]
+        [InlineData(true, "ac")]
+        public void ExitLoopEndsTheLoopOrOnlyTheIteration(bool continueLoop, string expected)
+        {
+            var stage = Stage("Item", "Seen");
+            var append = Set("Seen", "%Item%", SetVariableOperation.AppendOrIncrement);
+
+            var result = stage.Run(
+                new ForEachAction { ListOfItems = new[] { "a,b,c" }, ListItemSeparator = ListSeparator.Comma, ListItemVariable = "Item",
+                    FirstChild = new ExitLoopAction { Conditional = true, Left = "%Item%", Operator = Operator.Equals, Right = "b", Continue = continueLoop, Next = append } },
+                Set("Item", "after"));
+
+            Assert.True(result.Success);
+            Assert.Equal(expected, stage.Value("Seen"));
+            Assert.Equal("after", stage.Value("Item"));
+        }
+
+        [Theory]
+        [InlineData(false, true, true, "")]
+        [InlineData(true, true, true, "caught")]
+        [InlineData(true, false, false, "")]
+        public void CatchHandlesAFailureAndFinallyAlwaysRuns(bool fail, bool withCatch, bool success, string caught)
+        {
+            var stage = Stage("Caught", "Finally");
+            var actions = new List<Action> { new TryAction { FirstChild = Set(fail ? "Undefined" : "Caught", "") } };
+            if (withCatch)
+                actions.Add(new CatchAction { FirstChild = Set("Caught", "caught") });
+            actions.Add(new FinallyAction { FirstChild = Set("Finally", "finally") });
+
+            var result = stage.Run(actions.ToArray());
+
+            Assert.Equal(success, result.Success);
+            Assert.Equal(caught, stage.Value("Caught"));
+            Assert.Equal("finally", stage.Value("Finally"));
+        }
+
+        [Fact]
+        public void GroupRunsItsEnabledChildrenOnly()
+        {
+            var stage = Stage("A", "B");
+            var disabled = Set("A", "set");
+            disabled.Enabled = false;
+            disabled.Next = Set("B", "set");
+
+            var result = stage.Run(new GroupAction { FirstChild = disabled });
+
+            Assert.True(result.Success);
+            Assert.Equal("", stage.Value("A"));
+            Assert.Equal("set", stage.Value("B"));
+        }
+
+        [Theory]
+        [InlineData(true, false, "x-x-x")]
+        [InlineData(false, true, "A-x-A")]
+        [InlineData(true, true, "x-a-A")]
+        public void SetVariableReplacesRegexMatchesAsAsked(bool ignoreCase, bool firstMatchOnly, string expected)
+        {
+            var stage = Stage("Value");
+            stage.Build.SetValue("Value", "A-a-A");
+
+            stage.Run(new SetVariableAction { Variable = "Value", Operation = SetVariableOperation.RegexReplace, Pattern = "a", ReplacementText = "x", RegExIgnoreCase = ignoreCase, RegExFirstMatchOnly = firstMatchOnly });
+
+            Assert.Equal(expected, stage.Value("Value"));
+        }
+
+        [Theory]
+        [InlineData(ElementType.Numeric, "5", "2.5", true, "7.5")]
+        [InlineData(ElementType.Text, "ab", "c", true, "abc")]
+        [InlineData(ElementType.Date, "2024-01-31", "1", false, "2024-01-31")]
+        public void SetVariableIncrementsNumbersAppendsTextAndRefusesDates(ElementType type, string value, string increment, bool success, string expected)
+        {
+            var stage = Stage();
+            stage.Build.Add("Value", "", value, type);
+
+            var result = stage.Run(Set("Value", increment, SetVariableOperation.AppendOrIncrement));
+
+            Assert.Equal(success, result.Success);
+            Assert.Equal(expected, stage.Value("Value"));
+        }
+    }
+}
