@@ -23,16 +23,20 @@ namespace Continua.Modules.Builds.Repositories {
     [PlugInAttribute("File System", "File System", "Simple source repository for using a folder on the server as the source repository", HelpUrlKey="FileSystemRepositoryPlugInHelp", HelpUrlResource="Continua.Modules.Builds.Repositories.Resources")]
     public class FileSystemRepositoryPlugIn : RepositoryPlugIn, IFileAwareRepositoryPlugIn {
         /// <summary>
+        /// The directory separator that starts the relative paths, as a regex.
+        /// </summary>
+        private static readonly string _separator = Regex.Escape(System.IO.Path.DirectorySeparatorChar.ToString());
+        /// <summary>
         /// Built-in file exclusions, matched against paths relative to the repository root that
-        /// start with a backslash. The anchored entries only hit those names in the root folder
-        /// itself; the lock-file patterns match at any depth.
+        /// start with the directory separator. The anchored entries only hit those names in the root
+        /// folder itself; the lock-file patterns match at any depth.
         /// </summary>
         private static readonly string[] _fileExclusions = new string[]{
-                ("^" + @"\\" + Regex.Escape("._Continua_CI_empty_changeset_marker") + "$"),
-                ("^" + @"\\" + Regex.Escape("._Continua_CI_file_info_store") + "$"),
-                ("^" + @"\\" + Regex.Escape("._Continua_CI_directory_list_store") + "$"),
-                ("^" + @"\\" + Regex.Escape("._Continua_CI_timestamp_dictionary") + "$"),
-                (@"\\.hgignore$"),
+                ("^" + _separator + Regex.Escape("._Continua_CI_empty_changeset_marker") + "$"),
+                ("^" + _separator + Regex.Escape("._Continua_CI_file_info_store") + "$"),
+                ("^" + _separator + Regex.Escape("._Continua_CI_directory_list_store") + "$"),
+                ("^" + _separator + Regex.Escape("._Continua_CI_timestamp_dictionary") + "$"),
+                (_separator + ".hgignore$"),
                 (@"\.fb[7-9]lck$"),
                 (@"\.at[4-6]lck$")};
         /// <summary>
@@ -47,7 +51,7 @@ namespace Continua.Modules.Builds.Repositories {
         /// everything below it are skipped.
         /// </summary>
         private static readonly string[] _folderExclusions = new string[]{
-                ("^" + @"\\" + @"\.hg")};
+                ("^" + _separator + @"\.hg")};
         /// <summary>
         /// Built once per process and shared by every instance; Compiled trades start-up cost for
         /// faster matching on large trees.

@@ -254,7 +254,9 @@ namespace Continua.Modules.Builds.Repositories
                 return changesets;
 
             var byHash = new Dictionary<string, IChangeset>();
-            var repositoryBranch = context.BranchFactory.Create(branch);
+            // A remote-tracking name such as "origin/main" is reported as "main", as the fetch
+            // output and the LibGit2Sharp reader name it.
+            var repositoryBranch = context.BranchFactory.Create(branch?.StartsWith("origin/") == true ? branch.Substring("origin/".Length) : branch);
             foreach (var commit in output.Replace("\r\n", "\n").Split(new[] { _gitLogCommitStartDelimiter }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var endOfMessage = commit.IndexOf(_gitLogCommitMessageEndDelimiter, StringComparison.Ordinal);

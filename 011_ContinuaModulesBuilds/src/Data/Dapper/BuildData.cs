@@ -80,7 +80,7 @@ namespace Continua.Modules.Builds.Data.Dapper
                             COALESCE(s.previousduration, 0) AS bd, s.agentname, COALESCE(s.haswarnings, @falseValue) AS haswarnings, s.requeuecount
                         FROM {TableNames.BuildStage} s
                         INNER JOIN {TableNames.StageDefinition} sd ON s.stagedefinitionid = sd.id
-                        WHERE s.buildid IN @buildIds
+                        WHERE {In("s.buildid", "buildIds")}
                         ORDER BY s.buildid, sd.stageorder";
 
             var result = new List<StageView>();
@@ -115,7 +115,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 
         public IList<BuildSummary> GetSummaryBuildsForConfigurationList(IEnumerable<Guid> configIds, bool includePinData)
         {
-            var sql = $"SELECT {SummaryColumns(includePinData)} FROM {TableNames.BuildSummaryView} WHERE configurationid IN @configIds";
+            var sql = $"SELECT {SummaryColumns(includePinData)} FROM {TableNames.BuildSummaryView} WHERE {In("configurationid", "configIds")}";
             var result = new List<BuildSummary>();
             using (var dbConnection = DatabaseFactory.NewConnection())
             {
@@ -193,7 +193,7 @@ namespace Continua.Modules.Builds.Data.Dapper
         public IList<BuildHistoryItem> GetHistoryItems(Guid configId, DateTime endDate, DateTime startDate)
         {
             var sql = $@"SELECT finished, buildsuccess FROM {TableNames.Build}
-                        WHERE configurationid = @configId AND finished IS NOT NULL AND finished >= @startDate AND finished <= @endDate AND state IN @states";
+                        WHERE configurationid = @configId AND finished IS NOT NULL AND finished >= @startDate AND finished <= @endDate AND {In("state", "states")}";
             using (var dbConnection = DatabaseFactory.NewConnection())
             {
                 return dbConnection.Connection.Query<(DateTime Finished, bool BuildSuccess)>(sql, new { configId, startDate, endDate, states = _finishedBuildStates })
@@ -233,7 +233,7 @@ namespace Continua.Modules.Builds.Data.Dapper
             var sql = $@"SELECT id, buildnumber, version, created, started, finished, queued, pinned, state, summarystate, buildsuccess, timeonqueue
                         FROM {TableNames.Build} WHERE configurationid = @configId";
             if (fetchType != BuildFetchType.All)
-                sql += " AND summarystate IN @states";
+                sql += " AND " + In("summarystate", "states");
             sql += " ORDER BY id DESC";
             if (paging != null)
                 sql = Page(sql, paging.SkipCount, paging.PageSize);
@@ -255,7 +255,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 
         public List<BuildIdConfigIdPair> GetIdsForConfigurationListByBuildState(IEnumerable<Guid> configIds, BuildState state)
         {
-            var sql = $"SELECT id, configurationid FROM {TableNames.Build} WHERE configurationid IN @configIds AND state = @state ORDER BY configurationid, id";
+            var sql = $"SELECT id, configurationid FROM {TableNames.Build} WHERE {In("configurationid", "configIds")} AND state = @state ORDER BY configurationid, id";
             var result = new List<BuildIdConfigIdPair>();
             using (var dbConnection = DatabaseFactory.NewConnection())
             {
@@ -272,7 +272,7 @@ namespace Continua.Modules.Builds.Data.Dapper
         {
             var sql = $@"SELECT b.id, b.pinned, b.configurationid, COALESCE(w.cancleanup, @falseValue) AS cancleanupworkspace, b.finished, b.cleanedup, b.state, b.summarystate
                         FROM {TableNames.Build} b LEFT OUTER JOIN builds_workspace w ON b.workspaceid = w.id
-                        WHERE b.configurationid IN @configIds ORDER BY b.id";
+                        WHERE {In("b.configurationid", "configIds")} ORDER BY b.id";
             var result = new List<BuildCleanupInfo>();
             using (var dbConnection = DatabaseFactory.NewConnection())
             {
@@ -319,7 +319,7 @@ namespace Continua.Modules.Builds.Data.Dapper
                     if (ids.Count == 0)
                         break;
 
-                    total += dbConnection.Connection.Execute("DELETE FROM builds_workspace WHERE id IN @ids", new { ids });
+                    total += dbConnection.Connection.Execute($"DELETE FROM builds_workspace WHERE {In("id", "ids")}", new { ids });
                 }
             }
 
@@ -333,7 +333,7 @@ namespace Continua.Modules.Builds.Data.Dapper
             {
                 foreach (var chunk in Chunk(buildIds))
                 {
-                    found.UnionWith(dbConnection.Connection.Query<int>($"SELECT id FROM {TableNames.Build} WHERE id IN @buildIds", new { buildIds = chunk }));
+                    found.UnionWith(dbConnection.Connection.Query<int>($"SELECT id FROM {TableNames.Build} WHERE {In("id", "buildIds")}", new { buildIds = chunk }));
                 }
             }
 
@@ -358,7 +358,7 @@ namespace Continua.Modules.Builds.Data.Dapper
         /// The where clause of the history queries: the configuration, the build ids found by a
         /// repository or tag filter, and the version, started-by or status filter.
         /// </summary>
-        private static (string where, DynamicParameters parameters) HistoryWhere(Guid configId, Paging paging, int[] buildIds)
+        private (string where, DynamicParameters parameters) HistoryWhere(Guid configId, Paging paging, int[] buildIds)
         {
             var where = "h.configurationid = @configId";
             var parameters = new DynamicParameters();
@@ -366,7 +366,7 @@ namespace Continua.Modules.Builds.Data.Dapper
 
             if (buildIds != null)
             {
-                where += " AND h.id IN @buildIds";
+                where += " AND " + In("h.id", "buildIds");
                 parameters.Add("buildIds", buildIds);
             }
 
@@ -408,6 +408,15 @@ namespace Continua.Modules.Builds.Data.Dapper
             {
                 return dbConnection.Connection.Query<int>(sql, parameters).ToArray();
             }
+        }
+
+        /// <summary>
+        /// The condition "column IN @name" on a list parameter. Dapper expands a list on SQL Server
+        /// but hands Npgsql one array, which PostgreSQL matches with ANY.
+        /// </summary>
+        private string In(string column, string name)
+        {
+            return DbType.IsPostgreSQL() ? $"{column} = ANY(@{name})" : $"{column} IN @{name}";
         }
 
         /// <summary>

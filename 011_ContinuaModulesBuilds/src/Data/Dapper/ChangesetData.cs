@@ -423,15 +423,13 @@ namespace Continua.Modules.Builds.Data.Dapper
             {
                 if (caseSensitiveTagNames)
                 {
-                    sql = $"UPDATE {TableNames.BuildRepository} SET LatestBranchTagId = NULL FROM {TableNames.ChangesetTag} t " +
-                          $"INNER JOIN {TableNames.BuildRepository} br ON t.Id = br.LatestBranchTagId " +
-                          $"WHERE br.repositoryId = @repoId AND t.Name NOT IN ({tagNameList}) ";
+                    sql = $"UPDATE {TableNames.BuildRepository} br SET LatestBranchTagId = NULL FROM {TableNames.ChangesetTag} t " +
+                          $"WHERE t.Id = br.LatestBranchTagId AND br.repositoryId = @repoId AND t.Name NOT IN ({tagNameList}) ";
                 }
                 else
                 {
-                    sql = $"UPDATE {TableNames.BuildRepository} SET LatestBranchTagId = NULL FROM {TableNames.ChangesetTag} t " +
-                          $"INNER JOIN {TableNames.BuildRepository} br ON t.Id = br.LatestBranchTagId " +
-                          $"WHERE br.repositoryId = @repoId AND LOWER(t.Name) NOT IN ({tagNameList.ToLowerInvariant()}) ";
+                    sql = $"UPDATE {TableNames.BuildRepository} br SET LatestBranchTagId = NULL FROM {TableNames.ChangesetTag} t " +
+                          $"WHERE t.Id = br.LatestBranchTagId AND br.repositoryId = @repoId AND LOWER(t.Name) NOT IN ({tagNameList.ToLowerInvariant()}) ";
                 }
             }
             else
