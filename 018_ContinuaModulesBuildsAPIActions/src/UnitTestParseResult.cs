@@ -69,6 +69,14 @@ namespace Continua.Modules.Builds.API.Actions
         public string SystemErrorMessage { get; set; }
 
         /// <summary>
+        /// The summary the runners and importers log for each result, in the parsers' own wording.
+        /// </summary>
+        public override string ToString()
+        {
+            return $"Fixtures: {FixtureCount}; Cases: {CaseCount}; Total: {Total}; Passes: {Passed}; Failures: {Failures}; Errors: {Errors}; Inconclusive: {Inconclusive}; NotRun: {NotRun}; Ignored: {Ignored}; Skipped: {Skipped}; Invalid: {Invalid}; Shelved: {Shelved}; TotalTime: {TotalTime}";
+        }
+
+        /// <summary>
         /// Adds another report's counts, tests and totals to this one. Totals with the same
         /// category, name and type are summed.
         /// </summary>

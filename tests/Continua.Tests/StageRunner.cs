@@ -4,6 +4,8 @@ using System.Linq;
 using Continua.Modules.Builds.Agent;
 using Continua.Modules.Builds.Agent.Context;
 using Continua.Modules.Builds.API.Actions;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Descriptors;
 using Continua.Shared.Logging;
 using Continua.Shared.PropertyCollectors.DTO;
@@ -17,18 +19,22 @@ namespace Continua.Tests
     /// <summary>
     /// Runs actions as the agent runs a stage: the agent's stepping context over a Build variable
     /// namespace (child of Configuration), driven by the stepping engine. The build log, which the
-    /// agent sends to the server, is kept here instead; the workspace is a folder of its own.
+    /// agent sends to the server, is kept here instead; the workspace is a folder of its own. A test
+    /// that reaches the server's callback passes one, with the build and stage it reports on.
     /// </summary>
     internal sealed class StageRunner : ISteppingLog, IAgentBuildHelper
     {
-        public StageRunner()
+        public StageRunner(IAgentCallbackService callback = null, BuildDTO build = null, StageDTO stage = null)
         {
             WorkspacePath = ProgramRunner.NewFolder();
             Configuration = new VariableNamespace("Configuration");
             Build = new VariableNamespace("Build", Configuration);
-            Context = new AgentStageSteppingContext(this, new RootDescriptor(), Build, null, null, null, null, this,
+            Root = new RootDescriptor();
+            Context = new AgentStageSteppingContext(this, Root, Build, callback, build, null, stage, this,
                 null, null, null, null, null, null, -1, Log.Write);
         }
+
+        public RootDescriptor Root { get; }
 
         public VariableNamespace Configuration { get; }
         public VariableNamespace Build { get; }

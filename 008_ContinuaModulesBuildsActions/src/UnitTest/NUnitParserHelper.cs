@@ -195,7 +195,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             string stackTrace = string.Empty;
             string result = testCase.ReadAttribute("result", string.Empty);
             
-            var buildStepUnitTestResult = BuildStepUnitTestResult.Success;
+            var buildStepUnitTestResult = BuildStepUnitTestResult.NotRunWithDescription;
             // A missing "executed" attribute means the test ran.
             var executed = testCase.ReadAttribute("executed", true);
             if (executed)
@@ -267,7 +267,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
                     // Any unsuccessful test whose result is not Failure, Error or Inconclusive is
                     // reported as a failure.
-                    if (buildStepUnitTestResult == BuildStepUnitTestResult.Success)
+                    if (buildStepUnitTestResult == BuildStepUnitTestResult.NotRunWithDescription)
                     {
                         buildStepUnitTestResult = BuildStepUnitTestResult.Failure;
                     }
@@ -281,7 +281,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             {
                 // A test that did not run gets the result "Ignored". Its description is the
                 // element's whole text content.
-                if (buildStepUnitTestResult == BuildStepUnitTestResult.Success)
+                if (buildStepUnitTestResult == BuildStepUnitTestResult.NotRunWithDescription)
                 {
                     result = "Ignored";
                 }
@@ -359,11 +359,11 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                         buildStepUnitTestResult = BuildStepUnitTestResult.Inconclusive;
                     }
                     break;
-                // Skipped tests count as successful and not executed. They use the no-diagnostic
-                // status, so they never fail the build.
+                // Skipped tests count as successful and not executed. They are reported as not
+                // run, under their result text, so they never fail the build.
                 case "skipped":
                     {
-                        buildStepUnitTestResult = BuildStepUnitTestResult.Success;
+                        buildStepUnitTestResult = BuildStepUnitTestResult.NotRunWithDescription;
 
                         success = true;
 

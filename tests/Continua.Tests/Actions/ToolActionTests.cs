@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Continua.Common.Expressions;
+using Continua.Modules.Builds.Actions;
+using Continua.Modules.Builds.Agent.Context;
+using Continua.Shared.Descriptors;
+using Continua.Shared.PropertyCollectors.DTO;
+using Continua.Stepping.Common;
+using Xunit;
+
+namespace Continua.Tests.Actions
+{
+    public class ToolActionTests
+    {
+        private static int _port;
+
+        /// <summary>
+        /// Links the agent's descriptor for its collected properties in as $Agent$, the way the agent
+        /// builds the root descriptor of a stage (a port of its own, as the descriptors are cached).
+        /// </summary>
+        private static StageRunner OnAgentWith(params PropertyDTO[] properties)
+        {
+            var stage = new StageRunner();
+            foreach (var property in properties)
+                stage.AgentProperties.Add(property);
+            var factory = typeof(AgentStageSteppingContext).Assembly.GetType("Continua.Modules.Builds.Agent.AgentRootDescriptorFactory");
+            var agent = factory.GetMethod("ForAgent_Runtime").Invoke(null, new object[] { "localhost", Interlocked.Increment(ref _port), properties, new AgentDescriptorCache() });
+            stage.Root.RegisterMember("Agent", (IDescriptor)agent);
+            return stage;
+        }
+
+        private static string Dotnet() => Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator)
+            .Select(p => Path.Combine(p, "dotnet")).First(File.Exists);
+
+        private static string Log(StageRunner stage) => string.Join("\n", stage.Messages.Select(m => m.MessageType + ": " + m.Text));
+
+        /// <summary>
+        /// dotnet build runs on a class library with the product's MSBuild logger; the logger's
+        /// service messages become the build log's warnings, errors and compiler metrics, and a
+        /// compiler error fails the action.
+        /// </summary>
+        [Theory]
+        [InlineData("return 2;", true)]
+        [InlineData("return \"2\";", false)]
+        public void BuildsTheProjectThroughTheProductsLogger(string body, bool compiles)
+        {
+            var stage = OnAgentWith(new PropertyDTO("NetCore.App.2_Plus.CLI", "Path", Dotnet(), ElementType.Text, true));
+            Directory.CreateDirectory(Path.Combine(stage.WorkspacePath, "lib"));
+            File.WriteAllText(Path.Combine(stage.WorkspacePath, "lib", "lib.csproj"),
+                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+            File.WriteAllText(Path.Combine(stage.WorkspacePath, "lib", "Calc.cs"),
+                "public class Calc { public int Two() { int unused = 1; " + body + " } }");
+
+            // No build servers are left behind by the test.
+            var result = stage.Run(new DotNetBuildAction { Project = "lib/lib.csproj", PropertyNamespace = "NetCore.App.10.0.0", LoggingVerbosity = MSBuildVerbosity.Minimal,
+                AdditionalArguments = new[] { "-nodeReuse:false", "-p:UseSharedCompilation=false" } });
+
+            Assert.True(compiles == result.Success, Log(stage));
+            var logger = Path.Combine(Path.GetDirectoryName(typeof(DotNetBuildAction).Assembly.Location), "Continua.Modules.Builds.MSBuild.v40.dll");
+            Assert.Contains(stage.Texts(MessageStatusType.Information), t => t.StartsWith("Arguments: build ") && t.Contains(" -noconsolelogger -l:ParallelLogger,\"" + logger + "\""));
+            Assert.Contains(stage.Texts(MessageStatusType.Warning), t => t.Contains("warning CS0219"));
+            Assert.Equal(compiles, !stage.Texts(MessageStatusType.Error).Any(t => t.Contains("error CS0029")));
+            Assert.Equal(new[] { "Warning=1", "Error=" + (compiles ? 0 : 1) },
+                stage.Metrics.Where(m => m.Category == "Compiler").Select(m => m.Name + "=" + m.Value.ToString("0")));
+            Assert.Equal(compiles, File.Exists(Path.Combine(stage.WorkspacePath, "lib", "bin", "Debug", "net10.0", "lib.dll")));
+        }
+
+        /// <summary>
+        /// A tool the agent does not have (no 7-Zip here): without its collected property, or with a
+        /// property whose file is gone, the action ends with its own message and runs nothing.
+        /// </summary>
+        [Theory]
+        [InlineData(null, "No property was found which contains the string '7-Zip.Path' in 1 agent properties")]
+        [InlineData("/opt/7-Zip/7z", "Could not find the installed executable at /opt/7-Zip/7z")]
+        public void AToolTheAgentDoesNotHaveFailsWithTheActionsOwnError(string collectedPath, string reason)
+        {
+            var stage = OnAgentWith(new PropertyDTO(collectedPath == null ? "NetCore.App.2_Plus.CLI" : "7-Zip", "Path", collectedPath ?? Dotnet(), ElementType.Text, true));
+
+            var result = stage.Run(new SevenZipCreateAction { PropertyNamespace = "7-Zip", RootDirectory = "", ArchiveFile = "out.7z" });
+
+            Assert.False(result.Success);
+            Assert.EndsWith("' has failed due to an error.", stage.Texts(MessageStatusType.Error).First());
+            Assert.True(stage.Texts(MessageStatusType.Error).Last().Contains(reason + ". Action cannot continue without an executable."), Log(stage));
+            Assert.False(File.Exists(Path.Combine(stage.WorkspacePath, "out.7z")));
+        }
+    }
+}
