@@ -79,6 +79,11 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterBuildEngine(ContainerBuilder builder)
         {
+            builder.RegisterType<BuildController>().As<IBuildController>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<BuildQueue>().As<IBuildQueue>().As<IStartableSingleton>().As<IStoppableSingleton>().SingleInstance();
+            builder.RegisterType<Agents.ServerAgentController>().As<Agents.IServerAgentController>().SingleInstance();
+            builder.RegisterType<Agents.ServerAgentManager>().As<Agents.IServerAgentManager>().InstancePerLifetimeScope();
+            builder.RegisterType<Agents.ServerAgentCompatibilityCache>().As<Agents.IServerAgentCompatibilityCache>().SingleInstance();
         }
 
         /// <summary>
