@@ -180,7 +180,8 @@ namespace Continua.Modules.Builds.Agents
                 _log.Information(LogName, "New agent '{0}' on port {1} has registered with the server", hostname, port);
             }
 
-            agent.Address = address;
+            // A call over the named pipe has no remote address: it comes from this machine.
+            agent.Address = string.IsNullOrEmpty(address) ? "localhost" : address;
             agent.Port = port;
             agent.Version = version;
             agent.LastActive = DateTime.UtcNow;
