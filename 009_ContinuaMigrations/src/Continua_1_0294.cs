@@ -6,7 +6,9 @@ namespace Continua.Migrations
 	/// <summary>
 	/// Adds what the NHibernate mappings of the builds module read and no earlier version
 	/// creates: the include files of a report definition, the default branch expression of a
-	/// configuration's repository, and the type of a build's first tag in the two summary views.
+	/// configuration's repository, the type of a build's first tag in the two summary views, whether
+	/// a shared resource lets build-completed triggers exceed its quota, and the agent host name and
+	/// port of a shared resource item quota.
 	/// </summary>
 	[Migration(294, "Add report include files, default branch expression and first tag type")]
 	public class Continua_1_0294 : Migration
@@ -15,6 +17,9 @@ namespace Continua.Migrations
 		{
 			Alter.Table("builds_buildreportdef").AddColumn("includefiles").AsString(10485760).Nullable();
 			Alter.Table(BuildConstants.Database.TableNames.ConfigurationRepositoryDefaultBranch).AddColumn("defaultbranchexpression").AsString(1024).Nullable();
+			Alter.Table("core_sharedresource").AddColumn("allowbuildcompletedtriggerstoexceededquota").AsBoolean().NotNullable().WithDefaultValue(false);
+			Alter.Table("core_sharedresourceitemquota").AddColumn("agenthostname").AsString(256).Nullable()
+				.AddColumn("agentport").AsInt32().NotNullable().WithDefaultValue(0);
 
 			// The views are those of versions 291 and 185 with firsttagtype added after
 			// firsttagname.

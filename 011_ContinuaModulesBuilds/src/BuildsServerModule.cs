@@ -1,5 +1,18 @@
 using Autofac;
+using Continua.Modules.Builds.API.EventHandlers;
+using Continua.Modules.Builds.API.Metrics;
+using Continua.Modules.Builds.EventHandlers.PlugIns;
+using Continua.Modules.Builds.Repositories;
+using Continua.Modules.Builds.Services.DataTransferObjects;
+using Continua.Modules.Builds.Triggers;
 using Continua.Shared.Application;
+using Continua.Shared.Data;
+using Continua.Shared.Data.Dapper;
+using Continua.Shared.Data.Hibernate;
+using Continua.Shared.Extensibility;
+using Continua.Shared.Logging;
+using Continua.Shared.Messaging;
+using Continua.Shared.Variables;
 
 namespace Continua.Modules.Builds
 {
@@ -36,6 +49,19 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterPlugIns()
         {
+            VariableDTOMappings.ConfigureVariables();
+            Shared.Expressions.ExpressionDTOMappings.Configure();
+            BuildDTOMappings.Configure();
+            Continua.Common.Services.ProtoConfigure.ConfigureProtoBuf(100);
+            Continua.Stepping.ActionRegistration.Register();
+            Actions.ActionRegistration.Register();
+            Shared.PropertyCollectors.PropertyCollectorPlugInRegistration.Register();
+            PropertyCollectors.PropertyCollectorPlugInRegistration.Register();
+            MetricCalculatorPlugInRegistration.Register();
+            TriggerPlugInRegistration.Register();
+            RepositoryPlugInRegistration.Register();
+            BuildsPermissionSetRegistration.Register();
+            TypeRegistry<BuildEventHandlerPlugIn>.Register<TagRepositoryBuildEventHandlerPlugIn>();
         }
 
         /// <summary>
@@ -43,6 +69,25 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterDatabase(ContainerBuilder builder)
         {
+            // The broker is made here because the entity listener that the session factory is
+            // built with publishes through it; it is started in OnModuleStart.
+            var messageBroker = new MessageBroker(Log.Write);
+            var databaseFactory = new NHibernateDatabaseFactory(Log.Write);
+            databaseFactory.RegisterMappings(typeof(BuildsServerModule).Assembly);
+            databaseFactory.InitialiseDatabase(new EntityEventListener(messageBroker, Log.Write));
+
+            builder.RegisterInstance(messageBroker).As<IMessageBroker>();
+            builder.RegisterInstance(databaseFactory).As<IDatabaseFactory>();
+            builder.RegisterType<VersionData>().As<IVersionData>().SingleInstance();
+            builder.RegisterType<Data.Dapper.BuildData>().AsSelf();
+            builder.RegisterType<Data.Dapper.BuildExpiryPolicyData>().AsSelf();
+            builder.RegisterType<Data.Dapper.ChangesetData>().AsSelf();
+            builder.RegisterType<Data.Dapper.ConfigurationData>().As<Data.Dapper.IConfigurationData>().AsSelf();
+            builder.RegisterType<Data.Dapper.RepositoryData>().AsSelf();
+            builder.RegisterType<Data.Dapper.StageData>().AsSelf();
+            builder.RegisterType<Data.Dapper.UnitTestData>().AsSelf();
+            builder.RegisterType<Data.PostgreSql.PostgreSqlData>().AsSelf();
+            builder.RegisterType<Data.SqlServer.SqlServerData>().AsSelf();
         }
 
         /// <summary>
@@ -50,6 +95,8 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterSessions(ContainerBuilder builder)
         {
+            builder.RegisterType<Session>().As<ISession>().InstancePerLifetimeScope();
+            builder.RegisterType<SessionFactory>().As<ISessionFactory>().SingleInstance();
         }
 
         /// <summary>

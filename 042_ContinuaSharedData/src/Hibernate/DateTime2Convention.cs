@@ -1,4 +1,5 @@
 using FluentNHibernate.Conventions;
+using FluentNHibernate.Conventions.AcceptanceCriteria;
 using FluentNHibernate.Conventions.Instances;
 using System;
 
@@ -9,7 +10,7 @@ namespace Continua.Shared.Data.Hibernate
    /// Maps every DateTime and nullable DateTime property to datetime2, which keeps more precision
    /// and range than datetime.
    /// </summary>
-   public class DateTime2Convention : IPropertyConvention
+   public class DateTime2Convention : IPropertyConvention, IPropertyConventionAcceptance
    {
       public void Apply(IPropertyInstance instance)
       {

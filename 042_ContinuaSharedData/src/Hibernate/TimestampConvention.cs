@@ -10,7 +10,7 @@ namespace Continua.Shared.Data.Hibernate
     /// Maps every DateTime and DateTime? property to the "timestamp" type. The factory adds this
     /// convention only for PostgreSQL dialects.
     /// </summary>
-    public class TimestampConvention : IPropertyConvention
+    public class TimestampConvention : IPropertyConvention, IPropertyConventionAcceptance
     {
         public void Apply(IPropertyInstance instance)
         {

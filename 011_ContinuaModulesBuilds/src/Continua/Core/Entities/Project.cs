@@ -11,6 +11,8 @@ namespace Continua.Core.Entities
     /// </summary>
     public class Project : Entity<Project>, INamedEntity, ISecurable
     {
+        private string _name;
+
         public Project()
         {
             NextBuildNumber = 1;
@@ -26,7 +28,18 @@ namespace Continua.Core.Entities
             Variables = new VariableNamespace(name, applicationNamespace);
         }
 
-        public virtual string Name { get; set; }
+        public virtual string Name
+        {
+            get { return _name; }
+            set
+            {
+                _name = value;
+                NameLower = value?.ToLowerInvariant();
+            }
+        }
+
+        public virtual string NameLower { get; set; }
+        public virtual string NameSortCode { get; set; }
         public virtual string Slug { get; set; }
         public virtual string Description { get; set; }
         public virtual string VersionFormat { get; set; }
