@@ -1,14 +1,33 @@
 using Autofac;
 using Continua.Modules.Builds.API.EventHandlers;
 using Continua.Modules.Builds.API.Metrics;
+using Continua.Modules.Builds.Agents;
+using Continua.Modules.Builds.BuildUI.Cache;
+using Continua.Modules.Builds.Common.Services;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Configurations.Cache;
+using Continua.Modules.Builds.EventHandlers;
+using Continua.Modules.Builds.EventHandlers.Interfaces;
 using Continua.Modules.Builds.EventHandlers.PlugIns;
+using Continua.Modules.Builds.ImportExport;
+using Continua.Modules.Builds.ImportExport.Export;
+using Continua.Modules.Builds.Interfaces;
+using Continua.Modules.Builds.Issues;
+using Continua.Modules.Builds.Logging;
+using Continua.Modules.Builds.Metrics;
 using Continua.Modules.Builds.Repositories;
+using Continua.Modules.Builds.Repositories.Changesets;
+using Continua.Modules.Builds.Services;
 using Continua.Modules.Builds.Services.DataTransferObjects;
+using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Modules.Builds.Triggers;
+using Continua.Modules.Builds.Variables;
 using Continua.Shared.Application;
+using Continua.Shared.Application.Services;
 using Continua.Shared.Data;
 using Continua.Shared.Data.Dapper;
 using Continua.Shared.Data.Hibernate;
+using Continua.Shared.Descriptors;
 using Continua.Shared.Extensibility;
 using Continua.Shared.Logging;
 using Continua.Shared.Messaging;
@@ -38,6 +57,37 @@ namespace Continua.Modules.Builds
 
         public void OnModuleStart(IContainer container)
         {
+            // Builds: the broker delivers from now on; the replacement queue subscribes when made.
+            container.Resolve<IMessageBroker>().Start();
+            container.Resolve<IVariableReferenceReplacementQueue>();
+
+            // Builds: the services the web calls over the named pipe.
+            var serviceDirectory = container.Resolve<IServiceDirectory>();
+            serviceDirectory.Register<IArtifactService, ArtifactService>();
+            serviceDirectory.Register<IArtifactTransferService, ArtifactTransferService>(true);
+            serviceDirectory.Register<IBuildEventHandlerService, BuildEventHandlerService>();
+            serviceDirectory.Register<IBuildExpirationPolicyService, BuildExpirationPolicyService>();
+            serviceDirectory.Register<IBuildLogService, BuildLogService>();
+            serviceDirectory.Register<IBuildService, BuildService>();
+            serviceDirectory.Register<IBuildUIService, BuildUIService>();
+            serviceDirectory.Register<IConfigurationMetricsService, ConfigurationMetricsService>();
+            serviceDirectory.Register<IConfigurationService, ConfigurationService>();
+            serviceDirectory.Register<IFileStreamingService, FileStreamingService>(true);
+            serviceDirectory.Register<IImportExportService, ImportExportService>();
+            serviceDirectory.Register<IIssueService, IssueService>();
+            serviceDirectory.Register<IProjectService, ProjectService>();
+            serviceDirectory.Register<IRepositoryService, RepositoryService>();
+            serviceDirectory.Register<ISharedResourceService, SharedResourceService>();
+            serviceDirectory.Register<ITriggerService, TriggerService>();
+            serviceDirectory.Register<IUnitTestService, UnitTestService>();
+            serviceDirectory.Register<IVariablesService, VariablesService>();
+
+            // Builds, kept last: the agents' services, which agents on other machines call over TCP
+            // (RegisterIP, where the start ends under Mono: README, Known limits).
+            serviceDirectory.Register<IAgentCallbackService, AgentCallbackService>();
+            serviceDirectory.RegisterIP<IAgentCallbackService, AgentCallbackService>();
+            serviceDirectory.Register<IAgentRegistrationService, AgentRegistrationService>();
+            serviceDirectory.RegisterIP<IAgentRegistrationService, AgentRegistrationService>();
         }
 
         public void OnModuleStop(IContainer container)
@@ -140,6 +190,37 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterBuilds(ContainerBuilder builder)
         {
+            builder.RegisterType<ArtifactManager>().As<IArtifactManager>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildManager>().As<IBuildManager>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildSummaryManager>().As<IBuildSummaryManager>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildEventBuildManager>().As<IBuildEventBuildManager>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildEventRepositoryManager>().As<IBuildEventRepositoryManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ChangesetManager>().As<IChangesetManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ChangesetUpdateManager>().As<IChangesetUpdateManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ExportManager>().As<IExportManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ImportManager>().As<IImportManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ImportExportManager>().As<IImportExportManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ImportValidationManager>().As<IImportValidationManager>().InstancePerLifetimeScope();
+            builder.RegisterType<IssueManager>().As<IIssueManager>().InstancePerLifetimeScope();
+            builder.RegisterType<TriggerManager>().As<ITriggerManager>().InstancePerLifetimeScope();
+            builder.RegisterType<VariableManager>().As<IVariableManager>().InstancePerLifetimeScope();
+            builder.RegisterType<MetricsManager>().As<IMetricsManager>().SingleInstance();
+            builder.RegisterType<SharedResourceLockManager>().As<ISharedResourceLockManager>().InstancePerLifetimeScope();
+            builder.RegisterType<PropertyBatchCollectionManager>().As<IPropertyBatchCollectionManager>().SingleInstance();
+            builder.RegisterType<AgentDescriptorCache>().As<IAgentDescriptorCache>().SingleInstance();
+            builder.RegisterType<BuildStatusMessageQueue>().As<IBuildStatusMessageQueue>().SingleInstance();
+            builder.RegisterType<BuildUIDataCache>().As<IBuildUIDataCache>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<ViewableConfigurationCache>().As<IViewableConfigurationCache>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<ImportExportSessionManager>().As<IImportExportSessionManager>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<SharedResourceLockController>().As<ISharedResourceLockController>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<IssueController>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<TriggerController>().As<IStartableSingleton>().SingleInstance();
+            builder.RegisterType<LogSessionManager>().As<ILogSessionManager>().As<IStoppableSingleton>().SingleInstance();
+            builder.RegisterType<VariableController>().As<IVariableController>().As<IStoppableSingleton>().SingleInstance();
+            builder.RegisterType<BuildEventHandlerController>().As<IBuildEventHandlerController>().As<IStoppableSingleton>().SingleInstance();
+            builder.RegisterType<VariableReferenceReplacementQueue>().As<IVariableReferenceReplacementQueue>().As<IStoppableSingleton>().SingleInstance();
+            builder.RegisterType<StageQueue>().As<IStageQueue>().As<IStartableSingleton>().As<IStoppableSingleton>().SingleInstance();
+            builder.RegisterType<TriggerMonitor>().As<IStartableSingleton>().As<IStoppableSingleton>().SingleInstance();
         }
 
         /// <summary>
@@ -148,6 +229,26 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterServices(ContainerBuilder builder)
         {
+            builder.RegisterType<AgentCallbackService>().As<IAgentCallbackService>().InstancePerLifetimeScope();
+            builder.RegisterType<AgentRegistrationService>().As<IAgentRegistrationService>().InstancePerLifetimeScope();
+            builder.RegisterType<ArtifactService>().As<IArtifactService>().InstancePerLifetimeScope();
+            builder.RegisterType<ArtifactTransferService>().As<IArtifactTransferService>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildEventHandlerService>().As<IBuildEventHandlerService>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildExpirationPolicyService>().As<IBuildExpirationPolicyService>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildLogService>().As<IBuildLogService>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildService>().As<IBuildService>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildUIService>().As<IBuildUIService>().InstancePerLifetimeScope();
+            builder.RegisterType<ConfigurationMetricsService>().As<IConfigurationMetricsService>().InstancePerLifetimeScope();
+            builder.RegisterType<ConfigurationService>().As<IConfigurationService>().InstancePerLifetimeScope();
+            builder.RegisterType<FileStreamingService>().As<IFileStreamingService>().InstancePerLifetimeScope();
+            builder.RegisterType<ImportExportService>().As<IImportExportService>().InstancePerLifetimeScope();
+            builder.RegisterType<IssueService>().As<IIssueService>().InstancePerLifetimeScope();
+            builder.RegisterType<ProjectService>().As<IProjectService>().InstancePerLifetimeScope();
+            builder.RegisterType<RepositoryService>().As<IRepositoryService>().InstancePerLifetimeScope();
+            builder.RegisterType<SharedResourceService>().As<ISharedResourceService>().InstancePerLifetimeScope();
+            builder.RegisterType<TriggerService>().As<ITriggerService>().InstancePerLifetimeScope();
+            builder.RegisterType<UnitTestService>().As<IUnitTestService>().InstancePerLifetimeScope();
+            builder.RegisterType<VariablesService>().As<IVariablesService>().InstancePerLifetimeScope();
         }
     }
 }

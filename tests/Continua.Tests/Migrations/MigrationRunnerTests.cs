@@ -85,7 +85,7 @@ namespace Continua.Tests.Migrations
                 .ToList();
         }
 
-        private sealed class TestDatabase : IDisposable
+        internal sealed class TestDatabase : IDisposable
         {
             private readonly string _name = "continua_test_" + Guid.NewGuid().ToString("N");
 

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autofac;
+using Autofac.Core;
 using Continua.Migrations;
 using Continua.Modules.Builds;
 using Continua.Shared.Application;
+using Continua.Shared.Application.Services;
 using Continua.Shared.Logging;
 using Npgsql;
 using Xunit;
@@ -18,9 +21,11 @@ namespace Continua.Tests.Server
     /// <summary>
     /// The server's container on a PostgreSQL database that the migrations build (CONTINUA_TEST_POSTGRES,
     /// default localhost). The test App.config points the hibernate configuration at it through two
-    /// environment variables. The container is built as the server's start builds it: the module's
-    /// setup, then its startable singletons and monitors started. The NHibernate session factory is
-    /// static, so every server test shares this database: each makes its own rows.
+    /// environment variables. The container is built as the server's start builds it (ServerService:
+    /// the scheduler, the module run by ModuleApplication, then the module's setup), and its startable
+    /// singletons and monitors are started; those whose dependencies are not written yet are left
+    /// out (ModuleTests lists them). The NHibernate session factory is static, so every server test
+    /// shares this database: each makes its own rows.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -39,9 +44,12 @@ namespace Continua.Tests.Server
 
             var builder = new ContainerBuilder();
             builder.RegisterInstance(Log.Write).As<ILogger>();
+            builder.RegisterType<ApplicationScheduler>().As<IApplicationScheduler>().SingleInstance();
+            builder.RegisterType<BuildsServerModule>().As<Shared.Application.IModule>();
+            builder.RegisterType<ModuleApplication>().SingleInstance().AsImplementedInterfaces();
             new BuildsServerModule().OnModuleSetup(builder);
             Container = builder.Build();
-            foreach (var startable in Container.Resolve<IEnumerable<IStartableSingleton>>())
+            foreach (var startable in Resolvable<IStartableSingleton>())
                 startable.OnApplicationStarting();
             SessionFactory = Container.Resolve<ISessionFactory>();
         }
@@ -54,12 +62,36 @@ namespace Continua.Tests.Server
 
         public void Dispose()
         {
-            foreach (var stoppable in Container.Resolve<IEnumerable<IStoppableSingleton>>())
+            foreach (var stoppable in Resolvable<IStoppableSingleton>())
                 stoppable.OnApplicationStopping();
             Container.Dispose();
             NpgsqlConnection.ClearAllPools();
             Execute("DROP DATABASE IF EXISTS " + _name + " WITH (FORCE)");
         }
+
+        /// <summary>
+        /// The registrations of a service, each with the instance it resolves to in the scope (the
+        /// root by default), or the resolution error.
+        /// </summary>
+        public IEnumerable<(IComponentRegistration Registration, object Instance, Exception Error)> Resolve(Type service, ILifetimeScope scope = null)
+        {
+            foreach (var registration in Container.ComponentRegistry.RegistrationsFor(new TypedService(service)))
+            {
+                object instance = null;
+                Exception error = null;
+                try
+                {
+                    instance = (scope ?? Container).ResolveComponent(registration, Enumerable.Empty<Parameter>());
+                }
+                catch (DependencyResolutionException e)
+                {
+                    error = e;
+                }
+                yield return (registration, instance, error);
+            }
+        }
+
+        private IEnumerable<T> Resolvable<T>() => Resolve(typeof(T)).Where(r => r.Error == null).Select(r => (T)r.Instance).ToList();
 
         private static void Execute(string sql)
         {

@@ -1,0 +1,14 @@
+namespace Continua.Server.Service
+{
+    internal static class Program
+    {
+        /// <summary>
+        /// The service base class picks the run mode from the arguments.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            var service = new ServerService();
+            service.Run(args);
+        }
+    }
+}
