@@ -354,7 +354,7 @@ namespace Continua.Migrations
                 .WithColumn("logworkspacefiles").AsBoolean().NotNullable().WithDefaultValue(false)
                 .WithColumn("logrepositoryfiles").AsBoolean().NotNullable().WithDefaultValue(false)
                 .WithColumn("logartifactfiles").AsBoolean().NotNullable().WithDefaultValue(false)
-                .WithColumn("registerartifactsforresults").AsBoolean().NotNullable().WithDefaultValue(false)
+                .WithColumn("registerartifactsforresults").AsInt32().NotNullable().WithDefaultValue(0)
                 .WithColumn("requireslicense").AsBoolean().NotNullable().WithDefaultValue(true)
                 .WithColumn("agentpriorityexpression").AsString(1024).Nullable()
                 .WithColumn("reversepriorityorder").AsBoolean().NotNullable().WithDefaultValue(false)

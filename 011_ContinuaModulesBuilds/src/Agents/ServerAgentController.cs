@@ -317,8 +317,6 @@ namespace Continua.Modules.Builds.Agents
                 agent.SetToUnavailable("Agent is offline.");
             else if (!agent.Licensed)
                 agent.SetToUnavailable("Agent is not licensed: agents that are not on the server need a licence for more than one concurrent build.");
-            else if (status.HasFlag(AgentStatus.Incompatible))
-                agent.SetToUnavailable($"Agent version {agent.Version} is not compatible with the server.");
             else if (!agent.PropertiesCollected)
                 agent.SetToUnavailable("Agent properties have not been collected yet.");
             else if (running >= limit)

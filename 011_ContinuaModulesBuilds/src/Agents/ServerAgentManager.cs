@@ -135,12 +135,12 @@ namespace Continua.Modules.Builds.Agents
 
         public IEnumerable<RegisteredAgent> GetRegisteredAvailableAgents()
         {
-            // Available: authorised, online, its properties collected and able to reach the server.
+            // Available as the agent controller selects agents: authorised, online and with its
+            // properties collected.
             return GetRegisteredAgents().Where(a =>
             {
                 var status = a.Status;
-                return status.HasFlag(AgentStatus.Authorized) && status.HasFlag(AgentStatus.Online) && status.HasFlag(AgentStatus.PropertiesCollected)
-                       && !status.HasFlag(AgentStatus.Incompatible) && !status.HasFlag(AgentStatus.NoAccessToServer);
+                return status.HasFlag(AgentStatus.Authorized) && status.HasFlag(AgentStatus.Online) && status.HasFlag(AgentStatus.PropertiesCollected);
             }).ToList();
         }
 

@@ -19,7 +19,6 @@ namespace Continua.Tests.Server
         /// </summary>
         private static readonly string[] NotYetResolvable =
         {
-            "AgentCallbackService: Continua.Modules.Builds.Agents.IServerAgentController",
             "AgentRegistrationService: Continua.Membership.IAuthorizationManager",
             "ArtifactService: Continua.Membership.IAuthorizationManager",
             "ArtifactTransferService: Continua.Membership.IAuthorizationManager",

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Autofac;
+using Continua.Common.Expressions;
+using Continua.Common.Expressions.DataTransferObjects;
+using Continua.Core.Entities;
+using Continua.Modules.Builds;
+using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Enums;
+using Continua.Shared.PropertyCollectors.DTO;
+using Continua.Shared.Variables;
+using Xunit;
+using Expression = Continua.Shared.Expressions.Expression;
+
+namespace Continua.Tests.Server.Engine
+{
+    /// <summary>
+    /// Builds queued through the build service and taken through the server module's build queue,
+    /// stage queue, build controller and agent controller to the agents the agent registration
+    /// service registered. No agent listens here, and there is no licence unless a test sets the
+    /// count itself. Each test's agents take only its own configuration (an agent condition), so
+    /// builds of other tests never reach them.
+    /// </summary>
+    [Collection("Server")]
+    public class BuildEngineTests
+    {
+        private readonly ServerFixture _server;
+
+        public BuildEngineTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        /// <summary>
+        /// Without a licence, the build waits at the licence check once its agent is reserved, and
+        /// stopping it ends it as stopped.
+        /// </summary>
+        [Fact]
+        public void AQueuedBuildWaitsForALicenceAndStopsAsStopped()
+        {
+            var (configurationId, configurationName, tool) = CreateConfiguration();
+            RegisterAgent(configurationName, tool);
+
+            var buildId = StartBuild(configurationId);
+            var waiting = WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence);
+            Assert.Equal("Build delayed as concurrent build limit reached, with 0 running builds (licensed for up to 0 concurrent builds).", waiting.StatusMessage);
+
+            using (var scope = _server.Container.BeginLifetimeScope())
+                scope.Resolve<IBuildService>().Stop(buildId);
+
+            var stopped = WaitFor(buildId, b => b.State.IsTerminated());
+            Assert.Equal(BuildState.BuildStoppedByUser, stopped.State);
+            Assert.Equal(BuildState.StageStopped, Assert.Single(stopped.Stages).State);
+        }
+
+        /// <summary>
+        /// An agent without the property the stage requires is refused with its reason; with a
+        /// licence, the agent that has it is reserved, and as it does not answer, the stage is not
+        /// started and waits for another agent.
+        /// </summary>
+        [Fact]
+        public void WithALicenceTheMatchingAgentIsReservedAndOneThatDoesNotAnswerLeavesTheStageQueued()
+        {
+            var (configurationId, configurationName, tool) = CreateConfiguration();
+            var refused = RegisterAgent(configurationName, "Other" + tool);
+            SetLicences(1);
+            try
+            {
+                var buildId = StartBuild(configurationId);
+                var noAgent = WaitFor(buildId, b => b.StatusMessage.Contains(refused));
+                Assert.Equal(BuildState.StageAwaitingAgent, noAgent.State);
+                Assert.Contains("No agents are currently available to execute the stage.", noAgent.StatusMessage);
+                Assert.Contains($"<b>{refused}</b>: Requirement not met: The expression ['$Agent.{tool}.Tool$' exists] evaluated False.", noAgent.StatusMessage);
+
+                var selected = RegisterAgent(configurationName, tool);
+                var unreachable = WaitFor(buildId, b => b.StatusMessage.Contains("Unable to communicate"));
+                Assert.Equal(BuildState.StageAwaitingAgent, unreachable.State);
+                Assert.StartsWith($"#HTML:Unable to communicate with selected agent '{selected}'. The agent did not answer at localhost:", unreachable.StatusMessage);
+                Assert.EndsWith("Waiting for another agent...", unreachable.StatusMessage);
+                Assert.Null(Assert.Single(unreachable.Stages).Started);
+
+                using (var scope = _server.Container.BeginLifetimeScope())
+                    scope.Resolve<IBuildService>().Stop(buildId);
+                Assert.Equal(BuildState.BuildStoppedByUser, WaitFor(buildId, b => b.State.IsTerminated()).State);
+            }
+            finally
+            {
+                SetLicences(0);
+            }
+        }
+
+        private (Guid Id, string Name, string Tool) CreateConfiguration()
+        {
+            var name = "Engine " + Guid.NewGuid().ToString("N");
+            var tool = "EngineTool" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var application = new VariableNamespace("Application");
+                var project = new Project(name, application) { Slug = name.Replace(' ', '-') };
+                var configuration = new Configuration(project, name, null, null);
+                var stage = new StageDefinition(project, configuration.Latest, "Build", 0);
+                stage.AgentRequirements.Add(new Expression("$Agent." + tool + ".Tool$"));
+                stage.UpdateAllRequirements();
+                configuration.Latest.Stages.Add(stage);
+                session.Database.Insert(application);
+                session.Database.Insert(project);
+                session.Database.Insert(configuration);
+                session.Database.SaveChanges();
+                return (configuration.Id, name, tool);
+            }
+        }
+
+        /// <summary>
+        /// Registers, authorises and reports the properties of an agent on a port nothing listens
+        /// on, as an agent and the web do; it has the tool's property and the file transport, and
+        /// takes only the given configuration.
+        /// </summary>
+        private string RegisterAgent(string configurationName, string tool)
+        {
+            var hostname = "engine-agent-" + Guid.NewGuid().ToString("N");
+            var version = Continua.Shared.Constants.Constants.ProductVersion.ToString();
+            using (var scope = _server.Container.BeginLifetimeScope())
+            {
+                var service = scope.Resolve<IAgentRegistrationService>();
+                var agentId = service.RegisterV3(hostname, FreePort(), version, false, null);
+                service.Authorize(agentId);
+                service.UpdateAgentConditions(agentId, new List<ExpressionDTO>
+                {
+                    new ExpressionDTO { Left = "$Configuration.Name$", Operator = Operator.Equals, Right = configurationName }
+                }, true);
+
+                var collectionId = Guid.NewGuid();
+                service.SendCollectedPropertiesBatch(agentId, collectionId, new Dictionary<Guid, List<PropertyDTO>>
+                {
+                    [Guid.NewGuid()] = new List<PropertyDTO> { new PropertyDTO(tool, "Tool", "/usr/bin/tool", ElementType.Text, true) },
+                    [Guid.NewGuid()] = new List<PropertyDTO> { new PropertyDTO("ServerFileTransport", "UNCAvailable", "True", ElementType.Text, true) }
+                }, 1, 1);
+                Assert.True(service.CompletePropertyCollection(agentId, collectionId, version).Success);
+            }
+            return hostname;
+        }
+
+        private int StartBuild(Guid configurationId)
+        {
+            using (var scope = _server.Container.BeginLifetimeScope())
+            {
+                return scope.Resolve<IBuildService>().Start(configurationId, BuildPriority.Normal, BuildChangesetAssociationOptions.Latest,
+                    false, false, false, null, null, null, "localhost").Id;
+            }
+        }
+
+        /// <summary>
+        /// Only a test sets the licence count: nothing in the server does.
+        /// </summary>
+        private void SetLicences(int count)
+        {
+            var type = typeof(BuildsServerModule).Assembly.GetType("Continua.Modules.Builds.IBuildController");
+            type.GetProperty("TotalBuildLicences").SetValue(_server.Container.Resolve(type), count);
+        }
+
+        private Build WaitFor(int buildId, Func<Build, bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            Build build = null;
+            while (watch.Elapsed < TimeSpan.FromSeconds(90))
+            {
+                using (var session = _server.SessionFactory.CreateSessionAsSystem())
+                {
+                    build = session.Database.Get<Build>(buildId);
+                    if (build != null && condition(build))
+                    {
+                        build.Stages.Count.ToString();
+                        return build;
+                    }
+                }
+                Thread.Sleep(250);
+            }
+            throw new TimeoutException($"Build {buildId} is still {build?.State}: {build?.StatusMessage}");
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(Dns.GetHostAddresses("localhost")[0], 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
