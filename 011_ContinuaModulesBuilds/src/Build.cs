@@ -68,7 +68,7 @@ namespace Continua.Modules.Builds
         public virtual bool IsFeatureBranchBuild { get; set; }
         public virtual bool UsesDefaultBranch { get; set; }
         public virtual CleanupFlags CleanedUp { get; set; }
-        public virtual bool Counted { get; set; }
+        public virtual StatisticsCounts Counted { get; set; }
         public virtual bool HasNewChanges { get; set; }
         public virtual string Branches { get; set; }
 

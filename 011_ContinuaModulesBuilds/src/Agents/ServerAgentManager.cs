@@ -99,7 +99,9 @@ namespace Continua.Modules.Builds.Agents
         {
             if (agent.Authorization == null)
             {
-                agent.Authorization = new Authorization(_session.CurrentUser);
+                // The system user of a background session is not a stored user.
+                var user = _session.CurrentUser;
+                agent.Authorization = new Authorization(user != null && _session.Database.Contains(user) ? user : null);
                 _session.Database.SaveChanges();
                 _log.Information(LogName, "Agent '{0}' has been authorised by '{1}'", agent.Hostname, _session.Principal?.UserName);
             }
@@ -176,8 +178,6 @@ namespace Continua.Modules.Builds.Agents
                     ConcurrentStageLimit = 1,
                     ConditionsEnabled = true
                 };
-                _session.Database.Insert(agent);
-                _log.Information(LogName, "New agent '{0}' on port {1} has registered with the server", hostname, port);
             }
 
             // A call over the named pipe has no remote address: it comes from this machine.
@@ -185,9 +185,13 @@ namespace Continua.Modules.Builds.Agents
             agent.Port = port;
             agent.Version = version;
             agent.LastActive = DateTime.UtcNow;
-            agent.Archived = false;
             // The agent reports whether it holds its properties; it loses them when it restarts.
             agent.PropertiesCollected = agent.PropertiesCollected && propertiesCollected;
+            if (isNew)
+            {
+                _session.Database.Insert(agent);
+                _log.Information(LogName, "New agent '{0}' on port {1} has registered with the server", hostname, port);
+            }
             _session.Database.SaveChanges();
 
             if (wasOffline || versionChanged)
@@ -323,7 +327,11 @@ namespace Continua.Modules.Builds.Agents
 
             var existing = agentProperty.Id != Guid.Empty ? _session.Database.Get<AgentProperty>(agentProperty.Id) : null;
             existing = existing ?? FindProperty(GetAgentProperties(agentId), agentProperty.Namespace, agentProperty.Name);
-            if (existing == null)
+            if (existing?.ReadOnly == true)
+                throw new ValidationException($"Agent property '{existing.Namespace}.{existing.Name}' is read only");
+
+            var isNew = existing == null;
+            if (isNew)
             {
                 existing = new AgentProperty(agentId)
                 {
@@ -332,15 +340,11 @@ namespace Continua.Modules.Builds.Agents
                     ElementType = agentProperty.ElementType,
                     Description = agentProperty.Description
                 };
-                _session.Database.Insert(existing);
             }
-            else if (existing.ReadOnly)
-            {
-                throw new ValidationException($"Agent property '{existing.Namespace}.{existing.Name}' is read only");
-            }
-
             existing.Value = agentProperty.Value ?? string.Empty;
             existing.IsUserCreated = true;
+            if (isNew)
+                _session.Database.Insert(existing);
             _session.Database.SaveChanges();
             PropertiesChanged(agentId);
             return existing;
@@ -357,12 +361,9 @@ namespace Continua.Modules.Builds.Agents
                 foreach (var dto in collected)
                 {
                     var property = FindProperty(existing, dto.Namespace, dto.PropertyName);
-                    if (property == null)
-                    {
+                    var isNew = property == null;
+                    if (isNew)
                         property = new AgentProperty(agentId) { Namespace = dto.Namespace, Name = dto.PropertyName };
-                        _session.Database.Insert(property);
-                        existing.Add(property);
-                    }
                     // A value the user set stays; the collected one is kept beside it.
                     if (!property.IsUserCreated)
                         property.Value = dto.Value ?? string.Empty;
@@ -371,6 +372,11 @@ namespace Continua.Modules.Builds.Agents
                     property.ElementType = dto.PropertyType;
                     property.ReadOnly = dto.ReadOnly;
                     property.Description = dto.Description ?? property.Description;
+                    if (isNew)
+                    {
+                        _session.Database.Insert(property);
+                        existing.Add(property);
+                    }
                 }
 
                 // Properties the collector no longer reports are dropped, unless the user set them.
@@ -484,7 +490,7 @@ namespace Continua.Modules.Builds.Agents
 
         private IQueryable<RegisteredAgent> QueryAgents()
         {
-            return _session.Database.Query<RegisteredAgent>(false).Where(a => !a.Archived);
+            return _session.Database.Query<RegisteredAgent>(false);
         }
 
         /// <summary>

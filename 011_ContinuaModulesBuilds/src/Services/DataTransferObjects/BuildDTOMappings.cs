@@ -998,6 +998,30 @@ namespace Continua.Modules.Builds.Services.DataTransferObjects
                 dto.UserName = t.Name;
             });
 
+            // The users that start, pin, promote and requeue builds, as the build DTOs show them.
+            Mapping<User, UserInformationDTO>.Configure((u, dto) =>
+            {
+                dto.Id = u.Id;
+                dto.UserName = u.UserName;
+                dto.FirstName = u.FirstName;
+                dto.LastName = u.LastName;
+                dto.FullName = u.FullName;
+                dto.EmailAddress = u.Email;
+            });
+
+            Mapping<User, LightweightUserDTO>.Configure((u, dto) =>
+            {
+                dto.Id = u.Id;
+                dto.UserName = u.UserName;
+                dto.FullName = u.FullName;
+            });
+
+            Mapping<User, EntityDTO>.Configure((u, dto) =>
+            {
+                dto.Id = u.Id;
+                dto.Name = u.FullName;
+            });
+
             Mapping<TriggerDTO, Trigger>.Configure((dto, t) =>
             {
                 t.Id = dto.Id;

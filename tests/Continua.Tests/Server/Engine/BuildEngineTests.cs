@@ -7,11 +7,15 @@ using System.Threading;
 using Autofac;
 using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;
+using Continua.Common.Membership;
 using Continua.Core.Entities;
+using Continua.Membership;
 using Continua.Modules.Builds;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Enums;
+using Continua.Shared.Application;
+using Continua.Shared.Application.Services;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Shared.Variables;
 using Xunit;
@@ -46,11 +50,11 @@ namespace Continua.Tests.Server.Engine
             var (configurationId, configurationName, tool) = CreateConfiguration();
             RegisterAgent(configurationName, tool);
 
-            var buildId = StartBuild(configurationId);
+            var buildId = StartBuild(configurationId, configurationName);
             var waiting = WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence);
             Assert.Equal("Build delayed as concurrent build limit reached, with 0 running builds (licensed for up to 0 concurrent builds).", waiting.StatusMessage);
 
-            using (var scope = _server.Container.BeginLifetimeScope())
+            using (var scope = AsUser(configurationName))
                 scope.Resolve<IBuildService>().Stop(buildId);
 
             var stopped = WaitFor(buildId, b => b.State.IsTerminated());
@@ -71,20 +75,20 @@ namespace Continua.Tests.Server.Engine
             SetLicences(1);
             try
             {
-                var buildId = StartBuild(configurationId);
-                var noAgent = WaitFor(buildId, b => b.StatusMessage.Contains(refused));
+                var buildId = StartBuild(configurationId, configurationName);
+                var noAgent = WaitFor(buildId, b => b.StatusMessage?.Contains(refused) == true);
                 Assert.Equal(BuildState.StageAwaitingAgent, noAgent.State);
                 Assert.Contains("No agents are currently available to execute the stage.", noAgent.StatusMessage);
                 Assert.Contains($"<b>{refused}</b>: Requirement not met: The expression ['$Agent.{tool}.Tool$' exists] evaluated False.", noAgent.StatusMessage);
 
                 var selected = RegisterAgent(configurationName, tool);
-                var unreachable = WaitFor(buildId, b => b.StatusMessage.Contains("Unable to communicate"));
+                var unreachable = WaitFor(buildId, b => b.StatusMessage?.Contains("Unable to communicate") == true);
                 Assert.Equal(BuildState.StageAwaitingAgent, unreachable.State);
                 Assert.StartsWith($"#HTML:Unable to communicate with selected agent '{selected}'. The agent did not answer at localhost:", unreachable.StatusMessage);
                 Assert.EndsWith("Waiting for another agent...", unreachable.StatusMessage);
                 Assert.Null(Assert.Single(unreachable.Stages).Started);
 
-                using (var scope = _server.Container.BeginLifetimeScope())
+                using (var scope = AsUser(configurationName))
                     scope.Resolve<IBuildService>().Stop(buildId);
                 Assert.Equal(BuildState.BuildStoppedByUser, WaitFor(buildId, b => b.State.IsTerminated()).State);
             }
@@ -94,6 +98,10 @@ namespace Continua.Tests.Server.Engine
             }
         }
 
+        /// <summary>
+        /// A project and configuration with one stage that requires the tool's agent property, and
+        /// a user who may start and stop its builds, named like the configuration.
+        /// </summary>
         private (Guid Id, string Name, string Tool) CreateConfiguration()
         {
             var name = "Engine " + Guid.NewGuid().ToString("N");
@@ -110,6 +118,14 @@ namespace Continua.Tests.Server.Engine
                 session.Database.Insert(application);
                 session.Database.Insert(project);
                 session.Database.Insert(configuration);
+                var user = new User { UserName = name, FirstName = "Ada", LastName = "Lovelace", Email = "ada@localhost" };
+                session.Database.Insert(user);
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(user, project, new[]
+                {
+                    new PermissionAssignment(BuildsPermissionSet.Start, AssignmentType.Allow),
+                    new PermissionAssignment(BuildsPermissionSet.Stop, AssignmentType.Allow),
+                    new PermissionAssignment(ConfigurationsPermissionSet.View, AssignmentType.Allow)
+                }, null, false, false);
                 session.Database.SaveChanges();
                 return (configuration.Id, name, tool);
             }
@@ -145,13 +161,21 @@ namespace Continua.Tests.Server.Engine
             return hostname;
         }
 
-        private int StartBuild(Guid configurationId)
+        private int StartBuild(Guid configurationId, string userName)
         {
-            using (var scope = _server.Container.BeginLifetimeScope())
+            using (var scope = AsUser(userName))
             {
                 return scope.Resolve<IBuildService>().Start(configurationId, BuildPriority.Normal, BuildChangesetAssociationOptions.Latest,
                     false, false, false, null, null, null, "localhost").Id;
             }
+        }
+
+        /// <summary>
+        /// The scope of a service call the web makes for the user.
+        /// </summary>
+        private ILifetimeScope AsUser(string userName)
+        {
+            return _server.Container.BeginLifetimeScope(b => b.RegisterInstance(new WcfUser(userName)).As<IWcfUser>());
         }
 
         /// <summary>
@@ -177,10 +201,12 @@ namespace Continua.Tests.Server.Engine
                         build.Stages.Count.ToString();
                         return build;
                     }
+                    if (build != null && build.State.IsTerminated())
+                        break;
                 }
                 Thread.Sleep(250);
             }
-            throw new TimeoutException($"Build {buildId} is still {build?.State}: {build?.StatusMessage}");
+            throw new Xunit.Sdk.XunitException($"Build {buildId} is {build?.State}: {build?.StatusMessage}");
         }
 
         private static int FreePort()
