@@ -503,7 +503,7 @@ namespace Continua.Modules.Builds.Agent
             _log.Debug(nameof(AgentBuildHelper), "InitialiseWorkspaceOnAgent >> End");
         }
 
-        public static List<WorkspaceRuleDTO> ExpandRules(QueryExpansionEngine expansionEngine, IEnumerable<WorkspaceRuleDTO> wsRules, bool expandBothRules = false)
+        public static List<WorkspaceRuleDTO> ExpandRules(QueryExpansionEngine expansionEngine, IEnumerable<WorkspaceRuleDTO> wsRules, bool expandBothRules = false, bool throwOnError = false)
         {
             var scrubbedRules = new List<WorkspaceRuleDTO>();
 
@@ -518,18 +518,18 @@ namespace Continua.Modules.Builds.Agent
                     {
                         // Rules are changed in place, so the caller's rule objects hold the
                         // expanded patterns afterwards.
-                        r.AgentPattern = ExpandQuery(expansionEngine, r.AgentPattern);
-                        r.ServerPattern = ExpandQuery(expansionEngine, r.ServerPattern);
+                        r.AgentPattern = ExpandQuery(expansionEngine, r.AgentPattern, throwOnError);
+                        r.ServerPattern = ExpandQuery(expansionEngine, r.ServerPattern, throwOnError);
                     }
                     else if (WorkspaceRuleHelper.IsServerToAgent(r.Operator))
-                        r.AgentPattern = ExpandQuery(expansionEngine, r.AgentPattern);
+                        r.AgentPattern = ExpandQuery(expansionEngine, r.AgentPattern, throwOnError);
                     else 
-                        r.ServerPattern = ExpandQuery(expansionEngine, r.ServerPattern);
+                        r.ServerPattern = ExpandQuery(expansionEngine, r.ServerPattern, throwOnError);
 
                     // The archive filter is expanded for every valid archive rule regardless of
                     // direction.
                     if (r.ServerIsArchive)
-                        r.ServerFilter = ExpandQuery(expansionEngine, r.ServerFilter);
+                        r.ServerFilter = ExpandQuery(expansionEngine, r.ServerFilter, throwOnError);
 
                     scrubbedRules.Add(r);
                 }
@@ -538,13 +538,13 @@ namespace Continua.Modules.Builds.Agent
             return scrubbedRules;
         }
 
-        private static string ExpandQuery(QueryExpansionEngine expansionEngine, string query)
+        private static string ExpandQuery(QueryExpansionEngine expansionEngine, string query, bool throwOnError = false)
         {
             // Null or whitespace queries are returned unchanged rather than expanded.
             if (string.IsNullOrWhiteSpace(query))
                 return query;
 
-            return expansionEngine.Expand(query, false).ToString();
+            return expansionEngine.Expand(query, throwOnError).ToString();
         }
 
         private void SyncSourceFromServer(IEnumerable<WorkspaceRuleDTO> rules, AgentWorkspaceSyncContext workspaceCtx)

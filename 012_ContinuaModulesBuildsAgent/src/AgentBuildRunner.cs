@@ -711,7 +711,7 @@ namespace Continua.Modules.Builds.Agent
                     // The call throws if any variable cannot be resolved. An unresolved variable
                     // therefore fails the sync and moves the stage to Error, rather than copying a
                     // literal pattern.
-                    rules = AgentBuildHelper.ExpandRules(expansionEngine, rules, true /* throwOnError */);
+                    rules = AgentBuildHelper.ExpandRules(expansionEngine, rules, true, throwOnError: true);
 
                     if (logWorkspaceFiles)
                     {

@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 namespace Continua.Shared
 {
     [DataContract]
+    [ProtoBuf.ProtoContract(IgnoreListHandling = true)]
     public class PageableEnumeration<T> : IPageableEnumeration<T>
     {
         public PageableEnumeration()

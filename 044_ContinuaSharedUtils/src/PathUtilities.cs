@@ -572,7 +572,7 @@ namespace Continua.Shared.Utils
 
         public static string GetDirectoryNameWithoutWildcard(this string path)
         {
-            string directoryName = Path.GetDirectoryName(path);
+            string directoryName = Path.GetDirectoryName(path?.Replace('\\', Path.DirectorySeparatorChar));
             if (string.IsNullOrWhiteSpace(directoryName))
                 return string.Empty;
             if (!ContainsWildcard(directoryName))

@@ -314,7 +314,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
 					// A false result throws inside this try, so it is logged once by the catch
 					// below like any other failure and then rethrown, which ends the whole
 					// transfer on the first failed file.
-					if (!workspaceFile.TryCopyFileAndPreservePath(destinationFolderName, destination, isPreserve, out string finalDestination))
+					if (!workspaceFile.TryCopyFileAndPreservePath(destinationFolderName, destination, isPreserve, out string finalDestination, true))
 					{
 						throw new WorkspaceException("Failed copying " + workspaceFile + " to " + finalDestination);
 					}

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Continua.Tests.Programs
 {
-    public class AgentServiceTests
+    public partial class AgentServiceTests
     {
         [Fact]
         public void HelpListsTheRunModes()
