@@ -1,5 +1,10 @@
 using Autofac;
+using Continua.Common.Services.Contracts;
+using Continua.Membership;
+using Continua.Services;
 using Continua.Shared.Application;
+using Continua.Shared.Application.Services;
+using Continua.Shared.Extensibility;
 
 namespace Continua.Modules.Builds
 {
@@ -25,6 +30,8 @@ namespace Continua.Modules.Builds
 
         public void OnModuleStart(IContainer container)
         {
+            // Membership
+            container.Resolve<IServiceDirectory>().Register<IMembershipService, MembershipService>();
         }
 
         public void OnModuleStop(IContainer container)
@@ -57,6 +64,14 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterMembership(ContainerBuilder builder)
         {
+            TypeRegistry<PermissionSet>.Register<AdministrationPermissionSet>();
+            TypeRegistry<PermissionSet>.Register<ProjectsPermissionSet>();
+            builder.RegisterType<AuthorizationManager>().As<IAuthorizationManager>().InstancePerLifetimeScope();
+            builder.RegisterType<AclManager>().As<IAclManager>().InstancePerLifetimeScope();
+            builder.RegisterType<UserManager>().As<IUserManager>().InstancePerLifetimeScope();
+            builder.RegisterType<GroupManager>().As<IGroupManager>().InstancePerLifetimeScope();
+            builder.RegisterType<RoleManager>().As<IRoleManager>().InstancePerLifetimeScope();
+            builder.RegisterType<MembershipService>().As<IMembershipService>().InstancePerLifetimeScope();
         }
 
         /// <summary>

@@ -7,6 +7,8 @@ namespace Continua.Shared.Application.Services
     {
         void RegisterIP<TInterface, TImplementation>();
 
+        void Register<TInterface, TImplementation>(bool streamedResponse = false);
+
         (bool InitSuccessful, string ErrorMessage) OpenExternalServices();
 
         void CloseExternalServices();

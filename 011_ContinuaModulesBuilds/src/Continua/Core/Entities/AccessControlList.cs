@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Continua.Core.Entities
@@ -11,6 +12,12 @@ namespace Continua.Core.Entities
         {
             Entries = new List<AccessControlListEntry>();
         }
+
+        /// <summary>
+        /// The id of the project or configuration the list belongs to; Guid.Empty for the server
+        /// as a whole.
+        /// </summary>
+        public virtual Guid SecurableId { get; set; }
 
         public virtual IList<AccessControlListEntry> Entries { get; set; }
     }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Continua.Core.Entities
 {
     /// <summary>
@@ -5,6 +7,18 @@ namespace Continua.Core.Entities
     /// </summary>
     public class Role : Entity<Role>
     {
+        public Role()
+        {
+            Permissions = new List<string>();
+        }
+
         public virtual string Name { get; set; }
+
+        public virtual string Description { get; set; }
+
+        /// <summary>
+        /// The names of the permissions the role grants.
+        /// </summary>
+        public virtual IList<string> Permissions { get; set; }
     }
 }

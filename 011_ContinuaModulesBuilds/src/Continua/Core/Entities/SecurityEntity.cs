@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Continua.Core.Entities
 {
     /// <summary>
@@ -5,5 +7,14 @@ namespace Continua.Core.Entities
     /// </summary>
     public abstract class SecurityEntity : Entity<SecurityEntity>
     {
+        protected SecurityEntity()
+        {
+            Groups = new List<Group>();
+        }
+
+        /// <summary>
+        /// The groups this user or group is a direct member of.
+        /// </summary>
+        public virtual IList<Group> Groups { get; set; }
     }
 }

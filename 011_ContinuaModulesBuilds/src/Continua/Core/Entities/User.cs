@@ -22,6 +22,14 @@ namespace Continua.Core.Entities
         public virtual string LastName { get; set; }
         public virtual string Email { get; set; }
 
+        /// <summary>
+        /// The password hashed with the configured salt (StringExtensions.Hash); null for users
+        /// that cannot sign in with a password, such as the guest.
+        /// </summary>
+        public virtual string Password { get; set; }
+
+        public virtual bool Enabled { get; set; } = true;
+
         public virtual string Name => UserName;
 
         public virtual string FullName => string.IsNullOrWhiteSpace(FirstName + LastName) ? UserName : (FirstName + " " + LastName).Trim();
