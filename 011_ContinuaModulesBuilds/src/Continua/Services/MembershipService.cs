@@ -206,10 +206,15 @@ namespace Continua.Services
                 if (acl == null)
                     return new List<AccessControlListEntryDTO>();
 
+                var ids = acl.Entries.Select(x => x.Entity.Id).ToList();
+                var names = _session.Database.Query<User>().Where(x => ids.Contains(x.Id)).ToList().ToDictionary(x => x.Id, x => x.FullName);
+                foreach (var group in _session.Database.Query<Group>().Where(x => ids.Contains(x.Id)).ToList())
+                    names[group.Id] = group.Name;
+
                 return acl.Entries.Select(x => new AccessControlListEntryDTO
                 {
                     Id = x.Id,
-                    SecurityEntity = new EntityDTO(x.Entity.Id, (_session.Database.Unproxy(x.Entity) as User)?.FullName ?? (_session.Database.Unproxy(x.Entity) as Group)?.Name),
+                    SecurityEntity = new EntityDTO(x.Entity.Id, names.TryGetValue(x.Entity.Id, out var name) ? name : null),
                     AllowedPermissions = x.Permissions.Where(p => p.AssignmentType == AssignmentType.Allow).Select(p => p.Permission).ToList(),
                     DeniedPermissions = x.Permissions.Where(p => p.AssignmentType == AssignmentType.Deny).Select(p => p.Permission).ToList(),
                     Roles = x.Roles.Select(r => new EntityDTO(r.Id, r.Name)).ToList()
@@ -258,14 +263,14 @@ namespace Continua.Services
 
         /// <summary>
         /// The permissions that can be given on a project, as GetPermissionsForConfigurations gives
-        /// those of a configuration.
+        /// those of a configuration; creating projects is given on the server alone.
         /// </summary>
         public IEnumerable<PermissionDTO> GetPermissionsForProjects()
         {
             try
             {
                 var projects = new ProjectsPermissionSet();
-                return projects.GetPermissions().Select(x => new PermissionDTO(projects.Category, x.Name, x.DisplayName, x.Description, x.Includes)).ToList();
+                return projects.GetPermissions().Where(x => x.Name != ProjectsPermissionSet.Create).Select(x => new PermissionDTO(projects.Category, x.Name, x.DisplayName, x.Description, x.Includes)).ToList();
             }
             catch (Exception ex)
             {

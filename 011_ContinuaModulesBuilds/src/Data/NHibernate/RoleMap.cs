@@ -14,6 +14,7 @@ namespace Continua.Modules.Builds.Data.NHibernate
             Table(Database.TableNames.EscapeTableName("core_role"));
             Id(x => x.Id).GeneratedBy.GuidComb();
             Map(x => x.Name).Not.Nullable();
+            HasMany(x => x.Permissions).Table(Database.TableNames.RolePermission).KeyColumn("RoleId").Not.KeyNullable().Element("Permission");
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Continua.Modules.Builds.Data.NHibernate
         {
             Table(Database.TableNames.EscapeTableName("core_securityentity"));
             Id(x => x.Id).GeneratedBy.GuidComb();
+            HasManyToMany(x => x.Groups).Table(Database.TableNames.SecurityEntityGroup).ParentKeyColumn("SecurityEntityId").ChildKeyColumn("GroupId").Cascade.None();
         }
     }
 
@@ -27,6 +28,8 @@ namespace Continua.Modules.Builds.Data.NHibernate
             Map(x => x.FirstName).Not.Nullable();
             Map(x => x.LastName).Not.Nullable();
             Map(x => x.Email).Not.Nullable();
+            Map(x => x.Password);
+            Map(x => x.Enabled).Not.Nullable();
             Map(x => x.Archived).Not.Nullable();
         }
     }

@@ -6,7 +6,5 @@ namespace Continua.Core.Entities
     public class Group : SecurityEntity
     {
         public virtual string Name { get; set; }
-
-        public virtual string Description { get; set; }
     }
 }

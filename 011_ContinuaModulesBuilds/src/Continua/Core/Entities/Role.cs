@@ -14,8 +14,6 @@ namespace Continua.Core.Entities
 
         public virtual string Name { get; set; }
 
-        public virtual string Description { get; set; }
-
         /// <summary>
         /// The names of the permissions the role grants.
         /// </summary>
