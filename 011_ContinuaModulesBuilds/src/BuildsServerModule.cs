@@ -86,6 +86,8 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterUnitTestsAndCleanup(ContainerBuilder builder)
         {
+            builder.RegisterType<UnitTests.UnitTestManager>().As<UnitTests.IUnitTestManager>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildExpirationPolicyManager>().As<IBuildExpirationPolicyManager>().InstancePerLifetimeScope();
         }
 
         /// <summary>

@@ -26,10 +26,12 @@ namespace Continua.Modules.Builds
         Build CreateNewUsersBuild(Configuration configuration, User user, BuildPriority priority, IDictionary<string, string> variables, BuildChangesetAssociationOptions associationOptions, IDictionary<Guid, ChangesetIdentifier> repositoryChangesetIdentifiers, string comment, bool forceRepositoryCheck, bool accumulateChanges, bool skipQueueConditions, string clientIpAddress);
         Build CreateNewUsersBuildFromExistingBuild(Build build, bool withOptions, bool skipQueueConditions, bool ignoreMissingRepos, Common.BuildPriority buildPriority, string comment, Dictionary<string, string> variables, User user, string clientIpAddress);
         Build? GetBuildById(int id, bool checkPermission = true, bool throwIfMissing = true);
+        Build GetPreviousCompletedBuild(Build build, Stage stage);
         BuildStatusUpdateResult TryUpdateStatus(Build build, BuildState newState, bool forceStateChange, bool updateStatusHistory, string message);
         Continua.Shared.Variables.VariableNamespace GetInitialVariableNamespaceForStage(Stage stage);
         FuncResult ExpandServerSharedResourceLockAcquireExpressionLabels(Build build, List<SharedResourceLock> sharedResourceLockList);
         IDictionary<string, List<KeyValuePair<string, string>>> GetExpandedVariablePrompts(Configuration configuration);
+        IDictionary<Guid, List<BuildCleanupInfo>> GetBuildCleanupInfoDictionaryForConfigurationList(List<Guid> configIds, BuildFetchType buildFetchType);
         IEnumerable<Build> GetAccumulatingBuildsForChangeset(ChangesetDTO? changeset);
         IEnumerable<Build> GetAccumulatingQueuedBuildsForTriggerConfiguration(Trigger trigger);
         IEnumerable<Build> GetBuildsForConfigurationByStates(Configuration config, params BuildState[] states);

@@ -1,5 +1,6 @@
 using Continua.Modules.Builds.Common;
 using System;
+using System.ComponentModel.DataAnnotations;
 
 namespace Continua.Modules.Builds
 {
@@ -39,16 +40,19 @@ namespace Continua.Modules.Builds
 		/// <summary>
 		/// Clean up entries older or Build finishing time newer than this number
 		/// </summary>
+		[Range(0, Int32.MaxValue)]
 		public virtual Int32 ExpiryCount { get; set; }
 
 		/// <summary>
 		/// Keep at least this number of entries
 		/// </summary>
+		[Range(0, Int32.MaxValue)]
 		public virtual Int32 MinimumBuilds { get; set; }
 
 		/// <summary>
 		/// Keep at most this number of entries
 		/// </summary>
+		[Range(0, Int32.MaxValue)]
 		public virtual Int32 MaximumBuilds { get; set; }
 
 		/// <summary>
