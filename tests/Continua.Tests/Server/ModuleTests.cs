@@ -25,7 +25,7 @@ namespace Continua.Tests.Server
             "ArtifactTransferService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
             "BuildEventHandlerController: Continua.IServerInfo",
             "BuildEventHandlerService: Continua.Projects.IProjectManager",
-            "BuildExpirationPolicyService: Continua.Modules.Builds.IBuildExpirationPolicyManager",
+            "BuildExpirationPolicyService: Continua.Modules.Builds.IConfigurationManager",
             "BuildLogService: Continua.Modules.Builds.IBuildController",
             "BuildService: Continua.Modules.Builds.IConfigurationManager",
             "BuildUIService: Continua.Modules.Builds.Agents.IServerAgentCompatibilityCache",
@@ -39,7 +39,7 @@ namespace Continua.Tests.Server
             "SharedResourceService: Continua.SharedResources.ISharedResourceManager",
             "TriggerController: Continua.IServerInfo",
             "TriggerService: Continua.Projects.IProjectManager",
-            "UnitTestService: Continua.Modules.Builds.UnitTests.IUnitTestManager",
+            "UnitTestService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
             "VariablesService: Continua.Variables.IVariableNamespaceManager",
         };
 
