@@ -630,7 +630,7 @@ namespace Continua.Modules.Builds.Services
 				var buildComment = build.Comments.FirstOrDefault(x => x.Hash == commentId);
 				if (buildComment != null && !string.IsNullOrWhiteSpace(message))
 				{
-					if (!_authorizationManager.HasAllPermissions(build.Configuration, "Configuration.Administrators") && _session.CurrentUser != buildComment.User)
+					if (!_authorizationManager.HasAllPermissions(build.Configuration, "Configurations.Administrator") && _session.CurrentUser != buildComment.User)
 					{
 						throw new SecurityException("Only configuration administrators can edit comments made by other users");
 					}
@@ -682,7 +682,7 @@ namespace Continua.Modules.Builds.Services
 					return false;
 				}
 
-				if (!_authorizationManager.HasAllPermissions(build.Configuration, "Configuration.Administrators") && _session.CurrentUser != comment.User)
+				if (!_authorizationManager.HasAllPermissions(build.Configuration, "Configurations.Administrator") && _session.CurrentUser != comment.User)
 				{
 					throw new SecurityException("Only configuration administrators can delete comments made by other users");
 				}
