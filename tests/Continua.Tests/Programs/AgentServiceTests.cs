@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Continua.Tests.Programs
 {
-    public partial class AgentServiceTests
+    public class AgentServiceTests
     {
         [Fact]
         public void HelpListsTheRunModes()

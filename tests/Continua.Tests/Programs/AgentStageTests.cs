@@ -25,7 +25,7 @@ using Xunit;
 
 namespace Continua.Tests.Programs
 {
-    public partial class AgentServiceTests
+    public class AgentStageTests
     {
         /// <summary>
         /// The agent's stage job, in an application domain of its own that reads the agent's settings
