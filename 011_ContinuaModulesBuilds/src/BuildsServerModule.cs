@@ -65,6 +65,15 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterCore(ContainerBuilder builder)
         {
+            CoreDTOMappings.Configure();
+            builder.RegisterType<global::Continua.Projects.ProjectManager>().As<global::Continua.Projects.IProjectManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Properties.ServerPropertyManager>().As<global::Continua.Properties.IServerPropertyManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ServerInfo>().As<IServerInfo>().SingleInstance();
+            builder.RegisterType<global::Continua.Properties.PropertyCollectorManager>().As<global::Continua.Properties.IPropertyCollectorManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Variables.VariableNamespaceManager>().As<global::Continua.Variables.IVariableNamespaceManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.SharedResources.SharedResourceManager>().As<global::Continua.SharedResources.ISharedResourceManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.ActivityStream.ActivityStreamManager>().As<global::Continua.ActivityStream.IActivityStreamManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Services.CoreService>().As<global::Continua.Common.Services.Contracts.ICoreService>().InstancePerLifetimeScope();
         }
 
         /// <summary>

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Continua.Shared;
+using Continua.Shared.PropertyCollectors;
+using Continua.Shared.PropertyCollectors.PlugIns;
 
 namespace Continua.Properties
 {
@@ -9,5 +12,25 @@ namespace Continua.Properties
     public interface IPropertyCollectorManager
     {
         IList<PropertyCollector> GetPropertyCollectors(bool includeServerCollectors);
+
+        /// <summary>
+        /// A page of the collectors, filtered on the namespace and sorted by Paging.Sort or the
+        /// namespace.
+        /// </summary>
+        IPageableEnumeration<PropertyCollector> GetPropertyCollectors(Paging paging);
+
+        PropertyCollector GetPropertyCollectorById(Guid id);
+
+        /// <summary>
+        /// Changes the collector with the id, or makes a new one (a user's) for an empty id.
+        /// </summary>
+        PropertyCollector SavePropertyCollector(Guid id, string @namespace, PropertyCollectorRunOn runOn, PropertyCollectorPlugIn plugIn);
+
+        PropertyCollector DeletePropertyCollector(Guid id);
+
+        /// <summary>
+        /// Sets the collector's plug-in back to the one the server stored.
+        /// </summary>
+        PropertyCollector RevertPropertyCollector(Guid id);
     }
 }

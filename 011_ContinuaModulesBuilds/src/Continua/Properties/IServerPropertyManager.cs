@@ -21,5 +21,24 @@ namespace Continua.Properties
         /// The properties keyed "Namespace.Name"; a null namespace gives all of them.
         /// </summary>
         IDictionary<string, string> GetPropertiesAsDictionary(string @namespace);
+
+        PropertyDTO GetPropertyById(Guid id);
+
+        /// <summary>
+        /// Stores the value of the property with the DTO's id, or of a new one under the DTO's
+        /// namespace and name; updateDefault makes the value the property's default too.
+        /// </summary>
+        PropertyDTO SetProperty(PropertyDTO propertyDTO, bool updateDefault);
+
+        /// <summary>
+        /// Deletes a property a user made (null back), otherwise sets it back to its default or
+        /// collected value.
+        /// </summary>
+        PropertyDTO UnsetProperty(Guid id);
+
+        /// <summary>
+        /// Stores the values that the collectors running on the server collect.
+        /// </summary>
+        void CollectProperties(IEnumerable<PropertyCollector> collectors);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Continua.API.PlugIns;
 using Continua.Shared.PropertyCollectors;
 using Continua.Shared.Descriptors;
 using Continua.Shared.PropertyCollectors.PlugIns;
@@ -36,11 +37,47 @@ namespace Continua.Properties
         public virtual bool UserCreated { get; set; }
 
         /// <summary>
+        /// The plug-in as the server first stored it, which a revert brings back; null for a
+        /// collector a user made.
+        /// </summary>
+        public virtual PropertyCollectorPlugIn DefaultPlugIn { get; set; }
+
+        /// <summary>
+        /// The plug-in as stored (XML).
+        /// </summary>
+        public virtual string PlugInString
+        {
+            get => Serialize(PlugIn);
+            set => PlugIn = Deserialize(value);
+        }
+
+        public virtual string DefaultPlugInString
+        {
+            get => Serialize(DefaultPlugIn);
+            set => DefaultPlugIn = Deserialize(value);
+        }
+
+        /// <summary>
+        /// Whether the plug-in differs from the one the server stored.
+        /// </summary>
+        public virtual bool IsOverridden => DefaultPlugIn != null && PlugInString != DefaultPlugInString;
+
+        /// <summary>
         /// The descriptor of the properties the collector provides, under its namespace.
         /// </summary>
         public virtual IHierarchicalDescriptor GetDescriptor()
         {
             return PlugIn.GetDescriptor(Namespace);
+        }
+
+        private static string Serialize(PropertyCollectorPlugIn plugIn)
+        {
+            return plugIn == null ? null : PluginXMLSerializer<PropertyCollectorPlugIn>.Serialize(plugIn);
+        }
+
+        private static PropertyCollectorPlugIn Deserialize(string value)
+        {
+            return string.IsNullOrEmpty(value) ? null : PluginXMLSerializer<PropertyCollectorPlugIn>.Deserialize(value);
         }
     }
 }

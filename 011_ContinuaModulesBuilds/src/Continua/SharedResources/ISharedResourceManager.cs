@@ -38,7 +38,8 @@ namespace Continua.SharedResources
         List<Guid> GetSharedResourceItemIds(Guid sharedResourceId, Guid? agentId);
 
         /// <summary>
-        /// Checks a save and returns the ids of the configurations using items the save removes.
+        /// Checks a save and returns the ids of the items the save removes, whose use by
+        /// configurations is then removed.
         /// </summary>
         IList<Guid> ValidateSharedResourceSave(Guid id, Guid? agentId, string @namespace, string name, SharedResourceType type, IList<SharedResourceItemDTO> items);
 
