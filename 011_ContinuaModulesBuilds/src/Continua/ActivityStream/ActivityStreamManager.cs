@@ -6,7 +6,8 @@ namespace Continua.ActivityStream
 {
     /// <summary>
     /// Records activities on core_activity in the session's unit of work; the caller saves the
-    /// changes. The project is the securable itself or the nearest project above it.
+    /// changes. The project is the securable itself or the nearest project above it; the user is
+    /// the session's when it is a stored one.
     /// </summary>
     internal class ActivityStreamManager : IActivityStreamManager
     {
@@ -36,7 +37,7 @@ namespace Continua.ActivityStream
                 Date = DateTime.UtcNow,
                 Action = action,
                 Message = args == null || args.Length == 0 ? message : string.Format(CultureInfo.CurrentCulture, message, args),
-                UserId = user == null || user.IsSystem ? (Guid?)null : user.Id,
+                UserId = user != null && _session.Database.Contains(user) ? user.Id : (Guid?)null,
                 ProjectId = project?.Id
             });
         }

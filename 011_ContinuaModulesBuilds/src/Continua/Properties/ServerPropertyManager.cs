@@ -105,7 +105,8 @@ namespace Continua.Properties
                     ElementType = propertyDTO.PropertyType,
                     Description = propertyDTO.Description,
                     IsUserCreated = !hasDefault,
-                    DefaultOrCollectedValue = defaultValue
+                    DefaultOrCollectedValue = defaultValue,
+                    Value = propertyDTO.Value ?? string.Empty
                 };
                 _session.Database.Insert(property);
             }

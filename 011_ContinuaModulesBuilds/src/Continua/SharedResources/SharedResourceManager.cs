@@ -124,21 +124,16 @@ namespace Continua.SharedResources
             ValidateSharedResourceSave(id, agentId, @namespace, name, type, items);
 
             var database = _session.Database;
-            SharedResource resource;
-            if (id == Guid.Empty)
-            {
-                resource = new SharedResource { ForAgent = agentId.HasValue };
-                database.Insert(resource);
-            }
-            else
-            {
-                resource = GetSharedResource(id) ?? throw new ResourceNotFoundException("shared resource", "id", id);
-            }
+            var resource = id == Guid.Empty
+                ? new SharedResource { ForAgent = agentId.HasValue }
+                : GetSharedResource(id) ?? throw new ResourceNotFoundException("shared resource", "id", id);
             resource.Namespace = @namespace;
             resource.Name = name;
             resource.Type = type;
             resource.AllowAutomaticLabelCreation = allowAutomaticLabelCreation;
             resource.AllowBuildCompletedTriggersToExceededQuota = allowBuildCompletedTriggersToExceededQuota;
+            if (id == Guid.Empty)
+                database.Insert(resource);
 
             foreach (var removed in RemovedItems(resource, agentId, items).ToList())
             {
@@ -160,7 +155,7 @@ namespace Continua.SharedResources
                 var item = FindItem(resource, itemDTO);
                 if (item == null)
                 {
-                    item = new SharedResourceItem { SharedResource = resource, ForAgent = resource.ForAgent };
+                    item = new SharedResourceItem { SharedResource = resource, ForAgent = resource.ForAgent, Label = itemDTO.Label?.Trim() };
                     resource.Items.Add(item);
                     database.Insert(item);
                 }
@@ -174,7 +169,7 @@ namespace Continua.SharedResources
                 var quota = item.GetQuotaItem(agentId.Value);
                 if (quota == null)
                 {
-                    quota = new SharedResourceItemQuota { AgentId = agentId.Value, SharedResourceItem = item };
+                    quota = new SharedResourceItemQuota { AgentId = agentId.Value, SharedResourceItem = item, Quota = itemDTO.Quota };
                     item.Quotas.Add(quota);
                     database.Insert(quota);
                 }
