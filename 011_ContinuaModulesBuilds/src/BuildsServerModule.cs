@@ -88,6 +88,9 @@ namespace Continua.Modules.Builds
             // Membership
             serviceDirectory.Register<IMembershipService, MembershipService>();
 
+            // Core
+            serviceDirectory.Register<ICoreService, CoreService>();
+
             // Builds, kept last: the agents' services, which agents on other machines call over TCP
             // (RegisterIP, where the start ends under Mono: README, Known limits).
             serviceDirectory.Register<IAgentCallbackService, AgentCallbackService>();
@@ -184,7 +187,7 @@ namespace Continua.Modules.Builds
             builder.RegisterType<global::Continua.Variables.VariableNamespaceManager>().As<global::Continua.Variables.IVariableNamespaceManager>().InstancePerLifetimeScope();
             builder.RegisterType<global::Continua.SharedResources.SharedResourceManager>().As<global::Continua.SharedResources.ISharedResourceManager>().InstancePerLifetimeScope();
             builder.RegisterType<global::Continua.ActivityStream.ActivityStreamManager>().As<global::Continua.ActivityStream.IActivityStreamManager>().InstancePerLifetimeScope();
-            builder.RegisterType<global::Continua.Services.CoreService>().As<global::Continua.Common.Services.Contracts.ICoreService>().InstancePerLifetimeScope();
+            builder.RegisterType<CoreService>().As<ICoreService>().InstancePerLifetimeScope();
         }
 
         /// <summary>
