@@ -88,6 +88,9 @@ namespace Continua.Modules.Builds
             // Membership
             serviceDirectory.Register<IMembershipService, MembershipService>();
 
+            // Core
+            serviceDirectory.Register<ICoreService, CoreService>();
+
             // Builds, kept last: the agents' services, which agents on other machines call over TCP
             // (RegisterIP, where the start ends under Mono: README, Known limits).
             serviceDirectory.Register<IAgentCallbackService, AgentCallbackService>();
@@ -176,6 +179,15 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterCore(ContainerBuilder builder)
         {
+            CoreDTOMappings.Configure();
+            builder.RegisterType<global::Continua.Projects.ProjectManager>().As<global::Continua.Projects.IProjectManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Properties.ServerPropertyManager>().As<global::Continua.Properties.IServerPropertyManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ServerInfo>().As<IServerInfo>().SingleInstance();
+            builder.RegisterType<global::Continua.Properties.PropertyCollectorManager>().As<global::Continua.Properties.IPropertyCollectorManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Variables.VariableNamespaceManager>().As<global::Continua.Variables.IVariableNamespaceManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.SharedResources.SharedResourceManager>().As<global::Continua.SharedResources.ISharedResourceManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.ActivityStream.ActivityStreamManager>().As<global::Continua.ActivityStream.IActivityStreamManager>().InstancePerLifetimeScope();
+            builder.RegisterType<CoreService>().As<ICoreService>().InstancePerLifetimeScope();
         }
 
         /// <summary>
