@@ -123,7 +123,7 @@ namespace Continua.Web.Builds.Controllers
                     else if (!projectId.HasValue)
                         rule.InheritedScopeUrl = string.Empty;
                     else
-                        rule.InheritedScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { policyRule.ProjectSlug }) : string.Empty;
+                        rule.InheritedScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { slug = policyRule.ProjectSlug }) : string.Empty;
                 }
 
                 rule.OverriddenScopeUrl = string.Empty;
@@ -135,7 +135,7 @@ namespace Continua.Web.Builds.Controllers
                         if (!projectId.HasValue)
                             rule.OverriddenScopeUrl = string.Empty;
                         else
-                            rule.OverriddenScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { policyRule.ProjectSlug }) : string.Empty;
+                            rule.OverriddenScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { slug = policyRule.ProjectSlug }) : string.Empty;
                     }
                     else
                         rule.OverriddenScopeUrl = HasPermissions("Administration.ManageCIServer") ? Url.Action("index", "_cleanup") : string.Empty;
@@ -227,7 +227,7 @@ namespace Continua.Web.Builds.Controllers
                     else if (!projectId.HasValue)
                         rule.InheritedScopeUrl = string.Empty;
                     else
-                        rule.InheritedScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { policyRule.ProjectSlug }) : string.Empty;
+                        rule.InheritedScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { slug = policyRule.ProjectSlug }) : string.Empty;
                 }
 
                 rule.OverriddenScopeUrl = string.Empty;
@@ -238,7 +238,7 @@ namespace Continua.Web.Builds.Controllers
                         if (!projectId.HasValue)
                             rule.OverriddenScopeUrl = string.Empty;
                         else
-                            rule.OverriddenScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { policyRule.ProjectSlug }) : string.Empty;
+                            rule.OverriddenScopeUrl = HasProjectEditPermissions(projectId) ? Url.Action("cleanup", "projectwizard", new { slug = policyRule.ProjectSlug }) : string.Empty;
                     }
                     else
                     {
