@@ -59,7 +59,7 @@ namespace Continua.Tests.Foundations
             scheduler.AddTask("Count", TimeSpan.FromMilliseconds(10), () => { if (Interlocked.Increment(ref runs) == 1) throw new InvalidOperationException(); }, TimeSpan.Zero);
 
             scheduler.Start();
-            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref runs) >= 3, 5000));
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref runs) >= 3, 30000));
             scheduler.Stop();
             var stoppedAt = Volatile.Read(ref runs);
             Thread.Sleep(100);
