@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Serves the web application (051_ContinuaWebBuilds/Web, built by `dotnet build Continua.sln`) under Mono:
-# fastcgi-mono-server4 behind nginx on http://localhost:PORT/ until stopped.
+# fastcgi-mono-server4 (on the loopback FASTCGI_PORT, its default address) behind nginx on http://localhost:PORT/ until stopped.
 # Usage: serve.sh [PORT [FASTCGI_PORT]]   (defaults 8080 and 9100)
 set -euo pipefail
 export PATH="$PATH:/usr/sbin:/sbin"
@@ -11,7 +11,7 @@ fastcgi_port=${2:-9100}
 run=$(mktemp -d)
 sed -e "s/@PORT@/$port/" -e "s/@FASTCGI_PORT@/$fastcgi_port/" -e "s|@WEB@|$web|" "$here/nginx.conf" > "$run/nginx.conf"
 
-fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:127.0.0.1:"$fastcgi_port" &
+fastcgi-mono-server4 /applications=/:"$web" /socket=tcp:"$fastcgi_port" &
 fastcgi=$!
 nginx -p "$run" -c "$run/nginx.conf" &
 server=$!
