@@ -1,4 +1,6 @@
 using Autofac;
+using Continua.Common.Services.Contracts;
+using Continua.Membership;
 using Continua.Modules.Builds.API.EventHandlers;
 using Continua.Modules.Builds.API.Metrics;
 using Continua.Modules.Builds.Agents;
@@ -22,6 +24,7 @@ using Continua.Modules.Builds.Services.DataTransferObjects;
 using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Modules.Builds.Triggers;
 using Continua.Modules.Builds.Variables;
+using Continua.Services;
 using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
 using Continua.Shared.Data;
@@ -81,6 +84,12 @@ namespace Continua.Modules.Builds
             serviceDirectory.Register<ITriggerService, TriggerService>();
             serviceDirectory.Register<IUnitTestService, UnitTestService>();
             serviceDirectory.Register<IVariablesService, VariablesService>();
+
+            // Membership
+            serviceDirectory.Register<IMembershipService, MembershipService>();
+
+            // Core
+            serviceDirectory.Register<ICoreService, CoreService>();
 
             // Builds, kept last: the agents' services, which agents on other machines call over TCP
             // (RegisterIP, where the start ends under Mono: README, Known limits).
@@ -154,6 +163,14 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterMembership(ContainerBuilder builder)
         {
+            TypeRegistry<PermissionSet>.Register<AdministrationPermissionSet>();
+            TypeRegistry<PermissionSet>.Register<ProjectsPermissionSet>();
+            builder.RegisterType<AuthorizationManager>().As<IAuthorizationManager>().InstancePerLifetimeScope();
+            builder.RegisterType<AclManager>().As<IAclManager>().InstancePerLifetimeScope();
+            builder.RegisterType<UserManager>().As<IUserManager>().InstancePerLifetimeScope();
+            builder.RegisterType<GroupManager>().As<IGroupManager>().InstancePerLifetimeScope();
+            builder.RegisterType<RoleManager>().As<IRoleManager>().InstancePerLifetimeScope();
+            builder.RegisterType<MembershipService>().As<IMembershipService>().InstancePerLifetimeScope();
         }
 
         /// <summary>
@@ -162,6 +179,15 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterCore(ContainerBuilder builder)
         {
+            CoreDTOMappings.Configure();
+            builder.RegisterType<global::Continua.Projects.ProjectManager>().As<global::Continua.Projects.IProjectManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Properties.ServerPropertyManager>().As<global::Continua.Properties.IServerPropertyManager>().InstancePerLifetimeScope();
+            builder.RegisterType<ServerInfo>().As<IServerInfo>().SingleInstance();
+            builder.RegisterType<global::Continua.Properties.PropertyCollectorManager>().As<global::Continua.Properties.IPropertyCollectorManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.Variables.VariableNamespaceManager>().As<global::Continua.Variables.IVariableNamespaceManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.SharedResources.SharedResourceManager>().As<global::Continua.SharedResources.ISharedResourceManager>().InstancePerLifetimeScope();
+            builder.RegisterType<global::Continua.ActivityStream.ActivityStreamManager>().As<global::Continua.ActivityStream.IActivityStreamManager>().InstancePerLifetimeScope();
+            builder.RegisterType<CoreService>().As<ICoreService>().InstancePerLifetimeScope();
         }
 
         /// <summary>
@@ -188,6 +214,8 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterUnitTestsAndCleanup(ContainerBuilder builder)
         {
+            builder.RegisterType<UnitTests.UnitTestManager>().As<UnitTests.IUnitTestManager>().InstancePerLifetimeScope();
+            builder.RegisterType<BuildExpirationPolicyManager>().As<IBuildExpirationPolicyManager>().InstancePerLifetimeScope();
         }
 
         /// <summary>

@@ -14,7 +14,8 @@ namespace Continua.Core.Entities
         }
 
         /// <summary>
-        /// The project or configuration the list belongs to.
+        /// The id of the project or configuration the list belongs to; Guid.Empty for the server
+        /// as a whole.
         /// </summary>
         public virtual Guid SecurableId { get; set; }
 
