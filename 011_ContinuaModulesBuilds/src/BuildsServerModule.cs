@@ -72,6 +72,9 @@ namespace Continua.Modules.Builds
         /// </summary>
         private static void RegisterConfigurationsAndRepositories(ContainerBuilder builder)
         {
+            builder.RegisterType<ConfigurationManager>().As<IConfigurationManager>().InstancePerLifetimeScope();
+            builder.RegisterType<Repositories.RepositoryManager>().As<Repositories.IRepositoryManager>().InstancePerLifetimeScope();
+            builder.RegisterType<Repositories.RepositoryMonitor>().As<Repositories.IRepositoryMonitor>().As<IStartableSingleton>().As<IStoppableSingleton>().SingleInstance();
         }
 
         /// <summary>
