@@ -578,10 +578,11 @@ namespace Continua.Modules.Builds
             return trigger;
         }
 
-        public IList<Trigger> GetTriggers(List<Guid> configIds = null, bool returnDisabled = true) =>
-            Database.Query<Trigger>().Where(t => !t.Archived && !t.Configuration.Archived
-                                                 && (configIds == null || configIds.Contains(t.Configuration.Id))
-                                                 && (returnDisabled || (t.Enabled && t.Configuration.Enabled))).ToList();
+        public IList<Trigger> GetTriggers(List<Guid> configIds = null, bool returnDisabled = true)
+        {
+            var triggers = Database.Query<Trigger>().Where(t => !t.Archived && !t.Configuration.Archived && (returnDisabled || (t.Enabled && t.Configuration.Enabled)));
+            return (configIds == null ? triggers : triggers.Where(t => configIds.Contains(t.Configuration.Id))).ToList();
+        }
 
         public List<Trigger> GetEnabledTriggersToRun(IEnumerable<Guid> list)
         {

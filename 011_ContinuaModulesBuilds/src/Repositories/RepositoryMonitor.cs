@@ -15,7 +15,8 @@ namespace Continua.Modules.Builds.Repositories
     /// Holds a RepositoryChecker for each enabled repository and, on each pass, starts the checks
     /// that are due and persists the changesets of those that finished (the changeset update
     /// manager then publishes them to the triggers). Repository changes reach it as
-    /// EntityChangedMessage and are applied on the monitor's thread.
+    /// EntityChangedMessage and are applied on the monitor's thread. The application state is the
+    /// running program's; a container built without the program has none.
     /// </summary>
     public class RepositoryMonitor : BackgroundMonitor, IRepositoryMonitor, IConsumerOf<EntityChangedMessage<Repository>>
     {
@@ -33,7 +34,7 @@ namespace Continua.Modules.Builds.Repositories
         private readonly object _lock = new object();
         private bool _loadAll = true;
 
-        public RepositoryMonitor(ILogger log, ISessionFactory sessionFactory, IMessageBroker messaging, IApplicationState applicationState, IServerInfo serverInfo)
+        public RepositoryMonitor(ILogger log, ISessionFactory sessionFactory, IMessageBroker messaging, IServerInfo serverInfo, IApplicationState applicationState = null)
             : base(log)
         {
             _sessionFactory = sessionFactory;
