@@ -266,7 +266,8 @@ namespace Continua.Modules.Builds.Repositories
             string pathExcludeFilters, string pathIncludeFilters, IDictionary<string, string> plugInProperties, bool enabled, bool checkoutFiles,
             int timeout, Project project, Configuration config)
         {
-            var plugIn = PlugInManager<RepositoryPlugIn>.CreatePlugInInstance(plugInName, plugInProperties, throwValidationExceptions: true);
+            var plugIn = PlugInManager<RepositoryPlugIn>.CreatePlugInInstance(plugInName, plugInProperties, throwValidationExceptions: true)
+                         ?? throw new ValidationException($"The repository type '{plugInName}' could not be loaded.");
             var repository = new Repository(name, plugIn)
             {
                 Interval = pollingInterval,

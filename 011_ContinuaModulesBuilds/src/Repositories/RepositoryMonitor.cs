@@ -30,6 +30,7 @@ namespace Continua.Modules.Builds.Repositories
         private readonly IServerInfo _serverInfo;
         private readonly DynamicSemaphore _semaphore = new DynamicSemaphore(MaximumConcurrentChecks);
         private readonly ConcurrentDictionary<Guid, RepositoryChecker> _checkers = new ConcurrentDictionary<Guid, RepositoryChecker>();
+        private readonly ConcurrentDictionary<Guid, bool> _pollRequests = new ConcurrentDictionary<Guid, bool>();
         private readonly HashSet<Guid> _changedRepositoryIds = new HashSet<Guid>();
         private readonly object _lock = new object();
         private bool _loadAll = true;
@@ -69,10 +70,18 @@ namespace Continua.Modules.Builds.Repositories
             {
                 if (IsStopping)
                     return;
+                var id = checker.Repository.Id;
+                // A poll asked for is kept until a check starts after it, so one asked for while a
+                // check runs is not lost when that check finishes.
+                var polled = _pollRequests.ContainsKey(id) && checker.State == RepositoryCheckerState.Idle;
+                if (polled)
+                    checker.IgnoreRepositoryIntervalOnce();
                 if (checker.IsInDowntimePeriod() && !checker.Repository.IsUninitialised)
                     continue;
                 if (checker.Check())
                     checker.PersistChanges(_sessionFactory);
+                if (polled && checker.State == RepositoryCheckerState.Busy)
+                    _pollRequests.TryRemove(id, out _);
             }
         }
 
@@ -135,16 +144,17 @@ namespace Continua.Modules.Builds.Repositories
         /// </summary>
         public string InitiatePoll(Guid repositoryId)
         {
-            if (_checkers.TryGetValue(repositoryId, out var checker))
+            _pollRequests[repositoryId] = true;
+            var loaded = _checkers.TryGetValue(repositoryId, out var checker);
+            if (!loaded)
             {
-                checker.IgnoreRepositoryIntervalOnce();
-                ForcePoll();
-                return $"Repository '{checker.Repository.Name}' will be checked for changes.";
+                lock (_lock)
+                    _changedRepositoryIds.Add(repositoryId);
             }
-            lock (_lock)
-                _changedRepositoryIds.Add(repositoryId);
             ForcePoll();
-            return "The repository will be checked for changes once it has been loaded.";
+            return loaded
+                ? $"Repository '{checker.Repository.Name}' will be checked for changes."
+                : "The repository will be checked for changes once it has been loaded.";
         }
 
         /// <summary>
