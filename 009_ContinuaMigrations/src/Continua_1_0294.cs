@@ -1,5 +1,4 @@
 using Continua.Modules.Builds.Common;
-using Continua.Modules.Builds.Enums;
 using FluentMigrator;
 
 namespace Continua.Migrations
@@ -9,8 +8,7 @@ namespace Continua.Migrations
 	/// creates: the include files of a report definition, the default branch expression of a
 	/// configuration's repository, the type of a build's first tag in the two summary views, whether
 	/// a shared resource lets build-completed triggers exceed its quota, and the agent host name and
-	/// port of a shared resource item quota; the stage definition's artifact registration results
-	/// become a set of flags.
+	/// port of a shared resource item quota.
 	/// </summary>
 	[Migration(294, "Add report include files, default branch expression and first tag type")]
 	public class Continua_1_0294 : Migration
@@ -22,17 +20,6 @@ namespace Continua.Migrations
 			Alter.Table("core_sharedresource").AddColumn("allowbuildcompletedtriggerstoexceededquota").AsBoolean().NotNullable().WithDefaultValue(false);
 			Alter.Table("core_sharedresourceitemquota").AddColumn("agenthostname").AsString(256).Nullable()
 				.AddColumn("agentport").AsInt32().NotNullable().WithDefaultValue(0);
-
-			// A stage definition's RegisterArtifactsForResults is a set of ResultFlag values, which the
-			// boolean of version 0 cannot hold: the column becomes an integer, and a stage that had it
-			// on gets the stage definition's default set (every result but Undefined and Timeout).
-			const string registerColumn = "registerartifactsforresults";
-			const string flagsColumn = "registerartifactsforresultsflags";
-			Alter.Table("builds_stagedefinition").AddColumn(flagsColumn).AsInt32().NotNullable()
-				.WithDefaultValue((int)(ResultFlag.All & ~ResultFlag.Undefined & ~ResultFlag.Timeout));
-			Update.Table("builds_stagedefinition").Set(new { registerartifactsforresultsflags = 0 }).Where(new { registerartifactsforresults = false });
-			Delete.Column(registerColumn).FromTable("builds_stagedefinition");
-			Rename.Column(flagsColumn).OnTable("builds_stagedefinition").To(registerColumn);
 
 			// The views are those of versions 291 and 185 with firsttagtype added after
 			// firsttagname.
