@@ -19,25 +19,6 @@ namespace Continua.Tests.Server
         /// </summary>
         private static readonly string[] NotYetResolvable =
         {
-            "AgentRegistrationService: Continua.Modules.Builds.IConfigurationManager",
-            "ArtifactService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
-            "ArtifactTransferService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
-            "BuildEventHandlerService: Continua.Modules.Builds.IConfigurationManager",
-            "BuildExpirationPolicyService: Continua.Modules.Builds.IConfigurationManager",
-            "BuildLogService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
-            "BuildService: Continua.Modules.Builds.IConfigurationManager",
-            "BuildUIService: Continua.Modules.Builds.IConfigurationManager",
-            "ConfigurationMetricsService: Continua.Modules.Builds.IConfigurationManager",
-            "ConfigurationService: Continua.Modules.Builds.IConfigurationManager",
-            "FileStreamingService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
-            "ImportExportService: Continua.Modules.Builds.IConfigurationManager",
-            "IssueService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
-            "ProjectService: Continua.Modules.Builds.IConfigurationManager",
-            "RepositoryService: Continua.Modules.Builds.Repositories.IRepositoryManager",
-            "SharedResourceService: Continua.Modules.Builds.IConfigurationManager",
-            "TriggerService: Continua.Modules.Builds.IConfigurationManager",
-            "UnitTestService: Continua.Modules.Builds.Repositories.IRepositoryMonitor",
-            "VariablesService: Continua.Modules.Builds.IConfigurationManager",
         };
 
         private readonly ServerFixture _server;
