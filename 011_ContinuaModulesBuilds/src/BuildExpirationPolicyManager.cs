@@ -215,6 +215,7 @@ namespace Continua.Modules.Builds
         /// </summary>
         public void ExecutePolicies(bool runNow = false, bool includeBuildsAlreadyCleanedUp = false, Guid? projectId = null, Guid? configurationId = null)
         {
+            var legacyUnitTestsExist = _unitTestManager.LegacyUnitTestsExist();
             var query = _session.Database.Query<Configuration>();
             if (configurationId != null)
                 query = query.Where(x => x.Id == configurationId.Value);
@@ -251,7 +252,7 @@ namespace Continua.Modules.Builds
                     selected.Add(pair.Key, pair.Value);
             }
 
-            CleanupBuilds(selected, metrics);
+            CleanupBuilds(selected, metrics, legacyUnitTestsExist);
 
             var policy = GetPolicy(projectId, configurationId);
             if (policy != null)
@@ -265,6 +266,7 @@ namespace Continua.Modules.Builds
 
         public void CleanupConfigurationBuilds(Guid configurationId, string configurationName, bool includePinnedBuilds)
         {
+            var legacyUnitTestsExist = _unitTestManager.LegacyUnitTestsExist();
             var configuration = _session.Database.Get<Configuration>(configurationId);
             var started = new CleanupStartedMessage(configurationName, configuration?.Project.Name);
             _messageBroker.Publish(started);
@@ -276,7 +278,7 @@ namespace Continua.Modules.Builds
                 .Where(x => x.State.IsFinished() && (includePinnedBuilds || x.Pinned == null))
                 .ToDictionary(x => x.Id, x => EverythingOfABuild);
 
-            CleanupBuilds(selected, metrics);
+            CleanupBuilds(selected, metrics, legacyUnitTestsExist);
 
             _messageBroker.Publish(new CleanupCompletedMessage(configurationName, started.ProjectName, metrics, started.StartedUtc) { ErrorMessage = metrics.FirstErrorMessage });
         }
@@ -285,6 +287,7 @@ namespace Continua.Modules.Builds
         {
             try
             {
+                var legacyUnitTestsExist = _unitTestManager.LegacyUnitTestsExist();
                 var build = _session.Database.Get<Build>(buildId);
                 if (build == null)
                     return true;
@@ -306,7 +309,7 @@ namespace Continua.Modules.Builds
                 }
 
                 var metrics = new CleanupMetrics();
-                CleanupBuilds(selected, metrics);
+                CleanupBuilds(selected, metrics, legacyUnitTestsExist);
                 return !metrics.ErrorsOccurred;
             }
             catch (Exception ex)
@@ -379,9 +382,11 @@ namespace Continua.Modules.Builds
 
         /// <summary>
         /// Removes of each build what its flags say, then has the agents delete the workspaces of
-        /// those that lose their agent workspace. A build that fails is counted and left.
+        /// those that lose their agent workspace. A build that fails is counted and left. Whether the
+        /// legacy unit test table is there is checked before the session reads any build: the check
+        /// drops an empty table, which waits for every transaction that has read the builds table.
         /// </summary>
-        private void CleanupBuilds(IDictionary<int, CleanupFlags> selected, CleanupMetrics metrics)
+        private void CleanupBuilds(IDictionary<int, CleanupFlags> selected, CleanupMetrics metrics, bool legacyUnitTestsExist)
         {
             metrics.BuildsToClean += selected.Count;
             var agentWorkspaces = new List<int>();
@@ -390,7 +395,7 @@ namespace Continua.Modules.Builds
                 try
                 {
                     var flags = pair.Value.HasFlag(CleanupFlags.Builds) ? EverythingOfABuild : pair.Value;
-                    CleanupBuild(_session.Database.Get<Build>(pair.Key), flags, metrics);
+                    CleanupBuild(_session.Database.Get<Build>(pair.Key), flags, metrics, legacyUnitTestsExist);
                     if (flags.HasFlag(CleanupFlags.AgentWorkspace))
                         agentWorkspaces.Add(pair.Key);
                 }
@@ -420,7 +425,7 @@ namespace Continua.Modules.Builds
             }
         }
 
-        private void CleanupBuild(Build build, CleanupFlags flags, CleanupMetrics metrics)
+        private void CleanupBuild(Build build, CleanupFlags flags, CleanupMetrics metrics, bool legacyUnitTestsExist)
         {
             var configurationId = build.Configuration.Id;
 
@@ -435,7 +440,7 @@ namespace Continua.Modules.Builds
 
             if (flags.HasFlag(CleanupFlags.Builds))
             {
-                DeleteBuild(build);
+                DeleteBuild(build, legacyUnitTestsExist);
                 _session.Database.SaveChanges();
                 metrics.BuildsCleaned++;
                 _buildUIDataCache.RemoveBuild(configurationId, build.Id);
@@ -505,13 +510,13 @@ namespace Continua.Modules.Builds
         /// artifacts, workspace and variables (the mapping cascades), after the rows that refer to
         /// it by id alone.
         /// </summary>
-        private void DeleteBuild(Build build)
+        private void DeleteBuild(Build build, bool legacyUnitTestsExist)
         {
             var database = (IDatabaseNH)_session.Database;
             database.CreateQuery($"delete from {typeof(BuildStatus).FullName} where BuildId = :id").SetInt32("id", build.Id).ExecuteUpdate();
             database.CreateQuery($"delete from {typeof(BuildEventHandlerBuildData).FullName} where BuildId = :id").SetInt32("id", build.Id).ExecuteUpdate();
             database.CreateQuery($"update {typeof(Build).FullName} set StartedFromBuild = null where StartedFromBuild.Id = :id").SetInt32("id", build.Id).ExecuteUpdate();
-            if (_unitTestManager.LegacyUnitTestsExist())
+            if (legacyUnitTestsExist)
                 database.CreateQuery($"delete from {typeof(LegacyUnitTest).FullName} where BuildId = :id").SetInt32("id", build.Id).ExecuteUpdate();
 
             _session.Database.Delete(build);

@@ -44,6 +44,10 @@ namespace Continua.Modules.Builds.UnitTests
 
         public void RegisterUnitTests(int buildId, Guid stageId, IList<UnitTest> unitTests, IList<MetricTotalDTO> metrics, bool isFirstCall)
         {
+            // Checked before this session reads a build: the check drops an empty legacy table,
+            // which waits for every transaction that has read the builds table.
+            var legacyUnitTestsExist = LegacyUnitTestsExist();
+
             // The agent sends the totals of an import with its first batch only.
             if (isFirstCall && metrics != null && metrics.Count > 0)
                 _buildManager.RegisterCodeCoverageMetrics(buildId, stageId, metrics);
@@ -52,7 +56,7 @@ namespace Continua.Modules.Builds.UnitTests
                 return;
 
             var build = _buildManager.GetBuildById(buildId, false);
-            var previous = GetPreviousUnitTests(build, _session.Database.Get<Stage>(stageId));
+            var previous = GetPreviousUnitTests(build, _session.Database.Get<Stage>(stageId), legacyUnitTestsExist);
 
             foreach (var test in unitTests)
             {
@@ -293,7 +297,7 @@ namespace Continua.Modules.Builds.UnitTests
         /// <summary>
         /// The tests of the previous completed build of the same stage, by their full name.
         /// </summary>
-        private Dictionary<string, PreviousUnitTestInfo> GetPreviousUnitTests(Build build, Stage stage)
+        private Dictionary<string, PreviousUnitTestInfo> GetPreviousUnitTests(Build build, Stage stage, bool legacyUnitTestsExist)
         {
             var previousBuild = _buildManager.GetPreviousCompletedBuild(build, stage);
             if (previousBuild == null)
@@ -301,7 +305,7 @@ namespace Continua.Modules.Builds.UnitTests
 
             var data = new UnitTestData(_databaseFactory, _log);
             var tests = data.GetPreviousBuildUnitTestInfo(previousBuild.Id, false);
-            if (tests.Count == 0 && LegacyUnitTestsExist())
+            if (tests.Count == 0 && legacyUnitTestsExist)
                 tests = data.GetPreviousBuildUnitTestInfo(previousBuild.Id, true);
 
             var result = new Dictionary<string, PreviousUnitTestInfo>();
