@@ -550,7 +550,28 @@ namespace Continua.Modules.Builds.Agents
 
         public void DeleteRepositoryCache(Guid repositoryId) => throw new NotSupportedException();
 
-        public void DeleteWorkspaces(List<int> buildIds) => throw new NotSupportedException();
+        /// <summary>
+        /// Asks each agent that ran a stage of the builds to delete their workspaces (the agent
+        /// deletes them in the background); an agent that cannot be reached fails the call.
+        /// </summary>
+        public void DeleteWorkspaces(List<int> buildIds)
+        {
+            using (var session = _sessionFactory.CreateSessionAsSystem())
+            {
+                var stages = session.Database.Query<Stage>().Where(s => buildIds.Contains(s.Build.Id) && s.ReservedAgent != null).ToList();
+                var errors = new List<string>();
+                foreach (var agentStages in stages.GroupBy(s => s.ReservedAgent.Id))
+                {
+                    var ids = agentStages.Select(s => s.Build.Id).Distinct().ToList();
+                    var (success, error) = CallAgent<IAgentService, bool>(agentStages.First().ReservedAgent, service => { service.DeleteWorkspaces(ids); return true; },
+                        "deleting workspaces on");
+                    if (!success)
+                        errors.Add(error);
+                }
+                if (errors.Count > 0)
+                    throw new ServiceException(string.Join(Environment.NewLine, errors));
+            }
+        }
 
         public AgentWorkspaceCleanupStatus GetWorkspaceCleanupStatus(int buildId) => throw new NotSupportedException();
 
