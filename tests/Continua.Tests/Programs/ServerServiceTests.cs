@@ -77,6 +77,7 @@ namespace Continua.Tests.Programs
                     }
                     Assert.True(process.WaitForExit(60000), "The server did not stop.");
                     process.WaitForExit();
+                    Assert.Equal(0, process.ExitCode);
                 }
 
                 var console = output.ToString();
