@@ -388,7 +388,7 @@ namespace Continua.Shared.Utils
             var safeMessage = Transliterator.Transliterate(message);
             safeMessage = safeMessage.Replace("\\", "\\\\"); // Replace any slash that might appear in the commit message with \\ because hg accepts file paths on Windows as escaped text.
             safeMessage = safeMessage.Replace("\"", "\\\""); // Replace any double quote that might appear in the commit message in the Commit Message.
-            hgArgs.Add(safeMessage);
+            hgArgs.Add(safeMessage, QuoteType.Double);
 
             if (addRemove)
             {
