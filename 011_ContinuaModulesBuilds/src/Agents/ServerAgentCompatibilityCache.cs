@@ -91,7 +91,34 @@ namespace Continua.Modules.Builds.Agents
             }
         }
 
-        public void BeginUpdateForConfiguration(Guid configurationId) => throw new NotSupportedException();
+        /// <summary>
+        /// The configuration's entries come from every agent, so the whole list is worked out again
+        /// in the background (when it has been built).
+        /// </summary>
+        public void BeginUpdateForConfiguration(Guid configurationId)
+        {
+            lock (_lock)
+            {
+                if (_entries == null)
+                    return;
+            }
+
+            Task.Run(() =>
+            {
+                try
+                {
+                    var entries = Compute(null);
+                    lock (_lock)
+                    {
+                        _entries = entries;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(LogName, "An error occurred while updating the agent compatibility of configuration with id {0}: {1}", configurationId, ex.ToDetailedString());
+                }
+            });
+        }
 
         public void CheckAndUpdateCompatibilityCacheForRegisteredAgent(RegisteredAgent agent, bool hasUpdated = false) => throw new NotSupportedException();
 

@@ -178,14 +178,14 @@ namespace Continua.Tests.PlugIns
             return folder;
         }
 
-        private static void Edit(string folder, string file, string text, string message)
+        internal static void Edit(string folder, string file, string text, string message)
         {
             File.WriteAllText(Path.Combine(folder, file), text);
             Git(folder, "add -A");
             Git(folder, "commit -q -m \"" + message + "\"");
         }
 
-        private static string Git(string folder, string arguments)
+        internal static string Git(string folder, string arguments)
         {
             using (var process = Process.Start(new ProcessStartInfo("git", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
