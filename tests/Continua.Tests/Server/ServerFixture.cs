@@ -8,6 +8,8 @@ using Continua.Modules.Builds;
 using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
 using Continua.Shared.Logging;
+using Continua.Shared.Messaging;
+using Continua.Modules.Builds.Variables;
 using Npgsql;
 using Xunit;
 
@@ -22,10 +24,10 @@ namespace Continua.Tests.Server
     /// The server's container on a PostgreSQL database that the migrations build (CONTINUA_TEST_POSTGRES,
     /// default localhost). The test App.config points the hibernate configuration at it through two
     /// environment variables. The container is built as the server's start builds it (ServerService:
-    /// the scheduler, the module run by ModuleApplication, then the module's setup), and its startable
-    /// singletons and monitors are started; those whose dependencies are not written yet are left
-    /// out (ModuleTests lists them). The NHibernate session factory is static, so every server test
-    /// shares this database: each makes its own rows.
+    /// the scheduler, the module run by ModuleApplication, then the module's setup), the message broker
+    /// is started as the module's start starts it, and its startable singletons and monitors are
+    /// started (ModuleTests checks that each resolves). The NHibernate session factory is static, so
+    /// every server test shares this database: each makes its own rows.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -49,6 +51,9 @@ namespace Continua.Tests.Server
             builder.RegisterType<ModuleApplication>().SingleInstance().AsImplementedInterfaces();
             new BuildsServerModule().OnModuleSetup(builder);
             Container = builder.Build();
+            // As the module's start does before it registers the services.
+            Container.Resolve<IMessageBroker>().Start();
+            Container.Resolve<IVariableReferenceReplacementQueue>();
             foreach (var startable in Resolvable<IStartableSingleton>())
                 startable.OnApplicationStarting();
             SessionFactory = Container.Resolve<ISessionFactory>();

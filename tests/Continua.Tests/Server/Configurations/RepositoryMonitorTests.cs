@@ -12,7 +12,6 @@ using Continua.Modules.Builds.Repositories;
 using Autofac;
 using Continua.Plugins.DTO;
 using Continua.Properties;
-using Continua.Shared.Messaging;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Tests.PlugIns;
 using Xunit;
@@ -34,8 +33,6 @@ namespace Continua.Tests.Server.Configurations
         public RepositoryMonitorTests(ServerFixture server)
         {
             _server = server;
-            // The broker delivers once the module's start has run, as the trigger controller needs.
-            _server.Container.Resolve<IMessageBroker>().Start();
             var tools = Path.Combine(_root, "tools");
             Directory.CreateDirectory(tools);
             Link("git", Path.Combine(tools, "git.exe"));
