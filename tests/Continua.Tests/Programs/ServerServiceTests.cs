@@ -16,6 +16,17 @@ namespace Continua.Tests.Programs
     /// </summary>
     public class ServerServiceTests
     {
+        /// <summary>
+        /// The program's own classes stand in the program only, not also in the library it
+        /// references (which would make every reference to them ambiguous).
+        /// </summary>
+        [Fact]
+        public void TheProgramsClassesStandInTheProgramOnly()
+        {
+            Assert.Equal("Continua.Server.Service", typeof(Continua.Server.Service.ServerService).Assembly.GetName().Name);
+            Assert.Null(typeof(Continua.Modules.Builds.BuildsServerModule).Assembly.GetType("Continua.Server.Service.Program"));
+        }
+
         [Fact]
         public void MigrateAppliesEveryVersionOnceAndReportsEach()
         {

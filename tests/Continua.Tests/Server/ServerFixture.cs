@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Autofac;
 using Autofac.Core;
@@ -35,6 +36,7 @@ namespace Continua.Tests.Server
             ?? "Host=localhost;Port=5432;Username=postgres;Password=postgres";
 
         private readonly string _name = "continua_test_" + Guid.NewGuid().ToString("N");
+        private readonly string _logFolder = ProgramRunner.NewFolder();
 
         public ServerFixture()
         {
@@ -44,6 +46,10 @@ namespace Continua.Tests.Server
             Environment.SetEnvironmentVariable("CONTINUA_TEST_POSTGRES", Server);
             Environment.SetEnvironmentVariable("CONTINUA_TEST_DATABASE", _name);
 
+            // The server's log, as its start's file logger writes it.
+            var fileLogger = new FileLogger { Options = _logFolder, Level = Level.Debug };
+            fileLogger.SetUp(new LoggerSettings("Server", fileLogger));
+            Log.SetLogger(new CompositeLogger(new ILogger[] { fileLogger }));
             var builder = new ContainerBuilder();
             builder.RegisterInstance(Log.Write).As<ILogger>();
             builder.RegisterType<ApplicationScheduler>().As<IApplicationScheduler>().SingleInstance();
@@ -64,6 +70,11 @@ namespace Continua.Tests.Server
         public IContainer Container { get; }
 
         public ISessionFactory SessionFactory { get; }
+
+        /// <summary>
+        /// What the server logged so far.
+        /// </summary>
+        public string ReadLog() => string.Concat(Directory.GetFiles(_logFolder).Select(f => File.ReadAllText(f)));
 
         public void Dispose()
         {

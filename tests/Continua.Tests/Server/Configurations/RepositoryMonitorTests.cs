@@ -25,7 +25,7 @@ namespace Continua.Tests.Server.Configurations
     /// (hg/hg.exe): here links to this machine's git and hg.
     /// </summary>
     [Collection("Server")]
-    public class RepositoryMonitorTests
+    public partial class RepositoryMonitorTests
     {
         private readonly ServerFixture _server;
         private readonly string _root = ProgramRunner.NewFolder();
