@@ -63,6 +63,7 @@ namespace Continua.Modules.Builds
             // Builds: the broker delivers from now on; the replacement queue subscribes when made.
             container.Resolve<IMessageBroker>().Start();
             container.Resolve<IVariableReferenceReplacementQueue>();
+            CreateDefaults(container);
 
             // Builds: the services the web calls over the named pipe.
             var serviceDirectory = container.Resolve<IServiceDirectory>();
@@ -101,6 +102,20 @@ namespace Continua.Modules.Builds
 
         public void OnModuleStop(IContainer container)
         {
+        }
+
+        /// <summary>
+        /// Stores at each start what the server holds from the first: the fixed and default property
+        /// collectors and the default issue connectors.
+        /// </summary>
+        public static void CreateDefaults(IContainer container)
+        {
+            using (var session = container.Resolve<ISessionFactory>().CreateSessionAsSystem())
+            {
+                session.Resolve<global::Continua.Properties.IPropertyCollectorManager>().CreateDefaults();
+                session.Resolve<IIssueManager>().CreateDefaults();
+                session.Database.SaveChanges();
+            }
         }
 
         /// <summary>

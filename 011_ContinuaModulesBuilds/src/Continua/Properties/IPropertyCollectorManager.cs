@@ -32,5 +32,10 @@ namespace Continua.Properties
         /// Sets the collector's plug-in back to the one the server stored.
         /// </summary>
         PropertyCollector RevertPropertyCollector(Guid id);
+
+        /// <summary>
+        /// Stores the fixed and default collectors that are missing, as the server's.
+        /// </summary>
+        void CreateDefaults();
     }
 }

@@ -1,10 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Continua.Modules.Builds.API.Repositories;
+using Continua.Modules.Builds.PropertyCollectors;
+using Continua.Modules.Builds.PropertyCollectors.PlugIns;
 using Continua.Shared;
+using Continua.Shared.Data.Hibernate;
 using Continua.Shared.Exceptions;
+using Continua.Shared.Extensibility;
 using Continua.Shared.PropertyCollectors;
 using Continua.Shared.PropertyCollectors.PlugIns;
+using Continua.Stepping.Common;
+using Action = Continua.Stepping.Common.Action;
 
 namespace Continua.Properties
 {
@@ -58,7 +65,7 @@ namespace Continua.Properties
             PropertyCollector collector;
             if (id == Guid.Empty)
             {
-                collector = new PropertyCollector(Guid.Empty, @namespace, plugIn.Description, plugIn, runOn) { UserCreated = true };
+                collector = new PropertyCollector(ContinuaGuidGenerator.GenerateComb(), @namespace, plugIn.Description, plugIn, runOn) { UserCreated = true };
                 _session.Database.Insert(collector);
             }
             else
@@ -88,6 +95,33 @@ namespace Continua.Properties
             collector.PlugIn = collector.DefaultPlugIn;
             _session.Database.SaveChanges();
             return collector;
+        }
+
+        /// <summary>
+        /// The fixed collectors on each side they run on, the builds module's defaults and those of
+        /// each registered action and repository plug-in, each id once: a missing one is inserted as
+        /// the server's; a stored one stays as it is, unless its definition replaces a plug-in that
+        /// is still the definition's original.
+        /// </summary>
+        public void CreateDefaults()
+        {
+            var fixedPlugIns = new NonEditablePropertyCollectorPlugin[] { new ServerFileTransportPlugIn(), new EnvironmentVariablesPlugIn(), new OperatingSystemPlugin(), new LocalDataFolderDetailsPlugin() };
+            var definitions = fixedPlugIns
+                .SelectMany(p => new[] { true, false }.Where(forAgent => forAgent ? p.RunOnAgent : p.RunOnServer).Select(forAgent =>
+                    new PropertyCollectorDefinition(p.UniqueCollectorId(forAgent), p.Namespace, p.Description, p, forAgent ? PropertyCollectorRunOn.Agent : PropertyCollectorRunOn.Server)))
+                .Concat(BuildsModulePropertyCollectorFactory.GetDefaults())
+                .Concat(TypeRegistry<Action>.GetTypes().Where(t => !t.IsAbstract && typeof(IRequireable).IsAssignableFrom(t))
+                    .SelectMany(t => ((IRequireable)Activator.CreateInstance(t)).GetDefaultCollectors()))
+                .Concat(TypeRegistry<RepositoryPlugIn>.GetTypes().SelectMany(t => ((RepositoryPlugIn)Activator.CreateInstance(t)).GetDefaultCollectors()));
+            foreach (var definition in definitions.GroupBy(d => d.Id).Select(g => g.First()))
+            {
+                var collector = _session.Database.Get<PropertyCollector>(definition.Id);
+                if (collector == null)
+                    _session.Database.Insert(new PropertyCollector(definition.Id, definition.Namespace, definition.Description, definition.PlugIn, definition.RunOn) { DefaultPlugIn = definition.PlugIn });
+                else if (definition.ReplaceExisting && collector.PlugInString == definition.OriginalPlugInString)
+                    collector.PlugIn = collector.DefaultPlugIn = definition.PlugIn;
+            }
+            _session.Database.SaveChanges();
         }
     }
 }

@@ -1,0 +1,55 @@
+using System.Linq;
+using Autofac;
+using Continua.Common.Services.Contracts;
+using Continua.Modules.Builds;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Properties;
+using Continua.Shared.PropertyCollectors;
+using Continua.Shared.PropertyCollectors.PlugIns;
+using Xunit;
+
+namespace Continua.Tests.Server
+{
+    [Collection("Server")]
+    public class DefaultsTests
+    {
+        private readonly ServerFixture _server;
+
+        public DefaultsTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        /// <summary>
+        /// The module's start (the fixture runs it) stores the fixed and default collectors, of which
+        /// the agents are sent those that run on agents, and the default issue connectors; a second
+        /// start adds none and keeps a user's change to a default, which a revert brings back.
+        /// </summary>
+        [Fact]
+        public void TheStartStoresTheDefaultsOnceAndKeepsAUsersChange()
+        {
+            using (var scope = _server.Container.BeginLifetimeScope())
+            {
+                var core = scope.Resolve<ICoreService>();
+                var collectors = core.GetPropertyCollectors().ToList();
+                Assert.Equal(PropertyCollectorRunOn.Agent, Assert.Single(collectors, c => c.Namespace == "ServerFileTransport").RunOn);
+                Assert.Contains(collectors, c => c.Namespace == "Mercurial.Default" && c.RunOn == PropertyCollectorRunOn.Server);
+                var bash = Assert.Single(collectors, c => c.Namespace == "Bash.Default");
+                Assert.False(bash.UserCreated);
+                var sent = scope.Resolve<IPropertyCollectorManager>().GetPropertyCollectors(false);
+                Assert.Equal(new[] { "Env", "LocalDataFolder", "OS", "ServerFileTransport" }, sent.Where(c => c.PlugIn is NonEditablePropertyCollectorPlugin).Select(c => c.Namespace));
+                Assert.Subset(scope.Resolve<IIssueService>().GetIssueConnectors().Select(c => c.Name).ToHashSet(),
+                    new[] { "GitHub-Default", "Bitbucket-Default", "Kiln-Default", "CodePlex-Hg-Default", "CodePlex-Git-Default", "TFS-Default" }.ToHashSet());
+
+                bash.PlugIn.Properties.Single(p => p.Name == "Executable").Value = "bash";
+                Assert.True(core.SavePropertyCollector(bash).IsOverridden);
+                BuildsServerModule.CreateDefaults(_server.Container);
+                Assert.Equal(collectors.Count, core.GetPropertyCollectors().Count());
+                Assert.Equal("bash", core.GetPropertyCollectorById(bash.Id).PlugIn.Properties.Single(p => p.Name == "Executable").Value);
+                var reverted = core.RevertPropertyCollector(bash.Id);
+                Assert.False(reverted.IsOverridden);
+                Assert.Equal("bash.exe", reverted.PlugIn.Properties.Single(p => p.Name == "Executable").Value);
+            }
+        }
+    }
+}
