@@ -15,8 +15,8 @@ using Continua.Variables.Common.DataTransferObjects;
 namespace Continua
 {
     /// <summary>
-    /// The DTO mappings of the core entities: projects, shared resources, server properties and
-    /// property collectors. Permissions are set by the services after mapping.
+    /// The DTO mappings of the core entities: projects, users, shared resources, server properties
+    /// and property collectors. Permissions are set by the services after mapping.
     /// </summary>
     public static class CoreDTOMappings
     {
@@ -49,6 +49,21 @@ namespace Continua
                 dto.Id = p.Id;
                 dto.Name = p.Name;
                 dto.Slug = p.Slug;
+            });
+
+            // The password stays on the server.
+            Mapping<User, UserDTO>.Configure((u, dto) =>
+            {
+                dto.Id = u.Id;
+                dto.UserName = u.UserName;
+                dto.FirstName = u.FirstName;
+                dto.LastName = u.LastName;
+                dto.Email = u.Email;
+                dto.Enabled = u.Enabled;
+                dto.IsSystemDefined = u.IsSystem;
+                dto.Groups.Clear();
+                foreach (var group in u.Groups)
+                    dto.Groups.Add(new EntityDTO(group.Id, group.Name));
             });
 
             Mapping<SharedResource, SharedResourceDTO>.Configure((r, dto) =>

@@ -7,6 +7,7 @@ using Continua.Common;
 using Continua.Common.Expressions.DataTransferObjects;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Common.SharedResources;
+using Continua.Comments;
 using Continua.Core.Entities;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -434,6 +435,17 @@ namespace Continua.Modules.Builds.Services.DataTransferObjects
                 dto.Date = s.Date;
                 dto.State = s.State;
                 dto.Message = s.Message;
+            });
+
+            // The service sets CommentCount from the build.
+            Mapping<Comment, CommentDTO>.Configure((c, dto) =>
+            {
+                dto.Hash = c.Hash;
+                dto.User = Mapping<User, EntityDTO>.Map(c.User);
+                dto.PostDate = c.PostDate;
+                dto.LastEditedDate = c.LastEditedDate;
+                dto.LastEditedBy = Mapping<User, EntityDTO>.Map(c.LastEditedBy);
+                dto.Message = c.Message;
             });
 
             Mapping<BuildSummary, BuildDTO>.Configure((b, dto) =>

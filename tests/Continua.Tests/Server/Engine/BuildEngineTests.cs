@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -9,9 +10,13 @@ using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;
 using Continua.Common.Membership;
 using Continua.Core.Entities;
+using Continua.Core.EntityInterfaces;
 using Continua.Membership;
 using Continua.Modules.Builds;
 using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Common.Agents;
+using Continua.Modules.Builds.Common.Services;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Enums;
 using Continua.Shared.Application;
@@ -99,6 +104,42 @@ namespace Continua.Tests.Server.Engine
         }
 
         /// <summary>
+        /// An administrator authorises an agent: it is listed with the authorisation naming the user
+        /// and is reserved for a build, which waits for a licence; comments on the build are added,
+        /// updated and deleted, each read back as the build's page reads them.
+        /// </summary>
+        [Fact]
+        public void AnAgentAUserAuthorisedTakesABuildThatUsersCommentOn()
+        {
+            var (configurationId, name, tool) = CreateConfiguration();
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(session.Database.Query<User>(false).Single(u => u.UserName == name), new LiteSecurable(Guid.Empty, SecurableType.Root),
+                    new[] { new PermissionAssignment(AdministrationPermissionSet.Administrator, AssignmentType.Allow) }, null, false, true);
+            var hostname = RegisterAgent(name, tool, name);
+            using (var scope = AsUser(name))
+            {
+                var agent = scope.Resolve<IAgentRegistrationService>().GetRegisteredAgents().Single(a => a.Hostname == hostname);
+                Assert.True(agent.Status.HasFlag(AgentStatus.Authorized));
+                Assert.Equal(name, agent.Authorization.User.UserName);
+                Assert.Contains(scope.Resolve<IAgentRegistrationService>().GetRegisteredAgentsWithStatus(new[] { AgentStatus.Authorized }), a => a.Hostname == hostname);
+            }
+
+            var buildId = StartBuild(configurationId, name);
+            Assert.StartsWith("Build delayed as concurrent build limit reached", WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence).StatusMessage);
+            T Call<T>(Func<IBuildService, T> call) { using (var scope = AsUser(name)) return call(scope.Resolve<IBuildService>()); }
+            string Read() { using (var scope = AsUser(name)) return string.Join("|", scope.Resolve<IBuildUIService>().GetBuildSummaryById(buildId, new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.AllComments }).Comments.Select(c => c.Message + "/" + c.User.Name + "/" + c.LastEditedBy?.Name)); }
+
+            var added = Call(s => s.AddBuildComment(buildId, " Looks good "));
+            Assert.Equal((1, "Looks good/Ada Lovelace/"), (added.CommentCount, Read()));
+            Assert.Equal("Ship it", Call(s => s.UpdateBuildComment(buildId, added.Hash, "Ship it")).Message);
+            Assert.Equal("Ship it/Ada Lovelace/Ada Lovelace", Read());
+            Assert.True(Call(s => s.DeleteBuildComment(buildId, added.Hash)));
+            Assert.Equal("", Read());
+            Call(s => s.Stop(buildId));
+            Assert.Equal(BuildState.BuildStoppedByUser, WaitFor(buildId, b => b.State.IsTerminated()).State);
+        }
+
+        /// <summary>
         /// A project and configuration with one stage that requires the tool's agent property, and
         /// a user who may start and stop its builds, named like the configuration.
         /// </summary>
@@ -134,13 +175,13 @@ namespace Continua.Tests.Server.Engine
         /// <summary>
         /// Registers, authorises and reports the properties of an agent on a port nothing listens
         /// on, as an agent and the web do; it has the tool's property and the file transport, and
-        /// takes only the given configuration.
+        /// takes only the given configuration. The web's calls are made as the user, if one is named.
         /// </summary>
-        private string RegisterAgent(string configurationName, string tool)
+        private string RegisterAgent(string configurationName, string tool, string userName = null)
         {
             var hostname = "engine-agent-" + Guid.NewGuid().ToString("N");
             var version = Continua.Shared.Constants.Constants.ProductVersion.ToString();
-            using (var scope = _server.Container.BeginLifetimeScope())
+            using (var scope = userName == null ? _server.Container.BeginLifetimeScope() : AsUser(userName))
             {
                 var service = scope.Resolve<IAgentRegistrationService>();
                 var agentId = service.RegisterV3(hostname, FreePort(), version, false, null);
