@@ -210,8 +210,9 @@ namespace Continua.Modules.Builds
         #region Cleanup and Delete Builds
 
         /// <summary>
-        /// Runs the rules now for every configuration in the scope; runNow is implied, as nothing
-        /// schedules the runs.
+        /// Runs the rules now for every configuration in the scope and sets the scope's policy's
+        /// LastExecuted. The server module's daily task (once a policy's hour has come) and the
+        /// user's run-now calls both run it at once, so runNow changes nothing.
         /// </summary>
         public void ExecutePolicies(bool runNow = false, bool includeBuildsAlreadyCleanedUp = false, Guid? projectId = null, Guid? configurationId = null)
         {

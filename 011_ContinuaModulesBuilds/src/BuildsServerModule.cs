@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autofac;
 using Continua.Common.Services.Contracts;
 using Continua.Membership;
@@ -64,6 +67,9 @@ namespace Continua.Modules.Builds
             container.Resolve<IMessageBroker>().Start();
             container.Resolve<IVariableReferenceReplacementQueue>();
 
+            // Cleanup: the policies' daily runs.
+            ScheduleCleanup(container);
+
             // Builds: the services the web calls over the named pipe.
             var serviceDirectory = container.Resolve<IServiceDirectory>();
             serviceDirectory.Register<IArtifactService, ArtifactService>();
@@ -101,6 +107,33 @@ namespace Continua.Modules.Builds
 
         public void OnModuleStop(IContainer container)
         {
+        }
+
+        /// <summary>
+        /// Cleanup: each minute, the rules of every policy whose hour (server time) has come today
+        /// and that has not run since, for the policy's scope, each in a session of its own;
+        /// ExecutePolicies sets the policy's LastExecuted.
+        /// </summary>
+        public static void ScheduleCleanup(IContainer container)
+        {
+            var sessionFactory = container.Resolve<ISessionFactory>();
+            container.Resolve<IApplicationScheduler>().AddTask("BuildCleanup", TimeSpan.FromMinutes(1), () =>
+            {
+                List<BuildCleanupPolicy> due;
+                using (var session = sessionFactory.CreateSessionAsSystem())
+                {
+                    due = (from policy in session.Database.Query<BuildCleanupPolicy>(false).ToList()
+                           let hour = DateTime.Today.AddHours(policy.HourToExecute)
+                           where hour <= DateTime.Now && (policy.LastExecuted ?? DateTime.MinValue) < hour.ToUniversalTime()
+                           select policy).ToList();
+                }
+
+                foreach (var policy in due)
+                {
+                    using (var session = sessionFactory.CreateSessionAsSystem())
+                        session.Resolve<IBuildExpirationPolicyManager>().ExecutePolicies(projectId: policy.ProjectId, configurationId: policy.ConfigurationId);
+                }
+            }, TimeSpan.FromMinutes(1));
         }
 
         /// <summary>

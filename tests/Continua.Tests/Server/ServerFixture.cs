@@ -54,6 +54,7 @@ namespace Continua.Tests.Server
             // As the module's start does before it registers the services.
             Container.Resolve<IMessageBroker>().Start();
             Container.Resolve<IVariableReferenceReplacementQueue>();
+            BuildsServerModule.ScheduleCleanup(Container);
             foreach (var startable in Resolvable<IStartableSingleton>())
                 startable.OnApplicationStarting();
             SessionFactory = Container.Resolve<ISessionFactory>();

@@ -20,7 +20,7 @@ namespace Continua.Tests.Server.UnitTests
     /// rules run through the policy service, on the server module's container.
     /// </summary>
     [Collection("Server")]
-    public class UnitTestAndCleanupTests
+    public partial class UnitTestAndCleanupTests
     {
         private readonly ServerFixture _server;
 
