@@ -55,6 +55,7 @@ namespace Continua.Tests.Server
             Container.Resolve<IMessageBroker>().Start();
             Container.Resolve<IVariableReferenceReplacementQueue>();
             BuildsServerModule.CreateDefaults(Container);
+            BuildsServerModule.ScheduleCleanup(Container);
             foreach (var startable in Resolvable<IStartableSingleton>())
                 startable.OnApplicationStarting();
             SessionFactory = Container.Resolve<ISessionFactory>();
