@@ -345,7 +345,6 @@ namespace Continua.Migrations
             // may be NULL. Every condition belongs to exactly one stage definition through
             // stagedefinitionid.
             Create.Table("builds_stagedefinitionskipcondition")
-           .WithGuidPrimaryKeyColumn()
            .WithColumn("leftvalue").AsString(1024).NotNullable()
            .WithColumn("operator").AsString(256).NotNullable()
            .WithColumn("rightvalue").AsString(1024).Nullable()

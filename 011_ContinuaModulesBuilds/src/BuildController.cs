@@ -8,10 +8,15 @@ using Continua.Modules.Builds.Agents;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Enums;
 using Continua.Modules.Builds.Logging;
+using Continua.Modules.Builds.Querying;
+using Continua.Querying;
 using Continua.Shared.Application;
 using Continua.Shared.Exceptions;
+using Continua.Shared.Expressions;
 using Continua.Shared.Logging;
 using Continua.Stepping.Common;
+using Continua.Stepping.Expressions;
+using Continua.Stepping.Variables.Descriptors;
 
 namespace Continua.Modules.Builds
 {
@@ -37,6 +42,7 @@ namespace Continua.Modules.Builds
         private readonly ConcurrentDictionary<Guid, (int BuildId, CancellationTokenSource Cancellation)> _runningStages =
             new ConcurrentDictionary<Guid, (int, CancellationTokenSource)>();
         private readonly ConcurrentDictionary<int, (StoppedBy StoppedBy, string Message)> _stops = new ConcurrentDictionary<int, (StoppedBy, string)>();
+        private readonly ConcurrentDictionary<int, string> _gateFailures = new ConcurrentDictionary<int, string>();
 
         public BuildController(ISessionFactory sessionFactory, IStageQueue stageQueue, IBuildQueue buildQueue, IServerAgentController agentController, ILogger log)
         {
@@ -215,8 +221,11 @@ namespace Continua.Modules.Builds
         }
 
         /// <summary>
-        /// Hands the build's next stage to the stage queue, holds it for promotion when it is not
-        /// promoted automatically, or ends the build when no stage is left.
+        /// Ends the build as failed when the stage that has just succeeded does not meet its gate
+        /// conditions; otherwise passes over the stages whose skip conditions are met, hands the
+        /// build's next stage to the stage queue, holds it for promotion when it is not promoted
+        /// automatically or its promote conditions are not met, or ends the build when no stage
+        /// is left.
         /// </summary>
         public void ContinueBuild(int buildId)
         {
@@ -228,12 +237,39 @@ namespace Continua.Modules.Builds
                 if (build == null || build.State.IsTerminated() || build.State.IsStopping())
                     return;
 
-                next = OrderedStages(build).FirstOrDefault(s => WaitingStageStates.Contains(s.State));
-                if (next != null && next.State == BuildState.StageNotRun && !next.IsFirst && !next.StageDefinition.AutomaticallyPromote)
+                next = NextStage(build);
+                var ended = next == null ? OrderedStages(build).LastOrDefault() : next.Previous;
+                var gate = ended?.State == BuildState.StageCompleted && (next == null || next.State == BuildState.StageNotRun) && ended.StageDefinition.GateConditions.Count > 0
+                    ? EvaluateStageConditions(ended, ended.StageDefinition.GateConditions, ended.StageDefinition.GateConditionsLogic,
+                        $"Build failed as stage '{ended.Name}' did not meet the following gate conditions:\r\n")
+                    : null;
+                if (gate?.ConditionMet == false)
+                {
+                    _gateFailures[buildId] = gate.FullMessage;
+                    next = null;
+                }
+
+                while (next != null && next.State == BuildState.StageNotRun && next.StageDefinition.SkipConditions.Count > 0)
+                {
+                    var skip = EvaluateStageConditions(next, next.StageDefinition.SkipConditions, next.StageDefinition.SkipConditionsLogic,
+                        $"Stage '{next.Name}' skipped as the following skip conditions were met:\r\n");
+                    if (!skip.ConditionMet)
+                        break;
+                    next.Finished = DateTime.UtcNow;
+                    buildManager.UpdateStageStatus(next, BuildState.StageNotRun, false);
+                    buildManager.UpdateStatus(build, build.State, skip.FullMessage);
+                    next = NextStage(build);
+                }
+
+                var promote = next != null && next.State == BuildState.StageNotRun && !next.IsFirst && next.StageDefinition.AutomaticallyPromote && next.StageDefinition.PromoteConditions.Count > 0
+                    ? EvaluateStageConditions(next, next.StageDefinition.PromoteConditions, next.StageDefinition.PromoteConditionsLogic,
+                        $"Stage '{next.Name}' is waiting to be promoted as the following promote conditions were not met:\r\n")
+                    : null;
+                if (next != null && next.State == BuildState.StageNotRun && !next.IsFirst && (!next.StageDefinition.AutomaticallyPromote || promote?.ConditionMet == false))
                 {
                     buildManager.UpdateStageStatus(next, BuildState.StagePendingPromotion, false);
                     build.Finished = DateTime.UtcNow;
-                    buildManager.UpdateStatus(build, BuildState.StagePendingPromotion, "Stage '{0}' is waiting to be promoted", next.Name);
+                    buildManager.UpdateStatus(build, BuildState.StagePendingPromotion, promote?.FullMessage ?? string.Format("Stage '{0}' is waiting to be promoted", next.Name));
                     session.Resolve<SharedResourceLocks.ISharedResourceLockController>().ReleaseLocks(buildId, null, true);
                     FreeLicence(buildId);
                     return;
@@ -406,6 +442,7 @@ namespace Continua.Modules.Builds
                         return;
 
                     var stopped = _stops.TryRemove(buildId, out var stop);
+                    var gateFailed = _gateFailures.TryRemove(buildId, out var gateMessage);
                     var stages = OrderedStages(build);
                     // A requeued stage counts only by its last run.
                     var lastRuns = stages.GroupBy(s => s.StageDefinition.StageEditId == Guid.Empty ? s.StageDefinition.Id : s.StageDefinition.StageEditId)
@@ -429,6 +466,11 @@ namespace Continua.Modules.Builds
                     {
                         finalState = failedStage.State.IsError() ? BuildState.BuildError : BuildState.BuildFailed;
                         message = $"Build {(failedStage.State.IsError() ? "error" : "failed")} in stage '{failedStage.Name}'";
+                    }
+                    else if (gateFailed)
+                    {
+                        finalState = BuildState.BuildFailed;
+                        message = gateMessage;
                     }
                     else
                     {
@@ -497,6 +539,30 @@ namespace Continua.Modules.Builds
         }
 
         #endregion
+
+        /// <summary>
+        /// The first stage that waits to run; a skipped stage stays not run, with its finish time
+        /// set.
+        /// </summary>
+        private static Stage NextStage(Build build)
+        {
+            return OrderedStages(build).FirstOrDefault(s => WaitingStageStates.Contains(s.State) && s.Finished == null);
+        }
+
+        /// <summary>
+        /// Evaluates a stage's skip, promote or gate conditions over the stage and its build, as
+        /// the build manager evaluates a configuration's queue conditions: all of them with And
+        /// logic, any of them with Or. The message lists, under the intro, the conditions that
+        /// decided the result.
+        /// </summary>
+        private static EvaluationResult EvaluateStageConditions(Stage stage, IList<Expression> conditions, ConditionExpressionLogic logic, string intro)
+        {
+            var queryEngine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(stage.Build.Variables), RootDescriptorFactory.ForStageGate(stage));
+            var evalEngine = new ExpressionEvaluator(queryEngine);
+            var results = conditions.Select(evalEngine.Evaluate).ToList();
+            var conditionMet = logic == ConditionExpressionLogic.And ? results.All(r => r.ConditionMet) : results.Any(r => r.ConditionMet);
+            return new EvaluationResult(conditionMet, results.Where(r => r.ConditionMet == conditionMet).ToList(), intro);
+        }
 
         /// <summary>
         /// The build's stages from the first along their links.

@@ -31,7 +31,7 @@ namespace Continua.Tests.Server.Engine
     /// builds of other tests never reach them.
     /// </summary>
     [Collection("Server")]
-    public class BuildEngineTests
+    public partial class BuildEngineTests
     {
         private readonly ServerFixture _server;
 
