@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autofac;
 using Continua.Common.Services.Contracts;
 using Continua.Membership;
@@ -63,6 +66,10 @@ namespace Continua.Modules.Builds
             // Builds: the broker delivers from now on; the replacement queue subscribes when made.
             container.Resolve<IMessageBroker>().Start();
             container.Resolve<IVariableReferenceReplacementQueue>();
+            CreateDefaults(container);
+
+            // Cleanup: the policies' daily runs.
+            ScheduleCleanup(container);
 
             // Builds: the services the web calls over the named pipe.
             var serviceDirectory = container.Resolve<IServiceDirectory>();
@@ -101,6 +108,47 @@ namespace Continua.Modules.Builds
 
         public void OnModuleStop(IContainer container)
         {
+        }
+
+        /// <summary>
+        /// Stores at each start what the server holds from the first: the fixed and default property
+        /// collectors and the default issue connectors.
+        /// </summary>
+        public static void CreateDefaults(IContainer container)
+        {
+            using (var session = container.Resolve<ISessionFactory>().CreateSessionAsSystem())
+            {
+                session.Resolve<global::Continua.Properties.IPropertyCollectorManager>().CreateDefaults();
+                session.Resolve<IIssueManager>().CreateDefaults();
+                session.Database.SaveChanges();
+            }
+        }
+
+        /// <summary>
+        /// Cleanup: each minute, the rules of every policy whose hour (server time) has come today
+        /// and that has not run since, for the policy's scope, each in a session of its own;
+        /// ExecutePolicies sets the policy's LastExecuted.
+        /// </summary>
+        public static void ScheduleCleanup(IContainer container)
+        {
+            var sessionFactory = container.Resolve<ISessionFactory>();
+            container.Resolve<IApplicationScheduler>().AddTask("BuildCleanup", TimeSpan.FromMinutes(1), () =>
+            {
+                List<BuildCleanupPolicy> due;
+                using (var session = sessionFactory.CreateSessionAsSystem())
+                {
+                    due = (from policy in session.Database.Query<BuildCleanupPolicy>(false).ToList()
+                           let hour = DateTime.Today.AddHours(policy.HourToExecute)
+                           where hour <= DateTime.Now && (policy.LastExecuted ?? DateTime.MinValue) < hour.ToUniversalTime()
+                           select policy).ToList();
+                }
+
+                foreach (var policy in due)
+                {
+                    using (var session = sessionFactory.CreateSessionAsSystem())
+                        session.Resolve<IBuildExpirationPolicyManager>().ExecutePolicies(projectId: policy.ProjectId, configurationId: policy.ConfigurationId);
+                }
+            }, TimeSpan.FromMinutes(1));
         }
 
         /// <summary>
