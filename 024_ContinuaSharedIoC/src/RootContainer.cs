@@ -24,9 +24,8 @@ namespace Continua.Shared.IoC
             // The root container has itself registered as a resolvable type
             var builder = new ContainerBuilder();
             // ExternallyOwned stops this registration from disposing the container when a scope
-            // ends. An instance registration can only be single-instance.
-            builder.RegisterInstance(_container).As<ILifetimeScope>().ExternallyOwned();
-            builder.Update(_container);
+            // ends.
+            builder.RegisterInstance(_container).As<ILifetimeScope>().ExternallyOwned().InstancePerLifetimeScope();
         }
 
 

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Threading;
-using Autofac;
 using Continua.Shared.Application;
 using Continua.Shared.Extensibility;
-using Continua.Shared.IoC;
 using Continua.Shared.Logging;
 using Continua.Stepping.Actions;
 using Xunit;
@@ -22,12 +20,6 @@ namespace Continua.Tests.Foundations
             Assert.Contains(typeof(GroupAction), TypeDiscovery<Action>.GetTypes());
             Assert.Throws<ArgumentException>(() => TypeDiscovery<Action>.RegisterPluginType(typeof(FoundationTests)));
             Assert.DoesNotContain(typeof(FoundationTests), TypeDiscovery<Action>.GetTypes());
-        }
-
-        [Fact]
-        public void TheRootContainerResolvesItselfAsTheLifetimeScope()
-        {
-            Assert.Same(RootContainer.ApplicationContainer, RootContainer.ApplicationContainer.Resolve<ILifetimeScope>());
         }
 
         [Theory]

@@ -8,6 +8,7 @@ using Continua.Migrations;
 using Continua.Modules.Builds;
 using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
+using Continua.Shared.IoC;
 using Continua.Shared.Logging;
 using Continua.Shared.Messaging;
 using Continua.Modules.Builds.Variables;
@@ -56,7 +57,9 @@ namespace Continua.Tests.Server
             builder.RegisterType<BuildsServerModule>().As<Shared.Application.IModule>();
             builder.RegisterType<ModuleApplication>().SingleInstance().AsImplementedInterfaces();
             new BuildsServerModule().OnModuleSetup(builder);
-            Container = builder.Build();
+            // Into the application's root container, as ApplicationServiceBase.OnStart builds it.
+            builder.Update(RootContainer.ApplicationContainer);
+            Container = RootContainer.ApplicationContainer;
             // As the module's start does before it registers the services.
             Container.Resolve<IMessageBroker>().Start();
             Container.Resolve<IVariableReferenceReplacementQueue>();

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading;
 using Autofac;
 using Continua.Common.Services.Contracts;
 using Continua.Modules.Builds;
@@ -38,6 +40,12 @@ namespace Continua.Tests.Server
                 Assert.False(bash.UserCreated);
                 var sent = scope.Resolve<IPropertyCollectorManager>().GetPropertyCollectors(false);
                 Assert.Equal(new[] { "Env", "LocalDataFolder", "OS", "ServerFileTransport" }, sent.Where(c => c.PlugIn is NonEditablePropertyCollectorPlugin).Select(c => c.Namespace));
+                var agents = scope.Resolve<IAgentRegistrationService>();
+                var hostname = "defaults-agent-" + Guid.NewGuid().ToString("N");
+                var version = Continua.Shared.Constants.Constants.ProductVersion.ToString();
+                agents.Authorize(agents.RegisterV3(hostname, 1, version, false, null));
+                agents.RegisterV3(hostname, 1, version, false, null);
+                Assert.True(SpinWait.SpinUntil(() => _server.ReadLog().Contains("sending property collectors to agent '" + hostname + "'"), 60000));
                 Assert.Subset(scope.Resolve<IIssueService>().GetIssueConnectors().Select(c => c.Name).ToHashSet(),
                     new[] { "GitHub-Default", "Bitbucket-Default", "Kiln-Default", "CodePlex-Hg-Default", "CodePlex-Git-Default", "TFS-Default" }.ToHashSet());
 
