@@ -79,7 +79,12 @@ namespace Continua.Tests.Server
         /// <summary>
         /// What the server logged so far.
         /// </summary>
-        public string ReadLog() => string.Concat(Directory.GetFiles(_logFolder).Select(f => File.ReadAllText(f)));
+        public string ReadLog() => string.Concat(Directory.GetFiles(_logFolder).Select(f =>
+        {
+            // Shared for writing, so the server's logger can go on appending while it is read.
+            using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }));
 
         public void Dispose()
         {
