@@ -66,6 +66,8 @@ namespace Continua.Modules.Builds
             // Builds: the broker delivers from now on; the replacement queue subscribes when made.
             container.Resolve<IMessageBroker>().Start();
             container.Resolve<IVariableReferenceReplacementQueue>();
+
+            // Core: the fixed and default property collectors, the default issue connectors.
             CreateDefaults(container);
 
             // Cleanup: the policies' daily runs.
