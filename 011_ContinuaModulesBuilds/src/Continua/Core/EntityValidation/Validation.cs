@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -7,8 +8,10 @@ using ValidationException = Continua.Shared.Exceptions.ValidationException;
 namespace Continua.Core.EntityValidation
 {
     /// <summary>
-    /// Validates an entity by its data annotations, and the objects and collection items that
-    /// its properties hold, except those marked with SkipRecursiveValidation.
+    /// Validates an entity by its data annotations, and the objects and collection items of the
+    /// product's own types that its own properties hold, except those marked with
+    /// SkipRecursiveValidation. Framework and NHibernate objects it reaches are neither validated
+    /// nor read.
     /// </summary>
     public static class Validation
     {
@@ -40,20 +43,33 @@ namespace Continua.Core.EntityValidation
             foreach (var property in instance.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!property.CanRead || property.GetIndexParameters().Length > 0 || property.PropertyType == typeof(string) ||
-                    property.PropertyType.IsValueType || property.IsDefined(typeof(SkipRecursiveValidationAttribute), true))
+                    property.PropertyType.IsValueType || !IsOwn(property.DeclaringType) || property.IsDefined(typeof(SkipRecursiveValidationAttribute), true))
                     continue;
 
                 var value = property.GetValue(instance);
                 if (value is IEnumerable items)
                 {
                     foreach (var item in items)
-                        Validate(item, results, visited);
+                        if (IsOwn(item?.GetType()))
+                            Validate(item, results, visited);
                 }
-                else
+                else if (IsOwn(value?.GetType()))
                 {
                     Validate(value, results, visited);
                 }
             }
+        }
+
+        /// <summary>
+        /// Whether a type or one of its base types (as for NHibernate's proxies of entities) is the
+        /// product's own: its namespace is Continua or Continua.*.
+        /// </summary>
+        private static bool IsOwn(Type type)
+        {
+            for (; type != null; type = type.BaseType)
+                if (type.Namespace == "Continua" || type.Namespace?.StartsWith("Continua.") == true)
+                    return true;
+            return false;
         }
 
         private sealed class ReferenceEqualityComparer : IEqualityComparer<object>

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Autofac;
+using Continua.Common.Membership;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.Core.Entities;
+using Continua.Core.EntityInterfaces;
+using Continua.Membership;
+using Continua.Modules.Builds;
+using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.Common.Enums;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Enums;
+using Continua.Modules.Builds.Triggers.PlugIns;
+using Continua.Plugins.DTO;
+using Continua.Projects;
+using Continua.Shared.Application;
+using Continua.Shared.Application.Services;
+using Xunit;
+
+namespace Continua.Tests.Server.Configurations
+{
+    /// <summary>
+    /// A configuration with a Git repository and a Repository trigger, exported and imported
+    /// into a new project through the import/export service as the web wizard calls it, as an
+    /// Administrator on the server module's container.
+    /// </summary>
+    [Collection("Server")]
+    public class ImportExportTests
+    {
+        private readonly ServerFixture _server;
+
+        public ImportExportTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void AConfigurationWithARepositoryTriggerIsImportedIntoANewProjectWithItsRepository()
+        {
+            var admin = "admin" + Guid.NewGuid().ToString("N");
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var user = new User { UserName = admin, FirstName = "Ada", LastName = "Lovelace", Email = "ada@localhost" };
+                session.Database.Insert(user);
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(user, new LiteSecurable(Guid.Empty, SecurableType.Root),
+                    new[] { new PermissionAssignment(AdministrationPermissionSet.Administrator, AssignmentType.Allow) }, null, false, true);
+            }
+            var project = ConfigurationTests.NewProject(_server);
+            var repositoryName = "r" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            var slug = "i" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            using (var scope = _server.Container.BeginLifetimeScope(b => b.RegisterInstance(new WcfUser(admin)).As<IWcfUser>()))
+            {
+                var properties = new List<PlugInPropertyDTO>
+                {
+                    new PlugInPropertyDTO("RepositoryURL", "file:///nonexistent/source"), new PlugInPropertyDTO("Branch", "master"), new PlugInPropertyDTO("DefaultBranch", "master"),
+                    new PlugInPropertyDTO("PropertyNamespace", "Git.Default"), new PlugInPropertyDTO("BloblessClone", "True")
+                };
+                var repositoryId = scope.Resolve<IRepositoryService>().AddRepository(new RepositoryDTO(repositoryName, new PlugInDTO("Git", properties), new EntityDTO(project.Id))
+                    { Enabled = true, Interval = 3600, Timeout = 60, CheckoutFiles = true, SkipValidation = true }).Id;
+                var configurations = scope.Resolve<IConfigurationService>();
+                var configurationId = ConfigurationTests.NewConfiguration(scope.Resolve<ISession>(), project, "OnCommit");
+                configurations.UpdateStagesForConfig(configurationId, new[] { new StageDefinitionDTO("Build", null, null), new StageDefinitionDTO("Test", null, null) { StageOrder = 1 } });
+                configurations.AssignRepositoriesToConfig(configurationId, new[] { new EntityDTO(repositoryId) });
+                var trigger = new PlugInDTO("Repository", new List<PlugInPropertyDTO> { new PlugInPropertyDTO("RepositoryId", repositoryId.ToString()), new PlugInPropertyDTO("QuietPeriod", "0") });
+                configurations.SaveTrigger(project.Id, "OnCommit", new TriggerDTO("On commit", null, trigger) { Enabled = true });
+
+                var service = scope.Resolve<IImportExportService>();
+                var userId = scope.Resolve<ISession>().CurrentUser.Id;
+                service.StartExport(new ExportSelectionDTO { ProjectId = project.Id, IncludeProjectDetails = true, ConfigurationIds = { configurationId }, RepositoryIds = { repositoryId }, FileName = "r" }, userId);
+                Assert.True(Wait(() => service.GetExportStatusMessages(userId, null).Any(m => m.Status == ExportStatus.Complete)), "the export did not complete");
+                var details = service.ParseImportedFile(service.GetExportContent(userId), userId);
+                details.ProjectImportSelection = ProjectImportOption.ImportToNew;
+                details.NewProjectName = details.NewProjectSlug = slug;
+                var selections = new ImportSelectionDTO { ProjectDetails = details };
+                selections.Configurations = service.GetImportedConfigurationDetails(selections, userId);
+                selections.Configurations.Single().Selected = true;
+                selections.Repositories = service.GetImportedRepositoryDetails(selections, userId);
+                selections.Repositories.Single().Selected = true;
+                service.StartImport(selections, userId);
+                Assert.True(Wait(() => service.GetImportStatusMessages(userId, null).Any(m => m.Status == ImportStatus.Complete || m.Status == ImportStatus.Failed)));
+                var messages = service.GetImportStatusMessages(userId, null);
+                Assert.True(messages.Any(m => m.Status == ImportStatus.Complete), string.Join(Environment.NewLine, messages.Select(m => m.Status + ": " + m.Message)));
+            }
+
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var imported = session.Resolve<IConfigurationManager>().GetConfigurationsByProjectId(session.Resolve<IProjectManager>().GetProjectBySlug(slug, false).Id).Single();
+                Assert.Equal(("On commit", true), (imported.Triggers.Single().Name, imported.Triggers.Single().PlugIn is RepositoryTriggerPlugIn));
+                Assert.Equal(repositoryName, imported.Repositories.Single().Name);
+            }
+        }
+
+        private static bool Wait(Func<bool> done)
+        {
+            for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < TimeSpan.FromSeconds(90); Thread.Sleep(500))
+            {
+                if (done())
+                    return true;
+            }
+            return false;
+        }
+    }
+}
