@@ -8,6 +8,7 @@ using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Properties;
 using Continua.Shared.PropertyCollectors;
 using Continua.Shared.PropertyCollectors.PlugIns;
+using Continua.Tests.Server.Configurations;
 using Xunit;
 
 namespace Continua.Tests.Server
@@ -57,6 +58,27 @@ namespace Continua.Tests.Server
                 var reverted = core.RevertPropertyCollector(bash.Id);
                 Assert.False(reverted.IsOverridden);
                 Assert.Equal("bash.exe", reverted.PlugIn.Properties.Single(p => p.Name == "Executable").Value);
+            }
+        }
+
+        /// <summary>
+        /// The .NET release list beside the program: the start stores the dotnet actions' default runtime
+        /// collectors, one per listed runtime (the mapping's id) besides the Default one, and the DotNet
+        /// Build action the server serves offers the listed runtime and SDK versions.
+        /// </summary>
+        [Fact]
+        public void TheDotNetReleaseListGivesTheDotNetActionsTheirCollectorsAndVersions()
+        {
+            var project = ConfigurationTests.NewProject(_server);
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var collectors = session.Resolve<ICoreService>().GetPropertyCollectors().ToList();
+                Assert.Contains(collectors, c => c.Namespace == "NetCore.App.Default");
+                var runtime = Assert.Single(collectors, c => c.Namespace == "NetCore.App.2.2.0");
+                Assert.Equal((new Guid("74c49edc-4c49-4726-a22e-5ae0e89c1ddf"), PropertyCollectorRunOn.Agent), (runtime.Id, runtime.RunOn));
+                var action = session.Resolve<IConfigurationService>().GetActionByName(ConfigurationTests.NewConfiguration(session, project, "DotNet"), "DotNet Build");
+                Assert.Contains("NetCore.App.2.2.0", action.Properties.Single(p => p.PropertyName == "PropertyNamespace").ValueOptions.Select(o => o.Id));
+                Assert.Contains("2.2.100", action.Properties.Single(p => p.PropertyName == "SdkVersion").ValueOptions.Select(o => o.Id));
             }
         }
     }
