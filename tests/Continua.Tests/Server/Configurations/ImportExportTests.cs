@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using Autofac;
 using Continua.Common.Membership;
 using Continua.Common.Services.DataTransferObjects;
@@ -72,7 +70,7 @@ namespace Continua.Tests.Server.Configurations
                 var service = scope.Resolve<IImportExportService>();
                 var userId = scope.Resolve<ISession>().CurrentUser.Id;
                 service.StartExport(new ExportSelectionDTO { ProjectId = project.Id, IncludeProjectDetails = true, ConfigurationIds = { configurationId }, RepositoryIds = { repositoryId }, FileName = "r" }, userId);
-                Assert.True(Wait(() => service.GetExportStatusMessages(userId, null).Any(m => m.Status == ExportStatus.Complete)), "the export did not complete");
+                Assert.True(RepositoryMonitorTests.Wait(() => service.GetExportStatusMessages(userId, null).Any(m => m.Status == ExportStatus.Complete)), "the export did not complete");
                 var details = service.ParseImportedFile(service.GetExportContent(userId), userId);
                 details.ProjectImportSelection = ProjectImportOption.ImportToNew;
                 details.NewProjectName = details.NewProjectSlug = slug;
@@ -82,7 +80,7 @@ namespace Continua.Tests.Server.Configurations
                 selections.Repositories = service.GetImportedRepositoryDetails(selections, userId);
                 selections.Repositories.Single().Selected = true;
                 service.StartImport(selections, userId);
-                Assert.True(Wait(() => service.GetImportStatusMessages(userId, null).Any(m => m.Status == ImportStatus.Complete || m.Status == ImportStatus.Failed)));
+                Assert.True(RepositoryMonitorTests.Wait(() => service.GetImportStatusMessages(userId, null).Any(m => m.Status == ImportStatus.Complete || m.Status == ImportStatus.Failed)));
                 var messages = service.GetImportStatusMessages(userId, null);
                 Assert.True(messages.Any(m => m.Status == ImportStatus.Complete), string.Join(Environment.NewLine, messages.Select(m => m.Status + ": " + m.Message)));
             }
@@ -93,16 +91,6 @@ namespace Continua.Tests.Server.Configurations
                 Assert.Equal(("On commit", true), (imported.Triggers.Single().Name, imported.Triggers.Single().PlugIn is RepositoryTriggerPlugIn));
                 Assert.Equal(repositoryName, imported.Repositories.Single().Name);
             }
-        }
-
-        private static bool Wait(Func<bool> done)
-        {
-            for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < TimeSpan.FromSeconds(90); Thread.Sleep(500))
-            {
-                if (done())
-                    return true;
-            }
-            return false;
         }
     }
 }

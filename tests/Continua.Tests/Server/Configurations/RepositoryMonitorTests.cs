@@ -127,7 +127,7 @@ namespace Continua.Tests.Server.Configurations
             return comments;
         }
 
-        private static bool Wait(Func<bool> done)
+        internal static bool Wait(Func<bool> done)
         {
             for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < TimeSpan.FromSeconds(90); Thread.Sleep(500))
             {
