@@ -60,9 +60,9 @@ namespace Continua.Modules.Builds.Actions.BowerActions
             // The bower path is fully quoted so paths with spaces survive the shell.
             arguments1.Add(command, QuoteType.QuoteAll);
             arguments1.Add("install");
-            // Throws if Endpoints is null; with no endpoints, bower installs the dependencies
+            // With no endpoints, bower installs the dependencies
             // listed in the directory's bower.json.
-            if (Endpoints.Length != 0)
+            if (Endpoints != null && Endpoints.Length != 0)
             {
                 foreach (var endpoint in context.ExpandSafeStrings(Endpoints, "Endpoints"))
                 {
