@@ -364,7 +364,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
 			
 				// Each value is logged inside the Results group under the label given, then
 				// returned for the variable assignments below.
-				string deploymentId = ExtractAndOutputJsonValue(context, output, "ID", "b627589373fb48a9b19bd962bbe89971");
+				string deploymentId = ExtractAndOutputJsonValue(context, output, "ID", "id");
 				string message = ExtractAndOutputJsonValue(context, output, "Message", "message");
 				string deployer = ExtractAndOutputJsonValue(context, output, "Deployer", "deployer");
 				string received = ExtractAndOutputJsonValue(context, output, "Received Time", "received_time");
