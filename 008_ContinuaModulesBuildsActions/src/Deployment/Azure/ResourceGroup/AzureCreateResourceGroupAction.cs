@@ -133,9 +133,9 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ResourceGroup
             var tags = context.ExpandSafeString(Tags, "Tags");
             if (!string.IsNullOrWhiteSpace(tags))
             {
-                arguments.AddWithValue("--tags",
-                    tags.Trim(),
-                    QuoteType.QuoteString);
+                arguments.Add("--tags");
+                foreach (var tag in Regex.Split(tags.Trim(), "\\s+"))
+                    arguments.Add(tag);
             }
             
             
