@@ -50,8 +50,6 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Expandable = true,
             Type = PlugInPropertyType.Memo,
             Description = "One key=value pair per line. [--metadata]")]
-        [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
-        [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
         public string[] MetaData { get; set; }
 
         [DataMember(Order = 13)]
