@@ -93,8 +93,8 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
 
         /// <summary>
         /// Builds the az arguments for "webapp delete". Resource ids and name/resource-group are
-        /// mutually exclusive targets: when UseResourceIds is set, only --ids is passed and slot
-        /// and the keep flags are ignored.
+        /// mutually exclusive targets: when UseResourceIds is set, --ids is passed instead of
+        /// --name and --resource-group, while slot and the keep flags still apply.
         /// </summary>
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
         {
@@ -125,22 +125,22 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 if (!string.IsNullOrWhiteSpace(formattedIds))
                     commandLine.AddWithValue("--ids", formattedIds.Trim(), QuoteType.None);
 
-                // Returning here keeps --name, --resource-group, --slot and the keep flags off the
-                // command when targeting by id.
-                return commandLine;
+                // Targeting by id keeps --name and --resource-group off the command.
             }
+            else
+            {
+                // Web App name
+                var formattedAppName = context.ExpandSafeString(WebAppName, "Web App Name");
+                // Each optional value is trimmed and only added when non-blank, so an expression that
+                // expands to nothing just leaves the switch out.
+                if (!string.IsNullOrWhiteSpace(formattedAppName))
+                    commandLine.AddWithValue("--name", formattedAppName.Trim(), QuoteType.Double);
 
-            // Web App name
-            var formattedAppName = context.ExpandSafeString(WebAppName, "Web App Name");
-            // Each optional value is trimmed and only added when non-blank, so an expression that
-            // expands to nothing just leaves the switch out.
-            if (!string.IsNullOrWhiteSpace(formattedAppName))
-                commandLine.AddWithValue("--name", formattedAppName.Trim(), QuoteType.Double);
-
-            // Resource Group
-            var formattedResourceGroup = context.ExpandSafeString(ResourceGroup, "Resource Group");
-            if (!string.IsNullOrWhiteSpace(formattedResourceGroup))
-                commandLine.AddWithValue("--resource-group", formattedResourceGroup.Trim(), QuoteType.Double);
+                // Resource Group
+                var formattedResourceGroup = context.ExpandSafeString(ResourceGroup, "Resource Group");
+                if (!string.IsNullOrWhiteSpace(formattedResourceGroup))
+                    commandLine.AddWithValue("--resource-group", formattedResourceGroup.Trim(), QuoteType.Double);
+            }
 
             // Slot
             var formattedSlot = context.ExpandSafeString(Slot, "Slot");
