@@ -537,6 +537,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                     if (fileTransferMode == FileTransferMode.Sftp) {
                         client.FingerprintCheck -= Client_FingerprintCheck;
                     }
+                    client.Dispose();
                 }
                 // This counts the entries recorded by ClientOnTransferProgressChanged, so only
                 // completed file uploads are included and directories are not.
@@ -1071,6 +1072,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.FileTransfer
                     if (fileTransferMode == FileTransferMode.Sftp) {
                         client.FingerprintCheck -= Client_FingerprintCheck;
                     }
+                    client.Dispose();
                 }
             }
             finally {
