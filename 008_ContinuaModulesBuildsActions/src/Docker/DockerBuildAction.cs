@@ -336,12 +336,12 @@ namespace Continua.Modules.Builds.Actions.Docker
 				processArguments.Add("--rm");
 			
 			// The two trust options exclude each other. Disabling wins, and forcing gives
-			// --disable-content-trust false only when disabling is off; with both off no flag is
+			// --disable-content-trust=false only when disabling is off; with both off no flag is
 			// added.
 			if(DisableContentTrust)
 				processArguments.Add("--disable-content-trust");
 			else if(ForceContentTrust)
-				processArguments.AddWithValue("--disable-content-trust", "false");
+				processArguments.Add("--disable-content-trust=false");
 			
 			if(Compress)
 				processArguments.Add("--compress");
