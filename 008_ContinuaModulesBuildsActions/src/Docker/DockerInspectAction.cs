@@ -135,11 +135,10 @@ namespace Continua.Modules.Builds.Actions.Docker
                 }
             }
 
-            // With no output variable chosen, the step succeeds here and the base result check is
-            // skipped.
+            // With no output variable chosen, the base result check decides the outcome.
             if (string.IsNullOrWhiteSpace(OutputVariableName))
             {
-                return true;
+                return base.OnInterpretResult(context, commandName, exitCode, consoleOutput);
             }
 
             (bool setVariable, List<Message> messages) = context.SetBuildVariable(OutputVariableName, result);
@@ -156,9 +155,9 @@ namespace Continua.Modules.Builds.Actions.Docker
                     message = $"Variable '{OutputVariableName}' was NOT set to the output value'";
                 }
                 context.SendLogMessage(new Message(WarnOnlyIfVariableIfNotSet ? MessageStatusType.Warning : MessageStatusType.Error, message));
-                // When the variable was not set and warn-only is off, this returns true even
-                // though an error has been logged.
-                return !WarnOnlyIfVariableIfNotSet;
+                // When the variable was not set and warn-only is off, the step fails; in warn-only
+                // mode the base result check still applies.
+                return WarnOnlyIfVariableIfNotSet && base.OnInterpretResult(context, commandName, exitCode, consoleOutput);
             }
             return base.OnInterpretResult(context, commandName, exitCode, consoleOutput);
         }
@@ -183,7 +182,8 @@ namespace Continua.Modules.Builds.Actions.Docker
             MessageStatusType jsonQueryFails = warnOnlyIfJsonQueryFails ? MessageStatusType.Warning : MessageStatusType.Error;
 
             // A quick shape check: the output must be wrapped in {} or in [] before it is parsed.
-            // Leading or trailing whitespace makes this check fail.
+            // Leading or trailing whitespace is trimmed first.
+            consoleOutput = consoleOutput.Trim();
             if (!consoleOutput.StartsWith("{") ||
                 !consoleOutput.EndsWith("}"))
             {
