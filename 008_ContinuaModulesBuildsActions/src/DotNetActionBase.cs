@@ -355,7 +355,7 @@ public class DotNetActionBase : BuildExecuteAction
             }
             // "/" arguments must use the name:value form. "/name value" is rejected, although a
             // bare "/name" with no splitter is allowed.
-            if (!useColon && prefix == "/")
+            if (!useColon && prefix == "/" && !string.IsNullOrWhiteSpace(propertyValue))
             {
                 context.SendLogMessage(new Message(MessageStatusType.Warning,
                     $"Unable to add Additional Argument '{argMaskedValue}'. Invalid format - incorrect argument format.", true));
@@ -621,6 +621,7 @@ public class DotNetActionBase : BuildExecuteAction
 
     private bool _sdkVersionGroupOpened = false;
     private bool _globalJsonFileAdded = false;
+    private bool _globalJsonBackedUp = false;
     private bool _cleanupGroupOpened = false;
 
     private void OpenSDKVersionGroup(IBuildSteppingContext context)
@@ -718,6 +719,7 @@ public class DotNetActionBase : BuildExecuteAction
                     context.SendLogMessage(new Message(MessageStatusType.Information,
                         $"Backing up the existing \"global.json\" file before updating the sdk version to \"{sdkVersion}\"."));
                     Alphaleonis.Win32.Filesystem.File.Copy(globalJsonFile, globalJsonBackupFile, overwrite: true);
+                    _globalJsonBackedUp = true;
                 }
                 catch (Exception ex)
                 {
@@ -801,17 +803,19 @@ public class DotNetActionBase : BuildExecuteAction
         }
         else
         {
-            // Any global.json.ci_bak present is restored over global.json, even one this run did
-            // not create. The backup file itself is left in place.
+            // A global.json.ci_bak created by this run is restored over global.json. The backup
+            // file is then deleted.
             string globalJsonFileBackup = PathUtilities.Combine(workingDirectory, "global.json.ci_bak");
             try
             {
-                if (Alphaleonis.Win32.Filesystem.File.Exists(globalJsonFileBackup))
+                if (_globalJsonBackedUp && Alphaleonis.Win32.Filesystem.File.Exists(globalJsonFileBackup))
                 {
                     OpenCleanupGroup(context);
                     context.SendLogMessage(new Message(MessageStatusType.Information,
                         $"Restoring the original file \"{globalJsonFile}\" from backup."));
                     Alphaleonis.Win32.Filesystem.File.Copy(globalJsonFileBackup, globalJsonFile, overwrite: true);
+                    Alphaleonis.Win32.Filesystem.File.Delete(globalJsonFileBackup);
+                    _globalJsonBackedUp = false;
                 }
             }
             catch (Exception ex)
