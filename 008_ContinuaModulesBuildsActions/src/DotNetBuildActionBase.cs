@@ -46,9 +46,8 @@ namespace Continua.Modules.Builds.Actions
 		public virtual string Runtime { get; set; }
 
 		                   /// <summary>
-		                   /// Shown only for the version 1 namespace, but the argument builder
-		                   /// below sends it only from version 2 on, so the two checks do not line
-		                   /// up.
+		                   /// Shown from the version 2 namespace on, which matches the argument
+		                   /// builder below.
 		                   /// </summary>
 		                   [PlugInProperty("Flags",       "No restore",
 			Order        = 30,
@@ -59,7 +58,7 @@ namespace Continua.Modules.Builds.Actions
 			Group        = "Flags")]
 		[VisibilityRule(
 			"PropertyNamespace",
-			PlugInRuleOperator.StartsWith,
+			PlugInRuleOperator.DoesNotStartWith,
 			"NetCore.App.1.")]
 		[DataMember(Order = 30)]
 		public virtual bool NoRestore { get; set; }
