@@ -126,7 +126,7 @@ namespace Continua.Modules.Builds.Actions
 			Group        = "Flags")]
 		[VisibilityRule(
 			"PropertyNamespace",
-			PlugInRuleOperator.StartsWith,
+			PlugInRuleOperator.DoesNotStartWith,
 			"NetCore.App.1.")]
 		[DataMember(Order = 35)]
 		public bool NoDependencies { get; set; }
@@ -139,7 +139,7 @@ namespace Continua.Modules.Builds.Actions
 			Group        = "Flags")]
 		[VisibilityRule(
 			"PropertyNamespace",
-			PlugInRuleOperator.StartsWith,
+			PlugInRuleOperator.DoesNotStartWith,
 			"NetCore.App.1.")]
 		[DataMember(Order = 36)]
 		public bool Force { get; set; }
@@ -221,8 +221,8 @@ namespace Continua.Modules.Builds.Actions
 			}
 
 			// These two switches are sent only when the namespace exists and does not start with
-			// the version 1 prefix. A null namespace gives null, not false, so they are skipped,
-			// even though the UI shows the fields only for version 1.
+			// the version 1 prefix, matching the UI, which shows the fields from version 2 on
+			// (dotnet pack restores, and takes these restore switches, only from version 2).
 			if (PropertyNamespace?.StartsWith("NetCore.App.1.") == false)
 			{
 				if (NoDependencies)
