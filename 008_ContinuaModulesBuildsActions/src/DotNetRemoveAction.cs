@@ -177,8 +177,7 @@ namespace Continua.Modules.Builds.Actions
                     if (allProjectPaths.Count == 0)
                     {
                         context.SendLogMessage(new Message(MessageStatusType.Warning, $"No project files were found matching: {string.Join(", ", expandedProjectPaths)}", true), false);
-                        AddAdditionalArguments(context, arguments);
-                        return arguments;
+                        allProjectPaths = expandedProjectPaths.ToList();
                     }
                 }
                 else
