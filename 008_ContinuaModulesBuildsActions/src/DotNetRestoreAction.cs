@@ -296,7 +296,7 @@ namespace Continua.Modules.Builds.Actions
             // Blank rows in the text list are removed before expansion, so they never produce an
             // empty --source. If nothing remains, no --source is passed and the configured sources
             // apply.
-            string[] packageSources = PackageSources.Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
+            string[] packageSources = (PackageSources ?? new string[0]).Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
             if (packageSources.Length > 0)
             {
                 // Each remaining source becomes its own --source pair, in list order.
@@ -306,7 +306,7 @@ namespace Continua.Modules.Builds.Actions
 
             // Blank runtime rows are removed the same way, and each remaining one becomes a
             // separate --runtime.
-            string[] runtimes = Runtimes.Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
+            string[] runtimes = (Runtimes ?? new string[0]).Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
             if (runtimes.Length > 0)
             {
                 foreach (var item in context.ExpandSafeStrings(runtimes, "Runtimes"))
