@@ -831,7 +831,7 @@ namespace Continua.Modules.Builds.Actions
         {
             if (FailOnErrorOrFailure)
             {
-                var hasErrorExitCode = exitCode > 0;
+                var hasErrorExitCode = exitCode != 0;
                 var hasErrors = parseResult.Errors > 0;
                 var hasFailures = parseResult.Failures > 0;
 
