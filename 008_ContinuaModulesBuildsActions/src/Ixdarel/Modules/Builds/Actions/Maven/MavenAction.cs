@@ -353,7 +353,7 @@ namespace Continua.Modules.Builds.Actions.Maven
 
                                     // Any() requires SystemProperties to be non-null. An empty
                                     // array adds nothing.
-                                    if (SystemProperties.Any())
+                                    if (SystemProperties != null && SystemProperties.Any())
                                     {
                                         var expandedSystemProperties = context.ExpandSafeStrings(SystemProperties, nameof(SystemProperties));
 
@@ -369,7 +369,7 @@ namespace Continua.Modules.Builds.Actions.Maven
                                             // A line such as " opt = 5 " becomes -Dopt with value
                                             // 5, joined by "=" and wrapped in double quotes. A
                                             // line "opt" or "opt=" becomes a bare -Dopt.
-                                            var split = expandedSystemProperty.Split('=');
+                                            var split = expandedSystemProperty.Split(new[] { '=' }, 2);
 
                                             // Lines with no name, such as "=5", are skipped rather
                                             // than emitted as a bare -D.
