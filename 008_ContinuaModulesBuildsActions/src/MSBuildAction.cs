@@ -334,12 +334,13 @@ namespace Continua.Modules.Builds.Actions
 			bool hasConfiguration = false;
 			bool hasPlatform = false;
 
-			if (Properties == null || Properties.Length == 0)
+			string[] nodePropertiesList = Properties;
+			if (nodePropertiesList == null || nodePropertiesList.Length == 0)
 			{
-				return;
+				nodePropertiesList = new string[0];
 			}
 
-			foreach (string node_properties in Properties)
+			foreach (string node_properties in nodePropertiesList)
 			{
 				//split the properties based on \r\n
 				string[] properties = node_properties.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
@@ -403,8 +404,8 @@ namespace Continua.Modules.Builds.Actions
 				}
 			}
 
-			// Fields not overridden through the Properties list are appended only here. Note that
-			// this happens only if Properties is non-empty, because of the early return above.
+			// Fields not overridden through the Properties list are appended only here. This
+			// happens whether or not Properties is empty.
 			if (!hasOutpath && !string.IsNullOrEmpty(OutputPath))
 			{
 				MaskedString expandedOutputPath = context.ExpandStringWithMask(OutputPath, "Output Path");
