@@ -207,11 +207,11 @@ namespace Continua.Modules.Builds.Actions
             var workingDirectory = GetWorkingDirectory(context);
             // This is a plain, case-sensitive prefix test, so a path that differs only in letter
             // case from the working directory is returned unchanged as a full path. For example,
-            // with working directory C:\ws\proj, C:\ws\proj\test\a.js becomes \test\a.js.
+            // with working directory C:\ws\proj, C:\ws\proj\test\a.js becomes test\a.js.
             if (path.StartsWith(workingDirectory))
             {
                 returnValue = path.Substring(workingDirectory.Length);
-                returnValue = returnValue.AddLeadingPathDelimiter("\\");
+                returnValue = returnValue.TrimStart('\\', '/');
             }
             return returnValue;
         }
@@ -288,9 +288,9 @@ namespace Continua.Modules.Builds.Actions
             {
                 // Convert paths to relative to the working directory.
                 string relativeTestFilePath = this.GetPathRelativeToWorkingDirectory(context, testFilePath);
-                // Test file paths are added without quotes, so a relative path that contains
-                // spaces would be split by the shell.
-                args.Add(relativeTestFilePath, QuoteType.None);
+                // Test file paths are quoted when necessary, so a relative path that contains
+                // spaces is kept as one argument.
+                args.Add(relativeTestFilePath, QuoteType.AutoDouble);
             }
 
             // Options file.
@@ -306,7 +306,7 @@ namespace Continua.Modules.Builds.Actions
             args.AddWithValue("--ui", this.UserInterface.ToString().ToLower(), QuoteType.None);
 
             // Test filters.
-            var filters = TestFilters.Where(f => !string.IsNullOrWhiteSpace(f));
+            var filters = (TestFilters ?? new string[0]).Where(f => !string.IsNullOrWhiteSpace(f));
             if (filters.Any())
             {
                 // "--grep" treats each filter as a regular expression, while "--fgrep" treats it
@@ -326,7 +326,7 @@ namespace Continua.Modules.Builds.Actions
             }
 
             // Required modules.
-            foreach (var module in RequiredModules.Where(x => !string.IsNullOrWhiteSpace(x)))
+            foreach (var module in (RequiredModules ?? new string[0]).Where(x => !string.IsNullOrWhiteSpace(x)))
             {
                 args.AddWithValue("--require", module.Trim(), QuoteType.Always);
             }
