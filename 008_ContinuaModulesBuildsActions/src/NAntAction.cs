@@ -377,6 +377,15 @@ namespace Continua.Modules.Builds.Actions
 			}
 		}
 
+		private static string FormatPropertyArgument(string name, string value)
+		{
+			// A value with a space is wrapped in double quotes unless it already starts and ends with one.
+			string argument = string.Format("-D:{0}={1}", name, value);
+			if (value.Contains(" ") && !(value.StartsWith("\"") && value.EndsWith("\"")))
+				argument = string.Format("\"{0}\"", argument);
+			return argument;
+		}
+
 		private ProcessArguments ProcessProperties(IBuildSteppingContext context, ProcessArguments arguments)
 		{
 			foreach (MaskedString property in context.ExpandStringsWithMask(this.Properties, "Properties"))
@@ -404,8 +413,8 @@ namespace Continua.Modules.Builds.Actions
 						// This builds the pair "-D:name=value", for example
 						// "-D:projectName=Untitled". The masked form shows the same name with the
 						// masked value, so masked text never appears in the logged command line.
-						MaskedString propString = new MaskedString(string.Format("-D:{0}={1}", propName, propValue)
-							, string.Format("-D:{0}={1}", propName, propMaskedValue));
+						MaskedString propString = new MaskedString(FormatPropertyArgument(propName, propValue)
+							, FormatPropertyArgument(propName, propMaskedValue));
 
 						arguments.Add(propString.Value, maskedValue: propString.MaskedValue);
 					}
