@@ -98,7 +98,7 @@ namespace Continua.Modules.Builds.Actions
                     // It is quoted only if it contains spaces.
                     args.Add(context.AnchorPathToWorkspace(context.ExpandSafeString(Application, "Application to Profile")), QuoteType.QuoteIfContainsSpaces);
                     if (!String.IsNullOrWhiteSpace(AppArgs))
-                        args.Add(context.AnchorPathToWorkspace(context.ExpandSafeString(AppArgs, "Application Arguments")), QuoteType.NeverQuote);
+                        args.Add(context.ExpandSafeString(AppArgs, "Application Arguments"), QuoteType.NeverQuote);
                     break;
                 case ProfilingTargets.Iis:
                     args.Add("//iis", QuoteType.NeverQuote);
