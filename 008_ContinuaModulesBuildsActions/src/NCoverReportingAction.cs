@@ -155,8 +155,10 @@ namespace Continua.Modules.Builds.Actions
 
             foreach (var coverageFile in CoverageFiles)
             {
-                // Every entry is expanded and anchored, including blank ones. Validate only
+                // Blank entries are skipped; every other entry is expanded and anchored. Validate only
                 // guarantees that at least one entry is non-blank.
+                if (String.IsNullOrWhiteSpace(coverageFile))
+                    continue;
                 args.Add(context.AnchorPathToWorkspace(context.ExpandSafeString(coverageFile, "line of Coverage Files")), QuoteType.QuoteIfContainsSpaces);
             }
 
@@ -166,7 +168,7 @@ namespace Continua.Modules.Builds.Actions
             args.AddWithValue("//or", String.Format("{0}:{1}", ReportType, ReportFormat), QuoteType.QuoteIfContainsSpaces, false);
             
             if (!String.IsNullOrWhiteSpace(ProjectName))
-                args.AddWithValue("//p", context.AnchorPathToWorkspace(context.ExpandSafeString(ProjectName, "Project Name")), QuoteType.QuoteIfContainsSpaces);
+                args.AddWithValue("//p", context.ExpandSafeString(ProjectName, "Project Name"), QuoteType.QuoteIfContainsSpaces);
 
             if (!String.IsNullOrWhiteSpace(BuildId))
             {
@@ -241,12 +243,14 @@ namespace Continua.Modules.Builds.Actions
         }
 
         /// <summary>
-        /// Returns the anchored Output Path as it stands, whether that names a directory or a file.
+        /// Returns the anchored Output Path for a full coverage report, or its containing directory otherwise.
         /// </summary>
         protected override string GetWorkingDirectory(IBuildSteppingContext context)
         {
-            var workingDirectory = context.ExpandSafeString(OutputPath, "Output Path");
-            return context.AnchorPathToWorkspace(workingDirectory);
+            var workingDirectory = context.AnchorPathToWorkspace(context.ExpandSafeString(OutputPath, "Output Path"));
+            if (ReportType != ReportTypes.FullCoverageReport)
+                workingDirectory = Path.GetDirectoryName(workingDirectory);
+            return workingDirectory;
         }
 
         public override bool Validate(IExpansionContext context)
