@@ -589,10 +589,10 @@ namespace Continua.Modules.Builds.Actions
                 }
 
                 // For a pinned version the package folder is predictable, e.g.
-                // "C:\WS\NUnitInstallation\NUnit.Console.3.0.1\nunit3-console.exe". The path is
+                // "C:\WS\NUnitInstallation\NUnit.Console.3.0.1\tools\nunit3-console.exe". The path is
                 // returned without checking that the file exists, because installation runs as a
                 // separate action.
-                return string.Format("{0}\\{1}.{2}\\{3}", folder, nunitPackageId, this.InstallNUnitVersion.Trim(), nunitExecutable);
+                return string.Format("{0}\\{1}.{2}\\tools\\{3}", folder, nunitPackageId, this.InstallNUnitVersion.Trim(), nunitExecutable);
             }
 
             if (Directory.Exists(folder))
@@ -958,7 +958,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // This mirrors the run-time rule in GetTestableFiles, so the error is reported at
                 // design time instead of failing the build.
-                if (String.IsNullOrWhiteSpace(this.FilePatterns.FirstOrDefault(x => !x.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))))
+                if (String.IsNullOrWhiteSpace(this.FilePatterns.FirstOrDefault(x => !String.IsNullOrWhiteSpace(x) && !x.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))))
                 {
                     throw new ValidationException("If the Project Configuration has a value then this NUnit action must point to a solution or project rather then a .dll file. Make sure the 'Files' property includes at least one solution or project file.");
                 }
