@@ -82,7 +82,7 @@ namespace Continua.Modules.Builds.Actions
             Type = PlugInPropertyType.Boolean, Default = "False", 
             Description = "Forces the command line to run using an invariant, English-based culture. [-ForceEnglishOutput]",
             Group = PropertyDisplayGroups.Options)]
-        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, pre3_5VersionPattern, UseTag = true)]
+        [VisibilityRule("NugetVersion", PlugInRuleOperator.MatchesRegEx, "^(?!" + pre3_5VersionPattern + ")", UseTag = true)]
         public bool ForceEnglishOutput { get; set; }
 
         [DataMember]
