@@ -97,7 +97,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // The package ID or config path is the positional argument after "install" and is
                 // never quoted, so a value containing spaces is split into separate arguments.
-                commandLine.Add( packageId.Value, QuoteType.Never, false, SecretType.None, packageId.Value );
+                commandLine.Add( packageId.Value, QuoteType.Never, false, SecretType.None, packageId.MaskedValue );
             }
 
             // Global arguments from the base class are placed between the package argument and the
