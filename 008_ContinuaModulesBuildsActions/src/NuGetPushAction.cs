@@ -222,7 +222,7 @@ namespace Continua.Modules.Builds.Actions
       // A URL that cannot be parsed, or one that is not a file URI such as http, is left for NuGet
       // to handle.
       if (Uri.TryCreate(sourceServer, UriKind.RelativeOrAbsolute, out Uri uri) != true) return;
-      if (uri.IsFile != true) return;
+      if (uri.IsAbsoluteUri != true || uri.IsFile != true) return;
 
       // An existing file at that path cannot become the feed folder, so it only draws a warning.
       if (File.Exists(sourceServer) == true)
