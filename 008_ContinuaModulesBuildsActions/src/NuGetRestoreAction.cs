@@ -178,7 +178,7 @@ namespace Continua.Modules.Builds.Actions
 
       int timeout;
       // Blank, zero or negative values add no switch, so NuGet's own default applies.
-      if (int.TryParse(Project2ProjectTimeOut, out timeout) && timeout > 0)
+      if (int.TryParse(context.ExpandSafeString(Project2ProjectTimeOut, "Project To Project Timeout"), out timeout) && timeout > 0)
       {
         arguments.AddWithValue("-Project2ProjectTimeOut", timeout.ToString());
       }
