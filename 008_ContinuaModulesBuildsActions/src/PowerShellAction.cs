@@ -655,6 +655,7 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
             var warningColour = WarningColour == PowerShellForegroundColour.Undefined ? string.Empty : $"$host.PrivateData.WarningForegroundColor='{Enum.GetName(typeof(PowerShellForegroundColour), WarningColour)}'; ";
             var psCommand = string.Empty;
             var invokeExpressionArgs = string.Empty;
+            scriptFile = scriptFile.Replace("'", "''");
 
             // If no arguments, return script invocation only.
             if (string.IsNullOrEmpty(arguments))
