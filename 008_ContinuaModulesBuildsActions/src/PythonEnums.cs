@@ -116,12 +116,13 @@ namespace Continua.Modules.Builds.Actions
     }
 
     /// <summary>
-    /// virtualenv output: Normal passes -q and Verbose -v.
+    /// virtualenv output: Normal passes no flag, Verbose -v and Quiet -q.
     /// </summary>
     public enum PythonVirtualenvVerbosity
     {
         Normal,
-        Verbose
+        Verbose,
+        Quiet
     }
 
     /// <summary>

@@ -388,8 +388,8 @@ namespace Continua.Modules.Builds.Actions
                 args.Add("--always-copy");
             }
 
-            // Normal maps to -q; any verbosity other than Normal or Verbose adds no flag.
-            if (Verbosity == PythonVirtualenvVerbosity.Normal)
+            // Quiet maps to -q; any verbosity other than Quiet or Verbose adds no flag.
+            if (Verbosity == PythonVirtualenvVerbosity.Quiet)
             {
                 args.Add("-q");
             }
