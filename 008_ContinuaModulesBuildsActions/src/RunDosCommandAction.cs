@@ -51,8 +51,8 @@ namespace Continua.Modules.Builds.Actions
         public string Command { get; set; }
 
         /// <summary>
-        /// An empty value expands to an empty string and is then anchored to the workspace. Trim is
-        /// called on it unguarded, so a null value throws.
+        /// An empty value expands to an empty string and is then anchored to the workspace. A null
+        /// value is treated as empty.
         /// </summary>
         [DataMember(Order = 2)]
         [PlugInProperty("WorkingDirectory", "Working Directory", Expandable = true, Description = "The directory to execute the command in. Defaults to $Workspace$.", PlaceHolderText = @"$Workspace$\Output")]
@@ -243,7 +243,7 @@ namespace Continua.Modules.Builds.Actions
         {
             // Expanded with the safe expansion, with no masking, because the directory is not a
             // secret argument.
-            var wdValue = context.ExpandSafeString(WorkingDirectory.Trim(), "Working Directory");
+            var wdValue = context.ExpandSafeString((WorkingDirectory ?? string.Empty).Trim(), "Working Directory");
             return context.AnchorPathToWorkspace(wdValue);
         }
 
