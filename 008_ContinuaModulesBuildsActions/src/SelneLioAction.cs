@@ -742,7 +742,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // The log is only registered if the export path expanded to text and the file
                 // exists; a missing export file is skipped without a message.
-                if (string.IsNullOrWhiteSpace(ExportLogFile) || string.IsNullOrWhiteSpace(_expandedLogFile)) return;
+                if (!string.IsNullOrWhiteSpace(ExportLogFile) && !string.IsNullOrWhiteSpace(_expandedLogFile))
                 try
                 {
                     var fi = new FileInfo(_expandedLogFile);
