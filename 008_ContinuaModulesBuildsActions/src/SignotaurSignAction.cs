@@ -749,10 +749,10 @@ public class SignotaurSignAction : SignotaurBaseAction
         if (FileDigestAlgorithm != SignotaurDigestAlgorithm.None)
             arguments.AddWithValue("--file-digest", Enum.GetName(typeof(SignotaurDigestAlgorithm), FileDigestAlgorithm));
 
-        // Default sends nothing and leaves the choice to the system setting. Otherwise the enum
-        // name is passed as the value.
+        // Default sends nothing and leaves the choice to the system setting. Otherwise the
+        // matching switch is passed.
         if (PageHashing != TrueFalseDefault.Default)
-            arguments.AddWithValue("--page-hashing", Enum.GetName(typeof(TrueFalseDefault), PageHashing));
+            arguments.Add(PageHashing == TrueFalseDefault.True ? "--page-hashing" : "--no-page-hashing");
 
         useSeparateTimestampStep = false;
         if (!string.IsNullOrWhiteSpace(timestampServer))
