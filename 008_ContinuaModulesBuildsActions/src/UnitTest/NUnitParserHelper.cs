@@ -114,7 +114,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             }
             else if (fixtureName.StartsWith(namespaceName + "."))
             {
-                fixtureName = fixtureName.Substring(namespaceName.Length);
+                fixtureName = fixtureName.Substring(namespaceName.Length + 1);
             }
 
 
