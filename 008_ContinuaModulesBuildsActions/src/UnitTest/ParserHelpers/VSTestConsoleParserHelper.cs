@@ -225,9 +225,9 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 				if (attribute != null)
 					counters.Inconclusive = Convert.ToInt32(attribute.Value);
 
-				// This replaces the aborted value read above; since Ignored, Invalid and Skipped
-				// are never set, NotRun always ends up zero.
-				counters.NotRun = counters.Ignored + counters.Invalid + counters.Skipped;
+				// This adds Ignored, Invalid and Skipped to the aborted value read above; they
+				// are never set, so NotRun keeps the aborted count.
+				counters.NotRun += counters.Ignored + counters.Invalid + counters.Skipped;
 			}
 
 			return counters;
