@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -114,7 +115,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             }
 
             if (testsResult.HasAttribute("time"))
-                totalTime = decimal.Parse(testsResult.Attribute("time").Value);
+                totalTime = decimal.Parse(testsResult.Attribute("time").Value, CultureInfo.InvariantCulture);
 
             var unitTests = new List<IUnitTestInfo>();
 
@@ -221,7 +222,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                 }
 
                 if (assembly.HasAttribute("time"))
-                    totalTime += decimal.Parse(assembly.Attribute("time").Value);
+                    totalTime += decimal.Parse(assembly.Attribute("time").Value, CultureInfo.InvariantCulture);
 
                 var collections = assembly.Elements("collection");
                 // When collection elements exist, class elements in the same assembly are skipped.
