@@ -555,14 +555,15 @@ namespace Continua.Migrations
 				.AsDateTime().NotNullable().WithDefaultValue(DateTime.UtcNow);
 
 			// Each update copies one field from the status row that statusid points to. A build
-			// whose statusid matches no status row gets null here. These updates must run before
+			// whose statusid matches no status row gets null here, except status_datetime, which
+			// keeps its default. These updates must run before
 			// statusid and its foreign key are dropped below.
 			Execute.Sql(@"update builds_build
 						 set state = (select state from builds_buildstatus where builds_buildstatus.id = builds_build.statusid)");
 			Execute.Sql(@"update builds_build
 							set status_message = (select message from builds_buildstatus where builds_buildstatus.id = builds_build.statusid)");
 			Execute.Sql(@"update builds_build
-							set status_datetime = (select date from builds_buildstatus where builds_buildstatus.id = builds_build.statusid)");
+							set status_datetime = coalesce((select date from builds_buildstatus where builds_buildstatus.id = builds_build.statusid), status_datetime)");
 
 			// Every view that reads the build tables is dropped before statusid and the key are
 			// removed. They are created again at the end, against the new columns.
