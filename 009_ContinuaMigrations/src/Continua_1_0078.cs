@@ -35,8 +35,8 @@ public class Continua_1_0078 : Migration
                                                  "\t\t\t\t\t\tGROUP BY build.id, build.finished, build.timeonqueue, build.buildsuccess, build.version, build.configurationid");
 
         // PostgreSQL uses CREATE OR REPLACE, which needs the column names and types to stay the
-        // same as the existing view. The interval is split into parts and each part is scaled:
-        // days times 24, hours times 60, minutes times 60, then seconds are added. Only builds in
+        // same as the existing view. The interval is split into parts and the parts are nested:
+        // days times 24 plus hours, times 60 plus minutes, times 60 plus seconds. Only builds in
         // the listed states with both timestamps are counted, and only stages with both
         // timestamps. A build with no such stage is left out of the view by the inner join.
         this.IfDatabase("postgres").Execute.Sql("CREATE OR REPLACE VIEW builds_metrics_buildduration_view AS \r\n" +
@@ -46,7 +46,7 @@ public class Continua_1_0078 : Migration
                                                  "\t\t\t\t\t\tbuild.timeonqueue, \r\n" +
                                                  "\t\t\t\t\t\tbuild.buildsuccess, \r\n" +
                                                  "\t\t\t\t\t\tbuild.version, \r\n" +
-                                                 "\t\t\t\t\t\tSUM((date_part('day'::text, stage.finished - stage.started) * 24::double precision + date_part('hour'::text, stage.finished - stage.started) * 60::double precision + date_part('minute'::text, stage.finished - stage.started) * 60::double precision + date_part('second'::text, stage.finished - stage.started))::bigint)::bigint AS duration,\r\n" +
+                                                 "\t\t\t\t\t\tSUM((((date_part('day'::text, stage.finished - stage.started) * 24::double precision + date_part('hour'::text, stage.finished - stage.started)) * 60::double precision + date_part('minute'::text, stage.finished - stage.started)) * 60::double precision + date_part('second'::text, stage.finished - stage.started))::bigint)::bigint AS duration,\r\n" +
                                                  "\t\t\t\t\t\tbuild.configurationid\r\n" +
                                                  "\t\t\t\t\t\tFROM (SELECT b.id, \r\n" +
                                                  "\t\t\t\t\t\tb.finished, \r\n" +
