@@ -175,9 +175,8 @@ namespace Continua.Migrations
 			//elementtype = 6
 			var updateSql = $@"UPDATE {"core_variable"} v 
 										SET maskvalue = true
-										FROM {"builds_variableprompt"} vp
 										WHERE v.elementtype = 6 
-										OR (vp.variableid = v.id AND vp.prompttype = 2)";
+										OR EXISTS (SELECT 1 FROM {"builds_variableprompt"} vp WHERE vp.variableid = v.id AND vp.prompttype = 2)";
 
 			// The LEFT JOIN keeps variables with no prompt, so elementtype 6 alone is enough to
 			// mask a value.
