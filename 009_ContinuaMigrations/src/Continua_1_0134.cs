@@ -103,7 +103,7 @@ namespace Continua.Migrations
 												0 AS notrun,
 												0 AS passed, 
 												0 AS shelved,
-												sum(builds_unittest.testtime) AS testtime
+												0 AS testtime
 									FROM      builds_unittest
 									WHERE     builds_unittest.result = 'Success' AND builds_unittest.changed = 1 AND builds_unittest.shelved = 0
 									GROUP BY  builds_unittest.buildid, builds_unittest.assemblyname, builds_unittest.namespace, builds_unittest.fixture)
@@ -131,7 +131,7 @@ namespace Continua.Migrations
 												0 AS notrun,
 												0 AS passed, 
 												0 AS shelved,
-												sum(builds_unittest.testtime) AS testtime
+												0 AS testtime
 									FROM      builds_unittest
 									WHERE     builds_unittest.success = 0 AND builds_unittest.executed = 1 AND builds_unittest.changed = 1 AND builds_unittest.shelved = 0
 									GROUP BY  builds_unittest.buildid, builds_unittest.assemblyname, builds_unittest.namespace, builds_unittest.fixture)
@@ -232,7 +232,7 @@ namespace Continua.Migrations
 										0 AS notrun,
 										0 AS passed, 
 										0 AS shelved,
-										sum(builds_unittest.testtime) AS testtime
+										0 AS testtime
 							FROM		builds_unittest
 							WHERE		builds_unittest.result::text = 'Success'::text AND builds_unittest.changed = true AND builds_unittest.shelved = false
 							GROUP BY	builds_unittest.buildid, builds_unittest.assemblyname, builds_unittest.namespace, builds_unittest.fixture)
@@ -260,7 +260,7 @@ namespace Continua.Migrations
 										0 AS notrun,
 										0 AS passed, 
 										0 AS shelved,
-										sum(builds_unittest.testtime) AS testtime
+										0 AS testtime
 							FROM		builds_unittest
 							WHERE		builds_unittest.success = false AND builds_unittest.executed = true AND builds_unittest.changed = true AND builds_unittest.shelved = false
 							GROUP BY	builds_unittest.buildid, builds_unittest.assemblyname, builds_unittest.namespace, builds_unittest.fixture)
