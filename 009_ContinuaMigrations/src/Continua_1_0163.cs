@@ -281,7 +281,7 @@ namespace Continua.Migrations
 									0 AS notrun,
 									0 AS passed, 
 									0 AS shelved,
-									sum(testtime) AS testtime
+									0 AS testtime
 									FROM    builds_unittestv2
 									WHERE   result = 'Success' AND changed = 1 AND shelved = 0
 									GROUP BY buildid, assemblyname, namespace, fixture)
@@ -309,7 +309,7 @@ namespace Continua.Migrations
 												0 AS notrun,
 												0 AS passed, 
 												0 AS shelved,
-												sum(testtime) AS testtime
+												0 AS testtime
 								FROM      builds_unittestv2
 								WHERE     success = 0 AND executed = 1 AND changed = 1 AND shelved = 0
 								GROUP BY  buildid, assemblyname, namespace, fixture)
@@ -406,7 +406,7 @@ namespace Continua.Migrations
 										0 AS notrun,
 										0 AS passed, 
 										0 AS shelved,
-										sum(testtime) AS testtime
+										0 AS testtime
 							FROM		builds_unittestv2
 							WHERE		result::text = 'Success'::text AND changed = true AND shelved = false
 							GROUP BY	buildid, assemblyname, namespace, fixture)
@@ -434,7 +434,7 @@ namespace Continua.Migrations
 										0 AS notrun,
 										0 AS passed, 
 										0 AS shelved,
-										sum(testtime) AS testtime
+										0 AS testtime
 							FROM		builds_unittestv2
 							WHERE		success = false AND executed = true AND changed = true AND shelved = false
 							GROUP BY	buildid, assemblyname, namespace, fixture)
