@@ -14,7 +14,7 @@ namespace Continua.Migrations
 	{
 		/// <summary>
 		/// Serialized plugin body stored for the Private Message publisher row inserted below; it
-		/// has no Port element, so the port rule further down disables that row.
+		/// has no Port element, so the port rule further down skips internal notification plugins.
 		/// </summary>
 		private const string _pmPlugin = "<?xml version=\"1.0\"?><PublisherPlugIn xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:type=\"InternalNotificationPlugin\"></PublisherPlugIn>";
 
@@ -130,10 +130,10 @@ namespace Continua.Migrations
 			IfDatabase(Database.Engines.Postgres).Execute.Sql("UPDATE core_publisher SET enabled = false WHERE plugin LIKE '%EmailPublisherPlugIn%' AND (plugin LIKE '%<FromEmail></FromEmail>%' OR plugin NOT LIKE '%<FromEmail>%')");
 			IfDatabase(Database.Engines.SqlServer).Execute.Sql("UPDATE core_publisher SET enabled = 0 WHERE plugin LIKE '%EmailPublisherPlugIn%' AND (plugin LIKE '%<FromEmail></FromEmail>%' OR plugin NOT LIKE '%<FromEmail>%')");
 
-			// disable all (all) publishers with empty/missing port
-			IfDatabase(Database.Engines.Postgres).Execute.Sql("UPDATE core_publisher SET enabled = false WHERE plugin LIKE '%<Port></Port>%' OR plugin NOT LIKE '%<Port>%'");
-			// Applies to every publisher type, not only Xmpp and Email.
-			IfDatabase(Database.Engines.SqlServer).Execute.Sql("UPDATE core_publisher SET enabled = 0 WHERE plugin LIKE '%<Port></Port>%' OR plugin NOT LIKE '%<Port>%'");
+			// disable all (non-internal) publishers with empty/missing port
+			IfDatabase(Database.Engines.Postgres).Execute.Sql("UPDATE core_publisher SET enabled = false WHERE (plugin LIKE '%<Port></Port>%' OR plugin NOT LIKE '%<Port>%') AND plugin NOT LIKE '%InternalNotificationPlugin%'");
+			// Applies to every publisher type except internal notification plugins, which have no port.
+			IfDatabase(Database.Engines.SqlServer).Execute.Sql("UPDATE core_publisher SET enabled = 0 WHERE (plugin LIKE '%<Port></Port>%' OR plugin NOT LIKE '%<Port>%') AND plugin NOT LIKE '%InternalNotificationPlugin%'");
 
 			// dropping old stuff
 			Delete.Index("ix_core_subscription_publishertype").OnTable(Database.TableNames.Subscriptions);
