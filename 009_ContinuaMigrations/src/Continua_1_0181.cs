@@ -19,9 +19,9 @@ namespace Continua.Migrations
 				.WithColumn("pluginname").AsString(128).NotNullable()
 				.WithColumn("pluginvalue").AsString(10 * 1024 * 1024).NotNullable();
 
-			// Links userid in the properties table to users, under a name built from the
+			// Links userid in the preferences table to users, under a name built from the
 			// preferences and users tables.
-			Create.ForeignKey(Database.TableNames.ForeignKeyNamer(Database.TableNames.UserNotificationPreferences, Database.TableNames.Users)).FromTable(Database.TableNames.UserProperties).ForeignColumn("userid").ToTable(Database.TableNames.Users).PrimaryColumn("id");
+			Create.ForeignKey(Database.TableNames.ForeignKeyNamer(Database.TableNames.UserNotificationPreferences, Database.TableNames.Users)).FromTable(Database.TableNames.UserNotificationPreferences).ForeignColumn("userid").ToTable(Database.TableNames.Users).PrimaryColumn("id");
 		}
 
 		public override void Down()
