@@ -466,7 +466,8 @@ namespace Continua.Migrations
             // constraint being found by this index-existence lookup. The table can hold only one
             // primary key, so creating a second would fail. The lookup name must therefore match
             // whatever key already exists, under either casing.
-            if (IsIndexMissing("builds_buildmetric", "PK_builds_buildmetric_buildid_category_name"))
+            if (IsIndexMissing("builds_buildmetric", "PK_builds_buildmetric_buildid_category_name")
+                && IsIndexMissing("builds_buildmetric", "PK_builds_buildmetric"))
             {
                 // The key is built over buildid, category and name, so any duplicate rows over
                 // those three columns would make this step fail. A NULL in any of them fails as
