@@ -38,10 +38,10 @@ namespace Continua.Common.Services.DataTransferObjects
             Id = id;
         }
         /// <summary>
-        /// This overload does not chain to the default constructor, so Variables and
-        /// OverridingConfigurationNames stay null here.
+        /// This overload chains to the default constructor, so Variables and
+        /// OverridingConfigurationNames start empty here.
         /// </summary>
-        public ProjectDTO( DescribedEntityDTO describedEntityDto )
+        public ProjectDTO( DescribedEntityDTO describedEntityDto ) : this()
         {
             Id = describedEntityDto.Id;
             Name = describedEntityDto.Name;
