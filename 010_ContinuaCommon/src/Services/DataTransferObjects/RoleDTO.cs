@@ -18,12 +18,12 @@ namespace Continua.Common.Services.DataTransferObjects
             Permissions = new List < string >();
         }
         /// <summary>
-        /// This constructor and the one chained to it leave Permissions null, so reading
-        /// PermissionsString on such an instance throws.
+        /// This constructor and the one chained to it start with an empty Permissions list.
         /// </summary>
         public RoleDTO( Guid id ) 
         {
             Id = id;
+            Permissions = new List < string >();
         }
 
         public RoleDTO(Guid roleId, string name, string description)
