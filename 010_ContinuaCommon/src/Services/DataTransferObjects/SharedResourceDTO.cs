@@ -169,7 +169,7 @@ namespace Continua.Common.Services.DataTransferObjects
 
         /// <summary>
         /// With an agent given, each item adds that agent's quota. An item with quotas but none for
-        /// this agent makes FirstOrDefault return null and throws.
+        /// this agent adds nothing.
         /// </summary>
         public int TotalQuota( Guid? agentId = null )
         {
@@ -178,15 +178,15 @@ namespace Continua.Common.Services.DataTransferObjects
             if ( Items != null && Items.Count > 0 )
             {
                 if ( agentId.HasValue )
-                    totalQuota = Items.Sum( i => i.Quotas.Any() ? i.Quotas.FirstOrDefault( q => q.AgentId == agentId.Value ).Quota : 0 );
+                    totalQuota = (int)Math.Min( Items.Sum( i => i.Quotas.Any() ? (long)i.Quotas.Where( q => q.AgentId == agentId.Value ).Select( q => q.Quota ).FirstOrDefault() : 0 ), Int32.MaxValue );
                 else
-                    totalQuota = Items.Sum( i => i.Quota );
+                    totalQuota = (int)Math.Min( Items.Sum( i => (long)i.Quota ), Int32.MaxValue );
             }
             return totalQuota;
         }
 
         /// <summary>
-        /// An unlimited quota shows as "∞" only when the sum is exactly Int32.MaxValue.
+        /// An unlimited quota shows as "∞" only when the total reaches Int32.MaxValue.
         /// </summary>
         public string TotalQuotaAsText( Guid? agentId = null )
         {
