@@ -164,7 +164,7 @@ namespace Continua.Common.Services.DataTransferObjects {
         /// in the copy.
         /// </summary>
         public override object Clone(){
-            var rolesClone = Groups.Select(r => (EntityDTO)r.Clone()).ToList();
+            var rolesClone = Groups == null ? null : Groups.Select(r => (EntityDTO)r.Clone()).ToList();
             var returnValue =
                 new UserDTO(UserName, null, FirstName, LastName, Email, rolesClone)
                     {
