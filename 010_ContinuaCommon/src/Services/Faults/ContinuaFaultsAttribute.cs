@@ -61,7 +61,8 @@ namespace Continua.Common.Services.Faults
                 foreach(OperationDescription operation in contractDescription.Operations) {
                     // Every operation of the contract gets every common fault.
                     foreach(FaultDescription description in _continuaFaultDescriptions){
-                        operation.Faults.Add(description);
+                        if(!operation.Faults.Contains(description))
+                            operation.Faults.Add(description);
                     }
                 }
             }
