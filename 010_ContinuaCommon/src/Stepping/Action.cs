@@ -81,10 +81,12 @@ namespace Continua.Common.Stepping {
 		[DataMember(EmitDefaultValue = false, IsRequired = false, Order = 5)]
 		public Action Next {
 			get { return _next; }
-			// Setting Next also sets Previous on the new step, so assigning null throws here.
+			// Setting Next also sets Previous on the new step; assigning null ends the chain here.
 			set {
 				_next = value;
-				_next.Previous = this;
+				if( _next != null ) {
+					_next.Previous = this;
+				}
 			}
 		}
 
