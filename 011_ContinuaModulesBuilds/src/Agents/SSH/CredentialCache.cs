@@ -143,7 +143,7 @@ namespace Continua.Modules.Builds.Agents.SSH
 		{
 			using (var pipeClient = new NamedPipeClientStream(PipeName))
 			{
-				pipeClient.Connect();
+				pipeClient.Connect(3000);
 				using (StreamReader sr = new StreamReader(pipeClient))
 				using (StreamWriter sw = new StreamWriter(pipeClient))
 				{
@@ -178,8 +178,11 @@ namespace Continua.Modules.Builds.Agents.SSH
 				return false;
 			}
 
-			char[] buffer = new char[len];
-			r.Read(buffer, 0, len);
+			// Reads what is available; ReadToEnd would wait until the server closes the pipe.
+			var data = new System.Text.StringBuilder();
+			while (r.Peek() >= 0)
+				data.Append((char)r.Read());
+			char[] buffer = data.ToString().ToCharArray();
 
 			string exitCode = string.Empty;
 			bool gettingMessage = false;
@@ -193,7 +196,7 @@ namespace Continua.Modules.Builds.Agents.SSH
 				{
 					message += buffer[i].ToString();
 				}
-				else if(buffer[i] == '\r' && buffer[i + 1] == '\n')
+				else if(buffer[i] == '\r' && i + 1 < buffer.Length && buffer[i + 1] == '\n')
 				{
 					// Don't start adding message until we skip next char
 					gettingMessage = true;
