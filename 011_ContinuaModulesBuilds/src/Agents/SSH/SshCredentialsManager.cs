@@ -5,6 +5,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Continua.Shared.Logging;
@@ -403,18 +404,19 @@ namespace Continua.Modules.Builds.Agents.SSH
         {
             message = string.Empty;
 
-            // Peek returns the next character as an int, and here it is taken as the number of
-            // characters to read.
+            // Peek returns the next character as an int; it is only used to see whether anything
+            // can be read.
             var messageLength = r.Peek();
             // Peek gives -1 when nothing can be read, which ends the read as failed.
             if (messageLength < 1)
                 return false; //Not Available yet
 
             //Get the data and put it in a char array
-            var inBuffer = new char[messageLength];
-            // Read may return fewer characters than asked; unread slots stay zero and end the scan
-            // below.
-            r.Read(inBuffer, 0, messageLength);
+            var data = new StringBuilder();
+            // Reads every character that is available without waiting for more.
+            while (r.Peek() >= 0)
+                data.Append((char)r.Read());
+            var inBuffer = data.ToString().ToCharArray();
 
             var messageResult = string.Empty;
             var messageLine = false;
