@@ -18,8 +18,8 @@ namespace Continua.Modules.Builds
         #region Constants & Static
 
         /// <summary>
-        /// Shared across all instances and never cleared; a plain Dictionary has no locking, so
-        /// concurrent callers can race on it.
+        /// Shared across all instances and never cleared; every access locks on the dictionary
+        /// itself.
         /// </summary>
         private static readonly Dictionary<string, Regex> _patternRegExDictionary = new Dictionary<string, Regex>();
 
@@ -73,16 +73,21 @@ namespace Continua.Modules.Builds
 		private static Regex CreateRegex(string regexStr, string originalPattern)
 		{
             Regex myRegex;
-            if (_patternRegExDictionary.ContainsKey(regexStr))
+            lock (_patternRegExDictionary)
             {
-                myRegex = _patternRegExDictionary[regexStr];
-                return myRegex;
+                if (_patternRegExDictionary.TryGetValue(regexStr, out myRegex))
+                {
+                    return myRegex;
+                }
             }
 
             try
             {
                 myRegex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                _patternRegExDictionary[regexStr] = myRegex;
+                lock (_patternRegExDictionary)
+                {
+                    _patternRegExDictionary[regexStr] = myRegex;
+                }
             }
             catch (ArgumentException)
             {
