@@ -291,14 +291,14 @@ namespace Continua.Modules.Builds
 
             if (maskedResults is not null)
             {
-                // The masked engine's output goes into Value and the unmasked engine's output goes
-                // into MaskedValue, the reverse of the two names.
-                returnValue.Value = maskedResults.ToString();
+                // The masked engine's output goes into MaskedValue and the unmasked engine's output
+                // goes into Value.
+                returnValue.MaskedValue = maskedResults.ToString();
 
                 var unmaskedValue = unmaskedResults.GetValue();
                 // If the unmasked expansion gives no value, the masked text is used for both
                 // fields.
-                returnValue.MaskedValue = unmaskedValue is null ? maskedResults.ToString() : unmaskedValue.ToString();
+                returnValue.Value = unmaskedValue is null ? maskedResults.ToString() : unmaskedValue.ToString();
             }
             
             return returnValue;
