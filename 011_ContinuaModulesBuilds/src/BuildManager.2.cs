@@ -346,9 +346,9 @@ namespace Continua.Modules.Builds
 
                     var defaultBranchPath = buildChangesets.First().Changeset.Repository?.DefaultBranchPath;
 
-                    // This compares the branch object itself with the path string.
+                    // This compares the branch path with the default branch path.
                     if (!string.IsNullOrEmpty(defaultBranchPath) &&
-                        !triggeringChangesetBranch.Equals(defaultBranchPath) &&
+                        !triggeringChangesetBranch.Path.Equals(defaultBranchPath, StringComparison.OrdinalIgnoreCase) &&
                         !plugin.TriggerBranchType.In(TriggerBranchType.DefaultBranch, TriggerBranchType.DefaultConfigurationMappedBranch))
                     {
                         _log.Debug("Build Manager", "Using default branch for build {0}", buildId);
