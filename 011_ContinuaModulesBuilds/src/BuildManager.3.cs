@@ -250,10 +250,13 @@ namespace Continua.Modules.Builds
                                 buildId, mappedBranch);
 
                             // The locator is kept as the display name, and the path comes from the
-                            // display-name lookup. If that lookup finds nothing, the display name
-                            // is still set, so the check below lets it through.
-                            branchDisplayName = branchPathLocator;
-                            branchPathLocator = mappedBranch;
+                            // display-name lookup. If that lookup finds nothing, neither is set,
+                            // so the check below fails the build.
+                            if (!string.IsNullOrWhiteSpace(mappedBranch))
+                            {
+                                branchDisplayName = branchPathLocator;
+                                branchPathLocator = mappedBranch;
+                            }
                         }
                     }
                     else
@@ -379,8 +382,14 @@ namespace Continua.Modules.Builds
         {
             Guid triggeringRepoId = repoTriggerPlugin.RepositoryId;
             // FirstOrDefault can return null if no changeset belongs to the trigger's repository,
-            // and the next line reads from it without a check.
+            // and that case is logged and returns null.
             Repository triggeringRepo = buildChangesets.Select(x => x.Changeset.Repository).FirstOrDefault(x => x.Id == triggeringRepoId);
+            if (triggeringRepo == null)
+            {
+                _log.Error("Repository", "Unable to queue triggered build because no build changeset belongs to the triggering repository.");
+                return null;
+            }
+
             if (triggeringRepo.IsErrored && !repoManager.ReinitializeRepository(triggeringRepo))
             {
                 string message = string.Format("Unable to queue triggered build because the triggering repository \"{0}\" is in an error state.", triggeringRepo.Name);
