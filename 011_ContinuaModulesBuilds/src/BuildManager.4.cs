@@ -153,10 +153,11 @@ namespace Continua.Modules.Builds
                                     break;
                                 case ChangesetIdentifierType.Branch:
                                     // The branch is looked up by the supplied value and its stored
-                                    // path and display name are used.
+                                    // path and display name are used, falling back to the supplied
+                                    // value when the branch is not found.
                                     var branch = repositoryManager.GetRepositoryBranch(repoId, identifierValue);
-                                    br.BranchDisplayName = branch.DisplayName;
-                                    br.Branch = branch.Path;
+                                    br.BranchDisplayName = branch?.DisplayName ?? identifierValue;
+                                    br.Branch = branch?.Path ?? identifierValue;
                                     _log.Debug("Repository Manager",
                                         "Setting build branch for repository '{0}' to user supplied branch '{1}' for build {2}", r.Name, br.BranchDisplayName, build.Id);
                                     setBuildParameters = true;
