@@ -493,6 +493,7 @@ namespace Continua.Modules.Builds
             {
                 var remainder = paging.Sort.Substring(nameof(Build.StartedBy).Length);
                 paging.Sort = "StartedByUser.FirstName" + remainder;
+                q = q.OrderBy(paging.Sort);
             }
             else
             {
