@@ -69,6 +69,7 @@ namespace Continua.Modules.Builds.BuildUI
 			buildSummary.Finished = this.Finished;
 			buildSummary.FirstName = this.FirstName;
 			buildSummary.FirstTagName = this.FirstTagName;
+			buildSummary.FirstTagType = this.FirstTagType;
 			buildSummary.Id = this.Id;
 			buildSummary.LastName = this.LastName;
 			buildSummary.PinComment = this.PinComment;
