@@ -109,7 +109,8 @@ namespace Continua.Modules.Builds.BuildUI.Cache
                                 LastBuild = LastBuild,
                                 LastFinishedBuild = LastFinishedBuild,
                                 EnableQueueBuildButton = EnableQueueBuildButton,
-                                EnableQuickStartBuildButton = EnableQuickStartBuildButton
+                                EnableQuickStartBuildButton = EnableQuickStartBuildButton,
+                                ProjectId = ProjectId
                             };
 
             // This call recomputes statistics from the cloned lists and stamps LastUpdated. The
