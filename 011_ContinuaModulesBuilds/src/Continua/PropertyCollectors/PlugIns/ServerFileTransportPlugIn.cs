@@ -41,6 +41,7 @@ namespace Continua.PropertyCollectors.PlugIns
         public override IList<Continua.Properties.PlugIns.PropertyInfo> GetPropertyValues(string @namespace)
         {
             var result = new List<Continua.Properties.PlugIns.PropertyInfo>();
+            result.Add(new Continua.Properties.PlugIns.PropertyInfo(@namespace, "DataSharePath", UNCSharePath));
             // All three properties start at their defaults and are updated in place by the probes
             // below, because the list holds these same instances.
             var propInfoForceSSH = new Continua.Properties.PlugIns.PropertyInfo(@namespace, "ForceSSH", "False");
