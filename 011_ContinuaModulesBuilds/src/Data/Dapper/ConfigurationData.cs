@@ -101,6 +101,7 @@ namespace Continua.Modules.Builds.Data.Dapper
             // Each id is written into the SQL as a quoted literal, for example
             // 'a1b2...','c3d4...'.
             var configIdAsStrings = string.Join(",", configIds.Select(x => $"'{x}'"));
+            if (configIdAsStrings.Length == 0) return new Dictionary<Guid, ConfigurationStatistics>();
 
             // The ConfigId alias lets the derived row type carry the key that the dictionary
             // needs.
@@ -128,6 +129,7 @@ namespace Continua.Modules.Builds.Data.Dapper
         {
             // Both queries below share this quoted id list.
             var idsString = string.Join(",", sharedResourceItemIds.Select(x => $"'{x}'"));
+            if (idsString.Length == 0) return new List<Configuration>();
 
             //Get all the configurations that are using the sharedResourceItemIds in some way
             var sqlSingle = @"SELECT c.*, p.* FROM builds_configurationconditionsharedresourcelock l
