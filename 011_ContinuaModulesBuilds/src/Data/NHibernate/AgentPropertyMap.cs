@@ -7,8 +7,8 @@ using FluentNHibernate.Mapping;
 namespace Continua.Modules.Builds.Data.NHibernate
 {
     /// <summary>
-    /// Maps agent properties. Namespace and Name together form the unique key "AToP", so one name
-    /// may repeat across namespaces. The agent is not part of this key.
+    /// Maps agent properties. Agent, Namespace and Name together form the unique key "AToP", so one name
+    /// may repeat across namespaces and agents. The agent is part of this key.
     /// </summary>
     internal class AgentPropertyMap : ClassMap<AgentProperty>
     {
@@ -17,7 +17,7 @@ namespace Continua.Modules.Builds.Data.NHibernate
             Cache.ReadWrite().IncludeAll();
             Table(Database.TableNames.EscapeTableName("builds_agentproperty"));
             Id(x => x.Id).GeneratedBy.GuidComb();
-            Map(x => x.AgentId).Not.Nullable();
+            Map(x => x.AgentId).Not.Nullable().UniqueKey("AToP");
             Map(x => x.Namespace).Not.Nullable().UniqueKey("AToP").Length(Constants.VariableDescriptor.MAX_NAMESPACE_LENGTH);
             Map(x => x.Name).Not.Nullable().UniqueKey("AToP").Length(Constants.VariableDescriptor.MAX_NAME_LENGTH);
             Map(x => x.Value).Not.Nullable().Length(Constants.VariableDescriptor.MAX_VALUE_AND_SCHEMA_LENGTH);
