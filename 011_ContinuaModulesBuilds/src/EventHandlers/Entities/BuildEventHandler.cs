@@ -197,9 +197,8 @@ namespace Continua.Modules.Builds.EventHandlers.Entities
                 }
             }
 
-            // Runs after a successful Execute too, but only when the plug-in returned a result
-            // instead of throwing. PlugIn is dereferenced here without the null check above.
-            if (PlugIn.CheckFailBuildOnError(buildEventType, buildEventArgs, result))
+            // Runs only after a thrown exception, or with no plug-in, where the result is Failure.
+            if (PlugIn == null || PlugIn.CheckFailBuildOnError(buildEventType, buildEventArgs, result))
             {
                 return Continua.Modules.Builds.Enums.Result.Failure;
             }
