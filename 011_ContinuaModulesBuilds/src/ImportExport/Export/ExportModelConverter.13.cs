@@ -134,9 +134,8 @@ namespace Continua.Modules.Builds.ImportExport.Export
                                                               .ToList();
             }
 
-            // Project is dereferenced without a null check, so reaching this line requires a
-            // non-null project.
-            IList<Variable> projectVariables = project.Variables.GetVariablesInList(variableIds);
+            // Without a project there are no project variables to map.
+            IList<Variable> projectVariables = project == null ? new List<Variable>() : project.Variables.GetVariablesInList(variableIds);
             if (_emitDefaults || !projectVariables.IsNullOrEmpty(false))
             {
                 _addStatusMessage("Mapping project variables");
