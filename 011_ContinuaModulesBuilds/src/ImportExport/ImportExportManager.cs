@@ -370,7 +370,7 @@ namespace Continua.Modules.Builds.ImportExport
             // configuration selections being posted back.
             foreach (var configNode in importedDocument.Project.Configurations)
             {
-                if (!currentConfigurationPermissions.TryGetValue(configNode.ImportId, out var configSelectionDetails))
+                if (currentConfigurationPermissions == null || !currentConfigurationPermissions.TryGetValue(configNode.ImportId, out var configSelectionDetails))
                 {
                     continue;
                 }
@@ -559,7 +559,7 @@ namespace Continua.Modules.Builds.ImportExport
                 SetVariableCanOverwrite(importedVariableNodeDetails, matchingVariable, hasGlobalEditPerms, cachedProjectEditPermissionsDict, cachedConfigurationEditPermissionsDict);
 
                 UpdateWithCurrentSelections(currentVariablePermissions, importedVariableNodeDetails);
-                importedVariableNodeDetails.CanCreate = importedVariableNodeDetails == null || hasGlobalEditPerms;
+                importedVariableNodeDetails.CanCreate = matchingVariable == null || hasGlobalEditPerms;
                 importedVariableDetails.Add(importedVariableNodeDetails);
             }
 
@@ -592,14 +592,14 @@ namespace Continua.Modules.Builds.ImportExport
                 SetVariableCanOverwrite(importedVariableNodeDetails, matchingVariable, hasGlobalEditPerms, cachedProjectEditPermissionsDict, cachedConfigurationEditPermissionsDict, project: destinationProject);
 
                 UpdateWithCurrentSelections(currentVariablePermissions, importedVariableNodeDetails);
-                importedVariableNodeDetails.CanCreate = importedVariableNodeDetails == null || hasDestinationEditPerms || hasGlobalEditPerms;
+                importedVariableNodeDetails.CanCreate = matchingVariable == null || hasDestinationEditPerms || hasGlobalEditPerms;
                 importedVariableDetails.Add(importedVariableNodeDetails);
             }
 
             Dictionary<string, Configuration> existingConfigs = null;
             foreach (var configNode in importedDocument.Project.Configurations)
             {
-                if (!currentConfigurationPermissions.TryGetValue(configNode.ImportId, out var configSelectionDetails))
+                if (currentConfigurationPermissions == null || !currentConfigurationPermissions.TryGetValue(configNode.ImportId, out var configSelectionDetails))
                 {
                     continue;
                 }
@@ -658,7 +658,7 @@ namespace Continua.Modules.Builds.ImportExport
                     SetVariableCanOverwrite(importedVariableNodeDetails, matchingVariable, hasGlobalEditPerms, cachedProjectEditPermissionsDict, cachedConfigurationEditPermissionsDict, project: destinationProject, configuration: matchingConfig);
 
                     UpdateWithCurrentSelections(currentVariablePermissions, importedVariableNodeDetails);
-                    importedVariableNodeDetails.CanCreate = importedVariableNodeDetails == null || hasDestinationEditPerms || hasGlobalEditPerms;
+                    importedVariableNodeDetails.CanCreate = matchingVariable == null || hasDestinationEditPerms || hasGlobalEditPerms;
                     // As with repositories, configuration edit rights are the last way to allow
                     // creation. They apply only when an existing configuration was both matched
                     // and selected.
