@@ -36,7 +36,7 @@ namespace Continua.Modules.Builds.ImportExport
     private static readonly TimeSpan _statusMessageTimeout    = TimeSpan.FromHours(12);
 
     /// <summary>
-    /// Keyed by user id, so writers for different users do not block each other. The dictionaries
+    /// Always taken with the Guid.Empty key, so writers for different users exclude each other. The dictionaries
     /// below are plain Dictionary instances and must only be touched inside these locks.
     /// </summary>
     private static readonly ReadWriteLockList<Guid> _importStatusMessageListLock = new ReadWriteLockList<Guid>(LockRecursionPolicy.NoRecursion);
@@ -175,7 +175,7 @@ namespace Continua.Modules.Builds.ImportExport
     public IList<ImportStatusMessage> GetImportStatusMessages(Guid userId, DateTime? since = null)
     {
       var messages = new List<ImportStatusMessage>();
-      _importStatusMessageListLock.WithReadLock(userId, null, () =>
+      _importStatusMessageListLock.WithReadLock(Guid.Empty, null, () =>
       {
         if (_importStatusMessageDictionary.ContainsKey(userId))
         {
@@ -194,7 +194,7 @@ namespace Continua.Modules.Builds.ImportExport
     public IList<ExportStatusMessage> GetExportStatusMessages(Guid userId, DateTime? since = null)
     {
       var messages = new List<ExportStatusMessage>();
-      _exportStatusMessageListLock.WithReadLock(userId, null, () =>
+      _exportStatusMessageListLock.WithReadLock(Guid.Empty, null, () =>
       {
         if (_exportStatusMessageDictionary.ContainsKey(userId))
         {
@@ -213,7 +213,7 @@ namespace Continua.Modules.Builds.ImportExport
     public void AddStatusMessage(Guid userId, ImportStatus status, string message)
     {
       ImportStatusMessage importStatus = new ImportStatusMessage(status, message);
-      _importStatusMessageListLock.WithWriteLock(userId, null, () =>
+      _importStatusMessageListLock.WithWriteLock(Guid.Empty, null, () =>
       {
         List<ImportStatusMessage> statusList;
         if (_importStatusMessageDictionary.ContainsKey(userId))
@@ -240,7 +240,7 @@ namespace Continua.Modules.Builds.ImportExport
     public void AddStatusMessage(Guid userId, ExportStatus status, string message)
     {
       var exportStatus = new ExportStatusMessage(status, message);
-      _exportStatusMessageListLock.WithWriteLock(userId, null, () =>
+      _exportStatusMessageListLock.WithWriteLock(Guid.Empty, null, () =>
       {
         List<ExportStatusMessage> statusList;
         if (_exportStatusMessageDictionary.ContainsKey(userId))
@@ -265,7 +265,7 @@ namespace Continua.Modules.Builds.ImportExport
 
     public void PurgeAllImportStatusMessages(Guid userId)
     {
-      _importStatusMessageListLock.WithWriteLock(userId, null, () =>
+      _importStatusMessageListLock.WithWriteLock(Guid.Empty, null, () =>
       {
         if (!_importStatusMessageDictionary.ContainsKey(userId))
           return;
@@ -279,7 +279,7 @@ namespace Continua.Modules.Builds.ImportExport
 
     public void PurgeAllExportStatusMessages(Guid userId)
     {
-      _exportStatusMessageListLock.WithWriteLock(userId, null, () =>
+      _exportStatusMessageListLock.WithWriteLock(Guid.Empty, null, () =>
       {
         if (!_exportStatusMessageDictionary.ContainsKey(userId))
           return;
