@@ -168,7 +168,7 @@ namespace Continua.Modules.Builds.ImportExport
                     var importedProjectDetails = new ImportedProjectDetails(importedProject.Name, createdProject);
                     // A newly created project alone counts as a change. An existing project counts
                     // only if a later step modifies it.
-                    _itemsImported = createdProject;
+                    _itemsImported = _itemsImported || createdProject;
 
                     // The project is renamed only when overwriting is requested, a new name is
                     // given and it differs, so an unchanged name does not force a commit.
@@ -366,8 +366,8 @@ namespace Continua.Modules.Builds.ImportExport
                 {
                     var configuration = configurationDetails.Configuration;
 
-                    // A created configuration gets only the current user's administrator role
-                    // added to its imported list. Its entries are not written in this loop.
+                    // A created configuration also gets the current user's administrator role
+                    // added to its imported list before its entries are written.
                     if (configurationDetails.Created)
                     {
                         //always add configuration administrator for current user if needed (this is because being configuration administrator is not enough to import a configuration) 
@@ -375,15 +375,13 @@ namespace Continua.Modules.Builds.ImportExport
                         //First try to find in the import XML
                         AddRoleForCurrentUserIfMissing(configurationDetails, "Configuration Administrator");
                     }
-                    else
+
+                    //Apply the configuration permissions
+                    foreach (var securityEntry in configurationDetails.SecurityEntries)
                     {
-                        //Apply the configuration permissions
-                        foreach (var securityEntry in configurationDetails.SecurityEntries)
-                        {
-                            // The call comes first in the expression so every entry is processed
-                            // even after the flag is already true.
-                            clearedPermissions = CreateOrUpdateSecurityEntry(configuration, securityEntry) || clearedPermissions;
-                        }
+                        // The call comes first in the expression so every entry is processed
+                        // even after the flag is already true.
+                        clearedPermissions = CreateOrUpdateSecurityEntry(configuration, securityEntry) || clearedPermissions;
                     }
                 }
 
