@@ -334,7 +334,8 @@ namespace Continua.Modules.Builds.ImportExport
                             if (!_plugInDescriptionCache.ContainsKey(pluginDescriptionCacheKey))
                                 _plugInDescriptionCache[pluginDescriptionCacheKey] = pluginManager.CreatePlugInDescription(pluginName, false);
                             pluginDescription = _plugInDescriptionCache[pluginDescriptionCacheKey];
-                            sc = pluginManager.CreateDefaultInstance(pluginName, descryptedProperties, default(MultiSelectArrayFormat), true, true, tpDescription);
+                            sc = pluginManager.CreateDefaultInstance(pluginName, descryptedProperties, default(MultiSelectArrayFormat), true, true, pluginDescription);
+                            trigger.PlugIn = sc;
                         }
                         else
                             pluginManager.OverwriteInstanceProperties(sc, descryptedProperties, default(MultiSelectArrayFormat), true, tpDescription);
