@@ -498,7 +498,7 @@ namespace Continua.Modules.Builds.ImportExport
 				// Link keys are resolved before decryption, so they must be plain text.
 				// Configuration links get an empty map here, so they always resolve to Guid.Empty
 				// with an error logged.
-				MatchAndUpdateLinkKeyProperties(importedBuildEventHandler.PlugIn.Properties, $"build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'", null, null, null, existingRepositoriesByName, existingStageDefinitionsByName);
+				MatchAndUpdateLinkKeyProperties(importedBuildEventHandler.PlugIn.Properties, $"build event handler '{importedBuildEventHandler.Name}' for configuration '{configurationName}'", null, null, new System.Collections.Generic.Dictionary<string, System.Guid>(), existingRepositoriesByName, existingStageDefinitionsByName);
 
 				Continua.API.PlugIns.PlugInManager<Continua.Modules.Builds.API.EventHandlers.BuildEventHandlerPlugIn> plugInManager = new Continua.API.PlugIns.PlugInManager<Continua.Modules.Builds.API.EventHandlers.BuildEventHandlerPlugIn>();
 
