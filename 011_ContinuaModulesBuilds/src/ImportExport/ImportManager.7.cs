@@ -52,7 +52,7 @@ namespace Continua.Modules.Builds.ImportExport
                 switch (repositorySelection.ImportScope)
                 {
                     case ScopeType.Global:
-                        if (importedDocument.Variables != null)
+                        if (importedDocument.Repositories != null)
                         {
                             if (globalRepos == null)
                             {
@@ -66,7 +66,7 @@ namespace Continua.Modules.Builds.ImportExport
                         }
                         break;
                     case ScopeType.Project:
-                        if (importedDocument.Project != null && importedDocument.Project.Variables != null)
+                        if (importedDocument.Project != null && importedDocument.Project.Repositories != null)
                         {
                             if (projectRepos == null)
                             {
