@@ -123,8 +123,8 @@ namespace Continua.Modules.Builds.ImportExport
                 return null;
             }
 
-            // Disabled times are inserted before the repository row itself. Each one already
-            // references the repository object, and the repository's id is assigned further down.
+            // Disabled times are collected here and inserted after the repository row itself. Each
+            // one references the repository object, and the repository's id is assigned further down.
             // A bad entry is either thrown or logged and skipped, and the repository is still
             // imported.
             if (repositoryToImport.DisabledTimes != null)
@@ -153,7 +153,6 @@ namespace Continua.Modules.Builds.ImportExport
 
                     if (ValidateOrThrowOrWarn(disabledTimeToAdd, initialMessage))
                     {
-                        _session.Database.Insert(disabledTimeToAdd);
                         repository.DisabledTimes.Add(disabledTimeToAdd);
                     }
                 }
@@ -172,6 +171,11 @@ namespace Continua.Modules.Builds.ImportExport
             repository.ShortId = repository.Id.ToQuarterString();
 
             _session.Database.Insert(repository);
+
+            foreach (var disabledTime in repository.DisabledTimes)
+            {
+                _session.Database.Insert(disabledTime);
+            }
 
             if (repositoryToImport.UserMappings != null && repositoryToImport.UserMappings.Any())
             {
