@@ -93,7 +93,7 @@ namespace Continua.Modules.Builds.Issues
                         var connector = changeset.Repository.IssueConnector;
                         if (connector is null)
                         {
-                            return;
+                            continue;
                         }
 
                         var issueIds = IssueRegex.ParseIssueIds(changeset.Comment, connector.RegEx);
