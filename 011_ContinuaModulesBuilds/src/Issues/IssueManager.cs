@@ -89,7 +89,8 @@ namespace Continua.Modules.Builds.Issues
 
             if (!string.IsNullOrWhiteSpace(filter))
             {
-                connectors = connectors.Where(x => x.Name.ToLower().Contains(filter));
+                var lowerFilter = filter.ToLower();
+                connectors = connectors.Where(x => x.Name.ToLower().Contains(lowerFilter));
             }
 
             // Without a sort string, results are ordered by Name.
