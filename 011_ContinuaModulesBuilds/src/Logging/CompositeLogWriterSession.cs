@@ -36,10 +36,15 @@ namespace Continua.Modules.Builds.Logging
             {
                 // Reports the longest timeout among the writers, and 0 when there are none.
                 int timeOutInSeconds = 0;
+                var timeOutLock = new object();
                 ForEachLogWriter(lw =>
                                  {
-                                     if (lw.TimeOutInSeconds > timeOutInSeconds)
-                                         timeOutInSeconds = lw.TimeOutInSeconds;
+                                     var writerTimeOut = lw.TimeOutInSeconds;
+                                     lock (timeOutLock)
+                                     {
+                                         if (writerTimeOut > timeOutInSeconds)
+                                             timeOutInSeconds = writerTimeOut;
+                                     }
                                  });
                 return timeOutInSeconds;
             }
