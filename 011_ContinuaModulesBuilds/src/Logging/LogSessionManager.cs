@@ -285,12 +285,18 @@ namespace Continua.Modules.Builds.Logging
 				{
 					availableSession = new AvailableSession(logSession);
 				}
+				else if (!ReferenceEquals(availableSession.Session, logSession))
+				{
+					availableSession.Dispose();
+					availableSession = new AvailableSession(logSession);
+				}
 				// Re-adding the session resets Since, so its timeout restarts from this close.
 				_availableSessions.AddOrUpdate(key, availableSession, (k,v) => { return new AvailableSession(v.Session); });
 
 				if (_openSessions.TryRemove(key, out var openSession))
 				{
-					openSession.Dispose();
+					if (!ReferenceEquals(openSession, logSession))
+						openSession.Dispose();
 					openSession = null;
 				}
 				// Wakes one thread waiting in GetAvailableSession for this or any other key; that
