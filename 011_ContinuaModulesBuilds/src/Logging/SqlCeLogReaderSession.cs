@@ -346,6 +346,11 @@ namespace Continua.Modules.Builds.Logging
 						else if (type == 2)
 							messages.Add(new MessageGroup(id, pId, MessageGroupType.End, (MessageStatusType)messageType, value, timeStamp));
 					}
+					if (passedLast)
+					{
+						Message lastMessage = messages.LastOrDefault();
+						if (lastMessage != null) lastMessage.AdditionalMessagesExist = true;
+					}
 					return messages;
 				}
 			}
