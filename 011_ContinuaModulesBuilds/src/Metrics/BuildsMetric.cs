@@ -41,7 +41,7 @@ namespace Continua.Modules.Builds.Metrics
 
         public override int GetHashCode()
         {
-            return Category.GetHashCode() ^ Name.GetHashCode();
+            return System.StringComparer.OrdinalIgnoreCase.GetHashCode(Category) ^ System.StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
         }
 
         /// <summary>
