@@ -47,7 +47,7 @@ namespace Continua.Modules.Builds.Metrics
 
         public override int GetHashCode()
         {
-            return Category.GetHashCode() ^ Name.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Category) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
         }
 
         public virtual object Clone()
