@@ -43,11 +43,11 @@ namespace Continua.Modules.Builds.NotificationHandlers
         {
             get
             {
-                // Only the project provider is offered as a source here, yet MessageIsFromSource
-                // also matches configuration subscriptions through a locally created
-                // ConfigurationSourceProvider.
+                // Both the project and configuration providers are offered as sources, matching
+                // the subscriptions that MessageIsFromSource checks.
                 return new INotificationSourceProvider[] {
-                    new ProjectSourceProvider()
+                    new ProjectSourceProvider(),
+                    new ConfigurationSourceProvider()
                 };
             }
         }
