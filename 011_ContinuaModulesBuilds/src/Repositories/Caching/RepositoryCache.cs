@@ -100,10 +100,7 @@ namespace Continua.Modules.Builds.Repositories.Caching
                 branch = _mercurial.SanitiseBranch(branch);
                 string match = _mercurial.Branches(Folder, false).Find(
                     x => x.Equals(branch, StringComparison.OrdinalIgnoreCase));
-                if (match == null)
-                {
-                    branch = null;
-                }
+                branch = match;
             }
 
             return _mercurial.MostRecentRevisionHash(Folder, branch);
@@ -496,7 +493,7 @@ namespace Continua.Modules.Builds.Repositories.Caching
             excludeIncludingTemporaryFiles.Add("._Continua_CI_empty_changeset_marker");
             _mercurial.EnsureIgnoreFile(Folder, excludeIncludingTemporaryFiles);
 
-            // A failed rename is logged but the temporary folder is still deleted afterwards.
+            // A failed rename is logged and the temporary folder is then kept.
             foreach (var renamedPath in renamedPaths)
             {
                 try
@@ -509,6 +506,7 @@ namespace Continua.Modules.Builds.Repositories.Caching
                                                             "temporary file " + renamedPath.Item1 + " to " + renamedPath.Item2 +
                                                             " for repository at " + Folder + ": " + pex.Message);
                     // Continue
+                    continue;
                 }
 
                 try
