@@ -1410,7 +1410,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                     taggerName = lastTagChangeset.User == null ? lastTagChangeset.TagChangeInfo == null ? string.Empty : lastTagChangeset.TagChangeInfo.TaggerName : lastTagChangeset.User.Name;
                     taggerEmail = lastTagChangeset.User == null ? lastTagChangeset.TagChangeInfo == null ? string.Empty : lastTagChangeset.TagChangeInfo.TaggerEmail : lastTagChangeset.User.Email;
                 }
-                else { 
+                else if (orderedChangesets.Count() > 1) { 
                     taggerName = "multiple possible users";
                     taggerEmail = string.Empty;
                 }
