@@ -196,9 +196,10 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
       try {
         RunProcess(context, arguments);
       } catch (ProcessException e) {
-        // After breaking the lock the update is not retried, yet the method still returns true.
+        // After breaking the lock the update is retried once; a second failure is thrown.
         if (e.Message.Contains("ERROR: Could not acquire lock")) {
           BreakLock(context, cache.Folder);
+          RunProcess(context, arguments);
         } else {
           throw;
         }
@@ -429,9 +430,9 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
         string protocol = matches.Groups[1].ToString();
         string nakedUrl = matches.Groups[2].ToString();
 
-        string passwordPart = Password == null ? "" : ":" + Password.Decrypt();
+        string passwordPart = Password == null ? "" : ":" + Uri.EscapeDataString(Password.Decrypt());
         //I'm sure username is optional
-        string usernamePart = UserName == null ? "" : String.Format("{0}{1}@", UserName, passwordPart);
+        string usernamePart = UserName == null ? "" : String.Format("{0}{1}@", Uri.EscapeDataString(UserName), passwordPart);
 
         url = String.Format("{0}://{1}{2}", protocol, usernamePart, nakedUrl);
       } else {
