@@ -45,7 +45,7 @@ namespace Continua.Modules.Builds.Repositories.PlugIns {
 			"{newline}" +
 			"{tab}<datetime>{date}</datetime>" +
 			"{newline}" +
-			"{tab}<comment>{comment}</comment>" +
+			"{tab}<comment><![CDATA[{comment}]]></comment>" +
 			"{newline}" +
 			"{tab}<items>" +
 			"{newline}" +
@@ -63,7 +63,7 @@ namespace Continua.Modules.Builds.Repositories.PlugIns {
 				"{newline}" +
 				"{tab}{tab}{tab}<type>{shortstatus}</type>" +
 				"{newline}" +
-				"{tab}{tab}{tab}<path>{path}</path>" +
+				"{tab}{tab}{tab}<path><![CDATA[{path}]]></path>" +
 				"{newline}" +
 				"{tab}{tab}</item>"
 			;
