@@ -284,7 +284,7 @@ namespace Continua.Modules.Builds.Repositories
             var folder = _repositoryCache.Folder;
             _log.Debug("Repository Runner", "Getting list of modified files in repository at {0}", folder);
             var modifiedFiles = caseSensitiveRepositoryPlugIn.GetListOfModifiedFiles(_context, folder, preUpdateWorkingRevision);
-            _log.Debug("Repository Runner", "Got list of {0} modified files for repository at {1}", modifiedFiles.Count, folder);
+            _log.Debug("Repository Runner", "Got list of {0} modified files for repository at {1}", modifiedFiles?.Count ?? 0, folder);
             // Without modified files no move is made, and an empty list tells the caller to skip
             // the extra commit and the rename step.
             return modifiedFiles != null && modifiedFiles.Count > 0 ? _repositoryCache.MoveAnyCaseRenamedFilesToTemporaryFolder(modifiedFiles) : new List<(string fileName, string tempFullFileName)>();
@@ -708,11 +708,12 @@ namespace Continua.Modules.Builds.Repositories
                         {
                             changeset.Branch.HeadRevision = null;
                         }
+                        // A missing git revision returns true, so callers go on. The failure is
+                        // carried in changeset.ErrorMessage, OrderNumber -1 and a null CacheRevision.
+                        return true;
                     }
-                    // A failure that was caught returns true while a changeset is present, so
-                    // callers see success. The failure is carried in changeset.ErrorMessage, and
-                    // for a missing git revision also in OrderNumber -1 and a null CacheRevision.
-                    return true;
+                    // Any other caught failure returns false, with its details carried in
+                    // changeset.ErrorMessage.
                 }
                 else
                 {
