@@ -86,6 +86,7 @@ namespace Continua.Modules.Builds.Services
                     currentAction = "getting configuration";
                     _log.Debug("Build Expiration Policy Service", "Getting configuration to create cleanup policy for");
                     configuration = _configurationManager.GetConfigurationById(policyDTO.ConfigurationId.Value);
+                    _authorizationManager.EnsureHasAllPermissions(configuration, "Configurations.Edit");
                     project = configuration.Project;
                     configurationId = configuration.Id;
                 }
@@ -94,6 +95,7 @@ namespace Continua.Modules.Builds.Services
                     currentAction = "getting project";
                     _log.Debug("Build Expiration Policy Service", "Getting project to create cleanup policy for");
                     project = _projectManager.GetProjectById(policyDTO.ProjectId.Value);
+                    _authorizationManager.EnsureHasAllPermissions(project, "Projects.Edit");
                     projectId = project.Id;
                 }
 
@@ -212,9 +214,16 @@ namespace Continua.Modules.Builds.Services
                 ThreadPool.QueueUserWorkItem(
                     x =>
                     {
-                        using var newSession = _sessionFactory.CreateSessionAsSystem();
-                        var buildExpirationPolicyManager = newSession.Resolve<IBuildExpirationPolicyManager>();
-                        buildExpirationPolicyManager.ExecutePolicies(configurationId: configurationId, projectId: projectId);
+                        try
+                        {
+                            using var newSession = _sessionFactory.CreateSessionAsSystem();
+                            var buildExpirationPolicyManager = newSession.Resolve<IBuildExpirationPolicyManager>();
+                            buildExpirationPolicyManager.ExecutePolicies(configurationId: configurationId, projectId: projectId);
+                        }
+                        catch (Exception callbackException)
+                        {
+                            _log.Error("Build Expiration Policy Service", "An error occurred while executing build cleanup policies. Details: {0}", callbackException.ToDetailedString());
+                        }
                     });
             }
             catch(Exception exception)
@@ -242,6 +251,9 @@ namespace Continua.Modules.Builds.Services
                 var policy = _buildExpirationPolicyManager.GetPolicy(policyDTO.Id);
                 if (policy == null)
                     return;
+
+                if (policy.ConfigurationId != policyDTO.ConfigurationId || (policyDTO.ConfigurationId == null && policy.ProjectId != policyDTO.ProjectId))
+                    throw new ResourceNotFoundException("policy", "id", policyDTO.Id);
 
                 Configuration configuration = null;
                 Project project = null;
@@ -309,6 +321,8 @@ namespace Continua.Modules.Builds.Services
                 }
                 
                 var policy = _buildExpirationPolicyManager.GetPolicy(policyDTO.Id);
+                if (policy != null && (policy.ConfigurationId != policyDTO.ConfigurationId || (policyDTO.ConfigurationId == null && policy.ProjectId != policyDTO.ProjectId)))
+                    throw new ResourceNotFoundException("policy", "id", policyDTO.Id);
                 _buildExpirationPolicyManager.DeletePolicy(policy);
             }
             catch (Exception exception)
