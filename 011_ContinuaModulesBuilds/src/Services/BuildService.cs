@@ -1035,7 +1035,8 @@ namespace Continua.Modules.Builds.Services
 						}
 					}
 				}
-				MemoryCache.Default.Set(_queueOptionsTabSequenceCacheKey, seq, QueueOptionsTabSequenceCIP);
+				if (seq != null)
+					MemoryCache.Default.Set(_queueOptionsTabSequenceCacheKey, seq, QueueOptionsTabSequenceCIP);
 			}
 
 			return seq;
