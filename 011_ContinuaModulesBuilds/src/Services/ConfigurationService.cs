@@ -775,7 +775,7 @@ namespace Continua.Modules.Builds.Services
                 }
 
                 // add any auto-matched branches
-                foreach (var triggeringBranchPath in triggeringBranchPathList)
+                foreach (var triggeringBranchPath in triggeringBranchPathList ?? new List<string>())
                 {
                     if (allMappedRepoBranches.Any(b => b.OtherRepositoryBranch.Path == triggeringBranchPath))
                     {
@@ -962,7 +962,7 @@ namespace Continua.Modules.Builds.Services
             try
             {
                 var configIds = new List<Guid> { configurationId };
-                var builds = _buildManager.GetBuildsForChangeset(changesetId, paging, configIds, true);
+                var builds = _buildManager.GetBuildsForChangeset(changesetId, paging, configIds, successfulBuildsOnly);
 
                 if (!builtBuildsOnly)
                 {
