@@ -397,6 +397,25 @@ internal class RepositoryService : ServiceBase, IRepositoryService, IDiagnosable
             //get repository
             Repository repository = _repositoryManager.GetRepositoryById(repositoryId);
 
+            if (repository.Configuration != null)
+            {
+                _authorizationManager.EnsureHasAllPermissions(
+                    repository.Configuration,
+                    "Configurations.Edit"
+                );
+            }
+            else if (repository.Project != null)
+            {
+                _authorizationManager.EnsureHasAllPermissions(
+                    repository.Project,
+                    "Projects.Edit"
+                );
+            }
+            else
+            {
+                _authorizationManager.EnsureHasAllPermissions("Administration.ManageCIServer");
+            }
+
             //update the scope
             _repositoryManager.UpdateScope(repository, projectId, configId);
 
@@ -628,7 +647,10 @@ internal class RepositoryService : ServiceBase, IRepositoryService, IDiagnosable
         _repoLastCheckedDatesLockList.WithLock(configurationId, configId =>
 #pragma warning restore SA1008
         {
-            changed = CheckIfRepositoriesHaveBeenRecentlyChecked(configId, repositoryDtos);
+            lock (_configRepoLastCheckedDates)
+            {
+                changed = CheckIfRepositoriesHaveBeenRecentlyChecked(configId, repositoryDtos);
+            }
         });
 #pragma warning disable SA1008
         _repoStatsCacheLockList.WithLock(configurationId, configId =>
