@@ -251,7 +251,7 @@ namespace Continua.Modules.Builds.Services
 
             var sharedResourceDto = sharedResource.Map<SharedResourceDTO>();
 
-            if (agentId.HasValue)
+            if (agentId.HasValue && sharedResourceDto.Items != null)
             {
                 foreach (var item in sharedResourceDto.Items)
                 {
