@@ -271,6 +271,7 @@ namespace Continua.Modules.Builds
             var stage = new StageDefinition(Project, newConfigurationVersion, Name, StageOrder, Actions, AutomaticallyTimeoutStagePromotion, AutomaticTimeoutStagePromotionDuration)
             {
                 StageEditId = (StageEditId == Guid.Empty) ? Id : StageEditId, //if we don't have a stageEditId, then set it to this node's Id
+                Description = Description,
                 AutomaticallyPromote = AutomaticallyPromote,
                 Enabled = Enabled,
                 RequeueEnabled = RequeueEnabled,
