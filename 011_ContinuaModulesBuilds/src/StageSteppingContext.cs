@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds
 
 		public void SendMetric(string category, string name, decimal value, Common.Stepping.MetricType type)
 		{
-			Log.OnMetric(new Common.Stepping.Metric(category, name, value));
+			Log.OnMetric(new Common.Stepping.Metric(category, name, value, type));
 		}
 
 		public string AnchorPathToWorkspace(string path)
