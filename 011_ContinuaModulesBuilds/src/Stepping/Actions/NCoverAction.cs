@@ -130,9 +130,9 @@ namespace Continua.Modules.Builds.Stepping.Actions
                     // The application path goes first so the arguments that follow are taken as
                     // arguments for that application.
                     arguments.Add(context.AnchorPathToWorkspace(context.ExpandQueries(Application)), QuoteType.Single);
-                    // AppArgs is anchored as a single path, so it works for one relative path such
-                    // as a test assembly but not a list of several.
-                    arguments.Add(context.AnchorPathToWorkspace(context.ExpandQueries(AppArgs)));
+                    // AppArgs is passed as entered after expansion, so it may hold a list of
+                    // several arguments.
+                    arguments.Add(context.ExpandQueries(AppArgs));
                     break;
                 case ProfilingTargets.IIS:
                     arguments.Add("//iis");
@@ -144,9 +144,8 @@ namespace Continua.Modules.Builds.Stepping.Actions
                     break;
             }
 
-            // OutFile is not anchored here, so a relative output path resolves against the working
-            // directory chosen by GetWorkingDirectory.
-            arguments.AddWithValue("//x", context.ExpandQueries(OutFile), QuoteType.Single);
+            // OutFile is anchored to the workspace, as in GetWorkingDirectory.
+            arguments.AddWithValue("//x", context.AnchorPathToWorkspace(context.ExpandQueries(OutFile)), QuoteType.Single);
 
             // Blank or whitespace-only values are left out rather than passed as empty switches.
             if (!string.IsNullOrWhiteSpace(WorkingFolder))
