@@ -156,8 +156,8 @@ namespace Continua.Modules.Builds.Stepping.Actions
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
         {
             ProcessArguments arguments = new ProcessArguments();
-            // Always registers the profiler for the current user rather than machine-wide.
-            arguments.Add(string.Format("-register:{0}", "user"), QuoteType.None, false);
+            // Registers the profiler for the current user, or machine-wide when the target is a service.
+            arguments.Add(IsService ? "-register" : string.Format("-register:{0}", "user"), QuoteType.None, false);
 
             arguments.Add(string.Format("-target:{0}", context.ExpandQueries(TargetApplication)), QuoteType.Auto, false);
 
