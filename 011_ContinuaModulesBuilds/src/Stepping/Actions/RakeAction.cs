@@ -159,7 +159,7 @@ namespace Continua.Modules.Builds.Stepping.Actions
         /// </summary>
         protected override string[] GetEnvironmentVars()
         {
-            string[] envVars = EnvironmentVariables;
+            string[] envVars = EnvironmentVariables ?? new string[0];
             bool pathExist = false;
             // envVars is the same array as EnvironmentVariables, so changes made in this loop are
             // written back into the setting itself.
@@ -219,7 +219,7 @@ namespace Continua.Modules.Builds.Stepping.Actions
             if (!string.IsNullOrEmpty(RakeFile))
             {
                 // The trailing space separates the switch from its auto-quoted file name.
-                arguments.AddWithValue("--rakefile ", RakeFile, QuoteType.Auto, false);
+                arguments.AddWithValue("--rakefile ", context.ExpandQueries(RakeFile, true), QuoteType.Auto, false);
             }
 
             // Extra Rake options
