@@ -156,7 +156,7 @@ namespace Continua.Modules.Builds.Stepping.Actions
                                                     PropertyName = "Path",
                                                     SearchPaths = new[] { "%PROGRAMFILES%\\7-Zip\\", "%PROGRAMFILES(x86)%\\7-Zip\\", "%PATH%" }
                                                 },
-                                                PropertyCollectorRunOn.Server)
+                                                PropertyCollectorRunOn.Agent)
             };
 
         }
