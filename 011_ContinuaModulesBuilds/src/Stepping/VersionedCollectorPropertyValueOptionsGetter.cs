@@ -48,8 +48,8 @@ namespace Continua.Modules.Builds.API.Actions
                 if (!collectorRegex.IsMatch(collector.Namespace))
                     continue;
 
-                // If there is an excludeValues that verifies excludeValue != namespace then exclude it
-                if (excludeValues.Length != 0 && excludeValues.Any(excludeValue => string.Compare(collector.Namespace, excludeValue, StringComparison.OrdinalIgnoreCase) != 0))
+                // If there is an excludeValues that verifies excludeValue == namespace then exclude it
+                if (excludeValues.Length != 0 && excludeValues.Any(excludeValue => string.Compare(collector.Namespace, excludeValue, StringComparison.OrdinalIgnoreCase) == 0))
                     continue;
 
                 // Add value only if it was not already added
