@@ -223,7 +223,7 @@ namespace Continua.Modules.Builds.Triggers.PlugIns {
 
 				// The same catch-up as the first-run path: the recorded trigger time stays on the
 				// grid from the last trigger, instead of drifting to the moment of checking.
-				while( _correctedLastTriggerTime + Interval < context.Time ) {
+				while( Interval > TimeSpan.Zero && _correctedLastTriggerTime + Interval < context.Time ) {
 					_correctedLastTriggerTime = _correctedLastTriggerTime + Interval;
 				}
 
