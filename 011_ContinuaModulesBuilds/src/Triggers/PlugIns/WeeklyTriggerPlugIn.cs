@@ -179,10 +179,10 @@ namespace Continua.Modules.Builds.Triggers.PlugIns
             
             // Rounds the remaining days up to whole weeks. For example, a Sunday start, from
             // Wednesday (3) over 10 days gives 10-7+3=6, so one more boundary is counted.
-            var daysForCheck = t.Days - 7 + startDirection;
+            var daysForCheck = t.Days - 7 + Math.Min(startDirection, 6);
             var weekendsLeft = 0;
             var counter = 0;
-            while (counter < daysForCheck)
+            while (counter <= daysForCheck)
             {
                 counter += 7;
                 weekendsLeft++;
