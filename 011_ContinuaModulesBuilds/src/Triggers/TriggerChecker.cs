@@ -107,7 +107,7 @@ namespace Continua.Modules.Builds.Triggers
 						}
 
 						// EndInvoke rethrows any exception that Execute raised. The catch below
-						// still reports completion, and Result keeps its previous value.
+						// still reports completion, and sets Result to false.
 						this.Result = this._triggerCheckDelegate.EndInvoke(this._asyncTriggerCheckResult);
 						this._asyncTriggerCheckResult = null;
 					}
@@ -117,6 +117,11 @@ namespace Continua.Modules.Builds.Triggers
 				}
 				catch(Exception ex)
 				{
+					lock(_asyncResultLock)
+					{
+						this._asyncTriggerCheckResult = null;
+						this.Result = false;
+					}
 					this.Busy = false;
 					HandleCheckException(ex);
 				}
