@@ -208,6 +208,7 @@ namespace Continua.Modules.Builds.Triggers
 					if (triggeringChangeset == null)
 					{
 						log.Debug("Trigger Controller", "No triggering changeset found with id '{0}' for trigger '{1}'", change.Id, trigger.Name);
+						return false;
 					}
 
 					var changesetsToBuild = new List<TriggerChangesetDTO>();
