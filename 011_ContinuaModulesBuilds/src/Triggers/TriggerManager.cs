@@ -149,7 +149,7 @@ namespace Continua.Modules.Builds.Triggers
       if (expandErrorMessages.Count > 0) {
         sb.Append("There is an error in one or more trigger variables: <ul>");
         foreach (string message in expandErrorMessages) {
-          sb.AppendFormat("<li>{0}</li>", message);
+          sb.AppendFormat("<li>{0}</li>", SecurityElement.Escape(message));
         }
 
         sb.Append("</ul>");
@@ -182,7 +182,7 @@ namespace Continua.Modules.Builds.Triggers
       if (expandErrorMessages.Count > 0) {
         sb.Append("There is an error in one or more trigger conditions: <ul>");
         foreach (string message in expandErrorMessages) {
-          sb.AppendFormat("<li>{0}</li>", message);
+          sb.AppendFormat("<li>{0}</li>", SecurityElement.Escape(message));
         }
 
         sb.Append("</ul>");
