@@ -55,9 +55,8 @@ namespace Continua.Modules.Builds.Triggers
 
         public override int GetHashCode()
         {
-            // Hashes Id while equality uses Name, so two equal variables with different Ids give
-            // different hash codes.
-            return Id.GetHashCode();
+            // Hashes Name, matching equality, so two equal variables give the same hash code.
+            return Name == null ? 0 : Name.GetHashCode();
         }
 
         public virtual TriggerVariable Copy()
