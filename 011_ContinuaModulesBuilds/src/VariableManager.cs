@@ -107,13 +107,34 @@ namespace Continua.Modules.Builds
             // Manual edits take the write lock with build id -1 and put the user's full name in
             // the build-version slot and an empty configuration name. AcquireLock then reports the
             // holder as a manual edit at project or application level.
-            var acquireLock = _variableController.AcquireLock(variableDTO.Name, -1, _session.CurrentUser.FullName, string.Empty, project?.Name ?? string.Empty);
+            string lockedName;
+            if (project == null)
+            {
+                lockedName = _variableNamespaceManager.GetApplicationNamespace().Variables.FirstOrDefault(v => v.Id == variableDTO.Id)?.Name;
+            }
+            else
+            {
+                lockedName = project.Variables.Variables.FirstOrDefault(v => v.Id == variableDTO.Id)?.Name;
+            }
+            lockedName = lockedName ?? variableDTO.Name;
+
+            var acquireLock = _variableController.AcquireLock(lockedName, -1, _session.CurrentUser.FullName, string.Empty, project?.Name ?? string.Empty);
 
             // A variable that a running build or another editor holds locked can't be changed. The
             // lock message is passed to the caller unchanged.
             if (!acquireLock.LockAcquired)
             {
                 throw new ValidationException(acquireLock.Message);
+            }
+
+            if (lockedName != variableDTO.Name)
+            {
+                var renameLock = _variableController.AcquireLock(variableDTO.Name, -1, _session.CurrentUser.FullName, string.Empty, project?.Name ?? string.Empty);
+                if (!renameLock.LockAcquired)
+                {
+                    _variableController.ReleaseLock(lockedName, -1);
+                    throw new ValidationException(renameLock.Message);
+                }
             }
 
             // From here on the lock is held. The finally block must release it with the same name
@@ -147,9 +168,12 @@ namespace Continua.Modules.Builds
             }
             finally
             {
-                // Released under the name sent in the DTO. On a rename that is the new name, not
-                // the original, so the lock taken above is only found if the DTO name matched.
-                _variableController.ReleaseLock(variableDTO.Name, -1);
+                // Released under the stored name, and under the name sent in the DTO on a rename.
+                _variableController.ReleaseLock(lockedName, -1);
+                if (lockedName != variableDTO.Name)
+                {
+                    _variableController.ReleaseLock(variableDTO.Name, -1);
+                }
             }
         }
 
