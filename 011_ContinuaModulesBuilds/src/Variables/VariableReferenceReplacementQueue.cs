@@ -46,7 +46,7 @@ namespace Continua.Modules.Builds.Variables
         private VariableReferenceProgress _currentProgress;
 
         /// <summary>
-        /// Read and written only through Interlocked in Processing, so the background task and
+        /// Read and written only through Interlocked, so the background task and
         /// callers agree on whether a worker is running.
         /// </summary>
         private int _internalProcessingFlag; // 0 = false (default), 1 = true
@@ -189,17 +189,15 @@ namespace Continua.Modules.Builds.Variables
         }
 
         /// <summary>
-        /// The check and the set are two separate steps, so two callers at once can both start a
+        /// The check and the set are one atomic step, so only one caller at a time can start a
         /// worker; each dequeue is still done under the queue lock.
         /// </summary>
         private void StartProcessing()
         {
-            if (Processing)
+            if (Interlocked.CompareExchange(ref _internalProcessingFlag, 1, 0) != 0)
             {
                 return;
             }
-
-            Processing = true;
 
             // Start processing on new thread.
             Task.Run(() =>
