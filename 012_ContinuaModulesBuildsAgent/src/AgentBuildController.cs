@@ -81,6 +81,7 @@ namespace Continua.Modules.Builds.Agent
 
 			// The per-id lock serialises adding with Stop, ProcessPending and removal for the same
 			// execution, so a runner is never stopped or processed before PrepareToStart has run.
+			bool added = false;
 			_executionLockList.WithLock(executionId, id =>
 			{
 				// Ensure a runner for this call is not already entered into the collection ( ex from a quick reconnect )
@@ -93,10 +94,17 @@ namespace Continua.Modules.Builds.Agent
 				{
 					// Perform any logic prior to starting the runner ( or calls to it ) 
 					newRunner.PrepareToStart();
+					added = true;
 				}
 			});
 
-			// Starts the runner even when TryAdd failed and the new runner was already disposed.
+			// A duplicate runner that was disposed above is not started.
+			if (!added)
+			{
+				return;
+			}
+
+			// Starts the runner that was added to the collection.
 			// The long-running option keeps a blocking build off the shared thread pool, and a
 			// token cancelled before the task starts means OnExecuteBegin never runs.
 			_taskFactory.StartNew(OnExecuteBegin, newRunner, newRunner.CancellationTokenSource.Token, TaskCreationOptions.LongRunning, _taskFactory.Scheduler)
