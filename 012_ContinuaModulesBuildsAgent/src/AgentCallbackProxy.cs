@@ -362,8 +362,11 @@ namespace Continua.Modules.Builds.Agent
                             _service = null;
                         }
 
-                        // Nothing is queued here, so a failed completion that cannot be sent is
-                        // not retried by this class, whatever the log text says.
+                        // The failed completion is queued, so the monitor sends it again once the
+                        // connection is back.
+                        _callQueue.Enqueue(new QueueItem(
+                            (service) => service.Proxy.CompleteWorkspaceInitialisation(asyncCallId, result, errorMessage),
+                            nameof(IAgentCallbackService.CompleteWorkspaceInitialisation)));
                         _log.Warning("AgentCallbackProxy", "A call from the agent to the server to complete workspace initialisation failed, it will be re-tried again after the connection has been re-established. \n{0}", ex.Message);
                         return;
                     }
@@ -414,7 +417,10 @@ namespace Continua.Modules.Builds.Agent
                             _service = null;
                         }
 
-                        // The call is not re-queued, so a failure here drops the completion.
+                        // The call is queued again, so the monitor retries the completion.
+                        _callQueue.Enqueue(new QueueItem(
+                            (service) => service.Proxy.CompleteStageExecution(asyncCallId, result, errorMessage, hasWarnings),
+                            nameof(IAgentCallbackService.CompleteStageExecution)));
                         _log.Warning("AgentCallbackProxy", "A call from the agent to the server to complete stage execution failed, it will be re-tried again after the connection has been re-established. \n{0}", ex.Message);
                         return;
                     }
