@@ -85,7 +85,7 @@ namespace Continua.Modules.Builds.Agent
 		/// <param name="value"></param>
 		public void SendMetric(string category, string name, decimal value, MetricType type)
 		{
-			Log.OnMetric(new Metric(category, name, value));
+			Log.OnMetric(new Metric(category, name, value, type));
 		}
 
 		/// <summary>
