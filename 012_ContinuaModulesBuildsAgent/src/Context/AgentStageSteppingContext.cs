@@ -380,7 +380,11 @@ namespace Continua.Modules.Builds.Agent.Context
                             !string.IsNullOrWhiteSpace(details.UnitTestFilePatterns))
                         {
                             customMessageActionName = "Import Unit Test Results";
-                            retVal = ImportUnitTestResults(details);
+                            var importResult = ImportUnitTestResults(details);
+                            if (importResult == MessageStatusType.Error || !retVal.In(MessageStatusType.Error, MessageStatusType.Warning))
+                            {
+                                retVal = importResult;
+                            }
                             continue;
                         }
 
@@ -1487,7 +1491,7 @@ namespace Continua.Modules.Builds.Agent.Context
 
             foreach (var property in _buildHelper.AgentProperties.Where(p=>p.Namespace == "Agent.Process"))
             {
-                switch(property.Namespace)
+                switch(property.PropertyName)
                 {
                     case "OutputEncoding":
                         specifiedEncoding = property.Value;
