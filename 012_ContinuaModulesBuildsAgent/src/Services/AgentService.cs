@@ -241,7 +241,7 @@ namespace Continua.Modules.Builds.Agent.Services
         {
             var callCompleted = true;
             if (callId != Guid.Empty)
-                callCompleted = _buildController.IsExecutingCall(callId);
+                callCompleted = !_buildController.IsExecutingCall(callId);
 
             return (_assemblyVersion, AgentBuildController.PropertiesCollected, callCompleted);
         }
