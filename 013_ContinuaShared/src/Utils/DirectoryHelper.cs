@@ -101,8 +101,8 @@ namespace Continua.Shared.Utils
             try
             {
                 // False only for the top folder of a clean, which keeps that folder and removes
-                // what is inside it.
-                if (deleteRoot)
+                // what is inside it. A folder still holding excluded content is kept as well.
+                if (deleteRoot && !(excludeDirectories != null && !directoryInfo.Attributes.HasFlag(FileAttributes.ReparsePoint) && Directory.EnumerateFileSystemEntries(path).Any()))
                 {
                     directoryInfo.Attributes &= ~FileAttributes.ReadOnly; // remove readonly attribute so it will delete.
 
