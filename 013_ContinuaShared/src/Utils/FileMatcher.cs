@@ -13,6 +13,7 @@ namespace Continua.Shared.Utils
         private List<string> _files { get; set; }
         private string _rootPath;
         private bool _rootPathSupplied;
+        private bool _filesEnumerated;
         private readonly bool _logFiles;
         private readonly int _logCount;
 
@@ -49,6 +50,7 @@ namespace Continua.Shared.Utils
         public IEnumerable<string> GetMatches(IEnumerable<string> patterns)
         {
             if (patterns.IsNullOrEmpty()) return new string[] { };
+            _filesEnumerated = _files == null;
 
             // A leading '-' marks an exclude pattern; the sign is stripped in ParsePatterns before
             // grouping.
@@ -77,9 +79,10 @@ namespace Continua.Shared.Utils
 
         public void Reset()
         {
-            // _rootPath is not cleared here, so a later call without a root still uses the
+            // _rootPath is cleared here, so a later call without a root does not use the
             // previous one for grouping and exclude matching.
             _files = null;
+            _rootPath = null;
             _rootPathSupplied = false;
         }
 
@@ -287,12 +290,12 @@ namespace Continua.Shared.Utils
         {
             try
             {
-                // The file list is built only when _files is null, so the first include group's
-                // expansion fills it and later groups reuse that list; call Reset between runs or
+                // The file list is built only when _files is null at the start of a run; each
+                // include group's expansion then adds to it. Call Reset between runs or
                 // the previous run's files are matched again.
-                if (_files == null)
+                if (_filesEnumerated)
                 {
-                    _files = new List<string>();
+                    if (_files == null) _files = new List<string>();
 
                     var pattern = new AntPattern(path);
 
