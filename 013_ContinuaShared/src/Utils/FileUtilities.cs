@@ -391,20 +391,31 @@ namespace Continua.Shared.Utils
             // swallowed. The result keeps whatever entries were added before the failure.
             try
             {
-                var image = Image.FromFile(file);
-                var infos = image.PropertyItems;
-                var width = infos.FirstOrDefault(x=>x.Id== 0x1000);
-                var height = infos.FirstOrDefault(x=>x.Id== 0x101);
-                var bitdepth = infos.FirstOrDefault(x=>x.Id== 0x102);
-                result.Add("Bit Depth", bitdepth.Value.ToString());
-                result.Add("Width", width.Value.ToString());
-                result.Add("Height", height.Value.ToString());
-                var Dimensions = string.Format("{0} x {1}",width,height);
-                result.Add("Dimensions",Dimensions);
+                using (var image = Image.FromFile(file))
+                {
+                    var infos = image.PropertyItems;
+                    var width = infos.FirstOrDefault(x=>x.Id== 0x100);
+                    var height = infos.FirstOrDefault(x=>x.Id== 0x101);
+                    var bitdepth = infos.FirstOrDefault(x=>x.Id== 0x102);
+                    result.Add("Bit Depth", PropertyItemToString(bitdepth));
+                    result.Add("Width", PropertyItemToString(width));
+                    result.Add("Height", PropertyItemToString(height));
+                    var Dimensions = string.Format("{0} x {1}",PropertyItemToString(width),PropertyItemToString(height));
+                    result.Add("Dimensions",Dimensions);
+                }
             }
             catch(Exception)
             {}
             return result;
+        }
+
+        private static string PropertyItemToString(System.Drawing.Imaging.PropertyItem item)
+        {
+            if (item.Type == 3)
+                return BitConverter.ToUInt16(item.Value, 0).ToString();
+            if (item.Type == 4)
+                return BitConverter.ToUInt32(item.Value, 0).ToString();
+            return item.Value[0].ToString();
         }
 
         private static IDictionary<string, string> GetExecutableMetadata(string file)
