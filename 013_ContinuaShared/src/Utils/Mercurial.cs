@@ -436,7 +436,7 @@ namespace Continua.Shared.Utils
             string destFirstRevision = GetFirstRevisionId(destRepository);
 
             //Check if dest repo is empty if so return false
-            if (destFirstRevision == null)
+            if (destFirstRevision == null || AbortInDifferentLanguages.Any(destFirstRevision.ToLower().Contains))
                 return false;
 
             string sourceFirstRevision = GetFirstRevisionId(sourceRepository);
@@ -465,11 +465,11 @@ namespace Continua.Shared.Utils
             string identity = null;
             if (!string.IsNullOrEmpty(SSHCommand))
             {
-                identity = Run(args, null);
+                identity = Run(args, null, r => true);
             }
             else
             {
-                identity = Run(args, repository);
+                identity = Run(args, repository, r => true);
             }
 
             return identity;
