@@ -11,6 +11,19 @@ namespace Continua.Shared.Utils
     /// </summary>
     public static class MutexUtilities
     {
+        private static bool TryAcquire(Mutex mutex, int millisecondsTimeout)
+        {
+            try
+            {
+                return mutex.WaitOne(millisecondsTimeout);
+            }
+            catch (AbandonedMutexException)
+            {
+                // Ownership is granted even though the previous holder ended without releasing.
+                return true;
+            }
+        }
+
         /// <summary>
         /// The action runs at most once. If a stop is requested before the mutex is acquired, this
         /// returns without running it.
@@ -37,7 +50,7 @@ namespace Continua.Shared.Utils
 
                     // The 500 ms timeout means a stop request is noticed within about half a
                     // second while another holder keeps the lock.
-                    if (mutex.WaitOne(500))
+                    if (TryAcquire(mutex, 500))
                     {
                         Log.Write.Debug(
                             "[Mutex - thread: {0}] acquired mutex '{1}'.",
