@@ -159,13 +159,13 @@ namespace Continua.Shared.Utils
 		{
 			// The trailing separator stops "C:\a" from matching "C:\ab\x". Example: base
 			// "C:\build" and file "C:\build\src\a.cs" give "src\a.cs".
+			// Only the base path has its forward slashes converted. The file path must already use
+			// backslashes, and the prefix test is case-sensitive.
+			basePath = basePath.Replace("/", "\\");
 			if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
 				basePath += Path.DirectorySeparatorChar;
 			}
-			// Only the base path has its forward slashes converted. The file path must already use
-			// backslashes, and the prefix test is case-sensitive.
-			basePath = basePath.Replace("/", "\\");
 			if (!Path.IsPathRooted(basePath))
 			{
 				throw new ArgumentException("Base path is not rooted.");
@@ -346,7 +346,7 @@ namespace Continua.Shared.Utils
 			IEnumerable<string> subs = new string[0];
 			try
 			{
-                subs = Directory.GetDirectories(path, searchPattern, SearchOption.TopDirectoryOnly);
+                subs = Directory.GetDirectories(path, "*", SearchOption.TopDirectoryOnly);
 			}
 			catch (System.Security.SecurityException) { }
 			catch (UnauthorizedAccessException) { }
@@ -380,13 +380,13 @@ namespace Continua.Shared.Utils
 			IEnumerable<DirectoryInfo> subs = new DirectoryInfo[0];
 			try
 			{
-                subs = directoryInfo.EnumerateDirectories(searchPattern, SearchOption.TopDirectoryOnly);
+                subs = directoryInfo.EnumerateDirectories("*", SearchOption.TopDirectoryOnly);
 			}
             catch (System.Security.SecurityException) { }
             catch (UnauthorizedAccessException) { }
 			foreach (DirectoryInfo dir in subs)
 			{
-                foreach (FileSystemInfo file in EnumerateFileSystemInfosSafe(dir.FullName, "*"))
+                foreach (FileSystemInfo file in EnumerateFileSystemInfosSafe(dir.FullName, searchPattern))
 				{
 					yield return file;
 				}
