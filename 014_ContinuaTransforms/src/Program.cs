@@ -58,7 +58,12 @@ namespace Continua.Transforms
                     return;
                 }
 
-                transformation.Apply(xmlDocument);
+                if (!transformation.Apply(xmlDocument))
+                {
+                    Environment.ExitCode = 1;
+                    Console.WriteLine("Transform failed.");
+                    return;
+                }
 
                 var directory = Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(arguments.Destination);
                 // A bare file name has no directory part, so the document is saved in the working
