@@ -34,10 +34,10 @@ namespace Continua.API.PlugIns
         [DataMember(Order = 4)]
         public string[] DefaultValues { get; set; }
         /// <summary>
-        /// Get-only, so the parameterless constructor used by deserialization leaves it false
-        /// unless the serializer writes the backing field.
+        /// Read-only to callers; the parameterless constructor used by deserialization leaves it false
+        /// until the serializer writes it through the private setter.
         /// </summary>
         [DataMember(Order = 5)]
-        public bool UseTag { get; }
+        public bool UseTag { get; private set; }
     }
 }
