@@ -24,7 +24,7 @@ namespace Continua.API.PlugIns
                 enumType = Nullable.GetUnderlyingType(enumType);
             }
             // Returns null for a value that matches no named member, for example combined flags.
-            var value = Enum.GetName(enumType, enumValue);
+            var value = Enum.GetName(enumType, enumValue) ?? enumValue.ToString();
             var displayName = GetDisplayName(enumType, value);
 
             return new PlugInPropertyValueOption(value, displayName);
@@ -66,11 +66,12 @@ namespace Continua.API.PlugIns
                 tType = Nullable.GetUnderlyingType(tType);
             }
 
-            // Arrays are checked after Nullable, so Nullable<E>[] still reaches an enum type
-            // through its element type.
+            // Arrays are checked after Nullable and their element type is unwrapped again,
+            // so Nullable<E>[] still reaches an enum type through its element type.
             if (tType.IsArray)
             {
                 tType = tType.GetElementType();
+                tType = Nullable.GetUnderlyingType(tType) ?? tType;
             }
 
             if (tType.IsEnum)
