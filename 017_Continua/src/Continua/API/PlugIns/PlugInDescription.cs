@@ -73,10 +73,10 @@ namespace Continua.API.PlugIns
         [DataMember(Order = 14)]
         public bool IsPremium { get; set; }
         /// <summary>
-        /// Get-only; only the constructor sets it.
+        /// Private setter; only the constructor and deserialization set it.
         /// </summary>
         [DataMember(Order = 15)]
-        public string[] Keywords { get; }
+        public string[] Keywords { get; private set; }
         [DataMember(Order = 16)]
         public string DefaultTabName { get; set; }
         [DataMember(Order = 17)]
