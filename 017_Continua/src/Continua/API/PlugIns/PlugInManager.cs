@@ -1,5 +1,6 @@
 using System;
 using Continua.Shared.Exceptions;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -34,6 +35,10 @@ namespace Continua.API.PlugIns
         /// static helpers create a new manager each time, so they never share this cache.
         /// </summary>
         private readonly IDictionary<string, ResourceManager> _resourceManagers;
+        /// <summary>
+        /// Serializers used by DeepClone, one per cloned type and set of plug-in types.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, XmlSerializer> _cloneSerializers = new ConcurrentDictionary<string, XmlSerializer>();
 
         /// <summary>
         /// Raised each time a description is built, not only during discovery. Creating, updating
@@ -705,7 +710,7 @@ namespace Continua.API.PlugIns
                 // Uses the constant "c" format. For example, 90 minutes gives "01:30:00".
                 return ((TimeSpan?)value ?? TimeSpan.Zero).ToString();
             }
-            else if (sourceType == typeof(DateTime))
+            else if (sourceType == typeof(DateTime) || sourceType == typeof(DateTime?))
             {
                 var theDateTime = ((DateTime?)value ?? DateTime.MinValue);
                 if (theDateTime.Kind != DateTimeKind.Utc)
@@ -831,7 +836,7 @@ namespace Continua.API.PlugIns
                     "Source type is TimeSpan");
                 return ((TimeSpan?)value ?? TimeSpan.Zero).ToString();
             }
-            else if (sourceType == typeof(DateTime))
+            else if (sourceType == typeof(DateTime) || sourceType == typeof(DateTime?))
             {
                 Log.Write.Debug("Plugin Model Converter",
                     "Source type is DateTime");
@@ -1281,7 +1286,10 @@ namespace Continua.API.PlugIns
                 PlugInManager<T> manager = new PlugInManager<T>();
                 // Every registered plug-in type is passed as an extra type. This lets the
                 // serializer handle a derived runtime type behind the declared type T.
-                var serializer = new XmlSerializer(typeof(T), manager.GetPlugInTypes().ToArray());
+                var extraTypes = manager.GetPlugInTypes().ToArray();
+                var serializer = _cloneSerializers.GetOrAdd(
+                    typeof(T).AssemblyQualifiedName + "|" + string.Join("|", extraTypes.Select(t => t.AssemblyQualifiedName)),
+                    _ => new XmlSerializer(typeof(T), extraTypes));
 
                 serializer.Serialize(ms, obj);
                 // Rewinds the stream so deserialization reads what was just written.
