@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.ServiceModel;
@@ -177,10 +178,10 @@ namespace Continua.Shared.ServiceBindings
 
 			updatedBinding = new CustomBinding(binding);
 			//Line whom asigns the MaxClockSkew
-			SymmetricSecurityBindingElement securityBindingElement = updatedBinding.Elements.Find<SymmetricSecurityBindingElement>();
+			SecurityBindingElement securityBindingElement = updatedBinding.Elements.Find<SecurityBindingElement>();
 			if (securityBindingElement == null)
 			{
-				// Returns the copy without any skew change when the binding has no symmetric
+				// Returns the copy without any skew change when the binding has no
 				// security element.
 				return updatedBinding;
 			}
@@ -188,7 +189,10 @@ namespace Continua.Shared.ServiceBindings
 			securityBindingElement.LocalServiceSettings.MaxClockSkew = TimeSpan.FromMinutes(maxSkew);
 				
 			//This is here because Token Vendor make the same call.
-			SecurityBindingElement bootstrapSecurityBindingElement = ((SecureConversationSecurityTokenParameters) securityBindingElement.ProtectionTokenParameters)?.BootstrapSecurityBindingElement;
+			SecurityTokenParameters protectionTokenParameters = securityBindingElement is SymmetricSecurityBindingElement
+				? ((SymmetricSecurityBindingElement) securityBindingElement).ProtectionTokenParameters
+				: securityBindingElement.EndpointSupportingTokenParameters.Endorsing.FirstOrDefault(p => p is SecureConversationSecurityTokenParameters);
+			SecurityBindingElement bootstrapSecurityBindingElement = ((SecureConversationSecurityTokenParameters) protectionTokenParameters)?.BootstrapSecurityBindingElement;
 			if (bootstrapSecurityBindingElement == null)
 			{
 				return updatedBinding;
