@@ -197,7 +197,7 @@ namespace Continua.Shared.Extensions
 
         /// <summary>
         /// Like the abbreviated form, the largest nonzero unit decides the pattern, but all lower
-        /// units are then shown, e.g. 1h 0m 5s 7ms gives "1:0:5.7".
+        /// units are then shown, e.g. 1h 0m 5s 7ms gives "1:0:5.007".
         /// </summary>
         private static string ToHumanizedSummaryShortColon(this TimeSpan time)
         {
@@ -217,27 +217,26 @@ namespace Continua.Shared.Extensions
             if (time.TotalMilliseconds > 0)
             {
                 milli = time.Milliseconds;
-                // Milliseconds are not zero padded here, so 7 ms prints as "0.7", which reads like
-                // 700 ms.
-                pattern = "0.{0}";
+                // Milliseconds are zero padded to three digits, so 7 ms prints as "0.007".
+                pattern = "0.{0:000}";
             }
 
             if (time.TotalSeconds > 0 && time.Seconds > 0)
             {
                 seconds = time.Seconds;
-                pattern = "{1}.{0}";
+                pattern = "{1}.{0:000}";
             }
 
             if (time.TotalMinutes > 0 && time.Minutes > 0)
             {
                 minutes = time.Minutes;
-                pattern = "{2}:{1}.{0}";
+                pattern = "{2}:{1}.{0:000}";
             }
 
             if (time.TotalHours > 0 && totalHours > 0)
             {
                 hours = totalHours;
-                pattern = "{3}:{2}:{1}.{0}";
+                pattern = "{3}:{2}:{1}.{0:000}";
             }
 
             return string.Format(pattern, milli, seconds, minutes, hours);
