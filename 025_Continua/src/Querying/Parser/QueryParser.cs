@@ -426,6 +426,10 @@ namespace Continua.Querying.Parser {
 				// on it without consuming it.
 				if (AdvanceToNextIf(QueryTokenKind.Period)) {
 					lastNodeStartPos = CurrentToken.StartPosition;
+					if (CurrentToken.TokenKind == QueryTokenKind.Dollar) {
+						ReportError(QueryParserError.ExpectedText, parentNode);
+						return false;
+					}
 				}
 				else {
 					if (CurrentToken.TokenKind != QueryTokenKind.Dollar) {
