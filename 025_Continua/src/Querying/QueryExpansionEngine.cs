@@ -104,11 +104,12 @@ namespace Continua.Querying
                 }
 
                 // Invalid nodes are copied through as their raw source text instead of being
-                // evaluated. They still do not become lastNode, so the next gap is measured from
-                // the last valid node.
+                // evaluated. They still become lastNode, so the next gap is measured from the
+                // end of the invalid node.
                 if (cn.IsInvalid)
                 {
                     descriptors.Add(new TextDescriptor(text.Substring(cn.TextRange.StartOffset, cn.TextRange.EndOffset - cn.TextRange.StartOffset)));
+                    lastNode = cn;
                     continue;
                 }
                 switch (cn)
@@ -392,7 +393,7 @@ namespace Continua.Querying
             }
 
             // desc is null if the object node has no ObjectName or Function children.
-            if (_expressionEscapeFunction != null)
+            if (_expressionEscapeFunction != null && desc != null)
             {
                 desc.EscapeValue(_expressionEscapeFunction);
             }
