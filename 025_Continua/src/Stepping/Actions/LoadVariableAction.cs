@@ -23,12 +23,18 @@ namespace Continua.Stepping.Actions
 
         public LoadVariableAction()
         {
-            // Deserialisation with a data contract does not run this constructor, so a
-            // deserialised instance without a stored Timeout keeps TimeSpan.Zero.
+            // Deserialisation with a data contract does not run this constructor, so the
+            // same default is also set in the deserialising callback below.
             if (Timeout == TimeSpan.Zero)
             {
                 Timeout = TimeSpan.FromHours(24);
             }
+        }
+
+        [OnDeserializing]
+        private void SetDefaultTimeoutBeforeDeserialising(StreamingContext context)
+        {
+            Timeout = TimeSpan.FromHours(24);
         }
 
         [DataMember(Order = 1)]
