@@ -75,7 +75,8 @@ namespace Continua.Stepping.Expressions
 
         public override int GetHashCode()
         {
-            return (Left ?? string.Empty).GetHashCode() ^ Operator.GetHashCode() ^ (Right ?? string.Empty).GetHashCode();
+            StringComparer comparer = CaseSensitiveComparison ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+            return comparer.GetHashCode(Left ?? string.Empty) ^ Operator.GetHashCode() ^ comparer.GetHashCode(Right ?? string.Empty);
         }
 
         public bool ContainsVariables()
