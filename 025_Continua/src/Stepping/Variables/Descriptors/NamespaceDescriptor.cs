@@ -73,12 +73,13 @@ namespace Continua.Stepping.Variables.Descriptors
                 if ((object)newNamespace != null)
                 {
                     // The child keeps the root and is limited to this name. ForServerEvaluation is
-                    // not set here, so the child has the default value false.
+                    // copied from this descriptor.
                     descriptor = new NamespaceDescriptor
                     {
                         VariableNamespace = newNamespace,
                         RootNamespace = RootNamespace,
-                        LimitedToNamespace = name
+                        LimitedToNamespace = name,
+                        ForServerEvaluation = ForServerEvaluation
                     };
                     return true;
                 }
