@@ -170,7 +170,7 @@ namespace Continua.Stepping.Variables
 
         public override int GetHashCode()
         {
-            return Key.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key);
         }
 
         public override string ToString()
