@@ -141,13 +141,19 @@ namespace Continua.Stepping.Variables
             var mutexName = filePath.Replace(Path.DirectorySeparatorChar, '_');
             using (var mutex = new Mutex(false, mutexName))
             {
-                // Nothing here releases the mutex before disposal.
+                // The mutex is released before disposal, even if writing throws.
                 mutex.WaitOne();
-
-                using (var textWriter = new StreamWriter(filePath, false))
+                try
                 {
-                    var serializer = new XmlSerializer(typeof(VariableNamespaceDTO));
-                    serializer.Serialize(textWriter, variableNamespaceDto);
+                    using (var textWriter = new StreamWriter(filePath, false))
+                    {
+                        var serializer = new XmlSerializer(typeof(VariableNamespaceDTO));
+                        serializer.Serialize(textWriter, variableNamespaceDto);
+                    }
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
                 }
             }
         }
