@@ -187,8 +187,9 @@ namespace Continua.Stepping.Variables
             // "yyyy-MM-ddTHH:mm:ssZ".
             if (DateTime.TryParse(newValue, out DateTime newDateTime))
             {
-                //Convert to UTC
-                newDateTime = newDateTime.ToUniversalTime();
+                //Convert to UTC, except a date given with no zone, which is kept as that calendar date
+                if (type != ElementType.Date || newDateTime.Kind != DateTimeKind.Unspecified)
+                    newDateTime = newDateTime.ToUniversalTime();
 
                 //Set the types old value to the new specified value
                 string newMaskedValue = maskedValue == newValue ? newDateTime.ToString(dateTimeFormat) : maskedValue;
