@@ -258,9 +258,9 @@ namespace Continua.Modules.Builds.Common
             // With a blank action name, both action lists are skipped and only the text is tested.
             if (!string.IsNullOrWhiteSpace(actionTypeName))
             {
-                // An empty include list matches no action name, so a pattern with no include
-                // entries and no "*" rejects every message that has an action name.
-                if (IncludeActions != null && !IncludeActions.Any(x => x == "*" || x.Equals(actionTypeName, StringComparison.OrdinalIgnoreCase)))
+                // An empty include list allows every action name. Otherwise the action name must
+                // be listed, or "*" included.
+                if (IncludeActions != null && IncludeActions.Count > 0 && !IncludeActions.Any(x => x == "*" || x.Equals(actionTypeName, StringComparison.OrdinalIgnoreCase)))
                 {
                     return false;
                 }
