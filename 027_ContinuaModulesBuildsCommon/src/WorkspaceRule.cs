@@ -321,9 +321,8 @@ namespace Continua.Modules.Builds.Common
                         {
                             errorMsg += System.Environment.NewLine;
                         }
-                        // ToString looks up the operator text with Single. For a rule whose
-                        // operator is Invalid this throws, which the catch below turns into
-                        // errorMsg.
+                        // ToString looks up the operator text with SingleOrDefault. For a rule whose
+                        // operator is Invalid the operator text is left empty.
                         errorMsg += string.Format("{0}: {1}", rule, string.Join(System.Environment.NewLine, rule.ErrorMessages));
                         isValid = false;
                     }
@@ -618,9 +617,9 @@ namespace Continua.Modules.Builds.Common
         /// <returns></returns>
         public override string ToString()
         {
-            // Single requires exactly one map entry for the operator and throws for
-            // RuleOperator.Invalid.
-            var @operator = WorkspaceRuleHelper.OperatorsMap.Single(x => x.Value == this.Operator).Key;
+            // SingleOrDefault gives no operator text for RuleOperator.Invalid, which has no map
+            // entry.
+            var @operator = WorkspaceRuleHelper.OperatorsMap.SingleOrDefault(x => x.Value == this.Operator).Key;
 
             return this.ServerPattern + " " + @operator + " " + this.AgentPattern;
         }
