@@ -104,7 +104,7 @@ namespace Continua.Modules.Builds.Descriptors
 						}
 						else
 						{
-							results.Add(sharedResourceName, labels);
+							results.Add(sharedResourceName, new List<LabelLockCountDTO>(labels));
 						}
 					}
 				}
