@@ -16,7 +16,7 @@ namespace Continua.Modules.Builds.Descriptors
 
 		public StagesDescriptor(IEnumerable<StageDTO> stages) : this()
 		{
-			items = new List<StageDTO>();
+			items = (stages == null ? new List<StageDTO>() : stages.OrderBy(s => s.Order).ToList());
 			// Stages are sorted by Order so First, Last and Item follow stage order. A null build
 			// or null stage list gives an empty collection.
 			itemDetails = (stages == null ? new List<StageDetails>() : stages.OrderBy(s => s.Order).Select(s => new StageDetails(s)));
