@@ -209,7 +209,7 @@ namespace Continua.Modules.Builds.Repositories
             // The range runs from the last changeset time up to "now", written as yyyy/MM/dd
             // HH:mm:ss; for example, 09:05:07 becomes "09:05:07-now" after the date part. The
             // format string fixes the separators no matter what the current culture uses.
-            histArgs.AddWithValue("-t", String.Format("{0:yyyy/MM/dd HH:mm:ss}-now",
+            histArgs.AddWithValue("-t", String.Format(CultureInfo.InvariantCulture, "{0:yyyy/MM/dd HH:mm:ss}-now",
                 context.LastChangeSetDateTime), QuoteType.EncapsulateAndCleanEmbedded);
             // -fx asks for XML output, which ParseOutput needs. Dropping it makes LoadXml throw.
             histArgs.Add("-fx");
