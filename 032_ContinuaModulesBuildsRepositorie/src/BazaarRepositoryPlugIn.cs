@@ -201,11 +201,11 @@ namespace Continua.Modules.Builds.Repositories
 			}
 			catch (ProcessException e)
 			{
-				// A lock error is handled by breaking the lock without retrying the update, yet
-				// the method still returns true.
+				// A lock error is handled by breaking the lock and retrying the update once.
 				if (e.Message.Contains("ERROR: Could not acquire lock"))
 				{
 					BreakLock(context, cache.Folder);
+					RunProcess(context, arguments);
 				}
 				else
 				{
@@ -495,11 +495,11 @@ namespace Continua.Modules.Builds.Repositories
 				}
 				else
 				{
-					password = $":{password}";
+					password = $":{Uri.EscapeDataString(password)}";
 					hasPass = true;
 				}
 
-				var login = string.IsNullOrWhiteSpace(username) ? string.Empty : $"{username}{password}@";
+				var login = string.IsNullOrWhiteSpace(username) ? string.Empty : $"{Uri.EscapeDataString(username)}{password}@";
 
 				url = $"{protocol}://{login}{remote}";
 			}
