@@ -290,7 +290,7 @@ namespace Continua.Modules.Builds.Repositories {
 
                     // A file directly in the root gives an empty relative directory, which the
                     // folder exclusions never match.
-                    var relativeDirectoryPath = fsi.DirectoryName.Substring(rootStartIndex);
+                    var relativeDirectoryPath = fsi.DirectoryName.Length >= rootStartIndex ? fsi.DirectoryName.Substring(rootStartIndex) : string.Empty;
 
                     if (_folderExclusionRegExs.Any(e => e.IsMatch(relativeDirectoryPath)))
                     {
