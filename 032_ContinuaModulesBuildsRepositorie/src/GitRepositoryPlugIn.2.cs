@@ -511,7 +511,7 @@ namespace Continua.Modules.Builds.Repositories
                     continue;
 
                 // if it already has a username then it was likely added which takes precedence over setting on plugin
-                var existingUserInfo = uri.UserInfo?.Trim();
+                var existingUserInfo = uri.UserInfo?.Split(':')[0].Trim();
                 // A URL with other user info is left alone so a submodule's own account wins; one
                 // matching our username is rewritten, which also refreshes its password.
                 if (!string.IsNullOrEmpty(existingUserInfo) && !existingUserInfo.Equals(userName, StringComparison.OrdinalIgnoreCase))
