@@ -162,6 +162,10 @@ namespace Continua.Modules.Builds.Repositories
                     return result;
                 }
 
+                // The output is saved before parsing so that if parsing throws, a retry can parse
+                // the same output instead of fetching again.
+                context.RepositoryState["lastTagChangesFetchOutput"] = lastTagChangesFetchOutput;
+
                 var lines = lastTagChangesFetchOutput.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
                 bool mainRepositoryPathFound = false;
 
