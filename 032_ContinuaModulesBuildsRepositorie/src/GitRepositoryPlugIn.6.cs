@@ -405,8 +405,12 @@ namespace Continua.Modules.Builds.Repositories
 			// Case-sensitive matching is switched on before listing, so that a file renamed only
 			// in letter case is not missed.
 			SetLocalConfigSetting(context, workingFolder, "core.ignorecase", "false");
-			// The ignore file written here is removed again in the finally block.
-			EnsureGitIgnore(workingFolder);
+			// If no ignore file exists, one is written here and removed again in the finally block.
+			bool gitIgnoreExisted = File.Exists(Path.Combine(workingFolder, ".gitIgnore"));
+			if (!gitIgnoreExisted)
+			{
+				EnsureGitIgnore(workingFolder);
+			}
 			List<String> result = new List<string>();
 			ProcessArguments processArguments = new ProcessArguments();
 			try
@@ -476,7 +480,10 @@ namespace Continua.Modules.Builds.Repositories
 				{
 					Log.Write.Debug("Git", "GetListOfModifiedFiles -> An error occurred while resetting index. Message: '{0}'", ex.Message);
 				}
-				RemoveGitIgnore(workingFolder);
+				if (!gitIgnoreExisted)
+				{
+					RemoveGitIgnore(workingFolder);
+				}
 			}
 			return result;
 		}
