@@ -26,9 +26,9 @@ namespace Continua.Modules.Builds.Repositories
 
                 var count = repository.Branches.Count();
                 var i = 0;
-                // Newest branch tips come first; this ordering reads Tip before the null check
-                // below, so a branch without a tip fails here.
-                foreach (var branch in repository.Branches.OrderByDescending(b => b.Tip.Committer.When))
+                // Newest branch tips come first; a branch without a tip sorts last and is
+                // skipped by the null check below.
+                foreach (var branch in repository.Branches.OrderByDescending(b => b.Tip?.Committer.When))
                 {
                     var commit = branch.Tip;
                     var branchName = branch.FriendlyName;
