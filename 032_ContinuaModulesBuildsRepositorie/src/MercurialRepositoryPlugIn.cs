@@ -373,7 +373,7 @@ namespace Continua.Modules.Builds.Repositories
 
 				if (!string.IsNullOrEmpty(password))
 				{
-					password = context.ExpandQueryExpression(password, true);
+					password = Uri.EscapeDataString(context.ExpandQueryExpression(password, true));
 				}
 
 				// Credentials typed into the URL itself are used only to fill gaps. A configured
@@ -402,8 +402,8 @@ namespace Continua.Modules.Builds.Repositories
 
 				string partialPassword = string.IsNullOrEmpty(password) ? string.Empty : ":" + password;
 
-				// Only the username is percent-escaped. The password, whether configured or taken
-				// from the URL, goes in as-is. If there is no username, the password is left out
+				// The configured password is percent-escaped above, and one taken from the URL
+				// keeps its URL form. If there is no username, the password is left out
 				// entirely.
 				string partialUserName = string.IsNullOrEmpty(userName) ? string.Empty : (Uri.EscapeDataString(userName) + partialPassword + "@");
 
