@@ -226,7 +226,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Function
             string tags = context.ExpandSafeString(Tags, "Tags");
             if (!string.IsNullOrWhiteSpace(tags))
             {
-                arguments.AddWithValue("--tags", tags.Trim(), QuoteType.Single);
+                arguments.AddWithValue("--tags", tags.Trim(), QuoteType.None);
             }
 
             return arguments;
