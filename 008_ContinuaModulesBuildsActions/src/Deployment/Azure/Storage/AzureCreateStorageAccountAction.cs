@@ -281,10 +281,10 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage
 
 			// Check for "Tags"
 			var tags = context.ExpandSafeString(this.Tags, "Tags");
-			// Tags are passed as one double-quoted string, so space-separated pairs reach the CLI
-			// as a single argument.
+			// Tags are passed unquoted, so space-separated pairs reach the CLI as separate
+			// arguments.
 			if (!String.IsNullOrWhiteSpace(tags))
-				processArguments.AddWithValue("--tags", tags.Trim(), QuoteType.DoubleQuotes, false, SecretType.None);
+				processArguments.AddWithValue("--tags", tags.Trim(), QuoteType.None, false, SecretType.None);
 
 			return processArguments;
 		}
