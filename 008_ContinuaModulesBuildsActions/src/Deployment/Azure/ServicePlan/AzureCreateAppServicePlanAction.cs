@@ -259,7 +259,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.ServicePlan
             {
                 arguments.AddWithValue("--tags",
                     tags.Trim(),
-                    QuoteType.QuoteString);
+                    QuoteType.None);
             }
 
             return arguments;
