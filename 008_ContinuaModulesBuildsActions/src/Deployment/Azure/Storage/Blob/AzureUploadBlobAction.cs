@@ -338,8 +338,6 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             Expandable = true,
             Type = PlugInPropertyType.Memo
         )]
-        [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
-        [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
         public string[] MetaData { get; set; }
 
         [DataMember(Order = 38)]
