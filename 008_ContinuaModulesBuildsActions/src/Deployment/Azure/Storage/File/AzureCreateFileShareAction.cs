@@ -36,8 +36,6 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
 
     [DataMember(Order = 12)]
     [PlugInProperty("Settings", "MetaData", Expandable = true, Group = "Settings", Order = 12, Description = "One key=value pair per line. [--metadata]", Type = PlugInPropertyType.Memo)]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
-    [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
     public string[] MetaData { get; set; }
 
     [DataMember(Order = 13)]
