@@ -173,8 +173,6 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File
             Group = "Settings",
             Type = PlugInPropertyType.Memo,
             Description = "One key=value pair per line. [--metadata")]
-        [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
-        [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
         public string[] MetaData { get; set; }
 
         /// <summary>
