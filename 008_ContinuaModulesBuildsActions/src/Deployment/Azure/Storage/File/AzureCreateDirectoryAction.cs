@@ -41,8 +41,6 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.File {
 
     [DataMember(Order = 13)]
     [PlugInProperty("Settings", "MetaData", Expandable = true, Group = "Settings", Order = 13, Description = "One key=value pair per line. [--metadata]", Type = PlugInPropertyType.Memo)]
-    [VisibilityRule("UseConnectionString", PlugInRuleOperator.EqualTo, "False")]
-    [VisibilityRule("UseSasToken", PlugInRuleOperator.EqualTo, "True")]
     public string[] MetaData { get; set; }
 
     [DataMember(Order = 14)]
