@@ -129,27 +129,25 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 if (!string.IsNullOrWhiteSpace(value))
                     args.AddWithValue("--ids", value.Trim(), QuoteType.None);
 
-                // Returning here means name, resource group and slot are never added in resource
-                // ID mode, even when they hold values.
-                return args;
+                // In resource ID mode name and resource group are left off; the slot still
+                // applies.
             }
 
-            // Reached only when resource IDs are off, so the app is selected by name plus resource
+            // Used only when resource IDs are off, so the app is selected by name plus resource
             // group.
             string webAppName = context.ExpandSafeString(WebAppName, "Web App Name");
             // A name that expands to blank is left out and the tool is left to report the missing
             // argument.
-            if (!string.IsNullOrWhiteSpace(webAppName))
+            if (!UseResourceIds && !string.IsNullOrWhiteSpace(webAppName))
                 args.AddWithValue("--name", webAppName.Trim());
 
             // Expanded separately from the name; both are needed to select an app when IDs are not
             // used.
             string resourceGroup = context.ExpandSafeString(ResourceGroup, "Resource Group");
-            if (!string.IsNullOrWhiteSpace(resourceGroup))
+            if (!UseResourceIds && !string.IsNullOrWhiteSpace(resourceGroup))
                 args.AddWithValue("--resource-group", resourceGroup.Trim());
 
-            // The slot is read only in name mode; with IDs it is dropped because of the early
-            // return above.
+            // The slot applies in both modes.
             string slot = context.ExpandSafeString(Slot, "Slot");
             // An empty slot omits --slot, which the field describes as targeting the production
             // slot.
