@@ -207,7 +207,7 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
 
         /// <summary>
         /// Always uses config-zip, with --src set to the file prepared in OnBeforeExecute. When
-        /// targeting by resource ids, --slot and --timeout are never added.
+        /// targeting by resource ids, --slot and --timeout still apply.
         /// </summary>
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
         {
@@ -239,19 +239,17 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.WebApp
                 if (!string.IsNullOrWhiteSpace(formattedIds))
                     commandLine.AddWithValue("--ids", formattedIds.Trim(), QuoteType.None);
 
-                // Returning early leaves --name, --resource-group, --slot and --timeout off the
-                // command.
-                return commandLine;
+                // Targeting by id leaves --name and --resource-group off the command.
             }
 
             // Web App name
             var formattedAppName = context.ExpandSafeString(WebAppName, "Web App Name");
-            if (!string.IsNullOrWhiteSpace(formattedAppName))
+            if (!UseResourceIds && !string.IsNullOrWhiteSpace(formattedAppName))
                 commandLine.AddWithValue("--name", formattedAppName.Trim(), QuoteType.Double);
 
             // Resource Group
             var formattedResourceGroup = context.ExpandSafeString(ResourceGroup, "Resource Group");
-            if (!string.IsNullOrWhiteSpace(formattedResourceGroup))
+            if (!UseResourceIds && !string.IsNullOrWhiteSpace(formattedResourceGroup))
                 commandLine.AddWithValue("--resource-group", formattedResourceGroup.Trim(), QuoteType.Double);
 
             // Slot
