@@ -90,7 +90,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             // off.
             if (!Pause)
             {
-                arguments.AddWithValue("--pause", "false");
+                arguments.Add("--pause=false");
             }
 
             // The container ID is always appended, even when it expands to empty, because it is a
