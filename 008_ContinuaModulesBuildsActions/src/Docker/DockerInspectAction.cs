@@ -192,7 +192,7 @@ namespace Continua.Modules.Builds.Actions.Docker
                 {
                     message = "Cannot run JSON Path query on output as it is not JSON.";
                     context.SendLogMessage(new Message(jsonQueryFails, message));
-                    return !warnOnlyIfJsonQueryFails;
+                    return warnOnlyIfJsonQueryFails;
                 }
             }
 
@@ -205,7 +205,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             {
                 message = $"An error occurred while parsing output as JSON: {ex.Message}";
                 context.SendLogMessage(new Message(jsonQueryFails, message));
-                return !warnOnlyIfJsonQueryFails;
+                return warnOnlyIfJsonQueryFails;
             }
 
             JToken returnedNode;
@@ -219,14 +219,14 @@ namespace Continua.Modules.Builds.Actions.Docker
                 {
                     message = $"No node was found matching for JSON Path '{jsonPath}'.";
                     context.SendLogMessage(new Message(jsonQueryFails, message));
-                    return !warnOnlyIfJsonQueryFails;
+                    return warnOnlyIfJsonQueryFails;
                 }
             }
             catch (Exception ex)
             {
                 message = $"An error occurred when querying output using JSON Path '{jsonPath}'. Message: {ex.Message}";
                 context.SendLogMessage(new Message(jsonQueryFails, message));
-                return !warnOnlyIfJsonQueryFails;
+                return warnOnlyIfJsonQueryFails;
             }
 
             try
@@ -239,7 +239,7 @@ namespace Continua.Modules.Builds.Actions.Docker
             {
                 message = $"An error occurred while getting the resultant node as a string after querying output using JSON Path '{jsonPath}'. Message: {ex.Message}";
                 context.SendLogMessage(new Message(jsonQueryFails, message));
-                return !warnOnlyIfJsonQueryFails;
+                return warnOnlyIfJsonQueryFails;
             }
 
             message = $"Inspection result is: '{value}'";
