@@ -1,9 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Continua.Common.Expressions;
 using Continua.Modules.Builds.Actions;
+using Continua.Modules.Builds.Actions.Deployment.Azure.WebApp;
+using Continua.Modules.Builds.Actions.Deployment.Docker;
+using Continua.Modules.Builds.Actions.Docker;
 using Continua.Modules.Builds.Agent.Context;
 using Continua.Shared.Descriptors;
 using Continua.Shared.PropertyCollectors.DTO;
@@ -84,6 +88,88 @@ namespace Continua.Tests.Actions
             Assert.EndsWith("' has failed due to an error.", stage.Texts(MessageStatusType.Error).First());
             Assert.True(stage.Texts(MessageStatusType.Error).Last().Contains(reason + ". Action cannot continue without an executable."), Log(stage));
             Assert.False(File.Exists(Path.Combine(stage.WorkspacePath, "out.7z")));
+        }
+
+        /// <summary>
+        /// Calls one of the action's protected steps (command line, result check, cleanup) with the
+        /// stage's context, as the execute action does.
+        /// </summary>
+        private static T Step<T>(object action, string name, params object[] arguments) =>
+            (T)action.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(action, arguments);
+
+        private static string CommandLine(StageRunner stage, object action) =>
+            Step<Continua.Shared.Utils.ProcessArguments>(action, "GetCommandLine", stage.Context).Value;
+
+        /// <summary>
+        /// MSBuild gets the Configuration, Output Path and Platform fields also when the Properties
+        /// list is empty.
+        /// </summary>
+        [Fact]
+        public void MSBuildPassesTheConfigurationFieldsWithoutAPropertiesList()
+        {
+            var stage = new StageRunner();
+
+            var commandLine = CommandLine(stage, new MSBuildAction { PropertyNamespace = "MSBuild.17.0", Targets = "Build", Properties = new string[0], Configuration = "Release", OutputPath = "out" });
+
+            Assert.Contains("/target:\"Build\" /P:outputpath=\"out\" /P:configuration=\"Release\" /noconsolelogger", commandLine);
+        }
+
+        /// <summary>
+        /// Web apps targeted by resource id still get the slot (and the delete action's keep flags),
+        /// so a staging slot is not swapped for the production slot.
+        /// </summary>
+        [Theory]
+        [InlineData(typeof(AzureDeleteWebAppAction), "webapp delete --output json --ids /app/a /app/b --slot \"staging\" --keep-dns-registration")]
+        [InlineData(typeof(AzureControlWebAppAction), "webapp start --output json --ids /app/a /app/b --slot staging")]
+        [InlineData(typeof(AzureDeployWebAppAction), "webapp deployment source config-zip --output json --ids /app/a /app/b --slot \"staging\"")]
+        public void AzureWebAppsTargetedByResourceIdKeepTheSlot(Type actionType, string expected)
+        {
+            var action = Activator.CreateInstance(actionType);
+            foreach (var (name, value) in new (string, object)[] { ("UseResourceIds", true), ("ResourceIds", new[] { "/app/a", "", " /app/b " }),
+                ("WebAppName", "app"), ("ResourceGroup", "group"), ("Slot", "staging") })
+                actionType.GetProperty(name).SetValue(action, value);
+            if (action is AzureDeleteWebAppAction delete)
+                delete.KeepDNSRegistration = true;
+
+            Assert.Equal(expected, CommandLine(new StageRunner(), action));
+        }
+
+        /// <summary>
+        /// docker inspect: a failed command fails the step even with no output variable chosen, the
+        /// JSON output, which ends in a newline, is queried with the JSON path, and a query that
+        /// finds nothing fails the step unless only a warning is asked for.
+        /// </summary>
+        [Theory]
+        [InlineData(1, "Error: No such object: web\n", false, false, null)]
+        [InlineData(0, "[{\"Id\": \"4e1f\"}]\n", false, true, "Inspection result is: '4e1f'")]
+        [InlineData(0, "[{\"Name\": \"web\"}]\n", false, false, null)]
+        [InlineData(0, "[{\"Name\": \"web\"}]\n", true, true, null)]
+        public void DockerInspectFailsOnAFailedCommandAndQueriesItsJsonOutput(int exitCode, string output, bool warnOnly, bool success, string logged)
+        {
+            var stage = new StageRunner();
+            var action = new DockerInspectAction { Identifier = "web", SelectionFormat = DockerSelectionFormat.JsonPath, JsonPath = "$[0].Id", WarnOnlyIfJsonQueryFails = warnOnly };
+
+            Assert.Equal(success, Step<bool>(action, "OnInterpretResult", stage.Context, "main", exitCode, output));
+            if (logged != null)
+                Assert.Contains(logged, stage.Texts(MessageStatusType.Information));
+        }
+
+        /// <summary>
+        /// A global.json.ci_bak that an earlier run left behind is not copied over the user's
+        /// global.json by a run that made no backup.
+        /// </summary>
+        [Fact]
+        public void DotNetCleanupLeavesGlobalJsonAloneWhenThisRunMadeNoBackup()
+        {
+            var stage = new StageRunner();
+            File.WriteAllText(Path.Combine(stage.WorkspacePath, "global.json"), "{\"sdk\": {\"version\": \"10.0.100\"}}");
+            File.WriteAllText(Path.Combine(stage.WorkspacePath, "global.json.ci_bak"), "{\"sdk\": {\"version\": \"2.1.0\"}}");
+            var action = new DotNetBuildAction { Project = stage.WorkspacePath, SdkVersion = "Default" };
+
+            Assert.True(Step<bool>(action, "OnBeforeExecute", stage.Context));
+            Assert.True(Step<bool>(action, "OnAfterExecute", stage.Context));
+
+            Assert.Equal("{\"sdk\": {\"version\": \"10.0.100\"}}", File.ReadAllText(Path.Combine(stage.WorkspacePath, "global.json")));
         }
     }
 }
