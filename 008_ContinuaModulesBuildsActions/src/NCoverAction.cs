@@ -113,7 +113,7 @@ namespace Continua.Modules.Builds.Actions
             
             // The output file is always emitted, because Validate rejects a blank value.
             var output = context.ExpandStringWithMask(OutFile, "Output File");
-            args.AddWithValue("//x", output.Value, QuoteType.QuoteIfContainsSpaces, false, SecretType.None, output.MaskedValue, false);
+            args.AddWithValue("//x", context.AnchorPathToWorkspace(output.Value), QuoteType.QuoteIfContainsSpaces, false, SecretType.None, context.AnchorPathToWorkspace(output.MaskedValue), false);
 
             // This is emitted whenever it is set, whatever the target. GetWorkingDirectory reads
             // the same value.
