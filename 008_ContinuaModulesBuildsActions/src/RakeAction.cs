@@ -171,7 +171,7 @@ namespace Continua.Modules.Builds.Actions
         /// </summary>
         protected override string[] GetEnvironmentVars()
         {
-            var environmentVariables = EnvironmentVariables;
+            var environmentVariables = EnvironmentVariables ?? new string[0];
             var hasPath = false;
 
             for (var i = 0; i < environmentVariables.Length; i++)
@@ -238,9 +238,9 @@ namespace Continua.Modules.Builds.Actions
 
             if (RakeFile.IsNotNullOrEmpty())
             {
-                // The rakefile is passed unexpanded, unlike the other fields, and is quoted where
+                // The rakefile is expanded, like the other fields, and is quoted where
                 // needed so a path with spaces stays one argument.
-                builder.AddWithValue("--rakefile ", RakeFile, QuoteType.AutoDouble);
+                builder.AddWithValue("--rakefile ", context.ExpandSafeString(RakeFile, "Rake File"), QuoteType.AutoDouble);
             }
             
 
