@@ -205,8 +205,9 @@ namespace Continua.Modules.Builds.Actions
         {
             // Switches and their values are joined with ':', as in "-register:user".
             ProcessArguments arguments = new ProcessArguments(":");
-            // Always passed, so the profiler is registered for the current user only.
-            arguments.AddWithValue("-register", @"user", QuoteType.Never);
+            // Registers the profiler for the current user, or machine-wide (a bare "-register") when
+            // the target is a service, which may run under another account.
+            arguments.AddWithValue("-register", IsService ? null : @"user", QuoteType.Never);
 
             // The masked form travels with the real value, so a logged command line can show the
             // masked text in its place.
