@@ -230,6 +230,41 @@ namespace Continua.Tests.Actions
             Assert.Equal("CaseCount=3 Passed=1 Failed=1 Error=0 Inconclusive=0 NotRun=1 Ignored=0 Skipped=1", import.Totals);
         }
 
+        /// <summary>
+        /// xUnit writes its times in the invariant format; an agent whose culture uses a decimal
+        /// comma reads them the same (v1 single-assembly and v2 reports).
+        /// </summary>
+        [Theory]
+        [InlineData(@"<assembly name=""/ws/Acme.Tests.dll"" total=""1"" passed=""1"" failed=""0"" skipped=""0"" time=""0.250"">
+  <class name=""Acme.MathTests"" total=""1"" passed=""1"" failed=""0"" skipped=""0"" time=""0.010"">
+    <test name=""Acme.MathTests.Adds_two"" type=""Acme.MathTests"" method=""Adds_two"" result=""Pass"" time=""0.0100000"" />
+  </class>
+</assembly>")]
+        [InlineData(@"<assemblies>
+  <assembly name=""/ws/Acme.Tests.dll"" total=""1"" passed=""1"" failed=""0"" skipped=""0"" time=""0.250"" errors=""0"">
+    <errors />
+    <collection total=""1"" passed=""1"" failed=""0"" skipped=""0"" name=""Test collection for Acme.MathTests"" time=""0.010"">
+      <test name=""Acme.MathTests.Adds_two"" type=""Acme.MathTests"" method=""Adds_two"" time=""0.0100000"" result=""Pass"" />
+    </collection>
+  </assembly>
+</assemblies>")]
+        public void XUnitTimesAreReadTheSameUnderADecimalCommaCulture(string report)
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var import = Run(new ImportXUnitTestsAction(), "results.xml", report);
+
+                Assert.True(import.Result.Success, import.Errors);
+                Assert.Equal(0.25m, import.StageDto.Metrics.Single(m => m.Category == "UnitTests" && m.Name == "TotalTime").Value);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void TrxResultsAreRegistered()
         {
