@@ -610,6 +610,14 @@ namespace Continua.Modules.Builds.Logging
                             messages.Add(new MessageGroup(id, parent, MessageGroupType.End, (MessageStatusType)messageType, value, timeStamp, depth));
                     }
 
+                    // A single row past the page is also more after the last returned message.
+                    if (tailCount > 0 && !extraRecords)
+                    {
+                        var message = messages.LastOrDefault();
+                        if (message != null)
+                            message.AdditionalMessagesExist = true;
+                    }
+
                     return messages;
                 }
             }
