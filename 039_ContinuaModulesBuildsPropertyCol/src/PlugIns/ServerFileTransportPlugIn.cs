@@ -62,6 +62,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         public override IList<PropertyInfo> GetPropertyValues(string @namespace)
         {
             var listOfMachines = new List<PropertyInfo>();
+            listOfMachines.Add(new PropertyInfo(@namespace, "DataSharePath", UNCSharePath));
 
             // Add default setting
             PropertyInfo forceSSH = new PropertyInfo(@namespace, "ForceSSH", "False");
