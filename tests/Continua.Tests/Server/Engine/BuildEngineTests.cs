@@ -140,6 +140,24 @@ namespace Continua.Tests.Server.Engine
         }
 
         /// <summary>
+        /// A server variable that refers to a masked one, read with expansion as the Load Variable
+        /// action does: the build gets the real value, and the message shows only the mask.
+        /// </summary>
+        [Fact]
+        public void AnExpandedServerVariableGivesItsValueAndShowsTheMaskedOne()
+        {
+            var configuration = new Configuration(new Project("Masked", new VariableNamespace("Application")), "Masked", null, null);
+            configuration.VariableNamespace.Add("Token", "", "s3cret", ElementType.Text, maskValue: true);
+            configuration.VariableNamespace.Add("Header", "", "Bearer %Token%", ElementType.Text);
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var result = session.Resolve<IBuildManager>().GetServerVariableValue(new Build(configuration.Latest), "Header", true);
+                Assert.Equal(("Bearer s3cret", "Bearer **********"), (result.MaskedReturnValue.Value, result.MaskedReturnValue.MaskedValue));
+                Assert.DoesNotContain(result.Messages, m => m.Text.Contains("s3cret"));
+            }
+        }
+
+        /// <summary>
         /// A project and configuration with one stage that requires the tool's agent property, and
         /// a user who may start and stop its builds, named like the configuration.
         /// </summary>
