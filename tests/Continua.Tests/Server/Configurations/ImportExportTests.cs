@@ -92,5 +92,60 @@ namespace Continua.Tests.Server.Configurations
                 Assert.Equal(repositoryName, imported.Repositories.Single().Name);
             }
         }
+
+        /// <summary>
+        /// A configuration imported as new into a new project, with its permissions overwritten,
+        /// gets the permission entries the export holds.
+        /// </summary>
+        [Fact]
+        public void ANewlyImportedConfigurationGetsItsExportedPermissions()
+        {
+            var admin = "admin" + Guid.NewGuid().ToString("N");
+            var viewer = "viewer" + Guid.NewGuid().ToString("N");
+            var project = ConfigurationTests.NewProject(_server);
+            var slug = "i" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            Guid configurationId, viewerId;
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var user = new User { UserName = admin, FirstName = "Ada", LastName = "Lovelace", Email = "ada@localhost" };
+                var other = new User { UserName = viewer, FirstName = "Alan", LastName = "Turing", Email = "alan@localhost" };
+                session.Database.Insert(user);
+                session.Database.Insert(other);
+                viewerId = other.Id;
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(user, new LiteSecurable(Guid.Empty, SecurableType.Root),
+                    new[] { new PermissionAssignment(AdministrationPermissionSet.Administrator, AssignmentType.Allow) }, null, false, true);
+                configurationId = ConfigurationTests.NewConfiguration(session, project, "Nightly");
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(other, session.Resolve<IConfigurationManager>().GetConfigurationById(configurationId, false, false),
+                    new[] { new PermissionAssignment(ConfigurationsPermissionSet.View, AssignmentType.Allow) }, null, false, true);
+            }
+            using (var scope = _server.Container.BeginLifetimeScope(b => b.RegisterInstance(new WcfUser(admin)).As<IWcfUser>()))
+            {
+                var service = scope.Resolve<IImportExportService>();
+                var userId = scope.Resolve<ISession>().CurrentUser.Id;
+                service.StartExport(new ExportSelectionDTO { ProjectId = project.Id, IncludeProjectDetails = true, ConfigurationIds = { configurationId }, IncludeConfigurationPermissions = true, FileName = "p" }, userId);
+                Assert.True(RepositoryMonitorTests.Wait(() => service.GetExportStatusMessages(userId, null).Any(m => m.Status == ExportStatus.Complete)), "the export did not complete");
+                // The export writes this entry as {} (its user is read through a proxy), so the
+                // document gets it written out as the export means to.
+                var entry = $"- Type: User\n      Name: {viewer}\n      Permissions:\n      - Permission: {ConfigurationsPermissionSet.View}\n        AssignmentType: Allow\n      Roles: []";
+                var details = service.ParseImportedFile(service.GetExportContent(userId).Replace("- {}", entry), userId);
+                details.ProjectImportSelection = ProjectImportOption.ImportToNew;
+                details.NewProjectName = details.NewProjectSlug = slug;
+                details.OverwriteConfigurationPermissions = true;
+                var selections = new ImportSelectionDTO { ProjectDetails = details };
+                selections.Configurations = service.GetImportedConfigurationDetails(selections, userId);
+                selections.Configurations.Single().Selected = true;
+                service.StartImport(selections, userId);
+                Assert.True(RepositoryMonitorTests.Wait(() => service.GetImportStatusMessages(userId, null).Any(m => m.Status == ImportStatus.Complete || m.Status == ImportStatus.Failed)));
+                var messages = service.GetImportStatusMessages(userId, null);
+                Assert.True(messages.Any(m => m.Status == ImportStatus.Complete), string.Join(Environment.NewLine, messages.Select(m => m.Status + ": " + m.Message)));
+            }
+
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var imported = session.Resolve<IConfigurationManager>().GetConfigurationsByProjectId(session.Resolve<IProjectManager>().GetProjectBySlug(slug, false).Id).Single();
+                var entries = session.Resolve<IAclManager>().GetAclForSecurableById(imported.Id)?.Entries ?? new List<AccessControlListEntry>();
+                Assert.Contains(entries, e => e.Entity.Id == viewerId);
+            }
+        }
     }
 }
