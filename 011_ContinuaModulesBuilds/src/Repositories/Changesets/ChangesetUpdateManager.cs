@@ -397,9 +397,9 @@ namespace Continua.Modules.Builds.Repositories.Changesets
 				Changeset latestChangeset = null;
 				if (specificChangeset != null)
 				{
-					// The branch is replaced only when one was requested. It then becomes the
-					// pinned changeset's branch path, which may be null.
-					if (!string.IsNullOrEmpty(branch))
+					// The branch is replaced when one was requested or the pinned changeset has
+					// one. It then becomes the pinned changeset's branch path, which may be null.
+					if (specificChangeset.Branch != null || !string.IsNullOrEmpty(branch))
 					{
 						branch = specificChangeset.Branch?.Path;
 					}
