@@ -25,7 +25,7 @@ namespace Continua.Modules.Builds.Repositories
                                 "{newline}" +
                                 "{tab}<datetime>{date}</datetime>" +
                                 "{newline}" +
-                                "{tab}<comment>{comment}</comment>" +
+                                "{tab}<comment><![CDATA[{comment}]]></comment>" +
                                 "{newline}" +
                                 "{tab}<items>" +
                                 "{newline}" +
@@ -39,7 +39,7 @@ namespace Continua.Modules.Builds.Repositories
                                   "{newline}" +
                                   "{tab}{tab}{tab}<type>{shortstatus}</type>" +
                                   "{newline}" +
-                                  "{tab}{tab}{tab}<path>{path}</path>" +
+                                  "{tab}{tab}{tab}<path><![CDATA[{path}]]></path>" +
                                   "{newline}" +
                                   "{tab}{tab}</item>";
 
