@@ -50,6 +50,7 @@ namespace Continua.Tests.PlugIns
         [InlineData(10, -158.0, -200, false)]
         [InlineData(10, -326.0, -400, true)]
         [InlineData(10, 9.5, -48, false)]
+        [InlineData(130, -39.0, -100, false)]
         public void WeeklyFiresOnItsDaysEveryNthWeek(double now, double? lastTriggered, double modified, bool fires)
         {
             var plugIn = Stored(new WeeklyTriggerPlugIn { Time = Local(9), Day = new[] { DayOfWeek.Monday, DayOfWeek.Wednesday }, RunEvery = 2, StartsOn = WeeklyTriggerPlugIn.WeekStart.Monday });
@@ -94,6 +95,19 @@ namespace Continua.Tests.PlugIns
 
             Assert.Equal(fires, plugIn.Execute(Context(10.1, lastTriggered, modified)));
             Assert.Equal(corrected == null ? (DateTime?)null : Local(corrected.Value).ToUniversalTime(), plugIn.CorrectedLastTriggeredTime);
+        }
+
+        /// <summary>
+        /// An interval of zero that has fired before: the check ends (and fires) instead of hanging.
+        /// </summary>
+        [Fact]
+        public void PeriodicWithAZeroIntervalEndsItsCheck()
+        {
+            var plugIn = Stored(new PeriodicTriggerPlugIn { Interval = TimeSpan.Zero, StartTrigger = TriggerStartType.OnSave });
+
+            var check = System.Threading.Tasks.Task.Run(() => plugIn.Execute(Context(10.1, 7.5, 1)));
+            Assert.True(check.Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(check.Result);
         }
 
         [Theory]

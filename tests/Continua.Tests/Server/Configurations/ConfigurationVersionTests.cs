@@ -84,5 +84,31 @@ namespace Continua.Tests.Server.Configurations
                 Assert.Equal("Build@4 Deploy@4", stages);
             }
         }
+
+        /// <summary>
+        /// A stage's description stays in the version that the next saved change makes.
+        /// </summary>
+        [Fact]
+        public void AStageKeepsItsDescriptionInTheNextVersion()
+        {
+            var project = ConfigurationTests.NewProject(_server);
+            Guid id;
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                id = ConfigurationTests.NewConfiguration(session, project, "Described");
+                session.Resolve<IConfigurationService>().UpdateStagesForConfig(id, new[] { new StageDefinitionDTO("Build", "Compiles the code", null) { Enabled = true } });
+            }
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var plugIn = new PlugInDTO("Tag Repository Changeset", new[] { new PlugInPropertyDTO("RepositoryId", Guid.NewGuid().ToString()), new PlugInPropertyDTO("BuildEvent", "1"), new PlugInPropertyDTO("TagName", "v") });
+                session.Resolve<IConfigurationService>().SaveBuildEventHandler(project.Id, "Described", new BuildEventHandlerDTO("Tag", null, plugIn) { Enabled = true });
+            }
+
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var latest = session.Resolve<IConfigurationManager>().GetConfigurations(true).Single(c => c.Id == id).Latest;
+                Assert.Equal(("Tag", "Compiles the code"), (latest.BuildEventHandlers.Single().Name, latest.Stages.Single().Description));
+            }
+        }
     }
 }

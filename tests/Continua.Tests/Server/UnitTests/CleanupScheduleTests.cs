@@ -3,10 +3,17 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel;
 using Autofac;
+using Continua.Common.Membership;
+using Continua.Common.Services.Faults;
+using Continua.Core.Entities;
+using Continua.Membership;
+using Continua.Modules.Builds;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared.Application;
+using Continua.Shared.Application.Services;
 using Xunit;
 
 namespace Continua.Tests.Server.UnitTests
@@ -39,6 +46,42 @@ namespace Continua.Tests.Server.UnitTests
             task();
             Assert.Equal(new[] { builds[1], newest }, BuildIds(due));
             Assert.Equal(ran, LastExecuted(due));
+        }
+
+        /// <summary>
+        /// A user who may only view a configuration cannot create its cleanup policy, and an edit
+        /// right on one configuration does not reach the policy of another; where the user may edit
+        /// the policy is created.
+        /// </summary>
+        [Fact]
+        public void ACleanupPolicyIsChangedOnlyWithEditRightsOnItsOwnScope()
+        {
+            var mine = NewConfiguration();
+            var other = NewConfiguration();
+            Policy(other, 3);
+            var otherPolicy = Query<Guid>("SELECT id FROM builds_expirationpolicy WHERE configurationid = @ConfigurationId", other).Single();
+            var name = "cleaner" + Guid.NewGuid().ToString("N");
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var user = new User { UserName = name, FirstName = "Ada", LastName = "Lovelace", Email = "ada@localhost" };
+                session.Database.Insert(user);
+                var acls = session.Resolve<IAclManager>();
+                acls.CreateOrUpdateACLEntry(user, session.Database.Get<Project>(mine.ProjectId), new[] { ConfigurationsPermissionSet.View, ConfigurationsPermissionSet.Edit }
+                    .Select(p => new PermissionAssignment(p, AssignmentType.Allow)).ToArray(), null, false, false);
+                acls.CreateOrUpdateACLEntry(user, session.Database.Get<Project>(other.ProjectId), new[] { new PermissionAssignment(ConfigurationsPermissionSet.View, AssignmentType.Allow) }, null, false, false);
+                session.Database.SaveChanges();
+            }
+
+            using (var scope = _server.Container.BeginLifetimeScope(b => b.RegisterInstance(new WcfUser(name)).As<IWcfUser>()))
+            {
+                var service = scope.Resolve<IBuildExpirationPolicyService>();
+                Assert.Throws<FaultException<SecurityFault>>(() => service.CreatePolicy(new BuildCleanupPolicyDTO { ConfigurationId = other.ConfigurationId, HourToExecute = 5 }));
+                Assert.ThrowsAny<FaultException>(() => service.UpdatePolicy(new BuildCleanupPolicyDTO { Id = otherPolicy, ConfigurationId = mine.ConfigurationId, HourToExecute = 5 }));
+                service.CreatePolicy(new BuildCleanupPolicyDTO { ConfigurationId = mine.ConfigurationId, HourToExecute = 5 });
+            }
+
+            Assert.Equal(new[] { 3 }, Query<int>("SELECT hourtoexecute FROM builds_expirationpolicy WHERE configurationid = @ConfigurationId", other));
+            Assert.Equal(new[] { 5 }, Query<int>("SELECT hourtoexecute FROM builds_expirationpolicy WHERE configurationid = @ConfigurationId", mine));
         }
 
         private void Policy(Seed seed, int hour)
