@@ -424,7 +424,7 @@ namespace Continua.Modules.Builds.Agents
 
                     lastCheck = DateTime.UtcNow;
                     var stillExecuting = false;
-                    var (reached, reason) = CallAgent<IAgentService, bool>(agent, service => stillExecuting = service.CheckRunningState(callId).callCompleted, "checking");
+                    var (reached, reason) = CallAgent<IAgentService, bool>(agent, service => stillExecuting = !service.CheckRunningState(callId).callCompleted, "checking");
                     // The agent answers whether it still holds the call; one it lost never completes.
                     if (!reached || !stillExecuting)
                     {
