@@ -415,8 +415,8 @@ namespace Continua.Shared.Utils
             IDictionary<string, string> metadata = new Dictionary<string, string>();
             try
             {
-                // The image is never disposed, so the file stays locked until the finalizer runs.
-                var img = Image.FromFile(file);
+                // The image is disposed on leaving the try block, so the file is not kept locked.
+                using var img = Image.FromFile(file);
                 var _ = img.PropertyItems;
 
                 foreach (var prop in img.PropertyItems)
