@@ -130,11 +130,11 @@ namespace Continua.Shared.Utils
         {
             // The trailing separator stops "C:\a" from matching "C:\ab\file" as a prefix. The
             // result then has no leading separator.
-            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                basePath += Path.DirectorySeparatorChar;
             // Only the base path is normalised to the platform separator, so a file path written
             // with the other one will not match it.
             basePath = basePath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                basePath += Path.DirectorySeparatorChar;
             if (!Path.IsPathRooted(basePath))
                 throw new ArgumentException("Base path is not rooted.");
             if (!Path.IsPathRooted(filePath))
@@ -419,15 +419,14 @@ namespace Continua.Shared.Utils
             directoryInfos = new DirectoryInfo[0];
             try
             {
-                // Subfolders are filtered by the same pattern at this level only. Deeper levels
-                // always use "*".
-                directoryInfos = directoryInfo.EnumerateDirectories(searchPattern, SearchOption.TopDirectoryOnly);
+                // Every subfolder is walked; the pattern filters the entries at each level.
+                directoryInfos = directoryInfo.EnumerateDirectories("*", SearchOption.TopDirectoryOnly);
             }
             catch (SecurityException) { }
             catch (UnauthorizedAccessException) { }
             foreach (DirectoryInfo directoryInfo1 in directoryInfos)
             {
-                foreach (FileSystemInfo fileSystemInfo in EnumerateFileSystemInfosSafe(directoryInfo1.FullName, "*"))
+                foreach (FileSystemInfo fileSystemInfo in EnumerateFileSystemInfosSafe(directoryInfo1.FullName, searchPattern))
                     yield return fileSystemInfo;
             }
         }
