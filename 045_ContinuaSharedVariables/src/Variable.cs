@@ -185,8 +185,8 @@ namespace Continua.Shared.Variables
         public virtual string Key => Namespace?.Name + "." + Name;
 
         /// <summary>
-        /// Equality uses the Key with a culture-sensitive, case-insensitive comparison, while
-        /// GetHashCode is case-sensitive.
+        /// Equality and GetHashCode both use the Key with a culture-sensitive, case-insensitive
+        /// comparison.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -199,7 +199,7 @@ namespace Continua.Shared.Variables
 
         public override int GetHashCode()
         {
-            return Key.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key);
         }
 
         public override string ToString()
