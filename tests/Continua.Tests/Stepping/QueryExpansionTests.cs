@@ -33,6 +33,7 @@ namespace Continua.Tests.Stepping
         [InlineData("%Nowhere.Version%")]
         [InlineData("abc %Version")]
         [InlineData("$Utils.NoSuchFunction()$")]
+        [InlineData("$Utils.$")]
         public void UnresolvableQueriesFailWithTheParsersMessage(string text)
         {
             var engine = Engine();
@@ -41,6 +42,13 @@ namespace Continua.Tests.Stepping
             Assert.False(string.IsNullOrEmpty(error));
             Assert.False(engine.ValidateExpression(text, out var validation));
             Assert.Contains(text, validation);
+        }
+
+        [Fact]
+        public void AnUnresolvableQueryKeepsItsTextOnce()
+        {
+            Assert.False(Engine().TryExpand("%Version% %Missing% end", out var descriptor, out _));
+            Assert.Equal("1.2 %Missing% end", descriptor.ToString());
         }
 
         [Fact]
