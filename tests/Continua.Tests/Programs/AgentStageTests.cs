@@ -70,6 +70,7 @@ namespace Continua.Tests.Programs
             var variables = Path.Combine(share, "__variables");
             var output = Path.Combine(share, "output");
             Assert.Equal("1.8.0.151.Initialising 1.8.0.151 1", domain.GetData("answers"));
+            Assert.Equal("False True", domain.GetData("completed"));
             Assert.Contains("<Value>hello world</Value>", File.ReadAllText(Path.Combine(variables, "VariableNamespaces.xml")));
             Assert.Equal(new[] { "a.txt", Path.Combine("sub", "b.txt") }, Directory.GetFiles(output, "*", SearchOption.AllDirectories).Select(f => f.Substring(output.Length + 1)).OrderBy(f => f));
             Assert.Equal(new[] { "VariableNamespaces.xml" }, Directory.GetFiles(variables, "*", SearchOption.AllDirectories).Select(Path.GetFileName).Where(f => !f.EndsWith("_Environment.xml")));
@@ -119,8 +120,12 @@ namespace Continua.Tests.Programs
                 };
                 var sent = (AgentExecutionContextDTO)RuntimeTypeModel.Default.DeepClone(context);
                 AppDomain.CurrentDomain.SetData("answers", ping + " " + agent.Ping() + " " + sent.Build.UnitTests.Count(t => t.Fixture == "F"));
-                container.Resolve<IAgentExecutionService>().Execute(Guid.NewGuid(), ActionSerializer.Serialize(stage), sent);
+                var callId = Guid.NewGuid();
+                container.Resolve<IAgentExecutionService>().Execute(callId, ActionSerializer.Serialize(stage), sent);
                 SpinWait.SpinUntil(() => File.Exists(Path.Combine(context.TransportContext.UncPath, "output", "sub", "b.txt")), 60000);
+                // The runner still holds the call (its completion never reaches the server), so the call has not completed.
+                if (build == 7)
+                    AppDomain.CurrentDomain.SetData("completed", agent.CheckRunningState(callId).callCompleted + " " + agent.CheckRunningState(Guid.NewGuid()).callCompleted);
             }
         }
     }
