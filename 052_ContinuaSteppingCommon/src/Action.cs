@@ -115,7 +115,10 @@ namespace Continua.Stepping.Common
             set
             {
                 this._next = value;
-                this._next.Previous = this;
+                if (this._next != null)
+                {
+                    this._next.Previous = this;
+                }
             }
         }
 
