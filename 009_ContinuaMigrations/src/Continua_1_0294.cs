@@ -116,7 +116,7 @@ namespace Continua.Migrations
 							   core_user.username AS pinusername,
 							   core_user.firstname AS pinfirstname,
 							   core_user.lastname AS pinlastname,
-							   core_user.lastname AS pinemail
+							   core_user.email AS pinemail
 						FROM core_user
 					) pinusers ON builds.pinuserid = pinusers.pinuserid
 					LEFT OUTER JOIN
@@ -246,7 +246,7 @@ namespace Continua.Migrations
 								core_user.username AS pinusername,
 								core_user.firstname AS pinfirstname,
 								core_user.lastname AS pinlastname,
-								core_user.lastname AS pinemail
+								core_user.email AS pinemail
 						FROM core_user
 					) pinusers ON builds.pinuserid = pinusers.pinuserid
 					LEFT OUTER JOIN
