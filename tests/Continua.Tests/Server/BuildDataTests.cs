@@ -61,6 +61,19 @@ namespace Continua.Tests.Server
             Assert.Equal(new[] { (build, 12, 9, 2, 1, 1) }, tests.Select(t => (t.BuildId, t.CaseCount, t.Passed, t.Failed, t.Error, t.NewFailures)));
         }
 
+        [Fact]
+        public void AStageOfAnHourOrMoreCountsEveryHourAndDayInTheDuration()
+        {
+            var seed = _db.NewConfiguration();
+            var finished = DateTime.UtcNow.AddHours(-1);
+            var build = _db.NewBuild(seed, BuildState.BuildCompleted, finished);
+            _db.Insert("builds_stage", new { id = Guid.NewGuid(), name = "Build", state = 8, buildid = build, stagedefinitionid = seed.StageIds[0], started = finished.AddSeconds(-90123), finished });
+
+            var durations = _data.GetDurationsForConfiguration(seed.ConfigurationId, DateTime.UtcNow, finished.AddDays(-1));
+
+            Assert.Equal(90123L, durations.Single().Duration);
+        }
+
         [Theory]
         [InlineData(BuildFetchType.All, 1, 10, new[] { 3, 2, 1, 0 })]
         [InlineData(BuildFetchType.All, 2, 3, new[] { 0 })]

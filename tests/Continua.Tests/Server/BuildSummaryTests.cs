@@ -89,6 +89,18 @@ namespace Continua.Tests.Server
             Assert.Null(_manager.GetBuildSummary(-1));
         }
 
+        [Fact]
+        public void APinnedBuildCarriesTheEmailOfThePinningUser()
+        {
+            var seed = _db.NewConfiguration();
+            var id = _db.NewBuild(seed, BuildState.BuildCompleted, DateTime.UtcNow.AddHours(-1));
+            _db.Query<int>("UPDATE builds_build SET pinned = now(), pinuserid = @UserId WHERE id = @id RETURNING id", new { seed.UserId, id });
+
+            var summary = _manager.GetBuildSummary(id);
+
+            Assert.Equal(("Lovelace", "ada@localhost"), (summary.PinLastName, summary.PinEmail));
+        }
+
         /// <summary>
         /// The history filter "key:text": version (also without a key), started-by (user or trigger),
         /// status message, and every word in a tag or in a repository name or branch.

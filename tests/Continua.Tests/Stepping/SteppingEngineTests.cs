@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using Continua.Common.Expressions;
+using Continua.Modules.Builds.Agent.Context;
+using Continua.Modules.Builds.Common;
+using Continua.Shared.Logging;
 using Continua.Shared.Variables;
 using Continua.Stepping.Actions;
 using Continua.Stepping.Common;
@@ -154,6 +157,22 @@ namespace Continua.Tests.Stepping
 
             Assert.Equal(success, result.Success);
             Assert.Equal(expected, stage.Value("Value"));
+        }
+
+        /// <summary>
+        /// An error pattern with no actions key grades the output of every action, as the agent's
+        /// stage context grades each line an action logs.
+        /// </summary>
+        [Fact]
+        public void AnErrorPatternWithNoActionsGradesTheOutputOfAnyAction()
+        {
+            var pattern = new MessagePattern();
+            Assert.True(pattern.Load("Type: \"contains\"; Value: \"error CS\"", out _));
+            var stage = new StageRunner();
+            var context = new AgentStageSteppingContext(stage, stage.Root, stage.Build, null, null, null, null, stage, null, null, null, null,
+                new List<MessagePattern> { pattern }, null, -1, Log.Write);
+
+            Assert.Equal(MessageStatusType.Error, context.SendLogMessage("Program.cs(3,1): error CS1002: ; expected", false, false, "MSBuild"));
         }
     }
 }

@@ -66,6 +66,22 @@ namespace Continua.Tests.Server.UnitTests
         }
 
         /// <summary>
+        /// A new failure and, in the next build, its fix each count their time once in the summary.
+        /// </summary>
+        [Fact]
+        public void ANewFailureAndItsFixCountTheirTimeOnce()
+        {
+            var seed = NewConfiguration();
+            var (first, firstStage) = NewBuild(seed, DateTime.UtcNow.AddHours(-1));
+            var (second, secondStage) = NewBuild(seed, null);
+
+            Call<IAgentCallbackService>(x => x.RegisterUnitTests(seed.ConfigurationId, first, firstStage, Results(false), new MetricTotalsDTO { Register = true }));
+            Call<IAgentCallbackService>(x => x.RegisterUnitTests(seed.ConfigurationId, second, secondStage, Results(true), new MetricTotalsDTO { Register = true }));
+
+            Assert.Equal((1m, 1m), (AssemblySummary(first).TestTime, AssemblySummary(second).TestTime));
+        }
+
+        /// <summary>
         /// A rule with a negative count is refused. A configuration rule that keeps the last two
         /// builds overrides the project's rule that keeps one; run on four builds, one of the older
         /// ones pinned, it deletes the oldest unpinned build only.
