@@ -51,6 +51,17 @@ namespace Continua.Tests.Migrations
         }
 
         [Fact]
+        public void ThePrivateMessagePublisherStaysEnabled()
+        {
+            using (var database = new TestDatabase())
+            {
+                MigrationRunner.Execute(MigrationRunner.DatabaseType.Postgres, database.ConnectionString, null, (type, message) => { });
+
+                Assert.Equal(new[] { true }, database.Query<bool>("select enabled from core_publisher where name = 'Private Message'"));
+            }
+        }
+
+        [Fact]
         public void WithAFileNameWritesTheSqlAndLeavesTheDatabaseEmpty()
         {
             using (var database = new TestDatabase())
