@@ -67,7 +67,7 @@ namespace Continua.Modules.Builds.Repositories {
         /// <summary>
         /// The regex string used to parse view map pairs.
         /// </summary>
-        private const string _viewMapPattern = "^(?<lhs>\"[\\-\\+] ?//[^\"]+\"|[\\-\\+]?//\\S+)\\s+(?<rhs>\"//[^\"]+\"|//\\S+)";
+        private const string _viewMapPattern = "^(?<lhs>\"(?:[\\-\\+] ?)?//[^\"]+\"|[\\-\\+]?//\\S+)\\s+(?<rhs>\"//[^\"]+\"|//\\S+)";
 
 
         /// <summary>
