@@ -350,8 +350,7 @@ namespace Continua.Modules.Builds.Repositories
             try
             {
                 RunProcess(pa, workingFolder, null, -1, null, false);
-                // pa is reset only when unco succeeds. If unco throws, "unc . -R" is added to the
-                // same arguments as "unco --all".
+                // pa is reset here when unco succeeds, and again before "unc . -R" is added.
                 pa = new ProcessArguments();
             }
             catch (Exception e)
@@ -368,6 +367,7 @@ namespace Continua.Modules.Builds.Repositories
             Log.Write.Debug("PlasticSCM", "PSCMUndo - undoing all changes");
             try
             {
+                pa = new ProcessArguments();
                 pa.Add("unc . -R");
                 RunProcess(pa, workingFolder, null, -1, null, false);
             }
