@@ -421,12 +421,12 @@ namespace Continua.Modules.Builds.Repositories
 					SetCurrentOperation(string.Format("Retrying checking out '{0}' after upgrading working copy", revision), 1);
 					// The retry after upgrade or cleanup passes retrying=true, which also flips
 					// useCredentials for that attempt.
-					result = SVNCheckout(repositoryBaseUrl, relativeUrl, workingFolder, revision, checkoutExternals, useCredentials, checkoutFiles, retrying: true, allowRetry: true);
+					result = SVNCheckout(repositoryBaseUrl, relativeUrl, workingFolder, revision, checkoutExternals, useCredentials, checkoutFiles, retrying: true, allowRetry: false);
 				}
 				else if (svne is SubversionCleanupWorkingCopyException && SVNCleanup(workingFolder, true, useCredentials) && allowRetry)
 				{
 					SetCurrentOperation(string.Format("Retrying checking out '{0}' after cleaning up working copy", revision), 1);
-					result = SVNCheckout(repositoryBaseUrl, relativeUrl, workingFolder, revision, checkoutExternals, useCredentials, checkoutFiles, retrying: true, allowRetry: true);
+					result = SVNCheckout(repositoryBaseUrl, relativeUrl, workingFolder, revision, checkoutExternals, useCredentials, checkoutFiles, retrying: true, allowRetry: false);
 				}
 				else
 				{
@@ -587,21 +587,21 @@ namespace Continua.Modules.Builds.Repositories
 
                 if (svne is SubversionUpgradeWorkingCopyException && SVNUpgrade(workingFolder, useCredentials) && allowRetry)
                 {
-                    // The peg revision is not passed on the retry calls, so a repeated info runs
-                    // without it.
-                    return SVNInfo(workingFolder, relativeUrl, addRepositoryUrl, useCredentials, repositoryBaseUrl, retrying: false, allowRetry: false, repositoryTimeout: repositoryTimeout);
+                    // The peg revision is passed on the retry calls, so a repeated info runs
+                    // with it.
+                    return SVNInfo(workingFolder, relativeUrl, addRepositoryUrl, useCredentials, repositoryBaseUrl, retrying: false, allowRetry: false, repositoryTimeout: repositoryTimeout, pegRevision: pegRevision);
                 }
                 
 				if (svne is SubversionCleanupWorkingCopyException && SVNCleanup(workingFolder, true, useCredentials) && allowRetry)
 				{
-					return SVNInfo(workingFolder, relativeUrl, addRepositoryUrl, useCredentials, repositoryBaseUrl, retrying: false, allowRetry: false, repositoryTimeout: repositoryTimeout);
+					return SVNInfo(workingFolder, relativeUrl, addRepositoryUrl, useCredentials, repositoryBaseUrl, retrying: false, allowRetry: false, repositoryTimeout: repositoryTimeout, pegRevision: pegRevision);
 				}
                 
 				if (svne is SubversionAuthenticationException && !retrying && allowRetry)
 				{
 					try
 					{
-						return SVNInfo(workingFolder, relativeUrl, addRepositoryUrl, useCredentials, repositoryBaseUrl, retrying: true, allowRetry: true, repositoryTimeout: repositoryTimeout);
+						return SVNInfo(workingFolder, relativeUrl, addRepositoryUrl, useCredentials, repositoryBaseUrl, retrying: true, allowRetry: true, repositoryTimeout: repositoryTimeout, pegRevision: pegRevision);
 					}
 					catch
 					{
