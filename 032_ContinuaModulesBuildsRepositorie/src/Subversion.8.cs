@@ -72,7 +72,7 @@ namespace Continua.Modules.Builds.Repositories {
                 //set start revision to the requested revision only if it is not -1
                 if (external.Revision != -1) {
                     //if last known revision is greater or equal to requested revision no further changesets are required
-                    if (lastExternalRevision != -1 && external.Revision >= lastExternalRevision) {
+                    if (lastExternalRevision != -1 && external.Revision <= lastExternalRevision) {
                         //return empty list of changesets
                         return new List<IChangeset>();
                     }
