@@ -169,8 +169,8 @@ namespace Continua.Modules.Builds.Repositories
             string tagsRegexPattern = FullTagsPath.AddLeadingPathDelimiter("^");
 
             _branchRegex = branchRegexPattern == null ? null : new Regex(branchRegexPattern, _branchPatternRegexOptions);
-            _defaultBranchRegex = new Regex(defaultBranchRegexPattern, _branchPatternRegexOptions);
-            _tagsRegex = new Regex(tagsRegexPattern, _branchPatternRegexOptions);
+            _defaultBranchRegex = defaultBranchRegexPattern == null ? null : new Regex(defaultBranchRegexPattern, _branchPatternRegexOptions);
+            _tagsRegex = tagsRegexPattern == null ? null : new Regex(tagsRegexPattern, _branchPatternRegexOptions);
 
             _matchBranchTopLevelFolderOnly = matchBranchTopLevelFolderOnly;
 
