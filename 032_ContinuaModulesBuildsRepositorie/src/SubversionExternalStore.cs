@@ -175,7 +175,7 @@ namespace Continua.Modules.Builds.Repositories
 			Log.Write.Debug("SVN", "StoreFolderExternals -> Storing list of {0} externals for repository relative url '{1}'", externals.Count(), repositoryRelativeUrl);
 
 			var legacyBaseKey = $"FolderExternal:{repositoryRelativeUrl.ToLower()}";
-			var baseKey = $"FolderExt:{repositoryRelativeUrl}";
+			var baseKey = $"FolderExt:{Uri.UnescapeDataString(repositoryRelativeUrl)}";
 
 			Log.Write.Debug("SVN", "StoreFolderExternals -> Removing any items from repository state dictionary where key starts with '{0}'", baseKey);
 
