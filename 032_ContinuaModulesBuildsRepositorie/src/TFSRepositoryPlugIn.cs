@@ -318,7 +318,7 @@ namespace Continua.Modules.Builds.Repositories
                 args.AddWithValue("--server", serverUri.Trim(), QuoteType.Always);
             if (!String.IsNullOrWhiteSpace(RepoPath))
                 args.AddWithValue("--repositoryPath", RepoPath.Trim(), QuoteType.Always);
-            var relativeFolder = RelativeFolder.Trim();
+            var relativeFolder = RelativeFolder == null ? null : RelativeFolder.Trim();
 
             // Same condition as excludeBranch in ParseGetChangesetsOutput. Excluding non-branch
             // changesets while the default branch is the root would leave the default branch with
