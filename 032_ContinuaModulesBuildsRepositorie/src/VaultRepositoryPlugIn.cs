@@ -413,10 +413,10 @@ namespace Continua.Modules.Builds.Repositories
             var sb = new StringBuilder();
             foreach (var c in output)
             {
-                if (c >= 127 || c < 0x20)
+                if (c >= 127 || (c < 0x20 && c != '\t' && c != '\n' && c != '\r'))
                 {
-                    // Each character at or above 127 or below 0x20 becomes a decimal character
-                    // reference, so a tab becomes "&#9;" and 'é' (233) becomes "&#233;". Markup
+                    // Each character at or above 127, or below 0x20 other than tab, line feed and
+                    // carriage return, becomes a decimal character reference, so 'é' (233) becomes "&#233;". Markup
                     // characters such as '<', '&' and '"' fall in the printable range and pass
                     // through, so the document structure survives.
                     sb.AppendFormat("&#{0};", (int)c);
