@@ -203,10 +203,11 @@ namespace Continua.Shared.Descriptors
         {
             if( descriptor is BooleanDescriptor boolDescriptor)
             {
-                // A boolean descriptor with no value or parent gives null here, and the cast then
-                // throws.
-                value = (bool)boolDescriptor.GetValue();
-                return true;
+                // A boolean descriptor with no value or parent gives null here, which reads as no
+                // value.
+                value = false;
+                var otherValue = boolDescriptor.GetValue();
+                return otherValue != null && bool.TryParse(otherValue.ToString(), out value);
             }
             value = false;
             return false;
