@@ -353,9 +353,15 @@ namespace Continua.Shared.Descriptors
             {
                 case DateDescriptor dateDescriptor:
                     // A DateDescriptor holding the minimum date returns an empty string, which
-                    // this cast rejects with an exception.
-                    value = (DateTime)dateDescriptor.GetValue();
-                    return true;
+                    // maps to the empty date; one with no date value is not comparable.
+                    var dateObject = dateDescriptor.GetValue();
+                    if (dateObject is DateTime dateObjectValue)
+                    {
+                        value = dateObjectValue;
+                        return true;
+                    }
+                    value = Constants.Constants.MinDateTimeLocal.Date;
+                    return dateObject is string dateText && dateText.Length == 0;
                 case DateTimeDescriptor dateTimeDescriptor:
                     var tempValue = (DateTime)dateTimeDescriptor.GetValue();
                     value = tempValue.Date;
