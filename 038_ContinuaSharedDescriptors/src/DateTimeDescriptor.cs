@@ -504,11 +504,11 @@ namespace Continua.Shared.Descriptors
         private bool TryGetValue(IDescriptor descriptor, out DateTime value)
         {
             var dt = descriptor as DateTimeDescriptor;
-            if (dt != null)
+            if (dt != null && dt.GetValue() is DateTime otherValue)
             {
-                // This cast throws if the other descriptor holds a minimum date, because GetValue
-                // then returns empty text.
-                value = (DateTime)dt.GetValue();
+                // Only a held date value is used; a minimum date reads as empty text and is not
+                // compared.
+                value = otherValue;
                 return true;
             }
 
