@@ -35,6 +35,6 @@ namespace Continua.Shared.Descriptors
             }
         }
 
-        public string Name { get; set; }
+        public override string Name { get; set; }
     }
 }
