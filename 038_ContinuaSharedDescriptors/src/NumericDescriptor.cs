@@ -415,11 +415,9 @@ namespace Continua.Shared.Descriptors
         {
             if (descriptor is NumericDescriptor numericDescriptor)
             {
-                // This unboxes directly to decimal, so it assumes the other node's value is a
-                // boxed decimal. A null value or another numeric type throws InvalidCastException
-                // instead of returning false.
-                value = (decimal)numericDescriptor.GetValue();
-                return true;
+                // The other node's value is read the same way as this node's, so a null value or
+                // text that does not parse as decimal returns false.
+                return numericDescriptor.TryGetValue(out value);
             }
 
             value = 0M;
