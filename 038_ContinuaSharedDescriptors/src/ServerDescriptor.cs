@@ -30,12 +30,12 @@ namespace Continua.Shared.Descriptors
             {
                 case "now":
                     var now = "The current date and time local to the server";
-                    // On the agent side the server's clock is passed in as a tick count, so "Now"
+                    // On the agent side the server's clock offset is passed in as a tick count, so "Now"
                     // reflects server time rather than the agent's local clock. The default offset
-                    // of 0 gives DateTime.MinValue.
+                    // of 0 gives the agent's local time.
                     if(_agentSide)
                     {
-                        var serverDateTime = new DateTime(_serverOffset, DateTimeKind.Local);
+                        var serverDateTime = DateTime.Now.AddTicks(_serverOffset);
                         descriptor = new DateTimeDescriptor(serverDateTime, true) {Description = now};
                     }
                     else
