@@ -321,7 +321,7 @@ namespace Continua.Shared.Descriptors
 
             // Embedded quote characters are escaped with a backslash. For example, with single
             // quotes, it's becomes 'it\'s'.
-            if (shouldQuote) results = results.Select(x => $"{quote}{x.Replace(quote.ToString(), $"\\{quote}")}{quote}");
+            if (shouldQuote) results = results.Select(x => $"{quote}{x?.Replace(quote.ToString(), $"\\{quote}")}{quote}");
 
             // Without quoting, string.Join writes null entries as empty strings. For example,
             // ["a", null, "b"] joined by "," gives "a,,b".
