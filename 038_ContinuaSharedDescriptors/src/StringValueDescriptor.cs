@@ -245,8 +245,8 @@ namespace Continua.Shared.Descriptors
             if (!TryGetValue(out var left))
                 return false;
             // Despite the summary, this tests whether the other value occurs inside this value. A
-            // null right value makes IndexOf throw.
-            return TryGetValue(other, out var right) && left.IndexOf(right, stringComparison) != -1;
+            // null right value gives false.
+            return TryGetValue(other, out var right) && right != null && left.IndexOf(right, stringComparison) != -1;
         }
 
         /// <summary>
@@ -272,7 +272,7 @@ namespace Continua.Shared.Descriptors
             var left = GetValue()?.ToString();
             if (left == null)
                 return false;
-            return TryGetValue(other, out var right) && left.StartsWith(right, stringComparison);
+            return TryGetValue(other, out var right) && right != null && left.StartsWith(right, stringComparison);
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace Continua.Shared.Descriptors
             if (!TryGetValue(out var left))
                 return false;
             // An empty right value matches any left value, as string.EndsWith does.
-            return TryGetValue(other, out var right) && left.EndsWith(right, stringComparison);
+            return TryGetValue(other, out var right) && right != null && left.EndsWith(right, stringComparison);
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace Continua.Shared.Descriptors
         {
             if (!TryGetValue(out var left))
                 return false;
-            if (TryGetValue(other, out var right))
+            if (TryGetValue(other, out var right) && right != null)
             {
                 var options = RegexOptions.None;
                 // The ignore-case members of StringComparison all have odd values, so an odd value
