@@ -53,6 +53,8 @@ namespace Continua.Shared.Descriptors
             // overload does not fail the count check. The value is not used here.
             string oldValue = parameters[0];
             string newValue = parameters[1];
+            if (string.IsNullOrEmpty(oldValue) && !string.IsNullOrEmpty(parentValue))
+                throw new QueryException("Parameter oldValue is empty for Replace function on '" + parent.FullPath + "'");
             // Parameter 3 (if present) is ignoreCase, but we can't do anything about that here
 
             return string.IsNullOrEmpty(parentValue) ? parentValue : parentValue.Replace(oldValue, newValue);
