@@ -388,11 +388,11 @@ namespace Continua.Shared.Descriptors
         
         private bool TryGetValue(IDescriptor descriptor, out DateTime value)
         {
-            // The cast assumes GetValue returned a DateTime. A TimeDescriptor set to
-            // MinDateTimeLocal returns an empty string there instead.
-            if (descriptor is TimeDescriptor timeDescriptor)
+            // Only a DateTime from GetValue is used. A TimeDescriptor set to MinDateTimeLocal
+            // returns an empty string there instead, and is not comparable.
+            if (descriptor is TimeDescriptor timeDescriptor && timeDescriptor.GetValue() is DateTime timeValue)
             {
-                value = (DateTime) timeDescriptor.GetValue();
+                value = timeValue;
                 return true;
             }
             
