@@ -327,9 +327,9 @@ namespace Continua.Shared.Descriptors
 
         private bool TryGetValue(IDescriptor descriptor, out TimeSpan value)
         {
-            if (descriptor is TimeSpanDescriptor timeSpanDescriptor)
+            if (descriptor is TimeSpanDescriptor timeSpanDescriptor && timeSpanDescriptor.GetValue() is TimeSpan timeSpan)
             {
-                value = (TimeSpan) timeSpanDescriptor.GetValue();
+                value = timeSpan;
                 return true;
             }
 
@@ -339,10 +339,9 @@ namespace Continua.Shared.Descriptors
 
         public override bool EqualTo(IDescriptor other)
         {
-            // Comparisons between nullable values follow the lifted-operator rules: with a null
-            // side, all three comparisons are false.
+            // When either side has no timespan value, all three comparisons are false.
             if (TryGetValue(other, out var otherValue))
-                return _value == otherValue;
+                return TryGetValue(this, out var ownValue) && ownValue == otherValue;
 
             return false;
         }
@@ -350,7 +349,7 @@ namespace Continua.Shared.Descriptors
         public override bool GreaterThan(IDescriptor other)
         {
             if (TryGetValue(other, out var otherValue))
-                return _value > otherValue;
+                return TryGetValue(this, out var ownValue) && ownValue > otherValue;
 
             return false;
         }
@@ -358,7 +357,7 @@ namespace Continua.Shared.Descriptors
         public override bool LessThan(IDescriptor other)
         {
             if (TryGetValue(other, out var otherValue))
-                return _value < otherValue;
+                return TryGetValue(this, out var ownValue) && ownValue < otherValue;
 
             return false;
         }
