@@ -158,7 +158,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
                 if ( FrameworkVersion == FrameworkVersion.DotNet40 )
                     return true;
 
-                // Unlisted release numbers return false for every version except 4.0.
+                // Unlisted release numbers below 4.8's return false for every version except 4.0.
                 switch ( release )
                 {
                     case 378389:
@@ -213,6 +213,11 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
                     case 528049:
                         // .Net Framework 4.8
                         if ( FrameworkVersion >= FrameworkVersion.DotNet45 && FrameworkVersion <= FrameworkVersion.DotNet48 )
+                            return true;
+                        break;
+                    default:
+                        // Unlisted releases from 4.8's onwards are 4.8 or a later 4.x.
+                        if ( release >= 528040 && FrameworkVersion >= FrameworkVersion.DotNet45 && FrameworkVersion <= FrameworkVersion.DotNet48 )
                             return true;
                         break;
                 }
