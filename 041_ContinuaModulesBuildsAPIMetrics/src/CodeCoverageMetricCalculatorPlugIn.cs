@@ -7,8 +7,8 @@ using System.Collections.Generic;
 namespace Continua.Modules.Builds.API.Metrics
 {
     /// <summary>
-    /// Totals every OpenCover metric by plain summation, including coverage percentages and
-    /// complexity extremes, so those totals are sums across sources rather than averages or maxima.
+    /// Totals OpenCover metrics by plain summation, except coverage percentages, which are visited
+    /// over total points; complexity extremes are sums across sources rather than maxima.
     /// </summary>
     [PlugIn("Builds", "OpenCover Metrics")]
     public class CodeCoverageMetricCalculatorPlugIn : MetricCalculatorPlugIn
@@ -26,14 +26,14 @@ namespace Continua.Modules.Builds.API.Metrics
 
             // Each name here must match an entry in GetMetricTypes, or that metric is reported as
             // a type but never totalled.
-            AddMetricTotal(metricTotals, metrics, "BranchCoverage");
+            AddCoverageTotal(metricTotals, metrics, "BranchCoverage", "VisitedBranchPoints", "NumberOfBranchPoints");
             AddMetricTotal(metricTotals, metrics, "MaxCyclomaticComplexity");
             AddMetricTotal(metricTotals, metrics, "MinCyclomaticComplexity");
             AddMetricTotal(metricTotals, metrics, "NumberOfMethods");
             AddMetricTotal(metricTotals, metrics, "NumberOfBranchPoints");
             AddMetricTotal(metricTotals, metrics, "NumberOfClasses");
             AddMetricTotal(metricTotals, metrics, "NumberOfSequencePoints");
-            AddMetricTotal(metricTotals, metrics, "SequenceCoverage");
+            AddCoverageTotal(metricTotals, metrics, "SequenceCoverage", "VisitedSequencePoints", "NumberOfSequencePoints");
             AddMetricTotal(metricTotals, metrics, "VisitedBranchPoints");
             AddMetricTotal(metricTotals, metrics, "VisitedClasses");
             AddMetricTotal(metricTotals, metrics, "VisitedMethods");
@@ -49,6 +49,13 @@ namespace Continua.Modules.Builds.API.Metrics
         private void AddMetricTotal(List<MetricTotalDTO> metricTotals, IEnumerable<Metric> metrics, string metricName)
         {
             metricTotals.Add(new MetricTotalDTO(Category, metricName, CalculateSumOf(metrics, Category, metricName)));
+        }
+
+        private void AddCoverageTotal(List<MetricTotalDTO> metricTotals, IEnumerable<Metric> metrics, string metricName, string visitedName, string totalName)
+        {
+            var visited = CalculateSumOf(metrics, Category, visitedName);
+            var total = CalculateSumOf(metrics, Category, totalName);
+            metricTotals.Add(new MetricTotalDTO(Category, metricName, total == 0 ? 0.0M : visited * 100 / total));
         }
 
         public override IEnumerable<MetricTotalDTO> GetMetricTypes()
