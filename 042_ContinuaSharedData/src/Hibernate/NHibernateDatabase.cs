@@ -413,7 +413,9 @@ namespace Continua.Shared.Data.Hibernate
         public T Refresh<T>(Guid id)
         {
             EnsureTransaction();
-            return Session.Load<T>(id);
+            var item = Session.Load<T>(id);
+            Session.Refresh(item);
+            return item;
         }
 
         public void Reset()
