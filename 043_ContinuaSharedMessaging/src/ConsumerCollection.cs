@@ -50,21 +50,24 @@ namespace Continua.Shared.Messaging
         {
             var l = new List<IConsumer>();
 
-            // Reads run without taking _lock, so a concurrent Add can modify the dictionary or a
+            // Reads take _lock, so a concurrent Add cannot modify the dictionary or a
             // list during this lookup.
-            if (_consumers.ContainsKey(t))
+            lock (_lock)
             {
-                l.AddRange(GetAliveConsumers(_consumers[t]));
-            }
-
-            // Only the direct base type is checked, so consumers of a grandparent message type are
-            // not included.
-            if (t.BaseType != null && t.BaseType.Implements<IMessage>())
-            {
-                var baseTypeHasConsumers = _consumers.ContainsKey(t.BaseType);
-                if (baseTypeHasConsumers)
+                if (_consumers.ContainsKey(t))
                 {
-                    l.AddRange(GetAliveConsumers(_consumers[t.BaseType]));
+                    l.AddRange(GetAliveConsumers(_consumers[t]));
+                }
+
+                // Only the direct base type is checked, so consumers of a grandparent message type are
+                // not included.
+                if (t.BaseType != null && t.BaseType.Implements<IMessage>())
+                {
+                    var baseTypeHasConsumers = _consumers.ContainsKey(t.BaseType);
+                    if (baseTypeHasConsumers)
+                    {
+                        l.AddRange(GetAliveConsumers(_consumers[t.BaseType]));
+                    }
                 }
             }
 
