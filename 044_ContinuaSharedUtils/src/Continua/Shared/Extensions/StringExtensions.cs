@@ -224,7 +224,10 @@ namespace Continua.Shared.Extensions
 
             if (endIndex == -1)
             {
-                yield return input;
+                if (entryIncludeRule == null || entryIncludeRule(input))
+                {
+                    yield return input;
+                }
                 yield break;
             }
 
@@ -252,7 +255,11 @@ namespace Continua.Shared.Extensions
                 yield break;
             }
 
-            yield return input.Substring(startIndex, inputLen - startIndex);
+            String lastString = input.Substring(startIndex, inputLen - startIndex);
+            if (entryIncludeRule == null || entryIncludeRule(lastString))
+            {
+                yield return lastString;
+            }
         }
     }
 }
