@@ -120,7 +120,7 @@ namespace Continua.Shared.Utils
                 }
                 catch (Exception)
                 {
-
+                    throw;
                 }
 
                 perFileLines[indexedFile.Index] = $"{file.RelativeFolder}:{fileHexHash}";
