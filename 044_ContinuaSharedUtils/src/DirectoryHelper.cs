@@ -149,10 +149,10 @@ namespace Continua.Shared.Utils
                         // unless deleteRoot is set.
                         if (deleteRoot || folderStack.Count > 0) // Always try to delete subdirectories, only delete rootPath itself if deleteRoot is true
                         {
-                            // The folder is deleted when no folder exclusions apply, when it never
-                            // had subfolders, or when none remain now. A parent of a kept,
+                            // The folder is deleted when no folder or file exclusions apply, when it
+                            // never had subfolders, or when none remain now. A parent of a kept,
                             // excluded folder still lists it and so stays.
-                            if (!checkExcludeDirectories && !isExcluded || !stackedFolder.SubFoldersAdded || !dirInfo.EnumerateDirectories("*", SearchOption.TopDirectoryOnly).Any()) // We don't want to delete a directory that we may have Excluded
+                            if (!checkExcludeDirectories && !checkExcludeFiles || !stackedFolder.SubFoldersAdded || !dirInfo.EnumerateDirectories("*", SearchOption.TopDirectoryOnly).Any()) // We don't want to delete a directory that we may have Excluded
                             {
                                 DeleteDirectory(dirInfo, exceptions);
                             }
