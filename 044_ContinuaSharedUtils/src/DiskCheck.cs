@@ -47,7 +47,7 @@ namespace Continua.Shared.Utils
             nint lpOverlapped);
 
         // Power management-related declarations
-        const uint IOCTL_STORAGE_GET_DEVICE_POWER_STATE = 0x00331010;
+        const uint IOCTL_STORAGE_GET_DEVICE_POWER_STATE = 0x002D1450;
 
         const string _logCategory = "Disk Check";
 
