@@ -165,7 +165,7 @@ namespace Continua.Shared.Utils
                     if (!string.IsNullOrWhiteSpace(machineValue))
                         variables[key] = machineValue.AddTrailingPathDelimiter(";") + variable.Value?.ToString();
                     else if (variables.ContainsKey(key))
-                        variables[key] = variables[key] + variable.Value.ToString();
+                        variables[key] = variables[key].AddTrailingPathDelimiter(";") + variable.Value.ToString();
                     else
                         variables[key] = variable.Value.ToString();
                 }
