@@ -61,7 +61,7 @@ namespace Continua.Shared.Utils
         [DllImport("rstrtmgr.dll", EntryPoint= "RmStartSession", CharSet = CharSet.Auto)]
         private static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
 
-        [DllImport("rstrtmgr.dll", EntryPoint= "RmRegisterResources")]
+        [DllImport("rstrtmgr.dll", EntryPoint= "RmRegisterResources", CharSet = CharSet.Unicode)]
         private static extern int RmRegisterResources(uint pSessionHandle,
                                                         UInt32 nFiles,
                                                         string[] rgsFilenames,
