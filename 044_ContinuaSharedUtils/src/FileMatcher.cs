@@ -425,23 +425,29 @@ namespace Continua.Shared.Utils
         }
 
         /// <summary>
-        /// Static cache shared by all instances without locking; it is never cleared, so it grows
+        /// Static cache shared by all instances and guarded by a lock; it is never cleared, so it grows
         /// with each distinct pattern.
         /// </summary>
         private static readonly Dictionary<string, Regex> _patternRegExDictionary = new Dictionary<string, Regex>();
 
         private static Regex CreateRegex(string regexStr, string originalPattern)
         {
-            if (_patternRegExDictionary.ContainsKey(regexStr))
+            lock (_patternRegExDictionary)
             {
-                return _patternRegExDictionary[regexStr];
+                if (_patternRegExDictionary.TryGetValue(regexStr, out var cached))
+                {
+                    return cached;
+                }
             }
 
             Regex reg;
             try
             {
                 reg = new Regex(regexStr, RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                _patternRegExDictionary[regexStr] = reg;
+                lock (_patternRegExDictionary)
+                {
+                    _patternRegExDictionary[regexStr] = reg;
+                }
             }
             catch (ArgumentException)
             {
