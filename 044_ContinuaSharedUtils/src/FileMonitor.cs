@@ -63,9 +63,9 @@ namespace Continua.Shared.Utils
                 try
                 {
                     var fileInfo = new FileInfo(file);
-                    // Add throws if the matcher returned the same file twice, which can happen
-                    // when two include groups overlap.
-                    files.Add(file, fileInfo.LastWriteTimeUtc.Ticks);
+                    // The matcher can return the same file twice when two include groups overlap;
+                    // the indexer keeps a single entry for it.
+                    files[file] = fileInfo.LastWriteTimeUtc.Ticks;
                 }
                 catch (UnauthorizedAccessException)
                 {
