@@ -39,9 +39,9 @@ namespace Continua.Shared.Utils
             {
                 // Path should not contain ".." (traversal attempt)
                 string path = url.Substring(url.IndexOf(':') + 1);
-                // Rejects paths that start with "/.." or contain "/../"; a path starting with
-                // "../" is not caught.
-                if (path.StartsWith("/..") || path.Contains("/../"))
+                // Rejects paths that start with "/.." or "../", contain "/../", end with "/..",
+                // or are exactly "..".
+                if (path.StartsWith("/..") || path.StartsWith("../") || path.Contains("/../") || path.EndsWith("/..") || path == "..")
                 {
                     return false;
                 }
