@@ -279,11 +279,20 @@ namespace Continua.Shared.Utils
         public bool CheckIfEmpty(string workingFolder)
         {
             // Hg returns an 'abort' error if the repo is empty.
-            var output = GetFirstRevisionId(workingFolder);
+            string output;
+            try
+            {
+                output = GetFirstRevisionId(workingFolder);
+            }
+            catch (ProcessException e)
+            {
+                output = e.Output ?? string.Empty;
+            }
             
-            // An empty repository makes hg id -r 0 abort. Run throws on a non-zero exit, so this
-            // returns true only if the abort comes back with exit code 0.
-            return AbortInDifferentLanguages.Any(output.ToLower().Contains);
+            // An empty repository makes hg id -r 0 abort, or in later versions give the null
+            // revision 000000000000. Run throws on a non-zero exit, so the abort text is read from
+            // the exception output.
+            return output == "000000000000" || AbortInDifferentLanguages.Any(output.ToLower().Contains);
         }
 
         /// <summary>
