@@ -63,13 +63,13 @@ namespace Continua.Shared.Utils
                 }
             }
 
-            // When all shared parts match, the string with more parts is reported as smaller, the
-            // reverse of ordinary prefix ordering.
+            // When all shared parts match, the string with fewer parts is reported as smaller, as
+            // in ordinary prefix ordering.
             if (strArray2.Length > strArray1.Length)
             {
-                return 1;
+                return -1;
             }
-            return strArray1.Length > strArray2.Length ? -1 : 0;
+            return strArray1.Length > strArray2.Length ? 1 : 0;
         }
 
         private static int PartCompare(string left, string right)
