@@ -585,6 +585,7 @@ namespace Continua.Shared.Utils
             // up to the first one that holds a wildcard. For example "C:\src\*\bin" gives
             // "C:\src".
             string str1 = strArray[0];
+            string root = directoryName.StartsWith(@"\\") || directoryName.StartsWith("//") ? @"\\" : string.Empty;
             foreach (string str2 in strArray)
             {
                 // Compares by value, so a later segment with the same text as the first also
@@ -597,7 +598,9 @@ namespace Continua.Shared.Utils
                     directoryName = string.Empty;
                 }
                 else
-                    directoryName = flag ? str2 : Path.Combine(directoryName, str2);
+                    directoryName = flag
+                        ? root + str2 + (str2.EndsWith(":") ? Path.DirectorySeparatorChar.ToString() : string.Empty)
+                        : Path.Combine(directoryName, str2);
             }
             return directoryName;
         }
