@@ -568,6 +568,9 @@ namespace Continua.Shared.Utils
                         processOutputCancelTimer.Start();
                     }
 
+                    if (textToWriteToStdIn != null || needsInputStream)
+                        standardInput = process.StandardInput;
+
                     // Each stream is read on its own thread so that a full pipe on one stream
                     // cannot block the child while the other one is being read.
                     stdoutThread = new Thread((data) =>
@@ -586,9 +589,8 @@ namespace Continua.Shared.Utils
 
                     stderrThread.Start(process.StandardError);
 
-                    // The stdout and stderr threads already captured StreamWriter.Null before this
-                    // assignment, so the lambdas read the local only when they run. Whether they
-                    // see the real writer depends on timing.
+                    // The real writer was assigned before the stdout and stderr threads started,
+                    // so Input handlers on those threads always write to the program's stdin.
                     if (textToWriteToStdIn != null || needsInputStream)
                     {
                         standardInput = process.StandardInput;
