@@ -388,8 +388,8 @@ namespace Continua.Shared.Variables
             // In case the type is a list or other more complex types to contain list values
             // and additional variables with user-defined types. this information is lost
             // when only value is available.
-            var existingVariables = existingNamespace.Variables.DistinctBy(v => v.Name).ToDictionary(v => v.Name, v => v, StringComparer.OrdinalIgnoreCase);
-            var newVariables = newNamespace.Variables.DistinctBy(v => v.Name).ToDictionary(v => v.Name, v => v, StringComparer.OrdinalIgnoreCase);
+            var existingVariables = existingNamespace.Variables.GroupBy(v => v.Name, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToDictionary(v => v.Name, v => v, StringComparer.OrdinalIgnoreCase);
+            var newVariables = newNamespace.Variables.GroupBy(v => v.Name, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToDictionary(v => v.Name, v => v, StringComparer.OrdinalIgnoreCase);
 
             foreach (var v in existingVariables.Values)
             {
