@@ -82,7 +82,7 @@ public static class ServiceClientFactory<TServiceContract>
     public static IServiceClient<TServiceContract> CreateClientWithCachedFactory(
         IIdentity identity, string hostNameOrIPAddress)
     {
-        var cacheKey = hostNameOrIPAddress.ToLower() + ":np";
+        var cacheKey = hostNameOrIPAddress.ToLower() + ":np|" + identity?.Name;
         if (!_cachedFactories.TryGetValue(cacheKey, out var factory))
         {
             factory = CreateNPFactory(identity, TransferMode.Buffered);
@@ -112,7 +112,7 @@ public static class ServiceClientFactory<TServiceContract>
         var sendTimeoutText = sendTimeout.HasValue ? $":{sendTimeout.Value}" : string.Empty;
         var operationTimeoutText = operationTimeout.HasValue ? $":{operationTimeout.Value}" : string.Empty;
 
-        var cacheKey = $"{hostNameOrIPAddress.ToLower()}:{port}{openTimeoutText}{sendTimeoutText}{operationTimeoutText}";
+        var cacheKey = $"{hostNameOrIPAddress.ToLower()}:{port}{openTimeoutText}{sendTimeoutText}{operationTimeoutText}|{identity?.Name}";
         if (!useCache || !_cachedFactories.TryGetValue(cacheKey, out var factory))
         {
             factory = CreateIPFactory(identity, hostNameOrIPAddress, port, openTimeout, sendTimeout);
