@@ -771,7 +771,7 @@ namespace Continua.Web.Builds.Controllers
                     // The values are written into route data and appended to ALL_RAW so that the
                     // GridResultCheckBuildsTagsAfter filter, which runs after this action, can
                     // read them.
-                    Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[i];
+                    Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[int.Parse(alteredTagsKey[i].Substring(4))];
                 }
                 var b = ((IEnumerable<string>)Request.ServerVariables["ALL_RAW"].Split('&')).ToList();
                 for (int i = 0; i < alteredTagsKey.Count; i++)
@@ -779,7 +779,7 @@ namespace Continua.Web.Builds.Controllers
                     // HttpUtility.UrlEncode writes a space as "+", and the Replace turns it into
                     // %2B. For example, "a b" becomes "a+b" and then "a%2Bb", which decodes back
                     // as "a+b".
-                    b.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[i], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
+                    b.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[int.Parse(alteredTagsKey[i].Substring(4))], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
                 }
                 Request.ServerVariables["ALL_RAW"] = string.Join("&", b);
             }
@@ -823,14 +823,14 @@ namespace Continua.Web.Builds.Controllers
                 {
                     // The values are written into route data and appended to ALL_RAW so that the
                     // GridResultRemoveBuildTagAfter filter can read them after the action.
-                    Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[i];
+                    Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[int.Parse(alteredTagsKey[i].Substring(4))];
                 }
                 var b = ((IEnumerable<string>)Request.ServerVariables["ALL_RAW"].Split('&')).ToList();
                 for (int i = 0; i < alteredTagsKey.Count; i++)
                 {
                     // The encoding is the same as in AddTagsToBuild: a space becomes "+" and then
                     // %2B.
-                    b.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[i], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
+                    b.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[int.Parse(alteredTagsKey[i].Substring(4))], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
                 }
                 Request.ServerVariables["ALL_RAW"] = string.Join("&", b);
             }
