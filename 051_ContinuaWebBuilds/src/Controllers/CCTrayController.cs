@@ -61,7 +61,7 @@ namespace Continua.Web.Builds.Controllers
         // brackets cannot break the attribute markup; activity and status are written as they
         // stand. The time uses a fixed ISO 8601 pattern with offset, e.g.
         // 2024-03-05T14:07:09.120+01:00.
-        responseContent.AppendLine(String.Format("<Project name=\"{0}\" activity=\"{1}\" lastBuildStatus=\"{2}\" lastBuildLabel=\"{3}\" lastBuildTime=\"{4}\" webUrl=\"{5}\" />", SecurityElement.Escape(project.Name), project.Activity, project.LastBuildStatus, SecurityElement.Escape(project.LastBuildLabel), project.LastBuildTime.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"), SecurityElement.Escape(webUrl)));
+        responseContent.AppendLine(String.Format("<Project name=\"{0}\" activity=\"{1}\" lastBuildStatus=\"{2}\" lastBuildLabel=\"{3}\" lastBuildTime=\"{4}\" webUrl=\"{5}\" />", SecurityElement.Escape(project.Name), project.Activity, project.LastBuildStatus, SecurityElement.Escape(project.LastBuildLabel), project.LastBuildTime.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", CultureInfo.InvariantCulture), SecurityElement.Escape(webUrl)));
       }  
 
       responseContent.AppendLine("</Projects>");
