@@ -284,7 +284,7 @@ namespace Continua.Web.Builds.Controllers
 
             ViewBag.ACLS = entries;
 
-            ViewBag.SecurableEntityId = project.Id;
+            ViewBag.SecurableEntityId = project != null ? project.Id : Guid.Empty;
 
             var serializer = new JsonSerializer();
             var json = new StringBuilder();
