@@ -213,10 +213,10 @@ namespace Continua.Web.Builds.Controllers
 
                 var rule = new CleanupPolicyRuleModel(policyRule, configurationId, projectId);
 
-                rule.OverrideRuleUrl = Url.Action("EditRule", "_cleanup", new { Id = rule.Id, category = "ci" });
-                rule.DeleteRuleUrl = Url.Action("DeleteRule", "_cleanup", new { Id = rule.Id, category = "ci" });
-                rule.EditRuleUrl = Url.Action("EditRule", "_cleanup", new { Id = rule.Id, category = "ci" });
-                rule.RemoveRuleOverrideUrl = Url.Action("RemoveRuleOverride", "_cleanup", new { Id = rule.Id, category = "ci" });
+                rule.OverrideRuleUrl = Url.Action("EditRule", "_cleanup", new { Id = rule.Id, configurationId, projectId, category = "ci" });
+                rule.DeleteRuleUrl = Url.Action("DeleteRule", "_cleanup", new { Id = rule.Id, configurationId, projectId, category = "ci" });
+                rule.EditRuleUrl = Url.Action("EditRule", "_cleanup", new { Id = rule.Id, configurationId, projectId, category = "ci" });
+                rule.RemoveRuleOverrideUrl = Url.Action("RemoveRuleOverride", "_cleanup", new { Id = rule.Id, configurationId, projectId, category = "ci" });
 
                 rule.InheritedScopeUrl = string.Empty;
 
