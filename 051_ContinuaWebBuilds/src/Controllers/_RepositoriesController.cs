@@ -845,7 +845,7 @@ namespace Continua.Web.Builds.Controllers
                 // list serves every query sharing that first character; the full query still has
                 // to be matched here. Revision match is a case-insensitive prefix, comment match
                 // is a case-insensitive substring anywhere.
-                var filteredCommits = allCommits.Where( x => x.Revision.StartsWith( query, StringComparison.OrdinalIgnoreCase ) || x.Comment.IndexOf( query, StringComparison.OrdinalIgnoreCase ) >= 0 ).ToList();
+                var filteredCommits = allCommits.Where( x => x.Revision.StartsWith( trimmedQuery, StringComparison.OrdinalIgnoreCase ) || x.Comment.IndexOf( trimmedQuery, StringComparison.OrdinalIgnoreCase ) >= 0 ).ToList();
                 var commitCount = filteredCommits.Count();
 
                 var skipAmount = ( page - 1 ) * numberPerPage; // which item should the list start at?
