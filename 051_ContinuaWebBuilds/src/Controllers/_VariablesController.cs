@@ -42,9 +42,10 @@ namespace Continua.Web.Builds.Controllers
             catch (Exception ex)
             {
                 HandleException(ex);
-                // On failure the user is sent back to this same action after HandleException runs,
-                // so the page is reloaded rather than rendered with partial lists.
-                return RedirectToAction("index");
+                // On failure both lists are cleared after HandleException runs, so the page is
+                // rendered empty rather than with partial lists.
+                applicationVariables = Enumerable.Empty<VariableDTO>();
+                environmentVariables = Enumerable.Empty<VariableDTO>();
             }
 
             List<VariablesModel> model = new List<VariablesModel>();
