@@ -265,7 +265,7 @@ namespace Continua.Web.Builds
                         messageBody += "<br />" +
                                         "<span class='actionStatusMessage'>" + shortActionStatusMessageFirst + "</span>";
 
-                        GenerateExtraLines(ref extraLines, ref messageBody, shortStatusMessage);
+                        GenerateExtraLines(ref extraLines, ref messageBody, shortActionStatusMessage);
                     }
                 }
                 else if (!string.IsNullOrEmpty(build.StatusMessage))
