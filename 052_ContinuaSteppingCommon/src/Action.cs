@@ -63,7 +63,7 @@ namespace Continua.Stepping.Common
         [DataMember(Order = 6)]
         public virtual bool IgnoreWarnings { get; set; }
 
-        protected readonly IDictionary<string, string> ParentEnvironmentVariables;
+        protected IDictionary<string, string> ParentEnvironmentVariables;
 
         public virtual Stack<string> ParentTypeStack { get; private set; }
 
@@ -257,6 +257,8 @@ namespace Continua.Stepping.Common
         {
             this._executionHistory = new Dictionary<Guid, List<Execution>>();
             this._parentExecutionId = Guid.Empty;
+            ParentEnvironmentVariables = new Dictionary<string, string>();
+            ParentTypeStack = new Stack<string>();
             this.OnDeserialized();
         }
 
