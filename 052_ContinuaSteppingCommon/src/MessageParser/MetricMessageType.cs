@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Continua.Shared.Metrics;
 
 namespace Continua.Stepping.Common.MessageParser
@@ -38,9 +39,9 @@ namespace Continua.Stepping.Common.MessageParser
                 throw new ArgumentNullException("value not specified for metric");
             }
 
-            // The value is parsed with the current culture, so the decimal separator depends on
-            // the host.
-            if (!decimal.TryParse(valueString, out decimal value))
+            // The value is parsed with the invariant culture, so the decimal separator does not
+            // depend on the host.
+            if (!decimal.TryParse(valueString, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value))
             {
                 throw new ArgumentOutOfRangeException($"Could not convert metric value '{valueString}' to a number.");                
             }
