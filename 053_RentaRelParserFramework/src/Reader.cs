@@ -166,7 +166,7 @@ namespace RentaRel.ParserFramework
             {
                 // Reads the character at Offset and then steps back, so after index 0 Offset
                 // becomes -1.
-                if (Offset >= 0)
+                if (Offset >= 0 && Offset < Length)
                 {
                     char result = theString[Offset];
                     Offset = Offset - 1;
@@ -207,13 +207,13 @@ namespace RentaRel.ParserFramework
 
         public bool IsWhiteSpaceOnlyAfterOnLine()
         {
-            for (int i = Offset; i < Length; i++)
+            for (int i = Math.Max(Offset, 0); i < Length; i++)
             {
                 if (!Char.IsWhiteSpace(theString[i]))
                     return false;
             }
 
-            if (theString[Offset] == '\r' || theString[Offset] == '\n')
+            if (Current() == '\r' || Current() == '\n')
                 return false;
 
             return true;
@@ -223,13 +223,13 @@ namespace RentaRel.ParserFramework
         public bool IsWhiteSpaceOnlyBeforeOnLine()
         {
 
-            for (int i = Offset; i > 0; i--)
+            for (int i = Math.Min(Offset, Length - 1); i >= 0; i--)
             {
                 if (!Char.IsWhiteSpace(theString[i]))
                     return false;
             }
 
-            if (theString[Offset] == '\r' || theString[Offset] == '\n')
+            if (Current() == '\r' || Current() == '\n')
                 return false;
 
             return true;
@@ -241,8 +241,8 @@ namespace RentaRel.ParserFramework
             if (Offset == 0)
                 return true;
 
-            // PeekReverse gives the character at Offset itself and leaves the position unchanged.
-            char ch = PeekReverse();
+            // The character just before Offset decides whether the position starts a line.
+            char ch = (Offset > 0 && Offset <= Length) ? theString[Offset - 1] : '\0';
             if (ch == '\n' || ch == '\r')
                 return true;
 
