@@ -362,8 +362,7 @@ namespace Continua.Shared.Descriptors
                     }
                     value = Constants.Constants.MinDateTimeLocal.Date;
                     return dateObject is string dateText && dateText.Length == 0;
-                case DateTimeDescriptor dateTimeDescriptor:
-                    var tempValue = (DateTime)dateTimeDescriptor.GetValue();
+                case DateTimeDescriptor dateTimeDescriptor when dateTimeDescriptor.GetValue() is DateTime tempValue:
                     value = tempValue.Date;
                     return true;
                 default:
