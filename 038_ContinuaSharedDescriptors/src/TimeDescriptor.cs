@@ -396,11 +396,10 @@ namespace Continua.Shared.Descriptors
                 return true;
             }
             
-            if (descriptor is DateTimeDescriptor dateTimeDescriptor)
+            if (descriptor is DateTimeDescriptor dateTimeDescriptor && dateTimeDescriptor.GetValue() is DateTime offending)
             {
                 // Only the time part of a full date and time is kept. An Unspecified kind is taken
                 // as Local so that it matches GetComparableDate.
-                var offending = (DateTime) dateTimeDescriptor.GetValue();
                 var dateTimeKind = offending.Kind == DateTimeKind.Unspecified ? DateTimeKind.Local : offending.Kind;
                 value = new DateTime(Constants.Constants.MinDateTimeLocal.Year, Constants.Constants.MinDateTimeLocal.Month, Constants.Constants.MinDateTimeLocal.Day,
                     offending.Hour, offending.Minute, offending.Second, offending.Millisecond, dateTimeKind);
