@@ -47,15 +47,14 @@ namespace Continua.Shared.Descriptors
             return false;
         }
 
-        private bool TryGetValue(IDescriptor descriptor, out int value)
+        private bool TryGetValue(IDescriptor descriptor, out decimal value)
         {
             var intVal = descriptor as NumericDescriptor;
             if (intVal != null)
             {
-                // An unboxing cast; this throws if the numeric descriptor holds anything other
-                // than a boxed int.
-                value = (int) intVal.GetValue();
-                return true;
+                // Read as text, as NumericDescriptor reads its own value, so a null value or text
+                // that does not parse as decimal returns false.
+                return decimal.TryParse(intVal.GetValue()?.ToString(), out value);
             }
 
             value = 0;
@@ -64,17 +63,17 @@ namespace Continua.Shared.Descriptors
 
         public override bool EqualTo(IDescriptor other)
         {
-            return _id.HasValue && TryGetValue(other, out int val) && _id == val;
+            return _id.HasValue && TryGetValue(other, out decimal val) && _id == val;
         }
 
         public override bool GreaterThan(IDescriptor other)
         {
-            return _id.HasValue && TryGetValue(other, out int val) && _id > val;
+            return _id.HasValue && TryGetValue(other, out decimal val) && _id > val;
         }
 
         public override bool LessThan(IDescriptor other)
         {
-            return _id.HasValue && TryGetValue(other, out int val) && _id < val;
+            return _id.HasValue && TryGetValue(other, out decimal val) && _id < val;
         }
 
         public override bool TryGetMember(string name, out IDescriptor descriptor)
