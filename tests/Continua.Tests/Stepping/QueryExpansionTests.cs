@@ -10,13 +10,13 @@ namespace Continua.Tests.Stepping
 {
     public class QueryExpansionTests
     {
-        private static QueryExpansionEngine Engine()
+        private static QueryExpansionEngine Engine(RootDescriptor root = null)
         {
             var configuration = new VariableNamespace("Configuration");
             configuration.Add("Target", "", "Release", ElementType.Text);
             var build = new VariableNamespace("Build", configuration);
             build.Add("Version", "", "1.2", ElementType.Text);
-            return new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build, true), new RootDescriptor());
+            return new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build, true), root ?? new RootDescriptor());
         }
 
         [Fact]
@@ -26,6 +26,16 @@ namespace Continua.Tests.Stepping
 
             Assert.True(expanded, error);
             Assert.Equal("v1.2 of Release a\"b 1.2 100% $", descriptor.ToString());
+        }
+
+        [Fact]
+        public void ServerNowOnTheAgentIsTheCurrentTime()
+        {
+            // The agent's root, as AgentRootDescriptorFactory.ForBuild makes it with the offset the server sends (0).
+            var expanded = Engine(new RootDescriptor(0, "", "", agentSide: true)).TryExpand("$Server.Now.MinutesAgo$", out var descriptor, out var error);
+
+            Assert.True(expanded, error);
+            Assert.Equal("0", descriptor.ToString());
         }
 
         [Theory]
