@@ -16,9 +16,9 @@ namespace Continua.Modules.Builds.API.Metrics
         public override string Category => "OpenCover";
 
         /// <summary>
-        /// Null because nothing here is weighted; CombineMetrics ignores the counts it is given.
+        /// Sequence point counts weight the coverage percentages when CombineMetrics merges them.
         /// </summary>
-        public override string ValueCountMetricName => null;
+        public override string ValueCountMetricName => "NumberOfSequencePoints";
 
         public override IEnumerable<MetricTotalDTO> Calculate(IEnumerable<Metric> metrics)
         {
@@ -78,10 +78,16 @@ namespace Continua.Modules.Builds.API.Metrics
         }
 
         /// <summary>
-        /// Adds regardless of metric name, so combining 80 and 60 percent coverage gives 140.
+        /// Adds every metric but the coverage percentages, which are weighted by sequence points (branch
+        /// coverage too, as its branch point counts are not given here), so 80 and 60 percent stay within both.
         /// </summary>
         public override decimal CombineMetrics(string metricName, decimal value1, decimal value2, decimal count1, decimal count2)
         {
+            if (metricName == "BranchCoverage" || metricName == "SequenceCoverage")
+            {
+                return CombinePercentages(value1, value2, count1, count2);
+            }
+
             return value1 + value2;
         }
     }
