@@ -56,8 +56,27 @@ namespace Continua.Tests.PlugIns
         }
 
         /// <summary>
+        /// Two coverage reports in one stage: each coverage is the visited over the total points of both.
+        /// </summary>
+        [Fact]
+        public void CoverageOfSeveralReportsIsVisitedOverTotalPoints()
+        {
+            var metrics = new[]
+            {
+                new Metric("OpenCover", "SequenceCoverage", 80), new Metric("OpenCover", "VisitedSequencePoints", 80), new Metric("OpenCover", "NumberOfSequencePoints", 100),
+                new Metric("OpenCover", "SequenceCoverage", 60), new Metric("OpenCover", "VisitedSequencePoints", 180), new Metric("OpenCover", "NumberOfSequencePoints", 300),
+                new Metric("OpenCover", "BranchCoverage", 90), new Metric("OpenCover", "VisitedBranchPoints", 9), new Metric("OpenCover", "NumberOfBranchPoints", 10),
+                new Metric("OpenCover", "BranchCoverage", 50), new Metric("OpenCover", "VisitedBranchPoints", 15), new Metric("OpenCover", "NumberOfBranchPoints", 30)
+            };
+
+            var totals = Calculators.Single(c => c.Category == "OpenCover").Calculate(metrics).ToDictionary(t => t.Name, t => t.Value);
+
+            Assert.Equal((65m, 60m), (totals["SequenceCoverage"], totals["BranchCoverage"]));
+        }
+
+        /// <summary>
         /// The totals of two stages merge: counts add, percentages and average times are weighted by
-        /// each stage's case count (the calculator's value-count metric).
+        /// each stage's case count (the calculator's value-count metric; for coverage its sequence points).
         /// </summary>
         [Theory]
         [InlineData("UnitTests", "CaseCount", 10, 30, 10, 30, 40)]
@@ -65,6 +84,7 @@ namespace Continua.Tests.PlugIns
         [InlineData("UnitTests", "AverageTime", 2, 4, 10, 30, 3.5)]
         [InlineData("UnitTests", "PercentFailed", 50, 100, 0, 0, 0)]
         [InlineData("Compiler", "Warning", 2, 3, 0, 0, 5)]
+        [InlineData("OpenCover", "SequenceCoverage", 80, 60, 100, 300, 65)]
         public void StageTotalsCombineByTheirKind(string category, string name, double value1, double value2, double count1, double count2, double expected)
         {
             var calculator = Calculators.Single(c => c.Category == category);
