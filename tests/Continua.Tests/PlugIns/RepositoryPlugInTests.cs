@@ -144,6 +144,29 @@ namespace Continua.Tests.PlugIns
             Assert.Contains("does not point to an existing directory", Assert.Throws<Shared.Exceptions.ValidationException>(() => missing.Changesets()).Message);
         }
 
+        /// <summary>
+        /// A working copy that svn still finds too old after each upgrade: the checkout is tried once
+        /// more after the upgrade, then fails. svn.exe here is a script answering each checkout with
+        /// svn's upgrade error (the fifth passes, so that a retry loop ends).
+        /// </summary>
+        [Fact]
+        public void SubversionRetriesACheckoutOnceAfterAnUpgrade()
+        {
+            var tools = Path.Combine(_root, "svn");
+            var svn = Path.Combine(tools, "svn.exe");
+            Directory.CreateDirectory(tools);
+            File.WriteAllText(svn, "#!/bin/sh\n[ \"$1\" = checkout ] || exit 0\necho >> \"$0.checkouts\"\n[ $(wc -l < \"$0.checkouts\") -ge 5 ] && exit 0\n" +
+                "echo \"svn: E155036: Please see the 'svn upgrade' command\" >&2\nexit 1\n");
+            using (var chmod = Process.Start(new ProcessStartInfo("chmod", $"+x \"{svn}\"") { UseShellExecute = false }))
+                chmod.WaitForExit();
+            var plugIn = new SubversionRepositoryPlugIn { RepositoryURL = "svn://localhost/repo", DefaultBranch = "trunk", BranchesPath = "branches", TagsPath = "tags", PropertyNamespace = "Subversion" };
+            var poll = new Poll(this, plugIn, new Dictionary<string, string> { { "Subversion.Path", tools } });
+
+            poll.Cache.WithLock(LockType.Write, cache => Assert.False(poll.Repository.PlugIn.InitialiseRepository(poll.Context, cache)));
+
+            Assert.Equal(2, File.ReadAllLines(svn + ".checkouts").Length);
+        }
+
         private static IEnumerable<(string, RepositoryAction)> Files(IChangeset changeset) => changeset.ChangesetFiles.Select(f => (f.Name, f.Action)).OrderBy(f => f.Name);
 
         private static GitRepositoryPlugIn GitPlugIn(string source) => new GitRepositoryPlugIn
