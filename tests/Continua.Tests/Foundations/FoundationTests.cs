@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using Continua.Shared.Application;
 using Continua.Shared.Extensibility;
+using Continua.Shared.Extensions;
 using Continua.Shared.Logging;
 using Continua.Stepping.Actions;
 using Xunit;
@@ -41,6 +42,20 @@ namespace Continua.Tests.Foundations
 
             var lines = File.ReadAllLines(Path.Combine(folder, "Agent-" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
             Assert.Equal(expected, string.Join("|", Array.ConvertAll(lines, l => l.Substring(l.IndexOf("[Test] ", StringComparison.Ordinal) + 7))));
+        }
+
+        /// <summary>
+        /// The include rule drops an entry wherever it stands, also the last one and a lone one, as
+        /// the Git plug-in drops ".git" and ".hg" paths from its lists of changed files.
+        /// </summary>
+        [Theory]
+        [InlineData("src/a.cs\n.gitignore\nsrc/b.cs\n.gitmodules", "src/a.cs|src/b.cs")]
+        [InlineData(".gitignore", "")]
+        public void SplitWithYieldKeepsOnlyTheEntriesItsRuleIncludes(string input, string expected)
+        {
+            var entries = input.SplitWithYield(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries, l => !l.StartsWith(".git"));
+
+            Assert.Equal(expected, string.Join("|", entries));
         }
 
         [Fact]
