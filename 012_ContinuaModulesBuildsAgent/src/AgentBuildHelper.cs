@@ -126,12 +126,13 @@ namespace Continua.Modules.Builds.Agent
             Regex regEx;
 
             // Compiled regexes are cached by regex text for the life of the process; the
-            // dictionary is static and not locked, so concurrent callers share it unguarded.
-            if (_patternRegExDictionary.ContainsKey(regexStr))
+            // dictionary is static and guarded by a lock, as concurrent stages share it.
+            lock (_patternRegExDictionary)
             {
-                regEx = _patternRegExDictionary[regexStr];
-
-                return regEx;
+                if (_patternRegExDictionary.TryGetValue(regexStr, out regEx))
+                {
+                    return regEx;
+                }
             }
 
             try
@@ -139,7 +140,10 @@ namespace Continua.Modules.Builds.Agent
                 regEx = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
                 // If it worked, then its good so far so store it so it only need be done once
-                _patternRegExDictionary[regexStr] = regEx;
+                lock (_patternRegExDictionary)
+                {
+                    _patternRegExDictionary[regexStr] = regEx;
+                }
             }
             catch (ArgumentException)
             {
