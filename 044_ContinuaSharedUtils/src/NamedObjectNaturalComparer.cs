@@ -53,15 +53,15 @@ namespace Continua.Shared.Utils
 				}
 			}
 
-			// If one string is a prefix of the other, return the longer one
+			// If one string is a prefix of the other, the shorter one comes first
 			if (s2.Length > s1.Length)
 			{
-				return 1;
+				return -1;
 			}
 
 			if (s2.Length < s1.Length)
 			{
-				return -1;
+				return 1;
 			}
 
 			return 0;
