@@ -37,8 +37,7 @@ namespace Continua.Shared.Variables
 
         /// <summary>
         /// Constant, MaskValue and ExpandExpressions are set after the chained constructor has
-        /// already stored Value, so passing maskValue true with a non-secure type leaves the value
-        /// unencrypted.
+        /// already stored Value, so Value is stored again once MaskValue is set.
         /// </summary>
         public Variable(string name,
             VariableNamespace @namespace,
@@ -53,6 +52,7 @@ namespace Continua.Shared.Variables
             Constant = constant;
             MaskValue = maskValue;
             ExpandExpressions = expandExpressions;
+            Value = value;
         }
 
         #endregion
