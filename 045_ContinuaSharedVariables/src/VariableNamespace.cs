@@ -104,12 +104,12 @@ namespace Continua.Shared.Variables
             variable.Name = newVariable.Name;
             variable.Namespace = this;
             variable.Description = newVariable.Description;
-            // ElementType is updated before Value so the new value is encrypted per the new type,
-            // but MaskValue is applied afterwards and does not affect this write.
+            // ElementType and MaskValue are updated before Value so the new value is encrypted
+            // per the new type and mask flag.
             variable.ElementType = newVariable.ElementType;
+            variable.MaskValue = newVariable.MaskValue;
             if (newVariable.Value != null)
                 variable.Value = newVariable.Value;
-            variable.MaskValue = newVariable.MaskValue;
             variable.ExpandExpressions = newVariable.ExpandExpressions;
 
             CustomValidateOrThrow(variable);
@@ -147,16 +147,14 @@ namespace Continua.Shared.Variables
 
             if (Variables.Contains(existingVar))
             {
-                existingVar.Value = value;
                 if (maskValue)
                     existingVar.MaskValue = true;
+                existingVar.Value = value;
             }
             else
             {
                 var newVariable = new Variable(existingVar.Name, this, existingVar.Description, value,
-                    existingVar.ElementType, existingVar.AvailableAsEnvironmentVariable, existingVar.Constant, existingVar.MaskValue, existingVar.ExpandExpressions);
-                if (maskValue)
-                    newVariable.MaskValue = true;
+                    existingVar.ElementType, existingVar.AvailableAsEnvironmentVariable, existingVar.Constant, existingVar.MaskValue || maskValue, existingVar.ExpandExpressions);
                 Variables.Add(newVariable);
             }
         }
