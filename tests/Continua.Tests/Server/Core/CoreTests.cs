@@ -9,6 +9,7 @@ using Continua.Common.Services.Faults;
 using Continua.Common.SharedResources;
 using Continua.Core.Entities;
 using Continua.Modules.Builds;
+using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.SharedResourceLocks;
 using Continua.Plugins.DTO;
 using Continua.Projects;
@@ -21,6 +22,7 @@ using Continua.Shared.PropertyCollectors;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Shared.Variables;
 using Continua.SharedResources;
+using Continua.Variables.Common.DataTransferObjects;
 using Xunit;
 
 namespace Continua.Tests.Server
@@ -60,6 +62,33 @@ namespace Continua.Tests.Server
                 Assert.Equal(project.Id, projects.GetProjectIdBySlug(project.Slug));
                 Assert.Throws<ValidationException>(() => projects.Create(name, null, "other-" + name, null, null, false, -1, null));
                 Assert.False(projects.TryGetProjectBySlug("missing-" + name, out _));
+            }
+        }
+
+        /// <summary>
+        /// A masked text variable of a new project, and one masked when edited as the web edits it,
+        /// are stored encrypted and read back as their values.
+        /// </summary>
+        [Fact]
+        public void MaskedProjectVariablesAreStoredEncrypted()
+        {
+            Guid projectId;
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var variables = new[] { new Variable("Token", null, "", "s3cret", ElementType.Text, false, false, true, false), new Variable("Key", null, "", "k3y", ElementType.Text) };
+                projectId = session.Resolve<IProjectManager>().Create("Masked " + Guid.NewGuid().ToString("N"), null, null, null, null, false, -1, variables).Id;
+            }
+
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var key = session.Resolve<IProjectManager>().GetProjectById(projectId).Variables.Resolve("Key");
+                session.Resolve<IVariablesService>().UpdateVariable(new VariableDTO("Key", "", "n3w", ElementType.Text, true, false, false) { Id = key.Id }, projectId);
+            }
+
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var stored = session.Resolve<IProjectManager>().GetProjectById(projectId).Variables;
+                Assert.Equal(new[] { ("s3cret", false), ("n3w", false) }, new[] { "Token", "Key" }.Select(n => stored.Resolve(n)).Select(v => (v.Value, v.EncryptedValue.Contains(v.Value))));
             }
         }
 
