@@ -48,7 +48,7 @@ namespace Continua.Web.Builds.Controllers.Api.v1
                         "<Project name=\"{0}\" activity=\"{1}\" lastBuildStatus=\"{2}\" lastBuildLabel=\"{3}\" lastBuildTime=\"{4}\" webUrl=\"{5}\" />",
                         System.Security.SecurityElement.Escape(project.Name), project.Activity, 
                         project.LastBuildStatus, System.Security.SecurityElement.Escape(project.LastBuildLabel), 
-                        project.LastBuildTime.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"),
+                        project.LastBuildTime.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", System.Globalization.CultureInfo.InvariantCulture),
                         webUrl));
             }
 
