@@ -860,11 +860,10 @@ namespace Continua.Web.Builds.Controllers
                                         {
                                             var Revision = c.Revision;
                                             // Truncation uses the trimmed query to pick the
-                                            // 40-character window, while the highlight replaces
-                                            // the untrimmed query text with the trimmed one
-                                            // wrapped in mark tags. The ?. keeps a null truncation
-                                            // result from throwing; Comment is then null.
-                                            var Comment = c.Comment.RemoveHtmlXss().TruncateToText( trimmedQuery, 40 )?.Replace( query, "<mark>" + trimmedQuery + "</mark>", StringComparison.OrdinalIgnoreCase );
+                                            // 40-character window, and the highlight wraps the
+                                            // trimmed query text in mark tags. The ?. keeps a null
+                                            // truncation result from throwing; Comment is then null.
+                                            var Comment = c.Comment.RemoveHtmlXss().TruncateToText( trimmedQuery, 40 )?.Replace( trimmedQuery, "<mark>" + trimmedQuery + "</mark>", StringComparison.OrdinalIgnoreCase );
                                             var FullComment = c.Comment.RemoveHtmlXss();
                                             return new { 
                                                 id = Revision, 
