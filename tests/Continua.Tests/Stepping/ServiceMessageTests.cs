@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Continua.Common.Expressions;
 using Continua.Shared.Variables;
@@ -38,6 +39,27 @@ namespace Continua.Tests.Stepping
             Assert.Contains(stage.Texts(MessageStatusType.Error), t => t.Contains("name not specified for metric"));
             Assert.DoesNotContain("not reached", stage.Messages.Select(m => m.Text));
             Assert.Empty(stage.Metrics);
+        }
+
+        /// <summary>
+        /// The service message's value has a dot decimal separator whatever the agent's culture (here one whose
+        /// decimal separator is a comma and whose group separator is a dot).
+        /// </summary>
+        [Fact]
+        public void AMetricValueKeepsItsDecimalPointUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var result = MessageParser.Parse("@@continua[metric name='Coverage' category='Tests' value='81.5']", true);
+
+                Assert.Equal(81.5m, result.Metrics.Single().Value);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]
