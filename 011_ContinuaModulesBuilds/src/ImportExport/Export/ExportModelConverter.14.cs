@@ -1,6 +1,0 @@
-namespace Continua.Modules.Builds.ImportExport.Export
-{
-    public partial class ExportModelConverter
-    {
-    }
-}
