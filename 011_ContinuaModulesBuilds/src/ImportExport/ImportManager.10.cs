@@ -1,6 +1,0 @@
-namespace Continua.Modules.Builds.ImportExport
-{
-    public partial class ImportManager : IImportManager
-    {
-    }
-}
