@@ -69,7 +69,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
             if (_emitDefaults || !condition.SharedResourceLocks.IsNullOrEmpty())
             {
                 dynamicModel.SharedResourceLocks = condition.SharedResourceLocks
-                    .Select(x => ToDynamicModel((SharedResourceLock)x))
+                    .Select(x => ToDynamicModel(x))
                     .Where(x => x != null)
                     .ToList();
             }

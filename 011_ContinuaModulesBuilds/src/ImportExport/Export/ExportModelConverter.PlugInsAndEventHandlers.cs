@@ -267,7 +267,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
       if (_emitDefaults || (buildEventHandler.Enabled != defaultBuildEventHandler?.Enabled))
         model.Enabled = buildEventHandler.Enabled;
       model.Name = buildEventHandler.Name;
-      IPlugIn plugIn = (IPlugIn)buildEventHandler.PlugIn;
+      IPlugIn plugIn = buildEventHandler.PlugIn;
       // Handlers have no configuration references, so no configuration name map is passed to the
       // plugin conversion.
       model.PlugIn = ToDynamicModel(plugIn, repositoryNameDictionary, null, stageDefinitionNameDictionary);
@@ -279,7 +279,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
         model.BuildEventConditions = buildEventHandler.BuildEventConditions
         .Select(x => (object)ToDynamicModel(x))
           .Where(x => x != null).ToList();
-      return (object)model;
+      return model;
     }
   }
 }

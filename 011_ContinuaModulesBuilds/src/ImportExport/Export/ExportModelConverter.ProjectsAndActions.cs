@@ -61,15 +61,15 @@ namespace Continua.Modules.Builds.ImportExport.Export
                 _defaultSteppingAction = new SurrogateAction();
 
             actionModel.Name = action.Name;
-            if (_emitDefaults || IsNotEquivalentText(action.NameEx, ((Stepping.Common.Action)_defaultSteppingAction).NameEx))
+            if (_emitDefaults || IsNotEquivalentText(action.NameEx, _defaultSteppingAction.NameEx))
                 actionModel.NameEx = action.NameEx;
-            if (_emitDefaults || action.Enabled != ((Stepping.Common.Action)_defaultSteppingAction).Enabled)
+            if (_emitDefaults || action.Enabled != _defaultSteppingAction.Enabled)
                 actionModel.Enabled = action.Enabled;
             // Comments are compared with emptiness rather than with the default action, so null,
             // empty and, given the true flag, presumably whitespace-only comments are left out.
             if (_emitDefaults || !action.Comments.IsNullOrEmpty(true))
                 actionModel.Comments = action.Comments;
-            actionModel.PlugIn = ToDynamicModel((IPlugIn)action, (Dictionary<Guid, string>)null, (Dictionary<Guid, string>)null, (Dictionary<Guid, string>)null);
+            actionModel.PlugIn = ToDynamicModel(action, null, null, null);
 
             // Children of a parent step are nested under that step's model rather than flattened
             // into the sibling list.

@@ -91,7 +91,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
 				stageModel.PromoteConditions = stageDefinition.PromoteConditions.Select(x => ToDynamicModel(x)).Where(x => x != null).ToList();
 
 			if (_emitDefaults || !stageDefinition.SharedResourceLocks.IsNullOrEmpty())
-				stageModel.SharedResourceLocks = stageDefinition.SharedResourceLocks.Select(x => ToDynamicModel((SharedResourceLock)x)).Where(x => x != null).ToList();
+				stageModel.SharedResourceLocks = stageDefinition.SharedResourceLocks.Select(x => ToDynamicModel(x)).Where(x => x != null).ToList();
 
 			if (_emitDefaults || !stageDefinition.SkipConditions.IsNullOrEmpty())
 				stageModel.SkipConditions = stageDefinition.SkipConditions.Select(x => ToDynamicModel(x)).Where(x => x != null).ToList();

@@ -32,7 +32,7 @@ namespace Continua.Modules.Builds.ImportExport.Export
             // The plug-in model refers to repositories by name, so the id-to-Repository map is
             // reduced to id-to-name here.
             var repositoryNameDictionary = configurationRepositoryDictionary.ToDictionary(x => x.Key, x => x.Value.Name);
-            triggerConfig.PlugIn = ToDynamicModel((IPlugIn)trigger.PlugIn, repositoryNameDictionary, configurationFullNameDictionary, null);
+            triggerConfig.PlugIn = ToDynamicModel(trigger.PlugIn, repositoryNameDictionary, configurationFullNameDictionary, null);
 
             if (_emitDefaults || (trigger.Enabled != _defaultTrigger.Enabled)) triggerConfig.Enabled = trigger.Enabled;
             if (_emitDefaults || (trigger.ForceRepositoryCheck != _defaultTrigger.ForceRepositoryCheck)) triggerConfig.ForceRepositoryCheck = trigger.ForceRepositoryCheck;
