@@ -232,13 +232,13 @@ namespace Continua.Modules.Builds.ImportExport
                         if (!string.IsNullOrWhiteSpace(repoBranch.RepositoryName) && _repositoryImportNameMap.ContainsKey(repoBranch.RepositoryName))
                         {
                             //Map triggers to the imported repositories
-                            var repoId1 = _repositoryImportNameMap[repoBranch.RepositoryName];
+                            var importedRepoId = _repositoryImportNameMap[repoBranch.RepositoryName];
                             // The id lookup is built only once per call and reused for every
                             // trigger, so it reflects the non-archived repositories present when
                             // the import of this configuration started.
                             idRepoDic = idRepoDic ?? repoList.ToDictionary(r => r.Id, r => r);
-                            idRepoDic.TryGetValue(repoId1, out repo);
-                            //if the repoId1 is no longer valid, it could be a new repo. Fall through
+                            idRepoDic.TryGetValue(importedRepoId, out repo);
+                            //if the importedRepoId is no longer valid, it could be a new repo. Fall through
                         }
                         // A mapped id that is not among the current repositories leaves repo null,
                         // so the lookup falls back to matching the repository by name.
@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds.ImportExport
                 // adjusted for the target project.
                 MatchAndUpdateLinkKeyProperties(properties, $"trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'", importedProjectSlug, projectSlug, existingConfigurationsByKey, existingRepositoriesByName);
 
-                var descryptedProperties = DecryptPlugInPropertyValues(properties, $"trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'");
+                var decryptedProperties = DecryptPlugInPropertyValues(properties, $"trigger '{importedTrigger.Name}' for configuration '{configuration.Name}'");
 
                 triggerNameDict = triggerNameDict ?? triggerList!.ToDictionary(t => t.Name, t => t);
                 triggerNameDict.TryGetValue(importedTrigger.Name, out var trigger);
@@ -297,7 +297,7 @@ namespace Continua.Modules.Builds.ImportExport
                         if (!_plugInDescriptionCache.ContainsKey(pluginDescriptionCacheKey))
                             _plugInDescriptionCache[pluginDescriptionCacheKey] = pluginManager.CreatePlugInDescription(pluginName, false);
                         pluginDescription = _plugInDescriptionCache[pluginDescriptionCacheKey];
-                        plugIn = pluginManager.CreateDefaultInstance(pluginName, descryptedProperties, default(MultiSelectArrayFormat), true, false, pluginDescription);
+                        plugIn = pluginManager.CreateDefaultInstance(pluginName, decryptedProperties, default(MultiSelectArrayFormat), true, false, pluginDescription);
                     }
                     catch (Exception ex)
                     {
@@ -322,9 +322,9 @@ namespace Continua.Modules.Builds.ImportExport
 
                     try
                     {
-                        TriggerPlugIn sc = trigger.PlugIn;
+                        TriggerPlugIn triggerPlugIn = trigger.PlugIn;
 
-                        PlugInDescription tpDescription = pluginManager.GetPlugInDescriptionFromInstance(sc);
+                        PlugInDescription tpDescription = pluginManager.GetPlugInDescriptionFromInstance(triggerPlugIn);
                         // A missing description or a different plugin name means the stored plugin
                         // is a different kind than the imported one, so a fresh default instance
                         // is built instead of overwriting properties on the old one.
@@ -334,11 +334,11 @@ namespace Continua.Modules.Builds.ImportExport
                             if (!_plugInDescriptionCache.ContainsKey(pluginDescriptionCacheKey))
                                 _plugInDescriptionCache[pluginDescriptionCacheKey] = pluginManager.CreatePlugInDescription(pluginName, false);
                             pluginDescription = _plugInDescriptionCache[pluginDescriptionCacheKey];
-                            sc = pluginManager.CreateDefaultInstance(pluginName, descryptedProperties, default(MultiSelectArrayFormat), true, true, pluginDescription);
-                            trigger.PlugIn = sc;
+                            triggerPlugIn = pluginManager.CreateDefaultInstance(pluginName, decryptedProperties, default(MultiSelectArrayFormat), true, true, pluginDescription);
+                            trigger.PlugIn = triggerPlugIn;
                         }
                         else
-                            pluginManager.OverwriteInstanceProperties(sc, descryptedProperties, default(MultiSelectArrayFormat), true, tpDescription);
+                            pluginManager.OverwriteInstanceProperties(triggerPlugIn, decryptedProperties, default(MultiSelectArrayFormat), true, tpDescription);
                     }
                     catch (Exception ex)
                     {

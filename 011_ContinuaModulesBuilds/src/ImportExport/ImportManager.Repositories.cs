@@ -217,16 +217,16 @@ namespace Continua.Modules.Builds.ImportExport
             var existingRepositoryPlugin = existingRepository.PlugIn;
             var pluginManager = new Continua.API.PlugIns.PlugInManager<Continua.API.PlugIns.IPlugIn>();
             var existingRepositoryPluginName = existingRepositoryPlugin.GetType().Name;
-            var cacheKeyColl = $"RepositoryPlugIn::{existingRepositoryPluginName}";
+            var pluginDescriptionCacheKey = $"RepositoryPlugIn::{existingRepositoryPluginName}";
             // Plugin descriptions are cached per plugin type name, so repeated overwrites of the
             // same type build the description only once. A null cached value falls back to a
             // lookup from the live instance below.
-            if (!_plugInDescriptionCache.ContainsKey(cacheKeyColl))
+            if (!_plugInDescriptionCache.ContainsKey(pluginDescriptionCacheKey))
             {
-                _plugInDescriptionCache[cacheKeyColl] =
+                _plugInDescriptionCache[pluginDescriptionCacheKey] =
                     pluginManager.CreatePlugInDescription(existingRepositoryPluginName, false);
             }
-            var specificPlugInDesc = _plugInDescriptionCache[cacheKeyColl] ??
+            var specificPlugInDesc = _plugInDescriptionCache[pluginDescriptionCacheKey] ??
                                pluginManager.GetPlugInDescriptionFromInstance(existingRepositoryPlugin);
             // An overwrite is only allowed when the imported plugin name matches the existing
             // repository's plugin type. Otherwise the target is left untouched and the method
@@ -412,22 +412,22 @@ namespace Continua.Modules.Builds.ImportExport
                     // An existing mapping is reused only when it matches both the user and the
                     // plugin type, compared case-insensitively. Such a mapping is updated in place
                     // and is not inserted again.
-                    var exitingRepoMap =
+                    var existingRepoMap =
                         repository.Mappings.FirstOrDefault(
                             um => um.User != null && um.User.Id == user.Id && um.RepositoryType.ToLower() == lcPlugInName);
                     var newMap = false;
-                    if (exitingRepoMap == null)
+                    if (existingRepoMap == null)
                     {
-                        exitingRepoMap = new RepositoryUserMap()
+                        existingRepoMap = new RepositoryUserMap()
                         {
                             RepositoryType = repositoryToImport.PlugIn.Name,
                             User = user
                         };
                         newMap = true;
                     }
-                    exitingRepoMap.Repository = repository;
-                    exitingRepoMap.Username = importedUserMapping.RepositoryUserName;
-                    if (!ValidateOrThrowOrWarn(exitingRepoMap, "Cannot import user mapping for repository '" + repositoryToImport.Name + "' as it has invalid fields"))
+                    existingRepoMap.Repository = repository;
+                    existingRepoMap.Username = importedUserMapping.RepositoryUserName;
+                    if (!ValidateOrThrowOrWarn(existingRepoMap, "Cannot import user mapping for repository '" + repositoryToImport.Name + "' as it has invalid fields"))
                     {
                         continue;
                     }
@@ -435,8 +435,8 @@ namespace Continua.Modules.Builds.ImportExport
                     // ones are already part of the repository.
                     if (newMap)
                     {
-                        _session.Database.Insert(exitingRepoMap);
-                        repository.Mappings.Add(exitingRepoMap);
+                        _session.Database.Insert(existingRepoMap);
+                        repository.Mappings.Add(existingRepoMap);
                     }
 
                 }
