@@ -20,30 +20,30 @@ namespace Continua.Migrations
             string initialCatalog = (sqlConnectionStringBuilder.InitialCatalog ?? string.Empty).Replace("]", "]]");
             // Single-user mode with immediate rollback disconnects other sessions, since
             // READ_COMMITTED_SNAPSHOT cannot change while other connections are active.
-            string str1 = "ALTER DATABASE [" + initialCatalog + "] SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
-            string str2 = "ALTER DATABASE [" + initialCatalog + "] SET ALLOW_SNAPSHOT_ISOLATION ON";
-            string str3 = "ALTER DATABASE [" + initialCatalog + "] SET READ_COMMITTED_SNAPSHOT ON";
-            string str4 = "ALTER DATABASE [" + initialCatalog + "] SET MULTI_USER";
+            string singleUserSql = "ALTER DATABASE [" + initialCatalog + "] SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
+            string allowSnapshotIsolationSql = "ALTER DATABASE [" + initialCatalog + "] SET ALLOW_SNAPSHOT_ISOLATION ON";
+            string readCommittedSnapshotSql = "ALTER DATABASE [" + initialCatalog + "] SET READ_COMMITTED_SNAPSHOT ON";
+            string multiUserSql = "ALTER DATABASE [" + initialCatalog + "] SET MULTI_USER";
             try
             {
-                Execute.Sql(str1);
+                Execute.Sql(singleUserSql);
                 try
                 {
-                    Execute.Sql(str2);
-                    Execute.Sql(str3);
+                    Execute.Sql(allowSnapshotIsolationSql);
+                    Execute.Sql(readCommittedSnapshotSql);
                 }
                 finally
                 {
                     // In finally so the database is always returned to multi-user mode, even if
                     // enabling snapshot fails.
-                    Execute.Sql(str4);
+                    Execute.Sql(multiUserSql);
                 }
             }
             catch (Exception ex)
             {
                 // Failure is logged, not rethrown, so the upgrade continues; the message lists all
                 // four statements for a manual run.
-                Log.Write.Warning("Migration", "An error occurred while attempting to set the database isolation mode to READ_COMMITTED_SNAPSHOT. Details: " + ex.Message + ".\r\nThis error will be ignored, however, to avoid deadlocks we recommend that you manually run the following statements on your SQL Server database:\r\n\t" + str1 + "\r\n\t" + str2 + "\r\n\t" + str3 + "\r\n\t" + str4);
+                Log.Write.Warning("Migration", "An error occurred while attempting to set the database isolation mode to READ_COMMITTED_SNAPSHOT. Details: " + ex.Message + ".\r\nThis error will be ignored, however, to avoid deadlocks we recommend that you manually run the following statements on your SQL Server database:\r\n\t" + singleUserSql + "\r\n\t" + allowSnapshotIsolationSql + "\r\n\t" + readCommittedSnapshotSql + "\r\n\t" + multiUserSql);
             }
         }
 
