@@ -120,7 +120,7 @@ namespace Continua.Modules.Builds.EventHandlers
             out Result result)
         {
             var repository = _repositoryManager.GetRepositoryById(repositoryId, true);
-            var serverProperties = _serverPropertyManager.GetPropertiesAsDictionary((string)null);
+            var serverProperties = _serverPropertyManager.GetPropertiesAsDictionary(null);
             var repositoryNamespace = _repositoryManager.GetRepositoryVariableNamespace(repository);
             var context = new RepositoryExecutionContext(
                                                          repository,
@@ -243,7 +243,7 @@ namespace Continua.Modules.Builds.EventHandlers
         public IChangeset DeleteTag(Guid repositoryId, int buildId, string tagName, string tagComment, bool logBuildMessages, bool name, out Result result)
         {
             var repository = _repositoryManager.GetRepositoryById(repositoryId, true);
-            var serverProperties = _serverPropertyManager.GetPropertiesAsDictionary((string)null);
+            var serverProperties = _serverPropertyManager.GetPropertiesAsDictionary(null);
             var repositoryNamespace = _repositoryManager.GetRepositoryVariableNamespace(repository);
             var context = new RepositoryExecutionContext(
                                                          repository,

@@ -131,7 +131,7 @@ namespace Continua.Modules.Builds.Triggers
 		{
 			var config = Mapping<Configuration, EntityDTO>.Map(build.Configuration);
 			log.Debug("Trigger Controller", "Updating Data Cache for build '{0}'", build.Id);
-			session.Resolve<IBuildUIDataCache>().UpdateBuild(((NamedEntityDTO)config).Id, build.Id);
+			session.Resolve<IBuildUIDataCache>().UpdateBuild(config.Id, build.Id);
 		}
 
 		public bool HandledMessageTypes(IMessage message)

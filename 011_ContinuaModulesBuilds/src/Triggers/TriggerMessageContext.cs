@@ -363,13 +363,13 @@ namespace Continua.Modules.Builds.Triggers
         {
             // The root descriptor carries the server host URL and name passed to the constructor.
             // These default to empty strings when they were not supplied.
-            var local = new RootDescriptor((long)0, _serverHostUrl, _serverHostName, false);
+            var local = new RootDescriptor(0, _serverHostUrl, _serverHostName, false);
             Continua.Shared.Variables.VariableNamespace variableNamespace = _trigger?.Configuration?.VariableNamespace;
             // Without a configuration namespace the expression comes back unexpanded, and
             // throwOnError is ignored.
-            if ((object)variableNamespace == null)
+            if (variableNamespace == null)
                 return expression;
-            return new Continua.Querying.QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(variableNamespace, true), (IDescriptor) local, (Func<string, string, IEnumerable<string>>) null, false, true, (Func<string, string>) null).Expand(expression, throwOnError).ToString();
+            return new Continua.Querying.QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(variableNamespace, true), local, null, false, true, null).Expand(expression, throwOnError).ToString();
         }
 
 

@@ -24,7 +24,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
 		{
 			// No author user or file list is set here; files are made separately through
 			// CreateFile, and the extra string is always passed as empty.
-			return new Changeset(_repository, branch, created, userName, (User)null, (IList<SourceFile>)null, changesetReference, comment, parents, triggerBuild, "", orderNumber);
+			return new Changeset(_repository, branch, created, userName, null, null, changesetReference, comment, parents, triggerBuild, "", orderNumber);
 		}
 
 		public IChangesetFile CreateFile(IChangeset changeset, string repositoryPath, string relativePath, string name, DateTime date)
