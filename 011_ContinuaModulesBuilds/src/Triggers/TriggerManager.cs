@@ -333,10 +333,10 @@ namespace Continua.Modules.Builds.Triggers
     /// configuration.
     /// </summary>
     private void TriggerNameExists(Trigger trigger) {
-      int num = _session.Database.Query<Trigger>(true, null, 0, false)
+      int sameNameCount = _session.Database.Query<Trigger>(true, null, 0, false)
         .Count(x => x.Name == trigger.Name && x.Configuration.Id == trigger.Configuration.Id && x.Id != trigger.Id &&
                     !x.Archived);
-      if (num > 0) {
+      if (sameNameCount > 0) {
         throw new Continua.Shared.Exceptions.ValidationException("The trigger name is in use.");
       }
     }

@@ -363,13 +363,13 @@ namespace Continua.Modules.Builds.Triggers
         {
             // The root descriptor carries the server host URL and name passed to the constructor.
             // These default to empty strings when they were not supplied.
-            var local = new RootDescriptor(0, _serverHostUrl, _serverHostName, false);
+            var rootDescriptor = new RootDescriptor(0, _serverHostUrl, _serverHostName, false);
             Continua.Shared.Variables.VariableNamespace variableNamespace = _trigger?.Configuration?.VariableNamespace;
             // Without a configuration namespace the expression comes back unexpanded, and
             // throwOnError is ignored.
             if (variableNamespace == null)
                 return expression;
-            return new Continua.Querying.QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(variableNamespace, true), local, null, false, true, null).Expand(expression, throwOnError).ToString();
+            return new Continua.Querying.QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(variableNamespace, true), rootDescriptor, null, false, true, null).Expand(expression, throwOnError).ToString();
         }
 
 

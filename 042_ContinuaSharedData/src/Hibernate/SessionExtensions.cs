@@ -28,8 +28,8 @@ namespace Continua.Shared.Data.Hibernate
             if (entry == null && entity is INHibernateProxy)
             {
                 // memo is not yet unproxied  => search the entry through the real entity
-                var inhibProxy = entity as INHibernateProxy;
-                var instance = persistenceContext.Unproxy(inhibProxy);
+                var nhibernateProxy = entity as INHibernateProxy;
+                var instance = persistenceContext.Unproxy(nhibernateProxy);
                 entry = persistenceContext.GetEntry(instance);
             }
 
@@ -50,8 +50,8 @@ namespace Continua.Shared.Data.Hibernate
             if (entry == null && entity is INHibernateProxy)
             {
                 // memo is not yet unproxied  => search the entry through the real entity
-                var inhibProxy = entity as INHibernateProxy;
-                var instance = persistenceContext.Unproxy(inhibProxy);
+                var nhibernateProxy = entity as INHibernateProxy;
+                var instance = persistenceContext.Unproxy(nhibernateProxy);
                 entry = persistenceContext.GetEntry(instance);
             }
 
@@ -80,8 +80,8 @@ namespace Continua.Shared.Data.Hibernate
             if (entry == null && entity is INHibernateProxy)
             {
                 // memo is not yet unproxied  => search the entry through the real entity
-                var inhibProxy = entity as INHibernateProxy;
-                var instance = persistenceContext.Unproxy(inhibProxy);
+                var nhibernateProxy = entity as INHibernateProxy;
+                var instance = persistenceContext.Unproxy(nhibernateProxy);
                 entry = persistenceContext.GetEntry(instance);
             }
 
