@@ -339,8 +339,7 @@ namespace Continua.Modules.Builds
             // The permission check runs before any data is read through Dapper.
             _authorizationManager.EnsureHasAllPermissions(configuration, new[] { "Configurations.View" });
             var buildData = new BuildData(_databaseFactory, _log);
-            var buildsPlus = buildData.GetBuildsForConfigurationStatistics(configuration.Id, fetchType, paging);
-            return buildsPlus;
+            return buildData.GetBuildsForConfigurationStatistics(configuration.Id, fetchType, paging);
         }
 
         /// <summary>
@@ -512,8 +511,7 @@ namespace Continua.Modules.Builds
         public IEnumerable<int> GetBuildIdsForConfigurationByState(Guid configId, BuildState state)
         {
             var buildData = new BuildData(_databaseFactory, _log);
-            IEnumerable<int> ids = buildData.GetIdsForConfigurationByBuildState(configId, state);
-            return ids;
+            return buildData.GetIdsForConfigurationByBuildState(configId, state);
         }
 
         /// <summary>

@@ -206,8 +206,7 @@ namespace Continua.Modules.Builds
             // actions.
             requirements.Add(new Expression("$Agent.ServerFileTransport$"));
 
-            var requirementsString = requirements.ToJson();
-            return requirementsString;
+            return requirements.ToJson();
         }
 
         private List<Expression> GetAllActionRequirements()

@@ -290,8 +290,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // Only the last 50 messages are passed as warnings.
                 warningMessages = _buildManager.GetLastXMessages(build.Id, 50);
             }
-            DynamicDescriptor rootDescriptor = RootDescriptorFactory.ForBuild(build, _serverInfo.HostUrl, _serverInfo.HostName, warningMessages, errorMessages);
-            return rootDescriptor;
+            return RootDescriptorFactory.ForBuild(build, _serverInfo.HostUrl, _serverInfo.HostName, warningMessages, errorMessages);
         }
 
         /// <summary>

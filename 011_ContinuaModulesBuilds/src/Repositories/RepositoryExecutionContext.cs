@@ -262,8 +262,7 @@ namespace Continua.Modules.Builds.Repositories
                 var varNamespace = session.Database.Get<VariableNamespace>(_variableNamespace.Id);
                 var descriptor = new RootDescriptor(0, _serverHostUrl, _serverHostName, false);
                 var engine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(varNamespace), descriptor);
-                var result = engine.Expand(expression, throwOnError).ToString();
-                return result;
+                return engine.Expand(expression, throwOnError).ToString();
             }
         }
 

@@ -229,8 +229,7 @@ namespace Continua.Modules.Builds.Services
         {
             try
             {
-                var repositories = _configurationManager.GetRelatedRepositories(projectId, configurationIds).ToList();
-                return repositories;
+                return _configurationManager.GetRelatedRepositories(projectId, configurationIds).ToList();
             }
             catch (Exception ex)
             {
@@ -1117,8 +1116,7 @@ namespace Continua.Modules.Builds.Services
                 }
 
                 // Map the saved configuration            
-                var dto = Mapping<Configuration,ConfigurationDTO>.Map(configuration, UpdatePermissions);
-                return dto;
+                return Mapping<Configuration,ConfigurationDTO>.Map(configuration, UpdatePermissions);
             }
             catch (Exception ex)
             {
@@ -1400,8 +1398,7 @@ namespace Continua.Modules.Builds.Services
                 RemoveUnusedVersions(configuration);
 
                 // Map the saved build event handler
-                var edto = Mapping<BuildEventHandler, BuildEventHandlerDTO>.Map(handler);
-                return edto;
+                return Mapping<BuildEventHandler, BuildEventHandlerDTO>.Map(handler);
             }
             catch (Exception ex)
             {
@@ -1470,8 +1467,7 @@ namespace Continua.Modules.Builds.Services
                     RemoveUnusedVersions(configuration);
                 }
 
-                var edto = Mapping<BuildEventHandler, BuildEventHandlerDTO>.Map(buildEventHandler);
-                return edto;
+                return Mapping<BuildEventHandler, BuildEventHandlerDTO>.Map(buildEventHandler);
             }
             catch (Exception ex)
             {
@@ -1939,8 +1935,7 @@ namespace Continua.Modules.Builds.Services
                 var engine = new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(nameSpace, supportAgents), rootDescriptor, getRepositoryFiles);
 
                 // Return suggestions for the query string
-                var suggestions = engine.GetQuerySuggestions(query);
-                return suggestions;
+                return engine.GetQuerySuggestions(query);
             }
             catch (Exception ex)
             {
@@ -2518,8 +2513,7 @@ namespace Continua.Modules.Builds.Services
                 var buildTags = _buildManager.GetTagsForConfiguration(configuration, true);
                 var dtos = Mapping<BuildTag, BuildTagDTO>.Map(buildTags);
                 var natCompare = new NaturalComparer();
-                var sorted = dtos.OrderBy(x => x.Name, natCompare).ToList();
-                return sorted;
+                return dtos.OrderBy(x => x.Name, natCompare).ToList();
             }
             catch (Exception ex)
             {

@@ -353,8 +353,7 @@ namespace Continua.Modules.Builds.Triggers
                         triggerExplanation += " (project '" + _trigger.Configuration.Project.Name + "')";
                     }
                 }
-                var triggerDescription = "'" + _trigger.Name + "' " + triggerExplanation;
-                return triggerDescription;
+                return "'" + _trigger.Name + "' " + triggerExplanation;
             }
         }
 

@@ -27,8 +27,7 @@ namespace Continua.Modules.Builds.Configurations.Cache
 		private static CacheItemPolicy ViewableConfigsCIP()
 		{
 			// Sliding expiry: the entry stays cached while it is read at least every 20 minutes.
-			CacheItemPolicy cip = new CacheItemPolicy() {SlidingExpiration = TimeSpan.FromMinutes(20.0) };
-			return cip;
+			return new CacheItemPolicy() {SlidingExpiration = TimeSpan.FromMinutes(20.0) };
 		}
 
 		private static readonly object _viewableConfigsLock = new object();

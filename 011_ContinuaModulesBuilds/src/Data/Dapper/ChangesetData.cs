@@ -297,8 +297,7 @@ namespace Continua.Modules.Builds.Data.Dapper
             }
 
             using var b = DatabaseFactory.NewConnection();
-            var results = b.Connection.Query<int>(sql, new { f = filter }).FirstOrDefault();
-            return results;
+            return b.Connection.Query<int>(sql, new { f = filter }).FirstOrDefault();
         }
 
         public int GetCountForBuild(Build build)
@@ -306,8 +305,7 @@ namespace Continua.Modules.Builds.Data.Dapper
             var sql = $"SELECT CAST(COUNT(*) as int) FROM {TableNames.BuildChangeset} WHERE buildid = {build.Id}";
 
             using var b = DatabaseFactory.NewConnection();
-            var count = b.Connection.Query<int>(sql, new { }).FirstOrDefault();
-            return count;
+            return b.Connection.Query<int>(sql, new { }).FirstOrDefault();
         }
 
         public List<ChangesetDTO> GetListForBuild(Build build, Paging paging)

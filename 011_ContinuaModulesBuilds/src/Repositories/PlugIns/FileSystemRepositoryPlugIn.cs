@@ -191,8 +191,7 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
       if (!Recursive)// Not recursive
         args.Add("/lev:1");//look only at the top level of the source tree - do not recurse
 
-      var output = RunProcess(context, args);
-      return output;
+      return RunProcess(context, args);
     }
 
     private Changeset ParseOutput(string output, IChangesetFactory factory, string workingDirectory)
