@@ -55,7 +55,7 @@ namespace Continua.Migrations
         {
             // One schema convention instance with no default schema name is shared by the
             // constraint, foreign key, index and sequence lists and by SchemaConvention.
-            var defaultConven = new DefaultSchemaConvention(new DefaultSchemaNameConvention(null));
+            var defaultSchemaConvention = new DefaultSchemaConvention(new DefaultSchemaNameConvention(null));
 
             // Primary keys declared on individual columns are named by this convention, not by
             // ContinuaConstraintNameConvention.
@@ -63,21 +63,21 @@ namespace Continua.Migrations
             ConstraintConventions = new List<IConstraintConvention>
                                         {
                                            new ContinuaConstraintNameConvention(),
-                                            defaultConven
+                                            defaultSchemaConvention
                                         };
             ForeignKeyConventions = new List<IForeignKeyConvention>
                                         {
                                             new ContinuaForeignKeyNameConvention(),
-                                            defaultConven
+                                            defaultSchemaConvention
                                         };
             IndexConventions = new List<IIndexConvention>
                                    {
                                       new ContinuaIndexNameConvention(),
-                                       defaultConven
+                                       defaultSchemaConvention
                                    };
-            SequenceConventions = new List<ISequenceConvention> { defaultConven };
+            SequenceConventions = new List<ISequenceConvention> { defaultSchemaConvention };
             AutoNameConventions = new List<IAutoNameConvention> { new DefaultAutoNameConvention() };
-            SchemaConvention = defaultConven;
+            SchemaConvention = defaultSchemaConvention;
             RootPathConvention = new DefaultRootPathConvention(null);
         }
 
