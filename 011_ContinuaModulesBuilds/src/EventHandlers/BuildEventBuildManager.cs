@@ -241,7 +241,7 @@ namespace Continua.Modules.Builds.EventHandlers
         {
             // The raw expression is kept as Value, so if expansion fails and throwOnError is
             // false, the caller gets the unexpanded text back with an empty MaskedValue.
-            MaskedString mastString = new MaskedString() { Value = expression, MaskedValue = string.Empty } ;
+            MaskedString maskedString = new MaskedString() { Value = expression, MaskedValue = string.Empty } ;
             try
             {
                 Build build = GetBuild(buildId);
@@ -258,11 +258,11 @@ namespace Continua.Modules.Builds.EventHandlers
                 IDescriptor descriptor = queryEngine.Expand(expression, true);
                 if (descriptor != null)
                 {
-                    mastString.Value = descriptor.ToString();
+                    maskedString.Value = descriptor.ToString();
 
                     if (secureDescriptor.GetValue() != null)
                     {
-                        mastString.MaskedValue = descriptor.ToString();
+                        maskedString.MaskedValue = descriptor.ToString();
                     }
                 }
             }
@@ -274,7 +274,7 @@ namespace Continua.Modules.Builds.EventHandlers
                     throw new Shared.Exceptions.ValidationException($"Could not expand {name} '{expression}' . {exception.Message}");
             }
 
-            return mastString;
+            return maskedString;
         }
         
         private DynamicDescriptor GetBuildDescriptorWithLogMessages(Build build)

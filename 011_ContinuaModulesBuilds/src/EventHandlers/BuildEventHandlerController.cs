@@ -300,7 +300,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
             // CNT-46163 - we don't use GetRuntimeQueryExpansionEngineFromBuildUser method as it 
             // was causing issues when evaluating conditions where 'inherit' was mentioned in the expression.
-            var runTimeENgine = GetRunTimeQueryExpansionEngine(currentBuild);
+            var runTimeEngine = GetRunTimeQueryExpansionEngine(currentBuild);
 
             //**********************************************************
             // Running through all expressions to determine if we met the conditions provided by the user
@@ -308,7 +308,7 @@ namespace Continua.Modules.Builds.EventHandlers
             var conditionsNotMet = new List<string>();
             var conditionsMet = new List<string>();
 
-            var evaluator = new ExpressionEvaluator(runTimeENgine);
+            var evaluator = new ExpressionEvaluator(runTimeEngine);
 
             foreach (var expression in expressions)
             {
