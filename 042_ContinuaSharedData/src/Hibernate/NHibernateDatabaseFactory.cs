@@ -121,31 +121,31 @@ namespace Continua.Shared.Data.Hibernate
                     // Names compare case-insensitively. Only the 2008, 2012 and PostgreSQL names
                     // are accepted; any other dialect, including Sql2005Dialect, stops
                     // initialisation.
-                    if (TryGetDialect(out var file))
+                    if (TryGetDialect(out var dialect))
                     {
-                        if (string.Equals(file, Sql2008Dialect, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(dialect, Sql2008Dialect, StringComparison.OrdinalIgnoreCase))
                         {
                             // SQL Server dates map through DateTime2Convention, and PostgreSQL
                             // dates through TimestampConvention.
                             useDateTime2 = true;
                             _dbType = DatabaseType.SQLServer2008;
                         }
-                        else if (string.Equals(file, Sql2012Dialect, StringComparison.OrdinalIgnoreCase))
+                        else if (string.Equals(dialect, Sql2012Dialect, StringComparison.OrdinalIgnoreCase))
                         {
                             useDateTime2 = true;
                             _dbType = DatabaseType.SQLServer2012;
                         }
-                        else if (string.Equals(file, PostgreSQL, StringComparison.OrdinalIgnoreCase) ||
-                                 string.Equals(file, PostgreSQL81, StringComparison.OrdinalIgnoreCase) ||
-                                 string.Equals(file, PostgreSQL82, StringComparison.OrdinalIgnoreCase) ||
-                                 string.Equals(file, PostgreSQL83, StringComparison.OrdinalIgnoreCase))
+                        else if (string.Equals(dialect, PostgreSQL, StringComparison.OrdinalIgnoreCase) ||
+                                 string.Equals(dialect, PostgreSQL81, StringComparison.OrdinalIgnoreCase) ||
+                                 string.Equals(dialect, PostgreSQL82, StringComparison.OrdinalIgnoreCase) ||
+                                 string.Equals(dialect, PostgreSQL83, StringComparison.OrdinalIgnoreCase))
                         {
                             _dbType = DatabaseType.PostgreSQL;
                             useTimestamp = true;
                         }
                         else
                         {
-                            throw new DatabaseException("An unsupported database dialect " + file +
+                            throw new DatabaseException("An unsupported database dialect " + dialect +
                                                     " was found in the server configuration file.");
                         }
                     }
