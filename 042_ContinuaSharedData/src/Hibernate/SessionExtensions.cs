@@ -36,8 +36,8 @@ namespace Continua.Shared.Data.Hibernate
             object[] oldState = entry.LoadedState;
             object[] currentState = persister.GetPropertyValues(entity);
             // FindDirty returns null, not an empty array, when nothing changed.
-            var dirtyStuff = persister.FindDirty(currentState, oldState, entity, sessionImplementation);
-            return dirtyStuff != null;
+            var dirtyIndexes = persister.FindDirty(currentState, oldState, entity, sessionImplementation);
+            return dirtyIndexes != null;
         }
 
         public static bool IsDirtyProperty(this ISession session, object entity, string propertyName)
