@@ -536,9 +536,9 @@ namespace Continua.Modules.Builds.SharedResourceLocks
 			}
 			if (readLockValueRequired > availableReadLocks)
 			{
-				var duplurStr = readLockValueRequired > 1 ? "s" : string.Empty;
+				var pluralSuffix = readLockValueRequired > 1 ? "s" : string.Empty;
 				result.Message =
-					$"Cannot acquire {readLockValueRequired} read lock{duplurStr} on {itemDescription} as only {availableReadLocks} are available from quota of {quota}. ";
+					$"Cannot acquire {readLockValueRequired} read lock{pluralSuffix} on {itemDescription} as only {availableReadLocks} are available from quota of {quota}. ";
 				if (detectIfBlockedByCurrentBuild)
 				{
 					var availableLocksExcludingCurrentBuild = quota - readLocksAcquiredByCurrentBuild;

@@ -1387,12 +1387,12 @@ namespace Continua.Modules.Builds.Repositories.Changesets
         {
             int commitCount;
             ChangesetTagChangeType tagChangeType = existingChangesetTag == null ? ChangesetTagChangeType.Insert : ChangesetTagChangeType.Update;
-            var changets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.None 
+            var candidateChangesets = tagChangesets.Where(c => c.TagInformationType == TagInfoType.None 
                             || c.TagInformationType==TagInfoType.GitLabMergeRequest
                             || c.TagChangeInfo == null
                             || c.TagChangeInfo?.ChangeType == tagChangeType);
             var orderedChangesets =
-                changets.OrderByDescending(
+                candidateChangesets.OrderByDescending(
                     c => c.Created)
                     .ThenByDescending(c => c.Created);
 
@@ -1416,7 +1416,7 @@ namespace Continua.Modules.Builds.Repositories.Changesets
                 }
                 if (lastTagChangeset != null)
                     createdDate = lastTagChangeset.Created;
-                if (changets.Count() == 1)
+                if (candidateChangesets.Count() == 1)
                 {
                     if (lastTagChangeset != null)
                     {

@@ -304,13 +304,13 @@ namespace Continua.Modules.Builds.Repositories.PlugIns
 
         XmlNodeList versionNodes = changesetNode.SelectNodes("version");
         foreach (XmlNode versionNode in versionNodes) {
-          string virtional = (versionNode.Attributes["virtual"].InnerText);
+          string virtualVersion = (versionNode.Attributes["virtual"].InnerText);
           string path = (versionNode.Attributes["path"].InnerText);
           string fileName = PathUtilities.GetFileName(path);
           string dir = PathUtilities.GetDirectoryName(path);
           // The virtual version value is stored where the Bazaar plug-in stores the revision
           // number.
-          c.Files.Add(new SourceFile(c, workingDirectory, dir, fileName, dateTime, virtional, action, changesetType, user));
+          c.Files.Add(new SourceFile(c, workingDirectory, dir, fileName, dateTime, virtualVersion, action, changesetType, user));
         }
         changesets.Add(c);
       }
