@@ -567,7 +567,7 @@ namespace Continua.Modules.Builds.Actions
             if(string.IsNullOrWhiteSpace(this.WorkingDirectory))
                 throw new ValidationException("Working Directory is required");
             ExpressionUtils.ValidateExpressionPathField(this.WorkingDirectory, "Working Directory", false, true);
-            if(this.TestFiles != null && ((IEnumerable<string>) this.TestFiles).Any<string>((f =>
+            if(this.TestFiles != null && this.TestFiles.Any<string>((f =>
                                                                                                   !string.IsNullOrWhiteSpace(f))))
             {
                 foreach(string testFile in this.TestFiles)

@@ -34,18 +34,18 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             // cases and 1 fixture.
             var metricTotals = new List<IMetricTotalInfo>
             {
-                context.CreateMetricTotal("UnitTests", "FixtureCount", (decimal)testCounts.FixtureCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "CaseCount", (decimal)testCounts.CaseCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "FixtureCount", testCounts.FixtureCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "CaseCount", testCounts.CaseCount, MetricType.Integer),
                 context.CreateMetricTotal("UnitTests", "TotalTime", testCounts.TotalTime, MetricType.Time),
-                context.CreateMetricTotal("UnitTests", "Passed", (decimal)testCounts.PassedCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Failed", (decimal)testCounts.FailedCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Error", (decimal)testCounts.ErrorCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "NotRun", (decimal)testCounts.NotRunCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Inconclusive", (decimal)testCounts.InconclusiveCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Ignored", (decimal)testCounts.IgnoredCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Skipped", (decimal)testCounts.SkippedCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Invalid", (decimal)testCounts.InvalidCount, MetricType.Integer),
-                context.CreateMetricTotal("UnitTests", "Shelved", (decimal)0, MetricType.Integer)
+                context.CreateMetricTotal("UnitTests", "Passed", testCounts.PassedCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Failed", testCounts.FailedCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Error", testCounts.ErrorCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "NotRun", testCounts.NotRunCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Inconclusive", testCounts.InconclusiveCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Ignored", testCounts.IgnoredCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Skipped", testCounts.SkippedCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Invalid", testCounts.InvalidCount, MetricType.Integer),
+                context.CreateMetricTotal("UnitTests", "Shelved", 0, MetricType.Integer)
             };
 
             // The Shelved metric above is always 0; the shelved count from UnitTestHelper goes

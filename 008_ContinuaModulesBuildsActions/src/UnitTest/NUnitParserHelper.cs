@@ -142,7 +142,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
             // If no suite gave a fixture name, the test case's own name is used instead. This
             // writes to the passed-in name object, and Value throws if the "name" attribute is
             // missing.
-            nUnitTestName.FixtureName = nUnitTestName.FixtureName ?? (string)testCase.Attribute("name").Value;
+            nUnitTestName.FixtureName = nUnitTestName.FixtureName ?? testCase.Attribute("name").Value;
             IUnitTestInfo unitTest = null;
             switch (unitTestMajorVersion)
             {
