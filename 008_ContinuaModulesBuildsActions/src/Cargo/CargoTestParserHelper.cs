@@ -163,8 +163,7 @@ namespace Continua.Modules.Builds.Actions.Cargo
                         case "ignored":
                             passedTest = false;
                             testResult = BuildStepUnitTestResult.Inconclusive;
-                            string reason = ignoreReason;
-                            resultState = string.IsNullOrEmpty(reason) ? "Ignored" : "Ignored: " + reason;
+                            resultState = string.IsNullOrEmpty(ignoreReason) ? "Ignored" : "Ignored: " + ignoreReason;
                             // Ignored tests are reported but excluded from result analysis, and
                             // are counted as both NotRun and Ignored.
                             analyzeResult = false;
