@@ -133,12 +133,11 @@ namespace Continua.Shared.PropertyCollectors.PlugIns
                 var fullRuntime = string.IsNullOrWhiteSpace(baseNamespace) ? runtime : baseNamespace + "." + runtime;
                 foreach (var propertyName in propertyNames)
                 {
-                    var temp = new PropertyDTO(fullRuntime,
-                                               propertyName,
-                                               string.Empty,
-                                               string.Empty,
-                                               ElementType.Text);
-                    list.Add(temp);
+                    list.Add(new PropertyDTO(fullRuntime,
+                                             propertyName,
+                                             string.Empty,
+                                             string.Empty,
+                                             ElementType.Text));
                 }
             }
 
