@@ -61,20 +61,20 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
         /// </summary>
         public override IList<PropertyInfo> GetPropertyValues(string @namespace)
         {
-            var listOfMachines = new List<PropertyInfo>();
-            listOfMachines.Add(new PropertyInfo(@namespace, "DataSharePath", UNCSharePath));
+            var properties = new List<PropertyInfo>();
+            properties.Add(new PropertyInfo(@namespace, "DataSharePath", UNCSharePath));
 
             // Add default setting
             PropertyInfo forceSSH = new PropertyInfo(@namespace, "ForceSSH", "False");
-            listOfMachines.Add(forceSSH);
+            properties.Add(forceSSH);
 
             // Assume UNC available.  If we are wrong we will find out when running test for ssh availablility
             PropertyInfo useUNC = new PropertyInfo(@namespace, "UNCAvailable", "True", ElementType.Text, true);
-            listOfMachines.Add(useUNC);
+            properties.Add(useUNC);
 
 
             PropertyInfo useSSH = new PropertyInfo(@namespace, "SSHAvailable", "False", ElementType.Text, true);
-            listOfMachines.Add(useSSH);
+            properties.Add(useSSH);
 
 
 
@@ -119,7 +119,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
                 Log.Write.Debug("Server File Transport", "Failed to connect over SSH. Exception: {0}", e.Message);
             }
 
-            return listOfMachines;
+            return properties;
         }
 
         public override string Description => "Determines which method the Agent uses to transfer files to and from the Server: UNC or SSH. Defaults to UNC if the agent can access the server's share";

@@ -472,16 +472,16 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
 					return null;
 				}
 
-				string temp = Path.Combine(path, ExecutableFileName);
+				string executablePath = Path.Combine(path, ExecutableFileName);
 
-				if (!File.Exists(temp))
+				if (!File.Exists(executablePath))
 				{
-					Log.Write.Debug("Visual Studio PlugIn", "The file '{0}' for Visual Studio '{1}' does not exist", temp, VersionNumber);
+					Log.Write.Debug("Visual Studio PlugIn", "The file '{0}' for Visual Studio '{1}' does not exist", executablePath, VersionNumber);
 					return null;
 				}
 
-				Log.Write.Debug("Visual Studio PlugIn", "The file '{0}' for Visual Studio '{1}' exists", temp, VersionNumber);
-				return temp;
+				Log.Write.Debug("Visual Studio PlugIn", "The file '{0}' for Visual Studio '{1}' exists", executablePath, VersionNumber);
+				return executablePath;
 			}
 			catch (Exception e)
 			{
