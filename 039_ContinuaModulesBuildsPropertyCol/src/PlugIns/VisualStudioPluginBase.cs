@@ -107,8 +107,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
 				{
 					Microsoft.Win32.RegistryKey lm = Microsoft.Win32.Registry.LocalMachine;
 
-					string temp = registryKey + @"\Setup";
-					Microsoft.Win32.RegistryKey keyVisialStudioSetup = lm.OpenSubKey(temp);
+					Microsoft.Win32.RegistryKey keyVisialStudioSetup = lm.OpenSubKey(registryKey + @"\Setup");
 
 					if (keyVisialStudioSetup != null)
 					{
