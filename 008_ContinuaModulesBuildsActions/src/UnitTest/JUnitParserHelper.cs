@@ -214,11 +214,11 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     var name = string.Empty;
                     var fixtureName = string.Empty;
                     bool passed;
-                    BuildStepUnitTestResult tr;
-                    var time2 = 0M;
+                    BuildStepUnitTestResult testResult;
+                    var testTime = 0M;
                     var err = string.Empty;
                     var failMessage = string.Empty;
-                    var result2 = string.Empty;
+                    var stackTrace = string.Empty;
 
                     if (testcaseElement.HasAttribute("name"))
                     {
@@ -227,9 +227,9 @@ namespace Continua.Modules.Builds.Actions.UnitTest
 
                     // Unlike the suite time, a case time that will not parse falls back to 0
                     // instead of failing the report.
-                    if (testcaseElement.HasAttribute("time") && !decimal.TryParse(testcaseElement.Attribute("time").Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out time2))
+                    if (testcaseElement.HasAttribute("time") && !decimal.TryParse(testcaseElement.Attribute("time").Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out testTime))
                     {
-                        time2 = 0;
+                        testTime = 0;
                     }
 
                     // Underscores in test names are shown as spaces, so "adds_two_numbers" becomes
@@ -270,31 +270,31 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     if (errorElement != null)
                     {
                         passed = false;
-                        tr = BuildStepUnitTestResult.Error;
+                        testResult = BuildStepUnitTestResult.Error;
 
                         if (errorElement.HasAttribute("message"))
                         {
                             failMessage = errorElement.Attribute("message").Value;
                         }
 
-                        result2 = errorElement.Value;
+                        stackTrace = errorElement.Value;
                     }
                     else if (failureElement != null)
                     {
                         passed = false;
-                        tr = BuildStepUnitTestResult.Failure;
+                        testResult = BuildStepUnitTestResult.Failure;
 
                         if (failureElement.HasAttribute("message"))
                         {
                             failMessage = failureElement.Attribute("message").Value;
                         }
 
-                        result2 = failureElement.Value;
+                        stackTrace = failureElement.Value;
                     }
                     else if (skipElement != null)
                     {
                         passed = false;
-                        tr = BuildStepUnitTestResult.NotRunWithDescription;
+                        testResult = BuildStepUnitTestResult.NotRunWithDescription;
                         shelvedBy = "Skipped";
                         isShelved = false;
 
@@ -303,29 +303,29 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                             failMessage = skipElement.Attribute("message").Value;
                         }
 
-                        result2 = skipElement.Value;
+                        stackTrace = skipElement.Value;
                     }
                     else if (ignoreElement != null)
                     {
                         passed = false;
                         isShelved = false;
-                        tr = BuildStepUnitTestResult.NotRunWithDescription;
+                        testResult = BuildStepUnitTestResult.NotRunWithDescription;
                         shelvedBy = "Ignored";
                         if (ignoreElement.HasAttribute("message"))
                         {
                             failMessage = ignoreElement.Attribute("message").Value;
                         }
 
-                        result2 = ignoreElement.Value;
+                        stackTrace = ignoreElement.Value;
                     }
                     else
                     {
                         passed = true;
-                        tr = BuildStepUnitTestResult.Success;
+                        testResult = BuildStepUnitTestResult.Success;
                     }
 
                     unitTests.Add(context.CreateUnitTest(assemblyName, fixtureName, classname,
-                        name, passed, tr, isShelved, time2, failMessage, result2, shelvedBy));
+                        name, passed, testResult, isShelved, testTime, failMessage, stackTrace, shelvedBy));
                 }
             }
 
