@@ -216,7 +216,6 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     bool passed;
                     BuildStepUnitTestResult testResult;
                     var testTime = 0M;
-                    var err = string.Empty;
                     var failMessage = string.Empty;
                     var stackTrace = string.Empty;
 
