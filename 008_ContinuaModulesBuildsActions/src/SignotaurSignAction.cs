@@ -534,12 +534,12 @@ public class SignotaurSignAction : SignotaurBaseAction
             context.SendLogMessage(new Message(MessageStatusType.Error, "Signing Server URL is required"));
             hasErrors = true;
         }
-        else if (!Uri.TryCreate(signServer, UriKind.Absolute, out Uri result) || result == null)
+        else if (!Uri.TryCreate(signServer, UriKind.Absolute, out Uri signServerUri) || signServerUri == null)
         {
             context.SendLogMessage(new Message(MessageStatusType.Error, "Signing Server URL is invalid"));
             hasErrors = true;
         }
-        else if (!string.Equals(result.Scheme, "https", StringComparison.InvariantCultureIgnoreCase))
+        else if (!string.Equals(signServerUri.Scheme, "https", StringComparison.InvariantCultureIgnoreCase))
         {
             context.SendLogMessage(new Message(MessageStatusType.Error, "Signing Server URL must be https"));
             hasErrors = true;
@@ -583,7 +583,7 @@ public class SignotaurSignAction : SignotaurBaseAction
                 hasErrors = true;
             }
 
-            if (!Uri.TryCreate(timestampServer, UriKind.Absolute, out Uri result2) || result2 == null)
+            if (!Uri.TryCreate(timestampServer, UriKind.Absolute, out Uri timestampUri) || timestampUri == null)
             {
                 context.SendLogMessage(new Message(MessageStatusType.Error, "Timestamp Server URL is invalid"));
                 hasErrors = true;
@@ -595,7 +595,7 @@ public class SignotaurSignAction : SignotaurBaseAction
             // Each fallback URL is checked separately, and each bad one logs its own error.
             foreach (var serverUrl in fallbackTimetampServerURLS)
             {
-                if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out Uri result3) || result3 == null)
+                if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out Uri fallbackUri) || fallbackUri == null)
                 {
                     context.SendLogMessage(new Message(MessageStatusType.Error, "Fallback Timestamp Server URL is invalid"));
                     hasErrors = true;
