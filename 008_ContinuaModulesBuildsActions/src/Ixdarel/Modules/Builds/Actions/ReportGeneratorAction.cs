@@ -443,7 +443,7 @@ namespace Continua.Modules.Builds.Actions
             {
                 // A maskedValue is passed so that secret values expanded from variables are hidden
                 // in logs, while the real value goes to the process.
-                arguments.AddWithValue("-reports", value, QuoteType.Always, false, maskedValue: maskedValue); // BMX-680, BMX-589
+                arguments.AddWithValue("-reports", value, QuoteType.Always, false, maskedValue: maskedValue);
             }
 
 
@@ -458,7 +458,7 @@ namespace Continua.Modules.Builds.Actions
                 if (!String.IsNullOrWhiteSpace(targetDirectoryValue))
                 {
                     arguments.AddWithValue("-targetdir", targetDirectoryValue, QuoteType.Always, false,
-                        maskedValue: maskedTargetDirectoryValue); // BMX-680, BMX-589
+                        maskedValue: maskedTargetDirectoryValue);
                 }
             }
 
@@ -486,7 +486,7 @@ namespace Continua.Modules.Builds.Actions
                 }
 
                 // The value is left unquoted: enum names hold no spaces or separators.
-                arguments.AddWithValue("-reporttypes", reportTypeValue, QuoteType.None, false); // BMX-680, BMX-589
+                arguments.AddWithValue("-reporttypes", reportTypeValue, QuoteType.None, false);
             }
 
 
@@ -497,7 +497,7 @@ namespace Continua.Modules.Builds.Actions
                 if (!String.IsNullOrWhiteSpace(value2))
                 {
                     arguments.AddWithValue("-sourcedirs", value2, QuoteType.Always, false,
-                        maskedValue: maskedValue2); // BMX-680, BMX-589
+                        maskedValue: maskedValue2);
                 }
             }
 
@@ -511,7 +511,7 @@ namespace Continua.Modules.Builds.Actions
                 if (!String.IsNullOrWhiteSpace(historyDirectoryValue))
                 {
                     arguments.AddWithValue("-historydir", historyDirectoryValue, QuoteType.Always, false,
-                        maskedValue: maskedHistoryDirectoryValue); // BMX-680, BMX-589
+                        maskedValue: maskedHistoryDirectoryValue);
                 }
             }
 
@@ -521,7 +521,7 @@ namespace Continua.Modules.Builds.Actions
                 if (!String.IsNullOrWhiteSpace(value3))
                 {
                     arguments.AddWithValue("-assemblyfilters", value3, QuoteType.Always, false,
-                        maskedValue: maskedValue3); // BMX-680, BMX-589
+                        maskedValue: maskedValue3);
                 }
             }
 
@@ -532,7 +532,7 @@ namespace Continua.Modules.Builds.Actions
                 if (!String.IsNullOrWhiteSpace(value4))
                 {
                     arguments.AddWithValue("-classfilters", value4, QuoteType.Always, false,
-                        maskedValue: maskedValue4); // BMX-680, BMX-589
+                        maskedValue: maskedValue4);
                 }
             }
 
@@ -544,7 +544,7 @@ namespace Continua.Modules.Builds.Actions
                 if (!String.IsNullOrWhiteSpace(tagValue))
                 {
                     arguments.AddWithValue("-tag", tagValue, QuoteType.Always, false,
-                        maskedValue: maskedTagValue); // BMX-680, BMX-589
+                        maskedValue: maskedTagValue);
                 }
             }
 
@@ -885,7 +885,7 @@ namespace Continua.Modules.Builds.Actions
         /// <inheritdoc />
         protected override void OnExecutionComplete(IBuildSteppingContext context, ref int exitCode)
         {
-            // #3845 - Just check the settings
+            // Just check the settings
             if (!AutoReport)
             {
                 return;
@@ -1075,7 +1075,6 @@ namespace Continua.Modules.Builds.Actions
         /// <returns></returns>
         private Dictionary<string, List<string>> GetUnSupportedFormats()
         {
-            // BMX-1321
             NuGetVersion reportGeneratorVersion = GetReportGeneratorVersion(Version);
             var result = new Dictionary<string, List<string>>();
             // The checks go from newest threshold to oldest. Each early return means every older
