@@ -438,12 +438,12 @@ namespace Continua.Modules.Builds.Actions
             // The final argument names the field for masking and expansion. Reports are joined
             // with ";" into a single quoted value, because ReportGenerator takes one -reports
             // argument.
-            string value = ArrayToString(context, Reports, ";", out string maskedValue, true, "Reports");
-            if (!String.IsNullOrWhiteSpace(value))
+            string reportsValue = ArrayToString(context, Reports, ";", out string maskedReportsValue, true, "Reports");
+            if (!String.IsNullOrWhiteSpace(reportsValue))
             {
                 // A maskedValue is passed so that secret values expanded from variables are hidden
                 // in logs, while the real value goes to the process.
-                arguments.AddWithValue("-reports", value, QuoteType.Always, false, maskedValue: maskedValue);
+                arguments.AddWithValue("-reports", reportsValue, QuoteType.Always, false, maskedValue: maskedReportsValue);
             }
 
 
@@ -492,12 +492,12 @@ namespace Continua.Modules.Builds.Actions
 
             if ((SourceDirectories != null) && (SourceDirectories.Any()))
             {
-                string value2 = ArrayToString(context, SourceDirectories, ";", out string maskedValue2, true,
+                string sourceDirectoriesValue = ArrayToString(context, SourceDirectories, ";", out string maskedSourceDirectoriesValue, true,
                     "Source Directories");
-                if (!String.IsNullOrWhiteSpace(value2))
+                if (!String.IsNullOrWhiteSpace(sourceDirectoriesValue))
                 {
-                    arguments.AddWithValue("-sourcedirs", value2, QuoteType.Always, false,
-                        maskedValue: maskedValue2);
+                    arguments.AddWithValue("-sourcedirs", sourceDirectoriesValue, QuoteType.Always, false,
+                        maskedValue: maskedSourceDirectoriesValue);
                 }
             }
 
@@ -517,22 +517,22 @@ namespace Continua.Modules.Builds.Actions
 
             if ((Filters != null) && (Filters.Any()))
             {
-                string value3 = ArrayToString(context, Filters, ";", out string maskedValue3, true, "Filters");
-                if (!String.IsNullOrWhiteSpace(value3))
+                string assemblyFiltersValue = ArrayToString(context, Filters, ";", out string maskedAssemblyFiltersValue, true, "Filters");
+                if (!String.IsNullOrWhiteSpace(assemblyFiltersValue))
                 {
-                    arguments.AddWithValue("-assemblyfilters", value3, QuoteType.Always, false,
-                        maskedValue: maskedValue3);
+                    arguments.AddWithValue("-assemblyfilters", assemblyFiltersValue, QuoteType.Always, false,
+                        maskedValue: maskedAssemblyFiltersValue);
                 }
             }
 
             if ((ClassFilters != null) && (ClassFilters.Any()))
             {
                 // Class filters reuse the "Filters" label for expansion and masking messages.
-                string value4 = ArrayToString(context, ClassFilters, ";", out string maskedValue4, true, "Filters");
-                if (!String.IsNullOrWhiteSpace(value4))
+                string classFiltersValue = ArrayToString(context, ClassFilters, ";", out string maskedClassFiltersValue, true, "Filters");
+                if (!String.IsNullOrWhiteSpace(classFiltersValue))
                 {
-                    arguments.AddWithValue("-classfilters", value4, QuoteType.Always, false,
-                        maskedValue: maskedValue4);
+                    arguments.AddWithValue("-classfilters", classFiltersValue, QuoteType.Always, false,
+                        maskedValue: maskedClassFiltersValue);
                 }
             }
 
