@@ -33,13 +33,13 @@ namespace Continua.Modules.Builds.Actions
                 if (string.IsNullOrEmpty(version))
                 {
                     // The segment between the last two backslashes is taken; with only one
-                    // backslash, index2 is -1 and the whole text before it is used.
-                    var index1 = path.LastIndexOf(@"\");
-                    if (index1 > -1)
+                    // backslash, parentSeparatorIndex is -1 and the whole text before it is used.
+                    var lastSeparatorIndex = path.LastIndexOf(@"\");
+                    if (lastSeparatorIndex > -1)
                     {
-                        var t = path.Substring(0, index1);
-                        var index2 = t.LastIndexOf(@"\");
-                        version = t.Substring(index2 + 1);
+                        var parentPath = path.Substring(0, lastSeparatorIndex);
+                        var parentSeparatorIndex = parentPath.LastIndexOf(@"\");
+                        version = parentPath.Substring(parentSeparatorIndex + 1);
                     }
                 }
             }

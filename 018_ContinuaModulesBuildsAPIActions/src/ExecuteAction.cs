@@ -380,10 +380,10 @@ namespace Continua.Modules.Builds.API.Actions
 					variables[key] = b.Project.Name;
 				}
 
-				var variables1 = context.Variables;
-				if (variables1 != null)
+				var contextVariables = context.Variables;
+				if (contextVariables != null)
 				{
-					foreach (VariableInfo var in variables1)
+					foreach (VariableInfo var in contextVariables)
 					{
 						key = preferred + "Variable." + var.Name;
 
@@ -1224,8 +1224,8 @@ namespace Continua.Modules.Builds.API.Actions
 					}
 				}
 
-				var writer2 = new ContextXmlFileWriterV2(context);
-				writer2.GenerateContextFile(expandedFilename, false, variables);
+				var writer = new ContextXmlFileWriterV2(context);
+				writer.GenerateContextFile(expandedFilename, false, variables);
 			}
 			catch (Exception e)
 			{

@@ -55,61 +55,61 @@ namespace Continua.Modules.Builds.Actions.BowerActions
 
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
         {
-            var arguments1 = new ProcessArguments();
+            var bowerArguments = new ProcessArguments();
             var command = GetCommandPath(context);
             // The bower path is fully quoted so paths with spaces survive the shell.
-            arguments1.Add(command, QuoteType.QuoteAll);
-            arguments1.Add("install");
+            bowerArguments.Add(command, QuoteType.QuoteAll);
+            bowerArguments.Add("install");
             // With no endpoints, bower installs the dependencies
             // listed in the directory's bower.json.
             if (Endpoints != null && Endpoints.Length != 0)
             {
                 foreach (var endpoint in context.ExpandSafeStrings(Endpoints, "Endpoints"))
                 {
-                    arguments1.Add(endpoint, QuoteType.QuoteAll);
+                    bowerArguments.Add(endpoint, QuoteType.QuoteAll);
                 }
             }
 
             if (SaveDependency)
             {
-                arguments1.Add("--save");
+                bowerArguments.Add("--save");
             }
             if (SaveDevDependency)
             {
-                arguments1.Add("--save-dev");
+                bowerArguments.Add("--save-dev");
             }
             if (SaveExact)
             {
-                arguments1.Add("--save-exact");
+                bowerArguments.Add("--save-exact");
             }
             if (Production)
             {
-                arguments1.Add("--production");
+                bowerArguments.Add("--production");
             }
             if (ForceLatest)
             {
-                arguments1.Add("--force-latest");
+                bowerArguments.Add("--force-latest");
             }
 
             // Silent wins over verbose; verbose only applies when output is logged.
             if (!LogStandardOutput)
             {
-                arguments1.Add("--silent");
+                bowerArguments.Add("--silent");
             }
             else if (VerboseLogging)
             {
-                arguments1.Add("--verbose");
+                bowerArguments.Add("--verbose");
             }
 
             // Interactive prompts are disabled so the step cannot hang waiting for input, and
             // color codes would clutter the log.
-            arguments1.AddWithValue("--config.interactive", "false", "=");
-            arguments1.AddWithValue("--config.color", "false", "=");
+            bowerArguments.AddWithValue("--config.interactive", "false", "=");
+            bowerArguments.AddWithValue("--config.color", "false", "=");
 
             var cmdArguments = new ProcessArguments();
             // The whole bower command is passed as one argument to "/c" so the shell runs it and
             // exits.
-            cmdArguments.AddWithValue("/c", arguments1.ToString());
+            cmdArguments.AddWithValue("/c", bowerArguments.ToString());
             return cmdArguments;
         }
 

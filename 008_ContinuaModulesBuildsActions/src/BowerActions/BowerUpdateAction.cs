@@ -36,39 +36,39 @@ namespace Continua.Modules.Builds.Actions.BowerActions
 
         protected override ProcessArguments GetCommandLine(IBuildSteppingContext context)
         {
-            var arguments1 = new ProcessArguments();
+            var bowerArguments = new ProcessArguments();
             var command = GetCommandPath(context);
-            arguments1.Add(command, QuoteType.QuoteAll);
-            arguments1.Add("update");
+            bowerArguments.Add(command, QuoteType.QuoteAll);
+            bowerArguments.Add("update");
             // Added unquoted so several space-separated names become separate bower arguments; an
             // empty value updates all packages.
-            arguments1.Add(PackageNames);
+            bowerArguments.Add(PackageNames);
             if (Production)
             {
-                arguments1.Add("--production");
+                bowerArguments.Add("--production");
             }
             if (ForceLatest)
             {
-                arguments1.Add("--force-latest");
+                bowerArguments.Add("--force-latest");
             }
 
             if (!LogStandardOutput)
             {
-                arguments1.Add("--silent");
+                bowerArguments.Add("--silent");
             }
             else if (VerboseLogging)
             {
-                arguments1.Add("--verbose");
+                bowerArguments.Add("--verbose");
             }
 
             // Prompts are turned off so the build cannot stall, and color is off to keep escape
             // codes out of the log.
-            arguments1.AddWithValue("--config.interactive", "false", "=");
-            arguments1.AddWithValue("--config.color", "false", "=");
+            bowerArguments.AddWithValue("--config.interactive", "false", "=");
+            bowerArguments.AddWithValue("--config.color", "false", "=");
 
             var cmdArguments = new ProcessArguments();
             // The shell runs the assembled bower command as a single "/c" argument and then exits.
-            cmdArguments.AddWithValue("/c", arguments1.ToString());
+            cmdArguments.AddWithValue("/c", bowerArguments.ToString());
             return cmdArguments;
         }
 

@@ -295,11 +295,11 @@ e.g. when matching 'Err: 6; Warn: 14' with the regular expression 'Err: (?:\d+);
 
                                 break;
                             case SSHRunScriptOption.Commands:
-                                var runner1 = new SSHCommandRunner(ssh, context, name, MatchOutputVariables, ScriptTimeoutInMilliseconds);
+                                var commandsRunner = new SSHCommandRunner(ssh, context, name, MatchOutputVariables, ScriptTimeoutInMilliseconds);
                                 // Each line is expanded separately. Masked values stay hidden in
                                 // the log but are sent to the host unmasked.
                                 var scriptArray = context.ExpandStringsWithMask(Script, nameof(Script));
-                                exitCode = runner1.RunCommands(scriptArray, FailOnNonZeroExitCode, ignoreExitCodes, ContinueRunningNextOnFailure);
+                                exitCode = commandsRunner.RunCommands(scriptArray, FailOnNonZeroExitCode, ignoreExitCodes, ContinueRunningNextOnFailure);
                                 break;
                             default:
                                 throw new ArgumentOutOfRangeException();

@@ -623,14 +623,14 @@ namespace Continua.Modules.Builds.Actions.Deployment.Azure.Storage.Blob
             {
                 if (!string.IsNullOrWhiteSpace(meta))
                 {
-                    string meta2 = meta.Trim();
+                    string metaDataEntry = meta.Trim();
                 
-                    if (meta2.Contains(" "))
+                    if (metaDataEntry.Contains(" "))
                     {
-                        meta2 = "\"" + meta2 + "\"";
+                        metaDataEntry = "\"" + metaDataEntry + "\"";
                     }
 
-                    metaDataValues += meta2 + " ";
+                    metaDataValues += metaDataEntry + " ";
                 }
             }
 
