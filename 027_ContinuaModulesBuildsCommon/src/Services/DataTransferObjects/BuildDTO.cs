@@ -19,13 +19,13 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     {
       // Collections start empty so callers can enumerate or add without null checks; Branches,
       // Reports, Variables and the log lists are not initialised and stay null until set.
-      this.StatusHistory = (IList<BuildStatusDTO>) new List<BuildStatusDTO>();
-      this.Comments = (IList<CommentDTO>) new List<CommentDTO>();
-      this.Stages = (IList<StageDTO>) new List<StageDTO>();
-      this.Changesets = (IList<ChangesetDTO>) new List<ChangesetDTO>();
-      this.Metrics = (IList<MetricTotalDTO>) new List<MetricTotalDTO>();
+      this.StatusHistory = new List<BuildStatusDTO>();
+      this.Comments = new List<CommentDTO>();
+      this.Stages = new List<StageDTO>();
+      this.Changesets = new List<ChangesetDTO>();
+      this.Metrics = new List<MetricTotalDTO>();
       this.UnitTests = PageableEnumeration<UnitTestDTO>.Empty;
-      this.Tags = (IList<BuildTagDTO>) new List<BuildTagDTO>();
+      this.Tags = new List<BuildTagDTO>();
       this.StartedFromBuildId = new int?();
     }
 
@@ -310,8 +310,8 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     {
       if (RunningActionId.HasValue)
       {
-        string str = String.IsNullOrEmpty(RunningActionMessage) ? string.Empty : string.Format(" - {0}", (object) RunningActionMessage);
-        return string.Format("Running Action [ {0} ]{1}", (object) RunningActionName, (object) str);
+        string str = String.IsNullOrEmpty(RunningActionMessage) ? string.Empty : string.Format(" - {0}", RunningActionMessage);
+        return string.Format("Running Action [ {0} ]{1}", RunningActionName, str);
       }
       return StatusMessage;
     }

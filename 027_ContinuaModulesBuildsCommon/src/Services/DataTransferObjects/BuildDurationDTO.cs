@@ -25,7 +25,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
       timeSpan = buildDto != null && buildDto.Started.HasValue ? (buildDto.Finished.HasValue ? buildDto.Finished.Value - buildDto.Started.Value : DateTime.UtcNow - buildDto.Started.Value) : new TimeSpan(0L);
       SinceFirstStageStart = new TimeSpanDTO(timeSpan);
       // TimeOnQueue is held in milliseconds, so 90000 becomes 1.5 minutes.
-      TimeSpan timeFromMillis = TimeSpan.FromMilliseconds((double) (buildDto?.TimeOnQueue ?? 0L));
+      TimeSpan timeFromMillis = TimeSpan.FromMilliseconds(buildDto?.TimeOnQueue ?? 0L);
       OnQueue = new TimeSpanDTO(timeFromMillis);
       TimeSpan runningTime = new TimeSpan(0L);
       if (buildDto != null)

@@ -17,7 +17,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
   {
     public BuildEventHandlerDTO()
     {
-      this.EventConditions = (IList<ExpressionDTO>) new List<ExpressionDTO>();
+      this.EventConditions = new List<ExpressionDTO>();
     }
 
     public BuildEventHandlerDTO(string name, string description, PlugInDTO plugInDTO)
@@ -88,7 +88,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     /// </summary>
     public override object Clone()
     {
-      return (object) new BuildEventHandlerDTO(this.Name, this.Description, this.PlugIn == null ? (PlugInDTO) null : (PlugInDTO) this.PlugIn.Clone());
+      return new BuildEventHandlerDTO(this.Name, this.Description, this.PlugIn == null ? null : (PlugInDTO) this.PlugIn.Clone());
     }
   }
 }
