@@ -307,7 +307,7 @@ namespace Continua.Modules.Builds.Agent
                     {
                         try
                         {
-                            steppingContext.SetCurrentAction((Action)args.Action);
+                            steppingContext.SetCurrentAction(args.Action);
 
                             string existingName = args.Action.GetExpandedName();
 

@@ -64,7 +64,7 @@ namespace Continua.Modules.Builds.Agent
             }
             else
             {
-                _log.Debug("Agent Register", "Create ServiceClient with hostname '{0}' and port '{1}'.", registrationHost, (int)registrationPort);
+                _log.Debug("Agent Register", "Create ServiceClient with hostname '{0}' and port '{1}'.", registrationHost, registrationPort);
 #pragma warning disable IDE0056
                 serviceClient = ServiceClientFactory<IAgentRegistrationService>.CreateIPClientWithCachedFactory(new AgentSystemIdentity(), registrationHost, registrationPort);
 #pragma warning restore IDE0056
