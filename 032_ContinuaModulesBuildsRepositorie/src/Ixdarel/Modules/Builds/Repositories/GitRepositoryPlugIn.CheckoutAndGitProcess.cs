@@ -560,7 +560,7 @@ namespace Continua.Modules.Builds.Repositories
         {
             // A repository counts as partially initialised until at least one changeset has been
             // recorded (ID 1 or more).
-            return context.LastChangeSetID < 1;
+            return context.LastChangeSetID < (int)GitInitialChangesetLoadStatus.NormalLoad;
         }
     }
 }
