@@ -72,7 +72,7 @@ namespace Continua.Modules.Builds.Agent
             // Each task takes a name, an interval and a callback; the last argument is a further
             // time span per task, for example twelve seconds for registration against a thirty
             // second interval.
-            appScheduler.AddTask("Registration", TimeSpan.FromSeconds(30), registration.Register, TimeSpan.FromSeconds(12));
+            appScheduler.AddTask("Registration", TimeSpan.FromSeconds(Constants.SecondsBetweenRegistrationOfAgent), registration.Register, TimeSpan.FromSeconds(12));
             // Pending builds are polled every three seconds, the shortest interval of the three
             // tasks.
             appScheduler.AddTask("ProcessPending", TimeSpan.FromSeconds(3), buildController.ProcessPending, TimeSpan.FromMinutes(1));
