@@ -31,9 +31,10 @@ using Newtonsoft.Json;
 namespace Continua.Web.Builds.Controllers
 {
     /// <summary>
-    /// Actions of BuildsController.6.cs that repeat, with the same parameters, DeleteBuild
-    /// (BuildsController.2.cs), RequeueStage (BuildsController.3.cs) and EndQuietPeriod
-    /// (BuildsController.4.cs); those fuller copies are built and this file stays out of the build.
+    /// Actions of BuildsController.BuildView.cs that repeat, with the same parameters, DeleteBuild
+    /// (BuildsController.SectionsArtifactsAndComments.cs), RequeueStage
+    /// (BuildsController.RequeueAndStages.cs) and EndQuietPeriod (BuildsController.Log.cs); those
+    /// fuller copies are built and this file stays out of the build.
     /// </summary>
     public partial class BuildsController : BuildsModuleController
     {
