@@ -341,8 +341,7 @@ namespace Continua.Shared.Descriptors
                 throw new QueryException("Too many parameters provided for UTC function on '" + parent.FullPath + "'");
             }
 
-            DateTime utc = objDate.ToUniversalTime();
-            return utc;
+            return objDate.ToUniversalTime();
         }
 
         //NOTE: minvalue is returned if we have no date (don't throw)

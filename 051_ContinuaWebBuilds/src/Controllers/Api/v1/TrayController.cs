@@ -23,9 +23,7 @@ namespace Continua.Web.Builds.Controllers.Api.v1
         [HttpGet]
         public HttpResponseMessage GetViewableConfigurations(bool all)
         {
-            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
-
-            return response;
+            return new HttpResponseMessage(HttpStatusCode.OK);
         }
 
         /// <summary>
@@ -33,15 +31,13 @@ namespace Continua.Web.Builds.Controllers.Api.v1
         /// </summary>
         public HttpResponseMessage StartBuild(Guid Id)
         {
-            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
-            return response;
+            return new HttpResponseMessage(HttpStatusCode.OK);
             
         }
 
         public HttpResponseMessage StartBuild(int buildId)
         {
-            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
-            return response;
+            return new HttpResponseMessage(HttpStatusCode.OK);
         }
     }
 }
