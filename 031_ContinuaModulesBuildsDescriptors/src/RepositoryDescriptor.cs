@@ -308,9 +308,9 @@ namespace Continua.Modules.Builds.Descriptors
             // Only an exact empty string is treated as no workspace; a null path goes on to the
             // Combine call.
             var changesetDetailsFilePath = workspacePath == string.Empty ? null : PathUtilities.Combine(workspacePath, "_CI_ChangesetDetails.xml");
-            // The cast to object keeps the Add call working when the path is null, which
-            // GetPropertyFunc then reports as empty at run time.
-            Properties.Add("ChangesetDetailsFilePath", (object)changesetDetailsFilePath);
+            // A null path is stored as it is, and GetPropertyFunc then reports it as empty at run
+            // time.
+            Properties.Add("ChangesetDetailsFilePath", changesetDetailsFilePath);
             // Stored lazily, so each changeset is wrapped afresh every time the collection is
             // enumerated.
             Properties.Add("Changesets", changesetsOrdered.Select(c => new ChangesetDetails(c)));

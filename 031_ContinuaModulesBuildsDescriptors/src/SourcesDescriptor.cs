@@ -60,7 +60,7 @@ namespace Continua.Modules.Builds.Descriptors
 		public override TypedCollectionDescriptor<BuildRepositoryDTO, RepositoryDetails> CollectionDescriptor
 		{
 			// Returns a fresh empty instance with no repositories, used as the collection's shape.
-			get { return (TypedCollectionDescriptor<BuildRepositoryDTO, RepositoryDetails>)new SourcesDescriptor(); }
+			get { return new SourcesDescriptor(); }
 		}
 
 		#endregion

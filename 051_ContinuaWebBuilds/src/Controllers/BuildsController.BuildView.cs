@@ -773,7 +773,7 @@ namespace Continua.Web.Builds.Controllers
                     // read them.
                     Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[int.Parse(alteredTagsKey[i].Substring(4))];
                 }
-                var b = ((IEnumerable<string>)Request.ServerVariables["ALL_RAW"].Split('&')).ToList();
+                var b = Request.ServerVariables["ALL_RAW"].Split('&').ToList();
                 for (int i = 0; i < alteredTagsKey.Count; i++)
                 {
                     // HttpUtility.UrlEncode writes a space as "+", and the Replace turns it into
@@ -825,7 +825,7 @@ namespace Continua.Web.Builds.Controllers
                     // GridResultRemoveBuildTagAfter filter can read them after the action.
                     Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[int.Parse(alteredTagsKey[i].Substring(4))];
                 }
-                var b = ((IEnumerable<string>)Request.ServerVariables["ALL_RAW"].Split('&')).ToList();
+                var b = Request.ServerVariables["ALL_RAW"].Split('&').ToList();
                 for (int i = 0; i < alteredTagsKey.Count; i++)
                 {
                     // The encoding is the same as in AddTagsToBuild: a space becomes "+" and then

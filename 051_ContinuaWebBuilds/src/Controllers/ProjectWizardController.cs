@@ -85,7 +85,7 @@ namespace Continua.Web.Builds.Controllers
         public ActionResult Start(string slug)
         {
             List<EntityDTO> overridingConfigurations;
-            var project = (ProjectDTO)null;
+            ProjectDTO project = null;
 
             try
             {
@@ -303,7 +303,7 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
-                var repositoryDto = (RepositoryDTO)null;
+                RepositoryDTO repositoryDto = null;
                 Guid? newProjectId = null;
                 Guid? newConfigId = null;
 

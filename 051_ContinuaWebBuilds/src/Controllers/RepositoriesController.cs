@@ -221,7 +221,7 @@ namespace Continua.Web.Builds.Controllers
                 return Json(HandleAjaxException(ex));
             }
 
-            return Json((object)files);
+            return Json(files);
         }
         
         [Authorize, HttpPost]

@@ -46,7 +46,7 @@ namespace Continua.Web
 
             var title = data.Length == 0 ? Title : string.Format(Title ?? string.Empty, data.Select(d => (object)d.Title).ToArray());
             trail.Add(new BreadcrumbData(action, null, title));
-            viewData[BreadcrumbData.TrailKey] = (IList<BreadcrumbData>)trail;
+            viewData[BreadcrumbData.TrailKey] = trail;
         }
     }
 }

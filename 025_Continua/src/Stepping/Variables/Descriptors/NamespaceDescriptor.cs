@@ -70,7 +70,7 @@ namespace Continua.Stepping.Variables.Descriptors
                 // Namespaces are tried before variables, so a namespace wins when a variable has
                 // the same name.
                 VariableNamespace newNamespace = VariableNamespace.ResolveNamespace(name);
-                if ((object)newNamespace != null)
+                if (newNamespace != null)
                 {
                     // The child keeps the root and is limited to this name. ForServerEvaluation is
                     // copied from this descriptor.
