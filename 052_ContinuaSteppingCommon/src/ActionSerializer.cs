@@ -121,13 +121,13 @@ namespace Continua.Stepping.Common
         public static Action Deserialize(string json)
         {
             var json_serializer = CreateSerializer();
-            var sw = new StringReader(json);
+            var reader = new StringReader(json);
 
             try
             {
                 // The binder returns the placeholder for unknown types rather than failing, so
                 // stages with missing plug-ins still load.
-                var action = json_serializer.Deserialize(sw, typeof(Action)) as Action;
+                var action = json_serializer.Deserialize(reader, typeof(Action)) as Action;
                 // A null result also ends in the wrapped exception below.
                 action.Loaded(true);
                 return action;
@@ -140,7 +140,7 @@ namespace Continua.Stepping.Common
             }
             finally
             {
-                sw.Dispose();
+                reader.Dispose();
             }
         }
 
