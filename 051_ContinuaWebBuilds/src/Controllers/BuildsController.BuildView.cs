@@ -773,15 +773,15 @@ namespace Continua.Web.Builds.Controllers
                     // read them.
                     Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[int.Parse(alteredTagsKey[i].Substring(4))];
                 }
-                var b = Request.ServerVariables["ALL_RAW"].Split('&').ToList();
+                var rawPairs = Request.ServerVariables["ALL_RAW"].Split('&').ToList();
                 for (int i = 0; i < alteredTagsKey.Count; i++)
                 {
                     // HttpUtility.UrlEncode writes a space as "+", and the Replace turns it into
                     // %2B. For example, "a b" becomes "a+b" and then "a%2Bb", which decodes back
                     // as "a+b".
-                    b.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[int.Parse(alteredTagsKey[i].Substring(4))], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
+                    rawPairs.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[int.Parse(alteredTagsKey[i].Substring(4))], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
                 }
-                Request.ServerVariables["ALL_RAW"] = string.Join("&", b);
+                Request.ServerVariables["ALL_RAW"] = string.Join("&", rawPairs);
             }
             // Each current tag is exposed as "savedTags" + index, for example savedTags0 and
             // savedTags1, along with the build id for the after-action filter.
@@ -825,14 +825,14 @@ namespace Continua.Web.Builds.Controllers
                     // GridResultRemoveBuildTagAfter filter can read them after the action.
                     Request.RequestContext.RouteData.Values[alteredTagsKey[i]] = tags[int.Parse(alteredTagsKey[i].Substring(4))];
                 }
-                var b = Request.ServerVariables["ALL_RAW"].Split('&').ToList();
+                var rawPairs = Request.ServerVariables["ALL_RAW"].Split('&').ToList();
                 for (int i = 0; i < alteredTagsKey.Count; i++)
                 {
                     // The encoding is the same as in AddTagsToBuild: a space becomes "+" and then
                     // %2B.
-                    b.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[int.Parse(alteredTagsKey[i].Substring(4))], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
+                    rawPairs.Add(alteredTagsKey[i] + '=' + (HttpUtility.UrlEncode(tags[int.Parse(alteredTagsKey[i].Substring(4))], HttpContext.Request.ContentEncoding)).Replace("+", "%2B"));
                 }
-                Request.ServerVariables["ALL_RAW"] = string.Join("&", b);
+                Request.ServerVariables["ALL_RAW"] = string.Join("&", rawPairs);
             }
             for (int i = 0; i < savedTags.Length; i++)
             {
