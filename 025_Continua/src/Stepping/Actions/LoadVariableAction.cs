@@ -124,7 +124,7 @@ namespace Continua.Stepping.Actions
                     Stopwatch elapsed = null;
                     // Verbose output is wanted only on the first attempt; it is cleared after the
                     // first call so retries do not flood the log.
-                    bool v = Verbose;
+                    bool verbose = Verbose;
 
                     while (true)
                     {
@@ -138,8 +138,8 @@ namespace Continua.Stepping.Actions
                             return false;
                         }
 
-                        result = context.GetServerVariableValue(Variable, ExpandVariableValue, v, lockForWriting: AcquireBuildWriteLock, releaseLockOnStageEnd: ReleaseLockOnStageEnd);
-                        v = false;
+                        result = context.GetServerVariableValue(Variable, ExpandVariableValue, verbose, lockForWriting: AcquireBuildWriteLock, releaseLockOnStageEnd: ReleaseLockOnStageEnd);
+                        verbose = false;
 
                         // Only a failure caused by an existing lock is retried; any other failure
                         // leaves the loop and is reported below.

@@ -34,7 +34,7 @@ namespace Continua.Stepping.Variables
                 .Where(v => v.ElementType != ElementType.Expression)
                 .Where(v => !isSecureOnly || (v.ElementType == ElementType.Password || v.MaskValue));
             // Natural ordering puts "Var2" before "Var10".
-            var x = conformingElements
+            var sortedOptions = conformingElements
                 .OrderBy(v => v.Name, natComparer)
                 .Select(toPlugInPropertyValueOption);
             if (!string.IsNullOrWhiteSpace(excludeDisplayNames))
@@ -44,9 +44,9 @@ namespace Continua.Stepping.Variables
                 // the type suffix.
                 var excludeDisplayNamesArray = excludeDisplayNames.SplitWithDelimiters(new[] {','}, '"', options: StringSplitOptions.RemoveEmptyEntries).ToArray();
                 if (excludeDisplayNamesArray.Length != 0)
-                    x = x.Where(value => !excludeDisplayNamesArray.Any(excludeValue => value.DisplayName.Equals(excludeValue, StringComparison.OrdinalIgnoreCase)));
+                    sortedOptions = sortedOptions.Where(value => !excludeDisplayNamesArray.Any(excludeValue => value.DisplayName.Equals(excludeValue, StringComparison.OrdinalIgnoreCase)));
             }
-            var options = x.ToList();
+            var options = sortedOptions.ToList();
             // With no options, a single entry with an empty value carries the warning text, and
             // the blank selection entry is not added.
             if (options.Count < 1)
