@@ -199,8 +199,8 @@ namespace Continua.Web.Builds.Controllers
 
                 foreach (var changeset in changesets.Items)
                 {
-                    var changeset2 = build.Changesets.FirstOrDefault(x => x.Id == changeset.Id);
-                    changeset.SupportsListingAllChangesetFiles = changeset2.SupportsListingAllChangesetFiles;
+                    var buildChangeset = build.Changesets.FirstOrDefault(x => x.Id == changeset.Id);
+                    changeset.SupportsListingAllChangesetFiles = buildChangeset.SupportsListingAllChangesetFiles;
                 }
 
                 build.Changesets = changesets.Items;
