@@ -153,10 +153,10 @@ namespace Continua.Shared.Utils
                 destinationFilePath = null;
                 return false;
             }
-            string commonPath1 = Path.Combine(commonPath, targetPath);
-            Directory.CreateDirectory(commonPath1);
-            var directoryInfo = new DirectoryInfo(commonPath1);
-            FileInfo fileInfo1 = new FileInfo(sourceFile);
+            string targetDirectory = Path.Combine(commonPath, targetPath);
+            Directory.CreateDirectory(targetDirectory);
+            var directoryInfo = new DirectoryInfo(targetDirectory);
+            FileInfo sourceFileInfo = new FileInfo(sourceFile);
             if (preserveDirectoryStructure)
             {
                 // The relative part is taken from commonPath, so when directory structure is
@@ -166,9 +166,9 @@ namespace Continua.Shared.Utils
                 destinationFilePath = Path.Combine(directoryInfo.FullName, relativePath);
             }
             else
-                destinationFilePath = Path.Combine(directoryInfo.FullName, fileInfo1.Name);
-            FileInfo fileInfo2 = new FileInfo(destinationFilePath);
-            if (fileInfo2.Exists)
+                destinationFilePath = Path.Combine(directoryInfo.FullName, sourceFileInfo.Name);
+            FileInfo destinationFileInfo = new FileInfo(destinationFilePath);
+            if (destinationFileInfo.Exists)
             {
                 if (!overwriteExisting)
                 {
@@ -176,26 +176,26 @@ namespace Continua.Shared.Utils
                 }
 
                 if (overwriteReadOnly)
-                    fileInfo2.Attributes &= ~FileAttributes.ReadOnly;
+                    destinationFileInfo.Attributes &= ~FileAttributes.ReadOnly;
             }
             else
                 Directory.CreateDirectory(Path.GetDirectoryName(destinationFilePath));
-            bool flag = false;
+            bool copied = false;
             int currentAttempt = 0;
             // Retries only IO and access errors, waiting 2, 4, 8 ms and so on (2 to the attempt
             // number). The final failed attempt rethrows.
-            while (!flag && currentAttempt++ < maxAttempts)
+            while (!copied && currentAttempt++ < maxAttempts)
             {
                 try
                 {
-                    fileInfo1.CopyTo(destinationFilePath, true);
-                    flag = true;
+                    sourceFileInfo.CopyTo(destinationFilePath, true);
+                    copied = true;
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     if (currentAttempt == maxAttempts)
                         throw;
-                    flag = false;
+                    copied = false;
                     Thread.Sleep((int) Math.Pow(2.0, currentAttempt));
                 }
             }
@@ -213,55 +213,55 @@ namespace Continua.Shared.Utils
                 return false;
             }
             var directoryInfo = Directory.CreateDirectory(commonPath);
-            FileInfo fileInfo1 = new FileInfo(sourceFile);
+            FileInfo sourceFileInfo = new FileInfo(sourceFile);
             destinationFilePath = Path.Combine(directoryInfo.FullName, targetFileName);
-            FileInfo fileInfo2 = new FileInfo(destinationFilePath);
-            if (!fileInfo2.Exists || overwriteExisting)
+            FileInfo destinationFileInfo = new FileInfo(destinationFilePath);
+            if (!destinationFileInfo.Exists || overwriteExisting)
             {
-                if (fileInfo2.Exists)
+                if (destinationFileInfo.Exists)
                 {
                     if (overwriteReadOnly)
-                        fileInfo2.Attributes &= ~FileAttributes.ReadOnly;
+                        destinationFileInfo.Attributes &= ~FileAttributes.ReadOnly;
                     // Picks the first free backup name among ".bak", ".bak1", ".bak2" and so on,
                     // so an existing backup is never reused.
-                    FileInfo destinationBackup = new FileInfo(fileInfo2.FullName + ".bak");
-                    int num4 = 1;
+                    FileInfo destinationBackup = new FileInfo(destinationFileInfo.FullName + ".bak");
+                    int backupNumber = 1;
                     while (destinationBackup.Exists)
                         destinationBackup =
-                            new FileInfo($"{fileInfo2.FullName}.bak{num4++}");
-                    bool flag = false;
-                    DriveInfo driveInfo1 = new DriveInfo(fileInfo2.Directory.Root.FullName);
-                    DriveInfo driveInfo2 = new DriveInfo(fileInfo1.Directory.Root.FullName);
+                            new FileInfo($"{destinationFileInfo.FullName}.bak{backupNumber++}");
+                    bool replaced = false;
+                    DriveInfo destinationDrive = new DriveInfo(destinationFileInfo.Directory.Root.FullName);
+                    DriveInfo sourceDrive = new DriveInfo(sourceFileInfo.Directory.Root.FullName);
                     // An atomic Replace is tried only when both ends are on fixed drives.
                     // Otherwise it falls back to copying a backup, deleting the target and then
                     // moving.
-                    if (driveInfo2.DriveType == System.IO.DriveType.Fixed && driveInfo1.DriveType == System.IO.DriveType.Fixed)
+                    if (sourceDrive.DriveType == System.IO.DriveType.Fixed && destinationDrive.DriveType == System.IO.DriveType.Fixed)
                     {
                         try
                         {
-                            fileInfo1.Replace(fileInfo2.FullName, destinationBackup.FullName, true);
-                            flag = true;
+                            sourceFileInfo.Replace(destinationFileInfo.FullName, destinationBackup.FullName, true);
+                            replaced = true;
                         }
                         catch (PlatformNotSupportedException)
                         {
-                            flag = false;
+                            replaced = false;
                         }
                     }
-                    if (!flag)
+                    if (!replaced)
                     {
-                        if (fileInfo2.Exists)
+                        if (destinationFileInfo.Exists)
                         {
 #pragma warning disable CA1031 // Do not catch general exception types
                             try
                             {
-                                File.Copy(fileInfo2.FullName, destinationBackup.FullName);
+                                File.Copy(destinationFileInfo.FullName, destinationBackup.FullName);
                             }
                             catch { }
 #pragma warning restore CA1031 // Do not catch general exception types
                             Thread.Sleep(1);
-                            fileInfo2.Delete();
+                            destinationFileInfo.Delete();
                         }
-                        File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                        File.Move(sourceFileInfo.FullName, destinationFileInfo.FullName);
                     }
                     // The backup exists only to cover the swap and is removed once it succeeds.
                     // Failures to delete it are ignored.
@@ -276,7 +276,7 @@ namespace Continua.Shared.Utils
 #pragma warning restore CA1031 // Do not catch general exception types
                     return true;
                 }
-                File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                File.Move(sourceFileInfo.FullName, destinationFileInfo.FullName);
                 return true;
             }
             return false;
@@ -291,64 +291,64 @@ namespace Continua.Shared.Utils
                 destinationFilePath = null;
                 return false;
             }
-            string commonPath1 = Path.Combine(commonPath, targetPath);
-            Directory.CreateDirectory(commonPath1);
-            var directoryInfo = new DirectoryInfo(commonPath1);
-            FileInfo fileInfo1 = new FileInfo(sourceFile);
+            string targetDirectory = Path.Combine(commonPath, targetPath);
+            Directory.CreateDirectory(targetDirectory);
+            var directoryInfo = new DirectoryInfo(targetDirectory);
+            FileInfo sourceFileInfo = new FileInfo(sourceFile);
             if (preserveDirectoryStructure)
             {
                 string relativePath = GetRelativePath(commonPath, sourceFile);
                 destinationFilePath = Path.Combine(directoryInfo.FullName, relativePath);
             }
             else
-                destinationFilePath = Path.Combine(directoryInfo.FullName, fileInfo1.Name);
-            FileInfo fileInfo2 = new FileInfo(destinationFilePath);
+                destinationFilePath = Path.Combine(directoryInfo.FullName, sourceFileInfo.Name);
+            FileInfo destinationFileInfo = new FileInfo(destinationFilePath);
             // A missing destination directory is created here rather than up front, so nothing is
             // created when an existing target is not overwritten.
-            if (!fileInfo2.Exists || overwriteExisting)
+            if (!destinationFileInfo.Exists || overwriteExisting)
             {
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(Path.GetDirectoryName(destinationFilePath));
-                if (!directoryInfo1.Exists)
+                DirectoryInfo destinationDirectory = new DirectoryInfo(Path.GetDirectoryName(destinationFilePath));
+                if (!destinationDirectory.Exists)
                     Directory.CreateDirectory(Path.GetDirectoryName(destinationFilePath));
-                if (fileInfo2.Exists)
+                if (destinationFileInfo.Exists)
                 {
                     if (overwriteReadOnly)
-                        fileInfo2.Attributes &= ~FileAttributes.ReadOnly;
-                    FileInfo destinationBackup = new FileInfo(fileInfo2.FullName + ".bak");
-                    int num4 = 1;
+                        destinationFileInfo.Attributes &= ~FileAttributes.ReadOnly;
+                    FileInfo destinationBackup = new FileInfo(destinationFileInfo.FullName + ".bak");
+                    int backupNumber = 1;
                     while (destinationBackup.Exists)
                         destinationBackup =
-                            new FileInfo($"{fileInfo2.FullName}.bak{num4++}");
-                    bool flag = false;
-                    DriveInfo driveInfo1 = new DriveInfo(fileInfo2.Directory.Root.FullName);
-                    DriveInfo driveInfo2 = new DriveInfo(fileInfo1.Directory.Root.FullName);
-                    if (driveInfo2.DriveType == System.IO.DriveType.Fixed && driveInfo1.DriveType == System.IO.DriveType.Fixed)
+                            new FileInfo($"{destinationFileInfo.FullName}.bak{backupNumber++}");
+                    bool replaced = false;
+                    DriveInfo destinationDrive = new DriveInfo(destinationFileInfo.Directory.Root.FullName);
+                    DriveInfo sourceDrive = new DriveInfo(sourceFileInfo.Directory.Root.FullName);
+                    if (sourceDrive.DriveType == System.IO.DriveType.Fixed && destinationDrive.DriveType == System.IO.DriveType.Fixed)
                     {
                         try
                         {
-                            fileInfo1.Replace(fileInfo2.FullName, destinationBackup.FullName, true, PathFormat.FullPath);
-                            flag = true;
+                            sourceFileInfo.Replace(destinationFileInfo.FullName, destinationBackup.FullName, true, PathFormat.FullPath);
+                            replaced = true;
                         }
                         catch (PlatformNotSupportedException)
                         {
-                            flag = false;
+                            replaced = false;
                         }
                     }
-                    if (!flag)
+                    if (!replaced)
                     {
-                        if (fileInfo2.Exists)
+                        if (destinationFileInfo.Exists)
                         {
 #pragma warning disable CA1031 // Do not catch general exception types
                             try
                             {
-                                File.Copy(fileInfo2.FullName, destinationBackup.FullName);
+                                File.Copy(destinationFileInfo.FullName, destinationBackup.FullName);
                             }
                             catch { }
 #pragma warning restore CA1031 // Do not catch general exception types
                             Thread.Sleep(1);
-                            fileInfo2.Delete();
+                            destinationFileInfo.Delete();
                         }
-                        File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                        File.Move(sourceFileInfo.FullName, destinationFileInfo.FullName);
                     }
                     try
                     {
@@ -361,7 +361,7 @@ namespace Continua.Shared.Utils
 #pragma warning restore CA1031 // Do not catch general exception types
                     return true;
                 }
-                File.Move(fileInfo1.FullName, fileInfo2.FullName);
+                File.Move(sourceFileInfo.FullName, destinationFileInfo.FullName);
                 return true;
             }
             return false;
@@ -374,30 +374,30 @@ namespace Continua.Shared.Utils
         /// </summary>
         public static IEnumerable<string> EnumerateFilesSafe(this string path, string searchPattern = "*")
         {
-            IEnumerable<string> strings1 = new string[0];
+            IEnumerable<string> files = new string[0];
             try
             {
-                strings1 =
+                files =
                     Directory.EnumerateFiles(path, searchPattern, SearchOption.TopDirectoryOnly);
             }
             catch (SecurityException) { }
             catch (UnauthorizedAccessException) { }
-            IEnumerable<string> strings2;
-            foreach (string str in strings1)
-                yield return str;
-            strings2 = new string[0];
+            IEnumerable<string> directories;
+            foreach (string file in files)
+                yield return file;
+            directories = new string[0];
             try
             {
-                strings2 = Directory.EnumerateDirectories(path);
+                directories = Directory.EnumerateDirectories(path);
             }
             catch (SecurityException) { }
             catch (UnauthorizedAccessException) { }
-            foreach (string path1 in strings2)
+            foreach (string directory in directories)
             {
                 // Only the top-level folder listing is guarded. Errors raised while a lazily
                 // returned sequence is iterated are not caught here.
-                foreach (string directoryWildcardSearchAndFilterFileMasks in EnumerateFilesSafe(path1, searchPattern))
-                    yield return directoryWildcardSearchAndFilterFileMasks;
+                foreach (string file in EnumerateFilesSafe(directory, searchPattern))
+                    yield return file;
             }
         }
 
@@ -405,17 +405,17 @@ namespace Continua.Shared.Utils
             string searchPattern = "*")
         {
             DirectoryInfo directoryInfo = new DirectoryInfo(path);
-            IEnumerable<FileSystemInfo> fileSystemInfos1 = new FileSystemInfo[0];
+            IEnumerable<FileSystemInfo> entries = new FileSystemInfo[0];
             try
             {
-                fileSystemInfos1 = directoryInfo.EnumerateFileSystemInfos(
+                entries = directoryInfo.EnumerateFileSystemInfos(
                     searchPattern, SearchOption.TopDirectoryOnly);
             }
             catch (SecurityException) { }
             catch (UnauthorizedAccessException) { }
             IEnumerable<DirectoryInfo> directoryInfos;
-            foreach (FileSystemInfo directoryWildcardSearchAndFilterFileMasks in fileSystemInfos1)
-                yield return directoryWildcardSearchAndFilterFileMasks;
+            foreach (FileSystemInfo entry in entries)
+                yield return entry;
             directoryInfos = new DirectoryInfo[0];
             try
             {
@@ -424,19 +424,19 @@ namespace Continua.Shared.Utils
             }
             catch (SecurityException) { }
             catch (UnauthorizedAccessException) { }
-            foreach (DirectoryInfo directoryInfo1 in directoryInfos)
+            foreach (DirectoryInfo subdirectory in directoryInfos)
             {
-                foreach (FileSystemInfo fileSystemInfo in EnumerateFileSystemInfosSafe(directoryInfo1.FullName, searchPattern))
+                foreach (FileSystemInfo fileSystemInfo in EnumerateFileSystemInfosSafe(subdirectory.FullName, searchPattern))
                     yield return fileSystemInfo;
             }
         }
 
         public static string Combine(this string basePath, params string[] paths)
         {
-            string path1 = RemoveInvalidPathChars(basePath);
-            path1 = path1?.Trim()?.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+            string trimmedBasePath = RemoveInvalidPathChars(basePath);
+            trimmedBasePath = trimmedBasePath?.Trim()?.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
             if (paths == null)
-                return path1;
+                return trimmedBasePath;
             // Each part has slashes turned to the platform separator and one leading separator
             // stripped, so Path.Combine does not treat it as rooted. Parts that end up blank are
             // dropped.
@@ -448,13 +448,13 @@ namespace Continua.Shared.Utils
                     path2 = path2.Substring(1);
                 path2 = RemoveInvalidPathChars(path2);
                 return path2;
-            })).Where((p => !string.IsNullOrWhiteSpace(p))).Aggregate(path1,
-                (basePath2, nextSubDirTrimmed) =>
+            })).Where((p => !string.IsNullOrWhiteSpace(p))).Aggregate(trimmedBasePath,
+                (combinedPath, nextSubDirTrimmed) =>
                 {
-                    if (string.IsNullOrWhiteSpace(basePath2))
+                    if (string.IsNullOrWhiteSpace(combinedPath))
                         return nextSubDirTrimmed;
                     else
-                        return Path.Combine(basePath2, nextSubDirTrimmed);
+                        return Path.Combine(combinedPath, nextSubDirTrimmed);
                 });
         }
 
@@ -462,22 +462,22 @@ namespace Continua.Shared.Utils
         {
             if (path == null)
                 return path;
-            string str1 = path.Trim();
-            if (str1.Length < 1)
-                return str1;
-            string str2;
+            string trimmedPath = path.Trim();
+            if (trimmedPath.Length < 1)
+                return trimmedPath;
+            string normalizedPath;
             // The UNC prefix is kept intact because collapsing doubled backslashes would otherwise
             // damage it.
-            if (str1.StartsWith(Path.UncPrefix))
+            if (trimmedPath.StartsWith(Path.UncPrefix))
             {
-                string str3 = str1.Substring(Path.UncPrefix.Length);
+                string pathAfterPrefix = trimmedPath.Substring(Path.UncPrefix.Length);
                 // Each Replace pass collapses pairs, so "\\\\" (four backslashes) becomes "\\"
                 // (two), not one.
-                str2 = Path.UncPrefix + str3.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).Replace(@"\\", @"\");
+                normalizedPath = Path.UncPrefix + pathAfterPrefix.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).Replace(@"\\", @"\");
             }
             else
-                str2 = str1.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).Replace(@"\\", @"\");
-            return str2;
+                normalizedPath = trimmedPath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).Replace(@"\\", @"\");
+            return normalizedPath;
         }
 
         public static bool CheckForInvalidFilePathChars(string filePath, bool allowWildCards = false)
@@ -576,7 +576,7 @@ namespace Continua.Shared.Utils
                 return string.Empty;
             if (!ContainsWildcard(directoryName))
                 return directoryName;
-            string[] strArray = directoryName.Split(new[]
+            string[] segments = directoryName.Split(new[]
             {
                 Path.DirectorySeparatorChar,
                 Path.AltDirectorySeparatorChar
@@ -584,23 +584,23 @@ namespace Continua.Shared.Utils
             // A wildcard in the first segment yields an empty result. Otherwise segments are kept
             // up to the first one that holds a wildcard. For example "C:\src\*\bin" gives
             // "C:\src".
-            string str1 = strArray[0];
+            string firstSegment = segments[0];
             string root = directoryName.StartsWith(@"\\") || directoryName.StartsWith("//") ? @"\\" : string.Empty;
-            foreach (string str2 in strArray)
+            foreach (string segment in segments)
             {
                 // Compares by value, so a later segment with the same text as the first also
                 // restarts the result.
-                bool flag = str2 == str1;
-                if (ContainsWildcard(str2))
+                bool matchesFirstSegment = segment == firstSegment;
+                if (ContainsWildcard(segment))
                 {
-                    if (!flag)
+                    if (!matchesFirstSegment)
                         break;
                     directoryName = string.Empty;
                 }
                 else
-                    directoryName = flag
-                        ? root + str2 + (str2.EndsWith(":") ? Path.DirectorySeparatorChar.ToString() : string.Empty)
-                        : Path.Combine(directoryName, str2);
+                    directoryName = matchesFirstSegment
+                        ? root + segment + (segment.EndsWith(":") ? Path.DirectorySeparatorChar.ToString() : string.Empty)
+                        : Path.Combine(directoryName, segment);
             }
             return directoryName;
         }
@@ -675,17 +675,17 @@ namespace Continua.Shared.Utils
             // drive root, not the current directory on that drive.
             if (path.EndsWith(":"))
                 path += "\\";
-            string str1 = Path.GetFullPath(path.Replace('/', '\\'));
-            if (!str1.EndsWith("\\"))
-                str1 += "\\";
+            string fullPath = Path.GetFullPath(path.Replace('/', '\\'));
+            if (!fullPath.EndsWith("\\"))
+                fullPath += "\\";
             if (baseDirPath.EndsWith(":"))
                 baseDirPath += "\\";
-            string str2 = Path.GetFullPath(baseDirPath.Replace('/', '\\'));
-            if (!str2.EndsWith("\\"))
-                str2 += "\\";
+            string fullBaseDirPath = Path.GetFullPath(baseDirPath.Replace('/', '\\'));
+            if (!fullBaseDirPath.EndsWith("\\"))
+                fullBaseDirPath += "\\";
             // Both paths end in a backslash, so "C:\ab" does not count as inside "C:\a". A path
             // counts as a sub-path of itself.
-            return str1.StartsWith(str2, StringComparison.OrdinalIgnoreCase);
+            return fullPath.StartsWith(fullBaseDirPath, StringComparison.OrdinalIgnoreCase);
         }
 
         public static string AnchorPathToWorkspace(this string path, string workspacePath)
