@@ -442,12 +442,11 @@ namespace Continua.Shared.Utils
             // dropped.
             return paths.Select((p =>
             {
-                string path2 = p;
-                path2 = path2.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
-                if (path2.StartsWith(Path.DirectorySeparatorChar.ToString()))
-                    path2 = path2.Substring(1);
-                path2 = RemoveInvalidPathChars(path2);
-                return path2;
+                p = p.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+                if (p.StartsWith(Path.DirectorySeparatorChar.ToString()))
+                    p = p.Substring(1);
+                p = RemoveInvalidPathChars(p);
+                return p;
             })).Where((p => !string.IsNullOrWhiteSpace(p))).Aggregate(trimmedBasePath,
                 (combinedPath, nextSubDirTrimmed) =>
                 {
