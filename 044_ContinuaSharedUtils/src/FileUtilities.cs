@@ -983,10 +983,10 @@ namespace Continua.Shared.Utils
             string[] suf = { "Bytes", "KB", "MB", "GB", "TB", "PB", "EB" };
             long bytes = Math.Abs(byteCount);
             var place = Convert.ToInt32(Math.Floor(Math.Log(bytes, 1024)));
-            double num = Math.Pow(1024, place);
-            double num2 = Math.Round(bytes / num, 1);
-            var num3 = Math.Sign(byteCount) * num2;
-            return string.Format("{0} {1}", num3, suf[place]);
+            double unitSize = Math.Pow(1024, place);
+            double amount = Math.Round(bytes / unitSize, 1);
+            var signedAmount = Math.Sign(byteCount) * amount;
+            return string.Format("{0} {1}", signedAmount, suf[place]);
         }
     }
 }

@@ -776,12 +776,12 @@ namespace Continua.Shared.Utils
                 {
                     continue;
                 }
-                var includekRegEx = "re:(?i)" + regex;
-                if (regexUsed.Contains(includekRegEx))
+                var includeRegEx = "re:(?i)" + regex;
+                if (regexUsed.Contains(includeRegEx))
                 {
                     continue;
                 }
-                regexUsed.Add(includekRegEx);
+                regexUsed.Add(includeRegEx);
             }
 
             foreach (var regEx in regexUsed)

@@ -40,51 +40,51 @@ namespace Continua.Shared.Utils
             {
                 return 0;
             }
-            if (!table.TryGetValue(x, out var strArray1))
+            if (!table.TryGetValue(x, out var xParts))
             {
                 // Spaces are dropped before splitting, and the capture group keeps the digit runs
                 // as separate parts. For example "A379-12" becomes "A", "379", "-", "12", "".
-                strArray1 = Regex.Split(x.Replace(" ", string.Empty), "([0-9]+)");
-                table.Add(x, strArray1);
+                xParts = Regex.Split(x.Replace(" ", string.Empty), "([0-9]+)");
+                table.Add(x, xParts);
             }
 
-            if (!table.TryGetValue(y, out var strArray2))
+            if (!table.TryGetValue(y, out var yParts))
             {
-                strArray2 = Regex.Split(y.Replace(" ", string.Empty), "([0-9]+)");
-                table.Add(y, strArray2);
+                yParts = Regex.Split(y.Replace(" ", string.Empty), "([0-9]+)");
+                table.Add(y, yParts);
             }
-            for (var index = 0; index < strArray1.Length && index < strArray2.Length; ++index)
+            for (var index = 0; index < xParts.Length && index < yParts.Length; ++index)
             {
-                if (strArray1[index] != strArray2[index])
+                if (xParts[index] != yParts[index])
                 {
                     // The first differing part decides the result. When both parts parse as int
                     // they compare as numbers, so 379 comes before 1200.
-                    return PartCompare(strArray1[index], strArray2[index]);
+                    return PartCompare(xParts[index], yParts[index]);
                 }
             }
 
             // When all shared parts match, the string with fewer parts is reported as smaller, as
             // in ordinary prefix ordering.
-            if (strArray2.Length > strArray1.Length)
+            if (yParts.Length > xParts.Length)
             {
                 return -1;
             }
-            return strArray1.Length > strArray2.Length ? 1 : 0;
+            return xParts.Length > yParts.Length ? 1 : 0;
         }
 
         private static int PartCompare(string left, string right)
         {
             // A digit run too long for int fails to parse and falls back to a culture-sensitive
             // string comparison.
-            if (!int.TryParse(left, out var result1))
+            if (!int.TryParse(left, out var leftNumber))
             {
                 return left.CompareTo(right);
             }
-            if (!int.TryParse(right, out var result2))
+            if (!int.TryParse(right, out var rightNumber))
             {
                 return left.CompareTo(right);
             }
-            return result1.CompareTo(result2);
+            return leftNumber.CompareTo(rightNumber);
         }
     }
 }

@@ -14,35 +14,35 @@ namespace Continua.Shared.Utils
             // "^a.\.txt$".
             sb.Append("^");
             bool escaping = false;
-            foreach (char pattributeChar in pattern)
+            foreach (char patternChar in pattern)
             {                
                 if (escaping)
                 {
                     //Note: only allow * or ? escape. All other combintions of
                     //escaped characters (like a \) would lead to this statement
                     //escaping the current char and appending it to the sb.
-                    sb.Append(Regex.Escape(pattributeChar.ToString()));
+                    sb.Append(Regex.Escape(patternChar.ToString()));
                     escaping = false;
                 }
-                else if (pattributeChar == '\\')
+                else if (patternChar == '\\')
                 {
                     // A backslash makes the next character a literal, so "\*" matches only an
                     // asterisk. A backslash left at the end of the pattern is dropped.
                     escaping = true;
                 }
-                else if (pattributeChar == '?')
+                else if (patternChar == '?')
                 {
                     sb.Append(".");
                     escaping = false;
                 }
-                else if (pattributeChar == '*')
+                else if (patternChar == '*')
                 {
                     sb.Append(".*");
                     escaping = false;
                 }
                 else
                 {
-                    sb.Append(Regex.Escape(pattributeChar.ToString()));
+                    sb.Append(Regex.Escape(patternChar.ToString()));
                     escaping = false;
                 }                
             }
