@@ -62,11 +62,10 @@ namespace Continua.Shared.Utils
                 var environmentVariable = Environment.GetEnvironmentVariable("PATH", target) ?? string.Empty;
                 foreach (var paths in environmentVariable.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var str = Path.Combine(paths, executable);
                     var file = Path.Combine(paths, executable);
                     if (File.Exists(file))
                     {
-                        path = str;
+                        path = file;
                         return true;
                     }
                 }
