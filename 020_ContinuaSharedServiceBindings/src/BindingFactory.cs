@@ -25,9 +25,9 @@ namespace Continua.Shared.ServiceBindings
 			netTcpBinding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
 			netTcpBinding.Security.Transport.ProtectionLevel = ProtectionLevel.EncryptAndSign;
 			netTcpBinding.Security.Message.ClientCredentialType = MessageCredentialType.UserName;
-			netTcpBinding.MaxBufferPoolSize = 919430499L;
+			netTcpBinding.MaxBufferPoolSize = _maxBufferSize;
 			netTcpBinding.MaxBufferSize = _maxBufferSize;
-			netTcpBinding.MaxReceivedMessageSize = 919430499L;
+			netTcpBinding.MaxReceivedMessageSize = _maxBufferSize;
 			netTcpBinding.ReaderQuotas.MaxStringContentLength = _maxBufferSize;
 			netTcpBinding.ReaderQuotas.MaxArrayLength = _maxBufferSize;
 			netTcpBinding.ReaderQuotas.MaxBytesPerRead = _maxBufferSize;
@@ -148,9 +148,9 @@ namespace Continua.Shared.ServiceBindings
 			return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
 			{
 				TransferMode = transferMode,
-				MaxReceivedMessageSize = transferMode == TransferMode.Buffered ? 919430499L : long.MaxValue,
+				MaxReceivedMessageSize = transferMode == TransferMode.Buffered ? _maxBufferSize : long.MaxValue,
 				Security = { Transport = { ProtectionLevel = ProtectionLevel.None } },
-				MaxBufferPoolSize = 919430499L,
+				MaxBufferPoolSize = _maxBufferSize,
 				MaxBufferSize = _maxBufferSize,
 				ReaderQuotas = { MaxStringContentLength = _maxBufferSize, MaxArrayLength=_maxBufferSize, MaxBytesPerRead=_maxBufferSize, MaxNameTableCharCount= _maxBufferSize, MaxDepth=_maxBufferSize },
 				ReceiveTimeout = _timeout,
