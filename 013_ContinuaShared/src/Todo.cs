@@ -27,8 +27,8 @@ namespace Continua.Shared
 			// Frame 1 skips this method's own frame, so the logged type and method are those of
 			// the immediate caller. If the JIT inlines the caller, the frame reported can be a
 			// different method.
-			var stackTrace = new StackFrame(1);
-			Log.Write.Debug("TODO",stackTrace.GetMethod().DeclaringType.Name + "." + stackTrace.GetMethod().Name + ": " + message);
+			var callerFrame = new StackFrame(1);
+			Log.Write.Debug("TODO",callerFrame.GetMethod().DeclaringType.Name + "." + callerFrame.GetMethod().Name + ": " + message);
 		}
 		/// <summary>
 		/// Throws a NotImplementedException
