@@ -30,8 +30,7 @@ namespace Continua.Shared.Utils
 
         public static Guid Start(string message = null)
         {
-            var id = Guid.NewGuid();
-            return id;
+            return Guid.NewGuid();
         }
 
         public static void Stop(Guid instanceId)
