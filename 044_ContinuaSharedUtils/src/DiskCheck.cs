@@ -18,7 +18,7 @@ namespace Continua.Shared.Utils
         // kernel32.dll P/Invoke declarations
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetVolumeInformation(string rootPathName, nint volumeNameBuffer,
-            uint volumeNameSize, out uint olumeSerialNumber, out uint maximumComponentLength, out uint fileSystemFlags,
+            uint volumeNameSize, out uint volumeSerialNumber, out uint maximumComponentLength, out uint fileSystemFlags,
             nint fileSystemNameBuffer, uint fileSystemNameSize);
 
         /// <summary>
