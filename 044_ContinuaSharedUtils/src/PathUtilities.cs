@@ -60,9 +60,9 @@ namespace Continua.Shared.Utils
             })
             {
                 var environmentVariable = Environment.GetEnvironmentVariable("PATH", target) ?? string.Empty;
-                foreach (var paths in environmentVariable.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var directory in environmentVariable.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var file = Path.Combine(paths, executable);
+                    var file = Path.Combine(directory, executable);
                     if (File.Exists(file))
                     {
                         path = file;
