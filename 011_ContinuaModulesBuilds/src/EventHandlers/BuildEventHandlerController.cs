@@ -298,7 +298,7 @@ namespace Continua.Modules.Builds.EventHandlers
             //**********************************************************
             // Runtime Expansion query Setup
 
-            // CNT-46163 - we don't use GetRuntimeQueryExpansionEngineFromBuildUser method as it 
+            // We don't use GetRuntimeQueryExpansionEngineFromBuildUser method as it 
             // was causing issues when evaluating conditions where 'inherit' was mentioned in the expression.
             var runTimeEngine = GetRunTimeQueryExpansionEngine(currentBuild);
 

@@ -198,7 +198,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
 			if (StopRequested) { return; }
 
 			int dirAttempt = 0;
-			/* If the path isn't found try again to work around issue #596 which suspects an asynchronous environment bug in Windows. */
+			/* If the path isn't found try again to work around a suspected asynchronous environment bug in Windows. */
 			while (!Directory.Exists(basePath))
 			{
 				if (++dirAttempt > 2)
