@@ -1,11 +1,11 @@
 #!/usr/bin/env bash
-# Serves the web application (051_ContinuaWebBuilds/Web, built by `dotnet build Continua.sln`) under Mono:
+# Serves the web application (src/Continua/Web, built by `dotnet build Continua.sln`) under Mono:
 # fastcgi-mono-server4 (on the loopback FASTCGI_PORT, its default address) behind nginx on http://localhost:PORT/ until stopped.
 # Usage: serve.sh [PORT [FASTCGI_PORT]]   (defaults 8080 and 9100)
 set -euo pipefail
 export PATH="$PATH:/usr/sbin:/sbin"
 here=$(cd "$(dirname "$0")" && pwd)
-web=$(cd "$here/../../051_ContinuaWebBuilds/Web" && pwd)
+web=$(cd "$here/../../src/Continua/Web" && pwd)
 port=${1:-8080}
 fastcgi_port=${2:-9100}
 run=$(mktemp -d)

@@ -10,7 +10,7 @@ using System.Web.Routing;
 namespace Continua.Tests.Web
 {
     /// <summary>
-    /// The web application folder as the README serves it (051_ContinuaWebBuilds/Web, built), and an ASP.NET
+    /// The web application folder as the README serves it (src/Continua/Web, built), and an ASP.NET
     /// application domain over it in which a test renders a view from a model it fills. The domain's folder holds
     /// the web folder's config and views and a bin/ with the web folder's assemblies and this test assembly.
     /// </summary>
@@ -18,7 +18,7 @@ namespace Continua.Tests.Web
     {
         public static string Root => FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
-        public static string Path => System.IO.Path.Combine(Root, "051_ContinuaWebBuilds", "Web");
+        public static string Path => System.IO.Path.Combine(Root, "src", "Continua", "Web");
 
         private static string FindRoot(string folder)
         {
