@@ -84,8 +84,11 @@ namespace Continua.Modules.Builds.Agent.FileSync
                 if (storedKeyInRegistryObj != null)
                     storedKeyInRegistry = (string)storedKeyInRegistryObj;
 
-                if (string.IsNullOrEmpty(storedKeyInRegistry) || !serverKey.Equals(storedKeyInRegistry, StringComparison.OrdinalIgnoreCase))
+                // The key is stored on first use only; a different key is an error, never a replacement.
+                if (string.IsNullOrEmpty(storedKeyInRegistry))
                     Microsoft.Win32.Registry.SetValue("HKEY_CURRENT_USER\\Software\\SimonTatham\\PuTTY\\SshHostKeys", string.Format("rsa2@{0}:{1}", port, server), serverKey);
+                else if (!serverKey.Equals(storedKeyInRegistry, StringComparison.OrdinalIgnoreCase))
+                    result.ErrorMessage = $"The SSH service public key of host '{server}' and port '{port}' does not match the trusted key stored for it in HKEY_CURRENT_USER\\Software\\SimonTatham\\PuTTY\\SshHostKeys.";
 
                 return result;
             }
