@@ -106,6 +106,14 @@ namespace Continua.Modules.Builds.Agent.FileSync
                 return result;
             }
 
+            // The password is only sent to a server whose key matches the trusted key stored for it, if one is stored.
+            var storedKey = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\SimonTatham\\PuTTY\\SshHostKeys", string.Format("rsa2@{0}:{1}", _port, _server), null) as string;
+            if (!string.IsNullOrEmpty(storedKey) && !storedKey.Equals(_serverKey, StringComparison.OrdinalIgnoreCase))
+            {
+                result.ErrorMessage = $"The SSH service public key of host '{_server}' and port '{_port}' does not match the trusted key stored for it in HKEY_CURRENT_USER\\Software\\SimonTatham\\PuTTY\\SshHostKeys.";
+                return result;
+            }
+
             var i = 0;
             while (i < maxRetries)
             {
