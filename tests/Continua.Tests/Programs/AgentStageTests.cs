@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Autofac;
 using Continua.Common.Expressions;
 using Continua.Modules.Builds.Actions;
+using Continua.Modules.Builds.Agent.FileSync;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
@@ -75,6 +77,19 @@ namespace Continua.Tests.Programs
             Assert.Equal(new[] { "a.txt", Path.Combine("sub", "b.txt") }, Directory.GetFiles(output, "*", SearchOption.AllDirectories).Select(f => f.Substring(output.Length + 1)).OrderBy(f => f));
             Assert.Equal(new[] { "VariableNamespaces.xml" }, Directory.GetFiles(variables, "*", SearchOption.AllDirectories).Select(Path.GetFileName).Where(f => !f.EndsWith("_Environment.xml")));
             Assert.Contains("The expression \"%Missing%\\**\" contains errors: Unknown Variable : Missing", AgentLog());
+        }
+
+        /// <summary>
+        /// In SSH mode the agent's repository cache has hg run plink with the build's login: the password
+        /// reaches plink as one quoted argument, as the plink path does.
+        /// </summary>
+        [Fact]
+        public void TheRepositoryCacheHandsPlinkThePasswordAsOneArgument()
+        {
+            var cache = new AgentRepositoryCache("cache", null, null, null);
+            typeof(AgentRepositoryCache).GetMethod("SetSSHCommand", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cache, new object[] { "agent", "pass word" });
+            var mercurial = (Continua.Shared.Utils.Mercurial)typeof(AgentRepositoryCache).GetField("_mercurial", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cache);
+            Assert.EndsWith("\\plink.exe\\\" -ssh -C -l agent -pw \\\"pass word\\\" -batch\"", mercurial.SSHCommand);
         }
 
         private sealed class Agent : Continua.Agent.Service.AgentService

@@ -30,7 +30,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
         /// Placeholders: {0} the folder holding plink.exe, {1} the user id, {2} the password;
         /// -batch keeps plink from prompting.
         /// </summary>
-        private const string SSHCommand = "--ssh \"\\\"{0}\\plink.exe\\\" -ssh -C -l {1} -pw {2} -batch\"";
+        private const string SSHCommand = "--ssh \"\\\"{0}\\plink.exe\\\" -ssh -C -l {1} -pw \\\"{2}\\\" -batch\"";
 
         public string DirectoryPath { get; set; }
 
