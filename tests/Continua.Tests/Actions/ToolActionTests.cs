@@ -115,6 +115,22 @@ namespace Continua.Tests.Actions
         }
 
         /// <summary>
+        /// A package field that expands a masked variable shows only the mask in the logged
+        /// command line.
+        /// </summary>
+        [Fact]
+        public void PipWheelLogsTheMaskOfAMaskedPackage()
+        {
+            var stage = new StageRunner();
+            stage.Build.Add("Package", "", "https://user:secret@host/pkg.zip", ElementType.Text, maskValue: true);
+
+            var commandLine = Step<Continua.Shared.Utils.ProcessArguments>(new PipWheelAction { PackageID = "%Package%" }, "GetCommandLine", stage.Context);
+
+            Assert.EndsWith(" https://user:secret@host/pkg.zip", commandLine.Value);
+            Assert.DoesNotContain("secret", commandLine.ToString());
+        }
+
+        /// <summary>
         /// Web apps targeted by resource id still get the slot (and the delete action's keep flags),
         /// so a staging slot is not swapped for the production slot.
         /// </summary>

@@ -149,7 +149,7 @@ public class PipWheelAction : PipActionBase
         // A blank or whitespace-only expansion counts as no package, matching the "Leave blank or
         // '.'" rule in the property description.
         if (!string.IsNullOrWhiteSpace(packageName.Value))
-            args.Add(packageName.Value, QuoteType.QuoteValueWithSpace, maskedValue: packageName.Value);
+            args.Add(packageName.Value, QuoteType.QuoteValueWithSpace, maskedValue: packageName.MaskedValue);
         else if (EditableMode || RequirementsFiles == null) 
             args.Add(".");
         else
