@@ -131,6 +131,28 @@ namespace Continua.Tests.Actions
         }
 
         /// <summary>
+        /// The pip install that pytest and virtualenv run first shows only the mask of a masked
+        /// alternate package source in its logged command line.
+        /// </summary>
+        [Theory]
+        [InlineData(typeof(PyTestAction), "InstallPyTest")]
+        [InlineData(typeof(PythonVirtualenvAction), "InstallVirtualEnv")]
+        public void PipInstallBeforeAPythonToolLogsTheMaskOfAMaskedSource(Type actionType, string install)
+        {
+            var stage = new StageRunner();
+            stage.Build.Add("Package", "", "https://user:secret@host/pkg.zip", ElementType.Text, maskValue: true);
+            var action = Activator.CreateInstance(actionType);
+            foreach (var (name, value) in new (string, object)[] { (install, true), ("PipUseAlternateSource", true), ("PipPackageSource", "%Package%") })
+                actionType.GetProperty(name).SetValue(action, value);
+
+            var pip = ((IHasAdditionalExecuteActions<Continua.Modules.Builds.API.Actions.IBuildSteppingContext>)action).GetFirstAdditionalAction(stage.Context, ActionExecutionTiming.BeforeMainAction);
+            var commandLine = Step<Continua.Shared.Utils.ProcessArguments>(pip, "GetCommandLine", stage.Context);
+
+            Assert.EndsWith(" \"https://user:secret@host/pkg.zip\"", commandLine.Value);
+            Assert.DoesNotContain("secret", commandLine.ToString());
+        }
+
+        /// <summary>
         /// Web apps targeted by resource id still get the slot (and the delete action's keep flags),
         /// so a staging slot is not swapped for the production slot.
         /// </summary>

@@ -901,7 +901,8 @@ namespace Continua.Modules.Builds.Actions
 			if (PipUseAlternateSource) {
 				var result = context.ExpandStringWithMask(PipPackageSource, "Pip Package Source");
 				if (!string.IsNullOrWhiteSpace(result.Value)) {
-					return result.Value;
+					// Unexpanded, so the pip install expands it and logs its masked form.
+					return PipPackageSource;
 				}
 			}
 			

@@ -438,8 +438,9 @@ namespace Continua.Modules.Builds.Actions
         }
 
         /// <summary>
-        /// Returns the expanded alternate source when it is enabled and non-blank, otherwise
-        /// "virtualenv".
+        /// Returns the alternate source when it is enabled and expands to non-blank, otherwise
+        /// "virtualenv". The source is returned unexpanded, so the pip install expands it and
+        /// logs its masked form.
         /// </summary>
         private string GetPipPackageId(IBuildSteppingContext context)
         {
@@ -448,7 +449,7 @@ namespace Continua.Modules.Builds.Actions
                 MaskedString alternateSource = context.ExpandStringWithMask(PipPackageSource, "Pip Package Source");
                 if (!string.IsNullOrWhiteSpace(alternateSource.Value))
                 {
-                    return alternateSource.Value;
+                    return PipPackageSource;
                 }
             }
 
