@@ -65,6 +65,23 @@ namespace Continua.Tests.Stepping
             Assert.Equal("abc", stage.Value("Seen"));
         }
 
+        /// <summary>
+        /// A masked value that splits into more items than its mask: the items past the end of
+        /// the masked list show as asterisks when the variable is set.
+        /// </summary>
+        [Fact]
+        public void ForEachShowsNoItemOfAMaskedValueThatItsMaskLacks()
+        {
+            var stage = Stage("Item");
+            stage.Build.Add("Secret", "", "one,secret2", ElementType.Text, maskValue: true);
+            var forEach = new ForEachAction { ListOfItems = new[] { "a,%Secret%" }, ListItemSeparator = ListSeparator.Comma, ListItemVariable = "Item" };
+
+            Assert.True(stage.Run(forEach).Success);
+
+            Assert.Equal("secret2", stage.Value("Item"));
+            Assert.DoesNotContain(stage.Messages, m => m.Text.Contains("secret2"));
+        }
+
         [Fact]
         public void ForEachFileSetsItsVariableToEachMatchedFile()
         {

@@ -99,8 +99,8 @@ namespace Continua.Stepping.Actions
                 string value = _arrayOfItems[_currentIteration];
                 // The masked array can be shorter than the value array when masking changes how
                 // the text splits, for example when a mask contains a separator character. Indexes
-                // past its end fall back to the plain value.
-                maskedValue = _maskedArrayOfItems.Length > _currentIteration ? _maskedArrayOfItems[_currentIteration] : value;
+                // past its end fall back to asterisks, never to the plain value.
+                maskedValue = _maskedArrayOfItems.Length > _currentIteration ? _maskedArrayOfItems[_currentIteration] : "**********";
                 // The masked value is passed with the real value so that secrets show only in
                 // masked form in the log.
                 var setResult = context.SetBuildVariable(ListItemVariable, value, maskedValue);
