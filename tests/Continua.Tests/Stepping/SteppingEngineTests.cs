@@ -67,19 +67,20 @@ namespace Continua.Tests.Stepping
 
         /// <summary>
         /// A masked value that splits into more items than its mask: the items past the end of
-        /// the masked list show as asterisks when the variable is set.
+        /// the masked list show as asterisks when the variable is set and in the iteration text.
         /// </summary>
         [Fact]
         public void ForEachShowsNoItemOfAMaskedValueThatItsMaskLacks()
         {
             var stage = Stage("Item");
             stage.Build.Add("Secret", "", "one,secret2", ElementType.Text, maskValue: true);
-            var forEach = new ForEachAction { ListOfItems = new[] { "a,%Secret%" }, ListItemSeparator = ListSeparator.Comma, ListItemVariable = "Item" };
+            var forEach = new ForEachAction { ListOfItems = new[] { "a,%Secret%" }, ListItemSeparator = ListSeparator.Comma, ListItemVariable = "Item", LogCurrentListItem = true };
 
             Assert.True(stage.Run(forEach).Success);
 
             Assert.Equal("secret2", stage.Value("Item"));
             Assert.DoesNotContain(stage.Messages, m => m.Text.Contains("secret2"));
+            Assert.Equal("**********", forEach.LatestExecution.IterationText);
         }
 
         [Fact]

@@ -142,8 +142,8 @@ namespace Continua.Stepping.Actions
                 GetArrayOfItems(context);
                 if (_currentIteration < _arrayOfItems.Length)
                 {
-                    string value = _arrayOfItems[_currentIteration];
-                    return _maskedArrayOfItems.Length > _currentIteration ? _maskedArrayOfItems[_currentIteration] : value;
+                    // An item past the end of the masked list shows as asterisks, as in CanContinue.
+                    return _maskedArrayOfItems.Length > _currentIteration ? _maskedArrayOfItems[_currentIteration] : "**********";
                 }
 
                 return null;
