@@ -177,6 +177,18 @@ namespace Continua.Tests.Stepping
             Assert.Equal(expected, stage.Value("Value"));
         }
 
+        [Fact]
+        public void IncrementingAMaskedNumberLogsNeitherTheAmountNorTheResult()
+        {
+            var stage = Stage();
+            stage.Build.Add("Value", "", "40", ElementType.Numeric, maskValue: true);
+
+            Assert.True(stage.Run(Set("Value", "2", SetVariableOperation.AppendOrIncrement)).Success);
+
+            Assert.Equal("42", stage.Value("Value"));
+            Assert.Contains(stage.Messages, m => m.Text.EndsWith(" has been incremented by '**********' and its value is **********."));
+        }
+
         /// <summary>
         /// An error pattern with no actions key grades the output of every action, as the agent's
         /// stage context grades each line an action logs.

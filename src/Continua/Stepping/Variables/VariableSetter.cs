@@ -154,14 +154,14 @@ namespace Continua.Stepping.Variables
 
                             variableValue = new MaskedString(numberString);
                             // The masked text was replaced by asterisks above, so it differs from
-                            // the update value and is shown in place of the result.
+                            // the update value and is shown in place of the result and the amount.
                             if (maskedValue != updateValue)
                             {
                                 //If the value is masked use the masked value
                                 variableValue.MaskedValue = maskedValue;
                             }
 
-                            SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " has been incremented by '" + updateValueNumber + "' and its value is " + variableValue.MaskedValue + ".", true), logBuildMessages);
+                            SendLogMessage(new Message(MessageStatusType.Information, updatedVariableDescription + " has been incremented by '" + (maskedValue != updateValue ? maskedValue : updateValueNumber.ToString()) + "' and its value is " + variableValue.MaskedValue + ".", true), logBuildMessages);
                             return true;
                         }
 
