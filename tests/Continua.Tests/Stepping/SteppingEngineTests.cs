@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Continua.Common.Expressions;
 using Continua.Modules.Builds.Agent.Context;
 using Continua.Modules.Builds.Common;
@@ -7,6 +8,7 @@ using Continua.Shared.Logging;
 using Continua.Shared.Variables;
 using Continua.Stepping.Actions;
 using Continua.Stepping.Common;
+using Continua.Stepping.Variables;
 using Continua.Variables.Common;
 using Xunit;
 using Action = Continua.Stepping.Common.Action;
@@ -187,6 +189,18 @@ namespace Continua.Tests.Stepping
 
             Assert.Equal("42", stage.Value("Value"));
             Assert.Contains(stage.Messages, m => m.Text.EndsWith(" has been incremented by '**********' and its value is **********."));
+        }
+
+        [Fact]
+        public void VariableValidationLogsNoAmountWhenIncrementingAMaskedNumber()
+        {
+            var stage = Stage();
+            stage.Build.Add("Value", "", "40", ElementType.Numeric, maskValue: true);
+
+            Assert.True(new VariableValidation(stage, stage.Build).SetVariable("Value", "2", appendOrIncrement: true));
+
+            Assert.Equal("42", stage.Value("Value"));
+            Assert.Equal("Variable '%Value%' has been incremented by 'masked' and its value is masked.", stage.Messages.Single().Text);
         }
 
         /// <summary>

@@ -114,11 +114,11 @@ namespace Continua.Stepping.Variables
                             //Increment the variable
                             _variables.SetValue(name, newValue.ToString(), false);
                             // Only when the caller passed no separate masked value (or it equals
-                            // the value) is the computed total shown; a caller-supplied mask, or
-                            // "masked" for a masked variable, is shown instead so the result is
-                            // not revealed.
+                            // the value) are the amount and the computed total shown; a
+                            // caller-supplied mask, or "masked" for a masked variable, is shown
+                            // instead so neither is revealed.
                             string newMaskedValue = maskedValue == value ? $"now '{newValue}'" : maskedValue;
-                            SendLogMessage(new Message(MessageStatusType.Success, "Variable '%{0}%' has been incremented by '{1}' and its value is {2}.", name, increaseBy, newMaskedValue), logBuildMessages);
+                            SendLogMessage(new Message(MessageStatusType.Success, "Variable '%{0}%' has been incremented by '{1}' and its value is {2}.", name, maskedValue == value ? (object)increaseBy : maskedValue, newMaskedValue), logBuildMessages);
                             return true;
                         }
                         SendLogMessage(new Message(MessageStatusType.Error, "Variable '%{0}%' is a numeric variable and it could not be incremented as the new value '{1}' is not numeric.", name, maskedValue), logBuildMessages);
