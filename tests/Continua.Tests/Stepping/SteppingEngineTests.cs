@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Continua.Common.Expressions;
 using Continua.Modules.Builds.Agent.Context;
 using Continua.Modules.Builds.Common;
+using Continua.Modules.Builds.EventHandlers;
 using Continua.Shared.Logging;
 using Continua.Shared.Variables;
 using Continua.Stepping.Actions;
@@ -201,6 +203,22 @@ namespace Continua.Tests.Stepping
 
             Assert.Equal("42", stage.Value("Value"));
             Assert.Equal("Variable '%Value%' has been incremented by 'masked' and its value is masked.", stage.Messages.Single().Text);
+        }
+
+        /// <summary>
+        /// A build event handler that increments a masked number logs neither the amount nor the
+        /// result.
+        /// </summary>
+        [Fact]
+        public void BuildEventLogsNoAmountWhenIncrementingAMaskedNumber()
+        {
+            var stage = Stage();
+            var variable = stage.Build.Add("Value", "", "40", ElementType.Numeric, maskValue: true);
+
+            typeof(BuildEventBuildManager).GetMethod("SetNewValue", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { stage, variable, "2", SetVariableOperation.AppendOrIncrement });
+
+            Assert.Equal("42", variable.Value);
+            Assert.Equal("Variable '%Value%' has been incremented by '**********' and it's value is **********.", stage.Messages.Single().Text);
         }
 
         /// <summary>

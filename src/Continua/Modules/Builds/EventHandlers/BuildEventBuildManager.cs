@@ -895,7 +895,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
                         messageOutputValue = buildVariable.MaskValue ? "**********" : string.Format("now '{0}'", incrementedValue);
 
-                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has been incremented by '{1}' and it's value is {2}.", buildVariableName, incrementBy, messageOutputValue);
+                        message = new Message(MessageStatusType.Information, "Variable '%{0}%' has been incremented by '{1}' and it's value is {2}.", buildVariableName, buildVariable.MaskValue ? "**********" : (object)incrementBy, messageOutputValue);
                         steppingLog.OnMessage(message, false, MessageLocationType.Remote);
                         break;
                     case ElementType.DateTime:
