@@ -193,6 +193,18 @@ namespace Continua.Tests.Actions
         }
 
         /// <summary>
+        /// docker build writes the image ID to the file named for it, and the context stays the
+        /// last argument.
+        /// </summary>
+        [Fact]
+        public void DockerBuildPassesTheImageIdFileBeforeTheContext()
+        {
+            var action = new DockerBuildAction { WriteImageIdToFile = true, ImageIdFile = "image.id", DockerContext = "src" };
+
+            Assert.EndsWith(" build --iidfile \"image.id\" src", CommandLine(new StageRunner(), action));
+        }
+
+        /// <summary>
         /// A global.json.ci_bak that an earlier run left behind is not copied over the user's
         /// global.json by a run that made no backup.
         /// </summary>

@@ -240,6 +240,20 @@ namespace Continua.Modules.Builds.Actions.Docker
             MaxLength = 10240)]
         public string ExtraArgs { get; set; }
 
+        [DataMember(Order = 119)]
+        [PlugInProperty(
+            "Settings",
+            "Image ID File",
+            Order = 119,
+            Expandable = true,
+            IsRequired = true,
+            DependencyFieldName = nameof(WriteImageIdToFile),
+            DependencyValue = "True",
+            Type = PlugInPropertyType.Text,
+            Description = "The file to write the image ID to. [--iidfile]")]
+        [VisibilityRule(nameof(WriteImageIdToFile), PlugInRuleOperator.EqualTo, "True")]
+        public string ImageIdFile { get; set; }
+
 		/// <summary>
 		/// Argument order: common arguments, "build", options, then the context path last, since
 		/// the build command takes the context as its final positional argument.
@@ -352,9 +366,9 @@ namespace Continua.Modules.Builds.Actions.Docker
 			if (Pull)
 				processArguments.Add("--pull");
 
-			// --iidfile is added with no path argument.
+			// --iidfile takes the file named in Image ID File.
 			if (WriteImageIdToFile)
-				processArguments.Add("--iidfile");
+				processArguments.AddWithValue("--iidfile", context.ExpandSafeString(ImageIdFile, "Image ID File"), QuoteType.ArgumentOnly);
 			
 			var extraArgs = context.ExpandSafeString(ExtraArgs, "Extra Command Line Arguments");
 			// Extra arguments are added as one entry after the built options and before the
