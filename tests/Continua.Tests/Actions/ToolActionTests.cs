@@ -9,7 +9,9 @@ using Continua.Modules.Builds.Actions.Deployment.Azure.WebApp;
 using Continua.Modules.Builds.Actions.Deployment.Docker;
 using Continua.Modules.Builds.Actions.Docker;
 using Continua.Modules.Builds.Agent.Context;
+using Continua.Modules.Builds.API.Actions;
 using Continua.Shared.Descriptors;
+using Continua.Shared.PropertyCollectors;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Stepping.Common;
 using Xunit;
@@ -69,6 +71,21 @@ namespace Continua.Tests.Actions
             Assert.Equal(new[] { "Warning=1", "Error=" + (compiles ? 0 : 1) },
                 stage.Metrics.Where(m => m.Category == "Compiler").Select(m => m.Name + "=" + m.Value.ToString("0")));
             Assert.Equal(compiles, File.Exists(Path.Combine(stage.WorkspacePath, "lib", "bin", "Debug", "net10.0", "lib.dll")));
+        }
+
+        /// <summary>
+        /// The actions' default property collectors run on the agents, where the actions look up
+        /// their tools' paths.
+        /// </summary>
+        [Fact]
+        public void ActionsCollectTheirToolPathsOnTheAgents()
+        {
+            var onServer = typeof(BuildExecuteAction).Assembly.GetTypes()
+                .Where(t => typeof(BuildExecuteAction).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
+                .SelectMany(t => ((BuildExecuteAction)Activator.CreateInstance(t)).GetDefaultCollectors()
+                    .Where(c => c.RunOn == PropertyCollectorRunOn.Server).Select(c => t.Name + ": " + c.Namespace));
+
+            Assert.Empty(onServer);
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Continua.Modules.Builds.Actions.NPMActions
                         PropertyName = "Path",
                         SearchPaths = new[] { "%APPDATA%\\npm", "%PROGRAMFILES%\\nodejs", "%PROGRAMFILES(x86)%\\nodejs", "%PATH%" }
                     }, 
-                    runon: PropertyCollectorRunOn.Server
+                    runon: PropertyCollectorRunOn.Agent
                 )
             };
         }
