@@ -6,6 +6,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Actions;
+using Continua.Modules.Builds.Actions.UnitTest;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Stepping;
@@ -314,6 +315,25 @@ namespace Continua.Tests.Actions
                 "Acme.Tests.dll/Acme/MathTests/Later: Skipped success=True executed=False",
             }, import.Server.Tests);
             Assert.Equal("CaseCount=3 Passed=1 Failed=1 Error=0 Inconclusive=0 NotRun=1 Ignored=0 Skipped=1", import.Totals);
+        }
+
+        /// <summary>
+        /// A pending Mocha test, reported with a skipped element, is recorded as not run, as the
+        /// suite's skipped count has it.
+        /// </summary>
+        [Fact]
+        public void MochaPendingTestsAreRecordedAsSkipped()
+        {
+            var stage = new StageRunner(null, new BuildDTO(7) { Configuration = new SecurableEntityDTO(Guid.NewGuid()) }, new StageDTO { Id = Guid.NewGuid() });
+            var parser = new MochaXUnitParserHelper { ConsoleOutput = @"<testsuite name=""Mocha Tests"" tests=""2"" failures=""0"" errors=""0"" skipped=""1"" time=""0.02"">
+<testcase classname=""Math"" name=""adds two"" time=""0.01""/>
+<testcase classname=""Math"" name=""divides later"" time=""0""><skipped/></testcase>
+</testsuite>" };
+
+            var result = parser.Parse(stage.Context);
+
+            Assert.Equal(new[] { "adds two: Success success=True executed=True", "divides later: Skipped success=True executed=False" },
+                result.UnitTests.Select(t => $"{t.Name}: {t.Result} success={t.Success} executed={t.Executed}"));
         }
 
         /// <summary>

@@ -205,7 +205,8 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                     }
 
                     var failed = testCaseElement.Element("failure") != null;
-                    var testResult = failed ? BuildStepUnitTestResult.Failure : BuildStepUnitTestResult.Success;
+                    var skipped = !failed && testCaseElement.Element("skipped") != null;
+                    var testResult = failed ? BuildStepUnitTestResult.Failure : skipped ? BuildStepUnitTestResult.NotRunWithDescription : BuildStepUnitTestResult.Success;
 
                     var message = failed ? testCaseElement.Element("failure").Value : string.Empty;
                     var stackTrace = string.Empty;
@@ -259,7 +260,7 @@ namespace Continua.Modules.Builds.Actions.UnitTest
                         fixture = className.Substring(0, len).Trim();
                     }
 
-                    var unitTest = context.CreateUnitTest(testSuiteName, fixture, name, methodName, !failed, testResult, true, time, failureMessage, stackTrace, string.Empty);
+                    var unitTest = context.CreateUnitTest(testSuiteName, fixture, name, methodName, !failed, testResult, !skipped, time, failureMessage, stackTrace, skipped ? "Skipped" : string.Empty);
                     unitTests.Add(unitTest);
                 }
             }
