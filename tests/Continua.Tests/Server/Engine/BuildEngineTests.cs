@@ -4,11 +4,13 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Threading;
 using Autofac;
 using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;
 using Continua.Common.Membership;
+using Continua.Common.Services.Faults;
 using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.Membership;
@@ -19,6 +21,7 @@ using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Enums;
+using Continua.Shared;
 using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
 using Continua.Shared.PropertyCollectors.DTO;
@@ -137,6 +140,37 @@ namespace Continua.Tests.Server.Engine
             Assert.Equal("", Read());
             Call(s => s.Stop(buildId));
             Assert.Equal(BuildState.BuildStoppedByUser, WaitFor(buildId, b => b.State.IsTerminated()).State);
+        }
+
+        /// <summary>
+        /// A user who may view the configuration but not its artifacts is given the build's list of
+        /// artifacts, and refused an artifact's paths and size as its download is refused; the
+        /// system is given them.
+        /// </summary>
+        [Fact]
+        public void AnArtifactIsRefusedToAUserWithoutTheRightToViewArtifacts()
+        {
+            var (configurationId, name, tool) = CreateConfiguration();
+            RegisterAgent(name, tool);
+            var buildId = StartBuild(configurationId, name);
+            WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence);
+            using (var scope = AsUser(name))
+                scope.Resolve<IBuildService>().Stop(buildId);
+            WaitFor(buildId, b => b.State.IsTerminated());
+            var artifact = new Artifact("app.zip", "Output", 42, "hash", "", new Dictionary<string, string>());
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                session.Database.Get<Build>(buildId).Artifacts.Add(artifact);
+                session.Database.SaveChanges();
+                Assert.EndsWith("Output/app.zip", session.Resolve<IArtifactService>().GetArtifact(buildId, artifact.Id).UncFullPath);
+            }
+
+            using (var scope = AsUser(name))
+            {
+                var service = scope.Resolve<IArtifactService>();
+                Assert.Equal("app.zip", Assert.Single(service.GetArtifactsForBuild(buildId, Paging.Default).Items).FileName);
+                Assert.Throws<FaultException<SecurityFault>>(() => service.GetArtifact(buildId, artifact.Id));
+            }
         }
 
         /// <summary>

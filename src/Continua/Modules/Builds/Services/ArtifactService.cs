@@ -60,6 +60,8 @@ namespace Continua.Modules.Builds.Services
                 // the UNC location.
                 var build = _buildManager.GetBuildById(buildId, true, true);
 
+                _authorizationManager.EnsureHasAllPermissions(build.Configuration, "Builds.ViewArtifacts");
+
                 var artifact = _artifactManager.GetArtifact(buildId,  artifactId);
 
                 var artifactDto = new ArtifactDTO();
