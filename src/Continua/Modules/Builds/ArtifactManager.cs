@@ -444,8 +444,8 @@ namespace Continua.Modules.Builds
 
 		public Artifact GetArtifact(int buildId, Guid artifactId)
         {
-            // Lookup uses the artifact id alone; buildId does not scope the result.
-            var artifact = _session.Database.Get<Artifact>(artifactId);
+            // Only an artifact of the given build is found; any other id gives null.
+            var artifact = _session.Database.Get<Build>(buildId)?.Artifacts.FirstOrDefault(x => x.Id == artifactId);
 
             return artifact;
 		}

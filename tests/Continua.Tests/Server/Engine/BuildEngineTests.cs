@@ -151,25 +151,38 @@ namespace Continua.Tests.Server.Engine
         public void AnArtifactIsRefusedToAUserWithoutTheRightToViewArtifacts()
         {
             var (configurationId, name, tool) = CreateConfiguration();
-            RegisterAgent(name, tool);
-            var buildId = StartBuild(configurationId, name);
-            WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence);
-            using (var scope = AsUser(name))
-                scope.Resolve<IBuildService>().Stop(buildId);
-            WaitFor(buildId, b => b.State.IsTerminated());
-            var artifact = new Artifact("app.zip", "Output", 42, "hash", "", new Dictionary<string, string>());
+            var (buildId, artifactId) = StoppedBuildWithArtifact(configurationId, name, tool);
             using (var session = _server.SessionFactory.CreateSessionAsSystem())
-            {
-                session.Database.Get<Build>(buildId).Artifacts.Add(artifact);
-                session.Database.SaveChanges();
-                Assert.EndsWith("Output/app.zip", session.Resolve<IArtifactService>().GetArtifact(buildId, artifact.Id).UncFullPath);
-            }
+                Assert.EndsWith("Output/app.zip", session.Resolve<IArtifactService>().GetArtifact(buildId, artifactId).UncFullPath);
 
             using (var scope = AsUser(name))
             {
                 var service = scope.Resolve<IArtifactService>();
                 Assert.Equal("app.zip", Assert.Single(service.GetArtifactsForBuild(buildId, Paging.Default).Items).FileName);
-                Assert.Throws<FaultException<SecurityFault>>(() => service.GetArtifact(buildId, artifact.Id));
+                Assert.Throws<FaultException<SecurityFault>>(() => service.GetArtifact(buildId, artifactId));
+            }
+        }
+
+        /// <summary>
+        /// A user who may view the artifacts of one configuration is given its build's artifact, but
+        /// not another configuration's artifact asked for with that build's id.
+        /// </summary>
+        [Fact]
+        public void AnArtifactIsGivenOnlyWithTheIdOfItsOwnBuild()
+        {
+            var (configurationId, name, tool) = CreateConfiguration();
+            var (buildId, artifactId) = StoppedBuildWithArtifact(configurationId, name, tool);
+            var other = CreateConfiguration();
+            var (_, otherArtifactId) = StoppedBuildWithArtifact(other.Id, other.Name, other.Tool);
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(session.Database.Query<User>(false).Single(u => u.UserName == name), session.Database.Get<Configuration>(configurationId),
+                    new[] { new PermissionAssignment(BuildsPermissionSet.ViewArtifacts, AssignmentType.Allow) }, null, false, true);
+
+            using (var scope = AsUser(name))
+            {
+                var service = scope.Resolve<IArtifactService>();
+                Assert.Equal("app.zip", service.GetArtifact(buildId, artifactId).FileName);
+                Assert.ThrowsAny<FaultException>(() => service.GetArtifact(buildId, otherArtifactId));
             }
         }
 
@@ -252,6 +265,26 @@ namespace Continua.Tests.Server.Engine
                 Assert.True(service.CompletePropertyCollection(agentId, collectionId, version).Success);
             }
             return hostname;
+        }
+
+        /// <summary>
+        /// A build of the configuration, stopped while it waits for a licence, with an artifact.
+        /// </summary>
+        private (int BuildId, Guid ArtifactId) StoppedBuildWithArtifact(Guid configurationId, string name, string tool)
+        {
+            RegisterAgent(name, tool);
+            var buildId = StartBuild(configurationId, name);
+            WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence);
+            using (var scope = AsUser(name))
+                scope.Resolve<IBuildService>().Stop(buildId);
+            WaitFor(buildId, b => b.State.IsTerminated());
+            var artifact = new Artifact("app.zip", "Output", 42, "hash", "", new Dictionary<string, string>());
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                session.Database.Get<Build>(buildId).Artifacts.Add(artifact);
+                session.Database.SaveChanges();
+            }
+            return (buildId, artifact.Id);
         }
 
         private int StartBuild(Guid configurationId, string userName)
