@@ -5,8 +5,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Continua.Migrations;
 using FluentMigrator;
+using FluentMigrator.Runner;
+using FluentMigrator.Runner.Conventions;
+using FluentMigrator.Runner.Initialization;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
+using MigrationRunner = Continua.Migrations.MigrationRunner;
 
 namespace Continua.Tests.Migrations
 {
@@ -83,6 +88,41 @@ namespace Continua.Tests.Migrations
             }
         }
 
+        [Fact]
+        public void AnUpgradeKeepsEachAgentsSharedResourceItemAsItsQuota()
+        {
+            using (var database = new TestDatabase())
+            {
+                MigrateTo(database.ConnectionString, 148);
+                Guid resource = Guid.NewGuid(), first = Guid.NewGuid(), second = Guid.NewGuid();
+                foreach (var agent in new[] { first, second })
+                    database.Execute("insert into builds_agent (id, address, hostname, port, version, lastactive) values (@p0, 'localhost', @p1, 9002, '1.0', now())", agent, agent.ToString());
+                database.Execute("insert into core_sharedresource (id, namespace, name, type, foragent) values (@p0, 'Tools', 'Compilers', 1, true)", resource);
+                database.Execute("insert into core_sharedresourceitem (id, label, sharedresourceid, quota, agentid) values (@p0, 'x86', @p1, 2, @p2), (@p3, 'x86', @p1, 3, @p4)",
+                    Guid.NewGuid(), resource, first, Guid.NewGuid(), second);
+
+                MigrationRunner.Execute(MigrationRunner.DatabaseType.Postgres, database.ConnectionString, null, (type, message) => { });
+
+                Assert.Equal(new[] { "x86 True" }, database.Query<string>("select label || ' ' || initcap(foragent::text) from core_sharedresourceitem"));
+                Assert.Equal(new[] { first + " 2", second + " 3" },
+                    database.Query<string>("select q.agentid || ' ' || q.quota from core_sharedresourceitemquota q join core_sharedresourceitem i on i.id = q.sharedresourceitemid order by q.quota"));
+            }
+        }
+
+        /// <summary>
+        /// Applies the migrations up to version, as MigrationRunner.Execute applies them all.
+        /// </summary>
+        private static void MigrateTo(string connectionString, long version)
+        {
+            using (var services = new ServiceCollection().AddFluentMigratorCore()
+                .AddSingleton<IConventionSet, ContinuaConventionSet>()
+                .ConfigureRunner(builder => builder.AddPostgres().WithGlobalConnectionString(connectionString)
+                    .WithMigrationsIn(typeof(MigrationRunner).Assembly).WithVersionTable(new VersionTable()))
+                .Configure<RunnerOptions>(options => options.Tags = new[] { "PostgreSQL" })
+                .BuildServiceProvider())
+                services.GetRequiredService<IMigrationRunner>().MigrateUp(version);
+        }
+
         /// <summary>
         /// The versions of the migration assembly, less those tagged for SQL Server alone.
         /// </summary>
@@ -108,6 +148,11 @@ namespace Continua.Tests.Migrations
 
             public string ConnectionString { get; }
 
+            public void Execute(string sql, params object[] values)
+            {
+                Execute(ConnectionString, sql, values);
+            }
+
             public List<T> Query<T>(string sql)
             {
                 var result = new List<T>();
@@ -131,11 +176,13 @@ namespace Continua.Tests.Migrations
                 Execute(Server, "DROP DATABASE IF EXISTS " + _name + " WITH (FORCE)");
             }
 
-            private static void Execute(string connectionString, string sql)
+            private static void Execute(string connectionString, string sql, params object[] values)
             {
                 using (var connection = new NpgsqlConnection(connectionString))
                 using (var command = new NpgsqlCommand(sql, connection))
                 {
+                    for (var i = 0; i < values.Length; i++)
+                        command.Parameters.AddWithValue("p" + i, values[i]);
                     connection.Open();
                     command.ExecuteNonQuery();
                 }
