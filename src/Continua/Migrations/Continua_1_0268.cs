@@ -211,55 +211,40 @@ namespace Continua.Migrations
                 // run.
                 Alter.Table("builds_changeset").AlterColumn("created").AsDateTime2().NotNullable();
 
-                // Each composite index is created only when it does not already exist, so a second
-                // run does not fail with a duplicate index.
-                if (!Schema.Table("builds_changeset").Index("ix_builds_changeset_repositoryid_branchid_ordernumber_created_tagcount").Exists())
-                {
-                    Create.Index()
-                        .OnTable("builds_changeset")
-                        .OnColumn("repositoryid").Ascending()
-                        .OnColumn("branchid").Ascending()
-                        .OnColumn("ordernumber").Ascending()
-                        .OnColumn("created").Ascending()
-                        .OnColumn("tagcount").Ascending();
-                }
+                // Each composite index is created again: the drops above are queued, so an
+                // existence check here would still see an index that is dropped before this runs.
+                Create.Index()
+                    .OnTable("builds_changeset")
+                    .OnColumn("repositoryid").Ascending()
+                    .OnColumn("branchid").Ascending()
+                    .OnColumn("ordernumber").Ascending()
+                    .OnColumn("created").Ascending()
+                    .OnColumn("tagcount").Ascending();
 
-                if (!Schema.Table("builds_changeset").Index("ix_builds_changeset_repositoryid_ordernumber_created_tagcount").Exists())
-                {
-                    Create.Index()
-                        .OnTable("builds_changeset")
-                        .OnColumn("repositoryid").Ascending()
-                        .OnColumn("ordernumber").Ascending()
-                        .OnColumn("created").Ascending()
-                        .OnColumn("tagcount").Ascending();
-                }
+                Create.Index()
+                    .OnTable("builds_changeset")
+                    .OnColumn("repositoryid").Ascending()
+                    .OnColumn("ordernumber").Ascending()
+                    .OnColumn("created").Ascending()
+                    .OnColumn("tagcount").Ascending();
 
-                if (!Schema.Table("builds_changeset").Index("ix_builds_changeset_repositoryid_branchid_ordernumber_created").Exists())
-                {
-                    Create.Index()
-                        .OnTable("builds_changeset")
-                        .OnColumn("repositoryid").Ascending()
-                        .OnColumn("branchid").Ascending()
-                        .OnColumn("ordernumber").Ascending()
-                        .OnColumn("created").Ascending();
-                }
+                Create.Index()
+                    .OnTable("builds_changeset")
+                    .OnColumn("repositoryid").Ascending()
+                    .OnColumn("branchid").Ascending()
+                    .OnColumn("ordernumber").Ascending()
+                    .OnColumn("created").Ascending();
 
-                if (!Schema.Table("builds_changeset").Index("ix_builds_changeset_repositoryid_created").Exists())
-                {
-                    Create.Index()
-                        .OnTable("builds_changeset")
-                        .OnColumn("repositoryid").Ascending()
-                        .OnColumn("created").Ascending();
-                }
+                Create.Index()
+                    .OnTable("builds_changeset")
+                    .OnColumn("repositoryid").Ascending()
+                    .OnColumn("created").Ascending();
 
-                if (!Schema.Table("builds_changeset").Index("ix_builds_changeset_repositoryid_ordernumber_created").Exists())
-                {
-                    Create.Index()
-                        .OnTable("builds_changeset")
-                        .OnColumn("repositoryid").Ascending()
-                        .OnColumn("ordernumber").Ascending()
-                        .OnColumn("created").Ascending();
-                }
+                Create.Index()
+                    .OnTable("builds_changeset")
+                    .OnColumn("repositoryid").Ascending()
+                    .OnColumn("ordernumber").Ascending()
+                    .OnColumn("created").Ascending();
 
                 // The single-column index on created is created without an existence check.
                 Create.Index().OnTable("builds_changeset").OnColumn("created").Ascending();
