@@ -24,27 +24,42 @@ namespace Continua.Migrations
             string allowSnapshotIsolationSql = "ALTER DATABASE [" + initialCatalog + "] SET ALLOW_SNAPSHOT_ISOLATION ON";
             string readCommittedSnapshotSql = "ALTER DATABASE [" + initialCatalog + "] SET READ_COMMITTED_SNAPSHOT ON";
             string multiUserSql = "ALTER DATABASE [" + initialCatalog + "] SET MULTI_USER";
-            try
+            // The statements run here and now on the migration's connection, not queued, so the
+            // finally and the catch below see them run and fail.
+            Execute.WithConnection((connection, transaction) =>
             {
-                Execute.Sql(singleUserSql);
+                void Sql(string sql)
+                {
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.Transaction = transaction;
+                        command.CommandText = sql;
+                        command.ExecuteNonQuery();
+                    }
+                }
+
                 try
                 {
-                    Execute.Sql(allowSnapshotIsolationSql);
-                    Execute.Sql(readCommittedSnapshotSql);
+                    Sql(singleUserSql);
+                    try
+                    {
+                        Sql(allowSnapshotIsolationSql);
+                        Sql(readCommittedSnapshotSql);
+                    }
+                    finally
+                    {
+                        // In finally so the database is always returned to multi-user mode, even if
+                        // enabling snapshot fails.
+                        Sql(multiUserSql);
+                    }
                 }
-                finally
+                catch (Exception ex)
                 {
-                    // In finally so the database is always returned to multi-user mode, even if
-                    // enabling snapshot fails.
-                    Execute.Sql(multiUserSql);
+                    // Failure is logged, not rethrown, so the upgrade continues; the message lists all
+                    // four statements for a manual run.
+                    Log.Write.Warning("Migration", "An error occurred while attempting to set the database isolation mode to READ_COMMITTED_SNAPSHOT. Details: " + ex.Message + ".\r\nThis error will be ignored, however, to avoid deadlocks we recommend that you manually run the following statements on your SQL Server database:\r\n\t" + singleUserSql + "\r\n\t" + allowSnapshotIsolationSql + "\r\n\t" + readCommittedSnapshotSql + "\r\n\t" + multiUserSql);
                 }
-            }
-            catch (Exception ex)
-            {
-                // Failure is logged, not rethrown, so the upgrade continues; the message lists all
-                // four statements for a manual run.
-                Log.Write.Warning("Migration", "An error occurred while attempting to set the database isolation mode to READ_COMMITTED_SNAPSHOT. Details: " + ex.Message + ".\r\nThis error will be ignored, however, to avoid deadlocks we recommend that you manually run the following statements on your SQL Server database:\r\n\t" + singleUserSql + "\r\n\t" + allowSnapshotIsolationSql + "\r\n\t" + readCommittedSnapshotSql + "\r\n\t" + multiUserSql);
-            }
+            });
         }
 
         public override void Down()
