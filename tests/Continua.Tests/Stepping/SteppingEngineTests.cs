@@ -1,11 +1,16 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using Continua.Common.Expressions;
+using Continua.Modules.Builds;
 using Continua.Modules.Builds.Agent.Context;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.EventHandlers;
+using Continua.Modules.Builds.Logging;
 using Continua.Shared.Logging;
 using Continua.Shared.Variables;
 using Continua.Stepping.Actions;
@@ -219,6 +224,47 @@ namespace Continua.Tests.Stepping
 
             Assert.Equal("42", variable.Value);
             Assert.Equal("Variable '%Value%' has been incremented by '**********' and it's value is **********.", stage.Messages.Single().Text);
+        }
+
+        /// <summary>
+        /// The build log's sessions, recording each message group the writer appends.
+        /// </summary>
+        private sealed class LogRecorder : RealProxy
+        {
+            public LogRecorder(Type type, List<string> appended) : base(type) { Appended = appended; }
+
+            public List<string> Appended { get; }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                var type = ((MethodInfo)call.MethodBase).ReturnType;
+                if (call.MethodName == nameof(ILogWriterSession.AppendMessages))
+                    Appended.AddRange(((List<Message>)call.Args[1]).Cast<MessageGroup>().Select(m => m.GroupType + " " + m.Text));
+                var result = type == typeof(ILogWriterSession) ? new LogRecorder(type, Appended).GetTransparentProxy() : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        /// <summary>
+        /// Two message groups still open when an execution completes are each ended once in the
+        /// build log.
+        /// </summary>
+        [Fact]
+        public void GroupsLeftOpenAreEndedOnceWhenTheExecutionCompletes()
+        {
+            var log = new LogRecorder(typeof(ILogSessionManager), new List<string>());
+            var writer = new BuildLogWriter("Ws", (ILogSessionManager)log.GetTransparentProxy(), Log.Write);
+            var action = new LogAction("Group", "Group");
+            var execution = new Execution(Guid.NewGuid());
+            writer.OnResumeStage(new Stage(null, new StageDefinition()));
+            writer.OnActionBegin(action);
+            writer.OnExecutionBegin(action, execution);
+            writer.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "outer"));
+            writer.OnMessage(new MessageGroup(MessageGroupType.Begin, MessageStatusType.Information, "inner"));
+            writer.OnExecutionComplete(action, execution);
+
+            Assert.Equal(new[] { "Begin outer", "Begin inner", "End inner", "End outer" }, log.Appended);
         }
 
         /// <summary>

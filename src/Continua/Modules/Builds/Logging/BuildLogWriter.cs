@@ -312,8 +312,7 @@ namespace Continua.Modules.Builds.Logging
             {
                 log = GetLogWriterSession();
                 var messages = new List<Message>();
-                // Every open group gets an End marker. The list is not reset between passes, so
-                // each AppendMessages call resends the markers already added.
+                // Every open group gets an End marker, and each pass sends only its own marker.
                 while (_beginMessageGroups.Count > 0)
                 {
                     if (_beginMessageGroups.Count == 1)
@@ -329,6 +328,7 @@ namespace Continua.Modules.Builds.Logging
                         _numberOfMessages += messages.Count;
                         _messageSaveDurationInTicks += timerForMessages.ElapsedTicks;
                     }
+                    messages.Clear();
                 }
             }
             catch (LoggingException loggingException)
