@@ -4,8 +4,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using Continua.Common.Expressions;
 using Continua.Common.Expressions.DataTransferObjects;
@@ -21,6 +23,7 @@ using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Enums;
+using Continua.Modules.Builds.Logging;
 using Continua.Shared;
 using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
@@ -202,6 +205,26 @@ namespace Continua.Tests.Server.Engine
                 Assert.Equal(("Bearer s3cret", "Bearer **********"), (result.MaskedReturnValue.Value, result.MaskedReturnValue.MaskedValue));
                 Assert.DoesNotContain(result.Messages, m => m.Text.Contains("s3cret"));
             }
+        }
+
+        /// <summary>
+        /// A log export that ran out of time is still shown as timed out once its task has ended,
+        /// not as a complete log file.
+        /// </summary>
+        [Fact]
+        public void ALogExportThatTimedOutIsNotReportedAsComplete()
+        {
+            var folder = "Ws" + Guid.NewGuid().ToString("N");
+            var sessions = _server.Container.Resolve<ILogSessionManager>();
+            Assert.True(sessions.StartLogExport(folder));
+            var export = Task.Factory.StartNew(f => sessions.CompleteLogExport((string)f, LogFileStatus.GenerationTimedOut), folder);
+            export.Wait();
+            using (var scope = _server.Container.BeginLifetimeScope())
+            {
+                var service = scope.Resolve<IBuildLogService>();
+                service.GetType().GetMethod("OnLogWriteComplete", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { export });
+            }
+            Assert.Equal(LogFileStatus.GenerationTimedOut, sessions.GetLogExportStatus(folder));
         }
 
         /// <summary>

@@ -436,8 +436,8 @@ namespace Continua.Modules.Builds.Services
                 {
                     var folderToLog = (string)f;
                     var result = Export(folderToLog, timeout);
-                    // Abandoned is recorded here, but the continuation still runs afterwards and,
-                    // since the task did not fault, records Ready over it.
+                    // Abandoned is recorded here, and the continuation that runs afterwards keeps
+                    // it.
                     if(!result)
                         _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.GenerationTimedOut);
                 },
@@ -448,7 +448,7 @@ namespace Continua.Modules.Builds.Services
 
         /// <summary>
         /// Runs synchronously after the export task ends, on either outcome. A fault marks the
-        /// export Failed; any other ending marks it Ready.
+        /// export Failed; a timed-out export stays Abandoned; any other ending marks it Ready.
         /// </summary>
         private void OnLogWriteComplete(Task task)
         {
@@ -462,6 +462,9 @@ namespace Continua.Modules.Builds.Services
                 _log.Warning("Log Service", "Unexpected error while generating log file in folder {0}. Message: {1}", workspaceFolder, task.Exception?.Message ?? "Task is faulted.");
                 return;
             }
+
+            if(_logSessionManager.GetLogExportStatus(workspaceFolder) == LogFileStatus.GenerationTimedOut)
+                return;
 
             _logSessionManager.CompleteLogExport(workspaceFolder, LogFileStatus.Exists);
         }
