@@ -17,6 +17,7 @@ using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.Membership;
 using Continua.Modules.Builds;
+using Continua.Modules.Builds.API.EventHandlers;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Agents;
 using Continua.Modules.Builds.Common.Services;
@@ -29,6 +30,7 @@ using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Shared.Variables;
+using Continua.Variables.Common;
 using Xunit;
 using Expression = Continua.Shared.Expressions.Expression;
 
@@ -204,6 +206,40 @@ namespace Continua.Tests.Server.Engine
                 var result = session.Resolve<IBuildManager>().GetServerVariableValue(new Build(configuration.Latest), "Header", true);
                 Assert.Equal(("Bearer s3cret", "Bearer **********"), (result.MaskedReturnValue.Value, result.MaskedReturnValue.MaskedValue));
                 Assert.DoesNotContain(result.Messages, m => m.Text.Contains("s3cret"));
+            }
+        }
+
+        /// <summary>
+        /// A build event that persists a new value of a build variable, asking for the workspace's
+        /// variables to be updated, leaves the new value in the build's workspace.
+        /// </summary>
+        [Fact]
+        public void APersistedNewValueReachesTheWorkspaceVariables()
+        {
+            var (configurationId, name, tool) = CreateConfiguration();
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                session.Database.Get<Configuration>(configurationId).VariableNamespace.Add("Version", "", "1", ElementType.Text);
+                session.Database.SaveChanges();
+            }
+            RegisterAgent(name, tool);
+            var buildId = StartBuild(configurationId, name);
+            WaitFor(buildId, b => b.State == BuildState.StageAwaitingLicence);
+
+            try
+            {
+                using (var session = _server.SessionFactory.CreateSessionAsSystem())
+                {
+                    session.Database.Get<Build>(buildId).Variables.SetValue("Version", "1");
+                    session.Resolve<IBuildEventBuildManager>().PersistVariable(new StageRunner(), buildId, "Version", false, null, "2", SetVariableOperation.Replace, true, out _, out _);
+                    Assert.Equal("2", session.Database.Get<Build>(buildId).Workspace.GetVariables().Resolve("Version").Value);
+                }
+            }
+            finally
+            {
+                using (var scope = AsUser(name))
+                    scope.Resolve<IBuildService>().Stop(buildId);
+                WaitFor(buildId, b => b.State.IsTerminated());
             }
         }
 

@@ -640,6 +640,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 // region.
                 try
                 {
+                    var workspaceValue = buildVariable.Value;
                     if (newValue != null) {
                         var setValueResult = SetNewValue(steppingLog, buildVariable, newValue, variableUpdateOperation);
                         if (setValueResult != Result.Success)
@@ -686,7 +687,6 @@ namespace Continua.Modules.Builds.EventHandlers
                     try
                     {
                         _session.Database.SaveChanges();
-                        var workspaceValue = buildVariable.Value;
 
                         if (updateWorkspaceVariables && newValue != null && workspaceValue != buildVariable.Value)
                         {
