@@ -210,11 +210,14 @@ namespace Continua.Tests.Server.Engine
         }
 
         /// <summary>
-        /// A build event that persists a new value of a build variable, asking for the workspace's
-        /// variables to be updated, leaves the new value in the build's workspace.
+        /// A build event that persists a new value of a build variable, set by the build or not yet,
+        /// asking for the workspace's variables to be updated, saves the new value to the server
+        /// variable and leaves it in the build's workspace.
         /// </summary>
-        [Fact]
-        public void APersistedNewValueReachesTheWorkspaceVariables()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void APersistedNewValueReachesTheServerAndTheWorkspaceVariables(bool setByTheBuild)
         {
             var (configurationId, name, tool) = CreateConfiguration();
             using (var session = _server.SessionFactory.CreateSessionAsSystem())
@@ -230,10 +233,13 @@ namespace Continua.Tests.Server.Engine
             {
                 using (var session = _server.SessionFactory.CreateSessionAsSystem())
                 {
-                    session.Database.Get<Build>(buildId).Variables.SetValue("Version", "1");
+                    if (setByTheBuild)
+                        session.Database.Get<Build>(buildId).Variables.SetValue("Version", "1");
                     session.Resolve<IBuildEventBuildManager>().PersistVariable(new StageRunner(), buildId, "Version", false, null, "2", SetVariableOperation.Replace, true, out _, out _);
                     Assert.Equal("2", session.Database.Get<Build>(buildId).Workspace.GetVariables().Resolve("Version").Value);
                 }
+                using (var session = _server.SessionFactory.CreateSessionAsSystem())
+                    Assert.Equal("2", session.Database.Get<Configuration>(configurationId).VariableNamespace.Resolve("Version").Value);
             }
             finally
             {

@@ -642,6 +642,13 @@ namespace Continua.Modules.Builds.EventHandlers
                 {
                     var workspaceValue = buildVariable.Value;
                     if (newValue != null) {
+                        // A variable the build has not set yet resolves to the server variable
+                        // itself, so the build gets its own copy before the new value is applied.
+                        if (buildVariable == serverVariable)
+                        {
+                            variableNamespace.SetValue(variableName, serverVariable.Value);
+                            variableNamespace.TryResolve(variableName, out buildVariable);
+                        }
                         var setValueResult = SetNewValue(steppingLog, buildVariable, newValue, variableUpdateOperation);
                         if (setValueResult != Result.Success)
                             return setValueResult;
