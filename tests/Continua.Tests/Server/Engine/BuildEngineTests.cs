@@ -24,6 +24,7 @@ using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Enums;
+using Continua.Modules.Builds.EventHandlers;
 using Continua.Modules.Builds.Logging;
 using Continua.Shared;
 using Continua.Shared.Application;
@@ -206,6 +207,26 @@ namespace Continua.Tests.Server.Engine
                 var result = session.Resolve<IBuildManager>().GetServerVariableValue(new Build(configuration.Latest), "Header", true);
                 Assert.Equal(("Bearer s3cret", "Bearer **********"), (result.MaskedReturnValue.Value, result.MaskedReturnValue.MaskedValue));
                 Assert.DoesNotContain(result.Messages, m => m.Text.Contains("s3cret"));
+            }
+        }
+
+        /// <summary>
+        /// A build event handler that expands an expression with a masked variable for a build is
+        /// given its value and, to show, the masked one.
+        /// </summary>
+        [Fact]
+        public void ABuildEventExpansionGivesTheValueAndShowsTheMaskedOne()
+        {
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var configuration = session.Database.Get<Configuration>(CreateConfiguration().Id);
+                configuration.VariableNamespace.Add("Token", "", "s3cret", ElementType.Text, maskValue: true);
+                var build = new Build(configuration.Latest) { Version = "1" };
+                build.Workspace = new Workspace(build);
+                session.Database.Insert(build);
+                session.Database.SaveChanges();
+                var result = ((BuildEventBuildManager)session.Resolve<IBuildEventBuildManager>()).ExpandQueryExpressionForBuildWithMask(build.Id, "Bearer %Token%");
+                Assert.Equal(("Bearer s3cret", "Bearer **********"), (result.Value, result.MaskedValue));
             }
         }
 

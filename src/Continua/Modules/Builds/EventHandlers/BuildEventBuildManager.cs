@@ -249,8 +249,7 @@ namespace Continua.Modules.Builds.EventHandlers
                 Shared.Variables.VariableNamespace variableNamespace = build.Variables;
                 INamespaceDescriptor namespaceDescriptor = NamespaceDescriptor.NewFromNamespace(variableNamespace);
                 // Two engines are built from the same namespace and descriptor, differing only in
-                // the fourth argument. The scrambled engine's result is used only to decide
-                // whether a masked value is recorded.
+                // the fourth argument. The scrambled engine's result is the masked value.
                 var queryEngine = new QueryExpansionEngine(namespaceDescriptor, rootDescriptor, null, false, true, expressionEscapeFunction);
                 var scrambledQueryEngine = new QueryExpansionEngine(namespaceDescriptor, rootDescriptor, null, true, true, expressionEscapeFunction);
 
@@ -262,7 +261,7 @@ namespace Continua.Modules.Builds.EventHandlers
 
                     if (secureDescriptor.GetValue() != null)
                     {
-                        maskedString.MaskedValue = descriptor.ToString();
+                        maskedString.MaskedValue = secureDescriptor.ToString();
                     }
                 }
             }
