@@ -231,6 +231,31 @@ namespace Continua.Tests.Server.Engine
         }
 
         /// <summary>
+        /// A build event handler that sets a variable the build has not set yet sets the build's
+        /// own variable and leaves the configuration's as it was.
+        /// </summary>
+        [Fact]
+        public void ABuildEventSetsTheBuildVariableAndNotTheConfigurationOne()
+        {
+            var configurationId = CreateConfiguration().Id;
+            int buildId;
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var configuration = session.Database.Get<Configuration>(configurationId);
+                configuration.VariableNamespace.Add("Version", "", "1", ElementType.Text);
+                var build = new Build(configuration.Latest) { Version = "1" };
+                session.Database.Insert(build);
+                session.Database.SaveChanges();
+                buildId = build.Id;
+                Assert.True(session.Resolve<IBuildEventBuildManager>().SetBuildVariableValue(new StageRunner(), buildId, "Version", "2", out _));
+                session.Database.SaveChanges();
+            }
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+                Assert.Equal(("2", "1"), (session.Database.Get<Build>(buildId).Variables.Resolve("Version").Value,
+                    session.Database.Get<Configuration>(configurationId).VariableNamespace.Resolve("Version").Value));
+        }
+
+        /// <summary>
         /// A build event that persists a new value of a build variable, set by the build or not yet,
         /// asking for the workspace's variables to be updated, saves the new value to the server
         /// variable and leaves it in the build's workspace.

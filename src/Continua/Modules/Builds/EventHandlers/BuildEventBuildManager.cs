@@ -451,7 +451,9 @@ namespace Continua.Modules.Builds.EventHandlers
                 }
 
                 isSecure = buildVariable.MaskValue;
-                buildVariable.Value = value;
+                // A variable the build has not set yet resolves to its parent's; SetValue then
+                // gives the build its own copy rather than changing the parent's.
+                build.Variables.SetValue(name, value);
                 return true;
             }
             catch (Exception ex)
