@@ -38,6 +38,16 @@ namespace Continua.Tests.Stepping
             Assert.Equal("0", descriptor.ToString());
         }
 
+        [Fact]
+        public void AFailedOverwriteKeepsTheOldVariable()
+        {
+            var build = new VariableNamespace("Build");
+            build.Add("Count", "", "1", ElementType.Numeric);
+
+            Assert.Throws<Continua.Shared.Exceptions.ValidationException>(() => build.Add("Count", "", "many", ElementType.Numeric, overwriteExisting: true));
+            Assert.Equal("1", build.Resolve("Count")?.Value);
+        }
+
         [Theory]
         [InlineData("%Missing%")]
         [InlineData("%Nowhere.Version%")]

@@ -57,8 +57,8 @@ namespace Continua.Shared.Variables
         }
 
         /// <summary>
-        /// Duplicate names (case-insensitive) throw unless overwriteExisting, which drops the old
-        /// entry first; validation runs before the variable is added, so a failure leaves the list
+        /// Duplicate names (case-insensitive) throw unless overwriteExisting, which replaces the old
+        /// entry; validation runs before the list is changed, so a failure leaves the list
         /// unchanged.
         /// </summary>
         public virtual Variable Add(string name, string desc, string value, ElementType type, bool maskValue = false,
@@ -66,21 +66,15 @@ namespace Continua.Shared.Variables
         {
             var newVariable = new Variable(name, this, desc, value, type, availableAsEnv, constant,  maskValue, expandExpressions);
             var existingVariable = GetVariableByName(newVariable.Name);
-            if(existingVariable != null)
+            if(existingVariable != null && !overwriteExisting)
             {
-                if (overwriteExisting)
-                {
-                    Variables.Remove(existingVariable);
-                }
-                else
-                {
-                    throw new ValidationException("Variable name already exists.");
-                }
+                throw new ValidationException("Variable name already exists.");
             }
 
             CustomValidateOrThrow(newVariable);
             newVariable.ValidateOrThrow();
 
+            Remove(existingVariable);
             Variables.Add(newVariable);
 
             return newVariable;
