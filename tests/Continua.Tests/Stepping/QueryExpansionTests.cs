@@ -38,6 +38,18 @@ namespace Continua.Tests.Stepping
             Assert.Equal("0", descriptor.ToString());
         }
 
+        [Theory]
+        [InlineData("", "True")]
+        [InlineData("yes", "True")]
+        [InlineData("true", "False")]
+        public void ToBooleanGivesABooleanForAnyText(string text, string expected)
+        {
+            var expanded = Engine().TryExpand("$Utils.GetString(\"" + text + "\").ToBoolean.Not$", out var descriptor, out var error);
+
+            Assert.True(expanded, error);
+            Assert.Equal(expected, descriptor.ToString());
+        }
+
         [Fact]
         public void AFailedOverwriteKeepsTheOldVariable()
         {

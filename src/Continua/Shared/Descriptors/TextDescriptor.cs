@@ -294,16 +294,15 @@ namespace Continua.Shared.Descriptors
             if (parameters.Length != 0)
                 throw new QueryException("Too many parameters provided for ToBoolean function on '" + parent.FullPath + "'");
 
-            // On empty or invalid input this returns the int 0, not false, even though the member
-            // is declared as a boolean.
+            // On empty or invalid input this returns false.
             if (string.IsNullOrEmpty(parentValue))
-                return 0;
+                return false;
 
             bool result;
             // bool.TryParse accepts only "true" or "false", in any case and with surrounding
-            // whitespace. Any other text, such as "1" or "yes", falls back to 0.
+            // whitespace. Any other text, such as "1" or "yes", falls back to false.
             if (!bool.TryParse(parentValue, out result))
-                return 0;
+                return false;
 
             return result;
         }
