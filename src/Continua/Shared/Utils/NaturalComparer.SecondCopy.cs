@@ -83,12 +83,12 @@ namespace Continua.Shared.Utils
 
             if (ydata.Length > xdata.Length)
             {
-                return 1;
+                return -1;
             }
 
             if (xdata.Length > ydata.Length)
             {
-                return -1;
+                return 1;
             }
 
             return 0;
