@@ -513,7 +513,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 var fetchOptions = new BuildSummaryFetchOptions { FetchType = BuildSummaryFetchType.None };
                 var build = new BuildDTO();
-                this.With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions); });
+                this.With<IBuildUIService>(x => { build = x.GetBuildSummaryById(id, fetchOptions, Paging.None); });
 
                 var changesets = PageableEnumeration<ChangesetDTO>.Empty;
                 this.With<IConfigurationService>(x => { changesets = x.GetChangesetsForBuild(build.Id, Paging.Default); });
