@@ -37,13 +37,15 @@ namespace Continua.Tests.Web
                 {
                     try
                     {
-                        Client.GetAsync("").Result.Dispose();
-                        return;
+                        // nginx answers Bad Gateway until fastcgi-mono-server4 listens.
+                        using (var response = Client.GetAsync("").Result)
+                            if (response.StatusCode != HttpStatusCode.BadGateway || DateTime.UtcNow >= deadline)
+                                return;
                     }
                     catch (AggregateException) when (DateTime.UtcNow < deadline && !_process.HasExited)
                     {
-                        Thread.Sleep(200);
                     }
+                    Thread.Sleep(200);
                 }
             }
 
@@ -94,6 +96,23 @@ namespace Continua.Tests.Web
             using (var response = _client.PostAsync("my_project/builds/issues/5", new StringContent("")).Result)
             {
                 Assert.Equal("{\"IsError\":true,\"ErrorOverride\":false,\"ErrorMessage\":\"" + ServerCallFailed + "\"}", response.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        /// <summary>
+        /// An Ajax action read with GET answers a failed server call with the same Json error.
+        /// </summary>
+        [Theory]
+        [InlineData("my_project/builds/unittestmessage/0f8fad5b-d9cb-469f-a165-70867728950e")]
+        [InlineData("my_project/builds/shelveinfo?buildId=5")]
+        [InlineData("my_project/builds/unittestshelvedfor?buildId=5")]
+        [InlineData("my_project/builds/stopbuild/5")]
+        public void AjaxGetActionAnswersWithTheControllersJsonError(string url)
+        {
+            using (var response = _client.GetAsync(url).Result)
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Contains("\"ErrorMessage\":\"" + ServerCallFailed + "\"}", response.Content.ReadAsStringAsync().Result);
             }
         }
 

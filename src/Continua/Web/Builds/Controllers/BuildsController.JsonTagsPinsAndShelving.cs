@@ -127,7 +127,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, false, true)); ;
+                return Json(HandleAjaxException(e, false, true), JsonRequestBehavior.AllowGet); ;
             }
         }
 
@@ -160,7 +160,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, false, true));
+                return Json(HandleAjaxException(e, false, true), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -175,7 +175,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e));
+                return Json(HandleAjaxException(e), JsonRequestBehavior.AllowGet);
             }
         }
         #endregion

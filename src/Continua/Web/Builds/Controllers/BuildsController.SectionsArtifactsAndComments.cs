@@ -455,7 +455,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e));
+                return Json(HandleAjaxException(e), JsonRequestBehavior.AllowGet);
             }
             return RedirectToAction("view", new { id = id });
         }
