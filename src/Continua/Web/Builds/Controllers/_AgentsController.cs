@@ -163,7 +163,7 @@ namespace Continua.Web.Builds.Controllers
             try
             {
                 this.RequirePermissions("Administration.ManageCIAgents");
-                var flags = new AgentStatus[] { AgentStatus.Authorized, AgentStatus.Unauthorized };
+                var flags = new AgentStatus[] { AgentStatus.Unauthorized };
 
                 With<IAgentRegistrationService>(x =>
                 {
