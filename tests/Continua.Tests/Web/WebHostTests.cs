@@ -107,6 +107,9 @@ namespace Continua.Tests.Web
         [InlineData("my_project/builds/shelveinfo?buildId=5")]
         [InlineData("my_project/builds/unittestshelvedfor?buildId=5")]
         [InlineData("my_project/builds/stopbuild/5")]
+        [InlineData("_agents/property/0f8fad5b-d9cb-469f-a165-70867728950e?propertyId=0f8fad5b-d9cb-469f-a165-70867728950e")]
+        [InlineData("_agents/editconditions?agentId=0f8fad5b-d9cb-469f-a165-70867728950e")]
+        [InlineData("_agents/editlimit?agentId=0f8fad5b-d9cb-469f-a165-70867728950e")]
         public void AjaxGetActionAnswersWithTheControllersJsonError(string url)
         {
             using (var response = _client.GetAsync(url).Result)

@@ -315,7 +315,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(this.HandleAjaxException(ex));
+                return Json(this.HandleAjaxException(ex), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -644,7 +644,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(this.HandleAjaxException(ex));
+                return Json(this.HandleAjaxException(ex), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -671,7 +671,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                return Json(this.HandleAjaxException(ex));
+                return Json(this.HandleAjaxException(ex), JsonRequestBehavior.AllowGet);
             }
         }
 
