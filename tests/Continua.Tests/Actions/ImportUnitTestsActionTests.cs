@@ -337,6 +337,27 @@ namespace Continua.Tests.Actions
         }
 
         /// <summary>
+        /// Mocha registers the tests of its xunit console output, and writes them to the Report File
+        /// only when one is given.
+        /// </summary>
+        [Theory]
+        [InlineData(null)]
+        [InlineData("out/results.xml")]
+        public void MochaRegistersTheTestsOfItsOutputWithOrWithoutAReportFile(string reportFile)
+        {
+            var server = new UnitTestServer();
+            var stage = new StageRunner((IAgentCallbackService)server.GetTransparentProxy(), new BuildDTO(7) { Configuration = new SecurableEntityDTO(Guid.NewGuid()) }, new StageDTO { Id = Guid.NewGuid() });
+            var action = new MochaAction { WorkingDirectory = stage.WorkspacePath, ReportFile = reportFile };
+            var interpret = typeof(MochaAction).GetMethod("OnInterpretResult", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+            Assert.True((bool)interpret.Invoke(action, new object[] { stage.Context, "mocha", 0, @"<testsuite name=""Mocha Tests"" tests=""1"" failures=""0"" errors=""0"" skipped=""0"" time=""0.01"">
+<testcase classname=""Math"" name=""adds two"" time=""0.01""/>
+</testsuite>" }), string.Join("\n", stage.Texts(MessageStatusType.Error)));
+            Assert.Equal(new[] { "Mocha Tests/_/Math/adds two: Success success=True executed=True" }, server.Tests);
+            Assert.Equal(reportFile != null, File.Exists(System.IO.Path.Combine(stage.WorkspacePath, "out", "results.xml")));
+        }
+
+        /// <summary>
         /// Failing and erroring tests are registered and counted; with the fail options off only the
         /// System Out Error Match decides, on the report's system-out text.
         /// </summary>

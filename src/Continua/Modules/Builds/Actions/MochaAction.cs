@@ -414,13 +414,13 @@ namespace Continua.Modules.Builds.Actions
         }
 
         /// <summary>
-        /// This always returns exactly one file. ReportFile is expanded and then trimmed, so a null
-        /// expansion would fail at Trim.
+        /// This always returns exactly one entry. A blank Report File gives null, so no file is
+        /// written and the console output is parsed instead.
         /// </summary>
         protected override List<string> GetUnitTestReportFiles(IBuildSteppingContext context, string consoleOutput)
         {
             string expandedReportFile     = context.ExpandSafeString(this.ReportFile, "Report File");
-            string anchoredReportFile     = this.AnchorPathToWorkingDirectory(context, expandedReportFile.Trim());
+            string anchoredReportFile     = string.IsNullOrWhiteSpace(expandedReportFile) ? null : this.AnchorPathToWorkingDirectory(context, expandedReportFile.Trim());
             return new List<string>{anchoredReportFile};
         }
 

@@ -134,6 +134,7 @@ namespace Continua.Modules.Builds.Actions
 					{
 						foreach (String unitTestReportFile in unitTestReportFiles)
 						{
+							if (String.IsNullOrWhiteSpace(unitTestReportFile)) continue;
 							FileInfo unitTestReportFileInfo = new FileInfo(unitTestReportFile);
 							unitTestReportFileInfo.Directory.Create();
 							// Each listed report file receives the same full console output, and
