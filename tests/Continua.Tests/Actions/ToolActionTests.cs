@@ -210,6 +210,20 @@ namespace Continua.Tests.Actions
         }
 
         /// <summary>
+        /// VSTest passes a test adapter path and a test case filter that hold spaces in double
+        /// quotes, which the Windows command line reads as one argument each.
+        /// </summary>
+        [Fact]
+        public void VSTestQuotesAnAdapterPathAndAFilterWithSpacesInDoubleQuotes()
+        {
+            var stage = new StageRunner();
+            File.WriteAllText(Path.Combine(stage.WorkspacePath, "Tests.dll"), "");
+            var action = new VSTestAction { TestAssemblies = new[] { "Tests.dll" }, TestCaseFilters = "Name=adds two", TestAdapterPath = @"C:\My Adapters" };
+
+            Assert.EndsWith(" /TestCaseFilter:\"Name=adds two\" /TestAdapterPath:\"C:\\My Adapters\"", CommandLine(stage, action));
+        }
+
+        /// <summary>
         /// docker build writes the image ID to the file named for it, and the context stays the
         /// last argument.
         /// </summary>

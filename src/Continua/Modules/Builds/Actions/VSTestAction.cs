@@ -354,7 +354,7 @@ namespace Continua.Modules.Builds.Actions
 					}
 					else
 					{
-						executableArguments.AddWithValue("/TestCaseFilter", expandedTestCaseFilters, QuoteType.AutoSingle);
+						executableArguments.AddWithValue("/TestCaseFilter", expandedTestCaseFilters, QuoteType.DoubleWhenRequired);
 					}
 				}
 			}
@@ -369,7 +369,7 @@ namespace Continua.Modules.Builds.Actions
 				var adapterPath = context.ExpandSafeString(TestAdapterPath);
 				if (!string.IsNullOrWhiteSpace(adapterPath))
 				{
-					executableArguments.AddWithValue("/TestAdapterPath", adapterPath, QuoteType.AutoSingle);
+					executableArguments.AddWithValue("/TestAdapterPath", adapterPath, QuoteType.DoubleWhenRequired);
 				}
 			}
 
