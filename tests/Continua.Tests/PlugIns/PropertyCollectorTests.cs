@@ -66,6 +66,29 @@ namespace Continua.Tests.PlugIns
             Assert.Equal(expected.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries), properties.Select(p => p.Key + "=" + p.Value.Replace(tools + "/", "").Replace(tools, "")));
         }
 
+        /// <summary>
+        /// SelneLio's collector reads the folder of FBCMD.exe from the registry key of its major
+        /// version and publishes each property under the name it declares.
+        /// </summary>
+        [Fact]
+        public void SelneLioPublishesTheNamesItDeclares()
+        {
+            const string key = @"Software\Wow6432Node\RentaRel\SelneLio\99.0";
+            File.WriteAllText(Path.Combine(_folder, "FBCMD.exe"), "");
+            Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + key, "Directory", _folder);
+            try
+            {
+                var properties = Collect("SelneLio", "SelneLio", ("Version", "99"));
+
+                Assert.Equal(Path.Combine(_folder, "FBCMD.exe"), properties["SelneLio.Path"]);
+                Assert.Equal(new[] { "BuildVersion", "MajorVersion", "MinorVersion", "Path", "ReleaseVersion", "Version" }, properties.Keys.Select(k => k.Substring(9)).OrderBy(k => k));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(key);
+            }
+        }
+
         private static Dictionary<string, string> Collect(string plugInName, string @namespace, params (string Name, string Value)[] settings)
         {
             var manager = new PlugInManager<PropertyCollectorPlugIn>();

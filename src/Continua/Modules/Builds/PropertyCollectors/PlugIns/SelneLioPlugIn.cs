@@ -57,7 +57,7 @@ namespace Continua.Modules.Builds.PropertyCollectors.PlugIns
                 if ( File.Exists( path ) )
                 {
                     // Executable Path
-                    values.Add( new PropertyInfo( @namespace, "path", path, ElementType.Text ) );
+                    values.Add( new PropertyInfo( @namespace, "Path", path, ElementType.Text ) );
 
                     // Retrieve version
                     var versionInfo = FileVersionInfo.GetVersionInfo( path );
