@@ -18,6 +18,7 @@ using Continua.Plugins.DTO;
 using Continua.Projects;
 using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
+using Continua.SharedResources;
 using Xunit;
 
 namespace Continua.Tests.Server.Configurations
@@ -145,6 +146,52 @@ namespace Continua.Tests.Server.Configurations
                 var imported = session.Resolve<IConfigurationManager>().GetConfigurationsByProjectId(session.Resolve<IProjectManager>().GetProjectBySlug(slug, false).Id).Single();
                 var entries = session.Resolve<IAclManager>().GetAclForSecurableById(imported.Id)?.Entries ?? new List<AccessControlListEntry>();
                 Assert.Contains(entries, e => e.Entity.Id == viewerId);
+            }
+        }
+
+        /// <summary>
+        /// A server shared resource with two labels, exported and imported over itself, keeps
+        /// each label with its own quota.
+        /// </summary>
+        [Fact]
+        public void ALabelledSharedResourceImportedOverItselfKeepsEachLabel()
+        {
+            var admin = "admin" + Guid.NewGuid().ToString("N");
+            var project = ConfigurationTests.NewProject(_server);
+            Guid resourceId;
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var user = new User { UserName = admin, FirstName = "Ada", LastName = "Lovelace", Email = "ada@localhost" };
+                session.Database.Insert(user);
+                session.Resolve<IAclManager>().CreateOrUpdateACLEntry(user, new LiteSecurable(Guid.Empty, SecurableType.Root),
+                    new[] { new PermissionAssignment(AdministrationPermissionSet.Administrator, AssignmentType.Allow) }, null, false, true);
+                var resource = new SharedResource { Namespace = "Tools", Name = "c" + Guid.NewGuid().ToString("N"), Type = Common.SharedResources.SharedResourceType.QuotaList };
+                session.Database.Insert(resource);
+                session.Database.Insert(new SharedResourceItem { SharedResource = resource, Label = "x86", Quota = 2 });
+                session.Database.Insert(new SharedResourceItem { SharedResource = resource, Label = "x64", Quota = 3 });
+                session.Database.SaveChanges();
+                resourceId = resource.Id;
+            }
+            using (var scope = _server.Container.BeginLifetimeScope(b => b.RegisterInstance(new WcfUser(admin)).As<IWcfUser>()))
+            {
+                var service = scope.Resolve<IImportExportService>();
+                var userId = scope.Resolve<ISession>().CurrentUser.Id;
+                service.StartExport(new ExportSelectionDTO { ProjectId = project.Id, SharedResourceIds = { resourceId }, FileName = "s" }, userId);
+                Assert.True(RepositoryMonitorTests.Wait(() => service.GetExportStatusMessages(userId, null).Any(m => m.Status == ExportStatus.Complete)), "the export did not complete");
+                service.ParseImportedFile(service.GetExportContent(userId), userId);
+                var selections = new ImportSelectionDTO();
+                selections.SharedResources = service.GetImportedSharedResourceDetails(selections, userId);
+                selections.SharedResources.Single().Selected = true;
+                service.StartImport(selections, userId);
+                Assert.True(RepositoryMonitorTests.Wait(() => service.GetImportStatusMessages(userId, null).Any(m => m.Status == ImportStatus.Complete || m.Status == ImportStatus.Failed)));
+                var messages = service.GetImportStatusMessages(userId, null);
+                Assert.True(messages.Any(m => m.Status == ImportStatus.Complete), string.Join(Environment.NewLine, messages.Select(m => m.Status + ": " + m.Message)));
+            }
+
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var items = session.Resolve<ISharedResourceManager>().GetSharedResource(resourceId).Items;
+                Assert.Equal(new[] { "x64:3", "x86:2" }, items.Select(i => i.Label + ":" + i.Quota).OrderBy(x => x));
             }
         }
     }

@@ -354,10 +354,10 @@ namespace Continua.Modules.Builds.ImportExport
                 {
                     continue;
                 }
-                // The existing item is looked up by ForAgent alone, not by label, so every
-                // imported item of this resource resolves to the same existing item when one is
-                // present.
-                var sharedResourceItem = sharedResource.Items.FirstOrDefault(i => i.ForAgent == sharedResourceToImport.ForAgent);
+                // The existing item is looked up by ForAgent and, for labelled quotas, by label,
+                // so each imported label updates its own item.
+                var sharedResourceItem = sharedResource.Items.FirstOrDefault(i => i.ForAgent == sharedResourceToImport.ForAgent
+                    && (sharedResourceType != SharedResourceType.QuotaList || i.Label == importedSharedResourceItem.Label));
                 bool sharedResourceItemIsNew = false;
                 if (sharedResourceItem == null)
                 {
