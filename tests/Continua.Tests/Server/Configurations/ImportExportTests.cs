@@ -8,6 +8,7 @@ using Continua.Core.Entities;
 using Continua.Core.EntityInterfaces;
 using Continua.Membership;
 using Continua.Modules.Builds;
+using Continua.Modules.Builds.Agents;
 using Continua.Modules.Builds.Common;
 using Continua.Modules.Builds.Common.Enums;
 using Continua.Modules.Builds.Common.Services.Contracts;
@@ -150,25 +151,36 @@ namespace Continua.Tests.Server.Configurations
         }
 
         /// <summary>
-        /// A server shared resource with two labels, exported and imported over itself, keeps
-        /// each label with its own quota.
+        /// A shared resource with two labels, exported and imported over itself (a server one) or
+        /// under a new name (an agent one), gets each label with its own quota.
         /// </summary>
-        [Fact]
-        public void ALabelledSharedResourceImportedOverItselfKeepsEachLabel()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ALabelledSharedResourceImportedKeepsEachLabel(bool forAgent)
         {
             var admin = "admin" + Guid.NewGuid().ToString("N");
             var project = ConfigurationTests.NewProject(_server);
-            Guid resourceId;
+            var name = "c" + Guid.NewGuid().ToString("N");
+            Guid resourceId, agentId = Guid.Empty;
             using (var session = _server.SessionFactory.CreateSessionAsSystem())
             {
                 var user = new User { UserName = admin, FirstName = "Ada", LastName = "Lovelace", Email = "ada@localhost" };
                 session.Database.Insert(user);
                 session.Resolve<IAclManager>().CreateOrUpdateACLEntry(user, new LiteSecurable(Guid.Empty, SecurableType.Root),
                     new[] { new PermissionAssignment(AdministrationPermissionSet.Administrator, AssignmentType.Allow) }, null, false, true);
-                var resource = new SharedResource { Namespace = "Tools", Name = "c" + Guid.NewGuid().ToString("N"), Type = Common.SharedResources.SharedResourceType.QuotaList };
+                var agent = new RegisteredAgent { Address = "localhost", Hostname = "h" + name, Port = 8101, Version = "1", LastActive = DateTime.UtcNow };
+                session.Database.Insert(agent);
+                agentId = agent.Id;
+                var resource = new SharedResource { Namespace = "Tools", Name = name, ForAgent = forAgent, Type = Common.SharedResources.SharedResourceType.QuotaList };
                 session.Database.Insert(resource);
-                session.Database.Insert(new SharedResourceItem { SharedResource = resource, Label = "x86", Quota = 2 });
-                session.Database.Insert(new SharedResourceItem { SharedResource = resource, Label = "x64", Quota = 3 });
+                foreach (var (label, quota) in new[] { ("x86", 2), ("x64", 3) })
+                {
+                    var item = new SharedResourceItem { SharedResource = resource, Label = label, Quota = quota, ForAgent = forAgent };
+                    session.Database.Insert(item);
+                    if (forAgent)
+                        session.Database.Insert(new SharedResourceItemQuota { SharedResourceItem = item, AgentId = agent.Id, AgentHostName = agent.Hostname, AgentPort = agent.Port, Quota = quota });
+                }
                 session.Database.SaveChanges();
                 resourceId = resource.Id;
             }
@@ -182,16 +194,20 @@ namespace Continua.Tests.Server.Configurations
                 var selections = new ImportSelectionDTO();
                 selections.SharedResources = service.GetImportedSharedResourceDetails(selections, userId);
                 selections.SharedResources.Single().Selected = true;
+                if (forAgent)
+                    (selections.SharedResources.Single().OverwriteExisting, selections.SharedResources.Single().NewName) = (false, "Tools.d" + name);
                 service.StartImport(selections, userId);
                 Assert.True(RepositoryMonitorTests.Wait(() => service.GetImportStatusMessages(userId, null).Any(m => m.Status == ImportStatus.Complete || m.Status == ImportStatus.Failed)));
                 var messages = service.GetImportStatusMessages(userId, null);
-                Assert.True(messages.Any(m => m.Status == ImportStatus.Complete), string.Join(Environment.NewLine, messages.Select(m => m.Status + ": " + m.Message)));
+                Assert.True(messages.Any(m => m.Status == ImportStatus.Complete) && !messages.Any(m => m.Status == ImportStatus.Errored),
+                    string.Join(Environment.NewLine, messages.Select(m => m.Status + ": " + m.Message)));
             }
 
             using (var session = _server.SessionFactory.CreateSessionAsSystem())
             {
-                var items = session.Resolve<ISharedResourceManager>().GetSharedResource(resourceId).Items;
-                Assert.Equal(new[] { "x64:3", "x86:2" }, items.Select(i => i.Label + ":" + i.Quota).OrderBy(x => x));
+                var imported = session.Resolve<ISharedResourceManager>().GetSharedResourceByName("Tools", forAgent ? "d" + name : name,
+                    forAgent ? Common.Enums.SharedResourceLocation.Agent : Common.Enums.SharedResourceLocation.Server);
+                Assert.Equal(new[] { "x64:3", "x86:2" }, imported.Items.Select(i => i.Label + ":" + i.GetQuota(agentId)).OrderBy(x => x));
             }
         }
     }

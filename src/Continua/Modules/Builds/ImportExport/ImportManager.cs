@@ -394,9 +394,11 @@ namespace Continua.Modules.Builds.ImportExport
                             sharedResourceItemQuota = new SharedResourceItemQuota();
                             sharedResourceItemQuota.AgentId = matchingAgent.Id;
                             sharedResourceItemQuota.SharedResourceItem = sharedResourceItem;
-                            // A new quota is inserted before the item's validation below runs, so
-                            // it is stored even if that validation later skips the item.
-                            _session.Database.Insert(sharedResourceItemQuota);
+                            // A new quota of an existing item is inserted before the item's
+                            // validation below runs, so it is stored even if that validation later
+                            // skips the item. A new item's quotas are saved with the item.
+                            if (!sharedResourceItemIsNew)
+                                _session.Database.Insert(sharedResourceItemQuota);
                             sharedResourceItem.Quotas.Add(sharedResourceItemQuota);
                         }
 
