@@ -365,9 +365,6 @@ namespace Continua.Modules.Builds.ImportExport
                     sharedResourceItemIsNew = true;
                 }
 
-                // map import ids
-                _sharedResourceItemImportIdMap[importedSharedResourceItem.ImportId] = sharedResourceItem.Id;
-
                 if (sharedResourceToImport.ForAgent)
                 {
                     foreach (var itemQuotaNode in importedSharedResourceItem.Quotas)
@@ -433,6 +430,9 @@ namespace Continua.Modules.Builds.ImportExport
                     _importExportSessionManager.AddStatusMessage(_userId, ImportStatus.Importing, $"Imported shared resource item with label '{importedSharedResourceItem.Label}' for shared resource '{sharedResourceSelection.Name}'");
                     _itemsImported = true;
                 }
+
+                // map import ids, once a new item has its id from the insert
+                _sharedResourceItemImportIdMap[importedSharedResourceItem.ImportId] = sharedResourceItem.Id;
             }
         }
 
