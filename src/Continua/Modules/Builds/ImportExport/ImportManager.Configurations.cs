@@ -491,11 +491,13 @@ namespace Continua.Modules.Builds.ImportExport
                 }
 
                 // Validation runs before insert, so an invalid new entry is never persisted. An
-                // existing entry that fails has, however, already been modified above.
+                // existing entry that fails has already been modified above, so it is reloaded.
                 if (!ValidateOrThrowOrWarn(currentDefaultBranch, "Cannot import default repository branch '" + defaultBranchDescription
                                                                              + "' for repository '" + importedConfigurationDefaultBranch.RepositoryName + "' and configuration '"
                                                                              + configuration.Name + "' as it has invalid fields"))
                 {
+                    if (!isNew)
+                        _session.Database.Refresh(currentDefaultBranch);
                     continue;
                 }
                 // Existing entries are changed in place on the loaded entity, and only new ones
