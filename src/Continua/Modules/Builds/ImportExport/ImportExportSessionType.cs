@@ -8,10 +8,10 @@ namespace Continua.Modules.Builds.ImportExport
     [Flags]
     public enum ImportExportSessionType
     {
-        ExportSelection = 0,
-        ImportSelection = 1,
-        ImportDocument = 2,
-        ExportContent = 3,
-        Any = 4
+        ExportSelection = 1,
+        ImportSelection = 2,
+        ImportDocument = 4,
+        ExportContent = 8,
+        Any = ExportSelection | ImportSelection | ImportDocument | ExportContent
     }
 }
