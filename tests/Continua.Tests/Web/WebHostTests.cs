@@ -110,6 +110,7 @@ namespace Continua.Tests.Web
         [InlineData("_agents/property/0f8fad5b-d9cb-469f-a165-70867728950e?propertyId=0f8fad5b-d9cb-469f-a165-70867728950e")]
         [InlineData("_agents/editconditions?agentId=0f8fad5b-d9cb-469f-a165-70867728950e")]
         [InlineData("_agents/editlimit?agentId=0f8fad5b-d9cb-469f-a165-70867728950e")]
+        [InlineData("_cleanup/editrule/0f8fad5b-d9cb-469f-a165-70867728950e?configurationId=0f8fad5b-d9cb-469f-a165-70867728950e")]
         public void AjaxGetActionAnswersWithTheControllersJsonError(string url)
         {
             using (var response = _client.GetAsync(url).Result)

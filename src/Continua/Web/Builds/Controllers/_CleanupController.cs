@@ -82,7 +82,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception e)
             {
-                return Json(HandleAjaxException(e, false, true));
+                return Json(HandleAjaxException(e, false, true), JsonRequestBehavior.AllowGet);
             }
         }
 
