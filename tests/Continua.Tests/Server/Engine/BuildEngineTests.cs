@@ -31,6 +31,7 @@ using Continua.Shared.Application;
 using Continua.Shared.Application.Services;
 using Continua.Shared.PropertyCollectors.DTO;
 using Continua.Shared.Variables;
+using Continua.Stepping.Common;
 using Continua.Variables.Common;
 using Xunit;
 using Expression = Continua.Shared.Expressions.Expression;
@@ -313,6 +314,64 @@ namespace Continua.Tests.Server.Engine
                 service.GetType().GetMethod("OnLogWriteComplete", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { export });
             }
             Assert.Equal(LogFileStatus.GenerationTimedOut, sessions.GetLogExportStatus(folder));
+        }
+
+        /// <summary>
+        /// A poll of a finished build's log a minute after its action ran is given no execution
+        /// again and learns that the build has finished.
+        /// </summary>
+        [Fact]
+        public void ALogPollAfterTheLastChangeReportsTheBuildFinished()
+        {
+            var (buildId, item, _, _) = FinishedBuildWithLog();
+            item.SetLastUpdatedString(DateTime.UtcNow.AddMinutes(1));
+            var items = new LogItemsToUpdateDTO();
+            items.Actions.Add(item);
+
+            using (var scope = _server.Container.BeginLifetimeScope())
+            {
+                var updates = scope.Resolve<IBuildLogService>().GetUpdates(buildId, items, 25);
+                Assert.Empty(updates.Executions);
+                Assert.True(updates.BuildFinished);
+            }
+        }
+
+        /// <summary>
+        /// A finished build whose log holds an action with one execution, in which a child action
+        /// ran once; the ids of the action's and the child's executions are given as log items.
+        /// </summary>
+        private (int BuildId, LogItemDTO Action, LogItemDTO Execution, Guid ChildActionId) FinishedBuildWithLog()
+        {
+            var configurationId = CreateConfiguration().Id;
+            string folder;
+            int buildId;
+            using (var session = _server.SessionFactory.CreateSessionAsSystem())
+            {
+                var build = new Build(session.Database.Get<Configuration>(configurationId).Latest) { Version = "1", State = BuildState.BuildCompleted };
+                build.Workspace = new Workspace(build);
+                session.Database.Insert(build);
+                session.Database.SaveChanges();
+                (buildId, folder) = (build.Id, build.Workspace.LocalLocation);
+            }
+
+            var sessions = _server.Container.Resolve<ILogSessionManager>();
+            var writer = sessions.OpenSessionForWriting(folder);
+            var stageId = Guid.NewGuid();
+            LogAction action = new LogAction("Group", "Group"), child = new LogAction("Log", "Log");
+            Execution execution = new Execution(), childExecution = new Execution();
+            writer.BeginAction(stageId, null, action);
+            execution.Begin(1);
+            writer.BeginExecution(action, execution, null);
+            writer.BeginAction(stageId, action, child);
+            childExecution.Begin(1);
+            writer.BeginExecution(child, childExecution, execution);
+            childExecution.End(SteppingActionResult.Success);
+            writer.EndExecution(childExecution);
+            execution.End(SteppingActionResult.Success);
+            writer.EndExecution(execution);
+            sessions.CloseSession(writer);
+            return (buildId, new LogItemDTO { StageId = stageId, ActionId = action.Id, RowId = "action" },
+                new LogItemDTO { StageId = stageId, ActionId = action.Id, ExecutionId = execution.Id, RowId = "execution" }, child.Id);
         }
 
         /// <summary>

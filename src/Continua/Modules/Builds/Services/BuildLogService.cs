@@ -299,7 +299,9 @@ namespace Continua.Modules.Builds.Services
                         if(executions == null || executions.Count < 1)
                             continue;
 
-                        foreach(var executionDto in executions)
+                        // Only executions changed since the item's last update are sent; the
+                        // full list above still serves the messages and child actions below.
+                        foreach(var executionDto in reader.GetExecutions(logItem.ActionId.Value, logItem.ExecutionId, timeLastUpdated))
                         {
                             var newExecution = new NewExecutionDTO(executionDto);
                             newExecution.ParentRowId = logItem.RowId;
