@@ -337,6 +337,27 @@ namespace Continua.Tests.Server.Engine
         }
 
         /// <summary>
+        /// A poll with an action updated a minute after its child action ran, and that action's
+        /// execution updated a minute before, gives the execution its child action.
+        /// </summary>
+        [Fact]
+        public void ALogPollGivesAnExecutionTheActionsNewerThanItsOwnUpdate()
+        {
+            var (buildId, action, execution, childId) = FinishedBuildWithLog();
+            action.SetLastUpdatedString(DateTime.UtcNow.AddMinutes(1));
+            execution.SetLastUpdatedString(DateTime.UtcNow.AddMinutes(-1));
+            var items = new LogItemsToUpdateDTO();
+            items.Actions.Add(action);
+            items.Executions.Add(execution);
+
+            using (var scope = _server.Container.BeginLifetimeScope())
+            {
+                var child = Assert.Single(scope.Resolve<IBuildLogService>().GetUpdates(buildId, items, 25).Actions);
+                Assert.Equal((childId, "execution"), (child.Id, child.ParentRowId));
+            }
+        }
+
+        /// <summary>
         /// A finished build whose log holds an action with one execution, in which a child action
         /// ran once; the ids of the action's and the child's executions are given as log items.
         /// </summary>

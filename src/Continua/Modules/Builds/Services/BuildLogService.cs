@@ -355,9 +355,7 @@ namespace Continua.Modules.Builds.Services
                         if(logItem.ExecutionId == null)
                             continue;
 
-                        // timeLastUpdated still holds the value from the last item processed
-                        // earlier, because it is not reset for each execution here; reordering the
-                        // earlier loops changes which time this filter uses.
+                        timeLastUpdated = logItem.GetLastUpdatedDateTime();
                         foreach(var action in reader.GetActions(logItem.StageId, logItem.ActionId, logItem.ExecutionId, timeLastUpdated))
                         {
                             var newAction = new NewActionDTO(action);
