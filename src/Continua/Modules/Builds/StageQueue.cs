@@ -787,7 +787,7 @@ namespace Continua.Modules.Builds
                             // non-null on this path.
                             if(errMessages.Any())
                             {
-                                UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, $"#HTML:{errMessages.First()}");
+                                UpdateBuildStatus(buildId, BuildState.StageAwaitingAgent, "#HTML:{0}", errMessages.First());
                             }
 
                             serverRegisteredAgent = serverAgentManager.GetRegisteredAgentById(serverSelectedAgent.Id, true);
