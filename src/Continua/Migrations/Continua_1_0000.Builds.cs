@@ -766,12 +766,23 @@ namespace Continua.Migrations
             // before any of those tables.
             this.Execute.Sql(@"drop view builds_buildsummaryhistory_view");
             this.Execute.Sql(@"drop view builds_buildsummary_view");
-            this.Execute.Sql(@"drop view builds_metrics_view");
+            this.Execute.Sql(@"drop view builds_metrics_buildduration_view");
+            this.Execute.Sql(@"drop view builds_metrics_crosstab_unittests");
             this.Execute.Sql(@"drop view builds_stages_view");
+            this.Execute.Sql(@"drop view builds_builddetails_view");
+            this.Execute.Sql(@"drop view builds_buildlist_view");
+            this.Execute.Sql(@"drop view builds_buildtiles_view");
+            this.Execute.Sql(@"drop view builds_unittestassemblysummary_view");
+            this.Execute.Sql(@"drop view builds_unittestnamespacesummary_view");
+            this.Execute.Sql(@"drop view builds_unittestfixturesummary_view");
+            this.Execute.Sql("drop view " + BuildConstants.Database.ViewNames.ChangesetView);
+            this.Execute.Sql("drop view " + BuildConstants.Database.ViewNames.BuildChangesetView);
+            this.Execute.Sql("drop view " + BuildConstants.Database.ViewNames.ViewableConfigurationsView);
             this.Delete.Table("builds_expirationpolicy");
             this.Delete.Table("builds_agentproperty");
             this.Delete.Table("builds_agentcachedrepository");
             this.Delete.Table("builds_agentfault");
+            this.Delete.Table("builds_agentcondition");
             this.Delete.Table("builds_agent");
             this.Delete.Table("builds_agentauthorization");
             this.Delete.Table("builds_stagemetric");
@@ -779,33 +790,45 @@ namespace Continua.Migrations
             this.Delete.Table("builds_buildrepository");
             this.Delete.Table("builds_buildchangeset");
             this.Delete.Table("builds_stage");
+            this.Delete.Table("builds_artifact");
+            this.Delete.Table("builds_buildcomments");
+            this.Delete.Table("builds_buildtag");
+            this.Delete.Table("builds_unittest");
+            this.Delete.Table("builds_unittestshelve");
             // builds_buildstatus carries a foreign key to builds_build, and builds_build also
             // references builds_buildstatus through statusid; dropping this key first breaks the
             // cycle so that either table can be deleted.
             this.Delete.ForeignKey(TableNames.ForeignKeyNamer("builds_buildstatus", "builds_build")).OnTable("builds_buildstatus");
-            // builds_build goes only after every table that referenced it above (stage, changeset
-            // link, repository link, metrics) has been removed.
+            // builds_build goes only after every table that referenced it above (stage, artifact,
+            // comment, tag, unit test, changeset link, repository link, metrics) has been removed.
             this.Delete.Table("builds_build");
             this.Delete.Table("builds_buildstatus");
-            this.Delete.Table("builds_trigger");
             this.Delete.Table("builds_triggervariable");
+            this.Delete.Table("builds_trigger");
+            this.Delete.Table("builds_triggerdata");
             this.Delete.Table("builds_workspace");
             this.Delete.Table("builds_changesetfile");
             this.Delete.Table(BuildConstants.Database.TableNames.ChangesetIssue);
             this.Delete.Table("builds_changeset");
+            this.Delete.Table(BuildConstants.Database.TableNames.RepositoryBranch);
+            this.Delete.Table(BuildConstants.Database.TableNames.ConfigurationRepository);
             this.Delete.Table(BuildConstants.Database.TableNames.ConfigurationVersionRepository);
             this.Delete.Table("builds_repositoryusermap");
             this.Delete.Table("builds_repository");
+            this.Delete.Table("builds_repositorydata");
             this.Delete.Table("builds_issueconnector");
             this.Delete.Table("builds_stagedefinitionversionrequirement");
+            this.Delete.Table("builds_stagedefinitionversiongatecondition");
+            this.Delete.Table("builds_stagedefinition");
+            this.Delete.Table("builds_configurationconditionexpression");
             this.Delete.Table("builds_configurationcondition");
+            this.Delete.Table("builds_variablepromptvalidationexpression");
             // Configuration and configuration version reference each other, so the key from
             // builds_configuration is removed before either table is dropped.
             this.Delete.ForeignKey(TableNames.ForeignKeyNamer("builds_configuration", "builds_configurationversion")).OnTable("builds_configuration");
             this.Delete.Table("builds_configurationversion");
             this.Delete.Table("builds_configuration");
             this.Delete.Table("builds_configurationstatistics");
-            this.Delete.Table("builds_stagedefinitionversiongatecondition");
             // The variable prompt's key to builds_configuration is removed explicitly before the
             // table drop, even though builds_configuration has already been deleted above.
             this.Delete.ForeignKey(TableNames.ForeignKeyNamer("builds_variableprompt", "builds_configuration")).OnTable("builds_variableprompt");
