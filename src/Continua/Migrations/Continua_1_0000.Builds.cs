@@ -827,11 +827,11 @@ namespace Continua.Migrations
             // builds_configuration is removed before either table is dropped.
             this.Delete.ForeignKey(TableNames.ForeignKeyNamer("builds_configuration", "builds_configurationversion")).OnTable("builds_configuration");
             this.Delete.Table("builds_configurationversion");
+            // The variable prompt's key to builds_configuration is removed before that table is
+            // dropped.
+            this.Delete.ForeignKey(TableNames.ForeignKeyNamer("builds_variableprompt", "builds_configuration")).OnTable("builds_variableprompt");
             this.Delete.Table("builds_configuration");
             this.Delete.Table("builds_configurationstatistics");
-            // The variable prompt's key to builds_configuration is removed explicitly before the
-            // table drop, even though builds_configuration has already been deleted above.
-            this.Delete.ForeignKey(TableNames.ForeignKeyNamer("builds_variableprompt", "builds_configuration")).OnTable("builds_variableprompt");
             this.Delete.Table("builds_variableprompt");
         }
     }

@@ -109,10 +109,22 @@ namespace Continua.Tests.Migrations
             }
         }
 
+        [Fact]
+        public void RollingBackTheFirstMigrationDropsEveryTableItMade()
+        {
+            using (var database = new TestDatabase())
+            {
+                MigrateTo(database.ConnectionString, 0, rollBack: true);
+
+                Assert.Empty(database.Query<string>("select table_name from information_schema.tables where table_schema = 'public'"));
+            }
+        }
+
         /// <summary>
-        /// Applies the migrations up to version, as MigrationRunner.Execute applies them all.
+        /// Applies the migrations up to version, as MigrationRunner.Execute applies them all, and
+        /// if asked rolls the last of them back.
         /// </summary>
-        private static void MigrateTo(string connectionString, long version)
+        private static void MigrateTo(string connectionString, long version, bool rollBack = false)
         {
             using (var services = new ServiceCollection().AddFluentMigratorCore()
                 .AddSingleton<IConventionSet, ContinuaConventionSet>()
@@ -120,7 +132,11 @@ namespace Continua.Tests.Migrations
                     .WithMigrationsIn(typeof(MigrationRunner).Assembly).WithVersionTable(new VersionTable()))
                 .Configure<RunnerOptions>(options => options.Tags = new[] { "PostgreSQL" })
                 .BuildServiceProvider())
+            {
                 services.GetRequiredService<IMigrationRunner>().MigrateUp(version);
+                if (rollBack)
+                    services.GetRequiredService<IMigrationRunner>().Rollback(1);
+            }
         }
 
         /// <summary>
