@@ -84,6 +84,28 @@ namespace Continua.Tests.PlugIns
         }
 
         /// <summary>
+        /// A post-checkout script outside every repository cache folder, run after each checkout by the
+        /// shell beside git (here a link named sh.exe to bash). The test's App.config sets
+        /// Continua.ExecuteRepositoryServerSideScripts to AlwaysExceptRepositoryCacheFolders.
+        /// </summary>
+        [Fact]
+        public void GitRunsAPostCheckoutScriptFromOutsideTheCacheFolders()
+        {
+            var script = Path.Combine(ProgramRunner.NewFolder(), "post.sh");
+            File.WriteAllText(script, "printf '%s\\n' \"$@\" > \"$0.args\"\n");
+            var plugIn = GitPlugIn(NewGitRepository());
+            plugIn.PostCheckoutScript = script;
+            var poll = new Poll(this, plugIn).Initialised();
+            using (var link = Process.Start(new ProcessStartInfo("ln", $"-s /bin/bash \"{Path.Combine(_root, "tools", "sh.exe")}\"") { UseShellExecute = false }))
+                link.WaitForExit();
+            var head = poll.Changesets()[0];
+
+            poll.Cache.WithLock(LockType.Write, cache => Assert.True(poll.Repository.PlugIn.UpdateToChangeset(poll.Context, cache, head)));
+
+            Assert.True(File.Exists(script + ".args"));
+        }
+
+        /// <summary>
         /// The runner initialises the repository through its plug-in; when that fails (here: no
         /// server property names the folder of git) the repository is left errored with the reason.
         /// </summary>

@@ -324,8 +324,8 @@ namespace Continua.Modules.Builds.Repositories
             // shared parent; the current cache is always inside it.
             var scriptBelongsToCurrentRepoCacheFolder = scriptBelongsToRepoCacheFolders && PathUtilities.PathIsSubPathOf(expandedScriptPath, cacheFolder);
 
-            // In this mode only scripts inside this repository's own cache folder may run.
-            if (!scriptBelongsToCurrentRepoCacheFolder && postCheckoutScriptExecutionOption == RepositoryServerSideScriptExecutionOption.AlwaysExceptRepositoryCacheFolders)
+            // In this mode a script in the cache folders may run only from this repository's own cache folder.
+            if (scriptBelongsToRepoCacheFolders && !scriptBelongsToCurrentRepoCacheFolder && postCheckoutScriptExecutionOption == RepositoryServerSideScriptExecutionOption.AlwaysExceptRepositoryCacheFolders)
             {
                 Log.Write.Warning("Git", "Cannot run the post-checkout server-side script '{0}' for repository {1} because the server is configured to disallow the execution of server-side scripts which are not located outside the repository cache folder for this repository. Change the Continua.ExecuteRepositoryServerSideScripts appSetting in the server configuration to allow execution of this script.",
                     expandedScriptPath, repoLink);
