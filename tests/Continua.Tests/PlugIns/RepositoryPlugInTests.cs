@@ -84,8 +84,8 @@ namespace Continua.Tests.PlugIns
         }
 
         /// <summary>
-        /// A post-checkout script outside every repository cache folder, run after each checkout by the
-        /// shell beside git (here a link named sh.exe to bash). The test's App.config sets
+        /// A post-checkout script outside every repository cache folder, given one argument and run after
+        /// each checkout by the shell beside git (here a link named sh.exe to bash). The test's App.config sets
         /// Continua.ExecuteRepositoryServerSideScripts to AlwaysExceptRepositoryCacheFolders.
         /// </summary>
         [Fact]
@@ -95,6 +95,7 @@ namespace Continua.Tests.PlugIns
             File.WriteAllText(script, "printf '%s\\n' \"$@\" > \"$0.args\"\n");
             var plugIn = GitPlugIn(NewGitRepository());
             plugIn.PostCheckoutScript = script;
+            plugIn.ScriptArguments = "x";
             var poll = new Poll(this, plugIn).Initialised();
             using (var link = Process.Start(new ProcessStartInfo("ln", $"-s /bin/bash \"{Path.Combine(_root, "tools", "sh.exe")}\"") { UseShellExecute = false }))
                 link.WaitForExit();
@@ -102,7 +103,7 @@ namespace Continua.Tests.PlugIns
 
             poll.Cache.WithLock(LockType.Write, cache => Assert.True(poll.Repository.PlugIn.UpdateToChangeset(poll.Context, cache, head)));
 
-            Assert.True(File.Exists(script + ".args"));
+            Assert.Equal(new[] { "x" }, File.ReadAllLines(script + ".args"));
         }
 
         /// <summary>

@@ -267,12 +267,12 @@ namespace Continua.Modules.Builds.Repositories
             {
                 arguments.Add("--posix");
             }
+            // The "--" ends the shell's options, so the script path and its arguments follow it.
+            arguments.Add("--");
             arguments.Add(fullPath);
             if (!string.IsNullOrWhiteSpace(this.ScriptArguments))
             {
-                // The "--" separates shell options from the script's own arguments;
                 // ScriptArguments is passed as one argument.
-                arguments.Add("--");
                 arguments.Add(this.ScriptArguments);
             }
             try
