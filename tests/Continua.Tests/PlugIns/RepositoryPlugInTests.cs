@@ -190,6 +190,32 @@ namespace Continua.Tests.PlugIns
             Assert.Equal(2, File.ReadAllLines(svn + ".checkouts").Length);
         }
 
+        /// <summary>
+        /// A Plastic SCM 4 log whose items name one path in the workspace and one repository path.
+        /// cm.exe here is a script answering "version" and "log" (the log in the custom XML that the
+        /// plug-in asks the older clients for) and passing every other command.
+        /// </summary>
+        [Fact]
+        public void PlasticSCM4KeepsItemPathsOutsideTheWorkspace()
+        {
+            var tools = Path.Combine(_root, "plastic");
+            var cm = Path.Combine(tools, "cm.exe");
+            Directory.CreateDirectory(tools);
+            var plugIn = new PlasticSCMRepositoryPlugin { ServerURL = "localhost:8087", Repository = "repo", Branch = "/main", PropertyNamespace = "PlasticSCM" };
+            var poll = new Poll(this, plugIn, new Dictionary<string, string> { { "PlasticSCM.Path", tools } });
+            Directory.CreateDirectory(poll.Cache.Folder);
+            File.WriteAllText(cm, "#!/bin/sh\n[ \"$1\" = version ] && echo 4.1.10.0\n[ \"$1\" = log ] && echo \"<revision><cs>2</cs><branch>/main</branch><owner>ada</owner>" +
+                "<datetime>2026-01-02 10:00:00</datetime><comment>c</comment><items><item><type>C</type><path>" + poll.Cache.Folder + "/lib/b.cs</path></item>" +
+                "<item><type>A</type><path>/src/a.cs</path></item></items></revision>\"\nexit 0\n");
+            using (var chmod = Process.Start(new ProcessStartInfo("chmod", $"+x \"{cm}\"") { UseShellExecute = false }))
+                chmod.WaitForExit();
+            poll.Context.LastChangeSetID = 1;
+
+            var files = Assert.Single(poll.Changesets()).ChangesetFiles.Select(f => (f.RelativePath, f.Name));
+
+            Assert.Equal(new[] { ("/lib", "b.cs"), ("/src", "a.cs") }, files);
+        }
+
         private static IEnumerable<(string, RepositoryAction)> Files(IChangeset changeset) => changeset.ChangesetFiles.Select(f => (f.Name, f.Action)).OrderBy(f => f.Name);
 
         private static GitRepositoryPlugIn GitPlugIn(string source) => new GitRepositoryPlugIn

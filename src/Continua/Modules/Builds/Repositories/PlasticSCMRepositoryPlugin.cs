@@ -865,10 +865,12 @@ namespace Continua.Modules.Builds.Repositories
                     var changesetFilePath = itemNode.SelectSingleNode("path").InnerText;
 
                     var directoryName = PathUtilities.GetDirectoryName(changesetFilePath);
-                    // This removes as many leading characters as the working folder has, with no
-                    // check that the path starts with that folder. A shorter directory throws
-                    // ArgumentOutOfRangeException.
-                    directoryName = directoryName.Substring(workingFolder.Length);
+                    // A directory under the working folder is made relative to it; any other
+                    // directory is kept as it is.
+                    if (directoryName.StartsWith(workingFolder, StringComparison.OrdinalIgnoreCase))
+                    {
+                        directoryName = directoryName.Substring(workingFolder.Length);
+                    }
                     var fileName = PathUtilities.GetFileName(changesetFilePath);
 
                     var changesetFile = factory.CreateFile(changeset, workingFolder, directoryName, fileName, changesetDate, revision.ToString(CultureInfo.CurrentCulture), repositoryAction, action, user);
