@@ -91,7 +91,7 @@ namespace Continua.Tests.PlugIns
         [Fact]
         public void GitRunsAPostCheckoutScriptFromOutsideTheCacheFolders()
         {
-            var script = Path.Combine(ProgramRunner.NewFolder(), "post.sh");
+            var script = Path.Combine(ProgramRunner.NewFolder(), "post checkout.sh");
             File.WriteAllText(script, "printf '%s\\n' \"$@\" > \"$0.args\"\n");
             var plugIn = GitPlugIn(NewGitRepository());
             plugIn.PostCheckoutScript = script;

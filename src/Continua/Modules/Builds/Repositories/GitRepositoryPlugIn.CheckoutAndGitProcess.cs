@@ -269,7 +269,7 @@ namespace Continua.Modules.Builds.Repositories
             }
             // The "--" ends the shell's options, so the script path and its arguments follow it.
             arguments.Add("--");
-            arguments.Add(fullPath);
+            arguments.Add(fullPath, QuoteType.AutoDouble);
             if (!string.IsNullOrWhiteSpace(this.ScriptArguments))
             {
                 // ScriptArguments is passed as one argument.
