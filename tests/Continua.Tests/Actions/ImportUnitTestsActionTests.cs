@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Proxies;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Actions;
 using Continua.Modules.Builds.Actions.UnitTest;
+using Continua.Modules.Builds.Actions.UnitTest.ParserHelpers;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Stepping;
@@ -334,6 +335,31 @@ namespace Continua.Tests.Actions
 
             Assert.Equal(new[] { "adds two: Success success=True executed=True", "divides later: Skipped success=True executed=False" },
                 result.UnitTests.Select(t => $"{t.Name}: {t.Result} success={t.Success} executed={t.Executed}"));
+        }
+
+        /// <summary>
+        /// VSTest.Console's TRX report: a test's assembly is the file of its test method's code base.
+        /// </summary>
+        [Fact]
+        public void VSTestTrxTestsTakeTheirAssemblyFromTheCodeBase()
+        {
+            var stage = new StageRunner(null, new BuildDTO(7) { Configuration = new SecurableEntityDTO(Guid.NewGuid()) }, new StageDTO { Id = Guid.NewGuid() });
+            var report = System.IO.Path.Combine(stage.WorkspacePath, "results.trx");
+            File.WriteAllText(report, @"<TestRun xmlns=""http://microsoft.com/schemas/VisualStudio/TeamTest/2010"">
+  <Results>
+    <UnitTestResult testId=""9a6e4c3f-2222-4d1e-8f35-1a6b1c1d0001"" testName=""Adds_two"" duration=""00:00:00.0100000"" outcome=""Passed"" />
+  </Results>
+  <TestDefinitions>
+    <UnitTest name=""Adds_two"" id=""9a6e4c3f-2222-4d1e-8f35-1a6b1c1d0001"">
+      <TestMethod codeBase=""/ws/Acme.Tests.dll"" className=""Acme.MathTests"" name=""Adds_two"" />
+    </UnitTest>
+  </TestDefinitions>
+  <ResultSummary outcome=""Completed""><Counters total=""1"" passed=""1"" /></ResultSummary>
+</TestRun>");
+
+            var result = new VSTestConsoleParserHelper { ReportFile = report }.Parse(stage.Context);
+
+            Assert.Equal(new[] { "Acme.Tests.dll/Acme/MathTests/Adds_two" }, result.UnitTests.Select(t => $"{t.AssemblyName}/{t.Namespace}/{t.Fixture}/{t.Name}"));
         }
 
         /// <summary>

@@ -108,6 +108,10 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 		/// </summary>
 		public string ClassName;
 		/// <summary>
+		/// TRX Test method code base
+		/// </summary>
+		public string CodeBase;
+		/// <summary>
 		/// TRX Test method testname
 		/// </summary>
 		public string Name;

@@ -24,9 +24,8 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 			string namespaceName = string.Empty;
 			string fixtureName = string.Empty;
 
-			// The assembly name is taken from the class name rather than a code base, so it is
-			// whatever follows the last path separator in that text.
-			string assemblyName = PathUtilities.GetFileName(definition.TestMethod.ClassName);
+			// The assembly name is the file name of the test method's code base.
+			string assemblyName = PathUtilities.GetFileName(definition.TestMethod.CodeBase);
 
 			// Parse the class name into the namespace and fixture name.
 			var regEx = new Regex("^(?<namespace>.*)\\.(?<fixture>.*)");
@@ -172,6 +171,9 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 			XElement testMethod = testDefinition.Element(ns + "TestMethod");
 			if (testMethod != null)
 			{
+				attribute = testMethod.Attribute("codeBase");
+				if (attribute != null)
+					def.TestMethod.CodeBase = attribute.Value;
 				attribute = testMethod.Attribute("className");
 				if (attribute != null)
 					def.TestMethod.ClassName = attribute.Value;
