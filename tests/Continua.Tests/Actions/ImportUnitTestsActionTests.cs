@@ -196,6 +196,7 @@ namespace Continua.Tests.Actions
                 "Acme.Tests.dll/Acme/MathTests/Slow: Skipped success=True executed=False Explicit: needs db",
             }, import.Server.Tests.OrderBy(t => t));
             Assert.Equal("CaseCount=5 Passed=1 Failed=1 Error=1 Inconclusive=0 NotRun=2 Ignored=1 Skipped=2", import.Totals);
+            Assert.Equal(0.4m, import.StageDto.Metrics.Single(m => m.Category == "UnitTests" && m.Name == "TotalTime").Value);
         }
 
         [Fact]

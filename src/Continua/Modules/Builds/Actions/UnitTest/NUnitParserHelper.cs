@@ -674,8 +674,8 @@ args.Message, args.Exception.LineNumber, args.Exception.LinePosition);
         }
 
         /// <summary>
-        /// Builds the test records from the assembly suites, then counts fixtures and adds up time
-        /// over every suite in the report.
+        /// Builds the test records from the assembly suites and adds up their times, then counts
+        /// fixtures over every suite in the report.
         /// </summary>
         private ReportStatistics ReportUnitTestStatistics(IBuildSteppingContext context, XElement report, NUnitMajorVersion nunitMagorVersion)
         {
@@ -770,12 +770,6 @@ args.Message, args.Exception.LineNumber, args.Exception.LinePosition);
                     // Only count TestSuites that contain test fixture suites
 
                     testFixtureCount++;
-
-                    var testCases = testSuite.Descendants("test-case");
-
-                    // The time of every test case below each counted suite is added on top of the
-                    // assembly time.
-                    testTotalTime += testCases.Sum(testCase => testCase.ReadAttribute(timeAttrib, 0M, CultureInfo.InvariantCulture));
                 }
             }
 
