@@ -654,7 +654,7 @@ namespace Continua.Modules.Builds.Agent.FileSync
 
                 string local;
                 if (rule.Operator == RuleOperator.STACleanThenFlatten || rule.Operator == RuleOperator.STAFlatten)
-                    local = Alphaleonis.Win32.Filesystem.Path.Combine(destinationFolder, rule.AgentPattern, Alphaleonis.Win32.Filesystem.Path.GetFileName(filePath));
+                    local = Alphaleonis.Win32.Filesystem.Path.Combine(destinationFolder, rule.AgentPattern.Trim('/', '\\'), Alphaleonis.Win32.Filesystem.Path.GetFileName(filePath));
                 else
                 {
                     var localCombined = GetRelativePath(filePath, rule.ServerPattern, rule.AgentPattern);
