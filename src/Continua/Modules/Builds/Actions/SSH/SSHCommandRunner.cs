@@ -35,18 +35,19 @@ namespace Continua.Modules.Builds.Actions.SSH
         public long RunCommands(MaskedString[] commands, bool failOnNonZeroExitCode = true, long[] ignoreExitCodes = null, bool continueRunningNextOnFailure = true)
         {
             long reportedExitStatus = default;
+            long failedExitStatus = default;
             foreach (var command in commands)
             {
                 reportedExitStatus = RunCommand(command);
                 // An ignored non-zero code still ends up as the return value if it came from the
-                // last command.
+                // last command and no earlier command failed.
                 if (reportedExitStatus != 0)
                 {
                     if (ignoreExitCodes == null || !reportedExitStatus.In(ignoreExitCodes))
                     {
                         // The run stops early only when failures are fatal and continuing is
                         // turned off. Otherwise the code is logged and the loop goes on, and the
-                        // return value is that of the last command, not the first failure.
+                        // return value is that of the last failed command.
                         if (failOnNonZeroExitCode && !continueRunningNextOnFailure)
                         {
                             return reportedExitStatus;
@@ -54,12 +55,13 @@ namespace Continua.Modules.Builds.Actions.SSH
                         else
                         {
                             // Log the exit code and continue with the next command
+                            failedExitStatus = reportedExitStatus;
                             _context.SendLogMessage(new Message(MessageStatusType.Debug, string.Format("Exit code is {0}", reportedExitStatus), true), false);
                         }
                     }
                 }
             }
-            return reportedExitStatus;
+            return failedExitStatus != 0 ? failedExitStatus : reportedExitStatus;
         }
 
         void SendLogMessage(MessageStatusType messageStatus, string messageText, bool isSSHOutput = true)
