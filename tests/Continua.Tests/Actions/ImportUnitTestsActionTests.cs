@@ -339,10 +339,11 @@ namespace Continua.Tests.Actions
         }
 
         /// <summary>
-        /// VSTest.Console's TRX report: a test's assembly is the file of its test method's code base.
+        /// VSTest.Console's TRX report: a test's assembly is the file of its test method's code base,
+        /// and the fixture count and total time metrics come from the tests read.
         /// </summary>
         [Fact]
-        public void VSTestTrxTestsTakeTheirAssemblyFromTheCodeBase()
+        public void VSTestTrxTestsAndTotalsAreRead()
         {
             var stage = new StageRunner(null, new BuildDTO(7) { Configuration = new SecurableEntityDTO(Guid.NewGuid()) }, new StageDTO { Id = Guid.NewGuid() });
             var report = System.IO.Path.Combine(stage.WorkspacePath, "results.trx");
@@ -361,6 +362,7 @@ namespace Continua.Tests.Actions
             var result = new VSTestConsoleParserHelper { ReportFile = report }.Parse(stage.Context);
 
             Assert.Equal(new[] { "Acme.Tests.dll/Acme/MathTests/Adds_two" }, result.UnitTests.Select(t => $"{t.AssemblyName}/{t.Namespace}/{t.Fixture}/{t.Name}"));
+            Assert.Equal(new[] { "FixtureCount=1", "TotalTime=0.01" }, result.UnitTestTotals.Where(m => m.Name == "FixtureCount" || m.Name == "TotalTime").Select(m => $"{m.Name}={m.Value:0.##}"));
         }
 
         /// <summary>

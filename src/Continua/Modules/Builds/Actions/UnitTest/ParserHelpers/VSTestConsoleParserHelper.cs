@@ -109,10 +109,12 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 					return unit;
 				}).ToList();
 
-			// Fixtures are counted from the parsed units, while the summary metrics use the
-			// report's own counters, so the two can differ.
+			// Fixtures and the total time come from the parsed units, while the other summary
+			// metrics use the report's own counters, so the two can differ.
 			var fixtures = units.Select(x => x.FixtureHash).Distinct().Count();
 			var cases = units.Count();
+			trxResultSummary.FixtureCount = fixtures;
+			trxResultSummary.TotalTime = units.Sum(x => x.TestTime);
 
 			var summaryMetrics = new List<IMetricTotalInfo>
 			{
@@ -192,8 +194,8 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 		}
 
 		/// <summary>
-		/// Counters missing from the report stay zero; FixtureCount and TotalTime are never set
-		/// here, so they are always zero.
+		/// Counters missing from the report stay zero; FixtureCount and TotalTime are not set
+		/// here but from the parsed units.
 		/// </summary>
 		private static TrxResultsSummary GetTrxResultsSummary(XElement testSummary)
 		{
