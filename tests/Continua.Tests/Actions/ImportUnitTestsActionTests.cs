@@ -340,7 +340,8 @@ namespace Continua.Tests.Actions
 
         /// <summary>
         /// VSTest.Console's TRX report: a test's assembly is the file of its test method's code base,
-        /// and the fixture count and total time metrics come from the tests read.
+        /// the fixture count and total time metrics come from the tests read, and tests not executed
+        /// count as skipped and not run.
         /// </summary>
         [Fact]
         public void VSTestTrxTestsAndTotalsAreRead()
@@ -350,19 +351,24 @@ namespace Continua.Tests.Actions
             File.WriteAllText(report, @"<TestRun xmlns=""http://microsoft.com/schemas/VisualStudio/TeamTest/2010"">
   <Results>
     <UnitTestResult testId=""9a6e4c3f-2222-4d1e-8f35-1a6b1c1d0001"" testName=""Adds_two"" duration=""00:00:00.0100000"" outcome=""Passed"" />
+    <UnitTestResult testId=""9a6e4c3f-2222-4d1e-8f35-1a6b1c1d0003"" testName=""Later"" duration=""00:00:00"" outcome=""NotExecuted"" />
   </Results>
   <TestDefinitions>
     <UnitTest name=""Adds_two"" id=""9a6e4c3f-2222-4d1e-8f35-1a6b1c1d0001"">
       <TestMethod codeBase=""/ws/Acme.Tests.dll"" className=""Acme.MathTests"" name=""Adds_two"" />
     </UnitTest>
+    <UnitTest name=""Later"" id=""9a6e4c3f-2222-4d1e-8f35-1a6b1c1d0003"">
+      <TestMethod codeBase=""/ws/Acme.Tests.dll"" className=""Acme.MathTests"" name=""Later"" />
+    </UnitTest>
   </TestDefinitions>
-  <ResultSummary outcome=""Completed""><Counters total=""1"" passed=""1"" /></ResultSummary>
+  <ResultSummary outcome=""Completed""><Counters total=""2"" passed=""1"" notExecuted=""1"" /></ResultSummary>
 </TestRun>");
 
             var result = new VSTestConsoleParserHelper { ReportFile = report }.Parse(stage.Context);
 
-            Assert.Equal(new[] { "Acme.Tests.dll/Acme/MathTests/Adds_two" }, result.UnitTests.Select(t => $"{t.AssemblyName}/{t.Namespace}/{t.Fixture}/{t.Name}"));
-            Assert.Equal(new[] { "FixtureCount=1", "TotalTime=0.01" }, result.UnitTestTotals.Where(m => m.Name == "FixtureCount" || m.Name == "TotalTime").Select(m => $"{m.Name}={m.Value:0.##}"));
+            Assert.Equal(new[] { "Acme.Tests.dll/Acme/MathTests/Adds_two", "Acme.Tests.dll/Acme/MathTests/Later" }, result.UnitTests.Select(t => $"{t.AssemblyName}/{t.Namespace}/{t.Fixture}/{t.Name}"));
+            Assert.Equal(new[] { "FixtureCount=1", "TotalTime=0.01", "NotRun=1", "Skipped=1" },
+                result.UnitTestTotals.Where(m => new[] { "FixtureCount", "TotalTime", "NotRun", "Skipped" }.Contains(m.Name)).Select(m => $"{m.Name}={m.Value:0.##}"));
         }
 
         /// <summary>

@@ -229,8 +229,12 @@ namespace Continua.Modules.Builds.Actions.UnitTest.ParserHelpers
 				if (attribute != null)
 					counters.Inconclusive = Convert.ToInt32(attribute.Value);
 
-				// This adds Ignored, Invalid and Skipped to the aborted value read above; they
-				// are never set, so NotRun keeps the aborted count.
+				attribute = countersElement.Attribute("notExecuted");
+				if (attribute != null)
+					counters.Skipped = Convert.ToInt32(attribute.Value);
+
+				// This adds Ignored, Invalid and Skipped to the aborted value read above; only
+				// Skipped is set, so NotRun is the aborted and not executed counts.
 				counters.NotRun += counters.Ignored + counters.Invalid + counters.Skipped;
 			}
 
