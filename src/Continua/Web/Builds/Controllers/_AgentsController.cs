@@ -705,7 +705,7 @@ namespace Continua.Web.Builds.Controllers
                 {
                     success = x.SetConditionsAvailability(agentId, false);
                 });
-                return Json(success == false);
+                return Json(success);
             }
             catch (Exception ex)
             {
