@@ -58,6 +58,7 @@ namespace Continua.Stepping
 			// A null source gets a private one, so StopRequested, StopWaitHandle and
 			// CancellationToken never dereference null.
 			_cancellationTokenSource = cancellationTokenSource ?? new CancellationTokenSource();
+			SteppingLog = log;
 
 			// HasWarnings is abstract, so this calls the derived setter before the derived
 			// constructor body has run; an override must not rely on its own fields here.
@@ -88,11 +89,6 @@ namespace Continua.Stepping
 							   int maxEnvironmentVariableLength, CancellationTokenSource cancellationTokenSource)
 			: this(log, cancellationTokenSource, rootDescriptor, variableNamespace)
 		{
-			// SteppingLog is only assigned by this overload; a context built with the shorter
-			// constructor has a null log until the property is set, and SendLogMessage and
-			// SendMetric would then fail.
-			SteppingLog = log;
-
             _errorMessagePatterns = errorMessagePatterns;
             _warningMessagePatterns = warningMessagePatterns;
             // Case-insensitive keys match how environment variable names behave on Windows, so

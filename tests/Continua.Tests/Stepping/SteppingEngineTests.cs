@@ -282,5 +282,23 @@ namespace Continua.Tests.Stepping
 
             Assert.Equal(MessageStatusType.Error, context.SendLogMessage("Program.cs(3,1): error CS1002: ; expected", false, false, "MSBuild"));
         }
+
+        /// <summary>
+        /// A context that a derived class makes with the shorter constructor logs to the log it was given.
+        /// </summary>
+        [Fact]
+        public void AContextMadeWithTheShorterConstructorLogsToItsLog()
+        {
+            var stage = new StageRunner();
+            new ShortContext(stage).SendLogMessage(new Message(MessageStatusType.Information, "hello"));
+
+            Assert.Equal(new[] { "hello" }, stage.Texts(MessageStatusType.Information));
+        }
+
+        private sealed class ShortContext : Continua.Stepping.SteppingContext
+        {
+            public ShortContext(StageRunner stage) : base(stage, null, stage.Root, stage.Build) { }
+            public override bool HasWarnings { get; set; }
+        }
     }
 }
