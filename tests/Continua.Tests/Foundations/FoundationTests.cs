@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Threading;
+using Autofac;
+using Autofac.Core;
 using Continua.Shared.Application;
 using Continua.Shared.Extensibility;
 using Continua.Shared.Extensions;
+using Continua.Shared.IoC;
 using Continua.Shared.Logging;
 using Continua.Stepping.Actions;
 using Xunit;
@@ -72,6 +75,26 @@ namespace Continua.Tests.Foundations
             Thread.Sleep(100);
 
             Assert.Equal(stoppedAt, Volatile.Read(ref runs));
+        }
+
+        /// <summary>
+        /// Failed resolutions leave no depth behind in the request-logging module, so later ones on
+        /// the same thread still resolve.
+        /// </summary>
+        [Fact]
+        public void LogRequestsModuleForgetsTheDepthOfFailedResolutions()
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule<LogRequestsModule>();
+            builder.Register<IDisposable>(c => throw new InvalidOperationException());
+            builder.Register(c => new object());
+
+            using (var container = builder.Build())
+            {
+                for (var i = 0; i < 20; i++)
+                    Assert.Throws<DependencyResolutionException>(() => container.Resolve<IDisposable>());
+                Assert.NotNull(container.Resolve<object>());
+            }
         }
     }
 }

@@ -8,10 +8,35 @@ namespace Continua.Shared.IoC
 {
     /// <summary>
     /// Resolution depth is tracked per managed thread. Preparing adds one to the depth and
-    /// Activating takes one away, so the indented lines show nesting.
+    /// Activating takes one away, so the indented lines show nesting. A resolution that fails
+    /// never reaches Activating, so its operation puts the depth back to where it began.
     /// </summary>
     public class LogRequestsModule : Module
     {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterBuildCallback(RestoreDepthOnFailure);
+        }
+
+        static void RestoreDepthOnFailure(ILifetimeScope scope)
+        {
+            scope.ChildLifetimeScopeBeginning += (sender, args) => RestoreDepthOnFailure(args.LifetimeScope);
+            scope.ResolveOperationBeginning += (sender, args) =>
+            {
+                var threadId = Thread.CurrentThread.ManagedThreadId;
+                _threadDepths.TryGetValue(threadId, out var depth);
+                args.ResolveOperation.CurrentOperationEnding += (operation, ending) =>
+                {
+                    if (ending.Exception == null)
+                        return;
+                    if (depth > 0)
+                        _threadDepths[threadId] = depth;
+                    else
+                        _threadDepths.TryRemove(threadId, out depth);
+                };
+            };
+        }
+
         protected override void AttachToComponentRegistration(IComponentRegistry componentRegistry, IComponentRegistration registration)
         {
             registration.Preparing += RegistrationOnPreparing;
