@@ -75,6 +75,23 @@ namespace Continua.Tests.PlugIns
         }
 
         /// <summary>
+        /// Two coverage reports in one stage: the complexity extremes are the highest and lowest of both.
+        /// </summary>
+        [Fact]
+        public void ComplexityOfSeveralReportsIsTheirExtremes()
+        {
+            var metrics = new[]
+            {
+                new Metric("OpenCover", "MaxCyclomaticComplexity", 12), new Metric("OpenCover", "MinCyclomaticComplexity", 2),
+                new Metric("OpenCover", "MaxCyclomaticComplexity", 7), new Metric("OpenCover", "MinCyclomaticComplexity", 1)
+            };
+
+            var totals = Calculators.Single(c => c.Category == "OpenCover").Calculate(metrics).ToDictionary(t => t.Name, t => t.Value);
+
+            Assert.Equal((12m, 1m), (totals["MaxCyclomaticComplexity"], totals["MinCyclomaticComplexity"]));
+        }
+
+        /// <summary>
         /// The totals of two stages merge: counts add, percentages and average times are weighted by
         /// each stage's case count (the calculator's value-count metric; for coverage its sequence points).
         /// </summary>

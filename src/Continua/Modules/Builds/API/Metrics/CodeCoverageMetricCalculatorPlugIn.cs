@@ -2,13 +2,15 @@ using Continua.API.PlugIns;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Stepping.Common;
 using Continua.Shared.Metrics;
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Continua.Modules.Builds.API.Metrics
 {
     /// <summary>
     /// Totals OpenCover metrics by plain summation, except coverage percentages, which are visited
-    /// over total points; complexity extremes are sums across sources rather than maxima.
+    /// over total points, and complexity extremes, which are the highest and lowest of the sources.
     /// </summary>
     [PlugIn("Builds", "OpenCover Metrics")]
     public class CodeCoverageMetricCalculatorPlugIn : MetricCalculatorPlugIn
@@ -27,8 +29,8 @@ namespace Continua.Modules.Builds.API.Metrics
             // Each name here must match an entry in GetMetricTypes, or that metric is reported as
             // a type but never totalled.
             AddCoverageTotal(metricTotals, metrics, "BranchCoverage", "VisitedBranchPoints", "NumberOfBranchPoints");
-            AddMetricTotal(metricTotals, metrics, "MaxCyclomaticComplexity");
-            AddMetricTotal(metricTotals, metrics, "MinCyclomaticComplexity");
+            AddExtremeTotal(metricTotals, metrics, "MaxCyclomaticComplexity", values => values.Max());
+            AddExtremeTotal(metricTotals, metrics, "MinCyclomaticComplexity", values => values.Min());
             AddMetricTotal(metricTotals, metrics, "NumberOfMethods");
             AddMetricTotal(metricTotals, metrics, "NumberOfBranchPoints");
             AddMetricTotal(metricTotals, metrics, "NumberOfClasses");
@@ -56,6 +58,12 @@ namespace Continua.Modules.Builds.API.Metrics
             var visited = CalculateSumOf(metrics, Category, visitedName);
             var total = CalculateSumOf(metrics, Category, totalName);
             metricTotals.Add(new MetricTotalDTO(Category, metricName, total == 0 ? 0.0M : visited * 100 / total));
+        }
+
+        private void AddExtremeTotal(List<MetricTotalDTO> metricTotals, IEnumerable<Metric> metrics, string metricName, Func<IEnumerable<decimal>, decimal> extreme)
+        {
+            var values = metrics.Where(x => x.Category.Equals(Category, StringComparison.OrdinalIgnoreCase) && x.Name.Equals(metricName, StringComparison.OrdinalIgnoreCase)).Select(x => x.Value).ToList();
+            metricTotals.Add(new MetricTotalDTO(Category, metricName, values.Count == 0 ? 0.0M : extreme(values)));
         }
 
         public override IEnumerable<MetricTotalDTO> GetMetricTypes()
