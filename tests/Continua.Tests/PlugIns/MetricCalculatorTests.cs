@@ -93,7 +93,8 @@ namespace Continua.Tests.PlugIns
 
         /// <summary>
         /// The totals of two stages merge: counts add, percentages and average times are weighted by
-        /// each stage's case count (the calculator's value-count metric; for coverage its sequence points).
+        /// each stage's case count (the calculator's value-count metric; for coverage its sequence points),
+        /// complexity extremes keep the higher and lower, leaving out a stage with no coverage.
         /// </summary>
         [Theory]
         [InlineData("UnitTests", "CaseCount", 10, 30, 10, 30, 40)]
@@ -102,6 +103,9 @@ namespace Continua.Tests.PlugIns
         [InlineData("UnitTests", "PercentFailed", 50, 100, 0, 0, 0)]
         [InlineData("Compiler", "Warning", 2, 3, 0, 0, 5)]
         [InlineData("OpenCover", "SequenceCoverage", 80, 60, 100, 300, 65)]
+        [InlineData("OpenCover", "MaxCyclomaticComplexity", 12, 7, 100, 300, 12)]
+        [InlineData("OpenCover", "MinCyclomaticComplexity", 2, 1, 100, 300, 1)]
+        [InlineData("OpenCover", "MinCyclomaticComplexity", 0, 3, 0, 300, 3)]
         public void StageTotalsCombineByTheirKind(string category, string name, double value1, double value2, double count1, double count2, double expected)
         {
             var calculator = Calculators.Single(c => c.Category == category);

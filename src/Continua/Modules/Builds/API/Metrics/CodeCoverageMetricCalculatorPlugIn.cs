@@ -87,13 +87,25 @@ namespace Continua.Modules.Builds.API.Metrics
 
         /// <summary>
         /// Adds every metric but the coverage percentages, which are weighted by sequence points (branch
-        /// coverage too, as its branch point counts are not given here), so 80 and 60 percent stay within both.
+        /// coverage too, as its branch point counts are not given here), so 80 and 60 percent stay within both,
+        /// and the complexity extremes, which keep the higher and lower; a stage with no sequence points has
+        /// no minimum to give.
         /// </summary>
         public override decimal CombineMetrics(string metricName, decimal value1, decimal value2, decimal count1, decimal count2)
         {
             if (metricName == "BranchCoverage" || metricName == "SequenceCoverage")
             {
                 return CombinePercentages(value1, value2, count1, count2);
+            }
+
+            if (metricName == "MaxCyclomaticComplexity")
+            {
+                return Math.Max(value1, value2);
+            }
+
+            if (metricName == "MinCyclomaticComplexity")
+            {
+                return count1 == 0 ? value2 : count2 == 0 ? value1 : Math.Min(value1, value2);
             }
 
             return value1 + value2;
