@@ -68,9 +68,9 @@ namespace RentaRel.ParserFramework
             Push();
             try
             {
-                // Reads count - 1 characters, so a count of 1 or less returns '\0' without
-                // reading.
-                for (int i = 1; i < count; i++)
+                // Reads count characters, so a count of 1 gives what Peek() gives and a count
+                // below 1 returns '\0' without reading.
+                for (int i = 0; i < count; i++)
                     result = Read();
             }
             finally

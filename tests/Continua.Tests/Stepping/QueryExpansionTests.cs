@@ -19,6 +19,17 @@ namespace Continua.Tests.Stepping
             return new QueryExpansionEngine(NamespaceDescriptor.NewFromNamespace(build, true), root ?? new RootDescriptor());
         }
 
+        /// <summary>
+        /// The query parser's reader looks the given number of characters ahead, one as Peek() does.
+        /// </summary>
+        [Theory]
+        [InlineData(1, 'a')]
+        [InlineData(3, 'c')]
+        public void ThePeekOfACountIsTheCharacterThatFarAhead(int count, char expected)
+        {
+            Assert.Equal(expected, new RentaRel.ParserFramework.Reader("abc").Peek(count));
+        }
+
         [Fact]
         public void ExpandsVariablesObjectsAndEscapesInText()
         {
